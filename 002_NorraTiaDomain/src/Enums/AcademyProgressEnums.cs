@@ -1,0 +1,30 @@
+namespace NorraTia.Domain.Enums
+{
+    /// <summary>
+    /// Enum representing academy content types.
+    /// </summary>
+    public enum ModuleContentType
+    {
+        /// <summary>
+        /// Video is 0, the default for an unset content type.
+        /// </summary>
+        Video = 0,
+        Interactive = 1,
+        Document = 2,
+        Quiz = 3
+    }
+
+    /// <summary>
+    /// Enum representing academy progress status.
+    /// </summary>
+    public enum ModuleProgressStatus
+    {
+        /// <summary>
+        /// NotStarted is 0, so progress with no status set reads as not started.
+        /// </summary>
+        NotStarted = 0,
+        InProgress = 1,
+        Completed = 2,
+        Skipped = 3
+    }
+}

@@ -1,0 +1,14 @@
+namespace NorraTia.Domain.Enums;
+
+public enum OrganizationRole
+{
+    /// <summary>
+    /// Owner is 0 and Viewer 4, so a lower value means more rights. This is the reverse of
+    /// MemberRole.
+    /// </summary>
+    Owner = 0,
+    Admin = 1,
+    Clerk = 2,
+    Member = 3,
+    Viewer = 4
+}

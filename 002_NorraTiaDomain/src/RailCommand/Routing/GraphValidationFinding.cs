@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.RailCommand.Routing;
+
+/// <summary>RA-138: Ein einzelner Validierungsbefund - Hinweis in welchem Schritt/Element der Fehler liegt.</summary>
+public sealed record GraphValidationFinding(
+    GraphValidationCategory Category,
+    GraphValidationSeverity Severity,
+    Guid? NodeId,
+    Guid? EdgeId,
+    string Message);

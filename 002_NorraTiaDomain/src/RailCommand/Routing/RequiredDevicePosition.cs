@@ -1,0 +1,8 @@
+namespace NorraTia.Domain.RailCommand.Routing;
+
+/// <summary>RA-147: Erforderlicher Zustand einer Weiche/Kreuzung fuer eine Fahrstrasse.</summary>
+public sealed record RequiredDevicePosition(
+    Guid CellId,
+    RequiredDeviceKind Kind,
+    string RequiredState,
+    string InternalRoute);

@@ -1,0 +1,65 @@
+using NorraTia.Application.Common;
+using NorraTia.Application.DTOs.Marketplace;
+using NorraTia.Domain.Entities;
+using NorraTia.SharedKernel;
+
+namespace NorraTia.Application.Commands.Marketplace;
+
+/// <summary>
+/// Command to create a new marketplace listing.
+/// </summary>
+public class CreateListingCommand : ICommand<Guid>
+{
+    /// <summary>
+    /// The organization ID.
+    /// </summary>
+    public Guid OrganizationId { get; set; }
+
+    /// <summary>
+    /// The seller's user ID.
+    /// </summary>
+    public Guid SellerId { get; set; }
+
+    /// <summary>
+    /// Listing data.
+    /// </summary>
+    public CreateListingDto Dto { get; set; } = new();
+}
+
+/// <summary>
+/// Handler for CreateListingCommand.
+/// </summary>
+public class CreateListingCommandHandler : ICommandHandler<CreateListingCommand, Guid>
+{
+    private readonly IApplicationDbContext _context;
+
+    public CreateListingCommandHandler(IApplicationDbContext context)
+    {
+        _context = context;
+    }
+
+    public async Task<Guid> HandleAsync(
+        CreateListingCommand command,
+        CancellationToken cancellationToken = default)
+    {
+        var dto = command.Dto;
+
+        // A missing ItemId is passed as Guid.Empty instead of being rejected here.
+        var listing = MarketplaceListing.Create(
+            organizationId: command.OrganizationId,
+            sellerId: command.SellerId,
+            itemId: dto.ItemId ?? Guid.Empty,
+            title: dto.Title,
+            description: dto.Description,
+            priceCents: (int)(dto.Price * 100),
+            type: Enum.Parse<ListingType>(dto.Type),
+            isNegotiable: dto.IsNegotiable
+        );
+
+        // No ownership or duplicate-listing checks run on this path, unlike the auction handler.
+        _context.MarketplaceListings.Add(listing);
+        await _context.SaveChangesAsync(cancellationToken);
+
+        return listing.Id;
+    }
+}

@@ -1,0 +1,1 @@
+namespace NorraTia.Application.DTOs.Reports;

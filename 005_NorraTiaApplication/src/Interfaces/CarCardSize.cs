@@ -1,0 +1,17 @@
+namespace NorraTia.Application.Interfaces;
+
+/// <summary>
+/// Phase 23: Car card size for print layout.
+/// Different sizes accommodate different physical card dimensions.
+/// </summary>
+public enum CarCardSize
+{
+    /// <summary>OldLineGraphics — ~3.56in × ~2.13in standard toploading card.</summary>
+    OldLineGraphics,
+    /// <summary>OpSIG — ~2.75in × ~1.70in.</summary>
+    OpSIG,
+    /// <summary>MicroMark — ~1.90in × ~1.70in compact card.</summary>
+    MicroMark,
+    /// <summary>Legacy ~7.0in × ~4.0in large card.</summary>
+    Legacy,
+}

@@ -1,0 +1,18 @@
+namespace NorraTia.Application.Interfaces;
+
+/// <summary>
+/// Conflict type classification
+/// </summary>
+public enum ConflictType
+{
+    /// <summary>
+    /// Deadlock is listed last.
+    /// </summary>
+    HeadOn,
+    Overtake,
+    Crossing,
+    YardEntry,
+    StationPlatform,
+    SingleTrack,
+    Deadlock
+}

@@ -1,0 +1,28 @@
+using NorraTia.Domain.Enums.Content;
+using NorraTia.Domain.Models.Content;
+
+namespace NorraTia.Application.Interfaces.Content;
+
+/// <summary>
+/// Completed and Stopped both end the run; only Running is still being driven.
+/// </summary>
+public enum ContentDispatchStatus
+{
+    Running,
+    Stopped,
+    Completed
+}
+
+/// <summary>
+/// Snapshot of one running content item; world state, emitted events, score and ending rating are
+/// nullable, so readers must treat null as absent.
+/// </summary>
+public sealed record ContentDispatchState(
+    Guid ContentId,
+    ContentType ContentType,
+    string CurrentNodeId,
+    ContentDispatchStatus Status,
+    IReadOnlyDictionary<string, object>? WorldState,
+    IReadOnlyList<string>? EmittedEvents,
+    int? Score,
+    ContentEndingRating? SelectedEndingRating);

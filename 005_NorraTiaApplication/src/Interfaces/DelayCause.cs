@@ -1,0 +1,18 @@
+namespace NorraTia.Application.Interfaces;
+
+/// <summary>
+/// Phase 35: Delay causes per FRA reporting codes.
+/// </summary>
+public enum DelayCause
+{
+    /// <summary>
+    /// Other covers causes outside the listed codes.
+    /// </summary>
+    MechanicalFailure,
+    CrewOutlawed,
+    Weather,
+    TrackCondition,
+    Congestion,
+    LateConnection,
+    Other
+}

@@ -1,0 +1,16 @@
+namespace NorraTia.Application.Interfaces;
+
+/// <summary>
+/// Phase 35: Delay dispositions.
+/// </summary>
+public enum DelayDisposition
+{
+    /// <summary>
+    /// Hold is 0 and the default disposition.
+    /// </summary>
+    Hold,
+    Recrew,
+    RunAsSection,
+    Annul,
+    Reroute
+}

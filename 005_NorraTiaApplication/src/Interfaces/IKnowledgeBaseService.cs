@@ -1,0 +1,51 @@
+using NorraTia.Domain.Enums;
+
+namespace NorraTia.Application.Interfaces;
+
+/// <summary>
+/// Searches indexed documents and builds retrieval context from the best matching chunks for a
+/// query.
+/// </summary>
+public interface IKnowledgeBaseService
+{
+    Task IndexDocumentAsync(string sourcePath, string title, KnowledgeCategory category, CancellationToken ct = default);
+    Task IndexDirectoryAsync(string directoryPath, CancellationToken ct = default);
+    /// <summary>
+    /// A null category searches every category; topK caps the number of chunks returned, five by
+    /// default.
+    /// </summary>
+    Task<List<KnowledgeChunkResult>> SearchAsync(string query, KnowledgeCategory? category = null, int topK = 5, CancellationToken ct = default);
+    Task<string> BuildRagContextAsync(string userQuery, KnowledgeCategory? category = null, int topK = 5, CancellationToken ct = default);
+    Task<List<KnowledgeDocumentInfo>> ListDocumentsAsync(CancellationToken ct = default);
+    Task DeleteDocumentAsync(Guid documentId, CancellationToken ct = default);
+    Task ToggleDocumentAsync(Guid documentId, bool isActive, CancellationToken ct = default);
+}
+
+/// <summary>
+/// Listing row for one indexed document; ChunkCount is how many chunks the document was split into.
+/// </summary>
+public class KnowledgeDocumentInfo
+{
+    public Guid Id { get; set; }
+    public string Title { get; set; } = string.Empty;
+    public string? Category { get; set; }
+    public string SourcePath { get; set; } = string.Empty;
+    public int ChunkCount { get; set; }
+    public bool IsActive { get; set; }
+    public DateTime LastIndexedAt { get; set; }
+    public DateTime CreatedAt { get; set; }
+}
+
+/// <summary>
+/// One matching chunk with its source document's title and path, so a result can be cited without
+/// another lookup.
+/// </summary>
+public class KnowledgeChunkResult
+{
+    public Guid ChunkId { get; set; }
+    public string Content { get; set; } = string.Empty;
+    public string DocumentTitle { get; set; } = string.Empty;
+    public string SourcePath { get; set; } = string.Empty;
+    public string? Category { get; set; }
+    public double RelevanceScore { get; set; }
+}

@@ -1,0 +1,29 @@
+namespace NorraTia.Application.Interfaces;
+
+/// <summary>
+/// Lightweight data record for raw occupancy reports sent over the message bus.
+/// </summary>
+public sealed record RawOccupancyReport(
+    string LayoutId,
+    string SensorId,
+    string SensorName,
+    bool IsOccupied,
+    double Confidence,
+    DateTime Timestamp);
+
+/// <summary>
+/// Allows TCP ingress hosts to asynchronously dispatch decoded occupancy events
+/// over an in-memory channel to consumer background workers. Wave 41.
+/// </summary>
+public interface IRawOccupancyIngress
+{
+    /// <summary>
+    /// Publishes a raw occupancy report to the background queue for processing.
+    /// </summary>
+    bool Publish(RawOccupancyReport report);
+
+    /// <summary>
+    /// Provides an asynchronous stream of raw occupancy reports for background processing.
+    /// </summary>
+    IAsyncEnumerable<RawOccupancyReport> ReadAllAsync(CancellationToken cancellationToken = default);
+}

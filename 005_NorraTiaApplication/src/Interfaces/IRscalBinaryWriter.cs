@@ -1,0 +1,14 @@
+using NorraTia.Domain.Entities.Delivery;
+
+namespace NorraTia.Application.Interfaces;
+
+/// <summary>
+/// Wave 35 Phase P7: Serializes and encrypts RSCAL package data into binary format.
+/// </summary>
+public interface IRscalBinaryWriter
+{
+    /// <summary>
+    /// Records are written and encrypted for the given organization.
+    /// </summary>
+    byte[] Write(IReadOnlyList<RscalRecord> records, Guid organizationId);
+}

@@ -1,0 +1,34 @@
+using NorraTia.Domain.Entities;
+
+namespace NorraTia.Application.Interfaces;
+
+/// <summary>
+/// Wave 35 Phase P7: RSPKG encryption and license signing service.
+/// Uses AES-256-GCM for payload encryption and ECDSA P-256 for license signing.
+/// </summary>
+public interface IRspkgCryptoService
+{
+    /// <summary>
+    /// Returns the ciphertext together with the nonce, tag and AES key; the key is needed to create
+    /// the license block.
+    /// </summary>
+    RspkgEncryptionResult EncryptPayload(byte[] compressedArchive);
+
+    Task<RspkgLicenseBlock> CreateLicenseBlockAsync(
+        RspkgLicenseData licenseData,
+        byte[] aesKey,
+        CancellationToken ct);
+
+    /// <summary>
+    /// The checksum is taken over the encrypted payload, not the plaintext archive.
+    /// </summary>
+    byte[] ComputeContentChecksum(byte[] encryptedPayload);
+}
+
+/// <summary>Result of AES-256-GCM encryption.</summary>
+public sealed record RspkgEncryptionResult(
+    byte[] EncryptedBytes,
+    byte[] Nonce,
+    byte[] Tag,
+    byte[] AesKey
+);

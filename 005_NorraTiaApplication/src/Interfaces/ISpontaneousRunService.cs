@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+
+namespace NorraTia.Application.Interfaces;
+
+/// <summary>
+/// JMRI's "Spontaneous Run" simulator (simulator.SpontaneousRun) — automatically
+/// generates train runs between random block pairs across a layout. See
+/// project_jmri_spontaneous_run_port.md and RAILCOMMAND_STREAMING_ENGINE_ROADMAP.md Phase 6.
+/// </summary>
+public interface ISpontaneousRunService
+{
+    /// <summary>
+    /// The enabled flag, configuration, participants and block pool are all held per layout.
+    /// </summary>
+    void SetEnabled(Guid layoutId, bool enabled);
+    bool IsEnabled(Guid layoutId);
+    void Configure(Guid layoutId, SpontaneousRunConfiguration config);
+    SpontaneousRunConfiguration GetConfiguration(Guid layoutId);
+
+    /// <summary>
+    /// Participants are added as objects, but removed and queried by train id.
+    /// </summary>
+    void AddParticipant(Guid layoutId, SpontaneousRunParticipant participant);
+    void RemoveParticipant(Guid layoutId, Guid trainId);
+    IReadOnlyList<SpontaneousRunParticipant> GetParticipants(Guid layoutId);
+    bool IsParticipating(Guid layoutId, Guid trainId);
+
+    /// <summary>
+    /// Blocks join the pool by string id and role, and leave by id alone.
+    /// </summary>
+    void AddBlockToPool(Guid layoutId, string blockId, SpontaneousBlockRole role);
+    void RemoveBlockFromPool(Guid layoutId, string blockId);
+    IReadOnlyList<SpontaneousBlockEntry> GetBlockPool(Guid layoutId);
+
+    IReadOnlyList<SpontaneousRun> GetActiveRuns(Guid layoutId);
+    /// <summary>
+    /// maxCount defaults to 50, which caps how much history comes back.
+    /// </summary>
+    IReadOnlyList<SpontaneousRun> GetRunHistory(Guid layoutId, int maxCount = 50);
+    void CancelRun(Guid layoutId, Guid runId);
+    void CancelAllRuns(Guid layoutId);
+
+    /// <summary>Immediately fire one run attempt (used by SIMULATE TRIGGER RANDOM RUN and by the tick loop).</summary>
+    SpontaneousRunResult TriggerRun(Guid layoutId);
+
+    /// <summary>Walk JMRI's nextRun() priority loop: (re)start the timer while enabled, trigger due runs. Called by the simulation tick orchestrator.</summary>
+    void ProcessTick(Guid layoutId, TimeSpan elapsed);
+
+    /// <summary>
+    /// Disposing the returned handle ends the subscription for that layout.
+    /// </summary>
+    IDisposable Subscribe(Guid layoutId, Action<SpontaneousRunEvent> callback);
+}

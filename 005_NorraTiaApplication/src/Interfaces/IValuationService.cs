@@ -1,0 +1,22 @@
+namespace NorraTia.Application.Interfaces;
+
+/// <summary>
+/// Interface for market valuation service
+/// </summary>
+public interface IValuationService
+{
+    /// <summary>
+    /// Calculates the market value of a rolling stock item
+    /// </summary>
+    Task<decimal?> CalculateValueAsync(Guid rollingStockId, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Calculates market values for multiple rolling stock items
+    /// </summary>
+    Task<Dictionary<Guid, decimal?>> CalculateBulkValuesAsync(IEnumerable<Guid> rollingStockIds, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Gets market comparables for a rolling stock item
+    /// </summary>
+    Task<List<MarketComparable>> GetComparablesAsync(Guid rollingStockId, CancellationToken cancellationToken = default);
+}

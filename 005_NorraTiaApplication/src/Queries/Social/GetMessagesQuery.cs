@@ -1,0 +1,47 @@
+using Microsoft.EntityFrameworkCore;
+using NorraTia.Application.Common;
+using NorraTia.Application.DTOs.Social;
+using NorraTia.SharedKernel;
+
+namespace NorraTia.Application.Queries.Social;
+
+/// <summary>
+/// Query to get messages in a private conversation
+/// </summary>
+public class GetMessagesQuery : IQuery<List<MessageDto>>
+{
+    public Guid ConversationId { get; set; }
+    public Guid UserId { get; set; }
+}
+
+/// <summary>
+/// Handler for GetMessagesQuery
+/// </summary>
+public class GetMessagesQueryHandler : IQueryHandler<GetMessagesQuery, List<MessageDto>>
+{
+    private readonly IApplicationDbContext _context;
+
+    public GetMessagesQueryHandler(IApplicationDbContext context)
+    {
+        _context = context;
+    }
+
+    public async Task<List<MessageDto>> HandleAsync(
+        GetMessagesQuery query,
+        CancellationToken cancellationToken = default)
+    {
+        return await _context.PrivateMessages
+            .Where(m => m.ConversationId == query.ConversationId)
+            .OrderBy(m => m.SentAt)
+            .Select(m => new MessageDto
+            {
+                Id = m.Id,
+                SenderId = m.SenderId,
+                SenderName = m.Sender.UserName ?? "Unknown",
+                Content = m.Content,
+                SentAt = m.SentAt,
+                IsRead = m.IsRead
+            })
+            .ToListAsync(cancellationToken);
+    }
+}

@@ -1,0 +1,38 @@
+using NorraTia.Application.DTOs.RailCommand;
+using NorraTia.Domain.Entities.RailCommand;
+using NorraTia.Domain.Enums.RailCommand;
+
+namespace NorraTia.Application.Services.RailCommand;
+
+/// <summary>
+/// Pure-logic projection of a PanelLayout's topology. UI-independent.
+/// </summary>
+public sealed record PanelSpec(
+    int GridWidth,
+    int GridHeight,
+    List<CellSpec> Cells,
+    List<string> Warnings)
+{
+    /// <summary>
+    /// Extra constructor for callers with no warnings; it supplies a fresh empty list, so Warnings
+    /// is never null from this path.
+    /// </summary>
+    public PanelSpec(int gridWidth, int gridHeight, List<CellSpec> cells)
+        : this(gridWidth, gridHeight, cells, new List<string>())
+    { }
+}
+
+/// <summary>
+/// Per-cell projection: one entry per CellPlacement (turnout body / turnout cell / block) OR
+/// per composite CTC element (track detection symbol).
+/// </summary>
+public sealed record CellSpec(
+    int Col,
+    int Row,
+    SwitchboardBand Band,
+    string ElementTypeCode,
+    byte Orientation,
+    string? Name,
+    int? DccAddress,
+    Guid? GraphNodeId,
+    int SpanWidth);

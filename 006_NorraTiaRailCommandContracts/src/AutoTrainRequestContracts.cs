@@ -1,0 +1,37 @@
+namespace NorraTia.RailCommand.Contracts;
+
+/// <summary>
+/// Explicit values keep the numbers stable if members are reordered; zero is what an unset field
+/// holds.
+/// </summary>
+public enum AutoTrainBlockOrientation
+{
+    Unspecified = 0,
+    Forward = 1,
+    Reverse = 2,
+}
+
+public enum AutoTrainReservationPolicy
+{
+    None = 0,
+    FullRoute = 1,
+    Progressive = 2,
+    Custom = 3,
+}
+
+public enum AutoTrainExecutionMode
+{
+    /// <summary>
+    /// Automatic is zero, so an unset mode reads as Automatic.
+    /// </summary>
+    Automatic = 0,
+    HumanDrivenUnderAuthority = 1,
+}
+
+public enum AutoTrainPlanAction
+{
+    ApproveRun = 0,
+    Cancel = 1,
+    SaveAsSchedule = 2,
+    SimulationOnly = 3,
+}

@@ -1,0 +1,17 @@
+using Avalonia.Controls;
+
+namespace NorraTia.App.Controls;
+
+/// <summary>
+/// Manages crew member records for engineers and conductors.
+/// </summary>
+public partial class CrewManagementView : UserControl
+{
+	/// <summary>
+	/// Bindings here expect a CrewManagementViewModel DataContext.
+	/// </summary>
+	public CrewManagementView()
+	{
+		InitializeComponent();
+	}
+}

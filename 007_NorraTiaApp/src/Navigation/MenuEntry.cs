@@ -1,0 +1,4 @@
+namespace NorraTia.App.Navigation;
+
+/// <summary>An entry in the menu tree.</summary>
+public abstract record MenuEntry;

@@ -1,0 +1,93 @@
+using System.Runtime.CompilerServices;
+using NorraTia.RailCommand.Abstractions;
+
+namespace NorraTia.App.Services;
+
+/// <summary>
+/// Track occupancy: capacity and current car count for one yard track.
+/// </summary>
+public sealed record YardTrackOccupancy(
+    System.Guid TrackId,
+    string TrackName,
+    int Capacity,
+    int CurrentCars);
+
+/// <summary>
+/// A car as rendered on the yard workspace (Inventory / Move / Ladder tabs).
+/// Track-assignment fields are optional.
+/// </summary>
+public sealed record YardCar(
+    System.Guid CarId,
+    string RailCarNumber,
+    string? CarTypeCode,
+    decimal? LengthFeet,
+    YardLifecycleState? LifecycleState,
+    System.Guid? TrackId,
+    string? TrackName,
+    string? ScanStatus);
+
+/// <summary>Car counts for one classification cut (Inbound / Outbound).</summary>
+public sealed record YardClassificationCut(
+    string Label,
+    int Total,
+    int Classified,
+    int Unresolved);
+
+/// <summary>
+/// Inbound and outbound trains for the arrival-departure view.
+/// </summary>
+public sealed record YardInboundOutbound(
+    System.Guid YardLocationId,
+    System.Collections.Generic.IReadOnlyList<YardTrain> Inbound,
+    System.Collections.Generic.IReadOnlyList<YardTrain> Outbound)
+{
+    /// <summary>
+    /// Both lists are empty rather than null, so views can bind and enumerate them without null
+    /// checks.
+    /// </summary>
+    public static YardInboundOutbound Empty(System.Guid yardLocationId) =>
+        new(yardLocationId, System.Array.Empty<YardTrain>(), System.Array.Empty<YardTrain>());
+}
+
+/// <summary>
+/// Detail for one track: its cars plus the track's accepted car types.
+/// </summary>
+public sealed record YardTrackDetail(
+    System.Guid TrackId,
+    string TrackName,
+    string TrackType,
+    int Capacity,
+    int CurrentCars,
+    int AvailableSpots,
+    decimal UtilizationPercent,
+    decimal? LengthFeet,
+    System.Collections.Generic.IReadOnlyList<string> AcceptedCarTypes,
+    System.Collections.Generic.IReadOnlyList<YardCar> Cars);
+
+/// <summary>
+/// The browsable form of a selected yard. A null Overview means no yard is
+/// selected or available.
+/// </summary>
+public sealed record YardSnapshot(
+    YardOverview? Overview,
+    System.Collections.Generic.IReadOnlyList<YardTrackOccupancy> Occupancy,
+    System.Collections.Generic.IReadOnlyList<YardCar> Inventory,
+    System.Collections.Generic.IReadOnlyList<YardClassificationCut> Classification,
+    YardInboundOutbound? ArrivalDeparture)
+{
+    /// <summary>
+    /// A snapshot with no overview is treated as having no yard, even if its lists hold items.
+    /// </summary>
+    public bool HasYard => Overview is not null;
+
+    /// <summary>
+    /// Returns empty lists and a null arrival-departure view, so callers only need HasYard to tell
+    /// this apart from a loaded yard.
+    /// </summary>
+    public static YardSnapshot NoYard() =>
+        new(null,
+            System.Array.Empty<YardTrackOccupancy>(),
+            System.Array.Empty<YardCar>(),
+            System.Array.Empty<YardClassificationCut>(),
+            null);
+}

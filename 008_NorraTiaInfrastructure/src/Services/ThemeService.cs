@@ -1,0 +1,383 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Logging;
+using NorraTia.Application.Common;
+using NorraTia.Application.Interfaces;
+using NorraTia.Domain.Entities;
+using NorraTia.Infrastructure.Data;
+using System.Text.Json;
+
+namespace NorraTia.Infrastructure.Services;
+
+public class ThemeService : IThemeService
+{
+    private readonly TenantDbContext _context;
+    private readonly IMemoryCache _cache;
+    private readonly ILogger<ThemeService> _logger;
+
+    public ThemeService(
+        TenantDbContext context,
+        IMemoryCache cache,
+        ILogger<ThemeService> logger)
+    {
+        _context = context;
+        _cache = cache;
+        _logger = logger;
+    }
+
+    public async Task<Result<UserTheme>> GetUserThemeAsync(Guid userId, CancellationToken cancellationToken = default)
+    {
+        var cacheKey = $"theme_{userId}";
+        if (_cache.TryGetValue(cacheKey, out UserTheme? cachedTheme))
+        {
+            return Result<UserTheme>.Success(cachedTheme!);
+        }
+
+        var theme = await _context.Set<UserTheme>()
+            .FirstOrDefaultAsync(t => t.UserId == userId && t.DeletedAt == null, cancellationToken);
+
+        if (theme == null)
+        {
+            theme = UserTheme.CreateDefault(userId);
+            _context.Set<UserTheme>().Add(theme);
+            await _context.SaveChangesAsync(cancellationToken);
+        }
+
+        _cache.Set(cacheKey, theme, TimeSpan.FromMinutes(30));
+        return Result<UserTheme>.Success(theme);
+    }
+
+    public async Task<Result<UserTheme>> UpdateUserThemeAsync(Guid userId, UserTheme theme, CancellationToken cancellationToken = default)
+    {
+        var existingTheme = await _context.Set<UserTheme>()
+            .FirstOrDefaultAsync(t => t.UserId == userId && t.DeletedAt == null, cancellationToken);
+
+        if (existingTheme == null)
+        {
+            // Create new theme
+            existingTheme = new UserTheme
+            {
+                UserId = userId,
+                ThemeName = theme.ThemeName,
+                IsDarkMode = theme.IsDarkMode,
+                UseSystemTheme = theme.UseSystemTheme,
+                PrimaryColor = theme.PrimaryColor,
+                SecondaryColor = theme.SecondaryColor,
+                AccentColor = theme.AccentColor,
+                BackgroundColor = theme.BackgroundColor,
+                SurfaceColor = theme.SurfaceColor,
+                TextColor = theme.TextColor,
+                FontFamily = theme.FontFamily,
+                FontSize = theme.FontSize,
+                LineHeight = theme.LineHeight,
+                SidebarPosition = theme.SidebarPosition,
+                CollapsedSidebar = theme.CollapsedSidebar,
+                CompactMode = theme.CompactMode,
+                DensityLevel = theme.DensityLevel,
+                BorderRadius = theme.BorderRadius,
+                ShowAnimations = theme.ShowAnimations,
+                HighContrast = theme.HighContrast,
+                ReducedMotion = theme.ReducedMotion,
+                CustomCss = theme.CustomCss,
+                CreatedAt = DateTime.UtcNow,
+                UpdatedAt = DateTime.UtcNow
+            };
+            _context.Set<UserTheme>().Add(existingTheme);
+        }
+        else
+        {
+            // Update existing theme
+            existingTheme.ThemeName = theme.ThemeName;
+            existingTheme.IsDarkMode = theme.IsDarkMode;
+            existingTheme.UseSystemTheme = theme.UseSystemTheme;
+            existingTheme.PrimaryColor = theme.PrimaryColor;
+            existingTheme.SecondaryColor = theme.SecondaryColor;
+            existingTheme.AccentColor = theme.AccentColor;
+            existingTheme.BackgroundColor = theme.BackgroundColor;
+            existingTheme.SurfaceColor = theme.SurfaceColor;
+            existingTheme.TextColor = theme.TextColor;
+            existingTheme.FontFamily = theme.FontFamily;
+            existingTheme.FontSize = theme.FontSize;
+            existingTheme.LineHeight = theme.LineHeight;
+            existingTheme.SidebarPosition = theme.SidebarPosition;
+            existingTheme.CollapsedSidebar = theme.CollapsedSidebar;
+            existingTheme.CompactMode = theme.CompactMode;
+            existingTheme.DensityLevel = theme.DensityLevel;
+            existingTheme.BorderRadius = theme.BorderRadius;
+            existingTheme.ShowAnimations = theme.ShowAnimations;
+            existingTheme.HighContrast = theme.HighContrast;
+            existingTheme.ReducedMotion = theme.ReducedMotion;
+            existingTheme.CustomCss = theme.CustomCss;
+            existingTheme.UpdatedAt = DateTime.UtcNow;
+        }
+
+        await _context.SaveChangesAsync(cancellationToken);
+        
+        _cache.Remove($"theme_{userId}");
+        
+        _logger.LogInformation("Updated theme for user {UserId}", userId);
+        return Result<UserTheme>.Success(existingTheme);
+    }
+
+    public async Task<Result> ResetToDefaultThemeAsync(Guid userId, CancellationToken cancellationToken = default)
+    {
+        var theme = await _context.Set<UserTheme>()
+            .FirstOrDefaultAsync(t => t.UserId == userId && t.DeletedAt == null, cancellationToken);
+
+        if (theme != null)
+        {
+            var defaultTheme = UserTheme.CreateDefault(userId);
+            theme.ThemeName = defaultTheme.ThemeName;
+            theme.IsDarkMode = defaultTheme.IsDarkMode;
+            theme.PrimaryColor = defaultTheme.PrimaryColor;
+            theme.AccentColor = defaultTheme.AccentColor;
+            theme.ShowAnimations = defaultTheme.ShowAnimations;
+            theme.UpdatedAt = DateTime.UtcNow;
+            
+            await _context.SaveChangesAsync(cancellationToken);
+            _cache.Remove($"theme_{userId}");
+        }
+
+        return Result.Success();
+    }
+
+    public Task<Result<List<ThemePreset>>> GetAvailablePresetsAsync(CancellationToken cancellationToken = default)
+    {
+        return Task.FromResult(Result<List<ThemePreset>>.Success(ThemePreset.BuiltInPresets.ToList()));
+    }
+
+    public async Task<Result<UserTheme>> ApplyPresetAsync(Guid userId, string presetName, CancellationToken cancellationToken = default)
+    {
+        var preset = ThemePreset.BuiltInPresets.FirstOrDefault(p => p.Name == presetName);
+        if (preset == null)
+        {
+            return Result<UserTheme>.Failure("Preset not found");
+        }
+
+        var theme = await _context.Set<UserTheme>()
+            .FirstOrDefaultAsync(t => t.UserId == userId && t.DeletedAt == null, cancellationToken);
+
+        if (theme == null)
+        {
+            theme = UserTheme.CreateDefault(userId);
+            _context.Set<UserTheme>().Add(theme);
+        }
+
+        theme.ApplyPreset(preset);
+        await _context.SaveChangesAsync(cancellationToken);
+        
+        _cache.Remove($"theme_{userId}");
+        
+        _logger.LogInformation("Applied preset {PresetName} for user {UserId}", presetName, userId);
+        return Result<UserTheme>.Success(theme);
+    }
+
+    public async Task<Result<UserTheme>> SaveCustomThemeAsync(Guid userId, string themeName, UserTheme theme, CancellationToken cancellationToken = default)
+    {
+        var customTheme = new UserTheme
+        {
+            UserId = userId,
+            ThemeName = themeName,
+            IsDarkMode = theme.IsDarkMode,
+            PrimaryColor = theme.PrimaryColor,
+            SecondaryColor = theme.SecondaryColor,
+            AccentColor = theme.AccentColor,
+            BackgroundColor = theme.BackgroundColor,
+            SurfaceColor = theme.SurfaceColor,
+            TextColor = theme.TextColor,
+            FontFamily = theme.FontFamily,
+            FontSize = theme.FontSize,
+            BorderRadius = theme.BorderRadius,
+            CustomCss = theme.CustomCss,
+            IsPreset = false,
+            CreatedAt = DateTime.UtcNow,
+            UpdatedAt = DateTime.UtcNow
+        };
+
+        _context.Set<UserTheme>().Add(customTheme);
+        await _context.SaveChangesAsync(cancellationToken);
+        
+        return Result<UserTheme>.Success(customTheme);
+    }
+
+    public async Task<Result<List<UserTheme>>> GetSavedThemesAsync(Guid userId, CancellationToken cancellationToken = default)
+    {
+        var themes = await _context.Set<UserTheme>()
+            .Where(t => t.UserId == userId && !t.IsPreset && t.DeletedAt == null)
+            .OrderByDescending(t => t.CreatedAt)
+            .ToListAsync(cancellationToken);
+
+        return Result<List<UserTheme>>.Success(themes);
+    }
+
+    public async Task<Result> DeleteSavedThemeAsync(Guid userId, Guid themeId, CancellationToken cancellationToken = default)
+    {
+        var theme = await _context.Set<UserTheme>()
+            .FirstOrDefaultAsync(t => t.Id == themeId && t.UserId == userId && t.DeletedAt == null, cancellationToken);
+
+        if (theme == null)
+        {
+            return Result.Failure("Theme not found");
+        }
+
+        theme.DeletedAt = DateTime.UtcNow;
+        await _context.SaveChangesAsync(cancellationToken);
+        
+        return Result.Success();
+    }
+
+    public async Task<Result<string>> ShareThemeAsync(Guid userId, Guid themeId, CancellationToken cancellationToken = default)
+    {
+        var theme = await _context.Set<UserTheme>()
+            .FirstOrDefaultAsync(t => t.Id == themeId && t.UserId == userId && t.DeletedAt == null, cancellationToken);
+
+        if (theme == null)
+        {
+            return Result<string>.Failure("Theme not found");
+        }
+
+        theme.IsShared = true;
+        await _context.SaveChangesAsync(cancellationToken);
+
+        // Generate share code from theme ID
+        var shareCode = GenerateShareCode(themeId);
+        return Result<string>.Success(shareCode);
+    }
+
+    public async Task<Result<UserTheme>> ImportSharedThemeAsync(Guid userId, string shareCode, CancellationToken cancellationToken = default)
+    {
+        var themeId = DecodeShareCode(shareCode);
+        if (themeId == null)
+        {
+            return Result<UserTheme>.Failure("Invalid share code");
+        }
+
+        var sharedTheme = await _context.Set<UserTheme>()
+            .FirstOrDefaultAsync(t => t.Id == themeId.Value && t.IsShared && t.DeletedAt == null, cancellationToken);
+
+        if (sharedTheme == null)
+        {
+            return Result<UserTheme>.Failure("Shared theme not found");
+        }
+
+        var importedTheme = new UserTheme
+        {
+            UserId = userId,
+            ThemeName = sharedTheme.ThemeName + " (Imported)",
+            IsDarkMode = sharedTheme.IsDarkMode,
+            PrimaryColor = sharedTheme.PrimaryColor,
+            SecondaryColor = sharedTheme.SecondaryColor,
+            AccentColor = sharedTheme.AccentColor,
+            BackgroundColor = sharedTheme.BackgroundColor,
+            SurfaceColor = sharedTheme.SurfaceColor,
+            TextColor = sharedTheme.TextColor,
+            FontFamily = sharedTheme.FontFamily,
+            FontSize = sharedTheme.FontSize,
+            BorderRadius = sharedTheme.BorderRadius,
+            CustomCss = sharedTheme.CustomCss,
+            IsPreset = false,
+            CreatedAt = DateTime.UtcNow,
+            UpdatedAt = DateTime.UtcNow
+        };
+
+        _context.Set<UserTheme>().Add(importedTheme);
+        sharedTheme.UsageCount = sharedTheme.UsageCount.GetValueOrDefault() + 1;
+        await _context.SaveChangesAsync(cancellationToken);
+
+        return Result<UserTheme>.Success(importedTheme);
+    }
+
+    public async Task<Result<List<UserTheme>>> GetPopularThemesAsync(int count = 10, CancellationToken cancellationToken = default)
+    {
+        var themes = await _context.Set<UserTheme>()
+            .Where(t => t.IsShared && t.DeletedAt == null)
+            .OrderByDescending(t => t.UsageCount)
+            .Take(count)
+            .ToListAsync(cancellationToken);
+
+        return Result<List<UserTheme>>.Success(themes);
+    }
+
+    public async Task<Result<string>> GenerateThemeCssAsync(UserTheme theme, CancellationToken cancellationToken = default)
+    {
+        var css = new System.Text.StringBuilder();
+        
+        css.AppendLine(":root {");
+        css.AppendLine($"  --primary-color: {theme.PrimaryColor ?? "#0ea5e9"};");
+        css.AppendLine($"  --secondary-color: {theme.SecondaryColor ?? "#64748b"};");
+        css.AppendLine($"  --accent-color: {theme.AccentColor ?? "#0284c7"};");
+        css.AppendLine($"  --background-color: {theme.BackgroundColor ?? (theme.IsDarkMode ? "#020617" : "#ffffff")};");
+        css.AppendLine($"  --surface-color: {theme.SurfaceColor ?? (theme.IsDarkMode ? "#0f172a" : "#f8fafc")};");
+        css.AppendLine($"  --text-color: {theme.TextColor ?? (theme.IsDarkMode ? "#f8fafc" : "#1e293b")};");
+        css.AppendLine($"  --border-radius: {theme.BorderRadius ?? 8}px;");
+        
+        if (!string.IsNullOrEmpty(theme.FontFamily))
+        {
+            css.AppendLine($"  --font-family: {theme.FontFamily};");
+        }
+        
+        var fontSize = theme.FontSize switch
+        {
+            "small" => "14px",
+            "large" => "18px",
+            "xl" => "20px",
+            _ => "16px"
+        };
+        css.AppendLine($"  --font-size: {fontSize};");
+        css.AppendLine($"  --line-height: {theme.LineHeight ?? 1.5m};");
+        
+        css.AppendLine("}");
+        
+        if (!string.IsNullOrEmpty(theme.CustomCss))
+        {
+            css.AppendLine();
+            css.AppendLine(theme.CustomCss);
+        }
+
+        return await Task.FromResult(Result<string>.Success(css.ToString()));
+    }
+
+    public async Task<Result<string>> GetThemeVariablesAsync(UserTheme theme, CancellationToken cancellationToken = default)
+    {
+        var variables = new Dictionary<string, string>
+        {
+            ["primaryColor"] = theme.PrimaryColor ?? "#0ea5e9",
+            ["secondaryColor"] = theme.SecondaryColor ?? "#64748b",
+            ["accentColor"] = theme.AccentColor ?? "#0284c7",
+            ["backgroundColor"] = theme.BackgroundColor ?? (theme.IsDarkMode ? "#020617" : "#ffffff"),
+            ["surfaceColor"] = theme.SurfaceColor ?? (theme.IsDarkMode ? "#0f172a" : "#f8fafc"),
+            ["textColor"] = theme.TextColor ?? (theme.IsDarkMode ? "#f8fafc" : "#1e293b"),
+            ["borderRadius"] = $"{theme.BorderRadius ?? 8}px",
+            ["isDarkMode"] = theme.IsDarkMode.ToString().ToLower()
+        };
+
+        return await Task.FromResult(Result<string>.Success(JsonSerializer.Serialize(variables)));
+    }
+
+    private string GenerateShareCode(Guid themeId)
+    {
+        return Convert.ToBase64String(themeId.ToByteArray())
+            .Replace('+', '-')
+            .Replace('/', '_')
+            .TrimEnd('=');
+    }
+
+    private Guid? DecodeShareCode(string shareCode)
+    {
+        try
+        {
+            var base64 = shareCode.Replace('-', '+').Replace('_', '/');
+            var padding = base64.Length % 4;
+            if (padding > 0)
+            {
+                base64 = base64.PadRight(base64.Length + 4 - padding, '=');
+            }
+            var bytes = Convert.FromBase64String(base64);
+            return new Guid(bytes);
+        }
+        catch
+        {
+            return null;
+        }
+    }
+}
