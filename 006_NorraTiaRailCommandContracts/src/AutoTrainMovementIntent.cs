@@ -27,7 +27,7 @@ public sealed record AutoTrainMovementIntent
 
     /// <summary>Observed forward/reverse presence at the origin block.</summary>
     public AutoTrainBlockOrientation ObservedOriginOrientation { get; init; } =
-        AutoTrainBlockOrientation.Unknown;
+        AutoTrainBlockOrientation.Unspecified;
 
     /// <summary>Operator-selected locator/Block destination.</summary>
     public required string TargetBlockId { get; init; }
@@ -37,11 +37,11 @@ public sealed record AutoTrainMovementIntent
     /// direction; it is never silently converted into forward in execution code.
     /// </summary>
     public AutoTrainBlockOrientation ChosenFinalOrientation { get; init; } =
-        AutoTrainBlockOrientation.Unknown;
+        AutoTrainBlockOrientation.Unspecified;
 
     /// <summary>Operator's requested direct/gated/simulation mode before readiness resolution.</summary>
     public AutoTrainExecutionMode RequestedExecutionMode { get; init; } =
-        AutoTrainExecutionMode.Unknown;
+        AutoTrainExecutionMode.Automatic;
 
     /// <summary>Who issued the request and which surface created it.</summary>
     public required AutoTrainRequester Requester { get; init; }

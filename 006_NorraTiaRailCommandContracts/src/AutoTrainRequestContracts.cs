@@ -9,6 +9,7 @@ public enum AutoTrainBlockOrientation
     Unspecified = 0,
     Forward = 1,
     Reverse = 2,
+    Ambiguous = 3,
 }
 
 public enum AutoTrainReservationPolicy
@@ -26,6 +27,7 @@ public enum AutoTrainExecutionMode
     /// </summary>
     Automatic = 0,
     HumanDrivenUnderAuthority = 1,
+    PlanningOnly = 2,
 }
 
 public enum AutoTrainPlanAction

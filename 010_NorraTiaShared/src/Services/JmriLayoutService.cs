@@ -555,7 +555,7 @@ public class JmriLayoutService
                 rawBlockRuns.Add((runStart, runEnd, row.y));
         }
 
-        var geometryData = new List<(string id, string turnoutName, float x, float y, TurnoutType inferredType, bool facesWest, XElement icon)>();
+        var geometryData = new List<(string id, string turnoutName, float x, float y, TurnoutType type, bool facesWest, XElement icon)>();
 
         int turnoutCounter = 0;
         foreach (var icon in panel.Elements("turnouticon"))
