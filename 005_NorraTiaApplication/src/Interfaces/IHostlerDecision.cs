@@ -1,5 +1,3 @@
-using NorraTia.SharedKernel.Interfaces;
-using NorraTia.SharedKernel.Wrappers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

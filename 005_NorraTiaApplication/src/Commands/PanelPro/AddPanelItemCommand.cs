@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Domain.Entities.PanelPro;
 using NorraTia.Domain.Enums.PanelPro;
-using RailScanPro.SharedKernel;
+using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.PanelPro;
 

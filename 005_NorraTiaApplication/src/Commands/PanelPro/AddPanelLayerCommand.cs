@@ -1,4 +1,4 @@
-using RailScanPro.SharedKernel;
+using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.PanelPro;
 

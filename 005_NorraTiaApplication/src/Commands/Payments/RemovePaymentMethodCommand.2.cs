@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Enums;
-using RailScanPro.SharedKernel;
+using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Payments;
 

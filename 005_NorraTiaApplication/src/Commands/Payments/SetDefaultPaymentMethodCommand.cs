@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
-using RailScanPro.SharedKernel;
+using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Payments;
 
