@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums.RailCommand;
+
+/// <summary>
+/// Resource a locomotive consumes.
+/// </summary>
+public enum LocomotiveResourceType
+{
+
+}

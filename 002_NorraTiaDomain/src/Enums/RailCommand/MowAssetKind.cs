@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums.RailCommand;
+
+/// <summary>
+/// Kind of maintenance-of-way asset.
+/// </summary>
+public enum MowAssetKind
+{
+
+}

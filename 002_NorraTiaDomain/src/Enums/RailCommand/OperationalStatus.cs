@@ -1,0 +1,10 @@
+namespace NorraTia.Domain.Enums.RailCommand;
+
+/// <summary>
+/// Operational status of an asset.
+/// </summary>
+public enum OperationalStatus
+{
+    Decommissioned = 0,
+    Idle = 1
+}

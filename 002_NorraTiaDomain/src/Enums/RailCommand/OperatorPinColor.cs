@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums.RailCommand;
+
+/// <summary>
+/// Colour of an operator pin on the layout map.
+/// </summary>
+public enum OperatorPinColor
+{
+
+}

@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums.RailCommand;
+
+/// <summary>
+/// Kind of work window.
+/// </summary>
+public enum WorkWindowType
+{
+
+}
