@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Entities;
+
+/// <summary>
+/// Category of a bad-order defect.
+/// </summary>
+public enum BadOrderCategory
+{
+    Other = 0
+}

@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Entities;
+
+/// <summary>
+/// Why an email domain is blocked.
+/// </summary>
+public enum BlockedDomainCategory
+{
+
+}

@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Type of artifact a role communication carries.
+/// </summary>
+public enum CommArtifactType
+{
+
+}

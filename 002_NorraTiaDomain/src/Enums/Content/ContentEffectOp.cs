@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums.Content;
+
+/// <summary>
+/// Operation a content effect applies.
+/// </summary>
+public enum ContentEffectOp
+{
+
+}

@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// DCC protocol of a decoder.
+/// </summary>
+public enum DccProtocol
+{
+
+}

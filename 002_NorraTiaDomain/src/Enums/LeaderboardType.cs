@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Period of a puzzle leaderboard.
+/// </summary>
+public enum LeaderboardType
+{
+
+}

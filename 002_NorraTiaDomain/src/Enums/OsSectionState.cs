@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// State of an OS section.
+/// </summary>
+public enum OsSectionState
+{
+
+}

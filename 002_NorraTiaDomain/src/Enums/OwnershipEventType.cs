@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Kind of ownership event of an item.
+/// </summary>
+public enum OwnershipEventType
+{
+    Acquired = 0
+}

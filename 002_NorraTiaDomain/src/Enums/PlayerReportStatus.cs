@@ -1,0 +1,17 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Lifecycle status of a player report.
+/// </summary>
+public enum PlayerReportStatus
+{
+    Pending = 0,
+    Dismissed = 1,
+    ActionTaken = 2,
+    Investigating = 3,
+    Duplicate = 4,
+    Resolved = 5,
+    Rejected = 6,
+    UnderReview = 7,
+    Submitted = 8
+}

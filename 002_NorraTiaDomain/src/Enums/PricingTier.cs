@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Licence pricing tier.
+/// </summary>
+public enum PricingTier
+{
+
+}

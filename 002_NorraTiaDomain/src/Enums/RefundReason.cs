@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Reason for a refund.
+/// </summary>
+public enum RefundReason
+{
+
+}

@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Type of a refund.
+/// </summary>
+public enum RefundType
+{
+
+}

@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// How a rule import payload is supplied.
+/// </summary>
+public enum RuleImportPayloadMode
+{
+
+}

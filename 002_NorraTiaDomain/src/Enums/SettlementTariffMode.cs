@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// How a settlement tariff is applied.
+/// </summary>
+public enum SettlementTariffMode
+{
+
+}

@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Status of a yard track.
+/// </summary>
+public enum TrackStatus
+{
+
+}

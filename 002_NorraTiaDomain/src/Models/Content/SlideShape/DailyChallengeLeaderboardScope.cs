@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Models.Content.SlideShape;
+
+/// <summary>
+/// Scope of a daily challenge leaderboard.
+/// </summary>
+public enum DailyChallengeLeaderboardScope
+{
+
+}
