@@ -14,5 +14,6 @@ public enum BadOrderSeverity
     Defective = 6,
     Red = 7,
     Minor = 8,
-    Serious = 9
+    Serious = 9,
+    Major = 10
 }

@@ -7,5 +7,7 @@ public enum BillingInterval
 {
     None = 0,
     Monthly = 1,
-    Annual = 2
+    Annual = 2,
+    Year = 3,
+    Yearly = 4
 }

@@ -106,7 +106,8 @@ namespace NorraTia.Domain.Entities
         /// Marked out of service.
         /// </summary>
         BadOrdered,
-        Staged
+        Staged,
+        Idle
     }
 
     /// <summary>
@@ -126,6 +127,7 @@ namespace NorraTia.Domain.Entities
         Tour = 6,
         Virtual = 7,
         Social = 8,
+        Meetup = 9,
         /// <summary>
         /// Keep Other at 99 so new members fit between.
         /// </summary>
@@ -143,7 +145,8 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// End state.
         /// </summary>
-        Archived
+        Archived,
+        Planning
     }
 
     /// <summary>
@@ -157,7 +160,8 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// Failed is an end state just as Completed is.
         /// </summary>
-        Failed
+        Failed,
+        Pending
     }
 
     /// <summary>
@@ -170,7 +174,8 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// Export of a user's data.
         /// </summary>
-        GDPRDataExport
+        GDPRDataExport,
+        GdprDataExport
     }
 
     /// <summary>
@@ -183,7 +188,8 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// Restated follows Closed.
         /// </summary>
-        Restated
+        Restated,
+        Draft
     }
 
     /// <summary>
@@ -258,10 +264,8 @@ namespace NorraTia.Domain.Entities
         InsuranceClaim,
         FineLevied,
         PolicyChange,
-        /// <summary>
-        /// Last member; add new ones after it.
-        /// </summary>
-        TrainingTriggered
+        TrainingTriggered,
+        InitialIncident
     }
 
     /// <summary>
@@ -277,7 +281,10 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// Highest severity.
         /// </summary>
-        Critical
+        Critical,
+        Warning,
+        Info,
+        MinorInjury
     }
 
     /// <summary>
@@ -303,7 +310,8 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         Edi417,
         JmriXml,
-        CustomJson
+        CustomJson,
+        Ccims5
     }
 
     /// <summary>
@@ -331,10 +339,10 @@ namespace NorraTia.Domain.Entities
         Operational,
         Renovation,
         Dismantled,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        Stored
+        Stored,
+        Draft,
+        Completed,
+        InProgress
     }
 
     /// <summary>
@@ -369,7 +377,10 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// Least restrictive.
         /// </summary>
-        AllowAll
+        AllowAll,
+        OffPlatform,
+        BlacklistOnly,
+        SmartFiltering
     }
 
     /// <summary>
@@ -430,6 +441,7 @@ namespace NorraTia.Domain.Entities
         DisplayCase = 4,
         Layout = 5,
         OffSite = 6,
+        MuseumExhibit = 7,
         /// <summary>
         /// Keep Other at 99.
         /// </summary>
@@ -504,7 +516,8 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// Refers to an item of rolling stock.
         /// </summary>
-        RollingStockReference
+        RollingStockReference,
+        Attachment
     }
 
     /// <summary>
@@ -519,10 +532,8 @@ namespace NorraTia.Domain.Entities
         Interchange,
         Industry,
         Junction,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        Port
+        Port,
+        Unknown
     }
 
     /// <summary>
@@ -615,7 +626,9 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// Widest scope.
         /// </summary>
-        SystemWide
+        SystemWide,
+        Observational,
+        Decisional
     }
 
     /// <summary>
@@ -629,10 +642,10 @@ namespace NorraTia.Domain.Entities
         FullDigital,
         Hybrid,
         PaperOps,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        Virtual
+        Virtual,
+        Live,
+        Simulated,
+        AirGapped
     }
 
     /// <summary>
@@ -667,7 +680,8 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// No per diem is charged.
         /// </summary>
-        Waived
+        Waived,
+        Honor
     }
 
     /// <summary>
@@ -756,7 +770,10 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// Flags the text rather than stopping it.
         /// </summary>
-        Warn
+        Warn,
+        Flag,
+        Autoblock,
+        Filter
     }
 
     /// <summary>
@@ -769,10 +786,8 @@ namespace NorraTia.Domain.Entities
         Celebrate,
         Support,
         Insightful,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        Curious
+        Curious,
+        Light
     }
 
     /// <summary>
@@ -793,7 +808,11 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// End state of an appeal.
         /// </summary>
-        AppealDenied
+        AppealDenied,
+        AppealApproved,
+        AppealRejected,
+        Reviewed,
+        Confirmed
     }
 
     /// <summary>
@@ -837,7 +856,8 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// Recorded after the event.
         /// </summary>
-        NoShow
+        NoShow,
+        Attending
     }
 
     /// <summary>
@@ -880,10 +900,11 @@ namespace NorraTia.Domain.Entities
         Links,
         Contact,
         Guestbook,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        Wishlist
+        Wishlist,
+        Gallery,
+        RollingStock,
+        Layout,
+        Info
     }
 
     /// <summary>
@@ -911,10 +932,10 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         Decomposed,
         Combined,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        Bridged
+        Bridged,
+        RoutePlanned,
+        BridgedShipmentEvent,
+        Created
     }
 
     /// <summary>
@@ -934,7 +955,10 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// End state.
         /// </summary>
-        Cancelled
+        Cancelled,
+        Denied,
+        OutOfNetwork,
+        Outbound
     }
 
     /// <summary>
@@ -1022,9 +1046,10 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         Announcements = 64,
         /// <summary>
-        /// 127 is the sum of the seven bits; update it when a category is added.
+        /// 255 is the sum of the eight bits; update it when a category is added.
         /// </summary>
-        All = 127
+        All = 255,
+        Blog = 128
     }
 
     /// <summary>
@@ -1098,10 +1123,8 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         Inbound,
         Outbound,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        Both
+        Both,
+        Bidirectional
     }
 
     /// <summary>
@@ -1132,10 +1155,9 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         FailedPayment,
         MarketplaceSale,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        MarketplacePurchase
+        MarketplacePurchase,
+        Charge,
+        Failed
     }
 
     /// <summary>
@@ -1160,10 +1182,8 @@ namespace NorraTia.Domain.Entities
     {
         Gift,
         Trade,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        DirectTransfer
+        DirectTransfer,
+        Transfer
     }
 
     /// <summary>
@@ -1234,7 +1254,9 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// Lowest priority.
         /// </summary>
-        Low
+        Low,
+        Normal,
+        Standard
     }
 
     /// <summary>
@@ -1250,7 +1272,12 @@ namespace NorraTia.Domain.Entities
         /// <summary>
         /// End state.
         /// </summary>
-        Cancelled
+        Cancelled,
+        Active,
+        Complete,
+        Approved,
+        Open,
+        Draft
     }
 
     /// <summary>
@@ -1293,9 +1320,14 @@ namespace NorraTia.Domain.Entities
         Standard,
         Bulletin,
         Flash,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        OS
+        OS,
+        Call,
+        Blast,
+        Spark,
+        Broadcast,
+        RailroadHistory,
+        Exo,
+        Wire,
+        Weather
     }
 }

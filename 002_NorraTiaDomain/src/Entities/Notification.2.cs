@@ -219,7 +219,13 @@ namespace NorraTia.Domain.Entities
         Announcement,
         Reminder,
         Achievement,
-        TransferRequest
+        TransferRequest,
+        BulletinEmergency,
+        BulletinMaintenance,
+        BulletinGeneral,
+        SharedObjectUpdate,
+        Info,
+        TransferResponse
     }
     
     /// <summary>
@@ -237,7 +243,9 @@ namespace NorraTia.Domain.Entities
         Inventory,
         Club,
         Security,
-        General
+        General,
+        Info,
+        Moderation
     }
 
     /// <summary>
@@ -251,7 +259,9 @@ namespace NorraTia.Domain.Entities
         Low,
         Normal,
         High,
-        Urgent
+        Urgent,
+        Critical,
+        Medium
     }
 
     /// <summary>

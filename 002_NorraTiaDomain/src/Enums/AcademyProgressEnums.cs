@@ -11,7 +11,10 @@ namespace NorraTia.Domain.Enums
         Video = 0,
         Interactive = 1,
         Document = 2,
-        Quiz = 3
+        Quiz = 3,
+        ReadingMaterial = 4,
+        Simulation = 5,
+        MicroQuiz = 6
     }
 
     /// <summary>
@@ -25,6 +28,7 @@ namespace NorraTia.Domain.Enums
         NotStarted = 0,
         InProgress = 1,
         Completed = 2,
-        Skipped = 3
+        Skipped = 3,
+        Passed = 4
     }
 }

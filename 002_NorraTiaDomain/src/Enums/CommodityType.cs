@@ -34,6 +34,12 @@ namespace NorraTia.Domain.Enums
         Merchandise = 34,
         Refrigerated = 35,
         Military = 36,
+        CrudeOil = 37,
+        Intermodal = 38,
+        Containers = 39,
+        Fertilizer = 40,
+        Stone = 41,
+        Timber = 42,
         
         // Empties
         Empty = 99

@@ -43,4 +43,8 @@ public enum ContentType
 
     /// <summary>Railroad Family-Tree wiki page.</summary>
     RailroadPage = 12,
+    AtlasPost = 13,
+    MarketplaceOffer = 14,
+    UserProfile = 15,
+    Wire = 16
 }

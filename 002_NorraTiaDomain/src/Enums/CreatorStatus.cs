@@ -9,5 +9,6 @@ public enum CreatorStatus
     UnderReview = 1,
     Approved = 2,
     Rejected = 3,
-    Suspended = 4
+    Suspended = 4,
+    Pending = 5
 }

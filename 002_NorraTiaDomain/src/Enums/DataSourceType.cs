@@ -13,5 +13,14 @@ public enum DataSourceType
     CommercialProvider = 3,
     WebScraper = 4,
     Community = 5,
-    PartnerApi = 6
+    PartnerApi = 6,
+    Ecommerce = 7,
+    BarcodeLookup = 8,
+    EbayApi = 9,
+    MarketplaceListings = 10,
+    RapidApi = 11,
+    ApiAggregator = 12,
+    Amazon = 13,
+    Scraping = 14,
+    SearchEngine = 15
 }

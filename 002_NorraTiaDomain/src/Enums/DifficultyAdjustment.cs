@@ -11,5 +11,6 @@ public enum DifficultyAdjustment
     /// </summary>
     Decrease = 0,
     Maintain = 1,
-    Increase = 2
+    Increase = 2,
+    Ease = 3
 }

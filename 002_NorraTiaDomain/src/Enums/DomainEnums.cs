@@ -10,7 +10,8 @@ public enum AbTestWinningMetric
 {
     OpenRate,
     ClickRate,
-    ClickToOpenRate
+    ClickToOpenRate,
+    ConversionRate
 }
 
 /// <summary>
@@ -26,7 +27,9 @@ public enum AccountStatus
     /// <summary>
     /// End state.
     /// </summary>
-    Cancelled
+    Cancelled,
+    Trial,
+    PendingDeletion
 }
 
 /// <summary>
@@ -82,6 +85,7 @@ public enum AcquisitionMethod
     Consignment = 4,
     [Display(Name = "Loan")]
     Loan = 5,
+    TradeIn = 6,
     /// <summary>
     /// Keep Other at 99.
     /// </summary>
@@ -96,7 +100,8 @@ public enum AnalysisType
 {
     SingleSideView,
     MultiAngle6Photo,
-    Museum20Photo
+    Museum20Photo,
+    InitialScan
 }
 
 /// <summary>
@@ -163,10 +168,9 @@ public enum ApiKeyScope
     JMRIIntegration = 6,
     MobileApp = 7,
     ThirdPartyIntegration = 8,
-    /// <summary>
-    /// Last member.
-    /// </summary>
-    McpAccess = 9
+    McpAccess = 9,
+    ReadWrite = 10,
+    DesktopServiceOperations = 11
 }
 
 /// <summary>
@@ -202,6 +206,24 @@ public enum ArchiveContentRights
     RightsReservedFreeAccess = 11,
     CopyrightNotEvaluated = 12,
     NoKnownCopyright = 13,
+    InCopyleft_EducationalUse = 14,
+    NoneApply = 15,
+    NoCopyrightOther = 16,
+    RightsReserved = 17,
+    CreativeCommonsZero = 18,
+    CreativeCommonsBySa = 19,
+    CreativeCommonsByNcSa = 20,
+    CreativeCommonsByNc = 21,
+    CreativeCommonsBy = 22,
+    Custom = 23,
+    CCBYSA = 24,
+    CCBYNCSA = 25,
+    CCBYNC = 26,
+    CCBY = 27,
+    CCBySa = 28,
+    CCByNc = 29,
+    CCBy = 30,
+    Protected = 31,
     /// <summary>
     /// Keep Unknown at 99.
     /// </summary>
@@ -220,7 +242,21 @@ public enum ArchiveContentUsage
     /// <summary>
     /// Most restrictive.
     /// </summary>
-    Restricted = 5
+    Restricted = 5,
+    FreeToUse = 6,
+    FreeWithAttribution = 7,
+    NoDerivatives = 8,
+    NonCommercialOnly = 9,
+    EducationalOnly = 10,
+    RestrictedUse = 11,
+    RestrictedByCountry = 12,
+    FreeUse = 13,
+    FreeUseWithAttribution = 14,
+    ThumbnailOnly = 15,
+    ContextLink = 16,
+    NonCommercial = 17,
+    ReferenceOnly = 18,
+    FullImport = 19
 }
 
 /// <summary>
@@ -235,10 +271,11 @@ public enum ArchiveRegion
     France = 5,
     Japan = 6,
     AsiaPacific = 7,
-    /// <summary>
-    /// Last member.
-    /// </summary>
-    Global = 8
+    Global = 8,
+    US = 9,
+    Paris = 10,
+    Canada = 11,
+    Australia = 12
 }
 
 /// <summary>
@@ -257,10 +294,13 @@ public enum ArchiveType
     Video,
     Book,
     Magazine,
-    /// <summary>
-    /// Last member.
-    /// </summary>
-    Report
+    Report,
+    Other,
+    Image,
+    Text,
+    Physical,
+    Newspaper,
+    HistoricalPhoto
 }
 
 /// <summary>
@@ -270,10 +310,9 @@ public enum AspectParadigm
 {
     SpeedBased,
     RouteBased,
-    /// <summary>
-    /// Last member.
-    /// </summary>
-    Hybrid
+    Hybrid,
+    CarriageMovement3Aspect,
+    StateCab5Aspect
 }
 
 /// <summary>
@@ -289,7 +328,10 @@ public enum BatchCatalogItemStatus
     /// <summary>
     /// Skipped is an end state alongside Failed.
     /// </summary>
-    Skipped
+    Skipped,
+    Processing,
+    InProgress,
+    PhotoUploaded
 }
 
 /// <summary>
@@ -305,7 +347,10 @@ public enum BatchCatalogStatus
     /// <summary>
     /// End state.
     /// </summary>
-    Cancelled
+    Cancelled,
+    Draft,
+    Pending,
+    Queued
 }
 
 /// <summary>
@@ -350,6 +395,15 @@ public enum CarCardStatus
     InYard = 4,
     SetOut = 5,
     BadOrder = 6,
+    Unknown = 7,
+    Scrapped = 8,
+    NeedsSpotting = 9,
+    StaleInactive = 10,
+    Empty = 11,
+    OutOfService = 12,
+    Loaded = 13,
+    Loading = 14,
+    Available = 15,
     /// <summary>
     /// Keep Inactive at 99.
     /// </summary>
@@ -398,7 +452,11 @@ public enum CatalogMode
     /// <summary>
     /// Value 4, not 3.
     /// </summary>
-    Telegram = 4
+    Telegram = 4,
+    BatchUpload = 5,
+    RapidTripmanCapture = 6,
+    RapidCapture = 7,
+    TelegramContinuousScan = 8
 }
 
 /// <summary>
@@ -412,7 +470,11 @@ public enum CertificateStatus
     /// <summary>
     /// End state.
     /// </summary>
-    Revoked
+    Revoked,
+    Certified,
+    Active,
+    Pending,
+    Awarded
 }
 
 /// <summary>
@@ -422,10 +484,8 @@ public enum CertificationCategory
 {
     TrainingCenter,
     University,
-    /// <summary>
-    /// Last member.
-    /// </summary>
-    PlatformTraining
+    PlatformTraining,
+    Experienced
 }
 
 /// <summary>
@@ -459,7 +519,8 @@ public enum CertificationExamStatus
     /// <summary>
     /// End state.
     /// </summary>
-    Invalidated
+    Invalidated,
+    Passed
 }
 
 /// <summary>
@@ -508,7 +569,16 @@ public enum CertificationTier
     /// <summary>
     /// Top tier.
     /// </summary>
-    MasterCertified
+    MasterCertified,
+    Master,
+    Trainee,
+    Advanced,
+    Standard,
+    Expert,
+    Bronze,
+    Gold,
+    Platinum,
+    Silver
 }
 
 /// <summary>
@@ -654,6 +724,7 @@ public enum ClubCategory
     OperationsGroup = 7,
     HistoricalSociety = 8,
     EducationalGroup = 9,
+    GeneralRailfan = 10,
     /// <summary>
     /// Keep Other at 99.
     /// </summary>

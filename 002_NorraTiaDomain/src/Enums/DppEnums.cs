@@ -41,7 +41,29 @@ public enum DppPlatform
     NorraTia = 100,
 
     /// <summary>Sendgrid platform (Twilio SendGrid Email API integration).</summary>
-    SendGrid = 101
+    SendGrid = 101,
+    Unknown = 102,
+    YouTubeShorts = 103,
+    RedditMediaThread = 104,
+    NorraTiaPILine = 105,
+    IAA = 106,
+    Copart = 107,
+    IronPlanet = 108,
+    LKQ = 109,
+    Unreserved = 110,
+    Xcentric = 111,
+    Adesa = 112,
+    Ritchie = 113,
+    Insurance = 114,
+    FacebookPage = 115,
+    GoogleBusinessProfile = 116,
+    LinkedInCompany = 117,
+    TwitterX = 118,
+    TikTokBusiness = 119,
+    Instagram = 120,
+    Facebook = 121,
+    GoogleSearch = 122,
+    GoogleAds = 123
 }
 
 /// <summary>
@@ -128,7 +150,9 @@ public enum DppPostType
     Reel = 5,
 
     /// <summary>Short-form video format (YouTube Shorts, 9:16 vertical).</summary>
-    Short = 6
+    Short = 6,
+    TextOnly = 7,
+    Educational = 8
 }
 
 /// <summary>
@@ -218,7 +242,10 @@ public enum DppAttributionModel
     PositionBased = 4,
 
     /// <summary>Machine learning calculated score based on conversion history.</summary>
-    DataDriven = 5
+    DataDriven = 5,
+    LastTouch = 6,
+    FirstTouch = 7,
+    Position = 8
 }
 
 /// <summary>
@@ -242,7 +269,11 @@ public enum DppAssetCategory
     Template = 4,
 
     /// <summary>AI-generated creations and variations.</summary>
-    Generated = 5
+    Generated = 5,
+    Uncategorized = 6,
+    General = 7,
+    AiGenerated = 8,
+    Other = 9
 }
 
 /// <summary>
@@ -305,7 +336,8 @@ public enum DppGenerationStatus
     Completed = 2,
 
     /// <summary>Generation failed due to provider quota or timeout.</summary>
-    Failed = 3
+    Failed = 3,
+    Queued = 4
 }
 
 /// <summary>
@@ -356,7 +388,10 @@ public enum DppGenerationType
     TextToVideo = 12,
 
     /// <summary>Text to speech audio generation.</summary>
-    TextToSpeech = 13
+    TextToSpeech = 13,
+    ImageGeneration = 14,
+    VideoSynthesis = 15,
+    VideoCampaign = 16
 }
 
 /// <summary>
@@ -374,7 +409,14 @@ public enum DppGenerationProvider
     Creatify = 2,
 
     /// <summary>Azure OpenAI.</summary>
-    Azure = 3
+    Azure = 3,
+    OopV3 = 4,
+    OopVideoGenerator = 5,
+    Gemini = 6,
+    Imagen = 7,
+    GoogleCloud = 8,
+    AzureSpeech = 9,
+    HeyGen = 10
 }
 
 /// <summary>
@@ -395,7 +437,8 @@ public enum DppJobStatus
     Failed = 3,
 
     /// <summary>Job was cancelled.</summary>
-    Cancelled = 4
+    Cancelled = 4,
+    Pending = 5
 }
 
 /// <summary>
@@ -458,7 +501,12 @@ public enum DppOutreachStatus
     Declined = 5,
 
     /// <summary>Target gone quiet or lost communication channel.</summary>
-    Inactive = 6
+    Inactive = 6,
+    Queued = 7,
+    Sent = 8,
+    Opened = 9,
+    Clicked = 10,
+    Replied = 11
 }
 
 /// <summary>
@@ -485,7 +533,9 @@ public enum DppOutreachActivityType
     Note = 5,
 
     /// <summary>Lead workflow stage status changed.</summary>
-    StatusChanged = 6
+    StatusChanged = 6,
+    Reply = 7,
+    NoteAdded = 8
 }
 
 /// <summary>
@@ -512,7 +562,8 @@ public enum DppCollaboratorType
     Museum = 5,
 
     /// <summary>Hobby goods retailer or manufacturer.</summary>
-    Manufacturer = 6
+    Manufacturer = 6,
+    Other = 7
 }
 
 /// <summary>

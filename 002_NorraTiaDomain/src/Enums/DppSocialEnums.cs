@@ -33,7 +33,8 @@ public enum DppInboxMessageType
     Reply = 4,
 
     /// <summary>Identified qualified business lead submission.</summary>
-    Lead = 5
+    Lead = 5,
+    NewFollower = 6
 }
 
 /// <summary>
@@ -99,7 +100,9 @@ public enum DppAutoResponseTrigger
     Mention = 3,
 
     /// <summary>Triggered when thread has idled for X minutes.</summary>
-    NoResponse = 4
+    NoResponse = 4,
+    FirstContact = 5,
+    NewFollower = 6
 }
 
 /// <summary>

@@ -16,5 +16,6 @@ public enum DuplicateDetectionMethod
     VisionAnalysis = 2,
 
     /// <summary>Manual flag by a user or Identity Keeper.</summary>
-    ManualReview = 3
+    ManualReview = 3,
+    Exact = 4
 }

@@ -18,7 +18,10 @@ public enum EconomyMode
     Air = 4,
 
     /// <summary>Oil and gas pipeline network interdependencies.</summary>
-    Pipeline = 5
+    Pipeline = 5,
+    Waterway = 6,
+    Maritime = 7,
+    Modernize = 8
 }
 
 /// <summary>
@@ -48,7 +51,13 @@ public enum EconomyNodeType
     BorderCrossing = 7,
 
     /// <summary>Passenger and intermodal general terminals.</summary>
-    Station = 8
+    Station = 8,
+    Intermodal = 9,
+    Yard = 10,
+    Crossing = 11,
+    Terminal = 12,
+    Seaport = 13,
+    ClassificationYard = 14
 }
 
 /// <summary>
@@ -78,7 +87,10 @@ public enum FlowDirection
     Destination = 2,
 
     /// <summary>The endpoint both ships and receives (e.g. mills).</summary>
-    Both = 3
+    Both = 3,
+    Supply = 4,
+    Demand = 5,
+    Excess = 6
 }
 
 /// <summary>
@@ -105,7 +117,10 @@ public enum LoadType
     Mail = 6,
 
     /// <summary>Expedited combined carrier packages.</summary>
-    Express = 7
+    Express = 7,
+    Tank = 8,
+    Covered = 9,
+    Boxcar = 10
 }
 
 /// <summary>

@@ -33,7 +33,8 @@ public enum OperationsLocationType
     Interchange = 3,
 
     /// <summary>Main line switch node.</summary>
-    Junction = 4
+    Junction = 4,
+    Industrial = 5
 }
 
 /// <summary>

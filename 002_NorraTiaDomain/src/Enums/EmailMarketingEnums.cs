@@ -81,7 +81,9 @@ public enum EmailSuppressionReason
     Unsubscribed = 2,
     SpamComplaint = 3,
     ManualBlock = 4,
-    InvalidEmail = 5
+    InvalidEmail = 5,
+    SoftBounceThresholdExceeded = 6,
+    SpamReport = 7
 }
 
 /// <summary>

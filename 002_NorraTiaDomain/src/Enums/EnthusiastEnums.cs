@@ -51,7 +51,8 @@ public enum EquipmentCondition
     Fair = 3,
     Poor = 4,
     Damaged = 5,
-    UnderRepair = 6
+    UnderRepair = 6,
+    Missing = 7
 }
 
 /// <summary>
@@ -70,4 +71,6 @@ public enum LoanStatus
     Extended = 6,
     Reserved = 7,
     Purchased = 8,
+    Damaged = 9,
+    CheckedOut = 10
 }

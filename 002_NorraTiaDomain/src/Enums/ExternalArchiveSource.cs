@@ -18,5 +18,6 @@ public enum ExternalArchiveSource
     DBMuseum = 9,
     NationalRailwayMuseum = 10,
     BritishLibrary = 11,
-    LibraryArchivesCanada = 12
+    LibraryArchivesCanada = 12,
+    Dpla = 13
 }

@@ -9,5 +9,7 @@ public enum GiftSubscriptionStatus
     Claimed = 1,
     Expired = 2,
     Cancelled = 3,
-    Refunded = 4
+    Refunded = 4,
+    Canceled = 5,
+    Unclaimed = 6
 }

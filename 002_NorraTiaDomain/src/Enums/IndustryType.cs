@@ -22,6 +22,18 @@ namespace NorraTia.Domain.Enums
         PassengerDepot = 10,
         EngineFacility = 11,
         ScrapYard = 12,
+        Refinery = 13,
+        Port = 14,
+        IntermodalDepot = 15,
+        FertilizerPlant = 16,
+        PaperMill = 17,
+        Lumberyard = 18,
+        CementPlant = 19,
+        VehicleAssembly = 20,
+        LoadingFacility = 21,
+        ChemicalPlant = 22,
+        Sawmill = 23,
+        Factory = 24,
         Other = 99
     }
 }

@@ -18,6 +18,8 @@ namespace NorraTia.Domain.Enums
         /// <summary>
         /// Victorian aesthetic with brass fixtures and period-appropriate styling.
         /// </summary>
-        Victorian = 2
+        Victorian = 2,
+        ModernDark = 3,
+        Legacy = 4
     }
 }

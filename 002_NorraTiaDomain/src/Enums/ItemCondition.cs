@@ -14,6 +14,10 @@ namespace NorraTia.Domain.Enums
         Fair = 3,
         Poor = 4,
         Parts = 5,
+        Junk = 6,
+        ForParts = 7,
+        Broken = 8,
+        GOOD = 9,
         Unknown = 99
     }
 }

@@ -18,7 +18,9 @@ public enum JobMode
     HandoffToPlayer = 2,
 
     /// <summary>The shift position is currently unoccupied and awaiting determination.</summary>
-    Vacant = 4
+    Vacant = 4,
+    UnclaimedNpc = 5,
+    Player = 6
 }
 
 /// <summary>
@@ -39,5 +41,6 @@ public enum JobAssignmentMode
     HandoffToNpc = 3,
 
     /// <summary>The job is unoccupied.</summary>
-    Vacant = 4
+    Vacant = 4,
+    NpcAuto = 5
 }

@@ -10,6 +10,7 @@ namespace NorraTia.Domain.Enums
         OnHold = 2,
         Sold = 3,
         Expired = 4,
-        Cancelled = 5
+        Cancelled = 5,
+        Available = 6
     }
 }

@@ -29,5 +29,6 @@ public enum MaintenanceStatus
     /// Work order was cancelled before parts were procured or work commenced.
     /// </summary>
     [Display(Name = "Cancelled")]
-    Cancelled = 3
+    Cancelled = 3,
+    Draft = 4
 }

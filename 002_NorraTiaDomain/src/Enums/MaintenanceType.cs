@@ -128,5 +128,6 @@ public enum MaintenanceType
     /// Wheel flange measurement and tread conformity check.
     /// </summary>
     [Display(Name = "Wheel Gauging")]
-    WheelGauging = 21
+    WheelGauging = 21,
+    Custom = 22
 }

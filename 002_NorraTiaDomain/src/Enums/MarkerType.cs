@@ -15,6 +15,10 @@ namespace NorraTia.Domain.Enums
         Entry = 5,
         Exit = 6,
         Platform = 7,
-        Signal = 8
+        Signal = 8,
+        StopMarker = 9,
+        SpeedLimit = 10,
+        PlatformCenter = 11,
+        ActionTrigger = 12
     }
 }

@@ -10,6 +10,8 @@ namespace NorraTia.Domain.Enums
         /// </summary>
         Member = 0,
         Admin = 1,
-        Owner = 2
+        Owner = 2,
+        Manager = 3,
+        Viewer = 4
     }
 }

@@ -48,5 +48,8 @@ public enum ModerationAction
     Escalate = 12,
 
     /// <summary>Content has been restored.</summary>
-    RestoreContent = 13
+    RestoreContent = 13,
+    BannedUser = 14,
+    NoActionNeeded = 15,
+    ContentFlagged = 16
 }

@@ -10,4 +10,5 @@ public enum MuseumClaimVerification
 
     /// <summary>Verified because the requester's email domain matches the registry website domain.</summary>
     EmailDomainMatch = 1,
+    EmailDomain = 2
 }

@@ -25,10 +25,9 @@ public enum NotificationCategory
     Waybill,
     Invoices,
     Billing,
-    /// <summary>
-    /// Last member.
-    /// </summary>
-    CustomKind
+    CustomKind,
+    Info,
+    Moderation
 }
 
 /// <summary>
@@ -86,14 +85,14 @@ public enum NotificationType
     InvoicesInvoiceOverdue,
     InvoicesPaymentScheduleUpdated,
     InvoicesThirdPartyReminder,
-    /// <summary>
-    /// Last member.
-    /// </summary>
-    InvoicesReconciliationComplete
+    InvoicesReconciliationComplete,
+    BulletinEmergency,
+    BulletinMaintenance,
+    BulletinGeneral
 }
 
 /// <summary>
-/// Adds Critical above Urgent, which the entity copy lacks.
+/// Critical ranks above Urgent.
 /// </summary>
 public enum NotificationPriority
 {
@@ -104,7 +103,8 @@ public enum NotificationPriority
     /// <summary>
     /// Highest priority; an integer comparison ranks it above Urgent.
     /// </summary>
-    Critical
+    Critical,
+    Medium
 }
 
 /// <summary>

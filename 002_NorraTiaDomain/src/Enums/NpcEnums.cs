@@ -57,7 +57,59 @@ namespace NorraTia.Domain.Enums
         StationAgent = 402,
         TicketAgent = 403,
         BaggageHandler = 404,
-        RailroadPolice = 405
+        RailroadPolice = 405,
+        Superintendent = 406,
+        Engineer = 407,
+        Conductor = 408,
+        FreightConductor = 409,
+        YardOperator = 410,
+        EngineHostler = 411,
+        CIRMechanic = 412,
+        PortMaster = 413,
+        MOWForeman = 414,
+        TrainDispatcher = 415,
+        YardDispatcher = 416,
+        InterlockingTower = 417,
+        LocalRunSwitchman = 418,
+        YardmasterTower = 419,
+        ClassificationSupervisor = 420,
+        ClassificationManager = 421,
+        FreightTrainCrewConductor = 422,
+        Mechanic = 423,
+        RunningRepairMechanic = 424,
+        DispatcherChief = 425,
+        SwitchmanTower = 426,
+        Carman = 427,
+        GroundSwitchman = 428,
+        Rear_Brakeman = 429,
+        Telegraph = 430,
+        DispatcherChiefTrainDispatcher = 431,
+        DispatcherTrainDispatcher = 432,
+        YardmasterYardMaster = 433,
+        MechanicCarman = 434,
+        PoliceRailroadPolice = 435,
+        MechanicLocomotiveMechanic = 436,
+        MaintainerSignalMaintainer = 437,
+        SignalerTowerOperator = 438,
+        ForemanMOWForeman = 439,
+        EngineerLocomotiveEngineer = 440,
+        ConductorTrainman = 441,
+        EngineerFreightLocalConductor = 442,
+        OperatorTraincontrol = 443,
+        BrakemanRailroadBrakeman = 444,
+        GuardianLead = 445,
+        GuardianBrakeman = 446,
+        GuardianConductor = 447,
+        InspectorTom = 448,
+        ClerkMaria = 449,
+        HistorianWilly = 450,
+        GreenbookCarter = 451,
+        CollectorCassie = 452,
+        WhistleDot = 453,
+        CollectorCourse = 454,
+        TowerHostler = 455,
+        MechanicalOfficer = 456,
+        DirtServicesManager = 457
     }
 
     /// <summary>
@@ -93,7 +145,9 @@ namespace NorraTia.Domain.Enums
         Frustrated = 3,
         Tired = 4,
         Enthusiastic = 5,
-        Grumpy = 6
+        Grumpy = 6,
+        Energetic = 7,
+        Irritable = 8
     }
 
     /// <summary>
@@ -108,7 +162,12 @@ namespace NorraTia.Domain.Enums
         Junior = 1,
         Journeyman = 2,
         Senior = 3,
-        Master = 4
+        Master = 4,
+        Novice = 5,
+        Apprentice = 6,
+        Expert = 7,
+        Qualified = 8,
+        Veteran = 9
     }
 
     /// <summary>
@@ -121,7 +180,11 @@ namespace NorraTia.Domain.Enums
         /// </summary>
         Economy = 0,
         Standard = 1,
-        Premium = 2
+        Premium = 2,
+        Fast = 3,
+        FoundationModel = 4,
+        SLM = 5,
+        Haiku = 6
     }
 
     /// <summary>

@@ -12,6 +12,8 @@ namespace NorraTia.Domain.Enums
         Active = 1,
         Paused = 2,
         Completed = 3,
-        Cancelled = 4
+        Cancelled = 4,
+        Ready = 5,
+        Running = 6
     }
 }

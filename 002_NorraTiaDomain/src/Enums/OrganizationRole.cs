@@ -10,5 +10,14 @@ public enum OrganizationRole
     Admin = 1,
     Clerk = 2,
     Member = 3,
-    Viewer = 4
+    Viewer = 4,
+    None = 5,
+    Manager = 6,
+    Driver = 7,
+    Editor = 8,
+    RailroadAdmin = 9,
+    RailroadOwner = 10,
+    Moderator = 11,
+    Staff = 12,
+    Inspector = 13
 }

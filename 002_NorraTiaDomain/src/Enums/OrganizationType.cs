@@ -44,6 +44,8 @@ public enum OrganizationType
     /// Enterprise organization.
     /// </summary>
     Enterprise = 7,
+    Business = 8,
+    Owner = 9,
 
     /// <summary>
     /// System organization for administrative purposes.

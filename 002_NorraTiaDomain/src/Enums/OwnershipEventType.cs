@@ -5,5 +5,7 @@ namespace NorraTia.Domain.Enums;
 /// </summary>
 public enum OwnershipEventType
 {
-    Acquired = 0
+    Acquired = 0,
+    Gifted = 1,
+    Transferred = 2
 }

@@ -23,5 +23,22 @@ public enum PhotoPosition
     Other = 15,
     General = 16,
     Unspecified = 17,
-    Side = 18
+    Side = 18,
+    AAR = 19,
+    AngleLeftFrontDiagonal = 20,
+    AngleRightRearDiagonal = 21,
+    CabInterior = 22,
+    ControlStand = 23,
+    DOTInspection = 24,
+    Diagram = 25,
+    EndA = 26,
+    EndB = 27,
+    EquipmentView = 28,
+    FrontCoupler = 29,
+    FrontTruck = 30,
+    Manufacturer = 31,
+    PackagingLabel = 32,
+    RailroadMarkings = 33,
+    RearCoupler = 34,
+    RearTruck = 35
 }

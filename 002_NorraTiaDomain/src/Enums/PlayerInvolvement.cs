@@ -10,5 +10,6 @@ public enum PlayerInvolvement
     Receiver = 2,
     Ai = 3,
     Player = 4,
-    PlayerRun = 5
+    PlayerRun = 5,
+    Career = 6
 }

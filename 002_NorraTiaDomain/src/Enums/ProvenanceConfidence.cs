@@ -14,5 +14,6 @@ public enum ProvenanceConfidence
     Official = 6,
     Attested = 7,
     Published = 8,
-    Medium = 9
+    Medium = 9,
+    Real = 10
 }

@@ -8,5 +8,7 @@ public enum PurchaseStatus
     Pending = 0,
     Completed = 1,
     Failed = 2,
-    Refunded = 3
+    Refunded = 3,
+    Paid = 4,
+    PaymentPending = 5
 }

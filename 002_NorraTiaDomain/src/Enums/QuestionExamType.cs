@@ -7,5 +7,6 @@ public enum QuestionExamType
 {
     Written = 0,
     Practical = 1,
-    KnowledgeCheck = 2
+    KnowledgeCheck = 2,
+    WrittenExam = 3
 }

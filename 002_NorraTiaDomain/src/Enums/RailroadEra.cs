@@ -60,5 +60,6 @@ public enum RailroadEra
     EarlyCommon = 52,
     Unlisted = 53,
     Era1990s = 54,
-    Modern4 = 55
+    Modern4 = 55,
+    ModernDispatch = 56
 }

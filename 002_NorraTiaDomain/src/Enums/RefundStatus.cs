@@ -9,5 +9,6 @@ public enum RefundStatus
     Approved = 1,
     Rejected = 2,
     Processed = 3,
-    Failed = 4
+    Failed = 4,
+    Reviewed = 5
 }

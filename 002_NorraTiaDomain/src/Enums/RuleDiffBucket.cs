@@ -8,5 +8,10 @@ public enum RuleDiffBucket
     KeepActive = 0,
     Supersede = 1,
     Retire = 2,
-    Add = 3
+    Add = 3,
+    Added = 4,
+    Modified = 5,
+    Removed = 6,
+    Renumbered = 7,
+    Unchanged = 8
 }

@@ -30,5 +30,12 @@ public enum SubscriptionTier
     Club_250 = 22,
     Club_Unlimited = 23,
     MediumFreight = 24,
-    Essential = 25
+    Essential = 25,
+    Collector = 26,
+    Conductor = 27,
+    Engineer = 28,
+    Historian = 29,
+    Hogger = 30,
+    Hoghead = 31,
+    Rookie = 32
 }

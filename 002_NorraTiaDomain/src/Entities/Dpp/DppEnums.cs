@@ -12,7 +12,9 @@ namespace NorraTia.Domain.Entities.Dpp
         /// <summary>
         /// Records a comment without changing state.
         /// </summary>
-        Comment
+        Comment,
+        Approved,
+        Rejected
     }
 
     /// <summary>
@@ -43,6 +45,7 @@ namespace NorraTia.Domain.Entities.Dpp
         /// <summary>
         /// Sends the request onward.
         /// </summary>
-        Escalate
+        Escalate,
+        Expire
     }
 }

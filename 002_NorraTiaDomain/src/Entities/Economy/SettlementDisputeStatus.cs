@@ -11,6 +11,8 @@ namespace NorraTia.Domain.Entities.Economy
         /// <summary>
         /// End state.
         /// </summary>
-        Withdrawn
+        Withdrawn,
+        Open,
+        Filed
     }
 }

@@ -8,10 +8,10 @@ namespace NorraTia.Domain.Entities.Moderation
         Upheld,
         Reduced,
         Reversed,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        PartiallyApproved
+        PartiallyApproved,
+        ReversedFull,
+        ReducedPenalty,
+        PolicyModification
     }
 
     /// <summary>
@@ -36,10 +36,8 @@ namespace NorraTia.Domain.Entities.Moderation
         UnderReview,
         Approved,
         Denied,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        Escalated
+        Escalated,
+        Submitted
     }
 
     /// <summary>
@@ -54,7 +52,8 @@ namespace NorraTia.Domain.Entities.Moderation
         /// <summary>
         /// Worst tier.
         /// </summary>
-        Restricted
+        Restricted,
+        Neutral
     }
 
     /// <summary>
@@ -66,10 +65,9 @@ namespace NorraTia.Domain.Entities.Moderation
         Chat,
         Marketplace,
         GamePlay,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        Social
+        Social,
+        Global,
+        Full
     }
 
     /// <summary>
@@ -81,9 +79,7 @@ namespace NorraTia.Domain.Entities.Moderation
         FeatureBan,
         TempBan,
         PermanentBan,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        ShadowBan
+        ShadowBan,
+        Manual
     }
 }

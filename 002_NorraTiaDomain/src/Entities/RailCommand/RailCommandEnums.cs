@@ -11,7 +11,8 @@ namespace NorraTia.Domain.Entities.RailCommand
         /// <summary>
         /// Skipped because of a cooldown rather than a failure.
         /// </summary>
-        CooldownSkipped
+        CooldownSkipped,
+        Skipped
     }
 
     /// <summary>

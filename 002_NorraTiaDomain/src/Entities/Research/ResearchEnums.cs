@@ -13,7 +13,11 @@ namespace NorraTia.Domain.Entities.Research
         CcByNc = 6,
         FairUse = 7,
         Unknown = 8,
-        Copyrighted = 9
+        Copyrighted = 9,
+        CreativeCommonsShareAlike = 10,
+        CreativeCommonsNonCommercial = 11,
+        CreativeCommonsAttribution = 12,
+        Restricted = 13
     }
 
     /// <summary>

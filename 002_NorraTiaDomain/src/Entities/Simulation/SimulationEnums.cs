@@ -23,7 +23,8 @@ namespace NorraTia.Domain.Entities.Simulation
         /// <summary>
         /// End event.
         /// </summary>
-        Cancelled
+        Cancelled,
+        HubPassed
     }
 
     /// <summary>
@@ -38,7 +39,14 @@ namespace NorraTia.Domain.Entities.Simulation
         /// <summary>
         /// UnitTrain sits in the slot where WaybillPriority has Low.
         /// </summary>
-        UnitTrain
+        UnitTrain,
+        Hazmat,
+        HighPriority,
+        Perishable,
+        Time,
+        Other,
+        Standard,
+        Expedited
     }
 
     /// <summary>

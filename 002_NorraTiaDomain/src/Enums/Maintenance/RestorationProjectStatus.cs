@@ -6,5 +6,6 @@ namespace NorraTia.Domain.Enums.Maintenance;
 public enum RestorationProjectStatus
 {
     Planning = 0,
-    Completed = 1
+    Completed = 1,
+    InProgress = 2
 }

@@ -13,5 +13,6 @@ public enum CapitalProgramStatus
     OnHold = 5,
     Planned = 6,
     InExecution = 7,
-    Archived = 8
+    Archived = 8,
+    Active = 9
 }

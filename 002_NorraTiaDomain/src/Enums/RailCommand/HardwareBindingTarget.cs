@@ -8,5 +8,10 @@ public enum HardwareBindingTarget
     Turnout = 0,
     Signal = 1,
     Detection = 2,
-    NODE = 3
+    NODE = 3,
+    SensorBlockBoundary = 4,
+    SensorElectricLockKeyLeft = 5,
+    SensorOs = 6,
+    TurnoutHand = 7,
+    TurnoutSwitch = 8
 }

@@ -61,5 +61,7 @@ public enum OperationsEventType
     CriticalError = 53,
     MovementManual = 54,
     CarRouted = 55,
-    SwitchListGenerated = 56
+    SwitchListGenerated = 56,
+    Derailment = 57,
+    Injury = 58
 }

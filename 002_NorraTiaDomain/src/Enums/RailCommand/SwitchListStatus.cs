@@ -9,5 +9,6 @@ public enum SwitchListStatus
     Completed = 1,
     Cancelled = 2,
     Ready = 3,
-    InProgress = 4
+    InProgress = 4,
+    Failed = 5
 }

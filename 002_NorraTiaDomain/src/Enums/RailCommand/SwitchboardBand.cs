@@ -54,5 +54,9 @@ public enum SwitchboardBand
     Fiducial = 46,
     Lower = 47,
     Middle = 48,
-    Upper = 49
+    Upper = 49,
+    Buildings = 50,
+    Facilities = 51,
+    Streets = 52,
+    TrackStructures = 53
 }

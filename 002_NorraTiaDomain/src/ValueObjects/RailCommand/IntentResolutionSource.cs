@@ -9,5 +9,8 @@ public enum IntentResolutionSource
     Derived = 1,
     BlockShuffle = 2,
     OperatorDeclared = 3,
-    Waybill = 4
+    Waybill = 4,
+    HintedByOperator = 5,
+    TrainSchedule = 6,
+    WaybillDirection = 7
 }

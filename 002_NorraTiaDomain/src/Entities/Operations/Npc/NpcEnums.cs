@@ -21,10 +21,9 @@ namespace NorraTia.Domain.Entities.Operations.Npc
     {
         Builtin,
         Orchestrator,
-        /// <summary>
-        /// Last member.
-        /// </summary>
-        Evolved
+        Evolved,
+        Bootstrap,
+        Generated
     }
 
     /// <summary>
