@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Status of a learning module.
+/// </summary>
+public enum ModuleStatus
+{
+    Completed = 0
+}

@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Severity of a rule import validation finding.
+/// </summary>
+public enum RuleImportValidationSeverity
+{
+
+}

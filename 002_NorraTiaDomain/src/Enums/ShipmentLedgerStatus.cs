@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Status of a shipment ledger entry.
+/// </summary>
+public enum ShipmentLedgerStatus
+{
+    InTransit = 0
+}

@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums;
+
+/// <summary>
+/// Status of a train crew.
+/// </summary>
+public enum TrainCrewStatus
+{
+    Active = 0
+}
