@@ -70,17 +70,17 @@ namespace NorraTia.Application.RailCommand.CellRendering
     /// </summary>
     public enum GeometryRole
     {
-        Rail,
-        GaugeRail,
+        RailOuter,
+        RailInner,
         Tie,
         Bumper,
-        BumperCap,
-        UnknownElement,
-        TurnoutThroughRail,
-        TurnoutThroughGauge,
-        TurnoutDivRail,
-        TurnoutDivGauge,
-        TurnoutPoint
+        EndDot,
+        Unknown,
+        Frog,
+        KissingOuter,
+        Branch,
+        BranchOuter,
+        PointRail
     }
 
     /// <summary>
@@ -89,16 +89,16 @@ namespace NorraTia.Application.RailCommand.CellRendering
     /// </summary>
     public enum RoleVariant
     {
-        Default,
+        Normal,
         Occupied,
         // Per-segment turnout variants.
-        TurnoutActive,
-        TurnoutInactive,
-        TurnoutIdle,
+        Active,
+        Inactive,
+        Configure,
         // Turnout point marks.
-        TurnoutPointNormal,
-        TurnoutPointDiverging,
-        TurnoutPointIdle
+        PointClear,
+        PointCaution,
+        PointIdle
     }
 
     /// <summary>
