@@ -36,9 +36,12 @@ namespace NorraTia.Application.RailCommand.CellRendering
         string? ReservedDirection = null)
     {
         /// <summary>
-        /// Only Simulate and Live count as operate modes. Edit and Test are treated as non-operate.
+        /// Simulate, Live and the live surfaces (Operating, Operational, Command, MultiCommand,
+        /// AllSystems) count as operate modes. Edit, Test and the editor views are non-operate.
         /// </summary>
-        public bool IsOperateMode => Mode is SwitchboardDisplayMode.Simulate or SwitchboardDisplayMode.Live;
+        public bool IsOperateMode => Mode is SwitchboardDisplayMode.Simulate or SwitchboardDisplayMode.Live
+            or SwitchboardDisplayMode.Operating or SwitchboardDisplayMode.Operational or SwitchboardDisplayMode.Command
+            or SwitchboardDisplayMode.MultiCommand or SwitchboardDisplayMode.AllSystems;
         /// <summary>
         /// Reservation depends on the train name alone. ReservedDirection plays no part in it.
         /// </summary>
@@ -128,12 +131,25 @@ namespace NorraTia.Application.RailCommand.CellRendering
     public enum SwitchboardDisplayMode
     {
         /// <summary>
-        /// IsOperateMode names Simulate and Live explicitly, so any mode added here stays
+        /// IsOperateMode names its operate modes explicitly, so any mode added here stays
         /// non-operate until it is listed there too.
         /// </summary>
         Edit,
         Test,
         Simulate,
-        Live
+        Live,
+        // Editor views.
+        Abstract,
+        Physical,
+        Schematic,
+        Plain,
+        Codes,
+        Relay,
+        // Live CTC, yard and operating surfaces.
+        Operating,
+        Operational,
+        Command,
+        MultiCommand,
+        AllSystems
     }
 }
