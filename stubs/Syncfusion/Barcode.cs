@@ -1,0 +1,34 @@
+// A stand-in replacing Syncfusion.Pdf.Barcode: a QR code whose modules QRCoder works out and
+// the PDFsharp-backed PdfGraphics draws as filled squares.
+using QRCoder;
+using Syncfusion.Drawing;
+using Syncfusion.Pdf.Graphics;
+
+namespace Syncfusion.Pdf.Barcode;
+
+public enum PdfErrorCorrectionLevel { Low, Medium, Quartile, High }
+
+public class PdfQRBarcode
+{
+    public string Text { get; set; } = "";
+    /// <summary>The side of one module, in points.</summary>
+    public float XDimension { get; set; } = 1;
+    public PdfErrorCorrectionLevel ErrorCorrectionLevel { get; set; } = PdfErrorCorrectionLevel.Medium;
+
+    public void Draw(PdfPage page, PointF location)
+    {
+        using var generator = new QRCodeGenerator();
+        using var data = generator.CreateQrCode(Text, ErrorCorrectionLevel switch
+        {
+            PdfErrorCorrectionLevel.Low => QRCodeGenerator.ECCLevel.L,
+            PdfErrorCorrectionLevel.Quartile => QRCodeGenerator.ECCLevel.Q,
+            PdfErrorCorrectionLevel.High => QRCodeGenerator.ECCLevel.H,
+            _ => QRCodeGenerator.ECCLevel.M
+        });
+        var black = PdfBrushes.Black;
+        for (var row = 0; row < data.ModuleMatrix.Count; row++)
+            for (var column = 0; column < data.ModuleMatrix[row].Count; column++)
+                if (data.ModuleMatrix[row][column])
+                    page.Graphics.DrawRectangle(black, location.X + column * XDimension, location.Y + row * XDimension, XDimension, XDimension);
+    }
+}
