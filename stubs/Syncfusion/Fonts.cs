@@ -1,5 +1,5 @@
 // A stand-in replacing Syncfusion's font handling: resolves the PDF standard font families to
-// installed TrueType files (Debian's DejaVu fonts; the platform's own fonts elsewhere) and serves
+// installed TrueType files (Debian's Liberation or DejaVu fonts; the platform's own elsewhere) and serves
 // fonts handed in as bytes, for PDFsharp to measure and embed.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -11,12 +11,26 @@ internal sealed class StandInFontResolver : IFontResolver
 {
     private static readonly string[] FontFolders = ["/usr/share/fonts", "/usr/local/share/fonts"];
 
-    // Regular, bold, italic, bold italic file of each family.
-    private static readonly Dictionary<string, string[]> Families = new()
+    // Regular, bold, italic, bold italic file of each family: Debian's fonts-liberation (the
+    // same widths as Helvetica, Times and Courier, so laid-out text fits where it was meant to),
+    // else fonts-dejavu.
+    private static readonly Dictionary<string, string[][]> Families = new()
     {
-        ["Helvetica"] = ["DejaVuSans.ttf", "DejaVuSans-Bold.ttf", "DejaVuSans-Oblique.ttf", "DejaVuSans-BoldOblique.ttf"],
-        ["Times"] = ["DejaVuSerif.ttf", "DejaVuSerif-Bold.ttf", "DejaVuSerif-Italic.ttf", "DejaVuSerif-BoldItalic.ttf"],
-        ["Courier"] = ["DejaVuSansMono.ttf", "DejaVuSansMono-Bold.ttf", "DejaVuSansMono-Oblique.ttf", "DejaVuSansMono-BoldOblique.ttf"],
+        ["Helvetica"] =
+        [
+            ["LiberationSans-Regular.ttf", "LiberationSans-Bold.ttf", "LiberationSans-Italic.ttf", "LiberationSans-BoldItalic.ttf"],
+            ["DejaVuSans.ttf", "DejaVuSans-Bold.ttf", "DejaVuSans-Oblique.ttf", "DejaVuSans-BoldOblique.ttf"],
+        ],
+        ["Times"] =
+        [
+            ["LiberationSerif-Regular.ttf", "LiberationSerif-Bold.ttf", "LiberationSerif-Italic.ttf", "LiberationSerif-BoldItalic.ttf"],
+            ["DejaVuSerif.ttf", "DejaVuSerif-Bold.ttf", "DejaVuSerif-Italic.ttf", "DejaVuSerif-BoldItalic.ttf"],
+        ],
+        ["Courier"] =
+        [
+            ["LiberationMono-Regular.ttf", "LiberationMono-Bold.ttf", "LiberationMono-Italic.ttf", "LiberationMono-BoldItalic.ttf"],
+            ["DejaVuSansMono.ttf", "DejaVuSansMono-Bold.ttf", "DejaVuSansMono-Oblique.ttf", "DejaVuSansMono-BoldOblique.ttf"],
+        ],
     };
 
     private static readonly Lazy<Dictionary<string, string>> InstalledFiles = new(() =>
@@ -48,7 +62,8 @@ internal sealed class StandInFontResolver : IFontResolver
     {
         if (Registered.ContainsKey(familyName))
             return new FontResolverInfo(familyName, false, italic);
-        if (Families.TryGetValue(familyName, out var files) && InstalledFiles.Value.ContainsKey(files[0]))
+        var files = Families.GetValueOrDefault(familyName)?.FirstOrDefault(set => InstalledFiles.Value.ContainsKey(set[0]));
+        if (files is not null)
         {
             var styled = files[(bold ? 1 : 0) + (italic ? 2 : 0)];
             if (InstalledFiles.Value.ContainsKey(styled))

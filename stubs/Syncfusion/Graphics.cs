@@ -1,7 +1,15 @@
 // A stand-in replacing Syncfusion.Pdf.Graphics: fonts, brushes, pens, colours, images, string
 // formats and the page drawing surface, each handing its work on to PDFsharp's XGraphics.
 using PdfSharp.Drawing;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Formats.Png;
+using SixLabors.ImageSharp.PixelFormats;
+using SixLabors.ImageSharp.Processing;
 using Syncfusion.Drawing;
+using Color = Syncfusion.Drawing.Color;
+using PointF = Syncfusion.Drawing.PointF;
+using RectangleF = Syncfusion.Drawing.RectangleF;
+using SizeF = Syncfusion.Drawing.SizeF;
 
 namespace Syncfusion.Pdf.Graphics;
 
@@ -179,8 +187,29 @@ public class PdfBitmap : PdfImage, IDisposable
     {
         var bytes = new MemoryStream();
         stream.CopyTo(bytes);
-        bytes.Position = 0;
-        _image = XImage.FromStream(bytes);
+        _image = FromBytes(bytes.ToArray());
+    }
+
+    /// <summary>
+    /// PDFsharp reads JPEG, BMP and 8-bit RGB PNG; other images (grey or alpha PNGs such as
+    /// QRCoder's, GIF, WebP) are laid on white and handed over as an RGB PNG by ImageSharp.
+    /// </summary>
+    private static XImage FromBytes(byte[] bytes)
+    {
+        try
+        {
+            return XImage.FromStream(new MemoryStream(bytes));
+        }
+        catch (InvalidOperationException)
+        {
+            using var decoded = SixLabors.ImageSharp.Image.Load(bytes);
+            decoded.Mutate(x => x.BackgroundColor(SixLabors.ImageSharp.Color.White));
+            using var rgb = decoded.CloneAs<Rgb24>();
+            var png = new MemoryStream();
+            rgb.Save(png, new PngEncoder { ColorType = PngColorType.Rgb, BitDepth = PngBitDepth.Bit8 });
+            png.Position = 0;
+            return XImage.FromStream(png);
+        }
     }
 
     internal override XImage XImage => _image;
