@@ -6,7 +6,7 @@ using Syncfusion.Pdf.Graphics;
 
 namespace Syncfusion.Pdf.Barcode;
 
-public enum PdfErrorCorrectionLevel { Low, Medium, Quartile, High }
+public enum PdfErrorCorrectionLevel { Medium }
 
 public class PdfQRBarcode
 {
@@ -18,13 +18,8 @@ public class PdfQRBarcode
     public void Draw(PdfPage page, PointF location)
     {
         using var generator = new QRCodeGenerator();
-        using var data = generator.CreateQrCode(Text, ErrorCorrectionLevel switch
-        {
-            PdfErrorCorrectionLevel.Low => QRCodeGenerator.ECCLevel.L,
-            PdfErrorCorrectionLevel.Quartile => QRCodeGenerator.ECCLevel.Q,
-            PdfErrorCorrectionLevel.High => QRCodeGenerator.ECCLevel.H,
-            _ => QRCodeGenerator.ECCLevel.M
-        });
+        // Medium, the one level callers set, is QR's level M.
+        using var data = generator.CreateQrCode(Text, QRCodeGenerator.ECCLevel.M);
         var black = PdfBrushes.Black;
         for (var row = 0; row < data.ModuleMatrix.Count; row++)
             for (var column = 0; column < data.ModuleMatrix[row].Count; column++)

@@ -15,16 +15,17 @@ namespace Syncfusion.Pdf.Graphics;
 
 public enum PdfFontFamily { Helvetica, Courier, TimesRoman }
 
+/// <summary>Flags with the values of PDFsharp's XFontStyleEx.</summary>
 [Flags]
-public enum PdfFontStyle { Regular = 0, Bold = 1, Italic = 2, Underline = 4, Strikeout = 8 }
+public enum PdfFontStyle { Regular = 0, Bold = 1, Italic = 2 }
 
 public enum PdfTextAlignment { Left, Center, Right }
 
-public enum PdfVerticalAlignment { Top, Middle, Bottom }
+public enum PdfVerticalAlignment { Top, Middle }
 
 public enum PdfLayoutType { Paginate, OnePage }
 
-public enum PdfLayoutBreakType { FitPage, FitElement }
+public enum PdfLayoutBreakType { FitPage }
 
 public abstract class PdfFont
 {
@@ -35,12 +36,10 @@ public abstract class PdfFont
 
     protected PdfFont(string family, float size, PdfFontStyle style)
     {
-        Size = size;
         XFont = new XFont(family, size, (XFontStyleEx)style);
     }
 
     internal XFont XFont { get; }
-    public float Size { get; }
     internal float LineHeight => (float)XFont.GetHeight();
 
     public SizeF MeasureString(string text) => MeasureString(text, null);
@@ -116,7 +115,7 @@ public readonly struct PdfColor
     public PdfColor(int red, int green, int blue) => XColor = XColor.FromArgb(red, green, blue);
     private PdfColor(XColor color) => XColor = color;
     internal XColor XColor { get; }
-    public static implicit operator PdfColor(Color color) => new(XColor.FromArgb(color.A, color.R, color.G, color.B));
+    public static implicit operator PdfColor(Color color) => new(XColor.FromArgb(color.R, color.G, color.B));
     internal static PdfColor From(XColor color) => new(color);
 }
 
@@ -128,7 +127,7 @@ public abstract class PdfBrush
 public class PdfSolidBrush : PdfBrush
 {
     public PdfSolidBrush(PdfColor color) => Color = color;
-    public PdfColor Color { get; }
+    internal PdfColor Color { get; }
     internal override XBrush XBrush => new XSolidBrush(Color.XColor);
 }
 
@@ -171,7 +170,7 @@ public class PdfStringFormat
         LineAlignment = lineAlignment;
     }
     public PdfTextAlignment Alignment { get; set; }
-    public PdfVerticalAlignment LineAlignment { get; set; }
+    internal PdfVerticalAlignment LineAlignment { get; }
 }
 
 public abstract class PdfImage
@@ -227,8 +226,8 @@ public class PdfLayoutFormat
 
 public class PdfLayoutResult
 {
-    internal PdfLayoutResult(PdfPage page, RectangleF bounds) { Page = page; Bounds = bounds; }
-    public PdfPage Page { get; }
+    internal PdfLayoutResult(RectangleF bounds) => Bounds = bounds;
+    /// <summary>Where the drawing ended: its part on the last page it reached.</summary>
     public RectangleF Bounds { get; }
 }
 
@@ -244,7 +243,7 @@ public class PdfGraphics
 
     internal PdfGraphics(PdfPage page) => _page = page;
 
-    public SizeF ClientSize => _page.GetClientSize();
+    internal SizeF ClientSize => _page.GetClientSize();
 
     private XGraphics G
     {
@@ -253,7 +252,7 @@ public class PdfGraphics
             if (_graphics is null)
             {
                 _graphics = XGraphics.FromPdfPage(_page.Inner, XGraphicsPdfPageOptions.Append);
-                _graphics.TranslateTransform(_page.Margins.Left, _page.Margins.Top);
+                _graphics.TranslateTransform(_page.Margin, _page.Margin);
             }
             return _graphics;
         }
@@ -305,12 +304,7 @@ public class PdfGraphics
         if (layout.Height > 0)
             lines = lines.Take(Math.Max(1, (int)(layout.Height / font.LineHeight + 0.01f))).ToList();
         var height = lines.Count * font.LineHeight;
-        var y = layout.Y + (layout.Height <= 0 ? 0 : (format?.LineAlignment ?? PdfVerticalAlignment.Top) switch
-        {
-            PdfVerticalAlignment.Middle => (layout.Height - height) / 2,
-            PdfVerticalAlignment.Bottom => layout.Height - height,
-            _ => 0
-        });
+        var y = layout.Y + (layout.Height > 0 && format?.LineAlignment == PdfVerticalAlignment.Middle ? (layout.Height - height) / 2 : 0);
         foreach (var line in lines)
         {
             var slack = layout.Width - font.Width(line);
@@ -325,9 +319,8 @@ public class PdfGraphics
         }
     }
 
-    public void DrawRectangle(PdfPen pen, RectangleF rectangle) => DrawRectangle(pen, null, rectangle);
-    public void DrawRectangle(PdfBrush brush, RectangleF rectangle) => DrawRectangle(null, brush, rectangle);
-    public void DrawRectangle(PdfPen? pen, PdfBrush? brush, RectangleF r) => DrawRectangle(pen, brush, r.X, r.Y, r.Width, r.Height);
+    public void DrawRectangle(PdfPen pen, RectangleF r) => DrawRectangle(pen, null, r.X, r.Y, r.Width, r.Height);
+    public void DrawRectangle(PdfBrush brush, RectangleF r) => DrawRectangle(null, brush, r.X, r.Y, r.Width, r.Height);
     public void DrawRectangle(PdfPen pen, float x, float y, float width, float height) => DrawRectangle(pen, null, x, y, width, height);
     public void DrawRectangle(PdfBrush brush, float x, float y, float width, float height) => DrawRectangle(null, brush, x, y, width, height);
 

@@ -15,10 +15,10 @@ public class PdfPaddings
         Top = top;
         Bottom = bottom;
     }
-    public float Left { get; }
-    public float Right { get; }
-    public float Top { get; }
-    public float Bottom { get; }
+    internal float Left { get; }
+    internal float Right { get; }
+    internal float Top { get; }
+    internal float Bottom { get; }
 }
 
 public class PdfGridStyle
@@ -93,7 +93,7 @@ public class PdfGridColumnCollection
 {
     private readonly List<PdfGridColumn> _columns = [];
 
-    public int Count => _columns.Count;
+    internal int Count => _columns.Count;
     public PdfGridColumn this[int index] => _columns[index];
 
     public void Add(int count)
@@ -107,7 +107,7 @@ public class PdfGridColumnCollection
 
 public class PdfGridLayoutResult : PdfLayoutResult
 {
-    internal PdfGridLayoutResult(PdfPage page, RectangleF bounds) : base(page, bounds) { }
+    internal PdfGridLayoutResult(RectangleF bounds) : base(bounds) { }
 }
 
 public class PdfGrid
@@ -129,7 +129,9 @@ public class PdfGrid
     public bool AllowRowBreakAcrossPages { get; set; }
     public bool RepeatHeader { get; set; }
 
-    public PdfGridLayoutResult Draw(PdfPage page, PointF location) => Draw(page, location, new PdfLayoutFormat());
+    /// <summary>Draws on the one page, with no format to carry it on to the next.</summary>
+    public PdfGridLayoutResult Draw(PdfPage page, PointF location) =>
+        Draw(page, location, new PdfLayoutFormat { Layout = PdfLayoutType.OnePage });
 
     public PdfGridLayoutResult Draw(PdfPage page, PointF location, PdfLayoutFormat format) =>
         Layout(page, page.Graphics, location.X, location.Y, 0, format);
@@ -170,7 +172,7 @@ public class PdfGrid
             y = DrawRow(graphics, row, widths, x, y);
             rowsOnPage++;
         }
-        return new PdfGridLayoutResult(page!, new RectangleF(x, startY, totalWidth, y - startY));
+        return new PdfGridLayoutResult(new RectangleF(x, startY, totalWidth, y - startY));
     }
 
     /// <summary>Columns given a width keep it; the others share what is left.</summary>
@@ -209,7 +211,7 @@ public class PdfGrid
             var cell = row.Cells[i];
             var padding = PaddingOf(cell);
             graphics.DrawRectangle(BorderPen, cell.Style.BackgroundBrush ?? row.Style.BackgroundBrush ?? Style.BackgroundBrush,
-                new RectangleF(x, y, widths[i], height));
+                x, y, widths[i], height);
             graphics.DrawString(cell.Value?.ToString() ?? "", FontOf(row, cell),
                 cell.Style.TextBrush ?? row.Style.TextBrush ?? Style.TextBrush ?? PdfBrushes.Black,
                 new RectangleF(x + padding.Left, y + padding.Top, widths[i] - padding.Left - padding.Right, height - padding.Top - padding.Bottom),

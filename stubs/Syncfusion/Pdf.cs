@@ -18,17 +18,8 @@ public static class PdfPageSize
 
 public class PdfMargins
 {
-    public float Left { get; set; } = 40;
-    public float Top { get; set; } = 40;
-    public float Right { get; set; } = 40;
-    public float Bottom { get; set; } = 40;
-
-    public float All
-    {
-        set => Left = Top = Right = Bottom = value;
-    }
-
-    internal PdfMargins Copy() => (PdfMargins)MemberwiseClone();
+    /// <summary>The margin on every side, in points.</summary>
+    public float All { get; set; } = 40;
 }
 
 /// <summary>What each page added from now on takes: size, orientation and margins.</summary>
@@ -43,23 +34,23 @@ public class PdfPage
 {
     private readonly SizeF _size;
 
-    internal PdfPage(PdfDocument document, PdfSharp.Pdf.PdfPage inner, SizeF size, PdfMargins margins)
+    internal PdfPage(PdfDocument document, PdfSharp.Pdf.PdfPage inner, SizeF size, float margin)
     {
         Document = document;
         Inner = inner;
         _size = size;
-        Margins = margins;
+        Margin = margin;
         Graphics = new PdfGraphics(this);
     }
 
     internal PdfDocument Document { get; }
     internal PdfSharp.Pdf.PdfPage Inner { get; }
-    internal PdfMargins Margins { get; }
+    internal float Margin { get; }
     public PdfGraphics Graphics { get; }
 
     /// <summary>The size inside the margins, where the page's graphics draw.</summary>
     public SizeF GetClientSize() =>
-        new(_size.Width - Margins.Left - Margins.Right, _size.Height - Margins.Top - Margins.Bottom);
+        new(_size.Width - 2 * Margin, _size.Height - 2 * Margin);
 }
 
 public class PdfPageCollection
@@ -79,14 +70,14 @@ public class PdfPageCollection
         var size = settings.Orientation == PdfPageOrientation.Landscape
             ? new SizeF(Math.Max(settings.Size.Width, settings.Size.Height), Math.Min(settings.Size.Width, settings.Size.Height))
             : settings.Size;
-        return Add(_document.Inner.AddPage(), size, settings.Margins.Copy());
+        return Add(_document.Inner.AddPage(), size, settings.Margins.All);
     }
 
-    internal PdfPage Add(PdfSharp.Pdf.PdfPage inner, SizeF size, PdfMargins margins)
+    internal PdfPage Add(PdfSharp.Pdf.PdfPage inner, SizeF size, float margin)
     {
         inner.Width = XUnit.FromPoint(size.Width);
         inner.Height = XUnit.FromPoint(size.Height);
-        var page = new PdfPage(_document, inner, size, margins);
+        var page = new PdfPage(_document, inner, size, margin);
         _pages.Add(page);
         return page;
     }
@@ -129,8 +120,7 @@ public class PdfDocument : IDisposable
             foreach (var page in imported.Pages)
             {
                 var added = destination.Inner.AddPage(page);
-                destination.Pages.Add(added, new SizeF((float)added.Width.Point, (float)added.Height.Point),
-                    new PdfMargins { All = 0 });
+                destination.Pages.Add(added, new SizeF((float)added.Width.Point, (float)added.Height.Point), 0);
             }
         }
     }
