@@ -14,5 +14,5 @@ public interface ISidecarEventClient
     /// event arrives (bounded by timeoutMs server-side) or on cancellation.
     /// <paramref name="since"/> is the cursor advanced from the previous poll.
     /// </summary>
-    Task<SidecarEventBatch> PollAsync(long since, int timeoutMs, CancellationToken cancellationToken = default);
+    Task<SidecarEventBatch?> PollAsync(long since, int timeoutMs, CancellationToken cancellationToken = default);
 }
