@@ -45,7 +45,7 @@ public static class EmergencyStopAllContract
         };
         // Freezes the shared instance, so any later attempt to change a setting throws
         // InvalidOperationException instead of altering serialization for every caller.
-        options.MakeReadOnly();
+        options.MakeReadOnly(true);
         return options;
     }
 

@@ -30,7 +30,7 @@ public static class MovementContract
             },
         };
         // Frozen because this one instance is shared process-wide through the static field.
-        options.MakeReadOnly();
+        options.MakeReadOnly(true);
         return options;
     }
 

@@ -151,7 +151,7 @@ public static class PairingContract
         // Made read-only because every pairing record and BuildPairingQr share this instance. A
         // caller changing it would silently change the wire format for all of them, so mutation
         // now throws instead.
-        options.MakeReadOnly();
+        options.MakeReadOnly(true);
         return options;
     }
 

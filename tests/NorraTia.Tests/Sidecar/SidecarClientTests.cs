@@ -1,0 +1,55 @@
+using Microsoft.AspNetCore.Builder;
+using NorraTia.App.Desktop.Hosting;
+using NorraTia.App.Desktop.Hosting.Pairing;
+
+namespace NorraTia.Tests.Sidecar;
+
+/// <summary>The desktop's sidecar clients against the stand-in engine (stubs/Sidecar) on a free loopback port.</summary>
+public class SidecarClientTests
+{
+    private static async Task<WebApplication> StartStandInAsync(params string[] args)
+    {
+        var app = SidecarStandIn.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. args]);
+        await app.StartAsync();
+        return app;
+    }
+
+    [Fact]
+    public async Task A_turnout_command_is_acknowledged_and_its_position_confirmed_through_the_event_poll()
+    {
+        var layoutId = Guid.NewGuid();
+        await using var app = await StartStandInAsync("--LayoutId", layoutId.ToString());
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        using var tokens = new SidecarTokenProvider(http);
+        var commands = new SidecarCommandClient(http, tokens);
+        var events = new SidecarEventClient(http, tokens);
+        var node = Guid.NewGuid();
+
+        var ack = await commands.SendTurnoutAsync(node, "Reverse");
+        var batch = await events.PollAsync(0, 1000);
+
+        Assert.True(ack.Accepted);
+        Assert.NotNull(batch);
+        Assert.False(batch.Gap);
+        var evt = Assert.Single(batch.Events);
+        Assert.Equal(("turnout_position_delta", layoutId, node, "Reverse", true), (evt.Kind, evt.LayoutId, evt.NodeId, evt.Position, evt.Confirmed));
+        Assert.Equal(evt.Seq, batch.NextSince);
+    }
+
+    [Fact]
+    public async Task Commands_are_refused_unpaired_until_the_credential_carries_the_sidecars_pairing_code()
+    {
+        await using var app = await StartStandInAsync("--PairingCode", "482913");
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        var credential = new SidecarPairingCredential { PairingCode = "000000" };
+        using var tokens = new SidecarTokenProvider(http, credential);
+        var commands = new SidecarCommandClient(http, tokens);
+
+        var refused = await commands.SendThrottleAsync(3, 40, forward: true);
+        credential.PairingCode = "482913";
+        var accepted = await commands.SendThrottleAsync(3, 40, forward: true);
+
+        Assert.Equal((false, "ue5_offline_or_unpaired"), (refused.Accepted, refused.Reason));
+        Assert.Equal((true, 3), (accepted.Accepted, accepted.VirtualAddress));
+    }
+}
