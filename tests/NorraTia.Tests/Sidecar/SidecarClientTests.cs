@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Builder;
 using NorraTia.App.Desktop.Hosting;
 using NorraTia.App.Desktop.Hosting.Pairing;
+using NorraTia.App.Services;
 
 namespace NorraTia.Tests.Sidecar;
 
@@ -51,5 +52,26 @@ public class SidecarClientTests
 
         Assert.Equal((false, "ue5_offline_or_unpaired"), (refused.Accepted, refused.Reason));
         Assert.Equal((true, 3), (accepted.Accepted, accepted.VirtualAddress));
+    }
+
+    [Fact]
+    public async Task The_assignment_board_source_reads_the_throttles_assigned_and_released_on_the_engine_host()
+    {
+        await using var app = await StartStandInAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        using var tokens = new SidecarTokenProvider(http);
+        var throttles = new SidecarThrottleService(http, tokens);
+        var board = new ThrottleAssignmentBoardSource(throttles);
+
+        var assigned = await throttles.AssignAsync(new AssignThrottleRequest(12, "consist-7", "Coal Drag", "Cab A"));
+        var bindings = await board.GetBindingsAsync();
+        var released = await throttles.ReleaseAsync(12);
+        var afterRelease = await board.GetBindingsAsync();
+
+        Assert.True(assigned.Accepted);
+        var binding = Assert.Single(bindings!);
+        Assert.Equal((12, "consist-7", "Coal Drag"), (binding.VirtualAddress, binding.ConsistId, binding.TrainName));
+        Assert.True(released);
+        Assert.Empty(afterRelease!);
     }
 }
