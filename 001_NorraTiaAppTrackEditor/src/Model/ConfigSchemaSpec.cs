@@ -32,6 +32,15 @@ public enum ConfigFieldKind
 
     /// <summary>One of <see cref="ConfigFieldSpec.Options"/>; stored as the option's <see cref="ConfigEnumOption.Value"/>.</summary>
     Enum,
+
+    /// <summary>A free-text value.</summary>
+    Text,
+
+    /// <summary>A whole-number value.</summary>
+    Integer,
+
+    /// <summary>A time span.</summary>
+    Duration,
 }
 
 /// <summary>One selectable value of an enum-kind <see cref="ConfigFieldSpec"/> (T02 §3.19).</summary>

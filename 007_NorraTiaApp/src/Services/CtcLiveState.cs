@@ -28,6 +28,9 @@ public enum CtcLiveStateKind
     /// <summary>A future low-rate safe state poller. Not implemented — kept as
     /// a documented kind so callers cannot accidentally invent it.</summary>
     PhysicalPolled = 3,
+
+    /// <summary>Register the panel io_device on a QuickTrack instance (authoritative).</summary>
+    PhysicalLive = 4,
 }
 
 /// <summary>

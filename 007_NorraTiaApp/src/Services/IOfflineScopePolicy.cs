@@ -25,4 +25,8 @@ public enum OfflineTier
     EmbeddedWebOffline,
     ReadOnlySnapshot,
     OnlineOnly,
+    Full = FullOffline,
+    Limited = EmbeddedWebOffline,
+    ReviewOnly = ReadOnlySnapshot,
+    None = OnlineOnly,
 }

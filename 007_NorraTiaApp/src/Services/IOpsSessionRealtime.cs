@@ -57,5 +57,7 @@ public enum OpsConnectionState
     Disconnected,
     Connecting,
     Connected,
-    Reconnecting
+    Reconnecting,
+    /// <summary>No server session: the workstation drives its own layout.</summary>
+    Local
 }

@@ -1,37 +1,4 @@
-using System.Runtime.CompilerServices;
-using NorraTia.RailCommand.Abstractions;
-
 namespace NorraTia.App.Services;
-
-/// <summary>
-/// Track occupancy: capacity and current car count for one yard track.
-/// </summary>
-public sealed record YardTrackOccupancy(
-    System.Guid TrackId,
-    string TrackName,
-    int Capacity,
-    int CurrentCars);
-
-/// <summary>
-/// A car as rendered on the yard workspace (Inventory / Move / Ladder tabs).
-/// Track-assignment fields are optional.
-/// </summary>
-public sealed record YardCar(
-    System.Guid CarId,
-    string RailCarNumber,
-    string? CarTypeCode,
-    decimal? LengthFeet,
-    YardLifecycleState? LifecycleState,
-    System.Guid? TrackId,
-    string? TrackName,
-    string? ScanStatus);
-
-/// <summary>Car counts for one classification cut (Inbound / Outbound).</summary>
-public sealed record YardClassificationCut(
-    string Label,
-    int Total,
-    int Classified,
-    int Unresolved);
 
 /// <summary>
 /// Inbound and outbound trains for the arrival-departure view.

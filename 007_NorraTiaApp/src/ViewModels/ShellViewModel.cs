@@ -56,17 +56,17 @@ public sealed partial class ShellViewModel : ViewModelBase
         // gesture.
         Destinations = new()
         {
-            new NavDestination("Home",       home,                              new(Key.D1, mod), IsImplemented: true),
-            new NavDestination("Hardware",   new HardwareStatusViewModel(hardware), new(Key.D2, mod), IsImplemented: true),
-            new NavDestination("Engineer Cab", new EngineerCabViewModel(hardware), new(Key.D3, mod), IsImplemented: true),
-            new NavDestination("Throttles",  new ThrottleAssignmentViewModel(throttle), new(Key.D4, mod), IsImplemented: true),
-            new NavDestination("Node",       new NodeCapabilityViewModel(node), new(Key.D5, mod), IsImplemented: true),
+            new NavDestination("Home",       home,                              new(Key.D1, mod), IsPrimary: true),
+            new NavDestination("Hardware",   new HardwareStatusViewModel(hardware), new(Key.D2, mod), IsPrimary: true),
+            new NavDestination("Engineer Cab", new EngineerCabViewModel(hardware), new(Key.D3, mod), IsPrimary: true),
+            new NavDestination("Throttles",  new ThrottleAssignmentViewModel(throttle), new(Key.D4, mod), IsPrimary: true),
+            new NavDestination("Node",       new NodeCapabilityViewModel(node), new(Key.D5, mod), IsPrimary: true),
             // 7–10 = NOT YET BUILT (V2 §930; D-7): honest placeholders — no dead nav targets.
-            new NavDestination("Dispatcher", new PlaceholderViewModel("Dispatcher"), new(Key.D6, mod), IsImplemented: false),
-            new NavDestination("Roster",     new PlaceholderViewModel("Roster"),     new(Key.D7, mod), IsImplemented: false),
-            new NavDestination("Inventory",  new PlaceholderViewModel("Inventory"),  new(Key.D8, mod), IsImplemented: false),
-            new NavDestination("Museum",     new PlaceholderViewModel("Museum"),     new(Key.D9, mod), IsImplemented: false),
-            new NavDestination("Settings",   new PlaceholderViewModel("Settings"),   null,             IsImplemented: false)
+            new NavDestination("Dispatcher", new PlaceholderViewModel("Dispatcher"), new(Key.D6, mod), IsPrimary: false),
+            new NavDestination("Roster",     new PlaceholderViewModel("Roster"),     new(Key.D7, mod), IsPrimary: false),
+            new NavDestination("Inventory",  new PlaceholderViewModel("Inventory"),  new(Key.D8, mod), IsPrimary: false),
+            new NavDestination("Museum",     new PlaceholderViewModel("Museum"),     new(Key.D9, mod), IsPrimary: false),
+            new NavDestination("Settings",   new PlaceholderViewModel("Settings"),   null,             IsPrimary: false)
         };
         // Home is built + hosted first (the splash orchestrator owns its lifetime); direct
         // navigation here also fires CurrentChanged → crumbs + surface Activate.
