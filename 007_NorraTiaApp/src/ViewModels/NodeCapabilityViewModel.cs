@@ -12,7 +12,7 @@ public sealed partial class NodeCapabilityViewModel : PollingViewModelBase
     private readonly INodeCapabilityService? _nodes;
 
     public NodeCapabilityViewModel(INodeCapabilityService? nodes = null)
-        : base(intervalOverride: null)
+        : base(pollInterval: null)
     {
         _nodes = nodes;
         // Fills the panel once at construction, so it has content before any activation starts

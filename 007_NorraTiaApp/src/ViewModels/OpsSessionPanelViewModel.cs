@@ -229,7 +229,7 @@ public sealed partial class OpsSessionPanelViewModel : ViewModelBase, IDisposabl
         IsBusy = true;
         try
         {
-            await JoinAndConnectAsync(session.Id);
+            await JoinAndConnectAsync(session.SessionId);
         }
         finally
         {
