@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 
-namespace NorraTia.App.Controls;
+namespace NorraTia.App.Views;
 
 /// <summary>
 /// View shell for conductor-only train, ordered procedure, and switchlist projections.

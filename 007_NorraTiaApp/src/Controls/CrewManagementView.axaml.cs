@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 
-namespace NorraTia.App.Controls;
+namespace NorraTia.App.Views;
 
 /// <summary>
 /// Manages crew member records for engineers and conductors.

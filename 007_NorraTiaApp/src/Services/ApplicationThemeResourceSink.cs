@@ -24,7 +24,7 @@ public sealed class ApplicationThemeResourceSink : IThemeResourceSink
   /// <inheritdoc />
   public void Set(string key, Color color)
   {
-    Application? app = Application.Current;
+    Avalonia.Application? app = Avalonia.Application.Current;
     if (app is null) { return; }
 
     // Already on the UI thread, the write happens synchronously and is visible as soon as Set
@@ -40,7 +40,7 @@ public sealed class ApplicationThemeResourceSink : IThemeResourceSink
     Dispatcher.UIThread.Post(() => Write(app, key, color));
   }
 
-  private static void Write(Application app, string key, Color color)
+  private static void Write(Avalonia.Application app, string key, Color color)
   {
     app.Resources[key] = new SolidColorBrush(color);
     // Also publishes the raw Color under the key with "Color" appended, so key "X" gives "XColor",

@@ -47,7 +47,7 @@ public sealed class AvaloniaFilePicker : IFilePicker
 
   private static TopLevel? ResolveTopLevel()
   {
-    switch (Application.Current?.ApplicationLifetime)
+    switch (Avalonia.Application.Current?.ApplicationLifetime)
     {
       case IClassicDesktopStyleApplicationLifetime desktop:
         // Prefer the main window, then whichever window is active, then any window. If none is

@@ -26,7 +26,7 @@ public sealed class ToneBrushConverter : IValueConverter
         } : "RspCream";
 
         // With no running application, as in a design view, there is no resource tree to search.
-        if (Application.Current is not { } application) { return Brushes.White; }
+        if (Avalonia.Application.Current is not { } application) { return Brushes.White; }
         // Looking up against the actual variant makes the same key give the light or dark brush.
         ThemeVariant variant = application.ActualThemeVariant ?? ThemeVariant.Default;
         // A key that resolves to a non-brush is treated like a missing key.
