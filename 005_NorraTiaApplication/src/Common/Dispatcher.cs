@@ -10,7 +10,7 @@ namespace NorraTia.Application.Common;
 /// <summary>
 /// Custom in-memory dispatcher to replace MediatR completely with self-contained SharedKernel abstractions.
 /// </summary>
-public class Dispatcher : IDispatcher
+public class Dispatcher : IDispatcher, ICommandDispatcher, IQueryDispatcher, IRequestDispatcher
 {
     private readonly IServiceProvider _serviceProvider;
     /// <summary>

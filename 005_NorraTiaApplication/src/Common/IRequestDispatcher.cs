@@ -16,4 +16,6 @@ public interface IRequestDispatcher
     /// overloads ambiguous.
     /// </summary>
     Task<TResult> SendAsync<TResult>(IQuery<TResult> query, CancellationToken cancellationToken = default);
+
+    Task<TResult> QueryAsync<TResult>(IQuery<TResult> query, CancellationToken cancellationToken = default);
 }

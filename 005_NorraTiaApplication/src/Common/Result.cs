@@ -79,6 +79,16 @@ public class Result<T>
     public static Result<T> Failure(string error) => new(false, default, error);
 
     /// <summary>
+    /// Creates a failed result carrying one of the <see cref="ErrorCodes"/>
+    /// </summary>
+    public static Result<T> Failure(string error, string errorCode) => new(false, default, error) { ErrorCode = errorCode };
+
+    /// <summary>
+    /// The machine-readable code of a failure, when the handler gave one
+    /// </summary>
+    public string? ErrorCode { get; private init; }
+
+    /// <summary>
     /// Creates a validation failure result with field-specific errors
     /// </summary>
     public static Result<T> ValidationFailure(Dictionary<string, string[]> validationErrors) 

@@ -12,5 +12,9 @@ public enum DelayDisposition
     Recrew,
     RunAsSection,
     Annul,
-    Reroute
+    Reroute,
+    ReleaseAtYard,
+    SetOnSiding,
+    SetCarsOutAtTrack,
+    CrewRequestedRecoveryAssistance
 }

@@ -59,37 +59,7 @@ public interface IAdaptiveDifficultyService
         CancellationToken cancellationToken = default);
 }
 
-/// <summary>
-/// Learner's knowledge profile summarizing strengths and weaknesses
-/// </summary>
-public class LearnerProfileDto
-{
-}
 
-/// <summary>
-/// Knowledge strength for a single concept from the SM-2 algorithm
-/// </summary>
-public class AdaptiveKnowledgeStrengthDto
-{
-}
 
-/// <summary>
-/// Result of recording an answer, including SM-2 schedule update
-/// </summary>
-public class AdaptiveAnswerResult
-{
-}
 
-/// <summary>
-/// Request to record a user's answer with SM-2 quality rating
-/// </summary>
-public class RecordAnswerRequest
-{
-}
 
-/// <summary>
-/// A candidate question for adaptive selection
-/// </summary>
-public class AdaptiveQuestionCandidate
-{
-}

@@ -47,10 +47,4 @@ public interface IAutoTrainService
     void ProcessTick(Guid layoutId, TimeSpan simulatedElapsed);
 }
 
-public sealed class AutoTrainHandle
-{
-}
 
-public sealed class AutoTrainConflict
-{
-}

@@ -25,38 +25,8 @@ namespace NorraTia.Application.Interfaces
         Task<bool> IsAvailableAsync(CancellationToken cancellationToken = default);
     }
 
-    /// <summary>
-    /// Azure SQL Database metrics
-    /// </summary>
-    public class SqlMetrics
-    {
-    }
 
-    /// <summary>
-    /// Azure Redis Cache metrics
-    /// </summary>
-    public class RedisMetrics
-    {
-    }
 
-    /// <summary>
-    /// Azure Blob Storage metrics
-    /// </summary>
-    public class StorageMetrics
-    {
-    }
 
-    /// <summary>
-    /// Azure App Service metrics
-    /// </summary>
-    public class AppServiceMetrics
-    {
-    }
 
-    /// <summary>
-    /// Azure Functions metrics
-    /// </summary>
-    public class FunctionsMetrics
-    {
-    }
 }

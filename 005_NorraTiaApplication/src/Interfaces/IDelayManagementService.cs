@@ -42,27 +42,12 @@ public interface IDelayManagementService
     Task<TrainMasterDecisionResult> RequestDelayDispositionDecisionAsync(Guid accountId, Guid? userId = null);
 }
 
-/// <summary>
-/// Adding or reordering members shifts the underlying int values. Any place that persists the
-/// numeric value would then read old records as a different disposition.
-/// </summary>
-public enum DelayDisposition
-{
-    ReleaseAtYard,
-    SetOnSiding,
-    SetCarsOutAtTrack,
-    /// <summary>
-    /// This member sits outside the three dispositions listed in the summary above.
-    /// </summary>
-    CrewRequestedRecoveryAssistance
-}
-
 public record DelayManagementResult
 {
     public bool Success { get; init; }
     public string? ErrorMessage { get; init; }
     /// <summary>
-    /// On an Error result this defaults to ReleaseAtYard, the first member. Check Success before
+    /// On an Error result this defaults to Hold, the first member. Check Success before
     /// reading it.
     /// </summary>
     public DelayDisposition Disposition { get; init; }

@@ -44,23 +44,3 @@ public interface IInterlockingService
     IDisposable Subscribe(Guid layoutId, Action<InterlockEvent> callback);
 }
 
-public record InterlockRegistration(
-    string Name,
-    InterlockType Type,
-    List<string> MonitoredElements,
-    List<InterlockCondition> LockConditions,
-    string LockTarget,
-    InterlockAction LockAction,
-    InterlockPriority Priority = InterlockPriority.Normal,
-    string? Description = null,
-    List<string>? ProtectedElements = null);
-
-/// <summary>
-/// A TimeoutSeconds of zero is the default, with RouteId null when the lock is not tied to a route.
-/// </summary>
-public record LockRequest(
-    string LockedBy,
-    InterlockType Reason,
-    int TimeoutSeconds = 0,
-    Guid? RouteId = null,
-    Dictionary<string, object>? Metadata = null);

@@ -3,25 +3,6 @@ using NorraTia.Domain.Enums;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Searches indexed documents and builds retrieval context from the best matching chunks for a
-/// query.
-/// </summary>
-public interface IKnowledgeBaseService
-{
-    Task IndexDocumentAsync(string sourcePath, string title, KnowledgeCategory category, CancellationToken ct = default);
-    Task IndexDirectoryAsync(string directoryPath, CancellationToken ct = default);
-    /// <summary>
-    /// A null category searches every category; topK caps the number of chunks returned, five by
-    /// default.
-    /// </summary>
-    Task<List<KnowledgeChunkResult>> SearchAsync(string query, KnowledgeCategory? category = null, int topK = 5, CancellationToken ct = default);
-    Task<string> BuildRagContextAsync(string userQuery, KnowledgeCategory? category = null, int topK = 5, CancellationToken ct = default);
-    Task<List<KnowledgeDocumentInfo>> ListDocumentsAsync(CancellationToken ct = default);
-    Task DeleteDocumentAsync(Guid documentId, CancellationToken ct = default);
-    Task ToggleDocumentAsync(Guid documentId, bool isActive, CancellationToken ct = default);
-}
-
-/// <summary>
 /// Listing row for one indexed document; ChunkCount is how many chunks the document was split into.
 /// </summary>
 public class KnowledgeDocumentInfo

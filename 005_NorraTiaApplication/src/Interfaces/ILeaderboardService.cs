@@ -1,31 +1,5 @@
 namespace NorraTia.Application.Interfaces;
 
-public interface ILeaderboardService
-{
-    // Primary entry point - returns a user's combined stat card
-    Task<UserLeaderboardSummary?> GetUserLeaderboardSummaryAsync(Guid userId);
-
-    // Individual leaderboard retrieval
-    Task<List<LeaderboardEntryDto>> GetDailyLeaderboardAsync(int top = 100);
-    /// <summary>
-    /// Each board returns at most top entries, one hundred by default.
-    /// </summary>
-    Task<List<LeaderboardEntryDto>> GetWeeklyLeaderboardAsync(int top = 100);
-    Task<List<LeaderboardEntryDto>> GetMonthlyLeaderboardAsync(int top = 100);
-    Task<List<LeaderboardEntryDto>> GetAllTimeLeaderboardAsync(int top = 100);
-    Task<List<LeaderboardEntryDto>> GetStreakLeaderboardAsync(int top = 100);
-
-    // User ranking within specific board
-    Task<UserRankResult?> GetUserDailyRankAsync(Guid userId);
-    /// <summary>
-    /// Rank lookups return null when the user has no entry on that board.
-    /// </summary>
-    Task<UserRankResult?> GetUserWeeklyRankAsync(Guid userId);
-    Task<UserRankResult?> GetUserMonthlyRankAsync(Guid userId);
-    Task<UserRankResult?> GetUserAllTimeRankAsync(Guid userId);
-    Task<UserRankResult?> GetUserStreakRankAsync(Guid userId);
-}
-
 /// <summary>
 /// Movement, time and streak fields are nullable because each board fills only the ones it ranks
 /// by.

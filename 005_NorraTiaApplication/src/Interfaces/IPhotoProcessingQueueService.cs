@@ -27,18 +27,3 @@ public interface IPhotoProcessingQueueService
         CancellationToken cancellationToken = default);
 }
 
-/// <summary>
-/// Represents a photo item to be queued for processing.
-/// </summary>
-public class PhotoQueueItem
-{
-    /// <summary>
-    /// Photo ID
-    /// </summary>
-    public Guid PhotoId { get; set; }
-
-    /// <summary>
-    /// Organization ID
-    /// </summary>
-    public Guid OrganizationId { get; set; }
-}

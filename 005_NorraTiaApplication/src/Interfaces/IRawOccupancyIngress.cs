@@ -1,17 +1,6 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Lightweight data record for raw occupancy reports sent over the message bus.
-/// </summary>
-public sealed record RawOccupancyReport(
-    string LayoutId,
-    string SensorId,
-    string SensorName,
-    bool IsOccupied,
-    double Confidence,
-    DateTime Timestamp);
-
-/// <summary>
 /// Allows TCP ingress hosts to asynchronously dispatch decoded occupancy events
 /// over an in-memory channel to consumer background workers. Wave 41.
 /// </summary>

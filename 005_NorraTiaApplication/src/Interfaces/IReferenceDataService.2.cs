@@ -5,7 +5,7 @@ namespace NorraTia.Application.Interfaces;
 /// <summary>
 /// Saves and restores named simulation states per layout.
 /// </summary>
-public interface IReferenceDataService
+public partial interface IReferenceDataService
 {
     Task<List<SavedStateInfo>> GetSavedStatesAsync(Guid layoutId);
     Task<SaveStateResult> SaveStateAsync(SaveStateRequest request);

@@ -4,7 +4,7 @@ namespace NorraTia.Application.Interfaces;
 /// Service for accessing pre-populated reference data.
 /// This data is scraped from manufacturer sites and community forums.
 /// </summary>
-public interface IReferenceDataService
+public partial interface IReferenceDataService
 {
     /// <summary>
     /// Gets statistics about the reference data we have.

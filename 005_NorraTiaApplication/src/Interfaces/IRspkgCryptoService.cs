@@ -25,10 +25,3 @@ public interface IRspkgCryptoService
     byte[] ComputeContentChecksum(byte[] encryptedPayload);
 }
 
-/// <summary>Result of AES-256-GCM encryption.</summary>
-public sealed record RspkgEncryptionResult(
-    byte[] EncryptedBytes,
-    byte[] Nonce,
-    byte[] Tag,
-    byte[] AesKey
-);

@@ -13,16 +13,6 @@ public interface ISecurityCapabilityService
     Task<SecurityResponseResult> PerformResponseAsync(Guid layoutId, SecurityIncident incident, int credits = 15, CancellationToken ct = default);
 }
 
-public enum SecurityIncidentType
-{
-    UnauthorizedDccCommand,
-    AcsCollisionRisk,
-    AcsMalfunction,
-    JammingOrRadioInterference,
-    ExternalIntrusion,
-    SecurityBreach
-}
-
 public record SecurityIncident
 {
     public SecurityIncidentType Type { get; init; }

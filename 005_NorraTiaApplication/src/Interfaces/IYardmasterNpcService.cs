@@ -45,50 +45,6 @@ public interface IYardmasterNpcService
 
 #region Result Types
 
-/// <summary>
-/// Confidence is a double; its range is set by implementations. Actions and quick actions may be
-/// null rather than empty.
-/// </summary>
-public sealed record YardDecisionResult(
-    string Content,
-    double Confidence,
-    YardAlertLevel AlertLevel = YardAlertLevel.Normal,
-    IReadOnlyList<string>? RecommendedActions = null,
-    IReadOnlyList<YardmasterQuickAction>? QuickActions = null);
-
-/// <summary>
-/// AssignedTrack is an int track number, matching the int keys of YardInventoryReport.TrackDetails.
-/// </summary>
-public sealed record TrackAssignmentResult(
-    string Content,
-    int AssignedTrack,
-    InboundTrainInfo Train,
-    DateTimeOffset AssignedAt,
-    IReadOnlyList<YardmasterQuickAction>? QuickActions = null);
-
-public sealed record SwitchlistResult(
-    string Content,
-    YardSwitchlist Switchlist,
-    int EstimatedMinutes,
-    IReadOnlyList<YardmasterQuickAction>? QuickActions = null);
-
-/// <summary>
-/// TrackDetails is keyed by track number. Counts are reported separately from TrackDetails, so
-/// implementations keep them consistent.
-/// </summary>
-public sealed record YardInventoryReport(
-    string Content,
-    int TotalCapacity,
-    int OccupiedTracks,
-    int ConsistsStaged,
-    int CarsOnPremises,
-    int AvailableForClassification,
-    int AvailableForStaging,
-    bool PullableTrackAvailable,
-    IReadOnlyDictionary<int, TrackStatus> TrackDetails,
-    IReadOnlyList<YardAlert> Alerts,
-    IReadOnlyList<YardmasterQuickAction>? QuickActions = null);
-
 #endregion
 
 #region Enums
@@ -105,21 +61,6 @@ public enum InboundStatus
     OnReceivingTrack,
     BeingClassified,
     Classified,
-}
-
-/// <summary>
-/// Members follow the departure sequence. Inserting a member shifts the values of the members after
-/// it.
-/// </summary>
-public enum OutboundStatus
-{
-    Building,
-    ReadyForInspection,
-    InspectionComplete,
-    PowerAssigned,
-    BrakeTested,
-    ReadyToDeparture,
-    Departed,
 }
 
 /// <summary>

@@ -115,6 +115,19 @@ public enum NpcGameEventType
     DispatcherOrder,
     YardCongestion,
     IndustryDemand,
+    ViolationDiscovered,
+    TaskCompleted,
+    SupervisorInspection,
+    EquipmentOperation,
+    PpeStatusChange,
+    InspectionMilestone,
+    DocumentationUpdated,
+    CommunicationRequest,
+    Hazmat,
+    FoggedInTrain,
+    SwitchingOperation,
+    StaffingShortage,
+    EconomicShift
 }
 
 /// <summary>
@@ -201,6 +214,12 @@ public enum SecurityIncidentType
     TrainDerailmentSecurity,
     UnauthorizedAccess,
     AnimalOnTrack,
+    UnauthorizedDccCommand,
+    AcsCollisionRisk,
+    AcsMalfunction,
+    JammingOrRadioInterference,
+    ExternalIntrusion,
+    SecurityBreach
 }
 
 /// <summary>
@@ -255,6 +274,14 @@ public enum SwitchlistType
     BadOrderPull,
     CabooseSpot,
     RunThrough,
+    PullInboundToTrack,
+    PickupLoadsToTrack,
+    ConsolidateDestination,
+    SetoutEmptiesFromSpot,
+    ReorderClassThenDest,
+    Receiving,
+    Industry,
+    Departure
 }
 
 /// <summary>

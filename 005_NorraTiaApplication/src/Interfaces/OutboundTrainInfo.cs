@@ -10,7 +10,12 @@ public enum OutboundStatus
     AirBrakeTest,
     PowerAssigned,
     Ready,
-    Departed
+    Departed,
+    Building,
+    ReadyForInspection,
+    InspectionComplete,
+    BrakeTested,
+    ReadyToDeparture
 }
 
 /// <summary>

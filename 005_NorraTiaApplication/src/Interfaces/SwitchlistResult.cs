@@ -1,18 +1,6 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Types of switchlist operations for yard management
-/// </summary>
-public enum SwitchlistType
-{
-    PullInboundToTrack,
-    PickupLoadsToTrack,
-    ConsolidateDestination,
-    SetoutEmptiesFromSpot,
-    ReorderClassThenDest
-}
-
-/// <summary>
 /// Request to generate a yard switchlist
 /// </summary>
 public record SwitchlistRequest

@@ -13,5 +13,6 @@ public enum ContentDispatchStatus
     Completed,
     /// <summary>Recovery could not apply the cursor rule (deleted section/segment, or
     /// atomic surface holding a cursor) — presentation disables.</summary>
-    Aborted
+    Aborted,
+    Stopped
 }

@@ -16,5 +16,6 @@ public enum ContentDriveKind
     /// <summary>An OperatorContextTrigger was delivered by the runtime.</summary>
     Trigger,
     /// <summary>The rail's own disclosure control.</summary>
-    Acknowledge
+    Acknowledge,
+    AnswerChoice
 }

@@ -1,12 +1,5 @@
 namespace NorraTia.Application.Interfaces.Content;
 
-public enum ContentParseSeverity
-{
-    Info,
-    Warning,
-    Error
-}
-
 /// <summary>
 /// Severity is an ordinal; only Error makes a bundle invalid, Info and Warning are advisory.
 /// </summary>

@@ -9,5 +9,6 @@ public enum ContentParseSeverity
     /// never delivered to any consumer while an Error remains.</summary>
     Error,
     /// <summary>An author alert. Never blocks a conformant bundle.</summary>
-    Warning
+    Warning,
+    Info
 }

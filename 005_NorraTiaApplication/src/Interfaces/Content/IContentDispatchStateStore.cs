@@ -4,16 +4,6 @@ using NorraTia.Domain.Models.Content;
 namespace NorraTia.Application.Interfaces.Content;
 
 /// <summary>
-/// Completed and Stopped both end the run; only Running is still being driven.
-/// </summary>
-public enum ContentDispatchStatus
-{
-    Running,
-    Stopped,
-    Completed
-}
-
-/// <summary>
 /// Snapshot of one running content item; world state, emitted events, score and ending rating are
 /// nullable, so readers must treat null as absent.
 /// </summary>

@@ -2,12 +2,6 @@ using NorraTia.Domain.Enums.Content;
 
 namespace NorraTia.Application.Interfaces.Content;
 
-public enum ContentDriveKind
-{
-    Advance,
-    AnswerChoice
-}
-
 /// <summary>
 /// One player action; the optional fields are all null unless set, so each kind reads only the ones
 /// it needs.

@@ -6,7 +6,7 @@ namespace NorraTia.Application.Interfaces.Dpp;
 /// <summary>
 /// OAuth flow and platform connection management service.
 /// </summary>
-public interface IDppOAuthService
+public partial interface IDppOAuthService
 {
     /// <summary>
     /// Gets the OAuth authorization URL for initiating the consent flow.

@@ -39,7 +39,7 @@ public interface IDppPlatformValidator
 /// <summary>
 /// Service for OAuth 2.0 token management.
 /// </summary>
-public interface IDppOAuthService
+public partial interface IDppOAuthService
 {
     /// <summary>
     /// Exchange authorization code for access token.

@@ -3,30 +3,6 @@ namespace NorraTia.Application.Interfaces.Dpp;
 using NorraTia.Domain.Enums;
 
 /// <summary>
-/// Service interface for text-to-speech synthesis.
-/// </summary>
-public interface IDppTextToSpeechService
-{
-    /// <summary>
-    /// Synthesize speech from text using the organization's built-in voice library.
-    /// </summary>
-    /// <param name="request">Text-to-speech request with voice and audio configuration.</param>
-    /// <param name="cancellationToken">Cancellation token.</param>
-    /// <returns>Result containing the audio file URL and duration.</returns>
-    Task<SpeechResult> SynthesizeSpeechAsync(TextToSpeechRequest request, CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// Synthesize speech from SSML (Speech Synthesis Markup Language). Useful for
-    /// voice reader text where precise pronunciation, pauses, and modulation control
-    /// is needed.
-    /// </summary>
-    /// <param name="request">SSML request with markup and audio configuration.</param>
-    /// <param name="cancellationToken">Cancellation token.</param>
-    /// <returns>Result containing the audio file URL and duration.</returns>
-    Task<SpeechResult> SynthesizeSpeechSsmlAsync(SsmlSpeechRequest request, CancellationToken cancellationToken = default);
-}
-
-/// <summary>
 /// Service interface for generating short-form video content from URLs.
 /// Extracts text content from a URL, generates a script, creates speech audio,
 /// and produces a vertical video suitable for TikTok, Instagram Reels, and YouTube Shorts.
