@@ -2,6 +2,8 @@ using Microsoft.AspNetCore.Builder;
 using NorraTia.App.Desktop.Hosting;
 using NorraTia.App.Desktop.Hosting.Pairing;
 using NorraTia.App.Services;
+using NorraTia.Application.Interfaces;
+using NorraTia.Domain.Enums.RailCommand;
 
 namespace NorraTia.Tests.Sidecar;
 
@@ -73,5 +75,49 @@ public class SidecarClientTests
         Assert.Equal((12, "consist-7", "Coal Drag"), (binding.VirtualAddress, binding.ConsistId, binding.TrainName));
         Assert.True(released);
         Assert.Empty(afterRelease!);
+    }
+
+    [Fact]
+    public async Task Emergency_stop_all_is_acknowledged_and_the_telemetry_shows_the_running_throttle_stopped()
+    {
+        await using var app = await StartStandInAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        using var tokens = new SidecarTokenProvider(http);
+        var commands = new SidecarCommandClient(http, tokens);
+
+        await commands.SendThrottleAsync(3, 80, forward: true);
+        var ack = await commands.SendEmergencyStopAllAsync();
+        var throttles = await new SidecarHardwareTelemetryService(http).GetThrottlesAsync();
+
+        Assert.True(ack.Accepted);
+        var throttle = Assert.Single(throttles);
+        Assert.Equal(("3", 0, EOperatingMode.EMERGENCY, true), (throttle.ThrottleId, throttle.SpeedStep, throttle.Mode, throttle.EmergencyStopActive));
+    }
+
+    [Fact]
+    public async Task Sidecar_health_is_online_while_the_engine_answers_and_offline_when_nothing_listens()
+    {
+        await using var app = await StartStandInAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        using var deadHttp = new HttpClient { BaseAddress = new Uri($"http://{closed.LocalEndpoint}/") };
+        closed.Stop();
+        await using var health = new SidecarHealth(new SidecarHardwareTelemetryService(http));
+        await using var deadHealth = new SidecarHealth(new SidecarHardwareTelemetryService(deadHttp));
+
+        var online = await FirstSampleAsync(health);
+        var offline = await FirstSampleAsync(deadHealth);
+
+        Assert.True(online.IsHealthy);
+        Assert.NotEqual(SidecarHealthSnapshot.Unknown, offline);
+        Assert.Equal((false, false), (offline.CommandStationOnline, offline.HardwareReady));
+    }
+
+    private static async Task<SidecarHealthSnapshot> FirstSampleAsync(SidecarHealth health)
+    {
+        for (var i = 0; i < 500 && health.GetCurrent() == SidecarHealthSnapshot.Unknown; i++)
+            await Task.Delay(20);
+        return health.GetCurrent();
     }
 }
