@@ -219,13 +219,7 @@ namespace NorraTia.Domain.Entities
         Announcement,
         Reminder,
         Achievement,
-        TransferRequest,
-        BulletinEmergency,
-        BulletinMaintenance,
-        BulletinGeneral,
-        SharedObjectUpdate,
-        Info,
-        TransferResponse
+        TransferRequest
     }
     
     /// <summary>
@@ -243,9 +237,7 @@ namespace NorraTia.Domain.Entities
         Inventory,
         Club,
         Security,
-        General,
-        Info,
-        Moderation
+        General
     }
 
     /// <summary>
@@ -259,9 +251,7 @@ namespace NorraTia.Domain.Entities
         Low,
         Normal,
         High,
-        Urgent,
-        Critical,
-        Medium
+        Urgent
     }
 
     /// <summary>

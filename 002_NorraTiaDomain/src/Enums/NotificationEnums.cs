@@ -88,7 +88,10 @@ public enum NotificationType
     InvoicesReconciliationComplete,
     BulletinEmergency,
     BulletinMaintenance,
-    BulletinGeneral
+    BulletinGeneral,
+    SharedObjectUpdate,
+    Info,
+    TransferResponse
 }
 
 /// <summary>

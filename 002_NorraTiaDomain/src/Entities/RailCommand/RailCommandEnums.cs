@@ -14,17 +14,4 @@ namespace NorraTia.Domain.Entities.RailCommand
         CooldownSkipped,
         Skipped
     }
-
-    /// <summary>
-    /// Supply is the default value 0.
-    /// </summary>
-    public enum CommodityDirection
-    {
-        Supply,
-        Demand,
-        /// <summary>
-        /// Both roles at once.
-        /// </summary>
-        Both
-    }
 }
