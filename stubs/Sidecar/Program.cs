@@ -211,7 +211,6 @@ internal sealed record EngineEvent
     public int? DetectionAddress { get; init; }
     public string? DetectionSystem { get; init; }
     public Guid? NodeId { get; init; }
-    public string? Aspect { get; init; }
     public string? Position { get; init; }
     public bool? Confirmed { get; init; }
 }
