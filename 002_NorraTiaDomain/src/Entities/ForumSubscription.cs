@@ -12,7 +12,7 @@ public class ForumSubscription : BaseEntity, ITenantEntity
     public virtual Organization Organization { get; set; } = null!;
 
     public Guid? ForumId { get; private set; }
-    public virtual Forum? Forum { get; private set; }
+    public virtual ForumCategory? Forum { get; private set; }
 
     public Guid? ForumThreadId { get; private set; }
     public virtual ForumThread? ForumThread { get; private set; }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using NorraTia.Domain.Identity;
 
 namespace NorraTia.Domain.Entities
 {

@@ -2,10 +2,16 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Domain.Entities.RailCommand;
 
+/// <summary>
+/// Outbound is supply, Inbound is demand.
+/// </summary>
 public enum CommodityDirection
 {
     Outbound = 1,
     Inbound = 2,
+    /// <summary>
+    /// Both roles at once.
+    /// </summary>
     Both = 3,
 }
 

@@ -13,17 +13,4 @@ namespace NorraTia.Domain.Entities.RailCommand
         /// </summary>
         CooldownSkipped
     }
-
-    /// <summary>
-    /// Supply is the default value 0.
-    /// </summary>
-    public enum CommodityDirection
-    {
-        Supply,
-        Demand,
-        /// <summary>
-        /// Both roles at once.
-        /// </summary>
-        Both
-    }
 }

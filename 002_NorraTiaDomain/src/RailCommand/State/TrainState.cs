@@ -1,0 +1,63 @@
+using NorraTia.Domain.Enums.RailCommand;
+
+namespace NorraTia.Domain.RailCommand.State;
+
+/// <summary>
+/// A placed train: throttle, block, position on the track graph and the next signal ahead.
+/// </summary>
+public sealed class TrainState
+{
+    public Guid TrainId { get; }
+    public string Name { get; }
+    public int Speed { get; private set; }
+    public Direction Direction { get; private set; } = Direction.Forward;
+    public Guid? BlockId { get; private set; }
+
+    public Guid? CurrentEdgeId { get; private set; }
+    public Guid? CurrentNodeId { get; private set; }
+    public GraphDirection? GraphDirection { get; private set; }
+    public Guid? NextSignalId { get; private set; }
+    public SignalAspect? NextSignalAspect { get; private set; }
+    public BlockEnd? Facing { get; private set; }
+
+    private TrainState(Guid trainId, string name, Guid? blockId)
+    {
+        TrainId = trainId;
+        Name = name;
+        BlockId = blockId;
+    }
+
+    /// <summary>
+    /// A newly placed train stands still, facing forward.
+    /// </summary>
+    public static TrainState Create(Guid trainId, string name, Guid? blockId) => new(trainId, name, blockId);
+
+    public static TrainState FromSnapshot(Guid trainId, string name, int speed, Direction direction, Guid? blockId) =>
+        new(trainId, name, blockId) { Speed = speed, Direction = direction };
+
+    public void SetThrottle(int speed, Direction direction)
+    {
+        Speed = speed;
+        Direction = direction;
+    }
+
+    /// <summary>
+    /// Stopping keeps the direction, so the train moves off the same way.
+    /// </summary>
+    public void Stop() => Speed = 0;
+
+    public void SetGraphPosition(Guid? edgeId, Guid? nodeId, GraphDirection? direction)
+    {
+        CurrentEdgeId = edgeId;
+        CurrentNodeId = nodeId;
+        GraphDirection = direction;
+    }
+
+    public void SetNextSignal(Guid? signalId, SignalAspect? aspect)
+    {
+        NextSignalId = signalId;
+        NextSignalAspect = aspect;
+    }
+
+    public void SetFacing(BlockEnd? facing) => Facing = facing;
+}
