@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using NorraTia.Domain.Enums;
 using NorraTia.Domain.Identity;
 using NorraTia.SharedKernel;
 

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Domain.Entities;
