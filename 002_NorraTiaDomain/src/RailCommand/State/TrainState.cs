@@ -20,6 +20,9 @@ public sealed class TrainState
     public SignalAspect? NextSignalAspect { get; private set; }
     public BlockEnd? Facing { get; private set; }
 
+    /// <summary>Blocks ahead on the train's route, in order; null when no route is known.</summary>
+    public IReadOnlyList<Guid>? RouteAhead { get; private set; }
+
     private TrainState(Guid trainId, string name, Guid? blockId)
     {
         TrainId = trainId;
