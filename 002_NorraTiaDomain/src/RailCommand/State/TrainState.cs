@@ -1,4 +1,5 @@
 using NorraTia.Domain.Enums.RailCommand;
+using NorraTia.Domain.RailCommand.Trains;
 
 namespace NorraTia.Domain.RailCommand.State;
 
@@ -22,6 +23,22 @@ public sealed class TrainState
 
     /// <summary>Blocks ahead on the train's route, in order; null when no route is known.</summary>
     public IReadOnlyList<Guid>? RouteAhead { get; private set; }
+
+    // What the rule engine reads about the consist and its orders. The ops log does not carry
+    // these, so a replayed train has no consist, no classification and no flags.
+    public IReadOnlyList<TrainViewUnit> Units { get; private set; } = [];
+    public string? Classification { get; private set; }
+    public int? Priority { get; private set; }
+    public double? Tonnage { get; private set; }
+    public double? Length { get; private set; }
+    public bool HasAirBrakes { get; private set; }
+    public bool HasCaboose { get; private set; }
+    public bool IsExtra { get; private set; }
+    public IReadOnlyList<string> Flags { get; private set; } = [];
+    public double? HpPerTon { get; private set; }
+    public double? BrakePercentage { get; private set; }
+    public string? AuthorityType { get; private set; }
+    public string? ScheduleName { get; private set; }
 
     private TrainState(Guid trainId, string name, Guid? blockId)
     {
