@@ -1,5 +1,4 @@
 using NorraTia.Domain.Enums.RailCommand;
-using NorraTia.Domain.RailCommand.Trains;
 
 namespace NorraTia.Domain.RailCommand.State;
 
@@ -24,9 +23,13 @@ public sealed class TrainState
     /// <summary>Blocks ahead on the train's route, in order; null when no route is known.</summary>
     public IReadOnlyList<Guid>? RouteAhead { get; private set; }
 
-    // What the rule engine reads about the consist and its orders. The ops log does not carry
-    // these, so a replayed train has no consist, no classification and no flags.
-    public IReadOnlyList<TrainViewUnit> Units { get; private set; } = [];
+    private readonly List<TrainUnit> _units = [];
+
+    /// <summary>The consist in position order, head end first.</summary>
+    public IReadOnlyList<TrainUnit> Units => _units;
+
+    // What the rule engine reads about the train's orders. The ops log does not carry these, so a
+    // replayed train has no classification and no flags.
     public string? Classification { get; private set; }
     public int? Priority { get; private set; }
     public double? Tonnage { get; private set; }
@@ -40,17 +43,17 @@ public sealed class TrainState
     public string? AuthorityType { get; private set; }
     public string? ScheduleName { get; private set; }
 
-    private TrainState(Guid trainId, string name, Guid? blockId)
+    private TrainState(Guid trainId, string? name, Guid? blockId)
     {
         TrainId = trainId;
-        Name = name;
+        Name = name ?? string.Empty;
         BlockId = blockId;
     }
 
     /// <summary>
     /// A newly placed train stands still, facing forward.
     /// </summary>
-    public static TrainState Create(Guid trainId, string name, Guid? blockId) => new(trainId, name, blockId);
+    public static TrainState Create(Guid trainId, string? name = null, Guid? blockId = null) => new(trainId, name, blockId);
 
     public static TrainState FromSnapshot(Guid trainId, string name, int speed, Direction direction, Guid? blockId) =>
         new(trainId, name, blockId) { Speed = speed, Direction = direction };
@@ -80,4 +83,15 @@ public sealed class TrainState
     }
 
     public void SetFacing(BlockEnd? facing) => Facing = facing;
+
+    /// <summary>
+    /// Adds a unit to the consist, kept in <paramref name="position"/> order; units at the same
+    /// position keep the order they were added in.
+    /// </summary>
+    public void AddUnit(TrainUnit unit, int position)
+    {
+        ArgumentNullException.ThrowIfNull(unit);
+        int index = _units.FindLastIndex(u => u.Position <= position) + 1;
+        _units.Insert(index, unit);
+    }
 }
