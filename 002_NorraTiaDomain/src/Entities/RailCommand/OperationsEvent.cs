@@ -26,8 +26,8 @@ public class OperationsEvent : BaseEntity, ITenantEntity
         Guid layoutId,
         Guid organizationId,
         OperationsEventType eventType,
-        Guid? sourceNodeId,
-        string? dataJson)
+        Guid? sourceNodeId = null,
+        string? eventData = null)
     {
         // Nothing is checked here, so empty ids and null data are stored as given.
         return new OperationsEvent
@@ -36,7 +36,7 @@ public class OperationsEvent : BaseEntity, ITenantEntity
             OrganizationId = organizationId,
             EventType = eventType,
             SourceNodeId = sourceNodeId,
-            DataJson = dataJson,
+            DataJson = eventData,
             CreatedAt = DateTime.UtcNow
         };
     }

@@ -5,4 +5,4 @@ public sealed record RequiredDevicePosition(
     Guid CellId,
     RequiredDeviceKind Kind,
     string RequiredState,
-    string InternalRoute);
+    string? InternalRoute = null);

@@ -142,7 +142,7 @@ public sealed class InterlockingKernel : IInterlockingKernel
         LayoutState state)
     {
         // Only setting a route is checked; any other action is allowed.
-        if (command.Action != RouteAction.Set)
+        if (command.Action != RouteCommandAction.Set)
             return SafetyResult.Allowed();
 
         foreach (var (_, route) in state.Routes)
