@@ -116,10 +116,13 @@ public sealed class TrackEditorScene
         return new CellRenderContext(
             Mode: Mode,
             IsSelected: isSelected,
-            IsHover: isHover,
-            TurnoutPosition: state.Turnout,
+            IsHovered: isHover,
+            TurnoutState: state.Turnout,
             SignalAspect: state.Signal,
             BlockOccupancy: state.Occupancy,
+            ControlState: null,
+            DisplayValue: null,
+            GatePosition: null,
             CellSize: CellSize);
     }
 

@@ -36,7 +36,7 @@ public sealed class SchematicPalette
         return brush;
     }
 
-    public ImmutablePen Pen(string hex, double width, PenLineCap cap = PenLineCap.Flat)
+    public ImmutablePen Pen(string hex, double width = 1, PenLineCap cap = PenLineCap.Flat)
     {
         var key = (hex, width, cap);
         if (!_pens.TryGetValue(key, out var pen))

@@ -250,7 +250,7 @@ public sealed partial class CrewManagementViewModel : ViewModelBase
         {
             // Removal comes from the reload that follows, not from a local removal, so the list
             // always mirrors the catalog.
-            var result = await _catalog.ReleaseAsync(assignment.Id);
+            var result = await _catalog.ReleaseAsync(assignment.Id, null);
             if (!result.Success)
             {
                 Status = result.Error ?? "Couldn't release the assignment.";

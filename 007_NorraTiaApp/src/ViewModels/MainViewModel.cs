@@ -481,13 +481,9 @@ public sealed partial class MainViewModel : ViewModelBase, System.IDisposable
         var pasted = _clipboard
             .Select(c =>
             {
-                EditorCell p = c;
                 // Pasted cells get new ids so they never share an id with the originals they were
                 // copied from.
-                p.CellId = System.Guid.NewGuid();
-                p.Row = c.Row + offset;
-                p.Col = c.Col + offset;
-                return p;
+                return c with { CellId = System.Guid.NewGuid(), Row = c.Row + offset, Col = c.Col + offset };
             })
             .Where(c => c.Row >= 0 && c.Col >= 0 && c.Row < Editor.Rows && c.Col < Editor.Cols)
             .ToList();
@@ -574,10 +570,7 @@ public sealed partial class MainViewModel : ViewModelBase, System.IDisposable
         var movedCells = oldCells
             .Select(c =>
             {
-                EditorCell p = c;
-                p.Row = c.Row + gesture.DeltaRow;
-                p.Col = c.Col + gesture.DeltaCol;
-                return p;
+                return c with { Row = c.Row + gesture.DeltaRow, Col = c.Col + gesture.DeltaCol };
             })
             .ToList();
         var oldCoords = oldCells.Select(c => (c.Row, c.Col)).ToList();
@@ -732,9 +725,8 @@ public sealed partial class MainViewModel : ViewModelBase, System.IDisposable
         foreach (EditorCell start in cells)
         {
             EditorCell c = start;
-            var rotated = c;
             // Orientation steps through 0 to 7 and wraps, e.g. 7 becomes 0.
-            rotated.Orientation = (byte)((c.Orientation + 1) % 8);
+            var rotated = c with { Orientation = (byte)((c.Orientation + 1) % 8) };
             var forwardReq = new UpdateCellRequest(c.CellId) { PanelId = _activePanelId, Orientation = rotated.Orientation };
             // The inverse request carries only the old orientation, so undo restores just the
             // pose.

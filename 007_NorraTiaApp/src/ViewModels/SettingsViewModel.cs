@@ -56,7 +56,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         _selectedStartup = StartupActions[0];
         // Backing fields are set directly so the change hooks stay silent and nothing reaches the
         // theme before the load has run.
-        _selectedStyle = InterfaceStyle.ModernDark;
+        _selectedStyle = InterfaceStyle.Modern;
         _selectedPhosphor = TerminalPhosphorColor.Green;
         _uppercaseMode = true; // T11.I — uppercase-first until proven otherwise
         Ready = LoadAsync();

@@ -57,7 +57,7 @@ public sealed partial class ThrottleAssignmentViewModel : PollingViewModelBase
         // the button enabling and the click; without a guard a negative address would be sent.
         if (_throttles is null || SelectedConsist is not { } consist || SuggestedVirtualAddress < 0) { return; }
         AssignThrottleResultView result = await _throttles.AssignAsync(
-            new AssignThrottleRequest(SuggestedVirtualAddress, consist.ConsistId, consist.TrainName));
+            new AssignThrottleRequest(SuggestedVirtualAddress, consist.ConsistId, consist.TrainName, consist.TrainName));
         // The status reports the address the sidecar returned, which can differ from the
         // suggestion that was sent.
         StatusText = result.Accepted

@@ -73,7 +73,7 @@ public sealed partial class YardmasterViewModel : ViewModelBase, IDisposable
         // Synthetic geometry until the layout's editor document is read.
         // The scene's only domain inputs are the dynamic state —
         // CTC occupancy — fed live below.
-        _scene = TrackEditorScene.CreateSynthetic(width: 40, height: 50, stepSize: 24);
+        _scene = TrackEditorScene.CreateSynthetic(40, 50, 24);
         // The same mode is applied to any panel loaded later in LoadAsync, so the diagram never
         // switches modes mid-session.
         _scene.Mode = NorraTia.Application.RailCommand.CellRendering.SwitchboardDisplayMode.AllSystems;
@@ -273,7 +273,7 @@ public sealed partial class YardmasterViewModel : ViewModelBase, IDisposable
         // Thresholds are inclusive: exactly 90 is Critical and exactly 60 is Warning; 59.9 is Ok.
         YardKpiTone occupancy = o.UtilizationPercent >= 90m ? YardKpiTone.Critical
             : o.UtilizationPercent >= 60m ? YardKpiTone.Warning
-            : YardKpiTone.Ok;
+            : YardKpiTone.Good;
 
         return new[]
         {
@@ -283,7 +283,7 @@ public sealed partial class YardmasterViewModel : ViewModelBase, IDisposable
             new YardKpi("Near Cap.", o.TracksNearCapacity.ToString(),
                 o.TracksNearCapacity > 0 ? YardKpiTone.Warning : YardKpiTone.Neutral),
             new YardKpi("To Classify", o.CarsToClassify.ToString(),
-                o.CarsToClassify > 0 ? YardKpiTone.Caution : YardKpiTone.Neutral),
+                o.CarsToClassify > 0 ? YardKpiTone.Warning : YardKpiTone.Neutral),
             new YardKpi("In / Out", $"{o.InboundTrainCount} / {o.OutboundTrainCount}", YardKpiTone.Neutral),
         };
     }

@@ -10,7 +10,7 @@ public partial class AboutWindow : Window
     public AboutWindow()
     {
         InitializeComponent();
-        var avalonia = typeof(Application).Assembly.GetName().Version;
+        var avalonia = typeof(Avalonia.Application).Assembly.GetName().Version;
         VersionText.Text = $"Avalonia {avalonia?.ToString(3)} · .NET {System.Environment.Version.ToString(2)}";
     }
 

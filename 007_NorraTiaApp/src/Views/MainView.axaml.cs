@@ -113,7 +113,7 @@ namespace NorraTia.App.Views
         {
             // Only a change of the palette's selected element re-arms the editor; other palette
             // properties are ignored.
-            if (e.PropertyName != nameof(RailElementPaletteViewModel.SelectedElement)) return;
+            if (e.PropertyName != nameof(PaletteViewModel.SelectedElement)) return;
             if (_vm != null) Editor.ArmedElement = _vm.Palette.SelectedElement;
         }
 

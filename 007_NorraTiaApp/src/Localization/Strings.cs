@@ -1,0 +1,6 @@
+namespace NorraTia.App.Localization;
+
+/// <summary>User-facing strings of the app.</summary>
+public static class Strings
+{
+}
