@@ -4,7 +4,6 @@ using NorraTia.App.Localization;
 using NorraTia.App.Services;
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.Enums.RailCommand;
-using NorraTia.Domain.Model.RailCommand.Ops;
 using Strings = NorraTia.App.Localization.Strings;
 
 namespace NorraTia.App.ViewModels;
