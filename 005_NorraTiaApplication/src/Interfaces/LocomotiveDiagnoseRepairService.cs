@@ -1,7 +1,3 @@
-using NorraTia.RailCommand.Abstractions.Agents;
-using NorraTia.RailCommand.Abstractions.Billing;
-using NorraTia.RailCommand.Contracts.Agents;
-using NorraTia.RailCommand.Contracts.Tooling;
 
 namespace NorraTia.Application.Interfaces;
 

@@ -1,4 +1,3 @@
-using NorraTia.Application.Interfaces.NpcContracts;
 using NorraTia.Domain.Entities.Npc;
 using NorraTia.Domain.Enums;
 

@@ -1,4 +1,3 @@
-using NorraTia.Application.Interfaces.NpcContracts;
 using NorraTia.Domain.Enums;
 
 namespace NorraTia.Application.Interfaces;

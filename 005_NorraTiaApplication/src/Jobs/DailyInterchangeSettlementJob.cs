@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
-using NorraTia.Shared.Telemetry;
 
 namespace NorraTia.Application.Jobs;
 

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
 using System.Diagnostics.Metrics;
-using NorraTia.Shared.Telemetry;
 using NorraTia.Application.Common;
 using NorraTia.Application.Commands.OperationsGaming;
 

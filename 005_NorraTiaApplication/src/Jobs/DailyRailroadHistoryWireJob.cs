@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
 using System.Diagnostics.Metrics;
-using NorraTia.Shared.Telemetry;
 using NorraTia.Application.Common;
 using NorraTia.Application.Commands.RailroadHistory;
 using NorraTia.Application.DTOs.RailroadHistory;

@@ -10,6 +10,7 @@ public class PushSubscriptionDto
     public string Endpoint { get; set; } = string.Empty;
     public string? DeviceType { get; set; }
     public string? BrowserName { get; set; }
+    public DateTime? ExpiresAt { get; set; }
     /// <summary>
     /// Null means the subscription has not recorded a use yet.
     /// </summary>

@@ -1,4 +1,4 @@
-using NorraTia.Application.DTOs.PushNotifications;
+using NorraTia.Application.DTOs.Notifications;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Queries.PushNotifications;

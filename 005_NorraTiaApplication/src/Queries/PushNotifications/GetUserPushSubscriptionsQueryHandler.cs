@@ -1,5 +1,5 @@
 using NorraTia.Application.Common;
-using NorraTia.Application.DTOs.PushNotifications;
+using NorraTia.Application.DTOs.Notifications;
 using NorraTia.SharedKernel;
 using Microsoft.EntityFrameworkCore;
 

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.Wishlist;
 using NorraTia.SharedKernel;
-using NorraTia.Shared.DTOs;
 
 namespace NorraTia.Application.Queries.Wishlist;
 

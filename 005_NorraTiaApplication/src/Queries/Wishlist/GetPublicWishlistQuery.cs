@@ -1,7 +1,6 @@
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.Wishlist;
 using NorraTia.SharedKernel;
-using NorraTia.Shared.DTOs;
 
 namespace NorraTia.Application.Queries.Wishlist;
 

@@ -1,7 +1,6 @@
 using HtmlAgilityPack;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Interfaces;
-using NorraTia.Shared.DTOs.AI;
 
 namespace NorraTia.Application.Services.PrototypeResearch;
 
