@@ -33,7 +33,7 @@ namespace NorraTia.App.Views {
 
                 var kpi = new TextBlock();
                 panel.Children.Add(kpi);
-                kpi.Bind(TextBlock.TextProperty, new Binding("Kpi"));
+                kpi.Bind(TextBlock.TextProperty, new Binding("Value"));
                 kpi.FontSize = 22d;
                 kpi.FontWeight = FontWeight.SemiBold;
                 kpi.Bind(TextBlock.ForegroundProperty, new Binding("Tone") { Converter = YardmasterConverters.KpiToneBrush });
@@ -44,7 +44,7 @@ namespace NorraTia.App.Views {
             public static object Build_3(IServiceProvider param) {
                 var button = new Button();
                 button.Classes.Add("track");
-                button.Bind(Button.CommandProperty, new Binding("DataContext.ExecuteTemplateCommand") {
+                button.Bind(Button.CommandProperty, new Binding("DataContext.OpenTrackCommand") {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
                 });
                 button.Bind(Button.CommandParameterProperty, new Binding());
@@ -60,7 +60,7 @@ namespace NorraTia.App.Views {
                 var name = new TextBlock();
                 header.Children.Add(name);
                 Grid.SetColumn(name, 0);
-                name.Bind(TextBlock.TextProperty, new Binding("Name"));
+                name.Bind(TextBlock.TextProperty, new Binding("TrackName"));
                 name.FontSize = 13d;
                 name.FontWeight = FontWeight.SemiBold;
                 name.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("RspCream"));
@@ -73,7 +73,7 @@ namespace NorraTia.App.Views {
                 meters.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("RspCreamDim"));
 
                 var occupied = new Run();
-                occupied.Bind(Run.TextProperty, new Binding("OccupiedTrackMeters"));
+                occupied.Bind(Run.TextProperty, new Binding("CurrentCars"));
                 meters.Inlines!.Add(occupied);
 
                 var separator = new Run();
@@ -81,21 +81,21 @@ namespace NorraTia.App.Views {
                 meters.Inlines.Add(separator);
 
                 var total = new Run();
-                total.Bind(Run.TextProperty, new Binding("AssetTrackMeters"));
+                total.Bind(Run.TextProperty, new Binding("Capacity"));
                 meters.Inlines.Add(total);
 
                 var occupancy = new ProgressBar();
                 content.Children.Add(occupancy);
                 occupancy.Minimum = 0d;
                 occupancy.Maximum = 100d;
-                occupancy.Bind(RangeBase.ValueProperty, new Binding("OccupancyPercent"));
+                occupancy.Bind(RangeBase.ValueProperty, new Binding("UtilizationPercent"));
                 occupancy.Height = 5d;
-                occupancy.Bind(TemplatedControl.ForegroundProperty, new Binding("OccupancyPercent") { Converter = YardmasterConverters.OccupancyToneBrush });
+                occupancy.Bind(TemplatedControl.ForegroundProperty, new Binding("OccupancyTone") { Converter = YardmasterConverters.OccupancyToneBrush });
                 occupancy.Background = new ImmutableSolidColorBrush(0x33FFFFFFu);
 
                 var lastRun = new TextBlock();
                 content.Children.Add(lastRun);
-                lastRun.Bind(TextBlock.TextProperty, new Binding("LastRunText"));
+                lastRun.Bind(TextBlock.TextProperty, new Binding("TrackType"));
                 lastRun.FontSize = 10d;
                 lastRun.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("RspCreamMuted"));
 

@@ -16,9 +16,13 @@ public partial class YardmasterView : UserControl
 {
     private YardmasterViewModel? _vm;
 
+    /// <summary>The yard diagram that <see cref="BuildLayout"/> registers by name.</summary>
+    private TrackEditorControl YardScene => this.FindControl<TrackEditorControl>("YardScene")!;
+
     public YardmasterView()
     {
         InitializeComponent();
+        BuildLayout();
         DataContextChanged += (_, _) => Wire(DataContext as YardmasterViewModel);
 
         // Wire() is idempotent: the early-return guard for the same-vm case

@@ -97,10 +97,10 @@ namespace NorraTia.App.Views
             BindResource(header, Border.BorderBrushProperty, "RspGlassBorder");
 
             var siteName = ResourceText(null, 18, "RspCream", FontWeight.SemiBold);
-            BindPath(siteName, TextBlock.TextProperty, "SiteName");
+            BindPath(siteName, TextBlock.TextProperty, "Title");
 
             var summary = ResourceText(null, 12, "RspCreamMuted");
-            BindPath(summary, TextBlock.TextProperty, "SummaryLine");
+            BindPath(summary, TextBlock.TextProperty, "HeaderSubtitle");
             summary.Margin = new Thickness(0, 2, 0, 0);
 
             var titles = new StackPanel
@@ -110,7 +110,7 @@ namespace NorraTia.App.Views
             };
 
             var alertText = ResourceText(null, 12, "RspAccent", FontWeight.SemiBold);
-            BindPath(alertText, TextBlock.TextProperty, "AlertChipText");
+            BindPath(alertText, TextBlock.TextProperty, "OnHandLabel");
 
             var alertChip = new Border
             {
@@ -122,13 +122,13 @@ namespace NorraTia.App.Views
                 Child = alertText,
             };
             Grid.SetColumn(alertChip, 1);
-            BindPath(alertChip, Visual.IsVisibleProperty, "HasLoaded");
+            BindPath(alertChip, Visual.IsVisibleProperty, "HasYard");
 
             var refresh = GhostButton("Refresh");
             Grid.SetColumn(refresh, 2);
             refresh.VerticalAlignment = VerticalAlignment.Center;
             BindPath(refresh, InputElement.IsEnabledProperty, "!IsLoading");
-            BindPath(refresh, Button.CommandProperty, "LoadCommand");
+            BindPath(refresh, Button.CommandProperty, "RefreshDataCommand");
 
             header.Child = new Grid
             {
@@ -156,7 +156,7 @@ namespace NorraTia.App.Views
 
             var retry = GhostButton("Retry");
             retry.HorizontalAlignment = HorizontalAlignment.Left;
-            BindPath(retry, Button.CommandProperty, "LoadCommand");
+            BindPath(retry, Button.CommandProperty, "RefreshDataCommand");
 
             var error = Card(new StackPanel
             {
@@ -199,7 +199,7 @@ namespace NorraTia.App.Views
                 Bindings =
                 {
                     new Binding("!IsLoading"),
-                    new Binding("!HasLoaded"),
+                    new Binding("!HasYard"),
                     new Binding("LoadError") { Converter = StringConverters.IsNullOrEmpty },
                 },
             });
@@ -212,7 +212,7 @@ namespace NorraTia.App.Views
         private static Control BuildLoadedPanel(NameScope nameScope)
         {
             var loaded = new StackPanel { Spacing = 14 };
-            BindPath(loaded, Visual.IsVisibleProperty, "HasLoaded");
+            BindPath(loaded, Visual.IsVisibleProperty, "HasYard");
 
             var kpis = new ItemsControl
             {
@@ -256,7 +256,7 @@ namespace NorraTia.App.Views
             };
 
             var trackCount = ResourceText(null, 11, "RspAccent", FontWeight.SemiBold);
-            BindPath(trackCount, TextBlock.TextProperty, "VisualizerTrackCountText");
+            BindPath(trackCount, TextBlock.TextProperty, "MapSourceLabel");
 
             var trackCountChip = new Border
             {
@@ -272,7 +272,7 @@ namespace NorraTia.App.Views
             var recenter = GhostButton("↻");
             Grid.SetColumn(recenter, 2);
             recenter.VerticalAlignment = VerticalAlignment.Center;
-            BindPath(recenter, Button.CommandProperty, "RecenterYardCameraCommand");
+            BindPath(recenter, Button.CommandProperty, "RefreshMapCommand");
 
             var header = new Grid
             {
@@ -288,8 +288,8 @@ namespace NorraTia.App.Views
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = new ImmutableSolidColorBrush(0xFFFFD6D6),
             };
-            BindPath(offlineSubtext, TextBlock.TextProperty, "VisualizerOfflineSubtext");
-            BindPath(offlineSubtext, Visual.IsVisibleProperty, "VisualizerOfflineSubtext", StringConverters.IsNotNullOrEmpty);
+            BindPath(offlineSubtext, TextBlock.TextProperty, "MapUnavailableReason");
+            BindPath(offlineSubtext, Visual.IsVisibleProperty, "MapUnavailableReason", StringConverters.IsNotNullOrEmpty);
 
             var offlineBanner = new Border
             {
@@ -321,11 +321,11 @@ namespace NorraTia.App.Views
                 },
             };
             DockPanel.SetDock(offlineBanner, Dock.Top);
-            BindPath(offlineBanner, Visual.IsVisibleProperty, "VisualizerOfflineBanner");
+            BindPath(offlineBanner, Visual.IsVisibleProperty, "MapUnavailable");
 
             var lastRefresh = ResourceText(null, 11, "RspCreamDim");
             DockPanel.SetDock(lastRefresh, Dock.Bottom);
-            BindPath(lastRefresh, TextBlock.TextProperty, "VisualizerLastRefreshText");
+            BindPath(lastRefresh, TextBlock.TextProperty, "MapStatus");
             lastRefresh.TextWrapping = TextWrapping.Wrap;
             lastRefresh.Margin = new Thickness(16, 8, 16, 12);
 
@@ -357,7 +357,7 @@ namespace NorraTia.App.Views
             {
                 ItemTemplate = new FuncDataTemplate<YardTrackOccupancy>((_, _) => BuildTrackOccupancyRow()),
             };
-            BindPath(occupancies, ItemsControl.ItemsSourceProperty, "TrackOccupancies");
+            BindPath(occupancies, ItemsControl.ItemsSourceProperty, "Occupancy");
 
             var list = new ScrollViewer
             {
@@ -367,7 +367,7 @@ namespace NorraTia.App.Views
                     Children =
                     {
                         occupancies,
-                        EmptyListText("No tracks in this yard.", 12, "RspCreamDim", "TrackOccupancies.Count"),
+                        EmptyListText("No tracks in this yard.", 12, "RspCreamDim", "Occupancy.Count"),
                     },
                 },
             };
@@ -381,7 +381,7 @@ namespace NorraTia.App.Views
             {
                 ItemTemplate = new FuncDataTemplate<YardClassificationCut>((_, _) => BuildClassificationCutRow()),
             };
-            BindPath(cuts, ItemsControl.ItemsSourceProperty, "ClassificationCuts");
+            BindPath(cuts, ItemsControl.ItemsSourceProperty, "Classification");
 
             return Card(new StackPanel
             {
@@ -390,7 +390,7 @@ namespace NorraTia.App.Views
                 {
                     ResourceText("Classification Work", 14, "RspCream", FontWeight.SemiBold),
                     cuts,
-                    EmptyListText("No cars waiting to be classified.", 12, "RspCreamDim", "ClassificationCuts.Count"),
+                    EmptyListText("No cars waiting to be classified.", 12, "RspCreamDim", "Classification.Count"),
                 },
             });
         }
@@ -406,13 +406,13 @@ namespace NorraTia.App.Views
                     TrainSection(
                         "INBOUND",
                         0xFF38BDF8,
-                        "InboundTrains",
+                        "Inbound",
                         new FuncDataTemplate<YardTrain>((_, _) => BuildInboundTrainRow()),
                         "No inbound trains."),
                     TrainSection(
                         "OUTBOUND",
                         0xFF34D399,
-                        "OutboundTrains",
+                        "Outbound",
                         new FuncDataTemplate<YardTrain>((_, _) => BuildOutboundTrainRow()),
                         "No outbound trains building."),
                 },
@@ -448,7 +448,7 @@ namespace NorraTia.App.Views
             {
                 ItemTemplate = new FuncDataTemplate<YardInventoryGroup>((_, _) => BuildInventoryGroupRow()),
             };
-            BindPath(groups, ItemsControl.ItemsSourceProperty, "Groups");
+            BindPath(groups, ItemsControl.ItemsSourceProperty, "InventoryByTrack");
 
             return Card(new StackPanel
             {
@@ -457,7 +457,7 @@ namespace NorraTia.App.Views
                 {
                     ResourceText("Car Inventory", 14, "RspCream", FontWeight.SemiBold),
                     groups,
-                    EmptyListText("No cars in the yard.", 12, "RspCreamDim", "Groups.Count"),
+                    EmptyListText("No cars in the yard.", 12, "RspCreamDim", "InventoryByTrack.Count"),
                 },
             });
         }
@@ -465,7 +465,7 @@ namespace NorraTia.App.Views
         private static Control BuildTrackDrawer()
         {
             var overlay = new Grid();
-            BindPath(overlay, Visual.IsVisibleProperty, "IsTrackDetailOpen");
+            BindPath(overlay, Visual.IsVisibleProperty, "TrackDrawerOpen");
 
             var scrim = new Button
             {
@@ -475,7 +475,7 @@ namespace NorraTia.App.Views
                 BorderThickness = new Thickness(0),
                 CornerRadius = new CornerRadius(0),
             };
-            BindPath(scrim, Button.CommandProperty, "CloseTrackDetailCommand");
+            BindPath(scrim, Button.CommandProperty, "CloseTrackDrawerCommand");
             overlay.Children.Add(scrim);
 
             var drawer = new Border
@@ -488,7 +488,7 @@ namespace NorraTia.App.Views
             drawer.BorderThickness = new Thickness(1, 0, 0, 0);
 
             var trackName = ResourceText(null, 18, "RspCream", FontWeight.SemiBold);
-            trackName.Bind(TextBlock.TextProperty, new Binding("SelectedTrackDetail.Name") { FallbackValue = "Track" });
+            trackName.Bind(TextBlock.TextProperty, new Binding("TrackDetail.TrackName") { FallbackValue = "Track" });
             trackName.TextTrimming = TextTrimming.CharacterEllipsis;
 
             var titles = new StackPanel
@@ -503,7 +503,7 @@ namespace NorraTia.App.Views
             var close = GhostButton("✕");
             Grid.SetColumn(close, 1);
             close.VerticalAlignment = VerticalAlignment.Top;
-            BindPath(close, Button.CommandProperty, "CloseTrackDetailCommand");
+            BindPath(close, Button.CommandProperty, "CloseTrackDrawerCommand");
 
             var header = new Grid
             {
@@ -515,10 +515,10 @@ namespace NorraTia.App.Views
 
             var loadingDetail = ResourceText("Loading track detail…", 12, "RspCreamDim");
             DockPanel.SetDock(loadingDetail, Dock.Top);
-            BindPath(loadingDetail, Visual.IsVisibleProperty, "IsTrackDetailLoading");
+            BindPath(loadingDetail, Visual.IsVisibleProperty, "TrackDetailLoading");
 
             var detailScroll = new ScrollViewer { Content = BuildTrackDetail() };
-            BindPath(detailScroll, Visual.IsVisibleProperty, "SelectedTrackDetail", ObjectConverters.IsNotNull);
+            BindPath(detailScroll, Visual.IsVisibleProperty, "TrackDetail", ObjectConverters.IsNotNull);
 
             drawer.Child = new DockPanel
             {
@@ -532,22 +532,22 @@ namespace NorraTia.App.Views
         private static Control BuildTrackDetail()
         {
             var detail = new StackPanel { Spacing = 14 };
-            BindPath(detail, StyledElement.DataContextProperty, "SelectedTrackDetail");
+            BindPath(detail, StyledElement.DataContextProperty, "TrackDetail");
 
             var kind = ResourceText(null, 11, "RspCreamDim");
-            BindPath(kind, TextBlock.TextProperty, "KindLabel");
+            BindPath(kind, TextBlock.TextProperty, "TrackType");
             kind.Margin = new Thickness(0, 0, 12, 2);
 
             var fill = ResourceText(null, 11, "RspCreamDim");
             fill.Margin = new Thickness(0, 0, 12, 2);
-            fill.Inlines!.Add(BoundRun("CarCount"));
+            fill.Inlines!.Add(BoundRun("CurrentCars"));
             fill.Inlines.Add(new Run("/"));
-            fill.Inlines.Add(BoundRun("CapacityCars"));
+            fill.Inlines.Add(BoundRun("Capacity"));
             fill.Inlines.Add(new Run(" cars"));
 
             var open = ResourceText(null, 11, "RspCreamDim");
             open.Margin = new Thickness(0, 0, 12, 2);
-            open.Inlines!.Add(BoundRun("OpenCars"));
+            open.Inlines!.Add(BoundRun("AvailableSpots"));
             open.Inlines.Add(new Run(" open"));
 
             detail.Children.Add(new WrapPanel { Children = { kind, fill, open } });
@@ -557,7 +557,7 @@ namespace NorraTia.App.Views
                 ItemsPanel = new FuncTemplate<Panel?>(() => BuildAcceptsItemsPanel()),
                 ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildAcceptsChip()),
             };
-            BindPath(accepts, ItemsControl.ItemsSourceProperty, "Accepts");
+            BindPath(accepts, ItemsControl.ItemsSourceProperty, "AcceptedCarTypes");
 
             var acceptsSection = new StackPanel
             {
@@ -568,7 +568,7 @@ namespace NorraTia.App.Views
                     accepts,
                 },
             };
-            BindPath(acceptsSection, Visual.IsVisibleProperty, "Accepts.Count");
+            BindPath(acceptsSection, Visual.IsVisibleProperty, "AcceptedCarTypes.Count");
             detail.Children.Add(acceptsSection);
 
             var carsHeading = ResourceText(null, 10, "RspCreamMuted", FontWeight.SemiBold);
@@ -594,6 +594,82 @@ namespace NorraTia.App.Views
             });
 
             return detail;
+        }
+
+        private static Panel BuildKpiItemsPanel() => (Panel)XamlClosure_27.Build_1(null!);
+
+        private static Control BuildKpiCard() => (Control)XamlClosure_27.Build_2(null!);
+
+        private static Control BuildTrackOccupancyRow() => (Control)XamlClosure_27.Build_3(null!);
+
+        private static Control BuildClassificationCutRow()
+        {
+            var row = ResourceText(null, 12, "RspCream");
+            row.Inlines!.Add(BoundRun("BlockName"));
+            row.Inlines.Add(new Run(" · "));
+            row.Inlines.Add(BoundRun("CarCount"));
+            row.Inlines.Add(new Run(" cars, "));
+            row.Inlines.Add(BoundRun("LoadedCount"));
+            row.Inlines.Add(new Run(" loaded · "));
+            var priority = BoundRun("Priority");
+            BindPath(priority, Run.ForegroundProperty, "Priority", YardmasterConverters.PriorityBrush);
+            row.Inlines.Add(priority);
+            return row;
+        }
+
+        private static Control BuildInboundTrainRow() => BuildTrainRow();
+
+        private static Control BuildOutboundTrainRow() => BuildTrainRow();
+
+        private static Control BuildTrainRow()
+        {
+            var row = ResourceText(null, 12, "RspCream");
+            row.Inlines!.Add(BoundRun("TrainSymbol"));
+            row.Inlines.Add(new Run(" · "));
+            row.Inlines.Add(BoundRun("StatusHeadline"));
+            row.Inlines.Add(new Run(" · "));
+            row.Inlines.Add(BoundRun("CarCount"));
+            row.Inlines.Add(new Run(" cars"));
+            return row;
+        }
+
+        private static Control BuildInventoryGroupRow()
+        {
+            var row = ResourceText(null, 12, "RspCream");
+            row.Inlines!.Add(BoundRun("TrackName"));
+            row.Inlines.Add(new Run(" — "));
+            row.Inlines.Add(BoundRun("Count"));
+            row.Inlines.Add(new Run(" cars"));
+            return row;
+        }
+
+        private static Panel BuildAcceptsItemsPanel() => new WrapPanel();
+
+        private static Control BuildAcceptsChip() => new Border
+        {
+            CornerRadius = new CornerRadius(4),
+            Padding = new Thickness(5, 2),
+            Margin = new Thickness(0, 0, 4, 4),
+            Background = new ImmutableSolidColorBrush(0x0DFFF8EB),
+            Child = BoundText(""),
+        };
+
+        private static Control BuildTrackCarRow()
+        {
+            var row = ResourceText(null, 12, "RspCream");
+            row.Inlines!.Add(BoundRun("ReportingMarks"));
+            row.Inlines.Add(new Run(" · "));
+            row.Inlines.Add(BoundRun("CarType"));
+            row.Inlines.Add(new Run(" · "));
+            row.Inlines.Add(BoundRun("LoadState"));
+            return row;
+        }
+
+        private static TextBlock BoundText(string path)
+        {
+            var text = ResourceText(null, 10, "RspCreamDim");
+            BindPath(text, TextBlock.TextProperty, path);
+            return text;
         }
 
         private static Border Card(Control child)
