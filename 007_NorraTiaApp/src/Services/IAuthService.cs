@@ -24,7 +24,7 @@ public interface IAuthService
     /// Begin OAuth2 device-code sign-in (RFC 8628). Returns the user code to
     /// display and the verification URI the user opens in a browser.
     /// </summary>
-    Task<DeviceSignInChallenge> BeginDeviceSignInAsync(string baseUrl, CancellationToken cancellationToken = default);
+    Task<DeviceSignInChallenge?> BeginDeviceSignInAsync(string baseUrl, CancellationToken cancellationToken = default);
 
     /// <summary>Complete a pending device-code sign-in after the user approves.</summary>
     Task<AuthResult> CompleteDeviceSignInAsync(CancellationToken cancellationToken = default);
