@@ -139,6 +139,10 @@ public enum RuntimeAuthorityOutcome
     SimOnly,
     Physical,
     Unavailable,
+    Simulated,
+    Authoritative,
+    DigitalTwinLive,
+    PhysicalLayerPlugin,
 }
 
 /// <summary>
