@@ -484,7 +484,8 @@ public static class BackendStandIn
             lock (store)
             {
                 if (store.Layout(body.LayoutId) is not { } layout) return Results.NotFound();
-                var bytes = JsonSerializer.SerializeToUtf8Bytes(new SwitchboardEditorDto { LayoutId = layout.Id, Panels = layout.Panels });
+                var bytes = JsonSerializer.SerializeToUtf8Bytes(new SwitchboardEditorDto { LayoutId = layout.Id, Panels = layout.Panels },
+                    new JsonSerializerOptions(JsonSerializerDefaults.Web));
                 return Results.File(bytes, "application/octet-stream", $"layout-{layout.Id}.rspkg");
             }
         });
@@ -557,7 +558,11 @@ internal sealed class OperationsHub(BackendStore store) : Hub
     }
 
     /// <summary>Accepted; no event the desktop listens for carries function state.</summary>
-    public Task SetFunction(Guid trainId, int functionNumber, bool isOn) => Task.FromResult(Session);
+    public Task SetFunction(Guid trainId, int functionNumber, bool isOn)
+    {
+        _ = Session;
+        return Task.CompletedTask;
+    }
 
     public async Task EmergencyStop(Guid? trainId)
     {

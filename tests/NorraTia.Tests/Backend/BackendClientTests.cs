@@ -70,6 +70,24 @@ public sealed class BackendClientTests : IDisposable
     }
 
     [Fact]
+    public async Task A_session_ended_by_sign_out_is_not_restored_from_a_copy_of_the_saved_session()
+    {
+        await using var app = await StartStandInAsync();
+        var backend = NewClient();
+        await backend.SignInAsync(app.Urls.First(), "operator@norratia.test", "railroad");
+        var copy = Directory.CreateTempSubdirectory("norratia-auth-copy-").FullName;
+        foreach (var file in Directory.GetFiles(_authDirectory)) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+
+        await backend.SignOutAsync();
+        var fromCopy = new BackendClient(tokenStore: new EncryptedFileTokenStore(copy));
+        var restored = await fromCopy.RestoreAsync();
+        Directory.Delete(copy, recursive: true);
+
+        Assert.False(restored);
+        Assert.False(fromCopy.IsSignedIn);
+    }
+
+    [Fact]
     public async Task A_cell_placed_in_the_track_editor_is_on_the_switchboard_when_it_is_read_again()
     {
         await using var app = await StartStandInAsync();

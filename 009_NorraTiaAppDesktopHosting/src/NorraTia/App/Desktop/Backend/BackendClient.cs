@@ -151,9 +151,12 @@ public sealed class BackendClient : IAuthService
         catch (JsonException) { return false; }
         if (session is null) return false;
 
+        // The saved tokens are refreshed at once, so the server confirms the session is still good.
         _session = session;
         BaseUrl = session.BaseUrl;
-        return await GetValidAccessTokenAsync(cancellationToken) is not null;
+        if (await RefreshAsync(session, cancellationToken) is not null) return true;
+        _session = null;
+        return false;
     }
 
     public async Task SignOutAsync(CancellationToken cancellationToken = default)
@@ -184,14 +187,19 @@ public sealed class BackendClient : IAuthService
         var session = _session;
         if (session is null) return null;
         if (session.ExpiresAt > DateTimeOffset.UtcNow + RefreshMargin) return session.AccessToken;
+        return await RefreshAsync(session, cancellationToken);
+    }
 
+    /// <summary>Trades the session's refresh token for new tokens; a refused refresh ends the session.</summary>
+    private async Task<string?> RefreshAsync(Session stale, CancellationToken cancellationToken)
+    {
         await _refreshGate.WaitAsync(cancellationToken);
         try
         {
             // Another caller may have refreshed (or signed out) while this one waited.
-            session = _session;
+            var session = _session;
             if (session is null) return null;
-            if (session.ExpiresAt > DateTimeOffset.UtcNow + RefreshMargin) return session.AccessToken;
+            if (!ReferenceEquals(session, stale)) return session.AccessToken;
 
             using var response = await Http.PostAsJsonAsync(session.BaseUrl + "/api/auth/refresh",
                 new { session.RefreshToken }, JsonOptions, cancellationToken);
