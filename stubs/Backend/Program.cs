@@ -513,14 +513,21 @@ public static class BackendStandIn
 [Authorize]
 internal sealed class OperationsHub(BackendStore store) : Hub
 {
-    private OpsSession Session =>
-        Context.Items["session"] is Guid id && store.OpsSessions.TryGetValue(id, out var s)
-            ? s
-            : throw new HubException("Join an operations session first.");
+    private OpsSession Session
+    {
+        get
+        {
+            lock (store)
+                return Context.Items["session"] is Guid id && store.OpsSessions.TryGetValue(id, out var s)
+                    ? s
+                    : throw new HubException("Join an operations session first.");
+        }
+    }
 
     public async Task JoinOpsSession(Guid sessionId, string authority)
     {
-        if (!store.OpsSessions.ContainsKey(sessionId)) throw new HubException("Unknown operations session.");
+        lock (store)
+            if (!store.OpsSessions.ContainsKey(sessionId)) throw new HubException("Unknown operations session.");
         Context.Items["session"] = sessionId;
         await Groups.AddToGroupAsync(Context.ConnectionId, sessionId.ToString());
         await Clients.OthersInGroup(sessionId.ToString()).SendAsync("ParticipantJoined", new { userId = Context.User?.FindFirst("sub")?.Value, authority });
