@@ -53,6 +53,25 @@ public sealed class BackendClientTests : IDisposable
     }
 
     [Fact]
+    public async Task Browser_sign_in_completes_once_the_code_is_approved_on_the_verification_page()
+    {
+        await using var app = await StartStandInAsync();
+        var backend = NewClient();
+        using var browser = new HttpClient();
+
+        var challenge = await backend.BeginDeviceSignInAsync(app.Urls.First());
+        var completion = backend.CompleteDeviceSignInAsync();
+        using var approval = await browser.PostAsync(challenge!.VerificationUri, new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["user_code"] = challenge.UserCode, ["email"] = "operator@norratia.test", ["password"] = "railroad",
+        }));
+        var result = await completion;
+
+        Assert.True(result.Success, result.Error);
+        Assert.Single(await new RemoteLayoutCatalog(backend).GetLayoutsAsync());
+    }
+
+    [Fact]
     public async Task A_saved_session_is_restored_at_the_next_start_until_sign_out()
     {
         await using var app = await StartStandInAsync();
