@@ -18,6 +18,7 @@ public enum AutoTrainReservationPolicy
     FullRoute = 1,
     Progressive = 2,
     Custom = 3,
+    Auto = 4,
 }
 
 public enum AutoTrainExecutionMode
@@ -36,4 +37,6 @@ public enum AutoTrainPlanAction
     Cancel = 1,
     SaveAsSchedule = 2,
     SimulationOnly = 3,
+    Edit = 4,
+    RequestReview = 5,
 }

@@ -5,6 +5,7 @@ public enum AutoTrainSourceSurface
     Ue5 = 0,
     Web = 1,
     WebFallbackSim = 2,
+    Assistant = 3,
 }
 
 public enum AutoTrainPlanValidity
@@ -18,6 +19,7 @@ public enum AutoTrainPlanValidity
     NoRoute = 3,
     RouteBlocked = 4,
     SimulationOnly = 5,
+    RequiresOperatorReview = 6,
 }
 
 public enum AutoTrainConflictSeverity
