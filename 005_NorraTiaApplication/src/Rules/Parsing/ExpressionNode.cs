@@ -126,11 +126,11 @@ public sealed class CollectionOpNode : ExpressionNode
     public string IteratorName { get; init; } = string.Empty;
 }
 
-/// <summary>Set-membership test: <c>left in [list]</c> or <c>left not in [list]</c>.</summary>
+/// <summary>Set-membership test: <c>left in [list]</c> or <c>list contains item</c>.</summary>
 public sealed class MembershipNode : ExpressionNode
 {
     /// <summary>
-    /// Not and in share this node; Operator decides whether the result is negated.
+    /// In and contains share this node; Operator decides which side is the collection.
     /// </summary>
     public ExpressionNode Value { get; init; }
     public MembershipOperator Operator { get; init; }

@@ -186,10 +186,10 @@ public sealed class ExpressionParser
                 return Visit(comparisons[0]);
             }
 
-            // The keyword is matched ignoring case; any other text is treated as NOT IN.
+            // The keyword is matched ignoring case; the only other one is CONTAINS.
             MembershipOperator op = context.membershipOp()!.GetText().Equals("IN", StringComparison.OrdinalIgnoreCase)
                 ? MembershipOperator.In
-                : MembershipOperator.NotIn;
+                : MembershipOperator.Contains;
 
             return new MembershipNode
             {

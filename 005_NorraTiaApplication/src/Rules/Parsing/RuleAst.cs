@@ -21,6 +21,9 @@ public abstract class AstNode
 
 #region Expression Nodes
 
+// ComparisonNode, PropertyAccessNode, FunctionCallNode, LiteralNode and ListNode stand once, in
+// ExpressionNode.cs, which the parser and evaluator build on.
+
 /// <summary>
 /// Binary logical operation (AND, OR)
 /// </summary>
@@ -31,16 +34,6 @@ public class BinaryOperationNode : AstNode
     /// </summary>
     public required AstNode Left { get; init; }
     public required BinaryOperator Operator { get; init; }
-    public required AstNode Right { get; init; }
-}
-
-/// <summary>
-/// Comparison operation (==, !=, >, <, >=, <=)
-/// </summary>
-public class ComparisonNode : AstNode
-{
-    public required AstNode Left { get; init; }
-    public required ComparisonOperator Operator { get; init; }
     public required AstNode Right { get; init; }
 }
 
@@ -65,66 +58,6 @@ public class UnaryOperationNode : AstNode
 {
     public required UnaryOperator Operator { get; init; }
     public required AstNode Operand { get; init; }
-}
-
-/// <summary>
-/// Property access (asset.Speed, Entity.Value.Property)
-/// </summary>
-public class PropertyAccessNode : AstNode
-{
-    /// <summary>
-    /// Root identifier (e.g., "asset", "ValidationResult")
-    /// </summary>
-    public required string Root { get; init; }
-
-    /// <summary>
-    /// Property path segments (e.g., ["Entity", "Value", "ReportingMarks"])
-    /// </summary>
-    public required IReadOnlyList<string> Path { get; init; }
-}
-
-/// <summary>
-/// Function call (Car.HasCommodity("COAL"), Math.Abs(Speed))
-/// </summary>
-public class FunctionCallNode : AstNode
-{
-    /// <summary>
-    /// Target object for the call (null for static/global functions)
-    /// </summary>
-    public AstNode? Target { get; init; }
-
-    /// <summary>
-    /// Method/function name
-    /// </summary>
-    public required string FunctionName { get; init; }
-
-    /// <summary>
-    /// Arguments to the function
-    /// </summary>
-    public IReadOnlyList<AstNode> Arguments { get; init; } = [];
-}
-
-/// <summary>
-/// Literal value (integer, decimal, string, boolean, null)
-/// </summary>
-public class LiteralNode : AstNode
-{
-    public required LiteralType Type { get; init; }
-    /// <summary>
-    /// Value is null when Type is Null; otherwise it should match Type.
-    /// </summary>
-    public required object? Value { get; init; }
-}
-
-/// <summary>
-/// List literal for IN operator ["A", "B", "C"]
-/// </summary>
-public class ListNode : AstNode
-{
-    /// <summary>
-    /// Elements starts empty, so an empty list literal gives zero elements rather than null.
-    /// </summary>
-    public IReadOnlyList<AstNode> Elements { get; init; } = [];
 }
 
 /// <summary>
