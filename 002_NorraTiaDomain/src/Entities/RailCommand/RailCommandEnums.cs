@@ -11,19 +11,7 @@ namespace NorraTia.Domain.Entities.RailCommand
         /// <summary>
         /// Skipped because of a cooldown rather than a failure.
         /// </summary>
-        CooldownSkipped
-    }
-
-    /// <summary>
-    /// Supply is the default value 0.
-    /// </summary>
-    public enum CommodityDirection
-    {
-        Supply,
-        Demand,
-        /// <summary>
-        /// Both roles at once.
-        /// </summary>
-        Both
+        CooldownSkipped,
+        Skipped
     }
 }
