@@ -1,3 +1,4 @@
+using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.Domain.RailCommand.State;
 using NorraTia.Domain.Topology;
 
@@ -153,7 +154,7 @@ public sealed class TrainHandoffEngine : ITrainHandoffEngine
 
                 // The walk stops at Signals: a Signal is recorded but not expanded. So only the
                 // nearest Signal on each path counts, and blocks behind it are never candidates.
-                if (node.NodeType == NodeType.Signal)
+                if (node.NodeType == GraphNodeType.SignalMast)
                 {
                     found.Add(neighbor);
                 }
