@@ -111,7 +111,7 @@ public sealed class SpatialGraphSvgOverlayRenderer : ISpatialGraphOverlayRendere
             return false;
         }
 
-        if (embedding.Kind == SpatialEmbeddingKind.Discrete
+        if (embedding.Kind == SpatialCoordinateSpaceKind.CellGrid
             && embedding.Col is not null
             && embedding.Row is not null
             && spaces.TryGetValue(embedding.SpaceId, out SpatialCoordinateSpace? space))

@@ -250,14 +250,14 @@ public static partial class CellArtifact
         float rWidth   = s * 0.36f;   // ractangle width
         float tickLen  = s * 0.14f;  // marker symbol size
 
-        // In design mode the state is forced to Cleared. Live occupancy then never leaks into the
+        // In design mode the state is forced to Clear. Live occupancy then never leaks into the
         // editor, and the "Unknown" label below can only appear in operate mode.
-        BlockDisplayState state = ctx.IsOperateMode ? ctx.DisplayState : BlockDisplayState.Cleared;
+        BlockDisplayState state = ctx.IsOperateMode ? ctx.DisplayState : BlockDisplayState.Clear;
         string color = state switch
         {
-            BlockDisplayState.Entering    => "#fbbf24",
-            BlockDisplayState.Crowding    => "#ef4444",
-            BlockDisplayState.Occupied    => "#ef4444",
+            BlockDisplayState.Reserved      => "#fbbf24",
+            BlockDisplayState.GhostOccupied => "#ef4444",
+            BlockDisplayState.Confirmed     => "#ef4444",
             _                             => "#22c55e",
         };
         string designColor = "#3b82f6";
@@ -372,9 +372,9 @@ public static partial class CellArtifact
         else
         {
             string name;
-            // Unknown is reported only in operate mode, since design mode has already forced the
-            // state to Cleared.
-            if (ctx.IsOperateMode && state == BlockDisplayState.Unknown)
+            // An occupant no reservation accounts for is reported as unknown, only in operate mode,
+            // since design mode has already forced the state to Clear.
+            if (ctx.IsOperateMode && state == BlockDisplayState.GhostOccupied)
                 name = "⚠ Unknown";
             else
                 name = ctx.BlockName ?? "Block";
