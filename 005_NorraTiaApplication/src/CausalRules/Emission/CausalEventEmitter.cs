@@ -94,8 +94,8 @@ public sealed class CausalEventEmitter : ICausalEventEmitter
             layoutId: layoutId,
             organizationId: organizationId,
             eventType: eventType,
-            sourceElementId: null,
-            dataJson: dataJson);
+            sourceNodeId: null,
+            eventData: dataJson);
         // OperationsEvent.Create is given no source element. The edge is attached afterwards
         // through SetSourceEdge.
         evt.SetSourceEdge(sourceEdgeId);
@@ -112,7 +112,7 @@ public sealed class CausalEventEmitter : ICausalEventEmitter
         // The trigger entity is always the edge, typed "TrackEdge". B4 depends on this: with no
         // explicit rollingStockId it falls back to the edge as the asset.
         var signal = new TriggerSignal(
-            TriggerType: "Event",
+            Kind: "Event",
             SimTimeUtc: simTimeUtc,
             Payload: eventTypeString,
             OrganizationId: organizationId,

@@ -36,7 +36,7 @@ public sealed class AccumulatorThresholdTriggerHandler : ITriggerHandler
         // specific carrier; the rule names which accumulator (and at which threshold) it watches.
         // Fetch the threshold rules and let each one resolve its own key from the signal context.
         var rules = await _db.CausalRules
-            .Where(r => r.TriggerKind == TriggerKind.AccumulatorThreshold && r.Status == RuleStatus.Active)
+            .Where(r => r.TriggerKind == TriggerKind.AccumulatorThreshold && r.Status == CausalRuleStatus.Active)
             .ToListAsync(ct);
 
         var hits = new List<CausalRule>();

@@ -33,7 +33,7 @@ public sealed class CrossRuleTriggerHandler : ITriggerHandler
             return Array.Empty<CausalRule>();
 
         var candidates = await _db.CausalRules
-            .Where(r => r.TriggerKind == TriggerKind.CrossRule && r.Status == RuleStatus.Active)
+            .Where(r => r.TriggerKind == TriggerKind.CrossRule && r.Status == CausalRuleStatus.Active)
             .ToListAsync(ct);
 
         // Rules with matching JSON but a different slug or completion are dropped; the result is a

@@ -31,7 +31,7 @@ public sealed class EventTriggerHandler : ITriggerHandler
             return Array.Empty<CausalRule>();
 
         var candidates = await _db.CausalRules
-            .Where(r => r.TriggerKind == TriggerKind.Event && r.Status == RuleStatus.Active)
+            .Where(r => r.TriggerKind == TriggerKind.Event && r.Status == CausalRuleStatus.Active)
             .ToListAsync(ct);
 
         return candidates

@@ -30,7 +30,7 @@ public sealed class ScheduledTriggerHandler : ITriggerHandler
     public async Task<IReadOnlyList<CausalRule>> ResolveCandidatesAsync(TriggerSignal signal, CancellationToken ct = default)
     {
         var candidates = await _db.CausalRules
-            .Where(r => r.TriggerKind == TriggerKind.Scheduled && r.Status == RuleStatus.Active)
+            .Where(r => r.TriggerKind == TriggerKind.Scheduled && r.Status == CausalRuleStatus.Active)
             .ToListAsync(ct);
 
         return candidates.Where(r => MatchesSchedule(r, signal.SimTimeUtc)).ToArray();

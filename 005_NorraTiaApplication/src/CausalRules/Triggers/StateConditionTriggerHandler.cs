@@ -37,7 +37,7 @@ public sealed class StateConditionTriggerHandler : ITriggerHandler
     public async Task<IReadOnlyList<CausalRule>> ResolveCandidatesAsync(TriggerSignal signal, CancellationToken ct = default)
     {
         var candidates = await _db.CausalRules
-            .Where(r => r.TriggerKind == TriggerKind.StateCondition && r.Status == RuleStatus.Active)
+            .Where(r => r.TriggerKind == TriggerKind.StateCondition && r.Status == CausalRuleStatus.Active)
             .ToListAsync(ct);
 
         // The condition is read from live world state, not from the signal; every state-condition

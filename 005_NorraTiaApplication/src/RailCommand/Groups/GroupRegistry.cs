@@ -37,7 +37,7 @@ public sealed class GroupRegistry : IGroupRegistry
         // returns null.
         var groupId = await _db.Set<GroupMember>()
             .Where(m => m.AssetId == assetId && m.DeletedAt == null)
-            .Select(m => m.GroupId)
+            .Select(m => (Guid?)m.GroupId)
             .FirstOrDefaultAsync(ct);
 
         if (groupId is null) return null;

@@ -32,10 +32,10 @@ public sealed class MovementEventWriter : IMovementEventWriter
 
         var movementEvent = OperationsEvent.Create(
             layoutId: layoutId,
-            orgId: organizationId,
-            type: OperationsEventType.MovementManual,
-            entityId: payload.BlockId,
-            rawPayload: JsonSerializer.Serialize(payload));
+            organizationId: organizationId,
+            eventType: OperationsEventType.MovementManual,
+            sourceNodeId: payload.BlockId,
+            eventData: JsonSerializer.Serialize(payload));
 
         movementEvent.SetTrain(payload.GroupId);
         if (sessionId.HasValue)
