@@ -63,7 +63,7 @@ public sealed class B1FinancialDispatcher : BridgeDispatcherBase
             // reason.
             ledger = RailroadFinancialState.Open(
                 orgId.Value, railroadId.Value, fiscalQuarter, era,
-                asOf: signal.SimTimeUtc, triggerReason: $"causal:{rule.Slug}");
+                openedAt: signal.SimTimeUtc, createdBy: $"causal:{rule.Slug}");
             Db.RailroadFinancialState.Add(ledger);
         }
 

@@ -42,8 +42,8 @@ public sealed class B2IncidentCascadeDispatcher : BridgeDispatcherBase
             layoutId: signal.LayoutId ?? Guid.Empty,
             organizationId: orgId.Value,
             eventType: OperationsEventType.SignalFailure,
-            sourceElementId: null,
-            dataJson: $"{{\"causalRule\":\"{rule.Slug}\",\"bridge\":\"IncidentCascade\"}}");
+            sourceNodeId: null,
+            eventData: $"{{\"causalRule\":\"{rule.Slug}\",\"bridge\":\"IncidentCascade\"}}");
         Db.OperationsEvents.Add(rootEvent);
 
         var chain = IncidentChain.Open(
@@ -51,9 +51,9 @@ public sealed class B2IncidentCascadeDispatcher : BridgeDispatcherBase
             rootEvent.Id,
             severity,
             era,
-            asOf: signal.SimTimeUtc,
-            narrative: directive.Str("incidentDescription"),
-            triggerReason: $"causal:{rule.Slug}");
+            originatedAt: signal.SimTimeUtc,
+            description: directive.Str("incidentDescription"),
+            createdBy: $"causal:{rule.Slug}");
         Db.IncidentChains.Add(chain);
         // The root event and the chain count as two writes. The step event and the step row below
         // add two more, for a total of 4 per dispatch.
@@ -67,17 +67,17 @@ public sealed class B2IncidentCascadeDispatcher : BridgeDispatcherBase
             layoutId: signal.LayoutId ?? Guid.Empty,
             organizationId: orgId.Value,
             eventType: OperationsEventType.SignalFailure,
-            sourceElementId: null,
-            dataJson: $"{{\"causalRule\":\"{rule.Slug}\",\"step\":\"{stepType}\"}}");
+            sourceNodeId: null,
+            eventData: $"{{\"causalRule\":\"{rule.Slug}\",\"step\":\"{stepType}\"}}");
         Db.OperationsEvents.Add(stepEvent);
 
         var step = IncidentChainEvent.Create(
             chain.Id,
-            stepNumber: 1,
+            sequence: 1,
             stepType: stepType,
             operationsEventId: stepEvent.Id,
             occurredAt: signal.SimTimeUtc,
-            costMicroCents: stepCost > 0 ? stepCost : null);
+            stepCostMicroCents: stepCost > 0 ? stepCost : null);
         Db.IncidentChainEvents.Add(step);
         writes += 2;
 

@@ -44,17 +44,17 @@ public sealed class B3ReputationDispatcher : BridgeDispatcherBase
         var snapshot = RailroadOrganizationalState.Snapshot(
             orgId.Value,
             signal.SimTimeUtc,
-            onTime: Dim(rep, "onTime"),
-            safety: Dim(rep, "safety"),
-            service: Dim(rep, "service"),
-            financial: Dim(rep, "financial"),
+            onTimeReputation: Dim(rep, "onTime"),
+            safetyReputation: Dim(rep, "safety"),
+            serviceReputation: Dim(rep, "service"),
+            financialReputation: Dim(rep, "financial"),
             operationsMorale: Dim(rep, "operationsMorale"),
             maintenanceMorale: Dim(rep, "maintenanceMorale"),
             dispatchMorale: Dim(rep, "dispatchMorale"),
             managementMorale: Dim(rep, "managementMorale"),
             boardConfidence: Dim(rep, "boardConfidence"),
             triggerReason: directive.Str("triggerReason") ?? "CausalRule",
-            triggerNotes: $"causal:{rule.Slug}");
+            createdBy: $"causal:{rule.Slug}");
 
         Db.RailroadOrganizationalState.Add(snapshot);
         return SaveAsync(ct);

@@ -58,8 +58,8 @@ public sealed class B4EquipmentLifecycleDispatcher : BridgeDispatcherBase
                     directive.Enum("defectCategory", BadOrderCategory.Other),
                     directive.Str("defectDescription") ?? $"Causal rule {rule.Slug} flagged a defect",
                     directive.Enum("badOrderSeverity", BadOrderSeverity.Minor),
-                    carEra: era,
-                    createdByTriggerRule: $"causal:{rule.Slug}"));
+                    era: era,
+                    createdBy: $"causal:{rule.Slug}"));
                 break;
 
             case "MaintenanceRecord":
@@ -68,8 +68,8 @@ public sealed class B4EquipmentLifecycleDispatcher : BridgeDispatcherBase
                     subjectId,
                     directive.Enum("maintenanceType", MaintenanceType.Inspection),
                     directive.Str("maintenanceDescription") ?? $"Causal rule {rule.Slug} scheduled maintenance",
-                    servicedAt: signal.SimTimeUtc,
-                    costUsd: directive.Long("estimatedCostMicroCents", 0) is { } c && c > 0
+                    scheduledDate: signal.SimTimeUtc,
+                    estimatedCost: directive.Long("estimatedCostMicroCents", 0) is { } c && c > 0
                         ? c / 1_000_000m
                         : null));
                 break;
@@ -87,7 +87,7 @@ public sealed class B4EquipmentLifecycleDispatcher : BridgeDispatcherBase
                     grade,
                     grade,
                     assessmentNotes: directive.Str("assessmentNotes") ?? $"Recorded by causal rule {rule.Slug}",
-                    createdByTriggerRule: $"causal:{rule.Slug}"));
+                    createdBy: $"causal:{rule.Slug}"));
                 break;
         }
 

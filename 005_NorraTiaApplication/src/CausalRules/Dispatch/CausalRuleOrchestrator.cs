@@ -124,14 +124,14 @@ public sealed class CausalRuleOrchestrator
 
             var firing = CausalRuleFiring.Record(
                 causalRuleId: rule.Id,
-                bridgeKind: rule.BridgeKind,
-                triggerKind: rule.TriggerKind,
-                triggerPayloadJson: SerializeSignal(signal),
+                bridge: rule.BridgeKind,
+                trigger: rule.TriggerKind,
+                triggerContextJson: SerializeSignal(signal),
                 outcome: outcome,
-                behaviorTreeTraceJson: result.TraceJson,
-                simTimeUtc: signal.SimTimeUtc,
+                traceJson: result.TraceJson,
+                firedAtSimTime: signal.SimTimeUtc,
                 durationMs: result.DurationMs,
-                organizationId: signal.OrganizationId,
+                tenantId: signal.OrganizationId,
                 layoutId: signal.LayoutId);
 
             // The firing is persisted before any downstream cascade starts, so this rule's record
