@@ -1,4 +1,4 @@
-using NorraTia.Domains.RailCommand.Contracts;
+using NorraTia.RailCommand.Contracts;
 
 namespace NorraTia.Application.Interfaces;
 
