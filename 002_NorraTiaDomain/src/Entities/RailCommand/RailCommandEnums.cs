@@ -11,6 +11,7 @@ namespace NorraTia.Domain.Entities.RailCommand
         /// <summary>
         /// Skipped because of a cooldown rather than a failure.
         /// </summary>
-        CooldownSkipped
+        CooldownSkipped,
+        Skipped
     }
 }
