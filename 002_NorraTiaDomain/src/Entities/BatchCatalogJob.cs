@@ -116,7 +116,7 @@ public class BatchCatalogJob : BaseEntity, ITenantEntity
         string? countryCode = null)
     {
         var now = DateTime.UtcNow;
-        var sessionType = sessionMode == TelegramSessionMode.Single ? "Quick Capture" : "Batch Session";
+        var sessionType = sessionMode == Enums.TelegramSessionMode.Single ? "Quick Capture" : "Batch Session";
         return new BatchCatalogJob
         {
             OrganizationId = organizationId,

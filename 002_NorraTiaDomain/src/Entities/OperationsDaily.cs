@@ -28,7 +28,7 @@ public class OperationsDaily : BaseEntity
     /// Primary mechanical category derived from the puzzle type.
     /// Stored for fast filtering/analytics without changing the legacy persisted discriminator.
     /// </summary>
-    public string PuzzleCategory { get; private set; } = DailyPuzzleCategory.Switching.ToString();
+    public string PuzzleCategory { get; private set; } = Enums.PuzzleCategory.Switching.ToString();
     
     /// <summary>
     /// Difficulty level (1-5)
@@ -245,7 +245,7 @@ public class OperationsDaily : BaseEntity
         // throwing.
         return Enum.TryParse<DailyPuzzleType>(puzzleType, ignoreCase: true, out var parsedType)
             ? parsedType.GetCategory().ToString()
-            : DailyPuzzleCategory.Switching.ToString();
+            : Enums.PuzzleCategory.Switching.ToString();
     }
 
     public void SetTemplateReference(Guid templateId, int templateVersion)

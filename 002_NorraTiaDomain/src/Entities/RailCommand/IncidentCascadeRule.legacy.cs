@@ -19,17 +19,15 @@ public static class IncidentCascadeRuleMigration
         ArgumentNullException.ThrowIfNull(legacy);
 
         var rule = CausalRule.Create(
-            name: $"legacy-incident-{legacy.TriggerEventType.ToLowerInvariant()}-{legacy.Id}",
+            slug: $"legacy-incident-{legacy.TriggerEventType.ToLowerInvariant()}-{legacy.Id}",
             publisherCode: PublisherCode,
-            bridge: BridgeKind.IncidentCascade,
+            bridgeKind: BridgeKind.IncidentCascade,
             triggerKind: TriggerKind.Event,
             triggerSpecJson: BuildTriggerSpec(legacy),
             behaviorTreeJson: BuildBehaviorTree(legacy.CascadeJson),
             eraMin: legacy.EraMin,
             eraMax: legacy.EraMax,
             probability: legacy.Probability,
-            gradeRuleId: null,
-            commodityPolicyId: null,
             transparency: Transparency.Visible,
             resetPolicy: AccumulatorResetPolicy.Never,
             description: legacy.Description
