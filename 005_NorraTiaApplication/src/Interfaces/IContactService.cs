@@ -1,5 +1,3 @@
-using NorraTia.Domain.Entities.Trackwork;
-using NorraTia.Domain.Enums.Trackwork;
 
 namespace NorraTia.Application.Interfaces;
 

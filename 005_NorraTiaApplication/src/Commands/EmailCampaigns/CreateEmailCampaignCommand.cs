@@ -1,3 +1,5 @@
+using NorraTia.SharedKernel;
+
 namespace NorraTia.Application.Commands.EmailCampaigns;
 
 /// <summary>

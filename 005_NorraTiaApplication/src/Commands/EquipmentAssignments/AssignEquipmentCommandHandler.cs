@@ -1,3 +1,8 @@
+using NorraTia.SharedKernel;
+using NorraTia.Application.Common;
+using Microsoft.Extensions.Logging;
+using Microsoft.EntityFrameworkCore;
+
 namespace NorraTia.Application.Commands.EquipmentAssignments;
 
 public class AssignEquipmentCommandHandler : ICommandHandler<AssignEquipmentCommand, AssignEquipmentResult>

@@ -1,3 +1,9 @@
+using NorraTia.SharedKernel;
+using NorraTia.Application.Common;
+using NorraTia.Application.Interfaces;
+using Microsoft.Extensions.Logging;
+using Microsoft.EntityFrameworkCore;
+
 namespace NorraTia.Application.Commands.EquipmentAssignments;
 
 public class RemoveEquipmentAssignmentCommandHandler : ICommandHandler<RemoveEquipmentAssignmentCommand, RemoveEquipmentAssignmentResult>

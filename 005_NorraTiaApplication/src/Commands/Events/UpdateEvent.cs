@@ -1,3 +1,7 @@
+using NorraTia.SharedKernel;
+using NorraTia.Application.Common;
+using Microsoft.EntityFrameworkCore;
+
 namespace NorraTia.Application.Commands.Events;
 
 /// <summary>

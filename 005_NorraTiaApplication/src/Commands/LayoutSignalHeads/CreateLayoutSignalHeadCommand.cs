@@ -1,4 +1,8 @@
 using CQRSHandler = NorraTia.SharedKernel.ICommandHandler<NorraTia.Application.Commands.LayoutSignalHeads.CreateLayoutSignalHeadCommand, NorraTia.Application.Commands.LayoutSignalHeads.CreateLayoutSignalHeadResult>;
+using NorraTia.SharedKernel;
+using NorraTia.Application.Common;
+using Microsoft.Extensions.Logging;
+using Microsoft.EntityFrameworkCore;
 
 namespace NorraTia.Application.Commands.LayoutSignalHeads;
 

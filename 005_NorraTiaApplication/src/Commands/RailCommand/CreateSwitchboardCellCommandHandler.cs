@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Domain.Entities.RailCommand;
+using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.Domain.Exceptions;
 using NorraTia.SharedKernel;
 

@@ -182,7 +182,7 @@ public class InitiateTransferCommandHandler : ICommandHandler<InitiateTransferCo
                 subject: $"Item {transferTypeAction} from {senderName}",
                 message: $"{senderName} wants to {transferTypeAction} \"{rollingStock.Name}\" to you." +
                          (string.IsNullOrEmpty(command.Message) ? "" : $" Message: {command.Message}"),
-                notificationType: Domain.Entities.NotificationType.TransferRequest,
+                notificationType: Domain.Enums.NotificationType.TransferRequest,
                 relatedEntityType: "TransferRequest",
                 relatedEntityId: transferRequest.Id,
                 cancellationToken: cancellationToken

@@ -215,7 +215,7 @@ public class RespondToTransferCommandHandler : ICommandHandler<RespondToTransfer
             senderUserId: respondingUserId,
             subject: "Transfer accepted",
             message: $"{recipientName} accepted your transfer of \"{transferRequest.ItemName}\".",
-            notificationType: Domain.Entities.NotificationType.TransferResponse,
+            notificationType: Domain.Enums.NotificationType.TransferResponse,
             relatedEntityType: "TransferRequest",
             relatedEntityId: transferRequest.Id,
             cancellationToken: cancellationToken
@@ -252,7 +252,7 @@ public class RespondToTransferCommandHandler : ICommandHandler<RespondToTransfer
             senderUserId: respondingUserId,
             subject: "Transfer declined",
             message: $"{recipientName} declined your transfer of \"{transferRequest.ItemName}\".{reasonText}",
-            notificationType: Domain.Entities.NotificationType.TransferResponse,
+            notificationType: Domain.Enums.NotificationType.TransferResponse,
             relatedEntityType: "TransferRequest",
             relatedEntityId: transferRequest.Id,
             cancellationToken: cancellationToken

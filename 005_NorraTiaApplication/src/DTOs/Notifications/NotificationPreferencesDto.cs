@@ -27,8 +27,8 @@ public class NotificationPreferencesDto
     public bool SecurityNotifications { get; set; }
     
     // Frequency preferences
-    public Domain.Entities.NotificationFrequency EmailFrequency { get; set; }
-    public Domain.Entities.NotificationFrequency PushFrequency { get; set; }
+    public Domain.Enums.NotificationFrequency EmailFrequency { get; set; }
+    public Domain.Enums.NotificationFrequency PushFrequency { get; set; }
     
     // Quiet hours
     public string? QuietHoursStart { get; set; }

@@ -2,13 +2,6 @@ using NorraTia.Application.Interfaces;
 
 namespace NorraTia.Application.Services.RailCommand;
 
-public enum Ue5StateMapKind
-{
-    Ignore,
-    Occupancy,
-    ExternalDelta,
-}
-
 /// <summary>
 /// Only the field that matches Kind is set; Ignore carries neither payload.
 /// </summary>

@@ -59,7 +59,7 @@ public class GetPendingAppealsQueryHandler : IQueryHandler<GetPendingAppealsQuer
             // pages stable, with the oldest first, so moderators work through the queue in order.
             // With the defaults, Skip 0 and Take 50 return the 50 oldest appeals.
             var appeals = await _context.ModerationAppeals
-            .Where(a => a.OrganizationId == organizationId && (a.Status == Domain.Enums.Moderation.AppealStatus.Submitted || a.Status == Domain.Enums.Moderation.AppealStatus.UnderReview) && a.DeletedAt == null)
+            .Where(a => a.OrganizationId == organizationId && (a.Status == Domain.Entities.Moderation.AppealStatus.Submitted || a.Status == Domain.Entities.Moderation.AppealStatus.UnderReview) && a.DeletedAt == null)
             .OrderBy(a => a.SubmittedAt)
             .Skip(query.Skip)
             .Take(query.Take)
