@@ -44,9 +44,9 @@ public static class Ue5EventStateMapper
         return Ue5StateMapResult.ForOccupancy(new RawOccupancyReport(
             LayoutId: layoutId,
             BlockId: blockId.ToString(),
-            Occupied: occupied,
-            Address: evt.DetectionAddress,
-            System: evt.DetectionSystem));
+            IsOccupied: occupied,
+            DetectionAddress: evt.DetectionAddress,
+            DetectionSystem: evt.DetectionSystem));
     }
 
     private static Ue5StateMapResult MapSignal(SidecarEvent evt, Guid layoutId)
