@@ -41,7 +41,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<PageAnalytics>(b =>
         {
             b.ToTable("PageAnalytics");
-            b.HasIndex(p => p.Route);
+            b.HasIndex(p => p.PagePath);
         });
 
         // Runs before the filter loops, so the user and organization relationships it configures
@@ -174,7 +174,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
             // The unique index has no DeletedAt condition, so a soft-deleted event still holds its
             // slug and blocks reuse.
             entity.HasIndex(e => e.Slug).IsUnique();
-            entity.HasIndex(e => new { e.OrganizationId, e.Status, e.StartsAt });
+            entity.HasIndex(e => new { e.OrganizationId, e.Status, e.StartDate });
             entity.HasOne(e => e.ArchivedScanSession)
                 .WithMany()
                 .HasForeignKey(e => e.ArchivedScanSessionId)
@@ -187,7 +187,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
             entity.HasIndex(c => c.Manufacturer);
             entity.HasIndex(c => c.Category);
             entity.HasIndex(c => c.Status);
-            entity.HasIndex(c => c.BarcodeUpc);
+            entity.HasIndex(c => c.UpcBarcode);
             entity.HasIndex(c => c.PartNumber);
         });
 
@@ -226,17 +226,17 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<UserReport>(entity =>
         {
             entity.ToTable("UserReports");
-            entity.HasIndex(r => r.ContentType);
+            entity.HasIndex(r => r.ReportedContentType);
             entity.HasIndex(r => r.Status);
-            entity.HasIndex(r => r.ContentId);
-            entity.HasIndex(r => r.ReporterUserId);
+            entity.HasIndex(r => r.ReportedContentId);
+            entity.HasIndex(r => r.ReportingUserId);
             entity.HasIndex(r => r.CreatedAt);
         });
 
         modelBuilder.Entity<ModerationQueueItem>(entity =>
         {
             entity.ToTable("ModerationQueueItems");
-            entity.HasIndex(m => m.State);
+            entity.HasIndex(m => m.Status);
             entity.HasIndex(m => m.ContentType);
             entity.HasIndex(m => m.ContentId);
             entity.HasIndex(m => m.SubmittedByUserId);
@@ -251,7 +251,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         {
             entity.ToTable("ModerationActionLogs");
             entity.HasIndex(a => a.ModerationItemId);
-            entity.HasIndex(a => a.ModeratorUserId);
+            entity.HasIndex(a => a.ModeratorId);
             entity.HasIndex(a => a.PerformedAt);
         });
 
@@ -286,17 +286,17 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<TelegraphOperatorProgress>(entity =>
         {
             entity.ToTable("TelegraphOperatorProgress");
-            entity.HasIndex(e => new { e.ApplicationUserId, e.ScenarioId });
-            entity.HasOne(e => e.ApplicationUser)
+            entity.HasIndex(e => new { e.UserId, e.ScenarioId });
+            entity.HasOne(e => e.User)
                 .WithMany()
-                .HasForeignKey(e => e.ApplicationUserId)
+                .HasForeignKey(e => e.UserId)
                 .OnDelete(DeleteBehavior.Cascade);
         });
 
         modelBuilder.Entity<StreakWager>(entity =>
         {
             entity.ToTable("StreakWagers");
-            entity.HasIndex(w => new { w.OrganizationId, w.ApplicationUserId, w.Status });
+            entity.HasIndex(w => new { w.OrganizationId, w.UserId, w.Status });
             entity.HasIndex(w => new { w.OrganizationId, w.Week, w.Year, w.Status });
         });
 
@@ -309,22 +309,22 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<Notification>(entity =>
         {
             entity.ToTable("Notifications");
-            entity.HasIndex(n => new { n.OrganizationId, n.ApplicationUserId, n.IsRead, n.CreatedAt });
+            entity.HasIndex(n => new { n.OrganizationId, n.UserId, n.IsRead, n.CreatedAt });
         });
 
         modelBuilder.Entity<NotificationPreferences>(entity =>
         {
             entity.ToTable("NotificationPreferences");
             // One preferences row per user within each organization.
-            entity.HasIndex(p => new { p.OrganizationId, p.ApplicationUserId }).IsUnique();
+            entity.HasIndex(p => new { p.OrganizationId, p.UserId }).IsUnique();
         });
 
         modelBuilder.Entity<UserBan>(entity =>
         {
             entity.ToTable("UserBans");
-            entity.HasIndex(b => b.ApplicationUserId);
+            entity.HasIndex(b => b.UserId);
             entity.HasIndex(b => b.OrganizationId);
-            entity.HasIndex(b => new { b.OrganizationId, b.ApplicationUserId, b.RevokedAt, b.ExpiresAt });
+            entity.HasIndex(b => new { b.OrganizationId, b.UserId, b.RevokedAt, b.ExpiresAt });
         });
 
         modelBuilder.Entity<UserPreference>(entity =>
@@ -332,7 +332,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
             entity.ToTable("UserPreferences");
             // One row per (tenant, user). Tenant-scoped so a user who joins multiple
             // tenants gets isolated preference state.
-            entity.HasIndex(e => new { e.OrganizationId, e.ApplicationUserId }).IsUnique();
+            entity.HasIndex(e => new { e.OrganizationId, e.UserId }).IsUnique();
         });
 
         modelBuilder.Entity<DppSystemSettings>(entity =>
@@ -354,7 +354,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<DppCampaignPlatform>(entity =>
         {
             entity.ToTable("DppCampaignPlatforms");
-            entity.HasIndex(e => new { e.DppCampaignId, e.Platform }).IsUnique();
+            entity.HasIndex(e => new { e.CampaignId, e.Platform }).IsUnique();
         });
 
         modelBuilder.Entity<DppSyncLog>(entity =>
@@ -367,7 +367,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<DppSocialPostPlatform>(entity =>
         {
             entity.ToTable("DppSocialPostPlatforms");
-            entity.HasIndex(e => new { e.DppSocialPostId, e.Platform });
+            entity.HasIndex(e => new { e.SocialPostId, e.Platform });
         });
 
         modelBuilder.Entity<DppWebhookEvent>(entity =>
@@ -404,7 +404,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<DppInboxMessage>(entity =>
         {
             entity.ToTable("DppInboxMessages");
-            entity.HasIndex(e => new { e.DppInboxConversationId, e.SentAt });
+            entity.HasIndex(e => new { e.ConversationId, e.SentAt });
             // As with conversations, an external message id is unique per platform across all
             // organizations.
             entity.HasIndex(e => new { e.Platform, e.ExternalMessageId }).IsUnique();
@@ -437,8 +437,8 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<DppListeningMention>(entity =>
         {
             entity.ToTable("DppListeningMentions");
-            entity.HasIndex(e => new { e.DppListeningQueryId, e.Source });
-            entity.HasIndex(e => e.PostedAt);
+            entity.HasIndex(e => new { e.QueryId, e.Source });
+            entity.HasIndex(e => e.MentionedAt);
         });
 
         modelBuilder.Entity<DppCompetitor>(entity =>
@@ -449,13 +449,13 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<DppCompetitorAccount>(entity =>
         {
             entity.ToTable("DppCompetitorAccounts");
-            entity.HasIndex(e => new { e.DppCompetitorId, e.Platform }).IsUnique();
+            entity.HasIndex(e => new { e.CompetitorId, e.Platform }).IsUnique();
         });
 
         modelBuilder.Entity<DppCompetitorMetrics>(entity =>
         {
             entity.ToTable("DppCompetitorMetrics");
-            entity.HasIndex(e => new { e.DppCompetitorAccountId, e.PulledAt, e.Platform });
+            entity.HasIndex(e => new { e.CompetitorAccountId, e.RecordedAt, e.Platform });
         });
 
         modelBuilder.Entity<DppChatbotConfig>(entity =>
@@ -621,7 +621,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
             entity.ToTable("ModelProducts");
             // decimal(10,2) holds up to 99,999,999.99. Values are rounded or rejected by the
             // database beyond two decimals or eight integer digits.
-            entity.Property(e => e.MsrpUsd).HasColumnType("decimal(10,2)");
+            entity.Property(e => e.Msrp).HasColumnType("decimal(10,2)");
             entity.Property(e => e.FirstPublicTeardownCostUsd).HasColumnType("decimal(10,2)");
             entity.HasIndex(e => new { e.ManufacturerId, e.CatalogNumber });
             // Each QR token maps to one product, soft-deleted products included.
@@ -634,7 +634,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<ModelReview>(entity =>
         {
             entity.ToTable("ModelReviews");
-            entity.HasIndex(e => new { e.ModelProductId, e.OrganizationId, e.Status, e.SubmittedAt });
+            entity.HasIndex(e => new { e.ProductId, e.OrganizationId, e.Status, e.SubmittedAt });
             entity.HasIndex(e => e.DeletedAt);
         });
 
@@ -650,7 +650,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<ModelProductAvailability>(entity =>
         {
             entity.ToTable("ModelProductAvailabilities");
-            entity.HasIndex(e => new { e.ModelProductId, e.ModelRetailerId, e.DataStatus });
+            entity.HasIndex(e => new { e.ProductId, e.RetailerId, e.DataStatus });
             entity.HasIndex(e => e.DeletedAt);
         });
 
