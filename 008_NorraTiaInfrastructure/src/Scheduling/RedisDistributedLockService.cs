@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Interfaces;
 using StackExchange.Redis;
+using IDatabase = StackExchange.Redis.IDatabase;
 
 namespace NorraTia.Infrastructure.Scheduling;
 
