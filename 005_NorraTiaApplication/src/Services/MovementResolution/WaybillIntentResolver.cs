@@ -156,12 +156,12 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
 
             // In the mixed case no single waybill is chosen, because the matches span two groups.
             return new ResolvedMovementIntent(
-                intent: MovementIntent.ScanMountWithGroupChange,
-                participantCarIds: allCars,
-                sourceGroupId: context.GroupId,
-                targetGroupId: side2Id.Value,
-                targetWaybillId: null,
-                source: IntentResolutionSource.Waybill);
+                Intent: MovementIntent.ScanMountWithGroupChange,
+                AssetIds: allCars,
+                FromGroupId: context.GroupId,
+                ToGroupId: side2Id.Value,
+                WaybillId: null,
+                Source: IntentResolutionSource.Waybill);
         }
 
         // Branch: Waybill promise only → wireless arrival at the scanner's group.
@@ -173,14 +173,14 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
             // The target waybill is set only when exactly one waybill matched. With two or more,
             // even on the same car, it stays null.
             return new ResolvedMovementIntent(
-                intent: MovementIntent.ScanMount,
-                participantCarIds: allCarIds,
-                sourceGroupId: context.GroupId,
-                targetGroupId: side2Id.Value,
-                targetWaybillId: sideWaybillMatches.Count == 1
+                Intent: MovementIntent.ScanMount,
+                AssetIds: allCarIds,
+                FromGroupId: context.GroupId,
+                ToGroupId: side2Id.Value,
+                WaybillId: sideWaybillMatches.Count == 1
                     ? sideWaybillMatches[0].WaybillId
                     : null,
-                source: IntentResolutionSource.Waybill);
+                Source: IntentResolutionSource.Waybill);
         }
 
         // Branch: Car in a different Group × Session × Loading Group → Group Change.
@@ -190,14 +190,14 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
             // The direction is reversed from the mount branches: the side group is the source and
             // the scanned group is the target.
             return new ResolvedMovementIntent(
-                intent: MovementIntent.SideScanGroupChange,
-                participantCarIds: allCarIds,
-                sourceGroupId: side2Id.Value,
-                targetGroupId: context.GroupId,
-                targetWaybillId: sideMatches.Count == 1
+                Intent: MovementIntent.SideScanGroupChange,
+                AssetIds: allCarIds,
+                FromGroupId: side2Id.Value,
+                ToGroupId: context.GroupId,
+                WaybillId: sideMatches.Count == 1
                     ? sideMatches[0].WaybillId
                     : null,
-                source: IntentResolutionSource.Waybill);
+                Source: IntentResolutionSource.Waybill);
         }
 
         // This is reached when waybills matched but no group is headed at the block. Context-group
