@@ -24,7 +24,8 @@ public sealed record PanelSpec(
 
 /// <summary>
 /// Per-cell projection: one entry per CellPlacement (turnout body / turnout cell / block) OR
-/// per composite CTC element (track detection symbol).
+/// per composite CTC element (track detection symbol). CtcPanelGenerator fills Label (the name
+/// drawn on the cell) and EntityId (the graph entity the cell stands for).
 /// </summary>
 public sealed record CellSpec(
     int Col,
@@ -32,7 +33,9 @@ public sealed record CellSpec(
     SwitchboardBand Band,
     string ElementTypeCode,
     byte Orientation,
-    string? Name,
-    int? DccAddress,
-    Guid? GraphNodeId,
-    int SpanWidth);
+    string? Name = null,
+    int? DccAddress = null,
+    Guid? GraphNodeId = null,
+    int SpanWidth = 1,
+    string? Label = null,
+    Guid? EntityId = null);
