@@ -2,6 +2,7 @@ using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.Crew;
 using NorraTia.Application.Mapping.Crew;
 using NorraTia.Domain.Enums;
+using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.SharedKernel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.Simulation;
 using NorraTia.Domain.Entities.Simulation;
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Queries.Simulation;

@@ -17,10 +17,6 @@ namespace NorraTia.Application.Queries.RailCommand.Roles;
 /// For live-derived Bad Order / HOS Violation / Operations Event: pass the
 /// upstream domain entity id (BadOrder.Id / CrewAssignment.Id / OperationsEvent.Id).
 /// </summary>
-public record GetIncidentDetailQuery(
-    string SourceKind,
-    Guid SourceRefId,
-    Guid? LayoutId = null) : IQuery<Result<IncidentDetailDto>>;
 
 /// <summary>
 /// Handles the incident detail lookup. A stored incident always wins over one built from its

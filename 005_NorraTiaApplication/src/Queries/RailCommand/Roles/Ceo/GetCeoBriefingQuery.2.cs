@@ -13,7 +13,6 @@ namespace NorraTia.Application.Queries.RailCommand.Roles.Ceo;
 /// group's direction, escalations and strategic priorities — each with a Decide
 /// lane. Derived from live data, empty-safe (no escalations → a neutral brief).
 /// </summary>
-public record GetCeoBriefingQuery(int MaxItems = 10) : IQuery<Result<CeoBriefingDto>>;
 
 public class GetCeoBriefingQueryHandler : IQueryHandler<GetCeoBriefingQuery, Result<CeoBriefingDto>>
 {

@@ -10,7 +10,6 @@ namespace NorraTia.Application.Queries.RailCommand.Roles.Coo;
 /// Aggregates the divisions' service-quality data from the last 24 hours
 /// into a single network state with attribution line + digest paragraph.
 /// </summary>
-public sealed record GetCooNetworkStateQuery(string EraCode) : IQuery<Result<CooNetworkStateDto>>;
 
 public class GetCooNetworkStateQueryHandler : IQueryHandler<GetCooNetworkStateQuery, Result<CooNetworkStateDto>>
 {
