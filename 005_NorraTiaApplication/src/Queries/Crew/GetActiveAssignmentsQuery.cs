@@ -80,7 +80,7 @@ public class GetActiveAssignmentsQueryHandler : IQueryHandler<GetActiveAssignmen
 
             var dtos = assignments.Select(a =>
             {
-                return a.ToDto(a.CrewMember!);
+                return CrewMappings.ToDto(a, a.CrewMember!);
             }).ToList();
 
             return Result<List<CrewAssignmentDto>>.Success(dtos);

@@ -73,7 +73,7 @@ public class GetCrewHistoryQueryHandler : IQueryHandler<GetCrewHistoryQuery, Res
                 .ToListAsync(cancellationToken);
 
             return Result<List<CrewAssignmentDto>>.Success(assignments
-                .Select(a => a.ToDto(a.CrewMember))
+                .Select(a => CrewMappings.ToDto(a, a.CrewMember))
                 .ToList());
         }
         catch (Exception ex)

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.RailCommand;
 using NorraTia.Domain.Entities.RailCommand;
+using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Queries.RailCommand;

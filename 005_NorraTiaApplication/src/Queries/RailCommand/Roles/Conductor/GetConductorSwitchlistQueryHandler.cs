@@ -32,7 +32,7 @@ public class GetConductorSwitchlistQueryHandler : IQueryHandler<GetConductorSwit
 
         var carRows = await (
             from c in _context.TrainConsists.AsNoTracking()
-            join rs in _context.Set<RollingStock>().AsNoTracking() on c.RollingStockId equals rs.Id
+            join rs in _context.RollingStocks.AsNoTracking() on c.RollingStockId equals rs.Id
             where c.TrainId == query.TrainId && !c.IsLocomotive
             orderby c.Position
             select new { Id = rs.Id, rs.ReportingMark, rs.RoadNumber, rs.AarType, c.Position })

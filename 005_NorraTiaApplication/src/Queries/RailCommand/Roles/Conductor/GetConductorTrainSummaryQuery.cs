@@ -55,7 +55,7 @@ public class GetConductorTrainSummaryQueryHandler
             .AsNoTracking()
             .Where(c => c.TrainId == train.Id)
             .Join(
-                _context.Set<RollingStock>().AsNoTracking(),
+                _context.RollingStocks.AsNoTracking(),
                 c => c.RollingStockId,
                 rs => rs.Id,
                 (c, rs) => new { c, rs })

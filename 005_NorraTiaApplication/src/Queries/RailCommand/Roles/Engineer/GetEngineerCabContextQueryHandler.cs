@@ -48,7 +48,7 @@ public class GetEngineerCabContextQueryHandler : IQueryHandler<GetEngineerCabCon
         var lead = await _context.TrainConsists
             .AsNoTracking()
             .Join(
-                _context.Set<RollingStock>().AsNoTracking(),
+                _context.RollingStocks.AsNoTracking(),
                 c => c.RollingStockId,
                 rs => rs.Id,
                 (c, rs) => new { c, rs })

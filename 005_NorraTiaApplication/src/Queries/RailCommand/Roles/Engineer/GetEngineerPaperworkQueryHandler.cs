@@ -34,7 +34,7 @@ public class GetEngineerPaperworkQueryHandler : IQueryHandler<GetEngineerPaperwo
             return Result<EngineerPaperworkDto>.Failure("Train not found");
 
         var consistMetrics = await _context.TrainConsists.AsNoTracking()
-            .Join(_context.Set<RollingStock>().AsNoTracking(), c => c.RollingStockId, rs => rs.Id, (c, rs) => new { c, rs })
+            .Join(_context.RollingStocks.AsNoTracking(), c => c.RollingStockId, rs => rs.Id, (c, rs) => new { c, rs })
             .Where(m => m.c.TrainId == train.Id)
             .Select(m => new { m.c.IsLocomotive, m.rs.LoadedWeightTons, m.rs.Length })
             .ToListAsync(cancellationToken);
