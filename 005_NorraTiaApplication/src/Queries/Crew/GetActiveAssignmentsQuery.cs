@@ -2,6 +2,7 @@ using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.Crew;
 using NorraTia.Application.Mapping.Crew;
 using NorraTia.Domain.Enums;
+using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.SharedKernel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -79,7 +80,7 @@ public class GetActiveAssignmentsQueryHandler : IQueryHandler<GetActiveAssignmen
 
             var dtos = assignments.Select(a =>
             {
-                return a.ToDto(a.CrewMember!);
+                return CrewMappings.ToDto(a, a.CrewMember!);
             }).ToList();
 
             return Result<List<CrewAssignmentDto>>.Success(dtos);
