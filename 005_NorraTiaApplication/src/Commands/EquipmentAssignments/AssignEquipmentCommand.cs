@@ -1,3 +1,4 @@
+using NorraTia.Domain.Entities;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.EquipmentAssignments;

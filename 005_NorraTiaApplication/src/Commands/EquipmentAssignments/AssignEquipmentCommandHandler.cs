@@ -1,3 +1,4 @@
+using NorraTia.Domain.Entities;
 using NorraTia.SharedKernel;
 using NorraTia.Application.Common;
 using Microsoft.Extensions.Logging;

@@ -12,6 +12,8 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Import;
 
+using RollingStock = NorraTia.Domain.Entities.RollingStock;
+
 /// <summary>
 /// Handles CSV import with preview and confirm flow.
 /// </summary>

@@ -12,6 +12,8 @@ using System.Text.Json;
 
 namespace NorraTia.Application.Commands.Import;
 
+using RollingStock = NorraTia.Domain.Entities.RollingStock;
+
 /// <summary>
 /// Handler for <see cref="ImportOperationsProXmlCommand"/>: parses the JMRI OperationsPro
 /// files and imports locations, tracks, cars, engines, routes, schedules and trains into a <see cref="Layout"/>.

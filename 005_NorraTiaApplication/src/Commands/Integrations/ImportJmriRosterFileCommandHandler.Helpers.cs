@@ -8,6 +8,8 @@ using NorraTia.Domain.Enums;
 
 namespace NorraTia.Application.Commands.Integrations;
 
+using RollingStock = NorraTia.Domain.Entities.RollingStock;
+
 public partial class ImportJmriRosterFileCommandHandler
 {
     /// <summary>

@@ -11,6 +11,8 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Integrations;
 
+using RollingStock = NorraTia.Domain.Entities.RollingStock;
+
 /// <summary>
 /// Imports JMRI roster files (full roster export or single locomotive export)
 /// into decoder configurations, matching or creating rolling stock as needed.

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using NorraTia.SharedKernel;
 using NorraTia.Domain.Enums;
 using NorraTia.Application.Common;

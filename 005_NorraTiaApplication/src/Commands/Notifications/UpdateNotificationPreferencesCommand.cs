@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.DTOs.Notifications;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Notifications;

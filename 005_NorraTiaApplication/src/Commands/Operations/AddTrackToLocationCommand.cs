@@ -5,6 +5,23 @@ using NorraTia.Domain.Entities;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Operations;
+
+/// <summary>
+/// Command to add a track to an operations location of the caller's organization.
+/// </summary>
+public class AddTrackToLocationCommand : ICommand<AddTrackToLocationCommandResult>
+{
+    public Guid LocationId { get; set; }
+    public Guid OrganizationId { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string TrackType { get; set; } = string.Empty;
+    public int CarCapacity { get; set; }
+    public decimal? LengthFeet { get; set; }
+    public int SortOrder { get; set; }
+    public bool IsMainline { get; set; }
+    public bool IsPassingTrack { get; set; }
+}
+
 /// <summary>
 /// On failure TrackId stays at its default value, so check Success before using it.
 /// </summary>

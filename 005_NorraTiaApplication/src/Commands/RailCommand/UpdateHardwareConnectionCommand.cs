@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Domain.Entities.RailCommand;
 using NorraTia.SharedKernel;
@@ -70,7 +71,7 @@ public class UpdateHardwareConnectionCommandHandler : ICommandHandler<UpdateHard
             autoConnect: command.AutoConnect,
             sortOrder: command.SortOrder,
             driverConfig: command.DriverConfig,
-            source: command.Source);
+            lastModifiedSource: command.Source);
 
         await _context.SaveChangesAsync(cancellationToken);
 

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.RailCommand;
 using NorraTia.Domain.Entities.RailCommand;

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.SharedKernel;
 
@@ -54,7 +55,7 @@ public class UpdateOdometerCommandHandler : ICommandHandler<UpdateOdometerComman
             };
         }
 
-        rollingStock.IncrementOdometer(command.DeltaMiles, now: DateTime.UtcNow);
+        rollingStock.IncrementOdometer(command.DeltaMiles, timestamp: DateTime.UtcNow);
         await _context.SaveChangesAsync(cancellationToken);
 
         return new UpdateOdometerResult { Success = true };

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.RailCommand;
@@ -93,8 +94,7 @@ public class UpdateOperationsScheduleCommandHandler : ICommandHandler<UpdateOper
 
         schedule.ConfigureTiming(
             startTime: command.StartTime,
-            dwellTimeSeconds: command.DwellTimeSeconds,
-            frequencySeconds: null);
+            dwellTime: command.DwellTimeSeconds);
 
         if (command.IsActive)
             schedule.Activate();

@@ -1,8 +1,10 @@
+using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.RailCommand;
 using NorraTia.Domain.Entities.RailCommand;
+using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.RailCommand;

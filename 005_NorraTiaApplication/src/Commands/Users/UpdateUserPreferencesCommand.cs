@@ -7,6 +7,8 @@ using Microsoft.Extensions.Logging;
 
 namespace NorraTia.Application.Commands.Users;
 
+using UserPreferences = NorraTia.Domain.ValueObjects.UserPreferences;
+
 /// <summary>
 /// Command to update user preferences.
 /// This command saves user preferences to the ApplicationUser.Preferences property.

@@ -17,6 +17,8 @@ using System.Text.RegularExpressions;
 
 namespace NorraTia.Application.Commands.Vision;
 
+using RollingStock = NorraTia.Domain.Entities.RollingStock;
+
 /// <summary>
 /// Handler for vision analysis of photos
 /// Calls the vision service and updates photo analysis results

@@ -2,6 +2,7 @@ using NorraTia.Application.Common;
 using NorraTia.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using NorraTia.Domain.Entities;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Vision;
