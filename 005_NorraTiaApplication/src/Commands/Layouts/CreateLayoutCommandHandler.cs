@@ -143,9 +143,9 @@ public class CreateLayoutCommandHandler : ICommandHandler<CreateLayoutCommand, C
 
                 // Update technology settings
                 layout.UpdateOperationsTechnology(
-                    hasDcc: command.HasDCC,
-                    hasJmri: command.HasJMRI,
-                    hasRfidReaders: command.HasRFIDReaders,
+                    hasDCC: command.HasDCC,
+                    hasJMRI: command.HasJMRI,
+                    hasRFIDReaders: command.HasRFIDReaders,
                     hasCameras: command.HasCameras,
                     hasSignalSystem: command.HasSignalSystem);
 

@@ -1,4 +1,5 @@
 using NorraTia.Application.Common;
+using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
@@ -9,7 +10,7 @@ namespace NorraTia.Application.Commands.Valuations;
 /// <summary>
 /// Command to recalculate a valuation based on selected comparables.
 /// </summary>
-public class RecalculateValuationFromComparablesCommand : ICommand<Result<RecalculateValuationResult>>
+public class RecalculateValuationFromComparablesCommand : ICommand<Result<RecalculateValuationResult>>, ITrackedCommand
 {
     /// <summary>
     /// The valuation history ID.
@@ -20,6 +21,8 @@ public class RecalculateValuationFromComparablesCommand : ICommand<Result<Recalc
     /// The reason for the recalculation (optional).
     /// </summary>
     public string? Notes { get; set; }
+
+    public string OperationCode => "VAL_RECALC";
 }
 
 /// <summary>

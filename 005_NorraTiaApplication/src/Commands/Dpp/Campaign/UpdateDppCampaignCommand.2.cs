@@ -12,6 +12,11 @@ namespace NorraTia.Application.Commands.Dpp.Campaign;
 public class UpdateDppCampaignCommand : ICommand<UpdateDppCampaignResult>
 {
     /// <summary>
+    /// Carried with the request alongside CampaignId; the handler takes the organization from the
+    /// tenant service instead.
+    /// </summary>
+    public Guid OrganizationId { get; set; }
+    /// <summary>
     /// Every other property is optional; a null value leaves that part of the campaign unchanged.
     /// </summary>
     public Guid CampaignId { get; set; }
