@@ -126,7 +126,7 @@ public class AssignCrewCommandHandler : ICommandHandler<AssignCrewCommand, Resul
             assignment.CreatedBy = _currentUserService.UserId.ToString();
 
             // 7. Update crew status -> Assigned
-            crew.OnAssigned(assignment.Id, changePointId: null);
+            crew.OnAssigned(assignment.Id);
             crew.UpdatedBy = _currentUserService.UserId.ToString();
 
             _context.CrewAssignments.Add(assignment);

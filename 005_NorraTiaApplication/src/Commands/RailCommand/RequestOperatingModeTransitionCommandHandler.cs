@@ -99,7 +99,7 @@ public sealed class RequestOperatingModeTransitionCommandHandler
                 opsSessionId: command.OpsSessionId,
                 organizationId: tenantId,
                 occurredAt: null,
-                triggeredBy: _currentUser.IsAuthenticated ? _currentUser.UserId.ToString() : null);
+                createdBy: _currentUser.IsAuthenticated ? _currentUser.UserId.ToString() : null);
         }
         catch (ArgumentException ex)
         {
