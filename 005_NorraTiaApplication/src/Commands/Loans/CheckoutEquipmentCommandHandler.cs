@@ -27,7 +27,7 @@ public class CheckoutEquipmentCommandHandler : ICommandHandler<CheckoutEquipment
     {
         // Check if equipment is already checked out
         var existingLoan = await _context.EquipmentLoans
-            .FirstOrDefaultAsync(l => l.RollingStockId == request.RollingStockId && l.Status == (int)LoanStatus.CheckedOut, cancellationToken);
+            .FirstOrDefaultAsync(l => l.RollingStockId == request.RollingStockId && l.Status == LoanStatus.CheckedOut, cancellationToken);
         
         if (existingLoan != null)
             return Result<CheckoutEquipmentResult>.Failure("Equipment is already checked out");
@@ -53,7 +53,7 @@ public class CheckoutEquipmentCommandHandler : ICommandHandler<CheckoutEquipment
         var currentLoanCount = await _context.EquipmentLoans
             .CountAsync(l => l.BorrowerId == request.BorrowerId && 
                            l.OrganizationId == request.OrganizationId && 
-                           l.Status == (int)LoanStatus.CheckedOut, cancellationToken);
+                           l.Status == LoanStatus.CheckedOut, cancellationToken);
         
         // The limit is inclusive: with five items allowed, a member holding five is refused and
         // one holding four may borrow.
@@ -66,7 +66,7 @@ public class CheckoutEquipmentCommandHandler : ICommandHandler<CheckoutEquipment
             var hasOverdueItems = await _context.EquipmentLoans
                 .AnyAsync(l => l.BorrowerId == request.BorrowerId && 
                              l.OrganizationId == request.OrganizationId && 
-                             l.Status == (int)LoanStatus.CheckedOut && 
+                             l.Status == LoanStatus.CheckedOut && 
                              l.DueDate < DateTime.UtcNow, cancellationToken);
             
             if (hasOverdueItems)

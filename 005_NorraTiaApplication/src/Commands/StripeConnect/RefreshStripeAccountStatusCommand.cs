@@ -125,7 +125,7 @@ public class RefreshStripeAccountStatusCommandHandler
 
             // Update database with latest status
             connectedAccount.UpdateStatus(
-                onboardingComplete: stripeAccount.DetailsSubmitted,
+                detailsSubmitted: stripeAccount.DetailsSubmitted,
                 chargesEnabled: stripeAccount.ChargesEnabled,
                 payoutsEnabled: stripeAccount.PayoutsEnabled);
 

@@ -158,7 +158,7 @@ public class ProcessSubscriptionRenewalsCommandHandler : ICommandHandler<Process
                     else
                     {
                         // No Stripe ID - cancel at period end
-                        subscription.Cancel("No payment method", cancelAtPeriodEnd: true);
+                        subscription.Cancel("No payment method", immediate: false);
                         result.SubscriptionsMarkedPastDue++;
 
                         _logger.LogWarning(

@@ -238,7 +238,7 @@ public class StartPracticalExamCommandHandler : ICommandHandler<StartPracticalEx
                 certificateId: certificate.Id,
                 userId: userId,
                 scenariosJson: scenariosJson,
-                totalScenarios: scenarios.Count,
+                scenarioCount: scenarios.Count,
                 passingScore: definition.PassingScorePractical,
                 attemptNumber: attemptNumber);
 
