@@ -228,8 +228,8 @@ public class CreateRollingStockCommandHandler : ICommandHandler<CreateRollingSto
                 rollingStock.UpdateTechnicalSpecs(
                     manufacturer: command.Manufacturer,
                     modelNumber: command.ModelNumber,
-                    catalogNumber: null,
-                    yearProduced: null);
+                    manufacturerSku: null,
+                    yearManufactured: null);
             }
 
             // Dimensions and Physical

@@ -257,7 +257,7 @@ public class ProcessSubscriptionRenewalsCommandHandler : ICommandHandler<Process
                         else if (daysPastDue >= 3)
                         {
                             // After 3 days, cancel subscription
-                            subscription.Cancel("Payment failed multiple times", cancelAtPeriodEnd: true);
+                            subscription.Cancel("Payment failed multiple times", immediate: false);
                             result.SubscriptionsCancelled++;
 
                             _logger.LogWarning(
