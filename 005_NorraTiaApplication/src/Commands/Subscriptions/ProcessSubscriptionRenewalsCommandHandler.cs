@@ -158,7 +158,7 @@ public class ProcessSubscriptionRenewalsCommandHandler : ICommandHandler<Process
                     else
                     {
                         // No Stripe ID - cancel at period end
-                        subscription.Cancel("No payment method", cancelAtPeriodEnd: true);
+                        subscription.Cancel("No payment method", immediate: false);
                         result.SubscriptionsMarkedPastDue++;
 
                         _logger.LogWarning(
@@ -257,7 +257,7 @@ public class ProcessSubscriptionRenewalsCommandHandler : ICommandHandler<Process
                         else if (daysPastDue >= 3)
                         {
                             // After 3 days, cancel subscription
-                            subscription.Cancel("Payment failed multiple times", cancelAtPeriodEnd: true);
+                            subscription.Cancel("Payment failed multiple times", immediate: false);
                             result.SubscriptionsCancelled++;
 
                             _logger.LogWarning(
