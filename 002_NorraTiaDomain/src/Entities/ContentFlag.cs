@@ -15,6 +15,9 @@ public class ContentFlag : BaseEntity
     public string Status { get; private set; } = "Pending"; // Pending, Reviewed, Dismissed
     public Guid? ReviewedBy { get; private set; }
     public DateTime? ReviewedAt { get; private set; }
+    public Guid? ModerationItemId { get; private set; }
+    public string? FlagType { get; private set; }
+    public bool Resolved { get; private set; }
 
     /// <summary>
     /// Private so new flags come only through Create, which checks the required fields.

@@ -15,6 +15,10 @@ public class Event : BaseEntity, ITenantEntity
     public DateTime? EndDate { get; private set; }
     public string? Location { get; private set; }
     public bool IsPublic { get; private set; } = true;
+    public string? Slug { get; private set; }
+    public string? Status { get; private set; }
+    public Guid? ArchivedScanSessionId { get; private set; }
+    public virtual QrScan? ArchivedScanSession { get; private set; }
 
     public virtual Organization Organization { get; set; } = null!;
 

@@ -34,6 +34,8 @@ public class ForumThread : BaseEntity, ITenantEntity
     public Guid? LastReplyBy { get; private set; }
     public string? Tags { get; private set; }
     public DateTime? LastViewedAt { get; private set; }
+    public virtual ICollection<ForumReply> Replies { get; private set; } = new List<ForumReply>();
+    public virtual ICollection<ThreadLike> Likes { get; private set; } = new List<ThreadLike>();
 
     private ForumThread() { }
 

@@ -55,6 +55,7 @@ public class ModerationActionLog : BaseEntity, ITenantEntity
     /// Type of related content (comment, guide, etc.)
     /// </summary>
     public string? RelatedContentType { get; private set; }
+    public Guid? ModerationItemId { get; private set; }
 
     private ModerationActionLog() { } // EF Core
 

@@ -29,6 +29,9 @@ public class ModerationQueueItem : BaseEntity, ITenantEntity
     public DateTime? ReviewedAt { get; private set; }
     public string? ActionTaken { get; private set; }
     public string? Notes { get; private set; }
+    public Guid? SubmittedByUserId { get; private set; }
+    public Guid? FlaggedContentId { get; private set; }
+    public virtual ContentFlag? FlaggedContent { get; private set; }
 
     // Private constructor for EF Core
     private ModerationQueueItem() { }

@@ -56,6 +56,7 @@ public class NotificationPreferences : BaseEntity
     // SMS preferences
     public string? PhoneNumber { get; set; }
     public bool VerifiedPhone { get; set; }
+    public Guid OrganizationId { get; set; }
 
     public virtual ApplicationUser User { get; set; } = null!;
 

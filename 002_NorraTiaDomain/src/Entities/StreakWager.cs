@@ -25,6 +25,9 @@ namespace NorraTia.Domain.Entities
 
         public StreakWagerStatus Status { get; private set; }
         public DateTime? ResolvedAt { get; private set; }
+        public Guid OrganizationId { get; private set; }
+        public int Week { get; private set; }
+        public int Year { get; private set; }
 
         /// <summary>Wager reward tiers</summary>
         public static readonly Dictionary<int, int> WagerRewards = new()

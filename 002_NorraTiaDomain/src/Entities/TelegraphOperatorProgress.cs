@@ -91,6 +91,7 @@ public class TelegraphOperatorProgress : BaseEntity
     /// Last date with activity (for streak calculation)
     /// </summary>
     public DateTime? LastActiveDate { get; set; }
+    public Guid? ScenarioId { get; private set; }
     
     /// <summary>
     /// Create new default progress record for a user

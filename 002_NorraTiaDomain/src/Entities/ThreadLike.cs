@@ -16,6 +16,7 @@ public class ThreadLike : BaseEntity
     /// User who liked the thread
     /// </summary>
     public Guid UserId { get; private set; }
+    public virtual ForumThread Thread { get; private set; } = null!;
 
     // Private constructor for EF Core
     private ThreadLike() { }

@@ -22,6 +22,8 @@ public class VisionPricingConfig : BaseEntity
     /// </summary>
     public int? MaxPhotoCostCents { get; private set; }
     public DateTime EffectiveFromUtc { get; private set; }
+    public string? ModelName { get; private set; }
+    public string? ModelVersion { get; private set; }
 
     /// <summary>
     /// Parameterless constructor kept private for materialization; code creates configs only

@@ -185,10 +185,10 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         {
             entity.ToTable("CommunityProductCatalog");
             entity.HasIndex(c => c.Manufacturer);
-            entity.HasIndex(c => c.Category);
-            entity.HasIndex(c => c.Status);
+            entity.HasIndex(c => c.Type);
+            entity.HasIndex(c => c.IsVerified);
             entity.HasIndex(c => c.UpcBarcode);
-            entity.HasIndex(c => c.PartNumber);
+            entity.HasIndex(c => c.Sku);
         });
 
         // Forum configuration
@@ -206,7 +206,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
             entity.HasIndex(t => t.CategoryId);
             entity.HasIndex(t => t.IsPinned);
             entity.HasIndex(t => t.LastReplyAt);
-            entity.HasIndex(t => t.LastReplyUserId);
+            entity.HasIndex(t => t.LastReplyBy);
             entity.HasOne(t => t.Category)
                 .WithMany(c => c.Threads)
                 .HasForeignKey(t => t.CategoryId);
@@ -252,7 +252,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
             entity.ToTable("ModerationActionLogs");
             entity.HasIndex(a => a.ModerationItemId);
             entity.HasIndex(a => a.ModeratorId);
-            entity.HasIndex(a => a.PerformedAt);
+            entity.HasIndex(a => a.CreatedAt);
         });
 
         modelBuilder.Entity<ContentFlag>(entity =>
@@ -324,7 +324,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
             entity.ToTable("UserBans");
             entity.HasIndex(b => b.UserId);
             entity.HasIndex(b => b.OrganizationId);
-            entity.HasIndex(b => new { b.OrganizationId, b.UserId, b.RevokedAt, b.ExpiresAt });
+            entity.HasIndex(b => new { b.OrganizationId, b.UserId, b.RevokedAt, b.EndDate });
         });
 
         modelBuilder.Entity<UserPreference>(entity =>
@@ -340,7 +340,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
             entity.ToTable("DppSystemSettings");
             // Exactly one settings row per organization. Creating a second one fails, even if the
             // first is soft-deleted.
-            entity.HasIndex(e => e.OrganizationId).IsUnique();
+            entity.HasIndex(e => e.Platform).IsUnique();
         });
 
         modelBuilder.Entity<DppPlatformConnection>(entity =>
@@ -348,7 +348,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
             entity.ToTable("DppPlatformConnections");
             // One connection per organization, platform and store. The same store may be connected
             // by different organizations.
-            entity.HasIndex(e => new { e.OrganizationId, e.Platform, e.StoreId }).IsUnique();
+            entity.HasIndex(e => new { e.OrganizationId, e.Platform, e.ExternalAccountId }).IsUnique();
         });
 
         modelBuilder.Entity<DppCampaignPlatform>(entity =>
@@ -361,7 +361,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         {
             entity.ToTable("DppSyncLogs");
             entity.HasIndex(e => e.OrganizationId);
-            entity.HasIndex(e => e.DppCampaignId);
+            entity.HasIndex(e => e.EntityId);
         });
 
         modelBuilder.Entity<DppSocialPostPlatform>(entity =>
@@ -386,8 +386,8 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<DppEngagementMetrics>(entity =>
         {
             entity.ToTable("DppEngagementMetrics");
-            entity.HasIndex(e => new { e.DppSocialPostId, e.Platform });
-            entity.HasIndex(e => e.PulledAt);
+            entity.HasIndex(e => new { e.OrganizationId, e.Platform });
+            entity.HasIndex(e => e.LastUpdated);
         });
 
         modelBuilder.Entity<DppInboxConversation>(entity =>
@@ -396,7 +396,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
             entity.HasIndex(e => e.OrganizationId);
             // Uniqueness covers platform and external id without OrganizationId. The same external
             // conversation cannot be stored under two organizations.
-            entity.HasIndex(e => new { e.Platform, e.ExternalConversationId }).IsUnique();
+            entity.HasIndex(e => new { e.Platform, e.ExternalThreadId }).IsUnique();
             entity.HasIndex(e => e.Status);
             entity.HasIndex(e => e.LastMessageAt);
         });
@@ -437,7 +437,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<DppListeningMention>(entity =>
         {
             entity.ToTable("DppListeningMentions");
-            entity.HasIndex(e => new { e.QueryId, e.Source });
+            entity.HasIndex(e => new { e.QueryId, e.Platform });
             entity.HasIndex(e => e.MentionedAt);
         });
 
@@ -466,7 +466,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<DppChatbotConversation>(entity =>
         {
             entity.ToTable("DppChatbotConversations");
-            entity.HasIndex(e => new { e.DppChatbotConfigId, e.SessionToken });
+            entity.HasIndex(e => new { e.ChatbotConfigId, e.SessionToken });
         });
 
         modelBuilder.Entity<DppSocialPost>(entity =>
@@ -623,7 +623,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
             // database beyond two decimals or eight integer digits.
             entity.Property(e => e.Msrp).HasColumnType("decimal(10,2)");
             entity.Property(e => e.FirstPublicTeardownCostUsd).HasColumnType("decimal(10,2)");
-            entity.HasIndex(e => new { e.ManufacturerId, e.CatalogNumber });
+            entity.HasIndex(e => new { e.ManufacturerId, e.Sku });
             // Each QR token maps to one product, soft-deleted products included.
             entity.HasIndex(e => e.QrCodeToken).IsUnique();
             entity.HasIndex(e => new { e.ModelReadinessScore, e.Score });
@@ -634,7 +634,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<ModelReview>(entity =>
         {
             entity.ToTable("ModelReviews");
-            entity.HasIndex(e => new { e.ProductId, e.OrganizationId, e.Status, e.SubmittedAt });
+            entity.HasIndex(e => new { e.ProductId, e.OrganizationId, e.Status, e.ReviewDate });
             entity.HasIndex(e => e.DeletedAt);
         });
 
@@ -659,8 +659,8 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<LayoutGraphNode>(entity =>
         {
             entity.ToTable("LayoutGraphNodes");
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.NodeType });
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.IsAccessible });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId, e.NodeType });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId, e.IsAccessible });
             entity.HasOne(e => e.ProductLine)
                 .WithMany()
                 .HasForeignKey(e => e.ProductLineId)
@@ -671,24 +671,24 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<LayoutGraphEdge>(entity =>
         {
             entity.ToTable("LayoutGraphEdges");
-            entity.HasOne(e => e.FromNode)
+            entity.HasOne(e => e.SourceNode)
                 .WithMany(n => n.OutgoingEdges)
-                .HasForeignKey(e => e.FromNodeId)
+                .HasForeignKey(e => e.SourceNodeId)
                 .OnDelete(DeleteBehavior.Cascade);
-            entity.HasOne(e => e.ToNode)
+            entity.HasOne(e => e.TargetNode)
                 .WithMany(n => n.IncomingEdges)
-                .HasForeignKey(e => e.ToNodeId)
+                .HasForeignKey(e => e.TargetNodeId)
                 .OnDelete(DeleteBehavior.Cascade);
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.FromNodePublicId });
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.ToNodePublicId });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId, e.SourceNodeId });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId, e.TargetNodeId });
             entity.HasIndex(e => e.DeletedAt);
         });
 
         modelBuilder.Entity<HardwareBinding>(entity =>
         {
             entity.ToTable("HardwareBindings");
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.BindingType });
-            entity.HasIndex(e => new { e.OrganizationId, e.NodeId, e.IsActive });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId, e.TargetType });
+            entity.HasIndex(e => new { e.OrganizationId, e.TargetElementId, e.IsActive });
             entity.HasIndex(e => new { e.OrganizationId, e.GroupId, e.Priority });
             entity.HasIndex(e => e.DeletedAt);
         });
@@ -700,8 +700,8 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
                 .WithMany()
                 .HasForeignKey(e => e.DestinationId)
                 .OnDelete(DeleteBehavior.SetNull);
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.IsActive });
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.SourceSider });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId, e.IsActive });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId, e.Direction });
             entity.HasIndex(e => e.DeletedAt);
         });
 
@@ -712,8 +712,8 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
                 .WithMany()
                 .HasForeignKey(e => e.TriggeredById)
                 .OnDelete(DeleteBehavior.SetNull);
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.EventType });
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.ScheduledStart });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId, e.EventType });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId, e.ScheduledStart });
             entity.HasIndex(e => e.DeletedAt);
         });
 
@@ -724,8 +724,8 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
                 .WithMany()
                 .HasForeignKey(e => e.OverriddenById)
                 .OnDelete(DeleteBehavior.SetNull);
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.VariableType });
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.IsLocked });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId, e.VariableType });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId, e.IsLocked });
             entity.HasIndex(e => e.DeletedAt);
         });
 
@@ -740,12 +740,12 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<MeshNode>(entity =>
         {
             entity.ToTable("MeshNodes");
-            entity.HasIndex(e => new { e.OrganizationId, e.MeshSessionPublicId });
+            entity.HasIndex(e => new { e.OrganizationId, e.SessionId });
             // A layout node appears at most once in a given mesh session per organization.
-            entity.HasIndex(e => new { e.OrganizationId, e.MeshSessionPublicId, e.LayoutNodePublicId })
+            entity.HasIndex(e => new { e.OrganizationId, e.SessionId, e.LayoutNodePublicId })
                 .IsUnique();
-            entity.HasIndex(e => new { e.OrganizationId, e.MeshSessionPublicId, e.IsEntryPoint });
-            entity.HasIndex(e => new { e.OrganizationId, e.MeshSessionPublicId, e.IsReceiver });
+            entity.HasIndex(e => new { e.OrganizationId, e.SessionId, e.IsEntryPoint });
+            entity.HasIndex(e => new { e.OrganizationId, e.SessionId, e.IsReceiver });
             entity.HasIndex(e => e.DeletedAt);
         });
 
@@ -754,11 +754,11 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<PowerDistrict>(entity =>
         {
             entity.ToTable("PowerDistricts");
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId });
             entity.HasIndex(e => new { e.OrganizationId, e.PowerState });
             // Stored as the enum member name. Renaming a member orphans existing rows, while
             // reordering members does not.
-            entity.Property(e => e.ControllingApparatusType).HasConversion<string>();
+            entity.Property(e => e.DeviceType).HasConversion<string>();
             entity.Property(e => e.PowerState).HasConversion<string>();
             entity.HasIndex(e => e.DeletedAt);
         });
@@ -768,11 +768,11 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<SwitchboardCell>(entity =>
         {
             entity.ToTable("SwitchboardCells");
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId, e.LayoutNodePublicId });
+            entity.HasIndex(e => new { e.OrganizationId, e.PanelId, e.GraphNodeId });
             entity.HasIndex(e => new { e.OrganizationId, e.PowerDistrictPublicId });
             // Same string storage as the power district enums, so member names are the persisted
             // values.
-            entity.Property(e => e.CellType).HasConversion<string>();
+            entity.Property(e => e.Band).HasConversion<string>();
             entity.HasIndex(e => e.DeletedAt);
         });
 
@@ -781,9 +781,9 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
         modelBuilder.Entity<SwitchboardElementType>(entity =>
         {
             entity.ToTable("SwitchboardElementTypes");
-            entity.HasIndex(e => new { e.OrganizationId, e.LayoutPublicId });
+            entity.HasIndex(e => new { e.OrganizationId, e.LayoutId });
             // Element type keys are unique per organization across all layouts, not per layout.
-            entity.HasIndex(e => new { e.OrganizationId, e.ElementTypeKey })
+            entity.HasIndex(e => new { e.OrganizationId, e.Code })
                 .IsUnique();
             entity.HasIndex(e => e.DeletedAt);
         });

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using NorraTia.Application.Common;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Identity;
@@ -283,5 +284,27 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
                 c => c!.Aggregate(0, (a, v) => HashCode.Combine(a, v.GetHashCode())),
                 c => c!.ToList()
             ));
+
+        // Free-form dictionaries (metadata, preferences, extended attributes) and keyless value
+        // records (PhotoMetadata, OrganizationSettings) are stored as JSON text, as
+        // RollingStockConfiguration stores CustomFields; a property given a converter is kept.
+        var valueTypes = modelBuilder.Model.GetEntityTypes()
+            .Where(t => t.FindPrimaryKey() is null && !t.IsOwned() && !t.HasSharedClrType && !typeof(BaseEntity).IsAssignableFrom(t.ClrType))
+            .Select(t => t.ClrType)
+            .ToHashSet();
+        foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(t => !t.HasSharedClrType && !t.IsOwned() && t.FindPrimaryKey() is not null).ToList())
+        {
+            foreach (var property in entityType.ClrType.GetProperties().Where(p => p.CanWrite
+                && (valueTypes.Contains(p.PropertyType) || p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(Dictionary<,>))))
+            {
+                if (entityType.BaseType?.ClrType.GetProperties().Any(p => p.Name == property.Name) == true
+                    || entityType.FindProperty(property.Name)?.GetValueConverter() is not null)
+                    continue;
+
+                modelBuilder.Entity(entityType.ClrType).Property(property.PropertyType, property.Name).HasConversion(
+                    (ValueConverter)Activator.CreateInstance(typeof(NorraTia.Infrastructure.Json.CustomFieldsJson.JsonTextConverter<>).MakeGenericType(property.PropertyType))!,
+                    (ValueComparer)Activator.CreateInstance(typeof(NorraTia.Infrastructure.Json.CustomFieldsJson.JsonTextComparer<>).MakeGenericType(property.PropertyType))!);
+            }
+        }
     }
 }

@@ -127,6 +127,33 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
             entity.Property(e => e.ActionTaken).HasConversion<string>().HasMaxLength(50);
             entity.Property(e => e.AppealStatus).HasConversion<string>().HasMaxLength(50);
         });
+
+        // An organization holds many subscriptions and points at the active one by its own key.
+        modelBuilder.Entity<Organization>()
+            .HasMany(o => o.Subscriptions)
+            .WithOne(s => s.Organization)
+            .HasForeignKey(s => s.OrganizationId)
+            .OnDelete(DeleteBehavior.Restrict);
+
+        modelBuilder.Entity<Organization>()
+            .HasOne(o => o.ActiveSubscription)
+            .WithMany()
+            .HasForeignKey("ActiveSubscriptionId")
+            .IsRequired(false)
+            .OnDelete(DeleteBehavior.Restrict);
+
+        // A campaign holds its A/B variants and points at the winning one by AbTestWinnerVariantId.
+        modelBuilder.Entity<EmailCampaign>()
+            .HasMany(c => c.Variants)
+            .WithOne(v => v.Campaign)
+            .HasForeignKey(v => v.CampaignId)
+            .OnDelete(DeleteBehavior.Restrict);
+
+        modelBuilder.Entity<EmailCampaign>()
+            .HasOne(c => c.WinnerVariant)
+            .WithMany()
+            .HasForeignKey(c => c.AbTestWinnerVariantId)
+            .OnDelete(DeleteBehavior.Restrict);
     }
 
     public override int SaveChanges()

@@ -158,6 +158,7 @@ public class DppCompetitorMetrics : BaseEntity
     public int? PostsThisPeriod { get; private set; }
     public int? FollowerGrowth { get; private set; }
     public decimal? FollowerGrowthRate { get; private set; }
+    public DppPlatform Platform { get; private set; }
 
     public DppCompetitorMetrics() { }
 

@@ -30,6 +30,7 @@ public class DppInboxMessage : BaseEntity
 
     public DateTime? FailedAt { get; private set; }
     public string? FailureReason { get; private set; }
+    public DppPlatform Platform { get; private set; }
 
     public DppInboxMessage()
     {

@@ -33,6 +33,7 @@ public class DppSyncLog : BaseEntity
     public int? RecordsAffected { get; private set; }
 
     public DateTime SyncedAt { get; private set; }
+    public Guid? OrganizationId { get; private set; }
 
     // Parameterless constructor for EF Core
     public DppSyncLog() { }

@@ -22,6 +22,10 @@ public class ModelManufacturer : BaseEntity
     /// Product lines and individual products may have their own tiers (e.g., Athearn has Blue Box, Roundhouse, etc.)
     /// </summary>
     public string? QualityTier { get; private set; }
+    public Guid? SourceId { get; private set; }
+    public string? DataStatus { get; private set; }
+    public bool IsPelvaVanPartner { get; private set; }
+    public string? Scale { get; private set; }
 
     /// <summary>
     /// The backing lists are exposed only as read-only views, so callers cannot add to or remove

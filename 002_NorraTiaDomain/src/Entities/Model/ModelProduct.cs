@@ -59,6 +59,11 @@ public class ModelProduct : BaseEntity
     // Images
     public string? ImageUrl { get; private set; }
     public string? ManufacturerUrl { get; private set; }
+    public decimal? FirstPublicTeardownCostUsd { get; private set; }
+    public string? QrCodeToken { get; private set; }
+    public int? ModelReadinessScore { get; private set; }
+    public int? Score { get; private set; }
+    public string? DataStatus { get; private set; }
 
     // Navigation Properties
     public ModelManufacturer Manufacturer { get; private set; } = null!;

@@ -13,6 +13,7 @@ public class ModelProductAvailability : BaseEntity
     public bool? InStock { get; private set; }
     public string? Url { get; private set; }
     public DateTimeOffset? LastCheckedAt { get; private set; }
+    public string? DataStatus { get; private set; }
 
     // Navigation Properties
     public ModelProduct Product { get; private set; } = null!;

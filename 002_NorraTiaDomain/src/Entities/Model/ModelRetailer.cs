@@ -11,6 +11,9 @@ public class ModelRetailer : BaseEntity
     public string? WebsiteUrl { get; private set; }
     public bool IsOnline { get; private set; } = true;
     public string? Country { get; private set; }
+    public string? Type { get; private set; }
+    public string? DataStatus { get; private set; }
+    public bool IsPelvaVanPartner { get; private set; }
 
     private readonly List<ModelProductAvailability> _availability = new();
     public IReadOnlyCollection<ModelProductAvailability> Availability => _availability.AsReadOnly();

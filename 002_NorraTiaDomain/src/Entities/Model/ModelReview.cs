@@ -21,6 +21,8 @@ public class ModelReview : BaseEntity
     public DateTime? ReviewDate { get; private set; }
     public bool IsVerifiedPurchase { get; private set; }
     public int HelpfulCount { get; private set; }
+    public Guid? OrganizationId { get; private set; }
+    public string? Status { get; private set; }
 
     // Navigation properties
     public ModelProduct? Product { get; private set; }

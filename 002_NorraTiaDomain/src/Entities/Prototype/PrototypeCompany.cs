@@ -11,6 +11,8 @@ public class PrototypeCompany : NorraTia.SharedKernel.BaseEntity
     public string? Headquarters { get; private set; }
     public string? Description { get; private set; }
     public string? WikipediaUrl { get; private set; }
+    public Guid? SourceId { get; private set; }
+    public string? DataStatus { get; private set; }
 
     /// <summary>
     /// The private constructor leaves object creation to Create or to the persistence layer that

@@ -8,6 +8,8 @@ public class PrototypeEra : NorraTia.SharedKernel.BaseEntity
     public int? EndYear { get; private set; } // Null = ongoing
     public string? Description { get; private set; }
     public string? KeyCharacteristics { get; private set; }
+    public Guid? SourceId { get; private set; }
+    public string? DataStatus { get; private set; }
 
     private PrototypeEra() { }
 

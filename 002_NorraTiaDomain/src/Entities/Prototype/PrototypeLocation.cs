@@ -19,6 +19,9 @@ public class PrototypeLocation : NorraTia.SharedKernel.BaseEntity
     public string? HistoricalNotes { get; private set; }
     public int ResearchScore { get; private set; }
     public DateTimeOffset? LastResearchedAt { get; private set; }
+    public Guid? SourceId { get; private set; }
+    public string? DataStatus { get; private set; }
+    public string? Purpose { get; private set; }
 
     // Navigation properties
     public PrototypeRailroad? Railroad { get; private set; }

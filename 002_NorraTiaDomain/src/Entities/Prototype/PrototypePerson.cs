@@ -9,6 +9,9 @@ public class PrototypePerson : NorraTia.SharedKernel.BaseEntity
     public string? Role { get; private set; } // President, Engineer, Official, etc.
     public string? Biography { get; private set; }
     public string? WikipediaUrl { get; private set; }
+    public Guid? SourceId { get; private set; }
+    public string? DataStatus { get; private set; }
+    public string? PersonType { get; private set; }
 
     private PrototypePerson() { }
 

@@ -18,6 +18,8 @@ public class PrototypeRailroad : NorraTia.SharedKernel.BaseEntity
     public string? HistoricalSocietyUrl { get; private set; }
     public int ResearchScore { get; private set; }
     public DateTimeOffset? LastResearchedAt { get; private set; }
+    public Guid? SourceId { get; private set; }
+    public string? DataStatus { get; private set; }
 
     // Navigation properties
     public PrototypeRailroad? Successor { get; private set; }

@@ -17,6 +17,8 @@ public class PrototypeStructure : NorraTia.SharedKernel.BaseEntity
     public string? Description { get; private set; }
     public int ResearchScore { get; private set; }
     public DateTimeOffset? LastResearchedAt { get; private set; }
+    public Guid? SourceId { get; private set; }
+    public string? DataStatus { get; private set; }
 
     // Navigation properties
     public PrototypeRailroad? Railroad { get; private set; }

@@ -48,6 +48,9 @@ public class CommodityAssignment : BaseEntity, ITenantEntity
     /// Optional quantity formula.
     /// </summary>
     public string? QuantityFormula { get; private set; }
+    public bool IsActive { get; private set; } = true;
+    public Guid? DestinationId { get; private set; }
+    public virtual LayoutGraphNode? Destination { get; private set; }
 
     /// <summary>
     /// All three values are replaced together; passing null for a value clears it. Pattern names

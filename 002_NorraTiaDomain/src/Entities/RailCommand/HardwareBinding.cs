@@ -22,6 +22,9 @@ public class HardwareBinding : BaseEntity, ITenantEntity
     public HardwareBindingTarget TargetType { get; private set; }
     public Guid TargetElementId { get; private set; }
     public string? Description { get; private set; }
+    public bool IsActive { get; private set; } = true;
+    public Guid? GroupId { get; private set; }
+    public int Priority { get; private set; }
 
     private HardwareBinding() { }
 

@@ -93,6 +93,8 @@ public class LayoutGraphEdge : BaseEntity, ITenantEntity
     /// Transport mode of this edge.
     /// </summary>
     public TransportMode TransportMode { get; private set; }
+    public virtual LayoutGraphNode? SourceNode { get; private set; }
+    public virtual LayoutGraphNode? TargetNode { get; private set; }
 
     /// <summary>
     /// This private constructor leaves GeometryType "Straight", TrackClass "Main" and

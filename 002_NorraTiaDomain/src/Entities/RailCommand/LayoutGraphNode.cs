@@ -45,6 +45,11 @@ public class LayoutGraphNode : BaseEntity, ITenantEntity
     /// Human-readable name for the node.
     /// </summary>
     public string Name { get; private set; } = string.Empty;
+    public bool IsAccessible { get; private set; }
+    public Guid? ProductLineId { get; private set; }
+    public virtual NorraTia.Domain.Entities.Model.ModelProductLine? ProductLine { get; private set; }
+    public virtual ICollection<LayoutGraphEdge> OutgoingEdges { get; private set; } = new List<LayoutGraphEdge>();
+    public virtual ICollection<LayoutGraphEdge> IncomingEdges { get; private set; } = new List<LayoutGraphEdge>();
 
     /// <summary>
     /// Private so instances come only from Create or the persistence layer.

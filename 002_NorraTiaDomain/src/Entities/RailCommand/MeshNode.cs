@@ -23,6 +23,10 @@ public class MeshNode : BaseEntity
     public bool IsTrusted { get; private set; }
     public string? Platform { get; private set; }
     public DateTime? LastHeartbeatUtc { get; private set; }
+    public Guid OrganizationId { get; set; }
+    public string? LayoutNodePublicId { get; private set; }
+    public bool IsEntryPoint { get; private set; }
+    public bool IsReceiver { get; private set; }
 
     private MeshNode() { }
 

@@ -19,6 +19,9 @@ public class OperationsEvent : BaseEntity, ITenantEntity
     public string? DataJson { get; private set; }
     public Guid? SessionId { get; private set; }
     public string? UserId { get; private set; }
+    public DateTime? ScheduledStart { get; private set; }
+    public Guid? TriggeredById { get; private set; }
+    public virtual NorraTia.Domain.Identity.ApplicationUser? TriggeredBy { get; private set; }
 
     private OperationsEvent() { }
 

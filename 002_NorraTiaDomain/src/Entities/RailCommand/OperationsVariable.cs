@@ -16,6 +16,9 @@ public class OperationsVariable : BaseEntity, ITenantEntity
     public VariableType VariableType { get; private set; }
     public string DefaultValue { get; private set; } = string.Empty;
     public string? GroupName { get; private set; }
+    public bool IsLocked { get; private set; }
+    public Guid? OverriddenById { get; private set; }
+    public virtual NorraTia.Domain.Identity.ApplicationUser? OverriddenBy { get; private set; }
 
     private OperationsVariable() { }
 

@@ -15,6 +15,7 @@ public class PowerDistrict : BaseEntity, ITenantEntity
     public PowerDistrictDeviceType DeviceType { get; private set; }
     public int? HardwareAddress { get; private set; }
     public string? ConfigJson { get; private set; }
+    public BlockPowerState PowerState { get; private set; }
 
     private PowerDistrict() { }
 

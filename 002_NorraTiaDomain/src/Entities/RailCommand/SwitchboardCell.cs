@@ -28,6 +28,7 @@ public class SwitchboardCell : BaseEntity, ITenantEntity
     public Guid? GraphEdgeId { get; private set; }
     public string? ConfigJson { get; private set; }
     public Guid? DivisionId { get; private set; } // FK to Division, null = inherits panel default
+    public string? PowerDistrictPublicId { get; private set; }
     public AspectParadigm? AspectParadigmOverride { get; private set; } // null = inherits division/panel default
 
     private SwitchboardCell() { } // EF Core

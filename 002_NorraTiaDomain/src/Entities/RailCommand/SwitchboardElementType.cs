@@ -32,4 +32,7 @@ public class SwitchboardElementType
     public bool IsSystemLocked { get; private set; }
     public DateTime CreatedAt { get; private set; }
     public DateTime? UpdatedAt { get; private set; }
+    public Guid? OrganizationId { get; set; }
+    public Guid? LayoutId { get; private set; }
+    public DateTime? DeletedAt { get; set; }
 }

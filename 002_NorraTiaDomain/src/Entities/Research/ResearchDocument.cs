@@ -20,6 +20,8 @@ public class ResearchDocument : BaseEntity
     public string? LocalStorageUrl { get; private set; }
     public string? ExtractedText { get; private set; }
     public ResearchSource? Source { get; private set; }
+    public Guid? ResearchSourceId { get; private set; }
+    public virtual ResearchSource? ResearchSource { get; private set; }
 
     private ResearchDocument() : base() { }
 

@@ -16,6 +16,9 @@ public class ResearchEntitySummary : BaseEntity
 
     public string GeneratedBy { get; private set; } = string.Empty; // "XAI" | "Claude"
     public DateTimeOffset GeneratedAt { get; private set; }
+    public Guid? ResearchSourceId { get; private set; }
+    public virtual ResearchSource? ResearchSource { get; private set; }
+    public Guid? SourceId { get; private set; }
     public int FactsUsed { get; private set; }
     public string? FactsHash { get; private set; } // For cache invalidation
 

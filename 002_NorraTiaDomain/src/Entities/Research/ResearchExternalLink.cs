@@ -17,6 +17,10 @@ public class ResearchExternalLink : BaseEntity
 
     public DateTimeOffset? LastCheckedAt { get; private set; }
     public bool IsActive { get; private set; } = true;
+    public Guid? ResearchSourceId { get; private set; }
+    public virtual ResearchSource? ResearchSource { get; private set; }
+    public Guid? SourceId { get; private set; }
+    public virtual ResearchSource? Source { get; private set; }
 
     private ResearchExternalLink() { }
 

@@ -22,6 +22,8 @@ public class ResearchFact : BaseEntity
 
     // Navigation
     public ResearchSource? Source { get; private set; }
+    public Guid? ResearchSourceId { get; private set; }
+    public virtual ResearchSource? ResearchSource { get; private set; }
 
     private ResearchFact() { }
 

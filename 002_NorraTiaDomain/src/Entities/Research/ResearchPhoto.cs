@@ -34,6 +34,8 @@ public class ResearchPhoto : BaseEntity
 
     // Navigation
     public ResearchSource? Source { get; private set; }
+    public Guid? ResearchSourceId { get; private set; }
+    public virtual ResearchSource? ResearchSource { get; private set; }
 
     // NorraTia Contribution Columns (Phase 2)
     public string? ContributorDisplayName { get; private set; }

@@ -23,6 +23,15 @@ public class ResearchSource : BaseEntity
     public string? ExtractedData { get; private set; }
 
     public Guid? CreatedByUserId { get; private set; }
+    public Guid? SourceId { get; private set; }
+    public string? Status { get; private set; }
+    public Guid? AssignedToId { get; private set; }
+    public virtual NorraTia.Domain.Identity.ApplicationUser? AssignedTo { get; private set; }
+    public virtual ICollection<ResearchFact> Facts { get; private set; } = new List<ResearchFact>();
+    public virtual ICollection<ResearchPhoto> Photos { get; private set; } = new List<ResearchPhoto>();
+    public virtual ICollection<ResearchDocument> Documents { get; private set; } = new List<ResearchDocument>();
+    public virtual ICollection<ResearchExternalLink> ExternalLinks { get; private set; } = new List<ResearchExternalLink>();
+    public virtual ICollection<ResearchEntitySummary> EntitySummaries { get; private set; } = new List<ResearchEntitySummary>();
 
     private ResearchSource() { }
 
