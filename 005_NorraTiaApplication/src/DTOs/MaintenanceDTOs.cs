@@ -27,6 +27,15 @@ namespace NorraTia.Application.DTOs
         public List<MaintenanceDocumentDto> Documents { get; set; } = new();
     }
 
+    /// <summary>
+    /// A document attached to a maintenance log entry.
+    /// </summary>
+    public class MaintenanceDocumentDto
+    {
+        public Guid DocumentId { get; set; }
+        public string? Caption { get; set; }
+    }
+
     public class MaintenanceStatsDto
     {
         public int TotalMaintenance { get; set; }

@@ -15,3 +15,17 @@ public interface IShipmentRoutingService
         string eraCode,
         CancellationToken ct = default);
 }
+
+/// <summary>
+/// Counts of one layout's routing run; Guidance says what to declare when legs found no carrier.
+/// </summary>
+public sealed record ShipmentRoutingResult(
+    Guid LayoutId,
+    int ShipmentsRouted,
+    int ShipmentLegsCreated,
+    int PassengerTripsRouted,
+    int PassengerLegsCreated,
+    int LegsWithCarrier,
+    int LegsUnassigned,
+    int ShipmentsBridged,
+    string? Guidance);

@@ -1,4 +1,3 @@
-using NorraTia.Application.Features.RailCommand.Switches.Queries.GetSwitch;
 using NorraTia.Application.Features.RailCommand.Switches.Queries.GetSwitchList;
 using NorraTia.Domain.Entities.RailCommand;
 using NorraTia.Domain.Enums.RailCommand;

@@ -152,11 +152,19 @@ public class SessionSummaryReport : BaseOperationsReport
 
     // Metrics
     public TimeSpan AverageSessionDuration { get; set; }
-    /// <summary>
-    /// ParticipantSummary is referenced here but declared elsewhere in the namespace.
-    /// </summary>
     public List<ParticipantSummary> ParticipantSummaries { get; set; } = [];
     public List<TrainSummary> TrainSummaries { get; set; } = [];
+}
+
+public class ParticipantSummary
+{
+    public string UserId { get; set; } = string.Empty;
+    public string DisplayName { get; set; } = string.Empty;
+    public int SessionsPlayed { get; set; }
+    public int TotalScore { get; set; }
+    public int TotalActions { get; set; }
+    public decimal AverageScore { get; set; }
+    public string PrimaryRole { get; set; } = string.Empty;
 }
 
 public class TrainSummary
