@@ -56,18 +56,18 @@ internal sealed class DesktopCtcPanelCatalog : ICtcPanelCatalog
         // kind is carried through so the panel never shows it as live.
         var snapshot = await _stateProvider.GetSnapshotAsync(layoutId, organizationId, cancellationToken);
 
-        // Any source kind other than Stale or Unavailable, including ones added later, is treated
-        // as Live.
+        // Any source kind other than LocalSim or PhysicalUnavailable, including ones added later,
+        // is treated as PhysicalLive.
         var kind = snapshot.Source switch
         {
-            OperationsStateSourceKind.Stale => CtcLiveStateKind.Stale,
-            OperationsStateSourceKind.Unavailable => CtcLiveStateKind.Unavailable,
-            _ => CtcLiveStateKind.Live
+            OperationsStateSourceKind.LocalSim => CtcLiveStateKind.LocalSim,
+            OperationsStateSourceKind.PhysicalUnavailable => CtcLiveStateKind.PhysicalUnavailable,
+            _ => CtcLiveStateKind.PhysicalLive
         };
 
         // An unavailable snapshot carries no usable state, so its state is never read on this
         // path.
-        if (kind == CtcLiveStateKind.Unavailable)
+        if (kind == CtcLiveStateKind.PhysicalUnavailable)
         {
             return CtcLiveState.Unavailable(snapshot.Reason);
         }

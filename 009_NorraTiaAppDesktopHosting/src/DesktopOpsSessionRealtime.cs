@@ -647,9 +647,9 @@ internal sealed class DesktopOpsSessionRealtime : IOpsSessionRealtime, IAsyncDis
     }
 
     private static OpsLayoutState MapSnapshot(LayoutStateSnapshotDto dto) => new(
-        Turnouts: dto.TurnoutStates.ToDictionary(kv => kv.Key, kv => kv.Value.Position),
-        Occupancy: dto.BlockStates.ToDictionary(kv => kv.Key, kv => kv.Value.IsOccupied),
-        Signals: dto.SignalStates.ToDictionary(kv => kv.Key, kv => kv.Value.Aspect),
+        TurnoutPositions: dto.TurnoutStates.ToDictionary(kv => kv.Key, kv => kv.Value.Position),
+        BlockOccupancy: dto.BlockStates.ToDictionary(kv => kv.Key, kv => kv.Value.IsOccupied),
+        SignalAspects: dto.SignalStates.ToDictionary(kv => kv.Key, kv => kv.Value.Aspect),
         Trains: dto.TrainStates.Values
             .Select(t => new OpsTrainState(t.TrainId, t.Name, t.Speed, t.Direction, t.BlockId))
             .ToList());

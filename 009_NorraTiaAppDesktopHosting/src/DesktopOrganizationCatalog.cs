@@ -24,11 +24,11 @@ internal sealed class DesktopOrganizationCatalog : IOrganizationCatalog
         // Blank or whitespace tiers are shown as "Free"; the role enum is flattened to its name so
         // the view never depends on the domain enum.
         return orgs.Select(o => new OrganizationInfo(
-                id: o.OrganizationId,
-                name: o.Name,
-                role: o.Role.ToString(),
-                tier: string.IsNullOrWhiteSpace(o.SubscriptionTier) ? "Free" : o.SubscriptionTier,
-                isHome: o.IsHomeOrganization))
+                Id: o.OrganizationId,
+                Name: o.Name,
+                RoleLabel: o.Role.ToString(),
+                PlanLabel: string.IsNullOrWhiteSpace(o.SubscriptionTier) ? "Free" : o.SubscriptionTier,
+                IsHome: o.IsHomeOrganization))
             .ToList();
     }
 }

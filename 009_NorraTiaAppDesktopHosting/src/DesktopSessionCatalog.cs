@@ -3,6 +3,7 @@ using NorraTia.Application.Commands.Simulation;
 using NorraTia.Application.Interfaces;
 using NorraTia.Application.Queries.Simulation;
 using NorraTia.App.Services;
+using StartSessionResult = NorraTia.App.Services.StartSessionResult;
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.ValueObjects;
 

@@ -58,7 +58,7 @@ internal sealed class DesktopYardmasterCatalog : IYardmasterCatalog
             Occupancy: occupancyResult.IsSuccess && occupancyResult.Value is not null
                 ? YardmasterMapper.ToOccupancy(occupancyResult.Value)
                 : Array.Empty<YardTrackOccupancy>(),
-            Cars: inventoryResult.IsSuccess && inventoryResult.Value is not null
+            Inventory: inventoryResult.IsSuccess && inventoryResult.Value is not null
                 ? YardmasterMapper.ToCars(inventoryResult.Value)
                 : Array.Empty<YardCar>(),
             Classification: classificationResult.IsSuccess && classificationResult.Value is not null

@@ -35,7 +35,7 @@ internal static class OpsSessionSummaryMapper
     public static OpsParticipant ToParticipant(OpsSessionParticipantDto dto)
     {
         return new OpsParticipant(
-            UserId: dto.Id,
+            Id: dto.Id,
             DisplayName: string.IsNullOrWhiteSpace(dto.DisplayName) ? "Operator" : dto.DisplayName,
             ParticipantType: dto.ParticipantType,
             AuthorityLevel: dto.AuthorityLevel);

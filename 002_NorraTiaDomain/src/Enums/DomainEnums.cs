@@ -404,6 +404,9 @@ public enum CarCardStatus
     Loaded = 13,
     Loading = 14,
     Available = 15,
+    Staged = 16,
+    PreClassified = 17,
+    Classified = 18,
     /// <summary>
     /// Keep Inactive at 99.
     /// </summary>

@@ -10,6 +10,7 @@ public enum TrayNotificationSeverity
     Info,
     Warning,
     Alert,
+    Critical,
 }
 
 /// <summary>One advisory line about the runtime.</summary>

@@ -70,7 +70,7 @@ public class CreateHardwareConnectionCommandHandler : ICommandHandler<CreateHard
             autoConnect: command.AutoConnect,
             sortOrder: command.SortOrder,
             driverConfig: command.DriverConfig,
-            source: command.Source
+            lastModifiedSource: command.Source
         );
 
         _context.LayoutHardwareConnections.Add(connection);

@@ -38,7 +38,7 @@ public class CreateSwitchboardPanelCommandHandler : ICommandHandler<CreateSwitch
             gridWidth: command.GridWidth,
             gridHeight: command.GridHeight,
             cellSize: command.CellSize,
-            id: command.PanelId ?? Guid.Empty);
+            panelId: command.PanelId ?? Guid.Empty);
 
         _context.SwitchboardPanels.Add(panel);
         await _context.SaveChangesAsync(cancellationToken);

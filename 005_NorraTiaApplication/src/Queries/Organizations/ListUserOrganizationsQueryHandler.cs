@@ -32,7 +32,7 @@ public class ListUserOrganizationsQueryHandler : IQueryHandler<ListUserOrganizat
 
         var memberships = await _context.OrganizationMemberships
             .Include(m => m.Organization)
-            .Where(m => m.UserId == userId && m.Status == MembershipStatus.Active && m.Organization.DeletedAt == null)
+            .Where(m => m.UserId == userId && m.Status == MemberStatus.Active && m.Organization.DeletedAt == null)
             .Select(m => new UserOrganizationResult
             {
                 OrganizationId = m.OrganizationId,

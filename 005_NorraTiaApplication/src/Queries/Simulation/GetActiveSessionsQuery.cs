@@ -70,7 +70,7 @@ public class GetActiveSessionsQueryHandler : IQueryHandler<GetActiveSessionsQuer
                 sessionsQuery = sessionsQuery.Where(s =>
                     s.Status == OperatingSessionStatus.Active ||
                     s.Status == OperatingSessionStatus.Paused ||
-                    s.Status == OperatingSessionStatus.Setup);
+                    s.Status == OperatingSessionStatus.Created);
             }
 
             var sessions = await sessionsQuery

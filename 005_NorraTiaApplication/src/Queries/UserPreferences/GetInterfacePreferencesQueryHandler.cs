@@ -58,7 +58,7 @@ public class GetInterfacePreferencesQueryHandler : IQueryHandler<GetInterfacePre
             return new InterfacePreferencesResult(
                 Found: false,
                 InterfaceStyle: InterfaceStyle.Legacy,
-                PhosphorColor: TerminalPhosphorColor.amber_classic,
+                PhosphorColor: TerminalPhosphorColor.Amber,
                 CrtEffects: false,
                 UppercaseMode: true);
         }
@@ -80,7 +80,7 @@ public class GetInterfacePreferencesQueryHandler : IQueryHandler<GetInterfacePre
             .FirstOrDefaultAsync(cancellationToken);
 
         // Found is false on both default paths, which lets callers distinguish stored settings
-        // from the Legacy, amber_classic, effects-off, uppercase-on fallback.
+        // from the Legacy, Amber, effects-off, uppercase-on fallback.
         if (preferences == null)
         {
             _logger.LogDebug("No interface preferences found for user {UserId} org {OrgId}, returning defaults", 
@@ -88,7 +88,7 @@ public class GetInterfacePreferencesQueryHandler : IQueryHandler<GetInterfacePre
             return new InterfacePreferencesResult(
                 Found: false,
                 InterfaceStyle: InterfaceStyle.Legacy,
-                PhosphorColor: TerminalPhosphorColor.amber_classic,
+                PhosphorColor: TerminalPhosphorColor.Amber,
                 CrtEffects: false,
                 UppercaseMode: true);
         }

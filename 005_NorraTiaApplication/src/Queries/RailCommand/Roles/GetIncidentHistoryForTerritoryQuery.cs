@@ -19,4 +19,6 @@ public record GetIncidentHistoryForTerritoryQuery
     /// The window defaults to 30 days when the caller does not set it.
     /// </summary>
     public int WindowDays { get; init; } = 30;
+    /// <summary>Most rows returned, newest resolution first.</summary>
+    public int Limit { get; init; } = 50;
 }

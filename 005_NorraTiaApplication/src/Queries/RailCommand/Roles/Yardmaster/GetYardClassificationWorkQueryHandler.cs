@@ -42,12 +42,12 @@ public class GetYardClassificationWorkQueryHandler
                 c.OrganizationId == organizationId &&
                 c.LayoutId == query.LayoutId &&
                 c.DeletedAt == null &&
-                (c.Status == CarStatus.Staged || c.Status == CarStatus.Loaded))
+                (c.Status == CarCardStatus.Staged || c.Status == CarCardStatus.Loaded))
             .Select(c => new
             {
                 Commodity  = c.CurrentWaybill != null ? c.CurrentWaybill.Commodity : null,
                 IsHazmat   = c.CurrentWaybill != null && c.CurrentWaybill.IsHazmat,
-                IsBadOrder = c.Status == CarStatus.BadOrder,
+                IsBadOrder = c.Status == CarCardStatus.BadOrder,
                 HasWaybill = c.CurrentWaybill != null
             })
             .ToListAsync(cancellationToken);

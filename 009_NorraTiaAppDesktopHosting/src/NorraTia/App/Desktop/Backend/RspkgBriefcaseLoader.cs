@@ -96,7 +96,7 @@ internal sealed class RspkgBriefcaseLoader : IBriefcaseLoader
             FilePath: filePath,
             ExportedAtUtc: exportedAtUtc,
             SizeBytes: content.LongLength,
-            OfflineGraceDays: MaxOfflineDays);
+            MaxOfflineDays: MaxOfflineDays);
 
         return BriefcaseLoadResult.Ok(info);
     }
