@@ -404,6 +404,9 @@ public enum CarCardStatus
     Loaded = 13,
     Loading = 14,
     Available = 15,
+    PreClassified = 16,
+    Classified = 17,
+    Staged = 18,
     /// <summary>
     /// Keep Inactive at 99.
     /// </summary>

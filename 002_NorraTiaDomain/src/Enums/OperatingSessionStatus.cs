@@ -14,6 +14,7 @@ namespace NorraTia.Domain.Enums
         Completed = 3,
         Cancelled = 4,
         Ready = 5,
-        Running = 6
+        Running = 6,
+        Setup = 7
     }
 }

@@ -5,15 +5,6 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Queries.Economy;
 
-// Which side of the interchange market this handler queries. AsOwner returns
-// requests directed AT the caller's published carriers. AsRequester
-// returns requests the caller's organization originated.
-public enum CarrierInterchangeRequestScope
-{
-    AsOwner,
-    AsRequester,
-}
-
 /// <summary>
 /// Defaults to the owner side, so a caller that omits Scope sees requests aimed at its published
 /// carriers rather than the ones it sent.

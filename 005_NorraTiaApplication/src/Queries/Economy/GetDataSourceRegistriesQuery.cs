@@ -64,14 +64,3 @@ public class GetAllDataSourceRegistrationsQueryHandler
         return Result<IReadOnlyList<DataSourceRegistrationDto>>.Success(dtos);
     }
 }
-
-/// <summary>List interchange requests for the carrier fetcher's eventual consumers.</summary>
-public record GetCarrierInterchangeRequestsQuery : IQuery<Result<IReadOnlyList<CarrierInterchangeRequestDto>>>
-{
-    /// <summary>
-    /// Scope and OrganizationId have no initialisers, so an unset query carries the enum's zero
-    /// value and Guid.Empty.
-    /// </summary>
-    public CarrierInterchangeRequestScope Scope { get; init; }
-    public Guid OrganizationId { get; init; }
-}

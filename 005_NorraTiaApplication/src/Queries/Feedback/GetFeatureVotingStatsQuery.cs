@@ -4,25 +4,6 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Queries.Feedback;
 
 /// <summary>
-/// Query to get feature voting statistics.
-/// </summary>
-public class GetFeatureVotingStatsQuery : IQuery<GetFeatureVotingStatsResult>
-{
-    /// <summary>
-    /// Both bounds are optional; null leaves that side of the date range open.
-    /// </summary>
-    public DateTime? FromDate { get; set; }
-    public DateTime? ToDate { get; set; }
-}
-
-public class GetFeatureVotingStatsResult
-{
-    public bool IsSuccess { get; set; }
-    public string? ErrorMessage { get; set; }
-    public FeatureVotingStatsDto? Stats { get; set; }
-}
-
-/// <summary>
 /// Status counts are separate fields per status, so a new status value needs its own property here.
 /// </summary>
 public class FeatureVotingStatsDto

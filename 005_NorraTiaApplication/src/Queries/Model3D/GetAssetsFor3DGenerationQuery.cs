@@ -2,14 +2,6 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Queries.Model3D;
 
-/// <summary>
-/// Carries no filter fields, so whatever scoping applies is left to the handler rather than set by
-/// the caller.
-/// </summary>
-public class GetAssetsFor3DGenerationQuery : IQuery<GetAssetsFor3DGenerationResult>
-{
-}
-
 public class GetAssetsFor3DGenerationResult
 {
     public List<AssetFor3DDto> Assets { get; set; } = new();

@@ -77,9 +77,3 @@ public class GetValuationItemsQueryHandler : IQueryHandler<GetValuationItemsQuer
     }
 }
 
-/// <summary>
-/// Query to get a valuation summary.
-/// </summary>
-public class GetValuationSummaryQuery : IQuery<ValuationSummaryDto>
-{
-}

@@ -104,18 +104,3 @@ public class ValuationSummaryDto
 
 #endregion
 
-#region Get Valuation with Comparables Query
-
-/// <summary>
-/// Query to get a valuation with recent comparable sales
-/// </summary>
-public class GetValuationWithComparablesQuery : IQuery<ValuationWithComparablesDto>
-{
-    /// <summary>The valuation history record ID</summary>
-    public Guid ValuationHistoryId { get; set; }
-
-    /// <summary>Optional: filter comparables by rolling stock type</summary>
-    public Guid? RollingStockId { get; set; }
-}
-
-#endregion

@@ -3,7 +3,6 @@ using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Entities.Moderation;
-using NorraTia.Domain.Repositories;
 using NorraTia.SharedKernel;
 using Microsoft.EntityFrameworkCore;
 
@@ -57,7 +56,7 @@ public class GetModerationStatsQueryHandler : IQueryHandler<GetModerationStatsQu
 
         var pendingAppeals = await _context.ModerationAppeals
             .CountAsync(a => a.OrganizationId == organizationId &&
-                (a.Status == AppealStatus.Pending || a.Status == AppealStatus.UnderReview) &&
+                (a.Status == Domain.Entities.Moderation.AppealStatus.Pending || a.Status == Domain.Entities.Moderation.AppealStatus.UnderReview) &&
                 a.DeletedAt == null, cancellationToken);
 
         // Calculate average resolution time for resolved reports
