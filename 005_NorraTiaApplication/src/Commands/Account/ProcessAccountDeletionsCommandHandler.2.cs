@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using NorraTia.Application.Common.Interfaces;
+using NorraTia.Application.Common;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Entities.Economy;
 using NorraTia.Domain.Entities.Operations.Npc;

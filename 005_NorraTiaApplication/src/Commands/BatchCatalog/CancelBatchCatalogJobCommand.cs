@@ -3,51 +3,7 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.BatchCatalog;
 
-/// <summary>
-/// Command to cancel a running batch catalog job.
-/// </summary>
-public class CancelBatchCatalogJobCommand : ICommand<Application.Common.Result<bool>>
-{
-    /// <summary>
-    /// ID of the batch catalog job to cancel.
-    /// </summary>
-    public Guid JobId { get; set; }
-    
-    /// <summary>
-    /// Optional reason for cancellation.
-    /// </summary>
-    public string? CancellationReason { get; set; }
-    
-    /// <summary>
-    /// Whether to delete photos for items that haven't been processed yet.
-    /// </summary>
-    public bool DeleteUnprocessedPhotos { get; set; }
-    
-    /// <summary>
-    /// Whether to delete draft assets created during processing.
-    /// </summary>
-    public bool DeleteDraftAssets { get; set; } = false;
-    
-    /// <summary>
-    /// If true, the job record will be permanently deleted instead of just marking as cancelled.
-    /// </summary>
-    public bool DeleteJobRecord { get; set; } = false;
-    
-    /// <summary>
-    /// Parameterless constructor for object initialisers. All delete flags default to false, so a
-    /// plain cancel removes nothing.
-    /// </summary>
-    public CancelBatchCatalogJobCommand() { }
-    
-    /// <summary>
-    /// Sets only the job id and the reason. The delete flags keep their false defaults.
-    /// </summary>
-    public CancelBatchCatalogJobCommand(Guid jobId, string? reason = null)
-    {
-        JobId = jobId;
-        CancellationReason = reason;
-    }
-}
+// CancelBatchCatalogJobCommand stands in CancelBatchCatalogJobCommand.2.cs (with its handler).
 
 /// <summary>
 /// Result of cancelling a batch catalog job.

@@ -25,6 +25,17 @@ public class UploadDocumentCommand : ICommand<UploadDocumentResult>
 }
 
 /// <summary>
+/// Result of uploading a document.
+/// </summary>
+public class UploadDocumentResult
+{
+    public Guid DocumentId { get; set; }
+    public string FileName { get; set; } = string.Empty;
+    public long FileSize { get; set; }
+    public string BlobUri { get; set; } = string.Empty;
+}
+
+/// <summary>
 /// Handler for UploadDocumentCommand
 /// Uploads file to storage and creates Document record
 /// </summary>

@@ -4,23 +4,8 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Integrations;
 
-/// <summary>
-/// Export request for the roster files; both id lists default to empty rather than null.
-/// </summary>
-public class ExportJmriRosterFileCommand : ICommand<Result<ExportJmriRosterFileResult>>
-{
-    public Guid OrganizationId { get; set; }
-    public Guid UserId { get; set; }
-    public List<Guid> DecoderConfigurationIds { get; set; } = new();
-    public List<Guid> RollingStockIds { get; set; } = new();
-    public JmriExportFormat ExportFormat { get; set; }
-    /// <summary>
-    /// All three content sections are included unless the caller turns them off.
-    /// </summary>
-    public bool IncludeCvValues { get; set; } = true;
-    public bool IncludeFunctionLabels { get; set; } = true;
-    public bool IncludeSpeedProfile { get; set; } = true;
-}
+// ExportJmriRosterFileCommand stands in ExportJmriRosterFileCommand.2.cs (with its handler); its
+// DecoderConfigurationIds and RollingStockIds lists default to empty rather than null.
 
 public class ExportJmriRosterFileResult
 {

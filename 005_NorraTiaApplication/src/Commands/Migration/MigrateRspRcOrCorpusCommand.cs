@@ -28,3 +28,8 @@ public sealed record MigratedVariant(
     Guid SystemRulebookId,
     int RulesAdded,
     int RulesSkipped);
+
+/// <summary>
+/// Outcome of a corpus migration: one entry per migrated variant.
+/// </summary>
+public sealed record MigrateRspRcOrCorpusResult(IReadOnlyList<MigratedVariant> Variants);

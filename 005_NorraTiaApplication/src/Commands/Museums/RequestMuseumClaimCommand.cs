@@ -16,6 +16,15 @@ public class RequestMuseumClaimCommand : ICommand<Result<MuseumClaimResult>>
     public Guid ClaimantUserId { get; set; }
 }
 
+/// <summary>Outcome of a museum claim request.</summary>
+public class MuseumClaimResult
+{
+    public Guid ClaimId { get; set; }
+    public MuseumClaimStatus Status { get; set; }
+    public bool AutoApproved { get; set; }
+    public string Message { get; set; } = string.Empty;
+}
+
 public class RequestMuseumClaimCommandHandler : ICommandHandler<RequestMuseumClaimCommand, Result<MuseumClaimResult>>
 {
     private readonly IApplicationDbContext _context;

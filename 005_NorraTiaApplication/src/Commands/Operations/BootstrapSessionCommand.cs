@@ -41,3 +41,17 @@ public class BootstrapSessionCommand : ICommand<BootstrapSessionResult>
     /// </summary>
     public bool RandomizeCarLocations { get; set; }
 }
+
+/// <summary>
+/// Result of bootstrapping an operating session from inventory.
+/// </summary>
+public class BootstrapSessionResult
+{
+    public bool Success { get; set; }
+    public string? ErrorMessage { get; set; }
+    public int CarCardsCreated { get; set; }
+    public int CarCardsSkipped { get; set; }
+    public int WaybillsGenerated { get; set; }
+    public int CarsDistributed { get; set; }
+    public List<string> Warnings { get; set; } = new();
+}

@@ -30,3 +30,19 @@ public class BuildTrainAlgorithmCommand : ICommand<BuildTrainAlgorithmCommandRes
     public decimal GradeFactor { get; set; } = 1.0m;
     public BuildMode BuildMode { get; set; }
 }
+
+/// <summary>
+/// Result of building a train with the block-aware algorithm.
+/// </summary>
+public class BuildTrainAlgorithmCommandResult
+{
+    public bool Success { get; set; }
+    public string? ErrorMessage { get; set; }
+    public int CarCount { get; set; }
+    public decimal TotalLengthFeet { get; set; }
+    public int TotalWeightLbs { get; set; }
+    public decimal TotalTonnage { get; set; }
+    public List<string> BlockOrder { get; set; } = new();
+    public LocomotiveRequirements? LocomotiveRequirements { get; set; }
+    public List<string> Warnings { get; set; } = new();
+}

@@ -30,3 +30,17 @@ public class BuildTrainCommand : ICommand<BuildTrainCommandResult>
     /// </summary>
     public BuildMode BuildMode { get; set; }
 }
+
+/// <summary>
+/// Result of building a train.
+/// </summary>
+public class BuildTrainCommandResult
+{
+    public bool Success { get; set; }
+    public string? ErrorMessage { get; set; }
+    public int CarCount { get; set; }
+    public decimal TotalLengthFeet { get; set; }
+    public decimal TotalTonnage { get; set; }
+    public List<string> BlockOrder { get; set; } = new();
+    public List<string> Warnings { get; set; } = new();
+}

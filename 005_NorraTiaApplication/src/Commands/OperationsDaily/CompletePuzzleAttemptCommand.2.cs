@@ -13,7 +13,7 @@ namespace NorraTia.Application.Commands.OperationsDaily;
 /// <summary>
 /// Command to complete a puzzle attempt and calculate final scores.
 /// </summary>
-public class CompletePuzzleAttemptCommand
+public class CompletePuzzleAttemptCommand : ICommand<CompletePuzzleAttemptResult>
 {
     /// <summary>
     /// The attempt ID to complete.

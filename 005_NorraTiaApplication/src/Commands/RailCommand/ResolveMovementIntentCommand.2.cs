@@ -5,15 +5,8 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.RailCommand;
 
-/// <summary>
-/// OrganizationId goes to both the resolver and the executor; a null BlockId reaches both
-/// unchanged.
-/// </summary>
-public sealed record ResolveMovementIntentCommand(
-    Guid OrganizationId,
-    Guid? GroupId,
-    Guid? BlockId,
-    PersonnelMovementIntent? OperatorHint) : ICommand<MovementIntentResolutionResult>;
+// ResolveMovementIntentCommand stands in ResolveMovementIntentCommand.cs (the form IntentResolutionContext takes).
+// OrganizationId goes to both the resolver and the executor.
 
 public sealed record MovementIntentResolutionResult(
     bool IsResolved,

@@ -42,3 +42,27 @@ public class EnrichHistoricalEventCommand : ICommand<EnrichHistoricalEventResult
     /// </summary>
     public Guid? SystemOrganizationId { get; set; }
 }
+
+/// <summary>
+/// Result of enriching a railroad historical event.
+/// </summary>
+public class EnrichHistoricalEventResult
+{
+    public bool Success { get; set; }
+    public string? ErrorMessage { get; set; }
+    public string? EnrichedDescription { get; set; }
+    public string? EventType { get; set; }
+    public string? RailroadName { get; set; }
+    public string? Location { get; set; }
+    public string? Country { get; set; }
+    public List<string> Keywords { get; set; } = new();
+    public int SuggestedPriority { get; set; }
+    public string? SignificanceSummary { get; set; }
+    public List<string> RelatedTopics { get; set; } = new();
+    public Guid? WireId { get; set; }
+    public int InputTokens { get; set; }
+    public int OutputTokens { get; set; }
+    public decimal Cost { get; set; }
+    public EnrichmentStrategy StrategyUsed { get; set; }
+    public List<string> ModelsUsed { get; set; } = new();
+}

@@ -4,58 +4,7 @@ using FluentValidation;
 
 namespace NorraTia.Application.Commands.RollingStock;
 
-/// <summary>
-/// Command to update an existing rolling stock item
-/// </summary>
-public class UpdateRollingStockCommand : ICommand<bool>
-{
-    /// <summary>
-    /// ID of the rolling stock to update
-    /// </summary>
-    public Guid Id { get; set; }
-
-    // Basic Information
-    public string ReportingMark { get; set; } = null!;
-    public string RoadName { get; set; } = null!;
-    public string? RoadNumber { get; set; }
-    public string? Scale { get; set; }
-    public RollingStockType? Type { get; set; }
-    public List<Guid>? BelongToSets { get; set; }
-
-    // Product Information
-    public string? Manufacturer { get; set; }
-    public string? ModelNumber { get; set; }
-    public string? ManufacturerSku { get; set; }
-    public string? Description { get; set; }
-    public int? YearManufactured { get; set; }
-    public decimal? Length { get; set; }
-    public decimal? Width { get; set; }
-    public decimal? Height { get; set; }
-    public decimal? Weight { get; set; }
-
-    // Acquisition
-    public DateTime? PurchaseDate { get; set; }
-    public decimal? PurchasePrice { get; set; }
-    public Guid? PurchaseLocationId { get; set; }
-    public ItemCondition? Condition { get; set; }
-
-    // Location
-    public Guid? PrimaryLocationId { get; set; }
-    public bool? IsInSet { get; set; }
-
-    // Digital Assets
-    public string? DccAddress { get; set; }
-    public DccProtocol? DccProtocol { get; set; }
-    public List<ConsistPositionDto>? ConsistPositions { get; set; }
-    public List<string>? Photos { get; set; }
-    public string? Location { get; set; }
-
-    // Custom fields as JSON string
-    public string? CustomFieldsJson { get; set; }
-
-    // Notes
-    public string? Notes { get; set; }
-}
+// UpdateRollingStockCommand stands in UpdateRollingStockCommand.cs (the fuller form its handler takes).
 
 /// <summary>
 /// Validator for UpdateRollingStockCommand
