@@ -77,8 +77,8 @@ public class YrrgContainerReader
             ms.ToArray(),
             ContainerFormat.Zip,
             tmpEntry.Name,
-            CompressedSize: compressedSize,
-            DecompressedSize: tmpEntry.Length);
+            CompressedSizeBytes: compressedSize,
+            UncompressedSizeBytes: tmpEntry.Length);
     }
 
     /// <summary>
@@ -112,6 +112,6 @@ public class YrrgContainerReader
         using var ms = new MemoryStream((int)size);
         await stream.CopyToAsync(ms, ct);
         return new ContainerResult(ms.ToArray(), ContainerFormat.RawMfc, null,
-            CompressedSize: size, DecompressedSize: size);
+            CompressedSizeBytes: size, UncompressedSizeBytes: size);
     }
 }
