@@ -14,4 +14,12 @@ public enum CarCardSize
     MicroMark,
     /// <summary>Legacy ~7.0in × ~4.0in large card.</summary>
     Legacy,
+    /// <summary>4.0in × 2.125in, five to a page.</summary>
+    Large,
+    /// <summary>3.0in × 5.0in, three to a page.</summary>
+    Medium,
+    /// <summary>3.0in × 2.0in, eight to a page.</summary>
+    Small,
+    /// <summary>3.5in × 2.5in, four to a page.</summary>
+    Standard,
 }

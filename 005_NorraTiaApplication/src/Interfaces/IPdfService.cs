@@ -12,7 +12,7 @@ public record CarCardPdfOptions
     /// <summary>
     /// Card size preference
     /// </summary>
-    public CarCardSize Size { get; init; }
+    public CarCardSize Size { get; init; } = CarCardSize.Standard;
 
     /// <summary>
     /// Number of cards per page (for letter-size grid layout)

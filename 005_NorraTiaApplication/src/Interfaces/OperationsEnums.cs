@@ -260,6 +260,7 @@ public enum SwitchlistFormat
     Clipboard,
     Pocket,
     Dispatcher,
+    Portrait,
 }
 
 /// <summary>

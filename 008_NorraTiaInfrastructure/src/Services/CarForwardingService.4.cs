@@ -4,8 +4,7 @@ using NorraTia.Domain.Entities.RailCommand;
 using NorraTia.Domain.RailCommand.Trains;
 using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.Domain.RailCommand.State;
-using NorraTia.Domain.RailCommand.Validation;
-using NorraTia.Infrastructure.Interfaces;
+using NorraTia.Application.Services.RailCommand;
 
 namespace NorraTia.Infrastructure.Services;
 

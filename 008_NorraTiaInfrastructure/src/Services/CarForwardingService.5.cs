@@ -13,7 +13,7 @@ namespace NorraTia.Infrastructure.Services;
 
 public partial class CarForwardingService : ICarForwardingService
 {
-    public async Task<BuildSwitchListResult> BuildForwardingSwitchListAsync(
+    public async Task<BuildSwitchListResult> BuildSwitchListAsync(
         Guid trainId, Guid layoutId, Guid opsSessionId, CancellationToken cancellationToken = default)
     {
         var diagnostics = new List<string>();
@@ -43,7 +43,7 @@ public partial class CarForwardingService : ICarForwardingService
             var organizationId = train.OrganizationId;
 
             // Caboose validation only adds to diagnostics. It does not end the build.
-            await ValidateCabooseRequirementAsync(train, layoutId, organizationId, diagnostics, cancellationToken);
+            await CheckCabooseAtEndAsync(layoutId, organizationId, train, diagnostics, cancellationToken);
 
             var route = await _context.OperationsRoutes
                 .Include(r => r.Locations)
