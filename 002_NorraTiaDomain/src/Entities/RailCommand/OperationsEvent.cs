@@ -19,6 +19,8 @@ public class OperationsEvent : BaseEntity, ITenantEntity
     public string? DataJson { get; private set; }
     public Guid? SessionId { get; private set; }
     public string? UserId { get; private set; }
+    /// <summary>Era code the event was recorded under.</summary>
+    public string? ActiveEra { get; private set; }
 
     private OperationsEvent() { }
 

@@ -89,9 +89,7 @@ public class GetOpenIncidentsForTerritoryQueryHandler
         GetOpenIncidentsForTerritoryQuery query,
         CancellationToken cancellationToken = default)
     {
-        // Guid.Parse throws if the tenant id is null or not a GUID, so the query fails before any
-        // read.
-        var organizationId = Guid.Parse(_tenantService.TenantId);
+        var organizationId = _tenantService.GetCurrentTenantId();
         // A null territory becomes empty, and the trimmed value is used for every source filter
         // and for the upper-cased Territory on synthesized rows.
         var territoryFilter = (query.Territory ?? string.Empty).Trim();
@@ -105,7 +103,7 @@ public class GetOpenIncidentsForTerritoryQueryHandler
             .AsNoTracking()
             .Where(i =>
                 i.OrganizationId == organizationId
-                && i.OccurredAt >= cutoffUtc
+                && i.OpenedAt >= cutoffUtc
                 && OpenStatuses.Contains(i.Status))
             .ToListAsync(cancellationToken);
 
@@ -142,23 +140,23 @@ public class GetOpenIncidentsForTerritoryQueryHandler
         }
 
         // 2) Rail-command ops events with EventType in {Incident, InterlockWarning}.
-        // The territory is matched against the SwitchPositions JSON text.
-        var opsEvents = await _context.RailCommandOperationsEvents
+        // The territory is matched against the event's JSON data.
+        var opsEvents = await _context.OperationsEvents
             .AsNoTracking()
             .Where(e =>
                 e.LayoutId == query.LayoutId
                 && e.ActiveEra == query.EraCode
-                && e.OccurredUtc >= cutoffUtc
+                && e.CreatedAt >= cutoffUtc
                 && IncidentEventTypes.Contains(e.EventType)
-                && e.SwitchPositionsJson != null
-                && e.SwitchPositionsJson.Contains(territoryFilter))
-            .OrderByDescending(e => e.OccurredUtc)
+                && e.DataJson != null
+                && e.DataJson.Contains(territoryFilter))
+            .OrderByDescending(e => e.CreatedAt)
             .Take(query.MaxOpsEvents)
             .Select(e => new
             {
                 e.Id,
                 e.EventType,
-                e.OccurredUtc,
+                e.CreatedAt,
             })
             .ToListAsync(cancellationToken);
 
@@ -171,17 +169,17 @@ public class GetOpenIncidentsForTerritoryQueryHandler
 
             // Ops events carry no severity of their own, so each is reported as Warning and
             // described by its event type name.
-            results.Add(new OpenIncidentDto(
-                Id: ev.Id.ToString(),
-                Source: TrainmasterIncidentSourceKind.ManualReport.ToString(),
-                SourceRefId: ev.Id.ToString(),
-                LayoutId: query.LayoutId,
-                Territory: territoryFilter.ToUpper(),
-                Severity: IncidentSeverity.Warning.ToString(),
-                EquipmentKey: $"OpsEvent:{ev.Id}",
-                Description: ev.EventType.ToString(),
-                OpenedAt: ev.OccurredUtc,
-                SourceCreatedAt: ev.OccurredUtc));
+            results.Add(new OpenIncidentDto
+            {
+                SourceRefId = ev.Id,
+                SourceKind = TrainmasterIncidentSourceKind.ManualReport.ToString(),
+                LayoutId = query.LayoutId,
+                Territory = territoryFilter.ToUpper(),
+                Status = TrainmasterIncidentStatus.Open.ToString(),
+                Severity = IncidentSeverity.Warning.ToString(),
+                Title = ev.EventType.ToString(),
+                OpenedAt = ev.CreatedAt,
+            });
         }
 
         // 3) Brake test failures — direct query.
@@ -210,17 +208,17 @@ public class GetOpenIncidentsForTerritoryQueryHandler
             if (brakeTestIdsInLifecycle.Contains(f.Id))
                 continue;
 
-            results.Add(new OpenIncidentDto(
-                Id: f.Id.ToString(),
-                Source: TrainmasterIncidentSourceKind.BrakeTestFailure.ToString(),
-                SourceRefId: f.Id.ToString(),
-                LayoutId: query.LayoutId,
-                Territory: territoryFilter.ToUpper(),
-                Severity: IncidentSeverity.Warning.ToString(),
-                EquipmentKey: $"BrakeTest:{f.CarNumber ?? string.Empty}",
-                Description: $"Brake test did not pass (car: {f.CarNumber ?? "—"})",
-                OpenedAt: f.TestDateTime,
-                SourceCreatedAt: f.TestDateTime));
+            results.Add(new OpenIncidentDto
+            {
+                SourceRefId = f.Id,
+                SourceKind = TrainmasterIncidentSourceKind.BrakeTestFailure.ToString(),
+                LayoutId = query.LayoutId,
+                Territory = territoryFilter.ToUpper(),
+                Status = TrainmasterIncidentStatus.Open.ToString(),
+                Severity = IncidentSeverity.Warning.ToString(),
+                Title = $"Brake test did not pass (car: {f.CarNumber ?? "—"})",
+                OpenedAt = f.TestDateTime,
+            });
         }
 
         // 4) Bad orders.
@@ -251,19 +249,17 @@ public class GetOpenIncidentsForTerritoryQueryHandler
             if (badOrderIdsInLifecycle.Contains(b.Id))
                 continue;
 
-            // The "bo:" prefix on Id differs from the other sources, which use the bare source id
-            // as Id.
-            results.Add(new OpenIncidentDto(
-                Id: $"bo:{b.Id}",
-                Source: TrainmasterIncidentSourceKind.BadOrder.ToString(),
-                SourceRefId: b.Id.ToString(),
-                LayoutId: query.LayoutId,
-                Territory: territoryFilter.ToUpper(),
-                Severity: MapBadOrderSeverity(b.Severity).ToString(),
-                EquipmentKey: $"BadOrder:{b.CarNumber}",
-                Description: Truncate($"Bad order {b.CarNumber} ({b.Severity}) at {territoryFilter.ToUpper()}", 280),
-                OpenedAt: b.OpenedAt,
-                SourceCreatedAt: b.OpenedAt));
+            results.Add(new OpenIncidentDto
+            {
+                SourceRefId = b.Id,
+                SourceKind = TrainmasterIncidentSourceKind.BadOrder.ToString(),
+                LayoutId = query.LayoutId,
+                Territory = territoryFilter.ToUpper(),
+                Status = TrainmasterIncidentStatus.Open.ToString(),
+                Severity = MapBadOrderSeverity(b.Severity).ToString(),
+                Title = Truncate($"Bad order {b.CarNumber} ({b.Severity}) at {territoryFilter.ToUpper()}", 280),
+                OpenedAt = b.OpenedAt,
+            });
         }
 
         // Stable output ordering: Critical first, then most-recently-opened
