@@ -30,5 +30,6 @@ public enum MaintenanceStatus
     /// </summary>
     [Display(Name = "Cancelled")]
     Cancelled = 3,
-    Draft = 4
+    Draft = 4,
+    Skipped = 5
 }

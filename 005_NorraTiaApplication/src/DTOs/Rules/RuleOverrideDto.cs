@@ -1,5 +1,3 @@
-using NorraTia.Domain.Entities.Rules;
-
 namespace NorraTia.Application.DTOs.Rules;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using NorraTia.Domain.Entities.Reference;
-
 namespace NorraTia.Application.DTOs.Rules;
 
 /// <summary>

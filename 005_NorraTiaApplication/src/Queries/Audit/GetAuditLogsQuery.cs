@@ -5,6 +5,19 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Queries.Audit;
 
 /// <summary>
+/// Filters for the tenant's audit log: an optional user, date range and page.
+/// </summary>
+public class GetAuditLogsQuery : IQuery<AuditLogsDto>
+{
+    public string? UserId { get; set; }
+    public DateTime? StartDate { get; set; }
+    public DateTime? EndDate { get; set; }
+    public bool SecurityEventsOnly { get; set; }
+    public int PageNumber { get; set; } = 1;
+    public int PageSize { get; set; } = 50;
+}
+
+/// <summary>
 /// Merges login audits and security events for the current tenant's members into one newest-first
 /// list of AuditLogDto.
 /// </summary>

@@ -21,7 +21,7 @@ public class GetActiveBatchJobsQueryHandler : IQueryHandler<GetActiveBatchJobsQu
 
     public async Task<Result<List<BatchCatalogJobDto>>> HandleAsync(GetActiveBatchJobsQuery query, CancellationToken cancellationToken = default)
     {
-        var organizationId = _tenantService.GetCurrentOrganizationId();
+        var organizationId = _tenantService.GetCurrentTenantId();
         
         // This arm returns only unfinished jobs (Queued, Processing, PartiallyCompleted), newest
         // first, capped at MaxResults.

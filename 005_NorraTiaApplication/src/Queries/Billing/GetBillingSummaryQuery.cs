@@ -43,7 +43,7 @@ public class GetBillingSummaryQueryHandler : IQueryHandler<GetBillingSummaryQuer
         var storageBytes = await _context.Photos
             .Where(p => p.DeletedAt == null)
             .SumAsync(p => (long?)p.FileSize ?? 0, cancellationToken);
-        var membermerCount = await _context.OrganizationMemberships.CountAsync(m => m.OrganizationId == organizationId && m.Status == Domain.Enums.MembershipStatus.Active, cancellationToken);
+        var membermerCount = await _context.OrganizationMemberships.CountAsync(m => m.OrganizationId == organizationId && m.Status == Domain.Enums.MemberStatus.Active, cancellationToken);
         // Only successful vision analyses are counted, and every logged success is counted, not
         // only those in the current month.
         var aiAnalysisCount = await _context.VisionAnalysisLogs.Where(v => v.Success == true).CountAsync(cancellationToken);

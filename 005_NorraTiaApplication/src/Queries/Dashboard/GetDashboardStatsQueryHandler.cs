@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Queries.Dashboard;

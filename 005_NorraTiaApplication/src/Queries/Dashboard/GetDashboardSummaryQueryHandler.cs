@@ -124,7 +124,7 @@ public class GetDashboardSummaryQueryHandler : IQueryHandler<GetDashboardSummary
             .CountAsync(cancellationToken);
 
         var duplicateSuspect = await _context.DuplicateGroups
-            .Where(g => g.OrganizationId == tenantId && g.Status == DuplicateGroupStatus.Pending)
+            .Where(g => g.OrganizationId == tenantId && g.Status == DuplicateStatus.Pending)
             .CountAsync(cancellationToken);
 
         // Listings match on SellerId, not OrganizationId, compared against the tenant id.

@@ -94,7 +94,7 @@ public class GetInboundShipmentsForLayoutQueryHandler
         // 1. Pull in-transit ledgers — the "freight is actually arriving in
         //    transit" set — newest first.
         var nonTerminal = await _context.ShipmentLedger
-            .Where(s => s.DeletedAt == null && s.Status == Domain.Enums.ShipmentLedgerStatus.InTransit)
+            .Where(s => s.DeletedAt == null && s.Status == Domain.Entities.ShipmentStatus.InTransit)
             .OrderByDescending(s => s.OriginatedAt)
             .ToListAsync(cancellationToken);
 

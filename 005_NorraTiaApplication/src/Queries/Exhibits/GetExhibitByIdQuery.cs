@@ -1,4 +1,5 @@
 using NorraTia.Application.Common;
+using NorraTia.Application.DTOs.Exhibits;
 using NorraTia.Application.DTOs.Museums;
 using NorraTia.SharedKernel;
 

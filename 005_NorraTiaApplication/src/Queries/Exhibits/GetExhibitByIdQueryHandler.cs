@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
+using NorraTia.Application.DTOs.Exhibits;
 using NorraTia.Application.DTOs.Museums;
 using NorraTia.SharedKernel;
 

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
-using NorraTia.Application.DTOs.GiftSubscriptions;
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.Identity;
 using NorraTia.SharedKernel;

@@ -56,7 +56,7 @@ public class GetDemoPostsQueryHandler : IQueryHandler<GetDemoPostsQuery, GetDemo
             var posts = await _context.Wires
                 .Where(w => w.DeletedAt == null)
                 .Where(w => w.IsDemo)
-                .Where(w => w.PrivacyLevel == WirePrivacyLevel.Public)
+                .Where(w => w.PrivacyLevel == PrivacyLevel.Public)
                 .OrderByDescending(w => w.IsSticky)
                 .ThenByDescending(w => w.IsPinned)
                 .ThenByDescending(w => w.SentAt)

@@ -53,8 +53,8 @@ public class GetOverdueMaintenanceQueryHandler : IQueryHandler<GetOverdueMainten
                         m.DeletedAt == null &&
                         m.NextDueDate.HasValue &&
                         m.NextDueDate.Value < now &&
-                        m.Status != Domain.Enums.Maintenance.MaintenanceStatus.Completed &&
-                        m.Status != Domain.Enums.Maintenance.MaintenanceStatus.Skipped)
+                        m.Status != Domain.Enums.MaintenanceStatus.Completed &&
+                        m.Status != Domain.Enums.MaintenanceStatus.Skipped)
             .OrderBy(m => m.NextDueDate)
             .Select(m => new MaintenanceRecordDto
             {

@@ -57,7 +57,7 @@ public class GetScheduledMaintenanceQueryHandler : IQueryHandler<GetScheduledMai
             .Include(m => m.InventoryItem)
             .Where(m => m.OrganizationId == organizationId &&
                         m.DeletedAt == null &&
-                        m.Status == Domain.Enums.Maintenance.MaintenanceStatus.Scheduled &&
+                        m.Status == Domain.Enums.MaintenanceStatus.Scheduled &&
                         m.ScheduledDate.HasValue &&
                         m.ScheduledDate.Value >= now &&
                         m.ScheduledDate.Value <= maxDate)

@@ -71,14 +71,14 @@ public class GetActiveStreakWagerQueryHandler : IQueryHandler<GetActiveStreakWag
             // Get active wager
             var activeWager = await _context.StreakWagers
                 .FirstOrDefaultAsync(w => w.UserId == userId &&
-                    w.Status == WagerStatus.Active &&
+                    w.Status == StreakWagerStatus.Active &&
                     w.DeletedAt == null,
                     cancellationToken);
 
             // Get recent wager history (last 5)
             var recentWagers = await _context.StreakWagers
                 .Where(w => w.UserId == userId &&
-                    w.Status != WagerStatus.Active &&
+                    w.Status != StreakWagerStatus.Active &&
                     w.DeletedAt == null)
                 .OrderByDescending(w => w.ResolvedAt)
                 .Take(5)
@@ -87,7 +87,7 @@ public class GetActiveStreakWagerQueryHandler : IQueryHandler<GetActiveStreakWag
             // Get win/loss stats
             var totalWon = await _context.StreakWagers
                 .CountAsync(w => w.UserId == userId &&
-                    w.Status == WagerStatus.Won &&
+                    w.Status == StreakWagerStatus.Won &&
                     w.DeletedAt == null,
                     cancellationToken);
 
@@ -95,7 +95,7 @@ public class GetActiveStreakWagerQueryHandler : IQueryHandler<GetActiveStreakWag
             // rather than failing.
             var totalBonusXpEarned = await _context.StreakWagers
                 .Where(w => w.UserId == userId &&
-                    w.Status == WagerStatus.Won &&
+                    w.Status == StreakWagerStatus.Won &&
                     w.DeletedAt == null)
                 .SumAsync(w => w.BonusXp, cancellationToken);
 

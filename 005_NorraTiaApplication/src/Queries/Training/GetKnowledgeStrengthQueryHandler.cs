@@ -53,7 +53,7 @@ public class GetKnowledgeStrengthQueryHandler
                 .Include(mp => mp.Certificate)
                 .Where(mp => mp.UserId == userId
                           && mp.DeletedAt == null
-                          && mp.Status == Domain.Enums.ModuleStatus.Completed
+                          && mp.Status == Domain.Enums.ModuleProgressStatus.Completed
                           && mp.CompletedAt != null)
                 .OrderByDescending(mp => mp.CompletedAt)
                 .Take(50)

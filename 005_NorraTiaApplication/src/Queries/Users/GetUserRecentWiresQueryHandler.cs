@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
+using NorraTia.Domain.Entities;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Queries.Users;
@@ -23,7 +24,7 @@ public class GetUserRecentWiresQueryHandler : IQueryHandler<GetUserRecentWiresQu
     public async Task<GetUserRecentWiresResult> HandleAsync(GetUserRecentWiresQuery query, CancellationToken cancellationToken)
     {
         var wires = await _context.Wires
-            .Where(w => w.UserId == query.UserId && w.DeletedAt == null && w.PrivacyLevel == WirePrivacyLevel.Public)
+            .Where(w => w.UserId == query.UserId && w.DeletedAt == null && w.PrivacyLevel == PrivacyLevel.Public)
             .OrderByDescending(w => w.CreatedAt)
             .Take(query.Take)
             .Select(w => new UserWireDto

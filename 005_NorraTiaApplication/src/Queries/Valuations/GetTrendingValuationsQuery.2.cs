@@ -40,7 +40,7 @@ public class GetTrendingValuationsQueryHandler
                 CurrentValue = _context.Valuations
                         .Where(v => v.RollingStockId == r.Id)
                         .OrderByDescending(v => v.ValuationDate)
-                        .Select(v => v.EstimatedValue)
+                        .Select(v => (decimal?)v.EstimatedValue)
                         .FirstOrDefault()
                     ?? r.CurrentValue
                     ?? r.PurchasePrice.Value

@@ -47,7 +47,7 @@ public class GetValuationSummaryQueryHandler : IQueryHandler<GetValuationSummary
                 CurrentValue = _context.Valuations
                     .Where(v => v.RollingStockId == r.Id)
                     .OrderByDescending(v => v.ValuationDate)
-                    .Select(v => v.EstimatedValue)
+                    .Select(v => (decimal?)v.EstimatedValue)
                     .FirstOrDefault() ?? r.CurrentValue ?? (r.PurchasePrice ?? 0)
             })
             .ToListAsync(cancellationToken);

@@ -1,5 +1,3 @@
-using NorraTia.Application.Queries.Roles;
-
 namespace NorraTia.Application.DTOs.RailCommand.Roles;
 
 /// <summary>

@@ -38,7 +38,7 @@ public class GetFleetHealthQueryHandler
     public async Task<Result<IReadOnlyList<FleetModelHealthDto>>> HandleAsync(
         GetFleetHealthQuery query, CancellationToken cancellationToken = default)
     {
-        var organizationId = _tenantService.GetCurrentOrganizationId();
+        var organizationId = _tenantService.CurrentTenantId ?? Guid.Empty;
         // Without an organization the handler fails before any query runs, so no rows can come
         // from other tenants.
         if (organizationId == Guid.Empty)

@@ -55,14 +55,14 @@ public class GetVpTransportationDashboardKpisQueryHandler
     {
         // Organization scopes crews, routes and rolling stock, while threshold overrides resolve
         // by tenant id, so the two ids are read separately.
-        var organizationId = _tenantService.GetOrganizationId();
+        var organizationId = _tenantService.GetCurrentTenantId();
         // One timestamp for every elapsed-minutes comparison, so a crew cannot land in both the
         // approaching and over-limit buckets from clock drift between checks.
         var now = DateTime.UtcNow;
 
         // An unparseable EraCode yields an empty map, and both limits then come from DefaultFor.
         var thresholds = await IncidentThresholdLookup.ResolveForEraAsync(
-            _context, query.EraCode, _tenantService.GetTenantId(), cancellationToken);
+            _context, query.EraCode, _tenantService.CurrentTenantId, cancellationToken);
         // Cast to double to compare against TimeSpan.TotalMinutes. With the defaults, hard is 600
         // and soft is 720, so soft >= hard and the approaching count is always zero unless
         // thresholds rows set soft below hard.
