@@ -3,7 +3,6 @@ using NorraTia.Application.Commands.Integrations;
 using NorraTia.Application.Common.Exceptions;
 using NorraTia.Application.DTOs.Reports;
 using NorraTia.Application.Interfaces;
-using NorraTia.Application.Subscription.DTOs;
 using NorraTia.Domain.Entities;
 using NorraTia.SharedKernel;
 using Microsoft.EntityFrameworkCore;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
-using NorraTia.Application.DTOs.Subscription;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;

@@ -9,7 +9,7 @@ namespace NorraTia.Application.Commands.Notifications;
 /// <summary>
 /// Command to trigger weekly digest emails for all eligible users.
 /// </summary>
-public record SendWeeklyDigestCommand;
+public record SendWeeklyDigestCommand : ICommand<SendWeeklyDigestResult>;
 
 /// <summary>
 /// Result of the weekly digest command.

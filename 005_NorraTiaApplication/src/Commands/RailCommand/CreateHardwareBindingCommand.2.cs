@@ -8,28 +8,14 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.RailCommand;
 
+// CreateHardwareBindingCommand and CreateHardwareBindingResult stand in CreateHardwareBindingCommand.cs
+// (the int ProtocolAddress and HardwareBindingTarget the HardwareBinding entity takes).
+
 /// <summary>
-/// Command to create a hardware binding from the Graph Editor.
+/// Handles the command to create a hardware binding from the Graph Editor.
 /// Maps a (ConnectionId + ProtocolAddress) to a target element,
 /// enabling real DCC events to drive the simulation.
 /// </summary>
-public class CreateHardwareBindingCommand : ICommand<CreateHardwareBindingResult>
-{
-    public Guid LayoutId { get; set; }
-    public Guid ConnectionId { get; set; }
-    public string ProtocolAddress { get; set; } = string.Empty;
-    public HardwareBindingTargetType TargetType { get; set; }
-    public Guid TargetElementId { get; set; }
-    public string? Description { get; set; }
-}
-
-public class CreateHardwareBindingResult
-{
-    public bool Success { get; set; }
-    public string? ErrorMessage { get; set; }
-    public Guid? BindingId { get; set; }
-}
-
 public sealed class CreateHardwareBindingCommandHandler
     : ICommandHandler<CreateHardwareBindingCommand, CreateHardwareBindingResult>
 {

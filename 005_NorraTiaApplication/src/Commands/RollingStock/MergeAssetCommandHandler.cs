@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Common.Models;
-using NorraTia.Application.Services.Models;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
