@@ -34,7 +34,8 @@ public enum OperationsLocationType
 
     /// <summary>Main line switch node.</summary>
     Junction = 4,
-    Industrial = 5
+    Industrial = 5,
+    FiddleYard = 6
 }
 
 /// <summary>

@@ -5,5 +5,6 @@ namespace NorraTia.Domain.Enums;
 /// </summary>
 public enum RuleImportValidationSeverity
 {
-
+    Error,
+    Warning
 }

@@ -307,7 +307,7 @@ public static class ServiceCollectionExtensions
         // The factory is used because systemId is a plain string that the container cannot supply.
         services.AddSingleton<ISignalAspectCalculator>(sp => new DataDrivenSignalAspectCalculator(
             sp.GetRequiredService<ISignalingSystemProvider>(),
-            systemId: "GCOR_8"));
+            systemCode: "GCOR_8"));
         services.AddSingleton<ISignalAspectCalculator, CrorSignalAspectCalculator>();
         services.AddSingleton<ISignalAspectCalculator, BritishSignalAspectCalculator>();
         services.AddSingleton<ISignalAspectCalculator, GermanKsSignalAspectCalculator>();

@@ -1,4 +1,5 @@
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.Application.Common;
 
 namespace NorraTia.Application.Interfaces;

@@ -2,6 +2,7 @@ using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Identity;
+using NorraTia.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Linq;
@@ -439,8 +440,8 @@ public class MessagingService : IMessagingService
                 title,
                 preview,
                 NotificationType.Message,
-                relatedEntityType: "MessageConversation",
-                relatedEntityId: conversation.Id
+                entityType: "MessageConversation",
+                entityId: conversation.Id
             );
 
             _logger.LogDebug("Sent message notification to {RecipientId} in conversation {ConversationId}", 
@@ -555,8 +556,8 @@ public class MessagingService : IMessagingService
                 title,
                 "A message was edited in your conversation",
                 NotificationType.Message,
-                relatedEntityType: "PrivateMessage",
-                relatedEntityId: messageId
+                entityType: "PrivateMessage",
+                entityId: messageId
             );
 
             _logger.LogDebug("Sent edit notification for message {MessageId} to {RecipientId}", 

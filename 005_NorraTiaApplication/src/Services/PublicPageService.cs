@@ -623,7 +623,7 @@ public class PublicPageService : IPublicPageService
             parentComment.PublicRailroadPageId,
             userId.Value,
             content,
-            isAutomaticallyApproved: true);
+            autoApprove: true);
 
         // The parent's page is reused, so a reply always belongs to the same page as its parent
         // comment.
@@ -661,7 +661,7 @@ public class PublicPageService : IPublicPageService
             .IgnoreQueryFilters()
             .FirstOrDefaultAsync(a => a.PublicRailroadPageId == pageId &&
                                     a.Date == today &&
-                                    a.MetricType == PublicPageAnalyticType.Views &&
+                                    a.MetricType == AnalyticMetricType.Daily &&
                                     a.DeletedAt == null);
 
         // Two concurrent first views on the same day can each find no record and each insert one.
@@ -685,7 +685,7 @@ public class PublicPageService : IPublicPageService
         var analytic = await _dbContext.PublicPageAnalytics
             .FirstOrDefaultAsync(a => a.PublicRailroadPageId == pageId &&
                                     a.Date == date.Date &&
-                                    a.MetricType == PublicPageAnalyticType.Views);
+                                    a.MetricType == AnalyticMetricType.Daily);
 
         // A missing day gives back an unsaved, empty analytic instead of null. It is not added to
         // the context, so nothing is stored.
@@ -703,7 +703,7 @@ public class PublicPageService : IPublicPageService
             .Where(a => a.PublicRailroadPageId == pageId &&
                        a.Date >= startDate.Date &&
                        a.Date <= endDate.Date &&
-                       a.MetricType == PublicPageAnalyticType.Views)
+                       a.MetricType == AnalyticMetricType.Daily)
             .OrderBy(a => a.Date)
             .ToListAsync();
     }
@@ -1148,7 +1148,7 @@ public class PublicPageService : IPublicPageService
     {
         return await _dbContext.PublicPageEventRsvps
             .Include(r => r.User)
-            .Where(r => r.PublicPageEventId == eventId && r.Status == EventRsvpStatus.Confirmed)
+            .Where(r => r.PublicPageEventId == eventId && r.Status == RsvpStatus.Confirmed)
             .OrderBy(r => r.RsvpDate)
             .ToListAsync();
     }

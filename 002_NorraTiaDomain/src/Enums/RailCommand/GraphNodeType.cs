@@ -43,5 +43,7 @@ public enum GraphNodeType
     Bumper = 35,
     Connector = 36,
     Block = 37,
-    SignalMast = 38
+    SignalMast = 38,
+    StagingExit = 39,
+    NetworkGateway = 40
 }

@@ -810,4 +810,9 @@ public sealed class LayoutState
             _signals[signalId] = SignalState.Create(SignalAspect.Stop);
         }
     }
+
+    /// <summary>
+    /// Stores a signal's computed state (the signal-aspect pipeline's output).
+    /// </summary>
+    public void SetSignalState(Guid signalId, SignalState signalState) => _signals[signalId] = signalState;
 }

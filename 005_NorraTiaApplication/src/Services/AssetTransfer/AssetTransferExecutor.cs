@@ -99,7 +99,7 @@ public sealed class AssetTransferExecutor : IAssetTransferExecutor
                 move.ToGroup,
                 move.SourceMember.AssetId,
                 nextPosition,
-                isReversed: move.SourceMember.FacingDirection == 0);
+                facingForward: move.SourceMember.FacingDirection == 0);
 
             _db.Set<GroupMember>().Add(newMember);
 
@@ -112,7 +112,7 @@ public sealed class AssetTransferExecutor : IAssetTransferExecutor
             blockId,
             intent.Intent,
             now,
-            initiator: MapInitiator(intent.Source));
+            initiatedBy: MapInitiator(intent.Source));
 
         // Resolve the waybill already bound to each asset so we can stamp its
         // id onto the transfer row.
@@ -140,7 +140,7 @@ public sealed class AssetTransferExecutor : IAssetTransferExecutor
                         move.SourceMember.AssetId,
                         fromGroupId: move.FromGroup,
                         toGroupId: move.ToGroup,
-                        toPosition: move.DestinationPosition,
+                        positionInDestination: move.DestinationPosition,
                         reason: reason);
 
                     if (waybillByAsset.TryGetValue(move.SourceMember.AssetId, out var waybillId))
@@ -151,7 +151,7 @@ public sealed class AssetTransferExecutor : IAssetTransferExecutor
                     return transfer;
                 });
             },
-            cancellationToken: cancellationToken);
+            ct: cancellationToken);
 
         // Close any waybills whose assigned rolling stock just had its CURRENT
         // group move.

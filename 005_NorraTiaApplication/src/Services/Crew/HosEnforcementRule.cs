@@ -84,17 +84,17 @@ public static class HosEnforcementRule
         // Owned by the system organization and filed under the safety kernel rulebook route, so
         // the seeder and lookups find it by these fixed ids.
         return SystemRule.Create(
-            systemOrganizationId: SystemEntityIds.SystemOrganization,
-            routeId: RailCommandSafetyRuleIds.SafetyKernelRulebook,
+            organizationId: SystemEntityIds.SystemOrganization,
+            systemRulebookId: RailCommandSafetyRuleIds.SafetyKernelRulebook,
             ruleNumber: RuleNumber,
             name: Name,
             triggerType: TriggerType,
             actionType: ActionType,
-            conditionExpression: ConditionExpression,
+            conditionExpressionText: ConditionExpression,
             description:
                 "Expires a crew assignment whose accrued on-duty time exceeds the " +
                 "era-conditioned Hours-of-Service limit (eCFR Title 49 Part 228).",
-            parameterJson: parameterJson);
+            actionParamsJson: parameterJson);
     }
 
     /// <summary>

@@ -85,7 +85,7 @@ public sealed class InterchangeMaterializer(IApplicationDbContext context) : IIn
             carrierId: ownCarrierId,
             counterpartyCarrierId: publishedCarrierId,
             interchangeNodeId: requestedNodeId,
-            protocol: InterchangeProtocol.Ccims5,
+            protocolPreference: InterchangeProtocol.Ccims5,
             perDiemPolicy: PerDiemPolicy.Honor);
 
         // The edge and agreement are only added to the context here; nothing is saved in this
@@ -96,15 +96,15 @@ public sealed class InterchangeMaterializer(IApplicationDbContext context) : IIn
         // The agreement reuses the edge's protocol and per-diem values so both sides report the
         // same answer.
         var agreement = InterchangeAgreement.Create(
-            organizationId: requesterOrganizationId,
-            localCarrierId: stagingId,
-            localNodeId: nodeId,
-            counterpartyOrganizationId: ownerOrganizationId,
-            counterpartyPlayerLayoutId: playerLayoutIdOfOwnerCarrier,
-            counterpartyNodeId: requestedNodeId,
-            protocol: InterchangeProtocol.Ccims5,
+            originatingOrganizationId: requesterOrganizationId,
+            originatingLayoutId: stagingId,
+            originatingNodeId: nodeId,
+            receivingOrganizationId: ownerOrganizationId,
+            receivingLayoutId: playerLayoutIdOfOwnerCarrier,
+            receivingNodeId: requestedNodeId,
+            protocolPreference: InterchangeProtocol.Ccims5,
             perDiemPolicy: PerDiemPolicy.Honor,
-            createdByUserId: actingUserId);
+            createdBy: actingUserId);
 
         context.Set<InterchangeAgreement>().Add(agreement);
 
@@ -117,7 +117,7 @@ public sealed class InterchangeMaterializer(IApplicationDbContext context) : IIn
 
     /// <summary>
     /// Pick a staging anchor and an interchange/port node both on the same player's
-    /// layout. v0/v1 contract: deterministic pick (alphabetical by Code) so two
+    /// layout. v0/v1 contract: deterministic pick (alphabetical by Name) so two
     /// materialisation calls against the same organization converge on the same anchor.
     /// </summary>
     private async Task<(Guid StagingCarrierId, Guid NodeId)?> ResolveEndpointAsync(
@@ -125,17 +125,16 @@ public sealed class InterchangeMaterializer(IApplicationDbContext context) : IIn
         CancellationToken cancellationToken)
     {
         // Query filters are bypassed, so rows those filters would hide can still anchor the
-        // endpoint. Ordering by Code makes repeated calls for one organisation pick the same
-        // connection, as long as codes are distinct.
+        // endpoint. Ordering by Name makes repeated calls for one organisation pick the same
+        // connection, as long as names are distinct.
         LayoutNetworkConnection? anchor = await context.Set<LayoutNetworkConnection>()
             .IgnoreQueryFilters()
             .Where(c => c.OrganizationId == organizationId &&
-                        (c.SegmentType == "staging" || c.SegmentType == "interchange" || c.SegmentType == "port"))
-            .OrderBy(c => c.Code)
+                        (c.ConnectionType == NetworkConnectionType.Staging || c.ConnectionType == NetworkConnectionType.Interchange || c.ConnectionType == NetworkConnectionType.Port))
+            .OrderBy(c => c.Name)
             .FirstOrDefaultAsync(cancellationToken);
 
-        // Both tuple members take the same connection id; the caller uses the first as the local
-        // carrier and the second as the local node.
-        return anchor is null ? null : (anchor.Id, anchor.Id);
+        // The caller uses the first as the originating layout and the second as the local node.
+        return anchor is null ? null : (anchor.LayoutId, anchor.Id);
     }
 }

@@ -37,7 +37,7 @@ public sealed class InstantProcedureStack : IProcedureStack
             cancellationToken.ThrowIfCancellationRequested();
             var step = _steps[_index];
 
-            if (_mode != ProcedureExecutionMode.Auto)
+            if (_mode != ProcedureExecutionMode.Arcade)
             {
                 if (step.AutoAdvance || step.PlayerAction is null)
                 {

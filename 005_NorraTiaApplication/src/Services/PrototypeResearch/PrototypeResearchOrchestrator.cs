@@ -1123,18 +1123,14 @@ public class PrototypeResearchOrchestrator : IPrototypeResearchService
                     result.Model ?? existing.Model,
                     result.YearBuilt ?? existing.YearBuilt,
                     null,
-                    size: null);
+                    specificationsJson: null);
 
                 existing.SetMuseumInformation(
-                    museumName: resolvedMuseumSource ?? existing.MuseumSource,
+                    museumSource: resolvedMuseumSource ?? existing.MuseumSource,
                     museumLocation: result.CurrentLocation ?? existing.MuseumLocation,
-                    museumUrl: null,
                     currentStatus: result.CurrentStatus ?? existing.CurrentStatus,
-                    preservedSince: null,
-                    restorationNotes: null,
                     history: result.HistoricalNotes ?? existing.History,
-                    museumOrgId: museumOrgId,
-                    notes: null);
+                    museumOrganizationId: museumOrgId);
 
                 await _repository.UpdateAsync(existing, cancellationToken);
                 _logger.LogInformation("💾 Updated cache for {Mark} {Number}", result.ReportingMark, result.RoadNumber);
@@ -1150,17 +1146,13 @@ public class PrototypeResearchOrchestrator : IPrototypeResearchService
                     result.Model,
                     result.YearBuilt,
                     null,
-                    size: null);
+                    specificationsJson: null);
                 newEguipment.SetMuseumInformation(
-                    museumName: resolvedMuseumSource,
+                    museumSource: resolvedMuseumSource,
                     museumLocation: result.CurrentLocation,
-                    museumUrl: null,
                     currentStatus: result.CurrentStatus,
-                    preservedSince: null,
-                    restorationNotes: null,
                     history: result.HistoricalNotes,
-                    museumOrgId: museumOrgId,
-                    notes: null);
+                    museumOrganizationId: museumOrgId);
 
                 await _repository.AddAsync(newEguipment, cancellationToken);
                 _logger.LogInformation("💾 Cached new entry for {Mark} {Number}", result.ReportingMark, result.RoadNumber);

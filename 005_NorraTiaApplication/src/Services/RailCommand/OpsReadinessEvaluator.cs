@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.RailCommand;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.Domain.Enums.RailCommand;
 
 namespace NorraTia.Application.Services.RailCommand;
@@ -75,9 +76,9 @@ public class OpsReadinessEvaluator : IOpsReadinessEvaluator
                 .CountAsync(e => e.LayoutId == layoutId
                     && e.OrganizationId == tenantId.Value
                     && e.DeletedAt == null
-                    && (e.Status == EquipmentReadinessStatus.Assigned
-                        || e.Status == EquipmentReadinessStatus.Available
-                        || e.Status == EquipmentReadinessStatus.NeedsRepair),
+                    && (e.Status == EquipmentAssignmentStatus.OnLayout
+                        || e.Status == EquipmentAssignmentStatus.Idle
+                        || e.Status == EquipmentAssignmentStatus.BadOrdered),
                     cancellationToken),
             HasTrafficProfile = await _context.LayoutTrafficProfiles
                 .AnyAsync(p => p.LayoutId == layoutId
@@ -141,7 +142,7 @@ public class OpsReadinessEvaluator : IOpsReadinessEvaluator
             .CountAsync(l => l.LayoutId == layoutId
                 && l.OrganizationId == tenantId
                 && l.DeletedAt == null
-                && l.LocationType == OperationalLocationType.Yard,
+                && l.LocationType == OperationsLocationType.Yard,
                 cancellationToken);
 
         // TrackClass on graph nodes is matched as a string here. Switchboard cells use the
@@ -178,8 +179,8 @@ public class OpsReadinessEvaluator : IOpsReadinessEvaluator
             .CountAsync(l => l.LayoutId == layoutId
                 && l.OrganizationId == tenantId
                 && l.DeletedAt == null
-                && (l.LocationType == OperationalLocationType.StagingTrack
-                    || l.LocationType == OperationalLocationType.FiddleYard
+                && (l.LocationType == OperationsLocationType.Staging
+                    || l.LocationType == OperationsLocationType.FiddleYard
                     || l.IsInterchange),
                 cancellationToken);
 
@@ -199,8 +200,8 @@ public class OpsReadinessEvaluator : IOpsReadinessEvaluator
             .CountAsync(n => n.LayoutId == layoutId
                 && n.OrganizationId == tenantId
                 && n.DeletedAt == null
-                && (n.NodeType == OperationalNodeType.StagingExit
-                    || n.NodeType == OperationalNodeType.NetworkGateway
+                && (n.NodeType == GraphNodeType.StagingExit
+                    || n.NodeType == GraphNodeType.NetworkGateway
                     || n.TrackClass == "Staging"
                     || n.TrackClass == "Interchange"
                     || n.IsNetworkGateway),
@@ -265,7 +266,7 @@ public class OpsReadinessEvaluator : IOpsReadinessEvaluator
             .CountAsync(n => n.LayoutId == layoutId
                 && n.OrganizationId == tenantId
                 && n.DeletedAt == null
-                && n.NodeType == OperationalNodeType.Block,
+                && n.NodeType == GraphNodeType.Block,
                 cancellationToken);
 
         // A null track class counts unlinked block cells of every class. So a yard cell counted in

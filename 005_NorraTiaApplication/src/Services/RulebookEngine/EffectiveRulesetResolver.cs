@@ -70,7 +70,7 @@ public sealed class EffectiveRulesetResolver : IEffectiveRulesetResolver
             .AsNoTracking()
             .Include(b => b.SystemRulebook)
             .Where(b => b.LayoutId == layoutId
-                     && b.IsActive
+                     && b.DeletedAt == null
                      && b.EffectiveFrom <= asOf
                      && (b.EffectiveTo == null || b.EffectiveTo > asOf))
             .AsSplitQuery()
@@ -87,13 +87,13 @@ public sealed class EffectiveRulesetResolver : IEffectiveRulesetResolver
             return Array.Empty<EffectiveRule>();
         }
 
-        // Order by binding.Ordinal so the layout author's precedence is
+        // Order by binding.Order so the layout author's precedence is
         // honoured (lower ordinal = higher precedence). The sort over
         // the merged result preserves this ordering for rules emitted
         // by the earlier binding, so the resolver always has the "FIRST
         // in ordinal order" winner at the top of the list.
         var rulebookIds = bindings
-            .OrderBy(b => b.Ordinal)
+            .OrderBy(b => b.Order)
             .Select(b => b.SystemRulebookId)
             .Distinct()
             .ToArray();
@@ -101,7 +101,7 @@ public sealed class EffectiveRulesetResolver : IEffectiveRulesetResolver
         // Maps each rulebook to its position when bindings are sorted by Ordinal, not to the raw
         // Ordinal value. For example, ordinals 5 and 9 become ranks 0 and 1.
         var rulebookOrder = bindings
-            .OrderBy(b => b.Ordinal)
+            .OrderBy(b => b.Order)
             .Select((b, i) => new { b.SystemRulebookId, Index = i })
             .ToDictionary(x => x.SystemRulebookId, x => x.Index);
 
@@ -114,7 +114,7 @@ public sealed class EffectiveRulesetResolver : IEffectiveRulesetResolver
             .Include(sr => sr.SystemRulebook)
             .Include(sr => sr.PrimarySourceSection)
             .Where(sr => rulebookIds.Contains(sr.SystemRulebookId)
-                      && sr.Status == RuleStatus.Active
+                      && sr.IsActive
                       && sr.EffectiveFrom <= asOf
                       && (sr.EffectiveTo == null || sr.EffectiveTo > asOf))
             .AsSplitQuery()

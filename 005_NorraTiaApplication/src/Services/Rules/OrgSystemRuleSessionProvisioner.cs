@@ -1,6 +1,7 @@
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities.RailCommand;
+using NorraTia.Domain.Enums.RailCommand;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

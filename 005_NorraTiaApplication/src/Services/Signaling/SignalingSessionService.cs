@@ -255,7 +255,7 @@ public class SignalingSessionService : ISignalingSessionService
             result.AspectCode,
             hold ? "Signal held by dispatcher" : "Signal released by dispatcher",
             userId,
-            isManuallyActed: true);
+            isManualOverride: true);
 
         _dbContext.SignalStateHistory.Add(history);
         // Each hold or release is saved on its own, separately from any batch recording.

@@ -32,7 +32,7 @@ public sealed class TenantWebbUsageGuard : ITenantWebbUsageGuard
         if (usage is null)
         {
             // Lazy create with the default cap.
-            usage = TenantWebbUsage.Create(organizationId, now.Year, now.Month, monthlyCapUsd: 50m);
+            usage = TenantWebbUsage.Create(organizationId, now.Year, now.Month, monthlyCap: 50m);
             _ctx.TenantWebbUsages.Add(usage);
             await _ctx.SaveChangesAsync(ct);
         }

@@ -161,7 +161,7 @@ public sealed class WebbAuthoringService : IWebbAuthoringService
 
         var conversation = new List<MessageParam>
         {
-            new() { Role = Role.User, Content = userText }
+            new UserMessageParam { Content = userText }
         };
 
         var loopOutput = new StringBuilder();
@@ -188,17 +188,15 @@ public sealed class WebbAuthoringService : IWebbAuthoringService
                         var (resultBlocks, syntheticEvt, roundtripTailPair) = await ExecuteWebSearchAsync(toolUse, ct).ConfigureAwait(false);
                         if (syntheticEvt is not null) yield return syntheticEvt;
 
-                        conversation.Add(new MessageParam
+                        conversation.Add(new AssistantMessageParam
                         {
-                            Role = Role.Assistant,
-                            Content = new MessageParamContent(resultBlocks)
+                            Content = new MessageContentParam(resultBlocks)
                         });
                         if (roundtripTailPair is not null)
                         {
-                            conversation.Add(new MessageParam
+                            conversation.Add(new UserMessageParam
                             {
-                                Role = Role.User,
-                                Content = new MessageParamContent(new List<ContentBlockParam> { roundtripTailPair })
+                                Content = new MessageContentParam(new List<ContentBlockParam> { roundtripTailPair })
                             });
                             // The follow-up pass runs only once this flag is set. The tail pair is
                             // the tool_result that answers the assistant's tool_use, and sending
@@ -278,14 +276,14 @@ public sealed class WebbAuthoringService : IWebbAuthoringService
         }
 
         yield return new WebbTurnCompletedEvent(
-            completedMarkdown: modelOutputText,
-            completedJson: extractedJson,
-            inputTokens: totalInput,
-            outputTokens: totalOutput,
-            cacheReadTokens: totalCacheRead,
-            cacheCreationTokens: totalCacheCreation,
-            costUsd: totalCost,
-            elapsedMs: (int)sw.ElapsedMilliseconds);
+            AssistantMessage: modelOutputText,
+            EmittedJson: extractedJson,
+            InputTokens: totalInput,
+            OutputTokens: totalOutput,
+            CacheReadTokens: totalCacheRead,
+            CacheCreationTokens: totalCacheCreation,
+            CostUsd: totalCost,
+            DurationMs: (int)sw.ElapsedMilliseconds);
     }
 
     /// <summary>

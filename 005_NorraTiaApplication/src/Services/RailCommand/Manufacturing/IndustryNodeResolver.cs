@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
-using NorraTia.Domain.Entities.OpsSong;
 
 namespace NorraTia.Application.Services.RailCommand.Manufacturing;
 

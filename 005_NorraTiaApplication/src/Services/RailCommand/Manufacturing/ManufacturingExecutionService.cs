@@ -94,8 +94,8 @@ public sealed class ManufacturingExecutionService : IManufacturingExecutionServi
                 layoutId,
                 organizationId,
                 OperationsEventType.LoadingPointStateSet,
-                entityId: chain.GraphNodeId,
-                payloadJson: JsonSerializer.Serialize(state)));
+                sourceNodeId: chain.GraphNodeId,
+                eventData: JsonSerializer.Serialize(state)));
 
             // Executed is always false and Shortfalls is the full standing demand, so each outcome
             // records the recipe's standing figures without any production having run.
@@ -121,8 +121,8 @@ public sealed class ManufacturingExecutionService : IManufacturingExecutionServi
             layoutId,
             organizationId,
             OperationsEventType.ManufacturingCycleCompleted,
-            entityId: null,
-            payloadJson: JsonSerializer.Serialize(envelope)));
+            sourceNodeId: null,
+            eventData: JsonSerializer.Serialize(envelope)));
 
         // All state events and the envelope go to the store in one append call, with the envelope
         // last in the list.

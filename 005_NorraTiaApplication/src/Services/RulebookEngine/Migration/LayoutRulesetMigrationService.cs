@@ -264,11 +264,10 @@ namespace NorraTia.Application.Services.RulebookEngine.Migration
                             layoutId: ruleset.LayoutId,
                             ruleNumber: ruleNumber,
                             name: NormalizeName(src.Name, ruleNumber),
-                            trigger: NormalizeRequired(src.Trigger, nameof(LayoutRule.Trigger)),
-                            action: NormalizeRequired(src.Action, nameof(LayoutRule.Action)),
-                            condition: NormalizeCondition(src.Condition),
+                            triggerType: NormalizeRequired(src.Trigger, nameof(LayoutRule.TriggerType)),
+                            actionType: NormalizeRequired(src.Action, nameof(LayoutRule.ActionType)),
+                            conditionExpressionText: NormalizeCondition(src.Condition),
                             description: src.Description,
-                            templateGuid: null,
                             effectiveFrom: null,
                             effectiveTo: null,
                             priority: src.Priority,
@@ -299,10 +298,9 @@ namespace NorraTia.Application.Services.RulebookEngine.Migration
                             organizationId: ruleset.OrganizationId,
                             entityType: RuleChangeEntityType.LayoutRule,
                             entityId: rule.Id,
-                            eventType: RuleChangeEventType.Created,
-                            beforeJson: null,
-                            actor: MigrationActor,
-                            source: null,
+                            changeType: RuleChangeEventType.Created,
+                            changedFieldsJson: null,
+                            changedBy: MigrationActor,
                             notes: MigrationNotes
                         );
                         _db.RuleChangeEvents.Add(evt);
