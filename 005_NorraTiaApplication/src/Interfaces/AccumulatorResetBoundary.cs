@@ -19,4 +19,8 @@ public enum AccumulatorResetBoundary
     /// </summary>
     Episode = 0,
     Session = 1,
+    /// <summary>A layout's accumulators reset (PerLayout policy).</summary>
+    Layout = 2,
+    /// <summary>A carrier's accumulators reset (PerCarrier policy).</summary>
+    Carrier = 3,
 }

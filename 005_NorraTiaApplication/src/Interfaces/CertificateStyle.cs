@@ -11,5 +11,6 @@ public enum CertificateStyle
     Professional,    // Clean, modern design with geometric shapes
     Classic,         // Vintage-inspired with border and gold accents
     Modern,          // Contemporary layout with purple accent colors
-    Railroad         // Railway-themed with NorraTia branding
+    Railroad,        // Railway-themed with NorraTia branding
+    Diploma          // Diploma layout
 }

@@ -110,9 +110,9 @@ public interface ICertificationService
     // ── Completion & Credentials ──
     Task<Certificate> CompleteCertificationAsync(Guid certificateId, CancellationToken cancellationToken = default);
     /// <summary>
-    /// Returns two blob URLs as a named tuple: the PDF first, then the card.
+    /// Returns the certificate number and its verification code as a named tuple.
     /// </summary>
-    Task<(string PdfBlobUrl, string CardBlobUrl)> GenerateCertificateCredentialsAsync(Guid certificateId, CancellationToken cancellationToken = default);
+    Task<(string CertificateNumber, string VerificationCode)> GenerateCertificateCredentialsAsync(Guid certificateId, CancellationToken cancellationToken = default);
 
     // ── Tier & Multiplier Tracking ──
     Task<TierProgressResult> TrackSessionAsync(Guid certificateId, decimal hoursPlayed, bool successful, CancellationToken cancellationToken = default);

@@ -260,6 +260,7 @@ public enum SwitchlistFormat
     Clipboard,
     Pocket,
     Dispatcher,
+    /// <summary>4in × 6in portrait sheet.</summary>
     Portrait,
 }
 

@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// A blob listed with its metadata by <see cref="IStorageService.ListBlobsWithMetadataAsync"/>.
+/// A blob listed by <see cref="IStorageService.ListBlobsWithMetadataAsync"/> with its metadata.
 /// </summary>
 public class StorageBlobInfo
 {

@@ -845,7 +845,7 @@ public class AzureBlobStorageService : IStorageService
     /// Only a 404 is turned into (null, null). Every other error is passed to the caller without
     /// logging.
     /// </summary>
-    public async Task<(Stream? Content, string? ContentType)> DownloadWithContentTypeAsync(
+    public async Task<(Stream? Stream, string? ContentType)> DownloadWithContentTypeAsync(
         string fileUrl,
         CancellationToken cancellationToken = default)
     {

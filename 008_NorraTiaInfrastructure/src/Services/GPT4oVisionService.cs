@@ -6,6 +6,7 @@ using NorraTia.Application.DTOs;
 using NorraTia.Application.DTOs.Vision;
 using NorraTia.Application.Interfaces;
 using NorraTia.Application.Services;
+using IVisionAnalysisService = NorraTia.Application.Interfaces.IVisionAnalysisService;
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.ValueObjects;
 using System;

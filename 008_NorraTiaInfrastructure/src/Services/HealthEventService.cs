@@ -27,7 +27,7 @@ public class HealthEventService : IHealthEventService
         _events.Enqueue(new HealthEvent
         {
             Message = "Application started",
-            Severity = HealthEventSeverity.Information,
+            Severity = HealthEventSeverity.Info,
             Category = "System",
             Source = "Startup"
         });

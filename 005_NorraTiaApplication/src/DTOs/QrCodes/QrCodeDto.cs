@@ -1,7 +1,7 @@
 namespace NorraTia.Application.DTOs.QrCodes;
 
 /// <summary>
-/// A rolling stock item's QR code with the URL it points to.
+/// A rolling stock item's QR code with the URL it encodes and its scan counts.
 /// </summary>
 public class QrCodeDto
 {
@@ -20,7 +20,7 @@ public class QrCodeDto
 }
 
 /// <summary>
-/// One item's outcome in a bulk QR code generation.
+/// One item's outcome in a bulk QR code run.
 /// </summary>
 public class QrCodeBulkResult
 {

@@ -68,7 +68,7 @@ public sealed class PlayerDeviceAuthService : IPlayerDeviceAuthService
             // Only a pending, unexpired entry can be approved, and only once.
             if (_clock() >= entry.ExpiresAt || entry.Status != DeviceCodeStatus.Pending)
                 return false;
-            entry.Status = DeviceCodeStatus.Approved;
+            entry.Status = DeviceCodeStatus.Authorized;
             entry.ApprovedUserId = userId;
             return true;
         }
@@ -90,11 +90,11 @@ public sealed class PlayerDeviceAuthService : IPlayerDeviceAuthService
                 return new PlayerDevicePollResult(DeviceCodeStatus.Expired);
             }
 
-            if (entry.Status == DeviceCodeStatus.Approved)
+            if (entry.Status == DeviceCodeStatus.Authorized)
             {
                 var userId = entry.ApprovedUserId;
                 Remove(entry); // hand the tokens over exactly once
-                return new PlayerDevicePollResult(DeviceCodeStatus.Approved, userId);
+                return new PlayerDevicePollResult(DeviceCodeStatus.Authorized, userId);
             }
 
             return new PlayerDevicePollResult(entry.Status);

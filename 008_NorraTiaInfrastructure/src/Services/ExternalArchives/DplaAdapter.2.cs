@@ -26,7 +26,7 @@ public class DplaAdapter : IArchiveDataSource
 
     public string SourceName => "Digital Public Library of America";
     public string SourceUrl => "https://dp.la";
-    public ExternalArchiveSource Source => ExternalArchiveSource.Dpla;
+    public ExternalArchiveSource Source => ExternalArchiveSource.DPLA;
     public ArchiveRegion Region => ArchiveRegion.NorthAmerica;
     public bool RequiresApiKey => true;
 
@@ -36,7 +36,7 @@ public class DplaAdapter : IArchiveDataSource
         ILogger<DplaAdapter> logger)
     {
         _httpClient = httpClient;
-        _options = options.Value.Dpla;
+        _options = options.Value.DPLA;
         _logger = logger;
     }
 
