@@ -38,7 +38,7 @@ public static class AzureOpenAIHelper
     /// - Sets MaxOutputTokenCount as specified
     /// - Respects ResponseFormat only if provided
     /// </summary>
-    public static ChatCompletionOptions CreateChatOptions(string? deploymentName, float? preferredTemperature = null, int? preferredMaxTokens = null, ChatResponseFormat? responseFormat = null)
+    public static ChatCompletionOptions CreateChatOptions(string? deploymentName, float? temperature = null, int? maxTokens = null, ChatResponseFormat? responseFormat = null)
     {
         var options = new ChatCompletionOptions();
 
@@ -60,14 +60,14 @@ public static class AzureOpenAIHelper
         else
         {
             // Standard chat models (GPT-4, GPT-3.5, etc.)
-            if (preferredTemperature.HasValue)
+            if (temperature.HasValue)
             {
-                options.Temperature = preferredTemperature.Value;
+                options.Temperature = temperature.Value;
             }
             
-            if (preferredMaxTokens.HasValue)
+            if (maxTokens.HasValue)
             {
-                options.MaxOutputTokenCount = preferredMaxTokens.Value;
+                options.MaxOutputTokenCount = maxTokens.Value;
             }
 
             if (responseFormat != null)
@@ -82,11 +82,11 @@ public static class AzureOpenAIHelper
     /// <summary>
     /// Creates ChatCompletionOptions for JSON responses
     /// </summary>
-    public static ChatCompletionOptions CreateJsonChatOptions(string? deploymentName, float? preferredTemperature = null, int? preferredMaxTokens = null)
+    public static ChatCompletionOptions CreateJsonChatOptions(string? deploymentName, float? temperature = null, int? maxOutputTokens = null)
     {
         // JSON object format is passed for both model kinds, since ResponseFormat is set in either
         // branch.
-        return CreateChatOptions(deploymentName, preferredTemperature, preferredMaxTokens, 
+        return CreateChatOptions(deploymentName, temperature, maxOutputTokens, 
             ChatResponseFormat.CreateJsonObjectFormat());
     }
 }

@@ -15,4 +15,4 @@ public record PlayerDeviceCodeStartResult(
 /// </summary>
 public record PlayerDevicePollResult(
     DeviceCodeStatus Status,
-    Guid? UserId);
+    Guid? UserId = null);

@@ -27,13 +27,11 @@ public partial class CarForwardingService : ICarForwardingService
         var trainState = TrainState.Create(trainId, null);
         foreach (var c in consistRows)
         {
-            // Each unit starts with zero weight-like value, forward orientation and no extra data;
-            // only identity, locomotive flag and position come from storage.
+            // Each unit starts with zero weight; only identity, locomotive flag and position come
+            // from storage.
             var unit = TrainUnit.Create(
                 c.RollingStockId, c.IsLocomotive,
-                0m, c.Position,
-                CardinalOrientation.Forward,
-                false, null, null);
+                0m, c.Position);
             // Units are added in ascending position order, so an empty consist yields an empty
             // train state.
             trainState.AddUnit(unit, c.Position);

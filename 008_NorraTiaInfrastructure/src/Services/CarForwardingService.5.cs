@@ -72,7 +72,7 @@ public partial class CarForwardingService : ICarForwardingService
                 .Include(c => c.CurrentWaybill)!.ThenInclude(w => w!.Steps)
                 .Where(c => c.LayoutId == layoutId
                             && c.OrganizationId == organizationId
-                            && c.Status == Domain.Enums.CarStatus.Available
+                            && c.Status == Domain.Enums.CarCardStatus.Available
                             && c.CurrentLocationId != null
                             && c.DeletedAt == null)
                 .ToListAsync(cancellationToken);
@@ -115,7 +115,7 @@ public partial class CarForwardingService : ICarForwardingService
                     nodeConfigById[node.Id] = node.ConfigJson;
             }
 
-            var trainView = await AssembleTrainViewAsync(organizationId, layoutId, trainId, cancellationToken);
+            var trainView = await GetTrainViewAsync(trainId, organizationId, layoutId, cancellationToken);
 
             // 4. The switch list.
             var switchList = SwitchList.Create(

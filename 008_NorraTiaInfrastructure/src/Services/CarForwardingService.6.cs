@@ -5,10 +5,14 @@ using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Constants;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
+using NorraTia.Infrastructure.Data;
 
 namespace NorraTia.Infrastructure.Services;
 
-public partial class CarForwardingService : ICarForwardingService
+public class CarForwardingService(
+    ApplicationDbContext context,
+    IWaybillGeneratorService waybillGenerator,
+    ILogger<CarForwardingService> logger) : ICarForwardingService
 {
     /// <summary>
     /// Reads the layout era without tracking; null means no layout id, no such layout, or no era.
@@ -16,7 +20,7 @@ public partial class CarForwardingService : ICarForwardingService
     private async Task<RailroadEra?> ResolveRailroadEraAsync(Guid? layoutId, CancellationToken cancellationToken)
     {
         if (layoutId is null) return null;
-        var layout = await _context.Layouts.AsNoTracking()
+        var layout = await context.Layouts.AsNoTracking()
             .Where(x => x.Id == layoutId.Value)
             .Select(x => new { Era = (LayoutEra?)x.RailroadEra })
             .FirstOrDefaultAsync(cancellationToken);
@@ -34,7 +38,7 @@ public partial class CarForwardingService : ICarForwardingService
     {
         if (layoutId is null) return null;
 
-        var layout = await _context.Layouts.AsNoTracking()
+        var layout = await context.Layouts.AsNoTracking()
             .Where(x => x.Id == layoutId.Value)
             .Select(x => new
             {
@@ -47,7 +51,7 @@ public partial class CarForwardingService : ICarForwardingService
         if (!EraCompatibilityFilter.ShouldApply(layout.RailroadEra, layout.AllowLegacyCarCompatibility))
             return null;
 
-        var present = await _context.CarCards.AsNoTracking()
+        var present = await context.CarCards.AsNoTracking()
             .Where(c => c.LayoutId == layoutId.Value && c.AccountType == CarAccountType.Customer)
             .Select(c => c.Type)
             .Distinct()
@@ -64,13 +68,13 @@ public partial class CarForwardingService : ICarForwardingService
         return compatible.Count > 0 && compatible.Count != present.Count ? compatible : null;
     }
 
-    public async Task<List<CarCardWithWaybill>> GetCarsToSpotAsync(
+    public async Task<List<CarCardWithWaybill>> GetCarsOnLayoutAsync(
         Guid layoutId,
         CancellationToken cancellationToken = default)
     {
         // Only waybills with a car and a live current step are loaded, so a car whose current step
         // was deleted never appears.
-        var waybills = await _context.Waybills
+        var waybills = await context.Waybills
             .Include(w => w.OriginIndustry)
             .Include(w => w.DestinationIndustry)
             .Include(w => w.Steps).ThenInclude(s => s.OriginIndustry)
@@ -87,7 +91,7 @@ public partial class CarForwardingService : ICarForwardingService
             .Distinct()
             .ToList();
 
-        var loadedCars = await _context.CarCards
+        var loadedCars = await context.CarCards
             .Where(c => carCardIds.Contains(c.Id) && c.DeletedAt == null)
             .ToDictionaryAsync(c => c.Id, cancellationToken);
 
@@ -136,12 +140,12 @@ public partial class CarForwardingService : ICarForwardingService
         var layoutEra = await ResolveRailroadEraAsync(layoutId, cancellationToken);
         var compatibleAllowList = await ResolveLegacyCompatibleTypeCodesAsync(layoutId, cancellationToken);
         // Keyed case-insensitively so car type codes match regardless of casing.
-        var availableTypes = await _context.RollingStockTypes
+        var availableTypes = await context.RollingStockTypes
             .AsNoTracking()
             .Where(x => x.IsActive)
             .ToDictionaryAsync(x => x.Code, StringComparer.OrdinalIgnoreCase, cancellationToken);
 
-        var waybills = await _context.Waybills
+        var waybills = await context.Waybills
             .Include(w => w.OriginIndustry)
             .Include(w => w.DestinationIndustry)
             .Include(w => w.Steps).ThenInclude(s => s.OriginIndustry)
@@ -153,7 +157,7 @@ public partial class CarForwardingService : ICarForwardingService
             .ToListAsync(cancellationToken);
 
         var carCardIds = waybills.Where(w => w.CarCardId.HasValue).Select(w => w.CarCardId!.Value).Distinct().ToList();
-        var carCards = await _context.CarCards
+        var carCards = await context.CarCards
             .Where(c => carCardIds.Contains(c.Id) && c.DeletedAt == null)
             .ToDictionaryAsync(c => c.Id, cancellationToken);
 
@@ -188,7 +192,7 @@ public partial class CarForwardingService : ICarForwardingService
             var currentStep = waybill.Steps.FirstOrDefault(s => s.StepNumber == waybill.CurrentStepNumber);
             // A loaded step routes to its destination; otherwise the step's destination, then its
             // origin, then the waybill origin is used, matching the destination name shown by
-            // GetCarsToSpotAsync.
+            // GetCarsOnLayoutAsync.
             var currentDestIndustry = currentStep?.IsLoaded == true
                 ? currentStep?.DestinationIndustry ?? waybill.DestinationIndustry
                 : currentStep?.DestinationIndustry ?? currentStep?.OriginIndustry ?? waybill.OriginIndustry;

@@ -925,15 +925,15 @@ public partial class DocumentGenerationService : IDocumentGenerationService
 
         var doc = GeneratedDocument.Create(
             organizationId: request.OrganizationId,
-            generatedByUserId: userId,
-            documentType: request.ReportType.ToString(),
-            exportFormat: request.Format.ToString(),
+            userId: userId,
+            reportType: request.ReportType.ToString(),
+            format: request.Format.ToString(),
             fileName: result.FileName,
             contentType: result.ContentType,
             fileSizeBytes: result.Content.Length,
             recordCount: result.RecordCount,
-            sourceDescription: request.CustomTitle,
-            filterCriteriaJson: null,
+            customTitle: request.CustomTitle,
+            filterDescription: null,
             expirationDays: 30);
 
         _context.GeneratedDocuments.Add(doc);

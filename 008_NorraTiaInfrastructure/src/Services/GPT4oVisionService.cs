@@ -186,7 +186,7 @@ public class GPT4oVisionService : IVisionService, IVisionAnalysisService
             var chatOptions = NorraTia.Application.Common.AzureOpenAIHelper.CreateJsonChatOptions(
                 _deploymentName,
                 temperature: 0.3f,
-                maxTokens: 2000
+                maxOutputTokens: 2000
             );
 
             var response = await ExecuteWithRetryAsync(async () =>
@@ -1335,7 +1335,7 @@ Provide your consolidated analysis in the exact JSON schema format.";
     /// Batch analyze multiple images
     /// </summary>
     public async Task<Dictionary<string, VisionAnalysisResult>> AnalyzeBatchAsync(
-        IEnumerable<(byte[] imageData, string fileName)> images,
+        IEnumerable<(byte[] Data, string FileName)> images,
         CancellationToken cancellationToken = default)
     {
         var results = new Dictionary<string, VisionAnalysisResult>();
@@ -1638,7 +1638,7 @@ Return ONLY the JSON object. Be strict about filtering out packaging/promotional
             var chatOptions = Application.Common.AzureOpenAIHelper.CreateJsonChatOptions(
                 _deploymentName,
                 temperature: 0.1f, // Deterministic for structured extraction
-                maxTokens: 500
+                maxOutputTokens: 500
             );
 
             // This call is not wrapped in ExecuteWithRetryAsync, so a throttled request fails at
