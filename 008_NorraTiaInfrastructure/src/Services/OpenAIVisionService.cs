@@ -76,7 +76,7 @@ public class OpenAIVisionService : IVisionAnalysisService
         return await AnalyzeImageDataAsync(imageData, fileName, cancellationToken);
     }
 
-    public async Task<Dictionary<string, VisionAnalysisResult>> AnalyzeBatchAsync(IEnumerable<(byte[] imageData, string fileName)> images, CancellationToken cancellationToken = default)
+    public async Task<Dictionary<string, VisionAnalysisResult>> AnalyzeBatchAsync(IEnumerable<(byte[] Data, string FileName)> images, CancellationToken cancellationToken = default)
     {
         var results = new Dictionary<string, VisionAnalysisResult>();
 

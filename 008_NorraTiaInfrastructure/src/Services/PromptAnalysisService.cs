@@ -136,7 +136,7 @@ public class PromptAnalysisService : IPromptAnalysisService
     /// <summary>
     /// Validate template syntax for common issues
     /// </summary>
-    public (bool IsValid, List<string> Errors) ValidateTemplate(string promptTemplate)
+    public (bool IsValid, List<string> MissingVariables) ValidateTemplate(string promptTemplate)
     {
         var errors = new List<string>();
 

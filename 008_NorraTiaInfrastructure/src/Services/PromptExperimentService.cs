@@ -150,7 +150,7 @@ public class PromptExperimentService : IPromptExperimentService
     /// <summary>
     /// Determine winning variant if statistically significant
     /// </summary>
-    public async Task<(string? WinnerId, decimal Confidence)> DetermineWinnerAsync(
+    public async Task<(string? WinningVariant, decimal Confidence)> DetermineWinnerAsync(
         Guid experimentId,
         CancellationToken cancellationToken = default)
     {

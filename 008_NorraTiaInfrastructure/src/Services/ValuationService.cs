@@ -1251,30 +1251,3 @@ Search: ""{ebayData.SearchKeywords}""
         return ((targetMult / compMult) - 1.0m) * 100m;
     }
 }
-
-/// <summary>
-/// Result from RapidAPI eBay sold listings lookup
-/// </summary>
-public class EbayPricingResult
-{
-    public decimal AveragePrice { get; set; }
-    public decimal MedianPrice { get; set; }
-    public decimal LowestPrice { get; set; }
-    public decimal HighestPrice { get; set; }
-    public int ItemCount { get; set; }
-    public string SearchKeywords { get; set; } = "";
-    public DateTime FetchedAt { get; set; }
-    public List<EbaySoldItem> SoldItems { get; set; } = new();
-}
-
-/// <summary>
-/// Individual sold item from eBay
-/// </summary>
-public class EbaySoldItem
-{
-    public string Title { get; set; } = "";
-    public decimal Price { get; set; }
-    public DateTime? SoldDate { get; set; }
-    public string? Condition { get; set; }
-    public string? Url { get; set; }
-}

@@ -89,7 +89,7 @@ public class AppealService : IAppealService
     /// <summary>
     /// Get appeal eligibility (not already appealed, action still exists)
     /// </summary>
-    public async Task<(bool isEligible, string? reason)> CheckAppealEligibilityAsync(
+    public async Task<(bool eligible, string? message)> CheckAppealEligibilityAsync(
         Guid userId,
         Guid moderationActionId,
         CancellationToken cancellationToken = default)

@@ -191,13 +191,13 @@ public class UserCollectionGameService : IUserCollectionGameService
 
     public async Task<PuzzleCarMapping> MapPuzzleCarsToUserInventoryAsync(
         Guid userId,
-        List<(string PuzzleCarId, string RequiredType)> puzzleCarRequirements,
+        List<(string CarId, string CarType)> puzzleCarRequirements,
         string? preferredScale = null,
         CancellationToken ct = default)
     {
         // Extract unique required types
         var requiredTypes = puzzleCarRequirements
-            .Select(c => c.RequiredType)
+            .Select(c => c.CarType)
             .Distinct()
             .ToList();
 

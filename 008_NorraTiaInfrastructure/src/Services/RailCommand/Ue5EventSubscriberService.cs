@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Interfaces;
-using NorraTia.Application.Services.Ai;
 using NorraTia.Application.Services.RailCommand;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Entities.RailCommand;

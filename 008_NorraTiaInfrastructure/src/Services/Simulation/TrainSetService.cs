@@ -88,7 +88,7 @@ public class TrainSetService : ITrainSetService
         return train1;
     }
 
-    public (TrainSet Front, TrainSet Rear)? SeparateTrainSet(Guid layoutId, Guid trainSetId, int separateAtIndex)
+    public (TrainSet, TrainSet)? SeparateTrainSet(Guid layoutId, Guid trainSetId, int separateAtIndex)
     {
         var original = GetTrainSet(layoutId, trainSetId);
         // The split index must be 1 to Count-1 so both halves get at least one vehicle. Anything

@@ -5,7 +5,6 @@ using NorraTia.Application.Interfaces;
 using NorraTia.Infrastructure.Services.TrainController.Extractors;
 using NorraTia.Infrastructure.Services.TrainController.Models;
 using NorraTia.Infrastructure.Services.TrainController.Pipeline;
-using NorraTia.Infrastructure.Services.TrainController.Validation;
 
 namespace NorraTia.Infrastructure.Services.TrainController;
 
