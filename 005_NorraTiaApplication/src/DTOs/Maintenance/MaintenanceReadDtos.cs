@@ -1,21 +1,6 @@
 namespace NorraTia.Application.DTOs.Maintenance;
 
 /// <summary>
-/// Whether a volunteer assigned to a maintenance job holds the certification the job requires.
-/// </summary>
-public class CertificationStatusDto
-{
-    public Guid UserId { get; set; }
-    public string UserName { get; set; } = string.Empty;
-    public string RequiredCertificationCode { get; set; } = string.Empty;
-    public bool HasCertification { get; set; }
-    public bool IsExpired { get; set; }
-    public DateTime? ExpiresAt { get; set; }
-    public int? CertificationLevel { get; set; }
-    public string Status { get; set; } = string.Empty;
-}
-
-/// <summary>
 /// A scheduled inspection past its due date.
 /// </summary>
 public class OverdueInspectionDto
