@@ -6,5 +6,7 @@ namespace NorraTia.Domain.Enums;
 public enum QuestionDifficulty
 {
     Easy = 0,
-    Medium = 1
+    Medium = 1,
+    Hard = 2,
+    Expert = 3
 }

@@ -9,9 +9,9 @@ public record EmailRecipientInfo(
     string Email,
     string FirstName,
     string LastName,
-    string PlanName,
-    int? ItemCount,
-    string OrganizationName,
+    string PlanName = "",
+    int? ItemCount = null,
+    string OrganizationName = "",
     Dictionary<string, string>? CustomData = null
 );
 

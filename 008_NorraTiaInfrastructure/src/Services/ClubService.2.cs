@@ -155,17 +155,7 @@ public partial class ClubService : IClubService
     // POSTS / DISCUSSIONS
     // ────────────────────────────────────────────────────────────────────────
 
-    public async Task<ClubPost> CreatePostAsync(Guid organizationId, Guid authorId, string title, string content, ClubPostType type = ClubPostType.Discussion)
-    {
-        await using var context = await _contextFactory.CreateDbContextAsync();
-        
-        var post = ClubPost.Create(organizationId, authorId, title, content, type);
-        context.ClubPosts.Add(post);
-        await context.SaveChangesAsync();
-
-        _logger.LogInformation("Post {PostId} created in club {ClubId} by {UserId}", post.Id, organizationId, authorId);
-        return post;
-    }
+    // CreatePostAsync: the one copy, with its quota and spam checks, is in ClubService.6.cs.
 
     public async Task<ClubPost> GetPostAsync(Guid postId)
     {

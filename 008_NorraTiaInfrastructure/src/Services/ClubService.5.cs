@@ -118,51 +118,5 @@ public partial class ClubService : IClubService
         return clubEvent;
     }
 
-    /// <summary>
-    /// Create a community post in a club
-    /// </summary>
-    public async Task<ClubPost> CreatePostAsync(
-        Guid organizationId,
-        Guid authorId,
-        string title,
-        string content,
-        ClubPostType type)
-    {
-        // Validate inputs
-        if (string.IsNullOrWhiteSpace(title))
-            throw new ArgumentException("Post title is required", nameof(title));
-        if (title.Length > 200)
-            throw new ArgumentException("Post title cannot exceed 200 characters", nameof(title));
-        if (string.IsNullOrWhiteSpace(content))
-            throw new ArgumentException("Post content is required", nameof(content));
-        if (content.Length > 10000)
-            throw new ArgumentException("Post content cannot exceed 10000 characters", nameof(content));
-
-        // As with events, post validation finishes before any database work starts.
-        await using var context = await _contextFactory.CreateDbContextAsync();
-        
-        // Validate organization exists and is a Club
-        var org = await context.Organizations
-            .FirstOrDefaultAsync(c => c.Id == organizationId && c.Type == OrganizationType.Club && c.DeletedAt == null);
-
-        if (org == null)
-            throw new InvalidOperationException($"Club {organizationId} not found");
-
-        // Validate user is an active member of the club
-        var membership = await context.OrganizationMemberships
-            .FirstOrDefaultAsync(m => m.OrganizationId == organizationId && m.UserId == authorId);
-
-        // Posting needs only an active membership. Role and subscription tier are not checked
-        // here, unlike event creation.
-        if (membership == null || membership.Status != MemberStatus.Active)
-            throw new UnauthorizedAccessException("You must be an active member of this club to create posts");
-
-        var post = ClubPost.Create(organizationId, authorId, title, content, type);
-        context.ClubPosts.Add(post);
-        await context.SaveChangesAsync();
-
-        _logger.LogInformation("User {AuthorId} created post {PostId} in club {OrganizationId}", authorId, post.Id, organizationId);
-
-        return post;
-    }
+    // CreatePostAsync: the one copy, with its quota and spam checks, is in ClubService.6.cs.
 }

@@ -229,8 +229,8 @@ public class DesktopServiceAuthService : IDesktopServiceAuthService
             DeviceCodeStatus.Pending => new DeviceCodePollResult(
                 DeviceCodeStatus.Pending, null, null, null, null),
             
-            DeviceCodeStatus.Completed => new DeviceCodePollResult(
-                DeviceCodeStatus.Completed,
+            DeviceCodeStatus.Authorized => new DeviceCodePollResult(
+                DeviceCodeStatus.Authorized,
                 request.GeneratedApiKey,
                 request.RegistrationId,
                 request.OrganizationId, null
@@ -305,8 +305,8 @@ public class DesktopServiceAuthService : IDesktopServiceAuthService
         await _dbContext.SaveChangesAsync(cancellationToken);
 
         // Mark as completed
-        request.Status = DeviceCodeStatus.Completed;
-        // PollDeviceCodeAsync reads these fields back once Status is Completed. That is how the
+        request.Status = DeviceCodeStatus.Authorized;
+        // PollDeviceCodeAsync reads these fields back once Status is Authorized. That is how the
         // raw key reaches the desktop.
         request.GeneratedApiKey = result.ApiKey;
         request.RegistrationId = result.RegistrationId;

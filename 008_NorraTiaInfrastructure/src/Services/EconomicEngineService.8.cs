@@ -11,7 +11,6 @@ using NorraTia.Application.Queries.Economy;
 using NorraTia.Application.Services.Economy;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Entities.Economy;
-using NorraTia.Domain.Entities.Sales;
 using NorraTia.Domain.Enums;
 using NorraTia.Infrastructure.Data;
 

@@ -686,9 +686,9 @@ public class EmailCampaignService : IEmailCampaignService
             VariantId: v.Id,
             VariantLetter: v.VariantLetter,
             VariantName: v.VariantName,
-            Sent: v.TotalSent,
-            Opened: v.TotalOpened,
-            Clicked: v.TotalClicked,
+            TotalSent: v.TotalSent,
+            TotalOpened: v.TotalOpened,
+            TotalClicked: v.TotalClicked,
             OpenRate: v.OpenRate ?? 0,
             ClickRate: v.ClickRate ?? 0,
             IsWinner: v.IsWinner
@@ -739,9 +739,9 @@ public class EmailCampaignService : IEmailCampaignService
             UnsubscribeRate: campaign.UnsubscribeRate,
             SentAt: campaign.ActualSendAt,
             CompletedAt: campaign.CompletedAt,
-            VariantResults: variantAnalytics,
+            VariantStats: variantAnalytics,
             TopLinks: topLinks,
-            Devices: deviceBreakdown
+            DeviceStats: deviceBreakdown
         );
     }
 

@@ -44,7 +44,7 @@ public class CertificationScoringService : ICertificationScoringService
         var certificate = await context.Certificates
             .Include(c => c.CertificationDefinition)
             .Where(c => c.UserId == userId &&
-                        c.Status == CertificationStatus.Certified &&
+                        c.Status == CertificateStatus.Certified &&
                         c.CertificationDefinition != null &&
                         (c.CertificationDefinition.Code == roleType || 
                          c.CertificationDefinition.Department == roleType))
@@ -76,7 +76,7 @@ public class CertificationScoringService : ICertificationScoringService
 
         var certificates = await context.Certificates
             .Include(c => c.CertificationDefinition)
-            .Where(c => c.UserId == userId && c.Status == CertificationStatus.Certified)
+            .Where(c => c.UserId == userId && c.Status == CertificateStatus.Certified)
             .ToListAsync(cancellationToken);
 
         var multipliers = new UserMultipliers
@@ -132,7 +132,7 @@ public class CertificationScoringService : ICertificationScoringService
         var certificate = await context.Certificates
             .Include(c => c.CertificationDefinition)
             .Where(c => c.UserId == userId &&
-                        c.Status == CertificationStatus.Certified &&
+                        c.Status == CertificateStatus.Certified &&
                         c.CertificationDefinition != null &&
                         (c.CertificationDefinition.Code == roleType || 
                          c.CertificationDefinition.Department == roleType))
@@ -183,7 +183,7 @@ public class CertificationScoringService : ICertificationScoringService
 
         var certificates = await context.Certificates
             .Include(c => c.CertificationDefinition)
-            .Where(c => c.UserId == userId && c.Status == CertificationStatus.Certified)
+            .Where(c => c.UserId == userId && c.Status == CertificateStatus.Certified)
             .OrderByDescending(c => c.Tier)
             .ThenByDescending(c => c.CurrentMultiplier)
             .Take(maxBadges)

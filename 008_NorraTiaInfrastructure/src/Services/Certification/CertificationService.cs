@@ -937,7 +937,7 @@ public class CertificationService : ICertificationService
                        q.IsActive &&
                        q.CertificationDefinitionId == certificationDefinitionId &&
                        q.ExamType == questionExamType &&
-                       q.Difficulty == DifficultyLevel.Easy)
+                       q.Difficulty == QuestionDifficulty.Easy)
             .OrderBy(q => Guid.NewGuid()) // Random order
             .Take(easyCount)
             .ToListAsync(cancellationToken);
@@ -948,7 +948,7 @@ public class CertificationService : ICertificationService
                        q.IsActive &&
                        q.CertificationDefinitionId == certificationDefinitionId &&
                        q.ExamType == questionExamType &&
-                       q.Difficulty == DifficultyLevel.Medium)
+                       q.Difficulty == QuestionDifficulty.Medium)
             .OrderBy(q => Guid.NewGuid())
             .Take(mediumCount)
             .ToListAsync(cancellationToken);
@@ -959,7 +959,7 @@ public class CertificationService : ICertificationService
                        q.IsActive &&
                        q.CertificationDefinitionId == certificationDefinitionId &&
                        q.ExamType == questionExamType &&
-                       (q.Difficulty == DifficultyLevel.Hard || q.Difficulty == DifficultyLevel.Expert))
+                       (q.Difficulty == QuestionDifficulty.Hard || q.Difficulty == QuestionDifficulty.Expert))
             .OrderBy(q => Guid.NewGuid())
             .Take(hardCount)
             .ToListAsync(cancellationToken);
