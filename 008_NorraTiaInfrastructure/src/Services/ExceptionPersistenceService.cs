@@ -180,7 +180,7 @@ public class ExceptionPersistenceService : IExceptionPersistenceService
 
             var bugReport = BugReport.Create(
                 organizationId: orgId.Value,
-                userId: userId.Value,
+                reportedByUserId: userId.Value,
                 title: title,
                 description: description,
                 category: "crash",

@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Interfaces;
 using NorraTia.Application.Services.RailCommand;
 using NorraTia.Domain.Entities.RailCommand;
+using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.Infrastructure.Data;
 
 namespace NorraTia.Infrastructure.Services.RailCommand;
@@ -89,7 +90,7 @@ public sealed class OccupancyInferenceProducer : BackgroundService
 
         var signal = new RawOccupancySignal(
             LayoutId: report.LayoutId,
-            OpsSessionId: session.Id,
+            SessionId: session.Id,
             OrganizationId: session.OrganizationId,
             BlockNodeId: nodeId.Value,
             IsOccupied: report.IsOccupied,
