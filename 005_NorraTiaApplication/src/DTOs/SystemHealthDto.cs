@@ -27,3 +27,30 @@ public class SystemHealthDto
     /// </summary>
     public string Status { get; set; } = "Healthy";
 }
+
+/// <summary>
+/// A login or security event shown in the platform activity feed.
+/// </summary>
+public class SystemActivityDto
+{
+    public Guid Id { get; set; }
+    public DateTime Timestamp { get; set; }
+    public string ActivityType { get; set; } = string.Empty;
+    public string Message { get; set; } = string.Empty;
+    public string? UserId { get; set; }
+    public string? IpAddress { get; set; }
+    public string Level { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// A platform health alert.
+/// </summary>
+public class SystemAlertDto
+{
+    public Guid Id { get; set; }
+    public string Title { get; set; } = string.Empty;
+    public string Message { get; set; } = string.Empty;
+    public string Severity { get; set; } = string.Empty;
+    public DateTime Timestamp { get; set; }
+    public bool IsAcknowledged { get; set; }
+}

@@ -23,3 +23,8 @@ public interface ISessionThemeService
     /// </summary>
     IReadOnlyList<ThemeOption> GetAvailableThemes(string layoutEra);
 }
+
+/// <summary>
+/// A session theme a player can pick: its key, display name and description.
+/// </summary>
+public record ThemeOption(string Key, string DisplayName, string Description);

@@ -17,3 +17,14 @@ public interface ISettlementAccrualService
         string eraCode,
         CancellationToken ct = default);
 }
+
+/// <summary>
+/// Counts of one layout's accrual run and the micro-cents it posted.
+/// </summary>
+public sealed record SettlementAccrualResult(
+    Guid LayoutId,
+    int LegsConsidered,
+    int LegsSkippedSameOrg,
+    int BatchesAffected,
+    int LineItemsCreated,
+    long TotalAccruedMicroCents);

@@ -15,3 +15,16 @@ public interface ISettlementClearingService
         DateTime periodEnd,
         CancellationToken ct = default);
 }
+
+/// <summary>
+/// Counts of one period's clearing run: batches settled or left for a person, accounts touched,
+/// and the micro-cents settled and carried as grace.
+/// </summary>
+public sealed record SettlementClearingResult(
+    int BatchesConsidered,
+    int BatchesAutoSettled,
+    int BatchesAwaitingHuman,
+    int AccountsTouched,
+    int AccountsExceedingThreshold,
+    long TotalSettledMicroCents,
+    long TotalGraceMicroCents);

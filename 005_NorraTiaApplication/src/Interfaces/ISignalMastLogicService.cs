@@ -20,3 +20,18 @@ public interface ISignalMastLogicService
     /// </summary>
     Task<Result<List<SignalLogicRuleSummary>>> GetRulesForSignalAsync(Guid signalMastId, CancellationToken ct = default);
 }
+
+/// <summary>
+/// A signal logic rule of a mast as listed, in priority order.
+/// </summary>
+public class SignalLogicRuleSummary
+{
+    public Guid Id { get; set; }
+    public Guid SignalMastId { get; set; }
+    public Guid? WatchedTurnoutId { get; set; }
+    public Guid? WatchedBlockId { get; set; }
+    public Guid? DestinationSignalId { get; set; }
+    public bool IsAutoDiscovered { get; set; }
+    public bool IsEnabled { get; set; }
+    public int Priority { get; set; }
+}

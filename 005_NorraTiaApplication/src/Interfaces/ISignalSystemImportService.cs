@@ -21,3 +21,18 @@ public interface ISignalSystemImportService
     Task<Result<bool>> ApplyToLayoutAsync(Guid layoutId, string systemName, CancellationToken ct = default);
     Task<Result<int>> SeedBuiltInSystemsAsync(CancellationToken ct = default);
 }
+
+/// <summary>
+/// A signal system definition with the number of its live aspects and appearance maps.
+/// </summary>
+public class SignalSystemSummary
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string? Description { get; set; }
+    public string? Country { get; set; }
+    public int Year { get; set; }
+    public bool IsBuiltIn { get; set; }
+    public int AspectCount { get; set; }
+    public int AppearanceMapCount { get; set; }
+}

@@ -120,6 +120,20 @@ public class CostAnalysisDto
 /// <summary>
 /// Azure cost breakdown by category (Compute, Database, Storage, Monitoring).
 /// </summary>
+/// <summary>
+/// An estimated monthly cost of one cloud resource.
+/// </summary>
+public class AzureResourceCostDto
+{
+    public string Name { get; set; } = string.Empty;
+    public string ResourceType { get; set; } = string.Empty;
+    public string Sku { get; set; } = string.Empty;
+    public string Category { get; set; } = string.Empty;
+    public decimal EstimatedMonthlyCost { get; set; }
+    public string Location { get; set; } = string.Empty;
+    public string? Notes { get; set; }
+}
+
 public class AzureCostCategoryDto
 {
     public string Category { get; set; } = string.Empty;
