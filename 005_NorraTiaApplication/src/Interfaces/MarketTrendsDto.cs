@@ -42,3 +42,54 @@ public class HotCategoryDto
     /// </summary>
     public string BarColor { get; set; } = "bg-brand-primary";
 }
+
+/// <summary>
+/// One month's bar of the market chart.
+/// </summary>
+public class ChartDataPointDto
+{
+    public string Label { get; set; } = string.Empty;
+    public decimal Value { get; set; }
+    public int Percentage { get; set; }
+    public string Color { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// An item whose value moved most, up or down.
+/// </summary>
+public class TrendingItemDto
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string Category { get; set; } = string.Empty;
+    public string Manufacturer { get; set; } = string.Empty;
+    public decimal PercentChange { get; set; }
+    public decimal CurrentValue { get; set; }
+}
+
+/// <summary>
+/// A recent valuation shown as a sale.
+/// </summary>
+public class RecentSaleDto
+{
+    public string ItemName { get; set; } = string.Empty;
+    public string Manufacturer { get; set; } = string.Empty;
+    public string Condition { get; set; } = string.Empty;
+    public decimal Price { get; set; }
+    public string Source { get; set; } = string.Empty;
+    public DateTime SaleDate { get; set; }
+}
+
+/// <summary>
+/// A market indicator with its value and trend as display text.
+/// </summary>
+public class MarketIndicatorDto
+{
+    public string Name { get; set; } = string.Empty;
+    public string Value { get; set; } = string.Empty;
+    public string Trend { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+    public string Icon { get; set; } = string.Empty;
+    public string Color { get; set; } = string.Empty;
+    public string TrendColor { get; set; } = string.Empty;
+}

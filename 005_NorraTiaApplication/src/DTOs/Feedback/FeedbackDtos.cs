@@ -1,7 +1,7 @@
 namespace NorraTia.Application.DTOs.Feedback;
 
 /// <summary>
-/// A bug report as listed.
+/// A bug report row in the feedback list.
 /// </summary>
 public class BugReportListDto
 {
@@ -17,7 +17,7 @@ public class BugReportListDto
 }
 
 /// <summary>
-/// A bug report with its debug context (filled only when asked for).
+/// A bug report with its triage fields; the debug context fields are null unless asked for.
 /// </summary>
 public class BugReportDetailDto
 {
@@ -59,7 +59,7 @@ public class BugReportDetailDto
 }
 
 /// <summary>
-/// A feature request as listed.
+/// A feature request row in lists and rankings.
 /// </summary>
 public class FeatureRequestListDto
 {
@@ -77,7 +77,7 @@ public class FeatureRequestListDto
 }
 
 /// <summary>
-/// A feature request with its votes and the official response.
+/// A feature request with the viewer's vote and, when asked for, its comments and top votes.
 /// </summary>
 public class FeatureRequestDetailDto
 {
@@ -101,11 +101,34 @@ public class FeatureRequestDetailDto
     public DateTime CreatedAt { get; set; }
     public DateTime? UpdatedAt { get; set; }
     public int CommentCount { get; set; }
+    public bool HasUserVoted { get; set; }
+    public int? UserVoteImportance { get; set; }
+    public List<FeatureCommentDto> Comments { get; set; } = new();
+    public List<FeatureVoteSummaryDto> TopVoters { get; set; } = new();
+}
+
+public class FeatureCommentDto
+{
+    public Guid Id { get; set; }
+    public Guid FeatureRequestId { get; set; }
+    public Guid UserId { get; set; }
+    public Guid? ParentCommentId { get; set; }
+    public string Content { get; set; } = string.Empty;
+    public bool IsOfficialResponse { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public DateTime? UpdatedAt { get; set; }
+    public List<FeatureCommentDto> Replies { get; set; } = new();
 }
 
 /// <summary>
-/// One survey response; the NPS or CSAT band is set for its own survey type only.
+/// One vote without the voter's identity.
 /// </summary>
+public class FeatureVoteSummaryDto
+{
+    public int Importance { get; set; }
+    public DateTime VotedAt { get; set; }
+}
+
 public class SurveyResponseDto
 {
     public Guid Id { get; set; }
@@ -123,7 +146,7 @@ public class SurveyResponseDto
 }
 
 /// <summary>
-/// Net promoter score over a date range: promoter minus detractor percentage.
+/// Net Promoter Score over a date range: Score is promoters% minus detractors%.
 /// </summary>
 public class NpsResultDto
 {
@@ -139,9 +162,6 @@ public class NpsResultDto
     public DateTime ToDate { get; set; }
 }
 
-/// <summary>
-/// Customer satisfaction over a date range.
-/// </summary>
 public class CsatResultDto
 {
     public int ResponseCount { get; set; }
@@ -154,9 +174,6 @@ public class CsatResultDto
     public DateTime ToDate { get; set; }
 }
 
-/// <summary>
-/// A survey score for one day or week.
-/// </summary>
 public class SurveyTrendPointDto
 {
     public DateTime Date { get; set; }
@@ -164,8 +181,20 @@ public class SurveyTrendPointDto
     public int ResponseCount { get; set; }
 }
 
+public class SurveyAnalyticsDto
+{
+    public NpsResultDto? Nps { get; set; }
+    public CsatResultDto? Csat { get; set; }
+    public int TotalResponses { get; set; }
+    public int TotalDismissals { get; set; }
+    public decimal ResponseRate { get; set; }
+    public List<SurveyTrendPointDto> NpsTrend { get; set; } = new();
+    public List<SurveyTrendPointDto> CsatTrend { get; set; } = new();
+}
+
 /// <summary>
-/// A recent bug, feature or survey item; surveys carry a Score and no Status.
+/// One bug, feature request or survey answer in the recent activity feed; Type is "bug",
+/// "feature" or "survey".
 /// </summary>
 public class RecentFeedbackItemDto
 {
