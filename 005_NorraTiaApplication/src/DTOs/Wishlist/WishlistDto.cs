@@ -1,7 +1,7 @@
 namespace NorraTia.Application.DTOs.Wishlist;
 
 /// <summary>
-/// A wishlist of the user with its item count and value.
+/// A user's wishlist as listed, without its items.
 /// </summary>
 public class WishlistDto
 {
@@ -14,20 +14,5 @@ public class WishlistDto
     public DateTime? LastActivityAt { get; set; }
     public bool IsPublic { get; set; }
     public string? ShareSlug { get; set; }
-    public DateTime CreatedAt { get; set; }
-}
-
-/// <summary>
-/// One observed price of a wishlist item.
-/// </summary>
-public class WishlistItemPriceDto
-{
-    public Guid Id { get; set; }
-    public Guid WishlistItemId { get; set; }
-    public decimal Price { get; set; }
-    public string? Source { get; set; }
-    public string? Url { get; set; }
-    public string? Notes { get; set; }
-    public DateTime ObservedAt { get; set; }
     public DateTime CreatedAt { get; set; }
 }
