@@ -74,6 +74,7 @@ public class FeatureRequestListDto
     public bool IsAnonymous { get; set; }
     public DateTime CreatedAt { get; set; }
     public string? PlannedRelease { get; set; }
+    public bool HasUserVoted { get; set; }
 }
 
 /// <summary>

@@ -10,4 +10,6 @@ public class UserSearchResultDto
     public string Email { get; set; } = string.Empty;
     public string? PhotoUrl { get; set; }
     public string? Username { get; set; }
+    public bool IsOrganizationMember { get; set; }
+    public string? OrganizationRole { get; set; }
 }

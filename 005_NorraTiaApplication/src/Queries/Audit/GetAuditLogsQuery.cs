@@ -79,8 +79,8 @@ public class GetAuditLogsQueryHandler : IQueryHandler<GetAuditLogsQuery, AuditLo
                 OldValues = new Dictionary<string, object>(),
                 NewValues = new Dictionary<string, object>
                 {
-                    ["Success"] = la.Success,
-                    ["Email"] = la.Email ?? ""
+                    { "Success", la.Success },
+                    { "Email", la.Email ?? "" }
                 },
                 CreatedAt = la.CreatedAt,
                 Timestamp = la.CreatedAt
@@ -126,9 +126,9 @@ public class GetAuditLogsQueryHandler : IQueryHandler<GetAuditLogsQuery, AuditLo
                     OldValues = new Dictionary<string, object>(),
                     NewValues = new Dictionary<string, object>
                     {
-                        ["EventType"] = se.EventType,
-                        ["Description"] = se.Description ?? "",
-                        ["Severity"] = se.Severity
+                        { "EventType", se.EventType },
+                        { "Description", se.Description ?? "" },
+                        { "Severity", se.Severity }
                     },
                     CreatedAt = se.CreatedAt,
                     Timestamp = se.CreatedAt

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
+using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 

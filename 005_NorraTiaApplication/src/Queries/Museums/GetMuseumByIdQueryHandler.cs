@@ -8,6 +8,7 @@ using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.Museums;
 using NorraTia.Application.Queries.Museums;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
 

@@ -1,6 +1,7 @@
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.Museums;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

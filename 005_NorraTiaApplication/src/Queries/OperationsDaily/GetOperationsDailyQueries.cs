@@ -103,7 +103,7 @@ public class GetDailyBriefQueryHandler : IQueryHandler<GetDailyBriefQuery, GetDa
 
             // Check for active wager
             var activeWager = await _context.StreakWagers
-                .FirstOrDefaultAsync(w => w.UserId == userId && w.Status == WagerStatus.Active && w.DeletedAt == null, cancellationToken);
+                .FirstOrDefaultAsync(w => w.UserId == userId && w.Status == StreakWagerStatus.Active && w.DeletedAt == null, cancellationToken);
 
             var result = new GetDailyBriefResult
             {

@@ -127,18 +127,18 @@ public sealed class ListRulebookBundlesQueryHandler
             var status = ResolveStatus(rulebook is not null, preview is not null, blob.ContentHash, appliedHash);
 
             items.Add(new RulebookBundleListItem(
-                BundleBlobName: blob.BlobName,
+                BlobName: blob.BlobName,
                 CitationSlug: slug,
-                CitationDisplay: rulebook?.Citation ?? slug,  // slug used as a low-fidelity fallback
+                DisplayCitation: rulebook?.Citation ?? slug,  // slug used as a low-fidelity fallback
                 Version: blob.Version,
-                BlobHash: blob.ContentHash,
-                BlobUploadedAtUtc: blob.UploadedAtUtc,
-                BlobUploadedBy: blob.UploadedBy,
-                BlobSizeBytes: blob.SizeBytes,
-                RulebookId: rulebook?.Id,
-                PreviewId: preview?.Id,
-                PreviewCreatedAtUtc: preview?.CreatedAt,
-                AppliedHash: appliedHash,
+                ContentHash: blob.ContentHash,
+                UploadedAtUtc: blob.UploadedAtUtc,
+                UploadedBy: blob.UploadedBy,
+                SizeBytes: blob.SizeBytes,
+                SystemRulebookId: rulebook?.Id,
+                PendingPreviewId: preview?.Id,
+                PendingPreviewCreatedAtUtc: preview?.CreatedAt,
+                AppliedContentHash: appliedHash,
                 AppliedAtUtc: audit?.AppliedAt,
                 AppliedBy: audit?.AppliedBy,
                 Status: status,

@@ -46,7 +46,7 @@ public class GetUserConnectionsQueryHandler
             // Build base query
             var connectionsQuery = _context.Connections.AsQueryable();
 
-            if (query.Direction == ConnectionDirection.Outgoing)
+            if (query.Direction == ConnectionDirection.Outbound)
             {
                 // Users this user has coupled to
                 connectionsQuery = connectionsQuery.Where(c =>

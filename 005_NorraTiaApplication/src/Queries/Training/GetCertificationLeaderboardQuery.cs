@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.Training;
 using NorraTia.Application.Interfaces;
+using LeaderboardEntryDto = NorraTia.Application.DTOs.Training.LeaderboardEntryDto;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;

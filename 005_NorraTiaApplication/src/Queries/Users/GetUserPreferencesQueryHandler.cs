@@ -10,7 +10,7 @@ namespace NorraTia.Application.Queries.Users;
 /// Handler for GetUserPreferencesQuery.
 /// Retrieves user preferences from ApplicationUser.
 /// </summary>
-public class GetUserPreferencesQueryHandler : IQueryHandler<GetUserPreferencesQuery, UserPreferences>
+public class GetUserPreferencesQueryHandler : IQueryHandler<GetUserPreferencesQuery, Domain.ValueObjects.UserPreferences>
 {
     private readonly UserManager<ApplicationUser> _userManager;
     private readonly ILogger<GetUserPreferencesQueryHandler> _logger;
@@ -23,7 +23,7 @@ public class GetUserPreferencesQueryHandler : IQueryHandler<GetUserPreferencesQu
         _logger = logger;
     }
 
-    public async Task<UserPreferences> HandleAsync(GetUserPreferencesQuery query, CancellationToken cancellationToken = default)
+    public async Task<Domain.ValueObjects.UserPreferences> HandleAsync(GetUserPreferencesQuery query, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -32,10 +32,10 @@ public class GetUserPreferencesQueryHandler : IQueryHandler<GetUserPreferencesQu
             if (user == null)
             {
                 _logger.LogWarning("User {UserId} not found, returning default preferences", query.UserId);
-                return UserPreferences.CreateDefault();
+                return Domain.ValueObjects.UserPreferences.CreateDefault();
             }
 
-            var preferences = UserPreferences.FromDictionary(user.Preferences);
+            var preferences = Domain.ValueObjects.UserPreferences.FromDictionary(user.Preferences);
             _logger.LogDebug("Retrieved preferences for user {UserId}", query.UserId);
 
             return preferences;
@@ -43,7 +43,7 @@ public class GetUserPreferencesQueryHandler : IQueryHandler<GetUserPreferencesQu
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error retrieving preferences for user {UserId}", query.UserId);
-            return UserPreferences.CreateDefault();
+            return Domain.ValueObjects.UserPreferences.CreateDefault();
         }
     }
 }

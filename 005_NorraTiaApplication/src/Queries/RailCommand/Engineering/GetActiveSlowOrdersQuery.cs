@@ -42,7 +42,7 @@ public class GetActiveSlowOrdersQueryHandler : IQueryHandler<GetActiveSlowOrders
         var results = await _context.SlowOrderLogs
             .AsNoTracking()
             .Where(s => s.OrganizationId == organizationId && s.DeletedAt == null && s.LayoutId == query.LayoutId
-                        && (!query.ActiveOnly || s.Status == NorraTia.Domain.Enums.SlowOrderStatus.Active))
+                        && (!query.ActiveOnly || s.Status == NorraTia.Domain.Enums.RailCommand.SlowOrderStatus.Active))
             .OrderByDescending(s => s.IssuedAt)
             .Select(s => new SlowOrderDto
             {

@@ -34,7 +34,7 @@ public class GetCfoCapitalPlanQueryHandler : NorraTia.SharedKernel.IQueryHandler
 
         var lines = await _context.CapitalPrograms
             .AsNoTracking()
-            .Where(p => p.OrganizationId == organizationId && p.DeletedAt == null && p.Status != Domain.Entities.RailCommand.Engineering.CapitalProgramStatus.Planned)
+            .Where(p => p.OrganizationId == organizationId && p.DeletedAt == null && p.Status != Domain.Enums.RailCommand.CapitalProgramStatus.Planned)
             .OrderByDescending(p => p.BudgetAmount)
             .Select(p => new CfoCapitalLineDto(
                 p.Id,

@@ -57,14 +57,14 @@ public class GetCfoKpiSnapshotQueryHandler : NorraTia.SharedKernel.IQueryHandler
         tiles.Add(new CsuiteKpiTileDto(
             Label: "Cash",
             Value: FormatMoney(latest.CashEquivalentsMicroCents),
-            Tone: latest.CashEquivalentsMicroCents > 0 ? CsuiteKpiTone.Good : CsuiteKpiTone.Warn));
+            Tone: latest.CashEquivalentsMicroCents > 0 ? CsuiteKpiTone.Good : CsuiteKpiTone.Warning));
 
         // Liquidity here is cash plus receivables; the tile's label is not a projection.
         var liquidityMicroCents = latest.CashEquivalentsMicroCents + latest.AccountsReceivableMicroCents;
         tiles.Add(new CsuiteKpiTileDto(
             Label: "13-Wk Cash",
             Value: FormatMoney(liquidityMicroCents),
-            Tone: liquidityMicroCents > 0 ? CsuiteKpiTone.Good : CsuiteKpiTone.Warn,
+            Tone: liquidityMicroCents > 0 ? CsuiteKpiTone.Good : CsuiteKpiTone.Warning,
             Detail: "cash + A/R"));
 
         {
@@ -75,8 +75,8 @@ public class GetCfoKpiSnapshotQueryHandler : NorraTia.SharedKernel.IQueryHandler
             // ratio stays neutral.
             var tone = ratio is null ? CsuiteKpiTone.Neutral
                 : ratio <= 6500 ? CsuiteKpiTone.Good
-                : ratio <= 8000 ? CsuiteKpiTone.Warn
-                : CsuiteKpiTone.Bad;
+                : ratio <= 8000 ? CsuiteKpiTone.Warning
+                : CsuiteKpiTone.Critical;
             tiles.Add(new CsuiteKpiTileDto("Operating Ratio", pct, tone));
         }
 
@@ -84,7 +84,7 @@ public class GetCfoKpiSnapshotQueryHandler : NorraTia.SharedKernel.IQueryHandler
         tiles.Add(new CsuiteKpiTileDto(
             Label: "FCF YTD",
             Value: FormatMoney(fcfMicroCents),
-            Tone: fcfMicroCents >= 0 ? CsuiteKpiTone.Good : CsuiteKpiTone.Bad,
+            Tone: fcfMicroCents >= 0 ? CsuiteKpiTone.Good : CsuiteKpiTone.Critical,
             Detail: "NI + D&A"));
 
         // Zero equity yields no ratio and a neutral tile; negative equity still divides and gives
@@ -97,15 +97,15 @@ public class GetCfoKpiSnapshotQueryHandler : NorraTia.SharedKernel.IQueryHandler
             Value: debtToEquity is null ? "—" : debtToEquity.Value.ToString("0.00") + "x",
             Tone: debtToEquity is null ? CsuiteKpiTone.Neutral
                 : debtToEquity.Value <= 1.5 ? CsuiteKpiTone.Good
-                : debtToEquity.Value <= 2.5 ? CsuiteKpiTone.Warn
-                : CsuiteKpiTone.Bad));
+                : debtToEquity.Value <= 2.5 ? CsuiteKpiTone.Warning
+                : CsuiteKpiTone.Critical));
 
         // Headroom is equity minus debt; zero or below is bad.
         var headroomMicroCents = latest.EquityMicroCents - latest.DebtMicroCents;
         tiles.Add(new CsuiteKpiTileDto(
             Label: "Covenant Headroom",
             Value: FormatMoney(headroomMicroCents),
-            Tone: headroomMicroCents > 0 ? CsuiteKpiTone.Good : CsuiteKpiTone.Bad,
+            Tone: headroomMicroCents > 0 ? CsuiteKpiTone.Good : CsuiteKpiTone.Critical,
             Detail: "equity − debt"));
 
         return Result<CfoKpiSnapshotDto>.Success(new CfoKpiSnapshotDto(latest.FiscalQuarter, true, tiles));
