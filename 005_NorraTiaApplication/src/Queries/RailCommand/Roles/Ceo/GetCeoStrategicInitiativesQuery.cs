@@ -53,33 +53,33 @@ public class GetCeoStrategicInitiativesQueryHandler : IQueryHandler<GetCeoStrate
         {
             initiatives.Add(new CeoInitiativeDto(
                 Name: p.Name,
-                Workstream: "Capital",
-                PctComplete: p.PctComplete,
-                StatusLabel: p.Status.ToString(),
-                ClientSeeded: false));
+                Category: "Capital",
+                PercentComplete: p.PctComplete,
+                Note: p.Status.ToString(),
+                IsApprox: false));
         }
 
         // Era-seeded operating-program initiatives that are not capital assets — modelled.
         initiatives.Add(new CeoInitiativeDto(
             Name: "Precision scheduled railroading",
-            Workstream: "Operations",
-            PctComplete: 45,
-            StatusLabel: "era-seeded estimate",
-            ClientSeeded: true));
+            Category: "Operations",
+            PercentComplete: 45,
+            Note: "era-seeded estimate",
+            IsApprox: true));
         // These entries have fixed percentages and always follow the capital rows, so a tenant's
         // list has between 3 and 8 items.
         initiatives.Add(new CeoInitiativeDto(
             Name: "Network labor agreement",
-            Workstream: "Labor",
-            PctComplete: 30,
-            StatusLabel: "era-seeded estimate",
-            ClientSeeded: true));
+            Category: "Labor",
+            PercentComplete: 30,
+            Note: "era-seeded estimate",
+            IsApprox: true));
         initiatives.Add(new CeoInitiativeDto(
             Name: "Merger / interchange exploration",
-            Workstream: "M&A",
-            PctComplete: 15,
-            StatusLabel: "era-seeded estimate",
-            ClientSeeded: true));
+            Category: "M&A",
+            PercentComplete: 15,
+            Note: "era-seeded estimate",
+            IsApprox: true));
 
         // Order matters: capital rows first, then Operations, Labor and M&A.
         return Result<CeoStrategicInitiativesDto>.Success(new CeoStrategicInitiativesDto(initiatives));
