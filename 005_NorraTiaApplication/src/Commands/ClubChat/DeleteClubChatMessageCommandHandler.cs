@@ -40,7 +40,7 @@ public class DeleteClubChatMessageCommandHandler
             .AnyAsync(
                 om => om.OrganizationId == message.OrganizationId
                    && om.UserId == command.RequestingUserId
-                   && om.Role == Domain.Enums.MembershipRole.Moderator
+                   && om.Role == Domain.Enums.OrganizationRole.Moderator
                    && om.DeletedAt == null,
                 cancellationToken);
 

@@ -132,7 +132,7 @@ public class UpdateCrewMemberCommandHandler : ICommandHandler<UpdateCrewMemberCo
             _logger.LogInformation("Crew member updated: Id={CrewMemberId} Name={Name}", 
                 crew.Id, crew.Name);
 
-            var dto = crew.ToDto();
+            var dto = CrewMappings.ToDto(crew);
 
             // The broadcast runs only after the save, so listeners never see uncommitted data; if
             // it throws, the change is already stored but the caller still gets a Failure.

@@ -78,7 +78,7 @@ public class UpdateCrewStatusCommandHandler : ICommandHandler<UpdateCrewStatusCo
             _logger.LogInformation("Crew status updated: Id={CrewMemberId} NewStatus={Status}", 
                 crew.Id, command.NewStatus);
 
-            var dto = crew.ToDto();
+            var dto = CrewMappings.ToDto(crew);
 
             // Broadcast update event
             await _notificationService.NotifyCrewMemberUpdatedAsync(dto, cancellationToken);

@@ -141,14 +141,14 @@ public class GenerateInsurancePDFHandler : ICommandHandler<GenerateInsurancePDFC
                     // they can differ if the call crosses midnight UTC.
                     var generatedDoc = GeneratedDocument.Create(
                         organizationId: organizationId,
-                        generatedByUserId: _currentUserService.UserId,
-                        documentType: "Insurance",
+                        userId: _currentUserService.UserId,
+                        reportType: "Insurance",
                         format: "Pdf",
                         fileName: $"Insurance_Report_Collection_{DateTime.UtcNow:yyyyMMdd}.pdf",
                         contentType: "application/pdf",
-                        fileSize: pdfBytes.Length,
-                        itemCount: rollingStocks.Count,
-                        title: command.Options.ReportTitle,
+                        fileSizeBytes: pdfBytes.Length,
+                        recordCount: rollingStocks.Count,
+                        customTitle: command.Options.ReportTitle,
                         expirationDays: 365);
 
                     generatedDoc.SetVerificationData(verificationId, contentHash, totalValue);

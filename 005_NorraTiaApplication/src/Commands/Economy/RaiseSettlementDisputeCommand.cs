@@ -134,11 +134,11 @@ public class RaiseSettlementDisputeCommandHandler : ICommandHandler<RaiseSettlem
         var dispute = NorraTia.Domain.Entities.Economy.SettlementDispute.Create(
             issSettlementLineItemId: line.Id,
             issSettlementBatchId: batch.Id,
-            disputeOrganizationId: disputeOrgId,
-            strikeOrganizationId: strikeOrgId,
+            raisedByOrganizationId: disputeOrgId,
+            batchOwnerOrganizationId: strikeOrgId,
             reason: command.Reason,
             note: command.Note,
-            actingUserId: command.ActingUserId.ToString());
+            createdBy: command.ActingUserId.ToString());
 
         _context.SettlementDisputes.Add(dispute);
         // This runs after the Submitted check above, so the batch moves from Submitted to Disputed

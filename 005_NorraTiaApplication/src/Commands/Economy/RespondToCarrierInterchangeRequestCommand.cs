@@ -147,11 +147,11 @@ public class RespondToCarrierInterchangeRequestCommandHandler : ICommandHandler<
                 ownerOrganizationId: request.PublishedCarrierOwnerOrganizationId,
                 requesterOrganizationId: request.RequestingOrganizationId,
                 publishedCarrierId: request.PublishedCarrierId,
-                overrideRequesterCarrierId: command.RequesterCarrierId,
-                ownerNodeId: request.RequestedNodeId,
-                ownerLayoutId: ownerLayoutId,
-                actorIdentifier: command.ActingUserId.ToString(),
-                ct: ct);
+                requesterCarrierId: command.RequesterCarrierId,
+                requestedNodeId: request.RequestedNodeId,
+                playerLayoutIdOfOwnerCarrier: ownerLayoutId,
+                actingUserId: command.ActingUserId.ToString(),
+                cancellationToken: ct);
 
             // On a failed materialization nothing is saved, so the request remains Pending,
             // although the tracked entity has already been marked approved in memory.

@@ -122,13 +122,13 @@ public class SubmitCarrierInterchangeRequestCommandHandler
             // Only the Open policy reaches here; the owner layout may be Guid.Empty when no anchor
             // or active connection exists, and the materializer receives it as is.
             var materialized = await _materializer.MaterializeAsync(
-                ownerOrgId: ownerOrg,
-                counterpartyOrgId: command.RequesterOrganizationId,
-                counterpartyCarrierId: carrier.Id,
-                counterpartyPlayerCarrierId: command.RequesterCarrierId,
-                sharedNodeId: command.RequestedNodeId,
-                ownerLayoutId: ownerLayout,
-                createdByRef: command.ActingUserId.ToString(),
+                ownerOrganizationId: ownerOrg,
+                requesterOrganizationId: command.RequesterOrganizationId,
+                publishedCarrierId: carrier.Id,
+                requesterCarrierId: command.RequesterCarrierId,
+                requestedNodeId: command.RequestedNodeId,
+                playerLayoutIdOfOwnerCarrier: ownerLayout,
+                actingUserId: command.ActingUserId.ToString(),
                 cancellationToken: cancellationToken);
             // On failure nothing is saved, so tracked changes from a partial materialization are
             // never persisted by this handler.
@@ -161,8 +161,8 @@ public class SubmitCarrierInterchangeRequestCommandHandler
         // Pending approval — matches pre-policy behavior bit-for-bit.
         var request = CarrierInterchangeRequest.Create(
             publishedCarrierId: carrier.Id,
-            ownerOrganizationId: ownerOrg,
-            requesterOrganizationId: command.RequesterOrganizationId,
+            publishedCarrierOwnerOrganizationId: ownerOrg,
+            requestingOrganizationId: command.RequesterOrganizationId,
             requestedNodeId: command.RequestedNodeId);
 
         // Every non-Open policy lands here, including any policy value added later, so new

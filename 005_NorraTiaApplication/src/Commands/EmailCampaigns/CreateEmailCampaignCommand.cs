@@ -1,3 +1,4 @@
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.EmailCampaigns;

@@ -40,7 +40,7 @@ public class CreateExhibitCommandHandler : ICommandHandler<CreateExhibitCommand,
             }
 
             var exhibit = Exhibit.Create(
-                organizationId: command.OrganizationId,
+                museumId: command.OrganizationId,
                 name: command.Name,
                 description: command.Description,
                 status: command.Status,

@@ -111,7 +111,7 @@ public class RequestGDPRDataExportCommandHandler :
                 id: jobId,
                 organizationId: command.OrganizationId,
                 type: ExportType.GdprDataExport,
-                requestedByEmail: command.UserEmail,
+                userEmail: command.UserEmail,
                 format: command.Format);
 
             _context.ExportJobs.Add(exportJob);

@@ -122,7 +122,7 @@ public class CastFeatureVoteCommandHandler : ICommandHandler<CastFeatureVoteComm
                 var orgIdValue = command.OrganizationId.Value;
                 
                 // We keep the log of whether they have a paid plan for tracking purposes, but we don't return an error.
-                var marketplaceCheck = await _subscriptionEnforcement.CanAccessMarketplaceAsync(orgIdValue, requireVoting: false, cancellationToken);
+                var marketplaceCheck = await _subscriptionEnforcement.CanAccessMarketplaceAsync(orgIdValue, requiresTransactionAccess: false, cancellationToken);
                 if (!marketplaceCheck.IsAllowed)
                 {
                     _logger.LogDebug("User {UserId} voting with limited plan. Vote will have base weighting.", command.UserId);

@@ -1,3 +1,7 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using NorraTia.Application.Common;
+using NorraTia.Domain.Entities;
 using CQRSHandler = NorraTia.SharedKernel.ICommandHandler<NorraTia.Application.Commands.Layouts.UpdateLayoutCommand, NorraTia.Application.Commands.Layouts.UpdateLayoutResult>;
 
 namespace NorraTia.Application.Commands.Layouts;

@@ -127,7 +127,7 @@ public class CreateMaintenanceRecordCommandHandler : ICommandHandler<CreateMaint
         {
             record.SetCertificationRequired(
                 true,
-                requiredCertificationCode: command.RequiredCertificationCode);
+                certificationCode: command.RequiredCertificationCode);
         }
 
         _context.MaintenanceRecords.Add(record);

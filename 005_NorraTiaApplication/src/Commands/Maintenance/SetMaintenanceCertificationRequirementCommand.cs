@@ -84,8 +84,8 @@ public class SetMaintenanceCertificationRequirementCommandHandler : ICommandHand
         // No certification id is passed; the requirement is recorded by code alone.
         record.SetCertificationRequired(
             command.CertificationRequired,
-            requiredCertificationId: null,
-            requiredCertificationCode: command.RequiredCertificationCode);
+            certifiedById: null,
+            certificationCode: command.RequiredCertificationCode);
 
         await _context.SaveChangesAsync(cancellationToken);
 

@@ -48,7 +48,7 @@ public class BuyNowCommandHandler : ICommandHandler<BuyNowCommand, Result<BuyNow
             // (Buy It Now is a purchase on an auction listing). Reported before
             // the listing is even looked up.
             var access = await _subscriptionEnforcement.CanAccessMarketplaceAsync(
-                command.OrganizationId, isPurchase: true, cancellationToken);
+                command.OrganizationId, requiresTransactionAccess: true, cancellationToken);
             if (!access.IsAllowed)
             {
                 _logger.LogWarning(
@@ -123,9 +123,9 @@ public class BuyNowCommandHandler : ICommandHandler<BuyNowCommand, Result<BuyNow
             var purchase = MarketplacePurchase.Create(
                 listing: listing,
                 buyerId: command.BuyerId,
-                salePriceCents: purchasePriceCents,
+                totalAmountCents: purchasePriceCents,
                 platformFeeCents: platformFeeCents,
-                isAuctionPurchase: false); // Not an auction bid purchase, it's a direct Buy It Now purchase
+                useLocalPickup: false);
 
             // The purchase and the listing changes made by ProcessBuyItNow are saved in one
             // SaveChangesAsync call. An exception here leaves nothing saved and falls to the catch

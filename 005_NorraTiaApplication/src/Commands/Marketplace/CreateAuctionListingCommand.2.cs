@@ -238,7 +238,7 @@ public class CreateAuctionListingCommandHandler : ICommandHandler<CreateAuctionL
                 title: command.Title,
                 description: command.Description,
                 startingBidCents: command.StartingBidCents,
-                endTime: endTime,
+                auctionEndsAt: endTime,
                 reservePriceCents: command.ReservePriceCents,
                 buyItNowPriceCents: command.BuyItNowPriceCents,
                 bidIncrementCents: command.BidIncrementCents,

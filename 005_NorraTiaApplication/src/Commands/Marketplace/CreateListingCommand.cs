@@ -48,12 +48,12 @@ public class CreateListingCommandHandler : ICommandHandler<CreateListingCommand,
         var listing = MarketplaceListing.Create(
             organizationId: command.OrganizationId,
             sellerId: command.SellerId,
-            itemId: dto.ItemId ?? Guid.Empty,
+            rollingStockId: dto.ItemId ?? Guid.Empty,
             title: dto.Title,
             description: dto.Description,
-            priceCents: (int)(dto.Price * 100),
+            askingPriceCents: (int)(dto.Price * 100),
             type: Enum.Parse<ListingType>(dto.Type),
-            isNegotiable: dto.IsNegotiable
+            priceNegotiable: dto.IsNegotiable
         );
 
         // No ownership or duplicate-listing checks run on this path, unlike the auction handler.

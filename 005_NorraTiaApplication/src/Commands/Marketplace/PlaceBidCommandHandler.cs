@@ -147,12 +147,12 @@ public class PlaceBidCommandHandler : ICommandHandler<PlaceBidCommand, Result<Pl
             return Result<PlaceBidResult>.Success(
                 PlaceBidResult.Succeeded(
                     bid.Id,
-                    isWinningBid: true,
-                    currentHighBidAmountCents: listing.CurrentBidCents ?? 0,
-                    minimumNextBidAmountCents: listing.GetMinimumNextBidCents(),
-                    totalBidCount: listing.BidCount,
+                    isWinning: true,
+                    currentHighBid: listing.CurrentBidCents ?? 0,
+                    minimumNextBid: listing.GetMinimumNextBidCents(),
+                    bidCount: listing.BidCount,
                     timeRemaining: listing.GetTimeRemaining(),
-                    antiSnipeTriggered: antiSnipeTriggered));
+                    auctionExtended: antiSnipeTriggered));
         }
         catch (InvalidOperationException ex)
         {
@@ -287,12 +287,12 @@ public class PlaceBidCommandHandler : ICommandHandler<PlaceBidCommand, Result<Pl
 
             return PlaceBidResult.Succeeded(
                 newWinningBid.Id,
-                isWinningBid: true,
-                currentHighBidAmountCents: listing.CurrentBidCents ?? 0,
-                minimumNextBidAmountCents: listing.GetMinimumNextBidCents(),
-                totalBidCount: listing.BidCount,
+                isWinning: true,
+                currentHighBid: listing.CurrentBidCents ?? 0,
+                minimumNextBid: listing.GetMinimumNextBidCents(),
+                bidCount: listing.BidCount,
                 timeRemaining: listing.GetTimeRemaining(),
-                antiSnipeTriggered: false);
+                auctionExtended: false);
         }
     }
 }

@@ -87,7 +87,7 @@ public class ProcessMarketplacePurchaseCommandHandler : ICommandHandler<ProcessM
 
             // Tier gate: the buyer's organization plan must allow marketplace purchases.
             var purchaseCheck = await _subscriptionEnforcement.CanAccessMarketplaceAsync(
-                buyerOrgId, canRequireAdditional: true, cancellationToken);
+                buyerOrgId, requiresTransactionAccess: true, cancellationToken);
 
             // A denied plan check is reported with QuotaExceeded set so the caller can offer the
             // suggested tier.

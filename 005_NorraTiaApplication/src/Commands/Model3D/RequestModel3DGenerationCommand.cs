@@ -159,7 +159,7 @@ public class RequestModel3DGenerationCommandHandler : ICommandHandler<RequestMod
 
         // Check for required photos on each item
         var skippedItems = new List<SkippedItem>();
-        var validItems = new List<RollingStock>();
+        var validItems = new List<Domain.Entities.RollingStock>();
 
         foreach (var rs in rollingStocks)
         {

@@ -52,10 +52,7 @@ public class ApproveMuseumClaimCommandHandler : ICommandHandler<ApproveMuseumCla
                 userId: claim.ClaimantUserId,
                 organizationId: claim.OrganizationId,
                 role: OrganizationRole.Owner,
-                autoApproveQuotes: false,
-                autoScheduleInspections: false,
-                canViewAll: true,
-                invitedByUserId: null);
+                invitedById: null);
 
             _context.OrganizationMemberships.Add(membership);
         }

@@ -184,13 +184,13 @@ public class LogVolunteerHoursCommandHandler
 
                 hours = VolunteerHours.Create(
                     organizationId: organizationId,
-                    volunteerMembershipId: membershipId,
+                    membershipId: membershipId,
                     shiftDate: command.ShiftDate,
                     startTime: command.StartTime,
                     endTime: command.EndTime,
                     activityType: command.ActivityType,
                     location: command.Location,
-                    supervisingStaffId: null,
+                    supervisorId: null,
                     notes: command.Notes);
 
                 _context.VolunteerHours.Add(hours);

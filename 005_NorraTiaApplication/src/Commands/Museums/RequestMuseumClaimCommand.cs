@@ -116,10 +116,10 @@ public class RequestMuseumClaimCommandHandler : ICommandHandler<RequestMuseumCla
         {
             var matchedDomain = MuseumClaimVerifier.NormalizeDomain(claimantEmail);
             claim.Approve(
-                adminUserId: command.ClaimantUserId, // Auto-approved; reviewer = self
-                verification: MuseumClaimVerification.EmailDomain,
+                decidedByUserId: command.ClaimantUserId, // Auto-approved; reviewer = self
+                method: MuseumClaimVerification.EmailDomain,
                 matchedDomain: matchedDomain,
-                reviewNotes: "Auto-approved by verified email-domain match.");
+                notes: "Auto-approved by verified email-domain match.");
 
             _context.MuseumClaims.Add(claim);
 
@@ -128,10 +128,7 @@ public class RequestMuseumClaimCommandHandler : ICommandHandler<RequestMuseumCla
                 userId: command.ClaimantUserId,
                 organizationId: command.MuseumId,
                 role: OrganizationRole.Owner,
-                autoApproveQuotes: false,
-                autoScheduleInspections: false,
-                canViewAll: true,
-                invitedByUserId: null);
+                invitedById: null);
 
             _context.OrganizationMemberships.Add(membership);
 

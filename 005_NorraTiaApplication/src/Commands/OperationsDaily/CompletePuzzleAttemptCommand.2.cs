@@ -204,7 +204,7 @@ public class CompletePuzzleAttemptCommandHandler : ICommandHandler<CompletePuzzl
             // Calculate points using the attempt entity's built-in calculation
             attempt.Complete(
                 command.WasSuccessful,
-                command.MovesTaken,
+                command.MovesTaken ?? 0,
                 command.UserSolution,
                 attempt.Puzzle.BasePoints,
                 attempt.Puzzle.OptimalMoves,

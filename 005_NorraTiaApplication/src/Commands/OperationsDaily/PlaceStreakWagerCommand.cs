@@ -53,7 +53,7 @@ public class PlaceStreakWagerCommandHandler : ICommandHandler<PlaceStreakWagerCo
 
             // Check for existing active wager
             var existingWager = await _context.StreakWagers
-                .FirstOrDefaultAsync(w => w.UserId == userId && w.Status == WagerStatus.Active && w.DeletedAt == null, cancellationToken);
+                .FirstOrDefaultAsync(w => w.UserId == userId && w.Status == StreakWagerStatus.Active && w.DeletedAt == null, cancellationToken);
 
             // Only one wager per user may be active at a time; placing a second is refused until
             // the first resolves.

@@ -90,7 +90,7 @@ public class RequestPuzzleHintCommandHandler : ICommandHandler<RequestPuzzleHint
                 attemptId: command.AttemptId,
                 hintId: hint.Id,
                 userId: command.UserId,
-                pointCost: hint.HintCost);
+                pointsDeducted: hint.HintCost);
 
             _context.PuzzleHintUsages.Add(usage);
             // The usage record and the attempt's hint count are saved together, so the cost is

@@ -201,9 +201,7 @@ public class AcceptInvitationCommandHandler : ICommandHandler<AcceptInvitationCo
                 organizationId: invitation.OrganizationId,
                 role: invitation.Role,
                 isHomeOrganization: false,
-                isContractor: false,
-                canSubcontract: false,
-                invitedBy: invitation.InvitedBy
+                invitedById: invitation.InvitedBy
             );
 
             // Set the plan role from the invitation

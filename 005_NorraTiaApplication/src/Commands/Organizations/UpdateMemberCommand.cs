@@ -217,9 +217,9 @@ public class UpdateMemberCommandHandler : ICommandHandler<UpdateMemberCommand, U
         {
             membership.ConfigureStaffMember(
                 employeeId: command.EmployeeId ?? membership.EmployeeId,
-                hireDateValue: membership.HireDate,
-                supervisorIdValue: command.SupervisorId ?? membership.SupervisorId,
-                departmentIdValue: command.DepartmentId ?? membership.DepartmentId);
+                hireDate: membership.HireDate,
+                supervisorId: command.SupervisorId ?? membership.SupervisorId,
+                departmentId: command.DepartmentId ?? membership.DepartmentId);
         }
 
         // Volunteer fields

@@ -65,7 +65,7 @@ namespace NorraTia.Application.Commands.Payments
                 var paymentMethod = await _stripeService.AttachPaymentMethodAsync(
                     command.PaymentMethodId,
                     organization.StripeCustomerId,
-                    cancellationToken);
+                    cancellationToken) as Stripe.PaymentMethod;
 
                 // The default is set only after the attach call returns, since the card must
                 // belong to the customer first.
@@ -88,8 +88,8 @@ namespace NorraTia.Application.Commands.Payments
                         Type = paymentMethod?.Type ?? "card",
                         Brand = paymentMethod?.Card?.Brand ?? "unknown",
                         Last4 = paymentMethod?.Card?.Last4 ?? "****",
-                        ExpMonth = paymentMethod?.Card?.ExpMonth ?? 0,
-                        ExpYear = paymentMethod?.Card?.ExpYear ?? 0,
+                        ExpMonth = (int)(paymentMethod?.Card?.ExpMonth ?? 0),
+                        ExpYear = (int)(paymentMethod?.Card?.ExpYear ?? 0),
                         IsDefault = command.SetAsDefault,
                         CreatedAt = DateTime.UtcNow
                     }

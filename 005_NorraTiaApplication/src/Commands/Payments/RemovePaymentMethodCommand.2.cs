@@ -81,7 +81,7 @@ public class RemovePaymentMethodCommandHandler : ICommandHandler<RemovePaymentMe
             var paymentMethods = await _stripeService.ListPaymentMethodsAsync(organization.StripeCustomerId, cancellationToken);
 
             // Verify the payment method belongs to this organization
-            if (!paymentMethods.Any(pm => pm?.Id == request.PaymentMethodId))
+            if (!paymentMethods.OfType<Stripe.PaymentMethod>().Any(pm => pm.Id == request.PaymentMethodId))
             {
                 return new RemovePaymentMethodResult
                 {
@@ -91,8 +91,8 @@ public class RemovePaymentMethodCommandHandler : ICommandHandler<RemovePaymentMe
             }
 
             // Get customer to find default payment method
-            var customer = await _stripeService.GetCustomerAsync(organization.StripeCustomerId, cancellationToken);
-            var defaultPaymentMethod = customer?.InvoiceSettings?.DefaultPaymentMethod;
+            var customer = await _stripeService.GetCustomerAsync(organization.StripeCustomerId, cancellationToken) as Stripe.Customer;
+            var defaultPaymentMethod = customer?.InvoiceSettings?.DefaultPaymentMethod?.Id;
 
             // Check if this is the default payment method
             var isDefaultMethod = defaultPaymentMethod == request.PaymentMethodId;

@@ -1,3 +1,4 @@
+using FluentValidation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
@@ -67,7 +68,7 @@ public class SetDefaultPaymentMethodCommandHandler : ICommandHandler<SetDefaultP
 
             // Verify the payment method belongs to this organization
             var paymentMethods = await _stripeService.ListPaymentMethodsAsync(organization.StripeCustomerId, cancellationToken);
-            if (!paymentMethods.Any(pm => pm?.Id == request.PaymentMethodId))
+            if (!paymentMethods.OfType<Stripe.PaymentMethod>().Any(pm => pm.Id == request.PaymentMethodId))
             {
                 return new SetDefaultPaymentMethodResult { IsSuccess = false, ErrorMessage = "Payment method not found or does not belong to this organization" };
             }

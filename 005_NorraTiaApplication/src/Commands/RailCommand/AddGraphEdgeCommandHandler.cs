@@ -40,7 +40,7 @@ public class AddGraphEdgeCommandHandler : ICommandHandler<AddGraphEdgeCommand, G
         if (string.Equals(command.GeometryType, "Arc", StringComparison.OrdinalIgnoreCase)
             && command.RadiusMm.HasValue && command.ArcAngleDeg.HasValue)
         {
-            var arcLen = TrackGeometry.ArcLength(command.RadiusMm.Value, command.ArcAngleDeg.Value);
+            var arcLen = TrackGeometry.ArcLength((double)command.RadiusMm.Value, (double)command.ArcAngleDeg.Value);
             lengthMm = (int)Math.Round(arcLen);
         }
         else if (string.Equals(command.GeometryType, "Straight", StringComparison.OrdinalIgnoreCase))

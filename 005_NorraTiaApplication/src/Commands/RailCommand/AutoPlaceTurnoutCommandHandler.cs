@@ -105,7 +105,8 @@ public class AutoPlaceTurnoutCommandHandler : ICommandHandler<AutoPlaceTurnoutCo
             command.LayoutId, tenantId,
             turnout.Id, bumper.Id,
             "Straight", command.TrackClass,
-            lengthMm: branchLen > 0 ? branchLen : null);
+            lengthMm: branchLen > 0 ? branchLen : null,
+            maxSpeedMph: null);
 
         _context.LayoutGraphEdges.Add(edge1);
         _context.LayoutGraphEdges.Add(edge2);

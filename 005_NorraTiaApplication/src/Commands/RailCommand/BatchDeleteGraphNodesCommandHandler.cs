@@ -91,7 +91,7 @@ public class BatchDeleteGraphNodesCommandHandler
                 layoutId:     layoutGroup.Key,
                 organizationId: tenantId,
                 eventType:    NorraTia.Domain.Enums.RailCommand.OperationsEventType.TopologyChanged,
-                payloadJson:  JsonSerializer.Serialize(payload));
+                eventData:    JsonSerializer.Serialize(payload));
         }).ToList();
 
         await _eventStore.AppendAsync(events, cancellationToken);

@@ -60,11 +60,10 @@ public class BatchPlaceTrackCommandHandler
                 organizationId: tenantId,
                 name:           name,
                 nodeType:       spec.NodeType,
-                canvasX:        0,
-                canvasY:        0,
+                gridX:          0,
+                gridY:          0,
                 worldX:         spec.WorldX,
-                worldY:         spec.WorldY,
-                yardHeadingDeg: 0);
+                worldY:         spec.WorldY);
 
             var trackClass = spec.TrackClass ?? "Main";
             node.SetTrackClass(trackClass);
@@ -99,10 +98,10 @@ public class BatchPlaceTrackCommandHandler
                 organizationId: tenantId,
                 sourceNodeId:   fromNode.Id,
                 targetNodeId:   toNode.Id,
-                usageType:      "Straight",
+                geometryType:   "Straight",
                 trackClass:     trackClass,
-                lengthFt:       lengthFt > 0 ? lengthFt : null,
-                speedLimitMph:  null);
+                lengthMm:       lengthFt > 0 ? lengthFt : null,
+                maxSpeedMph:    null);
 
             _context.LayoutGraphEdges.Add(edge);
         }

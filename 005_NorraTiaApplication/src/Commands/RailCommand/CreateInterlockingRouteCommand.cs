@@ -107,7 +107,7 @@ public class CreateInterlockingRouteCommandHandler : ICommandHandler<CreateInter
 
         // Validate entrance signal node exists on this layout
         var entranceExists = await _context.LayoutGraphNodes
-            .AnyAsync(n => n.Id == command.EntranceSignalId && n.LayoutId == interlocking.LayoutId && n.NodeType == LayoutGraphNodeType.IntermediateSignal && n.DeletedAt == null, cancellationToken);
+            .AnyAsync(n => n.Id == command.EntranceSignalId && n.LayoutId == interlocking.LayoutId && n.NodeType == Domain.Enums.RailCommand.GraphNodeType.SignalMast && n.DeletedAt == null, cancellationToken);
 
         if (!entranceExists)
         {
@@ -122,7 +122,7 @@ public class CreateInterlockingRouteCommandHandler : ICommandHandler<CreateInter
         if (command.ExitSignalId != null)
         {
             var exitExists = await _context.LayoutGraphNodes
-                .AnyAsync(n => n.Id == command.ExitSignalId && n.LayoutId == interlocking.LayoutId && n.NodeType == LayoutGraphNodeType.IntermediateSignal && n.DeletedAt == null, cancellationToken);
+                .AnyAsync(n => n.Id == command.ExitSignalId && n.LayoutId == interlocking.LayoutId && n.NodeType == Domain.Enums.RailCommand.GraphNodeType.SignalMast && n.DeletedAt == null, cancellationToken);
 
             if (!exitExists)
             {
@@ -140,10 +140,9 @@ public class CreateInterlockingRouteCommandHandler : ICommandHandler<CreateInter
         var route = InterlockingRoute.Create(
             interlockingId: command.InterlockingId,
             name: command.Name,
-            entranceSignalNodeId: command.EntranceSignalId,
-            exitSignalNodeId: command.ExitSignalId,
-            turnoutSettingsJson: turnoutSettingsJson,
-            movesToBlockId: null,
+            entranceSignalId: command.EntranceSignalId,
+            exitSignalId: command.ExitSignalId,
+            turnoutSettings: turnoutSettingsJson,
             description: command.Description,
             maxSpeedMph: command.MaxSpeedMph
         );

@@ -138,14 +138,12 @@ public class CreateOperationsScheduleCommandHandler
 
         schedule.ConfigureRoute(
             startBlockId: command.StartBlockId,
-            destinationBlockId: command.DestinationBlockId,
-            targetInterlockingId: null
+            destinationBlockId: command.DestinationBlockId
         );
 
         schedule.ConfigureTiming(
             startTime: command.StartTime,
-            dwellTimeSeconds: command.DwellTimeSeconds,
-            travelTimeOverride: null
+            dwellTime: command.DwellTimeSeconds
         );
 
         if (!command.IsActive)
@@ -165,8 +163,8 @@ public class CreateOperationsScheduleCommandHandler
             {
                 var step = ScheduleStep.Create(
                     organizationId: schedule.OrganizationId,
-                    scheduleId: schedule.Id,
-                    order: order++,
+                    operationsScheduleId: schedule.Id,
+                    stepOrder: order++,
                     stepType: stepDto.StepType,
                     targetBlockId: stepDto.TargetBlockId,
                     speedMph: stepDto.SpeedMph,

@@ -118,12 +118,12 @@ public class GenerateCtcPanelCommandHandler : ICommandHandler<GenerateCtcPanelCo
             command.LayoutId,
             tenantId,
             command.PanelName,
-            zIndex: 0,
+            index: 0,
             gridWidth: Math.Max(spec.GridWidth, 1),
             gridHeight: Math.Max(spec.GridHeight, 1),
-            originX: 0,
-            originY: 0,
-            cellSizePx: 80,
+            minCol: 0,
+            minRow: 0,
+            cellSize: 80,
             default(Guid));
 
         // Saved on its own first so the panel has its persisted id before cells refer to it
@@ -143,7 +143,7 @@ public class GenerateCtcPanelCommandHandler : ICommandHandler<GenerateCtcPanelCo
                 cellSpec.Col,
                 cellSpec.Row,
                 cellSpec.Band,
-                depthLayers: 0,
+                elevation: 0,
                 elementTypeId: elementType.Id,
                 orientation: cellSpec.Orientation);
 

@@ -346,7 +346,7 @@ public class ImportOfflineSessionCommandHandler : ICommandHandler<ImportOfflineS
 
             _context.CalibrationRuns.Add(CalibrationRun.Create(
                 organizationId: tenantId,
-                locomotiveId: locoId,
+                rollingStockId: locoId,
                 method: method,
                 runAt: runAt));
             imported++;
@@ -407,7 +407,7 @@ public class ImportOfflineSessionCommandHandler : ICommandHandler<ImportOfflineS
                 layoutId: layoutId,
                 organizationId: tenantId,
                 eventType: OperationsEventType.SessionLogCaptured,
-                dataJson: dataJson);
+                eventData: dataJson);
             _context.OperationsEvents.Add(ev);
             imported++;
         }
@@ -517,7 +517,7 @@ public class ImportOfflineSessionCommandHandler : ICommandHandler<ImportOfflineS
                 layoutId: layoutId,
                 organizationId: tenantId,
                 eventType: OperationsEventType.Info,
-                dataJson: dataJson);
+                eventData: dataJson);
             // The workstation's original id becomes the event's Id, which is
             // what the idempotency check above relies on; it is also kept in
             // the DataJson payload for traceability.

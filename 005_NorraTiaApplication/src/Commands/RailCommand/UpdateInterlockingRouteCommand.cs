@@ -87,7 +87,7 @@ public class UpdateInterlockingRouteCommandHandler : ICommandHandler<UpdateInter
         var entranceSignalExists = await _context.LayoutGraphNodes
             .AnyAsync(n => n.Id == command.EntranceSignalId &&
                           n.LayoutId == interlocking.LayoutId &&
-                          n.NodeType == NodeType.Signal &&
+                          n.NodeType == Domain.Enums.RailCommand.GraphNodeType.SignalMast &&
                           n.DeletedAt == null, cancellationToken);
 
         if (!entranceSignalExists)
@@ -105,7 +105,7 @@ public class UpdateInterlockingRouteCommandHandler : ICommandHandler<UpdateInter
             var exitSignalExists = await _context.LayoutGraphNodes
                 .AnyAsync(n => n.Id == command.ExitSignalId.Value &&
                               n.LayoutId == interlocking.LayoutId &&
-                              n.NodeType == NodeType.Signal &&
+                              n.NodeType == Domain.Enums.RailCommand.GraphNodeType.SignalMast &&
                               n.DeletedAt == null, cancellationToken);
 
             if (!exitSignalExists)
