@@ -13,7 +13,7 @@ namespace NorraTia.Infrastructure.Services;
 
 public partial class CarForwardingService : ICarForwardingService
 {
-    public async Task<BuildSwitchListResult> BuildForwardingSwitchListAsync(
+    public async Task<BuildSwitchListResult> BuildSwitchListAsync(
         Guid trainId, Guid layoutId, Guid opsSessionId, CancellationToken cancellationToken = default)
     {
         var diagnostics = new List<string>();
@@ -43,7 +43,7 @@ public partial class CarForwardingService : ICarForwardingService
             var organizationId = train.OrganizationId;
 
             // Caboose validation only adds to diagnostics. It does not end the build.
-            await ValidateCabooseRequirementAsync(train, layoutId, organizationId, diagnostics, cancellationToken);
+            await CheckCabooseAtEndAsync(layoutId, organizationId, train, diagnostics, cancellationToken);
 
             var route = await _context.OperationsRoutes
                 .Include(r => r.Locations)
@@ -72,7 +72,7 @@ public partial class CarForwardingService : ICarForwardingService
                 .Include(c => c.CurrentWaybill)!.ThenInclude(w => w!.Steps)
                 .Where(c => c.LayoutId == layoutId
                             && c.OrganizationId == organizationId
-                            && c.Status == Domain.Enums.CarStatus.Available
+                            && c.Status == Domain.Enums.CarCardStatus.Available
                             && c.CurrentLocationId != null
                             && c.DeletedAt == null)
                 .ToListAsync(cancellationToken);
@@ -115,7 +115,7 @@ public partial class CarForwardingService : ICarForwardingService
                     nodeConfigById[node.Id] = node.ConfigJson;
             }
 
-            var trainView = await AssembleTrainViewAsync(organizationId, layoutId, trainId, cancellationToken);
+            var trainView = await GetTrainViewAsync(trainId, organizationId, layoutId, cancellationToken);
 
             // 4. The switch list.
             var switchList = SwitchList.Create(

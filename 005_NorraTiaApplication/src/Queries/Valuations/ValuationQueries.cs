@@ -47,7 +47,7 @@ public class GetValuationSummaryQueryHandler : IQueryHandler<GetValuationSummary
                 CurrentValue = _context.Valuations
                     .Where(v => v.RollingStockId == r.Id)
                     .OrderByDescending(v => v.ValuationDate)
-                    .Select(v => v.EstimatedValue)
+                    .Select(v => (decimal?)v.EstimatedValue)
                     .FirstOrDefault() ?? r.CurrentValue ?? (r.PurchasePrice ?? 0)
             })
             .ToListAsync(cancellationToken);
@@ -104,18 +104,3 @@ public class ValuationSummaryDto
 
 #endregion
 
-#region Get Valuation with Comparables Query
-
-/// <summary>
-/// Query to get a valuation with recent comparable sales
-/// </summary>
-public class GetValuationWithComparablesQuery : IQuery<ValuationWithComparablesDto>
-{
-    /// <summary>The valuation history record ID</summary>
-    public Guid ValuationHistoryId { get; set; }
-
-    /// <summary>Optional: filter comparables by rolling stock type</summary>
-    public Guid? RollingStockId { get; set; }
-}
-
-#endregion
