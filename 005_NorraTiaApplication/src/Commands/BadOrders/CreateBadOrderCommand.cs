@@ -79,7 +79,7 @@ public class CreateBadOrderCommandHandler : ICommandHandler<CreateBadOrderComman
             command.Severity,
             command.InspectorName,
             command.LocationFound,
-            userId: command.UserId?.ToString());
+            createdBy: command.UserId?.ToString());
 
         if (!string.IsNullOrWhiteSpace(command.TagNumber))
         {
@@ -90,12 +90,11 @@ public class CreateBadOrderCommandHandler : ICommandHandler<CreateBadOrderComman
             !string.IsNullOrWhiteSpace(command.RepairNotes) || !string.IsNullOrWhiteSpace(command.PartsNeeded))
         {
             badOrder.UpdateRepairPlan(
-                estimatedRepairDays: command.EstimatedRepairDays,
+                estimatedDays: command.EstimatedRepairDays,
                 repairNotes: command.RepairNotes,
                 partsNeeded: command.PartsNeeded,
                 estimatedCost: command.EstimatedCost,
-                repairedBy: null,
-                userId: command.UserId?.ToString());
+                updatedBy: command.UserId?.ToString());
         }
 
         if (!command.CanMove || !string.IsNullOrWhiteSpace(command.MovementRestrictions))

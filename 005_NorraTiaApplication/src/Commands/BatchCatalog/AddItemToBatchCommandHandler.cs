@@ -133,8 +133,7 @@ public class AddItemToBatchCommandHandler
                 command.FileName,
                 command.ContentType,
                 storagePath,
-                isPublic: true,
-                cancellationToken);
+                cancellationToken: cancellationToken);
             
             if (!uploadResult.IsSuccess || uploadResult.Value == null)
             {

@@ -127,9 +127,8 @@ public class UploadDocumentCommandHandler : ICommandHandler<UploadDocumentComman
                 command.FileData,
                 blobPath,
                 command.ContentType,
-                containerName: "documents",
-                makePublic: true,
-                cancellationToken);
+                folder: "documents",
+                cancellationToken: cancellationToken);
 
             // The file is uploaded before the database save, so if SaveChangesAsync fails the blob
             // remains in storage with no Document record.

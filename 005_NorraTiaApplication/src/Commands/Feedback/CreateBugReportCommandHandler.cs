@@ -69,14 +69,14 @@ public class CreateBugReportCommandHandler : ICommandHandler<CreateBugReportComm
 
             // Create browser context
             var context = new BugReportContext(
-                pageUrl: sanitizedContext.PageUrl,
-                browserInfo: _sanitizer.SanitizeJson(command.BrowserInfo),
-                viewportSize: command.ViewportSize,
-                consoleErrors: sanitizedContext.ConsoleErrors,
-                networkFailures: sanitizedContext.NetworkFailures,
-                userBreadcrumbs: sanitizedContext.UserBreadcrumbs,
-                localStorage: sanitizedContext.LocalStorage,
-                performanceMetrics: _sanitizer.SanitizeJson(command.PerformanceMetrics));
+                PageUrl: sanitizedContext.PageUrl,
+                BrowserInfo: _sanitizer.SanitizeJson(command.BrowserInfo),
+                ViewportSize: command.ViewportSize,
+                ConsoleErrors: sanitizedContext.ConsoleErrors,
+                NetworkFailures: sanitizedContext.NetworkFailures,
+                UserBreadcrumbs: sanitizedContext.UserBreadcrumbs,
+                LocalStorageSnapshot: sanitizedContext.LocalStorage,
+                PerformanceMetrics: _sanitizer.SanitizeJson(command.PerformanceMetrics));
 
             // Create bug report
             var bugReport = BugReport.Create(

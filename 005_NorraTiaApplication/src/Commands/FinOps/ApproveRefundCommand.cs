@@ -152,7 +152,7 @@ public class ApproveRefundCommandHandler : ICommandHandler<ApproveRefundCommand,
                 // Create Stripe refund
                 stripeRefundId = await _stripeService.CreateRefundAsync(
                     paymentIntentId: refundRequest.StripePaymentIntentId,
-                    amountInCents: refundAmountCents,
+                    amountCents: refundAmountCents,
                     reason: refundRequest.Reason.ToString().ToLowerInvariant(),
                     metadata: metadata,
                     cancellationToken: cancellationToken);

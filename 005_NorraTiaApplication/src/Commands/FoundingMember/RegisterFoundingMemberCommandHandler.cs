@@ -213,9 +213,8 @@ public class RegisterFoundingMemberCommandHandler : NorraTia.SharedKernel.IComma
             percentOff: FoundingMemberDiscountPercent,
             duration: "forever", // Lifetime 10% discount
             name: $"Founding Member #{badgeNumber}",
-            maxRedemptions: null, // Unlimited redemptions
             metadata: metadata,
-            cancellationToken);
+            cancellationToken: cancellationToken);
 
         _logger.LogInformation(
             "Stripe coupon created: {CouponId} for Founding Member #{BadgeNumber}",

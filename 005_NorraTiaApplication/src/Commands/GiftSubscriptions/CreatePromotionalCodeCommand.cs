@@ -111,13 +111,12 @@ public class CreatePromotionalCodeCommandHandler : ICommandHandler<CreatePromoti
             percentOff: command.DiscountPercent,
             duration: "once", // Single-use discount for gift purchases
             name: command.Name,
-            maxRedemptions: null, // We enforce global limit via promotion code
             metadata: new Dictionary<string, string>
             {
                 { "Code", normalizedCode },
                 { "CampaignName", command.Name }
             },
-            cancellationToken);
+            cancellationToken: cancellationToken);
 
         _logger.LogInformation(
             "Created Stripe coupon: CouponId={CouponId}, Discount={Discount}%",

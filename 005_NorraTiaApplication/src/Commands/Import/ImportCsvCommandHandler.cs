@@ -736,13 +736,13 @@ public class ImportCsvCommandHandler : ICommandHandler<ImportCsvCommand, Result<
             item.Type,
             scale,
             item.RoadNumber,
-            era: RailroadEra.Unknown);
+            introducedEra: RailroadEra.Unknown);
 
         if (!string.IsNullOrWhiteSpace(item.Name))
             rollingStock.SetName(item.Name);
 
         if (!string.IsNullOrWhiteSpace(item.Manufacturer) || !string.IsNullOrWhiteSpace(item.ModelNumber))
-            rollingStock.UpdateTechnicalSpecs(item.Manufacturer, item.ModelNumber, null);
+            rollingStock.UpdateTechnicalSpecs(item.Manufacturer, item.ModelNumber, null, null);
 
         if (item.PurchasePrice.HasValue || item.PurchaseDate.HasValue || !string.IsNullOrWhiteSpace(item.PurchasedFrom))
             rollingStock.UpdatePurchaseInfo(item.PurchasePrice, item.PurchaseDate, item.PurchasedFrom);

@@ -99,8 +99,8 @@ public class CreatePanelFromTemplateCommandHandler
                 tenantId.Value,
                 command.Name.Trim(),
                 template.PanelType,
-                width: 1920,
-                height: 1080);
+                canvasWidth: 1920,
+                canvasHeight: 1080);
 
             // The panel is only tracked here; layers and items reference panel.Id before anything
             // is saved, so the single SaveChangesAsync below writes all of them together or none.

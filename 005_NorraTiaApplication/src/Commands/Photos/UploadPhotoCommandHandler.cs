@@ -180,8 +180,7 @@ namespace NorraTia.Application.Commands.Photos
                     command.FileName,
                     command.ContentType,
                     folder,
-                    useUniqueFileName: true,
-                    cancellationToken);
+                    cancellationToken: cancellationToken);
 
                 if (!uploadResult.IsSuccess)
                 {
@@ -267,30 +266,23 @@ namespace NorraTia.Application.Commands.Photos
                     organizationId: organizationId,
                     entityId: command.EntityId,
                     entityType: command.EntityType,
-                    url: uploadResult.Value.Url,
+                    storageUrl: uploadResult.Value.Url,
                     fileName: command.FileName,
                     contentType: command.ContentType,
-                    fileSizeBytes: command.FileData.Length,
+                    fileSize: command.FileData.Length,
                     position: command.Position,
-                    uploadedByUserId: currentUserId,
+                    uploadedById: currentUserId,
                     displayOrder: command.DisplayOrder,
                     visionStatus: VisionProcessingStatus.Queued,
                     requiresReview: false,
-                    // uploadedByMemberId: null — uploader attribution is user-based (Profile); member attribution is
-                    // reserved for ownership/impression context.
-                    uploadedByMemberId: null,
-                    // attributedToMemberId: null — caller passes the owner member explicitly when the upload
-                    // occurs in an ownership context.
-                    attributedToMemberId: null,
-                    ownershipId: null,
                     subjectCategory: command.SubjectCategory,
                     subjectSubtype: command.SubjectSubtype,
                     purpose: command.Purpose,
                     manufacturerOriginal: command.ManufacturerOriginal,
                     manufacturerCanonical: command.ManufacturerCanonical,
                     conditionGrade: command.ConditionGrade,
-                    classificationConfidence: (command.SubjectCategory != null || command.Purpose != null) ? 1 : null,
-                    identificationMetadata: identificationMetadataJson,
+                    classificationVersion: (command.SubjectCategory != null || command.Purpose != null) ? 1 : (int?)null,
+                    identificationSystemHint: identificationMetadataJson,
                     uploadSource: command.UploadSource);
 
                 // Update optional fields

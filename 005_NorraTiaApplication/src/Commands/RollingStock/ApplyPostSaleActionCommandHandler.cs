@@ -40,7 +40,7 @@ public class ApplyPostSaleActionCommandHandler : ICommandHandler<ApplyPostSaleAc
             case PostSaleAction.TransferToBuyer:
                 // Find the buyer from the marketplace listing
                 var soldListing = await _context.MarketplaceListings
-                    .Where(l => l.RollingStockId == item.Id && l.Status == MarketplaceListingStatus.Sold)
+                    .Where(l => l.RollingStockId == item.Id && l.Status == ListingStatus.Sold)
                     .OrderByDescending(l => l.UpdatedAt ?? l.CreatedAt)
                     .FirstOrDefaultAsync(cancellationToken);
 

@@ -176,8 +176,8 @@ public class UpdateRollingStockCommandHandler : ICommandHandler<UpdateRollingSto
                         rollingStock.Id,
                         previousLocationId,
                         rollingStock.LocationId,
-                        movedBy: _currentUserService.UserId,
-                        movedAt: DateTime.UtcNow,
+                        movedById: _currentUserService.UserId,
+                        movedAtUtc: DateTime.UtcNow,
                         reason: "Location updated via UpdateRollingStock");
                     // The history row is only added here; it is persisted by the same CommitAsync
                     // as the item itself.

@@ -312,7 +312,7 @@ public sealed class BootstrapScor1887PilotCommandHandler :
 			}
 
 			var command = new UpsertSourceSectionCommand(
-				RuleSourceDocumentId: documentId,
+				DocumentId: documentId,
 				SectionNumber: section.SectionNumber,
 				Heading: section.Heading,
 				BodyText: section.BodyText,

@@ -119,8 +119,8 @@ public sealed class SeedCcor1967DocumentCommandHandler
             jurisdiction: Jurisdiction,
             effectiveFrom: RulebookEffectiveFrom,
             publisher: Publisher,
-            licenseStatus: RulebookLicense,
-            overallAspectParadigm: AspectParadigm.CarriageMovement3Aspect);
+            license: RulebookLicense,
+            aspectParadigm: AspectParadigm.CarriageMovement3Aspect);
 
         if (!rulebookExisted)
         {
@@ -163,20 +163,17 @@ public sealed class SeedCcor1967DocumentCommandHandler
     private static RuleSourceDocument CreateDocument()
     {
         var document = RuleSourceDocument.Create(
-            id: Guid.NewGuid(),
+            organizationId: SystemContentOrganizationId,
             documentKey: DocumentKey,
             title: DocumentTitle,
             sourceType: RuleSourceType.StateRulebook,
             rightsStatus: RuleRightsStatus.PublicDomainPendingVerification,
             jurisdiction: Jurisdiction,
             sourceUrl: SourceUrl,
-            checksum: null,
             effectiveDate: DocumentEffectiveDate,
             publisher: Publisher);
 
-        // Create takes no organization, so ownership is set afterwards. Without it, the
-        // document-key lookup on the next run would not match.
-        document.OrganizationId = SystemContentOrganizationId;
+        document.OverrideId(Guid.NewGuid());
         return document;
     }
 }

@@ -125,8 +125,8 @@ public sealed class SeedRspRcOrUsaWesternDocumentCommandHandler
             jurisdiction: Jurisdiction,
             effectiveFrom: RulebookEffectiveFrom,
             publisher: Publisher,
-            licenseStatus: RulebookLicense,
-            overallAspectParadigm: AspectParadigm.StateCab5Aspect);
+            license: RulebookLicense,
+            aspectParadigm: AspectParadigm.StateCab5Aspect);
 
         if (!rulebookExisted)
         {
@@ -170,20 +170,17 @@ public sealed class SeedRspRcOrUsaWesternDocumentCommandHandler
     private static RuleSourceDocument CreateDocument()
     {
         var document = RuleSourceDocument.Create(
-            id: Guid.NewGuid(),
+            organizationId: SystemContentOrganizationId,
             documentKey: DocumentKey,
             title: DocumentTitle,
             sourceType: RuleSourceType.StateRulebook,
             rightsStatus: RuleRightsStatus.PublicDomain,
             jurisdiction: Jurisdiction,
             sourceUrl: SourceUrl,
-            checksum: null,
             effectiveDate: DocumentEffectiveDate,
             publisher: Publisher);
 
-        // Ownership is assigned after Create, which has no organization parameter. The
-        // document-key lookup depends on this value matching.
-        document.OrganizationId = SystemContentOrganizationId;
+        document.OverrideId(Guid.NewGuid());
         return document;
     }
 }

@@ -117,8 +117,8 @@ public sealed class SeedScor1887DocumentCommandHandler
             jurisdiction: Jurisdiction,
             effectiveFrom: RulebookEffectiveFrom,
             publisher: Publisher,
-            licenseStatus: RulebookLicense,
-            overallAspectParadigm: AspectParadigm.CarriageMovement3Aspect);
+            license: RulebookLicense,
+            aspectParadigm: AspectParadigm.CarriageMovement3Aspect);
 
         // The rulebook is tracked for insert only when absent. An existing one is already tracked
         // by the query, so later changes to it are saved.
@@ -161,20 +161,17 @@ public sealed class SeedScor1887DocumentCommandHandler
     private static RuleSourceDocument CreateDocument()
     {
         var document = RuleSourceDocument.Create(
-            id: Guid.NewGuid(),
+            organizationId: SystemContentOrganizationId,
             documentKey: DocumentKey,
             title: DocumentTitle,
             sourceType: RuleSourceType.StateRulebook,
             rightsStatus: RuleRightsStatus.PublicDomain,
             jurisdiction: Jurisdiction,
             sourceUrl: SourceUrl,
-            checksum: null,
             effectiveDate: DocumentEffectiveDate,
             publisher: Publisher);
 
-        // Create does not take an organization. Without this assignment the next run's lookup
-        // would not find the row and would insert it again.
-        document.OrganizationId = SystemContentOrganizationId;
+        document.OverrideId(Guid.NewGuid());
         return document;
     }
 }

@@ -87,11 +87,11 @@ public sealed class UpsertSourceSectionCommandHandler
             section = RuleSourceSection.Create(
                 organizationId: insertOrganizationId,
                 ruleSourceDocumentId: command.DocumentId,
+                sectionKey: sectionNumber,
                 sectionNumber: sectionNumber,
-                anchorCode: sectionNumber,
                 heading: effectiveHeading,
                 sortOrder: command.SortOrder,
-                bodyText: effectiveBodyText,
+                fullText: effectiveBodyText,
                 contentHash: contentHash);
 
             // The stored OrganizationId is always the document's own.
@@ -106,10 +106,10 @@ public sealed class UpsertSourceSectionCommandHandler
             // BodyText, ContentHash, SortOrder, AnchorCode in case operator
             // re-uploads with sections renumbered).
             existing.Refresh(
-                anchorCode: sectionNumber,
+                sectionNumber: sectionNumber,
                 heading: effectiveHeading,
                 sortOrder: command.SortOrder,
-                bodyText: effectiveBodyText,
+                fullText: effectiveBodyText,
                 contentHash: contentHash);
             section = existing;
             created = false;

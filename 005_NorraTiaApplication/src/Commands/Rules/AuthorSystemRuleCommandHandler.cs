@@ -187,7 +187,6 @@ public sealed class AuthorSystemRuleCommandHandler
                 effectiveTo: command.EffectiveTo,
                 priority: command.Priority,
                 actionParamsJson: command.ActionParamsJson,
-                source: null,
                 caseyMetadataJson: command.CaseyMetadataJson);
             _context.SystemRules.Add(target);
             created = true;
@@ -242,10 +241,10 @@ public sealed class AuthorSystemRuleCommandHandler
             organizationId: organizationId,
             entityType: RuleChangeEntityType.SystemRule,
             entityId: target.Id,
-            eventType: created ? RuleChangeEventType.Created : RuleChangeEventType.Updated,
-            eventDataJson: changesJson,
+            changeType: created ? RuleChangeEventType.Created : RuleChangeEventType.Updated,
+            changedFieldsJson: changesJson,
             changedBy: AuditChangedBy,
-            sourceConversationId: command.CaseyConversationId,
+            caseyConversationId: command.CaseyConversationId,
             notes: AuditNotes);
         _context.RuleChangeEvents.Add(auditEvent);
 

@@ -134,7 +134,7 @@ public class CreateRuleOverrideCommandHandler
             entity = RuleOverride.Create(
                 organizationId:    command.OrganizationId,
                 systemRuleId:      command.SystemRuleId,
-                ruleOverrideSessionId: session.Id,
+                sessionId:         session.Id,
                 overrideExpression: command.OverrideExpression,
                 isDisabled:        command.IsDisabled,
                 layoutId:          command.LayoutId,

@@ -67,7 +67,7 @@ public class RecordPaymentCommandHandler : ICommandHandler<RecordPaymentCommand,
         var transaction = BillingTransaction.Create(
             organizationId: subscription.OrganizationId,
             subscriptionId: subscription.Id,
-            amount: command.Amount,
+            amountCents: command.Amount,
             currency: command.Currency,
             type: command.Status == "succeeded" ? TransactionType.Charge : TransactionType.Failed,
             description: $"Subscription payment - {subscription.Plan?.Name ?? "Unknown Plan"}",

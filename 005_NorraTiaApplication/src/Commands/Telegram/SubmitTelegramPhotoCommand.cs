@@ -144,7 +144,7 @@ public class SubmitTelegramPhotoCommandHandler : ICommandHandler<SubmitTelegramP
                 .FirstOrDefaultAsync(j =>
                     j.SessionId == command.ExistingSessionId &&
                     j.OrganizationId == accountLink.OrganizationId &&
-                    j.Mode == BatchCatalogMode.TelegramBatch &&
+                    j.Mode == CatalogMode.Telegram &&
                     j.IsActive,
                     cancellationToken);
 

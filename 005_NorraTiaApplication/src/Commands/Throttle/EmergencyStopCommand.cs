@@ -231,9 +231,9 @@ public class EmergencyStopCommandHandler : ICommandHandler<EmergencyStopCommand,
         {
             // The layout's IDs are loaded first and then used as a Contains filter, which the
             // provider turns into an IN list over those IDs.
-            var layoutRollingStockIds = await _context.RollingStocks
+            var layoutRollingStockIds = await _context.LayoutEquipmentAssignments
                 .Where(r => r.OrganizationId == command.OrganizationId && r.LayoutId == command.LayoutId.Value && r.DeletedAt == null)
-                .Select(r => r.Id)
+                .Select(r => r.RollingStockId)
                 .ToListAsync(cancellationToken);
 
             query = query.Where(s => layoutRollingStockIds.Contains(s.RollingStockId));

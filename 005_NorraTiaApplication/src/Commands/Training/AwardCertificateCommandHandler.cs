@@ -157,7 +157,7 @@ public class AwardCertificateCommandHandler : ICommandHandler<AwardCertificateCo
             try
             {
                 generatedPdfUrl = await _certificatePdfService.GenerateAndStoreCertificatePdfAsync(
-                    certificate, quizAttempt: null, cancellationToken);
+                    certificate, options: null, cancellationToken);
 
                 // Save the CertificatePdfUrl on the Certificate entity
                 certificate.SetCertificatePdf(generatedPdfUrl!);

@@ -226,7 +226,7 @@ public class CompleteExamCommandHandler : ICommandHandler<CompleteExamCommand, C
                     exam.Id,
                     examScore,
                     passed,
-                    passRate: 1.0m,
+                    certificationMultiplier: 1.0m,
                     cancellationToken);
             }
             else if (exam.ExamType == CertificationExamType.Practical)
@@ -237,7 +237,7 @@ public class CompleteExamCommandHandler : ICommandHandler<CompleteExamCommand, C
                     examScore,
                     passed,
                     isExcellent,
-                    passRate: 1.0m,
+                    certificationMultiplier: 1.0m,
                     cancellationToken);
             }
 

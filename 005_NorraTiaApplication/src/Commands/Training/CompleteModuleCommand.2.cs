@@ -239,7 +239,7 @@ public class CompleteModuleCommandHandler : ICommandHandler<CompleteModuleComman
 
             // 1. Award module XP
             var xpResult = await _gamificationService.AwardModuleCompletionXpAsync(
-                userId, command.ModuleId, isFirstAttempt, moduleXp: 1.0m, cancellationToken);
+                userId, command.ModuleId, isFirstAttempt, certificationMultiplier: 1.0m, cancellationToken);
 
             // 2. Track daily learning activity
             await _gamificationService.TrackDailyLearningAsync(userId, cancellationToken);

@@ -160,7 +160,7 @@ public class SubmitKnowledgeCheckCommandHandler : ICommandHandler<SubmitKnowledg
                 .Where(q => q.ModuleId == command.ModuleId
                     && q.IsActive
                     && q.DeletedAt == null
-                    && q.ExamType == (int)ExamType.Training) // Only training/formative questions
+                    && q.ExamType == QuestionExamType.KnowledgeCheck) // Only training/formative questions
                 .OrderBy(q => q.CreatedAt)
                 .ToListAsync(cancellationToken);
 

@@ -79,12 +79,12 @@ public class CancelTransferCommandHandler : ICommandHandler<CancelTransferComman
             var senderName = _currentUserService.DisplayName;
             await _notificationService.SendUserNotificationAsync(
                 userId: transferRequest.RecipientUserId,
-                senderUserId: userId,
+                senderId: userId,
                 title: "Transfer cancelled",
-                body: $"{senderName} cancelled the transfer of \"{transferRequest.ItemName}\".",
-                type: NotificationType.SharedObjectUpdate,
-                relatedEntityType: "TransferRequest",
-                relatedEntityId: transferRequest.Id,
+                message: $"{senderName} cancelled the transfer of \"{transferRequest.ItemName}\".",
+                type: Domain.Enums.NotificationType.SharedObjectUpdate,
+                entityType: "TransferRequest",
+                entityId: transferRequest.Id,
                 cancellationToken: cancellationToken);
 
             _logger.LogInformation("Transfer request {TransferRequestId} cancelled by sender {UserId}", transferRequest.Id, userId);

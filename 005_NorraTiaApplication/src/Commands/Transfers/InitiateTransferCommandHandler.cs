@@ -76,7 +76,7 @@ public class InitiateTransferCommandHandler : ICommandHandler<InitiateTransferCo
             // Check if there's already a pending transfer request for this item
             var existingRequest = await _context.TransferRequests
                 .AnyAsync(t => t.RollingStockId == command.RollingStockId &&
-                               t.Status == Domain.Entities.TransferStatus.Pending &&
+                               t.Status == Domain.Entities.TransferRequestStatus.Pending &&
                                t.DeletedAt == null, cancellationToken);
 
             // At most one pending, non-deleted request may exist per item, so two recipients can
@@ -177,14 +177,14 @@ public class InitiateTransferCommandHandler : ICommandHandler<InitiateTransferCo
             };
 
             await _notificationService.SendUserNotificationAsync(
-                recipientUserId: recipientUser.Id,
-                senderUserId: senderUserId,
-                subject: $"Item {transferTypeAction} from {senderName}",
+                userId: recipientUser.Id,
+                senderId: senderUserId,
+                title: $"Item {transferTypeAction} from {senderName}",
                 message: $"{senderName} wants to {transferTypeAction} \"{rollingStock.Name}\" to you." +
                          (string.IsNullOrEmpty(command.Message) ? "" : $" Message: {command.Message}"),
-                notificationType: Domain.Enums.NotificationType.TransferRequest,
-                relatedEntityType: "TransferRequest",
-                relatedEntityId: transferRequest.Id,
+                type: Domain.Enums.NotificationType.TransferRequest,
+                entityType: "TransferRequest",
+                entityId: transferRequest.Id,
                 cancellationToken: cancellationToken
             );
 

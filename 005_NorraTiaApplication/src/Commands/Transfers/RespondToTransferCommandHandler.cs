@@ -178,9 +178,9 @@ public class RespondToTransferCommandHandler : ICommandHandler<RespondToTransfer
             // Create ownership history record
             var ownershipHistory = Domain.Entities.OwnershipHistory.CreateTransfer(
                 rollingStockId: rollingStock.Id,
-                fromOrganizationId: transferRequest.SenderOrganizationId,
-                toOrganizationId: transferRequest.RecipientOrganizationId,
-                adminUserId: transferRequest.SenderUserId,
+                previousOrganizationId: transferRequest.SenderOrganizationId,
+                newOrganizationId: transferRequest.RecipientOrganizationId,
+                initiatedByUserId: transferRequest.SenderUserId,
                 eventType: transferRequest.TransferType switch
                 {
                     Domain.Entities.TransferType.Gift => Domain.Enums.OwnershipEventType.Gifted,
@@ -195,7 +195,7 @@ public class RespondToTransferCommandHandler : ICommandHandler<RespondToTransfer
                 },
                 notes: transferRequest.Notes
             );
-            // The history row is attributed to the responding user, while adminUserId above
+            // The history row is attributed to the responding user, while initiatedByUserId above
             // records the sender.
             ownershipHistory.CreatedBy = respondingUserId.ToString();
             _context.OwnershipHistories.Add(ownershipHistory);
@@ -211,13 +211,13 @@ public class RespondToTransferCommandHandler : ICommandHandler<RespondToTransfer
         // Send acceptance notification to sender
         var recipientName = _currentUserService.DisplayName;
         await _notificationService.SendUserNotificationAsync(
-            recipientUserId: transferRequest.SenderUserId,
-            senderUserId: respondingUserId,
-            subject: "Transfer accepted",
+            userId: transferRequest.SenderUserId,
+            senderId: respondingUserId,
+            title: "Transfer accepted",
             message: $"{recipientName} accepted your transfer of \"{transferRequest.ItemName}\".",
-            notificationType: Domain.Enums.NotificationType.TransferResponse,
-            relatedEntityType: "TransferRequest",
-            relatedEntityId: transferRequest.Id,
+            type: Domain.Enums.NotificationType.TransferResponse,
+            entityType: "TransferRequest",
+            entityId: transferRequest.Id,
             cancellationToken: cancellationToken
         );
 
@@ -248,13 +248,13 @@ public class RespondToTransferCommandHandler : ICommandHandler<RespondToTransfer
         // A null or empty reason adds nothing to the message; the log shows "none".
         var reasonText = string.IsNullOrEmpty(declineReason) ? "" : $" Reason: {declineReason}";
         await _notificationService.SendUserNotificationAsync(
-            recipientUserId: transferRequest.SenderUserId,
-            senderUserId: respondingUserId,
-            subject: "Transfer declined",
+            userId: transferRequest.SenderUserId,
+            senderId: respondingUserId,
+            title: "Transfer declined",
             message: $"{recipientName} declined your transfer of \"{transferRequest.ItemName}\".{reasonText}",
-            notificationType: Domain.Enums.NotificationType.TransferResponse,
-            relatedEntityType: "TransferRequest",
-            relatedEntityId: transferRequest.Id,
+            type: Domain.Enums.NotificationType.TransferResponse,
+            entityType: "TransferRequest",
+            entityId: transferRequest.Id,
             cancellationToken: cancellationToken
         );
 

@@ -66,7 +66,7 @@ public class UploadWishlistItemPhotoCommandHandler : ICommandHandler<UploadWishl
                 command.OrganizationId,
                 command.WishlistItemId,
                 photoCount: 1,
-                totalPhotoSizeBytes: command.FileData.Length,
+                totalSizeBytes: command.FileData.Length,
                 cancellationToken);
 
             // A denial without a reason falls back to a generic plan-limit message.
@@ -87,8 +87,7 @@ public class UploadWishlistItemPhotoCommandHandler : ICommandHandler<UploadWishl
                 command.FileName,
                 command.ContentType,
                 folderPath,
-                publicAccess: true,
-                cancellationToken);
+                cancellationToken: cancellationToken);
 
             // On a failed upload the entity is left untouched and nothing is saved.
             if (!uploadResult.IsSuccess)
