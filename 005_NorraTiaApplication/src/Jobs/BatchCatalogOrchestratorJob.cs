@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 
 namespace NorraTia.Application.Jobs;
 
@@ -119,7 +120,7 @@ public class BatchCatalogOrchestratorJob : IScheduledJob
         var staleEmptyJobs = await _dbContext.BatchCatalogJobs
             .IgnoreQueryFilters()
             .Where(j => j.DeletedAt == null
-                && j.Status == BatchCatalogJobStatus.Uploading
+                && j.Status == BatchCatalogStatus.Uploading
                 && j.TotalItems == 0
                 && j.CreatedAt < staleThreshold)
             .ToListAsync(cancellationToken);
@@ -176,7 +177,7 @@ public class BatchCatalogOrchestratorJob : IScheduledJob
         var activeJobs = await _dbContext.BatchCatalogJobs
             .IgnoreQueryFilters()
             .Where(j => j.DeletedAt == null &&
-                       j.Status == BatchCatalogJobStatus.Processing)
+                       j.Status == BatchCatalogStatus.Processing)
             .ToListAsync(cancellationToken);
 
         foreach (var job in activeJobs)

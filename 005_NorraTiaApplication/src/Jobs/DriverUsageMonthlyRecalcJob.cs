@@ -117,11 +117,11 @@ public sealed class DriverUsageMonthlyRecalcJob : IScheduledJob
 
             var computed = DriverUsageMonthlyCalculator.Compute(
                 yearMonth,
-                eventCount: eventIds.Count,
-                connectCount: totalConnects,
-                messageCount: messageCount,
-                totalMinutesConnected: totalMinutes,
-                configurationEvents: configEvents.Select(c => (c.EffectiveAt, c.EventKind)).ToList());
+                usageEventCount: eventIds.Count,
+                totalConnectCount: totalConnects,
+                totalMessages: messageCount,
+                totalMinutes: totalMinutes,
+                configEvents: configEvents.Select(c => (c.EffectiveAt, c.EventKind)).ToList());
 
             var existing = await _context.Set<DriverUsageMonthly>()
                 .FirstOrDefaultAsync(m => m.TenantId == tenantId && m.DriverId == driverId && m.YearMonth == yearMonth, cancellationToken);

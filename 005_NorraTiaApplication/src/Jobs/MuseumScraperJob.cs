@@ -88,7 +88,7 @@ public class MuseumScraperJob : IScheduledJob
 
             // The output reads, for example, "8/10 museums · 240 equipment · 230 persisted · 95s".
             // The duration is rounded to whole seconds.
-            _output.SetOutput($"{result.SuccessCount}/{result.TotalMuseums} museums · {result.TotalEquipment} equipment · {result.PersistedCount} persisted · {result.DurationSeconds:F0}s", resultsJson: result.ResultsJson);
+            _output.SetOutput($"{result.SuccessCount}/{result.TotalMuseums} museums · {result.TotalEquipment} equipment · {result.PersistedCount} persisted · {result.DurationSeconds:F0}s", detailJson: result.ResultsJson);
 
             _logger.LogInformation(
                 "Museum scraper job completed: {Success}/{Total} museums, {Equipment} equipment, Duration={Duration}s",

@@ -302,7 +302,7 @@ public class PrototypeResearchJob : IScheduledJob
             // mapping applies.
             var prototype = PrototypeEquipment.Create(
                 identificationSystem: identificationSystem,
-                category: category);
+                equipmentType: category);
 
             // Set AAR identification
             prototype.SetAarIdentification(result.ReportingMark, result.RoadNumber);
@@ -311,9 +311,7 @@ public class PrototypeResearchJob : IScheduledJob
             prototype.SetEquipmentDetails(
                 builder: result.Builder,
                 model: result.Model ?? result.CarClass,
-                yearBuilt: result.YearBuilt,
-                yearRebuilt: null,
-                originalRoad: null);
+                yearBuilt: result.YearBuilt);
 
             // Set museum info based on first successful source
             var primarySourceUrl = result.Sources
@@ -322,13 +320,12 @@ public class PrototypeResearchJob : IScheduledJob
                 .FirstOrDefault();
 
             prototype.SetMuseumInformation(
-                museumName: "Prototype Research Service",
+                museumSource: "Prototype Research Service",
                 museumLocation: null,
                 museumCountry: "USA",
-                conditionCode: null,
-                websiteUrl: primarySourceUrl,
-                wikipediaUrl: null,
-                notes: null);
+                currentStatus: null,
+                rosterUrl: primarySourceUrl,
+                history: null);
 
             await _repository.AddAsync(prototype, cancellationToken);
             await _repository.SaveChangesAsync(cancellationToken);
@@ -360,9 +357,7 @@ public class PrototypeResearchJob : IScheduledJob
             existing.SetEquipmentDetails(
                 builder: result.Builder ?? existing.Builder,
                 model: result.Model ?? result.CarClass ?? existing.Model,
-                yearBuilt: result.YearBuilt ?? existing.YearBuilt,
-                yearRebuilt: null,
-                originalRoad: null);
+                yearBuilt: result.YearBuilt ?? existing.YearBuilt);
         }
     }
 
@@ -531,13 +526,12 @@ public class PrototypeResearchJob : IScheduledJob
         {
             // Update existing with survivor info
             existing.SetMuseumInformation(
-                museumName: survivor.MuseumOrOwner ?? "Grok Live Search",
+                museumSource: survivor.MuseumOrOwner ?? "Grok Live Search",
                 museumLocation: survivor.CurrentLocation,
                 museumCountry: null,
-                conditionCode: survivor.Condition,
-                websiteUrl: null,
-                wikipediaUrl: null,
-                notes: survivor.Notes);
+                currentStatus: survivor.Condition,
+                rosterUrl: null,
+                history: survivor.Notes);
             
             await _repository.UpdateAsync(existing, cancellationToken);
             _logger.LogDebug("Updated survivor: {Mark} {Number}", mark, roadNumber);
@@ -547,10 +541,10 @@ public class PrototypeResearchJob : IScheduledJob
             // Create new prototype equipment record
             var prototype = PrototypeEquipment.Create(
                 identificationSystem: IdentificationSystem.Aar,
-                category: survivor.CarClass != null ? "Freight Car" : null);
+                equipmentType: survivor.CarClass != null ? "Freight Car" : null);
 
             // Marks ending in X, such as FGEX, are flagged as host units.
-            prototype.SetAarIdentification(mark, roadNumber, isHostUnit: mark.EndsWith("X"));
+            prototype.SetAarIdentification(mark, roadNumber, isPrivateOwner: mark.EndsWith("X"));
             // Equipment details are only set when a year or builder is present; a car class alone
             // is not stored as the model.
             if (survivor.BuiltYear.HasValue || !string.IsNullOrEmpty(survivor.Builder))
@@ -558,18 +552,15 @@ public class PrototypeResearchJob : IScheduledJob
                 prototype.SetEquipmentDetails(
                     builder: survivor.Builder,
                     model: survivor.CarClass,
-                    yearBuilt: survivor.BuiltYear,
-                    yearRebuilt: null,
-                    originalRoad: null);
+                    yearBuilt: survivor.BuiltYear);
             }
             prototype.SetMuseumInformation(
-                museumName: survivor.MuseumOrOwner ?? "Grok Live Search",
+                museumSource: survivor.MuseumOrOwner ?? "Grok Live Search",
                 museumLocation: survivor.CurrentLocation,
                 museumCountry: null,
-                conditionCode: survivor.Condition,
-                websiteUrl: null,
-                wikipediaUrl: null,
-                notes: survivor.Notes);
+                currentStatus: survivor.Condition,
+                rosterUrl: null,
+                history: survivor.Notes);
 
             await _repository.AddAsync(prototype, cancellationToken);
             

@@ -3,7 +3,6 @@ using System.Diagnostics.Metrics;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Commands.Vision;
 using NorraTia.Application.Common;
-using NorraTia.Application.Queries.Vision;
 
 namespace NorraTia.Application.Jobs;
 

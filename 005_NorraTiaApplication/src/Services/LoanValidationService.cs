@@ -175,7 +175,7 @@ public class LoanValidationService : ILoanValidationService
 
         // Check for waitlist
         var hasWaitlist = await _context.LoanWaitlists
-            .AnyAsync(w => w.RollingStockId == loan.RollingStockId && w.Status == WaitlistStatus.Waiting, 
+            .AnyAsync(w => w.RollingStockId == loan.RollingStockId && w.Status == LoanWaitlistStatus.Pending, 
                      cancellationToken);
 
         if (hasWaitlist)

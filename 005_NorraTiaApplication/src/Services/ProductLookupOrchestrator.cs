@@ -365,8 +365,7 @@ public class ProductLookupOrchestrator
                 manufacturer: manufacturer,
                 sku: sku,
                 productName: data.ProductName ?? "Unknown",
-                scale: data.ExtendedAttributes?.TryGetValue("scale", out var scale) == true ? scale.ToString() ?? "" : "",
-                sourceProductId: null
+                scale: data.ExtendedAttributes?.TryGetValue("scale", out var scale) == true ? scale.ToString() ?? "" : ""
             );
 
             catalogEntry.CurrentMarketValue = data.CurrentPrice;

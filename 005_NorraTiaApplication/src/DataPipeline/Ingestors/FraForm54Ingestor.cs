@@ -295,10 +295,10 @@ public class FraForm54Ingestor
         }
 
         equipment.SetEquipmentDetails(
-            manufacturer: record.Manufacturer,
-            equipmentType: record.EquipmentType,
+            builder: record.Manufacturer,
+            model: record.EquipmentType,
             yearBuilt: ParseYear(record.YearBuilt),
-            metadata: JsonSerializer.Serialize(new
+            specificationsJson: JsonSerializer.Serialize(new
             {
                 record.RecordId,
                 record.AccidentDate,

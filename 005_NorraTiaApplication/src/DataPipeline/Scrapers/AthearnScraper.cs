@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using HtmlAgilityPack;
 using Microsoft.Extensions.Logging;
 using NorraTia.Domain.Entities.Model;
-using NorraTia.Domain.Entities.Catalog;
 
 namespace NorraTia.Application.DataPipeline.Scrapers;
 

@@ -340,19 +340,18 @@ public class CsrmRosterScraper : IMuseumScraper
         
         equipment.SetAarIdentification(reportingMark, number);
         equipment.SetEquipmentDetails(
-            manufacturer: ExtractManufacturer(entry.Builder),
+            builder: ExtractManufacturer(entry.Builder),
             model: entry.Type,
             yearBuilt: ParseYear(entry.Date),
-            length: null,
-            additionalSpecifications: JsonSerializer.Serialize(new { entry.Name, entry.Type, entry.Notes }));
+            specificationsJson: JsonSerializer.Serialize(new { entry.Name, entry.Type, entry.Notes }));
         
         equipment.SetMuseumInformation(
-            museumName: MuseumName,
+            museumSource: MuseumName,
             museumLocation: MuseumLocation,
             museumCountry: MuseumCountry,
-            museumDisplayStatus: entry.Notes.Contains("Sacramento", StringComparison.OrdinalIgnoreCase) ? "On Display" : "Preserved",
-            museumUrl: RosterUrl,
-            notes: $"{entry.Name} - {entry.Notes}".Trim());
+            currentStatus: entry.Notes.Contains("Sacramento", StringComparison.OrdinalIgnoreCase) ? "On Display" : "Preserved",
+            rosterUrl: RosterUrl,
+            history: $"{entry.Name} - {entry.Notes}".Trim());
         
         return equipment;
     }

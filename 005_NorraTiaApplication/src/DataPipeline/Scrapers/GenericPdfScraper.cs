@@ -178,7 +178,7 @@ public class GenericPdfScraper : IMuseumScraper
         // Set AAR identification if we have railroad + number
         if (!string.IsNullOrEmpty(entry.Railroad) && !string.IsNullOrEmpty(entry.Number))
         {
-            proto.SetAarIdentification(entry.Railroad, entry.Number, unparseable: false);
+            proto.SetAarIdentification(entry.Railroad, entry.Number);
         }
 
         // Set equipment details
@@ -186,8 +186,7 @@ public class GenericPdfScraper : IMuseumScraper
             entry.Builder,
             entry.Type,
             ParseYear(entry.Year),
-            manufactureDateExact: null,
-            attributesJson: JsonSerializer.Serialize(new
+            specificationsJson: JsonSerializer.Serialize(new
             {
                 entry.Name,
                 entry.Notes,
@@ -196,13 +195,13 @@ public class GenericPdfScraper : IMuseumScraper
 
         // Set museum metadata
         proto.SetMuseumInformation(
-            museumName: MuseumName,
+            museumSource: MuseumName,
             museumLocation: MuseumLocation,
             museumCountry: MuseumCountry,
-            exhibitStatus: "Preserved",
-            museumWebPageUrl: _museum.RosterUrl,
-            museumGalleryUrl: null,
-            notes: string.IsNullOrEmpty(entry.Notes) ? null : entry.Notes);
+            currentStatus: "Preserved",
+            rosterUrl: _museum.RosterUrl,
+            photoAlbumUrl: null,
+            history: string.IsNullOrEmpty(entry.Notes) ? null : entry.Notes);
 
         return proto;
     }

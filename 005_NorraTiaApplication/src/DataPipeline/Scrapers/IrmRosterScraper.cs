@@ -349,16 +349,16 @@ public class IrmRosterScraper : IMuseumScraper
                 model: GetSpec(specs, "Model"),
                 yearBuilt: ParseYear(GetSpec(specs, "Year Built")),
                 horsepower: ParseInt(GetSpec(specs, "Horsepower")),
-                specificationJson: JsonSerializer.Serialize(specs));
+                specificationsJson: JsonSerializer.Serialize(specs));
 
             npe.SetMuseumInformation(
-                museumName: MuseumName,
+                museumSource: MuseumName,
                 museumLocation: MuseumLocation,
                 museumCountry: MuseumCountry,
-                equipmentStatus: "Preserved",
-                irmRosterUrl: detailUrl,
-                irmPhotoAlbumUrl: ExtractPhotoAlbumUrl(doc),
-                notes: GetSpec(specs, "Description"));
+                currentStatus: "Preserved",
+                rosterUrl: detailUrl,
+                photoAlbumUrl: ExtractPhotoAlbumUrl(doc),
+                history: GetSpec(specs, "Description"));
 
             _logger.LogInformation(
                 "Scraped: {Mark} {Number} ({Model})",

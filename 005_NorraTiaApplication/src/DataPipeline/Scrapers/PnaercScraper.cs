@@ -305,19 +305,16 @@ public class PnaercScraper : IMuseumScraper
         // Parse year and set builder
         var yearInt = ParseYear(year);
         equipment.SetEquipmentDetails(
-            manufacturer: builder,
+            builder: builder,
             model: carType,
-            yearBuilt: yearInt,
-            lengthFeet: null,
-            specialNotes: null);
+            yearBuilt: yearInt);
 
         equipment.SetMuseumInformation(
-            museumName: "PNAERC",
+            museumSource: "PNAERC",
             museumLocation: museumLocation,
             museumCountry: "USA",
-            museumStatus: status ?? "Preserved",
-            catalogUrl: photoUrl,
-            restorationStatus: null);
+            currentStatus: status ?? "Preserved",
+            rosterUrl: photoUrl);
 
         return equipment;
     }

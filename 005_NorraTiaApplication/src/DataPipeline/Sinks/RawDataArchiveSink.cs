@@ -100,7 +100,7 @@ public class RawDataArchiveSink : IDataSink<ProductDataRecord>
                 blobPath,
                 "application/json",
                 ContainerName,
-                overwrite: false,
+                generateThumbnail: false,
                 cancellationToken);
 
             _logger.LogInformation("Archived {Count} raw records from {Source} to {Path} (Batch: {BatchId})",

@@ -79,7 +79,7 @@ public class CrewHosMonitorService
         // Era-aware HOS monitoring: the limit for the given era comes from IHosRuleEvaluator.
         var activeAssignments = await _context.CrewAssignments
             .AsNoTracking()
-            .Where(a => a.Status == NorraTia.Domain.Enums.TrainCrewStatus.Active && a.DeletedAt == null)
+            .Where(a => a.Status == NorraTia.Domain.Enums.RailCommand.CrewAssignmentStatus.Active && a.DeletedAt == null)
             .ToListAsync(cancellationToken);
 
         result.TotalChecked = activeAssignments.Count;

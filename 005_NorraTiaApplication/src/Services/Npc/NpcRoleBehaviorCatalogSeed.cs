@@ -159,13 +159,13 @@ public static class NpcRoleBehaviorCatalogSeed
         return NpcRoleBehaviorCatalog.Create(
             roleCode: roleCode,
             era: era,
-            weightsJson: weightsJson,
-            menuJson: menuJson,
-            riskAversion: riskAversion,
-            authority: authority,
+            dimensionWeightsJson: weightsJson,
+            decisionMenuOptionsJson: menuJson,
+            riskAversionBaseline: riskAversion,
+            authorityLevel: authority,
             description: description,
-            cadence: Cadence,
-            baselineSkillLevel: NpcSkillLevel.Novice,
+            evolutionCadenceJson: Cadence,
+            defaultSkillLevel: NpcSkillLevel.Novice,
             baselineSkillSetJson: baselineSkillSetJson);
     }
 }

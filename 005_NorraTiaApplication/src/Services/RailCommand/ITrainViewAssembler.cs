@@ -26,4 +26,6 @@ public enum OperationsStateSourceKind
     /// A physical layout was expected but could not be reached.
     /// </summary>
     PhysicalUnavailable,
+    /// <summary>Live operational data projected from the UE5 adapter.</summary>
+    LiveUe5,
 }

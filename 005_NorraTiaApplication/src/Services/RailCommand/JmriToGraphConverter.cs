@@ -42,9 +42,9 @@ public class JmriToGraphConverter
             // every point still gets a node that segments can connect to.
             var nodeType = point.Type switch
             {
-                PointType.EndPoint => GraphNodeType.BUMPER_STOP,
-                PointType.Point => GraphNodeType.POINT,
-                PointType.Anchor => GraphNodeType.ANCHOR,
+                PointType.END_BUMPER => GraphNodeType.BUMPER_STOP,
+                PointType.EDGE_CONNECTOR => GraphNodeType.POINT,
+                PointType.ANCHOR => GraphNodeType.ANCHOR,
                 _ => GraphNodeType.BUMPER_STOP
             };
 
@@ -145,7 +145,7 @@ public class JmriToGraphConverter
 
             // Only a Straight style with no arc angle gives "Straight"; any arc angle, including
             // zero, makes the edge an Arc.
-            var edgeType = (segment.Style != TrackStyle.Curve && segment.ArcAngle is null)
+            var edgeType = (segment.Style == TrackStyle.LINE && segment.ArcAngle is null)
                 ? "Straight"
                 : "Arc";
 

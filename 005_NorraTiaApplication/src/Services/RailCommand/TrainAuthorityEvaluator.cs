@@ -145,7 +145,7 @@ public sealed class TrainAuthorityEvaluator : ITrainAuthorityEvaluator
             {
                 return new TrainBlockAuthorityResult(
                     Permitted: false,
-                    DeniedBlockId: blockId,
+                    DeniedAtNodeId: blockId,
                     RequiredTrainDescriptionId: requiredTrainDescriptionId);
             }
         }

@@ -66,15 +66,15 @@ public static class VisionAnalysisLogFactory
             rawResponse: rawResponse,
             modelVersion: modelVersion,
             promptVersion: promptVersion,
-            processedAt: DateTime.UtcNow,
+            analyzedAt: DateTime.UtcNow,
             inputTokens: inputTokens,
             outputTokens: outputTokens,
-            totalTokens: actualTokens,
+            tokensConsumed: actualTokens,
             estimatedCostUsd: dto.EstimatedCostUsd,
             costInCents: costInCents,
             processingTimeMs: processingTimeMs ?? dto.ProcessingTimeMs,
             photoId: photoId,
-            scope: "Azure");
+            provider: "Azure");
     }
 
     /// <summary>

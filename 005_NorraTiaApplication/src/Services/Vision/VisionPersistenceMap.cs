@@ -14,6 +14,8 @@ public enum VisionTarget
     FoldIn,
     /// <summary>Has no DB home — only survives in the forensic Response JSON.</summary>
     RawJsonOnly,
+    /// <summary>Separate EF aggregate.</summary>
+    CrossEntity,
 }
 
 /// <summary>

@@ -40,7 +40,7 @@ public sealed class AutoTrainReferencePlanner
             string.IsNullOrEmpty(intent.TargetBlockId) ||
             string.Equals(intent.OriginBlockId, intent.TargetBlockId, StringComparison.Ordinal))
         {
-            return Terminal(intent, AutoTrainPlanValidity.IntentInvalid);
+            return Terminal(intent, AutoTrainPlanValidity.InvalidIntent);
         }
 
         // A train that is already active gets a terminal plan before any route is looked at.
@@ -52,7 +52,7 @@ public sealed class AutoTrainReferencePlanner
         var candidates = Enumerate(world, intent);
         if (candidates.Count == 0)
         {
-            return Terminal(intent, AutoTrainPlanValidity.RouteMissing);
+            return Terminal(intent, AutoTrainPlanValidity.NoRoute);
         }
 
         // The fixed spine order is applied before the rule layer runs, so the layer always gets
@@ -60,16 +60,16 @@ public sealed class AutoTrainReferencePlanner
         var ordered = SpineOrder(candidates);
         var ranked = _ruleLayer.OrderCandidates(ordered, world, intent, resolved);
         // The first available candidate in ranked order is selected. When none are available the
-        // result is UnsafeCandidates, even though alternatives are still listed.
+        // result is RouteBlocked, even though alternatives are still listed.
         var selected = ranked.FirstOrDefault(c => c.IsAvailable);
         var selectedId = selected?.Route.RouteId ?? string.Empty;
         // An intent from the Assistant surface can still run, but it is marked
         // RequiresOperatorReview and is not offered the Run action.
         var validity = selected is null
-            ? AutoTrainPlanValidity.UnsafeCandidates
+            ? AutoTrainPlanValidity.RouteBlocked
             : intent.Requester.SourceSurface == AutoTrainSourceSurface.Assistant
                 ? AutoTrainPlanValidity.RequiresOperatorReview
-                : AutoTrainPlanValidity.Ok;
+                : AutoTrainPlanValidity.Valid;
         // Blockers from every candidate are merged with the rule-layer conflicts. Duplicates on
         // (severity, code, element) are dropped, and the first one seen is kept.
         var conflicts = SortConflicts(DistinctConflicts(
@@ -97,7 +97,7 @@ public sealed class AutoTrainReferencePlanner
 
         // RequiresOperatorReview still counts as runnable here, even though ActionsFor leaves out
         // Run for it.
-        var canRun = validity == AutoTrainPlanValidity.Ok || validity == AutoTrainPlanValidity.RequiresOperatorReview;
+        var canRun = validity == AutoTrainPlanValidity.Valid || validity == AutoTrainPlanValidity.RequiresOperatorReview;
         return new AutoTrainMovementPlanResult
         {
             Intent = intent,
@@ -247,9 +247,9 @@ public sealed class AutoTrainReferencePlanner
     private static IReadOnlyList<AutoTrainPlanAction> ActionsFor(AutoTrainPlanValidity validity) =>
         validity switch
         {
-            AutoTrainPlanValidity.Ok => new List<AutoTrainPlanAction>
+            AutoTrainPlanValidity.Valid => new List<AutoTrainPlanAction>
             {
-                AutoTrainPlanAction.Run,
+                AutoTrainPlanAction.ApproveRun,
                 AutoTrainPlanAction.Cancel,
                 AutoTrainPlanAction.Edit,
             },

@@ -59,7 +59,7 @@ public sealed class CausalRulesContentContributor : IRspkgContentContributor
         // (`r.OrganizationId == organizationId`, NEVER another org's — distinct pinned test).
         var rules = await _db.CausalRules.IgnoreQueryFilters()
             .Where(r => r.DeletedAt == null
-                        && r.Status == CausalRuleStatus.Active
+                        && r.Status == NorraTia.Domain.Enums.RailCommand.CausalRuleStatus.Active
                         && (r.OrganizationId == null || r.OrganizationId == organizationId))
             .OrderBy(r => r.Id)
             .Select(r => new CausalRuleExport(

@@ -87,7 +87,7 @@ public sealed class RspkgExportService
 
         return _binaryWriter.WritePackage(
             organizationId: orgId,
-            checksum: checksum,
+            contentChecksum: checksum,
             licenseJson: license.LicenseJson,
             licenseSignature: license.Signature,
             nonce: encryptionResult.Nonce,

@@ -49,7 +49,7 @@ public static class RspkgRulesetProjection
                     // Appending ":default" to the rule's Guid keeps this id from clashing with a
                     // real override's plain Guid id.
                     Id = $"{rule.Id:D}{DefaultOverrideSuffix}",
-                    SessionType = nameof(OverrideSessionType.OrgSystem),
+                    SessionType = nameof(NorraTia.Domain.Enums.RailCommand.RuleOverrideSessionType.OrgSystem),
                     HasExpression = !string.IsNullOrEmpty(rule.ConditionExpressionText),
                     OverrideExpression = rule.ConditionExpressionText ?? string.Empty,
                     IsDisabled = false,
@@ -65,7 +65,7 @@ public static class RspkgRulesetProjection
                     overrides.Add(new RspkgRuleOverride
                     {
                         Id = o.Id.ToString("D", CultureInfo.InvariantCulture),
-                        SessionType = nameof(OverrideSessionType.OrgSystem),
+                        SessionType = nameof(NorraTia.Domain.Enums.RailCommand.RuleOverrideSessionType.OrgSystem),
                         LayoutId = FormatGuid(o.LayoutId),
                         DivisionId = FormatGuid(o.DivisionId),
                         SubdivisionId = FormatGuid(o.SubdivisionId),

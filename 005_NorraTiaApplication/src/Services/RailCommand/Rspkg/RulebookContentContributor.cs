@@ -58,7 +58,7 @@ public sealed class RulebookContentContributor : IRspkgContentContributor
         var orgSystemSession = await _db.RuleOverrideSessions
             .IgnoreQueryFilters()
             .Where(s => s.OrganizationId == organizationId
-                && s.SessionType == NorraTia.Domain.Enums.RailCommand.OperatingSessionType.System
+                && s.SessionType == NorraTia.Domain.Enums.RailCommand.RuleOverrideSessionType.OrgSystem
                 && s.DeletedAt == null)
             .OrderBy(s => s.Id)
             .Select(s => new SessionExport(s.Id, s.OrganizationId, s.SessionType.ToString(),
@@ -115,17 +115,17 @@ public sealed class RulebookContentContributor : IRspkgContentContributor
                 o.IsDisabled, o.EffectiveFrom, o.EffectiveTo, o.Description))
             .ToListAsync(ct);
 
-        // ExportedAt is taken at build time, so two bundles built from identical data still differ
+        // GeneratedAt is taken at build time, so two bundles built from identical data still differ
         // in their manifests and do not compare equal.
         var manifest = new ManifestExport(
             SchemaVersion: RulesSchemaVersion,
-            ExportedAt: DateTime.UtcNow,
+            GeneratedAt: DateTime.UtcNow,
             RuleEngineMinVersion: RuleEngineMinVersion,
             RulebookCount: rulebooks.Count,
             RuleCount: rules.Count,
             BindingCount: bindings.Count,
             OverrideCount: overrides.Count,
-            HasSessionRow: orgSystemSession is not null);
+            HasOrgSystemSession: orgSystemSession is not null);
 
         // The session list holds at most one row: the organization's system session, or nothing.
         return new RulebookBundle(
