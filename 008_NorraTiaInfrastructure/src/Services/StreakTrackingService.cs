@@ -217,7 +217,7 @@ public class StreakTrackingService : IStreakTrackingService
         // Takes the first active wager only; if a user somehow has several, the others are left
         // for ProcessWagerResolutionsAsync.
         var activeWager = await _context.StreakWagers
-            .FirstOrDefaultAsync(w => w.UserId == userId && w.Status == WagerStatus.Active && w.DeletedAt == null, cancellationToken);
+            .FirstOrDefaultAsync(w => w.UserId == userId && w.Status == StreakWagerStatus.Active && w.DeletedAt == null, cancellationToken);
 
         if (activeWager == null)
             return;
@@ -250,7 +250,7 @@ public class StreakTrackingService : IStreakTrackingService
         var today = DateTime.UtcNow.Date;
 
         var activeWagers = await _context.StreakWagers
-            .Where(w => w.Status == WagerStatus.Active
+            .Where(w => w.Status == StreakWagerStatus.Active
                         && w.EndDate <= today
                         && w.DeletedAt == null)
             .ToListAsync(cancellationToken);

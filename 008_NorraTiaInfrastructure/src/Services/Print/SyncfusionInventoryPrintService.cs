@@ -456,9 +456,9 @@ public class SyncfusionInventoryPrintService : IInventoryPrintService
     {
         return layout switch
         {
-            InventoryListLayout.Compact => (30, 35),
+            InventoryListLayout.Condensed => (30, 35),
             InventoryListLayout.Standard => (50, 55),
-            InventoryListLayout.WithPhotos => (100, 110),
+            InventoryListLayout.Gallery => (100, 110),
             _ => (50, 55)
         };
     }
@@ -469,7 +469,7 @@ public class SyncfusionInventoryPrintService : IInventoryPrintService
         var widths = new Dictionary<string, float>
         {
             // Photo column
-            { "Thumbnail", layout == InventoryListLayout.WithPhotos ? 110 : layout == InventoryListLayout.Compact ? 35 : 55 },
+            { "Thumbnail", layout == InventoryListLayout.Gallery ? 110 : layout == InventoryListLayout.Condensed ? 35 : 55 },
             // Road info
             { "RoadName", 70 },
             { "RoadNumber", 50 },

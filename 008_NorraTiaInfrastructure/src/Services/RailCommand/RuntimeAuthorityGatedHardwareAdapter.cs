@@ -214,7 +214,7 @@ public sealed class RuntimeAuthorityGatedHardwareAdapter : IHardwareAdapter, IAs
                 await _broadcastService.BroadcastHardwareAlarmAsync(
                     sessionId: sessionId,
                     severity: alarm.Severity,
-                    alarmCode: alarm.Code,
+                    code: alarm.Code,
                     message: alarm.Message).ConfigureAwait(false);
             }
             catch (Exception ex)
