@@ -52,7 +52,7 @@ namespace NorraTia.Domain.Enums
         Europe = 27,
         TrainController = 28,
         RMCS = 29,
-        Aar = 30,
+        Aar = AAR,
         AAR_UMR = 31,
         ChinaRailway = 32,
         JapanRailway = 33,

@@ -21,6 +21,9 @@ public class ErrorRecord
     /// <summary>Exception type name (e.g., "InvalidOperationException").</summary>
     public string ExceptionType { get; set; } = string.Empty;
 
+    /// <summary>Log level of the error (Error, Warning, ...).</summary>
+    public string Severity { get; set; } = "Error";
+
     /// <summary>Exception message.</summary>
     public string Message { get; set; } = string.Empty;
 
@@ -89,6 +92,9 @@ public class ErrorStatistics
 
     /// <summary>Errors grouped by source module.</summary>
     public Dictionary<string, int> ErrorsBySource { get; set; } = new();
+
+    /// <summary>Errors grouped by log level.</summary>
+    public Dictionary<string, int> ErrorsByLevel { get; set; } = new();
 
     /// <summary>Errors grouped by hour of day (0-23).</summary>
     public Dictionary<int, int> ErrorsByHour { get; set; } = new();

@@ -147,10 +147,10 @@ public class ErrorTrackingService : IErrorTrackingService
             {
                 TotalErrors = total,
                 UniqueErrors = uniqueCount,
-                ByType = byType,
-                BySource = bySource,
-                ByLevel = byLevel,
-                HourlyDistribution = hourlyDistribution
+                ErrorsByType = byType,
+                ErrorsBySource = bySource,
+                ErrorsByLevel = byLevel,
+                ErrorsByHour = hourlyDistribution
             };
         }
 
@@ -185,10 +185,10 @@ public class ErrorTrackingService : IErrorTrackingService
         {
             TotalErrors = totalErrors,
             UniqueErrors = uniqueErrors,
-            ByType = byTypeFallback,
-            BySource = bySourceFallback,
-            ByLevel = byLevelFallback,
-            HourlyDistribution = hourlyDistributionFallback
+            ErrorsByType = byTypeFallback,
+            ErrorsBySource = bySourceFallback,
+            ErrorsByLevel = byLevelFallback,
+            ErrorsByHour = hourlyDistributionFallback
         };
     }
 
@@ -319,8 +319,8 @@ public class ErrorTrackingService : IErrorTrackingService
                 Exception = se.Metadata,
                 Attributes = new Dictionary<string, string>
                 {
-                    ["UserId"] = se.UserId.ToString(),
-                    ["IpAddress"] = se.IpAddress ?? ""
+                    { "UserId", se.UserId.ToString() },
+                    { "IpAddress", se.IpAddress ?? "" }
                 }
             })
             .ToListAsync();
@@ -367,9 +367,9 @@ public class ErrorTrackingService : IErrorTrackingService
                 Source = "Authentication",
                 Attributes = new Dictionary<string, string>
                 {
-                    ["Email"] = la.Email ?? "",
-                    ["IpAddress"] = la.IpAddress ?? "",
-                    ["UserAgent"] = la.UserAgent ?? ""
+                    { "Email", la.Email ?? "" },
+                    { "IpAddress", la.IpAddress ?? "" },
+                    { "UserAgent", la.UserAgent ?? "" }
                 }
             })
             .ToListAsync();

@@ -145,7 +145,7 @@ public class SubscriptionManagementService : ISubscriptionManagementService
             var sessionOptions = new Stripe.Checkout.SessionCreateOptions
             {
                 Customer = organization.StripeCustomerId,
-                PaymentMethodTypes = new List<string> { "card" },
+                AllowedPaymentMethodTypes = new List<string> { "card" },
                 Mode = "subscription",
                 LineItems = new List<Stripe.Checkout.SessionLineItemOptions>
                 {
@@ -203,7 +203,7 @@ public class SubscriptionManagementService : ISubscriptionManagementService
     /// </summary>
     private async Task<int> GetRollingStockCountCachedAsync(Guid organizationId, CancellationToken ct)
     {
-        var cached = _usageCache.TryGet<int>("rollingstock.count", organizationId);
+        var cached = _usageCache.TryGet("rollingstock.count", organizationId);
         // A null result means a cache miss; a cached zero is still a hit and is returned as-is.
         if (cached != null) return cached.Value;
 

@@ -359,7 +359,6 @@ public class RrpaPrototypeIngestor : IProductDataIngestor
                 // Product info (road number may not be in basic view, use ID reference)
                 ManufacturerName = locoInfo.Manufacturer,
                 ProductName = locoInfo.FullName + (locoInfo.Model != null ? $" ({locoInfo.Model})" : ""),
-                ModelNumber = null,
                 ImageUrl = imageUrl,
                 
                 // Source tracking - link to RRPA locomotive detail page
