@@ -640,7 +640,7 @@ public class JobSchedulerService(
 
                 // Update job state
                 await _resourceDirectory.UpdateJobAsync(
-                    jobDef.WithLastRunNow().WithStatus(JobStatus.Succeeded),
+                    jobDef.WithLastRunNow().WithStatus(JobStatus.Completed),
                     CancellationToken.None);
 
                 // Also save to persistent SQL storage

@@ -101,7 +101,7 @@ public class SubscriptionPlanSeeder
             description: "Try NorraTia free for 30 days",
             tier: SubscriptionTier.Starter,
             planType: PlanType.Consumer,
-            monthlyPrice: 0,
+            monthlyPriceCents: 0,
             features: PlanFeatures.CreateStarter(),
             displayOrder: 0);
 
@@ -117,7 +117,7 @@ public class SubscriptionPlanSeeder
             description: "All features unlocked for individual hobbyists",
             tier: SubscriptionTier.Hobbyist,
             planType: PlanType.Public,
-            monthlyPrice: 1900, // $19.00
+            monthlyPriceCents: 1900, // $19.00
             features: PlanFeatures.CreateHobbyist(),
             displayOrder: 1);
 
@@ -136,7 +136,7 @@ public class SubscriptionPlanSeeder
             description: "Share with up to 5 family members",
             tier: SubscriptionTier.Family,
             planType: PlanType.Public,
-            monthlyPrice: 2900, // $29.00
+            monthlyPriceCents: 2900, // $29.00
             features: PlanFeatures.CreateFamily(),
             displayOrder: 2);
 
@@ -152,7 +152,7 @@ public class SubscriptionPlanSeeder
             description: "For serious collectors with API access",
             tier: SubscriptionTier.Pro,
             planType: PlanType.Public,
-            monthlyPrice: 4900, // $49.00
+            monthlyPriceCents: 4900, // $49.00
             features: PlanFeatures.CreatePro(),
             displayOrder: 3);
 
@@ -170,7 +170,7 @@ public class SubscriptionPlanSeeder
             description: "For model railroad clubs with up to 50 members",
             tier: SubscriptionTier.Club,
             planType: PlanType.Public,
-            monthlyPrice: 12900, // $129.00
+            monthlyPriceCents: 12900, // $129.00
             features: PlanFeatures.CreateClub(),
             displayOrder: 4);
 
@@ -186,7 +186,7 @@ public class SubscriptionPlanSeeder
             description: "For museums and institutions with unlimited users",
             tier: SubscriptionTier.Museum,
             planType: PlanType.Public,
-            monthlyPrice: 34900, // $349.00
+            monthlyPriceCents: 34900, // $349.00
             features: PlanFeatures.CreateMuseum(),
             displayOrder: 5);
 
@@ -204,7 +204,7 @@ public class SubscriptionPlanSeeder
             description: "Content creators monetizing — enhanced profile + marketplace seller priority + custom branding + analytics",
             tier: SubscriptionTier.Creator,
             planType: PlanType.Public,
-            monthlyPrice: 0, // pricing not yet determined
+            monthlyPriceCents: 0, // pricing not yet determined
             features: PlanFeatures.CreateCreator(),
             displayOrder: 6);
 
@@ -222,7 +222,7 @@ public class SubscriptionPlanSeeder
             description: "Custom-priced for large clubs/museums/manufacturers/private-cloud — unlimited seats + custom SLA + dedicated support + white-label",
             tier: SubscriptionTier.Enterprise,
             planType: PlanType.Public,
-            monthlyPrice: 0, // Custom — "call sales"
+            monthlyPriceCents: 0, // Custom — "call sales"
             features: PlanFeatures.CreateEnterprise(),
             displayOrder: 7);
 

@@ -344,9 +344,9 @@ public static class CausalRuleSeedCatalog
             MaintenanceTree(emitEventType, maintenanceDescription), description, null, null);
 
     /// <summary>
-    /// Single construction path for every seed: the same publisher, story density 1.0, no camera or
-    /// audio directive, transparent visibility and accumulators that are never reset. Changing a
-    /// default here changes all seeded rules at once.
+    /// Single construction path for every seed: the same publisher, probability 1.0, transparent
+    /// visibility and accumulators that are never reset. Changing a default here changes all
+    /// seeded rules at once.
     /// </summary>
     private static CausalRule Build(string slug, BridgeKind bridge, TriggerKind trigger, string triggerSpecJson,
         string treeJson, string description, RailroadEra? eraMin, RailroadEra? eraMax)
@@ -356,19 +356,17 @@ public static class CausalRuleSeedCatalog
         // the same event under different slugs.
         var rule = CausalRule.Create(
             slug: slug,
-            publisherSlug: Publisher,
+            publisherCode: Publisher,
             bridgeKind: bridge,
             triggerKind: trigger,
-            triggerSpec: triggerSpecJson,
-            eventTreeJson: treeJson,
+            triggerSpecJson: triggerSpecJson,
+            behaviorTreeJson: treeJson,
             eraMin: eraMin,
             eraMax: eraMax,
-            storyDensity: 1.0m,
-            cameraDirective: null,
-            audioDirective: null,
+            probability: 1.0m,
             transparency: Transparency.Transparent,
-            accumulatorReset: AccumulatorResetPolicy.NeverReset,
-            descriptionEn: description);
+            resetPolicy: AccumulatorResetPolicy.NeverReset,
+            description: description);
         // Create does not leave the rule active, so without this call the seeded rules would exist
         // but never fire.
         rule.Activate(); // Standard rules ship enabled.

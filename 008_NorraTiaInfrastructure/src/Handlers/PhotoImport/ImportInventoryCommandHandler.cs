@@ -67,11 +67,11 @@ public class ImportInventoryCommandHandler : ICommandHandler<ImportInventoryComm
                     // Create RollingStock record
                     var equipment = RollingStock.Create(
                         organizationId: command.OrganizationId,
-                        reportingMarks: photo.DetectedReportingMark ?? string.Empty,
-                        name: photo.DetectedReportingMark ?? "Unknown",
+                        reportingMark: photo.DetectedReportingMark ?? string.Empty,
+                        roadName: photo.DetectedReportingMark ?? "Unknown",
                         type: RollingStockType.Unknown,
                         scale: photo.DetectedScale ?? "HO",
-                        modelCatalogNumber: photo.DetectedRoadNumber);
+                        roadNumber: photo.DetectedRoadNumber);
 
                     _dbContext.RollingStocks.Add(equipment);
 
@@ -80,14 +80,14 @@ public class ImportInventoryCommandHandler : ICommandHandler<ImportInventoryComm
                         organizationId: command.OrganizationId,
                         entityId: equipment.Id,
                         entityType: "RollingStock",
-                        originalUrl: photoUrl,
+                        storageUrl: photoUrl,
                         fileName: photo.FileName,
                         contentType: GetContentType(photo.FileName),
                         fileSize: photoBytes.Length,
                         position: PhotoPosition.Unknown,
-                        uploadedBy: command.UserId,
-                        isPrimary: false,
+                        uploadedById: command.UserId,
                         uploadSource: PhotoUploadSource.Import);
+                    photoRecord.SetPrimary(false);
 
                     // Generate thumbnail URL
                     var thumbnailUrl = _photoStorage.GetThumbnailUrl(photoUrl, 200, 200);
