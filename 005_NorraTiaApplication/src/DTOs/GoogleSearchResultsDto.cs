@@ -40,3 +40,13 @@ public class GoogleSearchResultsDto
     /// </summary>
     public List<GoogleSearchResultDto> Results { get; set; } = new();
 }
+
+/// <summary>
+/// One search hit: its title, link and snippet.
+/// </summary>
+public class GoogleSearchResultDto
+{
+    public string Title { get; set; } = string.Empty;
+    public string Link { get; set; } = string.Empty;
+    public string? Snippet { get; set; }
+}

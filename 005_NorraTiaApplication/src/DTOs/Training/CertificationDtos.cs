@@ -38,6 +38,7 @@ public class CertificationModuleDto
     public string? ThumbnailUrl { get; set; }
     public bool IsRequired { get; set; }
     public int KnowledgeCheckCount { get; set; }
+    public ModuleProgressSummaryDto? UserProgress { get; set; }
 }
 
 /// <summary>

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs;
 using NorraTia.SharedKernel;
-using NorraTia.Domain.Common;
 using System.Linq.Expressions;
 
 namespace NorraTia.Application.Queries.Layouts;

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.Organizations;
+using NorraTia.Application.Queries.Organizations;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Queries.Loans;
