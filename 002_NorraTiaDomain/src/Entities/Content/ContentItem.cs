@@ -25,6 +25,7 @@ public sealed class ContentItem : BaseEntity, ITenantEntity
     }
 
     public Guid ContentBundleId { get; private set; }
+    public ContentBundle Bundle { get; private set; } = null!;
 
     /// <summary>The envelope's own id; several versions of one item share it.</summary>
     public Guid ContentId { get; private set; }
