@@ -41,3 +41,14 @@ public class ValuationHistoryRecordDto
     public DateTime ValuationDate { get; set; }
     public string? Notes { get; set; }
 }
+
+/// <summary>
+/// A market comparable in an organization's valuation history.
+/// </summary>
+public class MarketComparableDto
+{
+    public string Source { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public decimal Price { get; set; }
+    public DateTime Date { get; set; }
+}

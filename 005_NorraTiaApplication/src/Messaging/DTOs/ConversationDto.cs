@@ -56,3 +56,42 @@ public record ConversationDetailsDto : ConversationDto
     public bool CanCurrentUserLeave { get; init; }
     public bool CanCurrentUserAddParticipants { get; init; }
 }
+
+/// <summary>
+/// A participant as shown in a conversation list.
+/// </summary>
+public record ParticipantSummaryDto
+{
+    public Guid UserId { get; init; }
+    public string DisplayName { get; init; } = string.Empty;
+    public string? AvatarUrl { get; init; }
+    public bool IsOnline { get; init; }
+}
+
+/// <summary>
+/// A participant with their role and read state in the conversation.
+/// </summary>
+public record ParticipantDto : ParticipantSummaryDto
+{
+    public bool IsAdmin { get; init; }
+    public bool IsMuted { get; init; }
+    public bool HasLeft { get; init; }
+    public DateTime JoinedAt { get; init; }
+    public DateTime? LeftAt { get; init; }
+    public DateTime? LastReadAt { get; init; }
+    public bool IsTyping { get; init; }
+}
+
+/// <summary>
+/// A message of a conversation.
+/// </summary>
+public record MessageDto
+{
+    public Guid Id { get; init; }
+    public Guid ConversationId { get; init; }
+    public Guid SenderId { get; init; }
+    public string Content { get; init; } = string.Empty;
+    public DateTime SentAt { get; init; }
+    public bool IsEdited { get; init; }
+    public Guid? ReplyToMessageId { get; init; }
+}
