@@ -58,3 +58,42 @@ public interface IStorageAdminService
     /// </summary>
     Task<bool> IsAvailableAsync(CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// A storage container with its blob count and total size.
+/// </summary>
+public class ContainerInfo
+{
+    public string Name { get; set; } = string.Empty;
+    public string PublicAccess { get; set; } = string.Empty;
+    public DateTimeOffset? LastModified { get; set; }
+    public Dictionary<string, string> Metadata { get; set; } = new();
+    public long BlobCount { get; set; }
+    public long SizeBytes { get; set; }
+}
+
+/// <summary>
+/// A blob with its properties and metadata.
+/// </summary>
+public class BlobInfo
+{
+    public string Name { get; set; } = string.Empty;
+    public string ContainerName { get; set; } = string.Empty;
+    public string ContentType { get; set; } = string.Empty;
+    public long SizeBytes { get; set; }
+    public DateTimeOffset? CreatedOn { get; set; }
+    public DateTimeOffset? LastModified { get; set; }
+    public string? ETag { get; set; }
+    public string? AccessTier { get; set; }
+    public Dictionary<string, string> Metadata { get; set; } = new();
+    public string? Url { get; set; }
+}
+
+/// <summary>
+/// A page of blobs; ContinuationToken is set when more may follow.
+/// </summary>
+public class BlobListResult
+{
+    public List<BlobInfo> Blobs { get; set; } = new();
+    public string? ContinuationToken { get; set; }
+}

@@ -41,7 +41,7 @@ public sealed class UpdateGlobalVisionPricingCommandHandler
 				baseConfidenceCents: command.BaseConfidenceCents,
 				minimumPhotoCostCents: command.MinimumPhotoCostCents,
 				maxPhotoCostCents: command.MaxPhotoCostCents,
-				occurredAt: now);
+				nowUtc: now);
 
 			await _repo.AddAsync(created);
 			return true;
@@ -55,7 +55,7 @@ public sealed class UpdateGlobalVisionPricingCommandHandler
 			baseConfidenceCents: command.BaseConfidenceCents,
 			minimumPhotoCostCents: command.MinimumPhotoCostCents,
 			maxPhotoCostCents: command.MaxPhotoCostCents,
-			occurredAt: now);
+			effectiveFromUtc: now);
 
 		await _repo.UpdateAsync(existing);
 		return true;

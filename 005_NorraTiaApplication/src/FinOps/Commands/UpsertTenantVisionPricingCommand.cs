@@ -51,7 +51,7 @@ public sealed class UpsertTenantVisionPricingCommandHandler
 				baseConfidenceCents: command.BaseConfidenceCents,
 				minimumPhotoCostCents: command.MinimumPhotoCostCents,
 				maxPhotoCostCents: command.MaxPhotoCostCents,
-				occurredAt: now);
+				nowUtc: now);
 
 			await _repo.AddAsync(created);
 			return true;
@@ -63,7 +63,7 @@ public sealed class UpsertTenantVisionPricingCommandHandler
 			baseConfidenceCents: command.BaseConfidenceCents,
 			minimumPhotoCostCents: command.MinimumPhotoCostCents,
 			maxPhotoCostCents: command.MaxPhotoCostCents,
-			occurredAt: now);
+			effectiveFromUtc: now);
 
 		await _repo.UpdateAsync(existing);
 		return true;

@@ -117,3 +117,39 @@ public enum TrainingVideoStatus
 }
 
 #endregion
+
+/// <summary>
+/// A knowledge check placed in a training script, in order.
+/// </summary>
+public class ScriptKnowledgeCheck
+{
+    public int SequenceOrder { get; set; }
+    public string Question { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// A presenter avatar offered for training videos.
+/// </summary>
+public class TrainingAvatar
+{
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string? Gender { get; set; }
+    public string? PreviewUrl { get; set; }
+    public string? Category { get; set; }
+    public bool IsRecommended { get; set; }
+}
+
+/// <summary>
+/// A narrator voice offered for training videos.
+/// </summary>
+public class TrainingVoice
+{
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string? Language { get; set; }
+    public string? Accent { get; set; }
+    public string? Gender { get; set; }
+    public string? PreviewUrl { get; set; }
+    public bool IsRecommended { get; set; }
+}

@@ -130,7 +130,7 @@ public class UploadMessageAttachmentCommandHandler : ICommandHandler<UploadMessa
                 uniqueFileName,
                 request.ContentType,
                 folder,
-                isPublic: true,
+                generateThumbnail: true,
                 cancellationToken);
 
             // A null result, a failed result or a missing value all count as an upload failure.
