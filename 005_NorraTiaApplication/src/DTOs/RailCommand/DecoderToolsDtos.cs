@@ -3,20 +3,30 @@ using NorraTia.Domain.Enums;
 namespace NorraTia.Application.DTOs.RailCommand;
 
 /// <summary>
-/// One row of the decoder overview. String members default to empty rather than null, so only the
-/// nullable ones need null checks.
+/// The organisation's rolling stock with their DCC addresses and decoders, and counts of
+/// addresses missing, distinct and shared.
 /// </summary>
-public record DecoderToolsItemDto
+public sealed record DecoderToolsResultDto
+{
+    public List<DecoderToolsItemDto> Items { get; init; } = new();
+    public int TotalDcc { get; init; }
+    public int WithoutAddress { get; init; }
+    public int UniqueAddresses { get; init; }
+    public int DuplicateAddresses { get; init; }
+}
+
+/// <summary>
+/// One rolling stock item with its decoder; HasDuplicateAddress marks every item sharing its
+/// DCC address with another.
+/// </summary>
+public sealed record DecoderToolsItemDto
 {
     public Guid Id { get; init; }
-    public string RoadName { get; init; } = "";
-    public string RoadNumber { get; init; } = "";
-    public string ReportingMark { get; init; } = "";
-    public string Name { get; init; } = "";
+    public string RoadName { get; init; } = string.Empty;
+    public string RoadNumber { get; init; } = string.Empty;
+    public string ReportingMark { get; init; } = string.Empty;
+    public string Name { get; init; } = string.Empty;
     public RollingStockType Type { get; init; }
-    /// <summary>
-    /// Kept as text and nullable; a null address is what the overview counts as without address.
-    /// </summary>
     public string? DccAddress { get; init; }
     public string? DecoderManufacturer { get; init; }
     public string? DecoderModel { get; init; }
@@ -25,23 +35,5 @@ public record DecoderToolsItemDto
     public string? SpeedStepMode { get; init; }
     public string? WheelArrangement { get; init; }
     public string? Manufacturer { get; init; }
-    /// <summary>
-    /// Set per item, so every locomotive sharing an address carries the flag.
-    /// </summary>
     public bool HasDuplicateAddress { get; init; }
-}
-
-/// <summary>
-/// Totals describing the whole overview alongside its rows.
-/// </summary>
-public record DecoderToolsResultDto
-{
-    /// <summary>
-    /// Starts as an empty list, so consumers can enumerate it without a null check.
-    /// </summary>
-    public List<DecoderToolsItemDto> Items { get; init; } = new();
-    public int TotalDcc { get; init; }
-    public int WithoutAddress { get; init; }
-    public int UniqueAddresses { get; init; }
-    public int DuplicateAddresses { get; init; }
 }

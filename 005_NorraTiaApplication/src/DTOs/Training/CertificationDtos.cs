@@ -19,6 +19,9 @@ public class CertificationListDto
     public string? BadgeColor { get; set; }
     public int DisplayOrder { get; set; }
     public string? PrerequisitesJson { get; set; }
+    public bool IsEnrolled { get; set; }
+    public bool IsCompleted { get; set; }
+    public string? CurrentTier { get; set; }
 }
 
 /// <summary>
@@ -38,6 +41,7 @@ public class CertificationModuleDto
     public string? ThumbnailUrl { get; set; }
     public bool IsRequired { get; set; }
     public int KnowledgeCheckCount { get; set; }
+    public ModuleProgressSummaryDto? UserProgress { get; set; }
 }
 
 /// <summary>

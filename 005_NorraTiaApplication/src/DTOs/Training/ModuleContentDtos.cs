@@ -38,6 +38,11 @@ public class RecentModuleDto
     public string Title { get; set; } = string.Empty;
     public string CertificationName { get; set; } = string.Empty;
     public string? ThumbnailUrl { get; set; }
+    public string ContentType { get; set; } = string.Empty;
+    public string Status { get; set; } = string.Empty;
+    public decimal VideoCompletionPercent { get; set; }
+    public DateTime LastAccessedAt { get; set; }
+    public int DurationMinutes { get; set; }
 }
 
 /// <summary>

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.EntityFrameworkCore;
-using NorraTia.Application.Common.Utilities;
 using NorraTia.Application.DTOs.RailCommand;
 using NorraTia.SharedKernel;
 

@@ -202,3 +202,12 @@ public class ConditionStat
     public int Count { get; set; }
     public int Percentage { get; set; }
 }
+
+public class ItemStat
+{
+    public string Name { get; set; } = string.Empty;
+    public string Manufacturer { get; set; } = string.Empty;
+    public decimal Value { get; set; }
+    public DateTime AcquiredDate { get; set; }
+    public decimal Price { get; set; }
+}

@@ -81,7 +81,7 @@ public class GetCeoStakeholderCalendarQueryHandler : IQueryHandler<GetCeoStakeho
         // anniversaries. A value of zero or below is treated as 1, which keeps only the board
         // review.
         var dto = new CeoStakeholderCalendarDto(
-            Events: events.Take(Math.Max(1, query.MaxEntries)).ToList());
+            Items: events.Take(Math.Max(1, query.MaxEntries)).ToList());
         return Result<CeoStakeholderCalendarDto>.Success(dto);
     }
 }

@@ -65,7 +65,7 @@ public class GetCfoKpiSnapshotQueryHandler : NorraTia.SharedKernel.IQueryHandler
             Label: "13-Wk Cash",
             Value: FormatMoney(liquidityMicroCents),
             Tone: liquidityMicroCents > 0 ? CsuiteKpiTone.Good : CsuiteKpiTone.Warning,
-            Detail: "cash + A/R"));
+            Trend: "cash + A/R"));
 
         {
             var ratio = latest.OperatingRatioBasisPoints;
@@ -85,7 +85,7 @@ public class GetCfoKpiSnapshotQueryHandler : NorraTia.SharedKernel.IQueryHandler
             Label: "FCF YTD",
             Value: FormatMoney(fcfMicroCents),
             Tone: fcfMicroCents >= 0 ? CsuiteKpiTone.Good : CsuiteKpiTone.Critical,
-            Detail: "NI + D&A"));
+            Trend: "NI + D&A"));
 
         // Zero equity yields no ratio and a neutral tile; negative equity still divides and gives
         // a negative ratio, which falls in the good band.
@@ -106,7 +106,7 @@ public class GetCfoKpiSnapshotQueryHandler : NorraTia.SharedKernel.IQueryHandler
             Label: "Covenant Headroom",
             Value: FormatMoney(headroomMicroCents),
             Tone: headroomMicroCents > 0 ? CsuiteKpiTone.Good : CsuiteKpiTone.Critical,
-            Detail: "equity − debt"));
+            Trend: "equity − debt"));
 
         return Result<CfoKpiSnapshotDto>.Success(new CfoKpiSnapshotDto(latest.FiscalQuarter, true, tiles));
     }

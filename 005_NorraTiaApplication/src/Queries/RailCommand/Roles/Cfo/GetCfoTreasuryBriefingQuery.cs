@@ -70,7 +70,7 @@ public class GetCfoTreasuryBriefingQueryHandler
         // 2. Capital programs needing financing.
         var programs = await _context.CapitalPrograms
             .AsNoTracking()
-            .Where(p => p.OrganizationId == organizationId && p.DeletedAt == null && p.Status == CapitalProgramStatus.Planning)
+            .Where(p => p.OrganizationId == organizationId && p.DeletedAt == null && p.Status == Domain.Enums.RailCommand.CapitalProgramStatus.Planned)
             .OrderByDescending(p => p.BudgetAmount)
             .Take(3)
             .Select(p => new { p.Id, p.Name, p.BudgetAmount })
