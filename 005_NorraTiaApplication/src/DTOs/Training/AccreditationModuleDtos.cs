@@ -1,15 +1,14 @@
 namespace NorraTia.Application.DTOs.Training;
 
 /// <summary>
-/// A knowledge-check question of a module, from the question bank or the module's own JSON;
-/// CorrectAnswerIndex points into Options.
+/// A knowledge check question of a module, from the question bank or the module's content.
 /// </summary>
 public class KnowledgeCheckQuestionDto
 {
     public Guid Id { get; set; }
     public string QuestionText { get; set; } = string.Empty;
     public string QuestionType { get; set; } = string.Empty;
-    public string? OptionsJson { get; set; }
+    public string OptionsJson { get; set; } = "[]";
     public List<string> Options { get; set; } = new();
     public int? CorrectAnswerIndex { get; set; }
     public string? ImageUrl { get; set; }
@@ -18,7 +17,7 @@ public class KnowledgeCheckQuestionDto
 }
 
 /// <summary>
-/// The previous or next module in a certification's sequence.
+/// The previous or next module of a certification.
 /// </summary>
 public class ModuleNavigationDto
 {
@@ -29,24 +28,7 @@ public class ModuleNavigationDto
 }
 
 /// <summary>
-/// A module the user opened recently.
-/// </summary>
-public class RecentModuleDto
-{
-    public Guid ModuleId { get; set; }
-    public string ModuleCode { get; set; } = string.Empty;
-    public string Title { get; set; } = string.Empty;
-    public string CertificationName { get; set; } = string.Empty;
-    public string? ThumbnailUrl { get; set; }
-    public string ContentType { get; set; } = string.Empty;
-    public string Status { get; set; } = string.Empty;
-    public decimal VideoCompletionPercent { get; set; }
-    public DateTime LastAccessedAt { get; set; }
-    public int DurationMinutes { get; set; }
-}
-
-/// <summary>
-/// The user's progress in one enrolled certification.
+/// A certification the user is enrolled in, with module and exam progress.
 /// </summary>
 public class CertificateProgressDto
 {
@@ -69,4 +51,21 @@ public class CertificateProgressDto
     public int ExamAttempts { get; set; }
     public DateTime? LastAccessedAt { get; set; }
     public int EstimatedMinutesRemaining { get; set; }
+}
+
+/// <summary>
+/// A module the user worked on recently.
+/// </summary>
+public class RecentModuleDto
+{
+    public Guid ModuleId { get; set; }
+    public string ModuleCode { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string CertificationName { get; set; } = string.Empty;
+    public string? ThumbnailUrl { get; set; }
+    public string ContentType { get; set; } = string.Empty;
+    public string Status { get; set; } = string.Empty;
+    public decimal VideoCompletionPercent { get; set; }
+    public DateTime LastAccessedAt { get; set; }
+    public int DurationMinutes { get; set; }
 }
