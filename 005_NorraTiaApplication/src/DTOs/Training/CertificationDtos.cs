@@ -19,6 +19,9 @@ public class CertificationListDto
     public string? BadgeColor { get; set; }
     public int DisplayOrder { get; set; }
     public string? PrerequisitesJson { get; set; }
+    public bool IsEnrolled { get; set; }
+    public bool IsCompleted { get; set; }
+    public string? CurrentTier { get; set; }
 }
 
 /// <summary>
