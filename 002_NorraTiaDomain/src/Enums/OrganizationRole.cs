@@ -19,5 +19,6 @@ public enum OrganizationRole
     RailroadOwner = 10,
     Moderator = 11,
     Staff = 12,
-    Inspector = 13
+    Inspector = 13,
+    Buyer = 14
 }

@@ -18,5 +18,6 @@ public enum SubscriptionStatus
     Trialing = 10,
     PendingReactivation = 11,
     Expired = 12,
-    Cancelling = 13
+    Cancelling = 13,
+    Grandfathered = 14
 }

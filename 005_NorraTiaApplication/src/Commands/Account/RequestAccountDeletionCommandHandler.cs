@@ -77,7 +77,7 @@ public class RequestAccountDeletionCommandHandler : ICommandHandler<RequestAccou
             var ownedMemberships = await _context.OrganizationMemberships
                 .IgnoreQueryFilters()
                 .Include(om => om.Organization)
-                .Where(om => om.UserId == userId && om.Role == OrganizationMemberRole.Owner && om.DeletedAt == null
+                .Where(om => om.UserId == userId && om.Role == OrganizationRole.Owner && om.DeletedAt == null
                     && (int)om.Status == 1) // Active status
                 .ToListAsync(cancellationToken);
 
@@ -97,7 +97,7 @@ public class RequestAccountDeletionCommandHandler : ICommandHandler<RequestAccou
                     .IgnoreQueryFilters()
                     .CountAsync(om => om.OrganizationId == ownedMembership.OrganizationId
                         && om.UserId != userId
-                        && om.Role == OrganizationMemberRole.Owner
+                        && om.Role == OrganizationRole.Owner
                         && om.DeletedAt == null
                         && (int)om.Status == 1, cancellationToken); // Active status
 
@@ -143,7 +143,7 @@ public class RequestAccountDeletionCommandHandler : ICommandHandler<RequestAccou
                     .IgnoreQueryFilters()
                     .Where(om => om.OrganizationId == ownedMembership.OrganizationId
                         && om.UserId != userId
-                        && om.Role == OrganizationMemberRole.Owner
+                        && om.Role == OrganizationRole.Owner
                         && om.DeletedAt == null
                         && (int)om.Status == 1)
                     .CountAsync(cancellationToken);
@@ -257,7 +257,7 @@ public class RequestAccountDeletionCommandHandler : ICommandHandler<RequestAccou
                 // until the cascade cancels it.
                 try
                 {
-                    await _stripeService.CancelSubscriptionAsync(org.StripeSubscriptionId, immediate: true, cancellationToken);
+                    await _stripeService.CancelSubscriptionAsync(org.StripeSubscriptionId, immediately: true, cancellationToken);
                     _logger.LogInformation(
                         "Cancelled Stripe subscription {SubId} for user {UserId}",
                         org.StripeSubscriptionId, userId);

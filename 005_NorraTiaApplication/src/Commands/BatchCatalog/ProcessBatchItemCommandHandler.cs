@@ -325,8 +325,8 @@ public class ProcessBatchItemCommandHandler : ICommandHandler<ProcessBatchItemCo
             }
 
             // DUPLICATION DETECTION & SEQUENCING
-            RollingStock? existingInventoryMatch = null;
-            RollingStock? existingDraftMatch = null;
+            Domain.Entities.RollingStock? existingInventoryMatch = null;
+            Domain.Entities.RollingStock? existingDraftMatch = null;
             decimal duplicateConfidence = 0;
 
             // Duplicate checks need a real reporting mark and a road number. Unknowns always have
@@ -392,7 +392,7 @@ public class ProcessBatchItemCommandHandler : ICommandHandler<ProcessBatchItemCo
 
             // Create RollingStock draft asset
             // Note: Don't bypass organization context - the coordinator runs in background without HTTP context
-            var draftAsset = RollingStock.Create(
+            var draftAsset = Domain.Entities.RollingStock.Create(
                 organizationId,
                 reportingMark,
                 effectiveRoadName,

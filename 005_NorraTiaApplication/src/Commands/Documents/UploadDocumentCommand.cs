@@ -146,11 +146,11 @@ public class UploadDocumentCommandHandler : ICommandHandler<UploadDocumentComman
             // Create Document record
             var document = Document.Create(
                 organizationId: command.OrganizationId,
-                uploadedByUserId: command.UploadedByUserId,
+                uploadedById: command.UploadedByUserId,
                 fileName: command.FileName,
-                mimeType: command.ContentType,
+                contentType: command.ContentType,
                 fileSize: command.FileData.Length,
-                blobName: blobName,
+                blobKey: blobName,
                 blobUri: blobUri,
                 type: docType,
                 description: command.Description,

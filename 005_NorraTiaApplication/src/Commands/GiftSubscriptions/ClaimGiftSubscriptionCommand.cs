@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.Domain.Identity;
 using NorraTia.SharedKernel;
 
@@ -264,7 +265,7 @@ public class ClaimGiftSubscriptionCommandHandler : ICommandHandler<ClaimGiftSubs
         var couponServiceId = await _stripeService.CreateCouponAsync(
             percentOff: 100, // 100% off - gift already paid upfront
             duration: "repeating",
-            description: couponDescription,
+            name: couponDescription,
             durationInMonths: gift.DurationMonths,
             metadata: new Dictionary<string, string>
             {
@@ -301,7 +302,7 @@ public class ClaimGiftSubscriptionCommandHandler : ICommandHandler<ClaimGiftSubs
             organizationId: command.OrganizationId,
             subscriptionPlanId: gift.TierId,
             billingInterval: gift.BillingInterval == "Monthly" ? BillingInterval.Monthly : BillingInterval.Annual,
-            trialEndsAt: null, // No trial for gifts
+            trialEndDate: null, // No trial for gifts
             planType: tier.PlanType);
 
         // Activate immediately (no trial for gifts)
@@ -384,7 +385,7 @@ public class ClaimGiftSubscriptionCommandHandler : ICommandHandler<ClaimGiftSubs
                 to: claimer.Email!,
                 subject: "Gift Subscription Claimed Successfully",
                 templateName: "gift-claim-confirmation",
-                data: emailData,
+                model: emailData,
                 cancellationToken: cancellationToken);
 
             _logger.LogInformation(
@@ -445,7 +446,7 @@ public class ClaimGiftSubscriptionCommandHandler : ICommandHandler<ClaimGiftSubs
                 to: purchaser.Email!,
                 subject: "Your Gift Subscription Has Been Claimed",
                 templateName: "gift-claimed-notification",
-                data: emailData,
+                model: emailData,
                 cancellationToken: cancellationToken);
 
             _logger.LogInformation(

@@ -167,7 +167,7 @@ public class ImportTrainControllerCommandHandler : ICommandHandler<ImportTrainCo
                         // With no reporting mark, the full name stands in as road name. MapToDto
                         // applies the same rule so preview and import agree.
                         var roadName = string.IsNullOrEmpty(item.ReportingMark) ? item.FullName : item.ReportingMark;
-                        var rollingStock = RollingStock.Create(
+                        var rollingStock = Domain.Entities.RollingStock.Create(
                             command.OrganizationId,
                             item.ReportingMark,
                             roadName,

@@ -4,6 +4,7 @@ using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Application.Services.Licensing;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Licensing;
@@ -47,12 +48,12 @@ public sealed class RefreshPackageLicenseCommandHandler : ICommandHandler<Refres
     {
         var subscription = await _context.OrganizationSubscriptions
             .Include(s => s.Plan)
-            .Where(s => s.Status == SubscriptionStatuses.Trialing
-                     || s.Status == SubscriptionStatuses.Active
-                     || s.Status == SubscriptionStatuses.PastDue
-                     || s.Status == SubscriptionStatuses.Unpaid
-                     || s.Status == SubscriptionStatuses.Canceled
-                     || s.Status == SubscriptionStatuses.Grandfathered)
+            .Where(s => s.Status == SubscriptionStatus.Trialing
+                     || s.Status == SubscriptionStatus.Active
+                     || s.Status == SubscriptionStatus.PastDue
+                     || s.Status == SubscriptionStatus.Unpaid
+                     || s.Status == SubscriptionStatus.Cancelled
+                     || s.Status == SubscriptionStatus.Grandfathered)
             .OrderByDescending(s => s.CreatedAt)
             .FirstOrDefaultAsync(cancellationToken);
 

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Wishlist;
@@ -143,7 +144,7 @@ public class ClaimWishlistItemAnonymousCommandHandler : ICommandHandler<ClaimWis
                 .IgnoreQueryFilters()
                 .Where(m => m.OrganizationId == organizationId
                     && m.DeletedAt == null
-                    && (m.Role == MembershipRole.Owner || m.Role == MembershipRole.Admin))
+                    && (m.Role == OrganizationRole.Owner || m.Role == OrganizationRole.Admin))
                 .Select(m => m.UserId)
                 .ToListAsync(cancellationToken);
 

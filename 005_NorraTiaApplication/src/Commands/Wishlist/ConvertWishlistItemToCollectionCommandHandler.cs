@@ -75,7 +75,7 @@ public class ConvertWishlistItemToCollectionCommandHandler : ICommandHandler<Con
         var rollingStockType = RollingStockType.TrainSet;
 
         // Create RollingStock
-        var inventoryItem = RollingStock.Create(
+        var inventoryItem = Domain.Entities.RollingStock.Create(
             organizationId: command.OrganizationId,
             road: road,
             manufacturer: manufacturer,

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Wishlist;
@@ -49,7 +50,7 @@ public class ProcessWishlistPriceAlertsCommandHandler : ICommandHandler<ProcessW
             // These are items the user is watching for good deals
             var wishlistItems = await _context.WishlistItems
                 .Include(w => w.Prices)
-                .Where(w => w.Status == WishlistItemStatus.Wanted
+                .Where(w => w.Status == WishlistStatus.Wanted
                     && w.EstimatedPrice.HasValue
                     && w.DeletedAt == null)
                 .ToListAsync(cancellationToken);
