@@ -714,7 +714,7 @@ public class EmailCampaignService : IEmailCampaignService
             .Select(g => new { Device = g.Key, Count = g.Count() })
             .ToListAsync(cancellationToken);
 
-        var deviceBreakdown = new DeviceBreakdown(
+        var deviceBreakdown = new Application.Interfaces.DeviceBreakdown(
             Desktop: deviceData.FirstOrDefault(d => d.Device == "Desktop")?.Count ?? 0,
             Mobile: deviceData.FirstOrDefault(d => d.Device == "Mobile")?.Count ?? 0,
             Tablet: deviceData.FirstOrDefault(d => d.Device == "Tablet")?.Count ?? 0,

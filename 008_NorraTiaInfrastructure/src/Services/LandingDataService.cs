@@ -49,7 +49,7 @@ public class LandingDataService : ILandingDataService
 
             // Count of public, non-deleted Wires
             var wireCount = await _context.Wires
-                .CountAsync(w => w.DeletedAt == null && w.PrivacyLevel == Domain.Enums.PrivacyLevel.Public, cancellationToken);
+                .CountAsync(w => w.DeletedAt == null && w.PrivacyLevel == Domain.Entities.PrivacyLevel.Public, cancellationToken);
 
             // Count of museums (organizations with Type = Museum)
             var museumCount = await _context.Organizations
