@@ -9,5 +9,9 @@ public enum PhotoUploadSource
     BatchCatalog = 1,
     Web = 2,
     TelegramBot = 3,
-    Import = 4
+    Import = 4,
+    Mobile = 5,
+    BulkImport = 6,
+    PaperLens = 7,
+    TempInventory = 8
 }

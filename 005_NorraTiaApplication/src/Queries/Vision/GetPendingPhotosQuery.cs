@@ -104,10 +104,10 @@ public class GetPendingPhotosQueryHandler : IQueryHandler<GetPendingPhotosQuery,
         // 
         // TempInventory (Layup/Storage) photos are only included when explicitly requested
         pendingQuery = pendingQuery.Where(p => 
-            p.UploadSource == UploadSource.Mobile ||           // Mobile app capture
-            p.UploadSource == UploadSource.BulkImport ||       // Web UI bulk imports
-            p.UploadSource == UploadSource.PaperLens ||        // PaperLens inventory scans
-            (p.UploadSource == UploadSource.TempInventory && query.IncludeTempInventory)); // Layup/Storage bulk photo upload
+            p.UploadSource == PhotoUploadSource.Mobile ||           // Mobile app capture
+            p.UploadSource == PhotoUploadSource.BulkImport ||       // Web UI bulk imports
+            p.UploadSource == PhotoUploadSource.PaperLens ||        // PaperLens inventory scans
+            (p.UploadSource == PhotoUploadSource.TempInventory && query.IncludeTempInventory)); // Layup/Storage bulk photo upload
 
         // Oldest first, so photos are analysed in upload order and old ones do not wait behind new
         // ones.
