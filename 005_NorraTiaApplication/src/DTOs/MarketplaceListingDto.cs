@@ -182,7 +182,7 @@ namespace NorraTia.Application.DTOs
         /// <summary>
         /// Gets or sets the detailed rolling stock information
         /// </summary>
-        public RollingStockSummaryDto? RollingStockDetails { get; set; }
+        public Interfaces.RollingStockSummary? RollingStockDetails { get; set; }
     }
 
 }

@@ -20,3 +20,17 @@ public interface IValuationService
     /// </summary>
     Task<List<MarketComparable>> GetComparablesAsync(Guid rollingStockId, CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// A sold or listed item similar to the one being valued, with how closely it matches.
+/// </summary>
+public class MarketComparable
+{
+    public string Source { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public decimal Price { get; set; }
+    public DateTime Date { get; set; }
+    public string Condition { get; set; } = string.Empty;
+    public string? Url { get; set; }
+    public decimal MatchScore { get; set; }
+}

@@ -45,15 +45,15 @@ public class GetCeoStakeholderCalendarQueryHandler : IQueryHandler<GetCeoStakeho
             foreach (var quarter in quarters)
             {
                 events.Add(new CeoCalendarEventDto(
-                    WhenText: $"{quarter} close",
+                    When: $"{quarter} close",
                     What: "Quarterly earnings call + board financial review",
-                    Audience: "Board",
-                    ClientSeeded: true));
+                    Tag: "Board",
+                    IsApprox: true));
                 events.Add(new CeoCalendarEventDto(
-                    WhenText: $"{quarter} close",
+                    When: $"{quarter} close",
                     What: "Analyst call prep with the CFO",
-                    Audience: "Investor",
-                    ClientSeeded: true));
+                    Tag: "Investor",
+                    IsApprox: true));
             }
         }
 
@@ -70,10 +70,10 @@ public class GetCeoStakeholderCalendarQueryHandler : IQueryHandler<GetCeoStakeho
         foreach (var a in anniversaries)
         {
             events.Add(new CeoCalendarEventDto(
-                WhenText: a.MonthDay,
+                When: a.MonthDay,
                 What: a.Title,
-                Audience: "Anniversary",
-                ClientSeeded: true));
+                Tag: "Anniversary",
+                IsApprox: true));
         }
 
         // The cap covers the merged list, and quarter events come first. With MaxEntries 5 and one

@@ -53,10 +53,10 @@ public class GetCooPeerBenchmarkingQueryHandler
             foreach (var g in grouped)
             {
                 rows.Add(new CooPeerRowDto(
-                    Region: g.Region,
-                    ValueText: $"{g.Tons:0,0} t",
-                    PeerRankLabel: $"#{rank}",
-                    IsTopRank: rank == 1));
+                    Railroad: g.Region,
+                    Value: $"{g.Tons:0,0} t",
+                    Rank: $"#{rank}",
+                    IsOurs: rank == 1));
                 rank++;
             }
         }
