@@ -1,5 +1,4 @@
 using NorraTia.Domain.Enums.RailCommand;
-using NorraTia.Domain.Models.Topology;
 
 namespace NorraTia.Application.Interfaces;
 

@@ -1,5 +1,4 @@
 using NorraTia.Application.Common;
-using NorraTia.Application.Integrations;
 using NorraTia.Domain.Entities;
 
 namespace NorraTia.Application.Interfaces;

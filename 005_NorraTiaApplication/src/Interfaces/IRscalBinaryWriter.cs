@@ -1,4 +1,3 @@
-using NorraTia.Domain.Entities.Delivery;
 
 namespace NorraTia.Application.Interfaces;
 

@@ -52,3 +52,75 @@ public interface ISpontaneousRunService
     /// </summary>
     IDisposable Subscribe(Guid layoutId, Action<SpontaneousRunEvent> callback);
 }
+
+/// <summary>
+/// How often and how many spontaneous runs a layout starts.
+/// </summary>
+public class SpontaneousRunConfiguration
+{
+    public TimeSpan MinInterval { get; set; } = TimeSpan.FromSeconds(30);
+    public TimeSpan MaxInterval { get; set; } = TimeSpan.FromSeconds(90);
+    public int MaxConcurrentRuns { get; set; } = 1;
+    public bool RequireDifferentBlocks { get; set; } = true;
+}
+
+/// <summary>
+/// A train that takes part in spontaneous runs; a MaxRunsPerSession of zero means no limit.
+/// </summary>
+public class SpontaneousRunParticipant
+{
+    public Guid TrainId { get; set; }
+    public string TrainName { get; set; } = string.Empty;
+    public int MaxRunsPerSession { get; set; }
+    public int RunCount { get; set; }
+}
+
+/// <summary>
+/// A block in the pool, usable as a start, a destination or both.
+/// </summary>
+public class SpontaneousBlockEntry
+{
+    public string BlockId { get; set; } = string.Empty;
+    public SpontaneousBlockRole Role { get; set; }
+}
+
+/// <summary>
+/// One spontaneous run of a train from a start block to a destination block.
+/// </summary>
+public class SpontaneousRun
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public Guid TrainId { get; set; }
+    public string TrainName { get; set; } = string.Empty;
+    public string StartBlockId { get; set; } = string.Empty;
+    public string DestinationBlockId { get; set; } = string.Empty;
+    public SpontaneousRunStatus Status { get; set; }
+    public DateTime StartedUtc { get; set; } = DateTime.UtcNow;
+    public DateTime? CompletedUtc { get; set; }
+}
+
+/// <summary>
+/// A run started, cancelled or skipped, as told to subscribers.
+/// </summary>
+public class SpontaneousRunEvent
+{
+    public SpontaneousRunEventType EventType { get; set; }
+    public Guid? RunId { get; set; }
+    public Guid? TrainId { get; set; }
+    public string? TrainName { get; set; }
+    public string? StartBlockId { get; set; }
+    public string? DestinationBlockId { get; set; }
+}
+
+/// <summary>
+/// The outcome of asking for a run: the run started, or why none could.
+/// </summary>
+public class SpontaneousRunResult
+{
+    public bool Success { get; init; }
+    public SpontaneousRun? Run { get; init; }
+    public string? Error { get; init; }
+
+    public static SpontaneousRunResult Ok(SpontaneousRun run) => new() { Success = true, Run = run };
+    public static SpontaneousRunResult Fail(string error) => new() { Success = false, Error = error };
+}

@@ -1,4 +1,3 @@
-using NorraTia.Application.DTOs.Payment;
 
 namespace NorraTia.Application.Interfaces;
 

@@ -1,4 +1,3 @@
-using NorraTia.Application.DTOs.Train;
 
 namespace NorraTia.Application.Interfaces;
 

@@ -1,4 +1,3 @@
-using NorraTia.Application.DTOs.Rath;
 
 namespace NorraTia.Application.Interfaces;
 

@@ -1,7 +1,5 @@
 using System.Text.Json;
-using NorraTia.Domain.Entities.Layouts;
 using NorraTia.Domain.Enums;
-using D = NorraTia.Domain.Phases.Phase05;
 
 namespace NorraTia.Application.Interfaces;
 

@@ -30,7 +30,7 @@ public class GetCcoKpiSnapshotQueryHandler
                 .SumAsync(f => f.RevenueMicroCents, cancellationToken);
         }
 
-        var customers = await CcoCustomerReader.LoadAsync(_context, orgId, take: 24, cancellationToken);
+        var customers = await CcoCustomerReader.LoadAsync(_context, orgId, 24, cancellationToken);
         // Average is taken over at most 24 loaded accounts and rounded to a whole score; an empty
         // list yields 0, and the tiles then show "—" instead.
         var avgSat = customers.Count > 0

@@ -53,10 +53,10 @@ public class GetCcoPeerBenchmarkingQueryHandler : IQueryHandler<GetCcoPeerBenchm
             foreach (var c in topByCommodity)
             {
                 rows.Add(new CcoPeerRowDto(
-                    Commodity: c.Commodity,
-                    OurValue: $"${c.Revenue / MicroCentsPerDollar:0,0}",
-                    CohortMedian: $"#{rank}",
-                    IsStrongest: rank == 1));
+                    Railroad: c.Commodity,
+                    Value: $"${c.Revenue / MicroCentsPerDollar:0,0}",
+                    Rank: $"#{rank}",
+                    IsOurs: rank == 1));
                 rank++;
             }
         }

@@ -78,7 +78,7 @@ public class GetCeoDecisionDetailQueryHandler
                     "Action",
                     facts,
                     new[] { "Approve capital plan", "Recommend to Board", "Reallocate capital between divisions", "Defer" },
-                    IsEstimatedGuidance: false));
+                    IsApprox: false));
             }
         }
 
@@ -121,7 +121,7 @@ public class GetCeoDecisionDetailQueryHandler
                     "Urgent",
                     facts,
                     new[] { "Authorize crisis response", "Escalate to Board", "Brief CFO", "Hold for review" },
-                    IsEstimatedGuidance: false));
+                    IsApprox: false));
             }
         }
 
@@ -139,6 +139,6 @@ public class GetCeoDecisionDetailQueryHandler
                 new CsuiteFactDto("Source", "Era-seeded estimate"),
             },
             new[] { "Set strategic priority", "Lock guidance", "Schedule analyst call", "Lock legacy commitment" },
-            IsEstimatedGuidance: true));
+            IsApprox: true));
     }
 }

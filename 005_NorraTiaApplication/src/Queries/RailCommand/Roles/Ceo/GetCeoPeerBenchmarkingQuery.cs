@@ -38,7 +38,7 @@ public class GetCeoPeerBenchmarkingQueryHandler
         {
             return Result<CeoPeerBenchmarkingDto>.Success(
                 new CeoPeerBenchmarkingDto(
-                    Title: "Market tonnage share (est.)",
+                    MetricLabel: "Market tonnage share (est.)",
                     Rows: Array.Empty<CeoPeerRowDto>()));
         }
 
@@ -72,11 +72,11 @@ public class GetCeoPeerBenchmarkingQueryHandler
         double evenShare = carrierCount > 0 ? 100.0 / carrierCount : 0.0;
 
         // Our railroad is always listed as rank 1, whatever its share.
-        rows.Add(new CeoPeerRowDto("Our Railroad", orgHasFinancialState ? $"{evenShare:0.0}%" : "n/a", "1", IsSubject: true));
+        rows.Add(new CeoPeerRowDto("Our Railroad", orgHasFinancialState ? $"{evenShare:0.0}%" : "n/a", "1", IsOurs: true));
         int rank = 2;
         foreach (string name in competitors)
         {
-            rows.Add(new CeoPeerRowDto(name, $"{evenShare:0.0}%", rank.ToString(), IsSubject: false));
+            rows.Add(new CeoPeerRowDto(name, $"{evenShare:0.0}%", rank.ToString(), IsOurs: false));
             rank++;
         }
 
@@ -87,6 +87,6 @@ public class GetCeoPeerBenchmarkingQueryHandler
             : "Market tonnage share (est.)";
 
         return Result<CeoPeerBenchmarkingDto>.Success(
-            new CeoPeerBenchmarkingDto(Title: title, Rows: rows));
+            new CeoPeerBenchmarkingDto(MetricLabel: title, Rows: rows));
     }
 }

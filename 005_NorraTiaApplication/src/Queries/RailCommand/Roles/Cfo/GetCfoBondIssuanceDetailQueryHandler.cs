@@ -65,11 +65,11 @@ public class GetCfoBondIssuanceDetailQueryHandler : IQueryHandler<GetCfoBondIssu
 
                 return Result<CfoBondIssuanceDetailDto>.Success(new CfoBondIssuanceDetailDto(
                     dispute.Id,
-                    TagName: "Settlement",
+                    Tag: "Settlement",
                     Title: "Settlement dispute",
-                    Summary: "A counterparty has disputed a clearing-bank line. Accept the adjustment, reject and let the line stand, or hold.",
+                    Body: "A counterparty has disputed a clearing-bank line. Accept the adjustment, reject and let the line stand, or hold.",
                     Facts: facts,
-                    ActionsEnabled: new[] { "Accept adjustment", "Reject dispute", "Flag covenant risk", "Hold for review" }));
+                    Actions: new[] { "Accept adjustment", "Reject dispute", "Flag covenant risk", "Hold for review" }));
             }
         }
 
@@ -114,11 +114,11 @@ public class GetCfoBondIssuanceDetailQueryHandler : IQueryHandler<GetCfoBondIssu
                 // The tag is always returned as "Bond" here, whatever tag the query carried.
                 return Result<CfoBondIssuanceDetailDto>.Success(new CfoBondIssuanceDetailDto(
                     program.Id,
-                    TagName: "Bond",
+                    Tag: "Bond",
                     Title: program.Name,
-                    Summary: "Financing decision for a capital program. Authorize the issuance to fund the gap, or defer the capex.",
+                    Body: "Financing decision for a capital program. Authorize the issuance to fund the gap, or defer the capex.",
                     Facts: facts,
-                    ActionsEnabled: new[] { "Authorize hedge", "Refinance tranche", "Approve capex line item", "Defer capex" }));
+                    Actions: new[] { "Authorize hedge", "Refinance tranche", "Approve capex line item", "Defer capex" }));
             }
         }
 
@@ -127,8 +127,8 @@ public class GetCfoBondIssuanceDetailQueryHandler : IQueryHandler<GetCfoBondIssu
             query.ItemId,
             query.Tag,
             Title: "Treasury detail unavailable",
-            Summary: "No backing financing record was found for this item.",
+            Body: "No backing financing record was found for this item.",
             Facts: Array.Empty<CsuiteFactDto>(),
-            ActionsEnabled: Array.Empty<string>()));
+            Actions: Array.Empty<string>()));
     }
 }
