@@ -36,3 +36,28 @@ public record ContributionResult
     public bool WasUpdate { get; init; }
     public string? Message { get; init; }
 }
+
+/// <summary>
+/// A product a user contributes to the community catalog.
+/// </summary>
+public record SubmitProductContributionRequest
+{
+    public required string Manufacturer { get; init; }
+    public required string Sku { get; init; }
+    public required string ProductName { get; init; }
+    public required string Scale { get; init; }
+    public string? UpcBarcode { get; init; }
+    public string? ProductLine { get; init; }
+    public string? RoadName { get; init; }
+    public string? RoadNumber { get; init; }
+    public string? Era { get; init; }
+}
+
+/// <summary>
+/// A user's confirmation of a catalog entry, with a correction when it is wrong.
+/// </summary>
+public record ProductConfirmation
+{
+    public required bool IsCorrect { get; init; }
+    public string? Correction { get; init; }
+}

@@ -1,5 +1,4 @@
 using NorraTia.Domain.Entities;
-using NorraTia.Domain.ValueObjects.DuplicateDetection;
 
 namespace NorraTia.Application.Interfaces;
 

@@ -1,6 +1,4 @@
 using NorraTia.Application.Services;
-using NorraTia.Domain.Entities.Motive;
-using NorraTia.Domain.ValueObjects.Motive;
 
 namespace NorraTia.Application.Interfaces;
 

@@ -1,7 +1,6 @@
 using NorraTia.Application.Services;
 using NorraTia.Domain.Services;
 using NorraTia.Domain.ValueObjects;
-using NorraTia.Domain.ValueObjects.Motive;
 
 namespace NorraTia.Application.Interfaces;
 

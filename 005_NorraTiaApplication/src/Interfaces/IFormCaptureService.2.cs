@@ -1,4 +1,3 @@
-using NorraTia.Application.DTOs.Inventory;
 
 namespace NorraTia.Application.Interfaces;
 

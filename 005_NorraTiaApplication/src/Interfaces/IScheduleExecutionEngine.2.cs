@@ -1,5 +1,3 @@
-using NorraTia.Domain.Entities.Automation;
-using NorraTia.Domain.Entities.Scheduling;
 
 namespace NorraTia.Application.Interfaces;
 

@@ -1,5 +1,4 @@
 using NorraTia.Application.Common;
-using NorraTia.Application.DTOs.ConsistBuilder;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.ValueObjects;

@@ -1,4 +1,3 @@
-using NorraTia.Domain.Entities.Automation;
 
 namespace NorraTia.Application.Interfaces;
 

@@ -1,4 +1,3 @@
-using NorraTia.Domain.Entities.Npc;
 using NorraTia.Domain.Enums;
 
 namespace NorraTia.Application.Interfaces;
