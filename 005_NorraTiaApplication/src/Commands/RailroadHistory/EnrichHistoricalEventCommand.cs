@@ -65,4 +65,25 @@ public class EnrichHistoricalEventResult
     public decimal Cost { get; set; }
     public EnrichmentStrategy StrategyUsed { get; set; }
     public List<string> ModelsUsed { get; set; } = new();
+
+    /// <summary>
+    /// Research phase findings (hybrid strategy only).
+    /// </summary>
+    public ResearchFindings? Research { get; set; }
+}
+
+/// <summary>
+/// What the research phase of a hybrid enrichment found, with its own token count and cost.
+/// </summary>
+public class ResearchFindings
+{
+    public List<string> VerifiedFacts { get; set; } = new();
+    public List<string> Timeline { get; set; } = new();
+    public List<string> KeyFigures { get; set; } = new();
+    public List<string> TechnicalDetails { get; set; } = new();
+    public string? HistoricalContext { get; set; }
+    public List<string> References { get; set; } = new();
+    public string? ConfidenceAssessment { get; set; }
+    public int ResearchTokens { get; set; }
+    public decimal ResearchCost { get; set; }
 }

@@ -9,6 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using OpenAI.Chat;
+using ChatMessage = OpenAI.Chat.ChatMessage;
 using NorraTia.Application.Common;
 using NorraTia.Domain.Entities;
 using NorraTia.SharedKernel;
@@ -117,7 +118,6 @@ public class EnrichHistoricalEventCommandHandler : ICommandHandler<EnrichHistori
                 location: result.Location ?? historicalEvent.Location,
                 country: result.Country ?? historicalEvent.Country,
                 keywords: string.Join(", ", result.Keywords),
-                relatedEventIds: null,
                 sourceUrl: historicalEvent.SourceUrl,
                 sourceAttribution: historicalEvent.SourceAttribution,
                 imageUrl: historicalEvent.ImageUrl
