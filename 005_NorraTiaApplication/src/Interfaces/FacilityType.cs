@@ -35,5 +35,6 @@ public enum FacilityType
     /// <summary> Final departure/exit point</summary>
     ExitPoint = 14,
     /// <summary> Fiddle yard for train flow control</summary>
-    FlowControl = 15
+    FlowControl = 15,
+    SignalZone = 16,
 }

@@ -32,6 +32,10 @@ public enum LineupTrainStatus
     Ready,
     Departed,
     Annulled,
+    Cancelled,
+    Diverted,
+    OnTime,
+    Scheduled,
 }
 
 /// <summary>
@@ -65,6 +69,9 @@ public enum MechanicalSeverity
     Serviceable,
     Defective,
     Condemnable,
+    Critical,
+    Major,
+    Moderate,
 }
 
 /// <summary>
@@ -198,6 +205,11 @@ public enum RoutingReason
     ViaInterchange,
     NoDestination,
     EmptyReturn,
+    HeadingToLoadLocation,
+    LoadedToDestination,
+    NeedsSpotAtIndustry,
+    NoAction,
+    StagingInYard,
 }
 
 /// <summary>
@@ -302,6 +314,9 @@ public enum TimetableEntryState
     Arrived,
     Delayed,
     Cancelled,
+    Boarding,
+    Completed,
+    Pending,
 }
 
 /// <summary>

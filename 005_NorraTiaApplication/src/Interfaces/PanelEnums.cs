@@ -160,6 +160,10 @@ public enum TrackColorState
     Fault,
     Selected,
     Highlighted,
+    BlockAssigned,
+    SignalAspect,
+    SwitchThrown,
+    TrainPresent,
 }
 
 /// <summary>

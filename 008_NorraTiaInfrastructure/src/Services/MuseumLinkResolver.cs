@@ -109,13 +109,12 @@ public class MuseumLinkResolver : IMuseumLinkResolver
             // research still gets linked to a real org record.
             var slug = await GenerateUniqueSlugAsync(normalizedName, city);
             var created = await _museumService.CreateMuseumAsync(
-                museumName: trimmedName,
+                name: trimmedName,
                 slug: slug,
-                createdBy: SystemEntityIds.SystemUser,
+                creatorId: SystemEntityIds.SystemUser,
                 city: city ?? string.Empty,
                 country: country ?? string.Empty,
-                description: "Auto-created from prototype research",
-                logoBlobUrl: null
+                description: "Auto-created from prototype research"
             );
 
             _logger.LogInformation(

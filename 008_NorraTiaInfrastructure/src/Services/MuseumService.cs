@@ -138,10 +138,10 @@ namespace NorraTia.Infrastructure.Services
             );
 
             museumOrg.UpdateAddressFields(
-                line1: null,
-                line2: null,
+                addressLine1: null,
+                addressLine2: null,
                 city: city,
-                postcode: null,
+                postalCode: null,
                 state: null,
                 country: country
             );

@@ -97,7 +97,7 @@ public class SubscriptionEnforcementService : ISubscriptionEnforcementService
         // Check total storage
         var currentStorageBytes = await _context.Photos
             .Where(p => p.OrganizationId == organizationId && p.DeletedAt == null)
-            .SumAsync(p => p.FileSize, cancellationToken) ?? 0;
+            .SumAsync(p => p.FileSize, cancellationToken);
 
         // MaxStorageGb is widened to long before the multiply so the bytes never overflow int,
         // e.g. 25 GB gives 25 * 1073741824 = 26843545600 bytes. When the limit is int.MaxValue the
@@ -347,7 +347,7 @@ public class SubscriptionEnforcementService : ISubscriptionEnforcementService
 
         var storageBytes = await _context.Photos
             .Where(p => p.OrganizationId == organizationId && p.DeletedAt == null)
-            .SumAsync(p => p.FileSize, cancellationToken) ?? 0;
+            .SumAsync(p => p.FileSize, cancellationToken);
 
         var teamCount = await _context.OrganizationMemberships
             .Where(m => m.OrganizationId == organizationId && m.DeletedAt == null)

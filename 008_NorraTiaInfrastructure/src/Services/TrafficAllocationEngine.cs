@@ -353,7 +353,7 @@ public class TrafficAllocationEngine : ITrafficAllocationEngine
                 waybill.SetCommodityDetails(
                     commodityCode: commodityAllocation.CommodityCode,
                     weightTons: commodityAllocation.WeightPerCarTons,
-                    requiredCarType: $"[\"{commodityAllocation.DefaultCarType}\"]");
+                    carRequirements: $"[\"{commodityAllocation.DefaultCarType}\"]");
 
                 _context.Waybills.Add(waybill);
                 waybillsCreated++;

@@ -94,12 +94,12 @@ public sealed class SubagentsEvolutionPass : IHarnessEvolutionPass
                 hit.Mutate(
                     reason: $"ch-evolve gen {context.Generation}",
                     mutatedBy: "harness-evolver",
-                    description: p.Description,
-                    directive: p.Directive,
-                    systemInstructions: p.SystemInstructions,
-                    returnCondition: p.ReturnCondition,
-                    handlerType: p.HandlerType,
-                    importance: p.Importance);
+                    newDescription: p.Description,
+                    newDirective: p.Directive,
+                    newSystemInstructions: p.SystemInstructions,
+                    newReturnCondition: p.ReturnCondition,
+                    newHandlerType: p.HandlerType,
+                    newImportance: p.Importance);
                 changedCount++;
                 continue;
             }

@@ -68,8 +68,8 @@ public class NpcMeteringService : INpcMeteringService
         // credits is still allowed. For enterprise both remaining values start at int.MaxValue
         // minus the count.
         return Task.FromResult(NpcUsageGateResult.Allow(
-            allowedTier: requestedTier > maxTier ? maxTier : requestedTier,
-            creditCost: creditCost,
+            tier: requestedTier > maxTier ? maxTier : requestedTier,
+            creditsRequired: creditCost,
             creditsAvailable: usage.CreditsAvailable,
             dailyRemaining: dailyLimit - usage.DailyInteractions,
             monthlyRemaining: monthlyLimit - usage.MonthlyInteractions));

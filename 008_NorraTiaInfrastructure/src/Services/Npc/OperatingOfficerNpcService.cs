@@ -312,11 +312,11 @@ public class OperatingOfficerNpcService : IOperatingOfficerNpcService
         // "corporate" and "deny" becomes KickUpstream. Matching is by plain substring, so
         // "denying" matches "deny" and any mention of a "subordinate" yields SendBack.
         if (text.Contains("corporate") || text.Contains("escalate"))
-            return EscalationDisposition.KickUpstream;
+            return EscalationDisposition.EscalateToCorporate;
         if (text.Contains("deny") || text.Contains("denied") || text.Contains("turn it down"))
             return EscalationDisposition.Deny;
         if (text.Contains("send back") || text.Contains("subordinate") || text.Contains("defer") || text.Contains("their call"))
-            return EscalationDisposition.SendBack;
+            return EscalationDisposition.DeferToSubordinate;
         // When nothing else matches, the default is Approve. Any reply that names none of the
         // other keywords, including an unrelated one, approves the escalation.
         return EscalationDisposition.Approve;

@@ -263,7 +263,7 @@ public class SwitchmanNpcService : ISwitchmanNpcService
 
     private static string? CheckMoveFeasibility(GroundMoveRequest request, SwitchingContext context)
     {
-        if (request.MoveType is GroundMoveType.ShoveIn or GroundMoveType.Kick or GroundMoveType.Spot)
+        if (request.MoveType is GroundMoveType.Shove or GroundMoveType.Kick or GroundMoveType.Spot)
         {
             // The destination matches on either name or id. If no track matches, the blue-flag and
             // capacity checks are skipped and the move can still pass.
@@ -304,7 +304,7 @@ public class SwitchmanNpcService : ISwitchmanNpcService
                 steps.Add($"Couple to the cut on {request.FromTrack}");
                 steps.Add($"Pull {request.CarCount} car(s) clear toward {request.ToTrack}");
                 break;
-            case GroundMoveType.ShoveIn:
+            case GroundMoveType.Shove:
                 steps.Add($"Line route into {request.ToTrack}");
                 steps.Add($"Shove {request.CarCount} car(s) in, riding the point");
                 steps.Add("Couple to standing cars and apply slack");
@@ -340,7 +340,7 @@ public class SwitchmanNpcService : ISwitchmanNpcService
                 signals.Add("Back-up sign");
                 signals.Add("Stop");
                 break;
-            case GroundMoveType.ShoveIn:
+            case GroundMoveType.Shove:
             case GroundMoveType.Spot:
                 signals.Add("Ahead/come-ahead");
                 signals.Add("Reduce (washout) approaching the joint");

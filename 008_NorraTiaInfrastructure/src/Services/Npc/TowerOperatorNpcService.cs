@@ -114,7 +114,8 @@ public class TowerOperatorNpcService : ITowerOperatorNpcService
             // memory of earlier route requests from this service.
             var conversation = NpcSessionConversation.Create(
                 organizationId: towerOperator.OrganizationId,
-                sessionId: Guid.Empty,
+                opsSessionId: Guid.Empty,
+                playerId: null,
                 npcPersonaId: towerOperator.Id,
                 gameTime: plant.GameTime);
 
@@ -200,7 +201,8 @@ public class TowerOperatorNpcService : ITowerOperatorNpcService
 
         var conversation = NpcSessionConversation.Create(
             organizationId: towerOperator.OrganizationId,
-            sessionId: Guid.Empty,
+            opsSessionId: Guid.Empty,
+            playerId: null,
             npcPersonaId: towerOperator.Id,
             gameTime: plant.GameTime);
 

@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Interfaces;
 using NorraTia.Application.Services.RailCommand;
 using NorraTia.Domain.Entities.RailCommand;
+using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.Infrastructure.Data;
 
 namespace NorraTia.Infrastructure.Services.RailCommand;

@@ -9,6 +9,7 @@ using NorraTia.Application.Interfaces;
 using NorraTia.Application.Services.RailCommand;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Entities.RailCommand;
+using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.Infrastructure.Data;
 
 namespace NorraTia.Infrastructure.Services.RailCommand;
@@ -80,7 +81,7 @@ public sealed class Ue5EventSubscriberService : BackgroundService
             _occupancyIngress,
             _deltaIngress,
             resolveAuthority: ResolveAuthorityAsync,
-            onConnectivityHealthy: MarkConnectivityHealthy,
+            onPollSuccess: MarkConnectivityHealthy,
             _logger,
             pollTimeoutMs: PollTimeoutMs,
             idleAuthorityPause: IdleAuthorityPause,

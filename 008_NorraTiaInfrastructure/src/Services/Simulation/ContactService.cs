@@ -223,7 +223,7 @@ public class ContactService : IContactService
         var state = GetFState(layoutId, flagmanId);
 
         if (def is null)
-            return new FlagmanRuntimeState { FlagmanId = flagmanId, Status = FlagmanStatus.Idle };
+            return new FlagmanRuntimeState { FlagmanId = flagmanId, Status = FlagmanStatus.Clear };
 
         // Calculate timeout remaining
         int? timeoutRemaining = null;
@@ -247,7 +247,7 @@ public class ContactService : IContactService
                 {
                     FlagmanId = flagmanId,
                     Name = def.Name,
-                    Status = FlagmanStatus.Timeout,
+                    Status = FlagmanStatus.TimedOut,
                     OccupyingTrainId = state.OccupyingTrainId,
                     OccupiedSinceUtc = state.OccupiedSinceUtc,
                     TimeoutSecondsRemaining = 0,
@@ -262,7 +262,7 @@ public class ContactService : IContactService
             Name = def.Name,
             Status = state.OccupyingTrainId is not null
                 ? FlagmanStatus.Occupied
-                : FlagmanStatus.Idle,
+                : FlagmanStatus.Clear,
             OccupyingTrainId = state.OccupyingTrainId,
             OccupiedSinceUtc = state.OccupiedSinceUtc,
             TimeoutSecondsRemaining = timeoutRemaining,

@@ -112,8 +112,8 @@ public sealed class CycleDateSelector : ICycleDateSelector
         var newSchedule = SimEpisodeSchedule.Create(
             eraId: era.Id,
             cycleYear: targetCycleYear,
-            startDate: DateTime.UtcNow.Date,
-            generatedBy: $"Algorithm_v1_Cycle{targetCycleYear}",
+            realStartDate: DateTime.UtcNow.Date,
+            curatedBy: $"Algorithm_v1_Cycle{targetCycleYear}",
             notes: $"Auto-generated alternate cycle {targetCycleYear} for era {eraCode}");
         
         // The schedule is saved before the episode loop, which reads newSchedule.Id for every

@@ -146,17 +146,17 @@ public class FacilityService : IFacilityService
 
         switch (facility.Type)
         {
-            case FacilityType.Yard:
+            case FacilityType.HiddenYard:
                 return HandleYardEntry(layoutId, facilityId, trainId, blockId, facility, result);
 
             case FacilityType.Station:
                 return HandleStationEntry(layoutId, facilityId, trainId, blockId, facility, result);
 
             case FacilityType.SingleTrack:
-            case FacilityType.OneWaySingleTrack:
+            case FacilityType.OneWayTrack:
                 return HandleSingleTrackEntry(layoutId, facilityId, trainId, facility, result);
 
-            case FacilityType.GradientSection:
+            case FacilityType.Gradient:
                 return HandleGradientEntry(layoutId, facilityId, trainId, facility, result);
 
             case FacilityType.SpeedRestriction:
@@ -175,7 +175,7 @@ public class FacilityService : IFacilityService
 
         switch (facility.Type)
         {
-            case FacilityType.Yard:
+            case FacilityType.HiddenYard:
                 // A yard exit frees the track by block id, whichever train the yard recorded
                 // there.
                 RemoveFromYardTrack(layoutId, facilityId, blockId);
@@ -188,7 +188,7 @@ public class FacilityService : IFacilityService
                 break;
 
             case FacilityType.SingleTrack:
-            case FacilityType.OneWaySingleTrack:
+            case FacilityType.OneWayTrack:
                 ReleaseSingleTrackAuthority(layoutId, facilityId, trainId);
                 break;
         }
@@ -565,7 +565,7 @@ public class FacilityService : IFacilityService
     {
         switch (facility.Type)
         {
-            case FacilityType.Yard:
+            case FacilityType.HiddenYard:
                 // Registering a facility again replaces its runtime state, so any parked trains or
                 // held authority for that id are lost.
                 var yardOccupancy = _yardOccupancy.GetOrAdd(layoutId, _ => new());
@@ -576,11 +576,11 @@ public class FacilityService : IFacilityService
                 break;
 
             case FacilityType.SingleTrack:
-            case FacilityType.OneWaySingleTrack:
+            case FacilityType.OneWayTrack:
                 var auths = _singleTrackAuthority.GetOrAdd(layoutId, _ => new());
                 auths[facility.Id] = new SingleTrackAuthorityRuntime
                 {
-                    IsOneWay = facility.Type == FacilityType.OneWaySingleTrack,
+                    IsOneWay = facility.Type == FacilityType.OneWayTrack,
                     EnforcedDirection = facility.AllowedDirection,
                 };
                 break;

@@ -112,7 +112,7 @@ namespace NorraTia.Infrastructure.Services.Simulation;
             NotifySubscribers(layoutId, new InterlockEvent
             {
                 ElementId = elementId,
-                EventType = InterlockEventType.LockApplied,
+                EventType = InterlockEventType.Locked,
                 LockType = request.LockType,
                 Reason = request.Reason
             });
@@ -136,7 +136,7 @@ namespace NorraTia.Infrastructure.Services.Simulation;
                 NotifySubscribers(layoutId, new InterlockEvent
                 {
                     ElementId = elementId,
-                    EventType = InterlockEventType.LockReleased,
+                    EventType = InterlockEventType.Unlocked,
                     Reason = reason
                 });
             }
@@ -459,7 +459,7 @@ namespace NorraTia.Infrastructure.Services.Simulation;
                         NotifySubscribers(layoutId, new InterlockEvent
                         {
                             ElementId = def.TargetElementId,
-                            EventType = InterlockEventType.LockApplied,
+                            EventType = InterlockEventType.Locked,
                             LockType = Application.Interfaces.LockType.Conditional,
                             Reason = def.Description
                         });
@@ -470,7 +470,7 @@ namespace NorraTia.Infrastructure.Services.Simulation;
                         NotifySubscribers(layoutId, new InterlockEvent
                         {
                             ElementId = def.TargetElementId,
-                            EventType = InterlockEventType.LockReleased,
+                            EventType = InterlockEventType.Unlocked,
                             LockType = Application.Interfaces.LockType.Conditional,
                             Reason = $"Condition no longer met: {def.Description}"
                         });

@@ -89,7 +89,7 @@ public class SpontaneousRunService : ISpontaneousRunService
 
     public IReadOnlyList<SpontaneousRun> GetActiveRuns(Guid layoutId) =>
         _activeRuns.TryGetValue(layoutId, out var dict)
-            ? dict.Values.Where(r => r.Status == SpontaneousRunStatus.Active || r.Status == SpontaneousRunStatus.Pending).ToList()
+            ? dict.Values.Where(r => r.Status == SpontaneousRunStatus.Running || r.Status == SpontaneousRunStatus.Pending).ToList()
             : Array.Empty<SpontaneousRun>();
 
     public IReadOnlyList<SpontaneousRun> GetRunHistory(Guid layoutId, int maxCount = 50) =>
@@ -140,7 +140,7 @@ public class SpontaneousRunService : ISpontaneousRunService
         // result silently.
         if (participants.Count == 0)
         {
-            NotifySubscribers(layoutId, new SpontaneousRunEvent { EventType = SpontaneousRunEventType.RunSkipped });
+            NotifySubscribers(layoutId, new SpontaneousRunEvent { EventType = SpontaneousRunEventType.NoEligibleTrains });
             return SpontaneousRunResult.Fail("No eligible trains available");
         }
 
@@ -152,8 +152,8 @@ public class SpontaneousRunService : ISpontaneousRunService
             return SpontaneousRunResult.Fail("All eligible trains are already running");
 
         var pool = GetBlockPool(layoutId);
-        var startBlocks = pool.Where(b => b.Role == SpontaneousBlockRole.Start || b.Role == SpontaneousBlockRole.Both).ToList();
-        var destBlocks  = pool.Where(b => b.Role == SpontaneousBlockRole.Destination || b.Role == SpontaneousBlockRole.Both).ToList();
+        var startBlocks = pool.Where(b => b.Role == SpontaneousBlockRole.StartOnly || b.Role == SpontaneousBlockRole.Both).ToList();
+        var destBlocks  = pool.Where(b => b.Role == SpontaneousBlockRole.DestinationOnly || b.Role == SpontaneousBlockRole.Both).ToList();
 
         if (startBlocks.Count == 0 || destBlocks.Count == 0)
         {
@@ -178,7 +178,7 @@ public class SpontaneousRunService : ISpontaneousRunService
             TrainName          = participant.TrainName,
             StartBlockId       = startBlock.BlockId,
             DestinationBlockId = dest.BlockId,
-            Status             = SpontaneousRunStatus.Active,
+            Status             = SpontaneousRunStatus.Running,
         };
 
         // The run is stored before RunCount is incremented and listeners are notified, so a

@@ -128,7 +128,7 @@ public class SwitchboardEditorService : ISwitchboardEditorService
         // added here is never picked.
         var priorityOrder = new[]
         {
-            TrackColorState.Error,
+            TrackColorState.Fault,
             TrackColorState.SignalAspect,
             TrackColorState.SwitchThrown,
             TrackColorState.Reserved,

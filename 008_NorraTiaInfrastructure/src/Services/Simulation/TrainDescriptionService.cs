@@ -112,7 +112,7 @@ public class TrainDescriptionService : ITrainDescriptionService
         // set criterion passing is enough. In And mode every set criterion must pass. Two speed
         // bounds count as two separate entries, and so do the required-tag and excluded-tag
         // checks.
-        return description.Mode == MatchMode.Or
+        return description.Mode == MatchMode.Any
             ? criteria.Any(c => c)
             : criteria.All(c => c);
     }
@@ -319,19 +319,19 @@ public class TrainDescriptionService : ITrainDescriptionService
             IsPredefined = true, VehicleGroups = { VehicleGroup.Steam } },
         new() { Name = "Diesel Locomotives", Description = "Diesel/diesel-electric locomotives",
             IsPredefined = true, VehicleGroups = { VehicleGroup.Diesel, VehicleGroup.DieselElectric },
-            Mode = MatchMode.Or },
+            Mode = MatchMode.Any },
         new() { Name = "Electric Locomotives", Description = "Electric locomotives",
             IsPredefined = true, VehicleGroups = { VehicleGroup.Electric } },
         new() { Name = "Passenger Trains", Description = "Trains with passenger cars",
             IsPredefined = true, TrainTypes = { "Passenger" } },
         new() { Name = "Freight Trains", Description = "Freight/goods trains",
             IsPredefined = true, TrainTypes = { "Freight", "Manifest", "Unit" },
-            Mode = MatchMode.Or },
+            Mode = MatchMode.Any },
         new() { Name = "Mixed Trains", Description = "Mixed freight and passenger",
             IsPredefined = true, TrainTypes = { "Mixed" } },
         new() { Name = "Light Engines", Description = "Locomotives running light (no cars)",
             IsPredefined = true, TrainTypes = { "Light Engine", "Light" },
-            Mode = MatchMode.Or },
+            Mode = MatchMode.Any },
         new() { Name = "Short Trains", Description = "Trains with 10 or fewer cars",
             IsPredefined = true, MaxCarCount = 10 },
         new() { Name = "Long Trains", Description = "Trains with more than 50 cars",
@@ -346,7 +346,7 @@ public class TrainDescriptionService : ITrainDescriptionService
             IsPredefined = true, RequiredDirection = "Reverse" },
         new() { Name = "Multiple Units", Description = "EMU/DMU multiple unit trains",
             IsPredefined = true, VehicleGroups = { VehicleGroup.MultipleUnitEmu, VehicleGroup.Railcar },
-            Mode = MatchMode.Or },
+            Mode = MatchMode.Any },
         new() { Name = "Intermodal", Description = "Container/intermodal trains",
             IsPredefined = true, VehicleGroups = { VehicleGroup.Intermodal } },
         new() { Name = "Unit Coal/Grain", Description = "Unit hopper trains",

@@ -169,7 +169,7 @@ public class TrainIdentificationService : ITrainIdentificationService
 
         // Publish event
         var eventType = isNewTrain
-            ? TrainIdentificationEventType.TrainDetected
+            ? TrainIdentificationEventType.NewTrainDetected
             : TrainIdentificationEventType.TrainIdentified;
 
         var trainEvent = new TrainIdentificationEvent
@@ -225,7 +225,7 @@ public class TrainIdentificationService : ITrainIdentificationService
                 // clearing an empty block notifies nobody.
                 NotifySubscribers(layoutId, new TrainIdentificationEvent
                 {
-                    EventType = TrainIdentificationEventType.TrainDeparted,
+                    EventType = TrainIdentificationEventType.TrainLeftBlock,
                     BlockId = blockId,
                     PhysicalId = removed.PhysicalId,
                     TrainName = removed.TrainName

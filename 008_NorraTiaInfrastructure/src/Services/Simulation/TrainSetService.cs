@@ -195,9 +195,9 @@ public class TrainSetService : ITrainSetService
                 Name = v.Name,
                 Type = v.Type,
                 DccAddress = v.DccAddress,
-                Orientation = v.Orientation == VehicleOrientation.Normal
+                Orientation = v.Orientation == VehicleOrientation.Forward
                     ? VehicleOrientation.Reversed
-                    : VehicleOrientation.Normal,
+                    : VehicleOrientation.Forward,
                 WeightTons = v.WeightTons,
                 LengthFeet = v.LengthFeet,
                 LoadType = v.LoadType,

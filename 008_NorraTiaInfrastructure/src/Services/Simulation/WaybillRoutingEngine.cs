@@ -234,7 +234,7 @@ public class WaybillRoutingEngine : IWaybillRoutingEngine
         hops.Add(new SimRouteHop { Name = destination.Name, Region = destination.Code,
             CumulativeDistanceMiles = totalDistance,
             SegmentDistanceMiles = Math.Round(totalDistance - (hops.Count > 1 ? hops[^1].CumulativeDistanceMiles : 0), 1),
-            SegmentSpeedMph = averageSpeed, HopType = SimRouteHopType.Delivery });
+            SegmentSpeedMph = averageSpeed, HopType = SimRouteHopType.Destination });
 
         return hops;
     }
@@ -243,12 +243,12 @@ public class WaybillRoutingEngine : IWaybillRoutingEngine
     {
         // A border or port stop is always the first hop after the origin and overrides the
         // midpoint and parity rules.
-        if (classification == RouteClassification.International && hopIndex == 1) return SimRouteHopType.Border;
+        if (classification == RouteClassification.International && hopIndex == 1) return SimRouteHopType.BorderGateway;
         if (classification == RouteClassification.PortRoute && hopIndex == 1) return SimRouteHopType.Port;
         // The midpoint hop is always a yard. Otherwise odd indices are yards and even ones are
         // interchanges.
-        if (hopIndex == totalHops / 2) return SimRouteHopType.Yard;
-        if (hopIndex % 2 != 0) return SimRouteHopType.Yard;
+        if (hopIndex == totalHops / 2) return SimRouteHopType.ClassificationYard;
+        if (hopIndex % 2 != 0) return SimRouteHopType.ClassificationYard;
         return SimRouteHopType.Interchange;
     }
 
@@ -278,7 +278,7 @@ public class WaybillRoutingEngine : IWaybillRoutingEngine
             TotalDistanceMiles = defaultDistance, AverageSpeedMph = speed, EstimatedTransitDays = transitDays,
             Hops = [new SimRouteHop { Name = "Origin", Region = "Unknown", HopType = SimRouteHopType.Origin },
                     new SimRouteHop { Name = "Destination", Region = "Unknown", CumulativeDistanceMiles = defaultDistance,
-                        SegmentDistanceMiles = defaultDistance, HopType = SimRouteHopType.Delivery }],
+                        SegmentDistanceMiles = defaultDistance, HopType = SimRouteHopType.Destination }],
             RouteHopsJson = "[]"
         };
     }

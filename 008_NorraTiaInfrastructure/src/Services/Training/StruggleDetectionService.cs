@@ -198,7 +198,7 @@ public class StruggleDetectionService : IStruggleDetectionService
             FrustrationScore = profile.FrustrationScore,
             RecentAccuracy = profile.RecentAccuracy,
             ConsecutiveWrong = profile.ConsecutiveWrong,
-            ShouldTriggerConductorCarl = interventionType == StruggleInterventionType.ConductorCarlHelp,
+            ShouldTriggerConductorCarl = interventionType == StruggleInterventionType.TriggerConductorCarl,
             SuggestedReviewConcepts = weakConcepts,
             Context = weakConcepts.Count > 0
                 ? "Weak areas: " + string.Join(", ", weakConcepts.Take(3))
@@ -272,7 +272,7 @@ public class StruggleDetectionService : IStruggleDetectionService
                 return (StruggleInterventionType.SuggestBreak, PickRandom(BreakMessages));
             }
 
-            return (StruggleInterventionType.SuggestEasierQuestions,
+            return (StruggleInterventionType.ReduceDifficulty,
                 "Let's dial it back a bit — easier questions will help build your confidence.");
         }
 
@@ -283,17 +283,17 @@ public class StruggleDetectionService : IStruggleDetectionService
             // a streak of 3.
             if (consecutiveWrong >= ConsecutiveWrongThreshold + 1)
             {
-                return (StruggleInterventionType.ConductorCarlHelp, PickRandom(CarlTriggerMessages));
+                return (StruggleInterventionType.TriggerConductorCarl, PickRandom(CarlTriggerMessages));
             }
 
             // This matches the pattern names built in DetectAsync by their prefixes. If those
             // labels are renamed, this check will no longer match.
             if (patterns.Any(p => p.StartsWith("LowAccuracy") || p.StartsWith("CriticalAccuracy")))
             {
-                return (StruggleInterventionType.SuggestReview, PickRandom(ReviewMessages));
+                return (StruggleInterventionType.ReviewBasics, PickRandom(ReviewMessages));
             }
 
-            return (StruggleInterventionType.StruggleTopicChange, PickRandom(TopicChangeMessages));
+            return (StruggleInterventionType.TopicChange, PickRandom(TopicChangeMessages));
         }
 
         // Mild struggle: Conductor Carl or encouragement
@@ -303,7 +303,7 @@ public class StruggleDetectionService : IStruggleDetectionService
             {
                 // A streak of 3 on its own already gives 0.45, which falls in this band. So any
                 // streak at the threshold that is not in a higher band leads to tutor help.
-                return (StruggleInterventionType.ConductorCarlHelp, PickRandom(CarlTriggerMessages));
+                return (StruggleInterventionType.TriggerConductorCarl, PickRandom(CarlTriggerMessages));
             }
 
             return (StruggleInterventionType.Encouragement, PickRandom(EncouragementMessages));

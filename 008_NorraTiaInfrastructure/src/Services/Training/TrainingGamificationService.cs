@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
-using NorraTia.Domain.Entities.Enums;
 
 namespace NorraTia.Infrastructure.Services.Training;
 
