@@ -127,9 +127,8 @@ public class UploadDocumentCommandHandler : ICommandHandler<UploadDocumentComman
                 command.FileData,
                 blobPath,
                 command.ContentType,
-                containerName: "documents",
-                makePublic: true,
-                cancellationToken);
+                folder: "documents",
+                cancellationToken: cancellationToken);
 
             // The file is uploaded before the database save, so if SaveChangesAsync fails the blob
             // remains in storage with no Document record.
@@ -147,11 +146,11 @@ public class UploadDocumentCommandHandler : ICommandHandler<UploadDocumentComman
             // Create Document record
             var document = Document.Create(
                 organizationId: command.OrganizationId,
-                uploadedByUserId: command.UploadedByUserId,
+                uploadedById: command.UploadedByUserId,
                 fileName: command.FileName,
-                mimeType: command.ContentType,
+                contentType: command.ContentType,
                 fileSize: command.FileData.Length,
-                blobName: blobName,
+                blobKey: blobName,
                 blobUri: blobUri,
                 type: docType,
                 description: command.Description,

@@ -1,26 +1,26 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using NorraTia.Application.DTOs.RailCommand;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities.RailCommand;
 using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.Domain.RailCommand.CellConnections;
-using NorraTia.Domain.Topology;
+using NorraTia.SharedKernel;
 
 namespace NorraTia.Infrastructure.Services.RailCommand;
 
 /// <summary>
-/// Derives the track graph of one layout from its switchboard cells. Two track cells are joined
-/// when each has a port facing the other. A cell with other than two joined-up ports (an end, a
-/// turnout, a crossing) becomes a node; each run of two-port cells between two node ports becomes
-/// one edge. Panels are derived separately; nothing is saved.
+/// Derives the layout graph from the switchboard: every track cell whose element does not simply
+/// pass track through (an end, a turnout, a crossing) becomes a node, and each run of
+/// pass-through cells between two such cells becomes an edge. Cells join where each one's port
+/// points at the other, after the element's ports are turned by the cell's orientation.
 /// </summary>
 public sealed class GraphDerivationService : IGraphDerivationService
 {
-    private static readonly JsonSerializerOptions JsonOptions = new() { Converters = { new JsonStringEnumConverter() } };
     private readonly IElementTypeCatalog _catalog;
 
-    public GraphDerivationService(IElementTypeCatalog catalog) => _catalog = catalog;
+    public GraphDerivationService(IElementTypeCatalog catalog)
+    {
+        _catalog = catalog;
+    }
 
     public GraphDerivationResult DeriveGraph(
         IReadOnlyList<SwitchboardPanel> panels,
@@ -28,101 +28,106 @@ public sealed class GraphDerivationService : IGraphDerivationService
         Guid layoutId,
         Guid organizationId)
     {
+        var warnings = new List<string>();
         var nodes = new List<LayoutGraphNode>();
         var edges = new List<LayoutGraphEdge>();
-        var cellToNode = cells.ToDictionary(c => c.Id, _ => (Guid?)null);
-        var cellToEdge = cells.ToDictionary(c => c.Id, _ => (Guid?)null);
-        var warnings = new List<string>();
+        var cellToNode = new Dictionary<Guid, Guid?>();
+        var cellToEdge = new Dictionary<Guid, Guid?>();
 
-        foreach (var panel in panels)
+        // Track cells of each panel by grid position, with their turned ports.
+        var grid = new Dictionary<(Guid Panel, int Col, int Row), (SwitchboardCell Cell, IReadOnlyList<CellDirection> Ports)>();
+        foreach (var cell in cells)
         {
-            // One track cell per grid position; the first one met wins.
-            var grid = new Dictionary<(int, int), (SwitchboardCell Cell, IReadOnlyList<RSPPort> Ports)>();
-            foreach (var cell in cells.Where(c => c.PanelId == panel.Id))
-            {
-                var type = _catalog.GetAll().FirstOrDefault(t => t.Id == cell.ElementTypeId);
-                if (type is null || !type.IsTrackElement) continue;
-                var ports = _catalog.GetPorts(cell.ElementTypeId, cell.Orientation);
-                if (ports.Count > 0 && !grid.TryAdd((cell.Col, cell.Row), (cell, ports)))
-                    warnings.Add($"Panel '{panel.Name}': two track cells at {cell.Col},{cell.Row}; the second is ignored.");
-            }
-
-            (SwitchboardCell Cell, IReadOnlyList<RSPPort> Ports)? Neighbour(SwitchboardCell cell, CellDirection dir)
-            {
-                var (dx, dy) = ConnectionTable.DirectionOffset(dir);
-                return grid.TryGetValue((cell.Col + dx, cell.Row + dy), out var n)
-                       && n.Ports.Any(p => p.Direction == ConnectionTable.Opposite(dir)) ? n : null;
-            }
-
-            var nodeByCell = new Dictionary<Guid, LayoutGraphNode>();
-            foreach (var (cell, ports) in grid.Values.Where(g => g.Ports.Count != 2))
-            {
-                var type = _catalog.GetById(cell.ElementTypeId);
-                var node = LayoutGraphNode.Create(layoutId, organizationId,
-                    cell.Name ?? $"{type.Code} {cell.Col},{cell.Row}",
-                    ports.Count == 1 ? GraphNodeType.TrackEnd : GraphNodeType.Turnout,
-                    cell.Col, cell.Row);
-                // Ids are given here: the maps and the edges refer to nodes before anything is saved.
-                node.OverrideId(Guid.NewGuid());
-                node.SetPorts(JsonSerializer.Serialize(ports, JsonOptions));
-                node.SetInternalRoutes(JsonSerializer.Serialize(_catalog.GetInternalRoutes(cell.ElementTypeId), JsonOptions));
-                nodeByCell[cell.Id] = node;
-                cellToNode[cell.Id] = node.Id;
-                nodes.Add(node);
-            }
-
-            // Walk out of every node port; an edge found from both ends is made once.
-            var usedPorts = new HashSet<(Guid, string)>();
-            foreach (var (cellId, node) in nodeByCell)
-            {
-                var start = grid.Values.First(g => g.Cell.Id == cellId);
-                foreach (var port in start.Ports)
-                {
-                    if (usedPorts.Contains((cellId, port.Name))) continue;
-                    var run = new List<SwitchboardCell>();
-                    var dir = port.Direction;
-                    var current = start.Cell;
-                    (SwitchboardCell Cell, IReadOnlyList<RSPPort> Ports)? next;
-                    while ((next = Neighbour(current, dir)) is { } n && !nodeByCell.ContainsKey(n.Cell.Id) && !run.Contains(n.Cell))
-                    {
-                        run.Add(n.Cell);
-                        dir = n.Ports.First(p => p.Direction != ConnectionTable.Opposite(dir)).Direction;
-                        current = n.Cell;
-                    }
-
-                    if (next is not { } end || !nodeByCell.TryGetValue(end.Cell.Id, out var target))
-                    {
-                        if (run.Count > 0)
-                            warnings.Add($"Panel '{panel.Name}': track from {node.Name} ends without a node at {current.Col},{current.Row}.");
-                        continue;
-                    }
-
-                    var targetPort = end.Ports.First(p => p.Direction == ConnectionTable.Opposite(dir));
-                    usedPorts.Add((cellId, port.Name));
-                    usedPorts.Add((end.Cell.Id, targetPort.Name));
-                    if (target.Id == node.Id)
-                    {
-                        warnings.Add($"Panel '{panel.Name}': track from {node.Name} loops back to it; left out.");
-                        continue;
-                    }
-
-                    var trackClass = run.Select(c => c.TrackClass).FirstOrDefault(t => t is not null and not OperationalTrackClass.Maintenance);
-                    var edge = LayoutGraphEdge.Create(layoutId, organizationId, node.Id, target.Id,
-                        "Straight", trackClass?.ToString() ?? "Main", null, null);
-                    edge.OverrideId(Guid.NewGuid());
-                    edge.SetPorts(port.Name, targetPort.Name);
-                    edges.Add(edge);
-                    foreach (var c in run)
-                        cellToEdge[c.Id] = edge.Id;
-                }
-            }
-
-            // A closed run of two-port cells has no node to hang an edge on.
-            var loose = grid.Values.Count(g => g.Ports.Count == 2 && cellToEdge[g.Cell.Id] is null);
-            if (loose > 0)
-                warnings.Add($"Panel '{panel.Name}': {loose} track cells are on no edge (a loop without a turnout or an unjoined piece).");
+            var ports = _catalog.GetConnections(cell.ElementTypeId, cell.Orientation);
+            if (ports.Count == 0)
+                continue;
+            grid[(cell.PanelId, cell.Col, cell.Row)] = (cell, ports);
+            cellToNode[cell.Id] = null;
+            cellToEdge[cell.Id] = null;
         }
 
-        return new GraphDerivationResult(nodes, edges, [], [], cellToNode, cellToEdge, warnings);
+        var nodeByCell = new Dictionary<Guid, LayoutGraphNode>();
+        foreach (var (cell, ports) in grid.Values.Where(t => t.Ports.Count != 2))
+        {
+            var code = _catalog.GetById(cell.ElementTypeId).Code;
+            var node = LayoutGraphNode.Create(
+                layoutId,
+                organizationId,
+                string.IsNullOrWhiteSpace(cell.Name) ? $"{code} {cell.Col},{cell.Row}" : cell.Name,
+                ports.Count == 1 ? GraphNodeType.END_NODE : GraphNodeType.TURNOUT,
+                cell.Col,
+                cell.Row);
+            node.OverrideId(SequentialGuid.NewGuid());
+            nodes.Add(node);
+            nodeByCell[cell.Id] = node;
+            cellToNode[cell.Id] = node.Id;
+        }
+
+        // Walk out of every node port along pass-through cells until the next node; a port already
+        // reached from the other end is skipped so each edge is made once.
+        var usedPorts = new HashSet<(Guid Cell, CellDirection Port)>();
+        foreach (var (cell, ports) in grid.Values.Where(t => nodeByCell.ContainsKey(t.Cell.Id)))
+        {
+            foreach (var port in ports)
+            {
+                if (!usedPorts.Add((cell.Id, port)))
+                    continue;
+
+                var path = new List<SwitchboardCell>();
+                var (at, heading) = (cell, port);
+                SwitchboardCell? end = null;
+                while (true)
+                {
+                    var (dx, dy) = ConnectionTable.DirectionOffset(heading);
+                    if (!grid.TryGetValue((at.PanelId, at.Col + dx, at.Row + dy), out var next)
+                        || !next.Ports.Contains(ConnectionTable.Opposite(heading)))
+                    {
+                        warnings.Add($"Track at {at.Col},{at.Row} leads {heading} to no connecting cell");
+                        break;
+                    }
+
+                    if (nodeByCell.ContainsKey(next.Cell.Id))
+                    {
+                        usedPorts.Add((next.Cell.Id, ConnectionTable.Opposite(heading)));
+                        end = next.Cell;
+                        break;
+                    }
+
+                    if (path.Contains(next.Cell))
+                    {
+                        warnings.Add($"Track loop through {next.Cell.Col},{next.Cell.Row} has no node");
+                        break;
+                    }
+
+                    path.Add(next.Cell);
+                    at = next.Cell;
+                    heading = next.Ports.First(p => p != ConnectionTable.Opposite(heading));
+                }
+
+                if (end is null)
+                    continue;
+                if (end.Id == cell.Id)
+                {
+                    warnings.Add($"Track from {cell.Col},{cell.Row} returns to the same cell; no edge made");
+                    continue;
+                }
+
+                var edge = LayoutGraphEdge.Create(
+                    layoutId, organizationId, nodeByCell[cell.Id].Id, nodeByCell[end.Id].Id, "Straight", "Main", null, null);
+                edge.OverrideId(SequentialGuid.NewGuid());
+                edges.Add(edge);
+                foreach (var passed in path)
+                    cellToEdge[passed.Id] = edge.Id;
+            }
+        }
+
+        return new GraphDerivationResult(
+            nodes,
+            edges,
+            Array.Empty<PowerDistrict>(),
+            Array.Empty<PowerDistrictEdge>(),
+            cellToNode,
+            cellToEdge,
+            warnings);
     }
 }

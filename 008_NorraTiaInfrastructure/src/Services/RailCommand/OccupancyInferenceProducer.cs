@@ -90,7 +90,7 @@ public sealed class OccupancyInferenceProducer : BackgroundService
 
         var signal = new RawOccupancySignal(
             LayoutId: report.LayoutId,
-            OpsSessionId: session.Id,
+            SessionId: session.Id,
             OrganizationId: session.OrganizationId,
             BlockNodeId: nodeId.Value,
             IsOccupied: report.IsOccupied,

@@ -28,7 +28,7 @@ public class GetCooNetworkStateQueryHandler : IQueryHandler<GetCooNetworkStateQu
         // Captured once so the refresh stamp matches the moment the handler started.
         var now = DateTime.UtcNow;
 
-        var divisions = await CooDivisionReader.LoadAsync(_context, tenantId, windowHours: 24, cancellationToken);
+        var divisions = await CooDivisionReader.LoadAsync(_context, tenantId, 24, cancellationToken);
 
         var active = divisions.Count;
         // Averages are guarded by the count because Average throws on an empty sequence; with no
