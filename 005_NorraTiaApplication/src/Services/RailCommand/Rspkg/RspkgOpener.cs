@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -34,6 +35,37 @@ public sealed class RspkgOpener
     private const long MaxEntryBytes = 100L * 1024 * 1024;
     private const long MaxTotalBytes = 500L * 1024 * 1024;
     private const int MaxEntries = 10_000;
+
+    /// <summary>
+    /// Reads the container (layout in RspkgBinaryWriter): header, licence block and payload. The
+    /// licence is signed with the backend's Key Vault key (RSA-SHA256) and no key to verify it
+    /// ships with the desktop, so a package whose header and licence fingerprint check out is
+    /// still refused at the signature step and never decrypted.
+    /// </summary>
+    public RspkgOpenResult Open(byte[] content)
+    {
+        if (content is null || content.Length < HeaderSize + 8)
+            return Fail("The file is too short to be an .rspkg package.");
+        var bytes = content.AsSpan();
+        if (BinaryPrimitives.ReadUInt32LittleEndian(bytes) != ExpectedMagic)
+            return Fail("The file is not an .rspkg package.");
+        var version = BinaryPrimitives.ReadUInt16LittleEndian(bytes[4..]);
+        if (version is < MinSupportedVersion or > MaxSupportedVersion)
+            return Fail($"Unsupported .rspkg format version {version}.");
+        if (bytes[0x3E] != ExpectedAlgo)
+            return Fail("Unsupported .rspkg encryption algorithm.");
+
+        var licenseSize = BinaryPrimitives.ReadUInt32LittleEndian(bytes[HeaderSize..]);
+        var signatureSize = BinaryPrimitives.ReadUInt32LittleEndian(bytes[(HeaderSize + 4)..]);
+        if (licenseSize > MaxLicenseJsonBytes || signatureSize > MaxLicenseSigBytes
+            || HeaderSize + 8L + licenseSize + signatureSize + NonceSize + TagSize > content.Length)
+            return Fail("The package's licence block is malformed.");
+        var licenseJson = bytes.Slice(HeaderSize + 8, (int)licenseSize);
+        if (!SHA256.HashData(licenseJson).AsSpan().SequenceEqual(bytes.Slice(0x1E, 32)))
+            return Fail("The package's licence does not match its header.");
+
+        return Fail("The package's licence signature can't be verified on this device.");
+    }
 
     private static byte[]? ExtractStateDb(byte[] zipBytes)
     {
