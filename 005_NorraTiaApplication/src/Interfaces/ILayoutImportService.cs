@@ -1,4 +1,5 @@
 using NorraTia.Application.Common;
+using NorraTia.Application.Integrations;
 using NorraTia.Domain.Entities;
 
 namespace NorraTia.Application.Interfaces;
