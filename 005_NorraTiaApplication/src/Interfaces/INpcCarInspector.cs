@@ -25,7 +25,7 @@ public record NpcCarInspectionRequest
     /// <summary>
     /// How thorough the NPC should be.
     /// </summary>
-    public InspectionFocus Focus { get; init; } = InspectionFocus.Routine;
+    public InspectionFocus Focus { get; init; } = InspectionFocus.Full;
 }
 
 /// <summary>

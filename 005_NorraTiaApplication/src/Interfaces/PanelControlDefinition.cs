@@ -43,7 +43,7 @@ public class PanelControlDefinition
     /// threshold.
     /// </summary>
     public int CounterThreshold { get; init; } = 0;
-    public CounterDirection CounterDirection { get; init; } = CounterDirection.CountUp;
+    public CounterDirection CounterDirection { get; init; } = CounterDirection.Up;
     public List<PanelBoundAction> ThresholdActions { get; init; } = [];
     public bool CounterAutoReset { get; init; } = false;
     public string? TextFormat { get; init; }
