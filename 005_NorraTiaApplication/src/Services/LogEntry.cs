@@ -15,3 +15,16 @@ public class LogEntry
     public string? SpanId { get; set; }
     public Dictionary<string, string> Attributes { get; set; } = new();
 }
+
+/// <summary>
+/// Filter of the admin log view: a time window (default the last 7 days), a severity ("all" or
+/// empty for any), a search term and the most entries per source.
+/// </summary>
+public class LogFilter
+{
+    public DateTime? StartDate { get; set; }
+    public DateTime? EndDate { get; set; }
+    public string? Severity { get; set; }
+    public string? SearchTerm { get; set; }
+    public int Limit { get; set; } = 100;
+}
