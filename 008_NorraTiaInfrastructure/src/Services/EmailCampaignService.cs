@@ -686,9 +686,9 @@ public class EmailCampaignService : IEmailCampaignService
             VariantId: v.Id,
             VariantLetter: v.VariantLetter,
             VariantName: v.VariantName,
-            Sent: v.TotalSent,
-            Opened: v.TotalOpened,
-            Clicked: v.TotalClicked,
+            TotalSent: v.TotalSent,
+            TotalOpened: v.TotalOpened,
+            TotalClicked: v.TotalClicked,
             OpenRate: v.OpenRate ?? 0,
             ClickRate: v.ClickRate ?? 0,
             IsWinner: v.IsWinner
@@ -714,7 +714,7 @@ public class EmailCampaignService : IEmailCampaignService
             .Select(g => new { Device = g.Key, Count = g.Count() })
             .ToListAsync(cancellationToken);
 
-        var deviceBreakdown = new DeviceBreakdown(
+        var deviceBreakdown = new Application.Interfaces.DeviceBreakdown(
             Desktop: deviceData.FirstOrDefault(d => d.Device == "Desktop")?.Count ?? 0,
             Mobile: deviceData.FirstOrDefault(d => d.Device == "Mobile")?.Count ?? 0,
             Tablet: deviceData.FirstOrDefault(d => d.Device == "Tablet")?.Count ?? 0,
@@ -739,9 +739,9 @@ public class EmailCampaignService : IEmailCampaignService
             UnsubscribeRate: campaign.UnsubscribeRate,
             SentAt: campaign.ActualSendAt,
             CompletedAt: campaign.CompletedAt,
-            VariantResults: variantAnalytics,
+            VariantStats: variantAnalytics,
             TopLinks: topLinks,
-            Devices: deviceBreakdown
+            DeviceStats: deviceBreakdown
         );
     }
 

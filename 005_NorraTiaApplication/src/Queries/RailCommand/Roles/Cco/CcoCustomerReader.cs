@@ -77,11 +77,11 @@ internal static class CcoCustomerReader
                 // A carrier whose row is missing or deleted still gets a card, under the fallback
                 // name "Account".
                 return new CcoCustomerCellDto(
-                    Account: nameById.TryGetValue(q.CarrierId, out var name) ? name : "Account",
-                    Headline: $"CSAT {Math.Round(q.CustomerSatisfactionScore, 0):0}",
+                    Name: nameById.TryGetValue(q.CarrierId, out var name) ? name : "Account",
+                    RevenueLabel: $"CSAT {Math.Round(q.CustomerSatisfactionScore, 0):0}",
                     StatusTag: StatusTag(health),
                     Health: health,
-                    Weight: Math.Round(q.CustomerSatisfactionScore, 1));
+                    SatisfactionScore: Math.Round(q.CustomerSatisfactionScore, 1));
             })
             .ToList();
     }
