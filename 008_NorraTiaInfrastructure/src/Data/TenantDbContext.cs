@@ -84,6 +84,8 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<UserSession> UserSessions { get; set; }
     public DbSet<RollingStock> RollingStocks { get; set; }
     public DbSet<ThrottleSession> ThrottleSessions { get; set; }
+    public DbSet<NorraTia.Domain.Entities.RailCommand.BrakeTestResult> BrakeTestResults { get; set; }
+    public DbSet<NorraTia.Domain.Entities.RailCommand.YardBadOrder> YardBadOrders { get; set; }
     public DbSet<RollingStockVisionFinding> RollingStockVisionFindings { get; set; }
     public DbSet<OwnershipHistory> OwnershipHistories { get; set; }
     public DbSet<TransferRequest> TransferRequests { get; set; }
