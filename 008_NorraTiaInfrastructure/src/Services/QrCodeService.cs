@@ -423,7 +423,7 @@ namespace NorraTia.Infrastructure.Services
             // upload fails the image URL stays empty and the next call for this code tries the
             // upload again.
             var blobName = qrEntity.QrCodeValue + ".png";
-            var uploadResult = await _storageService.UploadFileAsync(pngBytes, blobName, "image/png", ContainerFolder, isPrivate: false, ct);
+            var uploadResult = await _storageService.UploadFileAsync(pngBytes, blobName, "image/png", ContainerFolder, cancellationToken: ct);
             if (uploadResult != null && uploadResult.IsSuccess && uploadResult.Value != null)
             {
                 qrEntity.UpdateImageUrl(uploadResult.Value.Url);
