@@ -40,7 +40,7 @@ public class AddMuseumFavoriteCommandHandler : ICommandHandler<AddMuseumFavorite
 
             var museumExists = await _context.Organizations
                 .AnyAsync(o => o.Id == command.MuseumId
-                    && o.Type == Domain.Entities.OrganizationType.Museum
+                    && o.Type == Domain.Enums.OrganizationType.Museum
                     && o.DeletedAt == null, cancellationToken);
 
             if (!museumExists)

@@ -404,7 +404,7 @@ public class GenerateHistoricalEventsCommandHandler : ICommandHandler<GenerateHi
         var options = AzureOpenAIHelper.CreateJsonChatOptions(
             _modelDeployment,
             temperature: 0.7f,  // Some creativity but mostly factual
-            maxTokens: 8000);   // Enough for ~5-10 detailed events
+            maxOutputTokens: 8000);   // Enough for ~5-10 detailed events
 
         var response = await chatClient.CompleteChatAsync(messages, options, cancellationToken);
         // Only the first content part of the reply is read.

@@ -114,7 +114,7 @@ public class CancelSubscriptionCommandHandler : ICommandHandler<CancelSubscripti
             {
                 // Downgrade to free plan immediately
                 var freePlan = await _context.SubscriptionPlans
-                    .Where(p => p.Tier == subscription.Plan.Tier && p.PlanType == Domain.Entities.PlanType.Free && p.IsActive && p.DeletedAt == null)
+                    .Where(p => p.Tier == subscription.Plan.Tier && p.PlanType == Domain.Enums.PlanType.Free && p.IsActive && p.DeletedAt == null)
                     .FirstOrDefaultAsync(cancellationToken);
 
                 if (freePlan != null)
