@@ -13,6 +13,8 @@ public class PanelTemplate : BaseEntity
     public string? Description { get; private set; }
     public string? ThumbnailUrl { get; private set; }
     public PanelType PanelType { get; private set; }
+    /// <summary>Owning organization; null for a template every organization may use.</summary>
+    public Guid? OrganizationId { get; private set; }
     
     // Template Configuration (JSON)
     public string TemplateDataJson { get; private set; } = string.Empty;

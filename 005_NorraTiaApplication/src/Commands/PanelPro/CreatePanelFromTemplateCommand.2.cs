@@ -88,6 +88,7 @@ public class CreatePanelFromTemplateCommandHandler
             // Look up template
             var template = await _context.PanelTemplates.FirstOrDefaultAsync(t =>
                 t.Id == command.TemplateId &&
+                (t.OrganizationId == null || t.OrganizationId == tenantId.Value) &&
                 t.DeletedAt == null, cancellationToken);
 
             if (template == null)
