@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Domain.Entities.Dpp;
 
 namespace NorraTia.Application.Interfaces.Dpp;

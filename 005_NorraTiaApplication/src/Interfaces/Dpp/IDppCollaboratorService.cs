@@ -1,3 +1,5 @@
+using NorraTia.Application.DTOs.Dpp;
+using NorraTia.Domain.Entities.Dpp;
 using NorraTia.Domain.Enums;
 
 namespace NorraTia.Application.Interfaces.Dpp;
@@ -17,14 +19,14 @@ public interface IDppCollaboratorService
     /// <summary>
     /// Send an outreach message to a collaborator.
     /// </summary>
-    Task<DppOutreach> SendOutreachAsync(
+    Task<DppOutreachActivity> SendOutreachAsync(
         SendOutreachDto dto,
         CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Get outreach history for a collaborator.
     /// </summary>
-    Task<IEnumerable<DppOutreach>> GetOutreachHistoryAsync(
+    Task<IEnumerable<DppOutreachActivity>> GetOutreachHistoryAsync(
         Guid collaboratorId,
         CancellationToken cancellationToken = default);
 

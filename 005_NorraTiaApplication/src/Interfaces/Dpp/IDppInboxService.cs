@@ -1,3 +1,5 @@
+using NorraTia.Application.Messaging.Queries;
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Domain.Entities.Dpp;
 using NorraTia.Domain.Enums;
 

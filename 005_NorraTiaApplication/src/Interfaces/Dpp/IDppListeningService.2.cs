@@ -1,3 +1,4 @@
+using NorraTia.Application.Messaging.Queries;
 using NorraTia.Domain.Entities.Dpp;
 using NorraTia.Domain.Enums;
 

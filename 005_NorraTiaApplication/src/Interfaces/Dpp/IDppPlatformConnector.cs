@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Domain.Enums;
 
 namespace NorraTia.Application.Interfaces.Dpp;

@@ -11,5 +11,7 @@ public enum PlatformErrorType
     RateLimited,
     AccountNotFound,
     ConfigurationError,
-    ApiError
+    ApiError,
+    AuthenticationFailed,
+    Other
 }

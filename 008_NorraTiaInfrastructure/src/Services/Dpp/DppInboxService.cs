@@ -1,3 +1,5 @@
+using NorraTia.Application.Messaging.Queries;
+using NorraTia.Application.DTOs.Dpp;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Queries.Dpp.Campaign;

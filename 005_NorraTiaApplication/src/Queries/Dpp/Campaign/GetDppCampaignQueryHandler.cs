@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Domain.Entities.Dpp;
 using NorraTia.SharedKernel;
 

@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;

@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

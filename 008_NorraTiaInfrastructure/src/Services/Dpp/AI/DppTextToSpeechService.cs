@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
@@ -310,7 +311,7 @@ public class DppTextToSpeechService : IDppTextToSpeechService
                 Gender = ParseGender(v.Gender),
                 VoiceType = v.VoiceType.Contains("Neural", StringComparison.OrdinalIgnoreCase)
                     ? v.VoiceType.Contains("Multilingual", StringComparison.OrdinalIgnoreCase)
-                        ? TtsVoiceType.NeuralMultilingual
+                        ? TtsVoiceType.MultilingualNeural
                         : TtsVoiceType.Neural
                     : TtsVoiceType.Standard,
                 SampleAudioUrl = v.SampleRateHertz > 0 ? null : null,

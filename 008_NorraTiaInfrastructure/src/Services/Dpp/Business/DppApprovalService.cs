@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -1,5 +1,6 @@
 #nullable enable
 
+using NorraTia.Application.DTOs.Dpp;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Interfaces.Dpp;

@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Application.Interfaces.Dpp;
 using NorraTia.Domain.Enums;
 using NorraTia.Infrastructure.Data;

@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using System.Reflection;
 using System.Text;
 using Microsoft.EntityFrameworkCore;

@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.EntityFrameworkCore;

@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Application.Interfaces.Dpp;
 using NorraTia.Domain.Entities.Dpp;
 using NorraTia.Infrastructure.Data;

@@ -6,6 +6,7 @@ using System.Text.Json.Serialization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Interfaces;
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Application.Interfaces.Dpp;
 using NorraTia.Domain.Entities.Dpp;
 using NorraTia.Infrastructure.Data;
