@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 namespace NorraTia.Application.Interfaces.Dpp;
 
 public class MetaTargeting

@@ -344,7 +344,7 @@ public class DppInboxService : IDppInboxService
 
         // Mark unread inbound messages as read
         var unreadMessages = await _context.DppInboxMessages
-            .Where(m => m.ConversationId == conversationId && m.ReadAt == null && m.Direction == MessageDirection.Inbound)
+            .Where(m => m.ConversationId == conversationId && m.ReadAt == null && m.Direction == DppMessageDirection.Inbound)
             .ToListAsync(cancellationToken);
 
         foreach (var message in unreadMessages)

@@ -159,7 +159,7 @@ public class DppWebhookService : IDppWebhookService
             Platform = platform,
             CallbackUrl = request.CallbackUrl ?? GetDefaultCallbackUrl(platform),
             EventTypes = request.EventTypes,
-            Status = WebhookSubscriptionStatus.PendingValidation,
+            Status = WebhookSubscriptionStatus.Pending,
             CreatedAt = DateTime.UtcNow
         };
 

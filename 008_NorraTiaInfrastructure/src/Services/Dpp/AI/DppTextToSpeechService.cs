@@ -49,7 +49,7 @@ public class DppTextToSpeechService : IDppTextToSpeechService
             DppGenerationType.TextToSpeech,
             request.Provider,
             $"TTS: {request.Text[..Math.Min(50, request.Text.Length)]}...",
-            inputCount: 1);
+            variationCount: 1);
 
         // The job is saved before any provider call, so it exists in the database even when
         // generation later fails.
@@ -119,7 +119,7 @@ public class DppTextToSpeechService : IDppTextToSpeechService
             DppGenerationType.TextToSpeech,
             request.Provider,
             "TTS from SSML",
-            inputCount: 1);
+            variationCount: 1);
 
         _dbContext.Set<DppGenerationJob>().Add(job);
         await _dbContext.SaveChangesAsync(ct);

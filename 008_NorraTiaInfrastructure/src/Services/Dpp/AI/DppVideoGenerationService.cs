@@ -47,7 +47,7 @@ public class DppVideoGenerationService : IDppVideoGenerationService
             DppGenerationType.AvatarVideo,
             DppGenerationProvider.Creatify,
             $"Avatar video: {request.Script[..Math.Min(50, request.Script.Length)]}...",
-            outputCount: 1);
+            variationCount: 1);
 
         // The job is saved before any provider call so it has a stored row, and can be marked
         // Failed, even if the request below throws.
@@ -121,7 +121,7 @@ public class DppVideoGenerationService : IDppVideoGenerationService
             DppGenerationType.UrlToVideo,
             DppGenerationProvider.Creatify,
             $"URL to video: {url}",
-            outputCount: 1);
+            variationCount: 1);
 
         _dbContext.Set<DppGenerationJob>().Add(job);
         await _dbContext.SaveChangesAsync(ct);
@@ -179,7 +179,7 @@ public class DppVideoGenerationService : IDppVideoGenerationService
             DppGenerationType.AiShorts,
             DppGenerationProvider.Creatify,
             $"AI Shorts: {request.Topic}",
-            outputCount: 1);
+            variationCount: 1);
 
         _dbContext.Set<DppGenerationJob>().Add(job);
         await _dbContext.SaveChangesAsync(ct);
@@ -242,7 +242,7 @@ public class DppVideoGenerationService : IDppVideoGenerationService
             DppGenerationType.TextToVideo,
             request.Provider,
             request.Prompt,
-            outputCount: 1);
+            variationCount: 1);
 
         _dbContext.Set<DppGenerationJob>().Add(job);
         await _dbContext.SaveChangesAsync(ct);

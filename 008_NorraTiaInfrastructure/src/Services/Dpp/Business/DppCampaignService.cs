@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Application.Interfaces.Dpp;
 using NorraTia.Domain.Entities.Dpp;
 using NorraTia.Domain.Enums;

@@ -426,7 +426,7 @@ public class DppReportService : IDppReportService
         {
             DppReportFrequency.Daily => today <= now ? today.AddDays(1) : today,
             DppReportFrequency.Weekly => GetNextWeekday(now, (DayOfWeek)dayOfWeek, timeOfDay),
-            DppReportFrequency.Biweekly => GetNextWeekday(now, (DayOfWeek)dayOfWeek, timeOfDay).AddDays(7),
+            DppReportFrequency.BiWeekly => GetNextWeekday(now, (DayOfWeek)dayOfWeek, timeOfDay).AddDays(7),
             DppReportFrequency.Monthly => GetNextMonthDay(now, dayOfMonth, timeOfDay),
             DppReportFrequency.Quarterly => GetNextQuarterDay(now, dayOfMonth, timeOfDay),
             _ => today.AddDays(1)
@@ -500,7 +500,7 @@ public class DppReportService : IDppReportService
         {
             DppReportFrequency.Daily => (now.Date.AddDays(-1), now.Date.AddSeconds(-1)),
             DppReportFrequency.Weekly => (now.Date.AddDays(-7), now.Date.AddSeconds(-1)),
-            DppReportFrequency.Biweekly => (now.Date.AddDays(-14), now.Date.AddSeconds(-1)),
+            DppReportFrequency.BiWeekly => (now.Date.AddDays(-14), now.Date.AddSeconds(-1)),
             DppReportFrequency.Monthly => (now.Date.AddMonths(-1), now.Date.AddSeconds(-1)),
             DppReportFrequency.Quarterly => (now.Date.AddMonths(-3), now.Date.AddSeconds(-1)),
             _ => (now.Date.AddDays(-7), now.Date.AddSeconds(-1))

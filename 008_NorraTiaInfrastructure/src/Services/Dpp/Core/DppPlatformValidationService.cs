@@ -81,7 +81,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
         problems.Add(new DppConfigurationProblem
         {
             Platform = DppPlatform.Meta,
-            ProblemType = ConfigProblemType.GroupsDeprecated,
+            ProblemType = ConfigProblemType.MetaGroupsApiDeprecated,
             Message = "Facebook Groups API was deprecated April 2024. Group posting is not available via API. Use Pages for automated posting - Groups require manual posting through Facebook."
         });
 
