@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Domain.Entities.Dpp;
 using NorraTia.Domain.Enums;
 

@@ -630,7 +630,7 @@ public class DppWebhookService : IDppWebhookService
 
         return eventType.ToLowerInvariant() switch
         {
-            "messaging" or "direct_message" => WebhookEventType.DirectMessageReceived,
+            "messaging" or "direct_message" => WebhookEventType.MessageReceived,
             "feed" or "tweet_create" => WebhookEventType.PostCreated,
             "comment" => WebhookEventType.CommentReceived,
             "follow" => WebhookEventType.FollowReceived,

@@ -329,8 +329,8 @@ public class DppTextToSpeechService : IDppTextToSpeechService
     {
         TtsAudioFormat.Mp3 => "audio-24khz-160kbitrate-mono-mp3",
         TtsAudioFormat.Wav => "riff-24khz-16bit-mono-pcm",
-        TtsAudioFormat.Ogg => "ogg-24khz-16bit-mono-opus",
-        TtsAudioFormat.Webm => "webm-24khz-16bit-mono-opus",
+        TtsAudioFormat.OggOpus => "ogg-24khz-16bit-mono-opus",
+        TtsAudioFormat.WebmOpus => "webm-24khz-16bit-mono-opus",
         _ => "audio-24khz-160kbitrate-mono-mp3"
     };
 
@@ -477,8 +477,8 @@ public class DppTextToSpeechService : IDppTextToSpeechService
     {
         TtsAudioFormat.Mp3 => "MP3",
         TtsAudioFormat.Wav => "LINEAR16",
-        TtsAudioFormat.Ogg => "OGG_OPUS",
-        TtsAudioFormat.Webm => "WEBM_OPUS",
+        TtsAudioFormat.OggOpus => "OGG_OPUS",
+        TtsAudioFormat.WebmOpus => "WEBM_OPUS",
         _ => "MP3"
     };
 
@@ -518,8 +518,8 @@ public class DppTextToSpeechService : IDppTextToSpeechService
     {
         TtsAudioFormat.Mp3 => "audio/mpeg",
         TtsAudioFormat.Wav => "audio/wav",
-        TtsAudioFormat.Ogg => "audio/ogg",
-        TtsAudioFormat.Webm => "audio/webm",
+        TtsAudioFormat.OggOpus => "audio/ogg",
+        TtsAudioFormat.WebmOpus => "audio/webm",
         _ => "audio/mpeg"
     };
 
@@ -527,8 +527,8 @@ public class DppTextToSpeechService : IDppTextToSpeechService
     {
         TtsAudioFormat.Mp3 => "mp3",
         TtsAudioFormat.Wav => "wav",
-        TtsAudioFormat.Ogg => "ogg",
-        TtsAudioFormat.Webm => "webm",
+        TtsAudioFormat.OggOpus => "ogg",
+        TtsAudioFormat.WebmOpus => "webm",
         _ => "mp3"
     };
 

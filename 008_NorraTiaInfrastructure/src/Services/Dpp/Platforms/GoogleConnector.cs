@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Application.Interfaces.Dpp;
 
 namespace NorraTia.Infrastructure.Services.Dpp.Platforms;
