@@ -91,7 +91,7 @@ public class DppCampaignSyncJob : IScheduledJob
 
             // Get platform connections
             var platformConnections = await _dbContext.DppPlatformConnections
-                .Where(pc => pc.Status == Domain.Enums.DppConnectionStatus.Active)
+                .Where(pc => pc.Status == Domain.Enums.ConnectionStatus.Connected)
                 .ToListAsync(cancellationToken);
 
             // Campaigns are processed one at a time, so one campaign's failure is caught below and

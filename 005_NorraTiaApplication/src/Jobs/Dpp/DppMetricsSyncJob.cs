@@ -76,7 +76,7 @@ public class DppMetricsSyncJob : IScheduledJob
 
             // Get all active platform connections
             var activeConnections = await _dbContext.DppPlatformConnections
-                .Where(pc => pc.Status == DppConnectionStatus.Connected)
+                .Where(pc => pc.Status == ConnectionStatus.Connected)
                 .ToListAsync(cancellationToken);
 
             var today = DateTime.UtcNow.Date;
