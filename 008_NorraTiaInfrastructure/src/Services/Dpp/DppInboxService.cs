@@ -1,3 +1,5 @@
+using NorraTia.Application.Messaging.Queries;
+using NorraTia.Application.DTOs.Dpp;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -342,7 +344,7 @@ public class DppInboxService : IDppInboxService
 
         // Mark unread inbound messages as read
         var unreadMessages = await _context.DppInboxMessages
-            .Where(m => m.ConversationId == conversationId && m.ReadAt == null && m.Direction == MessageDirection.Inbound)
+            .Where(m => m.ConversationId == conversationId && m.ReadAt == null && m.Direction == DppMessageDirection.Inbound)
             .ToListAsync(cancellationToken);
 
         foreach (var message in unreadMessages)

@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -158,7 +159,7 @@ public class DppWebhookService : IDppWebhookService
             Platform = platform,
             CallbackUrl = request.CallbackUrl ?? GetDefaultCallbackUrl(platform),
             EventTypes = request.EventTypes,
-            Status = WebhookSubscriptionStatus.PendingValidation,
+            Status = WebhookSubscriptionStatus.Pending,
             CreatedAt = DateTime.UtcNow
         };
 
@@ -629,7 +630,7 @@ public class DppWebhookService : IDppWebhookService
 
         return eventType.ToLowerInvariant() switch
         {
-            "messaging" or "direct_message" => WebhookEventType.DirectMessageReceived,
+            "messaging" or "direct_message" => WebhookEventType.MessageReceived,
             "feed" or "tweet_create" => WebhookEventType.PostCreated,
             "comment" => WebhookEventType.CommentReceived,
             "follow" => WebhookEventType.FollowReceived,

@@ -1,3 +1,4 @@
+using NorraTia.Application.DTOs.Dpp;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
@@ -48,7 +49,7 @@ public class DppTextToSpeechService : IDppTextToSpeechService
             DppGenerationType.TextToSpeech,
             request.Provider,
             $"TTS: {request.Text[..Math.Min(50, request.Text.Length)]}...",
-            inputCount: 1);
+            variationCount: 1);
 
         // The job is saved before any provider call, so it exists in the database even when
         // generation later fails.
@@ -118,7 +119,7 @@ public class DppTextToSpeechService : IDppTextToSpeechService
             DppGenerationType.TextToSpeech,
             request.Provider,
             "TTS from SSML",
-            inputCount: 1);
+            variationCount: 1);
 
         _dbContext.Set<DppGenerationJob>().Add(job);
         await _dbContext.SaveChangesAsync(ct);
@@ -310,7 +311,7 @@ public class DppTextToSpeechService : IDppTextToSpeechService
                 Gender = ParseGender(v.Gender),
                 VoiceType = v.VoiceType.Contains("Neural", StringComparison.OrdinalIgnoreCase)
                     ? v.VoiceType.Contains("Multilingual", StringComparison.OrdinalIgnoreCase)
-                        ? TtsVoiceType.NeuralMultilingual
+                        ? TtsVoiceType.MultilingualNeural
                         : TtsVoiceType.Neural
                     : TtsVoiceType.Standard,
                 SampleAudioUrl = v.SampleRateHertz > 0 ? null : null,
@@ -328,8 +329,8 @@ public class DppTextToSpeechService : IDppTextToSpeechService
     {
         TtsAudioFormat.Mp3 => "audio-24khz-160kbitrate-mono-mp3",
         TtsAudioFormat.Wav => "riff-24khz-16bit-mono-pcm",
-        TtsAudioFormat.Ogg => "ogg-24khz-16bit-mono-opus",
-        TtsAudioFormat.Webm => "webm-24khz-16bit-mono-opus",
+        TtsAudioFormat.OggOpus => "ogg-24khz-16bit-mono-opus",
+        TtsAudioFormat.WebmOpus => "webm-24khz-16bit-mono-opus",
         _ => "audio-24khz-160kbitrate-mono-mp3"
     };
 
@@ -476,8 +477,8 @@ public class DppTextToSpeechService : IDppTextToSpeechService
     {
         TtsAudioFormat.Mp3 => "MP3",
         TtsAudioFormat.Wav => "LINEAR16",
-        TtsAudioFormat.Ogg => "OGG_OPUS",
-        TtsAudioFormat.Webm => "WEBM_OPUS",
+        TtsAudioFormat.OggOpus => "OGG_OPUS",
+        TtsAudioFormat.WebmOpus => "WEBM_OPUS",
         _ => "MP3"
     };
 
@@ -517,8 +518,8 @@ public class DppTextToSpeechService : IDppTextToSpeechService
     {
         TtsAudioFormat.Mp3 => "audio/mpeg",
         TtsAudioFormat.Wav => "audio/wav",
-        TtsAudioFormat.Ogg => "audio/ogg",
-        TtsAudioFormat.Webm => "audio/webm",
+        TtsAudioFormat.OggOpus => "audio/ogg",
+        TtsAudioFormat.WebmOpus => "audio/webm",
         _ => "audio/mpeg"
     };
 
@@ -526,8 +527,8 @@ public class DppTextToSpeechService : IDppTextToSpeechService
     {
         TtsAudioFormat.Mp3 => "mp3",
         TtsAudioFormat.Wav => "wav",
-        TtsAudioFormat.Ogg => "ogg",
-        TtsAudioFormat.Webm => "webm",
+        TtsAudioFormat.OggOpus => "ogg",
+        TtsAudioFormat.WebmOpus => "webm",
         _ => "mp3"
     };
 
