@@ -89,7 +89,7 @@ public sealed class GetSuggestedTrainControlOverlaysQueryHandler(
             .IgnoreQueryFilters()
             .Where(r => r.DeletedAt == null
                      && r.OrganizationId == SystemEntityIds.SystemOrganization
-                     && r.Status == RulebookStatus.Active)
+                     && r.Status == SystemRulebookStatus.Published)
             .Select(r => new
             {
                 r.Id,

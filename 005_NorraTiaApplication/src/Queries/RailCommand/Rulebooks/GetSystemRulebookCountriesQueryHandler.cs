@@ -29,7 +29,7 @@ public sealed class GetSystemRulebookCountriesQueryHandler
             .AsNoTracking()
             .Where(r => r.DeletedAt == null)
             .Where(r => r.OrganizationId == SystemEntityIds.SystemOrganization)
-            .Where(r => r.Status == ContentStatus.Active)
+            .Where(r => r.Status == SystemRulebookStatus.Published)
             .Select(r => r.Citation!)
             .ToListAsync(cancellationToken);
 

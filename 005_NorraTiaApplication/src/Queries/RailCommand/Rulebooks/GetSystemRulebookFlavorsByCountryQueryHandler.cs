@@ -41,7 +41,7 @@ public sealed class GetSystemRulebookFlavorsByCountryQueryHandler
             .AsNoTracking()
             .Where(rb => rb.DeletedAt == null)
             .Where(rb => rb.OrganizationId == SystemEntityIds.SystemOrganization)
-            .Where(rb => rb.Status == ContentStatus.Active)
+            .Where(rb => rb.Status == SystemRulebookStatus.Published)
             .Where(rb => rb.Citation != null)
             .Select(rb => new RulebookProjection
             {
