@@ -799,6 +799,10 @@ public interface IApplicationDbContext
     /// </summary>
     void ClearChangeTracker();
     /// <summary>
+    /// The change-tracking entry of <paramref name="entity"/>, to set its state or a property's value.
+    /// </summary>
+    Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry<TEntity> Entry<TEntity>(TEntity entity) where TEntity : class;
+    /// <summary>
     /// Bypasses the tenant and user slug content visibility filters for the duration
     /// of the returned IDisposable. Required for system scans and cross-tenant queries
     /// in automation handlers.

@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.Domain.Identity;
 using NorraTia.SharedKernel;
 

@@ -2,6 +2,7 @@ namespace NorraTia.Application.Commands.EmailCampaigns;
 
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Application.Interfaces.Dpp;
 using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;

@@ -1,6 +1,7 @@
 using CQRSHandler = NorraTia.SharedKernel.ICommandHandler<NorraTia.Application.Commands.LayoutSignalHeads.CreateLayoutSignalHeadCommand, NorraTia.Application.Commands.LayoutSignalHeads.CreateLayoutSignalHeadResult>;
 using NorraTia.SharedKernel;
 using NorraTia.Application.Common;
+using NorraTia.Domain.Entities;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
 
