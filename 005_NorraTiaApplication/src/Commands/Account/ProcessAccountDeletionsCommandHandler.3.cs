@@ -133,7 +133,7 @@ public partial class ProcessAccountDeletionsCommandHandler : ICommandHandler<Pro
             try
             {
                 await _stripeService.CancelSubscriptionAsync(
-                    org.StripeSubscriptionId, cancelImmediately: true, cancellationToken);
+                    org.StripeSubscriptionId, immediately: true, cancellationToken);
                 _logger.LogInformation(
                     "Cancelled Stripe subscription {SubId} for org {OrgId}",
                     org.StripeSubscriptionId, orgId);

@@ -153,7 +153,7 @@ public partial class ProcessAccountDeletionsCommandHandler
             orgId, userId);
 
         // Phase 1: Blob storage cleanup (before any DB deletes)
-        await DeleteBlobStorageAsync(orgId, cancellationToken);
+        await DeleteOrganizationBlobsAsync(orgId, cancellationToken);
 
         // Phase 2: Leaf entities + mid-tier entities
         await DeleteLeafEntitiesAsync(orgId, userId, cancellationToken);

@@ -401,7 +401,7 @@ public class ProcessBatchItemCommandHandler : ICommandHandler<ProcessBatchItemCo
                 effectiveRoadNumber);
 
             // Set the detected properties on the draft
-            draftAsset.UpdateTechnicalSpecs(manufacturer, modelNumber);
+            draftAsset.UpdateTechnicalSpecs(manufacturer, modelNumber, manufacturerSku: null, yearManufactured: null);
             // The draft is always created, even for duplicates. Duplicates are linked rather than
             // dropped, and left for review.
             draftAsset.MarkAsDraft(); // Mark as draft for review

@@ -174,7 +174,7 @@ public class ImportOperationsProXmlCommandHandler
                         "Imported from JMRI OperationsPro dataset",
                         era,
                         era == null);
-                    layout.ConfigureForOperations();
+                    layout.ConfigureForOperations(supportsOperations: true);
                     await _context.Layouts.AddAsync(layout, ct);
                 }
 

@@ -246,7 +246,7 @@ public class ImportTrainControllerCommandHandler : ICommandHandler<ImportTrainCo
                         status: LayoutStatus.Draft,
                         description: $"Imported from TrainController file: {command.FileName}");
 
-                    layout.ConfigureForOperations(railCommandEnabled: true);
+                    layout.ConfigureForOperations(supportsOperations: true);
                     layout.UpdateOperationsTechnology(true, false, false, false, parseResult.SignalConfigs.Count > 0);
                     await _context.Layouts.AddAsync(layout, ct);
                 }

@@ -191,11 +191,11 @@ public partial class ImportJmriRosterFileCommandHandler
                     var newRollingStock = RollingStock.Create(
                         organizationId: command.OrganizationId,
                         reportingMark: reportingMark,
-                        name: name,
+                        roadName: name,
                         type: RollingStockType.Locomotive,
                         scale: "HO",
                         roadNumber: roadNumber,
-                        era: RailroadEra.Era4_Precision);
+                        introducedEra: RailroadEra.Era4_Precision);
 
                     // Set the JMRI id so reports and round-trips preserve the original identifier
                     newRollingStock.SetName(rosterId);

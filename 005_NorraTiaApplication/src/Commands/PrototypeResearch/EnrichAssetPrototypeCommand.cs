@@ -93,9 +93,9 @@ public class EnrichAssetPrototypeCommandHandler : ICommandHandler<EnrichAssetPro
         // 2. Resolve via the identity resolver
         var request = new PrototypeResolveRequest(
             IdentificationSystem: rollingStock.IdentificationSystem.ToString(),
-            Mark: mark,
-            Number: number,
-            Evn: string.IsNullOrWhiteSpace(rollingStock.EuropeanVehicleNumber) ? null : rollingStock.EuropeanVehicleNumber,
+            ReportingMark: mark,
+            RoadNumber: number,
+            GlobalIdentifier: string.IsNullOrWhiteSpace(rollingStock.EuropeanVehicleNumber) ? null : rollingStock.EuropeanVehicleNumber,
             EquipmentType: rollingStock.Type.ToString());
 
         var protoId = await _resolver.ResolveAsync(request, cancellationToken);

@@ -129,9 +129,9 @@ LIMIT 500";
             if (locomotives.Any())
             {
                 var imported = await _prototypeService.ImportMuseumRosterAsync(
-                    source: "Wikidata",
-                    rollingStocks: locomotives,
-                    ct: cancellationToken);
+                    museumSource: "Wikidata",
+                    equipment: locomotives,
+                    cancellationToken: cancellationToken);
 
                 _logger.LogInformation(
                     "Imported {Count} locomotives from Wikidata",

@@ -237,13 +237,11 @@ public class CreateRollingStockCommandHandler : ICommandHandler<CreateRollingSto
                 !string.IsNullOrWhiteSpace(command.Color))
             {
                 rollingStock.UpdatePhysicalCharacteristics(
-                    lengthInches: command.LengthInches,
-                    heightInches: null,
-                    widthInches: null,
-                    weightOunces: command.WeightOunces,
-                    color: command.Color,
-                    secondaryColor: null,
-                    paintScheme: null);
+                    length: command.LengthInches,
+                    width: null,
+                    height: null,
+                    weight: command.WeightOunces,
+                    color: command.Color);
             }
 
             // Era

@@ -36,7 +36,7 @@ public class CheckIdlePlayersCommandHandler : ICommandHandler<CheckIdlePlayersCo
             var now = DateTime.UtcNow;
 
             var playerJobs = await _context.JobAssignments
-                .Where(j => j.Mode == Domain.Entities.Simulation.AssignmentMode.HumanPlayer &&
+                .Where(j => j.Mode == Domain.Enums.JobMode.PlayerControlled &&
                            j.IsActive &&
                            j.PlayerLastActivityAtUtc != null)
                 .ToListAsync(cancellationToken);

@@ -100,7 +100,7 @@ public class StartWrittenExamCommandHandler : ICommandHandler<StartWrittenExamCo
             var allQuestions = await _context.CertificationQuestionBanks
                 .Where(q => q.CertificationDefinitionId == definition.Id
                          && q.IsActive
-                         && q.ExamType == CertificationExamType.Written
+                         && q.ExamType == QuestionExamType.Written
                          && q.DeletedAt == null)
                 .ToListAsync(cancellationToken);
 

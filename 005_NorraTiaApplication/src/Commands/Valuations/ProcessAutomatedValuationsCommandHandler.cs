@@ -184,7 +184,7 @@ public class ProcessAutomatedValuationsCommandHandler : ICommandHandler<ProcessA
                     var history = ValuationHistory.Create(
                         organizationId: organizationId,
                         rollingStockId: item.Id,
-                        value: valuationResult.Value,
+                        estimatedValue: valuationResult.Value,
                         method: ValuationMethod.AIValuation,
                         source: ValuationSource.AI);
 

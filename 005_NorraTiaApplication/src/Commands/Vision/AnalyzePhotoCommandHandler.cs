@@ -348,7 +348,7 @@ public class AnalyzePhotoCommandHandler : ICommandHandler<AnalyzePhotoCommand, A
                     command.OrganizationId,
                     rollingStockId.Value,
                     photo.Id,
-                    cost: syntheticCost,
+                    costInCents: syntheticCost,
                     processingTimeMs: visionProcessingTime);
 
                 _context.VisionAnalysisLogs.Add(visionLog);

@@ -116,7 +116,7 @@ public sealed class SubmitWebbTurnCommandHandler : ICommandHandler<SubmitWebbTur
         var turn = WebbAuthoringTurn.Create(
             sessionId: session.Id,
             turnNumber: turnNumber,
-            promptTemplateId: command.PromptTemplateId,
+            promptId: command.PromptTemplateId,
             promptVersion: command.PromptVersion,
             model: command.Model,
             inputTokens: completion.InputTokens,
@@ -124,10 +124,10 @@ public sealed class SubmitWebbTurnCommandHandler : ICommandHandler<SubmitWebbTur
             cacheReadTokens: completion.CacheReadTokens,
             cacheCreationTokens: completion.CacheCreationTokens,
             costUsd: completion.CostUsd,
-            inputPromptText: command.OpenPromptText,
-            outputAssistantMessage: completion.AssistantMessage,
-            outputEmittedJson: completion.EmittedJson,
-            emittedJsonValidationError: null,
+            userPromptText: command.OpenPromptText,
+            assistantMessageText: completion.AssistantMessage,
+            emittedJsonBlob: completion.EmittedJson,
+            toolCallsJsonBlob: null,
             durationMs: completion.DurationMs);
 
         // Persist the new turn row directly on the context rather than appending
