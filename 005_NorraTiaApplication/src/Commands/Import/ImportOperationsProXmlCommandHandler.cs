@@ -197,7 +197,7 @@ public class ImportOperationsProXmlCommandHandler
                         opsLocation.UpdateCapacity(
                             loc.Tracks.Count,
                             loc.Tracks.Sum(t => t.Length ?? 0));
-                        opsLocation.SetInterchange(locationType == OperationsLocationType.Interchange);
+                        opsLocation.SetInterchange(locationType == OperationsLocationType.Interchange, interchangeRailroad: null);
                         opsLocation.UpdateDetails(
                             loc.Name, locationType, notes: BuildLocationNotes(loc));
 

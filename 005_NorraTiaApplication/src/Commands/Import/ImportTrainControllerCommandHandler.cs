@@ -657,12 +657,12 @@ public class ImportTrainControllerCommandHandler : ICommandHandler<ImportTrainCo
             var edge = LayoutGraphEdge.Create(
                 layoutId: layoutId,
                 organizationId: organizationId,
-                aNodeId: fromNode.Id,
-                bNodeId: toNode.Id,
-                trackForm: "Straight",
-                tracks: "Main",
-                toLoc: null,
-                frLoc: null);
+                sourceNodeId: fromNode.Id,
+                targetNodeId: toNode.Id,
+                geometryType: "Straight",
+                trackClass: "Main",
+                lengthMm: null,
+                maxSpeedMph: null);
             // One bidirectional edge stands for both travel directions, which is why reverse
             // duplicates are dropped above.
             edge.SetBidirectional(true);
@@ -700,12 +700,9 @@ public class ImportTrainControllerCommandHandler : ICommandHandler<ImportTrainCo
             layoutId: layoutId,
             organizationId: organizationId,
             name: nodeName,
-            type: GraphNodeType.Connector,
-            xGrid: col,
-            yGrid: row,
-            xPixel: 0.0,
-            yPixel: 0.0,
-            yawDegree: 0.0);
+            nodeType: GraphNodeType.Connector,
+            gridX: col,
+            gridY: row);
 
         connectorNodes[key] = node;
         nodes.Add(node);

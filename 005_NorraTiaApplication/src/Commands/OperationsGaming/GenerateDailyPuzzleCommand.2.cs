@@ -97,8 +97,8 @@ public class GenerateDailyPuzzleCommandHandler : ICommandHandler<GenerateDailyPu
                 description: $"A {GetDifficultyName(difficultyLevel)} {puzzleType} puzzle for {targetDate:MMMM dd, yyyy}",
                 configuration: configuration,
                 solution: solution,
-                targetMovements: targetMovements,
-                timeLimitSeconds: timeLimitSeconds,
+                optimalMoves: targetMovements,
+                targetTimeSeconds: timeLimitSeconds,
                 basePoints: basePoints
             );
 

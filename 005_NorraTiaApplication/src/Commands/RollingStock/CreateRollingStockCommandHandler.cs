@@ -262,8 +262,7 @@ public class CreateRollingStockCommandHandler : ICommandHandler<CreateRollingSto
                 rollingStock.UpdatePurchaseInfo(
                     purchasePrice: command.PurchasePrice,
                     purchaseDate: command.PurchaseDate,
-                    purchaseLocation: command.PurchaseLocation,
-                    currentValue: null);
+                    purchaseFrom: command.PurchaseLocation);
             }
 
             // Notes
