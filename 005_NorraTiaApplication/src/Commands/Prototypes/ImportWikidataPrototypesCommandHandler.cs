@@ -268,10 +268,8 @@ LIMIT 500";
                     if (!string.IsNullOrWhiteSpace(evn))
                     {
                         equipment.SetUicIdentification(
-                            evn: evn,
-                            vkm: binding.GetValue("vkm"),
-                            operatorPrefix: null,
-                            operatorOrganization: null);
+                            europeanVehicleNumber: evn,
+                            vehicleKeeperMarking: binding.GetValue("vkm"));
                     }
                 }
 
