@@ -199,7 +199,7 @@ public class ImportOperationsProXmlCommandHandler
                             loc.Tracks.Sum(t => t.Length ?? 0));
                         opsLocation.SetInterchange(locationType == OperationsLocationType.Interchange, interchangeRailroad: null);
                         opsLocation.UpdateDetails(
-                            loc.Name, locationType, notes: BuildLocationNotes(loc));
+                            loc.Name, locationType, division: null, subdivisionId: null, milePost: null, operatingHours: null, notes: BuildLocationNotes(loc));
 
                         await _context.OperationsLocations.AddAsync(opsLocation, ct);
                         result.LocationCount++;

@@ -291,7 +291,7 @@ public class CreateRollingStockCommandHandler : ICommandHandler<CreateRollingSto
                 // empty.
                 rollingStock.SetDecoderInfo(
                     manufacturer: command.DecoderManufacturer ?? command.DecoderBrand,
-                    modelNumber:  command.DecoderModel);
+                    model:  command.DecoderModel);
             }
 
             // The free-text decoder goes into Notes only when no DecoderBrand was given, because
