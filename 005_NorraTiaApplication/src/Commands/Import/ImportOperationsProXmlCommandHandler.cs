@@ -174,7 +174,7 @@ public class ImportOperationsProXmlCommandHandler
                         "Imported from JMRI OperationsPro dataset",
                         era,
                         era == null);
-                    layout.ConfigureForOperations();
+                    layout.ConfigureForOperations(supportsOperations: true);
                     await _context.Layouts.AddAsync(layout, ct);
                 }
 
@@ -197,9 +197,9 @@ public class ImportOperationsProXmlCommandHandler
                         opsLocation.UpdateCapacity(
                             loc.Tracks.Count,
                             loc.Tracks.Sum(t => t.Length ?? 0));
-                        opsLocation.SetInterchange(locationType == OperationsLocationType.Interchange);
+                        opsLocation.SetInterchange(locationType == OperationsLocationType.Interchange, interchangeRailroad: null);
                         opsLocation.UpdateDetails(
-                            loc.Name, locationType, notes: BuildLocationNotes(loc));
+                            loc.Name, locationType, division: null, subdivisionId: null, milePost: null, operatingHours: null, notes: BuildLocationNotes(loc));
 
                         await _context.OperationsLocations.AddAsync(opsLocation, ct);
                         result.LocationCount++;

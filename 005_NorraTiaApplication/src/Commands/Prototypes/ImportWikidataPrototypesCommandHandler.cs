@@ -129,9 +129,9 @@ LIMIT 500";
             if (locomotives.Any())
             {
                 var imported = await _prototypeService.ImportMuseumRosterAsync(
-                    source: "Wikidata",
-                    rollingStocks: locomotives,
-                    ct: cancellationToken);
+                    museumSource: "Wikidata",
+                    equipment: locomotives,
+                    cancellationToken: cancellationToken);
 
                 _logger.LogInformation(
                     "Imported {Count} locomotives from Wikidata",
@@ -268,10 +268,8 @@ LIMIT 500";
                     if (!string.IsNullOrWhiteSpace(evn))
                     {
                         equipment.SetUicIdentification(
-                            evn: evn,
-                            vkm: binding.GetValue("vkm"),
-                            operatorPrefix: null,
-                            operatorOrganization: null);
+                            europeanVehicleNumber: evn,
+                            vehicleKeeperMarking: binding.GetValue("vkm"));
                     }
                 }
 

@@ -237,13 +237,11 @@ public class CreateRollingStockCommandHandler : ICommandHandler<CreateRollingSto
                 !string.IsNullOrWhiteSpace(command.Color))
             {
                 rollingStock.UpdatePhysicalCharacteristics(
-                    lengthInches: command.LengthInches,
-                    heightInches: null,
-                    widthInches: null,
-                    weightOunces: command.WeightOunces,
-                    color: command.Color,
-                    secondaryColor: null,
-                    paintScheme: null);
+                    length: command.LengthInches,
+                    width: null,
+                    height: null,
+                    weight: command.WeightOunces,
+                    color: command.Color);
             }
 
             // Era
@@ -264,8 +262,7 @@ public class CreateRollingStockCommandHandler : ICommandHandler<CreateRollingSto
                 rollingStock.UpdatePurchaseInfo(
                     purchasePrice: command.PurchasePrice,
                     purchaseDate: command.PurchaseDate,
-                    purchaseLocation: command.PurchaseLocation,
-                    currentValue: null);
+                    purchaseFrom: command.PurchaseLocation);
             }
 
             // Notes
@@ -294,7 +291,7 @@ public class CreateRollingStockCommandHandler : ICommandHandler<CreateRollingSto
                 // empty.
                 rollingStock.SetDecoderInfo(
                     manufacturer: command.DecoderManufacturer ?? command.DecoderBrand,
-                    modelNumber:  command.DecoderModel);
+                    model:  command.DecoderModel);
             }
 
             // The free-text decoder goes into Notes only when no DecoderBrand was given, because
