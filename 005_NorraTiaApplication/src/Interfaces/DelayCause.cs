@@ -14,5 +14,6 @@ public enum DelayCause
     TrackCondition,
     Congestion,
     LateConnection,
-    Other
+    Other,
+    Hotbox
 }

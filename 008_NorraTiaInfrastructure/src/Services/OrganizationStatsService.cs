@@ -133,7 +133,7 @@ public class OrganizationStatsService : IOrganizationStatsService
             var photoStorageBytes = await _context.Photos
                 .IgnoreQueryFilters()
                 .Where(p => p.OrganizationId == organizationId && p.DeletedAt == null)
-                .SumAsync(p => p.FileSize, cancellationToken) ?? 0;
+                .SumAsync(p => p.FileSize, cancellationToken);
 
             // Count photos
             var photoCount = await _context.Photos
@@ -144,7 +144,7 @@ public class OrganizationStatsService : IOrganizationStatsService
             var documentStorageBytes = await _context.Documents
                 .IgnoreQueryFilters()
                 .Where(d => d.OrganizationId == organizationId && d.DeletedAt == null)
-                .SumAsync(d => d.FileSize, cancellationToken) ?? 0;
+                .SumAsync(d => d.FileSize, cancellationToken);
 
             // Count documents
             var documentCount = await _context.Documents

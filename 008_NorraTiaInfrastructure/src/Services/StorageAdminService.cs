@@ -5,6 +5,7 @@ using Azure.Storage.Blobs.Specialized;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Interfaces;
+using BlobInfo = NorraTia.Application.Interfaces.BlobInfo;
 
 namespace NorraTia.Infrastructure.Services;
 

@@ -57,7 +57,7 @@ public class SwitchlistGeneratorService : ISwitchlistGeneratorService
 
             if (request.ScheduledDeparture.HasValue)
             {
-                switchlist.SetSchedule(request.ScheduledDeparture);
+                switchlist.SetSchedule(request.ScheduledDeparture, null);
             }
 
             // A level of 1 or below is not passed on, leaving whatever difficulty

@@ -88,7 +88,7 @@ public class MechanicalNpcService : IMechanicalNpcService
             bool mandatorySetOut = defect.Severity == MechanicalSeverity.Critical ||
                 (defect.IsSafetyAppliance && defect.Severity >= MechanicalSeverity.Major) ||
                 ((defect.DefectType == MechanicalDefectType.Brake ||
-                  defect.DefectType == MechanicalDefectType.TruckAssembly) &&
+                  defect.DefectType == MechanicalDefectType.Truck) &&
                  defect.Severity >= MechanicalSeverity.Major);
 
             BadOrderDisposition disposition;

@@ -199,7 +199,7 @@ public class TrainMasterNpcService : ITrainMasterNpcService
                 disposition = DelayDisposition.Recrewed;
                 recrew = true;
             }
-            else if (delay.Cause == DelayCause.Mechanical && delay.EstimatedMinutes >= 180)
+            else if (delay.Cause == DelayCause.MechanicalFailure && delay.EstimatedMinutes >= 180)
             {
                 disposition = DelayDisposition.Annulled;
             }

@@ -148,7 +148,7 @@ public class ExternalPanelService : IExternalPanelService
             {
                 PanelId = panelId,
                 PanelName = GetPanel(layoutId, panelId)?.Name ?? "",
-                EventType = ExternalPanelEventType.UnmappedInput,
+                EventType = ExternalPanelEventType.InputFailed,
                 HardwareAddress = inputEvent.HardwareAddress
             });
             return ExternalInputResult.NoBinding();
@@ -250,7 +250,7 @@ public class ExternalPanelService : IExternalPanelService
             {
                 PanelId = panelId,
                 PanelName = GetPanel(layoutId, panelId)?.Name ?? "",
-                EventType = ExternalPanelEventType.InputProcessed,
+                EventType = ExternalPanelEventType.InputRouted,
                 HardwareAddress = inputEvent.HardwareAddress,
                 ControlId = controlId
             });

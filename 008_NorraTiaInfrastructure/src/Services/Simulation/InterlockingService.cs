@@ -435,7 +435,7 @@ namespace NorraTia.Infrastructure.Services.Simulation;
             if (_conditionsEngine == null) return;
             if (!_interlocks.TryGetValue(layoutId, out var layoutInterlocks)) return;
 
-            foreach (var def in layoutInterlocks.Values.Where(d => d.Type == InterlockType.Conditional && d.Condition != null))
+            foreach (var def in layoutInterlocks.Values.Where(d => d.Type == InterlockType.ConditionalLock && d.Condition != null))
             {
                 // The condition is evaluated outside the element lock. The lock is then added or
                 // removed to match the result, so repeated ticks with the same result change

@@ -33,12 +33,12 @@ public class ScheduleExecutionEngine : IScheduleExecutionEngine
     public void UnregisterLayout(Guid layoutId)
     {
         // Removing the layout first means later ticks find no layout and return. Marking each
-        // state Cancelled informs callers that still hold references to those states.
+        // state Stopped informs callers that still hold references to those states.
         if (_layouts.TryRemove(layoutId, out var executions))
         {
             foreach (var state in executions.Values)
             {
-                state.Phase = ScheduleExecutionPhase.Cancelled;
+                state.Phase = ScheduleExecutionPhase.Stopped;
             }
         }
     }
@@ -102,7 +102,7 @@ public class ScheduleExecutionEngine : IScheduleExecutionEngine
             return;
         }
 
-        state.Phase = ScheduleExecutionPhase.Cancelled;
+        state.Phase = ScheduleExecutionPhase.Stopped;
         state.Log.Add(new ScheduleExecutionLogEntry
         {
             Timestamp = DateTime.UtcNow,
@@ -126,7 +126,7 @@ public class ScheduleExecutionEngine : IScheduleExecutionEngine
 
         foreach (var state in executions.Values)
         {
-            state.Phase = ScheduleExecutionPhase.Cancelled;
+            state.Phase = ScheduleExecutionPhase.Stopped;
         }
 
         executions.Clear();

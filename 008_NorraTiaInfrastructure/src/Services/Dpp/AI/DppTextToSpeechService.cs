@@ -504,14 +504,14 @@ public class DppTextToSpeechService : IDppTextToSpeechService
     #region Helpers
 
     /// <summary>
-    /// Matching ignores case. Null or any other value maps to NotSpecified.
+    /// Matching ignores case. Null or any other value maps to Unspecified.
     /// </summary>
     private static TtsVoiceGender ParseGender(string? gender) => gender?.ToUpperInvariant() switch
     {
         "MALE" => TtsVoiceGender.Male,
         "FEMALE" => TtsVoiceGender.Female,
         "NEUTRAL" => TtsVoiceGender.Neutral,
-        _ => TtsVoiceGender.NotSpecified
+        _ => TtsVoiceGender.Unspecified
     };
 
     private static string GetMimeType(TtsAudioFormat format) => format switch

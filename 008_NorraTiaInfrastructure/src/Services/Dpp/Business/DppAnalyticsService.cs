@@ -298,7 +298,7 @@ public class DppAnalyticsService : IDppAnalyticsService
             .Include(p => p.Platforms)
             .Where(p => p.OrganizationId == organizationId &&
                         p.DeletedAt == null &&
-                        p.Status == PostStatus.Published &&
+                        p.Status == DppPostStatus.Published &&
                         p.PublishedAt >= range.Start &&
                         p.PublishedAt <= range.End)
             .ToListAsync(ct);
