@@ -865,7 +865,7 @@ public class EquipmentReferenceService : IEquipmentReferenceService
     {
         return new EquipmentReferenceResult
         {
-            Source = ReferenceSource.PrototypeDatabase,
+            Source = ReferenceSource.PrototypeEquipment,
             SourceId = prototype.Id,
             Confidence = 0.95m, // Prototype data is high confidence
             ReportingMark = prototype.ReportingMark,

@@ -4,6 +4,7 @@ using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities.RailCommand;
 using NorraTia.Domain.Enums.RailCommand;
+using NorraTia.Domain.Enums;
 
 namespace NorraTia.Infrastructure.Services;
 

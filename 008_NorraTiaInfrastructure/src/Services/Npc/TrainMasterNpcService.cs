@@ -196,16 +196,16 @@ public class TrainMasterNpcService : ITrainMasterNpcService
             // Recrewed, not Annulled.
             if (delay.CrewWillOutlaw || delay.Cause == DelayCause.Hotbox)
             {
-                disposition = DelayDisposition.Recrewed;
+                disposition = DelayDisposition.Recrew;
                 recrew = true;
             }
             else if (delay.Cause == DelayCause.MechanicalFailure && delay.EstimatedMinutes >= 180)
             {
-                disposition = DelayDisposition.Annulled;
+                disposition = DelayDisposition.Annul;
             }
             else
             {
-                disposition = DelayDisposition.Held;
+                disposition = DelayDisposition.Hold;
             }
 
             var npcContext = BuildNpcContext(trainMaster, division);

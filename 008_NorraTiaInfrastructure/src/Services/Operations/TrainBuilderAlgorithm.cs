@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 
 namespace NorraTia.Infrastructure.Services.Operations;
 
@@ -66,7 +67,7 @@ public class TrainBuilderAlgorithm : ITrainBuilderAlgorithm
                 .Where(c => c.LayoutId == request.LayoutId 
                     && c.OrganizationId == request.OrganizationId 
                     && c.DeletedAt == null
-                    && c.Status != CarCardStatus.Bad
+                    && c.Status != CarCardStatus.BadOrder
                     && c.Status != CarCardStatus.Scrapped
                     && string.IsNullOrEmpty(c.AssignedTrainSymbol));
 

@@ -164,10 +164,10 @@ public class ExternalPanelService : IExternalPanelService
                 result = _panelControlService.ReleaseButton(layoutId, controlId);
                 break;
             case ExternalInputAction.SetToggleOn:
-                result = _panelControlService.SetToggle(layoutId, controlId, on: true);
+                result = _panelControlService.SetToggle(layoutId, controlId, isOn: true);
                 break;
             case ExternalInputAction.SetToggleOff:
-                result = _panelControlService.SetToggle(layoutId, controlId, on: false);
+                result = _panelControlService.SetToggle(layoutId, controlId, isOn: false);
                 break;
             case ExternalInputAction.ToggleState:
                 {
