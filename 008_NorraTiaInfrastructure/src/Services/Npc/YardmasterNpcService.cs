@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
-using RailCommand = NorraTia.Domain.Enums.RailCommand;
+using SwitchMoveType = NorraTia.Domain.Enums.RailCommand.SwitchMoveType;
 
 namespace NorraTia.Infrastructure.Services.Npc;
 
@@ -748,14 +748,14 @@ public class YardmasterNpcService : IYardmasterNpcService
                         // every move still gets a valid type.
                         var moveType = typeStr.ToLowerInvariant() switch
                         {
-                            "classify" => RailCommand.SwitchMoveType.Classify,
-                            "spot" => RailCommand.SwitchMoveType.Spot,
-                            "pull" or "pickup" => RailCommand.SwitchMoveType.Pickup,
-                            "runaround" => RailCommand.SwitchMoveType.RunAround,
-                            "lift" or "couple" => RailCommand.SwitchMoveType.Lift,
-                            "setout" => RailCommand.SwitchMoveType.SetOut,
-                            "kick" => RailCommand.SwitchMoveType.Classify,
-                            _ => RailCommand.SwitchMoveType.Classify
+                            "classify" => SwitchMoveType.Classify,
+                            "spot" => SwitchMoveType.Spot,
+                            "pull" or "pickup" => SwitchMoveType.Pickup,
+                            "runaround" => SwitchMoveType.RunAround,
+                            "lift" or "couple" => SwitchMoveType.Lift,
+                            "setout" => SwitchMoveType.SetOut,
+                            "kick" => SwitchMoveType.Classify,
+                            _ => SwitchMoveType.Classify
                         };
 
                         moves.Add(new YardSwitchMove
@@ -833,7 +833,7 @@ public class YardmasterNpcService : IYardmasterNpcService
                             CarReportingMark = car.ReportingMark,
                             FromTrack = car.CurrentTrack,
                             ToTrack = targetTrack.TrackName,
-                            MoveType = RailCommand.SwitchMoveType.Classify,
+                            MoveType = SwitchMoveType.Classify,
                             Instruction = $"Classify to {car.Destination ?? "local"}"
                         });
                     }
@@ -854,7 +854,7 @@ public class YardmasterNpcService : IYardmasterNpcService
                         CarReportingMark = car.ReportingMark,
                         FromTrack = car.CurrentTrack,
                         ToTrack = request.TargetIndustry ?? "Industry",
-                        MoveType = RailCommand.SwitchMoveType.Spot,
+                        MoveType = SwitchMoveType.Spot,
                         Instruction = $"Spot at {request.TargetIndustry}"
                     });
                 }

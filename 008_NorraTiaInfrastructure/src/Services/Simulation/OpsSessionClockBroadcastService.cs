@@ -144,7 +144,7 @@ public class OpsSessionClockBroadcastService : BackgroundService
         {
             await using var context = await _contextFactory.CreateDbContextAsync(ct);
             var sessions = await context.OpsSessions
-                .Where(s => s.DeletedAt == null && s.Status == Domain.Entities.RailCommand.SessionStatus.Active)
+                .Where(s => s.DeletedAt == null && s.Status == Domain.Enums.RailCommand.OpsSessionStatus.Active)
                 .Select(s => new { s.Id, s.LayoutId })
                 .ToListAsync(ct);
 
