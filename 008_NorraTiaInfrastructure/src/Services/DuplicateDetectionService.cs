@@ -60,7 +60,7 @@ public class DuplicateDetectionService : IDuplicateDetectionService
         var matches = await _context.RollingStocks
             .Where(r =>
                 r.Id != item.Id &&
-                r.OrganizationId == tenantId.Value &&
+                r.OrganizationId == tenantId &&
                 r.Type == item.Type &&
                 r.Scale == item.Scale &&
                 r.ReportingMark == item.ReportingMark &&
@@ -112,12 +112,12 @@ public class DuplicateDetectionService : IDuplicateDetectionService
             // detecting user.
             var now = DateTime.UtcNow;
             group = DuplicateGroup.Create(
-                tenantId: tenantId.Value,
+                organizationId: tenantId,
                 parentItemId: oldestMatchId,
                 method: DuplicateDetectionMethod.Exact,
                 confidence: DuplicateConfidenceLevel.High,
-                detectedAt: now,
-                detectedByUserId: _currentUserService.UserId == Guid.Empty ? null : _currentUserService.UserId);
+                createdAtUtc: now,
+                createdBy: _currentUserService.UserId == Guid.Empty ? null : _currentUserService.UserId);
 
             _context.Set<DuplicateGroup>().Add(group);
             createdNew = true;
