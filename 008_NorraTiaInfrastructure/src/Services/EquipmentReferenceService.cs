@@ -278,10 +278,10 @@ public class EquipmentReferenceService : IEquipmentReferenceService
             Era = item.Era,
             HasDcc = item.HasDcc,
             HasSound = item.HasSound,
-            ContributedByUserId = level == ContributionLevel.AnonymousPromotion ? null : contributorUserId,
-            IsVerified = level == ContributionLevel.VerifiedContribution,
-            VerifiedByUserId = level == ContributionLevel.VerifiedContribution ? contributorUserId : null,
-            VerifiedAt = level == ContributionLevel.VerifiedContribution ? DateTime.UtcNow : null,
+            ContributedByUserId = level == ContributionLevel.Anonymous ? null : contributorUserId,
+            IsVerified = level == ContributionLevel.Verified,
+            VerifiedByUserId = level == ContributionLevel.Verified ? contributorUserId : null,
+            VerifiedAt = level == ContributionLevel.Verified ? DateTime.UtcNow : null,
             ContributionCount = 1,
             DataSource = "UserContribution",
             CreatedAt = DateTime.UtcNow,
@@ -865,7 +865,7 @@ public class EquipmentReferenceService : IEquipmentReferenceService
     {
         return new EquipmentReferenceResult
         {
-            Source = ReferenceSource.PrototypeDatabase,
+            Source = ReferenceSource.PrototypeEquipment,
             SourceId = prototype.Id,
             Confidence = 0.95m, // Prototype data is high confidence
             ReportingMark = prototype.ReportingMark,

@@ -4,6 +4,7 @@ using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities.RailCommand;
 using NorraTia.Domain.Enums.RailCommand;
+using NorraTia.Domain.Enums;
 
 namespace NorraTia.Infrastructure.Services;
 
@@ -57,7 +58,7 @@ public class SwitchlistGeneratorService : ISwitchlistGeneratorService
 
             if (request.ScheduledDeparture.HasValue)
             {
-                switchlist.SetSchedule(request.ScheduledDeparture);
+                switchlist.SetSchedule(request.ScheduledDeparture, null);
             }
 
             // A level of 1 or below is not passed on, leaving whatever difficulty
