@@ -73,3 +73,10 @@ public record BatchFormCaptureResult
     public Dictionary<Guid, FormCaptureResult> Results { get; init; } = [];
     public long TotalProcessingTimeMs { get; init; }
 }
+
+public record BatchProgressUpdate
+{
+    public int ProcessedCount { get; init; }
+    public int TotalCount { get; init; }
+    public string? CurrentFileName { get; init; }
+}

@@ -28,7 +28,7 @@ public interface IGamificationService
     /// <summary>
     /// Get all achievements with their earned/unearned status for a user.
     /// </summary>
-    Task<List<SimpleAchievementDto>> GetUserAchievementsAsync(
+    Task<List<AchievementDto>> GetUserAchievementsAsync(
         Guid userId,
         Guid organizationId,
         CancellationToken cancellationToken = default);

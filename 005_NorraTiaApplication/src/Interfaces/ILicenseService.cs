@@ -1,5 +1,7 @@
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.Events;
+using NorraTia.Domain.ValueObjects;
+using NorraTia.Application.Queries.Licensing;
 
 namespace NorraTia.Application.Interfaces;
 
@@ -11,7 +13,7 @@ public interface ILicenseService
     /// </summary>
     Task<LicenseValidationResult> ValidateLicenseAsync(Guid organizationId);
     Task<bool> IsFeatureEnabledAsync(Guid organizationId, FeatureFlags flag);
-    Task<PlanLimits?> GetPlanLimitsAsync(Guid organizationId);
+    Task<PlanFeatures?> GetPlanLimitsAsync(Guid organizationId);
 
     // Subscription lifecycle
     Task<Guid?> GetOrganizationIdForCurrentUserAsync(CancellationToken ct = default);

@@ -31,7 +31,7 @@ public interface INpcGameEngineService
     /// <summary>
     /// Build context for NPC response using real game data
     /// </summary>
-    Task<ComprehensiveInspectionContext> BuildNpcResponseContextAsync();
+    Task<InspectionContext> BuildNpcResponseContextAsync();
 }
 
 /// <summary>

@@ -150,6 +150,7 @@ public enum OperatingMode
     Freight,
     LightEngine,
     Emergency,
+    Normal,
 }
 
 /// <summary>

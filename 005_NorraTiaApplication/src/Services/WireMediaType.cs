@@ -7,5 +7,6 @@ namespace NorraTia.Application.Services;
 public enum WireMediaType
 {
     Photo = 0,
-    Video = 1
+    Video = 1,
+    VoiceNote = 2
 }
