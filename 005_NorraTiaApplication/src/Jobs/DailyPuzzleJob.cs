@@ -2,7 +2,7 @@ using Microsoft.Extensions.Logging;
 using System.Diagnostics;
 using System.Diagnostics.Metrics;
 using NorraTia.Application.Common;
-using NorraTia.Application.Commands.OperationsDaily;
+using NorraTia.Application.Commands.OperationsGaming;
 
 namespace NorraTia.Application.Jobs;
 

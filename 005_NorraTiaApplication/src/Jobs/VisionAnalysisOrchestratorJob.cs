@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Diagnostics.Metrics;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Commands.Vision;
+using NorraTia.Application.Queries.Vision;
 using NorraTia.Application.Common;
 
 namespace NorraTia.Application.Jobs;

@@ -27,6 +27,14 @@ public class DppCampaignPlatform : BaseEntity
     // Platform-specific settings (JSON)
     public string? PlatformSettings { get; private set; }
 
+    // Metrics as last read from the platform
+    public long Impressions { get; private set; }
+    public long Clicks { get; private set; }
+    public decimal Spend { get; private set; }
+    public int Conversions { get; private set; }
+    public DateTime? LastSyncAt { get; private set; }
+    public string? LastSyncError { get; private set; }
+
     // Parameterless constructor for EF Core
     public DppCampaignPlatform() { }
 
@@ -51,6 +59,30 @@ public class DppCampaignPlatform : BaseEntity
     {
         Status = status;
         StatusReason = reason;
+        UpdatedAt = DateTime.UtcNow;
+    }
+
+    /// <summary>
+    /// Overwrites the figures with the platform's current totals and clears any sync error.
+    /// </summary>
+    public void UpdateMetrics(long impressions, long clicks, decimal spend, int conversions)
+    {
+        Impressions = impressions;
+        Clicks = clicks;
+        Spend = spend;
+        Conversions = conversions;
+        LastSyncAt = DateTime.UtcNow;
+        LastSyncError = null;
+        UpdatedAt = DateTime.UtcNow;
+    }
+
+    /// <summary>
+    /// Keeps the last figures and stores why the sync failed.
+    /// </summary>
+    public void RecordSyncError(string error)
+    {
+        LastSyncAt = DateTime.UtcNow;
+        LastSyncError = error;
         UpdatedAt = DateTime.UtcNow;
     }
 
