@@ -83,6 +83,7 @@ public class DppCampaignSyncJob : IScheduledJob
 
             // Get campaigns that need syncing (active campaigns)
             var activeCampaigns = await _dbContext.DppCampaigns
+                .Include(c => c.Platforms)
                 .Where(c => c.Status == Domain.Enums.DppCampaignStatus.Active ||
                            c.Status == Domain.Enums.DppCampaignStatus.Paused)
                 .ToListAsync(cancellationToken);
