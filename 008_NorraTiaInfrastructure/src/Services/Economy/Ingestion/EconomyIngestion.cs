@@ -2,19 +2,7 @@ using System.Collections.Generic;
 
 namespace NorraTia.Infrastructure.Services.Economy.Ingestion;
 
-/// <summary>
-/// Legal posture of a source corpus.
-/// </summary>
-public record EconomyDataSourceDescriptor(
-    string SourceName,
-    string? SourceUrl,
-    string? License,
-    bool AttributionRequired,
-    bool NonCommercial,
-    bool AssembledProprietary);
-
-/// <summary>One loader's validated rows for the underlying table.</summary>
-public record EconomyDataBatch(string Table, IReadOnlyList<object> Rows);
+// EconomyDataSourceDescriptor and EconomyDataBatch stand in their own files.
 
 /// <summary>Outcome of persisting one batch.</summary>
 public record EconomyTableLoadResult(string Table, int Inserted, int Skipped);
@@ -23,4 +11,19 @@ public record EconomyTableLoadResult(string Table, int Inserted, int Skipped);
 public record EconomyIngestionResult(
     string SourceName,
     IReadOnlyList<EconomyTableLoadResult> Tables,
-    DateTimeOffset RanAt);
+    DateTimeOffset RanAt)
+{
+    public int TotalInserted => Tables.Sum(t => t.Inserted);
+
+    public int TotalSkipped => Tables.Sum(t => t.Skipped);
+
+    public int NodesInserted => InsertedInto(nameof(EconomyDataBatch.Nodes));
+
+    public int EdgesInserted => InsertedInto(nameof(EconomyDataBatch.Edges));
+
+    public int IndustriesInserted => InsertedInto(nameof(EconomyDataBatch.Industries));
+
+    public int CarriersInserted => InsertedInto(nameof(EconomyDataBatch.Carriers));
+
+    private int InsertedInto(string table) => Tables.Where(t => t.Table == table).Sum(t => t.Inserted);
+}
