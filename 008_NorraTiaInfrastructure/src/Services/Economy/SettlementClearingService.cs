@@ -7,7 +7,6 @@ using NorraTia.Domain.Constants;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Entities.Economy;
 using NorraTia.Domain.Enums;
-using NorraTia.Infrastructure.Services.Economy.Ledger;
 
 namespace NorraTia.Infrastructure.Services.Economy;
 

@@ -458,18 +458,18 @@ public class EconomicEngine : IEconomicEngine
                     var load = SimLoad.Create(
                         eraId: era.Id,
                         waybillNumber: waybillNumber,
-                        commodityName: commodity.Name,
-                        tonnage: tonnageThisLoad,
-                        carsOrdered: carlesThisLoad,
-                        originDescription: $"{commodity.Name} Producer, {originRegion}",
-                        originCity: originRegion,
-                        destinationDescription: $"{commodity.Name} Consumer, {destRegion}",
-                        destinationCity: destRegion,
-                        distanceMiles: distanceMiles,
-                        transconCount: transcons,
-                        episodeNumber: episode.EpisodeNumber,
+                        commodity: commodity.Name,
+                        weightTons: tonnageThisLoad,
+                        carCount: carlesThisLoad,
+                        originName: $"{commodity.Name} Producer, {originRegion}",
+                        originRegion: originRegion,
+                        destinationName: $"{commodity.Name} Consumer, {destRegion}",
+                        destinationRegion: destRegion,
+                        totalDistanceMiles: distanceMiles,
+                        totalHops: transcons,
+                        createdOnEpisode: episode.EpisodeNumber,
                         priority: priority,
-                        isGeneratedByEngine: true);
+                        isNpcOriginated: true);
 
                     load.SetCommodityCode(commodity.Code);
                     // An empty route list is passed; only the average speed comes from the route
@@ -485,16 +485,16 @@ public class EconomicEngine : IEconomicEngine
                     var evt = SimLoadEvent.Create(
                         loadId: load.Id,
                         episodeNumber: episode.EpisodeNumber,
-                        daySequence: 1,
-                        hour: TimeSpan.Zero,
+                        shiftNumber: 1,
+                        gameTime: TimeSpan.Zero,
                         eventType: SimLoadEventType.Created,
-                        location: load.OriginName,
-                        fee: 0,
+                        locationName: load.OriginName,
+                        positionMiles: 0,
                         description: $"Economic engine generated {carlesThisLoad} cars of {commodity.Name} " +
                                      $"({tonnageThisLoad:F0}T) from {originRegion} to {destRegion}. " +
                                      $"Traffic index: {episode.TrafficVolumeIndex:F0}.",
-                        createdBy: "EconomicEngine",
-                        wasRandom: false,
+                        performedBy: "EconomicEngine",
+                        isPlayerAction: false,
                         null,
                         originRegion);
 
@@ -551,18 +551,18 @@ public class EconomicEngine : IEconomicEngine
             var load = SimLoad.Create(
                 eraId: era.Id,
                 waybillNumber: waybillNumber,
-                commodityName: commodity.Name,
-                tonnage: tonnage,
-                carsOrdered: carles,
-                originDescription: $"{commodity.Name} Origin",
-                originCity: "General",
-                destinationDescription: $"{commodity.Name} Destination",
-                destinationCity: "General",
-                distanceMiles: routeInfo.Miles,
-                transconCount: routeInfo.Transcons,
-                episodeNumber: episode.EpisodeNumber,
+                commodity: commodity.Name,
+                weightTons: tonnage,
+                carCount: carles,
+                originName: $"{commodity.Name} Origin",
+                originRegion: "General",
+                destinationName: $"{commodity.Name} Destination",
+                destinationRegion: "General",
+                totalDistanceMiles: routeInfo.Miles,
+                totalHops: routeInfo.Transcons,
+                createdOnEpisode: episode.EpisodeNumber,
                 priority: DeterminePriority(commodity),
-                isGeneratedByEngine: true);
+                isNpcOriginated: true);
 
             load.SetCommodityCode(commodity.Code);
             load.SetRouteDetails("[]", routeInfo.AvgSpeed);

@@ -42,19 +42,19 @@ public sealed class InMemoryFixtureEconomyDataLoader : IEconomyDataLoader
         var port = GeometryImportHelper.ParseRepresentativePoint(PortPointGeoJson) ?? new GeometryImportHelper.LatLon(33.754m, -118.216m);
 
         var portNode = EconomyNode.Create(EconomyMode.Maritime, EconomyNodeType.Port, "Fixture Port", port.Latitude, port.Longitude,
-            "USA", "US-CA", "Modern", null, null, sourceKey: "FIXTURE", sourceReferenceId: "PORT-001");
+            "USA", "US-CA", "Modern", null, null, externalSourceCode: "FIXTURE", externalSourceId: "PORT-001");
         // Replaces the id assigned by Create so that the edge and industry references stay stable
         // from run to run.
         portNode.OverrideId(DeterministicId("PORT-001"));
         portNode.SetProvenance(ProvenanceConfidence.Verified, "Fixture-PD");
 
         var yardNode = EconomyNode.Create(EconomyMode.Rail, EconomyNodeType.IntermodalYard, "Fixture Intermodal Yard", 33.9m, -118.21m,
-            "USA", "US-CA", "Modern", null, null, sourceKey: "FIXTURE", sourceReferenceId: "IMY-002");
+            "USA", "US-CA", "Modern", null, null, externalSourceCode: "FIXTURE", externalSourceId: "IMY-002");
         yardNode.OverrideId(DeterministicId("IMY-002"));
         yardNode.SetProvenance(ProvenanceConfidence.Verified, "Fixture-PD");
 
         var classYardNode = EconomyNode.Create(EconomyMode.Rail, EconomyNodeType.ClassificationYard, "Fixture Class Yard", 34.05m, -118.20m,
-            "USA", "US-CA", "Modern", null, null, sourceKey: "FIXTURE", sourceReferenceId: "CY-003");
+            "USA", "US-CA", "Modern", null, null, externalSourceCode: "FIXTURE", externalSourceId: "CY-003");
         classYardNode.OverrideId(DeterministicId("CY-003"));
         classYardNode.SetProvenance(ProvenanceConfidence.Verified, "Fixture-PD");
 
@@ -74,7 +74,7 @@ public sealed class InMemoryFixtureEconomyDataLoader : IEconomyDataLoader
             "USA", "US-CA", 1955, null, "Modern", null);
         industry.SetProvenance(ProvenanceConfidence.Verified, "Fixture-PD");
 
-        var carrier = Carrier.CreateNpc("Fixture Railroad", "FIX", null, null, "[\"Rail\"]", 1948);
+        var carrier = Carrier.CreateNpc("Fixture Railroad", "FIX", null, null, "[\"Rail\"]", 1948, null, null);
         carrier.SetProvenance(ProvenanceConfidence.Verified, "Fixture-PD");
 
         // Everything is emitted as a single batch, so consumers receive nodes and the edge that

@@ -111,7 +111,8 @@ public sealed class IndustryCapabilitySynthesisLoader : IEconomyDataLoader
                 row.Direction,
                 row.Cars,
                 "Cars",
-                row.Load));
+                row.Load,
+                seasonalProfileId: null));
         }
         return list;
     }

@@ -192,16 +192,17 @@ public sealed class NarnRailEconomyDataLoader : IEconomyDataLoader
                 ?? $"NARN Node {externalId}";
 
             var node = EconomyNode.Create(
-                modeHint: EconomyMode.Rail,
+                mode: EconomyMode.Rail,
                 nodeType: nodeType,
-                displayName: displayName,
+                name: displayName,
                 latitude: rep.Value.Latitude,
                 longitude: rep.Value.Longitude,
-                country: country,
-                region: region,
+                countryCode: country,
+                regionCode: region,
                 validFromEra: "Modern",
-                sourceExternalId: externalId,
-                sourceExternalIdSource: ExternalSourceCode);
+                validToEra: null,
+                externalSourceId: externalId,
+                externalSourceCode: ExternalSourceCode);
 
             var id = DeterministicId(externalId);
             node.OverrideId(id);
@@ -288,8 +289,9 @@ public sealed class NarnRailEconomyDataLoader : IEconomyDataLoader
                 EconomyMode.Rail,
                 kmRaw,
                 dist,
-                capacity: capacity,
-                validFromEra: "Modern");
+                capacityPerDay: capacity,
+                validFromEra: "Modern",
+                validToEra: null);
             edge.SetProvenance(ProvenanceConfidence.Estimated, "Derived:narn-line-length-km");
 
             return edge;

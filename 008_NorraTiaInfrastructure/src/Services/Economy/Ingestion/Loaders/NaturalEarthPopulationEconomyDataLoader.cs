@@ -277,7 +277,9 @@ public sealed class NaturalEarthPopulationEconomyDataLoader : IEconomyDataLoader
                 regionCode: region,
                 latitude: latitude,
                 longitude: longitude,
-                populationByEraJson: populationJson);
+                populationByEraJson: populationJson,
+                nearestStationNodeId: null,
+                nearestAirportNodeId: null);
 
             // The id depends on the truncated name, so two places longer than 200 characters that
             // share a prefix and a point would collide. Truncation must stay ahead of this call to

@@ -216,11 +216,12 @@ public sealed class NtadIntermodalEconomyDataLoader : IEconomyDataLoader
                 name: name.Trim(),
                 latitude: point.Value.Latitude,
                 longitude: point.Value.Longitude,
-                country: "USA",
-                stateCode: stateCode,
-                sizeClass: "Modern",
-                sourceDataset: "NTAD",
-                sourceRecordId: facilityId);
+                countryCode: "USA",
+                regionCode: stateCode,
+                validFromEra: "Modern",
+                validToEra: null,
+                externalSourceCode: "NTAD",
+                externalSourceId: facilityId);
             // Replaces the id from Create so that repeated ingests of one facility converge on the
             // same node.
             node.OverrideId(DeterministicId(facilityId));

@@ -138,16 +138,16 @@ public sealed class OurAirportsEconomyDataLoader : IEconomyDataLoader
                 countryCode,
                 region,
                 "Modern",
-                provenanceLabel: null,
+                validToEra: null,
                 externalSourceCode: ExternalSourceCode,
-                externalId: ident!.Trim(),
-                seedData: false);
+                externalSourceId: ident!.Trim(),
+                isSynthesized: false);
 
             // The identifier is replaced with one hashed from the trimmed ident, so loading the
             // same airport again yields the same Guid and can update the existing record instead
             // of adding a duplicate.
             node.OverrideId(DeterministicId(ident!.Trim()));
-            // Provenance is set after Create because Create is given a null label. It is marked
+            // Provenance is set after Create because Create takes no label. It is marked
             // Real, with the source name followed by any airport codes.
             node.SetProvenance(Domain.Enums.ProvenanceConfidence.Real, ComposeProvenanceLabel(notes));
             return node;

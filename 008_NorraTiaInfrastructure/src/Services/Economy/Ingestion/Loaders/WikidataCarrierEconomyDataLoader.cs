@@ -361,17 +361,16 @@ public sealed class WikidataCarrierEconomyDataLoader : IEconomyDataLoader
         try
         {
             // Every mapped carrier is created as an NPC with the modes fixed at ["Rail"]. Fields
-            // Wikidata does not carry (hazmat, alliance and unit IDs) are passed as null.
+            // Wikidata does not carry (IATA, IMO and parent corporation) are passed as null.
             carrier = Carrier.CreateNpc(
                 name: labelRaw!,
                 reportingMark: reportingMark,
-                hazmatRid: null,
-                alliMembership: null,
-                modesJson: "[\"Rail\"]",
-                inceptionYear: inceptionYear,
+                iataCode: null,
+                imoCode: null,
+                modesOperatedJson: "[\"Rail\"]",
+                foundedYear: inceptionYear,
                 dissolvedYear: dissolvedYear,
-                ouId: null,
-                raccUnitId: null);
+                parentCorporationId: null);
         }
         catch (ArgumentException)
         {

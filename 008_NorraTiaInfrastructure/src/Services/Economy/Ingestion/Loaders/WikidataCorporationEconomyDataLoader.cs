@@ -6,7 +6,6 @@ using System.Text.Json;
 
 using Microsoft.Extensions.Logging;
 
-using NorraTia.Application.Common.Economy;
 using NorraTia.Domain.Entities.Economy;
 using NorraTia.Domain.Enums;
 
@@ -204,6 +203,34 @@ LIMIT {LIMIT} OFFSET {OFFSET}
     }
 
     /// <summary>
+    /// Posts one page of the query, retrying a transient status with backoff (attempts 0 to 5,
+    /// so at most six tries); any other failure status throws.
+    /// </summary>
+    private async Task<IReadOnlyList<IReadOnlyDictionary<string, string>>> FetchPageAsync(
+        int offset, CancellationToken cancellationToken)
+    {
+        var query = SparqlQueryTemplate
+            .Replace("{LIMIT}", PageSize.ToString(System.Globalization.CultureInfo.InvariantCulture))
+            .Replace("{OFFSET}", offset.ToString(System.Globalization.CultureInfo.InvariantCulture));
+
+        for (var attempt = 0; ; attempt++)
+        {
+            using var response = await _httpClient
+                .PostAsync(SparqlEndpoint, new StringContent(query, Encoding.UTF8, "application/sparql-query"), cancellationToken)
+                .ConfigureAwait(false);
+
+            if (!response.IsSuccessStatusCode && IsTransient(response.StatusCode) && attempt < 5)
+            {
+                await BackoffAsync(attempt, cancellationToken).ConfigureAwait(false);
+                continue;
+            }
+
+            response.EnsureSuccessStatusCode();
+            return ParseBindings(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
+        }
+    }
+
+    /// <summary>
     /// 500 is listed alongside 429, 502, 503 and 504. Any other status, including other 5xx codes,
     /// is not treated as transient.
     /// </summary>
@@ -338,14 +365,13 @@ LIMIT {LIMIT} OFFSET {OFFSET}
         try
         {
             corporation = Corporation.Create(
-                name:                 label,
-                jurisdictionRegionId: null,
-                foundedYear:          foundedYear,
-                closedYear:           closedYear,
-                countryCode:          countryCode,
-                externalSourceCode:   "WIKIDATA",
-                externalSourceId:     externalId,
-                countryId:            null);
+                name:                    label,
+                parentId:                null,
+                foundedYear:             foundedYear,
+                dissolvedYear:           closedYear,
+                headquartersCountryCode: countryCode,
+                externalSourceCode:      "WIKIDATA",
+                externalSourceId:        externalId);
         }
         catch (ArgumentException)
         {

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using NorraTia.Application.Economy.Ingestion.Interfaces;
 using NorraTia.Domain.Entities.Economy;
 using NorraTia.Domain.Enums;
 
