@@ -14,5 +14,11 @@ public enum ConflictType
     YardEntry,
     StationPlatform,
     SingleTrack,
-    Deadlock
+    Deadlock,
+    Conflicting,
+    SwitchContention,
+    SameBlock,
+    RearEnd,
+    RouteCrossing,
+    Proximity
 }

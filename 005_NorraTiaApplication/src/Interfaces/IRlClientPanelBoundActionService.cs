@@ -103,7 +103,7 @@ public class PanelActionResult
     /// ExecutedActions always holds a non-null list here, even when no descriptions are passed;
     /// count is stored as given and is not checked against the list length.
     /// </summary>
-    public static PanelActionResult Ok(int count, List<string>? descriptions = null) => new()
+    public static PanelActionResult Ok(int count = 0, List<string>? descriptions = null) => new()
     {
         Success = true,
         ActionsExecuted = count,

@@ -33,4 +33,7 @@ public enum ScheduleRuleCategory
     /// value.
     /// </summary>
     Custom = 100,
+    Emergency,
+    Recovery,
+    Speed,
 }

@@ -60,7 +60,7 @@ public class MacroAction
     public object Value2 { get; init; }
 
     /// <summary>Delay before executing this step (ms).</summary>
-    public int DelayMs { get; init; }
+    public int DelayMs { get; set; }
 
     /// <summary>Conditional expression — only execute if this evaluates true.</summary>
     public ConditionExpression Condition { get; init; }

@@ -134,7 +134,7 @@ public class RunMuseumScraperCommandHandler :
                     if (!string.IsNullOrEmpty(command.ProgressJobName))
                         await _progressStore.SetAsync(command.ProgressJobName,
                             $"running… {museumsProcessed}/{totalMuseums} museums · {persistedCount} pieces persisted (latest: {museumResult.MuseumName})",
-                            ct: ct);
+                            cancellationToken: ct);
                 },
                 cancellationToken);
 

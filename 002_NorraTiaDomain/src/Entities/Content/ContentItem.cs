@@ -33,6 +33,7 @@ public sealed class ContentItem : BaseEntity, ITenantEntity
     public string Slug { get; private set; } = string.Empty;
     public string Title { get; private set; } = string.Empty;
     public int Version { get; private set; }
+    public ContentAuthorshipMode AuthorshipMode { get; private set; }
     public RailroadEra? PrimaryEra { get; private set; }
     public string EnvelopeJson { get; private set; } = string.Empty;
     public string? ContentHash { get; private set; }

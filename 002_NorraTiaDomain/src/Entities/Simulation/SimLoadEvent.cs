@@ -64,4 +64,24 @@ public class SimLoadEvent
             CreatedAt = DateTime.UtcNow
         };
     }
+
+    /// <summary>
+    /// Form used by the daily boundary processor: the time is the elapsed time from shift start
+    /// and the actor is the processor. The entity keeps no boundary flag; such events are never
+    /// player actions.
+    /// </summary>
+    public static SimLoadEvent Create(
+        Guid simLoadId,
+        int episodeNumber,
+        int shiftNumber,
+        TimeSpan elapsedTimeFromShiftStart,
+        SimLoadEventType eventType,
+        string locationName,
+        decimal positionMiles,
+        string description,
+        string processedBy,
+        bool isDailyBoundaryEvent,
+        string? locationRegion = null)
+        => Create(simLoadId, episodeNumber, shiftNumber, elapsedTimeFromShiftStart, eventType,
+            locationName, positionMiles, description, processedBy, region: locationRegion);
 }

@@ -370,7 +370,7 @@ public class ContactService : IContactService
         {
             // For block-entry contacts, always trigger regardless of position.
             // For positional contacts, only trigger if train has reached that position.
-            if (contact.Type == ContactType.BlockEntry || contact.Position <= trainPosition)
+            if (contact.Type == ContactType.Entry || contact.Position <= trainPosition)
             {
                 var trigger = EvaluateContact(layoutId, contact, trainId);
                 results.AddRange(trigger);
@@ -409,7 +409,7 @@ public class ContactService : IContactService
         var contacts = GetContactsForBlock(layoutId, blockId);
         // Exit contacts are evaluated before the flagman is released and before contacts are
         // deactivated, so subscribers see the train still holding the section.
-        foreach (var contact in contacts.Where(c => c.Type == ContactType.BlockExit))
+        foreach (var contact in contacts.Where(c => c.Type == ContactType.Exit))
         {
             var trigger = EvaluateContact(layoutId, contact, trainId);
             results.AddRange(trigger);
@@ -531,8 +531,8 @@ public class ContactService : IContactService
             if (train is not null)
             {
                 var isForward = train.Direction == TrainDirection.Forward;
-                if (contact.Direction == ContactDirection.ForwardOnly && !isForward) return results;
-                if (contact.Direction == ContactDirection.ReverseOnly && isForward) return results;
+                if (contact.Direction == ContactDirection.Forward && !isForward) return results;
+                if (contact.Direction == ContactDirection.Reverse && isForward) return results;
             }
         }
 
@@ -572,8 +572,8 @@ public class ContactService : IContactService
         // Evaluate actions
         switch (contact.Type)
         {
-            case ContactType.Obstacle:
-                // Obstacle applies brake to target speed
+            case ContactType.Brake:
+                // Brake applies brake to target speed
                 _simulationEngine.EnqueueCommand(layoutId,
                     new SetSpeedCommand { TrainId = trainId, TargetSpeed = contact.TargetSpeed ?? 0 });
                 _simulationEngine.ProcessPendingCommands(layoutId);
@@ -589,8 +589,8 @@ public class ContactService : IContactService
                     "Stop at contact"));
                 break;
 
-            case ContactType.SpeedControl:
-                // A missing TargetSpeed means 0, so a SpeedControl contact without a speed stops
+            case ContactType.Speed:
+                // A missing TargetSpeed means 0, so a Speed contact without a speed stops
                 // the train.
                 var targetSpeed = contact.TargetSpeed ?? 0;
                 _simulationEngine.EnqueueCommand(layoutId,
@@ -600,8 +600,7 @@ public class ContactService : IContactService
                     $"Speed limit {targetSpeed} MPH"));
                 break;
 
-            case ContactType.LightActuator:
-            case ContactType.SoundActuator:
+            case ContactType.Action:
                 // Execute configured actions
                 foreach (var action in contact.Actions)
                 {
@@ -611,16 +610,16 @@ public class ContactService : IContactService
                 break;
 
             case ContactType.Indicator:
-                results.Add(MakeResult(contact, trainId, ContactActionType.RunCustomAction,
+                results.Add(MakeResult(contact, trainId, ContactActionType.Custom,
                     "Indicator activated"));
                 break;
 
-            case ContactType.BlockEntry:
-                results.Add(MakeResult(contact, trainId, ContactActionType.RunCustomAction, "Block entry detected"));
+            case ContactType.Entry:
+                results.Add(MakeResult(contact, trainId, ContactActionType.Custom, "Block entry detected"));
                 break;
 
-            case ContactType.BlockExit:
-                results.Add(MakeResult(contact, trainId, ContactActionType.RunCustomAction, "Block exit detected"));
+            case ContactType.Exit:
+                results.Add(MakeResult(contact, trainId, ContactActionType.Custom, "Block exit detected"));
                 break;
         }
 
@@ -650,12 +649,12 @@ public class ContactService : IContactService
             ContactActionType.DeactivateFunction => $"Deactivate F{action.FunctionNumber}",
             ContactActionType.ToggleFunction => $"Toggle F{action.FunctionNumber}",
             ContactActionType.PlaySound => $"Play sound '{action.SoundId}'",
-            ContactActionType.SendDccPacket => $"DCC addr:{action.DccAddress} val:{action.DccValue}",
+            ContactActionType.SendDccCommand => $"DCC addr:{action.DccAddress} val:{action.DccValue}",
             ContactActionType.SetVariable => $"Set {action.VariableName} = {action.VariableValue}",
             ContactActionType.IncrementCounter => "Increment counter",
             ContactActionType.TriggerRoute => $"Trigger route {action.RouteId}",
-            ContactActionType.SetSignalAspect => $"Set signal {action.SignalId} to {action.SignalAspect}",
-            ContactActionType.RunCustomAction => $"Custom: {action.CustomAction}",
+            ContactActionType.SetSignal => $"Set signal {action.SignalId} to {action.SignalAspect}",
+            ContactActionType.Custom => $"Custom: {action.CustomAction}",
             _ => "Unknown action",
         };
 

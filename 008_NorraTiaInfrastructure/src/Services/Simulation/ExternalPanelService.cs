@@ -169,7 +169,7 @@ public class ExternalPanelService : IExternalPanelService
             case ExternalInputAction.SetToggleOff:
                 result = _panelControlService.SetToggle(layoutId, controlId, isOn: false);
                 break;
-            case ExternalInputAction.ToggleState:
+            case ExternalInputAction.ToggleToggle:
                 {
                     // The state is read and then written in two separate calls. The new value is
                     // derived from the state as it was at the read.
@@ -177,21 +177,21 @@ public class ExternalPanelService : IExternalPanelService
                     result = _panelControlService.SetToggle(layoutId, controlId, !state2.IsOn);
                     break;
                 }
-            case ExternalInputAction.RotaryNext:
+            case ExternalInputAction.IncrementRotary:
                 {
                     int nextPosition = _panelControlService.GetControlState(layoutId, controlId).RotaryPosition + 1;
                     result = _panelControlService.SetRotaryPosition(layoutId, controlId, nextPosition);
                     break;
                 }
-            case ExternalInputAction.RotaryPrev:
+            case ExternalInputAction.DecrementRotary:
                 {
                     // The lower end is clamped at 0, so a rotary at position 0 stays at 0.
-                    // RotaryNext above applies no upper limit of its own.
+                    // IncrementRotary above applies no upper limit of its own.
                     int prevPosition = Math.Max(0, _panelControlService.GetControlState(layoutId, controlId).RotaryPosition - 1);
                     result = _panelControlService.SetRotaryPosition(layoutId, controlId, prevPosition);
                     break;
                 }
-            case ExternalInputAction.RotarySet:
+            case ExternalInputAction.SetRotaryPosition:
                 // If ActionValue is not a boxed int, result stays null and the input is reported
                 // as failed with "Action failed".
                 if (binding.ActionValue is int position)
@@ -199,7 +199,7 @@ public class ExternalPanelService : IExternalPanelService
                     result = _panelControlService.SetRotaryPosition(layoutId, controlId, position);
                 }
                 break;
-            case ExternalInputAction.SliderIncrease:
+            case ExternalInputAction.IncrementSlider:
                 {
                     PanelControlState state3 = _panelControlService.GetControlState(layoutId, controlId);
                     // Without a decimal ActionValue the step is 1. For example, a slider at 4.5
@@ -209,14 +209,14 @@ public class ExternalPanelService : IExternalPanelService
                     result = _panelControlService.SetSliderValue(layoutId, controlId, state3.SliderValue + increment);
                     break;
                 }
-            case ExternalInputAction.SliderDecrease:
+            case ExternalInputAction.DecrementSlider:
                 {
                     PanelControlState state4 = _panelControlService.GetControlState(layoutId, controlId);
                     decimal decrement = ((binding.ActionValue is decimal num) ? num : 1m);
                     result = _panelControlService.SetSliderValue(layoutId, controlId, state4.SliderValue - decrement);
                     break;
                 }
-            case ExternalInputAction.SliderSet:
+            case ExternalInputAction.SetSliderValue:
                 // ActionValue must be a boxed decimal. A boxed int or double does not match, and
                 // the input fails.
                 if (binding.ActionValue is decimal sliderValue)
@@ -224,21 +224,21 @@ public class ExternalPanelService : IExternalPanelService
                     result = _panelControlService.SetSliderValue(layoutId, controlId, sliderValue);
                 }
                 break;
-            case ExternalInputAction.KeyTurnOn:
+            case ExternalInputAction.TurnKeySwitch:
                 {
                     PanelControlState state5 = _panelControlService.GetControlState(layoutId, controlId);
-                    // KeyTurnOn sets the key to the opposite of its current IsOn state, so
+                    // TurnKeySwitch sets the key to the opposite of its current IsOn state, so
                     // repeated inputs alternate it.
                     result = _panelControlService.TurnKeySwitch(layoutId, controlId, !state5.IsOn);
                     break;
                 }
-            case ExternalInputAction.CounterIncrement:
+            case ExternalInputAction.IncrementCounter:
                 result = _panelControlService.IncrementCounter(layoutId, controlId, 1);
                 break;
-            case ExternalInputAction.CounterDecrement:
+            case ExternalInputAction.DecrementCounter:
                 result = _panelControlService.DecrementCounter(layoutId, controlId, 1);
                 break;
-            case ExternalInputAction.CounterReset:
+            case ExternalInputAction.ResetCounter:
                 result = _panelControlService.ResetCounter(layoutId, controlId);
                 break;
         }
@@ -330,22 +330,22 @@ public class ExternalPanelService : IExternalPanelService
         bool conditionMet;
         switch (binding.Condition)
         {
-            case ExternalOutputCondition.ToggleIsOn:
+            case ExternalOutputCondition.ControlIsOn:
                 conditionMet = state.IsOn;
                 break;
-            case ExternalOutputCondition.ToggleIsOff:
+            case ExternalOutputCondition.ControlIsOff:
                 conditionMet = !state.IsOn;
                 break;
             case ExternalOutputCondition.IndicatorIsOn:
                 conditionMet = state.IndicatorState == IndicatorState.On;
                 break;
-            case ExternalOutputCondition.IndicatorIsBlinking:
+            case ExternalOutputCondition.IndicatorIsFlashing:
                 // Normal blinking and fast blinking both count as blinking.
-                conditionMet = state.IndicatorState == IndicatorState.Blinking || state.IndicatorState == IndicatorState.FastBlink;
+                conditionMet = state.IndicatorState == IndicatorState.Flashing || state.IndicatorState == IndicatorState.FlashingFast;
                 break;
-            case ExternalOutputCondition.CounterGreaterThan:
+            case ExternalOutputCondition.CounterAboveThreshold:
                 {
-                    // CounterGreaterThan takes its threshold from OnTrueValue, and that same value
+                    // CounterAboveThreshold takes its threshold from OnTrueValue, and that same value
                     // is returned when the condition holds. If OnTrueValue is not a boxed int, the
                     // condition is false and OnFalseValue is sent. Example: with threshold 3, a
                     // counter at 4 sends 3 and a counter at 3 sends OnFalseValue.
@@ -357,7 +357,7 @@ public class ExternalPanelService : IExternalPanelService
                     conditionMet = false;
                     break;
                 }
-            case ExternalOutputCondition.SliderGreaterThan:
+            case ExternalOutputCondition.SliderAboveValue:
                 {
                     // The threshold must be a boxed decimal, and it doubles as the value sent when
                     // the slider exceeds it.
@@ -369,7 +369,7 @@ public class ExternalPanelService : IExternalPanelService
                     conditionMet = false;
                     break;
                 }
-            case ExternalOutputCondition.AlwaysMatch:
+            case ExternalOutputCondition.TextDisplayValue:
                 conditionMet = true;
                 break;
             // Unknown conditions count as not met and send OnFalseValue.
@@ -377,9 +377,9 @@ public class ExternalPanelService : IExternalPanelService
                 conditionMet = false;
                 break;
         }
-        // AlwaysMatch ignores OnTrueValue and OnFalseValue and sends the control's text display
+        // TextDisplayValue ignores OnTrueValue and OnFalseValue and sends the control's text display
         // value, so a text output follows the display rather than a fixed pair of values.
-        if (binding.Condition == ExternalOutputCondition.AlwaysMatch)
+        if (binding.Condition == ExternalOutputCondition.TextDisplayValue)
         {
             return state.TextDisplayValue;
         }

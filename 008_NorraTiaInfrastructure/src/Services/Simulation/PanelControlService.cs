@@ -160,7 +160,7 @@ public class PanelControlService : IPanelControlService
         state.LastActivatedUtc = DateTime.UtcNow;
         state.ActivationCount++;
 
-        if (def.Type == PanelControlType.Toggle)
+        if (def.Type == PanelControlType.ToggleSwitch)
         {
             // The toggle event carries no OldValue because it is always the inverse of NewValue.
             state.IsOn = !state.IsOn;
@@ -169,7 +169,7 @@ public class PanelControlService : IPanelControlService
             NotifySubscribers(layoutId, new PanelControlEvent
             {
                 ControlId = controlId, ControlName = def.Name, ControlType = def.Type,
-                EventType = state.IsOn ? PanelControlEventType.ToggleOn : PanelControlEventType.ToggleOff,
+                EventType = state.IsOn ? PanelControlEventType.ToggledOn : PanelControlEventType.ToggledOff,
                 NewValue = state.IsOn
             });
             return PanelActionResult.Ok(executed.Count, executed);
@@ -185,7 +185,7 @@ public class PanelControlService : IPanelControlService
         NotifySubscribers(layoutId, new PanelControlEvent
         {
             ControlId = controlId, ControlName = def.Name, ControlType = def.Type,
-            EventType = PanelControlEventType.ButtonPressed
+            EventType = PanelControlEventType.Pressed
         });
         return PanelActionResult.Ok(executed2.Count, executed2);
     }
@@ -206,7 +206,7 @@ public class PanelControlService : IPanelControlService
         NotifySubscribers(layoutId, new PanelControlEvent
         {
             ControlId = controlId, ControlName = def.Name, ControlType = def.Type,
-            EventType = PanelControlEventType.ButtonReleased
+            EventType = PanelControlEventType.Released
         });
         return PanelActionResult.Ok(executed.Count, executed);
     }
@@ -230,7 +230,7 @@ public class PanelControlService : IPanelControlService
         NotifySubscribers(layoutId, new PanelControlEvent
         {
             ControlId = controlId, ControlName = def.Name, ControlType = def.Type,
-            EventType = isOn ? PanelControlEventType.ToggleOn : PanelControlEventType.ToggleOff,
+            EventType = isOn ? PanelControlEventType.ToggledOn : PanelControlEventType.ToggledOff,
             OldValue = oldValue, NewValue = isOn
         });
 
@@ -441,7 +441,7 @@ public class PanelControlService : IPanelControlService
         {
             ControlId = controlId,
             Name = def?.Name ?? "",
-            Type = def?.Type ?? PanelControlType.Button,
+            Type = def?.Type ?? PanelControlType.Pushbutton,
             IsOn = state.IsOn,
             IsPressed = state.IsPressed,
             RotaryPosition = state.RotaryPosition,
@@ -462,7 +462,7 @@ public class PanelControlService : IPanelControlService
     }
 
     /// <summary>
-    /// A manual set clears the latch and the hold timer, which is the only place a Lock-mode
+    /// A manual set clears the latch and the hold timer, which is the only place a Latching-mode
     /// indicator is released. A bound indicator can still be overwritten by the next tick.
     /// </summary>
     public void SetIndicatorState(Guid layoutId, Guid controlId, IndicatorState indicatorState)
@@ -476,7 +476,7 @@ public class PanelControlService : IPanelControlService
         NotifySubscribers(layoutId, new PanelControlEvent
         {
             ControlId = controlId, ControlName = GetControl(layoutId, controlId)?.Name ?? "",
-            ControlType = PanelControlType.Indicator,
+            ControlType = PanelControlType.IndicatorLamp,
             EventType = PanelControlEventType.IndicatorChanged,
             OldValue = oldState, NewValue = indicatorState
         });
@@ -617,7 +617,7 @@ public class PanelControlService : IPanelControlService
             if (def == null || kvp.Value.IsDecommissioned) continue;
 
             // Text element binding refresh
-            if (def.Type == PanelControlType.TextElement && def.TextBindingVariable != null && _variablesService != null)
+            if (def.Type == PanelControlType.TextDisplay && def.TextBindingVariable != null && _variablesService != null)
             {
                 var text = FormatTextDisplay(
                     _variablesService.GetVariable(layoutId, def.TextBindingVariable),
@@ -638,7 +638,7 @@ public class PanelControlService : IPanelControlService
             }
 
             // Indicator binding evaluation
-            if (def.Type == PanelControlType.Indicator && def.IndicatorBinding != null)
+            if (def.Type == PanelControlType.IndicatorLamp && def.IndicatorBinding != null)
             {
                 var conditionTrue = EvaluateIndicatorBinding(layoutId, def.IndicatorBinding, simState);
                 // The binding result picks between two configured states rather than driving
@@ -652,17 +652,17 @@ public class PanelControlService : IPanelControlService
 
                 // The first tick after a binding appears only records the condition, so an
                 // indicator that starts true is not treated as a change that must wait out a hold
-                // time; in Lock mode a condition already true latches at once.
+                // time; in Latching mode a condition already true latches at once.
                 if (!kvp.Value.HasInitialBindingState)
                 {
                     kvp.Value.HasInitialBindingState = true;
                     kvp.Value.LastBindingResult = conditionTrue;
-                    if (memMode == IndicatorMemoryMode.Lock && conditionTrue)
+                    if (memMode == IndicatorMemoryMode.Latching && conditionTrue)
                         kvp.Value.IsLatched = true; // Start in latched state if already true
                 }
-                else if (memMode == IndicatorMemoryMode.OnHold)
+                else if (memMode == IndicatorMemoryMode.HoldDelay)
                 {
-                    // In OnHold mode a changed condition must persist for HoldTimeMs of
+                    // In HoldDelay mode a changed condition must persist for HoldTimeMs of
                     // accumulated elapsed time before it is accepted. For example, with a 300 ms
                     // hold and 100 ms ticks, the third differing tick reaches 300 ms and lets the
                     // new state through, while any tick back at the old result clears the
@@ -678,7 +678,7 @@ public class PanelControlService : IPanelControlService
                     else
                         kvp.Value.MemoryHoldAccumulator = TimeSpan.Zero;
                 }
-                else if (memMode == IndicatorMemoryMode.Lock)
+                else if (memMode == IndicatorMemoryMode.Latching)
                 {
                     // Once latched, the indicator ignores the binding until SetIndicatorState
                     // clears IsLatched, so a condition that later goes false leaves the lamp in
@@ -689,9 +689,9 @@ public class PanelControlService : IPanelControlService
                         kvp.Value.IsLatched = true;
                     }
                 }
-                else if (memMode == IndicatorMemoryMode.OnHoldNoCount)
+                else if (memMode == IndicatorMemoryMode.AntiFlicker)
                 {
-                    // This branch matches OnHold step for step, so both modes currently behave the
+                    // This branch matches HoldDelay step for step, so both modes currently behave the
                     // same.
                     if (conditionTrue != kvp.Value.LastBindingResult)
                     {
@@ -714,7 +714,7 @@ public class PanelControlService : IPanelControlService
                     var oldIndicatorState = kvp.Value.IndicatorState;
                     kvp.Value.IndicatorState = newState;
                     // Restarting the flash phase on every state change makes a new Flashing or
-                    // Blinking state begin from the dark half of its cycle.
+                    // FlashingFast state begin from the dark half of its cycle.
                     kvp.Value.FlashAccumulator = TimeSpan.Zero;
                     kvp.Value.FlashOn = false;
                     NotifySubscribers(layoutId, new PanelControlEvent
@@ -729,7 +729,7 @@ public class PanelControlService : IPanelControlService
                 if (kvp.Value.IndicatorState == IndicatorState.Flashing)
                 {
                     kvp.Value.FlashAccumulator += elapsed;
-                    // Flashing toggles FlashOn every 500 ms, a full on/off cycle of 1 s; Blinking
+                    // Flashing toggles FlashOn every 500 ms, a full on/off cycle of 1 s; FlashingFast
                     // below toggles every 200 ms. Only one toggle happens per tick, so a tick
                     // longer than the period does not catch up.
                     if (kvp.Value.FlashAccumulator >= TimeSpan.FromMilliseconds(500))
@@ -738,7 +738,7 @@ public class PanelControlService : IPanelControlService
                         kvp.Value.FlashOn = !kvp.Value.FlashOn;
                     }
                 }
-                else if (kvp.Value.IndicatorState == IndicatorState.Blinking)
+                else if (kvp.Value.IndicatorState == IndicatorState.FlashingFast)
                 {
                     kvp.Value.FlashAccumulator += elapsed;
                     if (kvp.Value.FlashAccumulator >= TimeSpan.FromMilliseconds(200))
@@ -754,8 +754,8 @@ public class PanelControlService : IPanelControlService
     #region Private Helpers
 
     /// <summary>
-    /// Returns false when there is no target or for ExpressionTrue. A missing snapshot or service
-    /// makes most cases false, but SignalClear and SectionClear compare with != and so come out
+    /// Returns false when there is no target or for Custom. A missing snapshot or service
+    /// makes most cases false, but SignalClear and FlagmanClear compare with != and so come out
     /// true when the snapshot is null.
     /// </summary>
     private bool EvaluateIndicatorBinding(Guid layoutId, IndicatorBinding binding, LayoutSimulationState? simState)
@@ -766,14 +766,14 @@ public class PanelControlService : IPanelControlService
         {
             IndicatorBindingType.BlockOccupied => simState?.IsBlockOccupied(binding.TargetId) == true,
             IndicatorBindingType.TurnoutNormal => simState?.GetSimulationTurnoutState(binding.TargetId) == SimulationTurnoutState.Normal,
-            IndicatorBindingType.TurnoutReverse => simState?.GetSimulationTurnoutState(binding.TargetId) == SimulationTurnoutState.Reverse,
+            IndicatorBindingType.TurnoutDiverging => simState?.GetSimulationTurnoutState(binding.TargetId) == SimulationTurnoutState.Reverse,
             IndicatorBindingType.SignalClear => simState?.GetSignalAspect(binding.TargetId) != SignalAspect.Red,
-            IndicatorBindingType.SignalRed => simState?.GetSignalAspect(binding.TargetId) == SignalAspect.Red,
-            IndicatorBindingType.RouteActive => _routeDefinitionService?.GetRouteState(layoutId, binding.TargetId).Status == RouteStatus.Active,
+            IndicatorBindingType.SignalStop => simState?.GetSignalAspect(binding.TargetId) == SignalAspect.Red,
+            IndicatorBindingType.RouteSet => _routeDefinitionService?.GetRouteState(layoutId, binding.TargetId).Status == RouteStatus.Set,
             IndicatorBindingType.VariableTrue => _variablesService != null && IsVariableTruthy(_variablesService.GetVariable(layoutId, binding.TargetId)),
-            IndicatorBindingType.ExpressionTrue => false,
-            IndicatorBindingType.SectionClear => simState?.IsBlockOccupied(binding.TargetId) != true,
-            IndicatorBindingType.SectionOccupied => simState?.IsBlockOccupied(binding.TargetId) == true,
+            IndicatorBindingType.Custom => false,
+            IndicatorBindingType.FlagmanClear => simState?.IsBlockOccupied(binding.TargetId) != true,
+            IndicatorBindingType.FlagmanOccupied => simState?.IsBlockOccupied(binding.TargetId) == true,
             _ => false
         };
     }
@@ -844,7 +844,7 @@ public class PanelControlService : IPanelControlService
                 NotifySubscribers(layoutId, new PanelControlEvent
                 {
                     ControlId = memberId, ControlName = memberDef?.Name ?? "",
-                    ControlType = memberDef?.Type ?? PanelControlType.Button,
+                    ControlType = memberDef?.Type ?? PanelControlType.Pushbutton,
                     EventType = PanelControlEventType.GroupSelectionChanged,
                     OldValue = true, NewValue = false
                 });

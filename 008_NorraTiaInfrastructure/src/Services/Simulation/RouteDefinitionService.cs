@@ -187,12 +187,12 @@ public class RouteDefinitionService : IRouteDefinitionService
         {
             Id = adHocId,
             Name = $"{startElementId} → {endElementId}",
-            Type = RouteType.Freight,
+            Type = RouteType.Main,
             StartBlockId = startElementId,
             EndBlockId = endElementId,
             TurnoutPositions = turnouts,
             CrossingPositions = crossings,
-            ReleaseMode = RouteReleaseMode.AutoReleaseAfterTraversal
+            ReleaseMode = RouteReleaseMode.Automatic
         });
 
         _logger.LogInformation("Ad-hoc route {RouteId} found: {Start} → {End}, {Turnouts} turnouts, {Crossings} slip/crossings, cost {Cost}",
@@ -246,7 +246,7 @@ public class RouteDefinitionService : IRouteDefinitionService
         {
             NotifySubscribers(layoutId, new RouteEvent
             {
-                RouteId = routeId, RouteName = route.Name, EventType = RouteEventType.Rejected
+                RouteId = routeId, RouteName = route.Name, EventType = RouteEventType.RouteConflict
             });
             return RouteSetResult.Fail($"Route conflicts with: {string.Join(", ", conflicts)}", conflicts);
         }
@@ -292,11 +292,11 @@ public class RouteDefinitionService : IRouteDefinitionService
         if (route.AutoReleaseTimerSeconds > 0)
             state.AutoReleaseRemaining = TimeSpan.FromSeconds(route.AutoReleaseTimerSeconds);
 
-        // Subscribers get Set before the slip commands are queued, so handlers run while slip
+        // Subscribers get RouteSet before the slip commands are queued, so handlers run while slip
         // commands for this route are still outstanding.
         NotifySubscribers(layoutId, new RouteEvent
         {
-            RouteId = routeId, RouteName = route.Name, EventType = RouteEventType.Set
+            RouteId = routeId, RouteName = route.Name, EventType = RouteEventType.RouteSet
         });
 
         // Align slip/crossing devices — each device's required state is pre-resolved by
@@ -331,12 +331,12 @@ public class RouteDefinitionService : IRouteDefinitionService
         _interlockingService?.ReleaseRoute(layoutId, routeId);
 
         var state = GetInternalState(layoutId, routeId);
-        state.Status = RouteStatus.Cleared;
+        state.Status = RouteStatus.Released;
         state.AutoReleaseRemaining = null;
 
         NotifySubscribers(layoutId, new RouteEvent
         {
-            RouteId = routeId, RouteName = route.Name, EventType = RouteEventType.Cleared
+            RouteId = routeId, RouteName = route.Name, EventType = RouteEventType.RouteCleared
         });
 
         return RouteSetResult.Ok(0);
@@ -381,7 +381,7 @@ public class RouteDefinitionService : IRouteDefinitionService
     public IReadOnlyList<RouteState> GetActiveRoutes(Guid layoutId)
     {
         return GetAllRouteStates(layoutId)
-            .Where(r => r.Status == RouteStatus.Set || r.Status == RouteStatus.Locked)
+            .Where(r => r.Status == RouteStatus.Set || r.Status == RouteStatus.Occupied)
             .ToList();
     }
 
@@ -429,7 +429,7 @@ public class RouteDefinitionService : IRouteDefinitionService
             if (enabled)
                 NotifySubscribers(layoutId, new RouteEvent
                 {
-                    RouteId = routeId, RouteName = route.Name, EventType = RouteEventType.Fleeted
+                    RouteId = routeId, RouteName = route.Name, EventType = RouteEventType.RouteFleeted
                 });
         }
     }
@@ -454,7 +454,7 @@ public class RouteDefinitionService : IRouteDefinitionService
             // re-set is refused because of a conflict or lock denial, the route stays cleared.
             SetRoute(layoutId, routeId);
         }
-        else if (route.ReleaseMode == RouteReleaseMode.AutoReleaseAfterTraversal)
+        else if (route.ReleaseMode == RouteReleaseMode.Automatic)
         {
             ClearRoute(layoutId, routeId);
         }
@@ -480,10 +480,10 @@ public class RouteDefinitionService : IRouteDefinitionService
                     NotifySubscribers(layoutId, new RouteEvent
                     {
                         RouteId = routeId, RouteName = route?.Name ?? routeId,
-                        EventType = RouteEventType.AutoReleased
+                        EventType = RouteEventType.AutoReleaseExpired
                     });
-                    // The AutoReleased event goes out before ClearRoute, so subscribers see
-                    // AutoReleased followed by Cleared for the same route.
+                    // The AutoReleaseExpired event goes out before ClearRoute, so subscribers see
+                    // AutoReleaseExpired followed by RouteCleared for the same route.
                     ClearRoute(layoutId, routeId);
                 }
             }

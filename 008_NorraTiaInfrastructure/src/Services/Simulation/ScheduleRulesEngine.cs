@@ -232,7 +232,7 @@ public class ScheduleRulesEngine : IScheduleRulesEngine
         var loserAction = conflict.Type switch
         {
             ConflictType.Conflicting => ConflictAction.Stop,
-            ConflictType.SwitchContention => ConflictAction.Reroute,
+            ConflictType.SwitchContention => ConflictAction.Divert,
             ConflictType.SameBlock => ConflictAction.Wait,
             ConflictType.HeadOn => ConflictAction.Stop,
             ConflictType.RearEnd => ConflictAction.Stop,

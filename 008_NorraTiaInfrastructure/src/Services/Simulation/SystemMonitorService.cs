@@ -87,9 +87,9 @@ public class SystemMonitorService : ISystemMonitorService
         {
             MonitorType.Feedback => PollFeedback(layoutId, monitorId, monitor),
             MonitorType.Keyboard => PollKeyboard(layoutId, monitorId, monitor),
-            MonitorType.Operations => PollOperations(layoutId, monitorId, monitor),
-            MonitorType.Conditions => PollConditions(layoutId, monitorId, monitor),
-            MonitorType.Variables => PollVariables(layoutId, monitorId, monitor),
+            MonitorType.Operation => PollOperations(layoutId, monitorId, monitor),
+            MonitorType.Condition => PollConditions(layoutId, monitorId, monitor),
+            MonitorType.Variable => PollVariables(layoutId, monitorId, monitor),
             _ => new List<MonitorDataEntry>()
         };
 
@@ -227,11 +227,11 @@ public class SystemMonitorService : ISystemMonitorService
 
     /// <summary>Get operation execution log.</summary>
     public IReadOnlyList<OperationLogEntry> GetOperationLog(Guid layoutId, int maxEntries = 100)
-        => GetLogEntries<OperationLogEntry>(layoutId, MonitorType.Operations, maxEntries);
+        => GetLogEntries<OperationLogEntry>(layoutId, MonitorType.Operation, maxEntries);
 
     /// <summary>Log an operation execution.</summary>
     public void LogOperation(Guid layoutId, OperationLogEntry entry)
-        => AddLogEntry(layoutId, MonitorType.Operations, entry);
+        => AddLogEntry(layoutId, MonitorType.Operation, entry);
 
     private List<MonitorDataEntry> PollOperations(Guid layoutId, Guid monitorId, MonitorDefinition monitor)
     {
@@ -276,11 +276,11 @@ public class SystemMonitorService : ISystemMonitorService
 
     /// <summary>Get condition evaluation history.</summary>
     public IReadOnlyList<ConditionLogEntry> GetConditionLog(Guid layoutId, int maxEntries = 100)
-        => GetLogEntries<ConditionLogEntry>(layoutId, MonitorType.Conditions, maxEntries);
+        => GetLogEntries<ConditionLogEntry>(layoutId, MonitorType.Condition, maxEntries);
 
     /// <summary>Log a condition evaluation.</summary>
     public void LogCondition(Guid layoutId, ConditionLogEntry entry)
-        => AddLogEntry(layoutId, MonitorType.Conditions, entry);
+        => AddLogEntry(layoutId, MonitorType.Condition, entry);
 
     private List<MonitorDataEntry> PollConditions(Guid layoutId, Guid monitorId, MonitorDefinition monitor)
     {

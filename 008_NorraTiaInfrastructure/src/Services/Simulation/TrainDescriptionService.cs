@@ -345,14 +345,14 @@ public class TrainDescriptionService : ITrainDescriptionService
         new() { Name = "Westbound", Description = "Trains traveling westbound",
             IsPredefined = true, RequiredDirection = "Reverse" },
         new() { Name = "Multiple Units", Description = "EMU/DMU multiple unit trains",
-            IsPredefined = true, VehicleGroups = { VehicleGroup.MultipleUnitEmu, VehicleGroup.Railcar },
+            IsPredefined = true, VehicleGroups = { VehicleGroup.MultipleUnit, VehicleGroup.Railcar },
             Mode = MatchMode.Any },
         new() { Name = "Intermodal", Description = "Container/intermodal trains",
             IsPredefined = true, VehicleGroups = { VehicleGroup.Intermodal } },
         new() { Name = "Unit Coal/Grain", Description = "Unit hopper trains",
-            IsPredefined = true, VehicleGroups = { VehicleGroup.UnitHopper } },
+            IsPredefined = true, VehicleGroups = { VehicleGroup.Hopper } },
         new() { Name = "Tank Trains", Description = "Unit tank car trains",
-            IsPredefined = true, VehicleGroups = { VehicleGroup.UnitTank } },
+            IsPredefined = true, VehicleGroups = { VehicleGroup.TankCar } },
         new() { Name = "Autorack", Description = "Vehicle carrier trains",
             IsPredefined = true, VehicleGroups = { VehicleGroup.Autorack } },
         new() { Name = "Maintenance of Way", Description = "MOW equipment trains",
@@ -370,7 +370,7 @@ public class TrainDescriptionService : ITrainDescriptionService
 
         // Group membership is inferred from substrings, so one train can fall into several groups.
         // For example, a type of "diesel-electric freight" satisfies Diesel, DieselElectric and
-        // Freight. A type containing "dmu" counts as both Railcar and MultipleUnitEmu.
+        // FreightCar. A type containing "dmu" counts as both Railcar and MultipleUnit.
         return group switch
         {
             VehicleGroup.Steam =>
@@ -381,9 +381,9 @@ public class TrainDescriptionService : ITrainDescriptionService
                 name.Contains("electric") || type.Contains("electric") || tags.Contains("electric", StringComparer.OrdinalIgnoreCase),
             VehicleGroup.DieselElectric =>
                 type.Contains("diesel-electric") || type.Contains("dieselelectric"),
-            VehicleGroup.Passenger =>
+            VehicleGroup.PassengerCar =>
                 type.Contains("passenger") || name.Contains("coach") || name.Contains("sleeper") || name.Contains("diner"),
-            VehicleGroup.Freight =>
+            VehicleGroup.FreightCar =>
                 type.Contains("freight") || name.Contains("boxcar") || name.Contains("hopper") || name.Contains("tank"),
             VehicleGroup.Caboose =>
                 name.Contains("caboose") || name.Contains("brake van"),
@@ -391,7 +391,7 @@ public class TrainDescriptionService : ITrainDescriptionService
                 type.Contains("mow") || type.Contains("maintenance"),
             VehicleGroup.Railcar =>
                 type.Contains("railcar") || type.Contains("railbus") || type.Contains("dmu"),
-            VehicleGroup.MultipleUnitEmu =>
+            VehicleGroup.MultipleUnit =>
                 type.Contains("emu") || type.Contains("dmu") || type.Contains("multiple unit"),
             VehicleGroup.ControlCar =>
                 type.Contains("control car") || type.Contains("cab car"),
@@ -399,9 +399,9 @@ public class TrainDescriptionService : ITrainDescriptionService
                 type.Contains("intermodal") || type.Contains("container"),
             VehicleGroup.Autorack =>
                 type.Contains("autorack") || type.Contains("auto rack"),
-            VehicleGroup.UnitTank =>
+            VehicleGroup.TankCar =>
                 type.Contains("tank"),
-            VehicleGroup.UnitHopper =>
+            VehicleGroup.Hopper =>
                 type.Contains("hopper"),
             VehicleGroup.Gondola =>
                 type.Contains("gondola"),
@@ -411,7 +411,7 @@ public class TrainDescriptionService : ITrainDescriptionService
                 type.Contains("flat") || type.Contains("flatcar"),
             VehicleGroup.Reefer =>
                 type.Contains("reefer") || type.Contains("refrigerat"),
-            VehicleGroup.Wrecking =>
+            VehicleGroup.CraneEquipment =>
                 type.Contains("crane") || type.Contains("wreck"),
             _ => false,
         };

@@ -376,7 +376,7 @@ public partial class VariablesAndMacrosService : IVariablesAndMacrosService
                     }
                     break;
 
-                case MacroActionType.SetTrainSpeed:
+                case MacroActionType.SetSpeed:
                     if (action.TargetId != null && Guid.TryParse(action.TargetId, out var trainId))
                     {
                         // Speed must parse as an integer in the current culture; anything else,
@@ -389,7 +389,7 @@ public partial class VariablesAndMacrosService : IVariablesAndMacrosService
                     }
                     break;
 
-                case MacroActionType.SetTrainDirection:
+                case MacroActionType.SetDirection:
                     if (action.TargetId != null && Guid.TryParse(action.TargetId, out var dirTrainId))
                     {
                         // Only the exact text "Reverse" reverses; any other value, including null
@@ -400,7 +400,7 @@ public partial class VariablesAndMacrosService : IVariablesAndMacrosService
                     }
                     break;
 
-                case MacroActionType.EmergencyStopTrain:
+                case MacroActionType.EmergencyStop:
                     if (action.TargetId != null && Guid.TryParse(action.TargetId, out var eStopId))
                     {
                         _simulationEngine.EnqueueCommand(layoutId, new EmergencyStopCommand { TrainId = eStopId });
@@ -470,7 +470,7 @@ public partial class VariablesAndMacrosService : IVariablesAndMacrosService
                     count += await ExecuteActionsAsync(layoutId, action.Children, scopeId);
                     break;
 
-                case MacroActionType.RunMacro:
+                case MacroActionType.ExecuteMacro:
                     if (action.TargetId != null && Guid.TryParse(action.TargetId, out var subMacroId))
                     {
                         // The sub-macro gets a fresh scope and no parameters from this run. A
@@ -481,7 +481,7 @@ public partial class VariablesAndMacrosService : IVariablesAndMacrosService
                     }
                     break;
 
-                case MacroActionType.Log:
+                case MacroActionType.LogMessage:
                     var logMessage = action.Value?.ToString() ?? "";
                     var expandedMessage = ExpandVariables(layoutId, logMessage, scopeId);
                     _logger.LogInformation("[Macro] {Message}", expandedMessage);

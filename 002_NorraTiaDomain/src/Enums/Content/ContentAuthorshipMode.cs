@@ -1,0 +1,9 @@
+namespace NorraTia.Domain.Enums.Content;
+
+/// <summary>
+/// How a content item was authored.
+/// </summary>
+public enum ContentAuthorshipMode
+{
+
+}
