@@ -59,7 +59,7 @@ public class SpeedCalibrationService : ISpeedCalibrationService
             CurrentStep = request.StartStep,
             IsForward = true,
             CurrentPass = 1,
-            Phase = CalibrationPhase.Idle,
+            Phase = CalibrationPhase.Initializing,
             Measurements = new List<CalibrationMeasurement>()
         };
 
@@ -78,18 +78,18 @@ public class SpeedCalibrationService : ISpeedCalibrationService
             return;
         }
 
-        // A timing starts only in Idle or Settling. While the phase is Reversing or Accelerating,
+        // A timing starts only in Initializing or SettlingSpeed. While the phase is ReversingDirection or ChangingStep,
         // block transits are ignored until the phase is moved back to one of these.
-        if (active.Phase == CalibrationPhase.Idle || active.Phase == CalibrationPhase.Settling)
+        if (active.Phase == CalibrationPhase.Initializing || active.Phase == CalibrationPhase.SettlingSpeed)
         {
             if (blockId == active.Run.StartBlockId)
             {
                 active.TransitStartUtc = timestampUtc;
-                active.Phase = CalibrationPhase.Measuring;
+                active.Phase = CalibrationPhase.MeasuringTransit;
                 active.StatusMessage = $"Measuring step {active.CurrentStep} pass {active.CurrentPass} ({(active.IsForward ? "fwd" : "rev")})";
             }
         }
-        else if (active.Phase == CalibrationPhase.Measuring)
+        else if (active.Phase == CalibrationPhase.MeasuringTransit)
         {
             if (blockId == active.Run.EndBlockId && active.TransitStartUtc.HasValue)
             {
@@ -137,14 +137,14 @@ public class SpeedCalibrationService : ISpeedCalibrationService
         if (active.CurrentPass < active.Run.PassesPerStep)
         {
             active.CurrentPass++;
-            active.Phase = CalibrationPhase.Settling;
+            active.Phase = CalibrationPhase.SettlingSpeed;
             active.StatusMessage = $"Settling for pass {active.CurrentPass} at step {active.CurrentStep}";
         }
         else if (active.Run.IncludeReverse && active.IsForward)
         {
             active.IsForward = false;
             active.CurrentPass = 1;
-            active.Phase = CalibrationPhase.Reversing;
+            active.Phase = CalibrationPhase.ReversingDirection;
             active.StatusMessage = $"Reversing for step {active.CurrentStep}";
         }
         else if (active.CurrentStep + active.Run.StepIncrement <= active.Run.EndStep)
@@ -152,7 +152,7 @@ public class SpeedCalibrationService : ISpeedCalibrationService
             active.CurrentStep += active.Run.StepIncrement;
             active.IsForward = true;
             active.CurrentPass = 1;
-            active.Phase = CalibrationPhase.Accelerating;
+            active.Phase = CalibrationPhase.ChangingStep;
             active.StatusMessage = $"Advancing to step {active.CurrentStep}";
         }
         else
@@ -313,8 +313,8 @@ public class SpeedCalibrationService : ISpeedCalibrationService
         }
 
         var inertia = GetInertiaProfile(layoutId, trainId);
-        // The Off preset jumps straight to the target speed.
-        if (inertia!.Preset == InertiaPreset.Off)
+        // The None preset jumps straight to the target speed.
+        if (inertia!.Preset == InertiaPreset.None)
         {
             return targetSpeed;
         }
@@ -478,7 +478,7 @@ public class SpeedCalibrationService : ISpeedCalibrationService
         {
             return mode;
         }
-        return OperatingMode.Normal;
+        return OperatingMode.Mainline;
     }
 
     public int GetEffectiveMaxSpeed(Guid layoutId, Guid trainId)
