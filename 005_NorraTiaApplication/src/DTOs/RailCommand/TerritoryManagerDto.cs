@@ -14,6 +14,19 @@ public class TerritoryManagerDto
     public int ActiveParticipants { get; set; }
     public List<TerritorySessionDto> Sessions { get; set; } = new();
     public List<TerritoryGraphNodeDto> GraphNodes { get; set; } = new();
+    public List<TerritoryGraphNodeDto> Docks { get; set; } = new();
+    public List<TerritoryGraphNodeDto> ControllableNodes { get; set; } = new();
+    public LayoutTypeCountsDto LayoutCounts { get; set; } = new();
+}
+
+/// <summary>
+/// Per-type node counts from which the layout's "type" is read.
+/// </summary>
+public class LayoutTypeCountsDto
+{
+    public int Turnouts { get; set; }
+    public int Turntables { get; set; }
+    public int DockStations { get; set; }
 }
 
 public class TerritorySessionDto

@@ -3,25 +3,7 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Queries.RailCommand;
 
-/// <summary>
-/// Query to compute the impact of swapping a slot's DecoderFamily between
-/// Trix28afmc and TrixUnihub (and vice versa). Returns the bindings on that slot
-/// that would survive the swap and the ones that would need rebinding.
-/// </summary>
-public class ComputeFamilySwapImpactQuery : IQuery<FamilySwapImpactDto>
-{
-    /// <summary>
-    /// Paired with SlotNumber, this identifies the slot whose bindings are checked.
-    /// </summary>
-    public Guid LayoutId { get; set; }
-    public int SlotNumber { get; set; }
-
-    /// <summary>
-    /// The identifier of the driver the user wants to swap TO (e.g. "Trix28AFMC").
-    /// May also be a TrixUnihub driver identifier.
-    /// </summary>
-    public string ProposedDriverType { get; set; } = string.Empty;
-}
+// ComputeFamilySwapImpactQuery itself stands once, with its handler, in ComputeFamilySwapImpactQuery.cs.
 
 public class FamilySwapBindingImpactDto
 {

@@ -47,7 +47,7 @@ public sealed partial class GetSwitchingContextQueryHandler
         var locoGroupId = await _db.Set<GroupMember>()
             .Where(m => m.AssetId == query.LocomotiveId
                      && ((BaseEntity)m).DeletedAt == null)
-            .Select(m => m.GroupId)
+            .Select(m => (Guid?)m.GroupId)
             .FirstOrDefaultAsync(cancellationToken);
 
         // No membership means no train, so the loco gets the blank context with GroupId Guid.Empty
@@ -106,14 +106,14 @@ public sealed partial class GetSwitchingContextQueryHandler
             // why switching is not available here.
             return new SwitchingContextDto(
                 LocomotiveId: query.LocomotiveId,
-                GroupId: train.Id,
-                HeadBlockId: train.HeadBlockId,
-                HeadBlockName: blockName,
+                TrainGroupId: train.Id,
+                BlockId: train.HeadBlockId,
+                BlockName: blockName,
                 IsStopped: isStopped,
-                IsAtSpur: isSpur,
-                Intent: null,
-                IntentSource: null,
-                OrderedAssetCount: 0,
+                IsSwitchCapableBlock: isSpur,
+                SuggestedIntent: null,
+                SuggestedIntentSource: null,
+                SuggestedAssetCount: 0,
                 BannerText: null,
                 Candidates: Array.Empty<SwitchingCandidateDto>());
         }
@@ -125,7 +125,7 @@ public sealed partial class GetSwitchingContextQueryHandler
                 OrganizationId: query.OrganizationId,
                 GroupId: train.Id,
                 BlockId: train.HeadBlockId!.Value,
-                HintedIntent: null),
+                OperatorHint: null),
             cancellationToken);
 
         var candidates = await BuildCandidatesAsync(
@@ -133,14 +133,14 @@ public sealed partial class GetSwitchingContextQueryHandler
 
         return new SwitchingContextDto(
             LocomotiveId: query.LocomotiveId,
-            GroupId: train.Id,
-            HeadBlockId: train.HeadBlockId,
-            HeadBlockName: blockName,
+            TrainGroupId: train.Id,
+            BlockId: train.HeadBlockId,
+            BlockName: blockName,
             IsStopped: true,
-            IsAtSpur: true,
-            Intent: resolved?.Intent,
-            IntentSource: resolved?.Source,
-            OrderedAssetCount: resolved?.AssetIds.Count ?? 0,
+            IsSwitchCapableBlock: true,
+            SuggestedIntent: resolved?.Intent,
+            SuggestedIntentSource: resolved?.Source,
+            SuggestedAssetCount: resolved?.AssetIds.Count ?? 0,
             BannerText: BuildBannerText(resolved, blockName),
             Candidates: candidates);
     }
@@ -187,14 +187,14 @@ public sealed partial class GetSwitchingContextQueryHandler
     /// </summary>
     private static SwitchingContextDto EmptyContext(Guid locoId) => new(
         LocomotiveId: locoId,
-        GroupId: Guid.Empty,
-        HeadBlockId: null,
-        HeadBlockName: null,
+        TrainGroupId: Guid.Empty,
+        BlockId: null,
+        BlockName: null,
         IsStopped: false,
-        IsAtSpur: false,
-        Intent: null,
-        IntentSource: null,
-        OrderedAssetCount: 0,
+        IsSwitchCapableBlock: false,
+        SuggestedIntent: null,
+        SuggestedIntentSource: null,
+        SuggestedAssetCount: 0,
         BannerText: null,
         Candidates: Array.Empty<SwitchingCandidateDto>());
 }

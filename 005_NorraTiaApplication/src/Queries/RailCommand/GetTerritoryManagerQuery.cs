@@ -11,11 +11,8 @@ public class GetTerritoryManagerQuery : IQuery<TerritoryManagerDto>
 {
     /// <summary>
     /// The operational layout whose sessions, participants, and dock stations are returned.
-    /// Sessions are globally unique (no OrganizationId column — see migration
-    /// 20241121180116_InitialSchema_RailCommand), so filtering is done by joining through
-    /// LayoutDock.LayoutId and dropping soft-deleted dock rows. Observers/participants are
-    /// likewise joined through OpsSession → LayoutDock so they inherit this same
-    /// layout/org scoping transitively (see GetActiveSessionByDockIdQueryHandler).
+    /// Sessions carry their own LayoutId and OrganizationId; participants are joined through
+    /// OpsSession so they inherit the same layout/org scoping.
     /// </summary>
     public Guid LayoutId { get; set; }
 }
@@ -40,14 +37,10 @@ public class GetTerritoryManagerQueryHandler : IQueryHandler<GetTerritoryManager
     {
         var tenantId = _tenantService.CurrentTenantId;
 
-        // Sessions carry no organization of their own, so both the tenant filter and the
-        // soft-delete filter go through the owning LayoutDock; a session under a deleted dock is
-        // dropped even if the session itself is live.
         var sessions = await _context.OpsSessions
-            .Where(s => s.LayoutDock.LayoutId == query.LayoutId
-                        && (!tenantId.HasValue || s.LayoutDock.OrganizationId == tenantId.Value)
-                        && s.DeletedAt == null
-                        && s.LayoutDock.DeletedAt == null)
+            .Where(s => s.LayoutId == query.LayoutId
+                        && (!tenantId.HasValue || s.OrganizationId == tenantId.Value)
+                        && s.DeletedAt == null)
             .OrderByDescending(s => s.StartedAtUtc)
             .ToListAsync(cancellationToken);
 
@@ -163,7 +156,7 @@ public class GetTerritoryManagerQueryHandler : IQueryHandler<GetTerritoryManager
                 Turntables = nodeCounts.Where(n => n.NodeType == GraphNodeType.Turntable).Sum(n => n.Count),
                 DockStations = nodeCounts.Where(n => n.NodeType == GraphNodeType.DockStation).Sum(n => n.Count)
             },
-            ActiveParticipantCount = participants.Count(p => p.IsActive)
+            ActiveParticipants = participants.Count(p => p.IsActive)
         };
     }
 }

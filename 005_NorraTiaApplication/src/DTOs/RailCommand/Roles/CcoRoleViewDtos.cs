@@ -10,7 +10,7 @@ public sealed record CcoKpiTileDto(
     string Label,
     string Value,
     string Band,
-    bool IsApproximate,
+    bool IsApproximate = false,
     string? Trend = null);
 
 public sealed class CcoKpiSnapshotDto

@@ -11,7 +11,8 @@ public enum CeoBriefSeverity
     Info,
     Action,
     Urgent,
-    Safety
+    Safety,
+    Attention = Action
 }
 
 /// <summary>
@@ -26,5 +27,8 @@ public enum CsuiteKpiTone
     Good,
     Warning,
     Critical,
-    Info
+    Info,
+    Up = Good,
+    Warn = Warning,
+    Down = Critical
 }

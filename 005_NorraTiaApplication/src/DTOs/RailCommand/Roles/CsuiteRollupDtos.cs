@@ -38,4 +38,5 @@ public sealed record CeoBriefItemDto(
     string Body,
     string TimeLabel,
     CeoBriefSeverity Severity,
-    bool IsApprox = false);
+    bool IsApprox = false,
+    bool IsGeneric = false);

@@ -48,47 +48,37 @@ public class GetWorkScheduleQueryHandler : IQueryHandler<GetWorkScheduleQuery, R
         var q = _context.WorkWindows
             .Where(w => w.OrganizationId == organizationId);
 
-        q = q.Where(w => w.TrackLayoutId == query.LayoutId);
+        q = q.Where(w => w.LayoutId == query.LayoutId);
 
         if (query.OpenOnly)
             q = q.Where(w => OpenStatuses.Contains(w.Status));
 
         // This and the next filter keep windows that overlap the range. A window ending at or
-        // after FromUtc and starting at or before ToUtc is kept, and a missing ScopeTo or
-        // ScopeFrom counts as open-ended. For example, a 09:00–11:00 window matches a range of
-        // 10:00–12:00.
+        // after FromUtc and starting at or before ToUtc is kept. For example, a 09:00–11:00
+        // window matches a range of 10:00–12:00.
         if (query.FromUtc.HasValue)
-            q = q.Where(w => w.ScopeTo == null || w.ScopeTo >= query.FromUtc.Value);
+            q = q.Where(w => w.PlannedEnd >= query.FromUtc.Value);
 
         if (query.ToUtc.HasValue)
-            q = q.Where(w => w.ScopeFrom == null || w.ScopeFrom <= query.ToUtc.Value);
+            q = q.Where(w => w.PlannedStart <= query.ToUtc.Value);
 
-        // Windows without a scheduled start sort by their request time instead, so they fall in
-        // among the scheduled ones.
         var rows = await q
-            .OrderBy(w => w.ScopeFrom ?? w.RequestedAt)
+            .OrderBy(w => w.PlannedStart)
             .Select(w => new WorkWindowDto
             {
                 Id = w.Id,
-                OrganizationId = w.OrganizationId,
-                TrackLayoutId = w.TrackLayoutId,
+                PublicId = w.PublicId,
+                LayoutId = w.LayoutId,
+                EdgeId = w.EdgeId,
+                WindowType = w.WindowType.ToString(),
+                Status = w.Status.ToString(),
+                PlannedStart = w.PlannedStart,
+                PlannedEnd = w.PlannedEnd,
+                ActualStart = w.ActualStart,
+                ActualEnd = w.ActualEnd,
                 GangId = w.GangId,
-                MaintenancePlanId = w.MaintenancePlanId,
-                WeldIds = w.WeldIds,
-                WindowType = w.WindowType,
-                Status = w.Status,
-                RequestedAt = w.RequestedAt,
                 RequestedByUserId = w.RequestedByUserId,
-                AuthorizedAt = w.AuthorizedAt,
-                AuthorizedByUserId = w.AuthorizedByUserId,
-                ScopeFrom = w.ScopeFrom,
-                ScopeTo = w.ScopeTo,
-                CrewOnGround = w.CrewOnGround,
-                CompletedAt = w.CompletedAt,
-                CompletedByUserId = w.CompletedByUserId,
-                Notes = w.Notes,
-                CreatedAt = w.CreatedAt,
-                CreatedBy = w.CreatedBy
+                ApprovedByUserId = w.ApprovedByUserId
             })
             .ToListAsync(cancellationToken);
 

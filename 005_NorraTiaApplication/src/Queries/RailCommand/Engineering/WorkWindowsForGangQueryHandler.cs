@@ -53,29 +53,22 @@ public class GetWorkWindowsForGangQueryHandler : IQueryHandler<GetWorkWindowsFor
 
         // Newest requests come first. There is no time-range filter here.
         var rows = await q
-            .OrderByDescending(w => w.RequestedAt)
+            .OrderByDescending(w => w.CreatedAt)
             .Select(w => new WorkWindowDto
             {
                 Id = w.Id,
-                OrganizationId = w.OrganizationId,
-                TrackLayoutId = w.TrackLayoutId,
+                PublicId = w.PublicId,
+                LayoutId = w.LayoutId,
+                EdgeId = w.EdgeId,
+                WindowType = w.WindowType.ToString(),
+                Status = w.Status.ToString(),
+                PlannedStart = w.PlannedStart,
+                PlannedEnd = w.PlannedEnd,
+                ActualStart = w.ActualStart,
+                ActualEnd = w.ActualEnd,
                 GangId = w.GangId,
-                MaintenancePlanId = w.MaintenancePlanId,
-                WeldIds = w.WeldIds,
-                WindowType = w.WindowType,
-                Status = w.Status,
-                RequestedAt = w.RequestedAt,
                 RequestedByUserId = w.RequestedByUserId,
-                AuthorizedAt = w.AuthorizedAt,
-                AuthorizedByUserId = w.AuthorizedByUserId,
-                ScopeFrom = w.ScopeFrom,
-                ScopeTo = w.ScopeTo,
-                CrewOnGround = w.CrewOnGround,
-                CompletedAt = w.CompletedAt,
-                CompletedByUserId = w.CompletedByUserId,
-                Notes = w.Notes,
-                CreatedAt = w.CreatedAt,
-                CreatedBy = w.CreatedBy
+                ApprovedByUserId = w.ApprovedByUserId
             })
             .ToListAsync(cancellationToken);
 

@@ -1,5 +1,6 @@
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.RailCommand.Roles;
+using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 using Microsoft.EntityFrameworkCore;
@@ -16,7 +17,7 @@ public record GetFleetHealthQuery : IQuery<Result<IReadOnlyList<FleetModelHealth
 /// <summary>
 /// Groups a tenant's inventory by equipment model (model number, else class)
 /// and computes availability, 30-day bad-ordered frequency, and fleet share.
-/// "Bad ordered" = an open ops defect in the last 30 days.
+/// "Bad ordered" = an open bad order (neither repaired nor cancelled) reported in the last 30 days.
 /// </summary>
 public class GetFleetHealthQueryHandler
     : IQueryHandler<GetFleetHealthQuery, Result<IReadOnlyList<FleetModelHealthDto>>>
@@ -48,7 +49,7 @@ public class GetFleetHealthQueryHandler
         // is >=.
         var since = DateTime.UtcNow.AddDays(-30);
 
-        var unitsQuery = _context.RollingStock.AsNoTracking()
+        var unitsQuery = _context.RollingStocks.AsNoTracking()
             .Where(r => r.OrganizationId == organizationId);
         if (query.LocomotivesOnly)
             unitsQuery = unitsQuery.Where(r => LocomotiveTypes.Contains(r.Type));
@@ -57,10 +58,11 @@ public class GetFleetHealthQueryHandler
             .Select(r => new { r.Id, r.Type, r.ModelNumber, r.Class })
             .ToListAsync(cancellationToken);
 
-        var badIds = await _context.OpsDefects.AsNoTracking()
-            .Where(d => d.OrganizationId == organizationId && !d.IsResolved
-                        && d.ReportedAt >= since)
-            .Select(d => d.EquipmentUnitId)
+        var badIds = await _context.BadOrders.AsNoTracking()
+            .Where(d => d.OrganizationId == organizationId
+                        && d.Status != BadOrderStatus.Repaired && d.Status != BadOrderStatus.Cancelled
+                        && d.CreatedAt >= since)
+            .Select(d => d.RollingStockId)
             .ToListAsync(cancellationToken);
         // The set removes duplicate unit ids, so a unit with several open defects counts as bad
         // ordered only once. Defects on units outside the loaded list, such as non-locomotives

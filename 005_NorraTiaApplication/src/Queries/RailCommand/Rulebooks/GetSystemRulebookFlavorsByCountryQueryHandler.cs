@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Domain.Constants;
+using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
@@ -73,12 +74,12 @@ public sealed class GetSystemRulebookFlavorsByCountryQueryHandler
         // for an empty list.
         var ruleCounts = rulebookIds.Length == 0
             ? new Dictionary<Guid, int>()
-            : await _context.Processes
+            : await _context.SystemRules
                 .IgnoreQueryFilters()
                 .AsNoTracking()
                 .Where(p => p.DeletedAt == null)
-                .Where(p => rulebookIds.Contains(p.RuleBookId))
-                .GroupBy(p => p.RuleBookId)
+                .Where(p => rulebookIds.Contains(p.SystemRulebookId))
+                .GroupBy(p => p.SystemRulebookId)
                 .Select(g => new { RulebookId = g.Key, Count = g.Count() })
                 .ToDictionaryAsync(g => g.RulebookId, g => g.Count, cancellationToken);
 
@@ -86,7 +87,7 @@ public sealed class GetSystemRulebookFlavorsByCountryQueryHandler
         // not in the map.
         var defaultFlavor = DefaultFlavorByCountry.TryGetValue(target, out var d) ? d : null;
 
-        // A rulebook with no live Process rows has no entry in ruleCounts and reports 0.
+        // A rulebook with no live SystemRule rows has no entry in ruleCounts and reports 0.
         return parsed
             .Select(x => new SystemRulebookFlavorDto
             {

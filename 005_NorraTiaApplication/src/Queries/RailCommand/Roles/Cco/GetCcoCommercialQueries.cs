@@ -49,22 +49,22 @@ public class GetCcoKpiSnapshotQueryHandler
             new("CSAT (composite)",
                 customers.Count > 0 ? $"{avgSat:0}" : "—",
                 CsatBand(avgSat, customers.Count),
-                note: $"{customers.Count} accounts"),
+                Trend: $"{customers.Count} accounts"),
             new("Top Cust Health",
                 customers.Count > 0 ? $"{healthyPct:0}% good" : "—",
                 HealthBand(healthyPct, customers.Count),
-                note: atRisk > 0 ? $"{atRisk} at-risk" : "none at-risk"),
+                Trend: atRisk > 0 ? $"{atRisk} at-risk" : "none at-risk"),
             // Rate / pipeline / renewal signals are not modelled as first-class facts yet —
             // these stay proxy-derived and are flagged approximate on the client.
             new("Rate Capture",
                 customers.Count > 0 ? $"{ApproxRateCapture(avgSat):0}%" : "—",
-                "Neutral", approximate: true),
+                "Neutral", IsApproximate: true),
             new("Pipeline Qualified",
                 customers.Count > 0 ? $"{ApproxPipeline(customers.Count)}" : "—",
-                "Neutral", approximate: true),
+                "Neutral", IsApproximate: true),
             new("Renewal Close",
                 customers.Count > 0 ? $"{ApproxRenewalClose(healthyPct):0}%" : "—",
-                "Neutral", approximate: true)
+                "Neutral", IsApproximate: true)
         };
 
         // A missing tenant is reported as Guid.Empty rather than as a failure.

@@ -55,10 +55,10 @@ public class GetCeoBriefingQueryHandler : IQueryHandler<GetCeoBriefingQuery, Res
         {
             items.Add(new CeoBriefItemDto(
                 p.Id,
-                Topic: "Capital",
+                Tag: "Capital",
                 Title: p.Name,
                 Body: $"Capital program · {p.Status} · {(p.BudgetAmount ?? 0):C0} budget · {p.PctComplete}% complete.",
-                When: p.Status == CapitalProgramStatus.Planned ? "needs approval" : "in progress",
+                TimeLabel: p.Status == CapitalProgramStatus.Planned ? "needs approval" : "in progress",
                 Severity: p.Status == CapitalProgramStatus.Planned ? CeoBriefSeverity.Urgent : CeoBriefSeverity.Attention));
         }
 
@@ -76,20 +76,20 @@ public class GetCeoBriefingQueryHandler : IQueryHandler<GetCeoBriefingQuery, Res
         {
             items.Add(new CeoBriefItemDto(
                 d.Id,
-                Topic: "Escalation",
+                Tag: "Escalation",
                 Title: "Settlement dispute pending",
                 Body: $"A counterparty settlement dispute is open: {d.Reason}. Awaiting resolution.",
-                When: $"raised {d.RaisedAt:MMM d}",
+                TimeLabel: $"raised {d.RaisedAt:MMM d}",
                 Severity: CeoBriefSeverity.Urgent));
         }
 
         // Standing strategic items an executive always sets direction on.
         items.Add(new CeoBriefItemDto(
             Guid.Empty,
-            Topic: "Brief",
+            Tag: "Brief",
             Title: "Strategic priority review",
             Body: "Quarterly strategic-priority review with the executive team. Set guidance and lock the next milestone.",
-            When: "this quarter",
+            TimeLabel: "this quarter",
             Severity: CeoBriefSeverity.Info,
             IsGeneric: true));
 

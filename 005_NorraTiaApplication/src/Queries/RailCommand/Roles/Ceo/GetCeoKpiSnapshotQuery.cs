@@ -75,7 +75,7 @@ public class GetCeoKpiSnapshotQueryHandler
         // up to 8,000 is Warn, anything higher is Down.
         tiles.Add(new CsuiteKpiTileDto(
             Label: "Operating Ratio",
-            Number: ops.HasValue ? $"{ops.Value / 100.0:0.0}%" : "—",
+            Value: ops.HasValue ? $"{ops.Value / 100.0:0.0}%" : "—",
             Tone: ops.HasValue
                 ? (ops.Value <= 6500 ? CsuiteKpiTone.Up : ops.Value <= 8000 ? CsuiteKpiTone.Warn : CsuiteKpiTone.Down)
                 : CsuiteKpiTone.Info));
@@ -83,34 +83,34 @@ public class GetCeoKpiSnapshotQueryHandler
         // Zero net income counts as Up; only a negative value turns the tile Down.
         tiles.Add(new CsuiteKpiTileDto(
             Label: "Net Income",
-            Number: FormatMoney(latest.NetIncomeMicroCents),
+            Value: FormatMoney(latest.NetIncomeMicroCents),
             Tone: latest.NetIncomeMicroCents >= 0 ? CsuiteKpiTone.Up : CsuiteKpiTone.Down));
 
         tiles.Add(new CsuiteKpiTileDto(
             Label: "Revenue",
-            Number: FormatMoney(latest.RevenueMicroCents),
+            Value: FormatMoney(latest.RevenueMicroCents),
             Tone: CsuiteKpiTone.Info));
 
         tiles.Add(new CsuiteKpiTileDto(
             Label: "Equity",
-            Number: FormatMoney(latest.EquityMicroCents),
+            Value: FormatMoney(latest.EquityMicroCents),
             Tone: latest.EquityMicroCents >= 0 ? CsuiteKpiTone.Up : CsuiteKpiTone.Down));
 
         // System safety + an estimated "legacy" composite (real federal safety
         // stats are out of scope).
         tiles.Add(new CsuiteKpiTileDto(
             Label: "System Safety",
-            Number: ops.HasValue ? (ops.Value <= 7000 ? "Stable" : "Watch") : "—",
+            Value: ops.HasValue ? (ops.Value <= 7000 ? "Stable" : "Watch") : "—",
             Tone: ops.HasValue ? (ops.Value <= 7000 ? CsuiteKpiTone.Up : CsuiteKpiTone.Warn) : CsuiteKpiTone.Info,
-            Foot: "est.",
-            InstitutionalMemory: true));
+            Trend: "est.",
+            IsApprox: true));
 
         tiles.Add(new CsuiteKpiTileDto(
             Label: "Legacy Score",
-            Number: $"{LegacyScore(latest)} / 100",
+            Value: $"{LegacyScore(latest)} / 100",
             Tone: CsuiteKpiTone.Info,
-            Foot: "composite · est.",
-            InstitutionalMemory: true));
+            Trend: "composite · est.",
+            IsApprox: true));
 
         return Result<CeoKpiSnapshotDto>.Success(
             new CeoKpiSnapshotDto(latest.FiscalQuarter, HasData: true, tiles));
