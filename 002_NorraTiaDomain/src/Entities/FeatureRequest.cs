@@ -70,4 +70,43 @@ public class FeatureRequest : BaseEntity
         UniqueVoters = uniqueVoters;
         UpdatedAt = DateTime.UtcNow;
     }
+
+    /// <summary>
+    /// Sets the status (stored lowercase); a reason, such as why a request was declined, becomes
+    /// the official response.
+    /// </summary>
+    public void SetStatus(string status, string? reason)
+    {
+        var validStatuses = new[] { "new", "submitted", "under_review", "planned", "in_progress", "shipped", "declined" };
+        if (string.IsNullOrWhiteSpace(status) || !validStatuses.Contains(status.ToLower()))
+            throw new ArgumentException($"Invalid status: {status}", nameof(status));
+
+        Status = status.ToLower();
+        if (!string.IsNullOrWhiteSpace(reason))
+        {
+            OfficialResponse = reason;
+            RespondedAt = DateTime.UtcNow;
+        }
+        UpdatedAt = DateTime.UtcNow;
+    }
+
+    public void PlanForRelease(string plannedRelease)
+    {
+        SetStatus("planned", null);
+        PlannedRelease = plannedRelease;
+    }
+
+    public void MarkAsShipped(string version)
+    {
+        SetStatus("shipped", null);
+        ShippedInVersion = version;
+        ShippedAt = DateTime.UtcNow;
+    }
+
+    public void AddOfficialResponse(Guid respondedByUserId, string response)
+    {
+        OfficialResponse = response;
+        RespondedAt = DateTime.UtcNow;
+        UpdatedAt = DateTime.UtcNow;
+    }
 }

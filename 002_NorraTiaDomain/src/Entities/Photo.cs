@@ -172,6 +172,23 @@ public class Photo : BaseEntity, ITenantEntity
     }
     
     /// <summary>
+    /// Creates a photo for an already stored upload whose size is not known (recorded as -1).
+    /// </summary>
+    public static Photo Create(
+        Guid organizationId,
+        Guid entityId,
+        string entityType,
+        string storageUrl,
+        string storageKey,
+        string contentType,
+        PhotoPosition position,
+        Guid userId,
+        int displayOrder,
+        VisionProcessingStatus status)
+        => Create(organizationId, entityId, entityType, storageUrl, storageKey, contentType, -1,
+            position, userId, displayOrder, status);
+
+    /// <summary>
     /// Changing DisplayOrder here never changes IsPrimary, even when it is set to or away from 0.
     /// </summary>
     public void UpdateDetails(PhotoPosition position, int displayOrder, string? caption)

@@ -993,6 +993,40 @@ namespace NorraTia.Domain.Entities
             return rollingStock;
         }
 
+        /// <summary>
+        /// Creates an item from what a wishlist entry knows: maker, model number and scale; the
+        /// road may be left empty and there is no reporting mark.
+        /// </summary>
+        public static RollingStock Create(
+            Guid organizationId,
+            RollingStockType type,
+            string road,
+            string manufacturer,
+            string scale,
+            string? modelNumber,
+            RailroadEra era)
+        {
+            if (string.IsNullOrWhiteSpace(scale))
+                throw new ArgumentException("Scale is required", nameof(scale));
+
+            var rollingStock = new RollingStock
+            {
+                OrganizationId = organizationId,
+                ReportingMark = string.Empty,
+                RoadName = road ?? string.Empty,
+                Type = type,
+                Scale = scale,
+                Manufacturer = manufacturer,
+                ModelNumber = modelNumber,
+                Condition = ItemCondition.Good,
+                IntroducedEra = era,
+                CreatedAt = DateTime.UtcNow
+            };
+            rollingStock.Name = DeriveName(rollingStock.ReportingMark, rollingStock.RoadNumber, rollingStock.Type, rollingStock.Scale);
+            rollingStock.AddDomainEvent(new RollingStockCreatedEvent(rollingStock));
+            return rollingStock;
+        }
+
         public void UpdateBasicInfo(string reportingMark, string roadName, string roadNumber, RollingStockType type, string scale)
         {
             ReportingMark = reportingMark.ToUpperInvariant();
@@ -1003,7 +1037,7 @@ namespace NorraTia.Domain.Entities
             UpdatedAt = DateTime.UtcNow;
         }
 
-        public void UpdateTechnicalSpecs(string? manufacturer, string? modelNumber, string? manufacturerSku, int? yearManufactured)
+        public void UpdateTechnicalSpecs(string? manufacturer, string? modelNumber, string? manufacturerSku = null, int? yearManufactured = null)
         {
             Manufacturer = manufacturer;
             ModelNumber = modelNumber;
@@ -1264,7 +1298,7 @@ namespace NorraTia.Domain.Entities
             UpdatedAt = DateTime.UtcNow;
         }
 
-        public void UpdatePurchaseInfo(decimal? purchasePrice, DateTime? purchaseDate, string? purchaseFrom, decimal? insuranceValue = null)
+        public void UpdatePurchaseInfo(decimal? purchasePrice, DateTime? purchaseDate, string? purchaseFrom = null, decimal? insuranceValue = null)
         {
             PurchasePrice = purchasePrice;
             // The purchase date is normalized to UTC through ToUtc. A null clears the stored date.

@@ -4,6 +4,7 @@ using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Application.Services.PrototypeResearch;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.PrototypeResearch;
@@ -125,7 +126,7 @@ public class EnrichAssetPrototypeCommandHandler : ICommandHandler<EnrichAssetPro
                 rollingStock.UpdateVisionDescriptiveDetails(
                     buildDate: new DateOnly(year, 1, 1),
                     yearBuilt: year,
-                    yearBuiltText: year.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    buildDateRaw: year.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     usage: rollingStock.Usage,
                     railroadHistory: rollingStock.RailroadHistory,
                     technicalDetails: rollingStock.TechnicalDetails,

@@ -551,11 +551,10 @@ public class CreateRollingStockCommandHandler : ICommandHandler<CreateRollingSto
             {
                 // Preserve vision analysis log closure when AI created the asset inline.
                 var visionLog = VisionAnalysisLogFactory.ForAnalysis(
-                    analysis: command.VisionAnalysis,
+                    dto: command.VisionAnalysis,
                     organizationId: tenantId.Value,
-                    resultingAssetId: rollingStock.Id,
-                    analysisJobId: null,
-                    modelVersion: "photo-first-create-v1");
+                    rollingStockId: rollingStock.Id,
+                    promptVersion: "photo-first-create-v1");
                 _context.VisionAnalysisLogs.Add(visionLog);
             }
 

@@ -483,13 +483,12 @@ public class AnalyzePhotoCommandHandler : ICommandHandler<AnalyzePhotoCommand, A
         // Create RollingStock entity using factory method
         var rollingStock = RollingStock.Create(
             organizationId: organizationId,
-            reportingMarks: reportingMark,
+            reportingMark: reportingMark,
             roadName: roadName,
             type: type,
             scale: scale,
             roadNumber: roadNumber,
-            era: RailroadEra.Unknown,  // Will be determined from prototype or user input
-            quantityMade: null);
+            introducedEra: RailroadEra.Unknown);  // Will be determined from prototype or user input
 
         // Apply technical specifications if available
         if (!string.IsNullOrEmpty(analysisResult.Manufacturer) || !string.IsNullOrEmpty(analysisResult.ModelType))
@@ -497,8 +496,8 @@ public class AnalyzePhotoCommandHandler : ICommandHandler<AnalyzePhotoCommand, A
             rollingStock.UpdateTechnicalSpecs(
                 manufacturer: analysisResult.Manufacturer,
                 modelNumber: analysisResult.ModelType,
-                catalogNumber: null,
-                yearMade: null);
+                manufacturerSku: null,
+                yearManufactured: null);
         }
 
         // Project the extracted identifiers into the typed scalar columns

@@ -4,8 +4,8 @@ using NorraTia.Application.Services;
 using NorraTia.SharedKernel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using DomainEmailCampaignStatus = NorraTia.Domain.Entities.EmailCampaignStatus;
-using DomainEmailDeliveryStatus = NorraTia.Domain.Entities.EmailDeliveryStatus;
+using DomainEmailCampaignStatus = NorraTia.Domain.Enums.EmailCampaignStatus;
+using DomainEmailDeliveryStatus = NorraTia.Domain.Enums.EmailRecipientStatus;
 
 namespace NorraTia.Application.Queries.EmailCampaigns;
 

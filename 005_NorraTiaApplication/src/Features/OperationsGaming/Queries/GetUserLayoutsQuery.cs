@@ -69,7 +69,7 @@ public class GetUserLayoutsQueryHandler : IQueryHandler<GetUserLayoutsQuery, Res
                     Description = l.Description,
                     Scale = l.Scale,
                     Theme = l.Theme,
-                    IsActive = l.Status == Domain.Entities.LayoutStatus.Active
+                    IsActive = l.Status == Domain.Entities.LayoutStatus.Operational
                 })
                 .ToListAsync(cancellationToken);
 
