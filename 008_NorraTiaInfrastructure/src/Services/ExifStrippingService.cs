@@ -65,11 +65,11 @@ public class ExifStrippingService : IExifStrippingService
             DateTime? dateTaken = null;
             if (preserveDateTaken && image.Metadata.ExifProfile != null)
             {
-                if (image.Metadata.ExifProfile.TryGetValue(ExifTag.DateTimeOriginal, out var dateOriginal) && dateOriginal?.Value != null)
+                if (image.Metadata.ExifProfile.GetValue(ExifTag.DateTimeOriginal) is { } dateOriginal && dateOriginal?.Value != null)
                 {
                     dateTaken = ParseExifDate(dateOriginal.Value);
                 }
-                else if (image.Metadata.ExifProfile.TryGetValue(ExifTag.DateTime, out var dateVal) && dateVal?.Value != null)
+                else if (image.Metadata.ExifProfile.GetValue(ExifTag.DateTime) is { } dateVal && dateVal?.Value != null)
                 {
                     dateTaken = ParseExifDate(dateVal.Value);
                 }
@@ -144,10 +144,10 @@ public class ExifStrippingService : IExifStrippingService
             // Check for GPS data specifically
             if (image.Metadata.ExifProfile != null)
             {
-                var hasGps = image.Metadata.ExifProfile.TryGetValue(ExifTag.GPSLatitude, out _) ||
-                             image.Metadata.ExifProfile.TryGetValue(ExifTag.GPSLongitude, out _);
-                var hasLocation = image.Metadata.ExifProfile.TryGetValue(ExifTag.Make, out _) ||
-                                  image.Metadata.ExifProfile.TryGetValue(ExifTag.Model, out _);
+                var hasGps = image.Metadata.ExifProfile.GetValue(ExifTag.GPSLatitude) != null ||
+                             image.Metadata.ExifProfile.GetValue(ExifTag.GPSLongitude) != null;
+                var hasLocation = image.Metadata.ExifProfile.GetValue(ExifTag.Make) != null ||
+                                  image.Metadata.ExifProfile.GetValue(ExifTag.Model) != null;
                 
                 return hasGps || hasLocation;
             }
@@ -196,7 +196,7 @@ public class ExifStrippingService : IExifStrippingService
             // Strip specific GPS tags
             void RemoveGpsTag<T>(ExifTag<T> tag)
             {
-                if (image.Metadata.ExifProfile.TryGetValue(tag, out _))
+                if (image.Metadata.ExifProfile.GetValue(tag) != null)
                 {
                     image.Metadata.ExifProfile.RemoveValue(tag);
                     gpsTagsRemoved++;
@@ -235,7 +235,8 @@ public class ExifStrippingService : IExifStrippingService
             RemoveGpsTag(ExifTag.GPSMeasureMode);
             RemoveGpsTag(ExifTag.GPSDOP);
             RemoveGpsTag(ExifTag.GPSDifferential);
-            RemoveGpsTag(ExifTag.GPSHPositioningError);
+            // GPSHPositioningError (0x001F) has no named tag in ImageSharp 2.1, so it is found by its number.
+            if (image.Metadata.ExifProfile.Values.FirstOrDefault(v => (ushort)v.Tag == 0x001F) is { } hPositioningError && image.Metadata.ExifProfile.RemoveValue(hPositioningError.Tag)) gpsTagsRemoved++;
 
             if (gpsTagsRemoved > 0)
             {
@@ -273,7 +274,7 @@ public class ExifStrippingService : IExifStrippingService
             }
 
             // EXIF orientation tag ID = 274 (0x0112)
-            if (!exif.TryGetValue(ExifTag.Orientation, out var orientationValue))
+            if (exif.GetValue(ExifTag.Orientation) is not { } orientationValue)
             {
                 return;
             }

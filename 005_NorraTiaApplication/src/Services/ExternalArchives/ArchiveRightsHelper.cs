@@ -126,6 +126,24 @@ public static class ArchiveRightsHelper
     }
 
     /// <summary>
+    /// A short licence label for display; rights without a standard label give their enum name.
+    /// </summary>
+    public static string GenerateLicenseDescription(ArchiveContentRights rights) => rights switch
+    {
+        ArchiveContentRights.PublicDomain => "Public Domain",
+        ArchiveContentRights.CC0 => "CC0",
+        ArchiveContentRights.CC_BY => "CC BY",
+        ArchiveContentRights.CC_BY_SA => "CC BY-SA",
+        ArchiveContentRights.CC_BY_NC => "CC BY-NC",
+        ArchiveContentRights.CC_BY_NC_SA => "CC BY-NC-SA",
+        ArchiveContentRights.CC_BY_ND => "CC BY-ND",
+        ArchiveContentRights.CC_BY_NC_ND => "CC BY-NC-ND",
+        ArchiveContentRights.InCopyright => "In Copyright",
+        ArchiveContentRights.NoKnownCopyright => "No Known Copyright",
+        _ => rights.ToString()
+    };
+
+    /// <summary>
     /// Generates a standardized attribution string for UI display.
     /// </summary>
     public static string GenerateAttribution(ArchiveItem item)

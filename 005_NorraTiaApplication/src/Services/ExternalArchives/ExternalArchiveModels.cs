@@ -70,6 +70,9 @@ public class ArchiveItem
     public ArchiveContentUsage Usage { get; set; }
     public string? AttributionText { get; set; }
     public string? DataProvider { get; set; }
+    public string? Institution { get; set; }
+    public string? Collection { get; set; }
+    public string? License { get; set; }
     public string SourceUrl { get; set; } = string.Empty;
     public string? Country { get; set; }
     public List<ArchiveImageReference> Images { get; set; } = new();
