@@ -410,7 +410,9 @@ public enum CarCardStatus
     /// <summary>
     /// Keep Inactive at 99.
     /// </summary>
-    Inactive = 99
+    Inactive = 99,
+    Produced = 19,
+    Archived = 20
 }
 
 /// <summary>

@@ -8,5 +8,6 @@ public enum PaymentStatus
     Pending = 0,
     Completed = 1,
     Failed = 2,
-    Refunded = 3
+    Refunded = 3,
+    PartiallyPaid = 4
 }

@@ -25,5 +25,12 @@ public enum BadOrderDisposition
     /// <summary>
     /// NoActionNeeded leaves the train and its speed unchanged.
     /// </summary>
-    NoActionNeeded
+    NoActionNeeded,
+    /// <summary>
+    /// Grades the mechanical officer gives a defect: mandatory (brake or truck, Major or worse),
+    /// required (other Major) and recommended (Moderate or Minor) set-outs.
+    /// </summary>
+    SetOutMandatory,
+    SetOutRequired,
+    SetOutRecommended
 }

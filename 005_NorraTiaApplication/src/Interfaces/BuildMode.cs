@@ -12,4 +12,6 @@ public enum BuildMode
     Normal = 0,
     Aggressive = 1,
     Conservative = 2,
+    Manual = 3,
+    Priority = 4,
 }

@@ -158,9 +158,7 @@ namespace NorraTia.Infrastructure.Services
                 userId: creatorId,
                 organizationId: museumOrg.Id,
                 role: OrganizationRole.Owner,
-                isOrganizationAdmin: false,
-                isPhotographer: false,
-                isDefaultOrganization: true
+                isPrimary: true
             );
             context.OrganizationMemberships.Add(membership);
 

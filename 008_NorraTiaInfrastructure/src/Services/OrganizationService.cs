@@ -40,7 +40,7 @@ public class OrganizationService : IOrganizationService
             }
 
             var memberCount = await _context.OrganizationMemberships
-                .CountAsync(m => m.OrganizationId == organizationId && m.Status == MembershipStatus.Active, cancellationToken);
+                .CountAsync(m => m.OrganizationId == organizationId && m.Status == MemberStatus.Active, cancellationToken);
 
             var inventoryCount = await _context.RollingStocks
                 .CountAsync(r => r.OrganizationId == organizationId && r.DeletedAt == null, cancellationToken);
@@ -188,7 +188,7 @@ public class OrganizationService : IOrganizationService
         {
             return await _context.OrganizationMemberships
                 .Include(om => om.User)
-                .Where(om => om.OrganizationId == organizationId && om.Status == MembershipStatus.Active)
+                .Where(om => om.OrganizationId == organizationId && om.Status == MemberStatus.Active)
                 .Select(om => new OrganizationMemberDto
                 {
                     Id = om.Id,
@@ -239,7 +239,7 @@ public class OrganizationService : IOrganizationService
             }
 
             var existingMembership = await _context.OrganizationMemberships
-                .AnyAsync(om => om.OrganizationId == organizationId && om.UserId == user.Id && om.Status == MembershipStatus.Active, cancellationToken);
+                .AnyAsync(om => om.OrganizationId == organizationId && om.UserId == user.Id && om.Status == MemberStatus.Active, cancellationToken);
 
             if (existingMembership)
             {
@@ -294,7 +294,7 @@ public class OrganizationService : IOrganizationService
             if (membership.Role == OrganizationRole.Owner && newRole != OrganizationRole.Owner)
             {
                 var ownerCount = await _context.OrganizationMemberships
-                    .CountAsync(om => om.OrganizationId == organizationId && om.Role == OrganizationRole.Owner && om.Status == MembershipStatus.Active, cancellationToken);
+                    .CountAsync(om => om.OrganizationId == organizationId && om.Role == OrganizationRole.Owner && om.Status == MemberStatus.Active, cancellationToken);
 
                 if (ownerCount <= 1)
                 {
@@ -342,7 +342,7 @@ public class OrganizationService : IOrganizationService
             if (membership.Role == OrganizationRole.Owner)
             {
                 var ownerCount = await _context.OrganizationMemberships
-                    .CountAsync(om => om.OrganizationId == organizationId && om.Role == OrganizationRole.Owner && om.Status == MembershipStatus.Active, cancellationToken);
+                    .CountAsync(om => om.OrganizationId == organizationId && om.Role == OrganizationRole.Owner && om.Status == MemberStatus.Active, cancellationToken);
 
                 if (ownerCount <= 1)
                 {
@@ -375,7 +375,7 @@ public class OrganizationService : IOrganizationService
         }
 
         var membership = await _context.OrganizationMemberships
-            .FirstOrDefaultAsync(om => om.OrganizationId == organizationId && om.UserId == userId && om.Status == MembershipStatus.Active, cancellationToken);
+            .FirstOrDefaultAsync(om => om.OrganizationId == organizationId && om.UserId == userId && om.Status == MemberStatus.Active, cancellationToken);
 
         return membership != null && allowedRoles.Contains(membership.Role);
     }

@@ -64,7 +64,7 @@ public class PaymentService : IPaymentService
             string customerId;
             if (subscription != null && !string.IsNullOrEmpty(subscription.StripeSubscriptionId))
             {
-                var subscriptionService = new SubscriptionService();
+                var subscriptionService = new Stripe.SubscriptionService();
                 var stripeSubscription = await subscriptionService.GetAsync(subscription.StripeSubscriptionId, cancellationToken: cancellationToken);
                 customerId = stripeSubscription.CustomerId;
             }
@@ -154,7 +154,7 @@ public class PaymentService : IPaymentService
             string customerId;
             if (subscription != null && !string.IsNullOrEmpty(subscription.StripeSubscriptionId))
             {
-                var subscriptionService = new SubscriptionService();
+                var subscriptionService = new Stripe.SubscriptionService();
                 var stripeSubscription = await subscriptionService.GetAsync(subscription.StripeSubscriptionId, cancellationToken: cancellationToken);
                 customerId = stripeSubscription.CustomerId;
             }
@@ -270,7 +270,7 @@ public class PaymentService : IPaymentService
             string customerId;
             if (subscription != null && !string.IsNullOrEmpty(subscription.StripeSubscriptionId))
             {
-                var subscriptionService = new SubscriptionService();
+                var subscriptionService = new Stripe.SubscriptionService();
                 var stripeSubscription = await subscriptionService.GetAsync(subscription.StripeSubscriptionId, cancellationToken: cancellationToken);
                 customerId = stripeSubscription.CustomerId;
             }
@@ -359,7 +359,7 @@ public class PaymentService : IPaymentService
             if (subscription != null && !string.IsNullOrEmpty(subscription.StripeSubscriptionId))
             {
                 // Retrieve Stripe customer to get customer ID
-                var subscriptionService = new SubscriptionService();
+                var subscriptionService = new Stripe.SubscriptionService();
                 // The subscription is fetched only to get its customer id. Invoices are then
                 // listed per customer, not per subscription.
                 var stripeSubscription = await subscriptionService.GetAsync(subscription.StripeSubscriptionId, cancellationToken: cancellationToken);
@@ -388,8 +388,8 @@ public class PaymentService : IPaymentService
             // Also include pending loan payments (fees) in the balance
             var pendingLoanPayments = await _context.Set<LoanPayment>()
                 .Where(p => p.PayerId == user.Id &&
-                           (p.Status == LoanPaymentStatus.Pending ||
-                            p.Status == LoanPaymentStatus.PartiallyPaid))
+                           (p.Status == PaymentStatus.Pending ||
+                            p.Status == PaymentStatus.PartiallyPaid))
                 .SumAsync(p => p.Amount, cancellationToken);
 
             // Both Pending and PartiallyPaid payments add their full Amount, not a remaining part.

@@ -298,7 +298,7 @@ public class SubscriptionService : ISubscriptionService
             MaxPhotosPerItem = features.MaxPhotosPerItem,
             VisionAnalysisPerMonth = features.MaxAiAnalysesPerMonth,
             MaxLayouts = -1, // Unlimited custom layouts across all plans
-            HasMarketplaceAccess = features.MarketplaceAccess != Domain.Enums.MarketplaceAccessLevel.None,
+            HasMarketplaceAccess = features.MarketplaceAccess != Domain.ValueObjects.MarketplaceAccessLevel.None,
             HasValuationsAccess = features.ValuationsEnabled,
             CanAccessReports = features.ReportsEnabled,
             HasApiAccess = features.ApiAccess,
@@ -586,7 +586,7 @@ public class SubscriptionService : ISubscriptionService
                     var billingAdmin = await _context.OrganizationMemberships
                         .Where(m => m.OrganizationId == organization.Id && 
                                    m.CanManageBilling && 
-                                   m.Status == MembershipStatus.Active &&
+                                   m.Status == MemberStatus.Active &&
                                    m.DeletedAt == null)
                         .OrderBy(m => m.IsHomeOrganization ? 0 : 1)
                         .ThenBy(m => m.JoinedAt)
@@ -733,12 +733,12 @@ public class SubscriptionService : ISubscriptionService
                 tierId: tier.Id,
                 billingInterval: billingInterval,
                 durationMonths: duration,
-                stripePriceId: tier.StripeMonthlyPriceId ?? tier.StripeAnnualPriceId ?? "dynamic",
+                priceId: tier.StripeMonthlyPriceId ?? tier.StripeAnnualPriceId ?? "dynamic",
                 amountPaid: amountPaid,
                 message: personalMessage,
                 recipientName: recipientName,
                 purchaserName: null,
-                purchaserUserId: null,
+                purchaserId: null,
                 promotionalCodeId: promotionalCodeId,
                 discountAmount: discountAmount);
 
@@ -885,7 +885,7 @@ public class SubscriptionService : ISubscriptionService
                         await _emailService.SendEmailAsync(
                             to: customerEmail,
                             subject: $"Your NorraTia {planDisplayName} Subscription is Active!",
-                            viewName: "subscription-confirmation",
+                            templateName: "subscription-confirmation",
                             model: confirmationViewModel,
                             cancellationToken);
                         
@@ -978,7 +978,7 @@ public class SubscriptionService : ISubscriptionService
                 await _emailService.SendEmailAsync(
                     to: customerEmail,
                     subject: "Welcome to NorraTia - Set Your Password",
-                    viewName: "password-reset",
+                    templateName: "password-reset",
                     model: resetEmailModel,
                     cancellationToken);
 
@@ -1172,7 +1172,7 @@ public class SubscriptionService : ISubscriptionService
             await _emailService.SendEmailAsync(
                 to: purchaserEmail,
                 subject: "Gift Subscription Purchase Confirmation",
-                viewName: "gift-purchase-confirmation",
+                templateName: "gift-purchase-confirmation",
                 model: model,
                 cancellationToken);
 
@@ -1211,7 +1211,7 @@ public class SubscriptionService : ISubscriptionService
             await _emailService.SendEmailAsync(
                 to: gift.RecipientEmail,
                 subject: "You've Received a Gift Subscription!",
-                viewName: "gift-notification",
+                templateName: "gift-notification",
                 model: model,
                 cancellationToken);
 

@@ -1093,27 +1093,26 @@ Search: ""{ebayData.SearchKeywords}""
                 // Create new market data record
                 var priceInCents = (int)(soldItem.Price * 100);
                 marketRecord = MarketPriceHistory.Create(
-                    marketplaceSource: "eBay",
-                    listingTitle: soldItem.Title,
-                    salePriceCents: priceInCents,
+                    source: "eBay",
+                    productTitle: soldItem.Title,
+                    salePriceOriginalCents: priceInCents,
                     currency: "USD",
-                    askingPriceCents: priceInCents,
-                    saleConfidenceScore: 1.0m // Confirmed sold listing
+                    salePriceUsdCents: priceInCents
                 );
 
                 marketRecord.SetSourceDetails(
-                    sellerRating: 0,
-                    sellerUsername: null,
-                    sourceUrl: soldItem.Url);
+                    siteId: 0,
+                    itemId: null,
+                    url: soldItem.Url);
 
                 marketRecord.SetItemIdentification(
-                    scaleHint: item.Scale,
-                    typeHint: item.Type.ToString(),
-                    manufacturerHint: item.Manufacturer,
-                    modelNumberHint: item.ModelNumber,
-                    catalogNumberHint: null,
-                    roadNameHint: item.RoadName,
-                    roadNumberHint: item.RoadNumber);
+                    scale: item.Scale,
+                    type: item.Type.ToString(),
+                    manufacturer: item.Manufacturer,
+                    modelNumber: item.ModelNumber,
+                    sku: null,
+                    roadName: item.RoadName,
+                    roadNumber: item.RoadNumber);
 
                 var mappedCondition = NormalizeEbayCondition(soldItem.Condition);
                 marketRecord.SetCondition(soldItem.Condition, mappedCondition);
@@ -1147,7 +1146,7 @@ Search: ""{ebayData.SearchKeywords}""
                 marketRecord.Id,
                 titleSimilarity,
                 adjustedPriceCents,
-                matchType: "Auto");
+                matchMethod: "Auto");
             
             comparable.SetConditionAdjustment(conditionAdj);
             

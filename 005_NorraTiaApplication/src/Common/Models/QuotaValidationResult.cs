@@ -26,4 +26,7 @@ public class QuotaValidationResult
             Limit = limit,
             SuggestedUpgradeTier = suggestedUpgradeTier
         };
+
+    public static QuotaValidationResult FeatureNotAvailable(string featureName, string suggestedUpgradeTier) =>
+        Denied(featureName, $"{featureName} is not available on your current plan.", 0, 0, suggestedUpgradeTier);
 }

@@ -40,6 +40,9 @@ public class VideoGenerationOptions
 
     /// <summary>Caching configuration.</summary>
     public bool EnableCaching { get; set; } = true;
+
+    /// <summary>What the video should not show.</summary>
+    public string? NegativePrompt { get; set; }
 }
 
 /// <summary>

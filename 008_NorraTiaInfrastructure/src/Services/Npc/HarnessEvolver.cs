@@ -118,10 +118,8 @@ public sealed class SubagentsEvolutionPass : IHarnessEvolutionPass
                 systemInstructions: p.SystemInstructions,
                 directive: p.Directive,
                 returnCondition: p.ReturnCondition,
-                handlerArgsJson: null,
-                contextLimit: 10,
+                maxTurns: 10,
                 importance: p.Importance,
-                isBlocking: false,
                 createdBy: "harness-evolver"));
             insertedCount++;
         }
@@ -169,9 +167,9 @@ public sealed class SkillsEvolutionPass : IHarnessEvolutionPass
                 hit.Mutate(
                     reason: $"ch-evolve gen {context.Generation}",
                     mutatedBy: "harness-evolver",
-                    description: p.Description,
-                    effectiveness: p.Effectiveness,
-                    importance: p.Importance);
+                    newDescription: p.Description,
+                    newEffectiveness: p.Effectiveness,
+                    newImportance: p.Importance);
                 changedCount++;
                 continue;
             }
@@ -234,11 +232,11 @@ public sealed class MemoryEvolutionPass : IHarnessEvolutionPass
                 // An updated memory is stamped with the current step number, so it reads as
                 // refreshed at this evolution step.
                 hit.UpdateContent(
-                    content: p.Content,
-                    stepNumber: context.StepNumber,
+                    newContent: p.Content,
+                    currentStep: context.StepNumber,
                     mutatedBy: "harness-evolver",
                     reason: $"ch-evolve gen {context.Generation}",
-                    importance: p.Importance);
+                    newImportance: p.Importance);
                 changedCount++;
                 continue;
             }
@@ -252,7 +250,7 @@ public sealed class MemoryEvolutionPass : IHarnessEvolutionPass
                 path: p.Path,
                 title: p.Title,
                 content: p.Content,
-                stepNumber: context.StepNumber,
+                lastModifiedStep: context.StepNumber,
                 locationName: p.LocationName,
                 importance: p.Importance,
                 createdBy: "harness-evolver"));

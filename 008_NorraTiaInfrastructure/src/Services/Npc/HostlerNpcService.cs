@@ -119,7 +119,7 @@ public class HostlerNpcService : IHostlerNpcService
 
             // Positioning is always appended last, after any servicing steps, so even a unit
             // needing nothing gets one step and a ten-minute estimate.
-            steps.Add(new ServicingStep { Task = ServicingTask.Position, Detail = "Spot on the ready track" });
+            steps.Add(new ServicingStep { Task = ServicingTask.MoveToReadyTrack, Detail = "Spot on the ready track" });
 
             var context = BuildNpcContext(hostler, terminal);
             var prompt = BuildServicingPrompt(unit, steps);
@@ -280,7 +280,7 @@ public class HostlerNpcService : IHostlerNpcService
         }
         if (!unit.InspectionCurrent)
         {
-            steps.Add(new ServicingStep { Task = ServicingTask.Inspection, Detail = "Spot for daily inspection" });
+            steps.Add(new ServicingStep { Task = ServicingTask.SpotForInspection, Detail = "Spot for daily inspection" });
         }
 
         return steps;
@@ -326,14 +326,12 @@ public class HostlerNpcService : IHostlerNpcService
     {
         return NpcSessionAssignment.Create(
             hostler.OrganizationId, Guid.Empty,
-            shiftId: "HST-" + terminal.TerminalName,
-            shiftName: "Hostler - " + terminal.TerminalName,
+            jobId: "HST-" + terminal.TerminalName,
+            jobName: "Hostler - " + terminal.TerminalName,
             role: NpcRole.TowerHostler,
             trafficLevel: TrafficLevel.High,
-            assignedNpcId: hostler.Id,
-            location: terminal.TerminalName,
-            gameDay: 0,
-            initialContext: null);
+            npcPersonaId: hostler.Id,
+            location: terminal.TerminalName);
     }
 
     private static string BuildTerminalStatePrompt(EngineTerminalContext terminal, int readyCount)

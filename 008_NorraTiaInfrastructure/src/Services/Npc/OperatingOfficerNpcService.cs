@@ -357,15 +357,13 @@ public class OperatingOfficerNpcService : IOperatingOfficerNpcService
     {
         return NpcSessionAssignment.Create(
             organizationId: officer.OrganizationId,
-            gameSessionId: Guid.Empty,
-            trainSymbol: $"OO-{division.DivisionName}",
-            displayName: $"Operating Officer - {division.DivisionName}",
+            opsSessionId: Guid.Empty,
+            jobId: $"OO-{division.DivisionName}",
+            jobName: $"Operating Officer - {division.DivisionName}",
             role: NpcRole.OperatingOfficer,
             trafficLevel: TrafficLevel.Heavy,
-            profileId: officer.Id,
-            yardLocation: division.DivisionName,
-            proceeds: 0,
-            brief: null);
+            npcPersonaId: officer.Id,
+            location: division.DivisionName);
     }
 
     private static string BuildDivisionStatePrompt(DivisionResourceContext division)

@@ -45,12 +45,11 @@ public class SupportNpcService : ISupportNpcService
             // role or era. Inspector exchanges therefore carry no history between calls.
             var sessionConv = NpcSessionConversation.Create(
                 inspector.OrganizationId,
-                courseSessionId: Guid.Empty,
+                opsSessionId: Guid.Empty,
                 npcPersonaId: inspector.Id,
-                trainScheduleId: null,
-                sessionTime: context.GameTime,
-                npcRole: null,
-                npcEra: null);
+                playerId: null,
+                gameTime: context.GameTime,
+                context: null);
             var response = await _agentService.SendMessageAsync(
                 inspector, sessionConv, promptMessage, npcContext, cancellationToken);
 
@@ -87,12 +86,11 @@ public class SupportNpcService : ISupportNpcService
                 "\"repairEstimate\": \"...\"}";
             var sessionConv = NpcSessionConversation.Create(
                 inspector.OrganizationId,
-                courseSessionId: Guid.Empty,
+                opsSessionId: Guid.Empty,
                 npcPersonaId: inspector.Id,
-                trainScheduleId: null,
-                sessionTime: context.GameTime,
-                npcRole: null,
-                npcEra: null);
+                playerId: null,
+                gameTime: context.GameTime,
+                context: null);
             var response = await _agentService.SendMessageAsync(
                 inspector, sessionConv, promptMessage, npcContext, cancellationToken);
 
@@ -127,12 +125,11 @@ public class SupportNpcService : ISupportNpcService
             $"Confirm {action} of blue flag protection and announce to all personnel.";
         var sessionConv = NpcSessionConversation.Create(
             inspector.OrganizationId,
-            courseSessionId: Guid.Empty,
+            opsSessionId: Guid.Empty,
             npcPersonaId: inspector.Id,
-            trainScheduleId: null,
-            sessionTime: context.GameTime,
-            npcRole: null,
-            npcEra: null);
+            playerId: null,
+            gameTime: context.GameTime,
+            context: null);
         return await _agentService.SendMessageAsync(inspector, sessionConv, promptMessage, npcContext, cancellationToken);
     }
 
@@ -172,12 +169,11 @@ public class SupportNpcService : ISupportNpcService
 
             var sessionConv = NpcSessionConversation.Create(
                 mechanic.OrganizationId,
-                courseSessionId: Guid.Empty,
+                opsSessionId: Guid.Empty,
                 npcPersonaId: mechanic.Id,
-                trainScheduleId: null,
-                sessionTime: context.GameTime,
-                npcRole: null,
-                npcEra: null);
+                playerId: null,
+                gameTime: context.GameTime,
+                context: null);
             var response = await _agentService.SendMessageAsync(
                 mechanic, sessionConv, promptMessage.ToString(), npcContext, cancellationToken);
 
@@ -212,12 +208,11 @@ public class SupportNpcService : ISupportNpcService
                 "\"narrative\": \"...\", \"returnedToService\": true/false}";
             var sessionConv = NpcSessionConversation.Create(
                 mechanic.OrganizationId,
-                courseSessionId: Guid.Empty,
+                opsSessionId: Guid.Empty,
                 npcPersonaId: mechanic.Id,
-                trainScheduleId: null,
-                sessionTime: context.GameTime,
-                npcRole: null,
-                npcEra: null);
+                playerId: null,
+                gameTime: context.GameTime,
+                context: null);
             var response = await _agentService.SendMessageAsync(
                 mechanic, sessionConv, promptMessage, npcContext, cancellationToken);
 
@@ -260,12 +255,11 @@ public class SupportNpcService : ISupportNpcService
 
             var sessionConv = NpcSessionConversation.Create(
                 mechanic.OrganizationId,
-                courseSessionId: Guid.Empty,
+                opsSessionId: Guid.Empty,
                 npcPersonaId: mechanic.Id,
-                trainScheduleId: null,
-                sessionTime: context.GameTime,
-                npcRole: null,
-                npcEra: null);
+                playerId: null,
+                gameTime: context.GameTime,
+                context: null);
             var response = await _agentService.SendMessageAsync(
                 mechanic, sessionConv, promptMessage.ToString(), npcContext, cancellationToken);
 
@@ -303,12 +297,11 @@ public class SupportNpcService : ISupportNpcService
                 "\"narrative\": \"...\"}";
             var sessionConv = NpcSessionConversation.Create(
                 officer.OrganizationId,
-                courseSessionId: Guid.Empty,
+                opsSessionId: Guid.Empty,
                 npcPersonaId: officer.Id,
-                trainScheduleId: null,
-                sessionTime: context.GameTime,
-                npcRole: null,
-                npcEra: null);
+                playerId: null,
+                gameTime: context.GameTime,
+                context: null);
             var response = await _agentService.SendMessageAsync(
                 officer, sessionConv, promptMessage, npcContext, cancellationToken);
 
@@ -341,12 +334,11 @@ public class SupportNpcService : ISupportNpcService
                 "\"narrative\": \"...\"}";
             var sessionConv = NpcSessionConversation.Create(
                 officer.OrganizationId,
-                courseSessionId: Guid.Empty,
+                opsSessionId: Guid.Empty,
                 npcPersonaId: officer.Id,
-                trainScheduleId: null,
-                sessionTime: context.GameTime,
-                npcRole: null,
-                npcEra: null);
+                playerId: null,
+                gameTime: context.GameTime,
+                context: null);
             var response = await _agentService.SendMessageAsync(
                 officer, sessionConv, promptMessage, npcContext, cancellationToken);
 
@@ -389,12 +381,11 @@ public class SupportNpcService : ISupportNpcService
         // not carried forward here.
         var sessionConv = NpcSessionConversation.Create(
             supportNpc.OrganizationId,
-            courseSessionId: Guid.Empty,
+            opsSessionId: Guid.Empty,
             npcPersonaId: supportNpc.Id,
-            trainScheduleId: null,
-            sessionTime: DateTime.UtcNow,
-            npcRole: null,
-            npcEra: null);
+            playerId: null,
+            gameTime: DateTime.UtcNow,
+            context: null);
         return await _agentService.SendMessageAsync(supportNpc, sessionConv, promptMessage, npcContext, cancellationToken);
     }
 
@@ -407,7 +398,7 @@ public class SupportNpcService : ISupportNpcService
 
         switch (role)
         {
-            case DomainNpcRole.Inspector:
+            case DomainNpcRole.CarInspector:
                 tools.AddRange(new[]
                 {
                     new SupportTool { Name = "InspectTrain", Description = "Walk and inspect entire train", ForRole = role },
@@ -449,7 +440,7 @@ public class SupportNpcService : ISupportNpcService
                 }
                 break;
 
-            case DomainNpcRole.Police:
+            case DomainNpcRole.RailroadPolice:
                 tools.AddRange(new[]
                 {
                     new SupportTool { Name = "Patrol", Description = "Patrol assigned area", ForRole = role },

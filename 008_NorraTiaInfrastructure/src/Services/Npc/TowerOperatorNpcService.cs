@@ -340,14 +340,13 @@ public class TowerOperatorNpcService : ITowerOperatorNpcService
     {
         return NpcSessionAssignment.Create(
             organizationId: op.OrganizationId,
-            sessionId: Guid.Empty,
-            positionCode: "TWR-" + plant.TowerName,
-            positionName: "Tower Operator - " + plant.TowerName,
-            assignedRole: NpcRole.TowerOperator,
-            calibratedTraffic: TrafficLevel.Normal,
+            opsSessionId: Guid.Empty,
+            jobId: "TWR-" + plant.TowerName,
+            jobName: "Tower Operator - " + plant.TowerName,
+            role: NpcRole.TowerOperator,
+            trafficLevel: TrafficLevel.Normal,
             npcPersonaId: op.Id,
-            trackZoneCode: plant.TowerName,
-            dockSlot: 0);
+            location: plant.TowerName);
     }
 
     private static string BuildPlantStatePrompt(InterlockingContext plant)

@@ -338,13 +338,13 @@ public class TrainMasterNpcService : ITrainMasterNpcService
     {
         return NpcSessionAssignment.Create(
             organizationId: trainMaster.OrganizationId,
-            sessionId: Guid.Empty,
-            stationCode: "TM-" + division.DivisionName,
-            stationName: "Train Master - " + division.DivisionName,
+            opsSessionId: Guid.Empty,
+            jobId: "TM-" + division.DivisionName,
+            jobName: "Train Master - " + division.DivisionName,
             role: NpcRole.DirtServicesManager,
             trafficLevel: TrafficLevel.Moderate,
             npcPersonaId: trainMaster.Id,
-            jurisdiction: division.DivisionName);
+            location: division.DivisionName);
     }
 
     private static string BuildDivisionStatePrompt(DivisionOperatingContext division)

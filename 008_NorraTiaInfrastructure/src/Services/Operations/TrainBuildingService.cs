@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 
 namespace NorraTia.Infrastructure.Services.Operations;
 
@@ -68,8 +69,8 @@ public class TrainBuildingService : ITrainBuildingService
                 c.LayoutId == request.LayoutId &&
                 c.OrganizationId == request.OrganizationId &&
                 c.DeletedAt == null &&
-                c.Status != CarStatus.Produced && // Exclude non-car objects (locos, cabooses, trucks)
-                c.Status != CarStatus.Archived && // Exclude archived cars
+                c.Status != CarCardStatus.Produced && // Exclude non-car objects (locos, cabooses, trucks)
+                c.Status != CarCardStatus.Archived && // Exclude archived cars
                 c.AssignedTrainSymbol == null
             )
             .ToListAsync(ct);

@@ -241,7 +241,7 @@ Begin the script now:";
     {
         var result = new ParsedScript();
         var currentContent = new StringBuilder();
-        var currentScene = new ScriptScene { SequenceOrder = 1 };
+        var currentScene = new ScriptScene { SceneNumber = 1 };
         var sceneCount = 1;
         var checkCount = 1;
 
@@ -258,9 +258,9 @@ Begin the script now:";
             if (trimmed.StartsWith("### "))
             {
                 // Save previous scene
-                if (!string.IsNullOrEmpty(currentScene.NarrationText))
+                if (!string.IsNullOrEmpty(currentScene.SpeakerText))
                 {
-                    currentScene.EstimatedDurationSeconds = CalculateDuration(currentScene.NarrationText);
+                    currentScene.EstimatedDurationSeconds = CalculateDuration(currentScene.SpeakerText);
                     result.Scenes.Add(currentScene);
                 }
 
@@ -268,9 +268,9 @@ Begin the script now:";
                 var title = trimmed.Substring(4).Trim();
                 currentScene = new ScriptScene
                 {
-                    SequenceOrder = sceneCount,
-                    Title = title,
-                    Type = DetermineSceneType(title)
+                    SceneNumber = sceneCount,
+                    ScreenText = title,
+                    SceneType = DetermineSceneType(title)
                 };
             }
             // Detect visual cues
@@ -281,8 +281,8 @@ Begin the script now:";
                 // ']', not just one.
                 var cue = trimmed.TrimStart('[').TrimEnd(']').Replace("VISUAL CUE:", "").Trim();
                 result.VisualCues.Add(cue);
-                currentScene.VisualSuggestions.Add(cue);
-                // Cues and checks are kept in the full script text but not added to NarrationText,
+                currentScene.VisualDescription += cue + " ";
+                // Cues and checks are kept in the full script text but not added to SpeakerText,
                 // so they do not count toward a scene's estimated duration.
                 currentContent.AppendLine(trimmed);
             }
@@ -302,15 +302,15 @@ Begin the script now:";
             {
                 // Narration is joined with single spaces so CalculateDuration can count words by
                 // splitting on ' '.
-                currentScene.NarrationText += trimmed + " ";
+                currentScene.SpeakerText += trimmed + " ";
                 currentContent.AppendLine(trimmed);
             }
         }
 
         // Add final scene
-        if (!string.IsNullOrEmpty(currentScene.NarrationText))
+        if (!string.IsNullOrEmpty(currentScene.SpeakerText))
         {
-            currentScene.EstimatedDurationSeconds = CalculateDuration(currentScene.NarrationText);
+            currentScene.EstimatedDurationSeconds = CalculateDuration(currentScene.SpeakerText);
             result.Scenes.Add(currentScene);
         }
 
@@ -326,16 +326,16 @@ Begin the script now:";
         // not Summary.
         var lower = title.ToLowerInvariant();
         if (lower.Contains("introduction") || lower.Contains("welcome"))
-            return ScriptSceneType.Intro;
+            return ScriptSceneType.Introduction;
         if (lower.Contains("platform") || lower.Contains("norratia") || lower.Contains("demo"))
-            return ScriptSceneType.Platform;
+            return ScriptSceneType.PlatformTraining;
         if (lower.Contains("knowledge check") || lower.Contains("quiz"))
             return ScriptSceneType.KnowledgeCheck;
         if (lower.Contains("summary") || lower.Contains("conclusion"))
             return ScriptSceneType.Summary;
         if (lower.Contains("practice") || lower.Contains("hands-on"))
-            return ScriptSceneType.Practice;
-        return ScriptSceneType.Content;
+            return ScriptSceneType.Demonstration;
+        return ScriptSceneType.GeneralKnowledge;
     }
 
     private static int CalculateDuration(string text)

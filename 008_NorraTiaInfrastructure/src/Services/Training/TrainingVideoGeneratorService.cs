@@ -96,7 +96,7 @@ public class TrainingVideoGeneratorService : IVeoVideoService
             {
                 AspectRatio = "16:9",
                 Resolution = charSettings.Resolution ?? "1080p",
-                DurationSeconds = charSettings.DurationSeconds > 0 ? charSettings.DurationSeconds : 6,
+                MaxDurationSeconds = charSettings.DurationSeconds > 0 ? charSettings.DurationSeconds : 6,
                 NegativePrompt = charSettings.NegativePrompt
             };
 
@@ -193,7 +193,7 @@ public class TrainingVideoGeneratorService : IVeoVideoService
         var result = new VideoSegmentResult
         {
             Prompt = prompt,
-            DurationSeconds = options.DurationSeconds
+            DurationSeconds = options.MaxDurationSeconds
         };
 
         try
@@ -201,7 +201,7 @@ public class TrainingVideoGeneratorService : IVeoVideoService
             // Start the video generation operation
             var operationName = await StartVideoGenerationAsync(prompt, options, ct);
             result.OperationName = operationName;
-            result.Status = VideoOperationStatus.InProgress;
+            result.Status = VideoOperationStatus.Processing;
 
             _logger.LogInformation("Started video generation operation: {Operation}", operationName);
 
@@ -266,7 +266,7 @@ public class TrainingVideoGeneratorService : IVeoVideoService
                     : VideoOperationStatus.Completed;
             }
 
-            return VideoOperationStatus.InProgress;
+            return VideoOperationStatus.Processing;
         }
         catch (Exception ex)
         {
@@ -346,7 +346,7 @@ public class TrainingVideoGeneratorService : IVeoVideoService
             parameters = new
             {
                 aspectRatio = options.AspectRatio ?? "16:9",
-                durationSeconds = options.DurationSeconds,
+                durationSeconds = options.MaxDurationSeconds,
                 sampleCount = 1
             }
         };
