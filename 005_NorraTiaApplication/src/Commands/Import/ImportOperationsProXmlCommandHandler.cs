@@ -235,10 +235,10 @@ public class ImportOperationsProXmlCommandHandler
                             }
 
                             opsTrack.UpdateCarTypeRestrictions(
-                                restrictedCarTypes: track.AcceptedCarTypes.Count > 0
+                                acceptedCarTypes: track.AcceptedCarTypes.Count > 0
                                     ? JsonSerializer.Serialize(track.AcceptedCarTypes)
                                     : null,
-                                specialInstructions: null);
+                                restrictedCarTypes: null);
                             opsTrack.UpdateTrackFlags(false, false);
 
                             await _context.OperationsTracks.AddAsync(opsTrack, ct);
@@ -262,7 +262,7 @@ public class ImportOperationsProXmlCommandHandler
                 var importedCarsByType = new Dictionary<string, List<ImportedCar>>(StringComparer.OrdinalIgnoreCase);
                 foreach (var car in data.Cars)
                 {
-                    var rollingStock = await ImportCarAsync(car, command.OrganizationId, result, ct);
+                    var rollingStock = await ImportCarAsync(car, command.OrganizationId, layout.Scale, result, ct);
                     // Cars that failed to import, or that have a blank Type, are not grouped, so
                     // they never get a load bound.
                     if (rollingStock != null && !string.IsNullOrWhiteSpace(car.Type))
@@ -280,7 +280,7 @@ public class ImportOperationsProXmlCommandHandler
 
                 foreach (var engine in data.Engines)
                 {
-                    await ImportEngineAsync(engine, command.OrganizationId, result, ct);
+                    await ImportEngineAsync(engine, command.OrganizationId, layout.Scale, result, ct);
                 }
 
                 // --- Commodity bridge + load mapping (WO4b) -------------------
@@ -327,6 +327,7 @@ public class ImportOperationsProXmlCommandHandler
     private async Task<RollingStock?> ImportCarAsync(
         OperationsProCar carDto,
         Guid organizationId,
+        string scale,
         ImportOperationsProXmlResult result,
         CancellationToken ct)
     {
@@ -357,6 +358,7 @@ public class ImportOperationsProXmlCommandHandler
                 mark,
                 !string.IsNullOrWhiteSpace(mark) ? mark : (carDto.Id ?? "Unknown"),
                 type,
+                scale,
                 roadNumber: string.IsNullOrWhiteSpace(number) ? null : number);
 
             stock.SetAarType(carDto.Type);
@@ -385,6 +387,7 @@ public class ImportOperationsProXmlCommandHandler
     private async Task ImportEngineAsync(
         OperationsProEngine engineDto,
         Guid organizationId,
+        string scale,
         ImportOperationsProXmlResult result,
         CancellationToken ct)
     {
@@ -412,6 +415,7 @@ public class ImportOperationsProXmlCommandHandler
                 mark,
                 !string.IsNullOrWhiteSpace(mark) ? mark : (engineDto.Id ?? "Unknown"),
                 type,
+                scale,
                 roadNumber: string.IsNullOrWhiteSpace(number) ? null : number);
 
             if (!string.IsNullOrWhiteSpace(engineDto.Model))
@@ -566,7 +570,7 @@ public class ImportOperationsProXmlCommandHandler
                 organizationId,
                 layoutId,
                 name: BuildCarLoadName(carType, freightType),
-                kind: CarLoadKind.Commodity,
+                loadKind: CarLoadKind.Commodity,
                 carTypeCode: carType);
             loadDef.SetFreightType(freightType.Id);
             loadDef.SetDefault(true);
@@ -696,13 +700,13 @@ public class ImportOperationsProXmlCommandHandler
                     var routeLocation = OperationsRouteLocation.Create(
                         organizationId,
                         route.Id,
-                        sequenceNumber: seq++,
+                        sequence: seq++,
                         operationsLocationId: opsLocation.Id);
                     routeLocation.SetWorkRules(
-                        pickups: stop.Pickups,
-                        drops: stop.Drops,
-                        maxCarMoves: (stop.MaxCarMoves.HasValue && stop.MaxCarMoves.Value > 0) ? stop.MaxCarMoves : null,
-                        maxTrainLengthMm: ConvertMaxTrainLengthToMm(stop.MaxTrainLength, data.Settings.LengthUnit, result));
+                        allowPickup: stop.Pickups,
+                        allowDrop: stop.Drops,
+                        maxCars: (stop.MaxCarMoves.HasValue && stop.MaxCarMoves.Value > 0) ? stop.MaxCarMoves : null,
+                        maxLengthMm: ConvertMaxTrainLengthToMm(stop.MaxTrainLength, data.Settings.LengthUnit, result));
                     await _context.OperationsRouteLocations.AddAsync(routeLocation, ct);
                     result.RouteLocationCount++;
                 }
@@ -755,8 +759,8 @@ public class ImportOperationsProXmlCommandHandler
                     var item = SpurScheduleItem.Create(
                         organizationId,
                         schedule.Id,
-                        sequenceNumber: seq++,
-                        carType: carType,
+                        sequence: seq++,
+                        carTypeCode: carType,
                         count: (itemDto.Count.HasValue && itemDto.Count.Value > 0) ? itemDto.Count.Value : 1);
 
                     item.SetLoads(
@@ -790,7 +794,7 @@ public class ImportOperationsProXmlCommandHandler
         }
 
         // --- Trains (forwarding-only) ---------------------------------------
-        // Train.ExpectedCarCount is left null (no source value); the Requires
+        // Train.DccAddress is left null (no source value); the Requires
         // cab/diesel/caboose bitmask is preserved in BuildTrainNotes.
         foreach (var trainDto in data.Trains)
         {
@@ -804,11 +808,11 @@ public class ImportOperationsProXmlCommandHandler
                 var train = Train.Create(layoutId, organizationId, trainName);
                 train.UpdateDetails(
                     name: trainName,
-                    description: trainDto.Name,
-                    expectedCarCount: null,
-                    locomotiveClass: trainDto.Description,
-                    fallbackTrackName: null,
-                    eraAuthored: MapYearToEra(data.Settings.YearModeled)?.ToString(),
+                    symbol: trainDto.Name,
+                    dccAddress: null,
+                    description: trainDto.Description,
+                    trainType: null,
+                    era: MapYearToEra(data.Settings.YearModeled)?.ToString(),
                     notes: BuildTrainNotes(trainDto));
 
                 // A train is wired only when its RouteId matches a route imported in this run. A

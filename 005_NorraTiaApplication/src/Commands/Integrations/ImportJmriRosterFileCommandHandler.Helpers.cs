@@ -204,10 +204,10 @@ public partial class ImportJmriRosterFileCommandHandler
                     if (dccAddress > 0)
                     {
                         newRollingStock.UpdateOperationalDetails(
-                            reportingMark: null,
-                            name: null,
-                            isDCC: false,
-                            hasSound: true,
+                            couplerType: null,
+                            truckType: null,
+                            hasSound: false,
+                            hasDcc: true,
                             dccAddress: dccAddress.ToString());
                     }
 
@@ -256,14 +256,14 @@ public partial class ImportJmriRosterFileCommandHandler
                     organizationId: command.OrganizationId,
                     rollingStockId: matchedRollingStock.Id,
                     jmriRosterId: rosterId,
-                    fileName: command.FileName);
+                    jmriFileName: command.FileName);
 
                 decoderConfig.SetDecoderIdentity(
-                    manufacturer: decoderFamily,
+                    family: decoderFamily,
                     model: decoderModel,
-                    version: cvValues.TryGetValue(8, out var typeId) ? typeId : null,
-                    productId: cvValues.TryGetValue(7, out var mfrId) ? mfrId : null,
-                    notes: decoderComment);
+                    manufacturerId: cvValues.TryGetValue(8, out var typeId) ? typeId : null,
+                    version: cvValues.TryGetValue(7, out var mfrId) ? mfrId : null,
+                    comment: decoderComment);
 
                 // CV1 is a 7-bit field (1..127). Guard against malformed 8-bit values (>127).
                 int? cv1Address = cvValues.TryGetValue(1, out var a1) && a1 >= 1 && a1 <= 127 ? a1 : null;
@@ -297,16 +297,16 @@ public partial class ImportJmriRosterFileCommandHandler
                 }
 
                 decoderConfig.SetDccAddress(
-                    cv1Address: cv1Address,
-                    cv17_18Address: cv17_18Address,
+                    primaryAddress: cv1Address,
+                    extendedAddress: cv17_18Address,
                     useLongAddress: useLongFlag || dccAddress > 127);
 
                 decoderConfig.SetSpeedControl(
-                    accelerationRate: cvValues.TryGetValue(2, out var cv2) ? cv2 : null,
-                    decelerationRate: cvValues.TryGetValue(6, out var cv6) ? cv6 : null,
-                    maxSpeedSteps: cvValues.TryGetValue(5, out var cv5) ? cv5 : null,
-                    midSpeed: cvValues.TryGetValue(3, out var cv3) ? cv3 : null,
-                    referenceSpeed: cvValues.TryGetValue(4, out var cv4) ? cv4 : null);
+                    startVoltage: cvValues.TryGetValue(2, out var cv2) ? cv2 : null,
+                    midVoltage: cvValues.TryGetValue(6, out var cv6) ? cv6 : null,
+                    maxVoltage: cvValues.TryGetValue(5, out var cv5) ? cv5 : null,
+                    accelerationRate: cvValues.TryGetValue(3, out var cv3) ? cv3 : null,
+                    decelerationRate: cvValues.TryGetValue(4, out var cv4) ? cv4 : null);
 
                 // Set CV29 configuration byte
                 if (cvValues.TryGetValue(29, out var cv29))
@@ -339,11 +339,11 @@ public partial class ImportJmriRosterFileCommandHandler
             {
                 // Update existing configuration
                 existingConfig.SetDecoderIdentity(
-                    manufacturer: decoderFamily,
+                    family: decoderFamily,
                     model: decoderModel,
-                    version: cvValues.TryGetValue(8, out var typeId) ? typeId : null,
-                    productId: cvValues.TryGetValue(7, out var mfrId) ? mfrId : null,
-                    notes: decoderComment);
+                    manufacturerId: cvValues.TryGetValue(8, out var typeId) ? typeId : null,
+                    version: cvValues.TryGetValue(7, out var mfrId) ? mfrId : null,
+                    comment: decoderComment);
 
                 // CV1 is a 7-bit field (1..127). Guard against malformed 8-bit values (>127).
                 int? cv1Address = cvValues.TryGetValue(1, out var a1) && a1 >= 1 && a1 <= 127 ? a1 : null;
@@ -375,16 +375,16 @@ public partial class ImportJmriRosterFileCommandHandler
                 }
 
                 existingConfig.SetDccAddress(
-                    cv1Address: cv1Address,
-                    cv17_18Address: cv17_18Address,
+                    primaryAddress: cv1Address,
+                    extendedAddress: cv17_18Address,
                     useLongAddress: useLongFlag || dccAddress > 127);
 
                 existingConfig.SetSpeedControl(
-                    accelerationRate: cvValues.TryGetValue(2, out var cv2) ? cv2 : null,
-                    decelerationRate: cvValues.TryGetValue(6, out var cv6) ? cv6 : null,
-                    maxSpeedSteps: cvValues.TryGetValue(5, out var cv5) ? cv5 : null,
-                    midSpeed: cvValues.TryGetValue(3, out var cv3) ? cv3 : null,
-                    referenceSpeed: cvValues.TryGetValue(4, out var cv4) ? cv4 : null);
+                    startVoltage: cvValues.TryGetValue(2, out var cv2) ? cv2 : null,
+                    midVoltage: cvValues.TryGetValue(6, out var cv6) ? cv6 : null,
+                    maxVoltage: cvValues.TryGetValue(5, out var cv5) ? cv5 : null,
+                    accelerationRate: cvValues.TryGetValue(3, out var cv3) ? cv3 : null,
+                    decelerationRate: cvValues.TryGetValue(4, out var cv4) ? cv4 : null);
 
                 if (cvValues.TryGetValue(29, out var cv29))
                 {

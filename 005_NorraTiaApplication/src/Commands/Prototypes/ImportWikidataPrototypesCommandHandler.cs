@@ -275,20 +275,20 @@ LIMIT 500";
 
                 // Set equipment details
                 equipment.SetEquipmentDetails(
-                    manufacturer: binding.GetValue("manufacturerLabel"),
+                    builder: binding.GetValue("manufacturerLabel"),
                     model: binding.GetValue("modelLabel"),
                     yearBuilt: ParseYear(binding.GetValue("inception")),
-                    operatingWeightLbs: null,
-                    lengthFeet: null);
+                    horsepower: null,
+                    specificationsJson: null);
 
                 // Set museum preservation details
                 equipment.SetMuseumInformation(
-                    museumName: binding.GetValue("museumLabel") ?? "Wikidata",
-                    location: binding.GetValue("locationLabel"),
-                    country: GetCountryCode(binding.GetValue("countryLabel")),
-                    condition: "Preserved", // Wikidata museums typically preserve equipment
-                    preservationSource: binding.GetValue("item"),
-                    preservationUrl: binding.GetValue("image"));
+                    museumSource: binding.GetValue("museumLabel") ?? "Wikidata",
+                    museumLocation: binding.GetValue("locationLabel"),
+                    museumCountry: GetCountryCode(binding.GetValue("countryLabel")),
+                    currentStatus: "Preserved", // Wikidata museums typically preserve equipment
+                    rosterUrl: binding.GetValue("item"),
+                    photoAlbumUrl: binding.GetValue("image"));
 
                 locomotives.Add(equipment);
             }
