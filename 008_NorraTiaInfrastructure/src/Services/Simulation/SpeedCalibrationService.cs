@@ -478,7 +478,7 @@ public class SpeedCalibrationService : ISpeedCalibrationService
         {
             return mode;
         }
-        return OperatingMode.Mainline;
+        return OperatingMode.Normal;
     }
 
     public int GetEffectiveMaxSpeed(Guid layoutId, Guid trainId)
