@@ -37,6 +37,7 @@ public enum ModerationActionRecommendation
     Block,
     RequireReview,
     WarnUser,
+    BanUser,
 }
 
 /// <summary>

@@ -81,10 +81,10 @@ public class AutoModerationService : IAutoModerationService
                     {
                         case ProfanityFilterMode.Block:
                             result.IsAllowed = false;
-                            result.RecommendedAction = ModerationActionRecommendation.RemoveContent;
+                            result.RecommendedAction = ModerationActionRecommendation.Block;
                             break;
                         case ProfanityFilterMode.Flag:
-                            result.RecommendedAction = ModerationActionRecommendation.FlagForReview;
+                            result.RecommendedAction = ModerationActionRecommendation.RequireReview;
                             break;
                         case ProfanityFilterMode.Autoblock:
                             result.RecommendedAction = ModerationActionRecommendation.BanUser;
@@ -107,7 +107,7 @@ public class AutoModerationService : IAutoModerationService
                 {
                     result.ViolationReasons.AddRange(spamResult.Reasons);
                     result.IsAllowed = false;
-                    result.RecommendedAction = ModerationActionRecommendation.RemoveContent;
+                    result.RecommendedAction = ModerationActionRecommendation.Block;
                 }
             }
 
@@ -122,7 +122,7 @@ public class AutoModerationService : IAutoModerationService
                 {
                     result.ViolationReasons.Add($"Contains blocked or malicious links: {string.Join(", ", linkResult.BlockedUrls)}");
                     result.IsAllowed = false;
-                    result.RecommendedAction = ModerationActionRecommendation.RemoveContent;
+                    result.RecommendedAction = ModerationActionRecommendation.Block;
                 }
             }
 
@@ -202,8 +202,8 @@ public class AutoModerationService : IAutoModerationService
 
             // The branches run from harshest to mildest, and the first match wins. With
             // AutoBanThreshold = 3 and PermanentBanThreshold = 10, 10 reports give Permanent, 5 to
-            // 9 give OneMonth, and 3 or 4 give OneDay. Three or more high-priority reports give
-            // OneWeek only when the total is below 5.
+            // 9 give ThirtyDays, and 3 or 4 give TwentyFourHours. Three or more high-priority reports give
+            // SevenDays only when the total is below 5.
             if (reportCount >= settings.AutoBanThreshold + 2) // High confidence
             {
                 return new AutoBanDecision
@@ -212,7 +212,7 @@ public class AutoModerationService : IAutoModerationService
                     Reason = $"Excessive violations ({reportCount}/{settings.AutoBanThreshold} threshold)",
                     ReportCount = reportCount,
                     Threshold = settings.AutoBanThreshold,
-                    Duration = BanDuration.OneMonth
+                    Duration = BanDuration.ThirtyDays
                 };
             }
 
@@ -224,7 +224,7 @@ public class AutoModerationService : IAutoModerationService
                     Reason = $"Multiple high-severity violations ({highCount} reports)",
                     ReportCount = reportCount,
                     Threshold = 3,
-                    Duration = BanDuration.OneWeek
+                    Duration = BanDuration.SevenDays
                 };
             }
 
@@ -236,7 +236,7 @@ public class AutoModerationService : IAutoModerationService
                     Reason = $"Reached auto-ban threshold ({reportCount}/{settings.AutoBanThreshold} reports)",
                     ReportCount = reportCount,
                     Threshold = settings.AutoBanThreshold,
-                    Duration = BanDuration.OneDay
+                    Duration = BanDuration.TwentyFourHours
                 };
             }
 
