@@ -278,7 +278,7 @@ public class PlatformStatsService
 
             // First get recent rolling stocks
             var recentStocks = await context.RollingStocks
-                .Where(i => i.Status == CollectionStatus.Marketplace)
+                .Where(i => context.MarketplaceListings.Any(l => l.RollingStockId == i.Id && l.Status == ListingStatus.Active))
                 .OrderByDescending(i => i.CreatedAt)
                 .Take(take)
                 .ToListAsync();

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using NorraTia.Application.DTOs.Dpp;
 using NorraTia.Application.Interfaces.Dpp;
 using NorraTia.Application.Interfaces.Training;
 using NorraTia.Domain.Constants;
@@ -64,7 +65,7 @@ public class TrainingVideoGenerationService : ICreatifyVideoService
             }
 
             result.ScriptResult = scriptResult;
-            result.Status = TrainingVideoStatus.SubmittingToCreatify;
+            result.Status = TrainingVideoStatus.GeneratingVideo;
 
             // Step 2: Build the script text for Creatify
             var scriptText = FormatScriptForVideo(scriptResult, module, certification, options);
@@ -88,7 +89,7 @@ public class TrainingVideoGenerationService : ICreatifyVideoService
             var job = await _videoService.CreateAvatarVideoAsync(videoRequest, ct);
             result.JobId = job.Id;
 
-            result.Status = TrainingVideoStatus.Rendering;
+            result.Status = TrainingVideoStatus.Processing;
 
             _logger.LogInformation(
                 "Video generation started for module {ModuleCode}, job {JobId}",
@@ -150,14 +151,14 @@ public class TrainingVideoGenerationService : ICreatifyVideoService
             CreatedAt = status.CreatedAt
         };
 
-        // Any status not mapped below is reported as Rendering, so callers keep polling.
+        // Any status not mapped below is reported as Processing, so callers keep polling.
         result.Status = status.Status switch
         {
-            Domain.Enums.DppGenerationStatus.Queued => TrainingVideoStatus.Queued,
-            Domain.Enums.DppGenerationStatus.Processing => TrainingVideoStatus.Rendering,
+            Domain.Enums.DppGenerationStatus.Queued => TrainingVideoStatus.Pending,
+            Domain.Enums.DppGenerationStatus.Processing => TrainingVideoStatus.Processing,
             Domain.Enums.DppGenerationStatus.Completed => TrainingVideoStatus.Completed,
             Domain.Enums.DppGenerationStatus.Failed => TrainingVideoStatus.Failed,
-            _ => TrainingVideoStatus.Rendering
+            _ => TrainingVideoStatus.Processing
         };
 
         // Only the first result item is used; the temporary URL takes priority over the stored
