@@ -331,7 +331,10 @@ public enum BatchCatalogItemStatus
     Skipped,
     Processing,
     InProgress,
-    PhotoUploaded
+    PhotoUploaded,
+    PreviewCreated,
+    Confirmed,
+    AgentCompleted
 }
 
 /// <summary>
@@ -350,7 +353,8 @@ public enum BatchCatalogStatus
     Cancelled,
     Draft,
     Pending,
-    Queued
+    Queued,
+    PartiallyCompleted
 }
 
 /// <summary>

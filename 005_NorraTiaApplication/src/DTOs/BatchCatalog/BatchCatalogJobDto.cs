@@ -24,6 +24,12 @@ public class BatchCatalogJobDto
     /// </summary>
     public int PendingItems { get; set; }
     /// <summary>
+    /// Items that reached a preview, were confirmed or were completed by the agent; PreviewItemsCount
+    /// counts those still at preview.
+    /// </summary>
+    public int CompletedItems { get; set; }
+    public int PreviewItemsCount { get; set; }
+    /// <summary>
     /// ProgressPercent and SuccessRate are supplied by the caller and are not computed from the
     /// item counts here.
     /// </summary>

@@ -33,4 +33,9 @@ public class PhotoDto
     public DateTime CreatedAt { get; set; }
     public DateTime? UpdatedAt { get; set; }
     public DateTime? AnalysisCompletedAt { get; set; }
+    public string? LensModel { get; set; }
+    public decimal? Aperture { get; set; }
+    public string? ShutterSpeed { get; set; }
+    public int? ISO { get; set; }
+    public decimal? FocalLength { get; set; }
 }

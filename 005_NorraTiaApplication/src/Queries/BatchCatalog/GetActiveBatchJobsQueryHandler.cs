@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.BatchCatalog;
 using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Queries.BatchCatalog;
@@ -28,9 +29,9 @@ public class GetActiveBatchJobsQueryHandler : IQueryHandler<GetActiveBatchJobsQu
         var jobQuery = _context.BatchCatalogJobs
             .Where(j => j.OrganizationId == organizationId)
             .Where(j => !query.Mode.HasValue || j.Mode == query.Mode)
-            .Where(j => j.Status == BatchCatalogJobStatus.Queued || 
-                        j.Status == BatchCatalogJobStatus.Processing ||
-                        j.Status == BatchCatalogJobStatus.PartiallyCompleted)
+            .Where(j => j.Status == BatchCatalogStatus.Queued || 
+                        j.Status == BatchCatalogStatus.Processing ||
+                        j.Status == BatchCatalogStatus.PartiallyCompleted)
             .OrderByDescending(j => j.CreatedAt)
             .Take(query.MaxResults);
 

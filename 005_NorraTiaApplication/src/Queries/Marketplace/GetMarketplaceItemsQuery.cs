@@ -8,7 +8,7 @@ namespace NorraTia.Application.Queries.Marketplace;
 /// <summary>
 /// Of these filters the handler applies only OnlyActive, SortBy, PageNumber and PageSize.
 /// </summary>
-public class GetMarketplaceItemsQuery : IQuery<List<MarketplaceListingDto>>
+public class GetMarketplaceItemsQuery : IQuery<List<DTOs.MarketplaceListingDto>>
 {
     public string? SearchTerm { get; set; }
     public string? Category { get; set; }
@@ -20,7 +20,7 @@ public class GetMarketplaceItemsQuery : IQuery<List<MarketplaceListingDto>>
     public bool OnlyActive { get; set; } = true;
 }
 
-public class GetMarketplaceItemsQueryHandler : IQueryHandler<GetMarketplaceItemsQuery, List<MarketplaceListingDto>>
+public class GetMarketplaceItemsQueryHandler : IQueryHandler<GetMarketplaceItemsQuery, List<DTOs.MarketplaceListingDto>>
 {
     private readonly IApplicationDbContext _context;
 
@@ -29,7 +29,7 @@ public class GetMarketplaceItemsQueryHandler : IQueryHandler<GetMarketplaceItems
         _context = context;
     }
 
-    public async Task<List<MarketplaceListingDto>> HandleAsync(
+    public async Task<List<DTOs.MarketplaceListingDto>> HandleAsync(
         GetMarketplaceItemsQuery query, 
         CancellationToken cancellationToken = default)
     {
@@ -73,7 +73,7 @@ public class GetMarketplaceItemsQueryHandler : IQueryHandler<GetMarketplaceItems
         var listings = await queryable.ToListAsync(cancellationToken);
 
         // ✅ Map to DTO
-        return listings.Select(l => new MarketplaceListingDto
+        return listings.Select(l => new DTOs.MarketplaceListingDto
         {
             Id = l.Id,
             RollingStockId = l.RollingStockId,

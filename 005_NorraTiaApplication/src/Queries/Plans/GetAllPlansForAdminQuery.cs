@@ -75,7 +75,7 @@ public class GetAllPlansForAdminQueryHandler : IQueryHandler<GetAllPlansForAdmin
             // Count active subscriptions for this plan
             var activeSubscriptions = await _context.OrganizationSubscriptions
                 .CountAsync(sub => sub.SubscriptionPlanId == plan.Id && 
-                                  sub.Status == Domain.Entities.OrganizationSubscription.SubscriptionStatus.Active, 
+                                  sub.Status == Domain.Enums.SubscriptionStatus.Active, 
                           cancellationToken);
 
             planDtos.Add(new AdminPlanDto

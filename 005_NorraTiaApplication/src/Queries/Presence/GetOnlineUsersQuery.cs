@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
+using NorraTia.Application.DTOs;
 using NorraTia.Application.DTOs.Presence;
 using NorraTia.Application.Interfaces;
 using NorraTia.SharedKernel;

@@ -28,10 +28,10 @@ public class GetUserRollingStockQueryHandler : IQueryHandler<GetUserRollingStock
         // If excluding listed items, get the list of rolling stock that are already in listings
         if (query.ExcludeListedItems)
         {
-            // Get IDs of rolling stock in active, pending or sold listings
+            // Get IDs of rolling stock in active, on-hold (pending) or sold listings
             var listedItemIds = await _context.MarketplaceListings
                 .Where(l => l.Status == ListingStatus.Active || 
-                           l.Status == ListingStatus.Pending || 
+                           l.Status == ListingStatus.OnHold || 
                            l.Status == ListingStatus.Sold)
                 .Select(l => l.RollingStockId)
                 .ToListAsync(cancellationToken);
