@@ -1,17 +1,15 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Where an IP address is located, as far as the lookup could tell.
+/// Where an IP address is located; any part may be unknown.
 /// </summary>
-public class GeoIPResult
+public record GeoIPResult
 {
-    public string? City { get; set; }
-    public string? Region { get; set; }
-    public string? Country { get; set; }
+    public string? City { get; init; }
+    public string? Region { get; init; }
+    public string? Country { get; init; }
 
-    /// <summary>
-    /// The known parts joined from most to least specific, e.g. "Mumbai, Maharashtra, India".
-    /// </summary>
-    public string ToDisplayString()
-        => string.Join(", ", new[] { City, Region, Country }.Where(part => !string.IsNullOrWhiteSpace(part)));
+    /// <summary>"City, Region, Country", leaving out the unknown parts.</summary>
+    public string ToDisplayString() =>
+        string.Join(", ", new[] { City, Region, Country }.Where(s => !string.IsNullOrWhiteSpace(s)));
 }

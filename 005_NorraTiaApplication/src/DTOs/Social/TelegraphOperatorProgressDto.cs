@@ -1,7 +1,7 @@
 namespace NorraTia.Application.DTOs.Social;
 
 /// <summary>
-/// A user's telegraph operator counters, rank, streaks and achievements.
+/// A user's telegraph operator rank, counters and achievements.
 /// </summary>
 public class TelegraphOperatorProgressDto
 {
@@ -24,7 +24,7 @@ public class TelegraphOperatorProgressDto
 }
 
 /// <summary>
-/// A telegraph achievement, keyed by its code (e.g. "73_club").
+/// A telegraph operator achievement, identified by its key (e.g. "73_club").
 /// </summary>
 public class AchievementDto
 {

@@ -1,19 +1,17 @@
 namespace NorraTia.Application.DTOs.Social;
 
 /// <summary>
-/// A wire with its most recent signals, platform talk and routes, and the reader's own reaction.
+/// A wire with its most recent signals, platform talk and routes.
 /// </summary>
 public class WireDetailDto : WireDto
 {
     public List<SignalDto> RecentSignals { get; set; } = new();
     public List<PlatformTalkDto> RecentPlatformTalk { get; set; } = new();
     public List<RouteDto> RecentRoutes { get; set; } = new();
+    /// <summary>Null when the viewer has not given a signal.</summary>
     public string? UserReactionType { get; set; }
 }
 
-/// <summary>
-/// A reaction (signal) given to a wire.
-/// </summary>
 public class SignalDto
 {
     public Guid Id { get; set; }
