@@ -104,7 +104,7 @@ public class SettlementAccrualService : ISettlementAccrualService
             // A null resolution is stored as-is; the per-leg checks below require a non-null
             // RatePerUnit, so that category posts nothing instead of posting zero.
             tariffByCategory[category] = await _tariffResolver.ResolveAsync(
-                eraCode, category, carrierContext: null, layoutOrgId, ct);
+                eraCode, category, carType: null, layoutOrgId, ct);
         }
 
         int legsConsidered = 0, legsSkippedSameOrg = 0;
@@ -231,10 +231,10 @@ public class SettlementAccrualService : ISettlementAccrualService
                 else
                 {
                     batch = IssSettlementBatch.CreateForOrg(
-                        payorOrgId: counterpartyOrgId,
-                        counterpartyOrgId: origin,
-                        periodStart: startDate,
-                        periodEnd: endDate,
+                        organizationId: counterpartyOrgId,
+                        counterpartyOrganizationId: origin,
+                        batchPeriodStart: startDate,
+                        batchPeriodEnd: endDate,
                         createdBy: "SettlementAccrual");
                     _context.IssSettlementBatches.Add(batch);
                     // A new batch names the carrier's organization as payor and the layout's
@@ -259,14 +259,14 @@ public class SettlementAccrualService : ISettlementAccrualService
                 }
 
                 var line = IssSettlementLineItem.Create(
-                    payorOrgId: counterpartyOrgId,
-                    batchId: batch.Id,
+                    organizationId: counterpartyOrgId,
+                    issSettlementBatchId: batch.Id,
                     shipmentReference: ShipmentReferenceFor(leg, category),
-                    commodity: NormalizeCommodity(ledger.OriginalCommodity),
-                    principalMicroCents: principal,
-                    feeMicroCents: fee,
+                    commodityCode: NormalizeCommodity(ledger.OriginalCommodity),
+                    grossAmountMicroCents: principal,
+                    netAmountMicroCents: fee,
                     0L,
-                    invoiceNumber: null,
+                    ruleAllocationJson: null,
                     createdBy: "SettlementAccrual",
                     category: category,
                     shipmentLegId: leg.Id);
