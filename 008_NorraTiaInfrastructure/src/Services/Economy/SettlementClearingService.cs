@@ -7,6 +7,7 @@ using NorraTia.Domain.Constants;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Entities.Economy;
 using NorraTia.Domain.Enums;
+using NorraTia.Infrastructure.Services.Economy.Ledger;
 
 namespace NorraTia.Infrastructure.Services.Economy;
 
@@ -87,7 +88,7 @@ public class SettlementClearingService : ISettlementClearingService
                      && b.CounterpartyOrganizationId != null
                      && b.BatchPeriodStart == startDate
                      && b.BatchPeriodEnd == endDate
-                     && b.BatchStatus == (int)IssSettlementBatchStatus.Accrued)
+                     && b.BatchStatus == IssBatchStatus.Drafted)
             .ToListAsync(ct);
 
         // An empty period returns zeros before any ledger tail lookup or save.
@@ -238,23 +239,23 @@ public class SettlementClearingService : ISettlementClearingService
         var schemaVersion = LedgerSchemaVersionV1;
 
         var projection = new LedgerBatchProjection(
-            SchemaVersion: schemaVersion,
-            InterchangeBatchId: batch.Id,
-            NpcId: batch.OrganizationId,
-            CounterpartyKind: LedgerCounterpartyKind.B2B,
-            CounterpartyId: batch.CounterpartyOrganizationId,
-            MachineId: null,
-            Currency: LedgerCurrencyCode,
-            PeriodStart: batch.BatchPeriodStart,
-            PeriodEnd: batch.BatchPeriodEnd,
-            GrossTotalMicroCents: batch.BatchTotalMicroCents,
-            Status: SignedAtStatus);
+            LedgerSchemaVersion: schemaVersion,
+            BatchId: batch.Id,
+            OwnerOrganizationId: batch.OrganizationId,
+            CounterpartyKind: LedgerCounterpartyKind.Organization,
+            CounterpartyOrganizationId: batch.CounterpartyOrganizationId,
+            CounterpartyEdiTradingPartnerId: null,
+            CurrencyCode: LedgerCurrencyCode,
+            BatchPeriodStart: batch.BatchPeriodStart,
+            BatchPeriodEnd: batch.BatchPeriodEnd,
+            BatchTotalMicroCents: batch.BatchTotalMicroCents,
+            BatchStatusAtSigning: SignedAtStatus);
         var lines = lineItems.Select(l =>
             new LedgerLineProjection(
                 Category: l.Category?.ToString(),
                 GrossAmountMicroCents: l.GrossAmountMicroCents,
                 NetAmountMicroCents: l.NetAmountMicroCents,
-                ShipmentReference: l.ShipmentReference)).ToList();
+                ShipmentRef: l.ShipmentReference)).ToList();
         var canonical = _canonicalizer.BuildCanonicalV1(projection, lines);
         var entryHash = _canonicalizer.ComputeEntryHash(canonical, previousHash);
 
@@ -275,12 +276,12 @@ public class SettlementClearingService : ISettlementClearingService
             signedAt: signedAt);
 
         batch.RecordLedgerEntry(
-            sequence: sequence,
+            ledgerSequence: sequence,
             previousHash: previousHash,
             entryHash: entryHash,
-            currency: LedgerCurrencyCode,
-            schemaVersion: schemaVersion,
-            batchSignedAt: signedAt);
+            currencyCode: LedgerCurrencyCode,
+            ledgerSchemaVersion: schemaVersion,
+            signedAtUtc: signedAt);
 
         return entryHash;
     }
@@ -303,13 +304,13 @@ public class SettlementClearingService : ISettlementClearingService
 
         var row = IssSettlementLedgerSignature.Create(
             issSettlementBatchId: batchId,
-            signerRole: role,
+            role: role,
             signerOrganizationId: signerOrg,
             signerKeyId: keyId,
             signatureAlgorithm: algorithm,
-            signatureSchemaVersion: LedgerSchemaVersionV1,
-            signatureBlob: signature,
-            signedAt: signedAt,
+            ledgerSchemaVersion: LedgerSchemaVersionV1,
+            signature: signature,
+            signedAtUtc: signedAt,
             createdBy: "SettlementLedger");
         _context.IssSettlementLedgerSignatures.Add(row);
     }
@@ -332,9 +333,9 @@ public class SettlementClearingService : ISettlementClearingService
                                    && a.OrganizationBId == hi, ct);
         if (account is null)
         {
-            // A newly created account starts with a stored threshold of 0 and is added to the
-            // context without saving here. Its persistence relies on the later SaveChangesAsync.
-            account = InterchangeAccount.Create(lo, hi, clearingThresholdMicroCents: 0, createdBy: "SettlementClearing");
+            // A newly created account starts at a zero balance and is added to the context
+            // without saving here. Its persistence relies on the later SaveChangesAsync.
+            account = InterchangeAccount.Create(lo, hi, createdBy: "SettlementClearing");
             _context.InterchangeAccounts.Add(account);
         }
 
