@@ -119,7 +119,7 @@ public class GetInboundShipmentsForLayoutQueryHandler
         //    path rather than a named DbSet.
         var bridgedEvents = await _context.Set<Domain.Entities.ShipmentEvent>()
             .Where(e => ids.Contains(e.ShipmentId)
-                && e.EventType == Domain.Enums.ShipmentEventType.ShipmentBridged
+                && e.EventType == Domain.Entities.ShipmentEventType.BridgedShipmentEvent
                 && e.Payload != null)
             .ToListAsync(cancellationToken);
 

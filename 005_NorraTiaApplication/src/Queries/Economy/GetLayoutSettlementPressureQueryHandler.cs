@@ -45,10 +45,10 @@ public class GetLayoutSettlementPressureQueryHandler
 
         var empty = new LayoutSettlementPressureDto(
             query.LayoutId,
-            NetPressureMicroCents: 0L,
-            LegCount: 0,
-            AgingCarCount: 0,
-            Level: PressureLevel.Low,
+            TotalNetPressureMicroCents: 0L,
+            ForeignCarsAging: 0,
+            OldestForeignCarAgeDays: 0,
+            PressureLevel: PressureLevel.Low,
             Counterparties: Array.Empty<SettlementPressureCounterpartyDto>());
 
         // Bail before the pipeline when tenant scoping is absent - never read the
@@ -61,9 +61,9 @@ public class GetLayoutSettlementPressureQueryHandler
             .IgnoreQueryFilters()
             .Where(b => b.DeletedAt == null
                         && b.CounterpartyOrganizationId == tenantId.Value
-                        && (b.BatchStatus == SettlementBatchStatus.Calculated
-                            || b.BatchStatus == SettlementBatchStatus.PartiallyPosted
-                            || b.BatchStatus == SettlementBatchStatus.Posted))
+                        && (b.BatchStatus == NorraTia.Domain.Entities.IssBatchStatus.Drafted
+                            || b.BatchStatus == NorraTia.Domain.Entities.IssBatchStatus.Submitted
+                            || b.BatchStatus == NorraTia.Domain.Entities.IssBatchStatus.Cleared))
             .ToListAsync(cancellationToken);
         if (batches.Count == 0)
             return Result<LayoutSettlementPressureDto>.Success(empty);
@@ -127,10 +127,10 @@ public class GetLayoutSettlementPressureQueryHandler
 
         return Result<LayoutSettlementPressureDto>.Success(new LayoutSettlementPressureDto(
             query.LayoutId,
-            NetPressureMicroCents: netPressure,
-            LegCount: legCount,
-            AgingCarCount: agingCarCount,
-            Level: level,
+            TotalNetPressureMicroCents: netPressure,
+            ForeignCarsAging: legCount,
+            OldestForeignCarAgeDays: agingCarCount,
+            PressureLevel: level,
             Counterparties: counterparties));
     }
 

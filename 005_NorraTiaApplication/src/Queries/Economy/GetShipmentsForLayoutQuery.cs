@@ -52,7 +52,7 @@ public class GetShipmentsForLayoutQueryHandler
         // layout/org" probe is a deserialize-and-contains step once candidate
         // rows are fetched. The status filter is composed server-side; the
         // layout/tenant filter runs against the fetched candidate set in C#.
-        var ledgersQuery = _context.ShipmentLedgers.AsQueryable();
+        var ledgersQuery = _context.ShipmentLedger.AsQueryable();
 
         if (query.StatusFilter.HasValue)
         {
@@ -71,7 +71,7 @@ public class GetShipmentsForLayoutQueryHandler
             .ToList();
 
         if (matching.Count == 0)
-            return Result.Success<IReadOnlyList<ShipmentLedgerDto>>(Array.Empty<ShipmentLedgerDto>());
+            return Result<IReadOnlyList<ShipmentLedgerDto>>.Success(Array.Empty<ShipmentLedgerDto>());
 
         var ledgerIds = matching.Select(s => s.Id).ToList();
 
@@ -92,7 +92,7 @@ public class GetShipmentsForLayoutQueryHandler
             return ShipmentProjections.MapLedger(s, participatingOrgs, participatingLayouts, legs);
         }).ToList();
 
-        return Result.Success<IReadOnlyList<ShipmentLedgerDto>>(results);
+        return Result<IReadOnlyList<ShipmentLedgerDto>>.Success(results);
     }
 
     private static bool ParticipatesInLayout(string participatingLayoutsJson, Guid layoutId)

@@ -104,9 +104,9 @@ public class GetInterchangeAccountSummaryQueryHandler
             .IgnoreQueryFilters()
             .Where(b => b.DeletedAt == null
                      && (b.OrganizationId == tenant || b.CounterpartyOrganizationId == tenant)
-                     && (b.BatchStatus == SettlementBatchStatus.Draft
-                         || b.BatchStatus == SettlementBatchStatus.Submitted
-                         || b.BatchStatus == SettlementBatchStatus.Acknowledged))
+                     && (b.BatchStatus == IssBatchStatus.Drafted
+                         || b.BatchStatus == IssBatchStatus.Submitted
+                         || b.BatchStatus == IssBatchStatus.Cleared))
             .CountAsync(cancellationToken);
 
         var pending = SettlementDisputeStatus.Pending.ToString();

@@ -157,31 +157,31 @@ public sealed class VerifySettlementLedgerQueryHandler
     {
         var batchProjection = new LedgerBatchProjection(
             LedgerSchemaVersion: batch.LedgerSchemaVersion ?? 1,
-            Id: batch.Id,
-            OrganizationId: batch.OrganizationId,
+            BatchId: batch.Id,
+            OwnerOrganizationId: batch.OrganizationId,
             CounterpartyKind: batch.CounterpartyOrganizationId.HasValue
                 ? LedgerCounterpartyKind.Organization
-                : LedgerCounterpartyKind.EdiPartner,
+                : LedgerCounterpartyKind.EdiTradingPartner,
             CounterpartyOrganizationId: batch.CounterpartyOrganizationId,
             CounterpartyEdiTradingPartnerId: batch.CounterpartyEdiTradingPartnerId,
             CurrencyCode: batch.CurrencyCode ?? "RCU",
             BatchPeriodStart: batch.BatchPeriodStart,
             BatchPeriodEnd: batch.BatchPeriodEnd,
             BatchTotalMicroCents: batch.BatchTotalMicroCents,
-            Status: "Cleared");
+            BatchStatusAtSigning: "Cleared");
 
         var lineProjections = lines.Select(l => new LedgerLineProjection(
             Category: l.Category?.ToString(),
-            GrossMicroCents: l.GrossAmountMicroCents,
-            NetMicroCents: l.NetAmountMicroCents,
-            ShipmentReference: l.ShipmentReference)).ToList();
+            GrossAmountMicroCents: l.GrossAmountMicroCents,
+            NetAmountMicroCents: l.NetAmountMicroCents,
+            ShipmentRef: l.ShipmentReference)).ToList();
 
         var sigProjections = signatures.Select(s => new LedgerSignatureProjection(
             Role: s.Role,
             SignerOrganizationId: s.SignerOrganizationId,
-            KeyId: s.SignerKeyId,
+            SignerKeyId: s.SignerKeyId,
             SignatureAlgorithm: s.SignatureAlgorithm,
-            SchemaVersion: s.LedgerSchemaVersion,
+            LedgerSchemaVersion: s.LedgerSchemaVersion,
             Signature: s.Signature)).ToList();
 
         return new LedgerVerificationInput(
