@@ -91,8 +91,10 @@ public static class ConfigSchemaParser
 
         ConfigFieldKind? kind = type switch
         {
-            "integer" => ConfigFieldKind.Integer,
-            "number" => ConfigFieldKind.Number,
+            // The properties form (ConfigFieldViewModel) parses Number as a whole number and
+            // Duration as a fractional one; Integer it would take as free text.
+            "integer" => ConfigFieldKind.Number,
+            "number" => ConfigFieldKind.Duration,
             "boolean" => ConfigFieldKind.Bool,
             "string" => ConfigFieldKind.Text,
             _ => null,
