@@ -1,11 +1,10 @@
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorraTia.Application.Commands.Import;
-using NorraTia.Application.Common.Models;
 using NorraTia.Application.Interfaces;
 using NorraTia.Application.Services.RailCommand.Commodities;
 using NorraTia.Infrastructure.Data;
+using NorraTia.Infrastructure.Services;
 using NorraTia.Infrastructure.Services.OperationsPro;
 
 namespace NorraTia.Tests.Application;
@@ -28,7 +27,9 @@ public class ImportOperationsProXmlCommandTests
         var handler = new ImportOperationsProXmlCommandHandler(
             context,
             new OperationsProXmlParserService(NullLogger<OperationsProXmlParserService>.Instance),
-            DispatchProxy.Create<ISubscriptionEnforcementService, QuotaAllowed>(),
+            new SubscriptionEnforcementService(context,
+                new SubscriptionService(context, null!, NullLogger<SubscriptionService>.Instance, null!, null!, null!, null!, null!, null!),
+                NullLogger<SubscriptionEnforcementService>.Instance),
             new CarTypeCommodityMapper(context),
             NullLogger<ImportOperationsProXmlCommandHandler>.Instance);
 
@@ -52,12 +53,5 @@ public class ImportOperationsProXmlCommandTests
         var train = Assert.Single(context.Trains);
         Assert.Equal(("AT1", "Ashby Local"), (train.Symbol, train.Description));
         Assert.NotNull(train.OperationsRouteId);
-    }
-
-    /// <summary>Every quota check allows the import.</summary>
-    public class QuotaAllowed : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
-            Task.FromResult(QuotaValidationResult.Allowed("Inventory Items", 0, 100));
     }
 }
