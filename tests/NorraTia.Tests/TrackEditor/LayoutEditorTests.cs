@@ -32,7 +32,7 @@ public class LayoutEditorTests
     }
 
     [Fact]
-    public async Task A_track_run_dragged_on_the_open_panel_is_stored_reloads_with_its_codes_and_undo_removes_it()
+    public async Task A_track_run_dragged_on_the_open_panel_is_stored_reloads_with_its_codes_and_undo_removes_it_and_a_save_keeps_a_redrawn_run()
     {
         var org = LocalOperatorCurrentUserService.DevOrganizationId;
         var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build()).AddAppShell();
@@ -60,11 +60,16 @@ public class LayoutEditorTests
         var stored = await provider.GetRequiredService<ILayoutEditorCatalog>().GetDocumentAsync(layout.Id);
         await editor.UndoAsync();
         var afterUndo = await provider.GetRequiredService<ILayoutEditorCatalog>().GetDocumentAsync(layout.Id);
+        var undoneCount = editor.Editor.CellCount;
+        await editor.HandlePlacementsAsync(new SceneDrawTool().Apply(editor.Editor, null, 0, (2, 1), (2, 4)));
+        await editor.SaveAsync();
 
         // Bumpers close both ends of the run, the west one turned to face west (4 x 45 degrees).
         var cells = Assert.Single(stored!.Panels).Cells.OrderBy(c => c.Col).Select(c => (c.Row, c.Col, c.Code, c.Orientation));
         Assert.Equal([(2, 1, "stub", (byte)4), (2, 2, "straight", (byte)0), (2, 3, "straight", (byte)0), (2, 4, "stub", (byte)0)], cells);
         Assert.Empty(Assert.Single(afterUndo!.Panels).Cells);
-        Assert.Equal(0, editor.Editor.CellCount);
+        Assert.Equal(0, undoneCount);
+        Assert.StartsWith("Saved — graph:", editor.Status);
+        Assert.Equal((false, 4), (editor.IsDirty, editor.Editor.CellCount));
     }
 }
