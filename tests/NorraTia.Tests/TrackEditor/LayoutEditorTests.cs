@@ -5,6 +5,7 @@ using NorraTia.App.Desktop.Hosting;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
 using NorraTia.App.TrackEditor.Editing;
+using NorraTia.App.TrackEditor.Model;
 using NorraTia.App.ViewModels;
 using NorraTia.Application.DTOs.RailCommand;
 using NorraTia.Domain.Entities;
@@ -31,14 +32,13 @@ public class LayoutEditorTests
         }
     }
 
-    [Fact]
-    public async Task A_track_run_dragged_on_the_open_panel_is_stored_reloads_with_its_codes_and_undo_removes_it_and_a_save_keeps_a_redrawn_run()
+    private static async Task<(ServiceProvider Provider, Guid LayoutId, MainViewModel Editor)> OpenEditorAsync()
     {
         var org = LocalOperatorCurrentUserService.DevOrganizationId;
         var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build()).AddAppShell();
         services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(
             new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options));
-        using var provider = services.BuildServiceProvider();
+        var provider = services.BuildServiceProvider();
         var layout = Layout.Create(org, "Cascade Sub", "HO", LayoutStatus.Planning);
         using (var scope = provider.CreateScope())
         {
@@ -55,11 +55,19 @@ public class LayoutEditorTests
         provider.GetRequiredService<IBriefcaseContext>().Mount(new BriefcaseInfo(org, null, "Cascade Sub", "cascade.rspkg", DateTimeOffset.UtcNow, 0));
         var editor = provider.GetRequiredService<MainViewModel>();
         await editor.Ready;
+        return (provider, layout.Id, editor);
+    }
+
+    [Fact]
+    public async Task A_track_run_dragged_on_the_open_panel_is_stored_reloads_with_its_codes_and_undo_removes_it_and_a_save_keeps_a_redrawn_run()
+    {
+        var (provider, layoutId, editor) = await OpenEditorAsync();
+        using var _ = provider;
 
         await editor.HandlePlacementsAsync(new SceneDrawTool().Apply(editor.Editor, null, 0, (2, 1), (2, 4)));
-        var stored = await provider.GetRequiredService<ILayoutEditorCatalog>().GetDocumentAsync(layout.Id);
+        var stored = await provider.GetRequiredService<ILayoutEditorCatalog>().GetDocumentAsync(layoutId);
         await editor.UndoAsync();
-        var afterUndo = await provider.GetRequiredService<ILayoutEditorCatalog>().GetDocumentAsync(layout.Id);
+        var afterUndo = await provider.GetRequiredService<ILayoutEditorCatalog>().GetDocumentAsync(layoutId);
         var undoneCount = editor.Editor.CellCount;
         await editor.HandlePlacementsAsync(new SceneDrawTool().Apply(editor.Editor, null, 0, (2, 1), (2, 4)));
         await editor.SaveAsync();
@@ -71,5 +79,31 @@ public class LayoutEditorTests
         Assert.Equal(0, undoneCount);
         Assert.StartsWith("Saved — graph:", editor.Status);
         Assert.Equal((false, 4), (editor.IsDirty, editor.Editor.CellCount));
+    
+    }
+
+    [Fact]
+    public async Task A_move_is_refused_off_the_grid_or_onto_another_element_and_moves_deletes_and_a_panel_shrink_reach_the_store()
+    {
+        var (provider, layoutId, editor) = await OpenEditorAsync();
+        using var _ = provider;
+        var draw = new SceneDrawTool();
+        await editor.HandlePlacementsAsync(draw.Apply(editor.Editor, null, 0, (2, 1), (2, 4)));
+        await editor.HandlePlacementsAsync(draw.Apply(editor.Editor, new ElementTypeView(1, "straight", SwitchboardBand.Track, "Straight"), 0, (5, 5), (5, 5)));
+        var single = editor.Editor.CellAt(5, 5)!.Value;
+        async Task<string> Stored() => string.Join(" ", (await provider.GetRequiredService<ILayoutEditorCatalog>().GetDocumentAsync(layoutId))!
+            .Panels[0].Cells.OrderBy(c => c.Row).ThenBy(c => c.Col).Select(c => $"{c.Row},{c.Col}{(c.CellId == single.CellId ? "*" : "")}"));
+
+        await editor.MoveAsync(new MoveGesture([single], -3, -3));
+        Assert.Equal("Move blocked by an existing element.", editor.Status);
+        await editor.MoveAsync(new MoveGesture([single], 0, 20));
+        Assert.Equal("Move would leave the grid.", editor.Status);
+        await editor.MoveAsync(new MoveGesture([single], 1, 1));
+        Assert.Equal("2,1 2,2 2,3 2,4 6,6*", await Stored());
+        await editor.DeleteAsync(editor.Editor.AllCells().Where(c => c.Row == 2 && c.Col < 3).ToList());
+        Assert.Equal("2,3 2,4 6,6*", await Stored());
+        await editor.ResizeActivePanelAsync(5, 5);
+        Assert.Equal("2,3 2,4", await Stored());
+        Assert.Equal("Resized panel to 5×5 (1 out-of-bounds cell(s) removed).", editor.Status);
     }
 }
