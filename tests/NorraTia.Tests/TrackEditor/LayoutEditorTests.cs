@@ -83,7 +83,7 @@ public class LayoutEditorTests
     }
 
     [Fact]
-    public async Task A_move_is_refused_off_the_grid_or_onto_another_element_and_moves_deletes_and_a_panel_shrink_reach_the_store()
+    public async Task A_move_is_refused_off_the_grid_or_onto_another_element_and_moves_deletes_a_panel_shrink_and_a_new_panel_reach_the_store()
     {
         var (provider, layoutId, editor) = await OpenEditorAsync();
         using var _ = provider;
@@ -105,5 +105,10 @@ public class LayoutEditorTests
         await editor.ResizeActivePanelAsync(5, 5);
         Assert.Equal("2,3 2,4", await Stored());
         Assert.Equal("Resized panel to 5×5 (1 out-of-bounds cell(s) removed).", editor.Status);
+
+        await editor.CreatePanelAsync("Yard");
+        var panels = (await provider.GetRequiredService<ILayoutEditorCatalog>().GetDocumentAsync(layoutId))!.Panels;
+        Assert.Equal(["Main", "Yard"], panels.Select(p => p.Name));
+        Assert.Equal(("Yard", 0), (editor.ActivePanel!.Name, editor.Editor.CellCount));
     }
 }
