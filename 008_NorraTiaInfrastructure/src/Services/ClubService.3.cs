@@ -248,11 +248,11 @@ public partial class ClubService : IClubService
             ["eventCount"] = await context.ClubEvents.CountAsync(e => e.OrganizationId == organizationId),
             ["activeMembers"] = await context.OrganizationMemberships.CountAsync(m => 
                 m.OrganizationId == organizationId && 
-                m.Status == OrganizationMembershipStatus.Active && 
+                m.Status == MemberStatus.Active && 
                 m.LastActivityAt > DateTime.UtcNow.AddDays(-30)),
             ["pendingMembers"] = await context.OrganizationMemberships.CountAsync(m => 
                 m.OrganizationId == organizationId && 
-                m.Status == OrganizationMembershipStatus.Pending)
+                m.Status == MemberStatus.Pending)
         };
 
         return stats;
@@ -269,7 +269,7 @@ public partial class ClubService : IClubService
         if (club != null)
         {
             var memberCount = await context.OrganizationMemberships.CountAsync(m => 
-                m.OrganizationId == organizationId && m.Status == OrganizationMembershipStatus.Active);
+                m.OrganizationId == organizationId && m.Status == MemberStatus.Active);
             
             club.UpdateClubMemberCount(memberCount);
             await context.SaveChangesAsync();

@@ -22,10 +22,10 @@ public partial class ClubService : IClubService
     /// </summary>
     public async Task<Organization> CreateClubAsync(
         string name,
-        string slug,
+        string? slug,
         Guid creatorId,
+        ClubCategory category,
         string? description = null,
-        ClubCategory category = ClubCategory.GeneralRailfan,
         ClubPrivacy privacy = ClubPrivacy.Public)
     {
         // Validate name
@@ -79,7 +79,7 @@ public partial class ClubService : IClubService
             // Only clubs the creator owns with an active membership count toward the limit;
             // deleted clubs and clubs they merely joined do not.
             var existingClubCount = await context.OrganizationMemberships
-                .Where(m => m.UserId == creatorId && m.Role == OrganizationRole.Owner && m.Status == MembershipStatus.Active)
+                .Where(m => m.UserId == creatorId && m.Role == OrganizationRole.Owner && m.Status == MemberStatus.Active)
                 .Join(
                     context.Organizations.Where(o => o.Type == OrganizationType.Club && o.DeletedAt == null),
                     m => m.OrganizationId,
@@ -116,12 +116,11 @@ public partial class ClubService : IClubService
             var clubOrg = Organization.Create(
                 name: name,
                 type: OrganizationType.Club,
-                contactEmail: creator.Email ?? "",
-                subscriptionTier: null
+                email: creator.Email ?? ""
             );
 
             // Set here to attach the description, which Create does not take.
-            clubOrg.UpdateDetails(name: name, type: OrganizationType.Club, description: description, address: null, logoUrl: null);
+            clubOrg.UpdateDetails(name: name, type: OrganizationType.Club, description: description);
             clubOrg.SetClubDetails(category: category, privacy: privacy, slug: slug, creatorId: creatorId);
 
             // Featured placement is a perk of the higher tiers: auto-feature the creator's own
@@ -136,9 +135,7 @@ public partial class ClubService : IClubService
             var membership = OrganizationMembership.Create(
                 userId: creatorId,
                 organizationId: clubOrg.Id,
-                role: OrganizationRole.Owner,
-                isFreeMembership: false,
-                isActive: true
+                role: OrganizationRole.Owner
             );
             context.OrganizationMemberships.Add(membership);
 

@@ -141,16 +141,16 @@ public partial class ClubService : IClubService
         await using var context = await _contextFactory.CreateDbContextAsync();
 
         var query = context.Organizations
-            .Where(c => c.Type == OrganizationType.Club && c.Visibility == 0 && c.DeletedAt == null);
+            .Where(c => c.Type == OrganizationType.Club && c.ClubPrivacy == ClubPrivacy.Public && c.DeletedAt == null);
 
         // The category filter is always applied.
-        query = query.Where(c => c.Category == category);
+        query = query.Where(c => c.ClubCategory == category);
 
         // Clubs are ranked by member count, with post count breaking ties. A limit of 0 returns an
         // empty list.
         return await query
-            .OrderByDescending(c => c.Stats.TotalMembers)
-            .ThenByDescending(c => c.Stats.TotalPosts)
+            .OrderByDescending(c => c.ClubMemberCount)
+            .ThenByDescending(c => c.PostCount)
             .Take(limit)
             .ToListAsync();
     }

@@ -63,62 +63,6 @@ public partial class ClubService : IClubService
     }
 
     /// <summary>
-    /// Create a new club.
-    /// </summary>
-    public async Task<Organization> CreateClubAsync(
-        string name,
-        string slug,
-        Guid creatorId,
-        ClubCategory category,
-        string? description = null,
-        ClubPrivacy privacy = ClubPrivacy.Public)
-    {
-        // Input validation
-        if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(slug))
-        {
-            throw new ArgumentException("Club name and slug are required");
-        }
-
-        if (name.Length < MinClubNameLength || name.Length > MaxClubNameLength)
-        {
-            throw new ArgumentException($"Club name must be between {MinClubNameLength} and {MaxClubNameLength} characters");
-        }
-
-        if (slug.Length > MaxSlugLength)
-        {
-            throw new ArgumentException($"Slug cannot exceed {MaxSlugLength} characters");
-        }
-
-        if (!IsValidSlug(slug))
-        {
-            throw new ArgumentException("Slug must contain only lowercase letters, numbers, and hyphens");
-        }
-
-        if (description != null && description.Length > MaxDescriptionLength)
-        {
-            throw new ArgumentException($"Description cannot exceed {MaxDescriptionLength} characters");
-        }
-
-        using var context = await _contextFactory.CreateDbContextAsync();
-
-        var organization = Organization.CreateClub(
-            name: name,
-            founderId: creatorId,
-            category: category,
-            description: description);
-
-        organization.UpdateClubSettings(privacy: privacy);
-
-        context.Organizations.Add(organization);
-        await context.SaveChangesAsync();
-
-        _logger.LogInformation("Created club {ClubId} with slug {Slug} by user {UserId}",
-            organization.Id, slug, creatorId);
-
-        return organization;
-    }
-
-    /// <summary>
     /// Validate slug format.
     /// </summary>
     private bool IsValidSlug(string slug)
@@ -228,11 +172,11 @@ public partial class ClubService : IClubService
 
         existing.SetClubBranding(
             avatarUrl: club.AvatarUrl,
-            bannerUrl: club.BannerImageUrl);
+            bannerImageUrl: club.BannerImageUrl);
 
         existing.UpdateClubSettings(
             meetingSchedule: club.MeetingSchedule,
-            rules: club.ClubRules);
+            clubRules: club.ClubRules);
 
         await context.SaveChangesAsync();
 
@@ -302,7 +246,7 @@ public partial class ClubService : IClubService
             .Where(c => c.Type == OrganizationType.Club && c.DeletedAt == null)
             .Where(c => c.Name!.ToLower().Contains(queryLower) ||
                        (c.Description != null && c.Description.ToLower().Contains(queryLower)))
-            .OrderByDescending(c => c.ActiveMemberCount ?? 0)
+            .OrderByDescending(c => c.ClubMemberCount ?? 0)
             .Take(limit)
             .ToListAsync();
     }
@@ -317,7 +261,7 @@ public partial class ClubService : IClubService
         return await context.Organizations
             .Include(c => c.Members)
             .Where(c => c.Type == OrganizationType.Club && c.DeletedAt == null)
-            .OrderByDescending(c => c.ActiveMemberCount ?? 0)
+            .OrderByDescending(c => c.ClubMemberCount ?? 0)
             .Take(limit)
             .ToListAsync();
     }
@@ -345,8 +289,8 @@ public partial class ClubService : IClubService
         return await context.Organizations
             .Include(c => c.Members)
             .Where(c => c.Type == OrganizationType.Club && c.DeletedAt == null)
-            .Where(c => c.Category == category)
-            .OrderByDescending(c => c.ActiveMemberCount ?? 0)
+            .Where(c => c.ClubCategory == category)
+            .OrderByDescending(c => c.ClubMemberCount ?? 0)
             .Take(limit)
             .ToListAsync();
     }

@@ -7,6 +7,7 @@ public class TikTokVideoRequest
 {
     public string VideoUrl { get; set; } = string.Empty;
     public string Title { get; set; } = string.Empty;
+    public string? Description { get; set; }
     public string PrivacyLevel { get; set; } = string.Empty;
     public bool DisableComment { get; set; }
     public bool DisableDuet { get; set; }

@@ -32,5 +32,6 @@ public enum ConfigProblemType
     XBasicTier,
     XApiAccessLimited,
     GoogleDeveloperTokenMissing,
-    GoogleDeveloperTokenTestMode
+    GoogleDeveloperTokenTestMode,
+    MissingOrganizationAdminAccess
 }

@@ -631,10 +631,10 @@ public class DppWebhookService : IDppWebhookService
         return eventType.ToLowerInvariant() switch
         {
             "messaging" or "direct_message" => WebhookEventType.MessageReceived,
-            "feed" or "tweet_create" => WebhookEventType.PostCreated,
+            "feed" or "tweet_create" => WebhookEventType.PostPublished,
             "comment" => WebhookEventType.CommentReceived,
-            "follow" => WebhookEventType.FollowReceived,
-            "mention" or "mentions" => WebhookEventType.MentionReceived,
+            "follow" => WebhookEventType.FollowerAdded,
+            "mention" or "mentions" => WebhookEventType.PageMention,
             _ => WebhookEventType.Unknown
         };
     }

@@ -199,8 +199,7 @@ public class DppCampaignService : IDppCampaignService
         var creative = DppCampaignCreative.Create(
             campaignId,
             assetId,
-            role.ToString(),
-            isPrimary: false);
+            role.ToString());
 
         _dbContext.Set<DppCampaignCreative>().Add(creative);
         await _dbContext.SaveChangesAsync(ct);
@@ -329,7 +328,7 @@ public class DppCampaignService : IDppCampaignService
         // does not check the status.
         var connections = await _dbContext.DppPlatformConnections
             .Where(c => c.OrganizationId == organizationId && 
-                       c.Status == DppConnectionStatus.Connected &&
+                       c.Status == ConnectionStatus.Connected &&
                        c.DeletedAt == null)
             .ToListAsync(ct);
             

@@ -91,14 +91,14 @@ public class DppPlatformValidationService : IDppPlatformValidationService
             problems.Add(new DppConfigurationProblem
             {
                 Platform = DppPlatform.Meta,
-                ProblemType = ConfigProblemType.AppInDevelopmentMode,
+                ProblemType = ConfigProblemType.MetaAppNotReviewed,
                 Message = "Meta app is in development mode. Submit for app review to enable production access."
             });
         }
 
         // 3. Check scopes on active connections
         var connections = await _dbContext.Set<DppPlatformConnection>()
-            .Where(c => c.Platform == DppPlatform.Meta && c.Status == DppConnectionStatus.Active)
+            .Where(c => c.Platform == DppPlatform.Meta && c.Status == ConnectionStatus.Connected)
             .ToListAsync(cancellationToken);
 
         foreach (var conn in connections)
@@ -119,7 +119,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
                 problems.Add(new DppConfigurationProblem
                 {
                     Platform = DppPlatform.Meta,
-                    ProblemType = ConfigProblemType.MissingScopes,
+                    ProblemType = ConfigProblemType.MetaPermissionsMissing,
                     Message = $"Meta connection missing permissions: {string.Join(", ", missing)}. Re-authorize to grant these permissions.",
                     OrganizationId = conn.OrganizationId,
                     ConnectionId = conn.Id
@@ -138,7 +138,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
         if (settings == null) return problems;
 
         var connections = await _dbContext.Set<DppPlatformConnection>()
-            .Where(c => c.Platform == DppPlatform.LinkedIn && c.Status == DppConnectionStatus.Active)
+            .Where(c => c.Platform == DppPlatform.LinkedIn && c.Status == ConnectionStatus.Connected)
             .ToListAsync(cancellationToken);
 
         foreach (var conn in connections)
@@ -168,7 +168,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
                 problems.Add(new DppConfigurationProblem
                 {
                     Platform = DppPlatform.LinkedIn,
-                    ProblemType = ConfigProblemType.MissingMarketingApiAccess,
+                    ProblemType = ConfigProblemType.LinkedInApiAccessLimited,
                     Message = "LinkedIn Marketing API access not granted. Paid advertising features unavailable.",
                     OrganizationId = conn.OrganizationId,
                     ConnectionId = conn.Id
@@ -192,7 +192,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
             problems.Add(new DppConfigurationProblem
             {
                 Platform = DppPlatform.TikTok,
-                ProblemType = ConfigProblemType.InSandboxMode,
+                ProblemType = ConfigProblemType.TikTokSandboxMode,
                 Message = "TikTok app is in sandbox mode. Submit for review to enable production posting."
             });
         }
@@ -203,14 +203,14 @@ public class DppPlatformValidationService : IDppPlatformValidationService
             problems.Add(new DppConfigurationProblem
             {
                 Platform = DppPlatform.TikTok,
-                ProblemType = ConfigProblemType.ReviewPending,
+                ProblemType = ConfigProblemType.TikTokReviewPending,
                 Message = "TikTok app review is pending. Content posting limited until approval."
             });
         }
 
         // 3. Check video scopes on connections (required for posting)
         var connections = await _dbContext.Set<DppPlatformConnection>()
-            .Where(c => c.Platform == DppPlatform.TikTok && c.Status == DppConnectionStatus.Active)
+            .Where(c => c.Platform == DppPlatform.TikTok && c.Status == ConnectionStatus.Connected)
             .ToListAsync(cancellationToken);
 
         foreach (var conn in connections)
@@ -226,7 +226,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
                 problems.Add(new DppConfigurationProblem
                 {
                     Platform = DppPlatform.TikTok,
-                    ProblemType = ConfigProblemType.ReviewPending,
+                    ProblemType = ConfigProblemType.TikTokReviewPending,
                     Message = $"TikTok video publishing scope not granted. Re-authorize with video.publish permission.",
                     OrganizationId = conn.OrganizationId,
                     ConnectionId = conn.Id
@@ -263,7 +263,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
                 problems.Add(new DppConfigurationProblem
                 {
                     Platform = DppPlatform.X,
-                    ProblemType = ConfigProblemType.TierLimitationFree,
+                    ProblemType = ConfigProblemType.XFreeTier,
                     Message = "X API is on Free tier. Limited to 1,500 tweets/month read and 50 tweets/month write. Upgrade for full functionality."
                 });
                 break;
@@ -271,7 +271,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
                 problems.Add(new DppConfigurationProblem
                 {
                     Platform = DppPlatform.X,
-                    ProblemType = ConfigProblemType.TierLimitationBasic,
+                    ProblemType = ConfigProblemType.XBasicTier,
                     Message = "X API is on Basic tier ($100/mo). Limited to 50,000 tweets/month read and 100 tweets/day write. Consider Pro tier for high-volume posting."
                 });
                 break;
@@ -279,7 +279,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
 
         // 2. Check OAuth 2.0 setup on connections (if accounts exist)
         var connections = await _dbContext.Set<DppPlatformConnection>()
-            .Where(c => c.Platform == DppPlatform.X && c.Status == DppConnectionStatus.Active)
+            .Where(c => c.Platform == DppPlatform.X && c.Status == ConnectionStatus.Connected)
             .ToListAsync(cancellationToken);
 
         foreach (var conn in connections)
@@ -290,7 +290,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
                 problems.Add(new DppConfigurationProblem
                 {
                     Platform = DppPlatform.X,
-                    ProblemType = ConfigProblemType.RecommendOAuth2,
+                    ProblemType = ConfigProblemType.XApiAccessLimited,
                     Message = "X connection using OAuth 1.0a. Re-authorize with OAuth 2.0 for full API v2 access.",
                     OrganizationId = conn.OrganizationId,
                     ConnectionId = conn.Id
@@ -314,7 +314,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
             problems.Add(new DppConfigurationProblem
             {
                 Platform = DppPlatform.Google,
-                ProblemType = ConfigProblemType.MissingDeveloperToken,
+                ProblemType = ConfigProblemType.GoogleDeveloperTokenMissing,
                 Message = "Google Ads Developer Token not configured. Required for all Google Ads API calls. Get token from Google Ads Manager -> Tools & Settings -> API Center."
             });
         }
@@ -328,7 +328,7 @@ public class DppPlatformValidationService : IDppPlatformValidationService
                 problems.Add(new DppConfigurationProblem
                 {
                     Platform = DppPlatform.Google,
-                    ProblemType = ConfigProblemType.TestAccountLimitation,
+                    ProblemType = ConfigProblemType.GoogleDeveloperTokenTestMode,
                     Message = "Google Ads Developer Token is in Test mode. Apply for Basic or Standard access for production campaigns."
                 });
             }
