@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using NorraTia.Application.DTOs.Media;
 using NorraTia.Application.Services;
 using NorraTia.Domain.Entities;
 using NorraTia.Infrastructure.Data;
