@@ -49,7 +49,7 @@ public class AutoModerationService : IAutoModerationService
 
     /// <summary>
     /// The three checks run in a fixed order and each one overwrites RecommendedAction. A spam or
-    /// link hit therefore replaces a profanity Flag or Autoblock recommendation with RemoveContent.
+    /// link hit therefore replaces a profanity Flag or Autoblock recommendation with Block.
     /// ViolationReasons only accumulates, so the reasons from every failed check survive.
     /// </summary>
     public async Task<ContentModerationResult> AnalyzeContentAsync(
