@@ -364,7 +364,8 @@ public partial class ClubService : IClubService
         
         if (club != null)
         {
-            var count = await context.OrganizationMemberships.CountAsync(m => m.OrganizationId == organizationId && m.Status == MemberStatus.Active);
+            // The count reads the stored rows, where the leaving member is still Active, so that row is left out.
+            var count = await context.OrganizationMemberships.CountAsync(m => m.OrganizationId == organizationId && m.Id != member.Id && m.Status == MemberStatus.Active);
             club.UpdateClubMemberCount(count);
         }
 

@@ -1,0 +1,62 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging.Abstractions;
+using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
+using NorraTia.Infrastructure.Data;
+using NorraTia.Infrastructure.Services;
+
+namespace NorraTia.Tests.Infrastructure;
+
+/// <summary>
+/// Joining and leaving a club keeps its active member count.
+/// </summary>
+public class ClubServiceTests
+{
+    private sealed class Factory(DbContextOptions<TenantDbContext> options, Guid tenant) : IDbContextFactory<TenantDbContext>
+    {
+        public TenantDbContext CreateDbContext()
+        {
+            var context = new TenantDbContext(options);
+            context.SetTenantId(tenant);
+            return context;
+        }
+    }
+
+    [Fact]
+    public async Task Members_join_and_leave_but_the_owner_cannot_leave()
+    {
+        var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
+        var founder = Guid.NewGuid();
+        var club = Organization.Create("Cascade Model Railroad Club", OrganizationType.Club, "club@example.org");
+        club.SetClubDetails(ClubCategory.ModelRailroadClub, ClubPrivacy.Public, "cascade-mrc", founder);
+        var factory = new Factory(options, club.Id);
+        using (var seed = factory.CreateDbContext())
+        {
+            seed.Organizations.Add(club);
+            seed.OrganizationMemberships.Add(OrganizationMembership.Create(founder, club.Id, OrganizationRole.Owner));
+            await seed.SaveChangesAsync();
+        }
+        var service = new ClubService(factory, NullLogger<ClubService>.Instance, null!, null!);
+        var member = Guid.NewGuid();
+
+        var joined = await service.JoinAsync(club.Id, member);
+        Assert.True(joined.IsSuccess, joined.Error);
+        Assert.Equal(OrganizationRole.Member, joined.Value!.Role);
+        Assert.Equal(2, (await LoadClub()).ClubMemberCount);
+
+        var ownerLeaves = await service.LeaveAsync(club.Id, founder);
+        Assert.False(ownerLeaves.IsSuccess);
+        Assert.Equal("Owners cannot leave a club", ownerLeaves.Error);
+
+        Assert.True((await service.LeaveAsync(club.Id, member)).IsSuccess);
+        Assert.Equal(1, (await LoadClub()).ClubMemberCount);
+
+        Assert.False((await service.JoinAsync(Guid.NewGuid(), member)).IsSuccess);
+
+        async Task<Organization> LoadClub()
+        {
+            using var read = factory.CreateDbContext();
+            return await read.Organizations.SingleAsync(o => o.Id == club.Id);
+        }
+    }
+}
