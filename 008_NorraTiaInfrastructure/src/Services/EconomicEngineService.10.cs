@@ -11,8 +11,8 @@ namespace NorraTia.Infrastructure.Services;
 public partial class EconomicEngineService
     : IEconomicEngineService, IDemandTranslationService, IShipmentRoutingService, IDemandEngine
 {
-    public async Task<ShipmentRoutingResult> RouteShipmentsAsync(
-        Guid layoutId, string eraCode, DateTime gameDate, CancellationToken ct)
+    public async Task<ShipmentRoutingResult> RouteShipmentsForLayoutAsync(
+        Guid layoutId, DateTime gameDate, string eraCode, CancellationToken ct = default)
     {
         var tenantId = await _context.Layouts
             .Where(l => l.Id == layoutId).Select(l => l.OrganizationId).FirstOrDefaultAsync(ct);
@@ -63,8 +63,8 @@ public partial class EconomicEngineService
                 _context.Set<ShipmentLeg>().Add(ShipmentLeg.Create(
                     ledger.Id, seq++, seg.FromNodeId, seg.ToNodeId, seg.Mode,
                     carrierId, etd, eta, seg.DistanceKm,
-                    linkTransportCost: assigned.cost,
-                    carrierSystemId: assigned.systemId));
+                    postedRate: assigned.rate,
+                    postedRevenueMicroCents: assigned.chargeMicroCents));
                 newLegs++;
                 // A leg is counted as priced only when a carrier was assigned; otherwise it feeds
                 // the unpriced count and the note below.
@@ -82,7 +82,7 @@ public partial class EconomicEngineService
             // event, and MarkInTransit is not called on this branch.
             if (bridge is not null)
             {
-                await BridgeCustodyAsync(ledger, tenantId, layoutId, endpoint.NodeId, bridge, gameDate, ct);
+                await ApplyBridgeCustodyHandoffAsync(ledger, bridge, ct, tenantId, layoutId, endpoint.NodeId, gameDate);
                 coupled++;
             }
             else
@@ -102,8 +102,8 @@ public partial class EconomicEngineService
 
         // Passenger legs are routed on the same subgraph and their priced counts join the freight
         // totals before the single save.
-        var (linkDebitsApplied, switchingFeesApplied, passengerPriced, passengerUnpriced) =
-            await RoutePassengerLegsAsync(layoutId, gameDate, eraCode, tenantId, routeGraph, ct);
+        var (passengerTrips, passengerLegs, passengerPriced, passengerUnpriced) =
+            await PopulatePassengerLegsAsync(layoutId, gameDate, routeGraph, eraCode, tenantId, ct);
         priced += passengerPriced;
         unpriced += passengerUnpriced;
 
@@ -116,6 +116,6 @@ public partial class EconomicEngineService
             : null;
 
         return new ShipmentRoutingResult(
-            layoutId, routed, newLegs, linkDebitsApplied, switchingFeesApplied, priced, unpriced, coupled, note);
+            layoutId, routed, newLegs, passengerTrips, passengerLegs, priced, unpriced, coupled, note);
     }
 }

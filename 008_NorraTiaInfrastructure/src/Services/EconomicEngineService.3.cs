@@ -59,7 +59,7 @@ namespace NorraTia.Infrastructure.Services
                 // The seed comes only from date, era, region and commodity, so rerunning the same
                 // day reproduces the same sampling.
                 var rng = DemandSampling.SeededRandom(simDate, eraCode, factor.Region.Code, commodityCode);
-                var (tupleShipments, tupleLegs, tupleTagged) = await MaterializeTupleAsync(simDate, eraCode, commodityCode, countryCode, shipmentCount, rng, ct);
+                var (tupleShipments, tupleLegs, tupleTagged) = await CommitDemandSeedingNetworkPassFromCountrySharesAsync(simDate, eraCode, commodityCode, countryCode, shipmentCount, rng, ct);
                 shipments += tupleShipments;
                 legs += tupleLegs;
                 tagged += tupleTagged;
@@ -115,11 +115,11 @@ namespace NorraTia.Infrastructure.Services
             // Sorting by share, then layout id, and keeping only the first entry lets the highest
             // share win. Ties go to the lowest layout id.
             foreach (var r in rows
-                .Where(r => IsAnchorInEra(eraCode, r.EffectiveFromEra, r.EffectiveToEra))
+                .Where(r => EraInWindow(eraCode, r.EffectiveFromEra, r.EffectiveToEra))
                 .OrderByDescending(r => r.DemandShare)
                 .ThenBy(r => r.LayoutId))
             {
-                budgets.TryAdd(r.AnchoredEconomyIndustryId, new AnchorBudget(r.LayoutId, r.OrganizationId, r.DemandShare, 0m));
+                budgets.TryAdd(r.AnchoredEconomyIndustryId, new AnchorBudget(r.LayoutId, r.OrganizationId, r.DemandShare, 0));
             }
 
             return budgets;

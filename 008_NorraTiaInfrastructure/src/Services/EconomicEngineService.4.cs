@@ -21,7 +21,7 @@ namespace NorraTia.Infrastructure.Services
             // Bridged outbound uses the server-enforced BridgedShipmentEvent typed path.
             var bridgedParent = await NextShipmentEventSequenceAsync(ledger.Id, ct);
             // The trailing null fills the payload's last field; the serialized payload is stored
-            // in NodeGuidSignature, so its field order and names are what readers of this event
+            // as the event's Payload, so its field order and names are what readers of this event
             // get.
             var payload = new BridgedEventPayload(
                 orgId, layoutId,
@@ -38,8 +38,8 @@ namespace NorraTia.Infrastructure.Services
                 orgId,
                 gameDate,
                 layoutId,
-                EventLayoutNodeId: endpointNodeId,
-                NodeGuidSignature: JsonSerializer.Serialize(payload)));
+                nodeId: endpointNodeId,
+                payload: JsonSerializer.Serialize(payload)));
 
             // Both the partner organization and its layout are recorded, so the ledger lists the
             // partner on both axes after handoff.

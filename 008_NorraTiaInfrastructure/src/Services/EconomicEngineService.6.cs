@@ -19,8 +19,8 @@ namespace NorraTia.Infrastructure.Services
         /// freight rows (cars/day, commodity, non-substitutable origin/destination) beneath the
         /// layout, WITHOUT running them — the re-runnable macro pass (EconEngine-Activation slice A).
         /// Empty when the layout has no anchors or its anchors have no capability rows.</summary>
-        public async Task<FreightMaterializationResult> TranslateLayoutDemandToShipmentsAsync(
-            Guid layoutId, string eraCode, DateTime gameDate, CancellationToken ct)
+        public async Task<FreightMaterializationResult> MaterializeFreightDemandAsync(
+            Guid layoutId, DateTime gameDate, string eraCode, CancellationToken ct = default)
         {
             // The demand envelope: translated demand cannot exceed what this layout, staffed and
             // open, can physically process in a month.

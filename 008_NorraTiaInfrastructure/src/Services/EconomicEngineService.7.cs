@@ -24,8 +24,8 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
     /// pool shares per anchored row) and SATURATES at that physical ceiling —
     /// overflow has no physical train to carry it, so the excess is lost.
     /// </summary>
-    public async Task<PassengerMaterializationResult> MaterializeLayoutPassengerTripsAsync(
-        Guid layoutId, string eraCode, DateTime gameDate, CancellationToken ct)
+    public async Task<PassengerMaterializationResult> MaterializePassengerDemandAsync(
+        Guid layoutId, DateTime gameDate, string eraCode, CancellationToken ct = default)
     {
         // The ceiling is monthly cars; dividing by 30 gives a per-day figure and times 50 treats
         // each car as 50 riders, e.g. 600 cars/month becomes 1,000 riders/day.

@@ -34,8 +34,8 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
             return (0, 0, 0);
         }
 
-        var countriesWantingCustomerGoods = await ConsumingCountriesAsync(eraCode, commodity, ct);
-        var destsRow = await DestinationCandidatesAsync(commodity, countriesWantingCustomerGoods, ct);
+        var countriesWantingCustomerGoods = await GetConsumingCountriesAsync(eraCode, commodity, ct);
+        var destsRow = await GetConsumingIndustriesAsync(countriesWantingCustomerGoods, commodity, ct);
         if (destsRow.Count == 0)
         {
             return (0, 0, 0);
@@ -65,7 +65,7 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
         }
 
         var distinctOrigins = pairsToMaterialize.Select(p => p.OriginLayout).Distinct().ToList();
-        var originAnchorsByLayout = await AnchorsForIndustriesAsync(distinctOrigins, eraCode, ct);
+        var originAnchorsByLayout = await LoadAnchorBudgetsAsync(distinctOrigins, eraCode, ct);
         var originAnchors = new Dictionary<Guid, AnchorBudget>();
         foreach (var originGroup in pairsToMaterialize.GroupBy(p => p.OriginLayout))
         {

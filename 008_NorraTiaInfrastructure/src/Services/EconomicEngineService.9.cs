@@ -26,7 +26,7 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
 
         // Only trips created on this exact sim date and not off-map are taken.
         var trips = await _context.Set<PassengerTrip>()
-            .Where(t => t.PlayerInvolvement != LayoutInvolvementType.OffMap && t.CreatedSimDate == gameDate && anchoredCenterIds.Contains(t.OriginPopulationCenterId))
+            .Where(t => t.PlayerInvolvement != (int)PlayerInvolvement.None && t.CreatedSimDate == gameDate && anchoredCenterIds.Contains(t.OriginPopulationCenterId))
             .ToListAsync(ct);
 
         if (trips.Count == 0) return (0, 0, 0, 0);

@@ -138,7 +138,7 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
         // With no volume data the base is zero, so the commodity rolls to zero demand instead of
         // throwing. Example: 36,500 carloads a year gives 100 a day.
         var baseDailyCarloads = interpolatedVolume.HasValue
-            ? (decimal)interpolatedVolume.Value.UnitsPerYear / 365m
+            ? (decimal)interpolatedVolume.Value.volumeMmbtu / 365m
             : 0m;
 
         var seasonalMultiplier = await GetSeasonalMultiplierFromSeedDataAsync(
@@ -257,12 +257,12 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
     {
         var commodity = pf.CommodityType.Code;
 
-        var volume = await GetInterpolatedVolumeAsync(commodity, simDate.Year, ct);
+        var volume = await GetSimCommodityVolumeAsync(commodity, simDate.Year, ct);
         // With no volume data the region places no tonnage.
         if (volume is null)
             return 0m;
 
-        var nationalDailyTons = (decimal)volume.Value.UnitsPerYear / 365m;
+        var nationalDailyTons = (decimal)volume.Value.TonsOriginated / 365m;
 
         var seasonalMultiplier = await GetSeasonalMultiplierFromSeedDataAsync(commodity, eraCode, simDate.Month, ct);
 

@@ -329,7 +329,7 @@ public class SettlementAccrualService : ISettlementAccrualService
 
     // ShipmentLedger.ParticipatingLayoutsJson is a JSON array of layout ids. Deserialize
     // rather than raw-string-match so one id can never produce a false positive inside another.
-    private static bool LedgerInvolvesLayout(ShipmentLedger ledger, Guid layoutId)
+    internal static bool LedgerInvolvesLayout(ShipmentLedger ledger, Guid layoutId)
     {
         try
         {
