@@ -331,7 +331,10 @@ public enum BatchCatalogItemStatus
     Skipped,
     Processing,
     InProgress,
-    PhotoUploaded
+    PhotoUploaded,
+    PreviewCreated,
+    Confirmed,
+    AgentCompleted
 }
 
 /// <summary>
@@ -350,7 +353,8 @@ public enum BatchCatalogStatus
     Cancelled,
     Draft,
     Pending,
-    Queued
+    Queued,
+    PartiallyCompleted
 }
 
 /// <summary>
@@ -410,7 +414,9 @@ public enum CarCardStatus
     /// <summary>
     /// Keep Inactive at 99.
     /// </summary>
-    Inactive = 99
+    Inactive = 99,
+    Produced = 19,
+    Archived = 20
 }
 
 /// <summary>
