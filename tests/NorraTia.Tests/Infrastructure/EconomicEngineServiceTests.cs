@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorraTia.Application.Common;
 using NorraTia.Application.Extensions;
@@ -27,11 +28,22 @@ public class EconomicEngineServiceTests
         var services = new ServiceCollection();
         services.AddLogging();
         services.AddApplication();
+        // The handlers run without the host's pipeline behaviours (usage tracking, exception store).
+        services.RemoveAll(typeof(NorraTia.Application.Common.Behaviors.IPipelineBehavior<,>));
         services.AddSingleton<IApplicationDbContext>(context);
+        services.AddSingleton<ITenantService>(new FixedTenant(Org));
         var provider = services.BuildServiceProvider();
         var engine = new EconomicEngineService(context, NullLogger<EconomicEngineService>.Instance,
             provider.GetRequiredService<IEconomyRouteCalculator>(), provider.GetRequiredService<IQueryDispatcher>());
         return (engine, context, provider);
+    }
+
+    private sealed class FixedTenant(Guid tenantId) : ITenantService
+    {
+        public Guid? CurrentTenantId => tenantId;
+        public Guid GetCurrentTenantId() => tenantId;
+        public void SetCurrentTenant(Guid id) { }
+        public void ClearCurrentTenant() { }
     }
 
     private static Guid AnchoredLayout(TenantDbContext context, int industrySpots, int sessionsPerMonth, decimal monthlyCars)
@@ -87,5 +99,35 @@ public class EconomicEngineServiceTests
         Assert.True(result.SoftCapped);
         Assert.Equal(1, result.ShipmentsCreated);
         Assert.Contains("ceiling", result.Guidance);
+    }
+
+    [Fact]
+    public async Task Pending_shipment_is_routed_to_the_layout_gateway_with_a_priced_carrier_leg()
+    {
+        var (engine, context, provider) = Open();
+        using var _ = provider;
+        var layout = Layout.Create(Org, "Valley Branch", "HO", LayoutStatus.Operational);
+        var gateway = EconomyNode.Create(EconomyMode.Rail, EconomyNodeType.Yard, "Valley Gateway", 45m, -100m, "USA", null, "Modern", null);
+        var origin = EconomyNode.Create(EconomyMode.Rail, EconomyNodeType.Yard, "Plains Yard", 46m, -101m, "USA", null, "Modern", null);
+        var carrier = Carrier.CreateNpc("Plains Northern", "PN", null, null, "[\"Rail\"]", 1900, null, null);
+        context.AddRange(layout, gateway, origin, carrier);
+        var connection = LayoutNetworkConnection.Create(layout.Id, Org, "Valley interchange", default, "VALLEY", default);
+        connection.LinkToGraphNode(gateway.Id);
+        var ledger = ShipmentLedger.Create(Guid.NewGuid(), Guid.NewGuid(), "GRAIN", 453590m, 0L, new[] { Org }, new[] { layout.Id }, origin.Id);
+        context.AddRange(connection, ledger,
+            EconomyEdge.Create(origin.Id, gateway.Id, EconomyMode.Rail, 100m, 2m, null, "Modern", null),
+            CarrierCorridor.Create(carrier.Id, origin.Id, gateway.Id, EconomyMode.Rail, 20, "Modern", null),
+            CarrierRateCard.Create(carrier.Id, "GRAIN", EconomyMode.Rail, "0-500", "Modern", 0.05m, null, null, null, 1900, null));
+        await context.SaveChangesAsync();
+
+        var result = await engine.RouteShipmentsForLayoutAsync(layout.Id, new DateTime(2020, 5, 1), "Modern");
+
+        Assert.Equal(1, result.ShipmentsRouted);
+        Assert.Equal(1, result.LegsWithCarrier);
+        Assert.Null(result.Guidance);
+        var leg = Assert.Single(await context.Set<ShipmentLeg>().IgnoreQueryFilters().ToListAsync());
+        Assert.Equal(carrier.Id, leg.CarrierId);
+        // 453.59 t × 100 km × 0.05 per ton-km = 2,267.95, in micro-cents.
+        Assert.Equal(2_267_950_000L, leg.PostedRevenueMicroCents);
     }
 }
