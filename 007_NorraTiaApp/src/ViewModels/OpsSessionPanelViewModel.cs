@@ -102,10 +102,10 @@ public sealed partial class OpsSessionPanelViewModel : ViewModelBase, IDisposabl
             new(AuthorityLevel.Supervisor, "Supervisor", "Supervise operators and override in your territory."),
             new(AuthorityLevel.Controller, "Controller", "Full authority — dispatching, routing, emergency stops."),
         };
-        // There is one option per RailroadEra value, in enum declaration order. ModernDispatch
-        // must be one of them or First throws.
-        Eras = Enum.GetValues<Domain.Enums.RailroadEra>().Select(EraOption.For).ToList();
-        _selectedEra = Eras.First(e => e.Era == Domain.Enums.RailroadEra.ModernDispatch);
+        // There is one option per dated RailroadEra value (EarlySteam..Current), in enum declaration
+        // order; Modern is preselected, as on the start wizard.
+        Eras = Enum.GetValues<Domain.Enums.RailroadEra>().Where(e => e <= Domain.Enums.RailroadEra.Current).Select(EraOption.For).ToList();
+        _selectedEra = Eras.First(e => e.Era == Domain.Enums.RailroadEra.Modern);
         // Operator is preselected through the command path, so the IsSelected flags and
         // SelectedAuthority start out consistent.
         SelectAuthority(Authorities.First(a => a.Authority == AuthorityLevel.Operator));

@@ -66,10 +66,12 @@ public sealed partial class RosterViewModel : ViewModelBase
 
         TotalCount = _allItems.Count;
         DccCount = _allItems.Count(i => i.HasDcc);
+        var selectedType = SelectedTypeFilter;
         TypeFilters.Clear();
         TypeFilters.Add(All);
         foreach (var type in _allItems.Select(i => i.RollingStockType).Where(t => !string.IsNullOrWhiteSpace(t)).Distinct().Order())
             TypeFilters.Add(type);
+        SelectedTypeFilter = TypeFilters.Contains(selectedType) ? selectedType : All;
         OnPropertyChanged(nameof(ConsistCount));
         OnPropertyChanged(nameof(HasConsists));
         ApplyFilters();

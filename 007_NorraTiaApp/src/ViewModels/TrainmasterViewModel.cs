@@ -36,6 +36,7 @@ public sealed partial class TrainmasterViewModel : PollingViewModelBase
         }
 
         var card = await _catalog.GetScorecardAsync(_layoutId, _eraCode);
+        if (card is null) { Status = "No trainmaster board for this layout."; return; }
         Stats.Clear();
         Stats.Add(new("Open incidents", card.OpenIncidents.ToString(), card.CriticalOpenIncidents > 0 ? "Critical" : "Good",
             card.CriticalOpenIncidents > 0 ? $"{card.CriticalOpenIncidents} critical" : null));
