@@ -1,0 +1,93 @@
+using Microsoft.AspNetCore.Builder;
+using NorraTia.App.Desktop.Backend;
+using NorraTia.App.Desktop.Hosting;
+using NorraTia.App.Services;
+using NorraTia.App.ViewModels;
+using NorraTia.Domain.Enums;
+
+namespace NorraTia.Tests.Backend;
+
+/// <summary>The main menu's screens, as the desktop composes them online, against the backend stand-in (stubs/Backend, its seed.json).</summary>
+public sealed class DesktopScreenTests : IAsyncLifetime
+{
+    private static readonly Guid SeededLayoutId = Guid.Parse("cdf8f774-7323-4eea-954f-11d69d9f2847");
+    private readonly string _authDirectory = Directory.CreateTempSubdirectory("norratia-auth-").FullName;
+    private readonly CurrentLayoutContext _layout = new();
+    private WebApplication _app = null!;
+    private BackendClient _backend = null!;
+
+    public async Task InitializeAsync()
+    {
+        _app = BackendStandIn.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        await _app.StartAsync();
+        _backend = new BackendClient(tokenStore: new EncryptedFileTokenStore(_authDirectory));
+        await _backend.SignInAsync(_app.Urls.First(), "operator@norratia.test", "railroad");
+        _layout.Select(SeededLayoutId, "Cedar Valley Subdivision");
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _app.DisposeAsync();
+        Directory.Delete(_authDirectory, recursive: true);
+    }
+
+    [Fact]
+    public async Task A_multiplayer_session_hosted_from_the_panel_in_the_preselected_era_has_its_host_on_the_crew_list()
+    {
+        using var panel = new OpsSessionPanelViewModel(new RemoteOpsSessionCatalog(_backend), realtime: null, _layout);
+        await panel.Ready;
+
+        await panel.CreateCommand.ExecuteAsync(null);
+
+        Assert.Equal("Modern (1970–2025)", panel.SelectedEra.Label);
+        Assert.Equal([RailroadEra.EarlySteam, RailroadEra.LateSteam, RailroadEra.Transition, RailroadEra.Modern, RailroadEra.Current], panel.Eras.Select(e => e.Era));
+        Assert.True(panel.IsInSession, panel.Status);
+        Assert.Equal(("Pat Operator", "Operator"), Assert.Single(panel.Roster) is var p ? (p.DisplayName, p.AuthorityLevel) : default);
+    }
+
+    [Fact]
+    public async Task A_started_session_is_listed_for_resume_and_resumes()
+    {
+        var catalog = new RemoteSessionCatalog(_backend);
+        await catalog.StartSessionAsync(SeededLayoutId, "Cedar Valley Subdivision", new SessionStartOptions(ParticipantRole.Engineer, RailroadEra.Modern));
+        var list = new SessionListViewModel(catalog, _layout);
+        await list.Ready;
+        var resumed = false;
+        list.SessionResumed += (_, _) => resumed = true;
+
+        await list.ResumeCommand.ExecuteAsync(Assert.Single(list.Sessions));
+
+        Assert.Equal(SeededLayoutId, list.Sessions[0].LayoutId);
+        Assert.True(resumed, list.Status);
+    }
+
+    [Fact]
+    public async Task A_crew_member_added_on_crew_management_is_on_its_roster()
+    {
+        var crew = new CrewManagementViewModel(new RemoteCrewCatalog(_backend));
+        await crew.Ready;
+
+        crew.AddMemberCommand.Execute(null);
+        (crew.NewMemberName, crew.NewMemberCallsign) = (" Casey Jones ", "CJ");
+        await crew.SaveMemberCommand.ExecuteAsync(null);
+
+        Assert.False(crew.IsAddingMember, crew.Status);
+        Assert.Equal(("Casey Jones", "CJ"), Assert.Single(crew.Members) is var m ? (m.Name, m.Callsign) : default);
+    }
+
+    [Fact]
+    public async Task A_connection_saved_on_hardware_setup_is_listed_and_counts_toward_ops_readiness()
+    {
+        var setup = new HardwareSetupViewModel(new RemoteHardwareConnectionCatalog(_backend), _layout);
+        await setup.Ready;
+
+        setup.NewConnectionCommand.Execute(null);
+        (setup.DisplayName, setup.ConnectionString) = ("Main z21", "192.0.2.10");
+        await setup.SaveCommand.ExecuteAsync(null);
+        var readiness = await new RemoteOpsReadinessCatalog(_backend).GetAsync(SeededLayoutId);
+
+        var saved = Assert.Single(setup.Connections);
+        Assert.Equal(("Main z21", "192.0.2.10", true), (saved.DisplayName, saved.ConnectionString, saved.IsPrimary));
+        Assert.True(readiness!.Items.Single(i => i.Key == "hardware").IsComplete);
+    }
+}
