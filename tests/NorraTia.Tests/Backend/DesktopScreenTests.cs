@@ -7,7 +7,7 @@ using NorraTia.Domain.Enums;
 
 namespace NorraTia.Tests.Backend;
 
-/// <summary>The main menu's screens, as the desktop composes them online, against the backend stand-in (stubs/Backend, its seed.json).</summary>
+/// <summary>The main menu's screens, as the desktop composes them online, against the backend stand-in (stubs/Backend) seeded with a small fleet (Data/fleet-seed.json).</summary>
 public sealed class DesktopScreenTests : IAsyncLifetime
 {
     private static readonly Guid SeededLayoutId = Guid.Parse("cdf8f774-7323-4eea-954f-11d69d9f2847");
@@ -18,7 +18,8 @@ public sealed class DesktopScreenTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _app = BackendStandIn.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        _app = BackendStandIn.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning",
+            "--Seed", Path.Combine(AppContext.BaseDirectory, "Data", "fleet-seed.json")]);
         await _app.StartAsync();
         _backend = new BackendClient(tokenStore: new EncryptedFileTokenStore(_authDirectory));
         await _backend.SignInAsync(_app.Urls.First(), "operator@norratia.test", "railroad");
@@ -89,5 +90,31 @@ public sealed class DesktopScreenTests : IAsyncLifetime
         var saved = Assert.Single(setup.Connections);
         Assert.Equal(("Main z21", "192.0.2.10", true), (saved.DisplayName, saved.ConnectionString, saved.IsPrimary));
         Assert.True(readiness!.Items.Single(i => i.Key == "hardware").IsComplete);
+    }
+
+    [Fact]
+    public async Task The_fleet_roster_filtered_by_type_shows_only_that_type_also_after_a_refresh()
+    {
+        var roster = new RosterViewModel(new RemoteRosterCatalog(_backend));
+        await roster.Ready;
+
+        roster.SelectedTypeFilter = "Boxcar";
+        await roster.RefreshCommand.ExecuteAsync(null);
+
+        Assert.Equal(["All", "Boxcar", "Locomotive"], roster.TypeFilters);
+        Assert.Equal("Boxcar", roster.SelectedTypeFilter);
+        Assert.Equal(["4410", "4411"], roster.Items.Select(i => i.RoadNumber).Order());
+    }
+
+    [Fact]
+    public async Task Inventory_groups_the_fleet_by_decoder_with_each_groups_share()
+    {
+        var inventory = new InventoryViewModel(new RemoteRosterCatalog(_backend));
+        await inventory.Ready;
+
+        inventory.SelectedGroupBy = InventoryViewModel.ByDecoder;
+
+        Assert.Equal([("(none)", 2), ("ESU", 1)], inventory.Groups.Select(g => (g.Label, g.Count)));
+        Assert.Equal(66.7, inventory.Groups[0].Percent);
     }
 }
