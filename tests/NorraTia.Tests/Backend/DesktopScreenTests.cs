@@ -63,17 +63,27 @@ public sealed class DesktopScreenTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_crew_member_added_on_crew_management_is_on_its_roster()
+    public async Task A_crew_member_added_on_crew_management_is_assigned_to_a_train_and_released()
     {
         var crew = new CrewManagementViewModel(new RemoteCrewCatalog(_backend));
         await crew.Ready;
+        var trainId = Guid.NewGuid();
 
         crew.AddMemberCommand.Execute(null);
         (crew.NewMemberName, crew.NewMemberCallsign) = (" Casey Jones ", "CJ");
         await crew.SaveMemberCommand.ExecuteAsync(null);
+        var added = Assert.Single(crew.Members);
+        crew.SelectMemberCommand.Execute(added);
+        crew.AssignTrainId = trainId.ToString();
+        await crew.AssignCommand.ExecuteAsync(null);
+        var assignment = Assert.Single(crew.Assignments);
+        var onDuty = crew.Members[0].IsAvailable;
+        await crew.ReleaseCommand.ExecuteAsync(assignment);
 
-        Assert.False(crew.IsAddingMember, crew.Status);
-        Assert.Equal(("Casey Jones", "CJ"), Assert.Single(crew.Members) is var m ? (m.Name, m.Callsign) : default);
+        Assert.Equal(("Casey Jones", "CJ"), (added.Name, added.Callsign));
+        Assert.Equal((added.Id, trainId, 3), (assignment.CrewMemberId, assignment.TrainId, assignment.DccAddress));
+        Assert.False(onDuty);
+        Assert.True(crew.Members[0].IsAvailable, crew.Status);
     }
 
     [Fact]
