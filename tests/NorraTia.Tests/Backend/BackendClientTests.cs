@@ -120,6 +120,6 @@ public sealed class BackendClientTests : IDisposable
 
         Assert.True(moved);
         var cell = Assert.Single(Assert.Single(document!.Panels).Cells, c => c.CellId == cellId);
-        Assert.Equal((4, 6, "TURNOUT", "T1"), (cell.Row, cell.Col, cell.Code, cell.Name));
+        Assert.Equal((4, 6, "turnout-right", "T1"), (cell.Row, cell.Col, cell.Code, cell.Name));
     }
 }
