@@ -1,3 +1,5 @@
+// Part of the stand-in for Azure.AI.ContentSafety and Azure.AI.Vision.ImageAnalysis (not served here):
+// the REST call both clients share, through an Azure.Core pipeline.
 using System.Text.Json;
 using Azure.Core;
 using Azure.Core.Pipeline;

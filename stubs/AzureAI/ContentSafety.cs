@@ -1,3 +1,5 @@
+// A stand-in for Azure.AI.ContentSafety (not served here): only the members AzureContentSafetyService
+// calls, sending the service's own text:analyze / image:analyze requests.
 namespace Azure.AI.ContentSafety;
 
 /// <summary>Analyzes text and images for harmful content (Content Safety text:analyze / image:analyze).</summary>

@@ -1,3 +1,5 @@
+// A stand-in for Azure.AI.Vision.ImageAnalysis (not served here): only the members AzureVisionOcrService
+// calls, sending the service's own imageanalysis:analyze request.
 using Azure.Core;
 
 namespace Azure.AI.Vision.ImageAnalysis;

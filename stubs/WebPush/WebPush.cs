@@ -1,3 +1,5 @@
+// A stand-in for the WebPush package (not served here): only the client PushNotificationService calls,
+// handing the encrypted, VAPID-signed send on to Lib.Net.Http.WebPush.
 using System.Net;
 using Lib.Net.Http.WebPush;
 using Lib.Net.Http.WebPush.Authentication;
