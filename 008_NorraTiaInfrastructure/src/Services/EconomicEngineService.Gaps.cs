@@ -11,7 +11,8 @@ using NorraTia.Infrastructure.Services.Economy.Ingestion;
 namespace NorraTia.Infrastructure.Services;
 
 /// <summary>
-/// The members the other pieces of the engine call but that no piece declares.
+/// Helpers the engine's pieces share: era windows, endpoint and routing-graph lookups, carrier
+/// pricing, commodity volume and the layout's monthly throughput ceiling.
 /// </summary>
 public partial class EconomicEngineService
 {
