@@ -42,4 +42,28 @@ public class TrackEditorControlTests
         Assert.Equal([(4, 1, "stub"), (4, 2, "straight"), (4, 3, "stub")], draw.Placements.Select(p => (p.Row, p.Col, p.Code)));
         Assert.Equal(4, scene.CellCount);
     }
+
+    [AvaloniaFact]
+    public void A_click_in_physical_mode_flips_a_generated_turnout_and_cycles_a_signal()
+    {
+        var scene = new TrackEditorScene(6, 8, 40);
+        scene.SetCell(new EditorCell(Guid.NewGuid(), 1, 1, SwitchboardBand.Turnouts, "turnout-left"), new CellDynamicState(Turnout: TurnoutPosition.Normal));
+        scene.SetCell(new EditorCell(Guid.NewGuid(), 3, 3, SwitchboardBand.Signals, "signal-3-aspect"));
+        var control = new TrackEditorControl { Scene = scene };
+        control.SetMode(SwitchboardDisplayMode.Physical);
+        var window = new Window { Width = 400, Height = 300, Content = control };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var kinds = new List<string>();
+        control.CellInteraction += (_, e) => kinds.Add(e.InteractionType);
+
+        foreach (var at in new[] { control.Viewport.CellScreenRect(1, 1).Center, control.Viewport.CellScreenRect(3, 3).Center })
+        {
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+        }
+
+        Assert.Equal(["ThrowTurnout", "SetSignal"], kinds);
+        Assert.Equal((TurnoutPosition.Reverse, SignalAspect.Approach), (scene.StateAt(1, 1).Turnout, scene.StateAt(3, 3).Signal));
+    }
 }

@@ -2,6 +2,8 @@ namespace NorraTia.Domain.Enums.RailCommand;
 
 /// <summary>
 /// Band (layer) of a switchboard cell. Order matters: every band up to Special is track geometry, Block follows it, and Detection and the bands after it are not drawn as track.
+/// The files spell the turnout band (codes "turnout-left", "turnout-right", "turntable") and the signal band in
+/// several ways; each spelling is an alias of one value, so every caller means the same band.
 /// </summary>
 public enum SwitchboardBand
 {
@@ -9,10 +11,10 @@ public enum SwitchboardBand
     Straight = 1,
     Road = 2,
     Turnout = 3,
-    Turnouts = 4,
+    Turnouts = Turnout,
     TurnoutConn = 5,
-    Point = 6,
-    Switching = 7,
+    Point = Turnout,
+    Switching = Turnout,
     Crossing = 8,
     Crossings = 9,
     Crossover = 10,
@@ -24,12 +26,12 @@ public enum SwitchboardBand
     Detection = 16,
     DetectionBlocks = 17,
     Signal = 18,
-    Signals = 19,
+    Signals = Signal,
     Safety = 20,
     Control = 21,
     Selector = 22,
     Lever = 23,
-    ThrowTurnout = 24,
+    ThrowTurnout = Turnout,
     SwitchZone = 25,
     Indication = 26,
     Display = 27,
