@@ -59,7 +59,7 @@ public class LayoutEditorTests
     }
 
     [Fact]
-    public async Task A_track_run_dragged_on_the_open_panel_is_stored_reloads_with_its_codes_and_undo_removes_it_and_a_save_keeps_a_redrawn_run()
+    public async Task A_track_run_dragged_on_the_open_panel_is_stored_reloads_with_its_codes_and_undo_removes_it_and_a_save_keeps_the_redone_run()
     {
         var (provider, layoutId, editor) = await OpenEditorAsync();
         using var _ = provider;
@@ -69,7 +69,7 @@ public class LayoutEditorTests
         await editor.UndoAsync();
         var afterUndo = await provider.GetRequiredService<ILayoutEditorCatalog>().GetDocumentAsync(layoutId);
         var undoneCount = editor.Editor.CellCount;
-        await editor.HandlePlacementsAsync(new SceneDrawTool().Apply(editor.Editor, null, 0, (2, 1), (2, 4)));
+        await editor.RedoAsync();
         await editor.SaveAsync();
 
         // Bumpers close both ends of the run, the west one turned to face west (4 x 45 degrees).
@@ -79,7 +79,6 @@ public class LayoutEditorTests
         Assert.Equal(0, undoneCount);
         Assert.StartsWith("Saved — graph:", editor.Status);
         Assert.Equal((false, 4), (editor.IsDirty, editor.Editor.CellCount));
-    
     }
 
     [Fact]

@@ -41,7 +41,15 @@ public class CreateSwitchboardCellCommandHandler : ICommandHandler<CreateSwitchb
                 "CellPositionOccupied",
                 $"Cell position ({command.Col}, {command.Row}) is already occupied on band {command.Band}");
 
-        var cell = SwitchboardCell.Create(
+        // Redo and an undone delete create a cell again under its old id: its soft-deleted row comes back.
+        var deleted = command.CellId is { } cellId && cellId != Guid.Empty
+            ? await _context.SwitchboardCells.IgnoreQueryFilters().FirstOrDefaultAsync(
+                c => c.Id == cellId && c.OrganizationId == tenantId && c.DeletedAt != null, cancellationToken)
+            : null;
+        deleted?.MoveTo(command.Col, command.Row);
+        deleted?.SetOrientation(command.Orientation);
+
+        var cell = deleted ?? SwitchboardCell.Create(
             panelId: command.PanelId,
             organizationId: tenantId,
             col: command.Col,
@@ -72,7 +80,10 @@ public class CreateSwitchboardCellCommandHandler : ICommandHandler<CreateSwitchb
         if (command.GraphNodeId.HasValue)
             cell.SetGraphNodeId(command.GraphNodeId);
 
-        _context.SwitchboardCells.Add(cell);
+        if (deleted is not null)
+            deleted.DeletedAt = null;
+        else
+            _context.SwitchboardCells.Add(cell);
 
         // Fresh-cell block-segment flag: the underlying filler cells aren't loaded in context yet.
         if (command.FlagUnderlyingAsBlockSegment && (command.SpanWidth > 1 || command.SpanHeight > 1))
