@@ -100,4 +100,26 @@ public class RailCommandQueryTests
 
         Assert.Equal(new[] { ("Outputs", foreign.Id), ("Byproducts", gone) }, findings.Select(f => (f.List, f.FreightTypeId)));
     }
+
+    [Fact]
+    public async Task Signal_configurations_list_the_layouts_live_signal_cells_only()
+    {
+        var organization = Guid.NewGuid();
+        var layout = Guid.NewGuid();
+        var (context, tenant) = NewContext(organization);
+        using var _ = context;
+        var panel = SwitchboardPanel.Create(layout, organization, "Main", 0, gridWidth: 10, gridHeight: 5, panelId: Guid.NewGuid());
+        var home = SwitchboardCell.Create(panel.Id, organization, 2, 1, SwitchboardBand.Signals, 0, 1, 0);
+        home.SetName("Home");
+        var removed = SwitchboardCell.Create(panel.Id, organization, 4, 1, SwitchboardBand.Signals, 0, 1, 0);
+        removed.DeletedAt = DateTime.UtcNow;
+        context.SwitchboardPanels.Add(panel);
+        context.SwitchboardCells.AddRange(home, removed, SwitchboardCell.Create(panel.Id, organization, 3, 2, SwitchboardBand.Turnout, 0, 2, 0));
+        await context.SaveChangesAsync();
+
+        var signals = await new ListSignalConfigurationsQueryHandler(context, tenant).HandleAsync(new ListSignalConfigurationsQuery { LayoutId = layout });
+
+        var signal = Assert.Single(signals);
+        Assert.Equal((home.Id, "Home"), (signal.CellId, signal.SignalName));
+    }
 }

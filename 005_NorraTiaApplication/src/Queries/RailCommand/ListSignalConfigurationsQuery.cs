@@ -45,7 +45,7 @@ public class ListSignalConfigurationsQueryHandler : IQueryHandler<ListSignalConf
         var signalCells = await _context.SwitchboardCells
             .Where(c => panels.Contains(c.PanelId) && 
                        c.OrganizationId == tenantId.Value)
-            .Where(c => (int)c.Band == 5)
+            .Where(c => c.Band == NorraTia.Domain.Enums.RailCommand.SwitchboardBand.Signals)
             .Where(c => c.DeletedAt == null)
             .ToListAsync(cancellationToken);
 
