@@ -297,6 +297,8 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<DppCampaignCreative> DppCampaignCreatives { get; set; }
     public DbSet<DppCampaignMetrics> DppCampaignMetrics { get; set; }
     public DbSet<DppSocialPost> DppSocialPosts { get; set; }
+    public DbSet<DppClick> DppClicks { get; set; }
+    public DbSet<DppConversion> DppConversions { get; set; }
     public DbSet<DppSocialPostPlatform> DppSocialPostPlatforms { get; set; }
     public DbSet<DppContentCalendar> DppContentCalendars { get; set; }
     public DbSet<DppCollaborator> DppCollaborators { get; set; }
