@@ -328,7 +328,8 @@ Report any problems or safety concerns immediately."
         // modern-era text. The two methods therefore disagree for an unlisted era.
         return era switch
         {
-            RailroadEra.Steam => "Steam (" + era.GetYearRangeLabel("-") + ")",
+            // Steam has no dated range of its own; it spans the early and late steam eras.
+            RailroadEra.Steam => "Steam (" + RailroadEra.EarlySteam.GetYearRange().From + "-" + RailroadEra.LateSteam.GetYearRange().To + ")",
             RailroadEra.Transition => "Transition (" + era.GetYearRangeLabel("-") + ")",
             RailroadEra.Modern => "Modern (" + era.GetYearRangeLabel("-") + ")",
             _ => "Modern"
