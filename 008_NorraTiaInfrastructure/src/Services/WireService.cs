@@ -226,7 +226,7 @@ public class WireService : IWireService
                     
                     var photo = Photo.Create(
                         organizationId: organizationId,
-                        entityId: Guid.Empty, // No inspection for wire media
+                        entityId: Guid.Empty, // The wire does not exist yet; media is uploaded first
                         entityType: "Wire",
                         storageUrl: storageResult.Url,
                         fileName: media.FileName,
