@@ -200,8 +200,7 @@ public class WireService : IWireService
                         media.FileName,
                         media.ContentType,
                         folder,
-                        isPublic: true,
-                        cancellationToken);
+                        cancellationToken: cancellationToken);
 
                     if (!uploadResult.IsSuccess)
                     {
@@ -227,15 +226,15 @@ public class WireService : IWireService
                     
                     var photo = Photo.Create(
                         organizationId: organizationId,
-                        inspectionId: Guid.Empty, // No inspection for wire media
+                        entityId: Guid.Empty, // The wire does not exist yet; media is uploaded first
                         entityType: "Wire",
-                        originalImageUrl: storageResult.Url,
+                        storageUrl: storageResult.Url,
                         fileName: media.FileName,
                         contentType: media.ContentType,
-                        fileSizeBytes: storageResult.FileSize,
+                        fileSize: storageResult.FileSize,
                         position: photoPosition,
-                        capturedBy: userId,
-                        sequenceInGroup: photoIds.Count);
+                        uploadedById: userId,
+                        displayOrder: photoIds.Count);
 
                     // Set thumbnail URL if available
                     if (!string.IsNullOrEmpty(storageResult.ThumbnailUrl))
@@ -360,8 +359,7 @@ public class WireService : IWireService
                             media.FileName,
                             media.ContentType,
                             folder,
-                            isPublic: true,
-                            cancellationToken);
+                            cancellationToken: cancellationToken);
 
                         if (!uploadResult.IsSuccess)
                         {
@@ -383,15 +381,15 @@ public class WireService : IWireService
                         
                         var photo = Photo.Create(
                             organizationId: organizationId,
-                            inspectionId: wireId, // Store wire ID for reference
+                            entityId: wireId, // Store wire ID for reference
                             entityType: "Wire",
-                            originalImageUrl: storageResult.Url,
+                            storageUrl: storageResult.Url,
                             fileName: media.FileName,
                             contentType: media.ContentType,
-                            fileSizeBytes: storageResult.FileSize,
+                            fileSize: storageResult.FileSize,
                             position: photoPosition,
-                            capturedBy: userId,
-                            sequenceInGroup: newPhotoIds.Count);
+                            uploadedById: userId,
+                            displayOrder: newPhotoIds.Count);
 
                         // Set thumbnail URL if available
                         if (!string.IsNullOrEmpty(storageResult.ThumbnailUrl))

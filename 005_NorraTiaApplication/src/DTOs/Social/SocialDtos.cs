@@ -52,6 +52,7 @@ public class LineDto
 {
     public Guid Id { get; set; }
     public string PublicId { get; set; } = string.Empty;
+    public Guid OrganizationId { get; set; }
     public string Name { get; set; } = string.Empty;
     public string? Description { get; set; }
     public string? CoverImageUrl { get; set; }
