@@ -226,7 +226,7 @@ public class WireService : IWireService
                     
                     var photo = Photo.Create(
                         organizationId: organizationId,
-                        entityId: Guid.Empty, // The wire does not exist yet; media is uploaded first
+                        entityId: Guid.Empty, // No inspection for wire media
                         entityType: "Wire",
                         storageUrl: storageResult.Url,
                         fileName: media.FileName,

@@ -15,16 +15,6 @@ namespace NorraTia.Tests.Desktop;
 /// </summary>
 public class OfflineCatalogTests
 {
-    private sealed class InMemoryTenantContexts(DbContextOptions<TenantDbContext> options) : IDbContextFactory<TenantDbContext>
-    {
-        public TenantDbContext CreateDbContext()
-        {
-            var context = new TenantDbContext(options);
-            context.SetTenantId(LocalOperatorCurrentUserService.DevOrganizationId);
-            return context;
-        }
-    }
-
     [Fact]
     public async Task A_layout_saved_on_the_device_lists_through_the_layout_catalog_once_a_briefcase_is_mounted()
     {

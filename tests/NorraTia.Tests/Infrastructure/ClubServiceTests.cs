@@ -12,16 +12,6 @@ namespace NorraTia.Tests.Infrastructure;
 /// </summary>
 public class ClubServiceTests
 {
-    private sealed class Factory(DbContextOptions<TenantDbContext> options, Guid tenant) : IDbContextFactory<TenantDbContext>
-    {
-        public TenantDbContext CreateDbContext()
-        {
-            var context = new TenantDbContext(options);
-            context.SetTenantId(tenant);
-            return context;
-        }
-    }
-
     [Fact]
     public async Task Members_join_and_leave_but_the_owner_cannot_leave()
     {
@@ -29,7 +19,7 @@ public class ClubServiceTests
         var founder = Guid.NewGuid();
         var club = Organization.Create("Cascade Model Railroad Club", OrganizationType.Club, "club@example.org");
         club.SetClubDetails(ClubCategory.ModelRailroadClub, ClubPrivacy.Public, "cascade-mrc", founder);
-        var factory = new Factory(options, club.Id);
+        var factory = new InMemoryTenantContexts(options, club.Id);
         using (var seed = factory.CreateDbContext())
         {
             seed.Organizations.Add(club);

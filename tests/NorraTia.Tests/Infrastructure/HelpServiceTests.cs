@@ -11,15 +11,10 @@ namespace NorraTia.Tests.Infrastructure;
 /// </summary>
 public class HelpServiceTests
 {
-    private sealed class Factory(DbContextOptions<TenantDbContext> options) : IDbContextFactory<TenantDbContext>
-    {
-        public TenantDbContext CreateDbContext() => new(options);
-    }
-
     [Fact]
     public async Task Search_ranks_title_hits_first_and_context_patterns_match_by_prefix()
     {
-        var factory = new Factory(new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options);
+        var factory = new InMemoryTenantContexts(new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options);
         using (var seed = factory.CreateDbContext())
         {
             seed.HelpArticles.AddRange(

@@ -22,16 +22,6 @@ namespace NorraTia.Tests.TrackEditor;
 /// </summary>
 public class LayoutEditorTests
 {
-    private sealed class InMemoryTenantContexts(DbContextOptions<TenantDbContext> options) : IDbContextFactory<TenantDbContext>
-    {
-        public TenantDbContext CreateDbContext()
-        {
-            var context = new TenantDbContext(options);
-            context.SetTenantId(LocalOperatorCurrentUserService.DevOrganizationId);
-            return context;
-        }
-    }
-
     private static async Task<(ServiceProvider Provider, Guid LayoutId, MainViewModel Editor)> OpenEditorAsync()
     {
         var org = LocalOperatorCurrentUserService.DevOrganizationId;
