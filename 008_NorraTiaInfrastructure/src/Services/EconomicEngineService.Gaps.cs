@@ -144,8 +144,8 @@ public partial class EconomicEngineService
     }
 
     /// <summary>
-    /// Annual carloads of the commodity for the year (interpolated between recorded years) and the
-    /// recorded year range's year it stands for: the year itself, or the nearest recorded one.
+    /// Annual carloads of the commodity for the year, interpolated between recorded years, with the
+    /// data year: the year itself, or the nearest recorded year outside the recorded range.
     /// </summary>
     public async Task<(long volumeMmbtu, int dataYear)?> GetInterpolatedVolumeAsync(
         string commodityCode, int year, CancellationToken cancellationToken = default)
