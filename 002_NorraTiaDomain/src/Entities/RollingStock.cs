@@ -2033,5 +2033,13 @@ namespace NorraTia.Domain.Entities
             Model3DGeneratedAt = null;
             UpdatedAt = DateTime.UtcNow;
         }
+
+        // Operating status the Subscribe and Railcar Status Update forms set
+        public LocomotiveWorkOrderStatus WorkOrderStatus { get; set; }
+        public bool IsTaggedOut { get; set; }
+        public bool MWExempt { get; set; }
+        public ReadyToPullStatus ReadyToPullStatus { get; set; }
+        public AirInTrainStatus AirInTrainStatus { get; set; }
+        public IsDerailedStatus IsDerailed { get; set; }
     }
 }

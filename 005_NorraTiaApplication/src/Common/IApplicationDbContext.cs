@@ -822,4 +822,7 @@ public interface IApplicationDbContext
     /// tolerate transient connection failures.
     /// </summary>
     Task ExecuteInTransactionAsync(Func<CancellationToken, Task> action, CancellationToken cancellationToken = default);
+    DbSet<NorraTia.Domain.Entities.RailCommand.TrainRoute> TrainRoutes { get; }
+    DbSet<NorraTia.Domain.Entities.RailCommand.Order> Orders { get; }
+    DbSet<RollingStockHealth> RollingStockHealth { get; }
 }

@@ -375,4 +375,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<ConversationParticipant> ConversationParticipants { get; set; }
     public DbSet<PrivateMessage> PrivateMessages { get; set; }
     public DbSet<ChatCircuit> ChatCircuits { get; set; }
+    public DbSet<NorraTia.Domain.Entities.RailCommand.TrainRoute> TrainRoutes { get; set; }
+    public DbSet<NorraTia.Domain.Entities.RailCommand.Order> Orders { get; set; }
+    public DbSet<RollingStockHealth> RollingStockHealth { get; set; }
 }

@@ -345,4 +345,9 @@ public class LayoutGraphEdge : BaseEntity, ITenantEntity
         TransportMode = mode;
         UpdatedAt = DateTime.UtcNow;
     }
+
+    /// <summary>
+    /// Track segment (default) or wire link; an Isolated wire link means CTC has lost the field.
+    /// </summary>
+    public GraphEdgeKind Kind { get; set; }
 }

@@ -6,5 +6,6 @@ namespace NorraTia.Domain.Enums.RailCommand;
 public enum OperationalStatus
 {
     Decommissioned = 0,
-    Idle = 1
+    Idle = 1,
+    Isolated = 2
 }

@@ -27,7 +27,17 @@ public sealed record MaintenanceHistoryRowDto
 /// Strip of KPI tiles above the heat map: at-a-glance readouts for crew, power, and HOS state.
 /// Phase 5 §1.4.3.1 / §1.9.4.
 /// </summary>
-public sealed record VpTransportationKpisDto
+public sealed record VpTransportationKpisDto(
+    int ActiveRoutesCount,
+    int ApproachingPairsCount,
+    int CrewsOverLimitCount,
+    string WireStatus,
+    int AvailableCrewsCount,
+    int LocosOutOfOrder,
+    int LocosOnActiveOrders,
+    int RailcarsOffline,
+    int RailcarsOnHold,
+    VpTransportationCapacityDto Capacity)
 {
     /// <summary>
     /// Kpis carry the layout and era they were computed for, so a consumer can tell which layout's
@@ -91,3 +101,14 @@ public sealed record CrewShortageDetailDto
     public IReadOnlyList<string> RootCauses { get; init; } = Array.Empty<string>();
     public IReadOnlyList<string> RecommendedActions { get; init; } = Array.Empty<string>();
 }
+
+/// <summary>Locomotive and crew supply figures nested under <see cref="VpTransportationKpisDto.Capacity"/>.</summary>
+public sealed record VpTransportationCapacityDto(
+    int TotalLocos,
+    int LocosAvailableForOrders,
+    int LocosOutbound,
+    int MwExemptLocosActive,
+    int BadOrderedLocos,
+    int CrewsAvailable,
+    int TrainsInMotion,
+    int MwExemptLocos);

@@ -82,7 +82,7 @@ public class GetVpTransportationDashboardKpisQueryHandler
         // — different providers (Postgres, SQLite test fixture) emit different
         // date-math SQL and TotalMinutes ends up null on one of them.
         var assignmentRows = await _context.CrewAssignments.AsNoTracking()
-            .Where(a => a.DutyEndTime == null)
+            .Where(a => a.ReleasedAtUtc == null)
             .Select(a => new { a.CrewMemberId, a.AssignedAtUtc })
             .ToListAsync(cancellationToken);
 
@@ -107,10 +107,10 @@ public class GetVpTransportationDashboardKpisQueryHandler
 
         // Wire Status: when any wire link on the active layout is Isolated,
         // CTC has lost contact with the field — render "Offline".
-        var hasIsolatedWire = await _context.GraphEdges.AsNoTracking()
+        var hasIsolatedWire = await _context.LayoutGraphEdges.AsNoTracking()
             .AnyAsync(e => e.LayoutId == query.LayoutId
                         && e.Kind == GraphEdgeKind.Wire
-                        && e.Status == GraphEdgeStatus.Isolated,
+                        && e.OperationalStatus == OperationalStatus.Isolated,
                 cancellationToken);
         // A single Isolated wire link is enough to report Offline; a layout with no wire links
         // reports Online.
@@ -119,15 +119,15 @@ public class GetVpTransportationDashboardKpisQueryHandler
         // Crews Available: active crews with no in-progress assignment.
         var availableCrewsCount = await _context.CrewMembers.AsNoTracking()
             .Where(c => c.OrganizationId == organizationId
-                     && c.IsActive
+                     && c.DeletedAt == null
                      && !_context.CrewAssignments.AsNoTracking()
-                         .Any(a => a.CrewMemberId == c.Id && a.DutyEndTime == null))
+                         .Any(a => a.CrewMemberId == c.Id && a.ReleasedAtUtc == null))
             .CountAsync(cancellationToken);
 
         // Out of Order count uses WorkOrderStatus directly (not IsLocoActiveOrderEligible),
         // because the Subscribe form's "Out of Order" checkbox represents the terminal state.
         // The eligibility checker also rejects InSpection / AwaitingParts / Quarantined.
-        var locosOutOfOrder = await _context.RollingStock.AsNoTracking()
+        var locosOutOfOrder = await _context.RollingStocks.AsNoTracking()
             .Where(s => s.OrganizationId == organizationId
                      && LocomotiveTypes.Contains(s.Type)
                      && s.WorkOrderStatus == LocomotiveWorkOrderStatus.Malfunction)
@@ -145,13 +145,13 @@ public class GetVpTransportationDashboardKpisQueryHandler
             .CountAsync(cancellationToken);
 
         // Counts every locomotive regardless of work-order status, tag-out or health.
-        var totalLocos = await _context.RollingStock.AsNoTracking()
+        var totalLocos = await _context.RollingStocks.AsNoTracking()
             .Where(s => s.OrganizationId == organizationId && LocomotiveTypes.Contains(s.Type))
             .CountAsync(cancellationToken);
 
         // A locomotive counts only if at least one health row has all five systems Operational;
         // one with no health row is never counted.
-        var locosAvailableForOrders = await _context.RollingStock.AsNoTracking()
+        var locosAvailableForOrders = await _context.RollingStocks.AsNoTracking()
             .Where(s => s.OrganizationId == organizationId
                      && LocomotiveTypes.Contains(s.Type)
                      && !s.IsTaggedOut
@@ -189,14 +189,14 @@ public class GetVpTransportationDashboardKpisQueryHandler
         // The id list is loaded first and passed into a second query as a Contains filter, so its
         // length drives the size of that query's IN list. Orders are filtered by layout, not
         // organization.
-        var mwExemptLocosActive = await _context.RollingStock.AsNoTracking()
+        var mwExemptLocosActive = await _context.RollingStocks.AsNoTracking()
             .Where(s => mwExemptLocoIdsOnActiveOrders.Contains(s.Id) && s.MWExempt)
             .CountAsync(cancellationToken);
 
         // Railcar status: offline = RTP=No OR AIP=No OR Derail=Yes;
         // onHold = RTP=Maint OR AIP=Maint. Mirrors what the Railcar Status Update
         // form lets the operator flip — pure column read, no live computation.
-        var railcars = await _context.RollingStock.AsNoTracking()
+        var railcars = await _context.RollingStocks.AsNoTracking()
             .Where(s => s.OrganizationId == organizationId && !LocomotiveTypes.Contains(s.Type))
             .Select(s => new { s.ReadyToPullStatus, s.AirInTrainStatus, s.IsDerailed })
             .ToListAsync(cancellationToken);
@@ -215,7 +215,7 @@ public class GetVpTransportationDashboardKpisQueryHandler
 
         // Bad-ordered locos: any rolling stock whose status is Malfunction (used by the
         // detailed drawer's "Locos Bad Ordered" count).
-        var badOrderedLocoIds = await _context.RollingStock.AsNoTracking()
+        var badOrderedLocoIds = await _context.RollingStocks.AsNoTracking()
             .Where(s => s.OrganizationId == organizationId
                      && LocomotiveTypes.Contains(s.Type)
                      && s.WorkOrderStatus == LocomotiveWorkOrderStatus.Malfunction)
@@ -228,9 +228,9 @@ public class GetVpTransportationDashboardKpisQueryHandler
         // the hard threshold (so "available" means "actually free to be assigned right now").
         var crewsAvailableFree = await _context.CrewMembers.AsNoTracking()
             .Where(c => c.OrganizationId == organizationId
-                     && c.IsActive
+                     && c.DeletedAt == null
                      && !_context.CrewAssignments.AsNoTracking()
-                         .Any(a => a.CrewMemberId == c.Id && a.DutyEndTime == null))
+                         .Any(a => a.CrewMemberId == c.Id && a.ReleasedAtUtc == null))
             .Select(c => c.Id)
             .ToListAsync(cancellationToken);
         // Free crews have no open assignment, while onDutyCrewIds holds only crews that do have
@@ -246,7 +246,7 @@ public class GetVpTransportationDashboardKpisQueryHandler
                      && r.SettledAtUtc == null)
             .CountAsync(cancellationToken);
 
-        var mwExemptLocos = await _context.RollingStock.AsNoTracking()
+        var mwExemptLocos = await _context.RollingStocks.AsNoTracking()
             .Where(s => s.OrganizationId == organizationId
                      && LocomotiveTypes.Contains(s.Type)
                      && s.MWExempt)
