@@ -2034,7 +2034,7 @@ namespace NorraTia.Domain.Entities
             UpdatedAt = DateTime.UtcNow;
         }
 
-        // Operating status the Subscribe and Railcar Status Update forms set
+        // Operating status (work order, tag-out, M/W exemption, railcar RTP/AIP/derail flags) the VP Transportation dashboard reads
         public LocomotiveWorkOrderStatus WorkOrderStatus { get; set; }
         public bool IsTaggedOut { get; set; }
         public bool MWExempt { get; set; }
