@@ -1,9 +1,8 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using NorraTia.Application.DTOs.AiChat;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
-using NorraTia.Domain.Repositories;
-using NorraTia.Domain.ValueObjects;
 using NorraTia.Infrastructure.Data;
 
 namespace NorraTia.Infrastructure.Services;
@@ -13,12 +12,9 @@ namespace NorraTia.Infrastructure.Services;
 /// returns a JSON text blob that the model receives as a tool message. Every
 /// query is tenant-scoped by the organization id.
 /// </summary>
-public sealed partial class CaseyToolExecutor(
-    NorraTiaDbContext context,
-    IRailEquipmentRepository railEquipmentRepository,
-    IFrequencyRepository frequencyRepository) : ICaseyToolService
+public sealed partial class CaseyToolExecutor(TenantDbContext context) : ICaseyToolService
 {
-    private readonly NorraTiaDbContext _context = context;
+    private readonly TenantDbContext _context = context;
 
     /// <summary>
     /// Web defaults give camelCase, case-insensitive names; null members are left out to keep the
@@ -30,97 +26,47 @@ public sealed partial class CaseyToolExecutor(
         DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
     };
 
+    public IReadOnlyList<CaseyToolDefinition> GetToolDefinitions() => BuildToolDefinitions();
+
+    public Task<string> ExecuteToolAsync(string toolName, string argumentsJson, Guid organizationId, Guid userId, CancellationToken cancellationToken = default)
+        => ExecuteToolAsync(toolName, argumentsJson, organizationId, userId, [], cancellationToken);
+
+    /// <summary>
+    /// No tool with a handler here reads the attachments (save_photo, the one that would, has none),
+    /// so both overloads run the same dispatch.
+    /// </summary>
+    public async Task<string> ExecuteToolAsync(string toolName, string argumentsJson, Guid organizationId, Guid userId, List<ChatAttachmentDto> attachments, CancellationToken cancellationToken = default)
+    {
+        using var arguments = JsonDocument.Parse(string.IsNullOrWhiteSpace(argumentsJson) ? "{}" : argumentsJson);
+        return await ExecuteAsync(organizationId, toolName, arguments.RootElement, cancellationToken);
+    }
+
     public async Task<string> ExecuteAsync(
         Guid organizationId,
         string toolName,
         JsonElement arguments,
         CancellationToken ct)
     {
-        // Tool names are matched against the interface method names, so renaming one of those
-        // methods also changes the name the model has to send.
+        // Tool names are the snake_case names BuildToolDefinitions gives; a defined tool with no
+        // handler here answers like an unknown one.
         return toolName switch
         {
-            nameof(ICaseyToolService.ListRailEquipmentAsync) =>
-                await ListRailEquipmentAsync(organizationId,
-                    GetString(arguments, "type"),
-                    GetString(arguments, "ownership"),
-                    GetString(arguments, "status"),
-                    ct),
-            nameof(ICaseyToolService.ListFrequenciesAsync) =>
-                await ListFrequenciesAsync(organizationId,
-                    GetString(arguments, "category"),
-                    GetString(arguments, "hasComment"),
-                    ct),
-            nameof(ICaseyToolService.SearchFrequenciesAsync) =>
-                await SearchFrequenciesAsync(organizationId,
-                    GetString(arguments, "q") ?? "",
-                    GetInt(arguments, "limit") ?? 15,
-                    ct),
-            nameof(ICaseyToolService.GetFrequencyByIdAsync) =>
-                await GetFrequencyByIdAsync(organizationId,
-                    GetString(arguments, "id") ?? "",
-                    ct),
-            nameof(ICaseyToolService.CountRailEquipmentAsync) =>
-                await CountRailEquipmentAsync(organizationId,
-                    GetString(arguments, "type"),
-                    GetString(arguments, "ownership"),
-                    GetString(arguments, "status"),
-                    ct),
-            nameof(ICaseyToolService.GetRecentWiresAsync) =>
-                await GetRecentWiresAsync(organizationId, arguments, ct),
-            nameof(ICaseyToolService.ListWishlistsAsync) =>
-                await ListWishlistsAsync(organizationId, ct),
+            "search_inventory" => await SearchInventoryAsync(organizationId, arguments, ct),
+            "get_item_details" => await GetItemDetails(organizationId, arguments, ct),
+            "get_collection_stats" => await GetCollectionStatsAsync(organizationId, ct),
+            "get_layouts" => await GetLayoutsAsync(organizationId, ct),
+            "get_wishlists" => await ListWishlistsAsync(organizationId, ct),
+            "get_main_line" => await GetRecentWiresAsync(organizationId, arguments, ct),
             _ => Err($"Unknown tool: {toolName}")
         };
     }
 
     // -- Account data (live, tenant-scoped) ----------------------------------------
 
-    private async Task<string> ListRailEquipmentAsync(
-        Guid organizationId, string? type, string? ownership, string? status, CancellationToken ct)
-    {
-        // Returns only the first page of 50; total still carries the full match count, so the
-        // model can tell when the list was cut short.
-        var result = await railEquipmentRepository.GetPagedAsync(
-            organizationId, search: null, type, ownership, status,
-            page: 1, pageSize: 50, ct);
-        var payload = new
-        {
-            total = result.TotalCount,
-            items = result.Items.Select(r => new
-            {
-                id = r.Id,
-                reportMark = r.ReportMark,
-                type = r.Type.ToString(),
-                description = r.Description,
-                ownership = r.Ownership.ToString(),
-                status = r.Status.ToString(),
-                locationSummary = r.LocationSummary
-            }).ToList()
-        };
-        return Ok(payload);
-    }
-
-    private async Task<string> CountRailEquipmentAsync(
-        Guid organizationId, string? type, string? ownership, string? status, CancellationToken ct)
-    {
-        var query = _context.RailEquipment.Where(r => r.OrganizationId == organizationId && r.DeletedAt == null);
-        // A value that does not parse as the enum is ignored rather than rejected, so an
-        // unrecognised type, ownership or status widens the count instead of returning zero.
-        if (!string.IsNullOrWhiteSpace(type) && Enum.TryParse<RailEquipmentType>(type, true, out var t))
-            query = query.Where(r => r.Type == t);
-        if (!string.IsNullOrWhiteSpace(ownership) && Enum.TryParse<OwnershipType>(ownership, true, out var o))
-            query = query.Where(r => r.Ownership == o);
-        if (!string.IsNullOrWhiteSpace(status) && Enum.TryParse<RailEquipmentStatus>(status, true, out var s))
-            query = query.Where(r => r.Status == s);
-        var count = await query.CountAsync(ct);
-        return Ok(new { count });
-    }
-
     private async Task<string> GetRecentWiresAsync(Guid organizationId, JsonElement args, CancellationToken ct)
     {
         // A missing or non-integer limit falls back to 15; the value reaches Take unchanged.
-        var limit = GetInt(args, "limit") ?? 15;
+        var limit = GetInt(args, "maxResults") ?? 15;
         var wires = await _context.Set<Wire>()
             .Where(w => w.OrganizationId == organizationId && w.DeletedAt == null)
             .OrderByDescending(w => w.SentAt)
@@ -141,6 +87,84 @@ public sealed partial class CaseyToolExecutor(
         // total is the number of rows returned, capped by limit, not the number of wires the
         // organisation has.
         return Ok(new { items = wires, total = wires.Count });
+    }
+
+    private async Task<string> SearchInventoryAsync(Guid organizationId, JsonElement args, CancellationToken ct)
+    {
+        var query = _context.RollingStocks.Where(r => r.OrganizationId == organizationId && r.DeletedAt == null);
+        // Every word of the free text must appear in the name, road, reporting mark, maker or model
+        // number, or be the scale; case is ignored whatever collation the database uses.
+        foreach (var word in (GetString(args, "query") ?? "").ToLower().Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            query = query.Where(r => r.Name.ToLower().Contains(word) || r.RoadName.ToLower().Contains(word) ||
+                r.ReportingMark.ToLower().Contains(word) || r.Scale.ToLower() == word ||
+                (r.Manufacturer != null && r.Manufacturer.ToLower().Contains(word)) ||
+                (r.ModelNumber != null && r.ModelNumber.ToLower().Contains(word)));
+        if (GetString(args, "scale") is { Length: > 0 } scale)
+            query = query.Where(r => r.Scale.ToLower() == scale.ToLower());
+        if (GetString(args, "manufacturer") is { Length: > 0 } manufacturer)
+            query = query.Where(r => r.Manufacturer != null && r.Manufacturer.ToLower().Contains(manufacturer.ToLower()));
+        // total counts every match, so "how many" questions are answered past the page of
+        // maxResults (default 10, max 25 as the definition says).
+        var total = await query.CountAsync(ct);
+        var items = await query.OrderBy(r => r.Name).Take(Math.Clamp(GetInt(args, "maxResults") ?? 10, 1, 25))
+            .Select(r => new
+            {
+                id = r.Id,
+                name = r.Name,
+                reportingMark = r.ReportingMark,
+                roadNumber = r.RoadNumber,
+                roadName = r.RoadName,
+                type = r.Type.ToString(),
+                scale = r.Scale,
+                manufacturer = r.Manufacturer,
+                modelNumber = r.ModelNumber,
+                currentValue = r.CurrentValue
+            })
+            .ToListAsync(ct);
+        return Ok(new { total, items });
+    }
+
+    private async Task<string> GetCollectionStatsAsync(Guid organizationId, CancellationToken ct)
+    {
+        var items = await _context.RollingStocks
+            .Where(r => r.OrganizationId == organizationId && r.DeletedAt == null)
+            .Select(r => new { r.Type, r.Manufacturer, r.Scale, r.RoadName, r.CurrentValue })
+            .ToListAsync(ct);
+        // Each breakdown counts items per non-empty value, most first; the top lists keep five.
+        static List<KeyValuePair<string, int>> CountBy(IEnumerable<string?> values, int take = int.MaxValue) =>
+            values.Where(v => !string.IsNullOrEmpty(v)).GroupBy(v => v!).OrderByDescending(g => g.Count())
+                .Take(take).Select(g => KeyValuePair.Create(g.Key, g.Count())).ToList();
+        return Ok(new
+        {
+            totalItems = items.Count,
+            totalValue = items.Sum(i => i.CurrentValue ?? 0m),
+            byType = CountBy(items.Select(i => i.Type.ToString())),
+            byScale = CountBy(items.Select(i => i.Scale)),
+            topManufacturers = CountBy(items.Select(i => i.Manufacturer), 5),
+            topRailroads = CountBy(items.Select(i => i.RoadName), 5),
+            photoCount = await _context.Photos.CountAsync(p => p.OrganizationId == organizationId && p.DeletedAt == null, ct),
+            layoutCount = await _context.Layouts.CountAsync(l => l.OrganizationId == organizationId && l.DeletedAt == null, ct)
+        });
+    }
+
+    private async Task<string> GetLayoutsAsync(Guid organizationId, CancellationToken ct)
+    {
+        var layouts = await _context.Layouts
+            .Where(l => l.OrganizationId == organizationId && l.DeletedAt == null)
+            .OrderBy(l => l.Name)
+            .Select(l => new
+            {
+                id = l.Id,
+                name = l.Name,
+                description = l.Description,
+                scale = l.Scale,
+                status = l.Status.ToString(),
+                layoutType = l.LayoutType,
+                prototypeRailroad = l.PrototypeRailroad,
+                supportsOperations = l.SupportsOperations
+            })
+            .ToListAsync(ct);
+        return Ok(new { items = layouts, total = layouts.Count });
     }
 
     // -- Wishlists (live, tenant-scoped) -------------------------------------------
@@ -165,63 +189,6 @@ public sealed partial class CaseyToolExecutor(
         // Both sums run over the rows already loaded; a null totalValue counts as 0, and an empty
         // list gives 0 for both.
         return Ok(new { items = wishlists, totalItems = wishlists.Sum(w => w.itemCount), totalValue = wishlists.Sum(w => w.totalValue ?? 0m) });
-    }
-
-    // -- Frequencies (cached, shared) ---------------------------------------------
-
-    private async Task<string?> ResolveCategoryAsync(string? category, CancellationToken ct)
-    {
-        if (string.IsNullOrWhiteSpace(category)) return null;
-        try
-        {
-            var cats = await frequencyRepository.GetCategoriesAsync(ct);
-            var match = cats.FirstOrDefault(c => string.Equals(c.Name, category, StringComparison.OrdinalIgnoreCase));
-            // A known category comes back with its stored casing; an unknown name is passed
-            // through unchanged, so the filter then matches nothing and count is 0.
-            return match?.Name ?? category;
-        }
-        catch
-        {
-            // Any failure while loading categories falls back to the caller's text, so the later
-            // filter still runs as an exact case-insensitive match instead of the tool failing.
-            return category;
-        }
-    }
-
-    private async Task<string> ListFrequenciesAsync(Guid organizationId, string? category, string? hasComment, CancellationToken ct)
-    {
-        var resolved = await ResolveCategoryAsync(category, ct);
-        var entries = await frequencyRepository.GetAllAsync(organizationId, ct);
-        IEnumerable<NorraTia.Application.DTOs.FrequencyEntryDto> items = entries;
-        if (!string.IsNullOrWhiteSpace(resolved))
-            items = items.Where(f => string.Equals(f.Category, resolved, StringComparison.OrdinalIgnoreCase));
-        var list = items.OrderBy(f => f.Id)
-            .Select(f => new { id = f.Id, category = f.Category, rxFrequency = f.RxFrequency });
-        // Counts the filtered sequence on its own pass; list is still lazy and is only enumerated
-        // when Ok serializes it.
-        var count = items.Count();
-        return Ok(new { count, category = resolved, items = list });
-    }
-
-    private async Task<string> SearchFrequenciesAsync(Guid organizationId, string q, int limit, CancellationToken ct)
-    {
-        var entries = await frequencyRepository.SearchAsync(organizationId, q, ct);
-        var items = entries.OrderBy(f => f.Id).Take(limit)
-            .Select(f => new { id = f.Id, category = f.Category, rxFrequency = f.RxFrequency });
-        // count is the full number of matches from the search, while shown echoes the requested
-        // limit rather than the number of items returned; with 4 matches and limit 15 the payload
-        // reads count 4, shown 15 and holds 4 items.
-        return Ok(new { count = entries.Count, shown = limit, items });
-    }
-
-    private async Task<string> GetFrequencyByIdAsync(Guid organizationId, string id, CancellationToken ct)
-    {
-        var entries = await frequencyRepository.GetAllAsync(organizationId, ct);
-        // Ids are compared case-insensitively against every entry loaded for the organisation; an
-        // empty id matches nothing and yields the error payload.
-        var f = entries.FirstOrDefault(e => string.Equals(e.Id, id, StringComparison.OrdinalIgnoreCase));
-        if (f == null) return Err($"No frequency entry with id '{id}'.");
-        return Ok(new { id = f.Id, category = f.Category, rxFrequency = f.RxFrequency });
     }
 
     // -- JSON helpers --------------------------------------------------------------

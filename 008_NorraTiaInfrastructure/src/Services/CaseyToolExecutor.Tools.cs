@@ -142,7 +142,7 @@ public sealed partial class CaseyToolExecutor : ICaseyToolService
                 properties = new
                 {
                     query = new { type = "string", description = "Search query (e.g. 'air brake adoption', 'CTC dispatching', 'brakeman role', 'PTC mandate')" },
-                    era = new { type = "string", @enum = new[] { "EarlySteam", "LateSteam", "Transition", "Modern", "Current" }, description = "Optional era filter — when set, restricts results to that era's research file. Eras: " + string.Join(", ", Enum.GetValues<RailroadEra>().Select(e => $"{e} ({e.GetYearRangeLabel("-")})")) + "." },
+                    era = new { type = "string", @enum = new[] { "EarlySteam", "LateSteam", "Transition", "Modern", "Current" }, description = "Optional era filter — when set, restricts results to that era's research file. Eras: " + string.Join(", ", Enum.GetValues<RailroadEra>().Where(e => e <= RailroadEra.Current).Select(e => $"{e} ({e.GetYearRangeLabel("-")})")) + "." },
                     maxResults = new { type = "integer", description = "Max results (default 5, max 20)" }
                 },
                 required = new[] { "query" }
