@@ -769,6 +769,10 @@ public interface IApplicationDbContext
     DbSet<IssSettlementLedgerSignature> IssSettlementLedgerSignatures { get; }
     DbSet<InterchangeAccount> InterchangeAccounts { get; }
     DbSet<NorraTia.Domain.Entities.Economy.SettlementDispute> SettlementDisputes { get; }
+    DbSet<NorraTia.Domain.Entities.RailCommand.Engineering.StateTqiScore> TqiScores { get; }
+    DbSet<NorraTia.Domain.Entities.RailCommand.Engineering.RailroadSite> RailroadSites { get; }
+    DbSet<NorraTia.Domain.Entities.RailCommand.Engineering.RailDefectEra> RailDefectEras { get; }
+    DbSet<NorraTia.Domain.Entities.RailCommand.Engineering.RailDefectThreshold> RailDefectThresholds { get; }
 
     /// <summary>
     /// The current tenant ID from the authenticated user context.

@@ -45,4 +45,17 @@ public interface IEngineeringThresholdResolver
     /// value does not fit any band. The UI calls this once per cell.
     /// </summary>
     string? ClassifyBand(EngineeringThresholdByEra band, decimal value);
+
+    /// <summary>
+    /// Id of the feet-based <c>RailDefectEra</c> of this name, or null when none stands.
+    /// </summary>
+    Task<Guid?> ResolveEraIdForFeetAsync(string eraName, CancellationToken ct = default);
+
+    /// <summary>
+    /// The rail-defect limits of one era keyed by band kind; empty when the era is null or has
+    /// no rows.
+    /// </summary>
+    Task<IReadOnlyDictionary<EngineeringBandKind, RailDefectThreshold>> GetThresholdsForEraAsync(
+        Guid? eraId,
+        CancellationToken ct = default);
 }

@@ -375,4 +375,8 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<ConversationParticipant> ConversationParticipants { get; set; }
     public DbSet<PrivateMessage> PrivateMessages { get; set; }
     public DbSet<ChatCircuit> ChatCircuits { get; set; }
+    public DbSet<NorraTia.Domain.Entities.RailCommand.Engineering.StateTqiScore> TqiScores { get; set; }
+    public DbSet<NorraTia.Domain.Entities.RailCommand.Engineering.RailroadSite> RailroadSites { get; set; }
+    public DbSet<NorraTia.Domain.Entities.RailCommand.Engineering.RailDefectEra> RailDefectEras { get; set; }
+    public DbSet<NorraTia.Domain.Entities.RailCommand.Engineering.RailDefectThreshold> RailDefectThresholds { get; set; }
 }

@@ -12,7 +12,7 @@ public enum CapitalProgramStatus
     InProgress = 4,
     OnHold = 5,
     Planned = 6,
-    InExecution = 7,
+    InExecution = InProgress,
     Archived = 8,
     Active = 9
 }

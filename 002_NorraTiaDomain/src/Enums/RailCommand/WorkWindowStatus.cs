@@ -11,6 +11,6 @@ public enum WorkWindowStatus
     Active = 3,
     Complete = 4,
     Cancelled = 5,
-    Authorized = 6,
-    InProgress = 7
+    Authorized = Approved,
+    InProgress = Active
 }

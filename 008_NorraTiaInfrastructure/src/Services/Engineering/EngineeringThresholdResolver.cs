@@ -97,4 +97,24 @@ public class EngineeringThresholdResolver : IEngineeringThresholdResolver
         if (value >= band.AmberMax) return "Amber";
         return "Red";
     }
+
+    public async Task<Guid?> ResolveEraIdForFeetAsync(string eraName, CancellationToken ct = default)
+    {
+        return await _context.RailDefectEras
+            .Where(e => e.Name == eraName)
+            .Select(e => (Guid?)e.Id)
+            .FirstOrDefaultAsync(ct);
+    }
+
+    public async Task<IReadOnlyDictionary<EngineeringBandKind, RailDefectThreshold>> GetThresholdsForEraAsync(
+        Guid? eraId,
+        CancellationToken ct = default)
+    {
+        if (eraId is null)
+            return new Dictionary<EngineeringBandKind, RailDefectThreshold>();
+
+        return await _context.RailDefectThresholds
+            .Where(t => t.EraId == eraId)
+            .ToDictionaryAsync(t => t.BandKind, ct);
+    }
 }

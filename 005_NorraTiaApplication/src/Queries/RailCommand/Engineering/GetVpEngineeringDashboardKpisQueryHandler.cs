@@ -124,7 +124,7 @@ public class GetVpEngineeringDashboardKpisQueryHandler
             RequestedMaintenanceWindows = openWindows.Count(w => w.Status == WorkWindowStatus.Requested),
             ActiveGangs = openWindows
                 .Select(w => w.GangId)
-                .Where(id => id != Guid.Empty)
+                .Where(id => id != null && id != Guid.Empty)
                 .Distinct()
                 .Count()
         });
