@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
-using NorraTia.Application.DTOs.Common;
 using NorraTia.Application.DTOs.Forums;
 using NorraTia.SharedKernel;
 
