@@ -13,4 +13,6 @@ public class WishlistItemPriceDto
     public string? Notes { get; set; }
     public DateTime ObservedAt { get; set; }
     public DateTime CreatedAt { get; set; }
+    public bool IsBestPrice { get; set; }
+    public decimal? DiscountPercent { get; set; }
 }

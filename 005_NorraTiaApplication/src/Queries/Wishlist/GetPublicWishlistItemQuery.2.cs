@@ -7,7 +7,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Queries.Wishlist;
 
 /// <summary>
-/// Query to get a public wishlist item
+/// Looks up a wishlist item by its share slug rather than by organisation and id.
 /// </summary>
 public class GetPublicWishlistItemQuery : IQuery<Result<WishlistItemDetailDto>>
 {
@@ -61,7 +61,6 @@ public class GetPublicWishlistItemQueryHandler : IQueryHandler<GetPublicWishlist
         var item = await _context.WishlistItems
             .AsNoTracking()
             .Include(i => i.Prices)
-                .ThenInclude(p => p.Site)
             .FirstOrDefaultAsync(i => i.Id == query.WishlistItemId && i.WishlistId == wishlist.Id, cancellationToken);
 
         // Scoping the lookup by WishlistId keeps an item id from another list from being read
@@ -71,42 +70,29 @@ public class GetPublicWishlistItemQueryHandler : IQueryHandler<GetPublicWishlist
             return Result<WishlistItemDetailDto>.Failure("Wishlist item not found in public wishlist");
         }
 
-        // With no prices the list is empty. Discount is measured against CurrentPrice: 80 against
-        // 100 gives 20.00; a price at or above it, or no CurrentPrice, gives null.
+        // With no prices the list is empty. Discount is measured against EstimatedPrice: 80 against
+        // 100 gives 20.00; a price at or above it, or no EstimatedPrice, gives null.
         var itemDto = new WishlistItemDetailDto
         {
             Id = item.Id,
             WishlistId = item.WishlistId,
-            ProductId = item.ProductId,
-            ProductUrl = item.ProductUrl,
-            ProductName = item.ProductName,
-            Brand = item.Brand,
-            ProductImageUrl = item.ProductImageUrl,
-            CurrentPrice = item.CurrentPrice,
-            Currency = item.Currency,
-            PriceHistory = item.PriceHistory,
-            LastPriceCheck = item.LastPriceCheck,
-            LowestPrice = item.LowestPrice,
-            HighestPrice = item.HighestPrice,
-            LowestPriceDate = item.LowestPriceDate,
-            HighestPriceDate = item.HighestPriceDate,
-            StockStatus = item.StockStatus,
-            LastStockCheck = item.LastStockCheck,
+            ExternalLink = item.ExternalLink,
+            Name = item.Name,
+            Manufacturer = item.Manufacturer,
+            PhotoUrl = item.PhotoUrl,
+            EstimatedPrice = item.EstimatedPrice,
+            LowestPrice = item.Prices.Min(p => (decimal?)p.Price),
+            HighestPrice = item.Prices.Max(p => (decimal?)p.Price),
             Notes = item.Notes,
-            Prices = item.Prices.Select(p => new WishlistItemPriceDto
+            PriceHistory = item.Prices.Select(p => new WishlistItemPriceDto
             {
                 Id = p.Id,
                 Price = p.Price,
-                Currency = p.Currency,
-                SiteId = p.SiteId,
-                SiteName = p.Site.Identifier,
-                SiteImageUrl = p.Site.Identifier,
-                StockStatus = p.StockStatus,
-                PageUrl = p.ProductUrl,
-                IsAvailable = p.StockStatus == "InStock",
+                Source = p.Source,
+                Url = p.Url,
                 IsBestPrice = p.Price == item.Prices.Min(pr => pr.Price),
-                DiscountPercent = item.CurrentPrice.HasValue && p.Price < item.CurrentPrice.Value 
-                    ? Math.Round((1 - p.Price / item.CurrentPrice.Value) * 100, 2) 
+                DiscountPercent = item.EstimatedPrice.HasValue && p.Price < item.EstimatedPrice.Value 
+                    ? Math.Round((1 - p.Price / item.EstimatedPrice.Value) * 100, 2) 
                     : null
             }).ToList()
         };
