@@ -42,16 +42,16 @@ public sealed class GetAssetConsistMembershipQueryHandler
             return new AssetConsistMembershipDto(null, false, "", "", null, null, Array.Empty<AssetConsistMemberDto>());
 
         // An asset with several open memberships resolves to the most recently added one.
-        var membership = await _db.AssetConsistMemberships
-            .Where(m => m.AssetId == query.AssetId && m.OrganizationId == tenantId.Value && m.LeftAt == null)
-            .OrderByDescending(m => m.AddedAt)
+        var membership = await _db.LocomotiveConsistMembers
+            .Where(m => m.RollingStockId == query.AssetId && m.OrganizationId == tenantId.Value && m.DeletedAt == null)
+            .OrderByDescending(m => m.CreatedAt)
             .FirstOrDefaultAsync(cancellationToken);
 
         if (membership is null)
             return new AssetConsistMembershipDto(null, false, "", "", null, null, Array.Empty<AssetConsistMemberDto>());
 
         // The asset lookup is not filtered by tenant; only the membership query above is.
-        var asset = await _db.Assets
+        var asset = await _db.RollingStocks
             .Where(a => a.Id == query.AssetId)
             .Select(a => new
             {
@@ -62,72 +62,73 @@ public sealed class GetAssetConsistMembershipQueryHandler
 
         // LeaderAssetId comes back null when the requested asset is itself the leader, so it only
         // names another asset.
-        var group = await _db.AssetConsistGroups
-            .Where(g => g.Id == membership.AssetConsistGroupId)
+        var group = await _db.LocomotiveConsists
+            .Where(g => g.Id == membership.ConsistId)
             .Select(g => new
             {
                 g.Name,
-                LeaderAssetId = g.LeaderAssetId == query.AssetId ? (Guid?)null : g.LeaderAssetId
+                LeaderAssetId = g.LeadLocomotiveId == query.AssetId ? (Guid?)null : g.LeadLocomotiveId
             })
             .FirstOrDefaultAsync(cancellationToken);
 
-        // Leaders sort first, then the rest by position.
-        var groupMembers = await _db.AssetConsistMemberships
-            .Where(m => m.AssetConsistGroupId == membership.AssetConsistGroupId && m.LeftAt == null)
-            .OrderByDescending(m => m.IsLeader)
+        // Leaders (position 1, as LocomotiveConsistMember.IsLeadLocomotive) sort first, then the rest by position.
+        var groupMembers = await _db.LocomotiveConsistMembers
+            .Where(m => m.ConsistId == membership.ConsistId && m.DeletedAt == null)
+            .OrderByDescending(m => m.Position == 1)
             .ThenBy(m => m.Position)
             .ToListAsync(cancellationToken);
 
-        var memberAssetIds = groupMembers.Select(m => m.AssetId).ToList();
-        var memberAssetNames = await _db.Assets
+        var memberAssetIds = groupMembers.Select(m => m.RollingStockId).ToList();
+        var memberAssetNames = await _db.RollingStocks
             .Where(a => memberAssetIds.Contains(a.Id))
             .Select(a => new { a.Id, a.Name })
             .ToDictionaryAsync(a => a.Id, a => a.Name, cancellationToken);
 
-        var unitGroups = await _db.UnitSummaryGroups
-            .Where(m => m.ConsistGroupId == membership.AssetConsistGroupId)
-            .Select(m => m.UnitGroupId)
-            .ToListAsync(cancellationToken);
-
-        // Schedules come back as disabled or soft-deleted too; the last flag is true only when a
-        // schedule is both enabled and not deleted.
-        var schedules = await _db.Schedules
+        // The members' inspection schedules; disabled ones come back too, and the last flag is true
+        // only when a schedule is both enabled and not deleted.
+        var schedules = await _db.InspectionSchedules
             .Where(s => s.OrganizationId == tenantId.Value
-                     && s.ConsistGroupId == membership.AssetConsistGroupId)
-            .OrderBy(s => s.DueDate)
-            .Select(s => new AssetConsistMemberScheduleDto(
-                s.Id,
-                s.Name,
-                s.DueDate,
-                s.IsEnabled,
-                s.DeletedAt == null,
-                s.IsEnabled && s.DeletedAt == null))
+                     && memberAssetIds.Contains(s.EquipmentId))
+            .OrderBy(s => s.NextDueDate)
+            .Select(s => new
+            {
+                s.EquipmentId,
+                Schedule = new AssetConsistMemberScheduleDto(
+                    s.Id,
+                    s.InspectionName,
+                    s.NextDueDate,
+                    s.IsActive,
+                    s.DeletedAt == null,
+                    s.IsActive && s.DeletedAt == null)
+            })
             .ToListAsync(cancellationToken);
 
         // Filtering happens in memory against the group's schedule list, so a member only sees
-        // schedules belonging to this consist group.
+        // the schedules of its own rolling stock.
         var members = groupMembers.Select(m =>
         {
             var memberSchedules = schedules
-                .Where(s => m.AssignedScheduleIds.Contains(s.Id))
+                .Where(s => s.EquipmentId == m.RollingStockId)
+                .Select(s => s.Schedule)
                 .ToList();
 
             return new AssetConsistMemberDto(
-                m.AssetId,
-                memberAssetNames.TryGetValue(m.AssetId, out var name) ? name : "Unknown",
-                m.IsLeader,
+                m.RollingStockId,
+                memberAssetNames.TryGetValue(m.RollingStockId, out var name) ? name : "Unknown",
+                m.IsLeadLocomotive,
                 m.Position,
                 memberSchedules);
         }).ToList();
 
-        // The null-forgiving operator assumes the group row exists for any open membership.
+        // The null-forgiving operator assumes the group row exists for any open membership. No
+        // unit summary groups are kept for a locomotive consist, so that count stays null.
         return new AssetConsistMembershipDto(
             group!.Name,
-            membership.IsLeader,
+            membership.IsLeadLocomotive,
             asset?.Name ?? "Unknown",
             asset?.CategoryName ?? "",
             group.LeaderAssetId,
-            unitGroups.Count,
+            null,
             members);
     }
 }
