@@ -353,13 +353,14 @@ public class CompositeProductLookupService : IProductLookupService
                         upc ?? result.Upc!);
 
                     identifier.SetOemData(
-                        description: result.ProductName,
+                        productName: result.ProductName,
                         manufacturer: result.Manufacturer,
                         msrpCents: result.MsrpCents,
                         msrpCurrency: result.MsrpCurrency,
-                        itemDescription: result.Description,
+                        description: result.Description,
                         imageUrls: result.ImageUrls.Count > 0 ? System.Text.Json.JsonSerializer.Serialize(result.ImageUrls) : null,
-                        category: result.Category);
+                        category: result.Category,
+                        specifications: null);
 
                     identifier.SetLookupInfo(result.Source, result.RawResponse);
 
