@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -33,9 +34,9 @@ public class CompositeProductLookupServiceTests
         }
     }
 
-    private static (CompositeProductLookupService Service, InMemoryTenantContexts Contexts) Create(Handler handler, Action<TenantDbContext> seed)
+    private static (CompositeProductLookupService Service, InMemoryTenantContexts Contexts) Create(Handler handler, Action<TenantDbContext> seed, DbContextOptions<TenantDbContext>? options = null)
     {
-        var contexts = new InMemoryTenantContexts(new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options, SystemOrganizationId);
+        var contexts = new InMemoryTenantContexts(options ?? new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options, SystemOrganizationId);
         using (var db = contexts.CreateDbContext())
         {
             seed(db);
@@ -85,5 +86,40 @@ public class CompositeProductLookupServiceTests
         Assert.Equal(("071234567890", "UPCitemdb", (int?)2998, "USD", "https://img.example/910-1234.jpg"), (cached.UpcBarcode, cached.DataSource, cached.MsrpOriginalCents, cached.MsrpCurrency, cached.ImageUrl));
         var identifier = await db.ProductIdentifiers.SingleAsync();
         Assert.Equal((cached.Id, "UPC", "071234567890", "UPCitemdb"), (identifier.CommunityProductCatalogId, identifier.IdentifierType, identifier.IdentifierValue, identifier.LookupSource));
+    }
+
+    [Fact]
+    public async Task Search_drops_a_Walthers_result_only_when_its_sku_is_already_listed()
+    {
+        var handler = new Handler(new()
+        {
+            ["http://scraper.local/search?q=boxcar"] = """
+                [{"manufacturerSku":"910-1234","productName":"Mainline 40' Boxcar"},
+                 {"manufacturerSku":"","productName":"Boxcar kit"},
+                 {"productName":"Boxcar kit"},
+                 {"manufacturerSku":"920-555","productName":"Proto 50' Boxcar","streetPriceCents":4499}]
+                """,
+            ["https://api.upcitemdb.com/prod/trial/search?s=boxcar&match_mode=0&type=product"] = """
+                {"code":"OK","total":1,"offset":0,"items":[{"title":"Athearn HO Boxcar","upc":"098765432109","brand":"Athearn","model":"ATH1"}]}
+                """
+        });
+        // The catalogue search matches every term through a parameter list, which EF InMemory cannot
+        // translate; SQLite runs it, on the catalogue's own table from the model's create script.
+        using var connection = new SqliteConnection("DataSource=:memory:;Foreign Keys=False");
+        connection.Open();
+        var (service, _) = Create(handler, db =>
+        {
+            var script = db.Database.GenerateCreateScript();
+            var table = script.IndexOf("CREATE TABLE \"CommunityProductCatalog\"");
+            db.Database.ExecuteSqlRaw(script[table..(script.IndexOf(");", table) + 2)]);
+            db.CommunityProductCatalog.Add(CommunityProductCatalog.Create(SystemOrganizationId, "Walthers", "910-1234", "Walthers Mainline 40' Boxcar", "HO"));
+        }, new DbContextOptionsBuilder<TenantDbContext>().UseSqlite(connection).Options);
+
+        var found = (await service.SearchAsync("boxcar")).ToList();
+
+        Assert.Equal(
+            new (string, string?)[] { ("Internal", "910-1234"), ("Walthers", ""), ("Walthers", null), ("Walthers", "920-555"), ("UPCitemdb", "ATH1") },
+            found.Select(r => (r.Source, r.ManufacturerSku)));
+        Assert.Equal(4499, found[3].StreetPriceCents);
     }
 }
