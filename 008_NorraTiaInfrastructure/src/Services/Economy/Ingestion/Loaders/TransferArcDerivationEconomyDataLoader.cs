@@ -2,8 +2,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
+using NorraTia.Domain.Entities.Economy;
 using NorraTia.Domain.Enums;
 using NorraTia.Infrastructure.Services.Economy.Ingestion;
+using static NorraTia.Infrastructure.Services.Economy.Ingestion.GeometryImportHelper;
 
 namespace NorraTia.Infrastructure.Services.Economy.Ingestion.Loaders;
 
@@ -63,7 +65,7 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
         // Co-locate by the shared Code ("place.id" identity column): seaports/airports are
         // keyed "WPI:"/"OURAIRPORTS:"-prefixed, the matching intermodals/terminals by the bare
         // identity. The bbox window keeps it domestic-US.
-        const double minLon = -127, minLat = 23, maxLon = -63, maxLat = 50;
+        const decimal minLon = -127, minLat = 23, maxLon = -63, maxLat = 50;
         const int proximityKm = 15;
 
         // Both node lists are filtered the same way: inside the domestic bounding box, not
@@ -71,7 +73,7 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
         // loops below run in memory apart from the per-node lookups.
         IReadOnlyList<(Guid PortId, string PlaceId)> ports = (await db.EconomyNodes
             .Where(n => n.Latitude >= minLat && n.Latitude <= maxLat && n.Longitude >= minLon && n.Longitude <= maxLon)
-            .Where(n => n.NodeType == EconomyNodeType.Seaport || n.NodeType == EconomyNodeType.Airport)
+            .Where(n => n.NodeType == nameof(EconomyNodeType.Seaport) || n.NodeType == nameof(EconomyNodeType.Airport))
             .Where(n => !n.IsDeleted)
             .Select(n => new { n.Id, n.Code })
             .ToListAsync(cancellationToken)
@@ -81,7 +83,7 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
 
         IReadOnlyList<(Guid PlaceId, string Code)> facilities = (await db.EconomyNodes
             .Where(n => n.Latitude >= minLat && n.Latitude <= maxLat && n.Longitude >= minLon && n.Longitude <= maxLon)
-            .Where(n => n.NodeType == EconomyNodeType.Intermodal || n.NodeType == EconomyNodeType.Terminal)
+            .Where(n => n.NodeType == nameof(EconomyNodeType.Intermodal) || n.NodeType == nameof(EconomyNodeType.Terminal))
             .Where(n => !n.IsDeleted)
             .Select(n => new { n.Id, n.Code })
             .ToListAsync(cancellationToken)
@@ -117,7 +119,7 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
                 {
                     // The node type is re-read from the database because the projected port tuples
                     // carry only Id and Code. FirstAsync throws if the row is gone.
-                    EconomyNodeType ntype = (await db.EconomyNodes.FirstAsync(n => n.Id == portId, cancellationToken).ConfigureAwait(false)).NodeType;
+                    EconomyNodeType ntype = Enum.Parse<EconomyNodeType>((await db.EconomyNodes.FirstAsync(n => n.Id == portId, cancellationToken).ConfigureAwait(false)).NodeType);
                     // Node types with no Topology entry produce no arcs, and the scan moves on to
                     // the next facility code.
                     if (!Topology.TryGetValue(ntype, out (EconomyMode from, EconomyMode to, decimal cap, int elast)[]? tier))
@@ -132,12 +134,12 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
                         EconomyNode? facility = await db.EconomyNodes.FirstAsync(n => n.Id == placeId, cancellationToken).ConfigureAwait(false);
                         foreach ((EconomyMode mode, EconomyMode toMode, decimal cap, int elast) route in spec)
                         {
-                            (double from, double to) = (portNode.Latitude, portNode.Longitude);
-                            (double flat, double flon) = (facility.Latitude, facility.Longitude);
+                            (decimal from, decimal to) = (portNode.Latitude, portNode.Longitude);
+                            (decimal flat, decimal flon) = (facility.Latitude, facility.Longitude);
                             // The distance check is repeated for every route, but its result
                             // depends only on the two nodes, so either all routes of a pair pass
                             // or none do.
-                            double dkm = HaversineKm((double)from, (double)flat, (double)to, (double)flon);
+                            double dkm = (double)HaversineKm((double)from, (double)to, (double)flat, (double)flon);
                             // Pairs that match by code are still dropped when they are more than
                             // 15 km apart. A facility can match by code yet still be too far away.
                             if (dkm > proximityKm)
