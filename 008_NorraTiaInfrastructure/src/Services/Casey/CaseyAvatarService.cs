@@ -329,7 +329,7 @@ public class CaseyAvatarService : ICaseyAvatarService
                 generation.ContentType,
                 _containerName,
                 ct,
-                isPublic: true)
+                overwrite: true)
             .ConfigureAwait(false);
 
         // Throw at the failure site so the IsSuccess invariant holds at this method's exit.
@@ -347,7 +347,7 @@ public class CaseyAvatarService : ICaseyAvatarService
                 generation.ContentType,
                 _containerName,
                 ct,
-                isPublic: true)
+                overwrite: true)
             .ConfigureAwait(false);
 
         // Only success is checked; a latest failure leaves the previous latest bytes in place, so

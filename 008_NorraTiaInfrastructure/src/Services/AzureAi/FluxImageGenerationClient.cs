@@ -1,0 +1,103 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json.Serialization;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using NorraTia.Application.Interfaces;
+
+namespace NorraTia.Infrastructure.Services.AzureAi;
+
+/// <summary>
+/// Calls a FLUX deployment on Azure AI Foundry through its images/generations endpoint and
+/// returns the decoded image. A failed call throws; nothing is generated locally.
+/// </summary>
+public class FluxImageGenerationClient : IFluxImageGenerationClient
+{
+    private readonly HttpClient _httpClient;
+    private readonly FluxImageGenerationOptions _options;
+    private readonly ILogger<FluxImageGenerationClient> _logger;
+
+    public FluxImageGenerationClient(
+        HttpClient httpClient,
+        IOptions<FluxImageGenerationOptions> options,
+        ILogger<FluxImageGenerationClient> logger)
+    {
+        _httpClient = httpClient;
+        _options = options.Value;
+        _logger = logger;
+    }
+
+    public async Task<FluxImageGenerationResult> GenerateAsync(FluxImageGenerationRequest request, CancellationToken ct = default)
+    {
+        if (string.IsNullOrWhiteSpace(_options.Endpoint)
+            || string.IsNullOrWhiteSpace(_options.ApiKey)
+            || string.IsNullOrWhiteSpace(_options.DeploymentName))
+        {
+            throw new InvalidOperationException(
+                "FLUX image generation is not configured: set FluxImageGeneration:Endpoint, ApiKey and DeploymentName.");
+        }
+
+        // FLUX takes no negative prompt, so what to leave out is stated in the prompt itself.
+        var prompt = string.IsNullOrWhiteSpace(request.NegativePrompt)
+            ? request.Prompt
+            : $"{request.Prompt} Avoid: {request.NegativePrompt}.";
+        var url = $"{_options.Endpoint.TrimEnd('/')}/openai/deployments/{Uri.EscapeDataString(_options.DeploymentName)}"
+                  + $"/images/generations?api-version={Uri.EscapeDataString(_options.ApiVersion)}";
+
+        using var message = new HttpRequestMessage(HttpMethod.Post, url)
+        {
+            Content = JsonContent.Create(new GenerationBody(prompt, 1, request.Size, request.Format, request.Seed)),
+        };
+        message.Headers.Add("api-key", _options.ApiKey);
+
+        var stopwatch = Stopwatch.StartNew();
+        using var response = await _httpClient.SendAsync(message, ct).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode)
+        {
+            var error = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            _logger.LogError("FLUX generation failed: {Status} {Error}", (int)response.StatusCode, error);
+            throw new HttpRequestException(
+                $"FLUX generation failed with {(int)response.StatusCode}: {error}", null, response.StatusCode);
+        }
+
+        var body = await response.Content.ReadFromJsonAsync<GenerationResponse>(ct).ConfigureAwait(false);
+        var image = body?.Data?.FirstOrDefault()?.B64Json;
+        if (string.IsNullOrEmpty(image))
+        {
+            throw new InvalidOperationException("FLUX generation returned no image.");
+        }
+
+        return new FluxImageGenerationResult
+        {
+            ImageBytes = Convert.FromBase64String(image),
+            ContentType = request.Format.Equals("jpeg", StringComparison.OrdinalIgnoreCase)
+                          || request.Format.Equals("jpg", StringComparison.OrdinalIgnoreCase)
+                ? "image/jpeg"
+                : "image/png",
+            Prompt = prompt,
+            DeploymentName = _options.DeploymentName,
+            Seed = request.Seed,
+            GenerationDuration = stopwatch.Elapsed,
+            GeneratedAt = DateTime.UtcNow,
+        };
+    }
+
+    private sealed record GenerationBody(
+        [property: JsonPropertyName("prompt")] string Prompt,
+        [property: JsonPropertyName("n")] int N,
+        [property: JsonPropertyName("size")] string Size,
+        [property: JsonPropertyName("output_format")] string OutputFormat,
+        [property: JsonPropertyName("seed"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] long? Seed);
+
+    private sealed class GenerationResponse
+    {
+        [JsonPropertyName("data")]
+        public List<GeneratedImage>? Data { get; set; }
+    }
+
+    private sealed class GeneratedImage
+    {
+        [JsonPropertyName("b64_json")]
+        public string? B64Json { get; set; }
+    }
+}
