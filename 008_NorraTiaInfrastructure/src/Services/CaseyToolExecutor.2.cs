@@ -51,10 +51,7 @@ public sealed partial class CaseyToolExecutor(TenantDbContext context) : ICaseyT
         // handler here answers like an unknown one.
         return toolName switch
         {
-            "search_inventory" => await SearchInventoryAsync(organizationId, arguments, ct),
             "get_item_details" => await GetItemDetails(organizationId, arguments, ct),
-            "get_collection_stats" => await GetCollectionStatsAsync(organizationId, ct),
-            "get_layouts" => await GetLayoutsAsync(organizationId, ct),
             "get_wishlists" => await ListWishlistsAsync(organizationId, ct),
             "get_main_line" => await GetRecentWiresAsync(organizationId, arguments, ct),
             _ => Err($"Unknown tool: {toolName}")
@@ -87,84 +84,6 @@ public sealed partial class CaseyToolExecutor(TenantDbContext context) : ICaseyT
         // total is the number of rows returned, capped by limit, not the number of wires the
         // organisation has.
         return Ok(new { items = wires, total = wires.Count });
-    }
-
-    private async Task<string> SearchInventoryAsync(Guid organizationId, JsonElement args, CancellationToken ct)
-    {
-        var query = _context.RollingStocks.Where(r => r.OrganizationId == organizationId && r.DeletedAt == null);
-        // Every word of the free text must appear in the name, road, reporting mark, maker or model
-        // number, or be the scale; case is ignored whatever collation the database uses.
-        foreach (var word in (GetString(args, "query") ?? "").ToLower().Split(' ', StringSplitOptions.RemoveEmptyEntries))
-            query = query.Where(r => r.Name.ToLower().Contains(word) || r.RoadName.ToLower().Contains(word) ||
-                r.ReportingMark.ToLower().Contains(word) || r.Scale.ToLower() == word ||
-                (r.Manufacturer != null && r.Manufacturer.ToLower().Contains(word)) ||
-                (r.ModelNumber != null && r.ModelNumber.ToLower().Contains(word)));
-        if (GetString(args, "scale") is { Length: > 0 } scale)
-            query = query.Where(r => r.Scale.ToLower() == scale.ToLower());
-        if (GetString(args, "manufacturer") is { Length: > 0 } manufacturer)
-            query = query.Where(r => r.Manufacturer != null && r.Manufacturer.ToLower().Contains(manufacturer.ToLower()));
-        // total counts every match, so "how many" questions are answered past the page of
-        // maxResults (default 10, max 25 as the definition says).
-        var total = await query.CountAsync(ct);
-        var items = await query.OrderBy(r => r.Name).Take(Math.Clamp(GetInt(args, "maxResults") ?? 10, 1, 25))
-            .Select(r => new
-            {
-                id = r.Id,
-                name = r.Name,
-                reportingMark = r.ReportingMark,
-                roadNumber = r.RoadNumber,
-                roadName = r.RoadName,
-                type = r.Type.ToString(),
-                scale = r.Scale,
-                manufacturer = r.Manufacturer,
-                modelNumber = r.ModelNumber,
-                currentValue = r.CurrentValue
-            })
-            .ToListAsync(ct);
-        return Ok(new { total, items });
-    }
-
-    private async Task<string> GetCollectionStatsAsync(Guid organizationId, CancellationToken ct)
-    {
-        var items = await _context.RollingStocks
-            .Where(r => r.OrganizationId == organizationId && r.DeletedAt == null)
-            .Select(r => new { r.Type, r.Manufacturer, r.Scale, r.RoadName, r.CurrentValue })
-            .ToListAsync(ct);
-        // Each breakdown counts items per non-empty value, most first; the top lists keep five.
-        static List<KeyValuePair<string, int>> CountBy(IEnumerable<string?> values, int take = int.MaxValue) =>
-            values.Where(v => !string.IsNullOrEmpty(v)).GroupBy(v => v!).OrderByDescending(g => g.Count())
-                .Take(take).Select(g => KeyValuePair.Create(g.Key, g.Count())).ToList();
-        return Ok(new
-        {
-            totalItems = items.Count,
-            totalValue = items.Sum(i => i.CurrentValue ?? 0m),
-            byType = CountBy(items.Select(i => i.Type.ToString())),
-            byScale = CountBy(items.Select(i => i.Scale)),
-            topManufacturers = CountBy(items.Select(i => i.Manufacturer), 5),
-            topRailroads = CountBy(items.Select(i => i.RoadName), 5),
-            photoCount = await _context.Photos.CountAsync(p => p.OrganizationId == organizationId && p.DeletedAt == null, ct),
-            layoutCount = await _context.Layouts.CountAsync(l => l.OrganizationId == organizationId && l.DeletedAt == null, ct)
-        });
-    }
-
-    private async Task<string> GetLayoutsAsync(Guid organizationId, CancellationToken ct)
-    {
-        var layouts = await _context.Layouts
-            .Where(l => l.OrganizationId == organizationId && l.DeletedAt == null)
-            .OrderBy(l => l.Name)
-            .Select(l => new
-            {
-                id = l.Id,
-                name = l.Name,
-                description = l.Description,
-                scale = l.Scale,
-                status = l.Status.ToString(),
-                layoutType = l.LayoutType,
-                prototypeRailroad = l.PrototypeRailroad,
-                supportsOperations = l.SupportsOperations
-            })
-            .ToListAsync(ct);
-        return Ok(new { items = layouts, total = layouts.Count });
     }
 
     // -- Wishlists (live, tenant-scoped) -------------------------------------------

@@ -46,4 +46,19 @@ public class CaseyToolExecutorTests
         Assert.All(definitions, d => JsonDocument.Parse(d.ParametersJson).Dispose());
         Assert.Equal("Unknown tool: no_such_tool", unknown.RootElement.GetProperty("error").GetString());
     }
+
+    [Fact]
+    public async Task Get_main_line_takes_as_many_wires_as_the_definition_s_maxResults_asks()
+    {
+        var org = LocalOperatorCurrentUserService.DevOrganizationId;
+        using var context = new InMemoryTenantContexts(new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options).CreateDbContext();
+        var poster = new NorraTia.Domain.Identity.ApplicationUser { Id = Guid.NewGuid(), UserName = "poster" };
+        context.Users.Add(poster);
+        context.Set<Wire>().AddRange(Wire.Create(poster.Id, org, "first"), Wire.Create(poster.Id, org, "second"));
+        await context.SaveChangesAsync();
+
+        using var feed = JsonDocument.Parse(await new CaseyToolExecutor(context).ExecuteToolAsync("get_main_line", """{"maxResults":1}""", org, Guid.NewGuid()));
+
+        Assert.Equal(1, feed.RootElement.GetProperty("total").GetInt32());
+    }
 }

@@ -51,7 +51,9 @@ public class WalthersScraperService : IWalthersScraperService
         var results = await SearchAsync(sku, cancellationToken);
         return results.FirstOrDefault(r => r.ManufacturerSku != null &&
             (r.ManufacturerSku.Equals(sku, StringComparison.OrdinalIgnoreCase) ||
-             r.ManufacturerSku.EndsWith("-" + sku, StringComparison.OrdinalIgnoreCase)));
+             r.ManufacturerSku.EndsWith("-" + sku, StringComparison.OrdinalIgnoreCase)) &&
+            (string.IsNullOrWhiteSpace(manufacturer) ||
+             string.Equals(r.Manufacturer?.Trim(), manufacturer.Trim(), StringComparison.OrdinalIgnoreCase)));
     }
 
     public async Task<IEnumerable<ProductLookupResult>> SearchAsync(string query, CancellationToken cancellationToken = default)
