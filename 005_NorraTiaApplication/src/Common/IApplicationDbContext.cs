@@ -829,4 +829,5 @@ public interface IApplicationDbContext
     DbSet<NorraTia.Domain.Entities.RailCommand.TrainRoute> TrainRoutes { get; }
     DbSet<NorraTia.Domain.Entities.RailCommand.Order> Orders { get; }
     DbSet<RollingStockHealth> RollingStockHealth { get; }
+    DbSet<NorraTia.Domain.Entities.Economy.EconomyTradeArc> EconomyTradeArcs { get; }
 }

@@ -382,4 +382,5 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<NorraTia.Domain.Entities.RailCommand.TrainRoute> TrainRoutes { get; set; }
     public DbSet<NorraTia.Domain.Entities.RailCommand.Order> Orders { get; set; }
     public DbSet<RollingStockHealth> RollingStockHealth { get; set; }
+    public DbSet<NorraTia.Domain.Entities.Economy.EconomyTradeArc> EconomyTradeArcs { get; set; }
 }

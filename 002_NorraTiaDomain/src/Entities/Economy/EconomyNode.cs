@@ -38,6 +38,14 @@ public class EconomyNode : BaseEntity, IModelerOverrideEntity
     public string? ProvenanceConfidence { get; private set; }   // ProvenanceConfidence name
     public Guid? SourceCitationId { get; private set; }
 
+    /// <summary>
+    /// The node's identity across the layers (not stored): seaports and airports carry their
+    /// source prefix ("WPI:…", "OURAIRPORTS:…"), other nodes the bare ExternalSourceId.
+    /// </summary>
+    public string Code => NodeType is nameof(EconomyNodeType.Seaport) or nameof(EconomyNodeType.Airport)
+        ? $"{ExternalSourceCode}:{ExternalSourceId}"
+        : ExternalSourceId ?? string.Empty;
+
     private EconomyNode() { } // EF Core
 
     public static EconomyNode Create(EconomyMode mode, EconomyNodeType nodeType, string name,

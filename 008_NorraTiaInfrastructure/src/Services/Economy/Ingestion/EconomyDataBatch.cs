@@ -8,6 +8,20 @@ namespace NorraTia.Infrastructure.Services.Economy.Ingestion;
 /// </summary>
 public sealed class EconomyDataBatch
 {
+    public EconomyDataBatch()
+    {
+    }
+
+    /// <summary>
+    /// A batch of derived trade arcs. The descriptor is the loader's own, which the runner reads
+    /// from the loader; trade links and product flows have no table, so they are not kept.
+    /// </summary>
+    public EconomyDataBatch(EconomyDataSourceDescriptor descriptor, IReadOnlyList<EconomyTradeArc> tradeArcs,
+        IReadOnlyList<EconomyTradeLink> tradeLinks, IReadOnlyList<EconomyProductFlow> productFlows)
+    {
+        TradeArcs = tradeArcs;
+    }
+
     public IReadOnlyList<EconomyNode> Nodes { get; init; } = Array.Empty<EconomyNode>();
 
     public IReadOnlyList<EconomyEdge> Edges { get; init; } = Array.Empty<EconomyEdge>();
@@ -25,8 +39,10 @@ public sealed class EconomyDataBatch
 
     public IReadOnlyList<IndustryCapability> IndustryCapabilities { get; init; } = Array.Empty<IndustryCapability>();
 
+    public IReadOnlyList<EconomyTradeArc> TradeArcs { get; init; } = Array.Empty<EconomyTradeArc>();
+
     /// <summary>
-    /// Eight separate row kinds are summed. A batch with 3 nodes and 2 edges and nothing else gives
+    /// Nine separate row kinds are summed. A batch with 3 nodes and 2 edges and nothing else gives
     /// 5.
     /// </summary>
     public int TotalRows => Nodes.Count
@@ -36,5 +52,6 @@ public sealed class EconomyDataBatch
         + PopulationCenters.Count
         + Corporations.Count
         + TransferArcs.Count
-        + IndustryCapabilities.Count;
+        + IndustryCapabilities.Count
+        + TradeArcs.Count;
 }

@@ -32,6 +32,7 @@ public sealed class EconomyIngestionRunner : IEconomyIngestionRunner
             await InsertAsync(nameof(batch.Corporations), batch.Corporations, counts, cancellationToken).ConfigureAwait(false);
             await InsertAsync(nameof(batch.Edges), batch.Edges, counts, cancellationToken).ConfigureAwait(false);
             await InsertAsync(nameof(batch.TransferArcs), batch.TransferArcs, counts, cancellationToken).ConfigureAwait(false);
+            await InsertAsync(nameof(batch.TradeArcs), batch.TradeArcs, counts, cancellationToken).ConfigureAwait(false);
             await InsertAsync(nameof(batch.PopulationCenters), batch.PopulationCenters, counts, cancellationToken).ConfigureAwait(false);
             await InsertAsync(nameof(batch.Industries), batch.Industries, counts, cancellationToken).ConfigureAwait(false);
             await InsertAsync(nameof(batch.IndustryCapabilities), batch.IndustryCapabilities, counts, cancellationToken).ConfigureAwait(false);

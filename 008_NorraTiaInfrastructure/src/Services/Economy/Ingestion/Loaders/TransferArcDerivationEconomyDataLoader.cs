@@ -74,7 +74,7 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
         IReadOnlyList<(Guid PortId, string PlaceId)> ports = (await db.EconomyNodes
             .Where(n => n.Latitude >= minLat && n.Latitude <= maxLat && n.Longitude >= minLon && n.Longitude <= maxLon)
             .Where(n => n.NodeType == nameof(EconomyNodeType.Seaport) || n.NodeType == nameof(EconomyNodeType.Airport))
-            .Where(n => !n.IsDeleted)
+            .Where(n => n.DeletedAt == null)
             .Select(n => new { n.Id, n.Code })
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false))
@@ -84,7 +84,7 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
         IReadOnlyList<(Guid PlaceId, string Code)> facilities = (await db.EconomyNodes
             .Where(n => n.Latitude >= minLat && n.Latitude <= maxLat && n.Longitude >= minLon && n.Longitude <= maxLon)
             .Where(n => n.NodeType == nameof(EconomyNodeType.Intermodal) || n.NodeType == nameof(EconomyNodeType.Terminal))
-            .Where(n => !n.IsDeleted)
+            .Where(n => n.DeletedAt == null)
             .Select(n => new { n.Id, n.Code })
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false))

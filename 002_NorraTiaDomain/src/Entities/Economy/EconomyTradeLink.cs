@@ -1,0 +1,6 @@
+namespace NorraTia.Domain.Entities.Economy;
+
+/// <summary>
+/// A trade link of an economy data batch. No loader emits one yet, so it has no members and no table.
+/// </summary>
+public sealed class EconomyTradeLink;
