@@ -14,41 +14,47 @@ namespace NorraTia.Infrastructure.Services.AzureAi;
 public class FluxImageGenerationClient : IFluxImageGenerationClient
 {
     private readonly HttpClient _httpClient;
+    private readonly string _endpoint;
     private readonly FluxImageGenerationOptions _options;
+    private readonly string _apiKey;
     private readonly ILogger<FluxImageGenerationClient> _logger;
 
     public FluxImageGenerationClient(
         HttpClient httpClient,
+        IOptions<AzureAiServicesOptions> aiServicesOptions,
         IOptions<FluxImageGenerationOptions> options,
+        string apiKey,
         ILogger<FluxImageGenerationClient> logger)
     {
         _httpClient = httpClient;
+        _endpoint = aiServicesOptions.Value.Endpoint;
         _options = options.Value;
+        _apiKey = apiKey;
         _logger = logger;
     }
 
     public async Task<FluxImageGenerationResult> GenerateAsync(FluxImageGenerationRequest request, CancellationToken ct = default)
     {
-        if (string.IsNullOrWhiteSpace(_options.Endpoint)
-            || string.IsNullOrWhiteSpace(_options.ApiKey)
+        if (string.IsNullOrWhiteSpace(_endpoint)
+            || string.IsNullOrWhiteSpace(_apiKey)
             || string.IsNullOrWhiteSpace(_options.DeploymentName))
         {
             throw new InvalidOperationException(
-                "FLUX image generation is not configured: set FluxImageGeneration:Endpoint, ApiKey and DeploymentName.");
+                "FLUX image generation is not configured: set AzureAiServices:Endpoint, the AI services key and FluxImageGeneration:DeploymentName.");
         }
 
         // FLUX takes no negative prompt, so what to leave out is stated in the prompt itself.
         var prompt = string.IsNullOrWhiteSpace(request.NegativePrompt)
             ? request.Prompt
             : $"{request.Prompt} Avoid: {request.NegativePrompt}.";
-        var url = $"{_options.Endpoint.TrimEnd('/')}/openai/deployments/{Uri.EscapeDataString(_options.DeploymentName)}"
+        var url = $"{_endpoint.TrimEnd('/')}/openai/deployments/{Uri.EscapeDataString(_options.DeploymentName)}"
                   + $"/images/generations?api-version={Uri.EscapeDataString(_options.ApiVersion)}";
 
         using var message = new HttpRequestMessage(HttpMethod.Post, url)
         {
             Content = JsonContent.Create(new GenerationBody(prompt, 1, request.Size, request.Format, request.Seed)),
         };
-        message.Headers.Add("api-key", _options.ApiKey);
+        message.Headers.Add("api-key", _apiKey);
 
         var stopwatch = Stopwatch.StartNew();
         using var response = await _httpClient.SendAsync(message, ct).ConfigureAwait(false);
