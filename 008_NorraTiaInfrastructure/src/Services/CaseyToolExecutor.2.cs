@@ -62,7 +62,7 @@ public sealed partial class CaseyToolExecutor(TenantDbContext context) : ICaseyT
 
     private async Task<string> GetRecentWiresAsync(Guid organizationId, JsonElement args, CancellationToken ct)
     {
-        // A missing or non-integer limit falls back to 15; the value reaches Take unchanged.
+        // A missing or non-integer maxResults falls back to 15; the value reaches Take unchanged.
         var limit = GetInt(args, "maxResults") ?? 15;
         var wires = await _context.Set<Wire>()
             .Where(w => w.OrganizationId == organizationId && w.DeletedAt == null)

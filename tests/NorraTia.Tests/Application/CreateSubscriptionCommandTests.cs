@@ -11,8 +11,8 @@ using NorraTia.Infrastructure.Services;
 namespace NorraTia.Tests.Application;
 
 /// <summary>
-/// Subscribing to a paid plan through CreateSubscriptionCommandHandler with the billing the program
-/// registers (StripeService, which answers unpaid), on the TenantDbContext (EF InMemory).
+/// Subscribing to a paid plan through CreateSubscriptionCommandHandler when billing refuses (the
+/// cloud root's StripeService, which answers unpaid), on the TenantDbContext (EF InMemory).
 /// </summary>
 public class CreateSubscriptionCommandTests
 {

@@ -50,6 +50,7 @@ public class TransferArcDerivationEconomyDataLoaderTests
         Assert.Equal(3.455, (double)outbound.PerUnitDistanceCost, 0.001);
         Assert.Single(arcs, a => a.FromNodeId == ramp.Id && a.PrimaryMode == EconomyMode.Truck
             && a.ArcIdentityKey == outbound.ArcIdentityKey + "|rev");
+        Assert.Equal(4, (await runner.RunAsync(new TransferArcDerivationEconomyDataLoader(context))).TotalSkipped);
     }
 
     [Fact]

@@ -40,11 +40,13 @@ public class EconomyNode : BaseEntity, IModelerOverrideEntity
 
     /// <summary>
     /// The node's identity across the layers (not stored): seaports and airports carry their
-    /// source prefix ("WPI:…", "OURAIRPORTS:…"), other nodes the bare ExternalSourceId.
+    /// source prefix ("WPI:…", "OURAIRPORTS:…"), other nodes the bare ExternalSourceId; a node
+    /// no source names is known by its own Id, so it matches no other node.
     /// </summary>
-    public string Code => NodeType is nameof(EconomyNodeType.Seaport) or nameof(EconomyNodeType.Airport)
-        ? $"{ExternalSourceCode}:{ExternalSourceId}"
-        : ExternalSourceId ?? string.Empty;
+    public string Code => string.IsNullOrEmpty(ExternalSourceId) ? Id.ToString()
+        : NodeType is nameof(EconomyNodeType.Seaport) or nameof(EconomyNodeType.Airport)
+            ? $"{ExternalSourceCode}:{ExternalSourceId}"
+            : ExternalSourceId;
 
     private EconomyNode() { } // EF Core
 

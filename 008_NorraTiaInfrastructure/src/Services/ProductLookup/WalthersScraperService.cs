@@ -53,7 +53,7 @@ public class WalthersScraperService : IWalthersScraperService
             (r.ManufacturerSku.Equals(sku, StringComparison.OrdinalIgnoreCase) ||
              r.ManufacturerSku.EndsWith("-" + sku, StringComparison.OrdinalIgnoreCase)) &&
             (string.IsNullOrWhiteSpace(manufacturer) ||
-             string.Equals(r.Manufacturer?.Trim(), manufacturer.Trim(), StringComparison.OrdinalIgnoreCase)));
+             (r.Manufacturer?.Contains(manufacturer.Trim(), StringComparison.OrdinalIgnoreCase) ?? false)));
     }
 
     public async Task<IEnumerable<ProductLookupResult>> SearchAsync(string query, CancellationToken cancellationToken = default)
