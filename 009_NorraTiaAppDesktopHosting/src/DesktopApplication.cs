@@ -282,6 +282,13 @@ public static class DesktopApplication
 
         // The tenant resolves to the embedded operator organization.
         services.AddScoped<NorraTia.Application.Common.ITenantService, LocalTenantService>();
+
+        // The crew commands the crew catalog sends notify through these: in-app rows, then Web Push
+        // when the Vapid settings are given.
+        services.Configure<NorraTia.Infrastructure.Configuration.VapidOptions>(config.GetSection(NorraTia.Infrastructure.Configuration.VapidOptions.SectionName));
+        services.AddScoped<NorraTia.Application.Interfaces.IPushNotificationService, NorraTia.Infrastructure.Services.PushNotificationService>();
+        services.AddScoped<NorraTia.Application.Interfaces.INotificationService, NorraTia.Infrastructure.Services.NotificationService>();
+        services.AddScoped<NorraTia.Application.Interfaces.ICrewNotificationService, NorraTia.Infrastructure.Services.CrewNotificationService>();
         return services;
     }
 

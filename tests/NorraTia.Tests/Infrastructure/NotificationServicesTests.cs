@@ -1,0 +1,119 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using NorraTia.App.Desktop.Hosting;
+using NorraTia.Application.Commands.Crew;
+using NorraTia.Application.Commands.Transfers;
+using NorraTia.Application.Common;
+using NorraTia.Application.Interfaces;
+using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
+using NorraTia.Domain.Enums.RailCommand;
+using NorraTia.Domain.Identity;
+using NorraTia.Infrastructure.Configuration;
+using NorraTia.Infrastructure.Data;
+using NorraTia.Infrastructure.Services;
+
+namespace NorraTia.Tests.Infrastructure;
+
+/// <summary>
+/// In-app notifications (rows the notification screens read, handed on to push) as the transfer and
+/// crew commands send them.
+/// </summary>
+public class NotificationServicesTests
+{
+    private static readonly Guid Org = LocalOperatorCurrentUserService.DevOrganizationId;
+
+    private static DbContextOptions<TenantDbContext> NewDatabase()
+        => new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
+
+    [Fact]
+    public async Task Initiating_a_transfer_notifies_the_recipient_in_their_home_organization()
+    {
+        var factory = new InMemoryTenantContexts(NewDatabase());
+        using var context = factory.CreateDbContext();
+        var club = Organization.Create("Everett Club", OrganizationType.Club, "club@example.org");
+        var recipient = new ApplicationUser { Id = Guid.NewGuid(), Email = "ann@example.org", UserName = "ann@example.org" };
+        var stock = RollingStock.Create(Org, "GN", "Great Northern", RollingStockType.Boxcar, "HO");
+        context.Organizations.Add(club);
+        context.Users.Add(recipient);
+        context.OrganizationMemberships.Add(OrganizationMembership.CreateHomeOrganizationMembership(recipient.Id, club.Id));
+        context.RollingStocks.Add(stock);
+        await context.SaveChangesAsync();
+        var notifications = new NotificationService(context,
+            new PushNotificationService(context, NullLogger<PushNotificationService>.Instance, Options.Create(new VapidOptions())));
+
+        var result = await new InitiateTransferCommandHandler(context, new LocalOperatorCurrentUserService(), notifications,
+                NullLogger<InitiateTransferCommandHandler>.Instance)
+            .HandleAsync(new InitiateTransferCommand { RollingStockId = stock.Id, RecipientEmail = "Ann@example.org", TransferType = TransferType.Gift });
+
+        Assert.True(result.IsSuccess, result.ErrorMessage);
+        var notification = await context.Notifications.IgnoreQueryFilters().SingleAsync();
+        Assert.Equal((recipient.Id, club.Id, LocalOperatorCurrentUserService.LocalUserId), (notification.UserId, notification.OrganizationId, notification.SenderId!.Value));
+        Assert.Equal((NotificationType.TransferRequest, "TransferRequest", result.TransferRequestId), (notification.Type, notification.EntityType, notification.EntityId));
+        Assert.False(notification.DeliveredPush);
+    }
+
+    [Fact]
+    public async Task A_notification_is_pushed_unless_the_user_turned_push_off()
+    {
+        using var context = new InMemoryTenantContexts(NewDatabase()).CreateDbContext();
+        var (pushOn, pushOff) = (Guid.NewGuid(), Guid.NewGuid());
+        var preferences = NotificationPreferences.CreateDefault(pushOff);
+        preferences.EnablePushNotifications = false;
+        context.NotificationPreferences.Add(preferences);
+        await context.SaveChangesAsync();
+        var push = new DevicesReached();
+
+        await new NotificationService(context, push).SendBulkNotificationAsync([pushOn, pushOff], "Ops session tonight", "Doors at 7", NotificationType.Announcement);
+
+        Assert.Equal([pushOn], push.Users);
+        var rows = await context.Notifications.ToListAsync();
+        Assert.Equal(2, rows.Count);
+        Assert.True(rows.Single(n => n.UserId == pushOn).DeliveredPush);
+        Assert.False(rows.Single(n => n.UserId == pushOff).DeliveredPush);
+    }
+
+    [Fact]
+    public async Task Assigning_crew_on_the_desktop_notifies_the_crew_members_user()
+    {
+        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
+        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(NewDatabase()));
+        using var provider = services.BuildServiceProvider();
+        using var scope = provider.CreateScope();
+        var context = scope.ServiceProvider.GetRequiredService<TenantDbContext>();
+        var user = Guid.NewGuid();
+        var crew = CrewMember.Create(Org, "Dale Ortiz", "DO", [CrewRole.Engineer], userId: user);
+        context.CrewMembers.Add(crew);
+        await context.SaveChangesAsync();
+
+        var result = await scope.ServiceProvider.GetRequiredService<IDispatcher>()
+            .SendAsync(new AssignCrewCommand { CrewMemberId = crew.Id, TrainId = Guid.NewGuid(), DccAddress = 4412, Role = CrewRole.Engineer });
+
+        Assert.True(result.IsSuccess, result.Error);
+        var notification = await context.Notifications.SingleAsync();
+        Assert.Equal((user, "Train assignment"), (notification.UserId, notification.Title));
+        Assert.Contains("DCC address 4412", notification.Message);
+    }
+
+    /// <summary>Push stand-in: every user has one device that takes the message.</summary>
+    private sealed class DevicesReached : IPushNotificationService
+    {
+        public List<Guid> Users { get; } = [];
+
+        public Task<bool> SendPushNotificationAsync(Guid userId, string title, string body, string url = null, CancellationToken cancellationToken = default)
+        {
+            Users.Add(userId);
+            return Task.FromResult(true);
+        }
+
+        public Task<int> SendBulkPushNotificationsAsync(IEnumerable<Guid> userIds, string title, string body, string url = null, CancellationToken cancellationToken = default)
+            => throw new NotSupportedException();
+
+        public Task CleanupExpiredSubscriptionsAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+
+        public Task<bool> HasActivePushSubscriptionAsync(Guid userId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    }
+}
