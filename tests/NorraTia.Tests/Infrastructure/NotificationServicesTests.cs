@@ -4,10 +4,13 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using NorraTia.App.Desktop.Hosting;
+using NorraTia.Application.Commands.BatchCatalog;
 using NorraTia.Application.Commands.Crew;
 using NorraTia.Application.Commands.Transfers;
 using NorraTia.Application.Common;
+using NorraTia.Application.DTOs;
 using NorraTia.Application.Interfaces;
+using NorraTia.Application.Notifications;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.Enums.RailCommand;
@@ -15,12 +18,13 @@ using NorraTia.Domain.Identity;
 using NorraTia.Infrastructure.Configuration;
 using NorraTia.Infrastructure.Data;
 using NorraTia.Infrastructure.Services;
+using static NorraTia.Tests.Application.ScheduledJobTests;
 
 namespace NorraTia.Tests.Infrastructure;
 
 /// <summary>
 /// In-app notifications (rows the notification screens read, handed on to push) as the transfer and
-/// crew commands send them.
+/// crew commands send them, and the batch catalog's progress notices.
 /// </summary>
 public class NotificationServicesTests
 {
@@ -96,6 +100,37 @@ public class NotificationServicesTests
         var notification = await context.Notifications.SingleAsync();
         Assert.Equal((user, "Train assignment"), (notification.UserId, notification.Title));
         Assert.Contains("DCC address 4412", notification.Message);
+    }
+
+    [Fact]
+    public async Task A_processed_batch_item_is_published_as_photo_progress_of_its_job()
+    {
+        using var context = new InMemoryTenantContexts(NewDatabase()).CreateDbContext();
+        var job = BatchCatalogJob.CreateBatchUpload(Org, "Shelf 3");
+        var photo = Photo.Create(Org, Guid.NewGuid(), "BatchCatalogItem", "local://shelf3/1.jpg", "1.jpg", "image/jpeg", 3,
+            PhotoPosition.Left, LocalOperatorCurrentUserService.LocalUserId);
+        context.AddRange(job, photo);
+        await context.SaveChangesAsync();
+        var item = BatchCatalogItem.CreateForPhoto(Org, job.Id, photo.Id, 1, "1.jpg", 3);
+        context.Add(item);
+        await context.SaveChangesAsync();
+        var published = new List<PhotoProgressNotification>();
+        var progress = Fake<IProgressNotificationService>.With((_, args) =>
+        {
+            published.Add((PhotoProgressNotification)args![0]!);
+            return Task.CompletedTask;
+        });
+        var storage = Fake<IStorageService>.With((_, _) => Task.FromResult<Stream>(new MemoryStream([1, 2, 3])));
+        var vision = Fake<IVisionService>.With((_, _) => Task.FromResult(new VisionAnalysisDto { ReportingMark = "GN", RoadNumber = "40112", Scale = "HO" }));
+        var notifications = new BatchCatalogNotificationService(context, progress, Fake<IPushNotificationService>.With((_, _) => throw new NotSupportedException()));
+
+        var result = await new ProcessBatchItemCommandHandler(context, Fake<ITenantService>.With((_, _) => Org), vision, storage, notifications,
+                Fake<ITelegramNotificationService>.With((_, _) => throw new NotSupportedException()), NullLogger<ProcessBatchItemCommandHandler>.Instance)
+            .HandleAsync(new ProcessBatchItemCommand { ItemId = item.Id, OrganizationId = Org });
+
+        Assert.True(result.Success, result.ErrorMessage);
+        var notice = Assert.Single(published);
+        Assert.Equal((Org, photo.Id, job.Id, "Completed"), (notice.OrganizationId, notice.PhotoId, notice.VisionBatchId!.Value, notice.Status));
     }
 
     /// <summary>Push stand-in: every user has one device that takes the message.</summary>
