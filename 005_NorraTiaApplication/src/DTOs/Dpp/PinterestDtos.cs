@@ -17,6 +17,11 @@ public class PinterestPinRequest
 /// </summary>
 public class PinterestPinResponse
 {
+    public string Id { get; set; } = string.Empty;
+    public string? BoardId { get; set; }
+    public string? Title { get; set; }
+    public string? Description { get; set; }
+    public string? Link { get; set; }
 }
 
 /// <summary>
@@ -24,6 +29,10 @@ public class PinterestPinResponse
 /// </summary>
 public class PinterestBoardResponse
 {
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string? Description { get; set; }
+    public string? Privacy { get; set; }
 }
 
 /// <summary>
