@@ -9,9 +9,9 @@ namespace NorraTia.Infrastructure.Services;
 /// <summary>
 /// Locates IP addresses in a MaxMind GeoLite2/GeoIP2 City database read from the file at
 /// <c>GeoIP:DatabasePath</c>. The database is licensed and does not ship: without the file the
-/// service is unavailable and every lookup returns null.
+/// service is unavailable and every lookup returns null (an empty location for audit rows).
 /// </summary>
-public sealed class GeoIPService : IGeoIPService, IDisposable
+public sealed class GeoIPService : IGeoIPService, IGeoLocationService, IDisposable
 {
     private readonly DatabaseReader? _reader;
 
@@ -50,6 +50,13 @@ public sealed class GeoIPService : IGeoIPService, IDisposable
             Region = city.MostSpecificSubdivision.Name,
             Country = city.Country.Name
         });
+    }
+
+    /// <summary>"City, Country" (e.g. "New York, United States"), leaving out the unknown parts.</summary>
+    public async Task<string> GetLocationAsync(string ipAddress, CancellationToken cancellationToken = default)
+    {
+        var result = await LookupAsync(ipAddress);
+        return string.Join(", ", new[] { result?.City, result?.Country }.Where(s => !string.IsNullOrWhiteSpace(s)));
     }
 
     public void Dispose() => _reader?.Dispose();
