@@ -110,6 +110,39 @@ public class DppOAuthTests
     }
 
     [Fact]
+    public async Task Connecting_exchanges_the_code_onto_the_organizations_connection_and_refuses_without_a_configured_client()
+    {
+        var (context, connection) = Seed(DateTime.UtcNow.AddMinutes(-1));
+        connection.MarkExpired();
+        context.SaveChanges();
+        var handler = new Handler((_, _) => (HttpStatusCode.OK, """{"access_token":"granted","refresh_token":"granted-refresh","expires_in":3600,"scope":"pins:read pins:write"}"""));
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Dpp:Pinterest:TokenUrl"] = TokenUrl,
+            ["Dpp:Pinterest:ClientId"] = "client-id",
+            ["Dpp:Pinterest:ClientSecret"] = "client-secret",
+            ["Dpp:Pinterest:AuthorizationUrl"] = "https://www.pinterest.com/oauth/",
+            ["Dpp:Pinterest:Scopes"] = "pins:read,pins:write"
+        }).Build();
+        DppOAuthService Service(IConfiguration settings) => new(context, new DppTokenExchangeService(handler, settings, NullLogger<DppTokenExchangeService>.Instance),
+            null!, handler, settings, NullLogger<DppOAuthService>.Instance);
+
+        var url = Service(configuration).GetAuthorizationUrl(DppPlatform.Pinterest, Org, "https://app.local/callback", "csrf-1");
+        var connected = await Service(configuration).ExchangeCodeAsync(DppPlatform.Pinterest, "code-7", Org, "https://app.local/callback");
+
+        Assert.Equal("https://www.pinterest.com/oauth/?client_id=client-id&redirect_uri=https%3A%2F%2Fapp.local%2Fcallback&response_type=code&state=csrf-1&scope=pins%3Aread%2Cpins%3Awrite", url);
+        Assert.Equal((connection.Id, ConnectionStatus.Connected, "granted", "pins:read pins:write"), (connected.Id, connected.Status, connected.AccessToken, connected.Scopes));
+        Assert.EndsWith("grant_type=authorization_code&code=code-7&redirect_uri=https%3A%2F%2Fapp.local%2Fcallback", Assert.Single(handler.Requested));
+        Assert.True(await Service(configuration).IsConnectedAsync(DppPlatform.Pinterest, Org));
+
+        var unconfigured = Service(Configured(credentials: false));
+        Assert.Throws<InvalidOperationException>(() => unconfigured.GetAuthorizationUrl(DppPlatform.Pinterest, Org, "https://app.local/callback"));
+        var refused = await unconfigured.ExchangeCodeAsync(Org, DppPlatform.Pinterest, "code-8", "https://app.local/callback");
+        Assert.Equal((false, "OAuth client credentials for Pinterest are not configured"), (refused.Success, refused.ErrorMessage));
+        Assert.Single(handler.Requested);
+    }
+
+    [Fact]
     public async Task Publishing_to_pinterest_renews_an_expiring_token_and_pins_to_the_connection_board()
     {
         var (context, connection) = Seed(DateTime.UtcNow.AddMinutes(2));
