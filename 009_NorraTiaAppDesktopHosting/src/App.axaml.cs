@@ -76,6 +76,7 @@ public partial class App : Avalonia.Application
         var vm = new TrayIconViewModel(
             new AvaloniaTrayHost(desktop),
             Services!.GetService<IEngineControl>(),
+            new AvaloniaTrayInteraction(desktop),
             telemetry: Services!.GetService<IHardwareTelemetryService>(),
             briefcase: Services!.GetService<IBriefcaseContext>(),
             alertSink: Services!.GetService<IDesktopAlertSink>());
