@@ -1,0 +1,64 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging.Abstractions;
+using NorraTia.App.Desktop.Hosting;
+using NorraTia.Domain.Entities;
+using NorraTia.Domain.Entities.PanelPro;
+using NorraTia.Infrastructure.Data;
+using NorraTia.Infrastructure.Services.PanelPro;
+using NorraTia.Infrastructure.Services.Simulation;
+
+namespace NorraTia.Tests.Infrastructure.Simulation;
+
+/// <summary>
+/// Block occupancy reported by sensors, as the signal mast logic reads it to pick an aspect.
+/// </summary>
+public class BlockOccupancyServiceTests
+{
+    [Fact]
+    public async Task Signal_mast_drops_to_stop_while_its_watched_block_reports_occupied()
+    {
+        var org = LocalOperatorCurrentUserService.DevOrganizationId;
+        var layoutId = Guid.NewGuid();
+        var block = Guid.NewGuid();
+        var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
+        using var context = new InMemoryTenantContexts(options).CreateDbContext();
+        var mast = LayoutSignalMast.Create(layoutId, org, "SM1", "Searchlight");
+        var next = LayoutSignalMast.Create(layoutId, org, "SM2", "Searchlight");
+        next.SetAspect("Stop");
+        context.LayoutSignalMasts.AddRange(mast, next);
+        context.SignalLogicRules.Add(SignalLogicRule.Create(org, layoutId, mast.Id, null, block, next.Id, false, 1));
+        await context.SaveChangesAsync();
+        var occupancy = new BlockOccupancyService();
+        var logic = new SignalMastLogicService(context, occupancy, NullLogger<SignalMastLogicService>.Instance);
+
+        occupancy.ReportSensorValue(layoutId, block.ToString(), "ACTIVE");
+        Assert.Equal("Stop", (await logic.CalculateAspectAsync(mast.Id, layoutId)).Value);
+
+        occupancy.ReportSensorValue(layoutId, block.ToString(), "Unknown");   // no reading: still occupied
+        Assert.Equal("Stop", (await logic.CalculateAspectAsync(mast.Id, layoutId)).Value);
+
+        occupancy.ReportSensorValue(layoutId, block.ToString(), "INACTIVE");  // clear block, next mast at Stop
+        Assert.Equal("Approach", (await logic.CalculateAspectAsync(mast.Id, layoutId)).Value);
+    }
+
+    [Fact]
+    public void Restoring_a_snapshot_replaces_the_layouts_occupancy_and_leaves_other_layouts()
+    {
+        var layout = Guid.NewGuid();
+        var other = Guid.NewGuid();
+        var train = Guid.NewGuid();
+        var service = new BlockOccupancyService();
+        service.ReportPhysicalOccupancy(layout, "B1", true, train);
+        service.ReportPhysicalOccupancy(other, "B1", true);
+        var snapshot = service.GetSnapshot(layout);
+
+        service.ReportPhysicalOccupancy(layout, "B1", false);
+        service.ReportPhysicalOccupancy(layout, "B2", true);
+        service.RestoreFromSnapshot(layout, snapshot);
+
+        Assert.Equal(["B1"], service.GetOccupiedBlockIds(layout));
+        Assert.Equal(train, service.GetTrainInBlock(layout, "B1"));
+        Assert.Null(service.GetBlockOccupancy(layout, "B2"));
+        Assert.True(service.IsBlockOccupied(other, "B1"));
+    }
+}
