@@ -1,49 +1,42 @@
-using System.Collections.Concurrent;
 using NorraTia.Application.Interfaces;
-using NorraTia.Application.Services.RailCommand;
 using NorraTia.Domain.Enums;
-using NorraTia.Domain.RailCommand.State;
+using NorraTia.Domain.ValueObjects;
 
 namespace NorraTia.Infrastructure.Services.Simulation;
 
 /// <summary>
-/// Block occupancy per layout. Physical occupancy comes from sensor reports held here; virtual
-/// occupancy, reservations, train names and approach come from the running operations state
-/// (<see cref="IOperationsEngine.CurrentState"/>) when it belongs to the layout asked, its blocks
-/// keyed by their id in string form.
+/// Block occupancy read from, and sensor reports written to, the layout's simulation state
+/// (<see cref="LayoutSimulationState"/>): physical block states from sensors, virtual block states
+/// from the simulated trains, approach from the CTC approach locks.
 /// </summary>
 public class BlockOccupancyService : IBlockOccupancyService
 {
     private static readonly string[] OccupiedValues = ["active", "occupied", "on", "high", "true", "1"];
     private static readonly string[] ClearValues = ["inactive", "clear", "empty", "off", "low", "false", "0"];
 
-    private readonly IOperationsEngine? _operationsEngine;
+    private readonly ISimulationEngine _simulationEngine;
 
-    // layoutId → (blockId → last reported or restored state)
-    private readonly ConcurrentDictionary<Guid, ConcurrentDictionary<string, BlockOccupancyInfo>> _reported = new();
-
-    public BlockOccupancyService(IOperationsEngine? operationsEngine = null)
+    public BlockOccupancyService(ISimulationEngine simulationEngine)
     {
-        _operationsEngine = operationsEngine;
+        _simulationEngine = simulationEngine;
     }
 
     public BlockOccupancyInfo? GetBlockOccupancy(Guid layoutId, string blockId)
-        => GetAllBlockOccupancy(layoutId).FirstOrDefault(b => b.BlockId == blockId);
+    {
+        var state = _simulationEngine.GetState(layoutId);
+        return state != null && (state.PhysicalBlockStates.ContainsKey(blockId) || state.VirtualBlockStates.ContainsKey(blockId))
+            ? ToInfo(state, blockId)
+            : null;
+    }
 
     public IReadOnlyList<BlockOccupancyInfo> GetAllBlockOccupancy(Guid layoutId)
     {
-        var blocks = new Dictionary<string, BlockOccupancyInfo>(Reported(layoutId));
-        var state = RunningState(layoutId);
-        if (state != null)
-        {
-            foreach (var (id, block) in state.Blocks)
-            {
-                var key = id.ToString();
-                blocks.TryGetValue(key, out var reported);
-                blocks[key] = Merge(key, reported, block, state);
-            }
-        }
-        return blocks.Values.OrderBy(b => b.BlockId, StringComparer.Ordinal).ToList();
+        var state = _simulationEngine.GetState(layoutId);
+        if (state == null) return [];
+        return state.PhysicalBlockStates.Keys.Union(state.VirtualBlockStates.Keys)
+            .Order(StringComparer.Ordinal)
+            .Select(id => ToInfo(state, id))
+            .ToList();
     }
 
     public bool IsBlockOccupied(Guid layoutId, string blockId)
@@ -56,73 +49,37 @@ public class BlockOccupancyService : IBlockOccupancyService
         => GetAllBlockOccupancy(layoutId).Where(b => b.IsOccupied).Select(b => b.BlockId).ToList();
 
     public void ReportPhysicalOccupancy(Guid layoutId, string blockId, bool isOccupied, Guid? trainId = null)
-    {
-        var blocks = Reported(layoutId);
-        blocks.TryGetValue(blockId, out var previous);
-        blocks[blockId] = new BlockOccupancyInfo
-        {
-            BlockId = blockId,
-            IsOccupied = isOccupied,
-            Source = OccupancySource.Physical,
-            IsPhysicallyOccupied = isOccupied,
-            OccupyingTrainId = isOccupied ? trainId : null,
-            State = isOccupied ? BlockOccupancyState.Occupied : BlockOccupancyState.Clear,
-            IsReserved = previous?.IsReserved == true,
-            LastStateChange = DateTime.UtcNow
-        };
-    }
+        => Report(layoutId, blockId, isOccupied, trainId, null);
 
     /// <summary>
-    /// Active/Inactive (as sensors store them), On/Off, 1/0 and true/false are understood; any other
-    /// value (Unknown, Inconsistent) leaves the block as it was.
+    /// Active/Inactive (as sensors store them), On/Off, 1/0 and true/false set the occupancy; any
+    /// other value (Unknown, Inconsistent) is kept as the sensor value and leaves occupancy as it was.
     /// </summary>
     public void ReportSensorValue(Guid layoutId, string blockId, string sensorValue)
     {
         var value = sensorValue.Trim().ToLowerInvariant();
-        if (OccupiedValues.Contains(value))
-            ReportPhysicalOccupancy(layoutId, blockId, true);
-        else if (ClearValues.Contains(value))
-            ReportPhysicalOccupancy(layoutId, blockId, false);
+        bool? occupied = OccupiedValues.Contains(value) ? true : ClearValues.Contains(value) ? false : null;
+        Report(layoutId, blockId, occupied, null, sensorValue);
     }
 
-    /// <summary>
-    /// A block is approached when a live movement authority's block order runs through a block the
-    /// authority's train occupies and then on to this block.
-    /// </summary>
     public BlockApproachState GetApproachState(Guid layoutId, string blockId)
     {
-        var from = new List<string>();
-        var state = RunningState(layoutId);
-        if (state != null)
+        var locks = _simulationEngine.GetState(layoutId)?.ApproachLocks.Values
+            .Where(l => l.ElementId == blockId && l.IsLocked)
+            .ToList() ?? [];
+        return new BlockApproachState
         {
-            var blocks = GetAllBlockOccupancy(layoutId);
-            foreach (var authority in state.MovementAuthorities.Values.Where(a => !a.IsTerminal))
-            {
-                var order = authority.BlockOrder.Select(b => b.ToString()).ToList();
-                var target = order.IndexOf(blockId);
-                from.AddRange(blocks
-                    .Where(b => b.OccupyingTrainId == authority.TrainId && order.IndexOf(b.BlockId) is var i && i >= 0 && i < target)
-                    .Select(b => b.BlockId));
-            }
-        }
-        return new BlockApproachState { BlockId = blockId, IsApproaching = from.Count > 0, ApproachingFromBlockIds = from };
+            BlockId = blockId,
+            IsApproaching = locks.Count > 0,
+            ApproachingFromBlockIds = locks.Select(l => l.ApproachingFromBlockId).OfType<string>().ToList()
+        };
     }
 
     public IReadOnlyList<BlockReservationInfo> GetBlockReservations(Guid layoutId)
-    {
-        var state = RunningState(layoutId);
-        return GetAllBlockOccupancy(layoutId)
+        => GetAllBlockOccupancy(layoutId)
             .Where(b => b.IsReserved)
-            .Select(b => new BlockReservationInfo
-            {
-                BlockId = b.BlockId,
-                IsReserved = true,
-                ReservedByTrainId = state != null && Guid.TryParse(b.BlockId, out var id) && state.Blocks.TryGetValue(id, out var block)
-                    ? block.ReservedByTrainId
-                    : null
-            })
+            .Select(b => new BlockReservationInfo { BlockId = b.BlockId, IsReserved = true })
             .ToList();
-    }
 
     public BlockOccupancySnapshot GetSnapshot(Guid layoutId) => new()
     {
@@ -133,36 +90,77 @@ public class BlockOccupancyService : IBlockOccupancyService
 
     public void RestoreFromSnapshot(Guid layoutId, BlockOccupancySnapshot snapshot)
     {
-        _reported[layoutId] = new ConcurrentDictionary<string, BlockOccupancyInfo>(
-            snapshot.BlockStates.Select(b => KeyValuePair.Create(b.BlockId, b)));
+        var state = StateFor(layoutId);
+        state.PhysicalBlockStates.Clear();
+        state.VirtualBlockStates.Clear();
+        foreach (var block in snapshot.BlockStates)
+        {
+            state.PhysicalBlockStates[block.BlockId] = new BlockPhysicalState
+            {
+                BlockId = block.BlockId,
+                IsOccupied = block.IsPhysicallyOccupied,
+                OccupyingTrainId = block.IsPhysicallyOccupied ? block.OccupyingTrainId : null,
+                LastUpdated = block.LastStateChange
+            };
+            state.VirtualBlockStates[block.BlockId] = new BlockVirtualState
+            {
+                BlockId = block.BlockId,
+                IsOccupied = block.IsVirtuallyOccupied,
+                OccupyingTrainId = block.IsVirtuallyOccupied ? block.OccupyingTrainId : null,
+                TrainProgress = block.TrainProgress,
+                IsReserved = block.IsReserved
+            };
+        }
     }
 
-    private ConcurrentDictionary<string, BlockOccupancyInfo> Reported(Guid layoutId)
-        => _reported.GetOrAdd(layoutId, _ => new ConcurrentDictionary<string, BlockOccupancyInfo>());
-
-    private LayoutState? RunningState(Guid layoutId)
-        => _operationsEngine?.CurrentState is { } state && state.LayoutId == layoutId ? state : null;
-
-    /// <summary>
-    /// Occupied when the sensor or the operations state says so; the operations state's train wins.
-    /// </summary>
-    private static BlockOccupancyInfo Merge(string blockId, BlockOccupancyInfo? reported, BlockState block, LayoutState state)
+    private void Report(Guid layoutId, string blockId, bool? isOccupied, Guid? trainId, string? sensorValue)
     {
-        var physical = reported?.IsPhysicallyOccupied == true;
-        var occupied = physical || block.IsOccupied;
-        var trainId = block.OccupyingTrainId ?? reported?.OccupyingTrainId;
-        return new BlockOccupancyInfo
+        var blocks = StateFor(layoutId).PhysicalBlockStates;
+        blocks.TryGetValue(blockId, out var previous);
+        var occupied = isOccupied ?? previous?.IsOccupied ?? false;
+        blocks[blockId] = new BlockPhysicalState
         {
             BlockId = blockId,
             IsOccupied = occupied,
-            Source = physical ? OccupancySource.Physical : OccupancySource.Virtual,
-            IsPhysicallyOccupied = physical,
-            IsVirtuallyOccupied = block.IsOccupied,
+            OccupyingTrainId = !occupied ? null : isOccupied.HasValue ? trainId : previous?.OccupyingTrainId,
+            LastUpdated = isOccupied.HasValue || previous == null ? DateTime.UtcNow : previous.LastUpdated,
+            SensorValue = sensorValue ?? previous?.SensorValue
+        };
+    }
+
+    /// <summary>
+    /// Sensor reports for a layout the engine does not run yet register it, so they are not lost.
+    /// </summary>
+    private LayoutSimulationState StateFor(Guid layoutId)
+    {
+        _simulationEngine.RegisterLayout(layoutId);
+        return _simulationEngine.GetState(layoutId)!;
+    }
+
+    /// <summary>
+    /// Occupied when either the sensor or the simulation holds a train there; the simulated train's
+    /// id and name win over the sensor's.
+    /// </summary>
+    private static BlockOccupancyInfo ToInfo(LayoutSimulationState state, string blockId)
+    {
+        state.PhysicalBlockStates.TryGetValue(blockId, out var physical);
+        state.VirtualBlockStates.TryGetValue(blockId, out var simulated);
+        var isPhysical = physical?.IsOccupied == true;
+        var isVirtual = simulated?.IsOccupied == true;
+        var trainId = (isVirtual ? simulated!.OccupyingTrainId : null) ?? (isPhysical ? physical!.OccupyingTrainId : null);
+        return new BlockOccupancyInfo
+        {
+            BlockId = blockId,
+            IsOccupied = isPhysical || isVirtual,
+            Source = isPhysical || !isVirtual ? OccupancySource.Physical : OccupancySource.Virtual,
+            IsPhysicallyOccupied = isPhysical,
+            IsVirtuallyOccupied = isVirtual,
             OccupyingTrainId = trainId,
-            OccupyingTrainName = trainId is { } id && state.Trains.TryGetValue(id, out var train) ? train.Name : reported?.OccupyingTrainName,
-            State = occupied ? BlockOccupancyState.Occupied : BlockOccupancyState.Clear,
-            IsReserved = block.IsReserved,
-            LastStateChange = reported?.LastStateChange ?? default
+            OccupyingTrainName = state.VirtualTrains.FirstOrDefault(t => t.Id == trainId || (trainId != null && t.PhysicalTrainId == trainId))?.Name,
+            TrainProgress = simulated?.TrainProgress ?? 0,
+            State = isPhysical || isVirtual ? BlockOccupancyState.Occupied : BlockOccupancyState.Clear,
+            IsReserved = simulated?.IsReserved == true,
+            LastStateChange = physical?.LastUpdated ?? default
         };
     }
 }

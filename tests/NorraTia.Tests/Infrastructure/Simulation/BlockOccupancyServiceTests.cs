@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using NorraTia.App.Desktop.Hosting;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Entities.PanelPro;
+using NorraTia.Domain.ValueObjects;
 using NorraTia.Infrastructure.Data;
 using NorraTia.Infrastructure.Services.PanelPro;
 using NorraTia.Infrastructure.Services.Simulation;
@@ -10,7 +11,7 @@ using NorraTia.Infrastructure.Services.Simulation;
 namespace NorraTia.Tests.Infrastructure.Simulation;
 
 /// <summary>
-/// Block occupancy reported by sensors, as the signal mast logic reads it to pick an aspect.
+/// Block occupancy reported by sensors into the simulation state, as the signal mast logic reads it to pick an aspect.
 /// </summary>
 public class BlockOccupancyServiceTests
 {
@@ -24,11 +25,12 @@ public class BlockOccupancyServiceTests
         using var context = new InMemoryTenantContexts(options).CreateDbContext();
         var mast = LayoutSignalMast.Create(layoutId, org, "SM1", "Searchlight");
         var next = LayoutSignalMast.Create(layoutId, org, "SM2", "Searchlight");
-        next.SetAspect("Stop");
+        next.SetAspect("Clear");
         context.LayoutSignalMasts.AddRange(mast, next);
         context.SignalLogicRules.Add(SignalLogicRule.Create(org, layoutId, mast.Id, null, block, next.Id, false, 1));
         await context.SaveChangesAsync();
-        var occupancy = new BlockOccupancyService();
+        var engine = new SimulationEngine(NullLogger<SimulationEngine>.Instance);
+        var occupancy = new BlockOccupancyService(engine);
         var logic = new SignalMastLogicService(context, occupancy, NullLogger<SignalMastLogicService>.Instance);
 
         occupancy.ReportSensorValue(layoutId, block.ToString(), "ACTIVE");
@@ -37,7 +39,13 @@ public class BlockOccupancyServiceTests
         occupancy.ReportSensorValue(layoutId, block.ToString(), "Unknown");   // no reading: still occupied
         Assert.Equal("Stop", (await logic.CalculateAspectAsync(mast.Id, layoutId)).Value);
 
-        occupancy.ReportSensorValue(layoutId, block.ToString(), "INACTIVE");  // clear block, next mast at Stop
+        occupancy.ReportSensorValue(layoutId, block.ToString(), "INACTIVE");
+        Assert.Equal("Clear", (await logic.CalculateAspectAsync(mast.Id, layoutId)).Value);
+
+        engine.GetState(layoutId)!.ApproachLocks[block.ToString()] = new CtcApproachLock
+        {
+            ElementId = block.ToString(), IsLocked = true, ApproachingFromBlockId = "B0"
+        };
         Assert.Equal("Approach", (await logic.CalculateAspectAsync(mast.Id, layoutId)).Value);
     }
 
@@ -47,7 +55,7 @@ public class BlockOccupancyServiceTests
         var layout = Guid.NewGuid();
         var other = Guid.NewGuid();
         var train = Guid.NewGuid();
-        var service = new BlockOccupancyService();
+        var service = new BlockOccupancyService(new SimulationEngine(NullLogger<SimulationEngine>.Instance));
         service.ReportPhysicalOccupancy(layout, "B1", true, train);
         service.ReportPhysicalOccupancy(other, "B1", true);
         var snapshot = service.GetSnapshot(layout);
