@@ -383,4 +383,5 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<NorraTia.Domain.Entities.RailCommand.Order> Orders { get; set; }
     public DbSet<RollingStockHealth> RollingStockHealth { get; set; }
     public DbSet<NorraTia.Domain.Entities.Economy.EconomyTradeArc> EconomyTradeArcs { get; set; }
+    public DbSet<ClusterDirectoryEntry> ClusterDirectoryEntries { get; set; }
 }

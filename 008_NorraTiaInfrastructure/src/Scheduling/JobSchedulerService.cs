@@ -633,7 +633,7 @@ public class JobSchedulerService(
                 // Record successful execution
                 var completedAt = DateTime.UtcNow;
                 var execution = JobExecution.CreateSuccess(jobName, _clusterInstance.InstanceId,
-                    Environment.MachineName, startedAt, completedAt, outputSink?.Summary, outputSink?.DetailJson);
+                    Environment.MachineName, startedAt, completedAt, outputSink?.Summary, outputSink?.DetailJson) with { ExecutionId = executionId };
                 // CancellationToken.None lets the result be recorded even if shutdown begins after
                 // the job finished.
                 await _resourceDirectory.RecordExecutionAsync(execution, CancellationToken.None);
@@ -673,7 +673,7 @@ public class JobSchedulerService(
             // will simply retry on the next schedule cycle, so it is logged as a Warning;
             // genuine failures are logged as Error.
             var execution = JobExecution.CreateFailure(jobName, _clusterInstance.InstanceId,
-                Environment.MachineName, startedAt, completedAt, ex, outputSink?.Summary, outputSink?.DetailJson);
+                Environment.MachineName, startedAt, completedAt, ex, outputSink?.Summary, outputSink?.DetailJson) with { ExecutionId = executionId };
             // If any of these recording calls throws, the remaining ones are skipped and the
             // exception escapes to the caller. The finally block still releases the lock.
             await _resourceDirectory.RecordExecutionAsync(execution, CancellationToken.None);
