@@ -31,19 +31,17 @@ public class DatabaseGlobalResourceDirectory(IDbContextFactory<TenantDbContext> 
 
     public async Task RegisterInstanceAsync(string instanceId, ClusterInstanceInfo metadata, TimeSpan heartbeatTtl, CancellationToken cancellationToken = default)
     {
-        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        var now = DateTime.UtcNow;
-        // Registrations of instances that stopped without unregistering are dropped here.
-        db.ClusterDirectoryEntries.RemoveRange(await db.ClusterDirectoryEntries
-            .Where(e => e.Kind == InstanceKind && e.Name != instanceId && e.ExpiresAt <= now)
-            .ToListAsync(cancellationToken));
-        var entry = await FindAsync(db, InstanceKind, instanceId, cancellationToken);
-        if (entry == null)
-            db.ClusterDirectoryEntries.Add(entry = new ClusterDirectoryEntry { Kind = InstanceKind, Name = instanceId });
-        entry.Value = JsonSerializer.Serialize(metadata, JsonOptions);
-        entry.ExpiresAt = now + heartbeatTtl;
-        entry.Timestamp = now;
-        await db.SaveChangesAsync(cancellationToken);
+        await using (var db = await contextFactory.CreateDbContextAsync(cancellationToken))
+        {
+            // Registrations of instances that stopped without unregistering are dropped here; if
+            // another instance dropped them first, that is as good.
+            var now = DateTime.UtcNow;
+            db.ClusterDirectoryEntries.RemoveRange(await db.ClusterDirectoryEntries
+                .Where(e => e.Kind == InstanceKind && e.Name != instanceId && e.ExpiresAt <= now)
+                .ToListAsync(cancellationToken));
+            await TrySaveAsync(db, cancellationToken);
+        }
+        await UpsertAsync(InstanceKind, instanceId, JsonSerializer.Serialize(metadata, JsonOptions), heartbeatTtl, cancellationToken);
     }
 
     /// <summary>False when the registration has lapsed or is gone, so the caller registers again.</summary>
@@ -160,12 +158,16 @@ public class DatabaseGlobalResourceDirectory(IDbContextFactory<TenantDbContext> 
             Value = JsonSerializer.Serialize(execution, JsonOptions),
             Timestamp = execution.StartedAt
         });
+        await db.SaveChangesAsync(cancellationToken);
+
+        // Executions past the window are dropped; if another instance dropped them first, that is
+        // as good.
         db.ClusterDirectoryEntries.RemoveRange(await db.ClusterDirectoryEntries
             .Where(e => e.Kind == ExecutionKind && e.JobName == execution.JobName)
             .OrderByDescending(e => e.Timestamp)
-            .Skip(ExecutionWindow - 1)
+            .Skip(ExecutionWindow)
             .ToListAsync(cancellationToken));
-        await db.SaveChangesAsync(cancellationToken);
+        await TrySaveAsync(db, cancellationToken);
     }
 
     public async Task<IReadOnlyList<JobExecution>> GetJobExecutionsAsync(string jobName, int count = 50, CancellationToken cancellationToken = default)
@@ -210,15 +212,33 @@ public class DatabaseGlobalResourceDirectory(IDbContextFactory<TenantDbContext> 
         };
     }
 
-    private async Task SaveJobAsync(JobDefinition definition, CancellationToken cancellationToken)
+    private Task SaveJobAsync(JobDefinition definition, CancellationToken cancellationToken) =>
+        UpsertAsync(JobKind, definition.JobName, JsonSerializer.Serialize(definition, JsonOptions), null, cancellationToken);
+
+    /// <summary>
+    /// Writes the entry, adding it if it is missing. When another instance wrote or added the same
+    /// entry in between, the write is made once more over what that instance left.
+    /// </summary>
+    private async Task UpsertAsync(string kind, string name, string value, TimeSpan? ttl, CancellationToken cancellationToken)
     {
-        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        var entry = await FindAsync(db, JobKind, definition.JobName, cancellationToken);
-        if (entry == null)
-            db.ClusterDirectoryEntries.Add(entry = new ClusterDirectoryEntry { Kind = JobKind, Name = definition.JobName });
-        entry.Value = JsonSerializer.Serialize(definition, JsonOptions);
-        entry.Timestamp = DateTime.UtcNow;
-        await db.SaveChangesAsync(cancellationToken);
+        for (var attempt = 1; ; attempt++)
+        {
+            await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
+            var entry = await FindAsync(db, kind, name, cancellationToken);
+            if (entry == null)
+                db.ClusterDirectoryEntries.Add(entry = new ClusterDirectoryEntry { Kind = kind, Name = name });
+            var now = DateTime.UtcNow;
+            entry.Value = value;
+            entry.ExpiresAt = now + ttl;
+            entry.Timestamp = now;
+            if (attempt > 1)
+            {
+                await db.SaveChangesAsync(cancellationToken);
+                return;
+            }
+            if (await TrySaveAsync(db, cancellationToken))
+                return;
+        }
     }
 
     private static Task<ClusterDirectoryEntry?> FindAsync(TenantDbContext db, string kind, string name, CancellationToken cancellationToken) =>
