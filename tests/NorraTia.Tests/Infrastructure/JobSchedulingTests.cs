@@ -116,4 +116,19 @@ public class JobSchedulingTests
         await directory.UnregisterInstanceAsync("yard-a");
         Assert.False(await directory.HeartbeatInstanceAsync("yard-a", info, TimeSpan.FromMinutes(1)));
     }
+
+    [Fact]
+    public async Task The_directory_keeps_the_newest_executions_of_a_job_within_its_window()
+    {
+        var directory = new DatabaseGlobalResourceDirectory(NewDatabase());
+        var start = DateTime.UtcNow.AddDays(-1);
+        for (var i = 0; i <= DatabaseGlobalResourceDirectory.ExecutionWindow; i++)
+            await directory.RecordExecutionAsync(JobExecution.CreateSuccess("yard-sweep", "yard-a", "host", start.AddMinutes(i), start.AddMinutes(i)));
+        await directory.RecordExecutionAsync(JobExecution.CreateSuccess("car-count", "yard-a", "host", start, start));
+
+        var kept = await directory.GetJobExecutionsAsync("yard-sweep", 1000);
+        Assert.Equal(DatabaseGlobalResourceDirectory.ExecutionWindow, kept.Count);
+        Assert.Equal(start.AddMinutes(1), kept[^1].StartedAt);
+        Assert.Single(await directory.GetJobExecutionsAsync("car-count"));
+    }
 }
