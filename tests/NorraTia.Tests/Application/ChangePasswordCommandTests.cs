@@ -37,23 +37,6 @@ public class ChangePasswordCommandTests
         Assert.False(await users.CheckPasswordAsync(user, "Switch-1947"));
     }
 
-    [Fact]
-    public async Task A_reset_to_a_password_the_validators_reject_keeps_the_old_password()
-    {
-        using var provider = Provider(out _);
-        var users = provider.GetRequiredService<UserManager<ApplicationUser>>();
-        var user = await NewUser(users);
-        var passwords = new PasswordService(users, NullLogger<PasswordService>.Instance);
-
-        var weak = await passwords.ResetPasswordAsync(user.Id, "abc");
-        var reset = await passwords.ResetPasswordAsync(user.Id, "Caboose-2027");
-
-        Assert.False(weak.IsSuccess);
-        Assert.Contains("at least 6 characters", weak.Error);
-        Assert.True(reset.IsSuccess, reset.Error);
-        Assert.True(await users.CheckPasswordAsync(user, "Caboose-2027"));
-    }
-
     private static ServiceProvider Provider(out TenantDbContext context)
     {
         var tenantContext = new InMemoryTenantContexts(

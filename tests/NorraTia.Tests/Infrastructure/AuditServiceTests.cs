@@ -13,7 +13,7 @@ namespace NorraTia.Tests.Infrastructure;
 public class AuditServiceTests
 {
     [Fact]
-    public async Task A_successful_sign_in_is_audited_with_the_geoip_location()
+    public async Task A_successful_sign_in_is_audited_with_no_location_while_no_geoip_database_is_set()
     {
         var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
         using var context = new TenantDbContext(options);

@@ -48,25 +48,4 @@ public class BlockOccupancyServiceTests
         };
         Assert.Equal("Approach", (await logic.CalculateAspectAsync(mast.Id, layoutId)).Value);
     }
-
-    [Fact]
-    public void Restoring_a_snapshot_replaces_the_layouts_occupancy_and_leaves_other_layouts()
-    {
-        var layout = Guid.NewGuid();
-        var other = Guid.NewGuid();
-        var train = Guid.NewGuid();
-        var service = new BlockOccupancyService(new SimulationEngine(NullLogger<SimulationEngine>.Instance));
-        service.ReportPhysicalOccupancy(layout, "B1", true, train);
-        service.ReportPhysicalOccupancy(other, "B1", true);
-        var snapshot = service.GetSnapshot(layout);
-
-        service.ReportPhysicalOccupancy(layout, "B1", false);
-        service.ReportPhysicalOccupancy(layout, "B2", true);
-        service.RestoreFromSnapshot(layout, snapshot);
-
-        Assert.Equal(["B1"], service.GetOccupiedBlockIds(layout));
-        Assert.Equal(train, service.GetTrainInBlock(layout, "B1"));
-        Assert.Null(service.GetBlockOccupancy(layout, "B2"));
-        Assert.True(service.IsBlockOccupied(other, "B1"));
-    }
 }

@@ -95,10 +95,6 @@ public class DppSocialService : IDppSocialService
         if (!string.IsNullOrWhiteSpace(dto.RecurrenceRule))
             post.SetRecurrence(dto.RecurrenceRule, dto.RecurrenceEndDate);
 
-        // The post, its platform record and asset links are added to the context and stored in a
-        // single save. The post is added first: that gives it the Id the links carry.
-        _dbContext.Set<DppSocialPost>().Add(post);
-
         // Create platform record
         var platformRecord = DppSocialPostPlatform.Create(
             post.Id,
@@ -119,6 +115,9 @@ public class DppSocialService : IDppSocialService
             }
         }
 
+        // The post, its platform record and asset links are added to the context and stored in a
+        // single save, so the links are persisted together with the post.
+        _dbContext.Set<DppSocialPost>().Add(post);
         await _dbContext.SaveChangesAsync(ct);
 
         _logger.LogInformation(
