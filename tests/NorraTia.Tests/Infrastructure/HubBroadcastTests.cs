@@ -66,15 +66,14 @@ public class HubBroadcastTests
     {
         var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
         var factory = new InMemoryTenantContexts(options);
-        OpsSession active, running;
+        OpsSession active, configuring;
         using (var context = factory.CreateDbContext())
         {
             var organization = LocalOperatorCurrentUserService.DevOrganizationId;
             active = OpsSession.Create(organization, Guid.NewGuid(), Guid.NewGuid(), "Tuesday night", "1950s");
-            running = OpsSession.Create(organization, Guid.NewGuid(), Guid.NewGuid(), "Dry run", null);
-            running.Start();
-            context.OpsSessions.AddRange(active, running);
-            context.Entry(active).Property(s => s.Status).CurrentValue = OpsSessionStatus.Active;
+            active.Start();
+            configuring = OpsSession.Create(organization, Guid.NewGuid(), Guid.NewGuid(), "Dry run", null);
+            context.OpsSessions.AddRange(active, configuring);
             await context.SaveChangesAsync();
         }
         var (hub, sent) = RecordingHub.Create();

@@ -1,7 +1,8 @@
 namespace NorraTia.Domain.Enums.RailCommand;
 
 /// <summary>
-/// Lifecycle status of an operating session.
+/// Lifecycle status of an operating session. OpsSession sets Running and Completed; the readers
+/// that ask for an active or a closed session name those same states Active and Closed.
 /// </summary>
 public enum OpsSessionStatus
 {
@@ -9,6 +10,6 @@ public enum OpsSessionStatus
     Running = 1,
     Paused = 2,
     Completed = 3,
-    Active = 4,
-    Closed = 5
+    Active = Running,
+    Closed = Completed
 }
