@@ -1,7 +1,8 @@
 namespace NorraTia.Domain.Entities;
 
 /// <summary>
-/// Lifecycle status of a bad order.
+/// Lifecycle status of a bad order. BadOrder sets Active and UnderRepair; readers that ask for a
+/// detected or open bad order name Active so, and for one in repair or in progress UnderRepair.
 /// </summary>
 public enum BadOrderStatus
 {
@@ -9,9 +10,9 @@ public enum BadOrderStatus
     Repaired = 1,
     Cancelled = 2,
     UnderRepair = 3,
-    Detected = 4,
+    Detected = Active,
     Verified = 5,
-    InRepair = 6,
-    Open = 7,
-    InProgress = 8
+    InRepair = UnderRepair,
+    Open = Active,
+    InProgress = UnderRepair
 }

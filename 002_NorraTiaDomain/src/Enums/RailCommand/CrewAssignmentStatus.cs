@@ -1,7 +1,8 @@
 namespace NorraTia.Domain.Enums.RailCommand;
 
 /// <summary>
-/// Lifecycle status of a crew assignment.
+/// Lifecycle status of a crew assignment. CrewAssignment.Create sets Active; readers that ask
+/// for an assigned crew name that same state Assigned.
 /// </summary>
 public enum CrewAssignmentStatus
 {
@@ -9,5 +10,5 @@ public enum CrewAssignmentStatus
     Released = 1,
     Expired = 2,
     Cancelled = 3,
-    Assigned = 4
+    Assigned = Active
 }

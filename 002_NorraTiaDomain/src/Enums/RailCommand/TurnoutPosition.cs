@@ -1,7 +1,9 @@
 namespace NorraTia.Domain.Enums.RailCommand;
 
 /// <summary>
-/// Position of a turnout as commanded or reported; Normal is 0.
+/// Position of a turnout as commanded or reported; Normal is 0. ClosedNormal, ClosedReversed and
+/// PositionUnknown are the names the cell geometry reads for the Normal, Reverse and Unknown
+/// positions the layout and the track editor set.
 /// </summary>
 public enum TurnoutPosition
 {
@@ -9,7 +11,7 @@ public enum TurnoutPosition
     Reverse = 1,
     Unknown = 2,
     Intermediate = 3,
-    ClosedNormal = 4,
-    ClosedReversed = 5,
-    PositionUnknown = 6
+    ClosedNormal = Normal,
+    ClosedReversed = Reverse,
+    PositionUnknown = Unknown
 }
