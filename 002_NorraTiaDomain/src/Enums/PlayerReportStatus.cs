@@ -1,7 +1,8 @@
 namespace NorraTia.Domain.Enums;
 
 /// <summary>
-/// Lifecycle status of a player report.
+/// Lifecycle status of a player report. A report the moderation feature submits is Submitted,
+/// the same state the queue and the moderation services call Pending.
 /// </summary>
 public enum PlayerReportStatus
 {
@@ -13,5 +14,5 @@ public enum PlayerReportStatus
     Resolved = 5,
     Rejected = 6,
     UnderReview = 7,
-    Submitted = 8
+    Submitted = Pending
 }
