@@ -197,7 +197,7 @@ public class MissingHandlersTests
         await Seed(provider, c =>
         {
             c.RollingStockCategories.Add(hopper);
-            c.Users.AddRange(new ApplicationUser { Id = Me, UserName = "me@example.org" }, new ApplicationUser { Id = ann, UserName = "ann@example.org" });
+            c.Users.Add(new ApplicationUser { Id = ann, UserName = "ann@example.org" });
             c.SecuritySettings.Add(SecuritySettings.Create(Org, passwordMinLength: 12, maxLoginAttempts: 4));
         });
         await Seed(provider, c =>
@@ -216,7 +216,7 @@ public class MissingHandlersTests
         var security = await Send(provider, d => d.QueryAsync(new GetSecuritySettingsQuery()));
         Assert.Equal((Org, 12, 4), (security.OrganizationId, security.PasswordMinLength, security.MaxFailedLoginAttempts));
         var templates = await Send(provider, d => d.QueryAsync(new GetUserTemplatesQuery { OrganizationId = Org, UserId = Me }));
-        Assert.Equal([("Club caboose", false, "ann@example.org"), ("My boxcar", true, "me@example.org")], templates.Select(t => (t.Name, t.IsOwner, t.CreatedByName)));
+        Assert.Equal([("Club caboose", false, "ann@example.org"), ("My boxcar", true, "")], templates.Select(t => (t.Name, t.IsOwner, t.CreatedByName)));
     }
 
     [Fact]

@@ -25,26 +25,42 @@ public class GetUserTemplatesQueryHandler : IQueryHandler<GetUserTemplatesQuery,
         GetUserTemplatesQuery query,
         CancellationToken cancellationToken = default)
     {
-        return await _context.AssetTemplates
+        var templates = await _context.AssetTemplates
             .Where(t => t.OrganizationId == query.OrganizationId && t.DeletedAt == null
                 && (t.UserId == query.UserId || (query.IncludeShared && t.IsShared)))
             .OrderBy(t => t.Name)
-            .Select(t => new AssetTemplateDto
+            .Select(t => new
             {
-                Id = t.Id,
-                Name = t.Name,
-                Description = t.Description,
-                TemplateData = t.TemplateData,
-                IsShared = t.IsShared,
-                IsOwner = t.UserId == query.UserId,
-                Scale = t.Scale,
-                Type = t.Type,
-                Manufacturer = t.Manufacturer,
-                UsageCount = t.UsageCount,
-                LastUsedAt = t.LastUsedAt,
-                CreatedAt = t.CreatedAt,
-                CreatedByName = t.User != null ? t.User.DisplayName ?? t.User.UserName ?? string.Empty : string.Empty
+                Dto = new AssetTemplateDto
+                {
+                    Id = t.Id,
+                    Name = t.Name,
+                    Description = t.Description,
+                    TemplateData = t.TemplateData,
+                    IsShared = t.IsShared,
+                    IsOwner = t.UserId == query.UserId,
+                    Scale = t.Scale,
+                    Type = t.Type,
+                    Manufacturer = t.Manufacturer,
+                    UsageCount = t.UsageCount,
+                    LastUsedAt = t.LastUsedAt,
+                    CreatedAt = t.CreatedAt
+                },
+                CreatedBy = t.UserId
             })
             .ToListAsync(cancellationToken);
+
+        // Creator names are looked up apart, so a template whose creator has no user row here is
+        // still listed (with an empty name).
+        var creatorIds = templates.Select(t => t.CreatedBy).Distinct().ToList();
+        var names = await _context.Users
+            .Where(u => creatorIds.Contains(u.Id))
+            .ToDictionaryAsync(u => u.Id, u => u.DisplayName ?? u.UserName ?? string.Empty, cancellationToken);
+
+        return templates.Select(t =>
+        {
+            t.Dto.CreatedByName = names.GetValueOrDefault(t.CreatedBy, string.Empty);
+            return t.Dto;
+        }).ToList();
     }
 }
