@@ -75,13 +75,18 @@ public class AutoModerationService : IAutoModerationService
                     result.ViolationReasons.Add("Contains profanity or offensive language");
                     result.FilteredContent = profanityResult.FilteredContent;
                     
-                    // Only Block sets IsAllowed to false here. Flag, Autoblock and Filter leave it
-                    // at the result's default and change only the recommendation.
+                    // Block and ReplaceWithAsterisks set IsAllowed to false here (the latter so the
+                    // caller keeps the masked text). Flag, Autoblock and Filter leave it at the
+                    // result's default and change only the recommendation.
                     switch (settings.ProfanityFilterMode)
                     {
                         case ProfanityFilterMode.Block:
                             result.IsAllowed = false;
                             result.RecommendedAction = ModerationActionRecommendation.Block;
+                            break;
+                        case ProfanityFilterMode.ReplaceWithAsterisks:
+                            result.IsAllowed = false;
+                            result.RecommendedAction = ModerationActionRecommendation.Filter;
                             break;
                         case ProfanityFilterMode.Flag:
                             result.RecommendedAction = ModerationActionRecommendation.RequireReview;

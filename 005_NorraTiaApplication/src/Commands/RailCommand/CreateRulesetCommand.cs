@@ -70,7 +70,7 @@ public class CreateRulesetCommandHandler : ICommandHandler<CreateRulesetCommand,
         return new CreateRulesetResult
         {
             Success = true,
-            RulesetId = rulesetId
+            RulesetId = entity.Id
         };
     }
 }

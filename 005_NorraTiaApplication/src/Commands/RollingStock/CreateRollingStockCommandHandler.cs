@@ -265,6 +265,11 @@ public class CreateRollingStockCommandHandler : ICommandHandler<CreateRollingSto
                     purchaseFrom: command.PurchaseLocation);
             }
 
+            if (command.CurrentValue.HasValue)
+            {
+                rollingStock.SetValuation(command.CurrentValue.Value);
+            }
+
             // Notes
             if (!string.IsNullOrEmpty(command.Notes))
             {

@@ -96,7 +96,7 @@ public class GetModuleContentQueryHandler : IQueryHandler<GetModuleContentQuery,
             // First try the DB
             var dbQuestions = await _context.CertificationQuestionBanks
                 .Where(q => q.ModuleId == module.Id && q.IsActive
-                         && q.DeletedAt == null && (int)q.ExamType == 1)
+                         && q.DeletedAt == null && q.ExamType == QuestionExamType.KnowledgeCheck)
                 .OrderBy(q => q.CreatedAt)
                 .ToListAsync(cancellationToken);
 
