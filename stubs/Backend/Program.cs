@@ -1,6 +1,6 @@
 // A STAND-IN for the NorraTia cloud backend the desktop signs in to. It holds its data in memory,
 // loaded at start from seed.json (one user, one organization, one layout with a panel, the element
-// palette), and answers only the routes the desktop's BackendClient and Remote* catalogs call, in
+// palette, a small fleet), and answers only the routes the desktop's BackendClient and Remote* catalogs call, in
 // the camelCase JSON (enums by name) they read, with the Application DTOs where they exist.
 // Sign-in issues HMAC-signed JWTs (a fresh key each start) that every /api/rc route and the
 // operations hub require.
