@@ -9,10 +9,10 @@ public abstract class BaseEntity
     private readonly List<IDomainEvent> _domainEvents = new();
 
     /// <summary>
-    /// Primary key. Left empty on a new instance; EF Core assigns it when the entity is added
-    /// unless the entity or <see cref="OverrideId"/> sets it first.
+    /// Primary key, given to each new instance at construction (a <see cref="SequentialGuid"/>);
+    /// <see cref="OverrideId"/> or the persistence layer replaces it.
     /// </summary>
-    public Guid Id { get; protected set; }
+    public Guid Id { get; protected set; } = SequentialGuid.NewGuid();
 
     /// <summary>
     /// Identifier for external use (26-character ULID unless the entity sets its own).

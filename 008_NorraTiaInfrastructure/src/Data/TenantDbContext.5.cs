@@ -787,5 +787,17 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Micros
                 .IsUnique();
             entity.HasIndex(e => e.DeletedAt);
         });
+
+        // A BaseEntity carries its Id from construction, so the key is a value the application
+        // sets: a new entity reached through a navigation of a tracked one is inserted, not taken
+        // for an existing row. Runs last so every BaseEntity type in the model is covered.
+        foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(t => typeof(BaseEntity).IsAssignableFrom(t.ClrType)))
+        {
+            var idProperty = entityType.FindProperty(nameof(BaseEntity.Id));
+            if (idProperty is not null)
+            {
+                idProperty.ValueGenerated = Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never;
+            }
+        }
     }
 }
