@@ -23,7 +23,6 @@ public class FeatureComment : BaseEntity
 
         return new FeatureComment
         {
-            Id = SequentialGuid.NewGuid(),
             FeatureRequestId = featureRequestId,
             UserId = userId,
             ParentCommentId = parentCommentId,

@@ -50,7 +50,6 @@ public class FeatureRequest : BaseEntity
 
         return new FeatureRequest
         {
-            Id = SequentialGuid.NewGuid(),
             RequestedByUserId = userId,
             Title = title.Trim(),
             Description = description.Trim(),

@@ -25,7 +25,6 @@ public class FeatureVote : BaseEntity
     {
         var vote = new FeatureVote
         {
-            Id = SequentialGuid.NewGuid(),
             FeatureRequestId = featureRequestId,
             UserId = userId,
             OrganizationId = organizationId,

@@ -139,4 +139,31 @@ public class EntityIdImportTests
         var context2 = scope.ServiceProvider.GetRequiredService<TenantDbContext>();
         Assert.Equal(id, Assert.Single(await context2.SwitchMoves.ToListAsync()).SwitchListId);
     }
+
+    [Fact]
+    public async Task Steps_added_to_a_stored_schedule_are_inserted_and_the_schedule_is_updated()
+    {
+        using var provider = Provider();
+        var schedule = OperationsSchedule.Create(Guid.NewGuid(), Org, "Yard job", "Normal");
+        using (var seed = provider.CreateScope())
+        {
+            var context = seed.ServiceProvider.GetRequiredService<TenantDbContext>();
+            context.OperationsSchedules.Add(schedule);
+            await context.SaveChangesAsync();
+        }
+        using var scope = provider.CreateScope();
+
+        var result = await scope.ServiceProvider.GetRequiredService<IDispatcher>().SendAsync(new UpdateOperationsScheduleCommand
+        {
+            ScheduleId = schedule.Id,
+            Name = "Yard job east",
+            Steps = [new ScheduleStepDto { Order = 0, StepType = "Move", SpeedMph = 10 }, new ScheduleStepDto { Order = 1, StepType = "Wait", WaitDurationSeconds = 30 }]
+        });
+
+        Assert.True(result.Success, result.ErrorMessage);
+        using var check = provider.CreateScope();
+        var stored = await check.ServiceProvider.GetRequiredService<TenantDbContext>().OperationsSchedules.Include(s => s.Steps).SingleAsync();
+        Assert.Equal("Yard job east", stored.Name);
+        Assert.Equal(new[] { "Move", "Wait" }, stored.Steps.OrderBy(s => s.StepOrder).Select(s => s.StepType));
+    }
 }

@@ -80,7 +80,6 @@ public class DppSocialPost : BaseEntity, ITenantEntity
 
         return new DppSocialPost
         {
-            Id = Guid.NewGuid(),
             OrganizationId = organizationId,
             Title = title.Trim(),
             Content = content ?? string.Empty,

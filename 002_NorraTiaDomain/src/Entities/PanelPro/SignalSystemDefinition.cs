@@ -26,10 +26,8 @@ public class SignalSystemDefinition : BaseEntity
         if (string.IsNullOrWhiteSpace(name))
             throw new ArgumentException("Signal system name is required", nameof(name));
 
-        // The id is set here because callers file aspects under system.Id before saving.
         return new SignalSystemDefinition
         {
-            Id = SequentialGuid.NewGuid(),
             Name = name,
             Description = description,
             Country = country,

@@ -49,7 +49,6 @@ public class NpcRoleSkillBaseline : BaseEntity, ITenantEntity
         var now = DateTime.UtcNow;
         return new NpcRoleSkillBaseline
         {
-            Id = SequentialGuid.NewGuid(),
             OrganizationId = organizationId,
             RoleCode = roleCode.Trim(),
             Era = era,

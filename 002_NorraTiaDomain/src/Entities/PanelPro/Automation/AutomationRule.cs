@@ -26,7 +26,6 @@ public class AutomationRule : BaseEntity, ITenantEntity
     {
         var rule = new AutomationRule
         {
-            Id = SequentialGuid.NewGuid(),
             OrganizationId = organizationId,
             LayoutId = layoutId,
             CreatedAt = DateTime.UtcNow
