@@ -74,9 +74,7 @@ public class EntityIdImportTests
         var context = scope.ServiceProvider.GetRequiredService<TenantDbContext>();
         var names = await context.LayoutGraphNodes.ToDictionaryAsync(n => n.Id, n => n.Name);
         var edges = await context.LayoutGraphEdges.Where(e => e.LayoutId == layoutId).Select(e => new { e.SourceNodeId, e.TargetNodeId }).ToListAsync();
-        Assert.Equal(
-            new[] { ("A1", "TO1"), ("TO1", "TO2"), ("TO2", "A2") },
-            edges.Select(e => (names[e.SourceNodeId], names[e.TargetNodeId])).OrderBy(e => e.Item1 == "A1" ? 0 : e.Item1 == "TO1" ? 1 : 2));
+        Assert.Equal(new[] { ("A1", "TO1"), ("TO1", "TO2"), ("TO2", "A2") }.Order(), edges.Select(e => (names[e.SourceNodeId], names[e.TargetNodeId])).Order());
     }
 
     [Fact]
@@ -86,7 +84,6 @@ public class EntityIdImportTests
         provider.GetRequiredService<ElementTypeCatalogHolder>().SetCatalog(ElementTypeCatalog.CreateFromSnapshot(
         [
             new ElementTypeDto { Id = 1, Code = "straight", Band = SwitchboardBand.Track, DisplayName = "Straight", IsTrackElement = true },
-            new ElementTypeDto { Id = 2, Code = "unknown", Band = SwitchboardBand.Track, DisplayName = "Unknown" },
         ]));
         // A .yrrg zip whose project entry holds one straight run (2,5)-(3,5)-(4,5).
         var payload = new MemoryStream();
