@@ -287,6 +287,13 @@ public class LayoutTrafficProfile : BaseEntity, ITenantEntity
         UpdatedAt = DateTime.UtcNow;
     }
 
+    public void UpdateSessionScope(int trainsPerSession, int typicalSessionMinutes)
+    {
+        TrainsPerSession = trainsPerSession;
+        TypicalSessionMinutes = typicalSessionMinutes;
+        UpdatedAt = DateTime.UtcNow;
+    }
+
     public void SetSessionsPerMonth(int sessionsPerMonth)
     {
         // Zero or negative values are rejected. The setter is the only path that changes this
@@ -547,6 +554,7 @@ public class LayoutTurnout : BaseEntity, ITenantEntity
             TurnoutType = turnoutType,
             CenterX = centerX,
             CenterY = centerY,
+            CurrentState = "Unknown",
             CreatedAt = DateTime.UtcNow
         };
     }

@@ -146,11 +146,14 @@ public class ValuationComparable : BaseEntity, ITenantEntity
     }
 
     /// <summary>
-    /// Only touches UpdatedAt; AdjustedPriceUsdCents keeps the value given to Create when an
-    /// adjustment changes.
+    /// Applies the adjustments to the comparable's sale price when its MarketPriceHistory is
+    /// loaded; otherwise AdjustedPriceUsdCents keeps the value given to Create.
     /// </summary>
     private void RecalculateAdjustedPrice()
     {
+        if (MarketPriceHistory != null)
+            AdjustedPriceUsdCents = CalculateAdjustedPrice(MarketPriceHistory.SalePriceUsdCents,
+                ConditionAdjustmentPct, AgeAdjustmentPct, RarityAdjustmentPct, CustomAdjustmentPct);
         UpdatedAt = DateTime.UtcNow;
     }
 

@@ -10,6 +10,7 @@ namespace NorraTia.Infrastructure.Services;
 public class AchievementProgressService : IAchievementProgressService
 {
     private readonly IApplicationDbContext _context;
+    private static readonly JsonSerializerOptions CriteriaJsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     public AchievementProgressService(IApplicationDbContext context)
     {
@@ -266,13 +267,15 @@ public class AchievementProgressService : IAchievementProgressService
 
     /// <summary>
     /// Reads the "type" discriminator first, then deserializes the whole JSON into the matching
-    /// criteria type. It returns null when "type" is missing, when the type is unknown, or when the
-    /// JSON is invalid, so the caller skips that achievement.
+    /// criteria type, matching member names whatever their case. Single quotes, as the seeded
+    /// criteria use, are read as double quotes. It returns null when "type" is missing, when the
+    /// type is unknown, or when the JSON is invalid, so the caller skips that achievement.
     /// </summary>
     private AchievementCriteria? ParseCriteria(string unlockCriteriaJson)
     {
         try
         {
+            unlockCriteriaJson = unlockCriteriaJson.Replace('\'', '"');
             var json = JsonDocument.Parse(unlockCriteriaJson);
             var root = json.RootElement;
 
@@ -283,22 +286,22 @@ public class AchievementProgressService : IAchievementProgressService
 
             return type switch
             {
-                "session_count" => JsonSerializer.Deserialize<SessionCountCriteria>(unlockCriteriaJson),
-                "current_streak" => JsonSerializer.Deserialize<CurrentStreakCriteria>(unlockCriteriaJson),
-                "total_points" => JsonSerializer.Deserialize<TotalPointsCriteria>(unlockCriteriaJson),
-                "daily_puzzle_count" => JsonSerializer.Deserialize<DailyPuzzleCountCriteria>(unlockCriteriaJson),
-                "daily_puzzle_rank" => JsonSerializer.Deserialize<DailyPuzzleRankCriteria>(unlockCriteriaJson),
-                "daily_puzzle_perfect" => JsonSerializer.Deserialize<DailyPuzzlePerfectCriteria>(unlockCriteriaJson),
-                "certification_count" => JsonSerializer.Deserialize<CertificationCountCriteria>(unlockCriteriaJson),
-                "certification_all_types" => JsonSerializer.Deserialize<CertificationAllTypesCriteria>(unlockCriteriaJson),
-                "certification_level" => JsonSerializer.Deserialize<CertificationLevelCriteria>(unlockCriteriaJson),
-                "founding_member" => JsonSerializer.Deserialize<FoundingMemberCriteria>(unlockCriteriaJson),
-                "social_share" => JsonSerializer.Deserialize<SocialShareCriteria>(unlockCriteriaJson),
-                "night_owl" => JsonSerializer.Deserialize<NightOwlCriteria>(unlockCriteriaJson),
-                "photo_count" => JsonSerializer.Deserialize<PhotoCountCriteria>(unlockCriteriaJson),
-                "telegraph_post_count" => JsonSerializer.Deserialize<TelegraphPostCountCriteria>(unlockCriteriaJson),
-                "collection_completeness" => JsonSerializer.Deserialize<CollectionCompletenessCriteria>(unlockCriteriaJson),
-                "article_read_count" => JsonSerializer.Deserialize<ArticleReadCountCriteria>(unlockCriteriaJson),
+                "session_count" => JsonSerializer.Deserialize<SessionCountCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "current_streak" => JsonSerializer.Deserialize<CurrentStreakCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "total_points" => JsonSerializer.Deserialize<TotalPointsCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "daily_puzzle_count" => JsonSerializer.Deserialize<DailyPuzzleCountCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "daily_puzzle_rank" => JsonSerializer.Deserialize<DailyPuzzleRankCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "daily_puzzle_perfect" => JsonSerializer.Deserialize<DailyPuzzlePerfectCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "certification_count" => JsonSerializer.Deserialize<CertificationCountCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "certification_all_types" => JsonSerializer.Deserialize<CertificationAllTypesCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "certification_level" => JsonSerializer.Deserialize<CertificationLevelCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "founding_member" => JsonSerializer.Deserialize<FoundingMemberCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "social_share" => JsonSerializer.Deserialize<SocialShareCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "night_owl" => JsonSerializer.Deserialize<NightOwlCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "photo_count" => JsonSerializer.Deserialize<PhotoCountCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "telegraph_post_count" => JsonSerializer.Deserialize<TelegraphPostCountCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "collection_completeness" => JsonSerializer.Deserialize<CollectionCompletenessCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
+                "article_read_count" => JsonSerializer.Deserialize<ArticleReadCountCriteria>(unlockCriteriaJson, CriteriaJsonOptions),
                 _ => null
             };
         }

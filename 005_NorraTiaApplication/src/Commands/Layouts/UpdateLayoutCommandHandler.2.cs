@@ -68,11 +68,11 @@ public class UpdateLayoutCommandHandler : CQRSHandler
             if (!string.IsNullOrWhiteSpace(command.Name) || !string.IsNullOrWhiteSpace(command.Scale))
             {
                 // Runs only when Name or Scale is non-blank, so a request that changes only
-                // Description, Theme or Location leaves all of them unchanged. Description is
-                // passed as given, so a null here clears it.
+                // Description, Theme or Location leaves all of them unchanged. A null field
+                // keeps the stored value.
                 layout.UpdateDetails(
                     name: command.Name ?? layout.Name,
-                    description: command.Description,
+                    description: command.Description ?? layout.Description,
                     scale: command.Scale ?? layout.Scale,
                     theme: command.Theme ?? layout.Theme,
                     location: command.Location ?? layout.Location);

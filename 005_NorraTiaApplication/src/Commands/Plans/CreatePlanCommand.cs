@@ -45,7 +45,7 @@ public class CreatePlanCommandHandler : ICommandHandler<CreatePlanCommand, Resul
             p => p.Name == command.Name,
             cancellationToken);
 
-        if (existingPlan != null)
+        if (existingPlan.Any())
         {
             return Result.Fail("A plan with this name already exists.");
         }

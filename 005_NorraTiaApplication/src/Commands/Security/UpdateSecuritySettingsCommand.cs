@@ -29,7 +29,7 @@ public class UpdateSecuritySettingsCommand : ICommand<UpdateSecuritySettingsResu
     public bool SingleSessionPerUser { get; set; }
     public bool EnableIpRestrictions { get; set; }
     /// <summary>
-    /// Passed only when existing settings are updated; the create path does not receive it.
+    /// Applied by Update, on the first save as on later ones.
     /// </summary>
     public List<string> AllowedIpAddresses { get; set; } = new();
     public bool AllowDataExport { get; set; }
@@ -110,8 +110,8 @@ public class UpdateSecuritySettingsCommandHandler : ICommandHandler<UpdateSecuri
 
             if (securitySettings == null)
             {
-                // New settings receive only the core and password fields; the advanced, export and
-                // audit fields in the command are not passed on the create path.
+                // Create takes only the core and password fields; the Update below applies the
+                // advanced, export and audit fields to new settings too.
                 securitySettings = SecuritySettings.Create(
                     organizationId!.Value,
                     requireTwoFactor: command.RequireTwoFactor,
@@ -128,7 +128,7 @@ public class UpdateSecuritySettingsCommandHandler : ICommandHandler<UpdateSecuri
                 // The new settings are only tracked here and are written by the single save below.
                 await _context.SecuritySettings.AddAsync(securitySettings, cancellationToken);
             }
-            else
+            // Update applies the whole policy, to new and existing settings alike.
             {
                 securitySettings.Update(
                     requireTwoFactor: command.RequireTwoFactor,

@@ -153,6 +153,8 @@ public class SaveTrafficProfileCommandHandler : ICommandHandler<SaveTrafficProfi
                 command.EraStartYear,
                 command.EraEndYear);
 
+            existingProfile.UpdateSessionScope(command.TrainsPerSession, command.TypicalSessionMinutes);
+
             // Handle network connection
             if (command.ConnectToSharedNetwork && command.SharedNetworkEra.HasValue)
             {

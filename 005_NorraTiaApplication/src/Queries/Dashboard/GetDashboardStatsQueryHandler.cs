@@ -51,14 +51,12 @@ public class GetDashboardStatsQueryHandler : IQueryHandler<GetDashboardStatsQuer
 
         // Get active listings count
         var activeListings = await _context.MarketplaceListings
-            .Where(l => l.SellerId == tenantId.Value && l.Status == ListingStatus.Active)
+            .Where(l => l.OrganizationId == tenantId.Value && l.Status == ListingStatus.Active)
             .CountAsync(cancellationToken);
 
         // Get photos analyzed count
         var photosAnalyzed = await _context.Photos
-            .Where(p => p.OrganizationId == tenantId.Value && p.DeletedAt == null)
-            .OrderByDescending(p => p.CreatedAt)
-            .Take(5)
+            .Where(p => p.OrganizationId == tenantId.Value && p.DeletedAt == null && p.AnalysisCompletedAt != null)
             .CountAsync(cancellationToken);
 
         // Get recent sales (last 30 days)
@@ -66,7 +64,7 @@ public class GetDashboardStatsQueryHandler : IQueryHandler<GetDashboardStatsQuer
         // A listing's sale time is taken from UpdatedAt, and the same thirtyDaysAgo cutoff is used
         // for the maintenance count, so both figures cover the same window.
         var recentSales = await _context.MarketplaceListings
-            .Where(l => l.SellerId == tenantId.Value 
+            .Where(l => l.OrganizationId == tenantId.Value 
                 && l.Status == ListingStatus.Sold
                 && l.UpdatedAt >= thirtyDaysAgo
                 && l.DeletedAt == null)
@@ -77,7 +75,7 @@ public class GetDashboardStatsQueryHandler : IQueryHandler<GetDashboardStatsQuer
         // SalePriceCents is summed as whole cents; a null price adds 0, and the total is divided
         // by 100 when the DTO is built.
         var monthlyRevenue = await _context.MarketplaceListings
-            .Where(l => l.SellerId == tenantId.Value 
+            .Where(l => l.OrganizationId == tenantId.Value 
                 && l.Status == ListingStatus.Sold
                 && l.UpdatedAt >= startOfMonth
                 && l.DeletedAt == null)

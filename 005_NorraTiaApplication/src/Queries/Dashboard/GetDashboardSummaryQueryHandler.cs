@@ -127,13 +127,13 @@ public class GetDashboardSummaryQueryHandler : IQueryHandler<GetDashboardSummary
             .Where(g => g.OrganizationId == tenantId && g.Status == DuplicateStatus.Pending)
             .CountAsync(cancellationToken);
 
-        // Listings match on SellerId, not OrganizationId, compared against the tenant id.
+        // Listings are the organization's by OrganizationId; SellerId names the member who listed.
         var activeListings = await _context.MarketplaceListings
-            .Where(l => l.SellerId == tenantId && l.Status == ListingStatus.Active)
+            .Where(l => l.OrganizationId == tenantId && l.Status == ListingStatus.Active)
             .CountAsync(cancellationToken);
 
         var inactiveListings = await _context.MarketplaceListings
-            .Where(l => l.SellerId == tenantId && l.Status != ListingStatus.Active)
+            .Where(l => l.OrganizationId == tenantId && l.Status != ListingStatus.Active)
             .CountAsync(cancellationToken);
 
         // === Photo telemetry ===

@@ -56,10 +56,10 @@ public class GetMaintenanceReportQueryHandler : IQueryHandler<GetMaintenanceRepo
         var upcomingList = allMaintenanceRecords.Where(r => r.Status == MaintenanceStatus.Scheduled && r.ScheduledDate.HasValue && r.ScheduledDate.Value >= now && r.ScheduledDate.Value <= now.AddDays(30)).ToList();
 
         int totalTotalScheduled = filteredRecords.Count(r => r.ScheduledDate.HasValue);
-        int totalTotalCompleted = filteredRecords.Count(r => r.Status == MaintenanceStatus.Completed);
-        // Numerator counts completed records even without a ScheduledDate while the denominator
-        // needs one, so the figure can exceed 100; with nothing scheduled it reports 100. Example:
-        // 3 completed of 4 scheduled gives (int)75.0 = 75.
+        int totalTotalCompleted = filteredRecords.Count(r => r.ScheduledDate.HasValue && r.Status == MaintenanceStatus.Completed);
+        // Both counts take only scheduled records, as the monthly trend does, so the figure stays
+        // within 100; with nothing scheduled it reports 100. Example: 3 completed of 4 scheduled
+        // gives (int)75.0 = 75.
         int scheduleCompliance = totalTotalScheduled > 0 ? (int)((decimal)totalTotalCompleted / totalTotalScheduled * 100) : 100;
 
         var parts = await _context.MaintenanceParts.AsNoTracking().Where(p => p.OrganizationId == organizationId && p.DeletedAt == null).ToListAsync(cancellationToken);

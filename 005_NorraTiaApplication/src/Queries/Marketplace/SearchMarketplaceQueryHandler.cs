@@ -26,6 +26,7 @@ public class SearchMarketplaceQueryHandler : IQueryHandler<SearchMarketplaceQuer
     {
         // Base query - only show active listings
         var queryable = _context.MarketplaceListings
+            .AsNoTracking()
             .Include(l => l.RollingStock)
             .Include(l => l.Seller)
             .Include(l => l.Organization)

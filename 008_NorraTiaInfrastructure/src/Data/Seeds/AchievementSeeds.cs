@@ -17,7 +17,7 @@ public static class AchievementSeeds
     {
         // Arguments per entry are code, name, description, category, reward points, a criteria
         // string, organization, tier from 1 to 5, and a flag. The criteria strings use single
-        // quotes, so a strict JSON parser would reject them as they stand. Within a category the
+        // quotes, which AchievementProgressService reads as double quotes. Within a category the
         // tier rises with the threshold and the reward, for example STREAK_3 is tier 1 for 150 and
         // STREAK_100 is tier 5 for 5000. Tiers are not contiguous: Streaks skips 3 and Points uses
         // 1, 3 and 5. Only STREAK_100 and POINTS_100000 pass true for the final flag.

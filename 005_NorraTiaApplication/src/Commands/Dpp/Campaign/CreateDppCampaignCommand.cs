@@ -97,6 +97,7 @@ public class CreateDppCampaignCommandHandler : ICommandHandler<CreateDppCampaign
                 command.Name,
                 command.Objective,
                 command.CampaignType);
+            campaign.Update(description: command.Description);
 
             // Called unconditionally, so a campaign with neither budget still receives the
             // currency, which defaults to "USD".
