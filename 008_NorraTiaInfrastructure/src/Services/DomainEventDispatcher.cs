@@ -48,10 +48,9 @@ public sealed class DomainEventDispatcher : IDomainEventDispatcher
         {
             try
             {
-                // Found by name through reflection; a handler with more than one public
-                // HandleAsync overload makes GetMethod throw, and that is logged as a handler
-                // error.
-                var method = handler.GetType().GetMethod("HandleAsync");
+                // Taken from the closed handler interface, so a handler with several HandleAsync
+                // overloads (one per event type it handles) gets the one for this event.
+                var method = handlerType.GetMethod("HandleAsync");
                 if (method is null)
                 {
                     _logger.LogWarning("Handler {HandlerType} missing HandleAsync method", handler.GetType().FullName);

@@ -102,6 +102,7 @@ public sealed class IssueLicenseTokenCommandHandler : ICommandHandler<IssueLicen
             .Include(s => s.Plan)
             .Where(s => s.Status == SubscriptionStatus.Trialing
                      || s.Status == SubscriptionStatus.Active
+                     || s.Status == SubscriptionStatus.PendingCancellation
                      || s.Status == SubscriptionStatus.PastDue
                      || s.Status == SubscriptionStatus.Unpaid
                      || s.Status == SubscriptionStatus.Cancelled

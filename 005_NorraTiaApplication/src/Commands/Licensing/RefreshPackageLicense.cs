@@ -50,6 +50,7 @@ public sealed class RefreshPackageLicenseCommandHandler : ICommandHandler<Refres
             .Include(s => s.Plan)
             .Where(s => s.Status == SubscriptionStatus.Trialing
                      || s.Status == SubscriptionStatus.Active
+                     || s.Status == SubscriptionStatus.PendingCancellation
                      || s.Status == SubscriptionStatus.PastDue
                      || s.Status == SubscriptionStatus.Unpaid
                      || s.Status == SubscriptionStatus.Cancelled

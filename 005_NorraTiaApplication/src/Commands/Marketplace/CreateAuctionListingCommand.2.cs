@@ -236,7 +236,7 @@ public class CreateAuctionListingCommandHandler : ICommandHandler<CreateAuctionL
                 rollingStockId: command.RollingStockId,
                 sellerId: command.SellerId,
                 title: command.Title,
-                description: command.Description,
+                description: command.Description ?? string.Empty,
                 startingBidCents: command.StartingBidCents,
                 auctionEndsAt: endTime,
                 reservePriceCents: command.ReservePriceCents,

@@ -41,7 +41,7 @@ public class UpdatePlanDetailsCommandHandler : ICommandHandler<UpdatePlanDetails
                 p => p.Name == command.Name && p.Id != command.PlanId,
                 cancellationToken);
 
-            if (existingPlan != null)
+            if (existingPlan.Any())
             {
                 return Result.Fail("A plan with this name already exists.");
             }

@@ -45,7 +45,7 @@ public class CreatePromptTemplateCommandHandler : ICommandHandler<CreatePromptTe
             p => p.OrganizationId == organizationId && p.Name == command.Name,
             cancellationToken);
 
-        if (existing != null)
+        if (existing.Any())
         {
             return Result<Guid>.Fail($"A prompt template named '{command.Name}' already exists");
         }

@@ -91,8 +91,10 @@ public class RespondToTransferCommandHandler : ICommandHandler<RespondToTransfer
             // on membership in the request's recipient organization.
             var respondingOrgId = _currentUserService.OrganizationId;
 
-            // Load transfer request with related data
+            // Load transfer request with related data; it is held under the sender's tenant, so
+            // the filters are bypassed and the recipient membership check below decides.
             var transferRequest = await _context.TransferRequests
+                .IgnoreQueryFilters()
                 .Include(t => t.RollingStock)
                 .FirstOrDefaultAsync(t => t.Id == command.TransferRequestId && t.DeletedAt == null, cancellationToken);
 
@@ -153,7 +155,8 @@ public class RespondToTransferCommandHandler : ICommandHandler<RespondToTransfer
     {
         // Verify the rolling stock item still exists and belongs to the sender's organization
         var rollingStock = await _context.RollingStocks
-            .FirstOrDefaultAsync(r => r.Id == transferRequest.RollingStockId &&
+            .IgnoreQueryFilters()
+            .FirstOrDefaultAsync(r => r.Id == transferRequest.RollingStockId && r.DeletedAt == null &&
                                       r.OrganizationId == transferRequest.SenderOrganizationId, cancellationToken);
 
         if (rollingStock is null)

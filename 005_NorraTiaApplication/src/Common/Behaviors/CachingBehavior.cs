@@ -8,21 +8,25 @@ namespace NorraTia.Application.Common.Behaviors;
 /// <summary>
 /// Serves <see cref="ICacheableQuery"/> results from the in-memory cache, then (when the query
 /// asks for it) from the distributed cache, and runs the handler only on a miss. The key is the
-/// query type, its prefix and its serialized parameters.
+/// query type, the caller's tenant, its prefix and its serialized parameters, so one organization
+/// never gets another's cached result.
 /// </summary>
 public class CachingBehavior<TRequest, TResponse> : IPipelineBehavior<TRequest, TResponse>
 {
     private readonly IMemoryCache _memoryCache;
     private readonly IDistributedCache _distributedCache;
+    private readonly ITenantService _tenantService;
     private readonly ILogger<CachingBehavior<TRequest, TResponse>> _logger;
 
     public CachingBehavior(
         IMemoryCache memoryCache,
         IDistributedCache distributedCache,
+        ITenantService tenantService,
         ILogger<CachingBehavior<TRequest, TResponse>> logger)
     {
         _memoryCache = memoryCache;
         _distributedCache = distributedCache;
+        _tenantService = tenantService;
         _logger = logger;
     }
 
@@ -36,7 +40,7 @@ public class CachingBehavior<TRequest, TResponse> : IPipelineBehavior<TRequest, 
             return await next();
         }
 
-        var cacheKey = $"{typeof(TRequest).FullName}:{cacheable.CacheKeyPrefix}:{JsonSerializer.Serialize(request)}";
+        var cacheKey = $"{typeof(TRequest).FullName}:{_tenantService.CurrentTenantId}:{cacheable.CacheKeyPrefix}:{JsonSerializer.Serialize(request)}";
 
         if (_memoryCache.TryGetValue(cacheKey, out TResponse? cached) && cached is not null)
         {

@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
@@ -113,11 +115,16 @@ public class NorraTiaInventoryIngestor : IProductDataIngestor
             }
 
             // The JSON comes from FetchDataAsync above, so it deserializes straight back to
-            // RollingStock. IgnoreCycles during serialization writes looped navigation references
-            // as null, and they come back that way.
+            // RollingStock, through its non-public setters too (the entity sets nothing publicly).
+            // IgnoreCycles during serialization writes looped navigation references as null, and
+            // they come back that way.
             var items = JsonSerializer.Deserialize<List<RollingStock>>(
                 rawData.Json,
-                new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                new JsonSerializerOptions
+                {
+                    PropertyNameCaseInsensitive = true,
+                    TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { IncludeNonPublicSetters } }
+                });
 
             if (items == null || !items.Any())
             {
@@ -200,6 +207,13 @@ public class NorraTiaInventoryIngestor : IProductDataIngestor
                 CheckedAt = DateTime.UtcNow
             };
         }
+    }
+
+    private static void IncludeNonPublicSetters(JsonTypeInfo typeInfo)
+    {
+        foreach (var property in typeInfo.Properties)
+            if (property.Set is null && property.AttributeProvider is PropertyInfo { SetMethod: { } setter })
+                property.Set = (target, value) => setter.Invoke(target, new[] { value });
     }
 
     /// <summary>

@@ -98,9 +98,8 @@ public class DataRoutingService
 
                 try
                 {
-                    // Each selected sink receives the whole batch, including records it would not
-                    // accept; filtering per record is up to the sink.
-                    var sinkResult = await sink.WriteBatchAsync(products, context, cancellationToken);
+                    // Each selected sink receives only the records its CanAccept takes.
+                    var sinkResult = await sink.WriteBatchAsync(products.Where(p => sink.CanAccept(p, context)).ToList(), context, cancellationToken);
                     result.SinkResults.Add(sinkResult);
                     // Totals add up across sinks, so one record written to three sinks counts
                     // three times.

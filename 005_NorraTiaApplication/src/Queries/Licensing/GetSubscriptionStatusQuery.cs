@@ -50,11 +50,12 @@ public sealed class GetSubscriptionStatusQueryHandler
         GetSubscriptionStatusQuery query, CancellationToken cancellationToken)
     {
         // The query has no organization filter, so it reads whatever subscriptions the context
-        // exposes and picks the newest by CreatedAt among the six listed statuses; a newer row in
+        // exposes and picks the newest by CreatedAt among the seven listed statuses; a newer row in
         // another status is ignored.
         var subscription = await _context.OrganizationSubscriptions
             .Include(s => s.Plan)
             .Where(s => s.Status == SubscriptionStatus.Active
+                     || s.Status == SubscriptionStatus.PendingCancellation
                      || s.Status == SubscriptionStatus.Trialing
                      || s.Status == SubscriptionStatus.PendingReactivation
                      || s.Status == SubscriptionStatus.PastDue

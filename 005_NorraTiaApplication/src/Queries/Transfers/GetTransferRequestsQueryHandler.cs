@@ -24,7 +24,10 @@ public class GetTransferRequestsQueryHandler : IQueryHandler<GetTransferRequests
         // instead of every organisation's requests.
         if (orgId == Guid.Empty) return new GetTransferRequestsResult();
 
+        // A request is held under its sender's tenant, so the filters are bypassed and the rows
+        // are read by the sender and recipient organizations below.
         IQueryable<TransferRequest> transfersQueryable = _context.TransferRequests
+            .IgnoreQueryFilters()
             .Include(t => t.SenderOrganization)
             .Include(t => t.RecipientOrganization)
             .Where(t => t.DeletedAt == null);
@@ -98,6 +101,7 @@ public class GetTransferRequestsQueryHandler : IQueryHandler<GetTransferRequests
         var userIds = transfers.Select(i => i.Id).ToList();
         
         var transferUsers = await _context.TransferRequests
+             .IgnoreQueryFilters()
              .Where(t => userIds.Contains(t.Id))
              .Select(t => new { t.Id, t.SenderUserId, t.RecipientUserId })
              .ToListAsync(cancellationToken);

@@ -42,6 +42,10 @@ public sealed class SubscriptionGracePeriodService : ISubscriptionGracePeriodSer
             };
         }
 
+        // A free plan is the free tier whatever its status: unpaid and locked, as with no row.
+        if (subscription.Plan?.PlanType is PlanType.FreeLimited or PlanType.Free)
+            return ComputeState(null);
+
         // A missing Plan falls back to "Free", but the switch below still decides access, so a
         // paid status with no plan keeps desktop access.
         var tier = subscription.Plan?.Tier.ToString() ?? "Free";

@@ -1,13 +1,14 @@
 using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
+using NorraTia.Domain.Constants;
 using NorraTia.Domain.Entities;
 
 namespace NorraTia.Application.Services.Webb;
 
 /// <summary>
-/// Per-organisation monthly spending limit. Guid.Empty is the system scope: CanProceedAsync always
-/// allows it and RecordCostAsync skips it, so no usage row exists for it.
+/// Per-organisation monthly spending limit. The system organization is the system scope: CanProceedAsync
+/// always allows it and RecordCostAsync skips it, so no usage row exists for it.
 /// </summary>
 public sealed class TenantWebbUsageGuard : ITenantWebbUsageGuard
 {
@@ -17,8 +18,8 @@ public sealed class TenantWebbUsageGuard : ITenantWebbUsageGuard
 
     public async Task<TenantWebbUsage> GetOrCreateAsync(Guid organizationId, CancellationToken ct)
     {
-        if (organizationId == Guid.Empty)
-            throw new InvalidOperationException("System content scope (Guid.Empty) is unlimited and not tracked.");
+        if (SystemEntityIds.IsSystemOrganization(organizationId))
+            throw new InvalidOperationException("System content scope (the system organization) is unlimited and not tracked.");
 
         // The month comes from UTC, so rows roll over at midnight UTC on the first of the month.
         var now = DateTime.UtcNow;
@@ -42,7 +43,7 @@ public sealed class TenantWebbUsageGuard : ITenantWebbUsageGuard
 
     public async Task<bool> CanProceedAsync(Guid organizationId, decimal estimatedCost, CancellationToken ct)
     {
-        if (organizationId == Guid.Empty) return true; // system content is unlimited
+        if (SystemEntityIds.IsSystemOrganization(organizationId)) return true; // system content is unlimited
         var u = await GetOrCreateAsync(organizationId, ct);
         // Checks the estimate before the call; the actual cost is only added afterwards by
         // RecordCostAsync.
@@ -51,7 +52,7 @@ public sealed class TenantWebbUsageGuard : ITenantWebbUsageGuard
 
     public async Task RecordCostAsync(Guid organizationId, decimal cost, CancellationToken ct)
     {
-        if (organizationId == Guid.Empty) return;
+        if (SystemEntityIds.IsSystemOrganization(organizationId)) return;
         var u = await GetOrCreateAsync(organizationId, ct);
         u.AddCost(cost);
         await _ctx.SaveChangesAsync(ct);
