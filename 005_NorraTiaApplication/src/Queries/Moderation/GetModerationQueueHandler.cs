@@ -114,7 +114,8 @@ public class GetModerationQueueHandler : IQueryHandler<GetModerationQueueQuery, 
             {
                 "newest" => reportsQuery.OrderByDescending(pr => pr.SubmittedAt),
                 "oldest" => reportsQuery.OrderBy(pr => pr.SubmittedAt),
-                // Priority is text (SetPriority's Critical, High, Normal, Low), ranked rather than sorted alphabetically.
+                // Priority is text (SetPriority's Critical, High, Normal, Low), so it is ranked
+                // rather than sorted alphabetically.
                 "priority" => reportsQuery.OrderByDescending(pr => pr.Priority == "Critical" ? 3 : pr.Priority == "High" ? 2 : pr.Priority == "Normal" ? 1 : 0).ThenByDescending(pr => pr.SubmittedAt),
                 "severity" => reportsQuery.OrderByDescending(pr => pr.Severity).ThenByDescending(pr => pr.SubmittedAt),
                 _ => reportsQuery.OrderByDescending(pr => pr.SubmittedAt)

@@ -7,8 +7,8 @@ using NorraTia.Domain.Entities;
 namespace NorraTia.Application.Services.Webb;
 
 /// <summary>
-/// Per-organisation monthly spending limit. The system organization is the system scope: CanProceedAsync
-/// always allows it and RecordCostAsync skips it, so no usage row exists for it.
+/// Per-organisation monthly spending limit. The system organization is the system scope:
+/// CanProceedAsync always allows it and RecordCostAsync skips it, so no usage row exists for it.
 /// </summary>
 public sealed class TenantWebbUsageGuard : ITenantWebbUsageGuard
 {
