@@ -185,8 +185,8 @@ public class CreateWishlistItemCommandHandler : ICommandHandler<CreateWishlistIt
         if (targetWishlistId.HasValue)
         {
             // Only live items are loaded, so the recalculated totals ignore soft-deleted items.
-            // The new item is still unsaved, but the change tracker's fix-up already puts it in
-            // Items when the wishlist loads, so it is added by hand only when it is missing.
+            // The new item is still unsaved, but the change tracker's fix-up puts it in Items when
+            // the wishlist loads.
             var wishlist = await _context.Wishlists
                 .Include(w => w.Items.Where(i => i.DeletedAt == null))
                 .FirstOrDefaultAsync(w => w.Id == targetWishlistId.Value
@@ -195,8 +195,6 @@ public class CreateWishlistItemCommandHandler : ICommandHandler<CreateWishlistIt
 
             if (wishlist is not null)
             {
-                if (!wishlist.Items.Contains(wishlistItem))
-                    wishlist.Items.Add(wishlistItem);
                 // Recalculating after the add makes ItemCount and TotalValue include the new item;
                 // for example, 2 live items worth 40 and 60 plus a new one at 25 give ItemCount 3
                 // and TotalValue 125, if totals sum estimated prices.
