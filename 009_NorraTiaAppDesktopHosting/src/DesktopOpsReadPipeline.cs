@@ -2,8 +2,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Interfaces;
 using NorraTia.Application.Services.RailCommand;
+using NorraTia.Domain.RailCommand.Routes;
 using NorraTia.Domain.RailCommand.Safety;
 using NorraTia.Domain.RailCommand.Trains;
+using NorraTia.Domain.Topology.Algorithms;
 using NorraTia.Infrastructure.Extensions;
 using NorraTia.Infrastructure.Services.RailCommand;
 
@@ -16,7 +18,7 @@ namespace NorraTia.App.Desktop.Hosting;
 public static class DesktopOpsReadPipeline
 {
     /// <summary>
-    /// Registers the graph services, the interlocking, train-handoff and train-view services,
+    /// Registers the graph services, the interlocking, route, train-handoff and train-view services,
     /// the in-memory event store, the null and simulator adapters, the authority-gated hardware
     /// adapter, the operations engine, the occupancy and external state-delta ingresses with
     /// their producers, and the event subscriber service.
@@ -35,6 +37,9 @@ public static class DesktopOpsReadPipeline
         services.AddSingleton<IInterlockingKernel, InterlockingKernel>();
         services.AddSingleton<ITrainDescriptionMatcher, TrainDescriptionMatcher>();
         services.AddSingleton<ITrainHandoffEngine, TrainHandoffEngine>();
+        // The route request's pathfinder and route manager (the CTC panel's entry-exit routes).
+        services.AddSingleton<IRoutePathfinder, DijkstraPathfinder>();
+        services.AddSingleton<IRouteManager, RouteManager>();
         services.AddScoped<ITrainGatingService, TrainGatingService>();
         services.AddScoped<ITrainViewAssembler, TrainViewAssembler>();
         services.AddScoped<ITrainAuthorityEvaluator, TrainAuthorityEvaluator>();

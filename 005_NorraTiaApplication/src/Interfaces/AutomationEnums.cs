@@ -139,10 +139,15 @@ public enum RuntimeAuthorityOutcome
     SimOnly,
     Physical,
     Unavailable,
-    Simulated,
-    Authoritative,
-    DigitalTwinLive,
-    PhysicalLayerPlugin,
+    /// <summary>
+    /// The names the event subscriber and the gated hardware adapter read are aliases: the
+    /// simulator's state (SimOnly) is also Simulated and DigitalTwinLive, and the hardware's
+    /// (Physical) is also Authoritative and PhysicalLayerPlugin.
+    /// </summary>
+    Simulated = SimOnly,
+    Authoritative = Physical,
+    DigitalTwinLive = SimOnly,
+    PhysicalLayerPlugin = Physical,
 }
 
 /// <summary>

@@ -120,10 +120,8 @@ public class DeriveLayoutGraphCommandHandler : ICommandHandler<DeriveLayoutGraph
             };
         }
 
-        // Derive graph
-        var result = _graphDerivation.DeriveGraph(panels, cells, command.LayoutId, tenantId);
-
-        // Clear old graph IDs on cells (they'll be replaced)
+        // Clear old graph IDs on cells (they'll be replaced); cleared before deriving, since a
+        // cell that still carries a node id keeps it in the derivation
         foreach (var cell in cells)
         {
             // Links are cleared before the new ones are set, so a cell the new maps do not cover
@@ -137,6 +135,9 @@ public class DeriveLayoutGraphCommandHandler : ICommandHandler<DeriveLayoutGraph
                 cell.SetGraphEdgeId(null);
             }
         }
+
+        // Derive graph
+        var result = _graphDerivation.DeriveGraph(panels, cells, command.LayoutId, tenantId);
 
         // Soft-delete existing graph nodes/edges for this layout (topology re-derived wholesale).
         var existingEdges = await _context.LayoutGraphEdges

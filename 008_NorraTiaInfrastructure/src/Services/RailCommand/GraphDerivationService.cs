@@ -9,9 +9,13 @@ namespace NorraTia.Infrastructure.Services.RailCommand;
 
 /// <summary>
 /// Derives the layout graph from the switchboard: every track cell whose element does not simply
-/// pass track through (an end, a turnout, a crossing) becomes a node, and each run of
-/// pass-through cells between two such cells becomes an edge. Cells join where each one's port
-/// points at the other, after the element's ports are turned by the cell's orientation.
+/// pass track through (an end, a turnout, a crossing) becomes a node, as does the track cell a
+/// signal stands on or beside, and each run of pass-through cells between two such cells becomes
+/// an edge. Cells join where each one's port
+/// points at the other, after the element's ports are turned by the cell's orientation. A node
+/// cell that carries a graph node id (saved by the last derivation) keeps it, so the graph derived
+/// on read names the nodes the cells were patched with. Nodes and edges are made in service
+/// (Idle, the database's default), not Decommissioned, the enum's default that readers drop.
 /// </summary>
 public sealed class GraphDerivationService : IGraphDerivationService
 {
@@ -57,10 +61,42 @@ public sealed class GraphDerivationService : IGraphDerivationService
                 ports.Count == 1 ? GraphNodeType.END_NODE : GraphNodeType.TURNOUT,
                 cell.Col,
                 cell.Row);
-            node.OverrideId(SequentialGuid.NewGuid());
+            node.OverrideId(cell.GraphNodeId ?? SequentialGuid.NewGuid());
+            node.SetOperationalStatus(OperationalStatus.Idle);
             nodes.Add(node);
             nodeByCell[cell.Id] = node;
             cellToNode[cell.Id] = node.Id;
+        }
+
+        // A signal cell binds to the track it stands on or beside (below, above, then either side):
+        // that track cell becomes a signal node unless it is a node already, so the signal shares it.
+        foreach (var signal in cells.Where(c => c.Band == SwitchboardBand.Signals))
+        {
+            var offsets = new[] { (0, 0), (0, 1), (0, -1), (1, 0), (-1, 0) };
+            var track = offsets.Select(o => grid.TryGetValue((signal.PanelId, signal.Col + o.Item1, signal.Row + o.Item2), out var t) ? t.Cell : null)
+                .FirstOrDefault(c => c is not null);
+            if (track is null)
+            {
+                warnings.Add($"Signal at {signal.Col},{signal.Row} stands by no track; no node made");
+                continue;
+            }
+            if (!nodeByCell.TryGetValue(track.Id, out var signalNode))
+            {
+                var code = _catalog.GetById(signal.ElementTypeId).Code;
+                signalNode = LayoutGraphNode.Create(
+                    layoutId,
+                    organizationId,
+                    string.IsNullOrWhiteSpace(signal.Name) ? $"{code} {signal.Col},{signal.Row}" : signal.Name,
+                    GraphNodeType.SignalMast,
+                    track.Col,
+                    track.Row);
+                signalNode.OverrideId(track.GraphNodeId ?? SequentialGuid.NewGuid());
+                signalNode.SetOperationalStatus(OperationalStatus.Idle);
+                nodes.Add(signalNode);
+                nodeByCell[track.Id] = signalNode;
+                cellToNode[track.Id] = signalNode.Id;
+            }
+            cellToNode[signal.Id] = signalNode.Id;
         }
 
         // Walk out of every node port along pass-through cells until the next node; a port already
@@ -115,6 +151,7 @@ public sealed class GraphDerivationService : IGraphDerivationService
                 var edge = LayoutGraphEdge.Create(
                     layoutId, organizationId, nodeByCell[cell.Id].Id, nodeByCell[end.Id].Id, "Straight", "Main", null, null);
                 edge.OverrideId(SequentialGuid.NewGuid());
+                edge.SetOperationalStatus(OperationalStatus.Idle);
                 edges.Add(edge);
                 foreach (var passed in path)
                     cellToEdge[passed.Id] = edge.Id;
