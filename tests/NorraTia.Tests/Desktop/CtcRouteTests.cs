@@ -25,7 +25,7 @@ public class CtcRouteTests
     private static readonly Guid Org = LocalOperatorCurrentUserService.DevOrganizationId;
 
     [Fact]
-    public async Task A_route_between_two_signals_locks_its_turnout_and_refuses_a_conflicting_one()
+    public async Task A_route_between_two_signals_locks_its_turnout_a_conflicting_one_is_refused_and_a_throw_is_echoed()
     {
         var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
         services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(
@@ -64,6 +64,8 @@ public class CtcRouteTests
             await context.SaveChangesAsync();
         }
         provider.GetRequiredService<IBriefcaseContext>().Mount(new BriefcaseInfo(Org, null, "Cedar Jct", "cedar.rspkg", DateTimeOffset.UtcNow, 0));
+        // Saved twice, as the editor saves: the second derivation replaces the first one's nodes.
+        Assert.True((await provider.GetRequiredService<ILayoutEditorWriter>().DeriveGraphAsync(layout.Id)).Success);
         Assert.True((await provider.GetRequiredService<ILayoutEditorWriter>().DeriveGraphAsync(layout.Id)).Success);
         Guid NodeOf(SwitchboardCell cell)
         {
@@ -83,12 +85,13 @@ public class CtcRouteTests
         var same = await catalog.RequestRouteAsync(layout.Id, entryNode, entryNode);
         var live = await catalog.GetLiveStateAsync(layout.Id);
 
-        Assert.Equal((OperationsEventType.TurnoutThrown, (Guid?)turnoutNode), (Assert.Single(echoes).EventType, Assert.Single(echoes).NodeId));
+        var echo = Assert.Single(echoes);
+        Assert.Equal((OperationsEventType.TurnoutThrown, (Guid?)turnoutNode), (echo.EventType, echo.NodeId));
         Assert.True(route.Success, route.ErrorMessage);
         Assert.Equal(new[] { entryNode, turnoutNode, exitNode }, route.RoutePath);
         Assert.Equal(new[] { turnoutNode }, route.TurnoutsLocked);
         Assert.Equal("Normal", live.TurnoutPositions[turnoutNode]);
-        Assert.False(conflicting.Success);
+        Assert.Equal((false, $"Route conflicts with active route {route.RouteId}"), (conflicting.Success, conflicting.ErrorMessage));
         Assert.Equal((false, "Start and end signals must be different nodes"), (same.Success, same.ErrorMessage));
     }
 }

@@ -11,11 +11,11 @@ namespace NorraTia.Infrastructure.Services.RailCommand;
 /// Derives the layout graph from the switchboard: every track cell whose element does not simply
 /// pass track through (an end, a turnout, a crossing) becomes a node, as does the track cell a
 /// signal stands on or beside, and each run of pass-through cells between two such cells becomes
-/// an edge. Cells join where each one's port
-/// points at the other, after the element's ports are turned by the cell's orientation. A node
-/// cell that carries a graph node id (saved by the last derivation) keeps it, so the graph derived
-/// on read names the nodes the cells were patched with. Nodes and edges are made in service
-/// (Idle, the database's default), not Decommissioned, the enum's default that readers drop.
+/// an edge. Cells join where each one's port points at the other, after the element's ports are
+/// turned by the cell's orientation. A node cell that carries a graph node id (saved by the last
+/// derivation) keeps it, so the graph derived on read names the nodes the cells were patched with.
+/// Nodes and edges are made in service (Idle, the database's default), not Decommissioned, the
+/// enum's default that readers drop.
 /// </summary>
 public sealed class GraphDerivationService : IGraphDerivationService
 {
