@@ -16,7 +16,6 @@ public class GraphDerivationServiceTests
     private static SwitchboardCell Cell(int col, int row, int elementTypeId, byte orientation)
     {
         var cell = SwitchboardCell.Create(Panel, Org, col, row, SwitchboardBand.Track, 0, elementTypeId, orientation);
-        cell.OverrideId(Guid.NewGuid());
         return cell;
     }
 

@@ -5,7 +5,7 @@ namespace NorraTia.Domain.Enums.RailCommand;
 /// </summary>
 public enum OperationalStatus
 {
-    Decommissioned = 0,
-    Idle = 1,
-    Isolated = 2
+    Idle = 0,
+    Isolated = 1,
+    Decommissioned = 2
 }

@@ -14,8 +14,6 @@ namespace NorraTia.Infrastructure.Services.RailCommand;
 /// an edge. Cells join where each one's port points at the other, after the element's ports are
 /// turned by the cell's orientation. A node cell that carries a graph node id (saved by the last
 /// derivation) keeps it, so the graph derived on read names the nodes the cells were patched with.
-/// Nodes and edges are made in service (Idle, the database's default), not Decommissioned, the
-/// enum's default that readers drop.
 /// </summary>
 public sealed class GraphDerivationService : IGraphDerivationService
 {
@@ -62,7 +60,6 @@ public sealed class GraphDerivationService : IGraphDerivationService
                 cell.Col,
                 cell.Row);
             node.OverrideId(cell.GraphNodeId ?? SequentialGuid.NewGuid());
-            node.SetOperationalStatus(OperationalStatus.Idle);
             nodes.Add(node);
             nodeByCell[cell.Id] = node;
             cellToNode[cell.Id] = node.Id;
@@ -91,7 +88,6 @@ public sealed class GraphDerivationService : IGraphDerivationService
                     track.Col,
                     track.Row);
                 signalNode.OverrideId(track.GraphNodeId ?? SequentialGuid.NewGuid());
-                signalNode.SetOperationalStatus(OperationalStatus.Idle);
                 nodes.Add(signalNode);
                 nodeByCell[track.Id] = signalNode;
                 cellToNode[track.Id] = signalNode.Id;
@@ -150,8 +146,6 @@ public sealed class GraphDerivationService : IGraphDerivationService
 
                 var edge = LayoutGraphEdge.Create(
                     layoutId, organizationId, nodeByCell[cell.Id].Id, nodeByCell[end.Id].Id, "Straight", "Main", null, null);
-                edge.OverrideId(SequentialGuid.NewGuid());
-                edge.SetOperationalStatus(OperationalStatus.Idle);
                 edges.Add(edge);
                 foreach (var passed in path)
                     cellToEdge[passed.Id] = edge.Id;
