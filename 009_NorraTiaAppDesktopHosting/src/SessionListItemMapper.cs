@@ -27,8 +27,20 @@ internal static class SessionListItemMapper
                 StatusLabel(s.Status),
                 s.ActiveParticipantCount,
                 s.MaxParticipants,
-                s.CurrentShift))
+                s.CurrentShift,
+                Options(s.Settings)))
             .ToList();
+
+    /// <summary>The host's role and era from the session settings; null unless both are named.</summary>
+    private static SessionStartOptions? Options(string? settings)
+    {
+        if (string.IsNullOrWhiteSpace(settings)) return null;
+        var json = System.Text.Json.Nodes.JsonNode.Parse(settings);
+        return Enum.TryParse<ParticipantRole>((string?)json?["HostRole"], out var role)
+            && Enum.TryParse<RailroadEra>((string?)json?["Era"], out var era)
+                ? new SessionStartOptions(role, era)
+                : null;
+    }
 
     /// <summary>
     /// Running is shown as "Active"; any status outside the three mapped ones falls back to its

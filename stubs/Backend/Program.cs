@@ -375,11 +375,16 @@ public static class BackendStandIn
             lock (store)
             {
                 if (store.Layout(body.LayoutId) is not { } layout) return Results.NotFound(new { error = "Unknown layout." });
+                // Resume-or-create: the layout's open session is resumed rather than a second one made.
+                if (store.OperatingSessions.FirstOrDefault(s => s.LayoutId == layout.Id
+                    && s.Status is OperatingSessionStatus.Ready or OperatingSessionStatus.Running or OperatingSessionStatus.Paused) is { } open)
+                    return Results.Ok(new { sessionId = open.Id });
                 var session = new OperatingSessionDto
                 {
                     Id = Guid.NewGuid(), OrganizationId = store.Organization.Id, LayoutId = layout.Id,
                     Name = $"{body.LayoutName ?? layout.Name} session", HostUserId = user.FindFirst("sub")!.Value,
                     Status = OperatingSessionStatus.Ready, MaxParticipants = 8, ActiveParticipantCount = 1, CreatedAt = DateTime.UtcNow,
+                    Settings = body.Role is null && body.Era is null ? null : JsonSerializer.Serialize(new { HostRole = body.Role, Era = body.Era }),
                 };
                 store.OperatingSessions.Add(session);
                 return Results.Ok(new { sessionId = session.Id });

@@ -7,7 +7,10 @@
 //   ... -- --urls http://127.0.0.1:5081                      another address
 //   ... -- --PairingCode 123456                              pairing requires this code
 //   ... -- --LayoutId <guid>                                 layout id stamped on the events
+//   ... -- --Seed path/to/sidecar-seed.json                  another seed (default: sidecar-seed.json beside it)
 //
+// The seed lists the consists the engine knows (id, train id and name, lead DCC address); the board offers
+// those not yet assigned, and an assigned one's row carries its train.
 // A detector is simulated with POST /stub/occupancy/{blockId} {"is_occupied":true}.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -39,7 +42,9 @@ public static class SidecarStandIn
         Guid? layoutId = Guid.TryParse(app.Configuration["LayoutId"], out var l) ? l : null;
         var tokens = new ConcurrentDictionary<string, (string OriginatorId, DateTimeOffset ExpiresAt)>();
         var originators = new ConcurrentDictionary<string, string>();
-        var engine = new EngineState();
+        var engine = new EngineState(JsonSerializer.Deserialize<SidecarSeed>(
+            File.ReadAllText(app.Configuration["Seed"] ?? Path.Combine(AppContext.BaseDirectory, "sidecar-seed.json")),
+            new JsonSerializerOptions(JsonSerializerDefaults.Web))?.Consists ?? []);
         var events = new EventLog();
 
         PairResponse Issue(string originatorId)
@@ -122,15 +127,19 @@ internal sealed record FunctionBody(int Function, bool On);
 internal sealed record OccupancyBody(bool IsOccupied, int? DetectionAddress = null, string? DetectionSystem = null);
 internal sealed record AssignBody(int VirtualAddress, string ConsistId, string TrainName, string CabDisplayName);
 internal sealed record CommandAck(bool Accepted, string? Reason, int VirtualAddress);
+internal sealed record SeedConsist(string Id, Guid TrainId, string TrainName, int LeadDccAddress);
+internal sealed record SidecarSeed(List<SeedConsist> Consists);
+/// <summary>A board row: the assignment as received, with the seeded consist's train and lead address.</summary>
+internal sealed record Assignment(int VirtualAddress, string ConsistId, string TrainName, string CabDisplayName, Guid? TrainId, int? LeadDccAddress);
 
 /// <summary>What the engine would have set on the command station, kept in memory.</summary>
-internal sealed class EngineState
+internal sealed class EngineState(IReadOnlyList<SeedConsist> consists)
 {
     private const int MaxSpeedStep = 126;
     private const int SlotPoolSize = 120;
     private readonly ConcurrentDictionary<int, Loco> _locos = new();
     public ConcurrentDictionary<Guid, string> Turnouts { get; } = new();
-    public ConcurrentDictionary<int, AssignBody> Assignments { get; } = new();
+    public ConcurrentDictionary<int, Assignment> Assignments { get; } = new();
 
     private sealed class Loco
     {
@@ -190,13 +199,16 @@ internal sealed class EngineState
         Assignments = Assignments.Values.OrderBy(a => a.VirtualAddress).ToList(),
         SuggestedVirtualAddress = Enumerable.Range(1, int.MaxValue - 1).First(a => !Assignments.ContainsKey(a)),
         UnassignedActivity = _locos.Keys.Where(a => !Assignments.ContainsKey(a)).Order().ToList(),
-        Consists = Array.Empty<object>(),
+        Consists = consists.Where(c => Assignments.Values.All(a => a.ConsistId != c.Id))
+            .Select(c => new { ConsistId = c.Id, c.TrainName, VirtualAddress = c.LeadDccAddress }).ToList(),
     };
 
     public object Assign(AssignBody body)
     {
+        var seeded = consists.FirstOrDefault(c => c.Id == body.ConsistId);
+        var row = new Assignment(body.VirtualAddress, body.ConsistId, body.TrainName, body.CabDisplayName, seeded?.TrainId, seeded?.LeadDccAddress);
         var accepted = body.VirtualAddress > 0 &&
-            Assignments.AddOrUpdate(body.VirtualAddress, body, (_, old) => old.ConsistId == body.ConsistId ? body : old) == body;
+            Assignments.AddOrUpdate(body.VirtualAddress, row, (_, old) => old.ConsistId == row.ConsistId ? row : old) == row;
         return new { Accepted = accepted, body.VirtualAddress, Reason = accepted ? "accepted" : "address_in_use" };
     }
 }

@@ -8,4 +8,5 @@ public sealed record SessionListItem(
     string StatusLabel,
     int ParticipantCount,
     int MaxParticipants,
-    int Shift);
+    int Shift,
+    SessionStartOptions? Options = null);

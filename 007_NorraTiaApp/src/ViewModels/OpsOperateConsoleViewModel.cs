@@ -441,10 +441,12 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
         }
 
         var state = Scene.StateAt(cell.Row, cell.Col);
-        var current = state.Turnout.GetValueOrDefault();
+        // The hub sets the position it is handed, so the click asks for the other one: a reversed
+        // turnout goes normal, any other goes reverse.
+        var target = state.Turnout == TurnoutPosition.Reverse ? TurnoutPosition.Normal : TurnoutPosition.Reverse;
         // The send is fire-and-forget. The console does not repaint the turnout itself but waits
         // for the resulting state to arrive from the gateway or the poll.
-        _ = _realtime.ThrowTurnoutAsync(nodeId, current);
+        _ = _realtime.ThrowTurnoutAsync(nodeId, target);
     }
 
     [RelayCommand]

@@ -407,12 +407,12 @@ public sealed partial class RootViewModel : ViewModelBase, IDisposable
         Current = _sessionList;
     }
 
-    private void OnSessionResumed(object? sender, EventArgs e)
+    private void OnSessionResumed(object? sender, SessionStartOptions? options)
     {
         DetachSessionList();
-        // A null options value tells ApplyStart that the console resumes an existing session
-        // rather than starting one from wizard options.
-        OpenConsole(null);
+        // The console opens with the resumed session's role and era; a session started without
+        // them leaves ApplyStart nothing to show.
+        OpenConsole(options);
     }
 
     private void OpenOpsPanel()

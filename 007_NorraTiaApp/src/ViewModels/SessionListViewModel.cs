@@ -25,8 +25,8 @@ public sealed partial class SessionListViewModel : ViewModelBase
     public ObservableCollection<SessionListItem> Sessions { get; } = new();
     public bool IsEmpty => Sessions.Count == 0;
 
-    /// <summary>Raised once a session was resumed.</summary>
-    public event EventHandler? SessionResumed;
+    /// <summary>Raised once a session was resumed, with its role and era (null when it has none).</summary>
+    public event EventHandler<SessionStartOptions?>? SessionResumed;
 
     private async Task LoadAsync()
     {
@@ -44,8 +44,8 @@ public sealed partial class SessionListViewModel : ViewModelBase
     private async Task Resume(SessionListItem? item)
     {
         if (item is null || _catalog is null) return;
-        var result = await _catalog.StartSessionAsync(item.LayoutId, _layoutContext?.Current?.LayoutName ?? item.Name);
-        if (result.Success) SessionResumed?.Invoke(this, EventArgs.Empty);
+        var result = await _catalog.StartSessionAsync(item.LayoutId, _layoutContext?.Current?.LayoutName ?? item.Name, item.Options);
+        if (result.Success) SessionResumed?.Invoke(this, item.Options);
         else Status = result.Error ?? "Couldn't resume the session.";
     }
 }

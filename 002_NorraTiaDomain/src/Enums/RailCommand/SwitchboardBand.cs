@@ -32,7 +32,7 @@ public enum SwitchboardBand
     Selector = 22,
     Lever = 23,
     ThrowTurnout = Turnout,
-    SwitchZone = 25,
+    SwitchZone = Turnout,
     Indication = 26,
     Display = 27,
     Text = 28,

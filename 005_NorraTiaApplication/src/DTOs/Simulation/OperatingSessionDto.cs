@@ -21,6 +21,8 @@ public class OperatingSessionDto
     /// </summary>
     public int ActiveParticipantCount { get; set; }
     public int CurrentShift { get; set; }
+    /// <summary>The host's role and era as JSON, as CreateSessionCommand stores them; null when neither was chosen.</summary>
+    public string? Settings { get; set; }
     public TimeSpan GameClockTime { get; set; }
     public DateTime? StartedAtUtc { get; set; }
     public DateTime CreatedAt { get; set; }

@@ -88,6 +88,7 @@ public class GetActiveSessionsQueryHandler : IQueryHandler<GetActiveSessionsQuer
                     MaxParticipants = s.MaxParticipants,
                     ActiveParticipantCount = s.Participants.Count(p => p.IsActive),
                     CurrentShift = s.CurrentShift,
+                    Settings = s.Settings,
                     GameClockTime = s.GameClockTime,
                     StartedAtUtc = s.StartedAtUtc,
                     CreatedAt = s.CreatedAt

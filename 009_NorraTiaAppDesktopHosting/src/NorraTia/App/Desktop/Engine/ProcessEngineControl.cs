@@ -9,6 +9,8 @@ namespace NorraTia.App.Desktop.Engine;
 /// </summary>
 public sealed class ProcessEngineControl : IEngineControl, IDisposable
 {
+    /// <summary>How long a restarted engine must keep running to count as restarted.</summary>
+    private static readonly TimeSpan StartupGrace = TimeSpan.FromSeconds(2);
     private readonly string? _fileName;
     private readonly string? _arguments;
     private Process? _process;
@@ -40,7 +42,12 @@ public sealed class ProcessEngineControl : IEngineControl, IDisposable
         try
         {
             await StopAsync(cancellationToken);
-            return Launch() ? EngineRestartResult.Restarted() : EngineRestartResult.Failed();
+            if (!Launch()) return EngineRestartResult.Failed();
+            // An engine that exits at once (its address already in use, say) did not restart.
+            await Task.WhenAny(_process!.WaitForExitAsync(cancellationToken), Task.Delay(StartupGrace, cancellationToken));
+            return _process.HasExited
+                ? EngineRestartResult.Failed($"The engine exited at once (exit code {_process.ExitCode}).")
+                : EngineRestartResult.Restarted();
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
