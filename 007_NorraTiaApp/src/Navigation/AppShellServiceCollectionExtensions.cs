@@ -93,7 +93,9 @@ public static class AppShellServiceCollectionExtensions
                 authority,
                 sp.GetService<ILayoutEditorCatalog>(),
                 sp.GetService<ICurrentLayoutContext>(),
-                sp.GetService<ICtcPanelCatalog>()),
+                // Online the hub is the console's live state; the local panel state (which the cloud
+                // half reports unavailable) is read only while a briefcase is mounted.
+                sp.GetService<IBriefcaseContext>()?.IsMounted == true ? sp.GetService<ICtcPanelCatalog>() : null),
             () => sp.GetRequiredService<CtcPanelViewModel>(),
             () => sp.GetRequiredService<YardmasterViewModel>()));
 

@@ -57,24 +57,30 @@ public class SidecarClientTests
     }
 
     [Fact]
-    public async Task The_assignment_board_source_reads_the_throttles_assigned_and_released_on_the_engine_host()
+    public async Task A_consist_from_the_seed_is_assigned_read_on_the_board_with_its_train_and_released()
     {
         await using var app = await StartStandInAsync();
         using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
         using var tokens = new SidecarTokenProvider(http);
         var throttles = new SidecarThrottleService(http, tokens);
         var board = new ThrottleAssignmentBoardSource(throttles);
+        var offered = (await throttles.GetBoardAsync())!.Consists;
 
-        var assigned = await throttles.AssignAsync(new AssignThrottleRequest(12, "consist-7", "Coal Drag", "Cab A"));
+        var assigned = await throttles.AssignAsync(new AssignThrottleRequest(12, offered[0].ConsistId, offered[0].TrainName, "Cab A"));
+        var afterAssign = await throttles.GetBoardAsync();
         var bindings = await board.GetBindingsAsync();
         var released = await throttles.ReleaseAsync(12);
-        var afterRelease = await board.GetBindingsAsync();
+        var afterRelease = await throttles.GetBoardAsync();
 
+        Assert.Equal(3, offered.Count);
         Assert.True(assigned.Accepted);
+        Assert.DoesNotContain(afterAssign!.Consists, c => c.ConsistId == offered[0].ConsistId);
         var binding = Assert.Single(bindings!);
-        Assert.Equal((12, "consist-7", "Coal Drag"), (binding.VirtualAddress, binding.ConsistId, binding.TrainName));
+        Assert.Equal((12, offered[0].ConsistId, "Coal Drag", 3), (binding.VirtualAddress, binding.ConsistId, binding.TrainName, binding.LeadDccAddress));
+        Assert.NotEqual(Guid.Empty, binding.TrainId);
         Assert.True(released);
-        Assert.Empty(afterRelease!);
+        Assert.Empty(afterRelease!.Assignments);
+        Assert.Equal(3, afterRelease.Consists.Count);
     }
 
     [Fact]

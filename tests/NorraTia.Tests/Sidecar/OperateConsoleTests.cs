@@ -1,0 +1,171 @@
+using System.Text.Json.Nodes;
+using Avalonia.Headless.XUnit;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using NorraTia.App.Desktop.Backend;
+using NorraTia.App.Desktop.Engine;
+using NorraTia.App.Desktop.Hosting;
+using NorraTia.App.Navigation;
+using NorraTia.App.Services;
+using NorraTia.App.TrackEditor.Model;
+using NorraTia.App.ViewModels;
+using NorraTia.Domain.Enums;
+using NorraTia.Domain.Enums.RailCommand;
+
+namespace NorraTia.Tests.Sidecar;
+
+/// <summary>
+/// The operate consoles as the program composes them (AddDesktopApplication + AddAppShell), signed in on the
+/// backend stand-in (Data/fleet-seed.json plus a second layout) and joined to the sidecar stand-in (its default seed).
+/// </summary>
+public sealed class OperateConsoleTests : IAsyncLifetime
+{
+    private static readonly Guid SeededLayoutId = Guid.Parse("cdf8f774-7323-4eea-954f-11d69d9f2847");
+    private static readonly Guid SeededPanelId = Guid.Parse("5ed23572-a3bd-45ae-bfaf-ee9b737ba6d0");
+    private static readonly Guid SecondLayoutId = Guid.Parse("0b9e2c61-5f7d-4a38-9c15-d2e8a4f60b71");
+    private readonly string _directory = Directory.CreateTempSubdirectory("norratia-console-").FullName;
+    private WebApplication _backend = null!;
+    private WebApplication _sidecar = null!;
+    private ServiceProvider _provider = null!;
+
+    public async Task InitializeAsync()
+    {
+        var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "fleet-seed.json")))!;
+        seed["layouts"]!.AsArray().Add(new JsonObject { ["id"] = SecondLayoutId, ["name"] = "Harbor Branch", ["scale"] = "HO" });
+        File.WriteAllText(Path.Combine(_directory, "seed.json"), seed.ToJsonString());
+        _backend = BackendStandIn.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", "--Seed", Path.Combine(_directory, "seed.json")]);
+        _sidecar = SidecarStandIn.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", "--LayoutId", SeededLayoutId.ToString()]);
+        await _backend.StartAsync();
+        await _sidecar.StartAsync();
+        Assert.True(JoinSidecarConfig.TryParseHostPort(new Uri(_sidecar.Urls.First()).Authority, out var join));
+        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build(), join).AddAppShell();
+        services.AddSingleton<ITokenStore>(new EncryptedFileTokenStore(_directory));
+        _provider = services.BuildServiceProvider();
+        await _provider.GetRequiredService<BackendClient>().SignInAsync(_backend.Urls.First(), "operator@norratia.test", "railroad");
+        _provider.GetRequiredService<ICurrentLayoutContext>().Select(SeededLayoutId, "Cedar Valley Subdivision");
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _provider.DisposeAsync();
+        await _sidecar.DisposeAsync();
+        await _backend.DisposeAsync();
+        Directory.Delete(_directory, recursive: true);
+    }
+
+    [AvaloniaFact]
+    public async Task A_throttle_step_and_F0_from_the_ops_console_reach_the_sidecar_for_an_assigned_consist_and_the_cab_shows_the_speed()
+    {
+        var throttles = _provider.GetRequiredService<IThrottleService>();
+        var consist = (await throttles.GetBoardAsync())!.Consists[0];
+        Assert.True((await throttles.AssignAsync(new AssignThrottleRequest(7, consist.ConsistId, consist.TrainName, "Cab A"))).Accepted);
+        var trainId = (await throttles.GetBoardAsync())!.Assignments.Single().TrainId!.Value;
+        var (root, console, realtime) = await OpenOpsConsoleAsync();
+        var row = new OpsTrainRow(new OpsTrainState(trainId, consist.TrainName, 0, "Forward", null)) { Speed = 12 };
+
+        await console.ApplyThrottleCommand.ExecuteAsync(row);
+        await realtime.WaitForPendingSetThrottleAsync();
+        row.Functions[0].IsOn = true;
+        await console.ToggleFunctionCommand.ExecuteAsync(row.Functions[0]);
+        await realtime.WaitForPendingSetFunctionAsync();
+        var cab = _provider.GetRequiredService<OperateConsoleViewModel>();
+        cab.ApplyStart(new SessionStartOptions(ParticipantRole.Engineer, RailroadEra.Modern));
+        var engineerCab = (EngineerCabViewModel)cab.SelectedTab.Content;
+        await engineerCab.LastRefresh!;
+
+        Assert.Empty(_provider.GetRequiredService<IDesktopAlertSink>().Active);
+        var throttle = Assert.Single(engineerCab.Throttles);
+        Assert.Equal(("7", 12, "Cab A"), (throttle.ThrottleId, throttle.SpeedStep, throttle.CabName));
+        cab.Dispose();
+        root.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task A_click_on_a_turnout_throws_it_to_its_other_position_and_the_console_shows_it()
+    {
+        var writer = _provider.GetRequiredService<ILayoutEditorWriter>();
+        var cellId = await writer.CreateCellAsync(new CreateCellRequest(SeededPanelId, 5, 3, SwitchboardBand.Turnout, ElementTypeId: 2));
+        await writer.DeriveGraphAsync(SeededLayoutId);
+        var (root, console, _) = await OpenOpsConsoleAsync();
+        var cell = console.Scene.AllCells().Single(c => c.CellId == cellId);
+
+        console.HandleCellInteraction(cellId, SwitchboardBand.Turnout);
+        var reversed = await TurnoutAsync(console, cell, TurnoutPosition.Reverse);
+        console.HandleCellInteraction(cellId, SwitchboardBand.Turnout);
+        var normal = await TurnoutAsync(console, cell, TurnoutPosition.Normal);
+
+        Assert.Equal((TurnoutPosition.Reverse, TurnoutPosition.Normal), (reversed, normal));
+        root.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task The_hardware_tab_lists_each_throttle_once()
+    {
+        await _provider.GetRequiredService<NorraTia.Application.Interfaces.ISidecarCommandClient>().SendThrottleAsync(3, 40, forward: true);
+        using var console = _provider.GetRequiredService<OperateConsoleViewModel>();
+        var hardware = (HardwareStatusViewModel)console.Tabs.Single(t => t.Label == "Hardware").Content;
+
+        await hardware.LastRefresh!;
+        await Task.Delay(200);
+
+        Assert.Equal("3", Assert.Single(hardware.Throttles).ThrottleId);
+    }
+
+    [Fact]
+    public async Task A_restart_whose_engine_exits_at_once_is_reported_as_failed()
+    {
+        using var engine = new ProcessEngineControl("sh", "-c \"exit 3\"");
+
+        var result = await engine.RestartAsync();
+
+        Assert.Equal(EngineRestartOutcome.Failed, result.Outcome);
+    }
+
+    [AvaloniaFact]
+    public async Task Resuming_the_second_of_two_sessions_opens_it_with_its_role_and_era_and_leaves_two()
+    {
+        var catalog = _provider.GetRequiredService<ISessionCatalog>();
+        await catalog.StartSessionAsync(SeededLayoutId, "Cedar Valley Subdivision", new SessionStartOptions(ParticipantRole.Engineer, RailroadEra.Modern));
+        await catalog.StartSessionAsync(SecondLayoutId, "Harbor Branch", new SessionStartOptions(ParticipantRole.Dispatcher, RailroadEra.Transition));
+        using var root = _provider.GetRequiredService<RootViewModel>();
+        Invoke(root, MainMenuAction.ResumeSession);
+        var list = (SessionListViewModel)root.Current;
+        await list.Ready;
+
+        await list.ResumeCommand.ExecuteAsync(list.Sessions.Single(s => s.LayoutId == SecondLayoutId));
+
+        var console = Assert.IsType<OperateConsoleViewModel>(root.Current);
+        Assert.EndsWith("Dispatcher, Transition", console.Title);
+        Assert.Equal(2, (await catalog.GetActiveSessionsAsync()).Count);
+    }
+
+    /// <summary>Joins a new multiplayer session from the main menu's panel with Controller authority and enters the console.</summary>
+    private async Task<(RootViewModel, OpsOperateConsoleViewModel, DesktopOpsSessionRealtime)> OpenOpsConsoleAsync()
+    {
+        var root = _provider.GetRequiredService<RootViewModel>();
+        Invoke(root, MainMenuAction.JoinOpsSession);
+        var panel = (OpsSessionPanelViewModel)root.Current;
+        panel.SelectAuthorityCommand.Execute(panel.Authorities.Single(a => a.Authority == AuthorityLevel.Controller));
+        await panel.CreateCommand.ExecuteAsync(null);
+        IOpsSessionRealtime? realtime = null;
+        panel.EnterOperateRequested += (_, e) => realtime = e.Realtime;
+        panel.EnterOperateCommand.Execute(null);
+        var console = Assert.IsType<OpsOperateConsoleViewModel>(root.Current);
+        await console.Ready;
+        return (root, console, (DesktopOpsSessionRealtime)realtime!);
+    }
+
+    private static void Invoke(RootViewModel root, MainMenuAction action)
+    {
+        var menu = (MainMenuViewModel)root.Current;
+        menu.InvokeCommand.Execute(menu.Items.Single(i => i.Action == action));
+    }
+
+    private static async Task<TurnoutPosition?> TurnoutAsync(OpsOperateConsoleViewModel console, EditorCell cell, TurnoutPosition expected)
+    {
+        for (var i = 0; i < 100 && console.Scene.StateAt(cell.Row, cell.Col).Turnout != expected; i++)
+            await Task.Delay(20);
+        return console.Scene.StateAt(cell.Row, cell.Col).Turnout;
+    }
+}
