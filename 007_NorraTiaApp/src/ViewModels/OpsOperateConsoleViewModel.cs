@@ -375,11 +375,15 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
                     aspect = a;
                 }
 
+                BlockOccupancy? occupancy = state.BlockOccupancy.TryGetValue(nodeId, out var occupied)
+                    ? occupied ? BlockOccupancy.Occupied : BlockOccupancy.Clear
+                    : null;
+
                 var target = cell;
                 // The dynamic state is replaced as a whole, so a node absent from this update
-                // loses its previous turnout and aspect. Cells with no graph node keep their
-                // state.
-                Scene.SetCell(ref target, new CellDynamicState(turnout, aspect, null));
+                // loses its previous turnout, aspect and occupancy. Cells with no graph node keep
+                // their state.
+                Scene.SetCell(ref target, new CellDynamicState(turnout, aspect, occupancy));
             }
         }
 

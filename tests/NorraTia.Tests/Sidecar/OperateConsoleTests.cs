@@ -1,6 +1,8 @@
 using System.Text.Json.Nodes;
+using System.Net.Http.Json;
 using Avalonia.Headless.XUnit;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorraTia.App.Desktop.Backend;
@@ -11,13 +13,18 @@ using NorraTia.App.Services;
 using NorraTia.App.TrackEditor.Model;
 using NorraTia.App.ViewModels;
 using NorraTia.Domain.Enums;
+using NorraTia.Domain.Entities;
+using NorraTia.Domain.Entities.RailCommand;
 using NorraTia.Domain.Enums.RailCommand;
+using NorraTia.Infrastructure.Data;
+using NorraTia.Infrastructure.Services.RailCommand;
 
 namespace NorraTia.Tests.Sidecar;
 
 /// <summary>
 /// The operate consoles as the program composes them (AddDesktopApplication + AddAppShell), signed in on the
-/// backend stand-in (Data/fleet-seed.json plus a second layout) and joined to the sidecar stand-in (its default seed).
+/// backend stand-in (Data/fleet-seed.json plus a second layout) and joined to the sidecar stand-in (its default seed),
+/// whose events name a physical layout of the device-side database (EF InMemory) with one block and a running session.
 /// </summary>
 public sealed class OperateConsoleTests : IAsyncLifetime
 {
@@ -28,6 +35,9 @@ public sealed class OperateConsoleTests : IAsyncLifetime
     private WebApplication _backend = null!;
     private WebApplication _sidecar = null!;
     private ServiceProvider _provider = null!;
+    private Layout _deviceLayout = null!;
+    private LayoutGraphNode _block = null!;
+    private SwitchboardCell _blockCell = null!;
 
     public async Task InitializeAsync()
     {
@@ -35,12 +45,15 @@ public sealed class OperateConsoleTests : IAsyncLifetime
         seed["layouts"]!.AsArray().Add(new JsonObject { ["id"] = SecondLayoutId, ["name"] = "Harbor Branch", ["scale"] = "HO" });
         File.WriteAllText(Path.Combine(_directory, "seed.json"), seed.ToJsonString());
         _backend = BackendStandIn.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", "--Seed", Path.Combine(_directory, "seed.json")]);
-        _sidecar = SidecarStandIn.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", "--LayoutId", SeededLayoutId.ToString()]);
+        var contexts = new InMemoryTenantContexts(new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options);
+        await SeedDeviceAsync(contexts);
+        _sidecar = SidecarStandIn.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", "--LayoutId", _deviceLayout.Id.ToString()]);
         await _backend.StartAsync();
         await _sidecar.StartAsync();
         Assert.True(JoinSidecarConfig.TryParseHostPort(new Uri(_sidecar.Urls.First()).Authority, out var join));
         var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build(), join).AddAppShell();
         services.AddSingleton<ITokenStore>(new EncryptedFileTokenStore(_directory));
+        services.AddSingleton<IDbContextFactory<TenantDbContext>>(contexts);
         _provider = services.BuildServiceProvider();
         await _provider.GetRequiredService<BackendClient>().SignInAsync(_backend.Urls.First(), "operator@norratia.test", "railroad");
         _provider.GetRequiredService<ICurrentLayoutContext>().Select(SeededLayoutId, "Cedar Valley Subdivision");
@@ -138,6 +151,55 @@ public sealed class OperateConsoleTests : IAsyncLifetime
         var console = Assert.IsType<OperateConsoleViewModel>(root.Current);
         Assert.EndsWith("Dispatcher, Transition", console.Title);
         Assert.Equal(2, (await catalog.GetActiveSessionsAsync()).Count);
+    }
+
+    [AvaloniaFact]
+    public async Task A_simulated_occupancy_reaches_the_console_through_the_events_poll()
+    {
+        // Needs #30.2 (ctc's RuntimeAuthorityOutcome aliases): the events loop polls only while the authority is
+        // Physical, and the subscriber answers Authoritative.
+        var provider = _provider;
+        provider.GetRequiredService<IBriefcaseContext>().Mount(new BriefcaseInfo(_deviceLayout.OrganizationId, null, "Cascade Sub", "cascade.rspkg", DateTimeOffset.UtcNow, 0));
+        provider.GetRequiredService<ICurrentLayoutContext>().Select(_deviceLayout.Id, _deviceLayout.Name);
+        Microsoft.Extensions.Hosting.IHostedService[] hosted = [provider.GetRequiredService<Ue5EventSubscriberService>(), provider.GetRequiredService<OccupancyInferenceProducer>()];
+        foreach (var service in hosted) await service.StartAsync(CancellationToken.None);
+        // As AddAppShell's factory builds it with a briefcase mounted.
+        using var console = new OpsOperateConsoleViewModel(provider.GetRequiredService<IOpsSessionRealtime>(), AuthorityLevel.Controller,
+            provider.GetService<ILayoutEditorCatalog>(), provider.GetService<ICurrentLayoutContext>(), provider.GetService<ICtcPanelCatalog>());
+        await console.Ready;
+        using var sidecar = new HttpClient { BaseAddress = new Uri(_sidecar.Urls.First()) };
+
+        BlockOccupancy? occupancy = null;
+        for (var i = 0; i < 100 && occupancy != BlockOccupancy.Occupied; i++)
+        {
+            await sidecar.PostAsJsonAsync($"/stub/occupancy/{_block.Id}", new { is_occupied = true });
+            await Task.Delay(100);
+            await console.RunSafetyPollOnce();
+            occupancy = console.Scene.StateAt(_blockCell.Row, _blockCell.Col).Occupancy;
+        }
+        foreach (var service in hosted) await service.StopAsync(CancellationToken.None);
+
+        Assert.Equal(BlockOccupancy.Occupied, occupancy);
+    }
+
+    private async Task SeedDeviceAsync(InMemoryTenantContexts contexts)
+    {
+        var organization = LocalOperatorCurrentUserService.DevOrganizationId;
+        await using var context = contexts.CreateDbContext();
+        _deviceLayout = Layout.Create(organization, "Cascade Sub", "HO", LayoutStatus.Operational);
+        _deviceLayout.UpdateIntegrationSettings(OperationsIntegrationMode.Live, "Operator", null, false);
+        context.Add(_deviceLayout);
+        await context.SaveChangesAsync();
+        _block = LayoutGraphNode.Create(_deviceLayout.Id, organization, "B1", GraphNodeType.NODE, 2, 1);
+        var panel = SwitchboardPanel.Create(_deviceLayout.Id, organization, "Main", 0, gridWidth: 10, gridHeight: 5, panelId: Guid.NewGuid());
+        var session = OpsSession.Create(organization, Guid.NewGuid(), _deviceLayout.Id, "Tuesday night", null);
+        session.Start();
+        context.AddRange(_block, panel, session);
+        await context.SaveChangesAsync();
+        _blockCell = SwitchboardCell.Create(panel.Id, organization, 2, 1, SwitchboardBand.Track, 0, 1, 0);
+        _blockCell.SetGraphNodeId(_block.Id);
+        context.Add(_blockCell);
+        await context.SaveChangesAsync();
     }
 
     /// <summary>Joins a new multiplayer session from the main menu's panel with Controller authority and enters the console.</summary>
