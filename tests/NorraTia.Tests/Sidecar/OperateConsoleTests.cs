@@ -158,21 +158,20 @@ public sealed class OperateConsoleTests : IAsyncLifetime
     {
         // Needs #30.2 (ctc's RuntimeAuthorityOutcome aliases): the events loop polls only while the authority is
         // Physical, and the subscriber answers Authoritative.
-        var provider = _provider;
-        provider.GetRequiredService<IBriefcaseContext>().Mount(new BriefcaseInfo(_deviceLayout.OrganizationId, null, "Cascade Sub", "cascade.rspkg", DateTimeOffset.UtcNow, 0));
-        provider.GetRequiredService<ICurrentLayoutContext>().Select(_deviceLayout.Id, _deviceLayout.Name);
-        Microsoft.Extensions.Hosting.IHostedService[] hosted = [provider.GetRequiredService<Ue5EventSubscriberService>(), provider.GetRequiredService<OccupancyInferenceProducer>()];
+        _provider.GetRequiredService<IBriefcaseContext>().Mount(new BriefcaseInfo(_deviceLayout.OrganizationId, null, "Cascade Sub", "cascade.rspkg", DateTimeOffset.UtcNow, 0));
+        _provider.GetRequiredService<ICurrentLayoutContext>().Select(_deviceLayout.Id, _deviceLayout.Name);
+        Microsoft.Extensions.Hosting.IHostedService[] hosted = [_provider.GetRequiredService<Ue5EventSubscriberService>(), _provider.GetRequiredService<OccupancyInferenceProducer>()];
         foreach (var service in hosted) await service.StartAsync(CancellationToken.None);
         // As AddAppShell's factory builds it with a briefcase mounted.
-        using var console = new OpsOperateConsoleViewModel(provider.GetRequiredService<IOpsSessionRealtime>(), AuthorityLevel.Controller,
-            provider.GetService<ILayoutEditorCatalog>(), provider.GetService<ICurrentLayoutContext>(), provider.GetService<ICtcPanelCatalog>());
+        using var console = new OpsOperateConsoleViewModel(_provider.GetRequiredService<IOpsSessionRealtime>(), AuthorityLevel.Controller,
+            _provider.GetService<ILayoutEditorCatalog>(), _provider.GetService<ICurrentLayoutContext>(), _provider.GetService<ICtcPanelCatalog>());
         await console.Ready;
         using var sidecar = new HttpClient { BaseAddress = new Uri(_sidecar.Urls.First()) };
 
+        await sidecar.PostAsJsonAsync($"/stub/occupancy/{_block.Id}", new { is_occupied = true });
         BlockOccupancy? occupancy = null;
         for (var i = 0; i < 100 && occupancy != BlockOccupancy.Occupied; i++)
         {
-            await sidecar.PostAsJsonAsync($"/stub/occupancy/{_block.Id}", new { is_occupied = true });
             await Task.Delay(100);
             await console.RunSafetyPollOnce();
             occupancy = console.Scene.StateAt(_blockCell.Row, _blockCell.Col).Occupancy;
