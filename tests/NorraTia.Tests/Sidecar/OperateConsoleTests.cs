@@ -113,16 +113,21 @@ public sealed class OperateConsoleTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
-    public async Task The_hardware_tab_lists_each_throttle_once()
+    public async Task The_hardware_and_throttles_tabs_list_each_row_once()
     {
         await _provider.GetRequiredService<NorraTia.Application.Interfaces.ISidecarCommandClient>().SendThrottleAsync(3, 40, forward: true);
         using var console = _provider.GetRequiredService<OperateConsoleViewModel>();
+        // A dispatcher's start selects the Throttles tab while its first load still runs.
+        console.ApplyStart(new SessionStartOptions(ParticipantRole.Dispatcher, RailroadEra.Modern));
         var hardware = (HardwareStatusViewModel)console.Tabs.Single(t => t.Label == "Hardware").Content;
+        var throttles = (ThrottleAssignmentViewModel)console.SelectedTab.Content;
 
         await hardware.LastRefresh!;
+        await throttles.LastRefresh!;
         await Task.Delay(200);
 
         Assert.Equal("3", Assert.Single(hardware.Throttles).ThrottleId);
+        Assert.Equal(3, throttles.Consists.Count);
     }
 
     [Fact]
