@@ -375,11 +375,15 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
                     aspect = a;
                 }
 
+                BlockOccupancy? occupancy = state.BlockOccupancy.TryGetValue(nodeId, out var occupied)
+                    ? occupied ? BlockOccupancy.Occupied : BlockOccupancy.Clear
+                    : null;
+
                 var target = cell;
                 // The dynamic state is replaced as a whole, so a node absent from this update
-                // loses its previous turnout and aspect. Cells with no graph node keep their
-                // state.
-                Scene.SetCell(ref target, new CellDynamicState(turnout, aspect, null));
+                // loses its previous turnout, aspect and occupancy. Cells with no graph node keep
+                // their state.
+                Scene.SetCell(ref target, new CellDynamicState(turnout, aspect, occupancy));
             }
         }
 
@@ -441,10 +445,12 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
         }
 
         var state = Scene.StateAt(cell.Row, cell.Col);
-        var current = state.Turnout.GetValueOrDefault();
+        // The hub sets the position it is handed, so the click asks for the other one: a reversed
+        // turnout goes normal, any other goes reverse.
+        var target = state.Turnout == TurnoutPosition.Reverse ? TurnoutPosition.Normal : TurnoutPosition.Reverse;
         // The send is fire-and-forget. The console does not repaint the turnout itself but waits
         // for the resulting state to arrive from the gateway or the poll.
-        _ = _realtime.ThrowTurnoutAsync(nodeId, current);
+        _ = _realtime.ThrowTurnoutAsync(nodeId, target);
     }
 
     [RelayCommand]
