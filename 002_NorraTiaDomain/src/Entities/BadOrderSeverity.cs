@@ -1,19 +1,20 @@
 namespace NorraTia.Domain.Entities;
 
 /// <summary>
-/// Severity of a bad-order defect.
+/// Severity of a bad-order defect. The values rise with severity: the summaries take the worst
+/// one with OrderByDescending.
 /// </summary>
 public enum BadOrderSeverity
 {
-    Medium = 0,
-    Critical = 1,
-    High = 2,
-    Low = 3,
-    Bad = 4,
-    Caution = 5,
-    Defective = 6,
-    Red = 7,
-    Minor = 8,
-    Serious = 9,
-    Major = 10
+    Low = 0,
+    Minor = 1,
+    Caution = 2,
+    Medium = 3,
+    Defective = 4,
+    Serious = 5,
+    High = 6,
+    Major = 7,
+    Bad = 8,
+    Red = 9,
+    Critical = 10
 }

@@ -1046,10 +1046,10 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         Announcements = 64,
         /// <summary>
-        /// 255 is the sum of the eight bits; update it when a category is added.
+        /// 127 is the sum of the seven bits; update it when a category is added.
         /// </summary>
-        All = 255,
-        Blog = 128
+        All = 127,
+        Blog = BlogPosts
     }
 
     /// <summary>

@@ -72,5 +72,5 @@ public enum LoanStatus
     Reserved = 7,
     Purchased = 8,
     Damaged = 9,
-    CheckedOut = 10
+    CheckedOut = Active
 }

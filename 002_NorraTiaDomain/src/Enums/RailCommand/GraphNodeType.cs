@@ -1,7 +1,9 @@
 namespace NorraTia.Domain.Enums.RailCommand;
 
 /// <summary>
-/// Type of a node in the layout track graph.
+/// Type of a node in the layout track graph. A turnout is one type under three names: the importers
+/// write TURNOUT, the track editor Turnout, and the CTC panel generator and route finder read its text
+/// as "Junction", which is the name it prints.
 /// </summary>
 public enum GraphNodeType
 {
@@ -17,6 +19,8 @@ public enum GraphNodeType
     FullAutoMachine = 9,
     Turntable = 10,
     TURNOUT = 11,
+    Turnout = TURNOUT,
+    Junction = TURNOUT,
     NODE = 12,
     SWITCH = 13,
     END_NODE = 14,
@@ -38,12 +42,14 @@ public enum GraphNodeType
     Terminal = 30,
     TrackEnd = 31,
     Crossing = 32,
-    Turnout = 33,
-    Junction = 34,
     Bumper = 35,
     Connector = 36,
     Block = 37,
     SignalMast = 38,
     StagingExit = 39,
-    NetworkGateway = 40
+    NetworkGateway = 40,
+    Signal = 41,
+    Sensor = 42,
+    Exit = 43,
+    GradeCrossing = 44
 }

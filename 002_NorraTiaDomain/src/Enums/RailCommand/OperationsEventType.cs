@@ -44,7 +44,7 @@ public enum OperationsEventType
     WorkingLimitsBegin = 36,
     WorkingLimitsRelease = 37,
     StationStop = 38,
-    TrainSpeedChanged = 39,
+    TrainSpeedChanged = TrainMoved,
     SlowOrderIssued = 40,
     TrackConditionRed = 41,
     SessionLogCaptured = 42,

@@ -2,13 +2,14 @@ namespace NorraTia.Domain.Enums.RailCommand;
 
 /// <summary>
 /// Band (layer) of a switchboard cell. Order matters: every band up to Special is track geometry, Block follows it, and Detection and the bands after it are not drawn as track.
-/// The files spell the turnout band (codes "turnout-left", "turnout-right", "turntable") and the signal band in
-/// several ways; each spelling is an alias of one value, so every caller means the same band.
+/// The files spell the track band (Track, Straight), the turnout band (codes "turnout-left", "turnout-right",
+/// "turntable") and the signal band in several ways; each spelling is an alias of one value, so every caller
+/// means the same band.
 /// </summary>
 public enum SwitchboardBand
 {
     Track = 0,
-    Straight = 1,
+    Straight = Track,
     Road = 2,
     Turnout = 3,
     Turnouts = Turnout,

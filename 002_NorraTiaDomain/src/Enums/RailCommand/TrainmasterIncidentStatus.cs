@@ -10,6 +10,6 @@ public enum TrainmasterIncidentStatus
     Acknowledged = 2,
     InResponse = 3,
     Resolved = 4,
-    InProgress = 5,
+    InProgress = InResponse,
     Closed = 6
 }

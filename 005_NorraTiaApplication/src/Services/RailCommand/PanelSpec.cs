@@ -24,8 +24,8 @@ public sealed record PanelSpec(
 
 /// <summary>
 /// Per-cell projection: one entry per CellPlacement (turnout body / turnout cell / block) OR
-/// per composite CTC element (track detection symbol). CtcPanelGenerator fills Label (the name
-/// drawn on the cell) and EntityId (the graph entity the cell stands for).
+/// per composite CTC element (track detection symbol). CtcPanelGenerator hands the name in as
+/// Label and the graph node as EntityId: they are Name and GraphNodeId under other names.
 /// </summary>
 public sealed record CellSpec(
     int Col,
@@ -38,4 +38,10 @@ public sealed record CellSpec(
     Guid? GraphNodeId = null,
     int SpanWidth = 1,
     string? Label = null,
-    Guid? EntityId = null);
+    Guid? EntityId = null)
+{
+    public string? Name { get; init; } = Name ?? Label;
+    public Guid? GraphNodeId { get; init; } = GraphNodeId ?? EntityId;
+    public string? Label => Name;
+    public Guid? EntityId => GraphNodeId;
+}
