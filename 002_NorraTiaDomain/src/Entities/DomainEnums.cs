@@ -161,7 +161,7 @@ namespace NorraTia.Domain.Entities
         /// Failed is an end state just as Completed is.
         /// </summary>
         Failed,
-        Pending
+        Pending = Queued
     }
 
     /// <summary>
@@ -379,8 +379,8 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         AllowAll,
         OffPlatform,
-        BlacklistOnly,
-        SmartFiltering
+        SmartFiltering,
+        BlacklistOnly = BlocklistOnly
     }
 
     /// <summary>
@@ -1274,10 +1274,10 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         Cancelled,
         Active,
-        Complete,
         Approved,
         Open,
-        Draft
+        Complete = Completed,
+        Draft = Pending
     }
 
     /// <summary>

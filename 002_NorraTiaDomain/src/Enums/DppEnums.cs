@@ -337,7 +337,7 @@ public enum DppGenerationStatus
 
     /// <summary>Generation failed due to provider quota or timeout.</summary>
     Failed = 3,
-    Queued = 4
+    Queued = Pending
 }
 
 /// <summary>
@@ -438,7 +438,7 @@ public enum DppJobStatus
 
     /// <summary>Job was cancelled.</summary>
     Cancelled = 4,
-    Pending = 5
+    Pending = Queued
 }
 
 /// <summary>
@@ -534,8 +534,8 @@ public enum DppOutreachActivityType
 
     /// <summary>Lead workflow stage status changed.</summary>
     StatusChanged = 6,
-    Reply = 7,
-    NoteAdded = 8
+    Reply = ReplyReceived,
+    NoteAdded = Note
 }
 
 /// <summary>

@@ -9,6 +9,6 @@ public enum PurchaseStatus
     Completed = 1,
     Failed = 2,
     Refunded = 3,
-    Paid = 4,
-    PaymentPending = 5
+    Paid = Completed,
+    PaymentPending = Pending
 }

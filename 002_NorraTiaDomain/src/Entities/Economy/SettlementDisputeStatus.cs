@@ -12,7 +12,7 @@ namespace NorraTia.Domain.Entities.Economy
         /// End state.
         /// </summary>
         Withdrawn,
-        Open,
-        Filed
+        Open = Pending,
+        Filed = Pending
     }
 }

@@ -9,5 +9,5 @@ public enum VolunteerAssignmentStatus
     Accepted = 1,
     Declined = 2,
     Completed = 3,
-    InProgress = 4
+    InProgress = Accepted
 }

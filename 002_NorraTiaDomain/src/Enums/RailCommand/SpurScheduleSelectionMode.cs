@@ -7,5 +7,5 @@ public enum SpurScheduleSelectionMode
 {
     RandomOne = 0,
     FirstMatch = 1,
-    Random = 2
+    Random = RandomOne
 }

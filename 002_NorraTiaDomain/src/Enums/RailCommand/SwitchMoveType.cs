@@ -17,8 +17,8 @@ public enum SwitchMoveType
     ClearProtection = 9,
     Final = 10,
     IndustryMove = 11,
-    Setout = 12,
-    PickUp = 13,
+    Setout = SetOut,
+    PickUp = Pickup,
     PullEmpty = 14,
     SpotIndustry = 15
 }
