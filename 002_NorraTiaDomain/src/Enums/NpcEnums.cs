@@ -163,11 +163,14 @@ namespace NorraTia.Domain.Enums
         Journeyman = 2,
         Senior = 3,
         Master = 4,
-        Novice = 5,
-        Apprentice = 6,
-        Expert = 7,
-        Qualified = 8,
-        Veteran = 9
+        // The other ladders' names for the same five levels (prompts: Novice, Apprentice, Qualified,
+        // Senior, Master; agent factory: Novice, Apprentice, Journeyman, Expert, Master), and Veteran,
+        // where upgrades stop.
+        Novice = Trainee,
+        Apprentice = Junior,
+        Expert = Senior,
+        Qualified = Journeyman,
+        Veteran = Master
     }
 
     /// <summary>

@@ -69,9 +69,9 @@ public enum MechanicalSeverity
     Serviceable,
     Defective,
     Condemnable,
-    Critical,
-    Major,
     Moderate,
+    Major,
+    Critical,
 }
 
 /// <summary>
