@@ -161,7 +161,7 @@ namespace NorraTia.Domain.Entities
         /// Failed is an end state just as Completed is.
         /// </summary>
         Failed,
-        Pending
+        Pending = Queued
     }
 
     /// <summary>
@@ -379,8 +379,8 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         AllowAll,
         OffPlatform,
-        BlacklistOnly,
-        SmartFiltering
+        SmartFiltering,
+        BlacklistOnly = BlocklistOnly
     }
 
     /// <summary>
@@ -1046,10 +1046,10 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         Announcements = 64,
         /// <summary>
-        /// 255 is the sum of the eight bits; update it when a category is added.
+        /// 127 is the sum of the seven bits; update it when a category is added.
         /// </summary>
-        All = 255,
-        Blog = 128
+        All = 127,
+        Blog = BlogPosts
     }
 
     /// <summary>
@@ -1274,10 +1274,10 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         Cancelled,
         Active,
-        Complete,
         Approved,
         Open,
-        Draft
+        Complete = Completed,
+        Draft = Pending
     }
 
     /// <summary>
