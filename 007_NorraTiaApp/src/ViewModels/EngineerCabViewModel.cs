@@ -24,12 +24,16 @@ public sealed partial class EngineerCabViewModel : PollingViewModelBase
 
     protected override async Task RefreshCoreAsync()
     {
+        Throttles.Clear();
         HostHealthView? health = _telemetry is null ? null : await _telemetry.GetHealthAsync();
         IsEngineOffline = health is null;
-        // Cleared after the awaits, so two overlapping refreshes fill the list once.
-        IReadOnlyList<ThrottleStateView> throttles = health is null ? [] : await _telemetry!.GetThrottlesAsync();
-        Throttles.Clear();
-        foreach (ThrottleStateView t in throttles) Throttles.Add(t);
+        if (health is not null)
+        {
+            IReadOnlyList<ThrottleStateView> throttles = await _telemetry!.GetThrottlesAsync();
+            // Cleared again after the awaits, so two overlapping refreshes fill the list once.
+            Throttles.Clear();
+            foreach (ThrottleStateView t in throttles) Throttles.Add(t);
+        }
 
         StatusText = _telemetry is null ? "Sidecar not configured."
             : health is null ? "Engine offline — no live cab data."

@@ -33,16 +33,13 @@ public sealed partial class HardwareStatusViewModel : PollingViewModelBase
     protected override async Task RefreshCoreAsync()
     {
         IsLoading = true;
+        // Clearing first means an offline result never shows throttles from an earlier fetch.
+        Throttles.Clear();
 
         // IsLoading is reset on this early return too, or IsOffline would stay false.
-        if (_telemetry is null) { Throttles.Clear(); Health = null; StatusText = "Sidecar not configured."; IsLoading = false; return; }
+        if (_telemetry is null) { Health = null; StatusText = "Sidecar not configured."; IsLoading = false; return; }
 
         HostHealthView? health = await _telemetry.GetHealthAsync();
-        // Throttles are queried only when health came back. The list is cleared after the awaits,
-        // so an offline result shows no earlier throttles and two overlapping refreshes fill it once.
-        IReadOnlyList<ThrottleStateView> throttles = health is null ? [] : await _telemetry.GetThrottlesAsync();
-        Throttles.Clear();
-        foreach (ThrottleStateView t in throttles) Throttles.Add(t);
         Health = health;
 
         if (health is null)
@@ -51,6 +48,12 @@ public sealed partial class HardwareStatusViewModel : PollingViewModelBase
         }
         else
         {
+            // Throttles are queried only when health came back, and the Online text below counts
+            // them after the fill.
+            IReadOnlyList<ThrottleStateView> throttles = await _telemetry.GetThrottlesAsync();
+            // Cleared again after the awaits, so two overlapping refreshes fill the list once.
+            Throttles.Clear();
+            foreach (ThrottleStateView t in throttles) Throttles.Add(t);
             StatusText = health.LinkState switch
             {
                 HardwareLinkState.Online => $"Online — {health.CommandStationName ?? "command station"} · "

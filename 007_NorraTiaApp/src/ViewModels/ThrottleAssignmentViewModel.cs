@@ -86,10 +86,12 @@ public sealed partial class ThrottleAssignmentViewModel : PollingViewModelBase
     protected override async Task RefreshCoreAsync()
     {
         IsLoading = true;
+        // Both lists are cleared before the fetch, so while loading, and after an offline result,
+        // they stay empty instead of showing stale rows.
+        Assignments.Clear();
+        Consists.Clear();
         if (_throttles is null)
         {
-            Assignments.Clear();
-            Consists.Clear();
             // A null board keeps IsOffline true and the suggested address at -1, which disables
             // assignment.
             Board = null;
@@ -98,8 +100,7 @@ public sealed partial class ThrottleAssignmentViewModel : PollingViewModelBase
             return;
         }
         ThrottleAssignmentBoardView? board = await _throttles.GetBoardAsync();
-        // Both lists are cleared after the fetch, so an offline result shows no stale rows and two
-        // overlapping refreshes fill them once.
+        // Cleared again after the fetch, so two overlapping refreshes fill them once.
         Assignments.Clear();
         Consists.Clear();
         Board = board;

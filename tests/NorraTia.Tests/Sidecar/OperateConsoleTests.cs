@@ -161,8 +161,6 @@ public sealed class OperateConsoleTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task A_simulated_occupancy_reaches_the_console_through_the_events_poll()
     {
-        // Needs #30.2 (ctc's RuntimeAuthorityOutcome aliases): the events loop polls only while the authority is
-        // Physical, and the subscriber answers Authoritative.
         _provider.GetRequiredService<IBriefcaseContext>().Mount(new BriefcaseInfo(_deviceLayout.OrganizationId, null, "Cascade Sub", "cascade.rspkg", DateTimeOffset.UtcNow, 0));
         _provider.GetRequiredService<ICurrentLayoutContext>().Select(_deviceLayout.Id, _deviceLayout.Name);
         Microsoft.Extensions.Hosting.IHostedService[] hosted = [_provider.GetRequiredService<Ue5EventSubscriberService>(), _provider.GetRequiredService<OccupancyInferenceProducer>()];
