@@ -86,6 +86,8 @@ public sealed partial class ThrottleAssignmentViewModel : PollingViewModelBase
     protected override async Task RefreshCoreAsync()
     {
         IsLoading = true;
+        // Clearing the lists clears the picks bound to them, so they are taken back after the fill.
+        (ConsistOptionView? consist, ThrottleAssignmentView? assignment) = (SelectedConsist, SelectedAssignment);
         // Both lists are cleared before the fetch, so while loading, and after an offline result,
         // they stay empty instead of showing stale rows.
         Assignments.Clear();
@@ -109,6 +111,8 @@ public sealed partial class ThrottleAssignmentViewModel : PollingViewModelBase
         {
             foreach (ThrottleAssignmentView row in board.Assignments) { Assignments.Add(row); }
             foreach (ConsistOptionView option in board.Consists) { Consists.Add(option); }
+            SelectedConsist = Consists.FirstOrDefault(c => c == consist);
+            SelectedAssignment = Assignments.FirstOrDefault(a => a == assignment);
             StatusText = board.SuggestedVirtualAddress >= 0
                 ? $"{Assignments.Count} assigned · next free address {board.SuggestedVirtualAddress}"
                 : $"{Assignments.Count} assigned · no free virtual addresses";

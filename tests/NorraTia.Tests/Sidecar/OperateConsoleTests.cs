@@ -130,6 +130,23 @@ public sealed class OperateConsoleTests : IAsyncLifetime
         Assert.Equal(3, throttles.Consists.Count);
     }
 
+    [AvaloniaFact]
+    public async Task A_consist_picked_on_the_throttles_tab_stays_picked_across_a_poll_and_is_assigned()
+    {
+        var throttles = new ThrottleAssignmentViewModel(_provider.GetRequiredService<IThrottleService>());
+        var window = new Avalonia.Controls.Window { Content = new NorraTia.App.Views.ThrottleAssignmentView { DataContext = throttles } };
+        window.Show();
+        await throttles.LastRefresh!;
+        var picked = throttles.SelectedConsist = throttles.Consists[1];
+
+        await throttles.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal(picked, throttles.SelectedConsist);
+        await throttles.AssignCommand.ExecuteAsync(null);
+
+        Assert.Equal(picked.ConsistId, Assert.Single(throttles.Assignments).ConsistId);
+        window.Close();
+    }
+
     [Fact]
     public async Task A_restart_whose_engine_exits_at_once_is_reported_as_failed()
     {
