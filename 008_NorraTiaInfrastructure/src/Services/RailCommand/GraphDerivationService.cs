@@ -3,7 +3,6 @@ using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities.RailCommand;
 using NorraTia.Domain.Enums.RailCommand;
 using NorraTia.Domain.RailCommand.CellConnections;
-using NorraTia.SharedKernel;
 
 namespace NorraTia.Infrastructure.Services.RailCommand;
 
@@ -17,6 +16,9 @@ namespace NorraTia.Infrastructure.Services.RailCommand;
 /// </summary>
 public sealed class GraphDerivationService : IGraphDerivationService
 {
+    /// <summary>Where a signal's track is looked for: its own cell, below, above, right, left.</summary>
+    private static readonly (int Col, int Row)[] SignalTrackOffsets = { (0, 0), (0, 1), (0, -1), (1, 0), (-1, 0) };
+
     private readonly IElementTypeCatalog _catalog;
 
     public GraphDerivationService(IElementTypeCatalog catalog)
@@ -48,29 +50,35 @@ public sealed class GraphDerivationService : IGraphDerivationService
             cellToEdge[cell.Id] = null;
         }
 
+        // A node stands on a track cell and keeps the graph node id that cell was saved with; it is
+        // named after the cell that makes it (the cell's own name, else its code and position).
         var nodeByCell = new Dictionary<Guid, LayoutGraphNode>();
-        foreach (var (cell, ports) in grid.Values.Where(t => t.Ports.Count != 2))
+        LayoutGraphNode AddNode(SwitchboardCell at, SwitchboardCell named, GraphNodeType type)
         {
-            var code = _catalog.GetById(cell.ElementTypeId).Code;
+            var code = _catalog.GetById(named.ElementTypeId).Code;
             var node = LayoutGraphNode.Create(
                 layoutId,
                 organizationId,
-                string.IsNullOrWhiteSpace(cell.Name) ? $"{code} {cell.Col},{cell.Row}" : cell.Name,
-                ports.Count == 1 ? GraphNodeType.END_NODE : GraphNodeType.TURNOUT,
-                cell.Col,
-                cell.Row);
-            node.OverrideId(cell.GraphNodeId ?? SequentialGuid.NewGuid());
+                string.IsNullOrWhiteSpace(named.Name) ? $"{code} {named.Col},{named.Row}" : named.Name,
+                type,
+                at.Col,
+                at.Row);
+            if (at.GraphNodeId is { } savedId)
+                node.OverrideId(savedId);
             nodes.Add(node);
-            nodeByCell[cell.Id] = node;
-            cellToNode[cell.Id] = node.Id;
+            nodeByCell[at.Id] = node;
+            cellToNode[at.Id] = node.Id;
+            return node;
         }
+
+        foreach (var (cell, ports) in grid.Values.Where(t => t.Ports.Count != 2))
+            AddNode(cell, cell, ports.Count == 1 ? GraphNodeType.END_NODE : GraphNodeType.TURNOUT);
 
         // A signal cell binds to the track it stands on or beside (below, above, then either side):
         // that track cell becomes a signal node unless it is a node already, so the signal shares it.
         foreach (var signal in cells.Where(c => c.Band == SwitchboardBand.Signals))
         {
-            var offsets = new[] { (0, 0), (0, 1), (0, -1), (1, 0), (-1, 0) };
-            var track = offsets.Select(o => grid.TryGetValue((signal.PanelId, signal.Col + o.Item1, signal.Row + o.Item2), out var t) ? t.Cell : null)
+            var track = SignalTrackOffsets.Select(o => grid.TryGetValue((signal.PanelId, signal.Col + o.Col, signal.Row + o.Row), out var t) ? t.Cell : null)
                 .FirstOrDefault(c => c is not null);
             if (track is null)
             {
@@ -78,20 +86,7 @@ public sealed class GraphDerivationService : IGraphDerivationService
                 continue;
             }
             if (!nodeByCell.TryGetValue(track.Id, out var signalNode))
-            {
-                var code = _catalog.GetById(signal.ElementTypeId).Code;
-                signalNode = LayoutGraphNode.Create(
-                    layoutId,
-                    organizationId,
-                    string.IsNullOrWhiteSpace(signal.Name) ? $"{code} {signal.Col},{signal.Row}" : signal.Name,
-                    GraphNodeType.SignalMast,
-                    track.Col,
-                    track.Row);
-                signalNode.OverrideId(track.GraphNodeId ?? SequentialGuid.NewGuid());
-                nodes.Add(signalNode);
-                nodeByCell[track.Id] = signalNode;
-                cellToNode[track.Id] = signalNode.Id;
-            }
+                signalNode = AddNode(track, signal, GraphNodeType.SignalMast);
             cellToNode[signal.Id] = signalNode.Id;
         }
 
