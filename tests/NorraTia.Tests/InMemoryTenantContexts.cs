@@ -1,4 +1,6 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using NorraTia.App.Desktop.Hosting;
 using NorraTia.Infrastructure.Data;
 
@@ -15,5 +17,20 @@ internal sealed class InMemoryTenantContexts(DbContextOptions<TenantDbContext> o
         var context = new TenantDbContext(options);
         context.SetTenantId(tenant ?? LocalOperatorCurrentUserService.DevOrganizationId);
         return context;
+    }
+
+    /// <summary>A fresh, empty in-memory database.</summary>
+    public static DbContextOptions<TenantDbContext> NewDatabase() =>
+        new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
+
+    /// <summary>
+    /// The program's desktop composition (AddDesktopApplication) with its contexts made here, on a
+    /// fresh database unless one is given.
+    /// </summary>
+    public static IServiceCollection Desktop(DbContextOptions<TenantDbContext>? options = null, Guid? tenant = null)
+    {
+        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
+        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(options ?? NewDatabase(), tenant));
+        return services;
     }
 }

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorraTia.App.Desktop.Hosting;
@@ -33,9 +32,7 @@ public class EntityIdImportTests
 
     private static ServiceProvider Provider()
     {
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(
-            new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options));
+        var services = InMemoryTenantContexts.Desktop();
         // The import's and the switch list's 008 services, as a host registers them.
         services.AddScoped<ITrainControllerParserService, TrainControllerParserService>();
         services.AddScoped<ICellCanvasBuilder, CellCanvasBuilder>();

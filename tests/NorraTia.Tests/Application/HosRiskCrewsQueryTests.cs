@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorraTia.App.Desktop.Hosting;
 using NorraTia.Application.Common;
@@ -20,9 +19,7 @@ public class HosRiskCrewsQueryTests
     [Fact]
     public async Task Lists_crews_assigned_by_Create_and_drops_released_ones()
     {
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(
-            new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options));
+        var services = InMemoryTenantContexts.Desktop();
         using var provider = services.BuildServiceProvider();
         var onDuty = CrewMember.Create(Org, "Ada", "A1");
         using (var scope = provider.CreateScope())

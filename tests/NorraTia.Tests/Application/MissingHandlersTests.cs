@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorraTia.App.Desktop.Hosting;
 using NorraTia.Application.Commands.AssetTemplates;
@@ -37,9 +36,7 @@ public class MissingHandlersTests
 
     private static ServiceProvider Provider()
     {
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(
-            new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options));
+        var services = InMemoryTenantContexts.Desktop();
         return services.BuildServiceProvider();
     }
 

@@ -28,9 +28,7 @@ public class SlipsFirstBatchTests
 
     private static ServiceProvider Desktop()
     {
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(
-            new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options));
+        var services = InMemoryTenantContexts.Desktop();
         return services.BuildServiceProvider();
     }
 

@@ -49,9 +49,7 @@ public class SlipsSecondBatchTests
 
     private static ServiceProvider Host(Action<IServiceCollection>? more = null)
     {
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(
-            new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options));
+        var services = InMemoryTenantContexts.Desktop();
         services.AddScoped<IUnitOfWork, UnitOfWork>();
         services.AddScoped(typeof(IRepository<>), typeof(GenericRepository<>));
         more?.Invoke(services);

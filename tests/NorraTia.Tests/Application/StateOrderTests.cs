@@ -1,6 +1,5 @@
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorraTia.App.Desktop.Hosting;
@@ -40,13 +39,9 @@ public class StateOrderTests
                 : null;
     }
 
-    private static DbContextOptions<TenantDbContext> NewDatabase() =>
-        new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
-
     private static ServiceProvider Desktop(DbContextOptions<TenantDbContext> options, Guid? tenant = null)
     {
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(options, tenant));
+        var services = InMemoryTenantContexts.Desktop(options, tenant);
         services.AddSingleton(DispatchProxy.Create<ILoanNotificationService, Quiet>());
         return services.BuildServiceProvider();
     }
@@ -62,7 +57,7 @@ public class StateOrderTests
     [Fact]
     public async Task A_loan_checked_out_is_listed_active_and_returned()
     {
-        var database = NewDatabase();
+        var database = InMemoryTenantContexts.NewDatabase();
         var club = Organization.Create("Cascade Model Railroad Club", OrganizationType.Club, "club@example.org");
         using (var setup = Desktop(database))
             await Seed(setup, club);
@@ -93,7 +88,7 @@ public class StateOrderTests
     [Fact]
     public async Task The_blog_digest_reaches_a_blog_posts_subscriber()
     {
-        using var context = new TenantDbContext(NewDatabase());
+        using var context = new TenantDbContext(InMemoryTenantContexts.NewDatabase());
         var post = PlatformBlogPost.Create(Guid.NewGuid(), "Ada", "Spring timetable", "spring-timetable", "New trains.");
         post.Publish();
         context.AddRange(post, EmailSubscription.Create("reader@example.org", SubscriptionSource.Footer, SubscriptionCategories.BlogPosts));
@@ -108,7 +103,7 @@ public class StateOrderTests
     [Fact]
     public async Task An_Enterprise_subscriber_queues_a_3D_model()
     {
-        using var provider = Desktop(NewDatabase());
+        using var provider = Desktop(InMemoryTenantContexts.NewDatabase());
         var plan = SubscriptionPlan.Create("Enterprise", "All of it", SubscriptionTier.Enterprise, PlanType.Consumer, 9900, PlanFeatures.CreateStarter());
         var car = RollingStock.Create(Org, "SP", "Southern Pacific", RollingStockType.BoxCar, "HO", "4521");
         var photos = new[] { PhotoPosition.Left, PhotoPosition.Right, PhotoPosition.Top, PhotoPosition.Bottom, PhotoPosition.Front, PhotoPosition.Rear }
@@ -127,7 +122,7 @@ public class StateOrderTests
     [Fact]
     public async Task The_bad_order_summary_shows_the_worst_severity()
     {
-        using var provider = Desktop(NewDatabase());
+        using var provider = Desktop(InMemoryTenantContexts.NewDatabase());
         var car = Guid.NewGuid();
         await Seed(provider,
             BadOrder.Create(Org, car, BadOrderCategory.Other, "Cracked knuckle", BadOrderSeverity.Critical),
@@ -143,7 +138,7 @@ public class StateOrderTests
     [Fact]
     public async Task A_connection_facing_east_lists_as_East()
     {
-        using var provider = Desktop(NewDatabase());
+        using var provider = Desktop(InMemoryTenantContexts.NewDatabase());
         var layout = Layout.Create(Org, "Cascade Sub", "HO", LayoutStatus.Draft);
         await Seed(provider, layout);
         // The direction a client sends as its number (2).

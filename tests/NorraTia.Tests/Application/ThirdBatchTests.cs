@@ -2,7 +2,6 @@ using System.Security.Claims;
 using AutoMapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -35,13 +34,10 @@ public class ThirdBatchTests
 {
     private static readonly Guid Org = LocalOperatorCurrentUserService.DevOrganizationId;
 
-    private static DbContextOptions<TenantDbContext> NewDatabase()
-        => new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
-
     [Fact]
     public async Task The_recipient_organization_sees_and_accepts_a_transfer_its_sender_holds()
     {
-        var database = NewDatabase();
+        var database = InMemoryTenantContexts.NewDatabase();
         using var setup = new InMemoryTenantContexts(database).CreateDbContext();
         var works = Organization.Create("Cascade Works", OrganizationType.Club, "works@example.org");
         var club = Organization.Create("Everett Club", OrganizationType.Club, "club@example.org");
@@ -81,7 +77,7 @@ public class ThirdBatchTests
     [Fact]
     public async Task Prompt_template_and_plan_names_are_refused_only_when_taken()
     {
-        using var context = new InMemoryTenantContexts(NewDatabase()).CreateDbContext();
+        using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase()).CreateDbContext();
         var hobbyist = SubscriptionPlan.Create("Hobbyist", "", SubscriptionTier.Hobbyist, PlanType.Paid, 999, new PlanFeatures());
         context.SubscriptionPlans.AddRange(hobbyist, SubscriptionPlan.Create("Club", "", SubscriptionTier.Club, PlanType.Paid, 2999, new PlanFeatures()));
         await context.SaveChangesAsync();
@@ -99,7 +95,7 @@ public class ThirdBatchTests
     [Fact]
     public async Task Moderation_queue_by_priority_puts_critical_before_high_before_low()
     {
-        using var context = new InMemoryTenantContexts(NewDatabase()).CreateDbContext();
+        using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase()).CreateDbContext();
         var (reporter, reported) = (new ApplicationUser { Id = Guid.NewGuid(), UserName = "a" }, new ApplicationUser { Id = Guid.NewGuid(), UserName = "b" });
         context.Users.AddRange(reporter, reported);
         foreach (var severity in new[] { PlayerReportSeverity.Critical, PlayerReportSeverity.High, PlayerReportSeverity.Low })
@@ -123,7 +119,7 @@ public class ThirdBatchTests
     [Fact]
     public async Task Webb_spending_is_capped_for_organizations_but_not_for_the_system_organization()
     {
-        using var context = new InMemoryTenantContexts(NewDatabase()).CreateDbContext();
+        using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase()).CreateDbContext();
         var guard = new TenantWebbUsageGuard(context);
 
         Assert.True(await guard.CanProceedAsync(SystemEntityIds.SystemOrganization, 500m, default));
@@ -135,8 +131,7 @@ public class ThirdBatchTests
     [Fact]
     public async Task A_cached_dashboard_summary_is_not_served_to_another_organization()
     {
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(NewDatabase()));
+        var services = InMemoryTenantContexts.Desktop();
         using var provider = services.BuildServiceProvider();
         using (var seed = provider.CreateScope())
         {

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorraTia.App.Desktop.Hosting;
 using NorraTia.Application.Common;
@@ -24,9 +23,7 @@ public class VpTransportationKpisTests
 
     private static async Task<VpTransportationKpisDto> RunAsync(Action<TenantDbContext> seed, string eraCode = "")
     {
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(
-            new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options));
+        var services = InMemoryTenantContexts.Desktop();
         using var provider = services.BuildServiceProvider();
         using (var scope = provider.CreateScope())
         {

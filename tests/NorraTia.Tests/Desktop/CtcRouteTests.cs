@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorraTia.App.Desktop.Hosting;
 using NorraTia.App.Services;
@@ -27,9 +26,7 @@ public class CtcRouteTests
     [Fact]
     public async Task A_route_between_two_signals_locks_its_turnout_a_conflicting_one_is_refused_and_a_throw_is_echoed()
     {
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(
-            new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options));
+        var services = InMemoryTenantContexts.Desktop();
         await using var provider = services.BuildServiceProvider();
         provider.GetRequiredService<ElementTypeCatalogHolder>().SetCatalog(ElementTypeCatalog.CreateFromSnapshot(new[]
         {

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorraTia.App.Desktop.Hosting;
 using NorraTia.App.Services;
@@ -18,9 +17,7 @@ public class OfflineCatalogTests
     [Fact]
     public async Task A_layout_saved_on_the_device_lists_through_the_layout_catalog_once_a_briefcase_is_mounted()
     {
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(
-            new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options));
+        var services = InMemoryTenantContexts.Desktop();
         using var provider = services.BuildServiceProvider();
         using (var scope = provider.CreateScope())
         {

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -30,13 +29,10 @@ public class NotificationServicesTests
 {
     private static readonly Guid Org = LocalOperatorCurrentUserService.DevOrganizationId;
 
-    private static DbContextOptions<TenantDbContext> NewDatabase()
-        => new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
-
     [Fact]
     public async Task Initiating_a_transfer_notifies_the_recipient_in_their_home_organization()
     {
-        var factory = new InMemoryTenantContexts(NewDatabase());
+        var factory = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase());
         using var context = factory.CreateDbContext();
         var club = Organization.Create("Everett Club", OrganizationType.Club, "club@example.org");
         var recipient = new ApplicationUser { Id = Guid.NewGuid(), Email = "ann@example.org", UserName = "ann@example.org" };
@@ -63,7 +59,7 @@ public class NotificationServicesTests
     [Fact]
     public async Task A_notification_is_pushed_unless_the_user_turned_push_off()
     {
-        using var context = new InMemoryTenantContexts(NewDatabase()).CreateDbContext();
+        using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase()).CreateDbContext();
         var (pushOn, pushOff) = (Guid.NewGuid(), Guid.NewGuid());
         var preferences = NotificationPreferences.CreateDefault(pushOff);
         preferences.EnablePushNotifications = false;
@@ -83,8 +79,7 @@ public class NotificationServicesTests
     [Fact]
     public async Task Assigning_crew_on_the_desktop_notifies_the_crew_members_user()
     {
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build());
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(NewDatabase()));
+        var services = InMemoryTenantContexts.Desktop();
         using var provider = services.BuildServiceProvider();
         using var scope = provider.CreateScope();
         var context = scope.ServiceProvider.GetRequiredService<TenantDbContext>();
@@ -105,7 +100,7 @@ public class NotificationServicesTests
     [Fact]
     public async Task A_processed_batch_item_is_published_as_photo_progress_of_its_job()
     {
-        using var context = new InMemoryTenantContexts(NewDatabase()).CreateDbContext();
+        using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase()).CreateDbContext();
         var job = BatchCatalogJob.CreateBatchUpload(Org, "Shelf 3");
         var photo = Photo.Create(Org, Guid.NewGuid(), "BatchCatalogItem", "local://shelf3/1.jpg", "1.jpg", "image/jpeg", 3,
             PhotoPosition.Left, LocalOperatorCurrentUserService.LocalUserId);

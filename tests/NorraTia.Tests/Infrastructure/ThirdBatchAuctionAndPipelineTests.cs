@@ -30,13 +30,10 @@ public class ThirdBatchAuctionAndPipelineTests
 {
     private static readonly Guid Org = LocalOperatorCurrentUserService.DevOrganizationId;
 
-    private static DbContextOptions<TenantDbContext> NewDatabase()
-        => new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
-
     [Fact]
     public async Task An_auction_without_description_is_listed_and_its_seller_is_told_of_a_bid()
     {
-        var database = NewDatabase();
+        var database = InMemoryTenantContexts.NewDatabase();
         var services = new ServiceCollection().AddLogging();
         services.AddScoped(sp =>
         {
@@ -76,7 +73,7 @@ public class ThirdBatchAuctionAndPipelineTests
     [Fact]
     public async Task Inventory_is_ingested_whole_and_only_the_records_a_sink_accepts_are_stored()
     {
-        using var context = new InMemoryTenantContexts(NewDatabase()).CreateDbContext();
+        using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase()).CreateDbContext();
         var stock = RollingStock.Create(Org, "GN", "Great Northern", RollingStockType.Boxcar, "HO");
         stock.UpdateTechnicalSpecs("Atlas", "3001");
         context.RollingStocks.Add(stock);

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorraTia.App.Desktop.Hosting;
 using NorraTia.App.Navigation;
@@ -25,9 +24,7 @@ public class LayoutEditorTests
     private static async Task<(ServiceProvider Provider, Guid LayoutId, MainViewModel Editor)> OpenEditorAsync()
     {
         var org = LocalOperatorCurrentUserService.DevOrganizationId;
-        var services = new ServiceCollection().AddDesktopApplication(new ConfigurationBuilder().Build()).AddAppShell();
-        services.AddSingleton<IDbContextFactory<TenantDbContext>>(new InMemoryTenantContexts(
-            new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options));
+        var services = InMemoryTenantContexts.Desktop().AddAppShell();
         var provider = services.BuildServiceProvider();
         var layout = Layout.Create(org, "Cascade Sub", "HO", LayoutStatus.Planning);
         using (var scope = provider.CreateScope())
