@@ -50,8 +50,9 @@ public sealed class GraphDerivationService : IGraphDerivationService
             cellToEdge[cell.Id] = null;
         }
 
-        // A node stands on a track cell and keeps the graph node id that cell was saved with; it is
-        // named after the cell that makes it (the cell's own name, else its code and position).
+        // A node stands on a track cell and keeps the graph node id that cell (else the cell that
+        // makes it) was saved with; it is named after the cell that makes it (the cell's own name,
+        // else its code and position).
         var nodeByCell = new Dictionary<Guid, LayoutGraphNode>();
         LayoutGraphNode AddNode(SwitchboardCell at, SwitchboardCell named, GraphNodeType type)
         {
@@ -63,7 +64,7 @@ public sealed class GraphDerivationService : IGraphDerivationService
                 type,
                 at.Col,
                 at.Row);
-            if (at.GraphNodeId is { } savedId)
+            if ((at.GraphNodeId ?? named.GraphNodeId) is { } savedId)
                 node.OverrideId(savedId);
             nodes.Add(node);
             nodeByCell[at.Id] = node;
@@ -76,6 +77,8 @@ public sealed class GraphDerivationService : IGraphDerivationService
 
         // A signal cell binds to the track it stands on or beside (below, above, then either side):
         // that track cell becomes a signal node unless it is a node already, so the signal shares it.
+        // A block-segment cell is left linked to no node, so Ops Readiness still counts its block;
+        // the signal cell alone carries the node (and its id into the next derivation).
         foreach (var signal in cells.Where(c => c.Band == SwitchboardBand.Signals))
         {
             var track = SignalTrackOffsets.Select(o => grid.TryGetValue((signal.PanelId, signal.Col + o.Col, signal.Row + o.Row), out var t) ? t.Cell : null)
@@ -86,7 +89,11 @@ public sealed class GraphDerivationService : IGraphDerivationService
                 continue;
             }
             if (!nodeByCell.TryGetValue(track.Id, out var signalNode))
+            {
                 signalNode = AddNode(track, signal, GraphNodeType.SignalMast);
+                if (track.IsBlockSegment)
+                    cellToNode[track.Id] = null;
+            }
             cellToNode[signal.Id] = signalNode.Id;
         }
 
