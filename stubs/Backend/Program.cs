@@ -1,7 +1,7 @@
 // A STAND-IN for the NorraTia cloud backend the desktop signs in to. It holds its data in memory,
 // loaded at start from seed.json (one user, one organization, one layout with a panel, the element
-// palette, a small fleet), and answers only the routes the desktop's BackendClient and Remote* catalogs call, in
-// the camelCase JSON (enums by name) they read, with the Application DTOs where they exist.
+// palette, a small fleet, the layout's trains), and answers only the routes the desktop's BackendClient and
+// Remote* catalogs call, in the camelCase JSON (enums by name) they read, with the Application DTOs where they exist.
 // Sign-in issues HMAC-signed JWTs (a fresh key each start) that every /api/rc route and the
 // operations hub require.
 //
@@ -409,6 +409,9 @@ public static class BackendStandIn
             {
                 if (store.Layout(body.LayoutId) is null) return Results.Ok(new { success = false, sessionId = Guid.Empty, errorMessage = "Unknown layout." });
                 var session = new OpsSession(Guid.NewGuid(), body.LayoutId, body.SessionName ?? "Operations session", body.Era, DateTime.UtcNow);
+                // Each session starts with the seeded trains standing: speed 0, forward, in no block.
+                foreach (var train in store.Trains)
+                    session.Trains[train.Id] = new TrainStateDto { TrainId = train.Id, Name = train.Name, Direction = "Forward" };
                 store.OpsSessions[session.Id] = session;
                 return Results.Ok(new { success = true, sessionId = session.Id, errorMessage = (string?)null });
             }
@@ -614,6 +617,7 @@ internal sealed class BackendStore
     public List<ElementTypeRow> ElementTypes { get; init; } = [];
     public List<RcRollingStockDto> RollingStock { get; init; } = [];
     public List<ConsistDto> Consists { get; init; } = [];
+    public List<SeedTrain> Trains { get; init; } = [];
 
     public Dictionary<string, Guid> RefreshTokens { get; } = new();
     public Dictionary<string, DeviceGrant> DeviceGrants { get; } = new();
@@ -637,6 +641,7 @@ internal sealed class BackendStore
 
 internal sealed record SeedUser(Guid Id, string Email, string Password, string DisplayName);
 internal sealed record SeedOrganization(Guid Id, string Name, string Plan, string Role);
+internal sealed record SeedTrain(Guid Id, string Name);
 internal sealed record ElementTypeRow(int Id, string Code, int Band, string DisplayName, string? ConfigSchema, bool IsTrackElement, short DefaultZIndex);
 
 internal sealed class SeedLayout

@@ -23,7 +23,7 @@ namespace NorraTia.Tests.Sidecar;
 
 /// <summary>
 /// The operate consoles as the program composes them (AddDesktopApplication + AddAppShell), signed in on the
-/// backend stand-in (Data/fleet-seed.json plus a second layout) and joined to the sidecar stand-in (its default seed),
+/// backend stand-in (its default seed plus a second layout) and joined to the sidecar stand-in (its default seed),
 /// whose events name a physical layout of the device-side database (EF InMemory) with one block and a running session.
 /// </summary>
 public sealed class OperateConsoleTests : IAsyncLifetime
@@ -41,7 +41,7 @@ public sealed class OperateConsoleTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "fleet-seed.json")))!;
+        var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!;
         seed["layouts"]!.AsArray().Add(new JsonObject { ["id"] = SecondLayoutId, ["name"] = "Harbor Branch", ["scale"] = "HO" });
         File.WriteAllText(Path.Combine(_directory, "seed.json"), seed.ToJsonString());
         _backend = BackendStandIn.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", "--Seed", Path.Combine(_directory, "seed.json")]);
@@ -90,6 +90,34 @@ public sealed class OperateConsoleTests : IAsyncLifetime
         Assert.Empty(_provider.GetRequiredService<IDesktopAlertSink>().Active);
         var throttle = Assert.Single(engineerCab.Throttles);
         Assert.Equal(("7", 12, "Cab A"), (throttle.ThrottleId, throttle.SpeedStep, throttle.CabName));
+        cab.Dispose();
+        root.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task The_ops_console_lists_the_seeded_trains_and_one_assigned_on_the_throttles_tab_reaches_the_sidecar_at_speed_10()
+    {
+        var throttles = new ThrottleAssignmentViewModel(_provider.GetRequiredService<IThrottleService>());
+        await throttles.LastRefresh!;
+        throttles.SelectedConsist = throttles.Consists.Single(c => c.TrainName == "Way Freight");
+        await throttles.AssignCommand.ExecuteAsync(null);
+        var assigned = Assert.Single(throttles.Assignments);
+        var (root, console, realtime) = await OpenOpsConsoleAsync();
+        Assert.Equal([("Coal Drag", 0, "Forward"), ("Valley Passenger", 0, "Forward"), ("Way Freight", 0, "Forward")],
+            console.Trains.Select(t => (t.Name, t.Speed, t.Direction)).Order());
+
+        var row = console.Trains.Single(t => t.TrainId == assigned.TrainId);
+        row.Speed = 10;
+        await console.ApplyThrottleCommand.ExecuteAsync(row);
+        await realtime.WaitForPendingSetThrottleAsync();
+        var cab = _provider.GetRequiredService<OperateConsoleViewModel>();
+        cab.ApplyStart(new SessionStartOptions(ParticipantRole.Engineer, RailroadEra.Modern));
+        var engineerCab = (EngineerCabViewModel)cab.SelectedTab.Content;
+        await engineerCab.LastRefresh!;
+
+        Assert.Empty(_provider.GetRequiredService<IDesktopAlertSink>().Active);
+        var throttle = Assert.Single(engineerCab.Throttles);
+        Assert.Equal((assigned.VirtualAddress.ToString(), 10, "Way Freight"), (throttle.ThrottleId, throttle.SpeedStep, throttle.CabName));
         cab.Dispose();
         root.Dispose();
     }
