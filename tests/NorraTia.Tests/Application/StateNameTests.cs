@@ -97,7 +97,7 @@ public class StateNameTests
     }
 
     [Fact]
-    public async Task A_generated_panel_has_the_signal_and_turnout_cells_with_their_nodes_and_names_and_its_straight_draws_as_track()
+    public async Task A_generated_panel_has_the_signal_mast_and_turnout_cells_with_their_nodes_and_names_and_its_straight_draws_as_track()
     {
         using var provider = Desktop();
         var layout = Layout.Create(Org, "Cascade Sub", "HO", LayoutStatus.Draft);
@@ -108,7 +108,7 @@ public class StateNameTests
             context.Layouts.Add(layout);
             await context.SaveChangesAsync();
             turnout = LayoutGraphNode.Create(layout.Id, Org, "TO 1", GraphNodeType.TURNOUT, 0, 0, worldX: 0);
-            signal = LayoutGraphNode.Create(layout.Id, Org, "Sig 2E", GraphNodeType.Signal, 1, 0, worldX: 10);
+            signal = LayoutGraphNode.Create(layout.Id, Org, "Sig 2E", GraphNodeType.SignalMast, 1, 0, worldX: 10);
             context.LayoutGraphNodes.AddRange(turnout, signal);
             await context.SaveChangesAsync();
         }

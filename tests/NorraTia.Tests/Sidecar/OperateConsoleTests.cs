@@ -68,34 +68,7 @@ public sealed class OperateConsoleTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
-    public async Task A_throttle_step_and_F0_from_the_ops_console_reach_the_sidecar_for_an_assigned_consist_and_the_cab_shows_the_speed()
-    {
-        var throttles = _provider.GetRequiredService<IThrottleService>();
-        var consist = (await throttles.GetBoardAsync())!.Consists[0];
-        Assert.True((await throttles.AssignAsync(new AssignThrottleRequest(7, consist.ConsistId, consist.TrainName, "Cab A"))).Accepted);
-        var trainId = (await throttles.GetBoardAsync())!.Assignments.Single().TrainId!.Value;
-        var (root, console, realtime) = await OpenOpsConsoleAsync();
-        var row = new OpsTrainRow(new OpsTrainState(trainId, consist.TrainName, 0, "Forward", null)) { Speed = 12 };
-
-        await console.ApplyThrottleCommand.ExecuteAsync(row);
-        await realtime.WaitForPendingSetThrottleAsync();
-        row.Functions[0].IsOn = true;
-        await console.ToggleFunctionCommand.ExecuteAsync(row.Functions[0]);
-        await realtime.WaitForPendingSetFunctionAsync();
-        var cab = _provider.GetRequiredService<OperateConsoleViewModel>();
-        cab.ApplyStart(new SessionStartOptions(ParticipantRole.Engineer, RailroadEra.Modern));
-        var engineerCab = (EngineerCabViewModel)cab.SelectedTab.Content;
-        await engineerCab.LastRefresh!;
-
-        Assert.Empty(_provider.GetRequiredService<IDesktopAlertSink>().Active);
-        var throttle = Assert.Single(engineerCab.Throttles);
-        Assert.Equal(("7", 12, "Cab A"), (throttle.ThrottleId, throttle.SpeedStep, throttle.CabName));
-        cab.Dispose();
-        root.Dispose();
-    }
-
-    [AvaloniaFact]
-    public async Task The_ops_console_lists_the_seeded_trains_and_one_assigned_on_the_throttles_tab_reaches_the_sidecar_at_speed_10()
+    public async Task The_ops_console_lists_the_seeded_trains_and_a_throttle_step_and_F0_for_one_assigned_on_the_throttles_tab_reach_the_sidecar()
     {
         var throttles = new ThrottleAssignmentViewModel(_provider.GetRequiredService<IThrottleService>());
         await throttles.LastRefresh!;
@@ -110,6 +83,9 @@ public sealed class OperateConsoleTests : IAsyncLifetime
         row.Speed = 10;
         await console.ApplyThrottleCommand.ExecuteAsync(row);
         await realtime.WaitForPendingSetThrottleAsync();
+        row.Functions[0].IsOn = true;
+        await console.ToggleFunctionCommand.ExecuteAsync(row.Functions[0]);
+        await realtime.WaitForPendingSetFunctionAsync();
         var cab = _provider.GetRequiredService<OperateConsoleViewModel>();
         cab.ApplyStart(new SessionStartOptions(ParticipantRole.Engineer, RailroadEra.Modern));
         var engineerCab = (EngineerCabViewModel)cab.SelectedTab.Content;

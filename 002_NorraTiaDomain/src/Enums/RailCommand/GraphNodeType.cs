@@ -3,9 +3,9 @@ namespace NorraTia.Domain.Enums.RailCommand;
 /// <summary>
 /// Type of a node in the layout track graph. A turnout is one type under three names: the importers
 /// write TURNOUT, the track editor Turnout, and the CTC panel generator and route finder read its text
-/// as "Junction", which is the name it prints. A signal is one type under two names: the first commit
-/// makes signal nodes as SignalMast, and the CTC panel generator and readiness checker read its text as
-/// "Signal", which is the name it prints.
+/// as "Junction", which is the name it prints. A signal is one type under two names: the graph derivation,
+/// interlocking routes and mast logic write SignalMast, and the CTC panel generator and readiness checker
+/// read its text as "Signal", which is the name it prints.
 /// </summary>
 public enum GraphNodeType
 {
