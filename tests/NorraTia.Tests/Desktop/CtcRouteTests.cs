@@ -17,14 +17,15 @@ namespace NorraTia.Tests.Desktop;
 /// <summary>
 /// The CTC dispatcher offline (AddDesktopApplication, a briefcase mounted): a panel of two signals
 /// and a turnout derived through the editor writer, routes requested through the desktop's
-/// ICtcPanelCatalog, a turnout thrown through the operations engine.
+/// ICtcPanelCatalog, a turnout thrown through the operations engine, the block a signal stands by
+/// counted by Ops Readiness.
 /// </summary>
 public class CtcRouteTests
 {
     private static readonly Guid Org = LocalOperatorCurrentUserService.DevOrganizationId;
 
     [Fact]
-    public async Task A_route_between_two_signals_locks_its_turnout_a_conflicting_one_is_refused_and_a_throw_is_echoed()
+    public async Task A_route_between_two_signals_locks_its_turnout_a_conflicting_one_is_refused_a_throw_is_echoed_and_the_block_by_the_entry_signal_counts()
     {
         var services = InMemoryTenantContexts.Desktop();
         await using var provider = services.BuildServiceProvider();
@@ -51,8 +52,9 @@ public class CtcRouteTests
                 context.SwitchboardCells.Add(cell);
                 return cell;
             }
-            // A main line with a turnout to a siding, a signal above the track either side of it.
-            Cell(0, 1, SwitchboardBand.Track, 1); Cell(1, 1, SwitchboardBand.Track, 2); Cell(2, 1, SwitchboardBand.Track, 2);
+            // A main line with a turnout to a siding, a signal above the track either side of it, the
+            // entry signal's track a block segment.
+            Cell(0, 1, SwitchboardBand.Track, 1); Cell(1, 1, SwitchboardBand.Track, 2).SetIsBlockSegment(true); Cell(2, 1, SwitchboardBand.Track, 2);
             turnout = Cell(3, 1, SwitchboardBand.Turnouts, 3);
             Cell(4, 1, SwitchboardBand.Track, 2); Cell(5, 1, SwitchboardBand.Track, 2); Cell(6, 1, SwitchboardBand.Track, 1, 4);
             Cell(4, 0, SwitchboardBand.Track, 1, 3);
@@ -81,6 +83,7 @@ public class CtcRouteTests
         var conflicting = await catalog.RequestRouteAsync(layout.Id, entryNode, exitNode);
         var same = await catalog.RequestRouteAsync(layout.Id, entryNode, entryNode);
         var live = await catalog.GetLiveStateAsync(layout.Id);
+        var readiness = await provider.GetRequiredService<IOpsReadinessCatalog>().GetAsync(layout.Id);
 
         var echo = Assert.Single(echoes);
         Assert.Equal((OperationsEventType.TurnoutThrown, (Guid?)turnoutNode), (echo.EventType, echo.NodeId));
@@ -90,5 +93,7 @@ public class CtcRouteTests
         Assert.Equal("Normal", live.TurnoutPositions[turnoutNode]);
         Assert.Equal((false, $"Route conflicts with active route {route.RouteId}"), (conflicting.Success, conflicting.ErrorMessage));
         Assert.Equal((false, "Start and end signals must be different nodes"), (same.Success, same.ErrorMessage));
+        var blocks = readiness.Items.Single(i => i.Key == "blocks");
+        Assert.Equal((true, "1 block found"), (blocks.IsComplete, blocks.Evidence));
     }
 }
