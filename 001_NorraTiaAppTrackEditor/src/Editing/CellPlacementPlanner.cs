@@ -16,7 +16,7 @@ public sealed partial class CellPlacementPlanner
     /// <summary>
     /// Decides what element to place at a cell during a drag operation.
     /// <paramref name="isEndCell"/> is true for the last cell of a drag sequence,
-    /// which resolves a curve or turnout when joining existing straight track at an angle.
+    /// which resolves a curve or turnout when joining existing straight track diagonally.
     /// </summary>
     public PlacementResult? Decide(
         int col, int row,
@@ -79,7 +79,9 @@ public sealed partial class CellPlacementPlanner
             return CellPreviewKind.NoOp;
         }
 
-        if (isEndCell)
+        // Only a diagonal end cell bends or branches, the same as HandleStraightCell; a
+        // perpendicular one is placed as a crossing.
+        if (isEndCell && angleDiff is 1 or 3)
         {
             bool trackEndOnDrawSide = IsTrackEndOnSideOf(
                 existing, col, row,
@@ -299,8 +301,8 @@ public sealed partial class CellPlacementPlanner
             return null;
         }
 
-        // An angled draw into track shows a curve or turnout only when the drag ends there; middle
-        // cells that pass through become crossings.
+        // A diagonal draw into track shows a curve or turnout only when the drag ends there; middle
+        // cells that pass through, and perpendicular draws, become crossings.
         if (isEndCell && angleDiff is 1 or 3)
         {
             CellDirection backDirection = ConnectionTable.Opposite(drawDirection);
