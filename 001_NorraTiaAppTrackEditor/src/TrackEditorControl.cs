@@ -574,7 +574,8 @@ public sealed class TrackEditorControl : Control
         }
 
         // Select mode: a left press on an already-selected cell starts dragging (moving) the selection.
-        if (!DrawMode && modifiers.IsLeftButtonPressed && _viewport.HitTest(point) is { } moveCell &&
+        if (!DrawMode && modifiers.IsLeftButtonPressed && !e.KeyModifiers.HasFlag(KeyModifiers.Control) &&
+            _viewport.HitTest(point) is { } moveCell &&
             _scene.Selected.Contains((moveCell.Row, moveCell.Col)))
         {
             _moving = true;
@@ -713,6 +714,7 @@ public sealed class TrackEditorControl : Control
             if (dr == 0 && dc == 0)
             {
                 _scene.SelectOnly(_moveStart.Row, _moveStart.Col);
+                EmitInteraction(_moveStart.Row, _moveStart.Col);
                 RaiseSelectionChanged();
             }
             else if (_moveCells.Count > 0)

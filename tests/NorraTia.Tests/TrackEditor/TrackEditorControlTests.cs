@@ -66,4 +66,32 @@ public class TrackEditorControlTests
         Assert.Equal(["ThrowTurnout", "SetSignal"], kinds);
         Assert.Equal((TurnoutPosition.Reverse, SignalAspect.Approach), (scene.StateAt(1, 1).Turnout, scene.StateAt(3, 3).Signal));
     }
+
+    [AvaloniaFact]
+    public void A_second_click_on_a_selected_turnout_flips_it_back_and_a_ctrl_click_deselects_it()
+    {
+        var scene = new TrackEditorScene(6, 8, 40);
+        scene.SetCell(new EditorCell(Guid.NewGuid(), 1, 1, SwitchboardBand.Turnouts, "turnout-left"), new CellDynamicState(Turnout: TurnoutPosition.Normal));
+        var control = new TrackEditorControl { Scene = scene };
+        control.SetMode(SwitchboardDisplayMode.Physical);
+        var window = new Window { Width = 400, Height = 300, Content = control };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var kinds = new List<string>();
+        control.CellInteraction += (_, e) => kinds.Add(e.InteractionType);
+        var at = control.Viewport.CellScreenRect(1, 1).Center;
+
+        for (var i = 0; i < 2; i++)
+        {
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+        }
+
+        Assert.Equal(["ThrowTurnout", "ThrowTurnout"], kinds);
+        Assert.Equal(TurnoutPosition.Normal, scene.StateAt(1, 1).Turnout);
+
+        window.MouseDown(at, MouseButton.Left, RawInputModifiers.Control);
+        window.MouseUp(at, MouseButton.Left, RawInputModifiers.Control);
+        Assert.DoesNotContain((1, 1), scene.Selected);
+    }
 }
