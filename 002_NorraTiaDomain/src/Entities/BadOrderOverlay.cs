@@ -122,13 +122,12 @@ public class BadOrderOverlay : BaseEntity, ITenantEntity
         if (carCardId == Guid.Empty)
             throw new ArgumentException("CarCard is required", nameof(carCardId));
 
-        // A blank reason is stored as null despite the non-nullable type, so reading Reason may
-        // yield null.
+        // A blank reason is stored as an empty string, so Reason is never null.
         return new BadOrderOverlay
         {
             OrganizationId = organizationId,
             CarCardId = carCardId,
-            Reason = string.IsNullOrWhiteSpace(reason) ? null! : reason.Trim(),
+            Reason = string.IsNullOrWhiteSpace(reason) ? string.Empty : reason.Trim(),
             DiscoveredAt = discoveredAt ?? DateTime.UtcNow,
             CreatedAt = DateTime.UtcNow
         };
@@ -163,7 +162,7 @@ public class BadOrderOverlay : BaseEntity, ITenantEntity
     {
         // Once cleared, the reason is frozen so the audit row keeps the wording that was in force.
         if (ClearedAt != null) return; // Cleared — can't edit
-        Reason = string.IsNullOrWhiteSpace(reason) ? null! : reason.Trim();
+        Reason = string.IsNullOrWhiteSpace(reason) ? string.Empty : reason.Trim();
         UpdatedAt = DateTime.UtcNow;
     }
 }
