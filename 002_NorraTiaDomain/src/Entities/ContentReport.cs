@@ -124,7 +124,7 @@ public class ContentReport : BaseEntity, ITenantEntity
     }
 
     /// <summary>
-    /// Always sets High, which lowers a Critical report to High.
+    /// Sets High, except that a Critical report stays Critical.
     /// </summary>
     public void Escalate(Guid escalateTo, string reason)
     {
@@ -132,7 +132,7 @@ public class ContentReport : BaseEntity, ITenantEntity
         EscalatedAt = DateTime.UtcNow;
         EscalatedTo = escalateTo;
         EscalationReason = reason;
-        Priority = ModerationPriority.High;
+        Priority = Priority == ModerationPriority.Critical ? ModerationPriority.Critical : ModerationPriority.High;
         UpdatedAt = DateTime.UtcNow;
     }
 
