@@ -238,10 +238,11 @@ public class CreatorAccount : BaseEntity, ITenantEntity
 
         // Validate and normalize the slug
         var normalizedSlug = NormalizeSlug(publicSlug);
-        // The null-forgiving operator assumes normalisation leaves something, but input such as
-        // "!!!" passes the whitespace check and normalises to null, which ValidateSlug would then
-        // dereference.
-        ValidateSlug(normalizedSlug!);
+        // Input such as "!!!" passes the whitespace check but normalises to null, so it is
+        // rejected here before validation.
+        if (normalizedSlug == null)
+            throw new ArgumentException("Public slug must contain letters or digits", nameof(publicSlug));
+        ValidateSlug(normalizedSlug);
 
         var creator = new CreatorAccount
         {
