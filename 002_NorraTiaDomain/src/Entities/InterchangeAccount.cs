@@ -67,7 +67,7 @@ public class InterchangeAccount : BaseEntity
         {
             OrganizationAId = lo,
             OrganizationBId = hi,
-            NetBalanceMicroCents = initialBalanceMicroCents,
+            NetBalanceMicroCents = lo == firstOrganizationId ? initialBalanceMicroCents : -initialBalanceMicroCents,
             EstablishedAt = effectiveEstablishedAt,
             CreatedAt = DateTime.UtcNow,
             CreatedBy = createdBy
