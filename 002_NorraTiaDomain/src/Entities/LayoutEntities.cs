@@ -491,7 +491,7 @@ public class LayoutTurnout : BaseEntity, ITenantEntity
     public string? DccSystem { get; private set; } // "NCE", "Lenz", etc.
 
     // State machine
-    public string CurrentState { get; private set; } = null!; // Normal, Reverse, Unknown
+    public string CurrentState { get; private set; } = "Unknown"; // Normal, Reverse, Unknown
     public string? DefaultState { get; private set; } // Normal, Reverse - used on power up with auto reset
 
     // Block assignment
