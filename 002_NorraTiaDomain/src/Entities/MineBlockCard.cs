@@ -74,7 +74,7 @@ public class MineBlockCard : BaseEntity, ITenantEntity
             BlockIdentifier = blockIdentifier.Trim(),
             CarCount = carCount,
             CarType = string.IsNullOrWhiteSpace(carType) ? null : carType.Trim().ToUpperInvariant(),
-            Commodity = string.IsNullOrWhiteSpace(commodity) ? null : commodity.Trim().ToUpperInvariant(),
+            Commodity = string.IsNullOrWhiteSpace(commodity) ? "COAL" : commodity.Trim().ToUpperInvariant(),
             CreatedAt = DateTime.UtcNow
         };
     }
@@ -99,7 +99,7 @@ public class MineBlockCard : BaseEntity, ITenantEntity
         BlockIdentifier = blockIdentifier.Trim();
         CarCount = carCount;
         CarType = string.IsNullOrWhiteSpace(carType) ? null : carType.Trim().ToUpperInvariant();
-        Commodity = string.IsNullOrWhiteSpace(commodity) ? null : commodity.Trim().ToUpperInvariant();
+        Commodity = string.IsNullOrWhiteSpace(commodity) ? "COAL" : commodity.Trim().ToUpperInvariant();
         UpdatedAt = DateTime.UtcNow;
     }
 }
