@@ -32,7 +32,7 @@ public class PlayerReputation : BaseEntity, ITenantEntity
             OrganizationId = organizationId,
             UserId = userId,
             ReputationScore = 100.00m,
-            ReputationTier = ReputationTier.Good,
+            ReputationTier = ReputationTier.Exemplary,
             CreatedAt = DateTime.UtcNow
         };
     }
