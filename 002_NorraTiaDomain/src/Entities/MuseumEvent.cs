@@ -182,7 +182,7 @@ public class MuseumEvent : BaseEntity, ITenantEntity
         RegisteredCount++;
 
         // Auto-update status to SoldOut if at capacity
-        if (Capacity.HasValue && RegisteredCount >= Capacity.Value)
+        if (Capacity.HasValue && RegisteredCount >= Capacity.Value && Status == EventStatus.Scheduled)
             Status = EventStatus.SoldOut;
 
         UpdatedAt = DateTime.UtcNow;
