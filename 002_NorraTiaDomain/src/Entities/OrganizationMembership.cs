@@ -235,10 +235,13 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         public void Suspend(string reason)
         {
-            // Only the Owner role is blocked. A home-organization member whose role was changed
+            // Among roles, only the Owner role is blocked. A home-organization member whose role was changed
             // away from Owner can be suspended.
             if (Role == OrganizationRole.Owner)
                 throw new InvalidOperationException("Cannot suspend the owner of an organization.");
+
+            if (Status == MemberStatus.Removed)
+                throw new InvalidOperationException("Cannot suspend a removed membership.");
 
             Status = MemberStatus.Suspended;
             EndReason = reason;
