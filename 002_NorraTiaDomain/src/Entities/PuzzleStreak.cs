@@ -145,6 +145,7 @@ public class PuzzleStreak : BaseEntity
             // completion dated before the last one gives a negative gap and falls through to the
             // reset branch.
             var daysSinceLastCompletion = (completionDateOnly - LastCompletionDate.Value.Date).Days;
+            var freezeAlreadyCoversGap = LastStreakFreezeUsed.HasValue && LastStreakFreezeUsed.Value.Date > LastCompletionDate.Value.Date;
 
             // A gap of exactly 2 means one missed day, which a freeze may cover; any larger gap
             // always resets.
@@ -157,10 +158,11 @@ public class PuzzleStreak : BaseEntity
             {
                 // Same day (perhaps retrying) - don't increment streak
             }
-            else if (daysSinceLastCompletion == 2 && CanUseStreakFreeze())
+            else if (daysSinceLastCompletion == 2 && (freezeAlreadyCoversGap || CanUseStreakFreeze()))
             {
                 // Use streak freeze to bridge gap
-                UseStreakFreeze();
+                if (!freezeAlreadyCoversGap)
+                    UseStreakFreeze();
                 // With a freeze the streak grows by one for today only; the missed day itself is
                 // not counted.
                 CurrentStreak++;
@@ -266,13 +268,15 @@ public class PuzzleStreak : BaseEntity
         // If more than 1 day has passed (missed a day)
         if (daysSinceLastCompletion > 1)
         {
-            // Try to use streak freeze if available and within window
-            if (daysSinceLastCompletion == 2 && CanUseStreakFreeze())
+            // Try to use streak freeze if available and within window; a freeze already spent on
+            // this gap still covers it when checked again.
+            var freezeAlreadyCoversGap = LastStreakFreezeUsed.HasValue && LastStreakFreezeUsed.Value.Date > LastCompletionDate.Value.Date;
+            if (daysSinceLastCompletion == 2 && (freezeAlreadyCoversGap || CanUseStreakFreeze()))
             {
                 // The freeze is spent but LastCompletionDate is not moved. A later
-                // RecordCompletion that sees the same 2-day gap finds the freeze on its 7-day
-                // cooldown and resets the streak.
-                UseStreakFreeze();
+                // RecordCompletion that sees the same 2-day gap treats it as already covered.
+                if (!freezeAlreadyCoversGap)
+                    UseStreakFreeze();
                 // Don't break streak, just use the freeze
                 return false;
             }
@@ -366,6 +370,10 @@ public class PuzzleStreak : BaseEntity
         {
             BestStreak = CurrentStreak;
             BestStreakStartDate = CurrentStreakStartDate;
+            BestStreakEndDate = LastCompletionDate;
+        }
+        else if (CurrentStreak == BestStreak && BestStreakEndDate == null && BestStreakStartDate == CurrentStreakStartDate)
+        {
             BestStreakEndDate = LastCompletionDate;
         }
     }
