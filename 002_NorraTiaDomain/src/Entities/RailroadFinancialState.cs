@@ -210,7 +210,7 @@ public class RailroadFinancialState : BaseEntity, ITenantEntity
 
     private void EnsureOpen()
     {
-        if (Status != FinancialStateStatus.Draft)
+        if (Status != FinancialStateStatus.Open && Status != FinancialStateStatus.Restated)
             throw new InvalidOperationException($"Cannot mutate a {Status} quarter; reopen via Restate() first");
     }
 
