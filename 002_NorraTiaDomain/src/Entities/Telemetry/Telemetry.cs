@@ -127,7 +127,7 @@ public sealed class VendorArtifact
         // All of Generate's checks apply, so a bad hash or signature length throws before any link
         // is set.
         var reissued = Generate(newProfileId, TenantId, DriverId, "reissue", YearMonthOrYear, sha256, signature, blobPath);
-        reissued.SupersededBy = ArtifactId;
+        SupersededBy = reissued.ArtifactId;
         reissued.ReissueReason = reason;
         return reissued;
     }
