@@ -78,6 +78,9 @@ namespace NorraTia.Domain.Entities
             var widgets = GetActiveWidgetsList();
             if (!widgets.Contains(widgetId))
             {
+                if (widgets.Count >= 12)
+                    throw new ArgumentException("Cannot have more than 12 active widgets", nameof(widgetId));
+
                 widgets.Add(widgetId);
                 ActiveWidgets = JsonSerializer.Serialize(widgets);
                 UpdatedAt = DateTime.UtcNow;
