@@ -97,7 +97,7 @@ namespace NorraTia.Domain.Organizations
         }
 
         /// <summary>
-        /// Exact, or parent/child match in either direction:
+        /// Exact, or a is a subdomain of b (a is never matched as a parent of b):
         ///   a == b                                   -> true
         ///   mail.museum.example vs museum.example    -> true
         ///   museum.example vs evil.com               -> false
@@ -117,8 +117,7 @@ namespace NorraTia.Domain.Organizations
 
             // The leading dot keeps "badmuseum.example" from matching "museum.example";
             // "mail.museum.example" does match.
-            return a.EndsWith("." + b, StringComparison.OrdinalIgnoreCase) ||
-                   b.EndsWith("." + a, StringComparison.OrdinalIgnoreCase);
+            return a.EndsWith("." + b, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
