@@ -98,9 +98,9 @@ public class MaxFlowAnalyzer
 && index.TryGetValue(edge.TargetNodeId, out var v)) {
 				// Unit capacity along the edge; bidirectional segments carry
 				// one unit in the reverse direction as well.
-				capacity[u, v] = 1;
+				capacity[u, v] += 1;
 				if (edge.IsBidirectional) {
-					capacity[v, u] = 1;
+					capacity[v, u] += 1;
 				}
 			}
 		}
