@@ -19,15 +19,16 @@ public class DijkstraPathfinder : IRoutePathfinder
 
     /// <summary>
     /// Search that never enters <paramref name="forbiddenNodes"/> and never travels a (from, to)
-    /// pair in <paramref name="forbiddenEdges"/>.
+    /// pair in <paramref name="forbiddenEdges"/>, with edge weights scaled as above.
     /// </summary>
     public PathResult FindShortestPath(
         TrackGraph graph,
         Guid source,
         Guid destination,
         ISet<Guid> forbiddenNodes,
-        ISet<(Guid from, Guid to)> forbiddenEdges) =>
-        Search(graph, source, destination, forbiddenNodes, forbiddenEdges, null);
+        ISet<(Guid from, Guid to)> forbiddenEdges,
+        Func<Guid, double>? weightModifier = null) =>
+        Search(graph, source, destination, forbiddenNodes, forbiddenEdges, weightModifier);
 
     private static PathResult Search(
         TrackGraph graph,

@@ -84,7 +84,7 @@ public class YenKShortestPaths
                 
                 // Find shortest path from spur node to destination
                 var spurShortest = _dijkstra.FindShortestPath(
-                    graph, spurNode, destination, forbiddenNodes, forbiddenEdgePairs);
+                    graph, spurNode, destination, forbiddenNodes, forbiddenEdgePairs, weightModifier);
 
                 if (!spurShortest.IsFound)
                     continue;
@@ -96,9 +96,9 @@ public class YenKShortestPaths
                     .Concat(spurShortest.Nodes)
                     .ToList();
 
-                // The root weight is recomputed from raw edge lengths and does not apply the
-                // weight modifier, while the spur weight comes from the pathfinder's search.
-                var totalWeight = ComputeRootWeight(graph, rootPath) + spurShortest.TotalWeight;
+                // The root weight is recomputed with the same weight modifier the spur search
+                // applies, so both parts of the cost are on one scale.
+                var totalWeight = ComputeRootWeight(graph, rootPath, weightModifier) + spurShortest.TotalWeight;
                 var totalPathEdges = PathResult.Found(totalPathNodes, totalWeight);
 
                 // Check for duplicate paths
@@ -130,30 +130,32 @@ public class YenKShortestPaths
     /// <summary>
     /// Computes the weight of the root path portion.
     /// </summary>
-    private static double ComputeRootWeight(TrackGraph graph, List<Guid> rootPath)
+    private static double ComputeRootWeight(TrackGraph graph, List<Guid> rootPath, Func<Guid, double>? weightModifier)
     {
         double weight = 0;
         for (int i = 0; i < rootPath.Count - 1; i++)
         {
+            // Scaled by the node the step enters, as the pathfinder does.
+            var scale = weightModifier?.Invoke(rootPath[i + 1]) ?? 1.0;
             var edgesBetween = graph.GetEdgesBetween(rootPath[i], rootPath[i + 1]);
             if (edgesBetween.Count > 0)
             {
                 // With parallel edges the first returned edge's length is taken; a missing length
                 // counts as 1.0.
-                weight += edgesBetween[0].LengthMm ?? 1.0;
+                weight += (edgesBetween[0].LengthMm ?? 1.0) * scale;
             }
             else
             {
                 var reverseEdges = graph.GetEdgesBetween(rootPath[i + 1], rootPath[i]);
                 if (reverseEdges.Count > 0 && reverseEdges[0].IsBidirectional)
                 {
-                    weight += reverseEdges[0].LengthMm ?? 1.0;
+                    weight += (reverseEdges[0].LengthMm ?? 1.0) * scale;
                 }
                 else
                 {
                     // No usable edge in either direction still adds 1.0 so the root is never
                     // weightless.
-                    weight += 1.0;
+                    weight += 1.0 * scale;
                 }
             }
         }
