@@ -93,7 +93,7 @@ public class IdentifierFormat : ValueObject
     public static readonly IdentifierFormat Japanese = new()
     {
         System = IdentificationSystem.Japanese,
-        Pattern = @"^[A-Z]{1,3}\d{3,4}-?\d{1,4}$",
+        Pattern = @"^[A-Z]{1,3}\d{2,4}[\s-]?\d{1,4}$",
         Example = "E235-1001, DD51 842, EF66-27",
         Description = "JR/JNR classification: Class code + Series + Unit number",
         Countries = new List<string> { "JPN" }
@@ -108,7 +108,7 @@ public class IdentifierFormat : ValueObject
     public static readonly IdentifierFormat Indian = new()
     {
         System = IdentificationSystem.Indian,
-        Pattern = @"^[A-Z]{2,4}[\s/]?\w*\s?\d{1,6}$",
+        Pattern = @"^[A-Z]{2,4}[\s/]?[\w/-]*\s?\d{1,6}$",
         Example = "NR 30215 (Northern), WR/YDM-4/12345 (Western)",
         Description = "Indian Railways zonal code + serial number",
         Countries = new List<string> { "IND", "BTN", "NPL", "BGD" }
@@ -210,23 +210,22 @@ public class IdentifierFormat : ValueObject
         // Order matters because the patterns overlap: "CRH380A 0101" also fits the Australian and
         // Indian patterns, so Chinese must be tried before both.
         if (Chinese.IsMatch(normalizedText)) return IdentificationSystem.Chinese;
-        // Japanese runs before Indian and Australian because "EF66-27" would otherwise be claimed
-        // by neither, but "DD51 842" fails the Japanese pattern (it allows no space) and falls
-        // through to Indian.
+        // Japanese runs before Indian and Australian because "EF66-27" and "DD51 842" would
+        // otherwise fall through to Indian.
         if (Japanese.IsMatch(normalizedText)) return IdentificationSystem.Japanese;
         // An 8-digit string cannot match UIC, which needs 12 digits, so OSJD is reached for
         // "56785432"; it must come before URVIS only for clarity, as 8 digits never meet the
         // 16-digit minimum.
         if (OSJD.IsMatch(normalizedText)) return IdentificationSystem.OSJD;
-        // Indian is broad ("\w*" between code and number), so anything with 2-4 leading letters, a
-        // space and up to 6 digits stops here, e.g. "BNSF 1234" and "PN 8004" both return Indian.
-        if (Indian.IsMatch(normalizedText)) return IdentificationSystem.Indian;
-        // Australian accepts any 2-4 letters followed by word characters, so it catches
-        // letter-prefixed text that Indian rejected, such as "AN L251".
-        if (Australian.IsMatch(normalizedText)) return IdentificationSystem.Australian;
-        // Because Indian and Australian are tried first, AAR is only returned for inputs they both
-        // reject; with the current patterns that leaves very few strings for this branch.
+        // AAR allows only letters, an optional X, blanks and up to 6 digits, so it is the narrowest
+        // letter-prefixed format and is tried first among them, e.g. "BNSF 1234".
         if (AAR.IsMatch(normalizedText)) return IdentificationSystem.AAR;
+        // Australian accepts any 2-4 letters followed by word characters, so it catches
+        // letter-prefixed text that AAR rejected, such as "AN L251".
+        if (Australian.IsMatch(normalizedText)) return IdentificationSystem.Australian;
+        // Indian is broad (word characters, hyphens and slashes between code and number), so it is
+        // tried after AAR and Australian and claims forms such as "WR/YDM-4/12345".
+        if (Indian.IsMatch(normalizedText)) return IdentificationSystem.Indian;
         // URVIS is pure digits of 16-19 length and overlaps none of the earlier digit-only
         // patterns, so its position last does not change any result.
         if (URVIS.IsMatch(normalizedText)) return IdentificationSystem.URVIS;
