@@ -60,10 +60,10 @@ public sealed class MonotonicCubicSpline
         // straight line between them.
         ms[n - 1] = secants[n - 2];
 
-        // Interior tangents: average of adjacent secants
+        // Interior tangents: average of adjacent secants, zero at a local extremum
         for (var i = 1; i < n - 1; i++)
         {
-            ms[i] = (secants[i - 1] + secants[i]) / 2.0;
+            ms[i] = secants[i - 1] * secants[i] <= 0 ? 0 : (secants[i - 1] + secants[i]) / 2.0;
         }
 
         // Fritsch-Carlson monotonicity enforcement:
