@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
@@ -79,8 +80,8 @@ public partial class ProcessAccountDeletionsCommandHandler
             {
                 // Each organization gets its own try/catch so one failure is counted and logged
                 // while the rest of the batch still runs. Changes staged in the shared context
-                // before the throw are not cleared here, so a later SaveChangesAsync for another
-                // organization could still flush them.
+                // before the throw are discarded here, so a later SaveChangesAsync for another
+                // organization does not flush them.
                 try
                 {
                     await ProcessOrganizationDeletionAsync(org, cancellationToken);
@@ -92,6 +93,7 @@ public partial class ProcessAccountDeletionsCommandHandler
                 }
                 catch (Exception ex)
                 {
+                    DiscardPendingChanges();
                     result.AccountsFailed++;
                     var error = $"Failed to delete organization {org.Id} ({org.Name}): {ex.Message}";
                     result.Errors.Add(error);
@@ -128,6 +130,28 @@ public partial class ProcessAccountDeletionsCommandHandler
     }
 
     #region Private Methods
+
+    /// <summary>
+    /// Reverts tracked changes that were staged but not yet saved.
+    /// </summary>
+    private void DiscardPendingChanges()
+    {
+        var tracker = _context.Set<Organization>().GetService<ICurrentDbContext>().Context.ChangeTracker;
+        foreach (var entry in tracker.Entries().ToList())
+        {
+            switch (entry.State)
+            {
+                case EntityState.Added:
+                    entry.State = EntityState.Detached;
+                    break;
+                case EntityState.Modified:
+                case EntityState.Deleted:
+                    entry.CurrentValues.SetValues(entry.OriginalValues);
+                    entry.State = EntityState.Unchanged;
+                    break;
+            }
+        }
+    }
 
     /// <summary>
     /// Full cascade deletion for a single organization.
