@@ -55,6 +55,10 @@ public class ExpireCrewAssignmentCommandHandler
             // looked up across organizations; otherwise mandated expirations would be
             // silently dropped. Safety-critical operations must act on any assignment (FRA 2017 HOS-01).
             var organizationId = _tenantService.GetCurrentTenantId();
+            if (organizationId == Guid.Empty && _currentUserService.UserId != Guid.Empty)
+            {
+                return Result<CrewAssignmentDto>.Failure("Assignment not found");
+            }
             var assignment = organizationId != Guid.Empty
                 ? await _context.CrewAssignments.FirstOrDefaultAsync(
                     a => a.Id == command.AssignmentId
