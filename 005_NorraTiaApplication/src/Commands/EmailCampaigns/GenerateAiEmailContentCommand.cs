@@ -146,7 +146,7 @@ public class GenerateAiEmailContentCommandHandler
                         GetStyleDescription(i)));
 
                     // Modify request for next iteration to get variety
-                    emailRequest.Tone = GetAlternateTone(i, toneString);
+                    emailRequest.Tone = GetAlternateTone(i + 1, toneString);
                 }
             }
             else // Enhance mode
@@ -257,7 +257,7 @@ public class GenerateAiEmailContentCommandHandler
     }
 
     /// <summary>
-    /// This sets the tone for the next pass: after pass 1 it is "Professional", after pass 2
+    /// This gives the tone for the pass at the given index: pass 1 gets "Professional", pass 2
     /// "Urgent", and otherwise the requested tone. So pass 0 uses the request's tone, which may
     /// differ from the "Compelling" label.
     /// </summary>
