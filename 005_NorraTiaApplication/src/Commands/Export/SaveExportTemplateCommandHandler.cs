@@ -91,11 +91,11 @@ public class SaveExportTemplateCommandHandler : ICommandHandler<SaveExportTempla
             // are cleared before this one is set, all in one save.
             if (command.IsDefault)
             {
-                // Compares against command.EntityType, which on update may differ from the stored
-                // template's own type.
+                // Compares against the template's own stored entity type, which on update may
+                // differ from command.EntityType.
                 var otherDefaults = await _context.ExportTemplates
                     .Where(t => t.OrganizationId == command.OrganizationId && 
-                        t.EntityType == command.EntityType && 
+                        t.EntityType == template.EntityType && 
                         t.IsDefault && 
                         t.Id != template.Id && 
                         t.DeletedAt == null)
