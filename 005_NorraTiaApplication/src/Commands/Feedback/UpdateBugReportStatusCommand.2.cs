@@ -156,15 +156,15 @@ public class UpdateBugReportStatusCommandHandler : ICommandHandler<UpdateBugRepo
                 }
                 else
                 {
-                    // The internal note is passed into the reporter's status update, so text in it
-                    // can reach the reporter.
+                    // The internal note is staff-only, so it is not passed into the reporter's
+                    // status update.
                     _ = _notificationService.SendBugReportStatusUpdateAsync(
                         bugReport.ReportedByUserId,
                         bugReport.Title,
                         bugReport.PublicId,
                         oldStatus,
                         bugReport.Status,
-                        command.InternalNote,
+                        null,
                         cancellationToken);
                 }
             }
