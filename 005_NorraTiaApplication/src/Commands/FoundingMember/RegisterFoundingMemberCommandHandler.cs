@@ -24,6 +24,11 @@ public class RegisterFoundingMemberCommandHandler : NorraTia.SharedKernel.IComma
     /// </summary>
     private const decimal FoundingMemberDiscountPercent = 10.0m;
 
+    /// <summary>
+    /// Serializes badge number assignment so the count and insert run one registration at a time.
+    /// </summary>
+    private static readonly SemaphoreSlim _registrationLock = new(1, 1);
+
     private readonly IApplicationDbContext _context;
     private readonly ITenantService _tenantService;
     private readonly ICurrentUserService _currentUserService;
@@ -103,6 +108,9 @@ public class RegisterFoundingMemberCommandHandler : NorraTia.SharedKernel.IComma
             RegisterFoundingMemberResult? transactionResult = null;
             // The result is captured in an outer variable because the delegate returns nothing;
             // every path inside sets it before returning.
+            await _registrationLock.WaitAsync(cancellationToken);
+            try
+            {
             await _context.ExecuteInTransactionAsync(async ct =>
             {
                 // Get next available badge number atomically
@@ -167,6 +175,11 @@ public class RegisterFoundingMemberCommandHandler : NorraTia.SharedKernel.IComma
                     JoinedAt = foundingMember.JoinedAt
                 };
             }, cancellationToken);
+            }
+            finally
+            {
+                _registrationLock.Release();
+            }
 
             // Non-null here because both branches inside the transaction assign it before
             // returning.
