@@ -317,7 +317,7 @@ public class ExportJmriRosterFileCommandHandler
             new XAttribute("id", rosterId),
             new XAttribute("fileName", $"{SanitizeFileName(rosterId)}.xml"),
             new XAttribute("roadNumber", rollingStock?.RoadNumber ?? ""),
-            new XAttribute("roadName", rollingStock?.Manufacturer ?? ""),
+            new XAttribute("roadName", rollingStock?.RoadName ?? ""),
             new XAttribute("mfg", rollingStock?.Manufacturer ?? ""),
             new XAttribute("model", rollingStock?.ModelNumber ?? ""),
             new XAttribute("dccAddress", GetDccAddress(config)),
@@ -498,10 +498,15 @@ public class ExportJmriRosterFileCommandHandler
             Encoding = Encoding.UTF8
         };
 
-        using var stringWriter = new StringWriter();
+        using var stringWriter = new Utf8StringWriter();
         using var xmlWriter = System.Xml.XmlWriter.Create(stringWriter, settings);
         doc.Save(xmlWriter);
         xmlWriter.Flush();
         return stringWriter.ToString();
+    }
+
+    private sealed class Utf8StringWriter : StringWriter
+    {
+        public override Encoding Encoding => System.Text.Encoding.UTF8;
     }
 }
