@@ -83,7 +83,7 @@ public class ExportToJMRIHandler : ICommandHandler<ExportToJMRICommand, ExportFi
             var locoAddress = new XElement("locoaddress",
                 new XElement("dcclocoaddress",
                     new XAttribute("number", rollingStock.DccAddress),
-                    new XAttribute("longaddress", int.Parse(rollingStock.DccAddress) > 127 ? "yes" : "no")
+                    new XAttribute("longaddress", int.TryParse(rollingStock.DccAddress, out var dccNumber) && dccNumber > 127 ? "yes" : "no")
                 )
             );
             locomotive.Add(locoAddress);
