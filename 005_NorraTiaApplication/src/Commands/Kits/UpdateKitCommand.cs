@@ -49,6 +49,7 @@ public class UpdateKitCommandHandler : ICommandHandler<UpdateKitCommand, Result<
             var orgId = _context.CurrentTenantId ?? throw new InvalidOperationException("No organization context available");
             var kit = await _context.Kits
                 .Include(k => k.Items)
+                    .ThenInclude(i => i.RollingStock)
                 .FirstOrDefaultAsync(k => k.Id == command.Id && k.OrganizationId == orgId, cancellationToken);
             
             if (kit == null)
