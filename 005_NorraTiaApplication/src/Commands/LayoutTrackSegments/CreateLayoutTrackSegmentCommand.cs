@@ -111,9 +111,10 @@ public class CreateLayoutTrackSegmentCommandHandler : ICommandHandler<CreateLayo
                 command.IsDashed,
                 command.IsHidden);
 
-            // Curve data is applied only when at least one of CenterX, CenterY or Radius is given.
-            // BezierControlPoints on its own does not trigger this call and is dropped.
-            if (command.CenterX.HasValue || command.CenterY.HasValue || command.Radius.HasValue)
+            // Curve data is applied only when at least one of CenterX, CenterY, Radius or
+            // BezierControlPoints is given.
+            if (command.CenterX.HasValue || command.CenterY.HasValue || command.Radius.HasValue
+                || command.BezierControlPoints != null)
             {
                 segment.ConfigureCurve(
                     command.CenterX,
