@@ -57,12 +57,12 @@ public class UpdateLayoutCommandHandler : ICommandHandler<UpdateLayoutCommand, U
             switch (command.Status.Value)
             {
                 case Domain.Entities.LayoutStatus.InProgress:
-                case Domain.Entities.LayoutStatus.Completed:
                     layout.StartConstruction();
                     break;
                 case Domain.Entities.LayoutStatus.Operational:
                     layout.MarkOperational();
                     break;
+                case Domain.Entities.LayoutStatus.Completed:
                 default:
                     layout.UpdateStatus(command.Status.Value);
                     break;
@@ -110,10 +110,10 @@ public class UpdateLayoutCommandHandler : ICommandHandler<UpdateLayoutCommand, U
         {
             layout.ConfigureForOperations(
                 command.SupportsOperations.Value,
-                command.MaxTrains,
-                command.MaxOperators,
-                command.SessionDuration,
-                command.ComplexityLevel);
+                command.MaxTrains ?? layout.MaxTrains,
+                command.MaxOperators ?? layout.MaxOperators,
+                command.SessionDuration ?? layout.SessionDuration,
+                command.ComplexityLevel ?? layout.ComplexityLevel);
 
             // Technology settings and virtual operations are applied only when operations are
             // turned on in this request.
