@@ -91,7 +91,9 @@ public class CreateLineCommandHandler : ICommandHandler<CreateLineCommand, Creat
                 command.Description);
 
             // Update category, region, era
-            if (!string.IsNullOrWhiteSpace(command.Category))
+            if (!string.IsNullOrWhiteSpace(command.Category)
+                || !string.IsNullOrWhiteSpace(command.Region)
+                || !string.IsNullOrWhiteSpace(command.Era))
             {
                 line.UpdateDetails(
                     command.Name,
