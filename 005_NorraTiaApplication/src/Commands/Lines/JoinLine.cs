@@ -111,8 +111,13 @@ public class JoinLineCommandHandler : ICommandHandler<JoinLineCommand, JoinLineR
                 if (existingMembership.Status == "Left")
                 {
                     existingMembership.UpdateRole("Member");
-                    existingMembership.Approve(); // Directly to active again
-                    line.IncrementMemberCount();
+                    // Approve only acts on Pending, so the Left membership is marked Pending first.
+                    existingMembership.MarkPending();
+                    if (!line.RequiresApproval)
+                    {
+                        existingMembership.Approve(); // Directly to active again
+                        line.IncrementMemberCount();
+                    }
                     await _context.SaveChangesAsync(cancellationToken);
 
                     _logger.LogInformation(
@@ -123,8 +128,8 @@ public class JoinLineCommandHandler : ICommandHandler<JoinLineCommand, JoinLineR
                     {
                         Success = true,
                         MembershipId = existingMembership.Id,
-                        Status = "Active",
-                        RequiresApproval = false
+                        Status = line.RequiresApproval ? "Pending" : "Active",
+                        RequiresApproval = line.RequiresApproval
                     };
                 }
             }
