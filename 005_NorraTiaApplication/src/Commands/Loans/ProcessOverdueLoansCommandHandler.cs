@@ -24,6 +24,7 @@ public class ProcessOverdueLoansCommandHandler : ICommandHandler<ProcessOverdueL
             .Include(l => l.Equipment)
             .Include(l => l.Borrower)
             .Include(l => l.Organization)
+            .Where(l => l.OrganizationId == request.OrganizationId)
             .Where(l => l.Status == LoanStatus.Active && l.DueDate < DateTime.UtcNow)
             .ToListAsync(cancellationToken);
 
