@@ -82,12 +82,23 @@ public class UpdateLocationCommandHandler : ICommandHandler<UpdateLocationComman
             if (command.ParentLocationId.HasValue)
             {
                 var parentLocation = await _unitOfWork.Locations.GetByIdAsync(command.ParentLocationId.Value, cancellationToken);
-                // Only the parent's existence is checked here. Its active state and organization
-                // are not compared, and neither are deeper ancestors, so the self-parent check
-                // above is the only cycle guard.
+                // The parent's existence is checked here. Its active state and organization
+                // are not compared; its ancestors are walked so the location is not moved under itself.
                 if (parentLocation == null)
                 {
                     return Result<bool>.Failure("Parent location not found");
+                }
+
+                var visited = new HashSet<Guid> { command.ParentLocationId.Value };
+                var ancestorId = parentLocation.ParentLocationId;
+                while (ancestorId.HasValue && visited.Add(ancestorId.Value))
+                {
+                    if (ancestorId.Value == command.Id)
+                    {
+                        return Result<bool>.Failure("Location cannot be moved under one of its own descendants");
+                    }
+                    var ancestor = await _unitOfWork.Locations.GetByIdAsync(ancestorId.Value, cancellationToken);
+                    ancestorId = ancestor?.ParentLocationId;
                 }
             }
 
