@@ -58,6 +58,9 @@ public class CompleteMaintenanceRecordCommandHandler : ICommandHandler<CompleteM
 
             var currentCert = await _context.OperatorCertifications
                 .AsNoTracking()
+                .OrderByDescending(c => c.IsActive)
+                .ThenByDescending(c => c.ExpiresAt == null)
+                .ThenByDescending(c => c.ExpiresAt)
                 .FirstOrDefaultAsync(
                     c => c.UserId == performerId.Value
                       && c.CertificationType == record.RequiredCertificationCode,
