@@ -49,7 +49,7 @@ public class CreateMaintenanceLogCommandValidator : AbstractValidator<CreateMain
         // DateTime.UtcNow is read on each validation, so a date in the future fails even by
         // seconds; a local-time Date is compared as-is against UTC.
         RuleFor(x => x.Date)
-            .LessThanOrEqualTo(DateTime.UtcNow).WithMessage("Maintenance date cannot be in the future");
+            .LessThanOrEqualTo(x => DateTime.UtcNow).WithMessage("Maintenance date cannot be in the future");
 
         // Null cost, time and hours are allowed; zero passes for cost and operating hours but not
         // for time spent.
