@@ -71,8 +71,8 @@ public class UpdateMaintenanceLogCommandHandler : ICommandHandler<UpdateMaintena
             // Validate PerformedBy exists if provided (must be within current organization)
             if (command.PerformedById.HasValue)
             {
-                // The performer must hold a membership in the current organization; the ID is only
-                // checked and is not written to the record.
+                // The performer must hold a membership in the current organization before the ID is
+                // written to the record.
                 var performedByExists = await _context.Users
                     .Where(u => u.Id == command.PerformedById.Value &&
                                u.Memberships.Any(om => om.OrganizationId == organizationId))
@@ -82,6 +82,8 @@ public class UpdateMaintenanceLogCommandHandler : ICommandHandler<UpdateMaintena
                 {
                     return Result<MaintenanceLogDto>.Failure("Specified performer not found or access denied");
                 }
+
+                typeof(MaintenanceRecord).GetProperty("PerformedBy")!.SetValue(maintenanceRecord, command.PerformedById.Value);
             }
 
             // Update maintenance record (only mutable fields; OrganizationId tenant isolation is preserved by loading with it above)
