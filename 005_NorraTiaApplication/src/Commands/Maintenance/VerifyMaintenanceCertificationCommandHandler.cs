@@ -57,12 +57,17 @@ public class VerifyMaintenanceCertificationCommandHandler : ICommandHandler<Veri
             });
         }
 
-        // Matching is exact on certification type, and only the first matching row is examined,
-        // even when a user has several with the same type.
+        // Matching is exact on certification type; when a user has several with the same type,
+        // an active unexpired row is preferred, then the one with the latest expiry.
+        var now = DateTime.UtcNow;
         var cert = await _context.OperatorCertifications
             .AsNoTracking()
-            .FirstOrDefaultAsync(c => c.UserId == command.UserId 
-                && c.CertificationType == record.RequiredCertificationCode, cancellationToken);
+            .Where(c => c.UserId == command.UserId 
+                && c.CertificationType == record.RequiredCertificationCode)
+            .OrderByDescending(c => c.IsActive && (c.ExpiresAt == null || c.ExpiresAt >= now))
+            .ThenByDescending(c => c.ExpiresAt == null)
+            .ThenByDescending(c => c.ExpiresAt)
+            .FirstOrDefaultAsync(cancellationToken);
 
         if (cert == null)
         {
