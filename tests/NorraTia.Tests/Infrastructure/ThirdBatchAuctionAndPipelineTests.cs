@@ -71,6 +71,28 @@ public class ThirdBatchAuctionAndPipelineTests
     }
 
     [Fact]
+    public async Task A_challenger_whose_maximum_tops_the_leaders_proxy_takes_the_lead()
+    {
+        using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase()).CreateDbContext();
+        var events = new DomainEventDispatcher(new ServiceCollection().BuildServiceProvider(), NullLogger<DomainEventDispatcher>.Instance);
+        var seller = Guid.NewGuid();
+        var stock = RollingStock.Create(Org, "GN", "Great Northern", RollingStockType.Boxcar, "HO");
+        stock.CreatedBy = seller.ToString();
+        context.RollingStocks.Add(stock);
+        await context.SaveChangesAsync();
+        var listed = await new CreateAuctionListingCommandHandler(context, events, NullLogger<CreateAuctionListingCommandHandler>.Instance)
+            .HandleAsync(new CreateAuctionListingCommand { OrganizationId = Org, RollingStockId = stock.Id, SellerId = seller, Title = "GN boxcar", StartingBidCents = 1000 }, default);
+        var bids = new PlaceBidCommandHandler(context, events, NullLogger<PlaceBidCommandHandler>.Instance);
+
+        var leader = await bids.HandleAsync(new PlaceBidCommand { OrganizationId = Org, ListingId = listed.Value!.ListingId, BidderId = Guid.NewGuid(), BidAmountCents = 1500, MaxBidAmountCents = 3000 }, default);
+        var challenger = await bids.HandleAsync(new PlaceBidCommand { OrganizationId = Org, ListingId = listed.Value.ListingId, BidderId = Guid.NewGuid(), BidAmountCents = 2000, MaxBidAmountCents = 5000 }, default);
+
+        Assert.True(leader.Value!.IsWinningBid, leader.Value.ErrorMessage);
+        Assert.True(challenger.Value!.IsWinningBid, challenger.Value.ErrorMessage);
+        Assert.False(challenger.Value.WasOutbidByProxy);
+    }
+
+    [Fact]
     public async Task Inventory_is_ingested_whole_and_only_the_records_a_sink_accepts_are_stored()
     {
         using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase()).CreateDbContext();

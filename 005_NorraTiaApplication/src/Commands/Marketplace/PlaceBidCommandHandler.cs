@@ -182,11 +182,12 @@ public class PlaceBidCommandHandler : ICommandHandler<PlaceBidCommand, Result<Pl
         // If the listing sets no increment, the proxy steps by 100 cents.
         var increment = listing.BidIncrementCents ?? 100;
 
-        // A tie goes to the existing proxy. A challenger whose bid equals the proxy's maximum is
-        // still outbid, because the earlier maximum takes precedence.
-        if (command.BidAmountCents <= existingMax)
+        // A tie goes to the existing proxy. A challenger whose highest amount (bid or maximum)
+        // equals the proxy's maximum is still outbid, because the earlier maximum takes precedence.
+        var challengerMax = Math.Max(command.BidAmountCents, command.MaxBidAmountCents ?? 0);
+        if (challengerMax <= existingMax)
         {
-            // New bid is less than or equal to existing max
+            // New bidder's highest amount is less than or equal to existing max
             // Record the new bid AND the proxy bid that outbids it
             var challengerBid = AuctionBid.Create(
                 command.OrganizationId,
@@ -251,12 +252,13 @@ public class PlaceBidCommandHandler : ICommandHandler<PlaceBidCommand, Result<Pl
         }
         else
         {
-            // New bid exceeds the existing proxy max - new bidder wins
+            // New bidder's maximum exceeds the existing proxy max - new bidder wins
+            var winningAmount = Math.Max(command.BidAmountCents, Math.Min(existingMax + increment, challengerMax));
             var newWinningBid = AuctionBid.Create(
                 command.OrganizationId,
                 command.ListingId,
                 command.BidderId,
-                command.BidAmountCents,
+                winningAmount,
                 command.MaxBidAmountCents,
                 command.IpAddress,
                 command.UserAgent);
@@ -268,7 +270,7 @@ public class PlaceBidCommandHandler : ICommandHandler<PlaceBidCommand, Result<Pl
             newWinningBid.SetAsWinningBid();
 
             // Update listing
-            listing.ProcessBid(command.BidderId, command.BidAmountCents);
+            listing.ProcessBid(command.BidderId, winningAmount);
 
             await _context.AuctionBids.AddAsync(newWinningBid, cancellationToken);
             await _context.SaveChangesAsync(cancellationToken);
@@ -283,7 +285,7 @@ public class PlaceBidCommandHandler : ICommandHandler<PlaceBidCommand, Result<Pl
             _logger.LogInformation(
                 "Bid on auction {ListingId} exceeded proxy max. New high bid: ${Amount}",
                 command.ListingId,
-                command.BidAmountCents / 100m);
+                winningAmount / 100m);
 
             return PlaceBidResult.Succeeded(
                 newWinningBid.Id,
