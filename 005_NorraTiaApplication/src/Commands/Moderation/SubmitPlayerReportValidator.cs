@@ -79,7 +79,7 @@ public class SubmitPlayerReportValidator : AbstractValidator<SubmitPlayerReportC
         // UtcNow is read on each validation, so the limit moves with the clock; a timestamp that
         // is not UTC is still compared as a raw value.
         RuleFor(x => x.IncidentTimestamp)
-            .LessThanOrEqualTo(DateTime.UtcNow)
+            .Must(t => t <= DateTime.UtcNow)
             .WithMessage("Incident timestamp cannot be in the future")
             .When(x => x.IncidentTimestamp.HasValue);
     }
