@@ -146,23 +146,35 @@ public class LogVolunteerHoursCommandHandler
                 if (command.Approve)
                 {
                     var approverMembershipId = await GetApproverMembershipId(organizationId, currentUserId, cancellationToken);
+                    // A rejected entry was taken off the total, so approving it puts it back.
+                    var wasRejected = hours.ApprovalStatus == "Rejected";
                     hours.Approve(approverMembershipId);
+                    if (wasRejected)
+                    {
+                        await AdjustMembershipHours(organizationId, hours.MembershipId, hours.HoursWorked, cancellationToken);
+                    }
                     _logger.LogInformation("Approved volunteer hours {HoursId}", command.VolunteerHoursId);
                 }
                 else if (command.Reject)
                 {
+                    // Rejected hours are not in the total, so an entry already rejected is not taken off again.
+                    var countedHours = hours.ApprovalStatus == "Rejected" ? 0 : hours.HoursWorked;
                     hours.Reject(command.RejectionReason);
+                    await AdjustMembershipHours(organizationId, hours.MembershipId, -countedHours, cancellationToken);
                     _logger.LogInformation("Rejected volunteer hours {HoursId}: {Reason}",
                         command.VolunteerHoursId, command.RejectionReason);
                 }
                 else
                 {
+                    var previousHours = hours.ApprovalStatus == "Rejected" ? 0 : hours.HoursWorked;
                     hours.Update(
                         startTime: command.StartTime,
                         endTime: command.EndTime,
                         activityType: command.ActivityType,
                         location: command.Location,
                         notes: command.Notes);
+                    var currentHours = hours.ApprovalStatus == "Rejected" ? 0 : hours.HoursWorked;
+                    await AdjustMembershipHours(organizationId, hours.MembershipId, currentHours - previousHours, cancellationToken);
                 }
             }
             else
@@ -219,6 +231,27 @@ public class LogVolunteerHoursCommandHandler
                 IsSuccess = false,
                 ErrorMessage = "Failed to log volunteer hours: " + ex.Message
             };
+        }
+    }
+
+    private async Task AdjustMembershipHours(
+        Guid organizationId,
+        Guid membershipId,
+        decimal delta,
+        CancellationToken cancellationToken)
+    {
+        if (delta == 0)
+        {
+            return;
+        }
+
+        var membership = await _context.OrganizationMemberships
+            .FirstOrDefaultAsync(m => m.Id == membershipId && m.OrganizationId == organizationId, cancellationToken);
+
+        // AddVolunteerHours refuses negative amounts, so the total is set through the entry.
+        if (membership != null)
+        {
+            _context.Entry(membership).Property(m => m.TotalVolunteerHours).CurrentValue += delta;
         }
     }
 
