@@ -303,9 +303,9 @@ public class InviteMemberCommandHandler : ICommandHandler<InviteMemberCommand, I
         };
 
         var htmlContent = $@"
-            <h2>You've been invited to join {organization.Name}</h2>
-            <p>You've been invited to join <strong>{organization.Name}</strong> on NorraTia as a <strong>{roleDisplayName}</strong>.</p>
-            {(!string.IsNullOrWhiteSpace(personalMessage) ? $"<p><strong>Message:</strong> {personalMessage}</p>" : "")}
+            <h2>You've been invited to join {System.Net.WebUtility.HtmlEncode(organization.Name)}</h2>
+            <p>You've been invited to join <strong>{System.Net.WebUtility.HtmlEncode(organization.Name)}</strong> on NorraTia as a <strong>{System.Net.WebUtility.HtmlEncode(roleDisplayName)}</strong>.</p>
+            {(!string.IsNullOrWhiteSpace(personalMessage) ? $"<p><strong>Message:</strong> {System.Net.WebUtility.HtmlEncode(personalMessage)}</p>" : "")}
             <p><a href=""{acceptUrl}"" style=""background-color: #0ea5e9; color: white; padding: 12px 24px; text-decoration: none; border-radius: 8px; display: inline-block;"">Accept Invitation</a></p>
             <p style=""margin-top: 16px; font-size: 14px; color: #6b7280;"">Or copy and paste this link into your browser:</p>
             <p style=""font-size: 14px; word-break: break-all;""><a href=""{acceptUrl}"" style=""color: #0ea5e9;"">{acceptUrl}</a></p>
