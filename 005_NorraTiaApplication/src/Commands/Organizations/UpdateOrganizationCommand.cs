@@ -51,7 +51,9 @@ public class UpdateOrganizationCommandHandler : ICommandHandler<UpdateOrganizati
             .FirstOrDefaultAsync(o => o.Id == organizationId, cancellationToken)
             ?? throw new InvalidOperationException("Organization not found");
 
-        var requestedType = Enum.Parse<OrganizationType>(command.Type ?? nameof(OrganizationType.Individual), ignoreCase: true);
+        var requestedType = command.Type is null
+            ? organization.Type
+            : Enum.Parse<OrganizationType>(command.Type, ignoreCase: true);
 
         // Edit-path guard: a profile edit cannot move an Individual organization onto a
         // commercial type (Club/Family/Museum) without going through subscription provisioning —
