@@ -40,7 +40,7 @@ public class UpdateOrganizationPrivacyCommandHandler
         }
 
         var membership = organization.Members.FirstOrDefault(m => m.UserId == _currentUser.UserId);
-        if (membership == null || membership.Role != OrganizationRole.Admin)
+        if (membership == null || (membership.Role != OrganizationRole.Admin && membership.Role != OrganizationRole.Owner))
         {
             return Result<Guid>.Failure("You don't have permission to update privacy settings");
         }
