@@ -132,6 +132,7 @@ public class AutomationRuleTests
         Assert.False((await evaluator.EvaluateAsync(ordering, layoutId)).IsSuccess);
         var failing = await AddRuleAsync(context, organization, layoutId, ordering, post);
         var result = await handler.HandleAsync(new TestAutomationRuleCommand { RuleId = failing, ExecuteActions = true });
+        Assert.False(result.Success);
         Assert.False(result.ExpressionResult);
         Assert.Equal(0, result.ActionsExecuted);
         Assert.Empty(http.Requests);

@@ -108,9 +108,19 @@ public class TestAutomationRuleCommandHandler : ICommandHandler<TestAutomationRu
 
             // Evaluate expression
             var evalResult = await _expressionEvaluator.EvaluateAsync(expressionNode, rule.LayoutId, cancellationToken);
-            // A failed evaluation is treated as false, so no actions run and the caller cannot
+            // A failed evaluation is reported as an error, so no actions run and the caller can
             // tell failure from a false result.
-            var expressionResult = evalResult.IsSuccess && evalResult.Value;
+            if (!evalResult.IsSuccess)
+            {
+                sw.Stop();
+                return new TestAutomationRuleResult
+                {
+                    Success = false,
+                    ErrorMessage = "Failed to evaluate expression",
+                    ExecutionTimeMs = sw.ElapsedMilliseconds
+                };
+            }
+            var expressionResult = evalResult.Value;
 
             // Optionally execute actions if expression evaluates to true
             int actionsExecuted = 0;
