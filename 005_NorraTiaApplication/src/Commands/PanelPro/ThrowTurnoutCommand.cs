@@ -71,7 +71,7 @@ public class ThrowTurnoutCommandHandler : ICommandHandler<ThrowTurnoutCommand, T
 
             // Get turnout
             var turnout = await _context.LayoutTurnouts
-                .FirstOrDefaultAsync(t => t.Id == command.TurnoutId && t.OrganizationId == tenantId.Value && t.DeletedAt == null, cancellationToken);
+                .FirstOrDefaultAsync(t => t.Id == command.TurnoutId && t.LayoutId == command.LayoutId && t.OrganizationId == tenantId.Value && t.DeletedAt == null, cancellationToken);
 
             if (turnout == null)
             {
