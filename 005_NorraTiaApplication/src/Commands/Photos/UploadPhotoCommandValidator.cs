@@ -31,9 +31,9 @@ namespace NorraTia.Application.Commands.Photos
 
             RuleFor(x => x.FileData)
                 .NotNull()
-                .Must(d => d.Length > 0)
+                .Must(d => d == null || d.Length > 0)
                 .WithMessage("File is empty")
-                .Must(d => d.Length <= MaxFileSizeBytes)
+                .Must(d => d == null || d.Length <= MaxFileSizeBytes)
                 .WithMessage($"File exceeds {MaxFileSizeBytes / 1024 / 1024}MB limit");
 
             RuleFor(x => x.Caption).MaximumLength(1000).When(x => !string.IsNullOrEmpty(x.Caption));
