@@ -16,7 +16,7 @@ namespace NorraTia.Application.Commands.PrototypeResearch;
 public class EnrichAssetPrototypeCommand : ICommand<Result>
 {
     /// <summary>
-    /// The asset lookup uses only AssetId; OrganizationId is used just to stamp the notification.
+    /// The asset lookup uses only AssetId; the notification is stamped with the asset's own organization.
     /// </summary>
     public Guid AssetId { get; set; }
     public Guid OrganizationId { get; set; }
@@ -145,7 +145,7 @@ public class EnrichAssetPrototypeCommandHandler : ICommandHandler<EnrichAssetPro
                 title: $"Prototype details found",
                 message: $"{mark} {number}: linked to a shared prototype record with researched history.",
                 category: NotificationCategory.General);
-            notification.OrganizationId = command.OrganizationId;
+            notification.OrganizationId = rollingStock.OrganizationId;
             _context.Notifications.Add(notification);
         }
 
