@@ -232,6 +232,7 @@ LIMIT 500";
     private List<PrototypeEquipment> ParseLocomotiveResults(WikidataSparqlResponse response)
     {
         var locomotives = new List<PrototypeEquipment>();
+        var seenItems = new HashSet<string>();
 
         if (response.Results?.Bindings == null)
         {
@@ -243,6 +244,13 @@ LIMIT 500";
         {
             try
             {
+                // Multi-valued properties yield several rows per item; keep only the first parsed row.
+                var itemUri = binding.GetValue("item");
+                if (itemUri != null && seenItems.Contains(itemUri))
+                {
+                    continue;
+                }
+
                 var label = binding.GetValue("itemLabel");
                 var description = binding.GetValue("description") ?? "";
 
@@ -291,6 +299,10 @@ LIMIT 500";
                     photoAlbumUrl: binding.GetValue("image"));
 
                 locomotives.Add(equipment);
+                if (itemUri != null)
+                {
+                    seenItems.Add(itemUri);
+                }
             }
             catch (Exception ex)
             {
