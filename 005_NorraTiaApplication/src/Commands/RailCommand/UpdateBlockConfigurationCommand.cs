@@ -57,7 +57,10 @@ public class UpdateBlockConfigurationCommandHandler : ICommandHandler<UpdateBloc
             return false;
         }
 
-        cell.SetTrackClass(command.TrackClass);
+        if (command.TrackClass.HasValue)
+        {
+            cell.SetTrackClass(command.TrackClass);
+        }
         if (command.BlockName != null)
         {
             cell.SetName(command.BlockName);
