@@ -256,6 +256,7 @@ public class GenerateHistoricalEventsCommandHandler : ICommandHandler<GenerateHi
                         cancellationToken);
 
                     // Filter out duplicates and save new events
+                    var addedForDay = new List<(RailroadHistoricalEvent Entity, GeneratedEvent Evt)>();
                     foreach (var evt in generatedForDay)
                     {
                         // Check for duplicate year
@@ -281,11 +282,10 @@ public class GenerateHistoricalEventsCommandHandler : ICommandHandler<GenerateHi
                         // events for the same year in one response keep only the first.
                         existingYears.Add(evt.EventYear);
 
-                        // The model's own monthDay is stored, not the loop's monthDay; the
-                        // duplicate checks above use the loop's value, so a model that returns
-                        // another date can place an event on a day those checks never looked at.
+                        // The loop's monthDay is stored, the same value the duplicate checks
+                        // above use, whatever date the model reports.
                         var entity = RailroadHistoricalEvent.Create(
-                            monthDay: evt.MonthDay,
+                            monthDay: monthDay,
                             eventYear: evt.EventYear,
                             title: evt.Title,
                             shortDescription: evt.ShortDescription,
@@ -302,11 +302,12 @@ public class GenerateHistoricalEventsCommandHandler : ICommandHandler<GenerateHi
                         // separate approval step.
                         entity.Activate();
                         await _context.RailroadHistoricalEvents.AddAsync(entity, cancellationToken);
+                        addedForDay.Add((entity, evt));
 
                         result.GeneratedEvents.Add(new GeneratedEventSummary
                         {
                             Id = entity.Id,
-                            MonthDay = evt.MonthDay,
+                            MonthDay = monthDay,
                             EventYear = evt.EventYear,
                             Title = evt.Title,
                             RailroadName = evt.RailroadName,
@@ -346,7 +347,23 @@ public class GenerateHistoricalEventsCommandHandler : ICommandHandler<GenerateHi
                     result.DaysProcessed++;
 
                     // Save after each date
-                    await _context.SaveChangesAsync(cancellationToken);
+                    try
+                    {
+                        await _context.SaveChangesAsync(cancellationToken);
+                    }
+                    catch
+                    {
+                        foreach (var (addedEntity, addedEvt) in addedForDay)
+                        {
+                            _context.RailroadHistoricalEvents.Remove(addedEntity);
+                            result.GeneratedEvents.RemoveAll(g => g.Id == addedEntity.Id);
+                            result.EventsGenerated--;
+                            DecrementCount(result.EventsByRegion, addedEvt.Region);
+                            DecrementCount(result.EventsByEra, addedEvt.Era);
+                            DecrementCount(result.EventsByType, addedEvt.EventType);
+                        }
+                        throw;
+                    }
 
                     // This count is what the model returned for the day, before duplicates were
                     // removed, not what was saved.
@@ -613,6 +630,17 @@ public class GenerateHistoricalEventsCommandHandler : ICommandHandler<GenerateHi
         }
 
         return dates;
+    }
+
+    private static void DecrementCount(Dictionary<string, int> counts, string? key)
+    {
+        if (string.IsNullOrEmpty(key) || !counts.TryGetValue(key, out var count))
+            return;
+
+        if (count <= 1)
+            counts.Remove(key);
+        else
+            counts[key] = count - 1;
     }
 
     #region AI Response Models
