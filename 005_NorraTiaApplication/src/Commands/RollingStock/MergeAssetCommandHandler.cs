@@ -772,6 +772,7 @@ public class MergeAssetCommandHandler : ICommandHandler<MergeAssetCommand, Resul
                            p.OrganizationId == command.OrganizationId &&
                            p.DeletedAt == null)
                 .ToListAsync(cancellationToken);
+            allEntityPhotos.AddRange(attachedPhotos.Where(a => !allEntityPhotos.Any(p => p.Id == a.Id)));
 
             var explicitPrimary = allEntityPhotos.FirstOrDefault(p => p.Id == command.PrimaryPhotoId.Value);
             if (explicitPrimary != null)
