@@ -357,7 +357,13 @@ public sealed class BootstrapScor1887PilotCommandHandler :
 	/// </summary>
 	private string ResolveSeedDirectory(string? requested)
 	{
-		// IsPathRooted returns false for null, so a null request goes on to Path.Combine below.
+		// A null request has no path to resolve, so it is reported as a missing directory.
+		if (requested is null)
+		{
+			throw new DirectoryNotFoundException(
+				"Seed directory path was not provided. Set the path explicitly via the command parameter.");
+		}
+
 		if (Path.IsPathRooted(requested))
 		{
 			return requested;
