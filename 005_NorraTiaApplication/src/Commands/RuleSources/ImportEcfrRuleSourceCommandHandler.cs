@@ -350,7 +350,7 @@ public sealed class ImportEcfrRuleSourceCommandHandler : ICommandHandler<ImportE
             var key = CreateCitationKey(citationType, parsedCitation.CitationText);
             // A parsed citation repeating a key already seen in this pass matches the same
             // existing row and refreshes it again, and each pass adds to CitationsUpdated. If the
-            // key is new, each repeat adds its own row.
+            // key is new, the first adds a row and later repeats refresh that row.
             if (existingByKey.TryGetValue(key, out var existingCitation))
             {
                 existingCitation.Refresh(parsedCitation.SortOrder, parsedCitation.TargetUrl, parsedCitation.RawMetadataJson);
@@ -367,6 +367,7 @@ public sealed class ImportEcfrRuleSourceCommandHandler : ICommandHandler<ImportE
                 targetUrl: parsedCitation.TargetUrl,
                 rawMetadataJson: parsedCitation.RawMetadataJson);
             _context.RuleSourceCitations.Add(citation);
+            existingByKey[key] = citation;
             result.CitationsCreated++;
         }
     }
