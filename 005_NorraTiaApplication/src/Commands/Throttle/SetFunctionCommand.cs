@@ -220,7 +220,7 @@ public class SetFunctionCommandHandler : ICommandHandler<SetFunctionCommand, Set
             return new SetFunctionResult
             {
                 Success = false,
-                ErrorMessage = $"Throttle is in use by another session: {session.ThrottleAcquiredBy}",
+                ErrorMessage = "Throttle is in use by another session",
                 Timestamp = timestamp
             };
         }
