@@ -208,7 +208,7 @@ public class SetThrottleCommandHandler : ICommandHandler<SetThrottleCommand, Set
             return new SetThrottleResult
             {
                 Success = false,
-                ErrorMessage = $"Throttle is in use by another session: {session.ThrottleAcquiredBy}",
+                ErrorMessage = "Throttle is in use by another session",
                 Timestamp = timestamp
             };
         }
