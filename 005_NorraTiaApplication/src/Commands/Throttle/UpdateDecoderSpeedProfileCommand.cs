@@ -102,8 +102,17 @@ public class UpdateDecoderSpeedProfileCommandHandler : ICommandHandler<UpdateDec
             speedTable = GeneratePresetSpeedTable(command.ApplyPreset.Value);
             _logger.LogInformation("Applied {Preset} preset speed table", command.ApplyPreset.Value);
         }
-        else if (command.SpeedTable != null && command.SpeedTable.Count == 28)
+        else if (command.SpeedTable != null)
         {
+            if (command.SpeedTable.Count != 28)
+            {
+                return new UpdateDecoderSpeedProfileResult
+                {
+                    Success = false,
+                    ErrorMessage = "Speed table must contain exactly 28 entries"
+                };
+            }
+
             // Validate all values are 0-255
             if (command.SpeedTable.Any(v => v < 0 || v > 255))
             {
