@@ -101,8 +101,9 @@ public class AwardCertificateCommandHandler : ICommandHandler<AwardCertificateCo
                 };
             }
 
-            // Check requirements unless skip verification is true
-            if (!command.SkipVerification)
+            // Check requirements unless an admin sets skip verification
+            if (!command.SkipVerification
+                || (!_currentUserService.IsInRole("Admin") && !_currentUserService.IsInRole("SuperAdmin")))
             {
                 var status = await _completionService.CheckRequirementsAsync(command.CertificateId, cancellationToken);
                 if (!status.AllRequirementsMet)
