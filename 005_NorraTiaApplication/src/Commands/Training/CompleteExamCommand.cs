@@ -346,12 +346,12 @@ public class CompleteExamCommandHandler : ICommandHandler<CompleteExamCommand, C
 
                 case QuestionType.TrueFalse:
                     // Boolean comparison
-                    if (correctAnswer.TryGetProperty("answer", out var tfAnswer))
+                    if (correctAnswer.TryGetProperty("answer", out var tfAnswer)
+                        && (tfAnswer.ValueKind == JsonValueKind.True || tfAnswer.ValueKind == JsonValueKind.False))
                     {
                         var userBool = userAnswer.Trim().ToLowerInvariant();
-                        // GetBoolean throws InvalidOperationException if the stored value is not a
-                        // JSON boolean; the catch below handles only JsonException, so that error
-                        // reaches the outer handler.
+                        // A stored value that is not a JSON boolean is skipped above and grades
+                        // as wrong.
                         var correctBool = tfAnswer.GetBoolean();
                         return (userBool == "true" && correctBool) || (userBool == "false" && !correctBool);
                     }
