@@ -73,7 +73,16 @@ public class GradeCapstoneCommandHandler : ICommandHandler<GradeCapstoneCommand,
                 };
             }
 
-            if (certificate.UserId != userId)
+            if (certificate.UserId == userId)
+            {
+                return new GradeCapstoneResult
+                {
+                    Success = false,
+                    ErrorMessage = "You cannot grade your own capstone project"
+                };
+            }
+
+            if (!_currentUserService.IsInRole("Admin") && !_currentUserService.IsInRole("SuperAdmin"))
             {
                 return new GradeCapstoneResult
                 {
@@ -175,7 +184,7 @@ public class GradeCapstoneCommandHandler : ICommandHandler<GradeCapstoneCommand,
                                    command.Grade.Equals("Distinction", StringComparison.OrdinalIgnoreCase);
 
                 xpResult = await _gamificationService.AwardCapstoneXpAsync(
-                    userId,
+                    certificate.UserId,
                     certificate.Id,
                     command.Score,
                     true,
@@ -186,7 +195,7 @@ public class GradeCapstoneCommandHandler : ICommandHandler<GradeCapstoneCommand,
 
             // Check for achievements
             var achievements = await _gamificationService.CheckTrainingAchievementsAsync(
-                userId,
+                certificate.UserId,
                 cancellationToken);
 
             _logger.LogInformation(
