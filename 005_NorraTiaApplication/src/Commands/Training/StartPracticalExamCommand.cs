@@ -6,6 +6,8 @@ using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
 using NorraTia.SharedKernel;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 
 namespace NorraTia.Application.Commands.Training;
@@ -282,8 +284,8 @@ public class StartPracticalExamCommandHandler : ICommandHandler<StartPracticalEx
 
         if (specificScenarioId.HasValue)
         {
-            // Every template call creates fresh Guid.NewGuid() ids, so an id from an earlier
-            // request can never match here and random selection is always used.
+            // Template ids are derived from the scenario title, so an id stored by an earlier
+            // attempt matches the same template here.
             var specific = scenarioTemplates.FirstOrDefault(s => s.ScenarioId == specificScenarioId.Value);
             if (specific != null)
             {
@@ -317,7 +319,7 @@ public class StartPracticalExamCommandHandler : ICommandHandler<StartPracticalEx
     {
         // Matching ignores case, so "loc" and "LOC" give the same set. Any code not listed here
         // falls back to the generic scenarios.
-        return certificationCode.ToUpperInvariant() switch
+        var templates = certificationCode.ToUpperInvariant() switch
         {
             "LOC" => GetEngineerScenarios(),
             "CON" => GetConductorScenarios(),
@@ -329,6 +331,11 @@ public class StartPracticalExamCommandHandler : ICommandHandler<StartPracticalEx
             "TM" => GetTrainmasterScenarios(),
             _ => GetGenericScenarios()
         };
+        foreach (var template in templates)
+        {
+            template.ScenarioId = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(template.Title)).AsSpan(0, 16));
+        }
+        return templates;
     }
 
     /// <summary>
@@ -340,8 +347,8 @@ public class StartPracticalExamCommandHandler : ICommandHandler<StartPracticalEx
         [
             new PracticalScenarioDto
             {
-                // Ids are new on every call, so they identify a scenario only within the attempt
-                // whose JSON stores them.
+                // This id is replaced by a stable one derived from the title when the templates
+                // are looked up.
                 ScenarioId = Guid.NewGuid(),
                 Title = "Mainline Run",
                 Description = "Complete a mainline run following the timetable while observing speed restrictions and signal aspects.",
