@@ -98,37 +98,60 @@ public class SubmitExamAnswerCommandHandler
 
             // Parse existing answers
             Dictionary<string, ExamAnswerRecord> answers;
-            if (string.IsNullOrEmpty(exam.AnswersJson))
+            var currentAnswersJson = exam.AnswersJson;
+            while (true)
             {
-                answers = new Dictionary<string, ExamAnswerRecord>();
+                if (string.IsNullOrEmpty(currentAnswersJson))
+                {
+                    answers = new Dictionary<string, ExamAnswerRecord>();
+                }
+                else
+                {
+                    answers = JsonSerializer.Deserialize<Dictionary<string, ExamAnswerRecord>>(currentAnswersJson)
+                        ?? new Dictionary<string, ExamAnswerRecord>();
+                }
+
+                // Add/update the answer
+                var questionKey = command.QuestionId.ToString();
+                answers[questionKey] = new ExamAnswerRecord
+                {
+                    AnswerValue = command.AnswerValue,
+                    TimeSpentSeconds = command.TimeSpentSeconds,
+                    FlaggedForReview = command.FlaggedForReview,
+                    AnsweredAt = DateTime.UtcNow
+                };
+
+                var answersJson = JsonSerializer.Serialize(answers);
+
+                // Use ExecuteUpdateAsync for atomic update - this directly updates the database
+                // without affecting the DbContext's change tracker. The update only applies if
+                // the stored answers are still the ones this merge was based on.
+                var updatedRows = await _context.CertificationExams
+                    .Where(e => e.Id == command.ExamId && e.AnswersJson == currentAnswersJson)
+                    .ExecuteUpdateAsync(
+                        setters => setters
+                            .SetProperty(e => e.AnswersJson, answersJson)
+                            .SetProperty(e => e.UpdatedAt, DateTime.UtcNow),
+                        cancellationToken);
+
+                if (updatedRows > 0)
+                {
+                    break;
+                }
+
+                // Answers changed meanwhile: reload them and merge again
+                var latest = await _context.CertificationExams
+                    .Where(e => e.Id == command.ExamId)
+                    .Select(e => new { e.AnswersJson })
+                    .FirstOrDefaultAsync(cancellationToken);
+
+                if (latest == null)
+                {
+                    throw new InvalidOperationException("Exam no longer exists");
+                }
+
+                currentAnswersJson = latest.AnswersJson;
             }
-            else
-            {
-                answers = JsonSerializer.Deserialize<Dictionary<string, ExamAnswerRecord>>(exam.AnswersJson)
-                    ?? new Dictionary<string, ExamAnswerRecord>();
-            }
-
-            // Add/update the answer
-            var questionKey = command.QuestionId.ToString();
-            answers[questionKey] = new ExamAnswerRecord
-            {
-                AnswerValue = command.AnswerValue,
-                TimeSpentSeconds = command.TimeSpentSeconds,
-                FlaggedForReview = command.FlaggedForReview,
-                AnsweredAt = DateTime.UtcNow
-            };
-
-            var answersJson = JsonSerializer.Serialize(answers);
-
-            // Use ExecuteUpdateAsync for atomic update - this directly updates the database
-            // without affecting the DbContext's change tracker
-            await _context.CertificationExams
-                .Where(e => e.Id == command.ExamId)
-                .ExecuteUpdateAsync(
-                    setters => setters
-                        .SetProperty(e => e.AnswersJson, answersJson)
-                        .SetProperty(e => e.UpdatedAt, DateTime.UtcNow),
-                    cancellationToken);
 
             // Calculate remaining time
             int remainingTimeSeconds = 0;
