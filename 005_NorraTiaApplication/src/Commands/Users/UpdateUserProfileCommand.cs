@@ -91,6 +91,16 @@ public class UpdateUserProfileCommandHandler : ICommandHandler<UpdateUserProfile
                 user.Website = request.Website;
             }
 
+            if (request.DisplayName != null)
+            {
+                user.DisplayName = request.DisplayName;
+            }
+
+            if (request.PhoneNumber != null)
+            {
+                user.PhoneNumber = request.PhoneNumber;
+            }
+
             // Update profile picture
             if (!string.IsNullOrEmpty(request.ProfilePictureUrl))
             {
