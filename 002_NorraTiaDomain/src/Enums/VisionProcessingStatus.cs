@@ -14,5 +14,6 @@ public enum VisionProcessingStatus
     Success = 6,
     Queued = 7,
     Unprocessed = 8,
-    NotEvaluated = 9
+    NotEvaluated = 9,
+    Failed = 10
 }

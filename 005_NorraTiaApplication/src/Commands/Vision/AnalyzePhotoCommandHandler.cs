@@ -249,7 +249,7 @@ public class AnalyzePhotoCommandHandler : ICommandHandler<AnalyzePhotoCommand, A
             if (analysisResult == null)
             {
                 _logger.LogWarning("Vision analysis returned no results for photo {PhotoId}", command.PhotoId);
-                return AnalyzePhotoResult.Failure(command.PhotoId, "Vision analysis returned no results");
+                throw new InvalidOperationException("Vision analysis returned no results");
             }
 
             // =====================================================
@@ -405,6 +405,12 @@ public class AnalyzePhotoCommandHandler : ICommandHandler<AnalyzePhotoCommand, A
                     .FirstOrDefaultAsync(p => p.Id == command.PhotoId, cancellationToken);
                 // The photo is reloaded from the same context, so any changes from the failed
                 // attempt that were tracked but not saved are still attached to this context.
+                if (failedPhoto != null && failedPhoto.VisionStatus == VisionProcessingStatus.Processing)
+                {
+                    failedPhoto.SetVisionStatus(VisionProcessingStatus.Failed);
+                    await _context.SaveChangesAsync(cancellationToken);
+                }
+
                 if (failedPhoto?.VisionBatchId != null)
                 {
                     await UpdateBatchProgressAsync(failedPhoto, 0m, cancellationToken, failed: true);
