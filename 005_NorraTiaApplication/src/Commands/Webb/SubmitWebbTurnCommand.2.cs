@@ -50,7 +50,9 @@ public sealed class SubmitWebbTurnCommandHandler : ICommandHandler<SubmitWebbTur
             .IgnoreQueryFilters()
             .FirstOrDefaultAsync(s => s.Id == command.SessionId, cancellationToken)
             .ConfigureAwait(false);
-        if (session is null)
+        if (session is null
+            || (!SystemEntityIds.IsSystemOrganization(session.OrganizationId)
+                && !await _context.WebbAuthoringSessions.AnyAsync(s => s.Id == command.SessionId, cancellationToken).ConfigureAwait(false)))
         {
             return Result<SubmitWebbTurnResult>.Failure($"Webb authoring session {command.SessionId} not found");
         }
