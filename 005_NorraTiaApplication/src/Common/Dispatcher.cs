@@ -20,10 +20,11 @@ public class Dispatcher : IDispatcher, ICommandDispatcher, IQueryDispatcher, IRe
     private static readonly MethodInfo SendInternalMethod = typeof(Dispatcher).GetMethod(nameof(SendInternal), BindingFlags.NonPublic | BindingFlags.Instance)!;
     private static readonly MethodInfo QueryInternalMethod = typeof(Dispatcher).GetMethod(nameof(QueryInternal), BindingFlags.NonPublic | BindingFlags.Instance)!;
     /// <summary>
-    /// One gate per instance lets only one command or query run at a time through this dispatcher,
-    /// including nested dispatches made from inside a handler.
+    /// One gate per instance lets only one command or query run at a time through this dispatcher;
+    /// nested dispatches made from inside a handler run under the gate already held by the outer call.
     /// </summary>
     private readonly SemaphoreSlim _concurrencyGate = new(1, 1);
+    private readonly AsyncLocal<bool> _insideGate = new();
 
     public Dispatcher(IServiceProvider serviceProvider)
     {
@@ -34,9 +35,11 @@ public class Dispatcher : IDispatcher, ICommandDispatcher, IQueryDispatcher, IRe
     {
         // Waiting honours cancellation; if it is cancelled the gate is not taken and the finally
         // block is not reached, so the count stays correct.
-        await _concurrencyGate.WaitAsync(cancellationToken);
+        var ownsGate = !_insideGate.Value;
+        if (ownsGate) await _concurrencyGate.WaitAsync(cancellationToken);
         try
         {
+            _insideGate.Value = true;
             await using var scope = _serviceProvider.CreateAsyncScope();
             // Each request runs in a new scope, so tenant and user state must be copied in before
             // the handler is resolved.
@@ -46,15 +49,17 @@ public class Dispatcher : IDispatcher, ICommandDispatcher, IQueryDispatcher, IRe
         }
         finally
         {
-            _concurrencyGate.Release();
+            if (ownsGate) _concurrencyGate.Release();
         }
     }
 
     public async Task<TResult> QueryAsync<TResult>(IQuery<TResult> query, CancellationToken cancellationToken = default)
     {
-        await _concurrencyGate.WaitAsync(cancellationToken);
+        var ownsGate = !_insideGate.Value;
+        if (ownsGate) await _concurrencyGate.WaitAsync(cancellationToken);
         try
         {
+            _insideGate.Value = true;
             await using var scope = _serviceProvider.CreateAsyncScope();
             PropagateTenantContext(scope.ServiceProvider);
             return await (Task<TResult>)QueryInternalMethod.MakeGenericMethod(query.GetType(), typeof(TResult))
@@ -62,7 +67,7 @@ public class Dispatcher : IDispatcher, ICommandDispatcher, IQueryDispatcher, IRe
         }
         finally
         {
-            _concurrencyGate.Release();
+            if (ownsGate) _concurrencyGate.Release();
         }
     }
 
