@@ -4,6 +4,7 @@ using NorraTia.Application.DataPipeline.Configuration;
 using NorraTia.Application.DataPipeline.Interfaces;
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.Models;
+using System.Globalization;
 using System.Text.Json;
 
 namespace NorraTia.Application.DataPipeline.Ingestors;
@@ -164,9 +165,9 @@ public class AliExpressDataHubIngestor : IProductDataIngestor
             if (item.TryGetProperty("salePrice", out var priceEl))
             {
                 // Strips a "$" sign and a "US " prefix before parsing, so "US $12.99" becomes
-                // 12.99. Any other currency text leaves price null. Parsing uses the current
+                // 12.99. Any other currency text leaves price null. Parsing uses the invariant
                 // culture's number format.
-                if (decimal.TryParse(priceEl.GetString()?.Replace("$", "").Replace("US ", ""), out var p))
+                if (decimal.TryParse(priceEl.GetString()?.Replace("$", "").Replace("US ", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var p))
                     price = p;
             }
 
