@@ -118,9 +118,8 @@ public class BingEntitySearchIngestor : IProductDataIngestor
     }
 
     /// <summary>
-    /// RecordCount is never negative, so IsHealthy is true whenever fetch returns, even after an
-    /// HTTP error or exception. This check cannot report a failed request, and the response time is
-    /// always 0.
+    /// Fetch returns a batch without Json after an HTTP error or exception, so IsHealthy is true only
+    /// when a response body was received. The response time is always 0.
     /// </summary>
     public async Task<IngestionHealthStatus> CheckHealthAsync(CancellationToken cancellationToken = default)
     {
@@ -131,9 +130,9 @@ public class BingEntitySearchIngestor : IProductDataIngestor
 
             return new IngestionHealthStatus
             {
-                IsHealthy = result.RecordCount >= 0,
+                IsHealthy = !string.IsNullOrEmpty(result.Json),
                 SourceName = SourceName,
-                ErrorMessage = result.RecordCount >= 0 ? null : "No data returned",
+                ErrorMessage = !string.IsNullOrEmpty(result.Json) ? null : "No data returned",
                 CheckedAt = DateTime.UtcNow,
                 ResponseTimeMs = 0
             };
