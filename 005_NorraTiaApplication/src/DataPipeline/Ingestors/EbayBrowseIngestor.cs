@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -336,10 +337,10 @@ public class EbayBrowseIngestor : IProductDataIngestor
             {
                 if (priceObj.TryGetProperty("value", out var priceValue))
                 {
-                    // TryParse uses the current culture, so the service's dot decimal point can
-                    // fail or be read wrongly under a comma-decimal culture, and then price stays
-                    // null.
-                    if (decimal.TryParse(priceValue.GetString(), out var parsedPrice))
+                    // TryParse uses the invariant culture, so the service's dot decimal point is
+                    // read the same under any process culture. A value that does not parse leaves
+                    // price null.
+                    if (decimal.TryParse(priceValue.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsedPrice))
                     {
                         price = parsedPrice;
                     }
