@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
@@ -344,8 +345,8 @@ public class EbayFindingIngestor : IProductDataIngestor
         if (string.IsNullOrWhiteSpace(value))
             return null;
 
-        // Parsing is culture-dependent, the same as decimal.TryParse in the Browse ingestor.
-        if (decimal.TryParse(value, out var result))
+        // Parsing uses the invariant culture, so a period is always the decimal separator.
+        if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var result))
             return result;
 
         return null;
