@@ -66,7 +66,8 @@ public class FraForm54Ingestor
                 var json = await response.Content.ReadAsStringAsync(cancellationToken);
                 var records = JsonSerializer.Deserialize<List<FraForm54Record>>(json, new JsonSerializerOptions
                 {
-                    PropertyNameCaseInsensitive = true
+                    PropertyNameCaseInsensitive = true,
+                    PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower
                 });
 
                 // An empty or null page is the only signal that the data set is exhausted when no
