@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
@@ -211,10 +212,10 @@ public class MultiSourceSearchIngestor : IProductDataIngestor
                 else if (priceElem.ValueKind == JsonValueKind.String)
                 {
                     // Only "$" and "," are stripped, so other currency symbols or text make
-                    // TryParse fail and leave the price null. TryParse uses the current culture,
-                    // so the result for decimal and group separators depends on the host locale.
+                    // TryParse fail and leave the price null. TryParse uses the invariant culture,
+                    // so "." is always the decimal separator whatever the host locale.
                     var priceStr = priceElem.GetString()?.Replace("$", "").Replace(",", "");
-                    if (decimal.TryParse(priceStr, out var parsedPrice))
+                    if (decimal.TryParse(priceStr, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsedPrice))
                         currentPrice = parsedPrice;
                 }
             }
