@@ -411,9 +411,17 @@ public class RrpaPrototypeIngestor : IProductDataIngestor
             if (!string.IsNullOrEmpty(imgSrc))
             {
                 // Make absolute URL if needed
+                if (imgSrc.StartsWith("//"))
+                {
+                    return new Uri(_settings.BaseUrl).Scheme + ":" + imgSrc;
+                }
                 if (imgSrc.StartsWith("/"))
                 {
                     return _settings.BaseUrl + imgSrc;
+                }
+                if (!Uri.TryCreate(imgSrc, UriKind.Absolute, out _))
+                {
+                    return _settings.BaseUrl + "/" + imgSrc;
                 }
                 return imgSrc;
             }
