@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
@@ -117,13 +118,13 @@ public class SerpApiShoppingIngestor : IProductDataIngestor
             // The health check runs a real search, which uses one request from the account quota.
             var context = new IngestionContext { Query = "test product", PageSize = 1 };
             var data = await FetchDataAsync(context, cancellationToken);
-            // RecordCount is never negative and FetchDataAsync catches its own errors, so this
-            // check reports healthy even when the service is down.
+            // FetchDataAsync catches its own errors and leaves Json unset on failure, so the
+            // check relies on Json rather than on RecordCount.
             return new IngestionHealthStatus
             {
-                IsHealthy = data.RecordCount >= 0,
+                IsHealthy = !string.IsNullOrEmpty(data.Json),
                 SourceName = SourceName,
-                ErrorMessage = data.RecordCount >= 0 ? null : "No data returned",
+                ErrorMessage = !string.IsNullOrEmpty(data.Json) ? null : "No data returned",
                 CheckedAt = DateTime.UtcNow,
                 ResponseTimeMs = 0
             };
@@ -209,7 +210,7 @@ public class SerpApiShoppingIngestor : IProductDataIngestor
 
         // All but digits and dots are dropped: "$1,299.99" gives 1299.99, and a range like "$10.00
         // - $20.00" becomes "10.0020.00" and fails to parse.
-        if (!decimal.TryParse(new string(priceStr.Where(c => char.IsDigit(c) || c == '.').ToArray()), out var price))
+        if (!decimal.TryParse(new string(priceStr.Where(c => char.IsDigit(c) || c == '.').ToArray()), NumberStyles.Number, CultureInfo.InvariantCulture, out var price))
             return null;
 
         return price;
