@@ -45,8 +45,16 @@ public class AthearnScraper : IManufacturerScraper
                 return true; // Assume allowed if robots.txt not found
 
             var robotsText = await robotsResponse.Content.ReadAsStringAsync(cancellationToken);
-            // Check if product pages are disallowed
-            return !robotsText.Contains("Disallow: /products", StringComparison.OrdinalIgnoreCase);
+            // Check if the search or product pages (or the whole site) are disallowed
+            var disallowedPaths = robotsText.Split('\n')
+                .Select(line => line.Trim())
+                .Where(line => line.StartsWith("Disallow:", StringComparison.OrdinalIgnoreCase))
+                .Select(line => line.Substring("Disallow:".Length).Trim())
+                .Where(path => path.Length > 0);
+            return !disallowedPaths.Any(path =>
+                "/search?q=".StartsWith(path, StringComparison.OrdinalIgnoreCase) ||
+                "/products/".StartsWith(path, StringComparison.OrdinalIgnoreCase) ||
+                path.StartsWith("/products", StringComparison.OrdinalIgnoreCase));
         }
         catch
         {
