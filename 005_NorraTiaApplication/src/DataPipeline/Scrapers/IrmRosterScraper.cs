@@ -441,7 +441,7 @@ public class IrmRosterScraper : IMuseumScraper
     {
         // Extract from URL parameters
         // Format: /cgi-bin/rsearch.cgi?whichRR=CB&Q&rr_nbr=748
-        var urlMatch = Regex.Match(url, @"[?&]\w+=([^=]+)=(\d+)");
+        var urlMatch = Regex.Match(url, @"[?&]\w+=((?:[^&=]|&(?!\w+=))+)&\w+=(\d+)");
         
         if (urlMatch.Success)
         {
@@ -556,10 +556,10 @@ public class IrmRosterScraper : IMuseumScraper
         if (string.IsNullOrEmpty(value))
             return null;
 
-        // The first run of digits is taken, e.g. "1,500 hp" gives 1. Very long digit runs make
-        // int.Parse throw, which fails the whole item.
-        var match = Regex.Match(value, @"\d+");
-        return match.Success ? int.Parse(match.Value) : null;
+        // The first number is taken, with thousands separators dropped, e.g. "1,500 hp" gives 1500.
+        // Very long digit runs make int.Parse throw, which fails the whole item.
+        var match = Regex.Match(value, @"\d{1,3}(?:,\d{3})+|\d+");
+        return match.Success ? int.Parse(match.Value.Replace(",", "")) : null;
     }
 
     /// <summary>
