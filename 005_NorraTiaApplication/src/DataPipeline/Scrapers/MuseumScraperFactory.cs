@@ -256,7 +256,7 @@ public class MuseumScraperFactory
             _logger.LogDebug("No accessible URL for {Museum}", museum.Name);
             return RosterFormat.Unknown;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             // Timeouts and non-SSL HTTP errors land here; the museum is then guessed as HTML as
             // long as any URL is set.
@@ -313,8 +313,8 @@ public class MuseumScraperFactory
         {
             try
             {
-                // Cancellation is not handled separately, so an OperationCanceledException is
-                // logged as a failure for that museum and the loop goes on.
+                // Cancellation of the caller's token is not caught below, so it stops the whole
+                // batch instead of being logged as a failure for one museum.
                 var scraper = await CreateScraperAsync(museum, cancellationToken);
                 if (scraper != null)
                 {
@@ -322,7 +322,7 @@ public class MuseumScraperFactory
                     _logger.LogInformation("Created scraper for {Museum}", museum.Name);
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 _logger.LogError(ex, "Failed to create scraper for {Museum}", museum.Name);
             }
