@@ -23,8 +23,6 @@ public class PnaercScraper : IMuseumScraper
     private const string QueryUrl = "http://www.bera.org/cgi-bin/pnaerc.pl";
     private const string UserAgent = "NorraTia/1.0 Educational Platform (+https://norratia.example; contact@norratia.example)";
 
-    // Rate limiting between queries
-    private const int RateLimitMs = 2000; // 2 seconds between requests
     /// <summary>
     /// Also used as the end-of-data test: a page with fewer cars than this is taken as the last
     /// one.
@@ -127,11 +125,11 @@ public class PnaercScraper : IMuseumScraper
                     else
                     {
                         // The page number is only used in logs; the POST body never includes it,
-                        // so each iteration requests the same first page again. Example: a first
-                        // page of 200 cars keeps the loop running indefinitely.
-                        pageNum++;
-                        // Rate limiting between pages
-                        await Task.Delay(RateLimitMs, cancellationToken);
+                        // so a further request would return the same first page again. The loop
+                        // therefore ends after this page.
+                        _logger.LogWarning("PNAERC page {Page} was full ({Count} cars); further pages cannot be requested",
+                            pageNum, pageEquipment.Count);
+                        hasMorePages = false;
                     }
                 }
             }
