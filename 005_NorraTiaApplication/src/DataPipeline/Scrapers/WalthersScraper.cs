@@ -331,7 +331,7 @@ public class WalthersScraper : IManufacturerScraper
         {
             scale = "N";
         }
-        else if (title.Contains("O Scale", StringComparison.OrdinalIgnoreCase))
+        else if (Regex.IsMatch(title, @"\bO Scale", RegexOptions.IgnoreCase))
         {
             scale = "O";
         }
@@ -398,12 +398,11 @@ public class WalthersScraper : IManufacturerScraper
             "Amtrak", "Union Pacific", "Norfolk Southern", "Santa Fe", "Southern Pacific"
         };
 
-        // This is a substring search, and the first entry found wins. Short codes come before full
-        // names, so "UP" matches inside "Union Pacific" only if the letters appear in that form.
-        // "NS", "CN" and "SP" can match inside unrelated words.
+        // This is a whole-word search, and the first entry found wins. Short codes come before full
+        // names.
         foreach (var prefix in roadPrefixes)
         {
-            if (title.Contains(prefix, StringComparison.OrdinalIgnoreCase))
+            if (Regex.IsMatch(title, $@"\b{Regex.Escape(prefix)}\b", RegexOptions.IgnoreCase))
             {
                 roadName = prefix;
                 break;
