@@ -125,9 +125,9 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
                 }
             }
 
-            // Lookups query the database and do not see rows added earlier in the same batch. Two
-            // records in one batch with the same barcode, catalog key or fingerprint both miss and
-            // are both inserted.
+            // Lookups check rows already tracked by the context before querying the database, so
+            // records in one batch with the same barcode, catalog key or fingerprint resolve to
+            // one row.
             await _context.SaveChangesAsync(cancellationToken);
 
             _lastSuccessfulWrite = DateTime.UtcNow;
@@ -168,6 +168,11 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
         // Strategy 1: Match by UPC (best match - globally unique)
         if (!string.IsNullOrWhiteSpace(product.UpcBarcode))
         {
+            var staged = _context.MasterProductCatalog.Local
+                .FirstOrDefault(p => p.UpcBarcode == product.UpcBarcode);
+            if (staged != null)
+                return staged;
+
             var existing = await _context.MasterProductCatalog
                 .FirstOrDefaultAsync(p => p.UpcBarcode == product.UpcBarcode, cancellationToken);
             
@@ -179,6 +184,13 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
         if (!string.IsNullOrWhiteSpace(product.CatalogNumber) &&
             !string.IsNullOrWhiteSpace(product.ManufacturerName))
         {
+            var staged = _context.MasterProductCatalog.Local
+                .FirstOrDefault(p =>
+                    p.CatalogNumber == product.CatalogNumber &&
+                    p.ManufacturerName == product.ManufacturerName);
+            if (staged != null)
+                return staged;
+
             var existing = await _context.MasterProductCatalog
                 .FirstOrDefaultAsync(p => 
                     p.CatalogNumber == product.CatalogNumber && 
@@ -192,6 +204,11 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
         // Strategy 3: Match by fingerprint (loose match)
         if (!string.IsNullOrWhiteSpace(product.Fingerprint))
         {
+            var staged = _context.MasterProductCatalog.Local
+                .FirstOrDefault(p => p.Fingerprint == product.Fingerprint);
+            if (staged != null)
+                return staged;
+
             var existing = await _context.MasterProductCatalog
                 .FirstOrDefaultAsync(p => p.Fingerprint == product.Fingerprint, cancellationToken);
             
