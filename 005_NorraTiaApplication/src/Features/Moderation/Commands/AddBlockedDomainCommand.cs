@@ -43,8 +43,9 @@ public class AddBlockedDomainCommandHandler : ICommandHandler<AddBlockedDomainCo
         }
 
         // Check if domain already exists
+        var scopeOrganizationId = request.IsGlobal ? null : request.OrganizationId;
         var existingDomain = await _context.BlockedDomains
-            .AnyAsync(d => d.Domain == request.Domain.ToLower() && d.DeletedAt == null, cancellationToken);
+            .AnyAsync(d => d.Domain == request.Domain.ToLower() && d.IsGlobal == request.IsGlobal && d.OrganizationId == scopeOrganizationId && d.DeletedAt == null, cancellationToken);
 
         if (existingDomain)
         {
