@@ -42,9 +42,10 @@ public class AddWhitelistedDomainCommandHandler : ICommandHandler<AddWhitelisted
             return Result<WhitelistedDomain>.Failure("Invalid domain format");
         }
 
-        // Check if domain already exists
+        // Check if domain already exists in the same scope
+        var scopeOrganizationId = request.IsGlobal ? null : request.OrganizationId;
         var existingDomain = await _context.WhitelistedDomains
-            .AnyAsync(d => d.Domain == request.Domain.ToLower() && d.DeletedAt == null, cancellationToken);
+            .AnyAsync(d => d.Domain == request.Domain.ToLower() && d.OrganizationId == scopeOrganizationId && d.DeletedAt == null, cancellationToken);
 
         if (existingDomain)
         {
