@@ -67,7 +67,7 @@ public class SubmitReportCommandHandler : ICommandHandler<SubmitReportCommand, R
                 // Category and classification
                 Category = Enum.TryParse<PlayerReportCategory>(command.Category, out var cat) ? cat : PlayerReportCategory.Other,
                 Subcategory = command.Subcategory,
-                Severity = Enum.TryParse<PlayerReportSeverity>(command.Severity, out var sev) ? sev : PlayerReportSeverity.Medium,
+                Severity = Enum.TryParse<PlayerReportSeverity>(command.Severity, true, out var sev) ? sev : PlayerReportSeverity.Medium,
                 
                 // Report content
                 Title = command.Title,
