@@ -95,7 +95,7 @@ public class TakeModerationActionCommandHandler : ICommandHandler<TakeModeration
             }
 
             // Create suspension if needed
-            if (command.CreateSuspension && !string.IsNullOrEmpty(command.SuspensionScope))
+            if (command.CreateSuspension)
             {
                 var suspensionType = MapActionToSuspensionType(command.ActionType);
 
