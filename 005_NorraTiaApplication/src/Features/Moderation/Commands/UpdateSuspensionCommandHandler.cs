@@ -100,7 +100,8 @@ public class UpdateSuspensionCommandHandler : ICommandHandler<UpdateSuspensionCo
                 }
                 else
                 {
-                    // Record the modification time and persist
+                    // Record the new expiry and modification time and persist
+                    typeof(UserSuspension).GetProperty(nameof(UserSuspension.ExpiresAt))!.SetValue(suspension, newExpiresAt);
                     suspension.UpdatedAt = DateTime.UtcNow;
                     await _context.SaveChangesAsync(cancellationToken);
                 }
