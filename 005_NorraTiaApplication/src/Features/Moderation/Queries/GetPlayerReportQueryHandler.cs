@@ -61,6 +61,11 @@ public class GetPlayerReportQueryHandler : IQueryHandler<GetPlayerReportQuery, R
             })
             .FirstOrDefaultAsync(cancellationToken);
 
+        if (report == null)
+        {
+            return Result<PlayerReportDetailDto>.Failure("Player report not found");
+        }
+
         return Result<PlayerReportDetailDto>.Success(report);
     }
 }
