@@ -60,6 +60,11 @@ public class GetPlayerReputationQueryHandler : IQueryHandler<GetPlayerReputation
             })
             .FirstOrDefaultAsync(cancellationToken);
 
+        if (reputation == null)
+        {
+            return Result<PlayerReputationDto>.Failure("Player reputation not found");
+        }
+
         return Result<PlayerReputationDto>.Success(reputation);
     }
 }
