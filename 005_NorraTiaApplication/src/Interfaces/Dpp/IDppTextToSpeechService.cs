@@ -135,6 +135,11 @@ public class SsmlSpeechRequest
 public class UrlToVideoRequest
 {
     /// <summary>
+    /// Source URL to extract content from. Required.
+    /// </summary>
+    public string Url { get; set; } = string.Empty;
+
+    /// <summary>
     /// Voice identifier for speech synthesis (e.g., "en-US-Studio-M").
     /// </summary>
     public string VoiceId { get; set; } = string.Empty;
