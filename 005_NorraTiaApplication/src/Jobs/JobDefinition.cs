@@ -65,8 +65,8 @@ public sealed record JobDefinition
     /// </summary>
     public static JobDefinition FromJob<T>(T job) where T : IScheduledJob
     {
-        // JobType is the compile-time T, not the runtime type. Calling this through an
-        // IScheduledJob-typed variable stores the interface type.
+        // JobType is the runtime type of the job, so the concrete class is kept even when
+        // called through an IScheduledJob-typed variable.
         return new JobDefinition
         {
             JobName = job.JobName,
@@ -76,7 +76,7 @@ public sealed record JobDefinition
             ExpectedDuration = job.ExpectedDuration,
             IsEnabled = job.IsEnabled,
             RunOnAllInstances = job.RunOnAllInstances,
-            JobType = typeof(T),
+            JobType = job.GetType(),
             NextRunAt = CalculateNextRun(job.CronExpression, job.Interval)
         };
     }
