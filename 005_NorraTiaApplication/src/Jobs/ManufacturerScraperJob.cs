@@ -72,12 +72,11 @@ public class ManufacturerScraperJob : IScheduledJob
             var manufacturersProcessed = 0;
             var errorCount = 0;
 
-            // One scope and one database context are shared by every scraper in this run, so
-            // anything tracked but unsaved when a scraper fails is still in the change tracker for
+            // One scope resolves the scrapers for this run; each scraper gets its own database
+            // context, so anything tracked but unsaved when a scraper fails is not carried into
             // the next scraper's SaveChangesAsync.
             using var scope = _serviceProvider.CreateScope();
             var scrapers = scope.ServiceProvider.GetServices<IManufacturerScraper>().ToList();
-            var dbContext = scope.ServiceProvider.GetRequiredService<IApplicationDbContext>();
 
             // When nothing is registered, the job returns before any metric is recorded, so a run
             // with no scrapers leaves no duration sample and no error count.
@@ -98,6 +97,9 @@ public class ManufacturerScraperJob : IScheduledJob
                     // or inside the awaited calls, not partway through a product loop that needs
                     // no await.
                     cancellationToken.ThrowIfCancellationRequested();
+
+                    using var dbScope = _serviceProvider.CreateScope();
+                    var dbContext = dbScope.ServiceProvider.GetRequiredService<IApplicationDbContext>();
 
                     _logger.LogInformation("Running scraper: {Manufacturer}", scraper.ManufacturerName);
 
