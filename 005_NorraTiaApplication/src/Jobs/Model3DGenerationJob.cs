@@ -26,6 +26,7 @@ public class Model3DGenerationJob : IScheduledJob
     private readonly Counter<int> _itemsFailed;
     private readonly Counter<int> _errors;
     private readonly Histogram<double> _executionDuration;
+    private bool _lastItemSucceeded;
 
     public Model3DGenerationJob(
         IApplicationDbContext dbContext,
@@ -130,8 +131,16 @@ public class Model3DGenerationJob : IScheduledJob
             try
             {
                 await ProcessBatchItemAsync(item, cancellationToken);
-                batch.IncrementCompleted();
-                _itemsCompleted.Add(1);
+                if (_lastItemSucceeded)
+                {
+                    batch.IncrementCompleted();
+                    _itemsCompleted.Add(1);
+                }
+                else
+                {
+                    batch.IncrementFailed();
+                    _itemsFailed.Add(1);
+                }
             }
             catch (Exception ex)
             {
@@ -161,6 +170,7 @@ public class Model3DGenerationJob : IScheduledJob
         _logger.LogInformation("Processing item {ItemId} for RollingStock {Name}",
             item.Id, item.RollingStock.Name);
 
+        _lastItemSucceeded = false;
         item.StartProcessing();
         item.RollingStock.SetModel3DProcessing();
 
@@ -207,6 +217,7 @@ public class Model3DGenerationJob : IScheduledJob
 
         item.Complete(modelUrl);
         item.RollingStock.SetModel3DCompleted(modelUrl);
+        _lastItemSucceeded = true;
 
         _logger.LogInformation("Successfully generated 3D model for {Name}: {Url}",
             item.RollingStock.Name, modelUrl);
