@@ -180,7 +180,7 @@ public class RailroadHistoryEnrichmentJob : IScheduledJob
                     // Small delay between enrichments to avoid rate limiting
                     await Task.Delay(2000, cancellationToken);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is OperationCanceledException && cancellationToken.IsCancellationRequested))
                 {
                     failedCount++;
                     _logger.LogError(ex, "Error enriching event {EventId}", eventDto.Id);
