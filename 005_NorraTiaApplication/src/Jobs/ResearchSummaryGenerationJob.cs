@@ -129,7 +129,10 @@ public class ResearchSummaryGenerationJob : IScheduledJob
                 FactCount = g.Count()
             })
             .Where(x => x.FactCount >= 3) // At least 3 facts for a meaningful summary
-            .OrderByDescending(x => x.FactCount)
+            // Entities without a summary come first, so summarised ones cannot fill the cap.
+            .OrderBy(x => _dbContext.ResearchEntitySummaries
+                .Any(s => s.EntityType == x.EntityType && s.EntityId == x.EntityId))
+            .ThenByDescending(x => x.FactCount)
             .Take(maxItems * 2) // Over-fetch to account for already-summarized
             .ToListAsync(cancellationToken);
 
