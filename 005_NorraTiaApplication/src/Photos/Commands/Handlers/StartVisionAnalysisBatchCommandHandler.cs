@@ -68,7 +68,10 @@ public sealed class StartVisionAnalysisBatchCommandHandler : ICommandHandler<Sta
         IReadOnlyCollection<Guid> candidateIds;
         if (command.PhotoIds?.Count > 0)
         {
-            candidateIds = command.PhotoIds;
+            candidateIds = (await GetPhotosByIdsAsync(command.PhotoIds, cancellationToken))
+                .Where(p => !p.DeletedAt.HasValue && p.VisionStatus == VisionProcessingStatus.Pending)
+                .Select(p => p.Id)
+                .ToArray();
         }
         else
         {
@@ -147,8 +150,9 @@ public sealed class StartVisionAnalysisBatchCommandHandler : ICommandHandler<Sta
     {
         var photos = await _unitOfWork.Photos.GetAllAsync(cancellationToken);
         var ids = photos
-            .Where(p => p.VisionStatus == VisionProcessingStatus.Pending)
+            .Where(p => !p.DeletedAt.HasValue && p.VisionStatus == VisionProcessingStatus.Pending)
             .Select(p => p.Id)
+            .Take(MaxPhotosPerBatch)
             .ToArray();
 
         return ids;
