@@ -61,10 +61,11 @@ public class GetAuditLogsQueryHandler : IQueryHandler<GetAuditLogsQuery, AuditLo
             loginAuditsQuery = loginAuditsQuery.Where(la => la.UserId == userGuid);
         }
 
-        // Ordering happens before Take, so the database returns the newest PageSize login records.
+        // Ordering happens before Take, so the database returns the newest PageNumber * PageSize login
+        // records.
         var loginAudits = await loginAuditsQuery
             .OrderByDescending(la => la.CreatedAt)
-            .Take(query.PageSize)
+            .Take(query.PageNumber * query.PageSize)
             .Select(la => new AuditLogDto
             {
                 Id = la.Id,
@@ -87,10 +88,14 @@ public class GetAuditLogsQueryHandler : IQueryHandler<GetAuditLogsQuery, AuditLo
             })
             .ToListAsync(cancellationToken);
 
-        auditLogs.AddRange(loginAudits);
+        var totalCount = 0;
+        if (!query.SecurityEventsOnly)
+        {
+            auditLogs.AddRange(loginAudits);
+            totalCount += await loginAuditsQuery.CountAsync(cancellationToken);
+        }
 
         // Query SecurityEvents related to the organization users
-        if (!query.SecurityEventsOnly || string.IsNullOrEmpty(query.UserId))
         {
             // Security events get the same membership, date and user filters as the login audits,
             // so both sources cover the same scope.
@@ -107,11 +112,10 @@ public class GetAuditLogsQueryHandler : IQueryHandler<GetAuditLogsQuery, AuditLo
                 securityEventsQuery = securityEventsQuery.Where(se => se.UserId == secUserGuid);
             }
 
-            // Integer division caps security events at half a page; for example, PageSize 25 takes
-            // 12 and PageSize 1 takes none.
+            // Enough security events are taken to fill every page up to the requested one.
             var securityEvents = await securityEventsQuery
                 .OrderByDescending(se => se.CreatedAt)
-                .Take(query.PageSize / 2) // Limit security events to half the page size
+                .Take(query.PageNumber * query.PageSize)
                 .Select(se => new AuditLogDto
                 {
                     Id = se.Id,
@@ -136,6 +140,7 @@ public class GetAuditLogsQueryHandler : IQueryHandler<GetAuditLogsQuery, AuditLo
                 .ToListAsync(cancellationToken);
 
             auditLogs.AddRange(securityEvents);
+            totalCount += await securityEventsQuery.CountAsync(cancellationToken);
         }
 
         // Apply pagination to combined results
@@ -146,11 +151,6 @@ public class GetAuditLogsQueryHandler : IQueryHandler<GetAuditLogsQuery, AuditLo
             .Skip((query.PageNumber - 1) * query.PageSize)
             .Take(query.PageSize)
             .ToList();
-
-        // Count total
-        var totalCount = await _context.LoginAudits
-            .Where(la => organizationUserIds.Contains(la.UserId))
-            .CountAsync(cancellationToken);
 
         // PageNumber and PageSize are echoed back unchanged from the request.
         return new AuditLogsDto
