@@ -27,6 +27,7 @@ public class GetCommitteesQueryHandler : IQueryHandler<GetCommitteesQuery, GetCo
                     .ThenInclude(m => m!.User)
                 .Include(c => c.ViceChair)
                     .ThenInclude(m => m!.User)
+                .Include(c => c.Members)
                 .Where(c => c.OrganizationId == organizationId && c.DeletedAt == null);
 
             if (!query.IncludeInactive)
@@ -40,8 +41,7 @@ public class GetCommitteesQueryHandler : IQueryHandler<GetCommitteesQuery, GetCo
                 .ThenBy(c => c.Name)
                 .ToListAsync(cancellationToken);
 
-            // Members is not included in the query, so the count is 0 unless that collection is
-            // already loaded.
+            // Members is included in the query, so the count reflects members who have not left.
             var dtos = committees.Select(c => new CommitteeDto
             {
                 Id = c.Id,
