@@ -86,12 +86,14 @@ public class GetCreatorApplicationsQueryHandler
                     Status = c.Status,
                     AppliedAt = c.AppliedAt,
                     EstimatedTotalAudience = c.EstimatedTotalAudience,
-                    PlatformCount = c.PlatformLinks.Count,
+                    PlatformCount = c.PlatformLinks.Count(p => p.DeletedAt == null),
                     TopPlatform = c.PlatformLinks
+                        .Where(p => p.DeletedAt == null)
                         .OrderByDescending(p => p.FollowerCount ?? p.SubscriberCount ?? 0)
                         .Select(p => p.Platform.ToString())
                         .FirstOrDefault(),
                     TopPlatformFollowers = c.PlatformLinks
+                        .Where(p => p.DeletedAt == null)
                         .OrderByDescending(p => p.FollowerCount ?? p.SubscriberCount ?? 0)
                         .Select(p => p.FollowerCount ?? p.SubscriberCount ?? 0)
                         .FirstOrDefault()
