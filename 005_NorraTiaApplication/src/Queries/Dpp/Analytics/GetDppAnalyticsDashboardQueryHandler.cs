@@ -85,7 +85,7 @@ public class GetDppAnalyticsDashboardQueryHandler : IQueryHandler<GetDppAnalytic
             .ToListAsync(cancellationToken);
 
         var outreachContacts = await _context.DppOutreachContacts
-            .Where(oc => oc.DeletedAt == null)
+            .Where(oc => oc.Campaign.OrganizationId == tenantId.Value && oc.DeletedAt == null)
             .ToListAsync(cancellationToken);
 
         // Rates are percentages of summed totals, weighted by volume rather than averaged per row.
