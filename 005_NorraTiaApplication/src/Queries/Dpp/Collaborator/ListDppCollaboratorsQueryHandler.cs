@@ -57,9 +57,10 @@ public class ListDppCollaboratorsQueryHandler : IQueryHandler<ListDppCollaborato
         // Get paginated results
         var totalCount = await dbQuery.CountAsync();
 
-        // Page is 1-based: page 1 skips 0 rows and page 3 with size 20 skips 40. No ordering is
-        // applied before Skip/Take, so page boundaries are not guaranteed stable between calls.
+        // Page is 1-based: page 1 skips 0 rows and page 3 with size 20 skips 40. Rows are ordered
+        // by Id before Skip/Take, so page boundaries stay stable between calls.
         var collaborators = await dbQuery
+            .OrderBy(c => c.Id)
             .Skip((query.Page - 1) * query.PageSize)
             .Take(query.PageSize)
             .ToListAsync();
