@@ -29,23 +29,23 @@ public class GetEconomyIndustriesByRegionQueryHandler : IQueryHandler<GetEconomy
         GetEconomyIndustriesByRegionQuery query,
         CancellationToken cancellationToken = default)
     {
-        // A null, empty or whitespace country code fails before any database access. Without this,
+        // An empty or whitespace country code fails before any database access. Without this,
         // the country filter would match no industries and the caller would see an empty success
-        // instead of an error.
-        if (string.IsNullOrWhiteSpace(query.CountryCode))
+        // instead of an error. A null country code lists industries from every country.
+        if (query.CountryCode != null && string.IsNullOrWhiteSpace(query.CountryCode))
         {
             return Result<IReadOnlyList<EconomyIndustryDto>>.Failure("CountryCode is required");
         }
 
         var tenantId = _tenantService.CurrentTenantId;
 
-        // Tenant visibility is applied before any other filter. A null RegionCode or IndustryType
-        // in the query leaves that filter out, so only CountryCode always narrows the set.
+        // Tenant visibility is applied before any other filter. A null CountryCode, RegionCode or
+        // IndustryType in the query leaves that filter out.
         // Projecting to an anonymous type reads just these columns, and the results are copied
         // into DTOs afterwards.
         var industries = await _context.EconomyIndustries
             .VisibleToTenant(tenantId)
-            .Where(i => i.CountryCode == query.CountryCode)
+            .Where(i => query.CountryCode == null || i.CountryCode == query.CountryCode)
             .Where(i => query.RegionCode == null || i.RegionCode == query.RegionCode)
             .Where(i => query.IndustryType == null || i.IndustryType == query.IndustryType)
             .Select(i => new
