@@ -79,7 +79,7 @@ public class GetInboundShipmentsForLayoutQueryHandler
 
     private static bool TenantParticipates(string participatingOrganizationsJson, Guid? tenantId)
     {
-        if (tenantId == null) return true;
+        if (tenantId == null) return false;
         if (string.IsNullOrWhiteSpace(participatingOrganizationsJson)) return false;
         var ids = JsonSerializer.Deserialize<List<Guid>>(participatingOrganizationsJson);
         return ids != null && ids.Contains(tenantId.Value);
