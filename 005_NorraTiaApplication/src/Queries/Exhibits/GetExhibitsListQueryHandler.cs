@@ -64,7 +64,7 @@ public class GetExhibitsListQueryHandler : IQueryHandler<GetExhibitsListQuery, R
             var totalCount = await exhibitsQuery.CountAsync(cancellationToken);
 
             // Sort
-            exhibitsQuery = query.SortBy.ToLower() switch
+            exhibitsQuery = query.SortBy?.ToLower() switch
             {
                 "name" => query.SortDescending
                     ? exhibitsQuery.OrderByDescending(e => e.Name)
