@@ -37,7 +37,7 @@ public class GetFeatureRequestByIdQueryHandler : IQueryHandler<GetFeatureRequest
                 {
                     Id = f.Id,
                     PublicId = f.PublicId,
-                    RequestedByUserId = f.RequestedByUserId,
+                    RequestedByUserId = f.IsAnonymous ? default : f.RequestedByUserId,
                     IsAnonymous = f.IsAnonymous,
                     Title = f.Title,
                     Description = f.Description,
