@@ -73,6 +73,18 @@ public class GetFeatureVotingStatsQueryHandler : IQueryHandler<GetFeatureVotingS
                 votesQuery = votesQuery.Where(v => v.CreatedAt <= query.ToDate.Value);
             }
 
+            if (!string.IsNullOrEmpty(query.Category))
+            {
+                requestsQuery = requestsQuery.Where(f => f.Category == query.Category);
+                votesQuery = votesQuery.Where(v => _context.FeatureRequests.Any(f => f.Id == v.FeatureRequestId && f.Category == query.Category));
+            }
+
+            if (!string.IsNullOrEmpty(query.Status))
+            {
+                requestsQuery = requestsQuery.Where(f => f.Status == query.Status);
+                votesQuery = votesQuery.Where(v => _context.FeatureRequests.Any(f => f.Id == v.FeatureRequestId && f.Status == query.Status));
+            }
+
             // All matching rows are loaded into memory and every figure below is computed in
             // process. If nothing matches, counts and sums are zero and TopRequests is empty.
             var requests = await requestsQuery.ToListAsync(cancellationToken);
