@@ -58,7 +58,7 @@ public class GetFeedbackOverviewQueryHandler : IQueryHandler<GetFeedbackOverview
             // The average uses only resolved bugs that have UpdatedAt, measured from creation to
             // last update. For example, a bug created on day 1 and updated on day 4 counts as 3
             // days. With no resolved bugs the average is 0.
-            var averageResolutionDays = resolvedBugs.Any()
+            var averageResolutionDays = resolvedBugs.Any(b => b.UpdatedAt.HasValue)
                 ? resolvedBugs.Where(b => b.UpdatedAt.HasValue)
                     .Average(b => (b.UpdatedAt!.Value - b.CreatedAt).TotalDays)
                 : 0;
