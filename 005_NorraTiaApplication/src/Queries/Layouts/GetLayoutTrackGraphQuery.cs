@@ -56,11 +56,11 @@ namespace NorraTia.Application.Queries.Layouts
             // ids.
             var nodeIds = nodes.Select(n => n.Id).ToHashSet();
 
-            // An edge is kept if either end is a live node, so an edge whose other end was deleted
-            // can still reach the builder.
+            // An edge is kept only if both ends are live nodes, so an edge whose other end was
+            // deleted never reaches the builder.
             var edges = await _context.LayoutGraphEdges
                 .Where(e => e.LayoutId == query.LayoutId && e.DeletedAt == null)
-                .Where(e => nodeIds.Contains(e.SourceNodeId) || nodeIds.Contains(e.TargetNodeId))
+                .Where(e => nodeIds.Contains(e.SourceNodeId) && nodeIds.Contains(e.TargetNodeId))
                 .ToListAsync(ct);
 
             var nodeDtos = nodes.Select(n => new NodeDto
