@@ -65,7 +65,7 @@ public class GetLoanByIdQueryHandler : IQueryHandler<GetLoanByIdQuery, Result<Lo
             CheckoutNotes = loan.CheckoutNotes,
             Status = loan.Status,
             IsOverdue = loan.Status == LoanStatus.Overdue || (loan.Status == LoanStatus.Active && loan.DueDate < now),
-            DaysOverdue = loan.DueDate < now ? (now - loan.DueDate).Days : 0,
+            DaysOverdue = (loan.Status == LoanStatus.Overdue || loan.Status == LoanStatus.Active) && loan.DueDate < now ? (now - loan.DueDate).Days : 0,
             DaysUntilDue = loan.DueDate > now ? (loan.DueDate - now).Days : 0,
             RenewalCount = loan.RenewalCount
         });
