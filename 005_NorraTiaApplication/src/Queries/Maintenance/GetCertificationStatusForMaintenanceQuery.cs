@@ -76,9 +76,14 @@ public class GetCertificationStatusForMaintenanceQueryHandler : IQueryHandler<Ge
             .Where(c => userIds.Contains(c.UserId) && c.CertificationType == record.RequiredCertificationCode)
             .ToListAsync(cancellationToken);
 
-        // ToDictionary throws if a user holds two certifications of this type, so this assumes at
-        // most one per user and type.
-        var certLookup = certifications.ToDictionary(c => c.UserId);
+        // A user may hold several certifications of this type; an active, unexpired one is
+        // preferred, then the one expiring latest.
+        var certLookup = certifications
+            .GroupBy(c => c.UserId)
+            .ToDictionary(g => g.Key, g => g
+                .OrderByDescending(c => c.IsActive && !(c.ExpiresAt.HasValue && c.ExpiresAt.Value < DateTime.UtcNow))
+                .ThenByDescending(c => c.ExpiresAt ?? DateTime.MaxValue)
+                .First());
 
         return volunteers.Select(a =>
         {
