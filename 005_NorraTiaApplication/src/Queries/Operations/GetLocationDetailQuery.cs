@@ -68,6 +68,7 @@ public class GetLocationDetailQueryHandler : IQueryHandler<GetLocationDetailQuer
             // found".
             var location = await _context.OperationsLocations
                 .Include(l => l.Tracks.Where(t => t.DeletedAt == null))
+                .Include(l => l.SubdivisionEntity)
                 .FirstOrDefaultAsync(
                     l => l.Id == query.LocationId && l.OrganizationId == tenantId.Value && l.DeletedAt == null,
                     cancellationToken);
