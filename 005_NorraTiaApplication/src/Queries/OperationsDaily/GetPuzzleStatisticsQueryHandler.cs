@@ -183,6 +183,7 @@ public class GetPuzzleStatisticsQueryHandler : IQueryHandler<GetPuzzleStatistics
 
         // Calculate current streak for each user
         var streakCounts = new List<int>();
+        var longestStreakCounts = new List<int>();
         foreach (var userId in uniqueUsers)
         {
             // Streaks use every successful attempt the user ever made, not just those in the date
@@ -199,11 +200,12 @@ public class GetPuzzleStatisticsQueryHandler : IQueryHandler<GetPuzzleStatistics
             {
                 var currentStreak = CalculateCurrentStreak(userAttempts);
                 streakCounts.Add(currentStreak);
+                longestStreakCounts.Add(CalculateLongestStreak(userAttempts));
             }
         }
 
         stats.CurrentActiveStreaks = streakCounts.Count(s => s > 0);
-        stats.LongestStreakEver = streakCounts.Any() ? streakCounts.Max() : 0;
+        stats.LongestStreakEver = longestStreakCounts.Any() ? longestStreakCounts.Max() : 0;
 
         // Get top performers (only for admin/overview queries)
         if (!query.UserId.HasValue)
