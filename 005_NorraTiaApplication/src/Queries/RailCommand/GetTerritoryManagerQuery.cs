@@ -152,7 +152,7 @@ public class GetTerritoryManagerQueryHandler : IQueryHandler<GetTerritoryManager
             ControllableNodes = controllableNodes,
             LayoutCounts = new LayoutTypeCountsDto
             {
-                Turnouts = nodeCounts.Where(n => n.NodeType == GraphNodeType.Switch90).Sum(n => n.Count),
+                Turnouts = nodeCounts.Where(n => n.NodeType is GraphNodeType.Switch90 or GraphNodeType.SwitchLeft or GraphNodeType.SwitchRight or GraphNodeType.DoubleSlip or GraphNodeType.WyeCrossover or GraphNodeType.FullAutoTurnout or GraphNodeType.TURNOUT).Sum(n => n.Count),
                 Turntables = nodeCounts.Where(n => n.NodeType == GraphNodeType.Turntable).Sum(n => n.Count),
                 DockStations = nodeCounts.Where(n => n.NodeType == GraphNodeType.DockStation).Sum(n => n.Count)
             },
