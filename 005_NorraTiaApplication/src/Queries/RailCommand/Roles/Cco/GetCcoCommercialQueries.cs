@@ -11,7 +11,7 @@ namespace NorraTia.Application.Queries.RailCommand.Roles.Cco;
 public class GetCcoKpiSnapshotQueryHandler
     : IQueryHandler<GetCcoKpiSnapshotQuery, Result<CcoKpiSnapshotDto>>
 {
-    private const long MicroCentsPerDollar = 1_000_000L;
+    private const long MicroCentsPerDollar = 100_000_000L;
     private readonly IApplicationDbContext _context; private readonly ITenantService _tenantService;
     public GetCcoKpiSnapshotQueryHandler(IApplicationDbContext context, ITenantService tenantService)
     { _context = context; _tenantService = tenantService; }
