@@ -88,7 +88,7 @@ public class GetCfoKpiSnapshotQueryHandler : NorraTia.SharedKernel.IQueryHandler
             Trend: "NI + D&A"));
 
         // Zero equity yields no ratio and a neutral tile; negative equity still divides and gives
-        // a negative ratio, which falls in the good band.
+        // a negative ratio, but its tile is critical.
         double? debtToEquity = latest.EquityMicroCents == 0
             ? null
             : (double)latest.DebtMicroCents / latest.EquityMicroCents;
@@ -96,6 +96,7 @@ public class GetCfoKpiSnapshotQueryHandler : NorraTia.SharedKernel.IQueryHandler
             Label: "Debt / Equity",
             Value: debtToEquity is null ? "—" : debtToEquity.Value.ToString("0.00") + "x",
             Tone: debtToEquity is null ? CsuiteKpiTone.Neutral
+                : latest.EquityMicroCents < 0 ? CsuiteKpiTone.Critical
                 : debtToEquity.Value <= 1.5 ? CsuiteKpiTone.Good
                 : debtToEquity.Value <= 2.5 ? CsuiteKpiTone.Warning
                 : CsuiteKpiTone.Critical));
