@@ -33,7 +33,7 @@ public class GetConductorSwitchlistQueryHandler : IQueryHandler<GetConductorSwit
         var carRows = await (
             from c in _context.TrainConsists.AsNoTracking()
             join rs in _context.RollingStocks.AsNoTracking() on c.RollingStockId equals rs.Id
-            where c.TrainId == query.TrainId && !c.IsLocomotive
+            where c.TrainId == query.TrainId && !c.IsLocomotive && rs.OrganizationId == organizationId
             orderby c.Position
             select new { Id = rs.Id, rs.ReportingMark, rs.RoadNumber, rs.AarType, c.Position })
             .ToListAsync(cancellationToken);
@@ -44,8 +44,8 @@ public class GetConductorSwitchlistQueryHandler : IQueryHandler<GetConductorSwit
         if (carRows.Count == 0)
             return Result<IReadOnlyList<ConductorSwitchlistCardDto>>.Success(Array.Empty<ConductorSwitchlistCardDto>());
 
-        // Only waybills of the current tenant count, while consist rows are filtered by train
-        // alone; a car with no open waybill here is shown as an empty pickup.
+        // Only waybills of the current tenant count, as do consist rows, through their rolling
+        // stock; a car with no open waybill here is shown as an empty pickup.
         var waybillRows = await _context.Waybills.AsNoTracking()
             .Where(w => w.OrganizationId == organizationId && w.DeletedAt == null &&
                         w.AssignedRollingStockId != null && carIds.Contains(w.AssignedRollingStockId.Value) &&
