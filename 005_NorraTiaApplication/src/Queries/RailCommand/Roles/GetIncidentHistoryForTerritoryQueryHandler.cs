@@ -28,10 +28,12 @@ public class GetIncidentHistoryForTerritoryQueryHandler(
     /// </summary>
     public async Task<Result<IReadOnlyList<IncidentHistoryDto>>> HandleAsync(GetIncidentHistoryForTerritoryQuery query, CancellationToken cancellationToken = default)
     {
+        var cutoff = DateTime.UtcNow.AddDays(-query.WindowDays);
+
         // Projected (not full entities): rows only need the history fields.
         var rows = await context.TrainmasterIncidents
             .AsNoTracking()
-            .Where(i => i.Territory == query.Territory && TerminalStatuses.Contains(i.Status))
+            .Where(i => i.Territory == query.Territory && TerminalStatuses.Contains(i.Status) && (i.ResolvedAt == null || i.ResolvedAt >= cutoff))
             .OrderByDescending(i => i.ResolvedAt)
             .Take(query.Limit)
             .Select(i => new { i.Id, i.LayoutId, i.Territory, i.Category, i.Status, i.Severity, i.Title, i.OpenedAt, i.ResolvedAt, i.EscalatedToRole })
