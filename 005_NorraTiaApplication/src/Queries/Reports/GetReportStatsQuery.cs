@@ -74,10 +74,10 @@ public class GetReportStatsQueryHandler : IQueryHandler<GetReportStatsQuery, Rep
 
         // Calculate value change (compare with previous period)
         var previousPeriodStart = startDate.AddDays(-query.DateRangeDays);
-        // Unlike the main query, this window ignores the Scale, Type and Manufacturer filters. It
+        // Like the main query, this window applies the Scale, Type and Manufacturer filters. It
         // covers the DateRangeDays before startDate, e.g. with 365 days, items created between 730
         // and 365 days ago.
-        var previousPeriodItems = await _context.RollingStocks
+        var previousPeriodItems = await baseQuery
             .Where(r => !r.DeletedAt.HasValue &&
                        r.CreatedAt < startDate &&
                        r.CreatedAt >= previousPeriodStart)
