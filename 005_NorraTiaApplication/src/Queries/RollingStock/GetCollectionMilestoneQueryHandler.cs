@@ -28,16 +28,19 @@ public class GetCollectionMilestoneQueryHandler : IQueryHandler<GetCollectionMil
     public async Task<CollectionMilestoneResult> HandleAsync(GetCollectionMilestoneQuery query, CancellationToken cancellationToken = default)
     {
         // 1. Total Assets
-        var totalItems = await _context.RollingStocks.CountAsync(cancellationToken);
+        var organizationId = _currentUser.OrganizationId;
+        var totalItems = await _context.RollingStocks
+            .Where(r => r.OrganizationId == organizationId)
+            .CountAsync(cancellationToken);
 
         // 2. Total Photos of rolling stock
         var totalPhotos = await _context.Photos
-            .Where(p => p.EntityType == "RollingStock")
+            .Where(p => p.EntityType == "RollingStock" && p.OrganizationId == organizationId)
             .CountAsync(cancellationToken);
 
         // 3. Top Manufacturer
         var topManufacturer = await _context.RollingStocks
-            .Where(r => r.Manufacturer != null && r.Manufacturer != "")
+            .Where(r => r.OrganizationId == organizationId && r.Manufacturer != null && r.Manufacturer != "")
             .GroupBy(r => r.Manufacturer)
             .Select(g => new { Manufacturer = g.Key, Count = g.Count() })
             .OrderByDescending(g => g.Count)
@@ -45,7 +48,7 @@ public class GetCollectionMilestoneQueryHandler : IQueryHandler<GetCollectionMil
 
         // 4. Recent Photos
         var recentPhotos = await _context.Photos
-            .Where(p => p.EntityType == "RollingStock")
+            .Where(p => p.EntityType == "RollingStock" && p.OrganizationId == organizationId)
             .OrderByDescending(p => p.CreatedAt)
             .Take(3)
             .Select(p => new MilestonePhotoDto
@@ -56,7 +59,7 @@ public class GetCollectionMilestoneQueryHandler : IQueryHandler<GetCollectionMil
 
         // 5. Total Estimated Value (sum of CurrentValue)
         var totalValue = await _context.RollingStocks
-            .Where(r => r.CurrentValue.HasValue)
+            .Where(r => r.OrganizationId == organizationId && r.CurrentValue.HasValue)
             .SumAsync(r => r.CurrentValue!.Value, cancellationToken);
 
         // TotalManufacturers counts the grouped rows, so null or empty manufacturers are excluded;
