@@ -93,6 +93,7 @@ public class GetMainLineQueryHandler
                 var systemBulletins = await _context.Wires
                     .IgnoreQueryFilters()
                     .Where(w => w.WireType == WireType.Wire &&
+                                w.OrganizationId == query.OrganizationId &&
                                 w.PrivacyLevel == PrivacyLevel.Public &&
                                 w.DeletedAt == null &&
                                 w.SentAt > DateTime.UtcNow.AddDays(-7))
