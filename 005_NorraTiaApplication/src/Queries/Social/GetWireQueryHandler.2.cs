@@ -89,6 +89,7 @@ public class GetWireQueryHandler
             var recentPlatformTalkRaw = await _context.PlatformTalks
                 .Include(p => p.User)
                 .Include(p => p.Replies)
+                    .ThenInclude(r => r.User)
                 .Where(p => p.WireId == query.WireId && 
                            p.ParentId == null && 
                            p.DeletedAt == null)
@@ -113,9 +114,8 @@ public class GetWireQueryHandler
             // lookups.
             var platformTalkUserProfilesDict = platformTalkUserProfiles.ToDictionary(up => up.UserId);
 
-                // Replies come from Include(p => p.Replies) with no filter, so every reply is
-                // mapped here, deleted ones included, and only one level deep; r.User is not
-                // included, so a reply author's name depends on what the context already tracks.
+                // Replies come from Include(p => p.Replies) with their authors; deleted replies
+                // are skipped here, and only one level deep is mapped.
                 var recentPlatformTalk = recentPlatformTalkRaw.Select(p => new PlatformTalkDto
                 {
                     Id = p.Id,
@@ -132,7 +132,7 @@ public class GetWireQueryHandler
                     PostedAt = p.PostedAt,
                     EditedAt = p.EditedAt,
                     PublicId = p.PublicId,
-                    Replies = p.Replies.Select(r => new PlatformTalkDto
+                    Replies = p.Replies.Where(r => r.DeletedAt == null).Select(r => new PlatformTalkDto
                     {
                         Id = r.Id,
                         WireId = r.WireId,
