@@ -65,13 +65,14 @@ public class GetValuationSummaryQueryHandler : IQueryHandler<GetValuationSummary
 
         // Count items with and without valuations
         var itemsWithValuations = await _context.Valuations
+            .Where(v => _context.RollingStocks.Any(r => r.Id == v.RollingStockId && !r.DeletedAt.HasValue))
             .Select(v => v.RollingStockId)
             .Distinct()
             .CountAsync(cancellationToken);
 
         var totalItems = stockWithValuations.Count;
-        // The valuation count is not restricted to non-deleted stock, so valuations on deleted
-        // items still count here and this difference can go negative.
+        // The valuation count is restricted to non-deleted stock, so valuations on deleted
+        // items do not count here.
         var itemsNeedingValuation = totalItems - itemsWithValuations;
 
         return new ValuationSummaryDto
