@@ -33,10 +33,9 @@ public sealed class RuleEventRouter
         foreach (var rule in ruleset.EventRules.Where(r => r.Enabled))
         {
             ExpressionNode? ast = null;
-            // The parse result is ignored: a condition that fails to parse leaves the AST null,
-            // and the rule then fires on every matching event as if it had no condition.
-            if (!string.IsNullOrEmpty(rule.Condition))
-                _parser.TryParse(rule.Condition, out ast, out _);
+            // A condition that fails to parse leaves the rule unindexed, so it never fires.
+            if (!string.IsNullOrEmpty(rule.Condition) && !_parser.TryParse(rule.Condition, out ast, out _))
+                continue;
 
             var indexed = new IndexedRule(rule, ast);
 
@@ -106,7 +105,7 @@ public sealed class RuleEventRouter
     {
         foreach (var indexed in rules)
         {
-            // A null AST covers both an empty condition and one that failed to parse.
+            // A null AST means the rule has no condition.
             if (indexed.ConditionAst is null)
             {
                 // No condition = always fire
