@@ -100,7 +100,9 @@ public static class BuiltInFunctions
                 // Takes a block element, not an id; any other argument type yields null.
                 if (ctx is null || args[0] is not IStatefulElement block) return null;
                 var blockId = block.GetProperty("current_block_id")?.ToString()
-                              ?? block.GetProperty("currentBlock")?.ToString();
+                              ?? block.GetProperty("currentBlock")?.ToString()
+                              ?? block.GetProperty("id")?.ToString()
+                              ?? block.ElementId;
                 if (string.IsNullOrEmpty(blockId)) return null;
                 var signals = ctx.ResolveCollection("signals");
                 if (signals is null) return null;
