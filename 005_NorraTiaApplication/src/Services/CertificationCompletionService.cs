@@ -122,11 +122,15 @@ public class CertificationCompletionService : ICertificationCompletionService
 
         // Training modules
         status.TotalModules = definition.Modules.Count;
-        status.CompletedModules = certificate.ModuleProgress.Count(mp =>
-            mp.Status == ModuleProgressStatus.Completed && mp.DeletedAt == null);
-        // A definition with no active required modules counts as satisfied. Completed progress
-        // rows are counted without matching them to the filtered module list, so completions on
-        // non-required modules also count toward the total.
+        var requiredModuleIds = definition.Modules.Select(m => m.Id).ToHashSet();
+        status.CompletedModules = certificate.ModuleProgress
+            .Where(mp => mp.Status == ModuleProgressStatus.Completed && mp.DeletedAt == null &&
+                requiredModuleIds.Contains(mp.ModuleId))
+            .Select(mp => mp.ModuleId)
+            .Distinct()
+            .Count();
+        // A definition with no active required modules counts as satisfied. Only completed
+        // progress rows that match a module in the filtered required list count toward the total.
         status.AllModulesCompleted = status.TotalModules == 0 || status.CompletedModules >= status.TotalModules;
 
         if (!status.AllModulesCompleted)
