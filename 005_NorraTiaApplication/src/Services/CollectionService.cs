@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using System.Security.Cryptography;
+using System.Text;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
@@ -68,8 +70,8 @@ public class CollectionService : ICollectionService
     public async Task<CollectionDto?> GetCollectionByIdAsync(Guid collectionId, CancellationToken cancellationToken = default)
     {
         var currentUserId = _currentUserService.UserId;
-        // Virtual collections get a fresh Guid.NewGuid() on every build, so a collectionId taken
-        // from an earlier call never matches here.
+        // Virtual collections get an id derived from their owner and name, so a collectionId taken
+        // from an earlier call matches here while the collection still exists.
         var personalCollections = await GetUserCollectionsAsync(currentUserId, cancellationToken);
         var match = personalCollections.FirstOrDefault(c => c.Id == collectionId);
         if (match != null)
@@ -77,12 +79,21 @@ public class CollectionService : ICollectionService
             return match;
         }
 
-        // If no personal collection matches, public page 1 (12 entries) is searched, and when that
-        // has no match either, its first entry is returned. Null comes back only when that page is
-        // empty.
+        // If no personal collection matches, public page 1 (12 entries) is searched, and then the
+        // stored collections that are public or belong to the current organisation. Null comes
+        // back when none matches.
         var publicCollections = await GetPublicCollectionsAsync(1, 12, cancellationToken);
-        return publicCollections.FirstOrDefault(c => c.Id == collectionId)
-               ?? publicCollections.FirstOrDefault();
+        var publicMatch = publicCollections.FirstOrDefault(c => c.Id == collectionId);
+        if (publicMatch != null)
+        {
+            return publicMatch;
+        }
+
+        var organizationId = _currentUserService.OrganizationId;
+        var stored = await _dbContext.Collections
+            .Where(c => c.Id == collectionId && c.DeletedAt == null && (c.IsPublic || c.OrganizationId == organizationId))
+            .FirstOrDefaultAsync(cancellationToken);
+        return stored == null ? null : MapCollectionToDto(stored);
     }
 
     public async Task<List<RollingStockDto>> GetCollectionItemsAsync(Guid collectionId, CancellationToken cancellationToken = default)
@@ -96,9 +107,12 @@ public class CollectionService : ICollectionService
             }
 
             var allItems = await _rollingStockRepository.GetAllWithDetailsAsync(organizationId, cancellationToken);
-            // Only the first 12 items of the organisation's inventory are returned; the
-            // collectionId argument takes no part in the selection.
-            var itemsList = allItems.Take(12).ToList();
+            // Only the organisation's items that are current members of the collection are returned.
+            var memberIds = await _dbContext.CollectionItems
+                .Where(ci => ci.CollectionId == collectionId && ci.DeletedAt == null)
+                .Select(ci => ci.RollingStockId)
+                .ToListAsync(cancellationToken);
+            var itemsList = allItems.Where(i => memberIds.Contains(i.Id)).ToList();
 
             var itemIds = itemsList.Select(i => i.Id).ToList();
             var photos = await _dbContext.Photos
@@ -424,7 +438,7 @@ public class CollectionService : ICollectionService
 
         return new CollectionDto
         {
-            Id = Guid.NewGuid(),
+            Id = CreateStableId(ownerId, name),
             OwnerId = ownerId,
             Name = name,
             Description = description,
@@ -439,6 +453,12 @@ public class CollectionService : ICollectionService
             UpdatedAt = updatedAt,
             Tags = CombineTags(groupedItems, additionalTags)
         };
+    }
+
+    private static Guid CreateStableId(Guid ownerId, string name)
+    {
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes($"{ownerId:N}:{name}"));
+        return new Guid(hash.AsSpan(0, 16));
     }
 
     private static List<string> CombineTags(IEnumerable<RollingStock> items, IEnumerable<string>? additionalTags)
