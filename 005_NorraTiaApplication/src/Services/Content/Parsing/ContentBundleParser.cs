@@ -50,7 +50,11 @@ public sealed class ContentBundleParser : IContentBundleParser
         {
             // Only JsonException is caught; a null uploadedJson makes Parse throw
             // ArgumentNullException to the caller.
-            using var doc = JsonDocument.Parse(uploadedJson);
+            using var doc = JsonDocument.Parse(uploadedJson, new JsonDocumentOptions
+            {
+                CommentHandling = JsonCommentHandling.Skip,
+                AllowTrailingCommas = true,
+            });
             // Clone the root element so it stays valid after the document is disposed.
             root = doc.RootElement.Clone();
         }
