@@ -141,6 +141,7 @@ public class MessagingService : IMessagingService
 
         // Create group conversation
         var conversation = MessageConversation.CreateGroup(title, organizationId, participantIds);
+        conversation.Participants.First(p => p.UserId == currentUserId).IsAdmin = true;
         _dbContext.MessageConversations.Add(conversation);
 
         // Send initial system message
@@ -199,7 +200,8 @@ public class MessagingService : IMessagingService
 
         if (!includeArchived)
         {
-            query = query.Where(c => !c.IsArchived);
+            query = query.Where(c => !c.IsArchived &&
+                                     !c.Participants.Any(p => p.UserId == userId && p.IsArchived));
         }
 
         return await query
@@ -658,6 +660,13 @@ public class MessagingService : IMessagingService
 
     public async Task RemoveParticipantAsync(Guid conversationId, Guid userId, Guid removedByUserId)
     {
+        if (removedByUserId != userId)
+        {
+            var remover = await _dbContext.ConversationParticipants
+                .FirstOrDefaultAsync(p => p.ConversationId == conversationId && p.UserId == removedByUserId && !p.HasLeft);
+            if (remover == null || !remover.IsAdmin)
+                throw new UnauthorizedAccessException("Only group admins can remove other participants");
+        }
         var participant = await _dbContext.ConversationParticipants
             .FirstOrDefaultAsync(p => p.ConversationId == conversationId && p.UserId == userId);
 
@@ -670,6 +679,10 @@ public class MessagingService : IMessagingService
 
     public async Task PromoteToAdminAsync(Guid conversationId, Guid userId, Guid promotedByUserId)
     {
+        var promoter = await _dbContext.ConversationParticipants
+            .FirstOrDefaultAsync(p => p.ConversationId == conversationId && p.UserId == promotedByUserId && !p.HasLeft);
+        if (promoter == null || !promoter.IsAdmin)
+            throw new UnauthorizedAccessException("Only group admins can promote participants");
         var participant = await _dbContext.ConversationParticipants
             .FirstOrDefaultAsync(p => p.ConversationId == conversationId && p.UserId == userId);
 
