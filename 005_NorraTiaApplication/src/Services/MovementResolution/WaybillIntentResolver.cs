@@ -85,6 +85,7 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
                 && g.HeadBlockId == context.BlockId
                 && g.DeletedAt == null
                 && ((int)g.Type == 2 || (int)g.Type == 1))
+            .OrderBy(g => g.Id)
             .Select(g => g.Id)
             .ToListAsync(cancellationToken);
 
@@ -107,12 +108,13 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
                 .ToListAsync(cancellationToken);
 
         // ── Step 2b: Load all members (not deleted) currently on groups headed at the block ──
-        var sideCarIds = sideGroups.Count == 0
+        var sideMembers = sideGroups.Count == 0
             ? []
             : await this._db.Set<GroupMember>()
                 .Where(m => sideGroups.Contains(m.GroupId) && m.DeletedAt == null)
-                .Select(m => m.AssetId)
+                .Select(m => new SideMember(m.GroupId, m.AssetId))
                 .ToListAsync(cancellationToken);
+        var sideCarIds = sideMembers.Select(m => m.AssetId).ToList();
 
         // ── Step 3: Match Open/InTransit waybills assigned to side-group cars ──
         var sideMatches = sideCarIds.Count == 0
@@ -138,10 +140,19 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
             return null;
         }
 
-        // Only the first group headed at the decoded block becomes the side group; when several
-        // groups match, the rest are never used as source or target. The list order comes straight
-        // from the query, which has no ordering.
-        var side2Id = sideGroups.Count > 0 ? (Guid?)sideGroups[0] : null;
+        // The side group is the first group, by ID, headed at the decoded block that holds a car
+        // with a matched waybill; only that group's cars take part. Without such a car the first
+        // group headed at the block is used.
+        var side2Id = sideGroups
+            .Where(g => sideMembers.Any(m => m.GroupId == g && sideMatches.Any(s => s.AssetId == m.AssetId)))
+            .Select(g => (Guid?)g)
+            .FirstOrDefault() ?? (sideGroups.Count > 0 ? sideGroups[0] : null);
+        if (side2Id.HasValue)
+        {
+            sideMatches = sideMatches
+                .Where(s => sideMembers.Any(m => m.GroupId == side2Id.Value && m.AssetId == s.AssetId))
+                .ToList();
+        }
 
         // Branch: Waybill promise AND car in a different group → mixed mount and group change.
         if (hasSideWaybills && hasSideCars && side2Id.HasValue)
@@ -209,4 +220,9 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
     /// Pairs a waybill with the car it is assigned to. Several entries may share the same asset ID.
     /// </summary>
     private readonly record struct WaybillMatch(Guid WaybillId, Guid AssetId);
+
+    /// <summary>
+    /// Pairs a car with the side group it is currently on.
+    /// </summary>
+    private readonly record struct SideMember(Guid GroupId, Guid AssetId);
 }
