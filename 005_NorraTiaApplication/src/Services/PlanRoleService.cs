@@ -74,11 +74,14 @@ public class PlanRoleService : IPlanRoleService
         // An unrecognised or null organization type validates against the personal list, so only
         // "Owner" is accepted.
         var availableRoles = GetRolesForOrganizationType(organizationType);
-        // Role matching here ignores case, while MapToGenericRole and GetPermissions compare role
-        // text exactly. So "adult" passes this check for family but maps through the default arm
-        // elsewhere.
+        // Role matching here ignores case, as in MapToGenericRole and GetPermissions, which first
+        // turn the role into its listed spelling. So "adult" passes for family and maps as "Adult".
         return availableRoles.Any(r => r.Value.Equals(role, StringComparison.OrdinalIgnoreCase));
     }
+
+    private string ToListedRole(string organizationType, string role) =>
+        GetRolesForOrganizationType(organizationType)
+            .FirstOrDefault(r => r.Value.Equals(role, StringComparison.OrdinalIgnoreCase))?.Value ?? role;
 
     /// <summary>
     /// Gets the default role for a new member of an organization type.
@@ -160,11 +163,12 @@ public class PlanRoleService : IPlanRoleService
     /// <returns>The corresponding generic organization role.</returns>
     public NorraTia.Domain.Enums.OrganizationRole MapToGenericRole(string organizationType, string planRole)
     {
-        // Only an exact, case-sensitive role string reaches its mapping; any other spelling or
-        // unknown value falls to each type's default arm (Editor for family, club, museum and
-        // enterprise). For example, family "adult" becomes Editor, not Admin. Personal ignores the
-        // role entirely and is always Owner. For an unrecognised or null type, the role is parsed
-        // as an OrganizationRole name ignoring case, and Editor is used if parsing fails.
+        // The role is first turned into its listed spelling, ignoring case, so family "adult"
+        // becomes Admin like "Adult"; an unknown value falls to each type's default arm (Editor for
+        // family, club, museum and enterprise). Personal ignores the role entirely and is always
+        // Owner. For an unrecognised or null type, the role is parsed as an OrganizationRole name
+        // ignoring case, and Editor is used if parsing fails.
+        planRole = ToListedRole(organizationType, planRole);
         return organizationType?.ToLowerInvariant() switch
         {
             "personal" => NorraTia.Domain.Enums.OrganizationRole.Owner,
@@ -214,6 +218,7 @@ public class PlanRoleService : IPlanRoleService
     /// <returns>List of permission strings.</returns>
     public IEnumerable<string> GetPermissions(string organizationType, string planRole)
     {
+        planRole = ToListedRole(organizationType, planRole);
         // Get the generic role that this plan role maps to
         var genericRole = MapToGenericRole(organizationType, planRole);
 
@@ -278,8 +283,8 @@ public class PlanRoleService : IPlanRoleService
                 {
                     permissions.Add("officers.manage");
                 }
-                // The role is compared with ==, so it is case-sensitive, like the other
-                // single-role checks in this switch.
+                // The role was turned into its listed spelling above, so == matches any casing,
+                // like the other single-role checks in this switch.
                 if (planRole == "Treasurer")
                 {
                     permissions.Add("dues.manage");
