@@ -526,7 +526,7 @@ public class PublicPageService : IPublicPageService
         var query = _dbContext.PublicPageComments
             .IgnoreQueryFilters()
             .Include(c => c.User)
-            .Include(c => c.Replies)
+            .Include(c => c.Replies.Where(r => r.DeletedAt == null && !r.IsSpam))
             .Where(c => c.PublicRailroadPageId == pageId && c.DeletedAt == null && !c.IsSpam)
             .Where(c => c.ParentCommentId == null); // Top-level comments only
 
