@@ -83,7 +83,9 @@ public sealed class CellPlacementService
             return CellPreviewKind.NewStraight;
 
         if (existing.ElementTypeCode == ENTITY_TYPE_STUB)
-            return isEndCell ? CellPreviewKind.Curve : CellPreviewKind.NewStraight;
+            return HandleBumperCell(existing, drawDirection, DirectionToOrientation(drawDirection), isEndCell, cells).ElementTypeCode == "curve"
+                ? CellPreviewKind.Curve
+                : CellPreviewKind.NewStraight;
 
         if (existing.ElementTypeCode != ENTITY_TYPE_STRAIGHT)
             return CellPreviewKind.NoOp;
@@ -95,7 +97,7 @@ public sealed class CellPlacementService
         if (angleDiff == 0 || angleDiff == 4)
             return CellPreviewKind.NoOp;
 
-        if (isEndCell)
+        if (isEndCell && angleDiff != 2)
         {
             // The branch is checked on the side the draw comes from (the opposite of the draw
             // direction), the same as HandleStraightCell.
