@@ -128,6 +128,42 @@ public class StateNameTests
     }
 
     [Fact]
+    public async Task A_panel_is_generated_when_a_second_main_line_runs_on_to_a_removed_node()
+    {
+        using var provider = Desktop();
+        var layout = Layout.Create(Org, "Cascade Sub", "HO", LayoutStatus.Draft);
+        LayoutGraphNode east;
+        using (var scope = provider.CreateScope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<TenantDbContext>();
+            context.Layouts.Add(layout);
+            await context.SaveChangesAsync();
+            LayoutGraphNode Node(string name, double x, double y)
+            {
+                var node = LayoutGraphNode.Create(layout.Id, Org, name, GraphNodeType.NODE, 0, 0, worldX: x, worldY: y);
+                context.LayoutGraphNodes.Add(node);
+                return node;
+            }
+            void Main(LayoutGraphNode from, LayoutGraphNode to) =>
+                context.LayoutGraphEdges.Add(LayoutGraphEdge.Create(layout.Id, Org, from.Id, to.Id, "Straight", "Main", null, null));
+            // The main line A-B-C, and a second main line D-E whose edge on to F outlives F's removal.
+            var (a, b, c, d, f) = (Node("A", 0, 0), Node("B", 10, 0), Node("C", 20, 0), Node("D", 0, 20), Node("F", 20, 20));
+            east = Node("E", 10, 20);
+            Main(a, b); Main(b, c); Main(d, east); Main(east, f);
+            f.DeletedAt = DateTime.UtcNow;
+            await context.SaveChangesAsync();
+        }
+
+        using var run = provider.CreateScope();
+        var result = await run.ServiceProvider.GetRequiredService<IDispatcher>().SendAsync(
+            new GenerateCtcPanelCommand { LayoutId = layout.Id, EraStyle = CtcEraStyle.ThreeAspect });
+
+        var cells = await run.ServiceProvider.GetRequiredService<TenantDbContext>().SwitchboardCells
+            .Where(c => c.PanelId == result.PanelId).ToListAsync();
+        Assert.Contains(cells, c => c.GraphNodeId == east.Id);
+    }
+
+    [Fact]
     public async Task A_fast_clock_at_four_to_one_moves_an_hour_in_fifteen_minutes()
     {
         var clock = new FastClockService(NullLogger<FastClockService>.Instance);

@@ -296,8 +296,8 @@ public sealed class CtcPanelGenerator
                 }
                 else if (string.Equals(trackClass, "Yard", StringComparison.OrdinalIgnoreCase))
                 {
-                    // This branch does not flip preferAbove. The next branch at this junction uses
-                    // the same side as this yard.
+                    // This branch flips preferAbove after placement, so the next branch at this
+                    // junction uses the other side.
                     var trackCount = CountYardTracks(targetId, adjacency, nodeIndex, pathSet);
                     var yUp = preferAbove;
 
@@ -324,6 +324,8 @@ public sealed class CtcPanelGenerator
                         behindMinRow = Math.Min(behindMinRow, overflowRow);
                         behindMaxRow = Math.Max(behindMaxRow, overflowRow);
                     }
+
+                    preferAbove = !preferAbove;
                 }
                 else if (string.Equals(trackClass, "Industry", StringComparison.OrdinalIgnoreCase)
                          || string.Equals(trackClass, "Industrial", StringComparison.OrdinalIgnoreCase))
@@ -557,7 +559,8 @@ public sealed class CtcPanelGenerator
                 // no geometric preference. It ends at a dead end or a loop.
                 if (!secondaryVisited.Contains(targetId)
                     && string.Equals(edge.TrackClass, "Main", StringComparison.OrdinalIgnoreCase)
-                    && !pathSet.Contains(targetId))
+                    && !pathSet.Contains(targetId)
+                    && adjacency.ContainsKey(targetId))
                 {
                     bestNext = targetId;
                     break;
