@@ -62,7 +62,8 @@ public class JmriToGraphConverter
             // Later passes overwrite earlier entries with the same id, so a turnout sharing a
             // point's id captures the segments that name it while the point's node stays
             // unconnected.
-            jmriIdToNodeId[point.Id] = node.Id;
+            if (!string.IsNullOrWhiteSpace(point.Id))
+                jmriIdToNodeId[point.Id] = node.Id;
         }
 
         // Turnouts → nodes. TurnoutName drives the node name when present,
