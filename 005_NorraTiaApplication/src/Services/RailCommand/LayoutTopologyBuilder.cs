@@ -81,13 +81,14 @@ public class LayoutTopologyBuilder : ILayoutTopologyBuilder
 
             // v1.0 default: "Main" trackClass edge = Normal route, other = Reverse.
             // Without a Main edge the first connected edge is Normal; without a
-            // Branch/Siding/Yard/Industry edge the second connected edge is Reverse.
+            // Branch/Siding/Yard/Industry edge the first connected edge other than Normal is Reverse.
             var normal = connected.FirstOrDefault(e => e.TrackClass == "Main")
                          ?? connected[0];
             // With no Main edge and no branch-class edge, Normal is the first connected edge and
             // Reverse the second, so the result depends on edge order.
             var reverse = connected.FirstOrDefault(e => e.TrackClass is "Branch" or "Siding" or "Yard" or "Industry")
-                          ?? (connected.Count > 1 ? connected[1] : connected[0]);
+                          ?? connected.FirstOrDefault(e => e.Id != normal.Id)
+                          ?? normal;
 
             // Both picks can land on the same edge, for example when the only branch-class edge is
             // also the first edge chosen as Normal; such turnouts get no table.
