@@ -39,7 +39,7 @@ public static class RspkgRulesSectionCodec
         // GeneratedAt is taken as a UTC wall-clock value whatever its Kind, and sub-millisecond
         // ticks are dropped. For example, 00:00:00.0009 UTC encodes as 0 ms and decodes as exactly
         // midnight.
-        w.Write(new DateTimeOffset(section.GeneratedAt, TimeSpan.Zero).ToUnixTimeMilliseconds());
+        w.Write(new DateTimeOffset(DateTime.SpecifyKind(section.GeneratedAt, DateTimeKind.Unspecified), TimeSpan.Zero).ToUnixTimeMilliseconds());
         w.Write((uint)section.Rules.Count);
         foreach (var rule in section.Rules)
         {
