@@ -280,6 +280,11 @@ public class ReportService : IReportService
             cell.CellStyle.Font.Color = ExcelKnownColors.White;
         }
 
+        var locationNames = await _context.RollingStocks
+            .Where(rs => rs.OrganizationId == organizationId && rs.DeletedAt == null && rs.Location != null)
+            .Select(rs => new { rs.Id, rs.Location!.Name })
+            .ToDictionaryAsync(x => x.Id, x => x.Name);
+
         // Add data
         int row = 6;
         foreach (var item in reportData.Items)
@@ -296,7 +301,7 @@ public class ReportService : IReportService
             worksheet.Range[row, 7].NumberFormat = "$#,##0.00";
             worksheet.Range[row, 8].Number = (double)item.CurrentValue;
             worksheet.Range[row, 8].NumberFormat = "$#,##0.00";
-            worksheet.Range[row, 9].Text = item.Notes ?? "";
+            worksheet.Range[row, 9].Text = locationNames.TryGetValue(item.Id, out var locationName) ? locationName ?? "" : "";
             row++;
         }
 
