@@ -60,7 +60,9 @@ public sealed partial class CellPlacementPlanner
 
         if (existing.Code == "stub")
         {
-            return isEndCell ? CellPreviewKind.Curve : CellPreviewKind.NewStraight;
+            return HandleBumperCell(existing, drawDirection, DirectionToOrientation(drawDirection), isEndCell, cells).ElementTypeCode == "curve"
+                ? CellPreviewKind.Curve
+                : CellPreviewKind.NewStraight;
         }
 
         if (existing.Code != "straight")
