@@ -22,7 +22,7 @@ public class UpdateMaintenanceLogCommandValidator : AbstractValidator<UpdateMain
         // DateTime.UtcNow is read each time validation runs, so a date is compared against the
         // moment of the request, not of startup.
         RuleFor(x => x.Date)
-            .LessThanOrEqualTo(DateTime.UtcNow).WithMessage("Maintenance date cannot be in the future");
+            .LessThanOrEqualTo(x => DateTime.UtcNow).WithMessage("Maintenance date cannot be in the future");
 
         // Null cost, time and hours skip their rules; a supplied time of zero minutes fails while
         // zero cost or hours pass.
