@@ -131,10 +131,10 @@ public class UpdateRollingStockValidator : AbstractValidator<UpdateRollingStockC
 
         When(x => x.PurchaseDate.HasValue, () =>
         {
-            // DateTime.UtcNow is captured when the validator is built, so the "future" cutoff does
-            // not advance for a reused instance.
+            // DateTime.UtcNow is read on each validation, so the "future" cutoff advances for a
+            // reused instance.
             RuleFor(x => x.PurchaseDate)
-                .LessThanOrEqualTo(DateTime.UtcNow).WithMessage("Purchase date cannot be in the future");
+                .LessThanOrEqualTo(x => DateTime.UtcNow).WithMessage("Purchase date cannot be in the future");
         });
 
         // Notes validation
