@@ -1028,7 +1028,7 @@ public class JmriLayoutService
             )
         );
 
-        using var writer = new StringWriter();
+        using var writer = new Utf8StringWriter();
         var settings = new System.Xml.XmlWriterSettings
         {
             Indent = true,
@@ -1530,5 +1530,10 @@ public class JmriLayoutService
     private static string ConnectionTypeToString(ConnectionType type)
     {
         return type.ToString();
+    }
+
+    private sealed class Utf8StringWriter : StringWriter
+    {
+        public override System.Text.Encoding Encoding => System.Text.Encoding.UTF8;
     }
 }
