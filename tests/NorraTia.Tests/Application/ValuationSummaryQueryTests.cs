@@ -41,4 +41,28 @@ public class ValuationSummaryQueryTests
         Assert.Equal(1, summary.ItemsWithValuations);
         Assert.Equal(2, summary.ItemsNeedingValuation);
     }
+
+    [Fact]
+    public async Task Valuations_of_deleted_stock_do_not_count_as_valued_items()
+    {
+        var organization = Guid.NewGuid();
+        var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
+        using var context = new TenantDbContext(options);
+        context.SetTenantId(organization);
+
+        var kept = RollingStock.Create(organization, "ATSF", "Santa Fe", RollingStockType.Locomotive, "HO");
+        var sold = RollingStock.Create(organization, "UP", "Union Pacific", RollingStockType.FreightCar, "HO");
+        context.RollingStocks.AddRange(kept, sold);
+        await context.SaveChangesAsync();
+        context.Valuations.Add(new Valuation(organization, sold.Id, 90m, ValuationSource.Manual, DateTime.UtcNow));
+        await context.SaveChangesAsync();
+        sold.Delete();
+        await context.SaveChangesAsync();
+
+        var summary = await new GetValuationSummaryQueryHandler(context).HandleAsync(new GetValuationSummaryQuery(), default);
+
+        Assert.Equal(1, summary.TotalItems);
+        Assert.Equal(0, summary.ItemsWithValuations);
+        Assert.Equal(1, summary.ItemsNeedingValuation);
+    }
 }
