@@ -178,7 +178,7 @@ public class AliExpressDataHubIngestor : IProductDataIngestor
             decimal? rating = null;
             // evaluateScore is read as a string; a numeric JSON value makes GetString throw and
             // the whole item is skipped.
-            if (item.TryGetProperty("evaluateScore", out var ratingEl) && decimal.TryParse(ratingEl.GetString(), out var r))
+            if (item.TryGetProperty("evaluateScore", out var ratingEl) && decimal.TryParse(ratingEl.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var r))
                 rating = r;
 
             var record = new ProductDataRecord
