@@ -231,7 +231,7 @@ public class MultiSourceSearchIngestor : IProductDataIngestor
                     if (priceParts.Length > 0)
                     {
                         var priceStr = priceParts[0].Trim().Replace("$", "").Replace(",", "");
-                        if (decimal.TryParse(priceStr, out var parsedPrice))
+                        if (decimal.TryParse(priceStr, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsedPrice))
                             currentPrice = parsedPrice;
                     }
                 }
