@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -319,7 +320,7 @@ public class AthearnScraper : IManufacturerScraper
 
                 // A missing or unparsable price leaves price at 0, which is stored as a null Msrp
                 // rather than a zero price.
-                decimal.TryParse(priceElement, out var price);
+                decimal.TryParse(priceElement, NumberStyles.Number, CultureInfo.InvariantCulture, out var price);
 
                 // Parse product title to extract properties
                 var (roadName, roadNumber, productType, scale) = ParseProductTitle(nameElement);
@@ -516,7 +517,7 @@ public class AthearnScraper : IManufacturerScraper
 
         // Extract numeric value from price text (e.g., "$69.99" → 69.99)
         var priceMatch = Regex.Match(priceText, @"\$?([\d,]+\.?\d*)");
-        if (priceMatch.Success && decimal.TryParse(priceMatch.Groups[1].Value.Replace(",", ""), out var price))
+        if (priceMatch.Success && decimal.TryParse(priceMatch.Groups[1].Value.Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var price))
             return price;
 
         return null;
