@@ -495,7 +495,7 @@ public class AthearnScraper : IManufacturerScraper
         var roadNames = new[] { "UP", "BNSF", "CSX", "NS", "CN", "CP", "ATSF", "SP", "BN", "Amtrak", "Union Pacific", "Norfolk Southern" };
         foreach (var road in roadNames)
         {
-            if (title.Contains(road, StringComparison.OrdinalIgnoreCase))
+            if (Regex.IsMatch(title, $@"\b{Regex.Escape(road)}\b", RegexOptions.IgnoreCase))
             {
                 roadName = road;
                 break;
