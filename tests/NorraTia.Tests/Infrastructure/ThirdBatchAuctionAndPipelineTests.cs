@@ -111,4 +111,26 @@ public class ThirdBatchAuctionAndPipelineTests
         Assert.Equal((1, 0), (routed.RecordsWritten, routed.RecordsFailed));
         Assert.Equal(stock.Name, (await context.MasterProductCatalog.IgnoreQueryFilters().SingleAsync()).ProductName);
     }
+
+    [Fact]
+    public async Task Two_inventory_cars_of_one_catalog_number_are_stored_as_one_catalog_product()
+    {
+        using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase()).CreateDbContext();
+        foreach (var roadNumber in new[] { "3001", "3002" })
+        {
+            var stock = RollingStock.Create(Org, "GN", "Great Northern", RollingStockType.Boxcar, "HO", roadNumber);
+            stock.UpdateTechnicalSpecs("Atlas", "3001");
+            context.RollingStocks.Add(stock);
+        }
+        await context.SaveChangesAsync();
+        var ingestor = new NorraTiaInventoryIngestor(context, NullLogger<NorraTiaInventoryIngestor>.Instance);
+        var records = await ingestor.NormalizeAsync(await ingestor.FetchDataAsync(new IngestionContext()));
+        var routing = new DataRoutingService([new ProductCatalogSink(context, NullLogger<ProductCatalogSink>.Instance)], NullLogger<DataRoutingService>.Instance);
+
+        var routed = await routing.RouteProductDataAsync(records, "Internal", DataSourceType.Internal);
+
+        Assert.Equal((2, 0), (routed.RecordsWritten, routed.RecordsFailed));
+        var product = Assert.Single(await context.MasterProductCatalog.IgnoreQueryFilters().ToListAsync());
+        Assert.Equal(("Atlas", "3001", 2), (product.ManufacturerName, product.CatalogNumber, product.ObservationCount));
+    }
 }
