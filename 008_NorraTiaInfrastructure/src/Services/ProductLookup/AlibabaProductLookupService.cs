@@ -203,9 +203,9 @@ public class AlibabaProductLookupService : IProductLookupService
             else if (price.ValueKind == JsonValueKind.String)
             {
                 // String prices such as "US $12.99" have the "$" and "US" removed before parsing,
-                // leaving "12.99". Parsing uses the current culture, so a comma-decimal culture
-                // reads "12.99" differently or fails, and the price is then skipped.
-                if (decimal.TryParse(price.GetString()?.Replace("$", "").Replace("US", "").Trim(), out var p))
+                // leaving "12.99". Parsing uses the invariant culture, so the dot is the decimal
+                // point whatever the host's culture.
+                if (decimal.TryParse(price.GetString()?.Replace("$", "").Replace("US", "").Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var p))
                 {
                     priceValue = p;
                 }
@@ -233,7 +233,7 @@ public class AlibabaProductLookupService : IProductLookupService
             }
             else if (origPrice.ValueKind == JsonValueKind.String)
             {
-                if (decimal.TryParse(origPrice.GetString()?.Replace("$", "").Replace("US", "").Trim(), out var mp))
+                if (decimal.TryParse(origPrice.GetString()?.Replace("$", "").Replace("US", "").Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var mp))
                 {
                     msrpValue = mp;
                 }
