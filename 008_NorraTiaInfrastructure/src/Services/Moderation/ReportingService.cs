@@ -73,7 +73,7 @@ public class ReportingService : IReportingService
             ReporterId = reporterId,
             ReportedPlayerId = reportedPlayerId,
             Category = Enum.TryParse<PlayerReportCategory>(category, out var parsedCategory) ? parsedCategory : PlayerReportCategory.Other,
-            Severity = Enum.TryParse<PlayerReportSeverity>(severity, out var parsedSeverity) ? parsedSeverity : PlayerReportSeverity.Minor,
+            Severity = Enum.TryParse<PlayerReportSeverity>(severity, true, out var parsedSeverity) ? parsedSeverity : PlayerReportSeverity.Minor,
             Title = title,
             Description = description,
             IsAnonymous = isAnonymous,
