@@ -543,9 +543,10 @@ public class IrmRosterScraper : IMuseumScraper
         if (string.IsNullOrEmpty(weight))
             return null;
 
-        // Takes only the first run of digits, so "1,200 lbs" gives 1, and units are ignored.
-        var match = Regex.Match(weight, @"(\d+)");
-        return match.Success ? int.Parse(match.Value) : null;
+        // Takes the first number with thousands separators dropped, so "1,200 lbs" gives 1200, and
+        // units are ignored.
+        var match = Regex.Match(weight, @"\d{1,3}(?:,\d{3})+|\d+");
+        return match.Success ? int.Parse(match.Value.Replace(",", "")) : null;
     }
 
     /// <summary>
