@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -225,7 +226,7 @@ Common retailers: Walthers, Model Train Stuff, TrainWorld, Hobbytown, local hobb
                 var priceStr = GetStringProperty(root, "price") ?? GetStringProperty(root, "msrp") ?? GetStringProperty(root, "total");
                 // Strips everything but digits and dots, so "$49.99" gives 49.99. A value like
                 // "1.2.3" fails TryParse and Price stays null.
-                if (!string.IsNullOrEmpty(priceStr) && decimal.TryParse(Regex.Replace(priceStr, @"[^\d.]", ""), out var price))
+                if (!string.IsNullOrEmpty(priceStr) && decimal.TryParse(Regex.Replace(priceStr, @"[^\d.]", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var price))
                 {
                     result.Price = price;
                 }
@@ -292,7 +293,7 @@ Common retailers: Walthers, Model Train Stuff, TrainWorld, Hobbytown, local hobb
 
         // Price pattern
         var priceMatch = Regex.Match(text, @"\$(\d+\.?\d*)", RegexOptions.IgnoreCase);
-        if (priceMatch.Success && decimal.TryParse(priceMatch.Groups[1].Value, out var price))
+        if (priceMatch.Success && decimal.TryParse(priceMatch.Groups[1].Value, NumberStyles.Number, CultureInfo.InvariantCulture, out var price))
         {
             result.Price = price;
         }
