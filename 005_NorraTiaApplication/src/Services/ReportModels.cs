@@ -32,6 +32,7 @@ public class InventoryReportItem
     public decimal CurrentValue { get; set; }
     public DateTime? AcquiredDate { get; set; }
     public string Notes { get; set; } = string.Empty;
+    public string? LocationName { get; set; }
 }
 
 public class InventoryReportData

@@ -49,6 +49,7 @@ public class ReportService : IReportService
         filter ??= new InventoryReportFilter();
 
         var query = _context.RollingStocks
+            .Include(rs => rs.Location)
             .Where(rs => rs.OrganizationId == organizationId && rs.DeletedAt == null);
 
         // Apply filters
@@ -280,11 +281,6 @@ public class ReportService : IReportService
             cell.CellStyle.Font.Color = ExcelKnownColors.White;
         }
 
-        var locationNames = await _context.RollingStocks
-            .Where(rs => rs.OrganizationId == organizationId && rs.DeletedAt == null && rs.Location != null)
-            .Select(rs => new { rs.Id, rs.Location!.Name })
-            .ToDictionaryAsync(x => x.Id, x => x.Name);
-
         // Add data
         int row = 6;
         foreach (var item in reportData.Items)
@@ -301,7 +297,7 @@ public class ReportService : IReportService
             worksheet.Range[row, 7].NumberFormat = "$#,##0.00";
             worksheet.Range[row, 8].Number = (double)item.CurrentValue;
             worksheet.Range[row, 8].NumberFormat = "$#,##0.00";
-            worksheet.Range[row, 9].Text = locationNames.TryGetValue(item.Id, out var locationName) ? locationName ?? "" : "";
+            worksheet.Range[row, 9].Text = item.LocationName ?? "";
             row++;
         }
 
@@ -352,7 +348,8 @@ public class ReportService : IReportService
             PurchasePrice = rs.PurchasePrice ?? 0,
             CurrentValue = rs.CurrentValue ?? 0,
             AcquiredDate = rs.PurchaseDate,
-            Notes = rs.Notes ?? string.Empty
+            Notes = rs.Notes ?? string.Empty,
+            LocationName = rs.Location?.Name
         };
     }
 
