@@ -158,7 +158,7 @@ public class LogVolunteerHoursCommandHandler
                 else if (command.Reject)
                 {
                     // Rejected hours are not in the total, so an entry already rejected is not taken off again.
-                    var countedHours = hours.ApprovalStatus == "Rejected" ? 0 : hours.HoursWorked;
+                    var countedHours = CountedHours(hours);
                     hours.Reject(command.RejectionReason);
                     await AdjustMembershipHours(organizationId, hours.MembershipId, -countedHours, cancellationToken);
                     _logger.LogInformation("Rejected volunteer hours {HoursId}: {Reason}",
@@ -166,14 +166,14 @@ public class LogVolunteerHoursCommandHandler
                 }
                 else
                 {
-                    var previousHours = hours.ApprovalStatus == "Rejected" ? 0 : hours.HoursWorked;
+                    var previousHours = CountedHours(hours);
                     hours.Update(
                         startTime: command.StartTime,
                         endTime: command.EndTime,
                         activityType: command.ActivityType,
                         location: command.Location,
                         notes: command.Notes);
-                    var currentHours = hours.ApprovalStatus == "Rejected" ? 0 : hours.HoursWorked;
+                    var currentHours = CountedHours(hours);
                     await AdjustMembershipHours(organizationId, hours.MembershipId, currentHours - previousHours, cancellationToken);
                 }
             }
@@ -233,6 +233,12 @@ public class LogVolunteerHoursCommandHandler
             };
         }
     }
+
+    /// <summary>
+    /// The hours an entry adds to its membership's total: none once it is rejected.
+    /// </summary>
+    private static decimal CountedHours(VolunteerHours hours) =>
+        hours.ApprovalStatus == "Rejected" ? 0 : hours.HoursWorked;
 
     private async Task AdjustMembershipHours(
         Guid organizationId,
