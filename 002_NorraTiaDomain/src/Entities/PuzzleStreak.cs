@@ -145,7 +145,6 @@ public class PuzzleStreak : BaseEntity
             // completion dated before the last one gives a negative gap and falls through to the
             // reset branch.
             var daysSinceLastCompletion = (completionDateOnly - LastCompletionDate.Value.Date).Days;
-            var freezeAlreadyCoversGap = LastStreakFreezeUsed.HasValue && LastStreakFreezeUsed.Value.Date > LastCompletionDate.Value.Date;
 
             // A gap of exactly 2 means one missed day, which a freeze may cover; any larger gap
             // always resets.
@@ -158,11 +157,8 @@ public class PuzzleStreak : BaseEntity
             {
                 // Same day (perhaps retrying) - don't increment streak
             }
-            else if (daysSinceLastCompletion == 2 && (freezeAlreadyCoversGap || CanUseStreakFreeze()))
+            else if (daysSinceLastCompletion == 2 && BridgeMissedDay())
             {
-                // Use streak freeze to bridge gap
-                if (!freezeAlreadyCoversGap)
-                    UseStreakFreeze();
                 // With a freeze the streak grows by one for today only; the missed day itself is
                 // not counted.
                 CurrentStreak++;
@@ -270,13 +266,10 @@ public class PuzzleStreak : BaseEntity
         {
             // Try to use streak freeze if available and within window; a freeze already spent on
             // this gap still covers it when checked again.
-            var freezeAlreadyCoversGap = LastStreakFreezeUsed.HasValue && LastStreakFreezeUsed.Value.Date > LastCompletionDate.Value.Date;
-            if (daysSinceLastCompletion == 2 && (freezeAlreadyCoversGap || CanUseStreakFreeze()))
+            if (daysSinceLastCompletion == 2 && BridgeMissedDay())
             {
                 // The freeze is spent but LastCompletionDate is not moved. A later
                 // RecordCompletion that sees the same 2-day gap treats it as already covered.
-                if (!freezeAlreadyCoversGap)
-                    UseStreakFreeze();
                 // Don't break streak, just use the freeze
                 return false;
             }
@@ -345,6 +338,20 @@ public class PuzzleStreak : BaseEntity
                 return false;
         }
 
+        return true;
+    }
+
+    /// <summary>
+    /// Bridges the one missed day after LastCompletionDate with a freeze: one already spent on
+    /// this gap covers it, otherwise a new one is used if allowed.
+    /// </summary>
+    private bool BridgeMissedDay()
+    {
+        if (LastStreakFreezeUsed.HasValue && LastStreakFreezeUsed.Value.Date > LastCompletionDate!.Value.Date)
+            return true;
+        if (!CanUseStreakFreeze())
+            return false;
+        UseStreakFreeze();
         return true;
     }
 
