@@ -803,6 +803,11 @@ public interface IApplicationDbContext
     /// </summary>
     void ClearChangeTracker();
     /// <summary>
+    /// Reverts the changes staged but not yet saved (added rows detached, modified and deleted rows
+    /// back to their loaded values), and keeps the other tracked entities tracked.
+    /// </summary>
+    void DiscardPendingChanges();
+    /// <summary>
     /// The change-tracking entry of <paramref name="entity"/>, to set its state or a property's value.
     /// </summary>
     Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry<TEntity> Entry<TEntity>(TEntity entity) where TEntity : class;

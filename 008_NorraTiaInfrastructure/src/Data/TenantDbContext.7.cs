@@ -421,6 +421,24 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
         ChangeTracker.Clear();
     }
 
+    public void DiscardPendingChanges()
+    {
+        foreach (var entry in ChangeTracker.Entries().ToList())
+        {
+            switch (entry.State)
+            {
+                case EntityState.Added:
+                    entry.State = EntityState.Detached;
+                    break;
+                case EntityState.Modified:
+                case EntityState.Deleted:
+                    entry.CurrentValues.SetValues(entry.OriginalValues);
+                    entry.State = EntityState.Unchanged;
+                    break;
+            }
+        }
+    }
+
     /// <summary>Economy map: Flows × Modes definitions (migration 20260424020000).</summary>
     public DbSet<ModeDefinition> ModeDefinitions { get; set; } = null!;
 

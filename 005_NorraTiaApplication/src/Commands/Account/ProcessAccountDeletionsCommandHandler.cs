@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
@@ -93,7 +92,7 @@ public partial class ProcessAccountDeletionsCommandHandler
                 }
                 catch (Exception ex)
                 {
-                    DiscardPendingChanges();
+                    _context.DiscardPendingChanges();
                     result.AccountsFailed++;
                     var error = $"Failed to delete organization {org.Id} ({org.Name}): {ex.Message}";
                     result.Errors.Add(error);
@@ -130,28 +129,6 @@ public partial class ProcessAccountDeletionsCommandHandler
     }
 
     #region Private Methods
-
-    /// <summary>
-    /// Reverts tracked changes that were staged but not yet saved.
-    /// </summary>
-    private void DiscardPendingChanges()
-    {
-        var tracker = _context.Set<Organization>().GetService<ICurrentDbContext>().Context.ChangeTracker;
-        foreach (var entry in tracker.Entries().ToList())
-        {
-            switch (entry.State)
-            {
-                case EntityState.Added:
-                    entry.State = EntityState.Detached;
-                    break;
-                case EntityState.Modified:
-                case EntityState.Deleted:
-                    entry.CurrentValues.SetValues(entry.OriginalValues);
-                    entry.State = EntityState.Unchanged;
-                    break;
-            }
-        }
-    }
 
     /// <summary>
     /// Full cascade deletion for a single organization.

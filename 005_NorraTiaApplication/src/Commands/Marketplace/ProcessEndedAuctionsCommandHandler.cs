@@ -136,15 +136,7 @@ public class ProcessEndedAuctionsCommandHandler : ICommandHandler<ProcessEndedAu
                     _logger.LogError(ex, "Error processing auction {ListingId}", auction.Id);
                     // Earlier auctions are already saved, so the pending changes belong to this auction;
                     // they are dropped so later saves in the batch do not carry them.
-                    if (_context is DbContext dbContext)
-                    {
-                        foreach (var entry in dbContext.ChangeTracker.Entries()
-                            .Where(e => e.State != EntityState.Unchanged && e.State != EntityState.Detached)
-                            .ToList())
-                        {
-                            entry.State = EntityState.Detached;
-                        }
-                    }
+                    _context.DiscardPendingChanges();
                     info.Outcome = "Error";
                     info.Error = ex.Message;
                     // The auction is added to the report with its error but not counted in
