@@ -6,6 +6,7 @@ using NorraTia.Domain.Entities;
 using NorraTia.Domain.Models;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System;
@@ -168,13 +169,7 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
         // Strategy 1: Match by UPC (best match - globally unique)
         if (!string.IsNullOrWhiteSpace(product.UpcBarcode))
         {
-            var staged = _context.MasterProductCatalog.Local
-                .FirstOrDefault(p => p.UpcBarcode == product.UpcBarcode);
-            if (staged != null)
-                return staged;
-
-            var existing = await _context.MasterProductCatalog
-                .FirstOrDefaultAsync(p => p.UpcBarcode == product.UpcBarcode, cancellationToken);
+            var existing = await FindStagedOrStoredAsync(p => p.UpcBarcode == product.UpcBarcode, cancellationToken);
             
             if (existing != null)
                 return existing;
@@ -184,15 +179,7 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
         if (!string.IsNullOrWhiteSpace(product.CatalogNumber) &&
             !string.IsNullOrWhiteSpace(product.ManufacturerName))
         {
-            var staged = _context.MasterProductCatalog.Local
-                .FirstOrDefault(p =>
-                    p.CatalogNumber == product.CatalogNumber &&
-                    p.ManufacturerName == product.ManufacturerName);
-            if (staged != null)
-                return staged;
-
-            var existing = await _context.MasterProductCatalog
-                .FirstOrDefaultAsync(p => 
+            var existing = await FindStagedOrStoredAsync(p => 
                     p.CatalogNumber == product.CatalogNumber && 
                     p.ManufacturerName == product.ManufacturerName, 
                     cancellationToken);
@@ -204,13 +191,7 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
         // Strategy 3: Match by fingerprint (loose match)
         if (!string.IsNullOrWhiteSpace(product.Fingerprint))
         {
-            var staged = _context.MasterProductCatalog.Local
-                .FirstOrDefault(p => p.Fingerprint == product.Fingerprint);
-            if (staged != null)
-                return staged;
-
-            var existing = await _context.MasterProductCatalog
-                .FirstOrDefaultAsync(p => p.Fingerprint == product.Fingerprint, cancellationToken);
+            var existing = await FindStagedOrStoredAsync(p => p.Fingerprint == product.Fingerprint, cancellationToken);
             
             if (existing != null)
                 return existing;
@@ -218,6 +199,15 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
 
         return null;
     }
+
+    /// <summary>
+    /// A row staged earlier in this batch (tracked, not yet saved) that matches, else a stored one.
+    /// </summary>
+    private async Task<MasterProductCatalog?> FindStagedOrStoredAsync(
+        Expression<Func<MasterProductCatalog, bool>> match,
+        CancellationToken cancellationToken) =>
+        _context.MasterProductCatalog.Local.FirstOrDefault(match.Compile())
+        ?? await _context.MasterProductCatalog.FirstOrDefaultAsync(match, cancellationToken);
 
     private async Task InsertProductAsync(
         ProductDataRecord product,
