@@ -540,13 +540,8 @@ public class IrmRosterScraper : IMuseumScraper
     /// </summary>
     private int? ParseWeight(string? weight)
     {
-        if (string.IsNullOrEmpty(weight))
-            return null;
-
-        // Takes the first number with thousands separators dropped, so "1,200 lbs" gives 1200, and
-        // units are ignored.
-        var match = Regex.Match(weight, @"\d{1,3}(?:,\d{3})+|\d+");
-        return match.Success ? int.Parse(match.Value.Replace(",", "")) : null;
+        // Read as ParseInt reads a number, so "1,200 lbs" gives 1200, and units are ignored.
+        return ParseInt(weight);
     }
 
     /// <summary>
