@@ -281,6 +281,12 @@ public sealed class RuleEngine : IRuleEngine
             };
         }
 
+        if (condition.Operator == RuleOperator.In && right is string rightList && left is IComparable leftItem)
+        {
+            return rightList.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Any(candidate => CompareComparable(leftItem, candidate, RuleOperator.Equals));
+        }
+
         if (left is IComparable leftComparable && right is IComparable rightComparable)
         {
             return CompareComparable(leftComparable, rightComparable, condition.Operator);
@@ -324,12 +330,20 @@ public sealed class RuleEngine : IRuleEngine
             return false;
         }
 
-        // Right is converted to the left type; failure counts as not matching instead of throwing.
+        // Numbers compare as decimal, else right is converted to the left type; failure counts as not matching instead of throwing.
         if (left.GetType() != right.GetType())
         {
             try
             {
-                right = Convert.ChangeType(right, left.GetType(), CultureInfo.InvariantCulture) as IComparable;
+                if (IsNumeric(left) && IsNumeric(right))
+                {
+                    left = Convert.ToDecimal(left, CultureInfo.InvariantCulture);
+                    right = Convert.ToDecimal(right, CultureInfo.InvariantCulture);
+                }
+                else
+                {
+                    right = Convert.ChangeType(right, left.GetType(), CultureInfo.InvariantCulture) as IComparable;
+                }
             }
             catch
             {
@@ -349,6 +363,11 @@ public sealed class RuleEngine : IRuleEngine
             RuleOperator.In => comparison == 0,
             _ => false
         };
+    }
+
+    private static bool IsNumeric(object value)
+    {
+        return value is byte or sbyte or short or ushort or int or uint or long or ulong or float or double or decimal;
     }
 
     private static IComparable? ConvertToComparable(string value)
