@@ -234,6 +234,8 @@ namespace NorraTia.Application.Services.RulebookEngine.Migration
 
             var errors = new List<string>();
             int created = 0;
+            var addedRules = new List<LayoutRule>();
+            var addedEvents = new List<RuleChangeEvent>();
 
             try
             {
@@ -291,6 +293,7 @@ namespace NorraTia.Application.Services.RulebookEngine.Migration
                     // _db.LayoutRules / _db.RuleChangeEvents so the same EF context
                     // tracks the entire write set.
                     _db.LayoutRules.AddRange(rules);
+                    addedRules.AddRange(rules);
 
                     foreach (var rule in rules)
                     {
@@ -304,6 +307,7 @@ namespace NorraTia.Application.Services.RulebookEngine.Migration
                             notes: MigrationNotes
                         );
                         _db.RuleChangeEvents.Add(evt);
+                        addedEvents.Add(evt);
                     }
 
                     // The marker is set inside the same transaction and SaveChanges as the new
@@ -327,6 +331,20 @@ namespace NorraTia.Application.Services.RulebookEngine.Migration
                 // Cancellation is not caught here and propagates to the caller after the
                 // transaction wrapper has finished.
                 errors.Add(ex.Message);
+
+                // Stop tracking this ruleset's pending writes so later saves on the shared
+                // context do not carry them.
+                foreach (var rule in addedRules)
+                {
+                    _db.LayoutRules.Entry(rule).State = EntityState.Detached;
+                }
+                foreach (var evt in addedEvents)
+                {
+                    _db.RuleChangeEvents.Entry(evt).State = EntityState.Detached;
+                }
+                var rulesetEntry = _db.LayoutRulesets.Entry(ruleset);
+                rulesetEntry.CurrentValues.SetValues(rulesetEntry.OriginalValues);
+                rulesetEntry.State = EntityState.Unchanged;
 
                 return new MigrationResult
                 {
