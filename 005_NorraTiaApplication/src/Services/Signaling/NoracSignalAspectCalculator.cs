@@ -148,25 +148,45 @@ public class NoracSignalAspectCalculator : ISignalAspectCalculator
                 RuleReference = "Rule 281"
             },
 
-            // Next signal at Medium Clear -> show Clear
-            "FYG" => new SignalCalculationResult
-            {
-                AspectCode = "G",
-                AspectName = "Clear",
-                MaxSpeedMph = null,
-                Reason = "Next signal at Medium Clear",
-                RuleReference = "Rule 281"
-            },
+            // Next signal at Medium Clear -> show Approach Medium (45 MPH)
+            // With downgrade to Approach if only 1 head
+            "FYG" => context.NumberOfHeads >= 2 
+                ? new SignalCalculationResult
+                {
+                    AspectCode = "YG",
+                    AspectName = "Approach Medium",
+                    MaxSpeedMph = 45,
+                    Reason = "Next signal at Medium Clear",
+                    RuleReference = "Rule 282"
+                }
+                : new SignalCalculationResult
+                {
+                    AspectCode = "Y",
+                    AspectName = "Approach",
+                    MaxSpeedMph = 30,
+                    Reason = "Next signal at Medium Clear (single-head downgrade)",
+                    RuleReference = "Rule 285"
+                },
 
-            // Next signal at Medium Approach Medium -> show Clear
-            "GYG" => new SignalCalculationResult
-            {
-                AspectCode = "G",
-                AspectName = "Clear",
-                MaxSpeedMph = null,
-                Reason = "Next signal at Medium Approach Medium",
-                RuleReference = "Rule 281"
-            },
+            // Next signal at Medium Approach Medium -> show Approach Medium (45 MPH)
+            // With downgrade to Approach if only 1 head
+            "GYG" => context.NumberOfHeads >= 2 
+                ? new SignalCalculationResult
+                {
+                    AspectCode = "YG",
+                    AspectName = "Approach Medium",
+                    MaxSpeedMph = 45,
+                    Reason = "Next signal at Medium Approach Medium",
+                    RuleReference = "Rule 282"
+                }
+                : new SignalCalculationResult
+                {
+                    AspectCode = "Y",
+                    AspectName = "Approach",
+                    MaxSpeedMph = 30,
+                    Reason = "Next signal at Medium Approach Medium (single-head downgrade)",
+                    RuleReference = "Rule 285"
+                },
 
             // Next signal at Advance Approach Medium -> show Clear
             "YYG" => new SignalCalculationResult
