@@ -22,8 +22,9 @@ public sealed class ResearchMarkdownProvider : IGroundingSourceProvider
         if (string.IsNullOrWhiteSpace(country))
             return Task.FromResult(new GroundingPayload(TierKey, "(no country parameter — research markdown skipped)", []));
 
-        var eraDir = Path.Combine(_researchRoot, "eras", country.ToLowerInvariant());
-        if (!Directory.Exists(eraDir))
+        var erasRoot = Path.GetFullPath(Path.Combine(_researchRoot, "eras"));
+        var eraDir = Path.GetFullPath(Path.Combine(erasRoot, country.ToLowerInvariant()));
+        if (!eraDir.StartsWith(erasRoot + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !Directory.Exists(eraDir))
             return Task.FromResult(new GroundingPayload(TierKey, $"(no research directory found at eras/{country.ToLowerInvariant()})", []));
 
         var sb = new System.Text.StringBuilder();
