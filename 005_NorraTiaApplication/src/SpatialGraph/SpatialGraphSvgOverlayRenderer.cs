@@ -12,13 +12,13 @@ public sealed class SpatialGraphSvgOverlayRenderer : ISpatialGraphOverlayRendere
         // point index, so an issue on "n1" outlines node "N1".
         Dictionary<string, List<SpatialGraphValidationIssue>> issueBySubject = (issues ?? Array.Empty<SpatialGraphValidationIssue>())
             .Where(i => !string.IsNullOrWhiteSpace(i.SubjectId))
-            .GroupBy(i => i.SubjectId!)
+            .GroupBy(i => i.SubjectId!, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
 
         StringBuilder sb = new();
         // The view box pads the drawn area by 40 units on every side, so width and height grow by
         // 80; shapes and labels near the edge stay visible.
-        sb.AppendLine($"<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"{bounds.MinX - 40:0.##} {bounds.MinY - 40:0.##} {bounds.Width + 80:0.##} {bounds.Height + 80:0.##}\" role=\"img\">");
+        sb.AppendLine(FormattableString.Invariant($"<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"{bounds.MinX - 40:0.##} {bounds.MinY - 40:0.##} {bounds.Width + 80:0.##} {bounds.Height + 80:0.##}\" role=\"img\">"));
         sb.AppendLine("<style>");
         sb.AppendLine(".space{fill:none;stroke:#ccd3df;stroke-width:1}.edge{stroke:#41556f;stroke-width:3;fill:none}.node{fill:#f8fafc;stroke:#1f3a5f;stroke-width:2}.symbol{fill:#fff7d6;stroke:#7a5d00;stroke-width:2}.issue{stroke:#c1121f;stroke-width:4}.label{font:12px sans-serif;fill:#102033}.port{font:10px sans-serif;fill:#43617e}.issue-label{font:11px sans-serif;fill:#c1121f}</style>");
 
@@ -34,7 +34,7 @@ public sealed class SpatialGraphSvgOverlayRenderer : ISpatialGraphOverlayRendere
             }
 
             string issueClass = issueBySubject.ContainsKey(edge.Id) ? " issue" : string.Empty;
-            sb.AppendLine($"<line id=\"{Escape(edge.Id)}\" class=\"edge{issueClass}\" x1=\"{from.X:0.##}\" y1=\"{from.Y:0.##}\" x2=\"{to.X:0.##}\" y2=\"{to.Y:0.##}\" />");
+            sb.AppendLine(FormattableString.Invariant($"<line id=\"{Escape(edge.Id)}\" class=\"edge{issueClass}\" x1=\"{from.X:0.##}\" y1=\"{from.Y:0.##}\" x2=\"{to.X:0.##}\" y2=\"{to.Y:0.##}\" />"));
             DrawText(sb, (from.X + to.X) / 2, (from.Y + to.Y) / 2 - 6, edge.Source.PortName ?? "?", "port");
             DrawText(sb, (from.X + to.X) / 2, (from.Y + to.Y) / 2 + 8, edge.Target.PortName ?? "?", "port");
         }
@@ -47,7 +47,7 @@ public sealed class SpatialGraphSvgOverlayRenderer : ISpatialGraphOverlayRendere
             }
 
             string issueClass = issueBySubject.ContainsKey(symbol.Id) ? " issue" : string.Empty;
-            sb.AppendLine($"<rect id=\"{Escape(symbol.Id)}\" class=\"symbol{issueClass}\" x=\"{p.X - 14:0.##}\" y=\"{p.Y - 14:0.##}\" width=\"28\" height=\"28\" rx=\"4\" />");
+            sb.AppendLine(FormattableString.Invariant($"<rect id=\"{Escape(symbol.Id)}\" class=\"symbol{issueClass}\" x=\"{p.X - 14:0.##}\" y=\"{p.Y - 14:0.##}\" width=\"28\" height=\"28\" rx=\"4\" />"));
             DrawText(sb, p.X + 18, p.Y - 2, symbol.Kind, "label");
             DrawText(sb, p.X + 18, p.Y + 12, string.Join(",", symbol.Ports.Select(port => port.Name)), "port");
         }
@@ -60,7 +60,7 @@ public sealed class SpatialGraphSvgOverlayRenderer : ISpatialGraphOverlayRendere
             }
 
             string issueClass = issueBySubject.ContainsKey(node.Id) ? " issue" : string.Empty;
-            sb.AppendLine($"<circle id=\"{Escape(node.Id)}\" class=\"node{issueClass}\" cx=\"{p.X:0.##}\" cy=\"{p.Y:0.##}\" r=\"10\" />");
+            sb.AppendLine(FormattableString.Invariant($"<circle id=\"{Escape(node.Id)}\" class=\"node{issueClass}\" cx=\"{p.X:0.##}\" cy=\"{p.Y:0.##}\" r=\"10\" />"));
             DrawText(sb, p.X + 14, p.Y - 2, node.Name, "label");
             DrawText(sb, p.X + 14, p.Y + 12, node.Kind, "port");
         }
@@ -162,7 +162,7 @@ public sealed class SpatialGraphSvgOverlayRenderer : ISpatialGraphOverlayRendere
             return;
         }
 
-        sb.AppendLine($"<text class=\"{cssClass}\" x=\"{x:0.##}\" y=\"{y:0.##}\">{Escape(text)}</text>");
+        sb.AppendLine(FormattableString.Invariant($"<text class=\"{cssClass}\" x=\"{x:0.##}\" y=\"{y:0.##}\">{Escape(text)}</text>"));
     }
 
     private static string Escape(string value) => System.Net.WebUtility.HtmlEncode(value);
