@@ -1018,6 +1018,12 @@ public sealed class TrainControllerImportPreviewService : ITrainControllerImport
         // count it.
         plannedReplacement.IsSuperseded = true;
         plannedReplacement.SupersededByPlanCellId = cellPlan.PlanCellId;
+        // Target panel cells the superseded plan cell would have replaced carry over, so apply
+        // still soft-deletes them.
+        foreach (var inheritedReplacement in plannedReplacement.Replacements.Where(replacement => replacement.IsTargetCell))
+        {
+            cellPlan.Replacements.Add(inheritedReplacement);
+        }
     }
 
     private bool TryGetElementType(string? elementTypeCode, TrainControllerImportApplyPreviewBoardDto boardPlan, out ElementTypeDto? elementType)
