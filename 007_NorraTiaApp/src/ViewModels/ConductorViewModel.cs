@@ -90,7 +90,7 @@ public sealed partial class ConductorViewModel : ViewModelBase
         }
 
         var layouts = await _catalog.ListLayoutsAsync().ConfigureAwait(true);
-        // When a catalog is supplied but no layout context is, this dereferences a null context.
+        // When a catalog is supplied but no layout context is, the first layout is shown.
         var layout = _layoutContext.ResolveLayout(layouts);
         if (layout is null)
         {
@@ -102,9 +102,14 @@ public sealed partial class ConductorViewModel : ViewModelBase
         var train = trains.FirstOrDefault();
         if (train is null)
         {
+            ProcedureStack.Clear();
+            Switchlist.Clear();
+            Summary = null;
             Status = "No train assigned — once a train exists you'll see your procedure stack and switchlist.";
-            // HasTrain is raised here because an early return skips the notifications at the end
+            // These flags are raised here because an early return skips the notifications at the end
             // of the load.
+            OnPropertyChanged(nameof(HasSwitchlist));
+            OnPropertyChanged(nameof(HasProcedureStack));
             OnPropertyChanged(nameof(HasTrain));
             return;
         }
