@@ -197,7 +197,7 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase
             IsPrimary: IsPrimary,
             IsEnabled: IsEnabled,
             AutoConnect: AutoConnect,
-            SortOrder: _editingId is null ? Connections.Count : Connections.Count(c => c.Id != _editingId));
+            SortOrder: _editingId is null ? Connections.Count : Connections.FirstOrDefault(c => c.Id == _editingId)?.SortOrder ?? Connections.Count);
 
         IsBusy = true;
         try
