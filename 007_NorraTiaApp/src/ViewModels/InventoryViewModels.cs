@@ -63,7 +63,9 @@ public sealed partial class InventoryViewModel : ViewModelBase
     private async Task LoadAsync()
     {
         if (_catalog is null) { Status = "Inventory is unavailable offline."; return; }
-        IReadOnlyList<RosterItem> items = await _catalog.ListRollingStockAsync();
+        IReadOnlyList<RosterItem> items;
+        try { items = await _catalog.ListRollingStockAsync(); }
+        catch (Exception) { Status = "Could not load inventory. Try refreshing."; return; }
         // Clearing before AddRange makes a refresh replace the cached roster rather than append to
         // it.
         _allItems.Clear();
