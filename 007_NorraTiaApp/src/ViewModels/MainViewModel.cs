@@ -201,7 +201,10 @@ public sealed partial class MainViewModel : ViewModelBase, System.IDisposable
             _loadingInitial = true;
             SelectedLayout = current;
             _loadingInitial = false;
-            await LoadPanelAsync(current, CancellationToken.None);
+            _loadCts?.Cancel();
+            _loadCts?.Dispose();
+            _loadCts = new CancellationTokenSource();
+            await LoadPanelAsync(current, _loadCts.Token);
         }
     }
 
