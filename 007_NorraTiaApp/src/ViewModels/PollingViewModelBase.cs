@@ -80,7 +80,14 @@ public abstract partial class PollingViewModelBase : ViewModelBase, IActivatable
             {
                 // The refresh writes observable collections bound to the view, so it is marshalled
                 // onto the UI thread.
-                await Dispatcher.UIThread.InvokeAsync(() => RefreshNow());
+                try
+                {
+                    await Dispatcher.UIThread.InvokeAsync(() => RefreshNow());
+                }
+                catch (Exception) when (!ct.IsCancellationRequested)
+                {
+                    // A failed tick is skipped; the next tick tries again.
+                }
             }
         }
         catch (OperationCanceledException)
