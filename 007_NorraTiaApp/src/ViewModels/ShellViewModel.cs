@@ -46,8 +46,8 @@ public sealed partial class ShellViewModel : ViewModelBase
         // Reads the supplied platform, not the fallback; with none given, Control and Alt+Left are
         // used.
         var mod = platform?.IsMacOS == true ? KeyModifiers.Meta : KeyModifiers.Control;
-        // With no platform supplied this is true; otherwise it follows IsMobile as given.
-        ShowNavRail = platform?.IsMobile ?? true; // mobile: the tab bar carries navigation (T5–T10)
+        // With no platform supplied this is true; otherwise it is the inverse of IsMobile.
+        ShowNavRail = platform?.IsMobile != true; // mobile: the tab bar carries navigation (T5–T10)
         BackShortcut = platform?.IsMacOS == true
             ? new KeyGesture(Key.OemOpenBrackets, KeyModifiers.Meta)
             : new KeyGesture(Key.Left, KeyModifiers.Alt);
