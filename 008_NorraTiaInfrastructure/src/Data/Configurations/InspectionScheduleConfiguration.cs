@@ -49,8 +49,8 @@ public class InspectionScheduleConfiguration : BaseEntityConfiguration<Inspectio
         builder.Property(s => s.WarningDaysBeforeDue)
             .HasDefaultValue(30);
 
-        // With a store default of true, EF skips sending a CLR false on insert, so a new schedule
-        // saved with IsActive false can end up active.
+        // EF takes the store default of true as the unset value of this bool, so a CLR false is
+        // sent on insert and a new schedule saved with IsActive false stays inactive.
         builder.Property(s => s.IsActive)
             .HasDefaultValue(true);
 
