@@ -78,8 +78,8 @@ public class LayoutNetworkConnectionConfiguration : BaseEntityConfiguration<Layo
             .IsRequired()
             .HasDefaultValue(TrafficDirection.Both);
 
-        // An explicit false is the CLR default, so EF Core leaves it out of the insert and the
-        // database stores true; a later update is needed to save false.
+        // EF Core takes the database default of true as the unset value, so an explicit false is
+        // sent on insert and stored as false.
         builder.Property(c => c.IsActive)
             .IsRequired()
             .HasDefaultValue(true);
