@@ -46,15 +46,18 @@ public class LayoutTrafficProfileConfiguration : BaseEntityConfiguration<LayoutT
         // values are not checked against each other.
         builder.Property(p => p.TypicalTrainLengthCars)
             .IsRequired()
-            .HasDefaultValue(20);
+            .HasDefaultValue(20)
+            .ValueGeneratedNever();
 
         builder.Property(p => p.MaxTrainLengthCars)
             .IsRequired()
-            .HasDefaultValue(25);
+            .HasDefaultValue(25)
+            .ValueGeneratedNever();
 
         builder.Property(p => p.MinMainlineRadiusInches)
             .IsRequired()
-            .HasDefaultValue(22);
+            .HasDefaultValue(22)
+            .ValueGeneratedNever();
 
         // Industry handling
         builder.Property(p => p.HandlesIntermodal)
@@ -92,32 +95,39 @@ public class LayoutTrafficProfileConfiguration : BaseEntityConfiguration<LayoutT
         // Capacity settings
         builder.Property(p => p.DailyCarCapacity)
             .IsRequired()
-            .HasDefaultValue(100);
+            .HasDefaultValue(100)
+            .ValueGeneratedNever();
 
         builder.Property(p => p.DailyTrainCapacity)
             .IsRequired()
-            .HasDefaultValue(10);
+            .HasDefaultValue(10)
+            .ValueGeneratedNever();
 
         builder.Property(p => p.YardCapacityCars)
             .IsRequired()
-            .HasDefaultValue(50);
+            .HasDefaultValue(50)
+            .ValueGeneratedNever();
 
         builder.Property(p => p.IndustrySpotCount)
             .IsRequired()
-            .HasDefaultValue(10);
+            .HasDefaultValue(10)
+            .ValueGeneratedNever();
 
         // Session preferences
         builder.Property(p => p.TypicalSessionMinutes)
             .IsRequired()
-            .HasDefaultValue(180);
+            .HasDefaultValue(180)
+            .ValueGeneratedNever();
 
         builder.Property(p => p.TrainsPerSession)
             .IsRequired()
-            .HasDefaultValue(10);
+            .HasDefaultValue(10)
+            .ValueGeneratedNever();
 
         builder.Property(p => p.SessionsPerMonth)
             .IsRequired()
-            .HasDefaultValue(1);
+            .HasDefaultValue(1)
+            .ValueGeneratedNever();
 
         // Car type preferences
         builder.Property(p => p.PrimaryEra)
