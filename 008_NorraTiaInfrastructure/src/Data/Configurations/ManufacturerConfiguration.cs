@@ -34,7 +34,7 @@ public class ManufacturerConfiguration : IEntityTypeConfiguration<Manufacturer>
         builder.Property(m => m.Website)
             .HasMaxLength(500);
 
-        // The database supplies true when a new row leaves IsActive at false.
+        // EF takes the database default of true as the unset value, so an explicit false is still inserted.
         builder.Property(m => m.IsActive)
             .IsRequired()
             .HasDefaultValue(true);
