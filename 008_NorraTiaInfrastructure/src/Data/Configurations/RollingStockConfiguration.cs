@@ -91,14 +91,15 @@ namespace NorraTia.Infrastructure.Data.Configurations
             builder.Property(rs => rs.Era)
                 .HasMaxLength(255);
                 
-            // No sentinel is set here, so an IntroducedEra equal to the enum's zero value is left
-            // out of the INSERT and the database default of Modern is stored instead. The value is
+            // The sentinel is -1, so an IntroducedEra equal to the enum's zero value is still
+            // written on INSERT, and the database default of Modern applies only when it is -1. The value is
             // stored as an int, so renumbering RailroadEra members changes the meaning of existing
             // rows.
             builder.Property(rs => rs.IntroducedEra)
                 .IsRequired()
                 .HasConversion<int>()
-                .HasDefaultValue(RailroadEra.Modern);
+                .HasDefaultValue(RailroadEra.Modern)
+                .HasSentinel((RailroadEra)(-1));
 
             // Stored as an int like IntroducedEra, so enum member numbers must stay stable. This
             // column has no default.
