@@ -95,9 +95,9 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<CommodityType> CommodityTypes { get; set; }
     /// <summary>
     /// The RailRoad namespace also has a BrakeSystem type, mapped further down as
-    /// RailRoadBrakeSystems. Any unqualified use must resolve to the type imported here.
+    /// RailRoadBrakeSystems. This set names the Transport type in full.
     /// </summary>
-    public DbSet<BrakeSystem> BrakeSystems { get; set; }
+    public DbSet<NorraTia.Domain.Entities.Transport.BrakeSystem> BrakeSystems { get; set; }
     public DbSet<BrakeSystemProfile> BrakeSystemProfiles { get; set; }
     public DbSet<CouplerType> CouplerTypes { get; set; }
     public DbSet<PickupOperation> PickupOperations { get; set; }
