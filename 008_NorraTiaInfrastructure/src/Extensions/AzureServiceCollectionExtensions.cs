@@ -300,9 +300,11 @@ public static class AzureServiceCollectionExtensions
     /// </summary>
     private static string ResolveAzureAiServicesApiKey(IConfiguration configuration)
     {
-        // A key that is present but whitespace does not fall back to the second setting; it fails
-        // the check below instead.
-        var apiKey = configuration["AzureAiServices:ApiKey"] ?? configuration["AzureOpenAI:ApiKey"];
+        // A key that is present but whitespace falls back to the second setting; if that is also
+        // blank, it fails the check below.
+        var apiKey = configuration["AzureAiServices:ApiKey"];
+        if (string.IsNullOrWhiteSpace(apiKey))
+            apiKey = configuration["AzureOpenAI:ApiKey"];
         if (string.IsNullOrWhiteSpace(apiKey))
         {
             throw new InvalidOperationException(
