@@ -241,7 +241,7 @@ public class AchievementProgressService : IAchievementProgressService
             CurrentStreakCriteria c => Math.Min(100, (int)((stats.CurrentStreak / (decimal)c.Days) * 100)),
             TotalPointsCriteria c => Math.Min(100, (int)((stats.TotalPoints / (decimal)c.Points) * 100)),
             DailyPuzzleCountCriteria c => Math.Min(100, (int)((stats.DailyPuzzleCount / (decimal)c.Count) * 100)),
-            DailyPuzzleRankCriteria c => stats.BestDailyPuzzleRank <= c.Rank ? 100 : 0,
+            DailyPuzzleRankCriteria c => stats.BestDailyPuzzleRank > 0 && stats.BestDailyPuzzleRank <= c.Rank ? 100 : 0,
             DailyPuzzlePerfectCriteria => stats.HasPerfectPuzzle ? 100 : 0,
             CertificationCountCriteria c => Math.Min(100, (int)((stats.CertificationCount / (decimal)c.Count) * 100)),
             CertificationAllTypesCriteria => stats.HasAllCertificationTypes ? 100 : 0,
