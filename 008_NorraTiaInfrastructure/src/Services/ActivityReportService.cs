@@ -217,7 +217,7 @@ public class ActivityReportService : IActivityReportService
                                r.DeletedAt == null &&
                                (userId == null || r.CreatedBy == userId))
                     .OrderByDescending(r => r.CreatedAt)
-                    .Take(take * 2)
+                    .Take(skip + take)
                     .Select(r => new
                     {
                         r.Id,
@@ -263,7 +263,7 @@ public class ActivityReportService : IActivityReportService
                                p.DeletedAt == null &&
                                (userId == null || p.CreatedBy == userId))
                     .OrderByDescending(p => p.CreatedAt)
-                    .Take(take * 2)
+                    .Take(skip + take)
                     .Select(p => new
                     {
                         p.Id,
@@ -327,7 +327,7 @@ public class ActivityReportService : IActivityReportService
                                 mr.DeletedAt == null &&
                                 (userId == null || mr.CreatedBy == userId))
                     .OrderByDescending(mr => mr.CreatedAt)
-                    .Take(take * 2)
+                    .Take(skip + take)
                     .Select(mr => new
                     {
                         mr.Id,
@@ -555,10 +555,13 @@ public class ActivityReportService : IActivityReportService
     {
         try
         {
+            var startDate = DateTime.UtcNow.AddDays(-days);
+
             // Get photo counts per rolling stock (acts as "interactions")
             var photoCounts = await _context.Photos
                 .IgnoreQueryFilters()
                 .Where(p => p.OrganizationId == organizationId && 
+                           p.CreatedAt >= startDate &&
                            p.DeletedAt == null &&
                            p.EntityType == nameof(RollingStock))
                 .GroupBy(p => p.EntityId)
@@ -569,6 +572,7 @@ public class ActivityReportService : IActivityReportService
             var maintenanceCounts = await _context.MaintenanceRecords
                 .IgnoreQueryFilters()
                 .Where(mr => mr.OrganizationId == organizationId && 
+                            mr.CreatedAt >= startDate &&
                             mr.DeletedAt == null)
                 .GroupBy(mr => mr.InventoryItemId)
                 .Select(g => new { RollingStockId = g.Key, Count = g.Count() })
