@@ -241,9 +241,9 @@ public class ApplicationInsightsService : IApplicationInsightsService
                             for (int i = 0; i < Math.Min(columnNames.Count, values.Count); i++)
                             {
                                 // The JsonElement values point into the document, which is
-                                // disposed on return, so they must be cloned before being used
+                                // disposed on return, so they are cloned to remain usable
                                 // after this method.
-                                dict[columnNames[i]] = values[i];
+                                dict[columnNames[i]] = values[i].Clone();
                             }
 
                             results.Add(dict);
