@@ -89,11 +89,12 @@ public class AuditService : IAuditService
         string failureReason,
         CancellationToken cancellationToken = default)
     {
+        LoginAudit? audit = null;
         try
         {
             var location = await GetLocationFromIpAsync(ipAddress, cancellationToken);
             
-            var audit = new LoginAudit
+            audit = new LoginAudit
             {
                 Id = Guid.NewGuid(),
                 UserId = userId ?? Guid.Empty,
@@ -121,6 +122,8 @@ public class AuditService : IAuditService
         {
             // Swallowed like the success path, so a failed audit write never changes the login
             // outcome the caller reports.
+            if (audit != null)
+                _dbContext.Entry(audit).State = EntityState.Detached;
             _logger.LogError(ex, "Failed to log login failure audit for {Email}", email);
         }
     }
