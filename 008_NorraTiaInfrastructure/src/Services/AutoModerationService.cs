@@ -309,6 +309,7 @@ public class AutoModerationService : IAutoModerationService
                 existingSettings.DuplicateContentWindow = settings.DuplicateContentWindow;
                 existingSettings.MaxPostsPerMinute = settings.MaxPostsPerMinute;
                 existingSettings.MaxUrlsPerPost = settings.MaxUrlsPerPost;
+                existingSettings.MinPostLength = settings.MinPostLength;
                 existingSettings.ProfanityFilterMode = settings.ProfanityFilterMode;
                 existingSettings.ToxicityThreshold = settings.ToxicityThreshold;
                 existingSettings.UseAIDetection = settings.UseAIDetection;
@@ -318,6 +319,7 @@ public class AutoModerationService : IAutoModerationService
                 existingSettings.AutoBanThreshold = settings.AutoBanThreshold;
                 existingSettings.BanDurationDays = settings.BanDurationDays;
                 existingSettings.PermanentBanThreshold = settings.PermanentBanThreshold;
+                existingSettings.ReportTimeWindowDays = settings.ReportTimeWindowDays;
                 existingSettings.UpdatedAt = UtcNow;
             }
 
