@@ -395,7 +395,7 @@ public class AzureBlobStorageService : IStorageService
 
     /// <summary>
     /// Splits a blob URL or relative upload path into container and blob name. Blob name segments
-    /// are kept as they are in the URL path and are not unescaped.
+    /// are unescaped from the URL path.
     /// </summary>
     private (string Container, string BlobName) ParseBlobUrl(string fileUrl)
     {
@@ -410,7 +410,7 @@ public class AzureBlobStorageService : IStorageService
         var uri = new Uri(fileUrl);
         // Split with a limit of 3 keeps any further slashes inside the last segment, so the blob
         // name survives intact. For "/photos/a/b/c.jpg" the segments are "photos" and "a/b/c.jpg".
-        var segments = uri.AbsolutePath.TrimStart('/').Split('/', 3);
+        var segments = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/').Split('/', 3);
 
         // Emulator URLs carry the account name as the first path segment, so the container and
         // blob shift one place to the right.
@@ -426,7 +426,7 @@ public class AzureBlobStorageService : IStorageService
         }
 
         _logger.LogWarning("Could not parse blob URL: {FileUrl}", fileUrl);
-        return (_containerName, uri.AbsolutePath.TrimStart('/'));
+        return (_containerName, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
     }
 
     /// <summary>
@@ -532,7 +532,7 @@ public class AzureBlobStorageService : IStorageService
             // Parsing repeats ParseBlobUrl but returns the input on a short path instead of
             // falling back to the configured container.
             var uri = new Uri(fileUrl);
-            var segments = uri.AbsolutePath.TrimStart('/').Split('/', 3);
+            var segments = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/').Split('/', 3);
 
             string container, blobName;
             if (segments.Length >= 3 && segments[0] == "devstoreaccount1")
@@ -690,16 +690,21 @@ public class AzureBlobStorageService : IStorageService
     }
 
     /// <summary>
-    /// The folder argument is ignored, so the file lands at GUID/fileName at the container root.
+    /// The file lands at folder/GUID/fileName, or GUID/fileName when no folder is given.
     /// </summary>
-    public Task<string> UploadAsync(
+    public async Task<string> UploadAsync(
         Stream stream,
         string fileName,
         string contentType,
         string folder,
         CancellationToken cancellationToken = default)
     {
-        return UploadFileAsync(stream, fileName, contentType, cancellationToken);
+        var blobName = string.IsNullOrEmpty(folder)
+            ? $"{Guid.NewGuid()}/{fileName}"
+            : $"{folder}/{Guid.NewGuid()}/{fileName}";
+        var blobClient = _containerClient.GetBlobClient(blobName);
+        await blobClient.UploadAsync(stream, new BlobUploadOptions { HttpHeaders = new BlobHttpHeaders { ContentType = contentType } }, cancellationToken);
+        return blobClient.Uri.AbsoluteUri;
     }
 
     public async Task<bool> DeleteAsync(string fileUrl, CancellationToken cancellationToken = default)
