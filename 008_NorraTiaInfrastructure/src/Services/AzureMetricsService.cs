@@ -201,7 +201,7 @@ public class AzureMetricsService : IAzureMetricsService
                 // Get most recent value
                 var latestValue = metric.TimeSeries
                     .SelectMany(ts => ts.Values)
-                    .Where(v => v.Average.HasValue)
+                    .Where(v => v.Average.HasValue || v.Total.HasValue)
                     .OrderByDescending(v => v.TimeStamp)
                     .FirstOrDefault();
 
@@ -219,8 +219,8 @@ public class AzureMetricsService : IAzureMetricsService
                             storagePercent = latestValue.Average ?? 0;
                             break;
                         case "connection_successful":
-                            // This case reads Total, but the filter above only admits buckets that
-                            // have Average. A bucket counts only if it carries both.
+                            // This case reads Total. The filter above admits buckets that carry
+                            // either Average or Total.
                             connections = (int)(latestValue.Total ?? 0);
                             break;
                     }
@@ -557,7 +557,7 @@ public class AzureMetricsService : IAzureMetricsService
                 CpuPercentage = Math.Round(Math.Min(cpuPercent, 100), 1),
                 MemoryPercentage = Math.Round(Math.Min(memoryPercent, 100), 1),
                 RequestsTotal = requests,
-                RequestsPerMinute = requests / 15,
+                RequestsPerMinute = requests / 5,
                 AvgResponseTimeMs = Math.Round(responseTime, 1),
                 Http5xxErrors = http5xx,
                 Http4xxErrors = http4xx,
