@@ -110,11 +110,11 @@ public class CarCardPdfService : ICarCardPdfService
     /// </summary>
     private static CardLayout ResolveCardLayout(CarCardSize size) => size switch
     {
-        // 4.0" x 2.125" — 1 per column × 5 rows = 5 per page
-        CarCardSize.Large => new CardLayout(288f, 153f, Columns: 1, Rows: 5, SpacingPt: 18f, DefaultCardsPerPage: 5),
+        // 4.0" x 2.125" — 1 per column × 4 rows = 4 per page
+        CarCardSize.Large => new CardLayout(288f, 153f, Columns: 1, Rows: 4, SpacingPt: 18f, DefaultCardsPerPage: 4),
 
-        // 3.0" x 5.0" — 1 per column × 3 rows = 3 per page
-        CarCardSize.Medium => new CardLayout(216f, 360f, Columns: 1, Rows: 3, SpacingPt: 18f, DefaultCardsPerPage: 3),
+        // 3.0" x 5.0" — 2 per column × 1 row = 2 per page
+        CarCardSize.Medium => new CardLayout(216f, 360f, Columns: 2, Rows: 1, SpacingPt: 18f, DefaultCardsPerPage: 2),
 
         // 3.0" x 2.0" — 2 per column × 4 rows = 8 per page
         CarCardSize.Small => new CardLayout(216f, 144f, Columns: 2, Rows: 4, SpacingPt: 18f, DefaultCardsPerPage: 8),
@@ -154,15 +154,17 @@ public class CarCardPdfService : ICarCardPdfService
             for (int j = 0; j < cardsPerPage && (i + j) < waybillList.Count; j++)
             {
                 var waybill = waybillList[i + j];
-                // Waybills always use a fixed 3-column grid of 180 × 144pt cards, independent of
-                // WaybillsPerPage. At 3 across, a row is 3 × 180 + 2 × 12 = 564pt wide.
+                // Waybills always use a fixed 3-column grid of 144pt-high cards, independent of
+                // WaybillsPerPage. Card width is at most 180pt and narrows so 3 across fit the
+                // printable width.
                 var col = j % 3;
                 var row = j / 3;
+                var fitWidth = Math.Min(cardWidth, (page.GetClientSize().Width - 2 * spacing) / 3);
 
-                var x = col * (cardWidth + spacing);
+                var x = col * (fitWidth + spacing);
                 var y = row * (cardHeight + spacing);
 
-                DrawWaybill(graphics, waybill, x, y, cardWidth, cardHeight, options);
+                DrawWaybill(graphics, waybill, x, y, fitWidth, cardHeight, options);
             }
         }
 
@@ -304,7 +306,9 @@ public class CarCardPdfService : ICarCardPdfService
                 graphics.DrawRectangle(new PdfPen(PdfBrushes.Black, 0.5f), new RectangleF(col5, y, 12, 12));
                 if (move.Status == Domain.Enums.RailCommand.SwitchMoveStatus.Completed)
                 {
-                    graphics.DrawString("✓", bodyFont, PdfBrushes.Black, new PointF(col5 + 1, y));
+                    var checkPen = new PdfPen(PdfBrushes.Black, 1f);
+                    graphics.DrawLine(checkPen, col5 + 2, y + 6, col5 + 5, y + 10);
+                    graphics.DrawLine(checkPen, col5 + 5, y + 10, col5 + 10, y + 2);
                 }
             }
 
