@@ -154,7 +154,7 @@ public partial class CarForwardingService : ICarForwardingService
         {
             TotalCarCards = carCards.Count,
             ActiveCars = carCards.Count(c => c.Status == CarCardStatus.Active),
-            CarsInTransit = waybills.Count(w => w.CurrentStep?.IsLoaded == true),
+            CarsInTransit = waybills.Count(w => w.Status == WaybillStatus.InTransit),
             CarsAtIndustries = carCards.Count(c => c.CurrentLocationId != null),
             CarsReadyForPickup = waybills.Count(w => w.CurrentStep?.IsLoaded == true),
             BadOrderCars = carCards.Count(c => c.Status == CarCardStatus.BadOrder),
