@@ -171,6 +171,12 @@ public partial class CarForwardingService : ICarForwardingService
                                 "Car " + car.ReportingMarks + ": destination industry has no bound operations location (unbound node); skipped.");
                             continue;
                         }
+                        if (destination.Id == car.CurrentLocationId)
+                        {
+                            diagnostics.Add(
+                                $"Car {car.ReportingMarks}: waybill destination '{destination.Name}' is the car's current location; no move.");
+                            continue;
+                        }
                     }
                     else
                     {
