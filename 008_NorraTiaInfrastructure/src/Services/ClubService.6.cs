@@ -109,7 +109,8 @@ public partial class ClubService : IClubService
         {
             // The role check runs after the quota and duplicate checks but before Add, so a
             // rejected announcement leaves nothing tracked or saved.
-            if (membership.Role == OrganizationRole.Owner || membership.Role == OrganizationRole.Staff)
+            if (membership.Role == OrganizationRole.Owner || membership.Role == OrganizationRole.Staff
+                || membership.Role == OrganizationRole.Moderator)
             {
                 post.IsPinned = true;
             }
