@@ -65,8 +65,7 @@ public partial class ClubService : IClubService
 
         await using var context = await _contextFactory.CreateDbContextAsync();
 
-        // Only the query is lower-cased; Name and Description are passed into the comparison
-        // unchanged.
+        // The query and the stored Name and Description are all lower-cased before comparison.
         var lowerQuery = query.ToLowerInvariant();
         // The Description null check keeps clubs with no description matchable by Name alone.
         // Ordering happens before Take, so the limit keeps the largest clubs; a limit of 0 returns
@@ -75,9 +74,9 @@ public partial class ClubService : IClubService
             .Where(c => c.Type == OrgType.Club
                         && c.DeletedAt == null
                         && c.ClubPrivacy != ClubPrivacy.Private
-                        && (c.Name.Contains(lowerQuery)
+                        && (c.Name.ToLower().Contains(lowerQuery)
                             || (c.Description != null
-                                && c.Description.Contains(lowerQuery))))
+                                && c.Description.ToLower().Contains(lowerQuery))))
             .OrderByDescending(c => c.ClubMemberCount)
             .Take(limit)
             .ToListAsync();
