@@ -166,7 +166,7 @@ public partial class ClubService : IClubService
         }
 
         existing.UpdateDetails(
-            name: club.Name!,
+            name: string.IsNullOrWhiteSpace(club.Name) ? existing.Name! : club.Name,
             type: OrganizationType.Club,
             description: club.Description);
 
