@@ -211,7 +211,7 @@ public sealed class CodeGenerationService : ICodeGenerationService
             case "barcode":
                 format = Map1D(barcodeType);
                 // If XDimensionMm provided, compute Width ~ modules * px; width param ignored by some formats but keep size reasonable
-                var px = request.XDimensionMm.HasValue ? PixelsFromMm(request.XDimensionMm.Value) : 2; // default ~narrow bar
+                var px = request.XDimensionMm.HasValue ? Math.Max(1, (int)Math.Round((double)request.XDimensionMm.Value / 25.4 * 300.0)) : 2; // default ~narrow bar
                 var height = request.BarHeightMm.HasValue ? PixelsFromMm(request.BarHeightMm.Value) : PixelsFromMm(request.SizeMm);
                 // Width is about 100 modules times the module pixels, never below 128 px. Height
                 // is never below 48 px.
