@@ -121,7 +121,6 @@ public class DesktopServiceAuthService : IDesktopServiceAuthService
 
         // Find the registration with matching API key hash
         var registration = await _dbContext.DesktopServiceRegistrations
-            .Include(r => r)
             .Join(_dbContext.ApiKeys,
                 reg => reg.ApiKeyId,
                 key => key.Id,
