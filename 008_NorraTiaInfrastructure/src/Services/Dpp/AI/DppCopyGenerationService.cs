@@ -244,8 +244,8 @@ public class DppCopyGenerationService : IDppCopyGenerationService
 
     public async Task<GeneratedEmailSequence> GenerateEmailSequenceAsync(EmailSequenceRequest request, CancellationToken ct = default)
     {
-        // The caller's DaysBetweenEmails list wins when it is given. Otherwise the offsets are 0,
-        // 2, 4, then 7 for every email after that. For example, 5 emails give [0, 2, 4, 7, 7].
+        // The caller's DaysBetweenEmails list wins when it is given. Otherwise the gaps are 0,
+        // 2, 4, then 7 for every email after that. For example, 5 emails give send days [0, 2, 6, 13, 20].
         var daysBetween = request.DaysBetweenEmails ?? Enumerable.Range(0, request.NumberOfEmails)
             .Select(i => i == 0 ? 0 : i == 1 ? 2 : i == 2 ? 4 : 7)
             .ToList();
@@ -281,17 +281,19 @@ public class DppCopyGenerationService : IDppCopyGenerationService
             if (emails != null)
             {
                 // Sequence numbers come from array position, not from the model's
-                // "sequence_number" field. An email past the end of the offset list gets day 7.
+                // "sequence_number" field. An email past the end of the gap list gets a 7-day gap.
+                var sendDay = 0;
                 for (int i = 0; i < emails.Count; i++)
                 {
                     var email = emails[i];
+                    sendDay += i < daysBetween.Count ? daysBetween[i] : 7;
                     sequence.Emails.Add(new GeneratedEmail
                     {
                         SequenceNumber = i + 1,
                         Subject = email.TryGetProperty("subject", out var s) ? s.GetString() ?? "" : "",
                         PreheaderText = email.TryGetProperty("preheader", out var p) ? p.GetString() : null,
                         Body = email.TryGetProperty("body", out var b) ? b.GetString() ?? "" : "",
-                        SendDayOffset = i < daysBetween.Count ? daysBetween[i] : 7
+                        SendDayOffset = sendDay
                     });
                 }
             }
