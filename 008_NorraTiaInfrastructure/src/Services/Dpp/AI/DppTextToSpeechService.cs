@@ -484,17 +484,16 @@ public class DppTextToSpeechService : IDppTextToSpeechService
 
     private static string GetGoogleGender(string voiceId)
     {
-        // The female markers are checked first, so an id matching both groups returns FEMALE. An
-        // id matching neither returns NEUTRAL.
-        if (voiceId.Contains("-A", StringComparison.OrdinalIgnoreCase) ||
-            voiceId.Contains("-C", StringComparison.OrdinalIgnoreCase) ||
-            voiceId.Contains("-E", StringComparison.OrdinalIgnoreCase) ||
-            voiceId.Contains("-G", StringComparison.OrdinalIgnoreCase))
+        // An id ending in none of these letters returns NEUTRAL.
+        if (voiceId.EndsWith("-A", StringComparison.OrdinalIgnoreCase) ||
+            voiceId.EndsWith("-C", StringComparison.OrdinalIgnoreCase) ||
+            voiceId.EndsWith("-E", StringComparison.OrdinalIgnoreCase) ||
+            voiceId.EndsWith("-G", StringComparison.OrdinalIgnoreCase))
             return "FEMALE";
-        if (voiceId.Contains("-B", StringComparison.OrdinalIgnoreCase) ||
-            voiceId.Contains("-D", StringComparison.OrdinalIgnoreCase) ||
-            voiceId.Contains("-F", StringComparison.OrdinalIgnoreCase) ||
-            voiceId.Contains("-H", StringComparison.OrdinalIgnoreCase))
+        if (voiceId.EndsWith("-B", StringComparison.OrdinalIgnoreCase) ||
+            voiceId.EndsWith("-D", StringComparison.OrdinalIgnoreCase) ||
+            voiceId.EndsWith("-F", StringComparison.OrdinalIgnoreCase) ||
+            voiceId.EndsWith("-H", StringComparison.OrdinalIgnoreCase))
             return "MALE";
         return "NEUTRAL";
     }
