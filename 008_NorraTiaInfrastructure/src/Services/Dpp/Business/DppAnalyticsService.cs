@@ -158,13 +158,13 @@ public class DppAnalyticsService : IDppAnalyticsService
 
         // Calculate previous period for comparison
         var periodDuration = range.End - range.Start;
-        // The comparison window ends one day before the current start and starts one full duration
-        // earlier, both keeping the start's time of day. For a range from day 8 00:00 to day 14
-        // 00:00 (six days), it runs from day 2 00:00 to day 7 00:00.
+        // The comparison window ends just before the current start and starts one full duration
+        // earlier. For a range from day 8 00:00 to day 14 00:00 (six days), it runs from day 2
+        // 00:00 to just before day 8 00:00.
         var previousRange = new DateRange
         {
             Start = range.Start - periodDuration,
-            End = range.Start.AddDays(-1)
+            End = range.Start.AddTicks(-1)
         };
 
         var previousMetrics = await _dbContext.Set<DppCampaignMetrics>()
