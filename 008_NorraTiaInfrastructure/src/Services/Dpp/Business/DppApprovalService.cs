@@ -450,12 +450,25 @@ public class DppApprovalService : IDppApprovalService
             return true;
 
         var approverIds = request.Workflow.GetApproverUserIdList();
-        // An empty approver-id list means any user may approve; roles set on the workflow are not
-        // consulted here.
-        if (approverIds.Any() && !approverIds.Contains(userId))
+        var approverRoles = (request.Workflow.ApproverRoles ?? string.Empty)
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        // With neither approver ids nor approver roles configured, any user may approve; otherwise
+        // the user must be listed by id or hold one of the approver roles.
+        if (!approverIds.Any() && approverRoles.Length == 0)
+            return true;
+
+        if (approverIds.Contains(userId))
+            return true;
+
+        if (approverRoles.Length == 0)
             return false;
 
-        return true;
+        var user = await _userManager.FindByIdAsync(userId.ToString());
+        if (user == null)
+            return false;
+
+        var userRoles = await _userManager.GetRolesAsync(user);
+        return userRoles.Any(ur => approverRoles.Contains(ur, StringComparer.OrdinalIgnoreCase));
     }
 
     /// <summary>
