@@ -123,7 +123,7 @@ public class DppAttributionService : IDppAttributionService
             // Through this path a click is credited to at most one conversion.
             var clicks = await _dbContext.Set<DppClick>()
                 .Where(c => c.OrganizationId == organizationId && c.SessionId == request.SessionId && !c.IsConverted)
-                .OrderByDescending(c => c.ClickedAt)
+                .OrderBy(c => c.ClickedAt)
                 .ToListAsync(ct);
 
             if (clicks.Count > 0)
