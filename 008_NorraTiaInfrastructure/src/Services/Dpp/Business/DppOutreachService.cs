@@ -220,6 +220,10 @@ public class DppOutreachService : IDppOutreachService
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Failed to import collaborator from CSV line: {Line}", line);
+                foreach (var entry in _dbContext.ChangeTracker.Entries<DppCollaborator>().Where(e => e.State == EntityState.Added).ToList())
+                {
+                    entry.State = EntityState.Detached;
+                }
             }
         }
 
