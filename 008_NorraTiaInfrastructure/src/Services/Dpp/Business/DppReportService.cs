@@ -70,7 +70,7 @@ public class DppReportService : IDppReportService
                 TotalEngagement = aggregatedMetrics.TotalEngagements,
                 TotalReach = aggregatedMetrics.TotalImpressions,
                 EngagementRate = aggregatedMetrics.TotalImpressions > 0 
-                    ? (decimal)aggregatedMetrics.TotalEngagements / aggregatedMetrics.TotalImpressions * 100 
+                    ? (decimal)aggregatedMetrics.TotalEngagements / aggregatedMetrics.TotalImpressions
                     : 0
             };
 
@@ -87,7 +87,7 @@ public class DppReportService : IDppReportService
                         Impressions = p.Impressions,
                         Clicks = p.Clicks,
                         Conversions = p.Conversions,
-                        ClickThroughRate = p.Impressions > 0 ? (decimal)p.Clicks / p.Impressions * 100 : 0,
+                        ClickThroughRate = p.Impressions > 0 ? (decimal)p.Clicks / p.Impressions : 0,
                         Engagement = p.Engagements,
                         Reach = p.Impressions // Approximation
                     })
@@ -216,17 +216,17 @@ public class DppReportService : IDppReportService
         {
             sb.AppendLine("Summary");
             sb.AppendLine("Metric,Value");
-            // The C and N0 formats follow the current culture, so currency symbols, group
-            // separators and decimal separators can vary between hosts.
-            sb.AppendLine($"Total Spend,{report.Summary.TotalSpend:C}");
-            sb.AppendLine($"Total Impressions,{report.Summary.TotalImpressions:N0}");
-            sb.AppendLine($"Total Clicks,{report.Summary.TotalClicks:N0}");
-            sb.AppendLine($"Total Conversions,{report.Summary.TotalConversions:N0}");
+            // The F formats follow the current culture, so decimal separators can vary between
+            // hosts.
+            sb.AppendLine($"Total Spend,{report.Summary.TotalSpend:F2}");
+            sb.AppendLine($"Total Impressions,{report.Summary.TotalImpressions:F0}");
+            sb.AppendLine($"Total Clicks,{report.Summary.TotalClicks:F0}");
+            sb.AppendLine($"Total Conversions,{report.Summary.TotalConversions:F0}");
             sb.AppendLine($"Click-Through Rate,{report.Summary.ClickThroughRate:P2}");
-            sb.AppendLine($"Cost Per Click,{report.Summary.CostPerClick:C}");
-            sb.AppendLine($"Posts Published,{report.Summary.TotalPostsPublished:N0}");
-            sb.AppendLine($"Total Engagement,{report.Summary.TotalEngagement:N0}");
-            sb.AppendLine($"Total Reach,{report.Summary.TotalReach:N0}");
+            sb.AppendLine($"Cost Per Click,{report.Summary.CostPerClick:F2}");
+            sb.AppendLine($"Posts Published,{report.Summary.TotalPostsPublished:F0}");
+            sb.AppendLine($"Total Engagement,{report.Summary.TotalEngagement:F0}");
+            sb.AppendLine($"Total Reach,{report.Summary.TotalReach:F0}");
             sb.AppendLine($"Engagement Rate,{report.Summary.EngagementRate:P2}");
             sb.AppendLine();
         }
@@ -250,7 +250,7 @@ public class DppReportService : IDppReportService
             sb.AppendLine("Campaign,Platform,Status,Spend,Impressions,Clicks,Conversions,CTR,CPC");
             foreach (var c in report.CampaignData)
             {
-                sb.AppendLine($"{c.CampaignName},{c.Platform},{c.Status},{c.Spend:F2},{c.Impressions},{c.Clicks},{c.Conversions},{c.ClickThroughRate:P2},{c.CostPerClick:F2}");
+                sb.AppendLine($"{EscapeCsv(c.CampaignName)},{c.Platform},{c.Status},{c.Spend:F2},{c.Impressions},{c.Clicks},{c.Conversions},{c.ClickThroughRate:P2},{c.CostPerClick:F2}");
             }
             sb.AppendLine();
         }
@@ -269,6 +269,14 @@ public class DppReportService : IDppReportService
         _logger.LogInformation("Exported report {ReportId} to CSV", reportId);
         // The CSV is encoded as UTF-8 without a byte order mark.
         return Task.FromResult(Encoding.UTF8.GetBytes(sb.ToString()));
+    }
+
+    private static string EscapeCsv(string? value)
+    {
+        if (string.IsNullOrEmpty(value)) return string.Empty;
+        return value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0
+            ? $"\"{value.Replace("\"", "\"\"")}\""
+            : value;
     }
 
     /// <summary>
