@@ -200,7 +200,7 @@ public class DppAssetStorageService : IDppAssetStorageService
 
         var newAsset = await UploadAsync(
             stream,
-            newName ?? $"Copy of {sourceAsset.Name}",
+            newName ?? $"Copy of {sourceAsset.Name}{Path.GetExtension(sourceAsset.FileName)}",
             sourceAsset.AssetType,
             sourceAsset.OrganizationId,
             sourceAsset.Category,
