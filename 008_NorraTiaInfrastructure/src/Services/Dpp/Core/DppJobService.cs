@@ -97,6 +97,13 @@ public class DppJobService : IDppJobService
         var existingJob = await _dbContext.Set<DppBackgroundJob>()
             .FirstOrDefaultAsync(j => j.JobKey == jobKey && !string.IsNullOrEmpty(j.CronExpression), cancellationToken);
 
+        if (existingJob != null && existingJob.CronExpression != cronExpression)
+        {
+            // A changed schedule replaces the existing job with a new one
+            _dbContext.Set<DppBackgroundJob>().Remove(existingJob);
+            existingJob = null;
+        }
+
         if (existingJob != null)
         {
             // Update existing job
