@@ -180,8 +180,8 @@ public class DppCompetitorService : IDppCompetitorService
         {
             try
             {
-                // Every sync shares this context, so an entity left pending by a failed
-                // SaveChanges stays tracked and is saved again with the next account.
+                // Every sync shares this context, so entities left pending by a failed
+                // SaveChanges are cleared before the next account is synced.
                 await SyncAccountMetricsAsync(account.Id, cancellationToken);
             }
             catch (Exception ex)
@@ -189,6 +189,7 @@ public class DppCompetitorService : IDppCompetitorService
                 // A failing account is logged and skipped so the remaining accounts still sync; no
                 // exception reaches the caller.
                 _logger.LogError(ex, "Failed to sync metrics for account {AccountId}", account.Id);
+                _context.ChangeTracker.Clear();
             }
         }
     }
