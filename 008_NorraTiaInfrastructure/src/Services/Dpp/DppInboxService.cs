@@ -1,5 +1,6 @@
 using NorraTia.Application.Messaging.Queries;
 using NorraTia.Application.DTOs.Dpp;
+using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -247,18 +248,18 @@ public class DppInboxService : IDppInboxService
     };
 
     /// <summary>
-    /// Substring match, not whole words: "help" also hits "helpful", "sue" hits "issue" and
-    /// "pursue", "days" hits "Sunday". Urgent is checked first, so a message with both lists' words
+    /// Whole-word match: "help" does not hit "helpful", nor "sue" "issue" or "pursue", nor "days"
+    /// "Sunday". Urgent is checked first, so a message with both lists' words
     /// is Urgent. Returns Normal when nothing matches, never anything lower.
     /// </summary>
     private static DppInboxPriority DetectMessagePriority(string content)
     {
         var lower = content.ToLowerInvariant();
 
-        if (UrgentKeywords.Any(k => lower.Contains(k)))
+        if (UrgentKeywords.Any(k => Regex.IsMatch(lower, $@"\b{Regex.Escape(k)}\b")))
             return DppInboxPriority.Urgent;
 
-        if (HighPriorityKeywords.Any(k => lower.Contains(k)))
+        if (HighPriorityKeywords.Any(k => Regex.IsMatch(lower, $@"\b{Regex.Escape(k)}\b")))
             return DppInboxPriority.High;
 
         return DppInboxPriority.Normal;
