@@ -192,7 +192,7 @@ public class DppListeningService : IDppListeningService
     {
         // Check for duplicate
         var existing = await _context.DppListeningMentions
-            .FirstOrDefaultAsync(m => m.Platform == platform && m.ExternalId == externalId, cancellationToken);
+            .FirstOrDefaultAsync(m => m.QueryId == queryId && m.Platform == platform && m.ExternalId == externalId, cancellationToken);
             
         if (existing != null)
             return existing;
