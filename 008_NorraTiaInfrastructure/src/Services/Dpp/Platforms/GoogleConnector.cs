@@ -39,6 +39,32 @@ public class GoogleConnector : IGoogleConnector
         var client = await CreateGoogleAdsClientAsync(connectionId, ct);
         var customerId = await GetCustomerIdAsync(connectionId, ct);
         
+        string? budgetResourceName = null;
+        if (request.Budget.HasValue)
+        {
+            var budgetPayload = new
+            {
+                operations = new[]
+                {
+                    new
+                    {
+                        create = new
+                        {
+                            amountMicros = (long)(request.Budget.Value * 1000000),
+                            deliveryMethod = "STANDARD"
+                        }
+                    }
+                }
+            };
+            
+            var budgetContent = new StringContent(JsonSerializer.Serialize(budgetPayload), Encoding.UTF8, "application/json");
+            var budgetResponse = await client.PostAsync($"{GoogleAdsBaseUrl}/customers/{customerId}/campaignBudgets:mutate", budgetContent, ct);
+            await EnsureSuccessAsync(budgetResponse, ct);
+            
+            var budgetResult = await budgetResponse.Content.ReadFromJsonAsync<JsonElement>(ct);
+            budgetResourceName = budgetResult.GetProperty("results")[0].GetProperty("resourceName").GetString()!;
+        }
+        
         var payload = new
         {
             operations = new[]
@@ -50,7 +76,7 @@ public class GoogleConnector : IGoogleConnector
                         name = request.Name,
                         advertisingChannelType = request.AdvertisingChannelType,
                         status = request.Status,
-                        campaignBudget = request.Budget.HasValue ? $"customers/{customerId}/campaignBudgets/-1" : null,
+                        campaignBudget = budgetResourceName,
                         startDate = request.StartDate?.ToString("yyyy-MM-dd"),
                         endDate = request.EndDate?.ToString("yyyy-MM-dd")
                     }
@@ -326,7 +352,7 @@ public class GoogleConnector : IGoogleConnector
                         inStream = new
                         {
                             video = new { asset = request.VideoAd.VideoId },
-                            action = new { text = "Learn More", url = request.VideoAd.Headline }
+                            action = new { text = "Learn More", url = request.VideoAd.FinalUrls?.FirstOrDefault() }
                         }
                     },
                     finalUrls = request.VideoAd.FinalUrls,
@@ -1061,7 +1087,7 @@ public class GoogleConnector : IGoogleConnector
             language = $"languageConstants/{GetLanguageId(request.Language)}",
             geoTargetConstants = request.GeoTargetConstants ?? new List<string> { "geoTargetConstants/2840" }, // US
             keywordSeed = request.SeedKeywords.Count > 0 ? new { keywords = request.SeedKeywords } : null,
-            keywordPlanNetworkAndDate = !string.IsNullOrEmpty(request.SeedUrl) ? new { url = request.SeedUrl } : null,
+            urlSeed = !string.IsNullOrEmpty(request.SeedUrl) ? new { url = request.SeedUrl } : null,
             pageSize = request.MaxResults,
             includeAdultKeywords = request.IncludeAdultKeywords
         };
