@@ -281,21 +281,29 @@ public class LinkedInConnector : ILinkedInConnector
         var uploadInstructions = initResult.GetProperty("value").GetProperty("uploadInstructions").EnumerateArray().ToList();
         var videoUrn = initResult.GetProperty("value").GetProperty("video").GetString();
 
-        // Every upload instruction gets a PUT of the same stream object, and each StreamContent
-        // reads from the stream's current position.
+        // Every upload instruction gets a PUT of its own byte range of the stream, and the ETag of
+        // each part response is kept for the finalize request.
+        var partIds = new List<string>();
         foreach (var instruction in uploadInstructions)
         {
             var uploadUrl = instruction.GetProperty("uploadUrl").GetString();
+            var firstByte = instruction.GetProperty("firstByte").GetInt64();
+            var lastByte = instruction.GetProperty("lastByte").GetInt64();
 
-            using var content = new StreamContent(video);
+            var buffer = new byte[lastByte - firstByte + 1];
+            video.Seek(firstByte, SeekOrigin.Begin);
+            await video.ReadExactlyAsync(buffer, ct);
+
+            using var content = new ByteArrayContent(buffer);
             content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
             var uploadResponse = await client.PutAsync(uploadUrl!, content, ct);
             await EnsureSuccessAsync(uploadResponse, ct);
+            partIds.Add(uploadResponse.Headers.TryGetValues("ETag", out var etags) ? etags.FirstOrDefault() ?? string.Empty : string.Empty);
         }
 
         // Finalize upload
-        await client.PostAsJsonAsync(
+        var finalizeResponse = await client.PostAsJsonAsync(
             $"{RestBaseUrl}/videos?action=finalizeUpload",
             new Dictionary<string, object>
             {
@@ -303,9 +311,10 @@ public class LinkedInConnector : ILinkedInConnector
                 {
                     ["video"] = videoUrn,
                     ["uploadToken"] = string.Empty,
-                    ["uploadedPartIds"] = Array.Empty<string>()
+                    ["uploadedPartIds"] = partIds
                 }
             }, ct);
+        await EnsureSuccessAsync(finalizeResponse, ct);
 
         _logger.LogInformation("Uploaded video {VideoUrn} to LinkedIn", videoUrn);
         return videoUrn!;
