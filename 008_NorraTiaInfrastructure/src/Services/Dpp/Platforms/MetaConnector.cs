@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
@@ -1430,11 +1431,11 @@ public class MetaConnector : IMetaConnector
             // GetString. A numeric JSON value here would make GetString throw.
             insights.Impressions = first.TryGetProperty("impressions", out var imp) ? long.Parse(imp.GetString()!) : 0;
             insights.Clicks = first.TryGetProperty("clicks", out var clk) ? long.Parse(clk.GetString()!) : 0;
-            // decimal.Parse uses the current culture. A "12.34" spend depends on a culture whose
-            // decimal separator is a dot.
-            insights.Spend = first.TryGetProperty("spend", out var spend) ? decimal.Parse(spend.GetString()!) : 0;
-            insights.Ctr = first.TryGetProperty("ctr", out var ctr) ? decimal.Parse(ctr.GetString()!) : 0;
-            insights.Cpc = first.TryGetProperty("cpc", out var cpc) ? decimal.Parse(cpc.GetString()!) : 0;
+            // decimal.Parse uses the invariant culture, so a "12.34" spend is read with a dot as
+            // the decimal separator.
+            insights.Spend = first.TryGetProperty("spend", out var spend) ? decimal.Parse(spend.GetString()!, CultureInfo.InvariantCulture) : 0;
+            insights.Ctr = first.TryGetProperty("ctr", out var ctr) ? decimal.Parse(ctr.GetString()!, CultureInfo.InvariantCulture) : 0;
+            insights.Cpc = first.TryGetProperty("cpc", out var cpc) ? decimal.Parse(cpc.GetString()!, CultureInfo.InvariantCulture) : 0;
             insights.Reach = first.TryGetProperty("reach", out var reach) ? long.Parse(reach.GetString()!) : 0;
             insights.VideoViews = first.TryGetProperty("video_views", out var vv) ? int.Parse(vv.GetString()!) : 0;
             // Conversions are not a single field. They are summed from the "actions" array by
