@@ -314,7 +314,7 @@ public class SendGridConnector : ISendGridConnector
             {
                 DomainExists = resultObj.TryGetProperty("checks", out var checks) 
                     && checks.TryGetProperty("domain", out var domain) 
-                    && domain.TryGetProperty("has_valid_address_syntax", out var syntax) 
+                    && domain.TryGetProperty("has_mx_or_a_record", out var syntax) 
                     && syntax.GetBoolean(),
                 HasMxRecords = checks.TryGetProperty("domain", out var d) 
                     && d.TryGetProperty("has_mx_or_a_record", out var mx) 
