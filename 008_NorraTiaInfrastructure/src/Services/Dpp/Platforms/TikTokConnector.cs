@@ -93,7 +93,7 @@ public class TikTokConnector : ITikTokConnector
         {
             // FirstOrDefault on an empty JSON array gives a default JsonElement whose ValueKind is
             // Undefined. The check below is how an empty result is detected.
-            var video = videos.EnumerateArray().FirstOrDefault();
+            var video = videos.EnumerateArray().FirstOrDefault(v => v.TryGetProperty("id", out var vid) && vid.ValueKind == JsonValueKind.String && vid.GetString() == videoId);
             if (video.ValueKind != JsonValueKind.Undefined)
             {
                 return ParseVideoResponse(video, videoId);
