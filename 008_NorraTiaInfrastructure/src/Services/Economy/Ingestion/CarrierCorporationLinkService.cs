@@ -122,7 +122,7 @@ public sealed class CarrierCorporationLinkService
         var sep = qid.IndexOf(';');
         if (sep >= 0)
         {
-            qid = qid[..sep];
+            qid = qid[..sep].Trim();
         }
 
         return string.IsNullOrWhiteSpace(qid) ? null : qid;
