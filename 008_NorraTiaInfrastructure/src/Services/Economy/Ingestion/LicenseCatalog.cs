@@ -106,6 +106,11 @@ public static class LicenseCatalog
                 continue;
             }
 
+            if (c == '-' && lastWasDash)
+            {
+                continue;
+            }
+
             builder.Append(c);
             // A literal dash in the input counts as a separator for folding, so runs such as
             // "CC-_BY" collapse to a single dash.
