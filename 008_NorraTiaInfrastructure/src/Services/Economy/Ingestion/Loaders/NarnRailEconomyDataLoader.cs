@@ -415,7 +415,7 @@ public sealed class NarnRailEconomyDataLoader : IEconomyDataLoader
 
     /// <summary>
     ///   Sends repeated GET <c>query</c> requests to an NTAD / ArcGIS feature
-    ///   service URL, advancing <c>resultOffset</c> by the page size until a
+    ///   service URL, advancing <c>resultOffset</c> by the rows returned until a
     ///   page comes back empty, or comes back short while the server does not
     ///   signal <c>exceededTransferLimit: true</c>.
     ///
@@ -490,8 +490,8 @@ public sealed class NarnRailEconomyDataLoader : IEconomyDataLoader
                 yield break;
             }
 
-            // The offset moves by the requested page size, not by the number of features returned.
-            offset += _pageSize;
+            // The offset moves by the number of features returned, so a capped page skips no rows.
+            offset += featureCount;
         }
     }
 
