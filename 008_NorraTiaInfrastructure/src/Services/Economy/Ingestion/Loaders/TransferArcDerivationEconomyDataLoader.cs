@@ -122,7 +122,7 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
                     EconomyNodeType ntype = Enum.Parse<EconomyNodeType>((await db.EconomyNodes.FirstAsync(n => n.Id == portId, cancellationToken).ConfigureAwait(false)).NodeType);
                     // Node types with no Topology entry produce no arcs, and the scan moves on to
                     // the next facility code.
-                    if (!Topology.TryGetValue(ntype, out (EconomyMode from, EconomyMode to, decimal cap, int elast)[]? tier))
+                    if (!Topology.TryGetValue(ntype == EconomyNodeType.Seaport ? EconomyNodeType.Terminal : ntype, out (EconomyMode from, EconomyMode to, decimal cap, int elast)[]? tier))
                     {
                         continue;
                     }
@@ -132,6 +132,7 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
                     {
                         (EconomyMode mode, EconomyMode toMode, decimal cap, int elast)[] spec = tier;
                         EconomyNode? facility = await db.EconomyNodes.FirstAsync(n => n.Id == placeId, cancellationToken).ConfigureAwait(false);
+                        bool emitted = false;
                         foreach ((EconomyMode mode, EconomyMode toMode, decimal cap, int elast) route in spec)
                         {
                             (decimal from, decimal to) = (portNode.Latitude, portNode.Longitude);
@@ -189,11 +190,16 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
                                 Status = "Active",
                                 EvidenceUri = new Uri("https://www.usa.gov/government-works"),
                             });
+
+                            emitted = true;
                         }
 
-                        // This break runs after the first facility whether or not any arc was
-                        // emitted, so other facilities sharing the same code are never tried.
-                        break; // first matching intermodal for a given port identity is enough
+                        // This break runs once a facility has emitted arcs, so other facilities
+                        // sharing the same code are tried until one lies within range.
+                        if (emitted)
+                        {
+                            break; // first matching intermodal for a given port identity is enough
+                        }
                     }
 
                     // Once a code matches, the remaining codes are not scanned for this port, even
