@@ -110,6 +110,7 @@ public sealed class WikidataCarrierEconomyDataLoader : IEconomyDataLoader
     {
         // Paging is capped at MaxPages; with PageSize 1000 that is at most 200,000 rows (offsets 0
         // through 199,000). Rows past the cap are never fetched, and no error is raised.
+        var seenNames = new HashSet<string>(StringComparer.Ordinal);
         for (int page = 0; page < MaxPages; page++)
         {
             // The cancellation check runs before each page request. Cancellation is also passed to
@@ -135,7 +136,7 @@ public sealed class WikidataCarrierEconomyDataLoader : IEconomyDataLoader
             foreach (IReadOnlyDictionary<string, string> b in bindings)
             {
                 Carrier? c = TryMapCarrier(b);
-                if (c is not null) { carriers.Add(c); }
+                if (c is not null && seenNames.Add(c.Name)) { carriers.Add(c); }
             }
 
             // A page with raw rows but ZERO valid carriers yields nothing;
