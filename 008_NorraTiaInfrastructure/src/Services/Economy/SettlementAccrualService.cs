@@ -56,11 +56,12 @@ public class SettlementAccrualService : ISettlementAccrualService
             return new SettlementAccrualResult(layoutId, 0, 0, 0, 0, 0L);
         }
 
-        // Legs with a carrier whose scheduled sim-day window overlaps the period.
+        // Legs with a carrier whose scheduled sim-day window starts in the period, so a leg
+        // spanning several periods is accrued once, in the period where it starts.
         var legs = await _context.ShipmentLegs
             .Where(l => l.CarrierId != null
                      && l.ScheduledStartSimDate <= periodEnd
-                     && l.ScheduledEndSimDate >= periodStart)
+                     && l.ScheduledStartSimDate >= periodStart)
             .ToListAsync(ct);
         if (legs.Count == 0)
         {
