@@ -264,10 +264,10 @@ public class SettlementClearingService : ISettlementClearingService
         AddSignature(
             batchId: batch.Id,
             role: SettlementLedgerRole.Bank,
-            signerOrg: batch.OrganizationId,
+            signerOrg: SettlementSystem.ClearingBankOrganizationId,
             entryHash: entryHash,
             signedAt: signedAt);
-        // The counterparty counter-signs the same entry hash that the organization signed above.
+        // The counterparty counter-signs the same entry hash that the clearing bank signed above.
         AddSignature(
             batchId: batch.Id,
             role: SettlementLedgerRole.Carrier,
