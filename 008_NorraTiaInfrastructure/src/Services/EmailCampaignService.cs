@@ -133,8 +133,8 @@ public class EmailCampaignService : IEmailCampaignService
                             campaign.PlainTextBody != null ? PersonalizeContent(campaign.PlainTextBody, recipient) : null,
                             cancellationToken);
 
-                        // The message id is null when SendGrid returns a non-success status. The
-                        // record is still marked Sent, and webhook events can never match it.
+                        // A non-success status from SendGrid throws, so the record stays Pending
+                        // and is not counted.
                         emailRecipient.SendGridMessageId = sendGridMessageId;
                         emailRecipient.SentAt = DateTime.UtcNow;
                         emailRecipient.Status = EmailRecipientStatus.Sent;
@@ -301,7 +301,7 @@ public class EmailCampaignService : IEmailCampaignService
 
         var errorBody = await response.Body.ReadAsStringAsync(cancellationToken);
         _logger.LogError("SendGrid error: {StatusCode} - {Body}", response.StatusCode, errorBody);
-        return null;
+        throw new InvalidOperationException($"SendGrid returned status {response.StatusCode}");
     }
 
     /// <summary>
@@ -315,8 +315,8 @@ public class EmailCampaignService : IEmailCampaignService
 
         try
         {
-            // An invalid JSON segment throws and is caught below, which widens the audience to
-            // every active user rather than sending to nobody.
+            // An invalid JSON segment throws and is caught below, which yields no recipients
+            // rather than widening the audience.
             var segment = JsonSerializer.Deserialize<SegmentDefinition>(segmentDefinition);
 
             if (segment == null)
@@ -384,9 +384,8 @@ public class EmailCampaignService : IEmailCampaignService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error building recipient list from segment: {Segment}", segmentDefinition);
-            // Any failure while filtering, not only bad JSON, falls back to the full active-user
-            // list.
-            return await GetAllActiveUsersAsync(context, cancellationToken);
+            // Any failure while filtering, not only bad JSON, yields an empty recipient list.
+            return new List<EmailRecipientInfo>();
         }
 
         return recipients;
