@@ -184,7 +184,7 @@ public class EmailService : IEmailService
         // Simple template rendering with model properties
         foreach (var prop in model.GetType().GetProperties())
         {
-            var value = prop.GetValue(model)?.ToString() ?? string.Empty;
+            var value = Encode(prop.GetValue(model)?.ToString());
             template = template.Replace($"{{{{{prop.Name}}}}}", value);
         }
 
