@@ -236,8 +236,8 @@ public class EquipmentReferenceService : IEquipmentReferenceService
         // Check if product already exists in community catalog
         var existing = await _context.CommunityProductCatalog
             .FirstOrDefaultAsync(c =>
-                c.Manufacturer == item.Manufacturer &&
-                c.Sku == (item.CatalogNumber ?? item.ManufacturerSku) &&
+                c.Manufacturer == (item.Manufacturer ?? "Unknown") &&
+                c.Sku == (item.CatalogNumber ?? item.ManufacturerSku ?? item.ReportingMark) &&
                 c.DeletedAt == null,
                 cancellationToken);
 
