@@ -26,7 +26,7 @@ public class ExifStrippingService : IExifStrippingService
     /// </summary>
     public async Task<Stream> StripExifDataAsync(Stream inputStream, bool preserveDateTaken = true)
     {
-        // Keep a copy in case ImageSharp fails to decode the image
+        // Copy the input into a seekable buffer for decoding
         var backupStream = new MemoryStream();
         try
         {
@@ -75,8 +75,10 @@ public class ExifStrippingService : IExifStrippingService
                 }
             }
 
-            // Remove all EXIF data
+            // Remove all EXIF, XMP and IPTC data
             image.Metadata.ExifProfile = null;
+            image.Metadata.XmpProfile = null;
+            image.Metadata.IptcProfile = null;
 
             // If we have a date, preserve it in the metadata as DateTimeOriginal
             if (preserveDateTaken && dateTaken.HasValue)
@@ -101,9 +103,9 @@ public class ExifStrippingService : IExifStrippingService
         {
             _logger.LogError(ex, "Error stripping EXIF data from image");
 
-            // If decoding fails, return the original image unmodified as a stream
-            backupStream.Position = 0;
-            return backupStream;
+            // If decoding fails, do not return the original image with its metadata
+            backupStream.Dispose();
+            throw;
         }
     }
 
