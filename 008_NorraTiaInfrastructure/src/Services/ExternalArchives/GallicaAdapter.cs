@@ -152,7 +152,7 @@ public class GallicaAdapter : IArchiveDataSource
         var images = new List<ArchiveImageReference>();
         var request = new ArchiveSearchRequest
         {
-            Query = $"{query} (chemin de fer OR locomotive OR train OR railway)",
+            Query = query,
             Limit = limit,
             OnlyPermissiveLicenses = onlyPermissive,
             RequireImages = true
