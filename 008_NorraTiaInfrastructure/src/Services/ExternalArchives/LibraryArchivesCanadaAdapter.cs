@@ -138,11 +138,11 @@ public class LibraryArchivesCanadaAdapter : IArchiveDataSource
         {
             var detailUrl = $"https://www.bac-lac.gc.ca/eng/collectionsearch/Pages/record.aspx?app=fonandcol&IdNumber={externalId}";
 
-            // The id is looked up as free-text search and the first hit returned, which need not
-            // be the record with that id.
+            // The id is looked up as free-text search and only a hit whose id matches is
+            // returned.
             var request = new ArchiveSearchRequest { Query = externalId, Limit = 1 };
             var searchResult = await SearchAsync(request, cancellationToken);
-            return searchResult.Items.FirstOrDefault();
+            return searchResult.Items.FirstOrDefault(i => string.Equals(i.ExternalId, externalId, StringComparison.Ordinal));
         }
         catch (Exception ex)
         {
