@@ -96,7 +96,8 @@ public class TroveAdapter : IArchiveDataSource
 
             // A body with no category or records, or the JSON literal null, counts as an empty
             // result with a note, not as an error.
-            if (response?.Category?.Records == null)
+            var records = response?.Category?.Where(c => c.Records != null).Select(c => c.Records!).ToList();
+            if (records == null || records.Count == 0)
             {
                 result.Notes = "Empty response from Trove";
                 return result;
@@ -104,10 +105,10 @@ public class TroveAdapter : IArchiveDataSource
 
             // This is Trove's own total before the rights filter, so it can exceed the number of
             // items kept.
-            result.TotalResults = response.Category.Records.Total;
+            result.TotalResults = records.Sum(r => r.Total);
 
             // Map Trove results to ArchiveItems
-            foreach (var work in response.Category.Records.Work ?? [])
+            foreach (var work in records.SelectMany(r => r.Work ?? new List<TroveWork>()))
             {
                 var item = MapToArchiveItem(work);
                 // Apply rights filtering
@@ -167,7 +168,7 @@ public class TroveAdapter : IArchiveDataSource
         // Search specifically for images (newspaper photos, illustrations)
         var request = new ArchiveSearchRequest
         {
-            Query = query + " railway OR railroad OR train",
+            Query = query + " (railway OR railroad OR train)",
             Limit = limit,
             OnlyPermissiveLicenses = onlyPermissive,
             RequireImages = true
@@ -308,7 +309,7 @@ public class TroveAdapter : IArchiveDataSource
 internal class TroveSearchResponse
 {
     [JsonPropertyName("category")]
-    public TroveCategory? Category { get; set; }
+    public List<TroveCategory>? Category { get; set; }
 }
 
 internal class TroveCategory
