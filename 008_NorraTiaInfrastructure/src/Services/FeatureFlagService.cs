@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
@@ -18,6 +19,7 @@ public class FeatureFlagService : IFeatureFlagService
     private readonly string _currentEnvironment;
     private const string CacheKeyAll = "FeatureFlags_All";
     private const string CacheKeyPrefix = "FeatureFlag_";
+    private static readonly ConcurrentDictionary<string, byte> _cachedKeyEntries = new();
     /// <summary>
     /// This lifetime bounds how stale a read can be, both for the full list and for each per-key
     /// entry.
@@ -104,6 +106,7 @@ public class FeatureFlagService : IFeatureFlagService
         if (flag != null)
         {
             _cache.Set(cacheKey, flag, CacheDuration);
+            _cachedKeyEntries[cacheKey] = 0;
         }
 
         return flag;
@@ -284,10 +287,14 @@ public class FeatureFlagService : IFeatureFlagService
 
     public void InvalidateCache()
     {
-        // Only the full-list entry is removed here. Per-key entries written by GetByKeyAsync stay
-        // until CacheDuration runs out, so key lookups can return the previous state for up to
-        // five minutes after a change.
+        // The full-list entry and every per-key entry written by GetByKeyAsync are removed, so
+        // the next lookup reads the current state from the database.
         _cache.Remove(CacheKeyAll);
+        foreach (var entryKey in _cachedKeyEntries.Keys)
+        {
+            _cache.Remove(entryKey);
+            _cachedKeyEntries.TryRemove(entryKey, out _);
+        }
         _logger.LogDebug("Feature flag cache invalidated");
     }
 
