@@ -922,13 +922,13 @@ Provide your consolidated analysis in the exact JSON schema format.";
             // Update filename with .jpg extension
             var newFileName = Path.ChangeExtension(fileName, ".jpg");
             _logger.LogInformation("Converted {OriginalFormat} to JPEG for GPT-4o: {OriginalName} -> {NewName}",
-                extension, fileName, newFileName);
+                StripQuery(extension), StripQuery(fileName), StripQuery(newFileName));
 
             return (outputStream.ToArray(), newFileName);
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "Failed to convert {Format} image to JPEG, using original data", extension);
+            _logger.LogWarning(ex, "Failed to convert {Format} image to JPEG, using original data", StripQuery(extension));
             // On decode failure the original bytes go out under their original name. MimeFor then
             // labels them image/jpeg.
             return (imageData, fileName); // Fallback to original data
