@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -311,7 +312,7 @@ namespace NorraTia.Infrastructure.Services
                     new XAttribute("name", loc.Name ?? loc.ReportingMark + " " + loc.RoadNumber),
                     new XAttribute("roadName", loc.RoadName ?? ""),
                     new XAttribute("roadNumber", loc.RoadNumber ?? ""),
-                    new XAttribute("length", loc.Length?.ToString() ?? "0"),
+                    new XAttribute("length", loc.Length?.ToString(CultureInfo.InvariantCulture) ?? "0"),
                     new XAttribute("address", loc.DccAddress ?? "3"));
 
                 if (!string.IsNullOrEmpty(loc.DecoderManufacturer))
@@ -337,7 +338,7 @@ namespace NorraTia.Infrastructure.Services
                     new XAttribute("name", wagon.Name ?? wagon.ReportingMark + " " + wagon.RoadNumber),
                     new XAttribute("roadName", wagon.RoadName ?? ""),
                     new XAttribute("number", wagon.RoadNumber ?? ""),
-                    new XAttribute("length", wagon.Length?.ToString() ?? "0")));
+                    new XAttribute("length", wagon.Length?.ToString(CultureInfo.InvariantCulture) ?? "0")));
             }
 
             var stream = new MemoryStream();
@@ -371,7 +372,7 @@ namespace NorraTia.Infrastructure.Services
             // Keeps only digits and dots before parsing, so "12.5 cm" becomes 12.5 and "1,234"
             // becomes 1234. Input with no digits ends up empty, fails to parse, and yields null.
             lengthStr = Regex.Replace(lengthStr, @"[^\d.]", "");
-            if (decimal.TryParse(lengthStr, out decimal length))
+            if (decimal.TryParse(lengthStr, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal length))
             {
                 return length;
             }
