@@ -260,9 +260,16 @@ public class IndustryMatchingService : IIndustryMatchingService
             if (!originIndustries.Any() || !destIndustries.Any())
                 continue;
 
-            var origin = originIndustries.First();
-            var destination = destIndustries.First();
-            var commodity = origin.ProducedCargoTypes?.Split(',').FirstOrDefault()?.Trim() ?? "Merchandise";
+            var origin = originIndustries.FirstOrDefault(i => FindCommodityForCarType(i.ProducedCargoTypes, car.AarCarType) != null)
+                ?? originIndustries[suggestions.Count % originIndustries.Count];
+            var commodity = FindCommodityForCarType(origin.ProducedCargoTypes, car.AarCarType)
+                ?? origin.ProducedCargoTypes?.Split(',').FirstOrDefault()?.Trim() ?? "Merchandise";
+            var destination = destIndustries.FirstOrDefault(i => i.Id != origin.Id &&
+                    i.AcceptedCargoTypes!.Split(',').Any(a => a.Trim().Equals(commodity, StringComparison.OrdinalIgnoreCase)))
+                ?? destIndustries.FirstOrDefault(i => i.Id != origin.Id);
+
+            if (destination == null)
+                continue;
 
             // Calculate match score
             var compatibilities = await GetCompatibleCarTypesAsync(commodity, cancellationToken);
@@ -332,6 +339,8 @@ public class IndustryMatchingService : IIndustryMatchingService
         // Generate rebalancing suggestions
         var suggestedMoves = new List<RebalancingMove>();
         var priority = 1;
+        var remainingByType = new Dictionary<string, int>(emptyCarsByType);
+        var movedCars = new HashSet<CarCard>();
 
         foreach (var demand in demandByType.OrderByDescending(d => d.Value))
         {
@@ -339,16 +348,18 @@ public class IndustryMatchingService : IIndustryMatchingService
             if (supply < demand.Value)
             {
                 // Need more of this type, find surplus elsewhere
-                var surplusType = emptyCarsByType
+                var surplusType = remainingByType
                     .Where(e => e.Value > demandByType.GetValueOrDefault(e.Key, 0))
                     .OrderByDescending(e => e.Value)
                     .FirstOrDefault();
 
                 if (!string.IsNullOrEmpty(surplusType.Key))
                 {
-                    var carToMove = emptyCars.FirstOrDefault(c => c.AarCarType == surplusType.Key);
+                    var carToMove = emptyCars.FirstOrDefault(c => c.AarCarType == surplusType.Key && !movedCars.Contains(c));
                     if (carToMove != null)
                     {
+                        movedCars.Add(carToMove);
+                        remainingByType[surplusType.Key] = surplusType.Value - 1;
                         suggestedMoves.Add(new RebalancingMove
                         {
                             CarCardId = carToMove.Id,
@@ -376,6 +387,10 @@ public class IndustryMatchingService : IIndustryMatchingService
             DemandByType = demandByType
         };
     }
+
+    private static string? FindCommodityForCarType(string? cargoTypes, string aarCarType) =>
+        cargoTypes?.Split(',').Select(c => c.Trim())
+            .FirstOrDefault(c => CommodityToCarTypes.TryGetValue(c, out var types) && types.Contains(aarCarType));
 
     public async Task<List<IndustryMatch>> GetShippersForCommodityAsync(
         Guid layoutId,
