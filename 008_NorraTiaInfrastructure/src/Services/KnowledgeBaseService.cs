@@ -333,7 +333,15 @@ public class KnowledgeBaseService : IKnowledgeBaseService
         // a chunk count of 0.
         existing.SetChunkCount(chunkIndex);
 
-        await _context.SaveChangesAsync(cancellationToken);
+        try
+        {
+            await _context.SaveChangesAsync(cancellationToken);
+        }
+        catch
+        {
+            _context.ChangeTracker.Clear();
+            throw;
+        }
 
         _logger.LogInformation(
             "Indexed document {Title} ({Path}) with {Chunks} chunks",
@@ -479,12 +487,15 @@ public class KnowledgeBaseService : IKnowledgeBaseService
 
     private static string GetOverlapText(string text)
     {
-        // Return the last ChunkOverlapTokens words of text for continuity
+        // Return the last ChunkOverlapTokens words of text for continuity, capped at about
+        // ChunkOverlapTokens estimated tokens of characters
         var words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (words.Length <= ChunkOverlapTokens)
-            return text;
+        string overlap = words.Length <= ChunkOverlapTokens
+            ? text
+            : string.Join(' ', words.Skip(words.Length - ChunkOverlapTokens));
 
-        return string.Join(' ', words.Skip(words.Length - ChunkOverlapTokens));
+        int maxChars = ChunkOverlapTokens * 4;
+        return overlap.Length <= maxChars ? overlap : overlap[^maxChars..];
     }
 
     private static List<string> ExtractKeywords(string text)
