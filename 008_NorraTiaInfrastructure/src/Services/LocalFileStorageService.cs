@@ -275,7 +275,7 @@ public class LocalFileStorageService : IStorageService
             var allFiles = Directory.EnumerateFiles(_uploadsRoot, "*", SearchOption.AllDirectories);
 
             if (prefix != null)
-                allFiles = allFiles.Where(f => f.Contains(prefix, StringComparison.OrdinalIgnoreCase));
+                allFiles = allFiles.Where(f => Relativize(f).Replace(Path.DirectorySeparatorChar, '/').StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
 
             return Task.FromResult(allFiles.Select(f => BuildPublicUrl(Relativize(f).Replace(Path.DirectorySeparatorChar, '/'))));
         }
@@ -410,8 +410,9 @@ public class LocalFileStorageService : IStorageService
 
         foreach (var file in Directory.EnumerateFiles(orgFolder, "*", SearchOption.AllDirectories))
         {
-            // Skip metadata sidecar files
+            // Skip metadata sidecar and thumbnail files
             if (file.EndsWith(".meta.json", StringComparison.OrdinalIgnoreCase)) continue;
+            if (file.EndsWith(".thumb.jpg", StringComparison.OrdinalIgnoreCase)) continue;
             var fi = new FileInfo(file);
             if (!fi.Exists) continue;
 
