@@ -322,6 +322,23 @@ public class LocationService : ILocationService
                     {
                         throw new InvalidOperationException($"Parent location {dto.ParentLocationId} not found");
                     }
+
+                    // Walk up from the new parent; the location must not appear among its ancestors
+                    var ancestorId = dto.ParentLocationId;
+                    var visited = new HashSet<Guid>();
+                    while (ancestorId.HasValue && visited.Add(ancestorId.Value))
+                    {
+                        if (ancestorId.Value == locationId)
+                        {
+                            throw new InvalidOperationException("A location cannot be moved under itself or one of its descendants");
+                        }
+
+                        var currentId = ancestorId.Value;
+                        ancestorId = await _context.Locations
+                            .Where(l => l.Id == currentId)
+                            .Select(l => l.ParentLocationId)
+                            .FirstOrDefaultAsync(cancellationToken);
+                    }
                 }
             }
 
