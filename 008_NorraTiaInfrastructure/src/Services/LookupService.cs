@@ -94,6 +94,7 @@ public class LookupService<T> : ILookupService<T> where T : BaseEntity
             // Set on the incoming entity before SetValues, so the timestamp is copied along with
             // the other values.
             entity.UpdatedAt = DateTime.UtcNow;
+            entity.CreatedAt = existing.CreatedAt;
             
             // Every mapped scalar of the incoming entity replaces the stored value, so the values
             // the caller passes in overwrite what is stored.
