@@ -798,6 +798,10 @@ public class MarketplaceService : IMarketplaceService
         {
             query = query.Where(t => t.SellerId == organizationId);
         }
+        else
+        {
+            query = query.Where(t => t.BuyerId == organizationId || t.SellerId == organizationId);
+        }
 
         if (!string.IsNullOrWhiteSpace(status) && Enum.TryParse<TransactionStatus>(status, true, out var txStatus))
         {
