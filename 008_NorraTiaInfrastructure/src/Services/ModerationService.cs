@@ -259,6 +259,8 @@ namespace NorraTia.Infrastructure.Services
                 var existingBan = await _dbContext.UserBans
                     .Where(b => b.UserId == userId 
                         && b.OrganizationId == organizationId 
+                        && b.BanType != BanType.Warning
+                        && b.BanType != BanType.MutedUser
                         && b.IsActive 
                         && !b.IsRevoked
                         && b.DeletedAt == null)
