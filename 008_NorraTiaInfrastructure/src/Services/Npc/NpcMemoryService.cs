@@ -288,6 +288,10 @@ public class NpcMemoryService : INpcMemoryService
 
         // Get conversation memory
         var conversation = await GetConversationMemoryAsync(npcPersonaId, conversationId, modelTier, cancellationToken);
+        if (!string.IsNullOrEmpty(conversation.Summary))
+        {
+            memoryBuilder.AppendLine(conversation.Summary);
+        }
 
         return new NpcMemoryContext
         {
