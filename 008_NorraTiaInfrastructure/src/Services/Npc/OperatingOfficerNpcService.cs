@@ -227,18 +227,17 @@ public class OperatingOfficerNpcService : IOperatingOfficerNpcService
                 npcContext,
                 cancellationToken);
 
-            // The disposition is inferred even when the agent call failed. In that case the
-            // response text usually gives no keyword match, so the ruling defaults to Approve and
-            // the fallback text reads "Approve on ...".
+            // A failed agent call or an empty reply yields an error rather than a ruling, so the
+            // default Approve never stands in for an unreviewed escalation.
+            if (!result.Success || string.IsNullOrWhiteSpace(result.Response))
+                return EscalationRulingResult.Error("Escalation ruling failed");
             var disposition = InferDisposition(result.Response);
             return new EscalationRulingResult
             {
                 Success = true,
                 EscalationId = escalation.EscalationId,
                 Disposition = disposition,
-                Ruling = result.Success && !string.IsNullOrWhiteSpace(result.Response)
-                    ? result.Response
-                    : $"{disposition} on {escalation.EscalationId}.",
+                Ruling = result.Response,
                 CreditsCharged = result.CreditsCharged
             };
         }
