@@ -531,10 +531,12 @@ public class SupportNpcService : ISupportNpcService
         try
         {
             // The agent reply may wrap the JSON in prose, so only the span from the first '{' to
-            // the last '}' is parsed. A reply with no braces, or with '}' before '{', skips
-            // parsing and yields zero defects instead of failing.
+            // the last '}' is parsed. A reply with no braces, or with '}' before '{', is
+            // reported as an error.
             var jsonStart = response.IndexOf('{');
             var jsonEnd = response.LastIndexOf('}');
+            if (jsonStart < 0 || jsonEnd <= jsonStart)
+                return NpcCarInspectionResult.Error("Inspection reply contained no JSON object");
             if (jsonStart >= 0 && jsonEnd > jsonStart)
             {
                 var json = response[jsonStart..(jsonEnd + 1)];
@@ -573,10 +575,10 @@ public class SupportNpcService : ISupportNpcService
                 }
             }
         }
-        catch (JsonException) { /* parse failure — defects remain empty */ }
+        catch (JsonException) { return NpcCarInspectionResult.Error("Inspection reply could not be parsed"); }
 
-        // Success is true even when the reply could not be parsed. A garbled answer reads the same
-        // as a clean train: zero defects, and cleared if it is pre-departure.
+        // A reply that could not be parsed is returned as an error above, so this result always
+        // reflects a parsed answer.
         return new NpcCarInspectionResult
         {
             Success = true,
