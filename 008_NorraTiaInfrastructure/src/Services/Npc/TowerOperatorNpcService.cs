@@ -85,6 +85,7 @@ public class TowerOperatorNpcService : ITowerOperatorNpcService
         {
             // Check for conflicts with locked routes
             var conflictingRoute = plant.LockedRoutes.FirstOrDefault(r =>
+                r.FromPoint == request.FromPoint ||
                 r.ToPoint == request.ToPoint ||
                 r.FromPoint == request.ToPoint ||
                 r.ToPoint == request.FromPoint ||
