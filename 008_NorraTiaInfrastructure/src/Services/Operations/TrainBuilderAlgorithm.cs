@@ -260,8 +260,9 @@ public class TrainBuilderAlgorithm : ITrainBuilderAlgorithm
             
             foreach (var entry in existingConsist)
             {
-                // Existing rows are marked deleted here, and PersistConsistAsync marks the current
-                // rows again before it adds the reordered ones.
+                // Existing car rows are marked deleted here, and PersistConsistAsync marks the current
+                // car rows again before it adds the reordered ones. Locomotive rows are kept.
+                if (entry.IsLocomotive) continue;
                 entry.DeletedAt = DateTime.UtcNow;
             }
 
@@ -671,7 +672,7 @@ public class TrainBuilderAlgorithm : ITrainBuilderAlgorithm
     }
 
     /// <summary>
-    /// Soft-deletes every live consist row for the train and then adds one row per entry, with
+    /// Soft-deletes every live non-locomotive consist row for the train and then adds one row per entry, with
     /// positions taken from the entries. Nothing is saved here. The caller must call
     /// SaveChangesAsync.
     /// </summary>
@@ -686,6 +687,7 @@ public class TrainBuilderAlgorithm : ITrainBuilderAlgorithm
         
         foreach (var entry in existingConsist)
         {
+            if (entry.IsLocomotive) continue;
             entry.DeletedAt = DateTime.UtcNow;
         }
 
