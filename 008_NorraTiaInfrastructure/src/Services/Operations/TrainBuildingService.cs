@@ -270,6 +270,8 @@ public class TrainBuildingService : ITrainBuildingService
             .Include(c => c.CurrentWaybill)
             .Where(c => 
                 c.AssignedTrainSymbol == train.Name &&
+                c.LayoutId == train.LayoutId &&
+                c.OrganizationId == train.OrganizationId &&
                 c.DeletedAt == null
             )
             .ToListAsync(ct);
@@ -343,7 +345,7 @@ public class TrainBuildingService : ITrainBuildingService
         var cars = await _context.CarCards
             .Include(c => c.CurrentWaybill)
             .Include(c => c.CurrentLocation)
-            .Where(c => c.AssignedTrainSymbol == train.Name && c.DeletedAt == null)
+            .Where(c => c.AssignedTrainSymbol == train.Name && c.LayoutId == train.LayoutId && c.OrganizationId == train.OrganizationId && c.DeletedAt == null)
             .ToListAsync(ct);
 
         if (cars.Count == 0)
