@@ -166,6 +166,10 @@ public class OrganizationService : IOrganizationService
                 return Result.Failure("Insufficient permissions");
             }
 
+            organization.UpdateDetails(string.IsNullOrWhiteSpace(name) ? organization.Name : name, organization.Type,
+                description ?? organization.Description!, organization.Website!, organization.Phone!);
+            organization.AllowPublicView = isPublic ?? organization.AllowPublicView;
+
             organization.UpdatedAt = DateTime.UtcNow;
             organization.UpdatedBy = _currentUserService.UserId.ToString();
 
