@@ -204,8 +204,8 @@ public class SignalMastLogicService : ISignalMastLogicService
                         continue;
 
                     // If the neighbor has a switchboard cell, it's a downstream block
-                    if (cellByNode.ContainsKey(neighborNodeId))
-                        nextSignalCellId = neighborNodeId;
+                    if (cellByNode.TryGetValue(neighborNodeId, out var neighborCell))
+                        nextSignalCellId = neighborCell.Id;
 
                     // If the neighbor is also a signal mast, it's a destination signal
                     if (neighbor.NodeType == GraphNodeType.SignalMast)
