@@ -291,10 +291,17 @@ public class CompositeProductLookupService : IProductLookupService
             if (existing != null)
             {
                 // Update existing with fresh data
-                existing.UpdateMarketValue(result.StreetPriceCents.HasValue 
-                    ? (decimal)result.StreetPriceCents.Value / 100m 
-                    : 0, DateTime.UtcNow);
+                if (result.StreetPriceCents.HasValue)
+                {
+                    existing.UpdateMarketValue((decimal)result.StreetPriceCents.Value / 100m, DateTime.UtcNow);
+                }
                 existing.IncrementContributionCount();
+
+                // Link the scanned UPC so later scans resolve internally
+                if (!string.IsNullOrEmpty(upc))
+                {
+                    _dbContext.Set<ProductIdentifier>().Add(ProductIdentifier.Create(existing.Id, "UPC", upc));
+                }
             }
             else
             {
