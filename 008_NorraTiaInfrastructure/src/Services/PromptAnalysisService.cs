@@ -156,14 +156,17 @@ public class PromptAnalysisService : IPromptAnalysisService
             errors.Add($"Unmatched braces: {openBraces} opening, {closeBraces} closing");
         }
 
+        // Treat {{variable}} (Mustache-style) as a single-brace reference for the checks below
+        var singleBraceTemplate = Regex.Replace(promptTemplate, @"\{\{([a-zA-Z_][a-zA-Z0-9_]*)\}\}", "{$1}");
+
         // Check for nested braces (unsupported)
-        if (Regex.IsMatch(promptTemplate, @"\{[^}]*\{"))
+        if (Regex.IsMatch(singleBraceTemplate, @"\{[^}]*\{"))
         {
             errors.Add("Nested braces are not supported");
         }
 
         // Check for invalid variable names (must start with letter or underscore)
-        var invalidVarMatches = Regex.Matches(promptTemplate, @"\{([^a-zA-Z_][^}]*)\}");
+        var invalidVarMatches = Regex.Matches(singleBraceTemplate, @"\{([^a-zA-Z_][^}]*)\}");
         foreach (Match match in invalidVarMatches)
         {
             var varName = match.Groups[1].Value;
