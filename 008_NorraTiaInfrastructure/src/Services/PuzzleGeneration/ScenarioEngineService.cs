@@ -239,6 +239,10 @@ public partial class ScenarioEngineService : IScenarioEngineService
         if (scene is null)
             return true;
 
+        // While the scene still offers an available choice, play continues
+        if (scene.Choices?.Any(c => IsChoiceAvailable(state, c)) == true)
+            return false;
+
         // If an ending already matches, we're done
         var ending = ResolveEnding(state);
         return ending is not null;
