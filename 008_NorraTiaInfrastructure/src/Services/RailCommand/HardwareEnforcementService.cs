@@ -58,7 +58,7 @@ public class HardwareEnforcementService : IHardwareEnforcementService
             // A null address with speed 0 and IsEmergencyStop set is what this service sends as
             // the emergency stop.
             var command = new ThrottleCommand(null, 0, Direction.Forward) { IsEmergencyStop = true };
-            _hardwareAdapter.SendCommandAsync(command, ct);
+            _hardwareAdapter.SendCommandAsync(command, ct).GetAwaiter().GetResult();
         }
     }
 }
