@@ -98,7 +98,17 @@ public sealed class RuntimeAuthorityGatedHardwareAdapter : IHardwareAdapter, IAs
         }
 
         // Authority resolution always runs inside a scoped provider.
-        var outcome = await ResolveAuthorityAsync(layoutId, organizationId, cancellationToken);
+        RuntimeAuthorityOutcome outcome;
+        try
+        {
+            outcome = await ResolveAuthorityAsync(layoutId, organizationId, cancellationToken);
+        }
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+        {
+            // Resolution failure fails closed to Unavailable.
+            _logger.LogError(ex, "[GatedHardwareAdapter] Authority resolution failed for layout {LayoutId} — treating as Unavailable (fail-closed).", layoutId);
+            outcome = RuntimeAuthorityOutcome.Unavailable;
+        }
 
         // Fleet-wide E-stop: the simulator stops it when the digital twin is live; otherwise UE5 is
         // asked to stop the fleet, fire-and-forget, and an unconfirmed stop is reported honestly.
