@@ -403,7 +403,7 @@ public class WikipediaRailroadHistorySourceService : IRailroadHistorySourceServi
                 RailroadName = railroadName,
                 Location = location,
                 Country = country,
-                SourceUrl = $"https://en.wikipedia.org/wiki/{monthDay.Replace("-", "_")}",
+                SourceUrl = $"https://en.wikipedia.org/wiki/{MonthNames[int.Parse(monthDay.Split('-')[0]) - 1]}_{int.Parse(monthDay.Split('-')[1])}",
                 SourceAttribution = "Wikipedia",
                 Priority = CalculatePriority(description, eventType),
                 Keywords = string.Join(", ", ExtractKeywords(description)),
