@@ -77,8 +77,8 @@ public class ReportsService : IReportsService
 
         // Group by scale
         var itemsByScale = items
-            .GroupBy(i => i.Scale)
-            .ToDictionary(g => g.Key ?? "Unknown", g => g.Count());
+            .GroupBy(i => i.Scale ?? "Unknown")
+            .ToDictionary(g => g.Key, g => g.Count());
 
         // Group by manufacturer (top 10)
         var topManufacturers = items
