@@ -364,20 +364,29 @@ public class SsrfProtectionService : ISsrfProtectionService
     }
 
     /// <summary>
-    /// An HttpClientHandler that performs DNS resolution validation at the transport
+    /// An HTTP handler that performs DNS resolution validation at the transport
     /// level before the connection is established, providing an additional defense
     /// layer against DNS rebinding attacks where the DNS response could change between
     /// validation and connection.
     /// </summary>
-    private sealed class SsrfSafeHandler : HttpClientHandler
+    private sealed class SsrfSafeHandler : DelegatingHandler
     {
         private readonly SsrfProtectionService _ssrfService;
         private readonly ILogger _logger;
+        private readonly SocketsHttpHandler _innerHandler;
 
         public SsrfSafeHandler(SsrfProtectionService ssrfService, ILogger logger)
         {
             _ssrfService = ssrfService;
             _logger = logger;
+            _innerHandler = new SocketsHttpHandler { ConnectCallback = ConnectToCheckedAddressAsync };
+            InnerHandler = _innerHandler;
+        }
+
+        public bool AllowAutoRedirect
+        {
+            get => _innerHandler.AllowAutoRedirect;
+            set => _innerHandler.AllowAutoRedirect = value;
         }
 
         protected override async Task<HttpResponseMessage> SendAsync(
@@ -419,6 +428,55 @@ public class SsrfProtectionService : ISsrfProtectionService
             }
 
             return await base.SendAsync(request, cancellationToken);
+        }
+
+        // Resolves the host, checks every address of the requested host, and connects only to the resolved addresses.
+        private async ValueTask<Stream> ConnectToCheckedAddressAsync(
+            SocketsHttpConnectionContext context,
+            CancellationToken cancellationToken)
+        {
+            var host = context.DnsEndPoint.Host;
+
+            IPAddress[] addresses;
+            try
+            {
+                addresses = await Dns.GetHostAddressesAsync(host, cancellationToken);
+            }
+            catch (SocketException ex)
+            {
+                throw new HttpRequestException($"DNS resolution failed for {host}", ex);
+            }
+
+            if (addresses.Length == 0)
+            {
+                throw new HttpRequestException($"No addresses found for {host}");
+            }
+
+            // A configured proxy may sit on an internal address; only the requested host is checked.
+            var isRequestedHost = host == context.InitialRequestMessage.RequestUri?.IdnHost;
+            foreach (var address in addresses)
+            {
+                if (isRequestedHost && IsBlockedAddress(address))
+                {
+                    _logger.LogWarning(
+                        "SSRF: Transport-layer block — {Host} resolved to blocked IP {Ip}",
+                        host, address);
+                    throw new HttpRequestException(
+                        $"Request blocked: {host} resolves to internal address {address}");
+                }
+            }
+
+            var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+            try
+            {
+                await socket.ConnectAsync(addresses, context.DnsEndPoint.Port, cancellationToken);
+                return new NetworkStream(socket, ownsSocket: true);
+            }
+            catch
+            {
+                socket.Dispose();
+                throw;
+            }
         }
     }
 }
