@@ -238,8 +238,8 @@ public class ServiceBusAdminService : IServiceBusAdminService
     }
 
     /// <summary>
-    /// Only the message at the head of the dead-letter queue can match; if the requested sequence
-    /// number is further back, this returns false even though it exists.
+    /// Receives from the dead-letter queue until the requested sequence number is found; messages
+    /// received on the way are abandoned and stay in the dead-letter queue.
     /// </summary>
     public async Task<bool> ResubmitDeadLetterMessageAsync(
         string queueName,
@@ -252,12 +252,35 @@ public class ServiceBusAdminService : IServiceBusAdminService
             await using var receiver = _serviceBusClient.CreateReceiver(dlqPath);
             await using var sender = _serviceBusClient.CreateSender(queueName);
 
-            // Receive the next message and check its sequence number
-            var message = await receiver.ReceiveMessageAsync(TimeSpan.FromSeconds(5), cancellationToken);
+            // Receive until the requested sequence number is found; other messages stay locked
+            // meanwhile so they are not received again, and are then abandoned.
+            ServiceBusReceivedMessage? message = null;
+            var skipped = new List<ServiceBusReceivedMessage>();
+            while (message == null)
+            {
+                var batch = await receiver.ReceiveMessagesAsync(
+                    maxMessages: 100,
+                    maxWaitTime: TimeSpan.FromSeconds(5),
+                    cancellationToken: cancellationToken);
 
-            // A non-matching received message is not completed or abandoned here, so it remains
-            // locked until its lock duration expires and is then redelivered.
-            if (message == null || message.SequenceNumber != sequenceNumber)
+                if (batch.Count == 0)
+                    break;
+
+                foreach (var received in batch)
+                {
+                    if (message == null && received.SequenceNumber == sequenceNumber)
+                        message = received;
+                    else
+                        skipped.Add(received);
+                }
+            }
+
+            foreach (var received in skipped)
+            {
+                await receiver.AbandonMessageAsync(received, cancellationToken: cancellationToken);
+            }
+
+            if (message == null)
             {
                 _logger.LogWarning("Dead-letter message {SequenceNumber} not found in {Queue}", sequenceNumber, queueName);
                 return false;
