@@ -77,8 +77,8 @@ public class SessionService : ISessionService
             // Enforce 5-session limit (Redis)
             var sessionCount = await db.SetLengthAsync($"user_sessions:{userId}");
             // The count is read before this session joins the set, so a fifth existing entry
-            // evicts one and the new session becomes the fifth. Stale IDs in the set still count
-            // toward the five.
+            // evicts one and the new session becomes the fifth. Stale IDs in the set are pruned
+            // before the live count is checked again.
             if (sessionCount >= 5)
             {
                 // This runs after the new session is already saved to SQL, so the oldest is chosen
@@ -253,6 +253,12 @@ public class SessionService : ISessionService
                 await db.KeyDeleteAsync($"session:{sessionId}");
             }
 
+            // Also delete cached copies of sessions loaded from SQL that are not in the set
+            foreach (var session in sessions)
+            {
+                await db.KeyDeleteAsync($"session:{session.Id}");
+            }
+
             // Delete the session set
             await db.KeyDeleteAsync($"user_sessions:{userId}");
             
@@ -358,7 +364,7 @@ public class SessionService : ISessionService
 
         // When every ID in the set is stale, nothing is invalidated, yet the new session is still
         // added.
-        if (oldestSession != null)
+        if (oldestSession != null && sessionIds.Length - staleSessionIds.Count >= 5)
         {
             await InvalidateSessionInternalAsync(oldestSession.Id, InvalidationReasonSessionLimitExceeded);
             _logger.LogInformation("Invalidated oldest session {SessionId} for user {UserId}", oldestSession.Id, userId);
