@@ -496,11 +496,11 @@ public class ContactService : IContactService
     public IDisposable Subscribe(Guid layoutId, Action<ContactTriggerResult> callback)
     {
         var subs = _subscribers.GetOrAdd(layoutId, _ => new());
-        subs.Add(callback);
+        lock (subs) subs.Add(callback);
 
         // The returned handle removes this callback from the layout's list. Adding the same
         // callback twice needs two disposals.
-        return new Unsubscriber(() => subs.Remove(callback));
+        return new Unsubscriber(() => { lock (subs) subs.Remove(callback); });
     }
 
     // ── Internal helpers ────────────────────────────────────
@@ -565,8 +565,6 @@ public class ContactService : IContactService
                 _logger.LogInformation("Counter '{Name}' reached threshold {Threshold}",
                     contact.Name, contact.CounterThreshold.Value);
             }
-
-            return results;
         }
 
         // Evaluate actions
@@ -626,9 +624,11 @@ public class ContactService : IContactService
         // Notify subscribers
         if (_subscribers.TryGetValue(layoutId, out var subs))
         {
+            Action<ContactTriggerResult>[] snapshot;
+            lock (subs) snapshot = subs.ToArray();
             foreach (var result in results)
             {
-                foreach (var cb in subs)
+                foreach (var cb in snapshot)
                 {
                     try { cb(result); }
                     catch (Exception ex) { _logger.LogError(ex, "Contact subscriber error"); }
