@@ -221,9 +221,9 @@ public class DynamicCalibrationService : IDynamicCalibrationService, IBlockTrans
         }
 
         var correctionFactor = GetCorrectionFactor(layoutId, consist.Hash, speedStep, isForward, "Level");
-        // A neutral factor of 1.0 is treated as "no dynamic data", and the caller is expected to
-        // fall back to static calibration.
-        if (correctionFactor == 1.0m)
+        // Dynamic speed is used only once the entry holds enough non-anomalous measurements;
+        // otherwise the caller is expected to fall back to static calibration.
+        if (correctionFactor <= 0m)
         {
             return null; // No data — fall back to static calibration
         }
@@ -231,7 +231,9 @@ public class DynamicCalibrationService : IDynamicCalibrationService, IBlockTrans
         var entryKey = MakeEntryKey(speedStep, isForward, "Level");
         if (_profiles.TryGetValue(layoutId, out var layoutProfiles)
             && layoutProfiles.TryGetValue(consist.Hash, out var entries)
-            && entries.TryGetValue(entryKey, out var accumulator))
+            && entries.TryGetValue(entryKey, out var accumulator)
+            && accumulator.MeasurementCount >= MinMeasurementsForProfile
+            && accumulator.EwmaSpeedFps > 0)
         {
             return accumulator.EwmaSpeedFps * 0.6818m;
         }
