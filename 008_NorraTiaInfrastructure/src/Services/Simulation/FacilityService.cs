@@ -176,9 +176,8 @@ public class FacilityService : IFacilityService
         switch (facility.Type)
         {
             case FacilityType.HiddenYard:
-                // A yard exit frees the track by block id, whichever train the yard recorded
-                // there.
-                RemoveFromYardTrack(layoutId, facilityId, blockId);
+                // A yard exit frees whichever track the yard recorded for this train.
+                RemoveTrainFromYard(layoutId, facilityId, trainId);
                 break;
 
             case FacilityType.Station:
@@ -642,13 +641,13 @@ public class FacilityService : IFacilityService
         return state.VirtualTrains.Count(t => facility.BlockIds.Contains(t.CurrentBlockId ?? "", StringComparer.OrdinalIgnoreCase));
     }
 
-    private void RemoveFromYardTrack(Guid layoutId, Guid facilityId, string blockId)
+    private void RemoveTrainFromYard(Guid layoutId, Guid facilityId, Guid trainId)
     {
         var occupancy = GetYardOccupancy(layoutId, facilityId);
-        // Unknown blocks are ignored so an exit from a block outside the yard does not add a new
-        // track entry.
-        if (occupancy != null && occupancy.ContainsKey(blockId))
-            occupancy[blockId] = null;
+        if (occupancy == null) return;
+        foreach (var (trackId, occupant) in occupancy)
+            if (occupant == trainId)
+                occupancy.TryUpdate(trackId, null, trainId);
     }
 
     private void ReleasePlatformByTrain(Guid layoutId, Guid facilityId, Guid trainId)
@@ -750,10 +749,12 @@ public class FacilityService : IFacilityService
         if (auth == null) return;
 
         // If someone was authorized but has left, release
-        if (auth.AuthorizedTrainId.HasValue)
+        Guid? holder;
+        lock (auth) holder = auth.AuthorizedTrainId;
+        if (holder.HasValue)
         {
             var state = _simulationEngine.GetState(layoutId);
-            var authorizedTrain = state?.VirtualTrains.FirstOrDefault(t => t.Id == auth.AuthorizedTrainId.Value);
+            var authorizedTrain = state?.VirtualTrains.FirstOrDefault(t => t.Id == holder.Value);
 
             // The holder is treated as gone when it no longer exists in the simulation or its
             // current block is outside the facility. This block comparison is case-sensitive,
@@ -761,7 +762,7 @@ public class FacilityService : IFacilityService
             if (authorizedTrain == null || !facility.BlockIds.Contains(authorizedTrain.CurrentBlockId ?? ""))
             {
                 // Authorized train left the facility — release its authority
-                ReleaseSingleTrackAuthority(layoutId, facility.Id, auth.AuthorizedTrainId.Value);
+                ReleaseSingleTrackAuthority(layoutId, facility.Id, holder.Value);
             }
         }
     }
