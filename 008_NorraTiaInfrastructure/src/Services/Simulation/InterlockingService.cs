@@ -22,6 +22,10 @@ namespace NorraTia.Infrastructure.Services.Simulation;
         /// layout's subscribers.
         /// </summary>
         private readonly ConcurrentDictionary<Guid, List<Action<InterlockEvent>>> _subscribers = new();
+        /// <summary>
+        /// Serializes route checks and route locking so two routes cannot both claim an element.
+        /// </summary>
+        private readonly object _routeLock = new();
 
         public InterlockingService(ILogger<InterlockingService> logger, IConditionsEngine? conditionsEngine = null)
         {
@@ -277,6 +281,8 @@ namespace NorraTia.Infrastructure.Services.Simulation;
         /// </summary>
         public InterlockResult LockRoute(Guid layoutId, string routeId, IReadOnlyList<string> elementIds)
         {
+            lock (_routeLock)
+            {
             foreach (var elementId in elementIds)
             {
                 var existingLocks = GetElementLocks(layoutId, elementId);
@@ -300,6 +306,7 @@ namespace NorraTia.Infrastructure.Services.Simulation;
                     RouteId = routeId,
                     Reason = $"Route {routeId}"
                 });
+            }
             }
 
             NotifySubscribers(layoutId, new InterlockEvent
@@ -412,8 +419,8 @@ namespace NorraTia.Infrastructure.Services.Simulation;
             // Disposing the returned handle removes this callback. If the same delegate was
             // subscribed twice, each handle removes only one entry.
             var subs = _subscribers.GetOrAdd(layoutId, _ => []);
-            subs.Add(callback);
-            return new Unsubscriber(() => subs.Remove(callback));
+            lock (subs) { subs.Add(callback); }
+            return new Unsubscriber(() => { lock (subs) { subs.Remove(callback); } });
         }
 
         #endregion
@@ -485,7 +492,9 @@ namespace NorraTia.Infrastructure.Services.Simulation;
             // Iterates over a copy, so a callback may unsubscribe during delivery. Each callback's
             // exception is logged, so one failing subscriber does not stop the others or the
             // caller.
-            foreach (var cb in subs.ToArray())
+            Action<InterlockEvent>[] snapshot;
+            lock (subs) { snapshot = subs.ToArray(); }
+            foreach (var cb in snapshot)
             {
                 try { cb(evt); }
                 catch (Exception ex) { _logger.LogWarning(ex, "Interlock subscriber error"); }
