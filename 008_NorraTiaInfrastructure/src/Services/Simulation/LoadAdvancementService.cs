@@ -67,7 +67,10 @@ public class LoadAdvancementService : ILoadAdvancementService
 
         // The method returns an all-zero result here without calling SaveChangesAsync, so nothing
         // further runs for this era.
-        if (activeLoads.Count == 0)
+        if (activeLoads.Count == 0
+            && !await _context.SimLoads.AnyAsync(
+                l => l.EraId == eraId && l.Status == SimLoadStatus.Created,
+                cancellationToken))
         {
             _logger.LogDebug("No active loads to advance for era {EraId}", eraId);
             return new LoadAdvancementResult();
