@@ -131,7 +131,7 @@ public class MarkerEvaluationService : IMarkerEvaluationService
         }
 
         // Get current effective speed limit
-        var effectiveSpeedLimit = CalculateEffectiveSpeedLimitFromMarkers(allSpeedMarkers, trainPosition, blockId, layoutId);
+        var effectiveSpeedLimit = CalculateEffectiveSpeedLimitFromMarkers(allSpeedMarkers, trainPosition, blockId, layoutId, isForward);
         
         // Determine if we need to slow down due to speed limit
         var shouldBrake = false;
@@ -295,14 +295,14 @@ public class MarkerEvaluationService : IMarkerEvaluationService
         var speedInScaleFeetPerSecond = (decimal)currentSpeedMph * 1.467m;
 
         // Calculate time to stop: t = v / a
-        var timeToStop = (decimal)currentSpeedMph / decelerationRate;
+        var timeToStop = speedInScaleFeetPerSecond / decelerationRate;
 
         // Calculate distance: d = v * t / 2 (area of triangle in v-t graph)
         // d = s * (v/a) / 2 where s is speed in scale feet per second
         var distance = speedInScaleFeetPerSecond * timeToStop / 2m;
 
-        // Example: at 30 mph with a rate of 2, the speed is 44.01, the time is 30 / 2 = 15, and
-        // the distance is 44.01 × 15 / 2 = 330.075.
+        // Example: at 30 mph with a rate of 2, the speed is 44.01, the time is 44.01 / 2 = 22.005,
+        // and the distance is 44.01 × 22.005 / 2 = 484.220025.
         return distance;
     }
 
@@ -318,11 +318,12 @@ public class MarkerEvaluationService : IMarkerEvaluationService
     /// </returns>
     public int GetEffectiveSpeedLimit(Guid layoutId, string blockId, float position, string direction)
     {
-        // The speed limit depends on direction only through the marker filter. The passed-marker
-        // test in CalculateEffectiveSpeedLimitFromMarkers compares raw positions.
+        // The speed limit depends on direction through the marker filter and through the
+        // passed-marker test in CalculateEffectiveSpeedLimitFromMarkers.
         var markers = GetMarkersForBlock(layoutId, blockId, direction);
         var speedMarkers = FindAllMarkersOfType(markers, MarkerType.SpeedLimit);
-        return CalculateEffectiveSpeedLimitFromMarkers(speedMarkers, position, blockId, layoutId);
+        var isForward = string.Equals(direction, "Forward", StringComparison.OrdinalIgnoreCase);
+        return CalculateEffectiveSpeedLimitFromMarkers(speedMarkers, position, blockId, layoutId, isForward);
     }
 
     /// <summary>
@@ -541,7 +542,8 @@ public class MarkerEvaluationService : IMarkerEvaluationService
         List<MarkerInfo> speedMarkers,
         float trainPosition,
         string blockId,
-        Guid layoutId)
+        Guid layoutId,
+        bool isForward)
     {
         // int.MaxValue means "no limit". Callers compare against it directly, so it must not be
         // replaced with zero or null.
@@ -556,8 +558,8 @@ public class MarkerEvaluationService : IMarkerEvaluationService
 
         // Apply the closest speed limit marker the train has already passed
         var applicableMarker = speedMarkers
-            .Where(m => m.Position <= trainPosition && m.TargetSpeed.HasValue)
-            .OrderByDescending(m => m.Position)
+            .Where(m => (isForward ? m.Position <= trainPosition : m.Position >= trainPosition) && m.TargetSpeed.HasValue)
+            .OrderByDescending(m => isForward ? m.Position : -m.Position)
             .FirstOrDefault();
 
         if (applicableMarker != null)
@@ -617,7 +619,7 @@ public class MarkerEvaluationService : IMarkerEvaluationService
         }
 
         // Calculate target speed: v = sqrt(2 * a * d)
-        var targetSpeedScaleFeetPerSecond = (float)Math.Sqrt((double)(2m * decelerationRate * distanceInScaleFeet / 1.467m));
+        var targetSpeedScaleFeetPerSecond = (float)Math.Sqrt((double)(2m * decelerationRate * distanceInScaleFeet));
 
         // Convert to mph
         return Math.Max(0, (int)(targetSpeedScaleFeetPerSecond / ScaleFeetPerSecondPerMph));
