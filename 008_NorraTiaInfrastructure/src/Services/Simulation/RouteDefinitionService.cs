@@ -85,6 +85,7 @@ public class RouteDefinitionService : IRouteDefinitionService
 
     public void UnregisterRoute(Guid layoutId, string routeId)
     {
+        _interlockingService?.ReleaseRoute(layoutId, routeId);
         if (_routes.TryGetValue(layoutId, out var dict))
             dict.TryRemove(routeId, out _);
         if (_states.TryGetValue(layoutId, out var stateDict))
