@@ -586,12 +586,18 @@ public class ScheduleRulesEngine : IScheduleRulesEngine
     {
         // A null dwellSeconds counts as 30. Combined results keep the dwell from the last rule in
         // priority order.
+        var facilityType = rule.Parameters.GetValueOrDefault("facilityType")?.ToString();
+        if (facilityType != null && !string.Equals(facilityType, context.FacilityType, StringComparison.OrdinalIgnoreCase))
+            return ScheduleRuleResult.Allow();
         var dwellSeconds = Convert.ToInt32(rule.Parameters.GetValueOrDefault("dwellSeconds") ?? 30);
         return new ScheduleRuleResult { AllowAction = true, DwellTimeOverride = TimeSpan.FromSeconds(dwellSeconds) };
     }
 
     private static ScheduleRuleResult EvaluatePriorityBoostRule(ScheduleRule rule, ScheduleRuleContext context)
     {
+        var trainType = rule.Parameters.GetValueOrDefault("trainType")?.ToString();
+        if (trainType != null && !string.Equals(trainType, context.TrainType, StringComparison.OrdinalIgnoreCase))
+            return ScheduleRuleResult.Allow();
         var boost = Convert.ToInt32(rule.Parameters.GetValueOrDefault("boost") ?? 2);
         // Subtracting raises priority because lower numbers rank higher. Example: priority 5 with
         // boost 3 becomes 2. The override is computed from the context's priority, not from any
@@ -601,6 +607,9 @@ public class ScheduleRulesEngine : IScheduleRulesEngine
 
     private static ScheduleRuleResult EvaluatePriorityPenaltyRule(ScheduleRule rule, ScheduleRuleContext context)
     {
+        var trainType = rule.Parameters.GetValueOrDefault("trainType")?.ToString();
+        if (trainType != null && !string.Equals(trainType, context.TrainType, StringComparison.OrdinalIgnoreCase))
+            return ScheduleRuleResult.Allow();
         var penalty = Convert.ToInt32(rule.Parameters.GetValueOrDefault("penalty") ?? 2);
         // Adding lowers priority. Example: priority 5 with penalty 1 becomes 6.
         return new ScheduleRuleResult { AllowAction = true, PriorityOverride = context.TrainPriority + penalty };
