@@ -114,10 +114,14 @@ public class TimetableEngine : ITimetableEngine
                 if (!IsHeldForConnection(layoutId, entry.Id, simulationTime))
                 {
                     // Moving the entry to Boarding stops later ticks in the same window from
-                    // reporting the departure again. A held entry stays Pending and is retried on
-                    // each tick until its window passes.
+                    // reporting the departure again. A held entry stays Pending and its departure
+                    // delay moves its window forward so it is retried on later ticks.
                     state.State = TimetableEntryState.Boarding;
                     result.DueDepartures.Add(entry.Id);
+                }
+                else
+                {
+                    state.DepartureDelay = currentTimeSpan + tolerance - entry.ScheduledDeparture;
                 }
             }
 
