@@ -249,14 +249,14 @@ public class TrainIdentificationService : ITrainIdentificationService
 
     public IDisposable Subscribe(Guid layoutId, Action<TrainIdentificationEvent> callback)
     {
-        // Callback lists are plain List instances, not concurrent collections; the snapshot in
-        // NotifySubscribers guards iteration only.
+        // Callback lists are plain List instances, not concurrent collections; every access locks
+        // the list itself.
         var subs = _subscribers.GetOrAdd(layoutId, _ => new List<Action<TrainIdentificationEvent>>());
-        subs.Add(callback);
+        lock (subs) subs.Add(callback);
 
         // Removes one occurrence of this exact delegate; disposing twice removes a second
         // registration of the same callback if one exists.
-        return new Unsubscriber(() => subs.Remove(callback));
+        return new Unsubscriber(() => { lock (subs) subs.Remove(callback); });
     }
 
     private void NotifySubscribers(Guid layoutId, TrainIdentificationEvent evt)
@@ -265,7 +265,9 @@ public class TrainIdentificationService : ITrainIdentificationService
         {
             // Iterates a snapshot so a callback may subscribe or dispose without invalidating the
             // loop; a throwing callback is logged and the rest still run.
-            foreach (var sub in subs.ToList())
+            List<Action<TrainIdentificationEvent>> snapshot;
+            lock (subs) snapshot = subs.ToList();
+            foreach (var sub in snapshot)
             {
                 try { sub(evt); }
                 catch (Exception ex) { _logger.LogWarning(ex, "Train identification subscriber threw an exception"); }
