@@ -61,7 +61,7 @@ public class TrainSetService : ITrainSetService
         var train1 = GetTrainSet(layoutId, trainSetId1);
         var train2 = GetTrainSet(layoutId, trainSetId2);
 
-        if (train1 == null || train2 == null)
+        if (train1 == null || train2 == null || trainSetId1 == trainSetId2)
         {
             return null;
         }
