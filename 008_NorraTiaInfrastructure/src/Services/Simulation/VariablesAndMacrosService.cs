@@ -25,6 +25,10 @@ public partial class VariablesAndMacrosService : IVariablesAndMacrosService
     private readonly ConcurrentDictionary<Guid, ConcurrentDictionary<Guid, MacroDefinition>> _macros = new();
     private readonly ConcurrentDictionary<Guid, ConcurrentDictionary<Guid, MacroRecordingSession>> _recordings = new();
 
+    // Sub-macro runs nested since the last delay in this flow; every delay resets the count.
+    private static readonly AsyncLocal<int> NestedMacroRuns = new();
+    private const int MaxNestedMacroRuns = 100;
+
     public VariablesAndMacrosService(
         ILogger<VariablesAndMacrosService> logger,
         ISimulationEngine simulationEngine,
@@ -349,7 +353,10 @@ public partial class VariablesAndMacrosService : IVariablesAndMacrosService
 
             // Apply delay
             if (action.DelayMs > 0)
+            {
                 await Task.Delay(action.DelayMs);
+                NestedMacroRuns.Value = 0;
+            }
 
             switch (action.Type)
             {
@@ -425,6 +432,7 @@ public partial class VariablesAndMacrosService : IVariablesAndMacrosService
                     // A null value waits 1000 ms. Convert.ToInt32 throws on non-numeric text,
                     // which fails the whole macro.
                     await Task.Delay(Convert.ToInt32(action.Value ?? 1000));
+                    NestedMacroRuns.Value = 0;
                     break;
 
                 case MacroActionType.WaitForCondition:
@@ -442,6 +450,7 @@ public partial class VariablesAndMacrosService : IVariablesAndMacrosService
                             // The condition is polled every 100 ms, so it can be noticed up to
                             // about that late.
                             await Task.Delay(100);
+                            NestedMacroRuns.Value = 0;
                         }
                     }
                     break;
@@ -474,9 +483,14 @@ public partial class VariablesAndMacrosService : IVariablesAndMacrosService
                     if (action.TargetId != null && Guid.TryParse(action.TargetId, out var subMacroId))
                     {
                         // The sub-macro gets a fresh scope and no parameters from this run. A
-                        // failure there is returned, not thrown, so this macro continues, and a
-                        // macro that calls itself recurses without limit.
+                        // failure there is returned, not thrown, so this macro continues. Runs
+                        // nested deeper than MaxNestedMacroRuns without a delay fail this macro.
+                        var nested = NestedMacroRuns.Value;
+                        if (nested >= MaxNestedMacroRuns)
+                            throw new InvalidOperationException($"Macros nested more than {MaxNestedMacroRuns} deep without a delay");
+                        NestedMacroRuns.Value = nested + 1;
                         var result = await ExecuteMacroAsync(layoutId, subMacroId);
+                        NestedMacroRuns.Value = nested;
                         count += result.ActionsExecuted;
                     }
                     break;
