@@ -113,16 +113,19 @@ public class StorageAdminService : IStorageAdminService
         CancellationToken cancellationToken = default)
     {
         var blobs = new List<BlobInfo>();
+        string? nextToken = null;
 
         try
         {
             var containerClient = _blobServiceClient.GetBlobContainerClient(containerName);
 
             // List blobs with prefix filter
-            await foreach (var blob in containerClient.GetBlobsAsync(
+            await foreach (var page in containerClient.GetBlobsAsync(
                 BlobTraits.Metadata,
                 prefix: prefix,
-                cancellationToken: cancellationToken))
+                cancellationToken: cancellationToken).AsPages(continuationToken, maxResults > 0 ? maxResults : null))
+            {
+            foreach (var blob in page.Values)
             {
                 // The check comes before adding, so at most maxResults blobs are returned; a
                 // maxResults of zero or below returns none.
@@ -144,6 +147,9 @@ public class StorageAdminService : IStorageAdminService
                     Url = containerClient.GetBlobClient(blob.Name).Uri.ToString()
                 });
             }
+                nextToken = maxResults > 0 ? page.ContinuationToken : continuationToken;
+                break;
+            }
 
             _logger.LogInformation("Listed {Count} blobs in container {Container}", blobs.Count, containerName);
         }
@@ -157,7 +163,7 @@ public class StorageAdminService : IStorageAdminService
         return new BlobListResult
         {
             Blobs = blobs,
-            ContinuationToken = blobs.Count >= maxResults ? "more" : null
+            ContinuationToken = string.IsNullOrEmpty(nextToken) ? null : nextToken
         };
     }
 
