@@ -163,8 +163,8 @@ public class StreakTrackingService : IStreakTrackingService
         }
 
         // Streaks that were checked but not broken may still have been changed by the entity;
-        // those changes are saved only if at least one streak broke in this run.
-        if (brokenCount > 0)
+        // those changes are saved whenever any streak was checked in this run.
+        if (expiredStreaks.Count > 0)
         {
             await _context.SaveChangesAsync(cancellationToken);
             _logger.LogInformation("Processed {Count} expired streaks", brokenCount);
