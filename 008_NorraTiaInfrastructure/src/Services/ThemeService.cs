@@ -34,7 +34,9 @@ public class ThemeService : IThemeService
         }
 
         var theme = await _context.Set<UserTheme>()
-            .FirstOrDefaultAsync(t => t.UserId == userId && t.DeletedAt == null, cancellationToken);
+            .Where(t => t.UserId == userId && t.DeletedAt == null)
+            .OrderBy(t => t.CreatedAt)
+            .FirstOrDefaultAsync(cancellationToken);
 
         if (theme == null)
         {
@@ -50,7 +52,9 @@ public class ThemeService : IThemeService
     public async Task<Result<UserTheme>> UpdateUserThemeAsync(Guid userId, UserTheme theme, CancellationToken cancellationToken = default)
     {
         var existingTheme = await _context.Set<UserTheme>()
-            .FirstOrDefaultAsync(t => t.UserId == userId && t.DeletedAt == null, cancellationToken);
+            .Where(t => t.UserId == userId && t.DeletedAt == null)
+            .OrderBy(t => t.CreatedAt)
+            .FirstOrDefaultAsync(cancellationToken);
 
         if (existingTheme == null)
         {
@@ -122,16 +126,34 @@ public class ThemeService : IThemeService
     public async Task<Result> ResetToDefaultThemeAsync(Guid userId, CancellationToken cancellationToken = default)
     {
         var theme = await _context.Set<UserTheme>()
-            .FirstOrDefaultAsync(t => t.UserId == userId && t.DeletedAt == null, cancellationToken);
+            .Where(t => t.UserId == userId && t.DeletedAt == null)
+            .OrderBy(t => t.CreatedAt)
+            .FirstOrDefaultAsync(cancellationToken);
 
         if (theme != null)
         {
             var defaultTheme = UserTheme.CreateDefault(userId);
             theme.ThemeName = defaultTheme.ThemeName;
             theme.IsDarkMode = defaultTheme.IsDarkMode;
+            theme.UseSystemTheme = defaultTheme.UseSystemTheme;
             theme.PrimaryColor = defaultTheme.PrimaryColor;
+            theme.SecondaryColor = defaultTheme.SecondaryColor;
             theme.AccentColor = defaultTheme.AccentColor;
+            theme.BackgroundColor = defaultTheme.BackgroundColor;
+            theme.SurfaceColor = defaultTheme.SurfaceColor;
+            theme.TextColor = defaultTheme.TextColor;
+            theme.FontFamily = defaultTheme.FontFamily;
+            theme.FontSize = defaultTheme.FontSize;
+            theme.LineHeight = defaultTheme.LineHeight;
+            theme.SidebarPosition = defaultTheme.SidebarPosition;
+            theme.CollapsedSidebar = defaultTheme.CollapsedSidebar;
+            theme.CompactMode = defaultTheme.CompactMode;
+            theme.DensityLevel = defaultTheme.DensityLevel;
+            theme.BorderRadius = defaultTheme.BorderRadius;
             theme.ShowAnimations = defaultTheme.ShowAnimations;
+            theme.HighContrast = defaultTheme.HighContrast;
+            theme.ReducedMotion = defaultTheme.ReducedMotion;
+            theme.CustomCss = defaultTheme.CustomCss;
             theme.UpdatedAt = DateTime.UtcNow;
             
             await _context.SaveChangesAsync(cancellationToken);
@@ -155,7 +177,9 @@ public class ThemeService : IThemeService
         }
 
         var theme = await _context.Set<UserTheme>()
-            .FirstOrDefaultAsync(t => t.UserId == userId && t.DeletedAt == null, cancellationToken);
+            .Where(t => t.UserId == userId && t.DeletedAt == null)
+            .OrderBy(t => t.CreatedAt)
+            .FirstOrDefaultAsync(cancellationToken);
 
         if (theme == null)
         {
