@@ -119,6 +119,11 @@ public class TrafficAllocationEngine : ITrafficAllocationEngine
                 // negative remainder from turning into a negative allocation.
                 var allocated = Math.Min(rawAllocation, Math.Max(0, remainingCapacity));
 
+                // Also cap at this commodity's demand not yet given to earlier layouts
+                var remainingDemand = (int)demand.FinalDailyCarloads
+                    - commodityUserTotals.GetValueOrDefault(demand.CommodityCode, 0);
+                allocated = Math.Min(allocated, Math.Max(0, remainingDemand));
+
                 if (allocated > 0)
                 {
                     commodityAllocations.Add(new CommodityAllocation
