@@ -40,8 +40,14 @@ public class BoosterConfigExtractor
             if (tripCurrentTag != null)
             {
                 // Converting a double that is NaN, infinite or beyond the decimal range to decimal
-                // throws OverflowException and aborts the whole extraction.
-                config.TripCurrentAmps = (decimal)tripCurrentTag.DecodedFloat64!.Value;
+                // throws OverflowException; such a value leaves the setting null.
+                try
+                {
+                    config.TripCurrentAmps = (decimal)tripCurrentTag.DecodedFloat64!.Value;
+                }
+                catch (OverflowException)
+                {
+                }
             }
 
             // Tag 0x1C: TripTimeMs (int16 LE), AutoRetryCount (int16 LE)
