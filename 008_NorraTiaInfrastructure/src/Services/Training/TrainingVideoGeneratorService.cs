@@ -437,10 +437,9 @@ public class TrainingVideoGeneratorService : IVeoVideoService
                 // Check for inline base64 first, then GCS URI
                 if (video.TryGetProperty("bytesBase64Encoded", out var bytesElem))
                 {
-                    // The inline base64 payload is returned in the same slot as a URI, so VideoUri
-                    // and the links saved on the module may hold raw video data rather than a
-                    // link.
-                    return (true, bytesElem.GetString());
+                    // The inline base64 payload is returned as a data URI, so VideoUri and the
+                    // links saved on the module stay usable links.
+                    return (true, $"data:video/mp4;base64,{bytesElem.GetString()}");
                 }
                 if (video.TryGetProperty("gcsUri", out var gcsElem))
                 {
