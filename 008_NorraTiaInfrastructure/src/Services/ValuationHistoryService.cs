@@ -453,7 +453,6 @@ public class ValuationHistoryService : IValuationHistoryService
                    join rs in _context.RollingStocks on v.RollingStockId equals rs.Id
                    where v.OrganizationId == organizationId
                        && rs.DeletedAt == null
-                       && v.ValuationDate >= cutoffDate
                    select new { v, rs };
 
         // Apply category filter
@@ -468,7 +467,7 @@ public class ValuationHistoryService : IValuationHistoryService
             query = query.Where(x => x.rs.Scale == scale);
         }
 
-        var records = await query.ToListAsync(cancellationToken);
+        var records = await query.Where(x => x.v.ValuationDate >= cutoffDate).ToListAsync(cancellationToken);
 
         // Calculate YTD growth
         var yearAgoDate = DateTime.UtcNow.AddYears(-1);
@@ -476,7 +475,8 @@ public class ValuationHistoryService : IValuationHistoryService
         // last month. Example: an old average of 200 and a recent average of 230 give ytdGrowth =
         // (230 - 200) / 200 * 100 = 15. When no record falls in the old window, oldAvg is 0 and
         // growth stays 0, so every growth-driven figure below takes its fallback.
-        var oldRecords = records.Where(x => x.v.ValuationDate <= yearAgoDate.AddMonths(1) && x.v.ValuationDate >= yearAgoDate);
+        var oldWindowEnd = yearAgoDate.AddMonths(1);
+        var oldRecords = await query.Where(x => x.v.ValuationDate <= oldWindowEnd && x.v.ValuationDate >= yearAgoDate).ToListAsync(cancellationToken);
         var recentRecords = records.Where(x => x.v.ValuationDate >= DateTime.UtcNow.AddMonths(-1));
 
         var oldAvg = oldRecords.Any() ? oldRecords.Average(x => x.v.EstimatedValue) : 0;
