@@ -69,6 +69,10 @@ public class ValuationService : IValuationService
     /// </summary>
     public async Task<decimal?> CalculateValueAsync(Guid rollingStockId, CancellationToken cancellationToken = default)
     {
+        // Changes the caller already had pending in the shared context are left alone on failure.
+        var pendingBefore = _context.ChangeTracker.Entries()
+            .Where(e => e.State is EntityState.Added or EntityState.Modified)
+            .Select(e => e.Entity).ToHashSet(ReferenceEqualityComparer.Instance);
         try
         {
             var item = await _context.Set<RollingStock>()
@@ -237,6 +241,19 @@ public class ValuationService : IValuationService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error calculating value for rolling stock {Id}", rollingStockId);
+            foreach (var entry in _context.ChangeTracker.Entries()
+                .Where(e => e.State is EntityState.Added or EntityState.Modified && !pendingBefore.Contains(e.Entity)).ToList())
+            {
+                if (entry.State == EntityState.Added)
+                {
+                    entry.State = EntityState.Detached;
+                }
+                else
+                {
+                    entry.CurrentValues.SetValues(entry.OriginalValues);
+                    entry.State = EntityState.Unchanged;
+                }
+            }
             return null;
         }
     }
