@@ -327,7 +327,8 @@ public class WireService : IWireService
                     try
                     {
                         var photo = await _context.Photos.FindAsync(new object[] { photoId }, cancellationToken);
-                        if (photo != null && photo.EntityType == "Wire")
+                        if (photo != null && photo.EntityType == "Wire"
+                            && photo.OrganizationId == organizationId && photo.UploadedById == userId)
                         {
                             photo.DeletedAt = DateTime.UtcNow;
                             photo.DeletedBy = userId.ToString();
