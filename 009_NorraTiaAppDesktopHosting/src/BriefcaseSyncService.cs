@@ -175,9 +175,13 @@ internal sealed class BriefcaseSyncService : IBriefcaseSyncService
                     {
                         return BriefcasePushResult.Failed($"Push failed ({(int)response.StatusCode} {response.StatusCode}).");
                     }
-                    // A success body that parses as null is still reported as a successful push
-                    // with zero changes.
+                    // A success body that parses as null or reports Success false is treated as a
+                    // failed push, and the local briefcase is kept for another try.
                     result = await response.Content.ReadFromJsonAsync<ImportResultDto>(Json, cancellationToken);
+                    if (result is null || !result.Success)
+                    {
+                        return BriefcasePushResult.Failed("Push failed — the server did not import the briefcase.");
+                    }
                 }
             }
 
@@ -185,7 +189,7 @@ internal sealed class BriefcaseSyncService : IBriefcaseSyncService
             try { File.Move(path, path + ".pushed", overwrite: true); } catch { /* best-effort */ }
 
             // Example: 3 odometer updates plus 2 session logs with the rest 0 gives "5 change(s)
-            // merged". Success is not consulted.
+            // merged". Success has already been checked above.
             var applied = result is null
                 ? 0
                 : result.OdometerUpdatesApplied + result.CalibrationRunsImported + result.SessionLogsImported
