@@ -238,7 +238,8 @@ internal sealed class DesktopOpsSessionRealtime : IOpsSessionRealtime, IAsyncDis
     public Task SetThrottleAsync(Guid trainId, int speed, Direction direction, CancellationToken cancellationToken = default)
     {
         // (1) Detached desktop-direct actuation; gated on (2) inside the task body.
-        _pendingSetThrottleActuation = ActuateDesktopDirectThrottleAsync(trainId, speed, direction);
+        // Each actuation waits for the previous one, so speeds reach the sidecar in command order.
+        _pendingSetThrottleActuation = ActuateAfterPriorThrottleAsync(_pendingSetThrottleActuation, trainId, speed, direction);
 
         // (3) Hub fan-out — never awaited against UE5 readback.
         return InvokeIfConnected("SetThrottle", cancellationToken, trainId, speed, direction.ToString());
@@ -248,6 +249,12 @@ internal sealed class DesktopOpsSessionRealtime : IOpsSessionRealtime, IAsyncDis
     /// published desktop-direct throttle local-actuation Task, so a test can deterministically
     /// await the fire-and-forget SendThrottleAsync side effect detached off the UI thread.</summary>
     internal Task WaitForPendingSetThrottleAsync() => _pendingSetThrottleActuation;
+
+    private async Task ActuateAfterPriorThrottleAsync(Task prior, Guid trainId, int speed, Direction direction)
+    {
+        try { await prior.ConfigureAwait(false); } catch { /* the prior actuation already reported its own failure */ }
+        await ActuateDesktopDirectThrottleAsync(trainId, speed, direction).ConfigureAwait(false);
+    }
 
     private async Task ActuateDesktopDirectThrottleAsync(Guid trainId, int speed, Direction direction)
     {
