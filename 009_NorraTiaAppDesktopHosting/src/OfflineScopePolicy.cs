@@ -34,6 +34,7 @@ internal sealed class OfflineScopePolicy : IOfflineScopePolicy
         ("president", OfflineTier.ReviewOnly),
         ("officer", OfflineTier.ReviewOnly),
         ("strategic", OfflineTier.ReviewOnly),
+        ("lead", OfflineTier.Full),
     };
 
     public OfflineTier GetTier(string? role)
