@@ -39,9 +39,8 @@ internal sealed class RemoteLayoutEditorWriter : ILayoutEditorWriter
             trackClass = r.TrackClass?.ToString(),
             graphNodeId = r.GraphNodeId
         }, cancellationToken);
-        // On an HTTP failure the caller gets back the id it proposed, or Guid.Empty when it
-        // proposed none, so a non-empty result does not prove the cell was stored.
-        if (!response.IsSuccessStatusCode) return r.CellId ?? Guid.Empty;
+        // On an HTTP failure the caller gets back Guid.Empty, whether or not it proposed an id.
+        if (!response.IsSuccessStatusCode) return Guid.Empty;
 
         var created = await response.Content.ReadFromJsonAsync<CreatedCell>(BackendClient.JsonOptions, cancellationToken);
         // A missing or null body falls back to the proposed id; a body whose CellId is absent
@@ -101,9 +100,8 @@ internal sealed class RemoteLayoutEditorWriter : ILayoutEditorWriter
             gridHeight = r.GridHeight,
             cellSize = r.CellSize
         }, cancellationToken);
-        // As with cells, a failed create returns the proposed panel id or Guid.Empty rather than
-        // reporting the failure.
-        if (!response.IsSuccessStatusCode) return r.PanelId ?? Guid.Empty;
+        // As with cells, a failed create returns Guid.Empty.
+        if (!response.IsSuccessStatusCode) return Guid.Empty;
 
         var created = await response.Content.ReadFromJsonAsync<CreatedPanel>(BackendClient.JsonOptions, cancellationToken);
         return created?.PanelId ?? r.PanelId ?? Guid.Empty;
