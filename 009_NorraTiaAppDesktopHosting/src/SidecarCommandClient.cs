@@ -75,7 +75,16 @@ internal sealed class SidecarCommandClient : ISidecarCommandClient
         {
             // Checked on every pass, so an unpair between attempts ends in an offline ack rather
             // than a send with no bearer.
-            var token = await _tokens.GetBearerTokenAsync(effectiveToken).ConfigureAwait(false);
+            string? token;
+            try
+            {
+                token = await _tokens.GetBearerTokenAsync(effectiveToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && timeoutCts is not null && timeoutCts.IsCancellationRequested)
+            {
+                // The strict bounded e-stop timer (≤5 s) elapsed while reading the bearer; fail closed.
+                return Ue5CommandAck.NotAccepted("estop_ack_timeout");
+            }
             if (token is null)
             {
                 return Ue5CommandAck.NotAccepted("ue5_offline_or_unpaired");
