@@ -88,9 +88,9 @@ public static class CurveGeometry
 
         // Angle differences
         double angleDiff1 = Math.Abs(NormalizeAngleDiff(startAngle - directAngle));
-        // The end tangent is compared with the reversed direct line, since the end heading points
-        // back toward the start.
-        double angleDiff2 = Math.Abs(NormalizeAngleDiff(endAngle - NormalizeAngle(directAngle + 180.0)));
+        // The end tangent is compared with the direct line, since the end heading points in the
+        // direction of travel.
+        double angleDiff2 = Math.Abs(NormalizeAngleDiff(endAngle - directAngle));
         double totalAngleDiff = Math.Abs(NormalizeAngleDiff(endAngle - startAngle));
 
         // Determine geometry type
@@ -198,12 +198,12 @@ public static class CurveGeometry
     /// </summary>
     public static string ToSvgPath(BezierCurve curve)
     {
-        // F2 uses the current culture, so a comma decimal separator would produce ambiguous SVG
-        // coordinates.
-        return $"M {curve.Start.X:F2},{curve.Start.Y:F2} " +
-               $"C {curve.Control1.X:F2},{curve.Control1.Y:F2} " +
-               $"{curve.Control2.X:F2},{curve.Control2.Y:F2} " +
-               $"{curve.End.X:F2},{curve.End.Y:F2}";
+        // F2 is formatted with the invariant culture, so the decimal separator is always a period
+        // in SVG coordinates.
+        return FormattableString.Invariant($"M {curve.Start.X:F2},{curve.Start.Y:F2} ") +
+               FormattableString.Invariant($"C {curve.Control1.X:F2},{curve.Control1.Y:F2} ") +
+               FormattableString.Invariant($"{curve.Control2.X:F2},{curve.Control2.Y:F2} ") +
+               FormattableString.Invariant($"{curve.End.X:F2},{curve.End.Y:F2}");
     }
 
     /// <summary>
