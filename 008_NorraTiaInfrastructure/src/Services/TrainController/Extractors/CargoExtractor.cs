@@ -65,9 +65,15 @@ public class CargoExtractor
 
         if (weight.HasValue)
         {
-            // A NaN, infinite or out-of-range double makes this decimal cast throw and ends the
-            // extraction.
-            dto.Weight = (decimal)weight.Value;
+            // A NaN, infinite or out-of-range double makes this decimal cast throw; such a value
+            // leaves the weight unset.
+            try
+            {
+                dto.Weight = (decimal)weight.Value;
+            }
+            catch (OverflowException)
+            {
+            }
         }
     }
 
