@@ -316,12 +316,12 @@ public class ExternalPanelService : IExternalPanelService
     public IDisposable Subscribe(Guid layoutId, Action<ExternalPanelEvent> callback)
     {
         List<Action<ExternalPanelEvent>> subs = _subscribers.GetOrAdd(layoutId, (Guid _) => new List<Action<ExternalPanelEvent>>());
-        subs.Add(callback);
+        lock (subs) subs.Add(callback);
         return new Unsubscriber(delegate
         {
             // List.Remove drops only the first matching entry. A callback subscribed twice needs
             // both handles disposed before it stops running.
-            subs.Remove(callback);
+            lock (subs) subs.Remove(callback);
         });
     }
 
@@ -399,7 +399,9 @@ public class ExternalPanelService : IExternalPanelService
         // Callbacks run over a copy of the list, so a callback may unsubscribe during
         // notification. Each exception is logged and swallowed, so one failing subscriber does not
         // stop the rest or the input handling.
-        foreach (Action<ExternalPanelEvent> sub in subs.ToList())
+        List<Action<ExternalPanelEvent>> snapshot;
+        lock (subs) snapshot = subs.ToList();
+        foreach (Action<ExternalPanelEvent> sub in snapshot)
         {
             try
             {

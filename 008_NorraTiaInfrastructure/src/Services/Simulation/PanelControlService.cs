@@ -595,8 +595,8 @@ public class PanelControlService : IPanelControlService
     public IDisposable Subscribe(Guid layoutId, Action<PanelControlEvent> callback)
     {
         var subs = _subscribers.GetOrAdd(layoutId, _ => new());
-        subs.Add(callback);
-        return new Unsubscriber(() => subs.Remove(callback));
+        lock (subs) subs.Add(callback);
+        return new Unsubscriber(() => { lock (subs) subs.Remove(callback); });
     }
 
     /// <summary>
@@ -879,7 +879,9 @@ public class PanelControlService : IPanelControlService
         if (!_subscribers.TryGetValue(layoutId, out var subs)) return;
         // The snapshot lets a callback unsubscribe during notification, and each callback's
         // exception is logged so one failure does not stop the rest.
-        foreach (var cb in subs.ToArray())
+        Action<PanelControlEvent>[] snapshot;
+        lock (subs) snapshot = subs.ToArray();
+        foreach (var cb in snapshot)
         {
             try { cb(evt); }
             catch (Exception ex) { _logger.LogWarning(ex, "Panel control subscriber error"); }

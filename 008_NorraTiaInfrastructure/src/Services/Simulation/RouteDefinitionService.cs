@@ -496,8 +496,8 @@ public class RouteDefinitionService : IRouteDefinitionService
         // One list per layout is shared by all subscribers; disposing the returned handle removes
         // that one callback.
         var subs = _subscribers.GetOrAdd(layoutId, _ => new List<Action<RouteEvent>>());
-        subs.Add(callback);
-        return new Unsubscriber(() => subs.Remove(callback));
+        lock (subs) subs.Add(callback);
+        return new Unsubscriber(() => { lock (subs) subs.Remove(callback); });
     }
 
     // --- Private helpers ---
@@ -531,7 +531,9 @@ public class RouteDefinitionService : IRouteDefinitionService
         if (!_subscribers.TryGetValue(layoutId, out var subs)) return;
         // Callbacks run on a copy, so a subscriber may unsubscribe from inside its handler. One
         // throwing subscriber is logged and does not stop the rest.
-        foreach (var sub in subs.ToArray())
+        Action<RouteEvent>[] snapshot;
+        lock (subs) snapshot = subs.ToArray();
+        foreach (var sub in snapshot)
         {
             try { sub(evt); }
             catch (Exception ex) { _logger.LogWarning(ex, "Route subscriber error"); }

@@ -234,10 +234,10 @@ public class SpontaneousRunService : ISpontaneousRunService
     public IDisposable Subscribe(Guid layoutId, Action<SpontaneousRunEvent> callback)
     {
         var subs = _subscribers.GetOrAdd(layoutId, _ => new List<Action<SpontaneousRunEvent>>());
-        subs.Add(callback);
+        lock (subs) subs.Add(callback);
         // Disposing removes the first matching delegate instance only; subscribing the same
         // callback twice needs two disposals.
-        return new Unsubscriber(() => subs.Remove(callback));
+        return new Unsubscriber(() => { lock (subs) subs.Remove(callback); });
     }
 
     private TimeSpan RandomInterval(SpontaneousRunConfiguration config)
@@ -256,7 +256,9 @@ public class SpontaneousRunService : ISpontaneousRunService
         {
             // Iterates a snapshot so a callback can unsubscribe during notification. One throwing
             // subscriber is logged and does not stop the others.
-            foreach (var sub in subs.ToList())
+            List<Action<SpontaneousRunEvent>> snapshot;
+            lock (subs) snapshot = subs.ToList();
+            foreach (var sub in snapshot)
             {
                 try { sub(evt); }
                 catch (Exception ex) { _logger.LogWarning(ex, "Spontaneous run subscriber threw an exception"); }

@@ -274,12 +274,11 @@ public class TimerService : ITimerService
     public IDisposable Subscribe(Guid layoutId, Action<TimerEvent> callback)
     {
         var subs = _subscribers.GetOrAdd(layoutId, _ => new());
-        // List<T> is not thread-safe; concurrent Subscribe or unsubscribe on the same layout can
-        // race with one another.
-        subs.Add(callback);
+        // List<T> is not thread-safe, so every access locks the list itself.
+        lock (subs) subs.Add(callback);
         // Disposing removes only the first matching entry, so a callback subscribed twice needs
         // two disposals.
-        return new Unsubscriber(() => subs.Remove(callback));
+        return new Unsubscriber(() => { lock (subs) subs.Remove(callback); });
     }
 
     // ── Helpers ─────────────────────────────────────────────────
@@ -313,7 +312,9 @@ public class TimerService : ITimerService
         if (!_subscribers.TryGetValue(layoutId, out var subs)) return;
         // Snapshots the list so callbacks may unsubscribe while being notified. A throwing
         // subscriber is logged and does not stop the others or the tick.
-        foreach (var cb in subs.ToArray())
+        Action<TimerEvent>[] snapshot;
+        lock (subs) snapshot = subs.ToArray();
+        foreach (var cb in snapshot)
         {
             try { cb(evt); }
             catch (Exception ex) { _logger.LogWarning(ex, "Timer subscriber error"); }
