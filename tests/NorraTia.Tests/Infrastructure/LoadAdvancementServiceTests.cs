@@ -40,4 +40,20 @@ public class LoadAdvancementServiceTests
         Assert.Contains("Transit: 4 days", delivered.Description);
         Assert.Single(events, e => e.EventType == SimLoadEventType.Departed && e.LoadId == fresh.Id);
     }
+
+    [Fact]
+    public async Task Daily_boundary_departs_new_loads_of_an_era_with_nothing_under_way()
+    {
+        var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
+        using var context = new TenantDbContext(options);
+        var fresh = SimLoad.Create(1, "W-1", "Coal", 100m, 10, "Mine", "WV", "Plant", "OH", 800m, 1, 3);
+        context.SimLoads.Add(fresh);
+        await context.SaveChangesAsync();
+
+        var service = new LoadAdvancementService(context, new OperationsClockService(), NullLogger<LoadAdvancementService>.Instance);
+        await service.AdvanceLoadsForEraAsync(1, 7);
+
+        Assert.Equal(SimLoadStatus.InTransit, fresh.Status);
+        Assert.Single(await context.SimLoadEvents.ToListAsync(), e => e.EventType == SimLoadEventType.Departed && e.LoadId == fresh.Id);
+    }
 }
