@@ -691,7 +691,7 @@ public class JmriLayoutService
             var endPt = layout.Points.FirstOrDefault(p => p.Id == divergeSeg.Connect2Name && p.Type == PointType.END_BUMPER);
             if (endPt == null) continue;
 
-            bool divergesDown = turnout.Type is TurnoutType.RH_TURNOUT or TurnoutType.RH_XOVER or TurnoutType.DOUBLE_XOVER;
+            bool divergesDown = turnout.Type is not (TurnoutType.LH_TURNOUT or TurnoutType.LH_XOVER);
             
             // The target run must lie more than 10 pixels away on the diverging side and span the
             // turnout's x within 80 pixels.
