@@ -59,10 +59,14 @@ public sealed partial class RosterViewModel : ViewModelBase
     private async Task LoadAsync()
     {
         if (_catalog is null) { StatusText = "The roster is unavailable offline."; return; }
+        IReadOnlyList<RosterItem> items;
+        IReadOnlyList<RosterConsist> consists;
+        try { items = await _catalog.ListRollingStockAsync(); consists = await _catalog.ListConsistsAsync(); }
+        catch (Exception) { StatusText = "Could not load the roster. Try refreshing."; return; }
         _allItems.Clear();
-        _allItems.AddRange(await _catalog.ListRollingStockAsync());
+        _allItems.AddRange(items);
         Consists.Clear();
-        foreach (var consist in await _catalog.ListConsistsAsync()) Consists.Add(consist);
+        foreach (var consist in consists) Consists.Add(consist);
 
         TotalCount = _allItems.Count;
         DccCount = _allItems.Count(i => i.HasDcc);
