@@ -38,13 +38,14 @@ public class AuditService : IAuditService
         bool usedMfa,
         CancellationToken cancellationToken = default)
     {
+        LoginAudit? audit = null;
         try
         {
             // Geolocation runs before the row is built; its own failures are swallowed, so a
             // lookup error never blocks the audit write.
             var location = await GetLocationFromIpAsync(ipAddress, cancellationToken);
             
-            var audit = new LoginAudit
+            audit = new LoginAudit
             {
                 Id = Guid.NewGuid(),
                 UserId = userId,
@@ -75,6 +76,8 @@ public class AuditService : IAuditService
         catch (Exception ex)
         {
             // Don't let audit logging fail the authentication
+            if (audit != null)
+                _dbContext.Entry(audit).State = EntityState.Detached;
             _logger.LogError(ex, "Failed to log successful login audit for {Email}", email);
         }
     }
@@ -136,13 +139,14 @@ public class AuditService : IAuditService
         string reason,
         CancellationToken cancellationToken = default)
     {
+        LoginAudit? audit = null;
         try
         {
             // Lockout and password events carry no user agent, so only IP and location describe
             // where they came from.
             var location = await GetLocationFromIpAsync(ipAddress, cancellationToken);
             
-            var audit = new LoginAudit
+            audit = new LoginAudit
             {
                 Id = Guid.NewGuid(),
                 UserId = userId,
@@ -168,6 +172,8 @@ public class AuditService : IAuditService
         }
         catch (Exception ex)
         {
+            if (audit != null)
+                _dbContext.Entry(audit).State = EntityState.Detached;
             _logger.LogError(ex, "Failed to log account lockout audit for {Email}", email);
         }
     }
@@ -181,11 +187,12 @@ public class AuditService : IAuditService
         string? failureReason = null,
         CancellationToken cancellationToken = default)
     {
+        LoginAudit? audit = null;
         try
         {
             var location = await GetLocationFromIpAsync(ipAddress, cancellationToken);
             
-            var audit = new LoginAudit
+            audit = new LoginAudit
             {
                 Id = Guid.NewGuid(),
                 UserId = userId,
@@ -222,6 +229,8 @@ public class AuditService : IAuditService
         }
         catch (Exception ex)
         {
+            if (audit != null)
+                _dbContext.Entry(audit).State = EntityState.Detached;
             _logger.LogError(ex, "Failed to log password change audit for {Email}", email);
         }
     }
@@ -234,10 +243,11 @@ public class AuditService : IAuditService
         Guid? sessionId,
         CancellationToken cancellationToken = default)
     {
+        LoginAudit? audit = null;
         try
         {
             // Logout skips geolocation, so Location is always null for these rows.
-            var audit = new LoginAudit
+            audit = new LoginAudit
             {
                 Id = Guid.NewGuid(),
                 UserId = userId,
@@ -263,6 +273,8 @@ public class AuditService : IAuditService
         }
         catch (Exception ex)
         {
+            if (audit != null)
+                _dbContext.Entry(audit).State = EntityState.Detached;
             _logger.LogError(ex, "Failed to log logout audit for {Email}", email);
         }
     }
