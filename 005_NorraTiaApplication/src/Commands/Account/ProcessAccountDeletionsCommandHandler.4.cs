@@ -102,7 +102,7 @@ public partial class ProcessAccountDeletionsCommandHandler : ICommandHandler<Pro
         {
             var uri = new Uri(storageUrl);
             // Path format: /{container}/{blobpath...}
-            var parts = uri.AbsolutePath.TrimStart('/').Split('/', 2, StringSplitOptions.None);
+            var parts = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/').Split('/', 2, StringSplitOptions.None);
             if (parts.Length >= 2)
             {
                 return (parts[0], parts[1]);
