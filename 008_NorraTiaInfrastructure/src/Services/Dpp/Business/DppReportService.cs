@@ -65,7 +65,7 @@ public class DppReportService : IDppReportService
                 TotalImpressions = aggregatedMetrics.TotalImpressions,
                 TotalClicks = aggregatedMetrics.TotalClicks,
                 TotalConversions = aggregatedMetrics.TotalConversions,
-                ClickThroughRate = aggregatedMetrics.OverallCtr,
+                ClickThroughRate = aggregatedMetrics.OverallCtr / 100,
                 CostPerClick = aggregatedMetrics.OverallCpc,
                 TotalEngagement = aggregatedMetrics.TotalEngagements,
                 TotalReach = aggregatedMetrics.TotalImpressions,
@@ -110,7 +110,7 @@ public class DppReportService : IDppReportService
                         Impressions = c.Impressions,
                         Clicks = c.Clicks,
                         Conversions = c.Conversions,
-                        ClickThroughRate = c.Ctr,
+                        ClickThroughRate = c.Ctr / 100,
                         CostPerClick = c.Cpc
                     })
                     .ToList();
