@@ -28,4 +28,22 @@ public class CarCardPdfServiceTests
         var words = page.GetWords().Select(w => w.Text).ToList();
         Assert.Subset(words.ToHashSet(), new HashSet<string> { "BNSF", "723104", "50ft", "Boxcar", "Galesburg", "ATSF", "180455", "Open", "Hopper" });
     }
+
+    [Fact]
+    public async Task Five_large_cards_print_four_to_a_page_so_the_fifth_is_not_cut_off()
+    {
+        var organizationId = Guid.NewGuid();
+        var layoutId = Guid.NewGuid();
+        var cards = Enumerable.Range(1, 5)
+            .Select(n => CarCard.Create(organizationId, layoutId, "GN", "XM", "40ft Boxcar", "GN", roadNumber: $"1000{n}"))
+            .ToList();
+        var service = new CarCardPdfService(NullLogger<CarCardPdfService>.Instance, qrCodeService: null!);
+
+        var pdf = await service.GenerateCarCardsPdfAsync(cards, new CarCardPdfOptions { Size = CarCardSize.Large });
+
+        using var document = PdfDocument.Open(pdf);
+        var pages = document.GetPages().ToList();
+        Assert.Equal(2, pages.Count);
+        Assert.Contains("10005", pages[1].GetWords().Select(w => w.Text));
+    }
 }
