@@ -86,4 +86,19 @@ public class AutoModerationServiceTests
         Assert.True(result.IsAllowed);
         Assert.Equal(ModerationActionRecommendation.RequireReview, result.RecommendedAction);
     }
+
+    [Fact]
+    public async Task Updating_the_settings_stores_the_new_minimum_post_length_and_report_window()
+    {
+        var (context, org) = await ContextWithSettingsAsync(ProfanityFilterMode.Flag);
+        var service = Service(context, new ConfigurationBuilder().Build());
+        var changed = AutoModerationSettings.CreateDefault(org);
+        changed.MinPostLength = 20;
+        changed.ReportTimeWindowDays = 7;
+
+        Assert.True((await service.UpdateSettingsAsync(changed)).IsSuccess);
+
+        var stored = await context.AutoModerationSettings.AsNoTracking().SingleAsync(s => s.OrganizationId == org);
+        Assert.Equal((20, 7), (stored.MinPostLength, stored.ReportTimeWindowDays));
+    }
 }
