@@ -157,11 +157,11 @@ public class DplaAdapter : IArchiveDataSource
     {
         var images = new List<ArchiveImageReference>();
 
-        // The query is widened with rail terms before searching. The limit counts images, but it
+        // The query is narrowed to rail terms before searching. The limit counts images, but it
         // also sets the page size of the search.
         var request = new ArchiveSearchRequest
         {
-            Query = query + " railway OR railroad OR train",
+            Query = query + " (railway OR railroad OR train)",
             Limit = limit,
             OnlyPermissiveLicenses = onlyPermissive,
             RequireImages = true

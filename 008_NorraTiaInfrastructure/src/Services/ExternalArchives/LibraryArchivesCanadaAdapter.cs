@@ -160,7 +160,7 @@ public class LibraryArchivesCanadaAdapter : IArchiveDataSource
         var images = new List<ArchiveImageReference>();
         var request = new ArchiveSearchRequest
         {
-            Query = $"{query} railway OR railroad OR CPR OR CNR OR train",
+            Query = $"{query} (railway OR railroad OR CPR OR CNR OR train)",
             Limit = limit,
             OnlyPermissiveLicenses = onlyPermissive,
             RequireImages = true
