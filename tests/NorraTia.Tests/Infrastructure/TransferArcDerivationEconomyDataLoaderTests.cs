@@ -64,4 +64,22 @@ public class TransferArcDerivationEconomyDataLoaderTests
 
         Assert.Empty(batch.TradeArcs);
     }
+
+    [Fact]
+    public async Task Seaport_is_linked_to_the_same_code_terminal_in_range_when_the_first_one_lies_beyond()
+    {
+        var port = EconomyNode.Create(EconomyMode.Waterway, EconomyNodeType.Seaport, "Port of Mobile", 30.70m, -88.04m, "US", null, "Modern",
+            null, externalSourceCode: "WPI", externalSourceId: "7830");
+        EconomyNode Terminal(decimal lat) => EconomyNode.Create(EconomyMode.Rail, EconomyNodeType.Terminal, "Terminal 7830", lat, -88.04m, "US", null, "Modern",
+            null, externalSourceCode: "NTAD", externalSourceId: "7830");
+        var far = Terminal(31.00m);   // 33 km north
+        var near = Terminal(30.75m);  // 5.6 km north
+        using var context = Open(port, far, near);
+
+        var batch = Assert.Single(await new TransferArcDerivationEconomyDataLoader(context).LoadAsync().ToListAsync());
+
+        Assert.Equal(8, batch.TradeArcs.Count);
+        Assert.All(batch.TradeArcs, a => Assert.Contains(near.Id, new[] { a.FromNodeId, a.ToNodeId }));
+        Assert.Contains(batch.TradeArcs, a => a.FromNodeId == port.Id && a.PrimaryMode == EconomyMode.Waterway);
+    }
 }
