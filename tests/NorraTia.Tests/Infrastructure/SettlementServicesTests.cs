@@ -72,4 +72,33 @@ public class SettlementServicesTests
         Assert.Equal(5_903_024L, Math.Abs(account.NetBalanceMicroCents));
         Assert.Equal(IssBatchStatus.Settled, Assert.Single(await context.IssSettlementBatches.IgnoreQueryFilters().ToListAsync()).BatchStatus);
     }
+
+    [Fact]
+    public async Task Leg_spanning_two_periods_is_charged_only_in_the_period_where_it_starts()
+    {
+        var layoutOrg = Guid.NewGuid();
+        var context = new TenantDbContext(new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options);
+        context.SetTenantId(layoutOrg);
+
+        var layout = Layout.Create(layoutOrg, "Valley Branch", "HO", LayoutStatus.Operational);
+        var carrier = Carrier.CreateNpc("Plains Northern", "PN", null, null, "[\"Rail\"]", 1900, null, null, Guid.NewGuid());
+        context.AddRange(layout, carrier,
+            FeatureFlag.Create("SettlementAccrual", "Settlement accrual", null, true, 100, "Economy", FeatureFlag.AllEnvironments, "test"),
+            SettlementTariff.Create("Modern", SettlementCategory.Mileage, default, default, 0.10m, null, true, 1900, null, 2020));
+        var ledger = ShipmentLedger.Create(Guid.NewGuid(), Guid.NewGuid(), "GRAIN", 453590m, 0L, new[] { layoutOrg }, new[] { layout.Id });
+        context.Add(ledger);
+        context.Add(ShipmentLeg.Create(ledger.Id, 1, Guid.NewGuid(), Guid.NewGuid(), EconomyMode.Rail, carrier.Id,
+            PeriodEnd, PeriodEnd.AddDays(2), 100m, null, null));
+        await context.SaveChangesAsync();
+
+        var flags = new FeatureFlagService(context, new MemoryCache(new MemoryCacheOptions()),
+            NullLogger<FeatureFlagService>.Instance, new HostEnvironmentAccessor(new TestEnvironment()));
+        var accrual = new SettlementAccrualService(context, new SettlementTariffResolver(context), flags);
+
+        var may = await accrual.AccrueForLayoutAsync(layout.Id, PeriodStart, PeriodEnd, "Modern");
+        var june = await accrual.AccrueForLayoutAsync(layout.Id, PeriodEnd.AddDays(1), PeriodEnd.AddDays(30), "Modern");
+
+        Assert.Equal(1, may.LineItemsCreated);
+        Assert.Equal(0, june.LineItemsCreated);
+    }
 }
