@@ -106,14 +106,13 @@ public class DashboardService : IDashboardService
                 .ToDictionaryAsync(x => x.Type, x => x.Count, cancellationToken))
                 .ToDictionary(kvp => kvp.Key.ToString(), kvp => kvp.Value);
                 
-            // A null Scale is grouped under "Unknown". If a stored scale is literally "Unknown",
-            // the two groups share a key and ToDictionaryAsync throws. The catch below then turns
-            // that into all-empty stats.
+            // A null Scale is grouped under "Unknown", together with any stored scale that is
+            // literally "Unknown".
             var itemsByScale = await context.RollingStocks
                 .IgnoreQueryFilters()
                 .Where(rs => rs.OrganizationId == organizationId && rs.DeletedAt == null)
-                .GroupBy(rs => rs.Scale)
-                .Select(g => new { Scale = g.Key ?? "Unknown", Count = g.Count() })
+                .GroupBy(rs => rs.Scale ?? "Unknown")
+                .Select(g => new { Scale = g.Key, Count = g.Count() })
                 .ToDictionaryAsync(x => x.Scale, x => x.Count, cancellationToken);
                 
             // The activity feed uses its own context and catches its own errors. A failure there
