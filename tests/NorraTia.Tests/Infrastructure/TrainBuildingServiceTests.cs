@@ -51,4 +51,33 @@ public class TrainBuildingServiceTests
         Assert.All(cars.Take(3), c => Assert.Equal("BN 131", c.AssignedTrainSymbol));
         Assert.Null(cars[3].AssignedTrainSymbol);
     }
+
+    [Fact]
+    public async Task GenerateSwitchlistsAsync_lists_only_the_cars_of_the_trains_own_layout()
+    {
+        var org = Guid.NewGuid();
+        var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
+        using var context = new TenantDbContext(options);
+        context.SetTenantId(org);
+
+        // Two layouts of one organization each run a train named "BN 131".
+        var cascade = Layout.Create(org, "Cascade Sub", "HO", LayoutStatus.Operational);
+        var stampede = Layout.Create(org, "Stampede Pass", "HO", LayoutStatus.Operational);
+        context.AddRange(cascade, stampede);
+        await context.SaveChangesAsync();
+        var train = Train.Create(cascade.Id, org, "BN 131");
+        context.AddRange(train, Train.Create(stampede.Id, org, "BN 131"));
+        var own = CarCard.Create(org, cascade.Id, "BN 5001", "HT", "Hopper", "BN");
+        var other = CarCard.Create(org, stampede.Id, "GN 77", "XM", "Boxcar", "GN");
+        own.AssignToTrain("BN 131");
+        other.AssignToTrain("BN 131");
+        context.AddRange(own, other);
+        await context.SaveChangesAsync();
+
+        var switchlists = await new TrainBuildingService(context, NullLogger<TrainBuildingService>.Instance)
+            .GenerateSwitchlistsAsync(train.Id);
+
+        var pickup = Assert.Single(switchlists.SelectMany(s => s.Pickups));
+        Assert.Equal(own.Id, pickup.CarCardId);
+    }
 }
