@@ -370,7 +370,7 @@ public class StorageAdminService : IStorageAdminService
                 // Split into at most two parts, so the container is the first path segment and the
                 // blob name keeps its inner slashes. For example, "/photos/site1/a.jpg" gives
                 // "photos" and "site1/a.jpg".
-                var segments = uri.AbsolutePath.TrimStart('/').Split('/', 2);
+                var segments = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/').Split('/', 2);
 
                 // A URL with no blob part after the container is skipped and is not counted.
                 if (segments.Length < 2)
