@@ -280,7 +280,9 @@ public class CarCardPdfService : ICarCardPdfService
         graphics.DrawString("Location", smallFont, PdfBrushes.Gray, new PointF(col4, y));
         if (options.IncludeCheckboxes)
         {
-            graphics.DrawString("✓", smallFont, PdfBrushes.Gray, new PointF(col5, y));
+            var headerCheckPen = new PdfPen(PdfBrushes.Gray, 1f);
+            graphics.DrawLine(headerCheckPen, col5 + 1, y + 4, col5 + 4, y + 8);
+            graphics.DrawLine(headerCheckPen, col5 + 4, y + 8, col5 + 9, y);
         }
         y += 14;
 
