@@ -598,7 +598,7 @@ public class SupportNpcService : ISupportNpcService
         try
         {
             // The same first-'{' to last-'}' extraction is used as for the train. Anything
-            // unparseable, or a reply without braces, lands in the "no defects" default below.
+            // unparseable, or a reply without braces, is reported as an error.
             var jsonStart = response.IndexOf('{');
             var jsonEnd = response.LastIndexOf('}');
             if (jsonStart >= 0 && jsonEnd > jsonStart)
@@ -628,19 +628,9 @@ public class SupportNpcService : ISupportNpcService
                 };
             }
         }
-        catch (JsonException) { /* parse failure — returns default "no defects" */ }
+        catch (JsonException) { return NpcCarDefectReport.Error("Inspection reply could not be parsed"); }
 
-        // This default reports a clean car with Success true. A failed parse is indistinguishable
-        // from a genuine pass.
-        return new NpcCarDefectReport
-        {
-            Success = true,
-            ReportingMark = car.ReportingMark,
-            DefectType = "None",
-            Description = "No defects found during inspection.",
-            Severity = NpcDefectSeverity.Minor,
-            RequiresSetOut = false
-        };
+        return NpcCarDefectReport.Error("Inspection reply contained no JSON object");
     }
 
     private static DiagnosticResult ParseDiagnostic(string response, LocomotiveDiagnosticRequest request)
