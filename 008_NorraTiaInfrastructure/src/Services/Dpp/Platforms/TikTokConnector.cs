@@ -91,8 +91,8 @@ public class TikTokConnector : ITikTokConnector
         if (result.TryGetProperty("data", out var data) &&
             data.TryGetProperty("videos", out var videos))
         {
-            // FirstOrDefault on an empty JSON array gives a default JsonElement whose ValueKind is
-            // Undefined. The check below is how an empty result is detected.
+            // FirstOrDefault gives a default JsonElement whose ValueKind is Undefined when no
+            // listed video has the requested id. The check below is how that case is detected.
             var video = videos.EnumerateArray().FirstOrDefault(v => v.TryGetProperty("id", out var vid) && vid.ValueKind == JsonValueKind.String && vid.GetString() == videoId);
             if (video.ValueKind != JsonValueKind.Undefined)
             {
