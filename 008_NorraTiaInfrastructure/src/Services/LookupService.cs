@@ -97,7 +97,8 @@ public class LookupService<T> : ILookupService<T> where T : BaseEntity
             entity.CreatedAt = existing.CreatedAt;
             
             // Every mapped scalar of the incoming entity replaces the stored value, so the values
-            // the caller passes in overwrite what is stored.
+            // the caller passes in overwrite what is stored; CreatedAt is copied from the stored
+            // row above, so it is kept.
             _context.Entry(existing).CurrentValues.SetValues(entity);
             await _context.SaveChangesAsync(ct);
 
