@@ -535,8 +535,6 @@ public class SupportNpcService : ISupportNpcService
             // reported as an error.
             var jsonStart = response.IndexOf('{');
             var jsonEnd = response.LastIndexOf('}');
-            if (jsonStart < 0 || jsonEnd <= jsonStart)
-                return NpcCarInspectionResult.Error("Inspection reply contained no JSON object");
             if (jsonStart >= 0 && jsonEnd > jsonStart)
             {
                 var json = response[jsonStart..(jsonEnd + 1)];
@@ -574,6 +572,8 @@ public class SupportNpcService : ISupportNpcService
                     }
                 }
             }
+            else
+                return NpcCarInspectionResult.Error("Inspection reply contained no JSON object");
         }
         catch (JsonException) { return NpcCarInspectionResult.Error("Inspection reply could not be parsed"); }
 
