@@ -362,8 +362,8 @@ public class SessionService : ISessionService
             _logger.LogDebug("Removed stale session {SessionId} from user {UserId} session set", sessionId, userId);
         }
 
-        // When every ID in the set is stale, nothing is invalidated, yet the new session is still
-        // added.
+        // When fewer than five live IDs remain after pruning, nothing is invalidated; the new
+        // session is still added.
         if (oldestSession != null && sessionIds.Length - staleSessionIds.Count >= 5)
         {
             await InvalidateSessionInternalAsync(oldestSession.Id, InvalidationReasonSessionLimitExceeded);
