@@ -220,14 +220,8 @@ public class DynamicCalibrationService : IDynamicCalibrationService, IBlockTrans
             return null;
         }
 
-        var correctionFactor = GetCorrectionFactor(layoutId, consist.Hash, speedStep, isForward, "Level");
         // Dynamic speed is used only once the entry holds enough non-anomalous measurements;
         // otherwise the caller is expected to fall back to static calibration.
-        if (correctionFactor <= 0m)
-        {
-            return null; // No data — fall back to static calibration
-        }
-
         var entryKey = MakeEntryKey(speedStep, isForward, "Level");
         if (_profiles.TryGetValue(layoutId, out var layoutProfiles)
             && layoutProfiles.TryGetValue(consist.Hash, out var entries)
