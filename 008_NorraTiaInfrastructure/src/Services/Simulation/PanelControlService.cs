@@ -589,8 +589,8 @@ public class PanelControlService : IPanelControlService
     }
 
     /// <summary>
-    /// Disposing the returned handle removes the callback. The list is a plain List, so concurrent
-    /// subscribe or dispose is not synchronized.
+    /// Disposing the returned handle removes the callback. The list is a plain List, so subscribe,
+    /// dispose and notification lock it.
     /// </summary>
     public IDisposable Subscribe(Guid layoutId, Action<PanelControlEvent> callback)
     {
