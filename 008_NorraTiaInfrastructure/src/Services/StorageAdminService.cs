@@ -155,8 +155,8 @@ public class StorageAdminService : IStorageAdminService
         }
         catch (Exception ex)
         {
-            // On failure, the blobs gathered before the error are returned along with the usual
-            // marker logic.
+            // On failure, the blobs gathered before the error are returned with no continuation
+            // token.
             _logger.LogError(ex, "Failed to list blobs in container {Container}", containerName);
         }
 
