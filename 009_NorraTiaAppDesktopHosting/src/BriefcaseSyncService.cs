@@ -190,10 +190,8 @@ internal sealed class BriefcaseSyncService : IBriefcaseSyncService
 
             // Example: 3 odometer updates plus 2 session logs with the rest 0 gives "5 change(s)
             // merged". Success has already been checked above.
-            var applied = result is null
-                ? 0
-                : result.OdometerUpdatesApplied + result.CalibrationRunsImported + result.SessionLogsImported
-                    + result.ConsistChangesApplied + result.OperationalEventsAppended;
+            var applied = result.OdometerUpdatesApplied + result.CalibrationRunsImported + result.SessionLogsImported
+                + result.ConsistChangesApplied + result.OperationalEventsAppended;
             return BriefcasePushResult.Ok(applied, applied == 0
                 ? "Pushed — no new changes to merge."
                 : $"Pushed — {applied} change(s) merged into production.");
