@@ -24,6 +24,21 @@ internal sealed class InMemoryTenantContexts(DbContextOptions<TenantDbContext> o
         new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
 
     /// <summary>
+    /// Creates only the named tables, from the model's own create script, on a context over SQLite
+    /// (a store that has the mapped column defaults).
+    /// </summary>
+    public static void CreateTables(TenantDbContext db, params string[] names)
+    {
+        var script = db.Database.GenerateCreateScript();
+        foreach (var name in names)
+        {
+            var table = script.IndexOf($"CREATE TABLE \"{name}\"");
+            // SQLite reads nvarchar(max) as a syntax error; the bare type name means the same to it.
+            db.Database.ExecuteSqlRaw(script[table..(script.IndexOf(");", table) + 2)].Replace("(max)", ""));
+        }
+    }
+
+    /// <summary>
     /// The program's desktop composition (AddDesktopApplication) with its contexts made here, on a
     /// fresh database unless one is given.
     /// </summary>

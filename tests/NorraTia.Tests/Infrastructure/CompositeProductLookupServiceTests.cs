@@ -109,9 +109,7 @@ public class CompositeProductLookupServiceTests
         connection.Open();
         var (service, _) = Create(handler, db =>
         {
-            var script = db.Database.GenerateCreateScript();
-            var table = script.IndexOf("CREATE TABLE \"CommunityProductCatalog\"");
-            db.Database.ExecuteSqlRaw(script[table..(script.IndexOf(");", table) + 2)]);
+            InMemoryTenantContexts.CreateTables(db, "CommunityProductCatalog");
             db.CommunityProductCatalog.Add(CommunityProductCatalog.Create(SystemOrganizationId, "Walthers", "910-1234", "Walthers Mainline 40' Boxcar", "HO"));
         }, new DbContextOptionsBuilder<TenantDbContext>().UseSqlite(connection).Options);
 

@@ -24,12 +24,7 @@ public class LayoutTrafficProfileConfigurationTests
         Guid layoutId;
         using (var context = new TenantDbContext(options))
         {
-            var script = context.Database.GenerateCreateScript();
-            foreach (var name in new[] { "Layouts", "LayoutTrafficProfiles" })
-            {
-                var table = script.IndexOf($"CREATE TABLE \"{name}\"");
-                context.Database.ExecuteSqlRaw(script[table..(script.IndexOf(");", table) + 2)]);
-            }
+            InMemoryTenantContexts.CreateTables(context, "Layouts", "LayoutTrafficProfiles");
             var tenant = new TenantService(context);
             tenant.SetCurrentTenant(organization);
             var layout = Layout.Create(organization, "Cascade Sub", "HO", LayoutStatus.Planning);

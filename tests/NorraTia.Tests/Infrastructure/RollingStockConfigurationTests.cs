@@ -22,10 +22,7 @@ public class RollingStockConfigurationTests
         var organizationId = LocalOperatorCurrentUserService.DevOrganizationId;
         using (var db = contexts.CreateDbContext())
         {
-            var script = db.Database.GenerateCreateScript();
-            var table = script.IndexOf("CREATE TABLE \"RollingStocks\"");
-            // SQLite reads nvarchar(max) as a syntax error; the bare type name means the same to it.
-            db.Database.ExecuteSqlRaw(script[table..(script.IndexOf(");", table) + 2)].Replace("(max)", ""));
+            InMemoryTenantContexts.CreateTables(db, "RollingStocks");
             db.RollingStocks.Add(RollingStock.Create(organizationId, "CP", "Central Pacific", RollingStockType.Boxcar, "HO", "101", RailroadEra.EarlySteam));
             db.RollingStocks.Add(RollingStock.Create(organizationId, "BNSF", "BNSF Railway", RollingStockType.Boxcar, "HO", "202"));
             db.SaveChanges();
