@@ -143,39 +143,33 @@ public class LogVolunteerHoursCommandHandler
                     .FirstOrDefaultAsync(h => h.Id == command.VolunteerHoursId && h.OrganizationId == organizationId, cancellationToken)
                     ?? throw new InvalidOperationException("Volunteer hours entry not found");
 
+                // Rejected hours are not in the membership's total, so approving a rejected entry
+                // puts it back, rejecting takes it off once, and an edit moves the total by the change.
+                var previousHours = CountedHours(hours);
+
                 if (command.Approve)
                 {
                     var approverMembershipId = await GetApproverMembershipId(organizationId, currentUserId, cancellationToken);
-                    // A rejected entry was taken off the total, so approving it puts it back.
-                    var wasRejected = hours.ApprovalStatus == "Rejected";
                     hours.Approve(approverMembershipId);
-                    if (wasRejected)
-                    {
-                        await AdjustMembershipHours(organizationId, hours.MembershipId, hours.HoursWorked, cancellationToken);
-                    }
                     _logger.LogInformation("Approved volunteer hours {HoursId}", command.VolunteerHoursId);
                 }
                 else if (command.Reject)
                 {
-                    // Rejected hours are not in the total, so an entry already rejected is not taken off again.
-                    var countedHours = CountedHours(hours);
                     hours.Reject(command.RejectionReason);
-                    await AdjustMembershipHours(organizationId, hours.MembershipId, -countedHours, cancellationToken);
                     _logger.LogInformation("Rejected volunteer hours {HoursId}: {Reason}",
                         command.VolunteerHoursId, command.RejectionReason);
                 }
                 else
                 {
-                    var previousHours = CountedHours(hours);
                     hours.Update(
                         startTime: command.StartTime,
                         endTime: command.EndTime,
                         activityType: command.ActivityType,
                         location: command.Location,
                         notes: command.Notes);
-                    var currentHours = CountedHours(hours);
-                    await AdjustMembershipHours(organizationId, hours.MembershipId, currentHours - previousHours, cancellationToken);
                 }
+
+                await AdjustMembershipHours(organizationId, hours.MembershipId, CountedHours(hours) - previousHours, cancellationToken);
             }
             else
             {
