@@ -67,9 +67,10 @@ public class AwardCertificateCommandHandler : ICommandHandler<AwardCertificateCo
                 };
             }
 
+            var isAdmin = _currentUserService.IsInRole("Admin") || _currentUserService.IsInRole("SuperAdmin");
+
             // Verify user owns this certificate or is admin
-            if (!_currentUserService.IsInRole("Admin") && !_currentUserService.IsInRole("SuperAdmin")
-                && certificate.UserId != userId)
+            if (!isAdmin && certificate.UserId != userId)
             {
                 return new AwardCertificateResult
                 {
@@ -102,8 +103,7 @@ public class AwardCertificateCommandHandler : ICommandHandler<AwardCertificateCo
             }
 
             // Check requirements unless an admin sets skip verification
-            if (!command.SkipVerification
-                || (!_currentUserService.IsInRole("Admin") && !_currentUserService.IsInRole("SuperAdmin")))
+            if (!command.SkipVerification || !isAdmin)
             {
                 var status = await _completionService.CheckRequirementsAsync(command.CertificateId, cancellationToken);
                 if (!status.AllRequirementsMet)
