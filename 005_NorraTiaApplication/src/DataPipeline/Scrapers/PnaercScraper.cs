@@ -24,8 +24,7 @@ public class PnaercScraper : IMuseumScraper
     private const string UserAgent = "NorraTia/1.0 Educational Platform (+https://norratia.example; contact@norratia.example)";
 
     /// <summary>
-    /// Also used as the end-of-data test: a page with fewer cars than this is taken as the last
-    /// one.
+    /// Also used to warn when the single page fetched is full and cars may be missing.
     /// </summary>
     private const int MaxResultsPerPage = 200; // Results requested per page
 
@@ -95,42 +94,27 @@ public class PnaercScraper : IMuseumScraper
 
         try
         {
-            // Fetch with pagination
-            int pageNum = 1;
-            bool hasMorePages = true;
+            // The POST body never includes a page number, so only the first page can be fetched;
+            // the page number is only used in logs.
+            const int pageNum = 1;
+            _logger.LogInformation("Fetching PNAERC page {Page}...", pageNum);
 
-            while (hasMorePages)
+            var pageEquipment = await ScrapePageAsync(pageNum, cancellationToken);
+
+            // ScrapePageAsync returns an empty list on fetch errors too, so a failed page also
+            // ends the scrape quietly.
+            if (pageEquipment.Count > 0)
             {
-                _logger.LogInformation("Fetching PNAERC page {Page}...", pageNum);
+                allEquipment.AddRange(pageEquipment);
+                _logger.LogInformation("Page {Page}: {Count} cars (total: {Total})",
+                    pageNum, pageEquipment.Count, allEquipment.Count);
 
-                var pageEquipment = await ScrapePageAsync(pageNum, cancellationToken);
-
-                // ScrapePageAsync returns an empty list on fetch errors too, so a failed page also
-                // ends pagination quietly.
-                if (pageEquipment.Count == 0)
+                // A full page may mean more cars exist, but a further request would return the
+                // same first page again.
+                if (pageEquipment.Count >= MaxResultsPerPage)
                 {
-                    hasMorePages = false;
-                }
-                else
-                {
-                    allEquipment.AddRange(pageEquipment);
-                    _logger.LogInformation("Page {Page}: {Count} cars (total: {Total})",
-                        pageNum, pageEquipment.Count, allEquipment.Count);
-
-                    // If we got fewer than max results, we've reached the end
-                    if (pageEquipment.Count < MaxResultsPerPage)
-                    {
-                        hasMorePages = false;
-                    }
-                    else
-                    {
-                        // The page number is only used in logs; the POST body never includes it,
-                        // so a further request would return the same first page again. The loop
-                        // therefore ends after this page.
-                        _logger.LogWarning("PNAERC page {Page} was full ({Count} cars); further pages cannot be requested",
-                            pageNum, pageEquipment.Count);
-                        hasMorePages = false;
-                    }
+                    _logger.LogWarning("PNAERC page {Page} was full ({Count} cars); further pages cannot be requested",
+                        pageNum, pageEquipment.Count);
                 }
             }
 
