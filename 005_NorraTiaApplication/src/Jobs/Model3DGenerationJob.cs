@@ -26,7 +26,6 @@ public class Model3DGenerationJob : IScheduledJob
     private readonly Counter<int> _itemsFailed;
     private readonly Counter<int> _errors;
     private readonly Histogram<double> _executionDuration;
-    private bool _lastItemSucceeded;
 
     public Model3DGenerationJob(
         IApplicationDbContext dbContext,
@@ -130,8 +129,7 @@ public class Model3DGenerationJob : IScheduledJob
         {
             try
             {
-                await ProcessBatchItemAsync(item, cancellationToken);
-                if (_lastItemSucceeded)
+                if (await ProcessBatchItemAsync(item, cancellationToken))
                 {
                     batch.IncrementCompleted();
                     _itemsCompleted.Add(1);
@@ -165,12 +163,11 @@ public class Model3DGenerationJob : IScheduledJob
             batch.Id, batch.CompletedItems, batch.FailedItems);
     }
 
-    private async Task ProcessBatchItemAsync(Model3DGenerationBatchItem item, CancellationToken cancellationToken)
+    private async Task<bool> ProcessBatchItemAsync(Model3DGenerationBatchItem item, CancellationToken cancellationToken)
     {
         _logger.LogInformation("Processing item {ItemId} for RollingStock {Name}",
             item.Id, item.RollingStock.Name);
 
-        _lastItemSucceeded = false;
         item.StartProcessing();
         item.RollingStock.SetModel3DProcessing();
 
@@ -201,7 +198,7 @@ public class Model3DGenerationJob : IScheduledJob
             item.RollingStock.SetModel3DFailed();
             _logger.LogWarning("Item {ItemId} missing photos: {Missing}",
                 item.Id, string.Join(", ", missingPhotos));
-            return;
+            return false;
         }
 
         var modelUrl = await GenerateModel3DAsync(item.RollingStock, photoUrls, cancellationToken);
@@ -212,15 +209,15 @@ public class Model3DGenerationJob : IScheduledJob
         {
             item.Fail("3D model generation failed");
             item.RollingStock.SetModel3DFailed();
-            return;
+            return false;
         }
 
         item.Complete(modelUrl);
         item.RollingStock.SetModel3DCompleted(modelUrl);
-        _lastItemSucceeded = true;
 
         _logger.LogInformation("Successfully generated 3D model for {Name}: {Url}",
             item.RollingStock.Name, modelUrl);
+        return true;
     }
 
     private async Task<string?> GenerateModel3DAsync(RollingStock rollingStock, Dictionary<string, string?> photoUrls, CancellationToken cancellationToken)
