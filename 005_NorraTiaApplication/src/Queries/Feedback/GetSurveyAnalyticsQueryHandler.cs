@@ -162,7 +162,7 @@ public class GetSurveyAnalyticsQueryHandler : IQueryHandler<GetSurveyAnalyticsQu
             var grouped = responses
                 .GroupBy(r => new
                 {
-                    Year = r.CreatedAt.AddDays(3 - ((int)r.CreatedAt.DayOfWeek + 6) % 7).Year,
+                    Year = System.Globalization.ISOWeek.GetYear(r.CreatedAt),
                     Week = GetIso8601WeekOfYear(r.CreatedAt)
                 })
                 .OrderBy(g => g.Key.Year)
