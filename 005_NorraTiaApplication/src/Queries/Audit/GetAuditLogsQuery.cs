@@ -61,36 +61,36 @@ public class GetAuditLogsQueryHandler : IQueryHandler<GetAuditLogsQuery, AuditLo
             loginAuditsQuery = loginAuditsQuery.Where(la => la.UserId == userGuid);
         }
 
-        // Ordering happens before Take, so the database returns the newest PageNumber * PageSize login
-        // records.
-        var loginAudits = await loginAuditsQuery
-            .OrderByDescending(la => la.CreatedAt)
-            .Take(query.PageNumber * query.PageSize)
-            .Select(la => new AuditLogDto
-            {
-                Id = la.Id,
-                Action = la.Success ? "Login" : "LoginFailed",
-                EntityType = "Authentication",
-                EntityId = la.UserId.ToString(),
-                UserId = la.UserId.ToString(),
-                UserEmail = la.Email,
-                UserName = null,
-                IpAddress = la.IpAddress,
-                UserAgent = la.UserAgent,
-                OldValues = new Dictionary<string, object>(),
-                NewValues = new Dictionary<string, object>
-                {
-                    { "Success", la.Success },
-                    { "Email", la.Email ?? "" }
-                },
-                CreatedAt = la.CreatedAt,
-                Timestamp = la.CreatedAt
-            })
-            .ToListAsync(cancellationToken);
-
         var totalCount = 0;
         if (!query.SecurityEventsOnly)
         {
+            // Ordering happens before Take, so the database returns the newest PageNumber * PageSize
+            // login records.
+            var loginAudits = await loginAuditsQuery
+                .OrderByDescending(la => la.CreatedAt)
+                .Take(query.PageNumber * query.PageSize)
+                .Select(la => new AuditLogDto
+                {
+                    Id = la.Id,
+                    Action = la.Success ? "Login" : "LoginFailed",
+                    EntityType = "Authentication",
+                    EntityId = la.UserId.ToString(),
+                    UserId = la.UserId.ToString(),
+                    UserEmail = la.Email,
+                    UserName = null,
+                    IpAddress = la.IpAddress,
+                    UserAgent = la.UserAgent,
+                    OldValues = new Dictionary<string, object>(),
+                    NewValues = new Dictionary<string, object>
+                    {
+                        { "Success", la.Success },
+                        { "Email", la.Email ?? "" }
+                    },
+                    CreatedAt = la.CreatedAt,
+                    Timestamp = la.CreatedAt
+                })
+                .ToListAsync(cancellationToken);
+
             auditLogs.AddRange(loginAudits);
             totalCount += await loginAuditsQuery.CountAsync(cancellationToken);
         }
