@@ -65,18 +65,19 @@ public sealed class StartVisionAnalysisBatchCommandHandler : ICommandHandler<Sta
             };
         }
 
-        IReadOnlyCollection<Guid> candidateIds;
+        // Only live, pending photos are candidates, so each one loaded here is marked below.
+        IReadOnlyCollection<Photo> candidates;
         if (command.PhotoIds?.Count > 0)
         {
-            candidateIds = (await GetPhotosByIdsAsync(command.PhotoIds, cancellationToken))
+            candidates = (await GetPhotosByIdsAsync(command.PhotoIds, cancellationToken))
                 .Where(p => !p.DeletedAt.HasValue && p.VisionStatus == VisionProcessingStatus.Pending)
-                .Select(p => p.Id)
                 .ToArray();
         }
         else
         {
-            candidateIds = await GetEligibleVisionPhotoIdsAsync(cancellationToken);
+            candidates = await GetEligibleVisionPhotosAsync(cancellationToken);
         }
+        IReadOnlyCollection<Guid> candidateIds = candidates.Select(p => p.Id).ToArray();
         if (candidateIds.Count == 0)
         {
             var emptyBatchId = Guid.NewGuid();
@@ -107,19 +108,10 @@ public sealed class StartVisionAnalysisBatchCommandHandler : ICommandHandler<Sta
         var visionBatch = VisionBatch.Create(organizationId, candidateIds.Count, estimatedCost);
         await _unitOfWork.VisionBatches.AddAsync(visionBatch, cancellationToken);
 
-        var photos = await GetPhotosByIdsAsync(candidateIds, cancellationToken);
-        foreach (var photo in photos)
+        foreach (var photo in candidates)
         {
-            if (photo.DeletedAt.HasValue)
-            {
-                continue;
-            }
-
-            if (photo.VisionStatus == VisionProcessingStatus.Pending)
-            {
-                photo.SetVisionStatus(VisionProcessingStatus.Processing);
-                photo.SetVisionBatch(visionBatch.Id);
-            }
+            photo.SetVisionStatus(VisionProcessingStatus.Processing);
+            photo.SetVisionBatch(visionBatch.Id);
         }
 
         await _unitOfWork.CommitAsync(cancellationToken);
@@ -146,16 +138,13 @@ public sealed class StartVisionAnalysisBatchCommandHandler : ICommandHandler<Sta
         };
     }
 
-    private async Task<IReadOnlyCollection<Guid>> GetEligibleVisionPhotoIdsAsync(CancellationToken cancellationToken)
+    private async Task<IReadOnlyCollection<Photo>> GetEligibleVisionPhotosAsync(CancellationToken cancellationToken)
     {
         var photos = await _unitOfWork.Photos.GetAllAsync(cancellationToken);
-        var ids = photos
+        return photos
             .Where(p => !p.DeletedAt.HasValue && p.VisionStatus == VisionProcessingStatus.Pending)
-            .Select(p => p.Id)
             .Take(MaxPhotosPerBatch)
             .ToArray();
-
-        return ids;
     }
 
     private async Task<List<Photo>> GetPhotosByIdsAsync(IReadOnlyCollection<Guid> ids, CancellationToken cancellationToken)
