@@ -168,9 +168,9 @@ public sealed class CodeGenerationService : ICodeGenerationService
             PureBarcode = true
         };
 
-        // Converts millimetres to pixels at 300 dpi, never below 32 px. For example, 25.4 mm gives
-        // 300 px, 10 mm gives 118 px, and 2 mm (24 px) is raised to 32.
-        int PixelsFromMm(decimal mm) => (int)Math.Max(32, Math.Round((double)mm / 25.4 * 300.0));
+        // Converts millimetres to pixels at 300 dpi, never below minPx (32 px unless given). For
+        // example, 25.4 mm gives 300 px, 10 mm gives 118 px, and 2 mm (24 px) is raised to 32.
+        int PixelsFromMm(decimal mm, int minPx = 32) => (int)Math.Max(minPx, Math.Round((double)mm / 25.4 * 300.0));
 
         switch (symbology.ToLowerInvariant())
         {
@@ -211,7 +211,7 @@ public sealed class CodeGenerationService : ICodeGenerationService
             case "barcode":
                 format = Map1D(barcodeType);
                 // If XDimensionMm provided, compute Width ~ modules * px; width param ignored by some formats but keep size reasonable
-                var px = request.XDimensionMm.HasValue ? Math.Max(1, (int)Math.Round((double)request.XDimensionMm.Value / 25.4 * 300.0)) : 2; // default ~narrow bar
+                var px = request.XDimensionMm.HasValue ? PixelsFromMm(request.XDimensionMm.Value, minPx: 1) : 2; // default ~narrow bar
                 var height = request.BarHeightMm.HasValue ? PixelsFromMm(request.BarHeightMm.Value) : PixelsFromMm(request.SizeMm);
                 // Width is about 100 modules times the module pixels, never below 128 px. Height
                 // is never below 48 px.
