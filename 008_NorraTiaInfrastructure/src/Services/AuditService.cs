@@ -38,14 +38,13 @@ public class AuditService : IAuditService
         bool usedMfa,
         CancellationToken cancellationToken = default)
     {
-        LoginAudit? audit = null;
         try
         {
             // Geolocation runs before the row is built; its own failures are swallowed, so a
             // lookup error never blocks the audit write.
             var location = await GetLocationFromIpAsync(ipAddress, cancellationToken);
             
-            audit = new LoginAudit
+            var audit = new LoginAudit
             {
                 Id = Guid.NewGuid(),
                 UserId = userId,
@@ -64,8 +63,7 @@ public class AuditService : IAuditService
 
             // Each event is saved on its own with SaveChangesAsync, so any other pending changes
             // tracked by this scoped context are flushed at the same time.
-            await _dbContext.LoginAudits.AddAsync(audit, cancellationToken);
-            await _dbContext.SaveChangesAsync(cancellationToken);
+            await SaveAuditAsync(audit, cancellationToken);
 
             // The bracketed tag in the message text lets audit lines be filtered out of ordinary
             // log output.
@@ -76,8 +74,6 @@ public class AuditService : IAuditService
         catch (Exception ex)
         {
             // Don't let audit logging fail the authentication
-            if (audit != null)
-                _dbContext.Entry(audit).State = EntityState.Detached;
             _logger.LogError(ex, "Failed to log successful login audit for {Email}", email);
         }
     }
@@ -92,12 +88,11 @@ public class AuditService : IAuditService
         string failureReason,
         CancellationToken cancellationToken = default)
     {
-        LoginAudit? audit = null;
         try
         {
             var location = await GetLocationFromIpAsync(ipAddress, cancellationToken);
             
-            audit = new LoginAudit
+            var audit = new LoginAudit
             {
                 Id = Guid.NewGuid(),
                 UserId = userId ?? Guid.Empty,
@@ -114,8 +109,7 @@ public class AuditService : IAuditService
                 CreatedAt = DateTime.UtcNow
             };
 
-            await _dbContext.LoginAudits.AddAsync(audit, cancellationToken);
-            await _dbContext.SaveChangesAsync(cancellationToken);
+            await SaveAuditAsync(audit, cancellationToken);
 
             _logger.LogWarning(
                 "AUDIT [authn_login_fail] Login failed for {Email} from {IpAddress}: {Reason}",
@@ -125,8 +119,6 @@ public class AuditService : IAuditService
         {
             // Swallowed like the success path, so a failed audit write never changes the login
             // outcome the caller reports.
-            if (audit != null)
-                _dbContext.Entry(audit).State = EntityState.Detached;
             _logger.LogError(ex, "Failed to log login failure audit for {Email}", email);
         }
     }
@@ -139,14 +131,13 @@ public class AuditService : IAuditService
         string reason,
         CancellationToken cancellationToken = default)
     {
-        LoginAudit? audit = null;
         try
         {
             // Lockout and password events carry no user agent, so only IP and location describe
             // where they came from.
             var location = await GetLocationFromIpAsync(ipAddress, cancellationToken);
             
-            audit = new LoginAudit
+            var audit = new LoginAudit
             {
                 Id = Guid.NewGuid(),
                 UserId = userId,
@@ -163,8 +154,7 @@ public class AuditService : IAuditService
                 CreatedAt = DateTime.UtcNow
             };
 
-            await _dbContext.LoginAudits.AddAsync(audit, cancellationToken);
-            await _dbContext.SaveChangesAsync(cancellationToken);
+            await SaveAuditAsync(audit, cancellationToken);
 
             _logger.LogWarning(
                 "AUDIT [authn_login_lock] Account locked for {Email}: {Reason}",
@@ -172,8 +162,6 @@ public class AuditService : IAuditService
         }
         catch (Exception ex)
         {
-            if (audit != null)
-                _dbContext.Entry(audit).State = EntityState.Detached;
             _logger.LogError(ex, "Failed to log account lockout audit for {Email}", email);
         }
     }
@@ -187,12 +175,11 @@ public class AuditService : IAuditService
         string? failureReason = null,
         CancellationToken cancellationToken = default)
     {
-        LoginAudit? audit = null;
         try
         {
             var location = await GetLocationFromIpAsync(ipAddress, cancellationToken);
             
-            audit = new LoginAudit
+            var audit = new LoginAudit
             {
                 Id = Guid.NewGuid(),
                 UserId = userId,
@@ -209,8 +196,7 @@ public class AuditService : IAuditService
                 CreatedAt = DateTime.UtcNow
             };
 
-            await _dbContext.LoginAudits.AddAsync(audit, cancellationToken);
-            await _dbContext.SaveChangesAsync(cancellationToken);
+            await SaveAuditAsync(audit, cancellationToken);
 
             if (success)
             {
@@ -229,8 +215,6 @@ public class AuditService : IAuditService
         }
         catch (Exception ex)
         {
-            if (audit != null)
-                _dbContext.Entry(audit).State = EntityState.Detached;
             _logger.LogError(ex, "Failed to log password change audit for {Email}", email);
         }
     }
@@ -243,11 +227,10 @@ public class AuditService : IAuditService
         Guid? sessionId,
         CancellationToken cancellationToken = default)
     {
-        LoginAudit? audit = null;
         try
         {
             // Logout skips geolocation, so Location is always null for these rows.
-            audit = new LoginAudit
+            var audit = new LoginAudit
             {
                 Id = Guid.NewGuid(),
                 UserId = userId,
@@ -264,8 +247,7 @@ public class AuditService : IAuditService
                 CreatedAt = DateTime.UtcNow
             };
 
-            await _dbContext.LoginAudits.AddAsync(audit, cancellationToken);
-            await _dbContext.SaveChangesAsync(cancellationToken);
+            await SaveAuditAsync(audit, cancellationToken);
 
             _logger.LogInformation(
                 "AUDIT [session_expired:logout] User {Email} logged out",
@@ -273,9 +255,25 @@ public class AuditService : IAuditService
         }
         catch (Exception ex)
         {
-            if (audit != null)
-                _dbContext.Entry(audit).State = EntityState.Detached;
             _logger.LogError(ex, "Failed to log logout audit for {Email}", email);
+        }
+    }
+
+    /// <summary>
+    /// Adds and saves one audit row. A row that fails to save is detached before the error is
+    /// rethrown, so it is not flushed again by a later save on this scoped context.
+    /// </summary>
+    private async Task SaveAuditAsync(LoginAudit audit, CancellationToken cancellationToken)
+    {
+        try
+        {
+            await _dbContext.LoginAudits.AddAsync(audit, cancellationToken);
+            await _dbContext.SaveChangesAsync(cancellationToken);
+        }
+        catch
+        {
+            _dbContext.Entry(audit).State = EntityState.Detached;
+            throw;
         }
     }
 
