@@ -201,10 +201,7 @@ public sealed partial class MainViewModel : ViewModelBase, System.IDisposable
             _loadingInitial = true;
             SelectedLayout = current;
             _loadingInitial = false;
-            _loadCts?.Cancel();
-            _loadCts?.Dispose();
-            _loadCts = new CancellationTokenSource();
-            await LoadPanelAsync(current, _loadCts.Token);
+            await LoadPanelAsync(current, RestartLoad());
         }
     }
 
@@ -1099,14 +1096,21 @@ public sealed partial class MainViewModel : ViewModelBase, System.IDisposable
             return;
         }
 
-        // The previous open is cancelled before a new one starts, so only the latest selection can
-        // fill the editor.
+        // The load is not awaited. LoadPanelAsync catches its own exceptions and reports them
+        // through Status.
+        _ = LoadPanelAsync(value, RestartLoad());
+    }
+
+    /// <summary>
+    /// The previous open is cancelled before a new one starts, so only the latest selection can
+    /// fill the editor. Returns the token for the new open.
+    /// </summary>
+    private CancellationToken RestartLoad()
+    {
         _loadCts?.Cancel();
         _loadCts?.Dispose();
         _loadCts = new CancellationTokenSource();
-        // The load is not awaited. LoadPanelAsync catches its own exceptions and reports them
-        // through Status.
-        _ = LoadPanelAsync(value, _loadCts.Token);
+        return _loadCts.Token;
     }
 
     partial void OnModeChanged(EditorMode value)
