@@ -46,9 +46,7 @@ public class ValuationSummaryQueryTests
     public async Task Valuations_of_deleted_stock_do_not_count_as_valued_items()
     {
         var organization = Guid.NewGuid();
-        var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
-        using var context = new TenantDbContext(options);
-        context.SetTenantId(organization);
+        using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase(), organization).CreateDbContext();
 
         var kept = RollingStock.Create(organization, "ATSF", "Santa Fe", RollingStockType.Locomotive, "HO");
         var sold = RollingStock.Create(organization, "UP", "Union Pacific", RollingStockType.FreightCar, "HO");
