@@ -56,9 +56,7 @@ public class TrainBuildingServiceTests
     public async Task GenerateSwitchlistsAsync_lists_only_the_cars_of_the_trains_own_layout()
     {
         var org = Guid.NewGuid();
-        var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
-        using var context = new TenantDbContext(options);
-        context.SetTenantId(org);
+        using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase(), org).CreateDbContext();
 
         // Two layouts of one organization each run a train named "BN 131".
         var cascade = Layout.Create(org, "Cascade Sub", "HO", LayoutStatus.Operational);
