@@ -1,8 +1,6 @@
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
-using NorraTia.Infrastructure.Data;
 using NorraTia.Infrastructure.Services.Operations;
 
 namespace NorraTia.Tests.Infrastructure;
@@ -16,9 +14,7 @@ public class TrainBuilderAlgorithmTests
     public async Task OptimizeConsistAsync_keeps_the_locomotives_of_the_consist()
     {
         var org = Guid.NewGuid();
-        var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
-        using var context = new TenantDbContext(options);
-        context.SetTenantId(org);
+        using var context = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase(), org).CreateDbContext();
 
         var layout = Layout.Create(org, "Cascade Sub", "HO", LayoutStatus.Operational);
         context.Add(layout);
