@@ -44,8 +44,7 @@ public class LoadAdvancementServiceTests
     [Fact]
     public async Task Daily_boundary_departs_new_loads_of_an_era_with_nothing_under_way()
     {
-        var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
-        using var context = new TenantDbContext(options);
+        using var context = new TenantDbContext(InMemoryTenantContexts.NewDatabase());
         var fresh = SimLoad.Create(1, "W-1", "Coal", 100m, 10, "Mine", "WV", "Plant", "OH", 800m, 1, 3);
         context.SimLoads.Add(fresh);
         await context.SaveChangesAsync();
