@@ -1,4 +1,3 @@
-using Microsoft.EntityFrameworkCore;
 using NorraTia.Domain.Models.Achievements;
 using NorraTia.Infrastructure.Data;
 using NorraTia.Infrastructure.Services;
@@ -13,7 +12,7 @@ public class AchievementProgressServiceTests
     [Fact]
     public async Task A_user_with_no_ranked_daily_puzzle_does_not_meet_a_rank_achievement()
     {
-        using var context = new TenantDbContext(new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options);
+        using var context = new TenantDbContext(InMemoryTenantContexts.NewDatabase());
         var service = new AchievementProgressService(context);
 
         var stats = await service.GetUserStatsAsync(Guid.NewGuid());
