@@ -30,8 +30,12 @@ public class SettlementServicesTests
         public IFileProvider ContentRootFileProvider { get; set; } = new NullFileProvider();
     }
 
-    [Fact]
-    public async Task Accrual_posts_the_mileage_charge_once_and_clearing_settles_it_into_the_account()
+    /// <summary>
+    /// A layout organization's context holding its layout, the accrual flag on, a Modern mileage
+    /// tariff of 0.10 a mile and one carrier's 100 km rail leg from <paramref name="departs"/> to
+    /// <paramref name="arrives"/>, with the feature flags read from it.
+    /// </summary>
+    private static async Task<(TenantDbContext Context, Layout Layout, FeatureFlagService Flags)> OneLegAsync(DateTime departs, DateTime arrives)
     {
         var layoutOrg = Guid.NewGuid();
         var carrierOrg = Guid.NewGuid();
@@ -46,11 +50,18 @@ public class SettlementServicesTests
         var ledger = ShipmentLedger.Create(Guid.NewGuid(), Guid.NewGuid(), "GRAIN", 453590m, 0L, new[] { layoutOrg }, new[] { layout.Id });
         context.Add(ledger);
         context.Add(ShipmentLeg.Create(ledger.Id, 1, Guid.NewGuid(), Guid.NewGuid(), EconomyMode.Rail, carrier.Id,
-            PeriodStart.AddDays(2), PeriodStart.AddDays(3), 100m, null, null));
+            departs, arrives, 100m, null, null));
         await context.SaveChangesAsync();
 
         var flags = new FeatureFlagService(context, new MemoryCache(new MemoryCacheOptions()),
             NullLogger<FeatureFlagService>.Instance, new HostEnvironmentAccessor(new TestEnvironment()));
+        return (context, layout, flags);
+    }
+
+    [Fact]
+    public async Task Accrual_posts_the_mileage_charge_once_and_clearing_settles_it_into_the_account()
+    {
+        var (context, layout, flags) = await OneLegAsync(PeriodStart.AddDays(2), PeriodStart.AddDays(3));
         var accrual = new SettlementAccrualService(context, new SettlementTariffResolver(context), flags);
 
         var first = await accrual.AccrueForLayoutAsync(layout.Id, PeriodStart, PeriodEnd, "Modern");
@@ -76,23 +87,7 @@ public class SettlementServicesTests
     [Fact]
     public async Task Leg_spanning_two_periods_is_charged_only_in_the_period_where_it_starts()
     {
-        var layoutOrg = Guid.NewGuid();
-        var context = new TenantDbContext(new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options);
-        context.SetTenantId(layoutOrg);
-
-        var layout = Layout.Create(layoutOrg, "Valley Branch", "HO", LayoutStatus.Operational);
-        var carrier = Carrier.CreateNpc("Plains Northern", "PN", null, null, "[\"Rail\"]", 1900, null, null, Guid.NewGuid());
-        context.AddRange(layout, carrier,
-            FeatureFlag.Create("SettlementAccrual", "Settlement accrual", null, true, 100, "Economy", FeatureFlag.AllEnvironments, "test"),
-            SettlementTariff.Create("Modern", SettlementCategory.Mileage, default, default, 0.10m, null, true, 1900, null, 2020));
-        var ledger = ShipmentLedger.Create(Guid.NewGuid(), Guid.NewGuid(), "GRAIN", 453590m, 0L, new[] { layoutOrg }, new[] { layout.Id });
-        context.Add(ledger);
-        context.Add(ShipmentLeg.Create(ledger.Id, 1, Guid.NewGuid(), Guid.NewGuid(), EconomyMode.Rail, carrier.Id,
-            PeriodEnd, PeriodEnd.AddDays(2), 100m, null, null));
-        await context.SaveChangesAsync();
-
-        var flags = new FeatureFlagService(context, new MemoryCache(new MemoryCacheOptions()),
-            NullLogger<FeatureFlagService>.Instance, new HostEnvironmentAccessor(new TestEnvironment()));
+        var (context, layout, flags) = await OneLegAsync(PeriodEnd, PeriodEnd.AddDays(2));
         var accrual = new SettlementAccrualService(context, new SettlementTariffResolver(context), flags);
 
         var may = await accrual.AccrueForLayoutAsync(layout.Id, PeriodStart, PeriodEnd, "Modern");
