@@ -33,10 +33,7 @@ public class ThemeService : IThemeService
             return Result<UserTheme>.Success(cachedTheme!);
         }
 
-        var theme = await _context.Set<UserTheme>()
-            .Where(t => t.UserId == userId && t.DeletedAt == null)
-            .OrderBy(t => t.CreatedAt)
-            .FirstOrDefaultAsync(cancellationToken);
+        var theme = await FindUserThemeAsync(userId, cancellationToken);
 
         if (theme == null)
         {
@@ -51,10 +48,7 @@ public class ThemeService : IThemeService
 
     public async Task<Result<UserTheme>> UpdateUserThemeAsync(Guid userId, UserTheme theme, CancellationToken cancellationToken = default)
     {
-        var existingTheme = await _context.Set<UserTheme>()
-            .Where(t => t.UserId == userId && t.DeletedAt == null)
-            .OrderBy(t => t.CreatedAt)
-            .FirstOrDefaultAsync(cancellationToken);
+        var existingTheme = await FindUserThemeAsync(userId, cancellationToken);
 
         if (existingTheme == null)
         {
@@ -125,10 +119,7 @@ public class ThemeService : IThemeService
 
     public async Task<Result> ResetToDefaultThemeAsync(Guid userId, CancellationToken cancellationToken = default)
     {
-        var theme = await _context.Set<UserTheme>()
-            .Where(t => t.UserId == userId && t.DeletedAt == null)
-            .OrderBy(t => t.CreatedAt)
-            .FirstOrDefaultAsync(cancellationToken);
+        var theme = await FindUserThemeAsync(userId, cancellationToken);
 
         if (theme != null)
         {
@@ -176,10 +167,7 @@ public class ThemeService : IThemeService
             return Result<UserTheme>.Failure("Preset not found");
         }
 
-        var theme = await _context.Set<UserTheme>()
-            .Where(t => t.UserId == userId && t.DeletedAt == null)
-            .OrderBy(t => t.CreatedAt)
-            .FirstOrDefaultAsync(cancellationToken);
+        var theme = await FindUserThemeAsync(userId, cancellationToken);
 
         if (theme == null)
         {
@@ -376,6 +364,15 @@ public class ThemeService : IThemeService
         };
 
         return await Task.FromResult(Result<string>.Success(JsonSerializer.Serialize(variables)));
+    }
+
+    // The user's theme is their oldest live one, so every method reads and writes the same row.
+    private Task<UserTheme?> FindUserThemeAsync(Guid userId, CancellationToken cancellationToken)
+    {
+        return _context.Set<UserTheme>()
+            .Where(t => t.UserId == userId && t.DeletedAt == null)
+            .OrderBy(t => t.CreatedAt)
+            .FirstOrDefaultAsync(cancellationToken);
     }
 
     private string GenerateShareCode(Guid themeId)
