@@ -85,27 +85,7 @@ public class ThemeService : IThemeService
         else
         {
             // Update existing theme
-            existingTheme.ThemeName = theme.ThemeName;
-            existingTheme.IsDarkMode = theme.IsDarkMode;
-            existingTheme.UseSystemTheme = theme.UseSystemTheme;
-            existingTheme.PrimaryColor = theme.PrimaryColor;
-            existingTheme.SecondaryColor = theme.SecondaryColor;
-            existingTheme.AccentColor = theme.AccentColor;
-            existingTheme.BackgroundColor = theme.BackgroundColor;
-            existingTheme.SurfaceColor = theme.SurfaceColor;
-            existingTheme.TextColor = theme.TextColor;
-            existingTheme.FontFamily = theme.FontFamily;
-            existingTheme.FontSize = theme.FontSize;
-            existingTheme.LineHeight = theme.LineHeight;
-            existingTheme.SidebarPosition = theme.SidebarPosition;
-            existingTheme.CollapsedSidebar = theme.CollapsedSidebar;
-            existingTheme.CompactMode = theme.CompactMode;
-            existingTheme.DensityLevel = theme.DensityLevel;
-            existingTheme.BorderRadius = theme.BorderRadius;
-            existingTheme.ShowAnimations = theme.ShowAnimations;
-            existingTheme.HighContrast = theme.HighContrast;
-            existingTheme.ReducedMotion = theme.ReducedMotion;
-            existingTheme.CustomCss = theme.CustomCss;
+            CopyThemeSettings(theme, existingTheme);
             existingTheme.UpdatedAt = DateTime.UtcNow;
         }
 
@@ -123,28 +103,7 @@ public class ThemeService : IThemeService
 
         if (theme != null)
         {
-            var defaultTheme = UserTheme.CreateDefault(userId);
-            theme.ThemeName = defaultTheme.ThemeName;
-            theme.IsDarkMode = defaultTheme.IsDarkMode;
-            theme.UseSystemTheme = defaultTheme.UseSystemTheme;
-            theme.PrimaryColor = defaultTheme.PrimaryColor;
-            theme.SecondaryColor = defaultTheme.SecondaryColor;
-            theme.AccentColor = defaultTheme.AccentColor;
-            theme.BackgroundColor = defaultTheme.BackgroundColor;
-            theme.SurfaceColor = defaultTheme.SurfaceColor;
-            theme.TextColor = defaultTheme.TextColor;
-            theme.FontFamily = defaultTheme.FontFamily;
-            theme.FontSize = defaultTheme.FontSize;
-            theme.LineHeight = defaultTheme.LineHeight;
-            theme.SidebarPosition = defaultTheme.SidebarPosition;
-            theme.CollapsedSidebar = defaultTheme.CollapsedSidebar;
-            theme.CompactMode = defaultTheme.CompactMode;
-            theme.DensityLevel = defaultTheme.DensityLevel;
-            theme.BorderRadius = defaultTheme.BorderRadius;
-            theme.ShowAnimations = defaultTheme.ShowAnimations;
-            theme.HighContrast = defaultTheme.HighContrast;
-            theme.ReducedMotion = defaultTheme.ReducedMotion;
-            theme.CustomCss = defaultTheme.CustomCss;
+            CopyThemeSettings(UserTheme.CreateDefault(userId), theme);
             theme.UpdatedAt = DateTime.UtcNow;
             
             await _context.SaveChangesAsync(cancellationToken);
@@ -373,6 +332,32 @@ public class ThemeService : IThemeService
             .Where(t => t.UserId == userId && t.DeletedAt == null)
             .OrderBy(t => t.CreatedAt)
             .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    // Copies every user-editable theme setting; identity, ownership and timestamps are left alone.
+    private static void CopyThemeSettings(UserTheme source, UserTheme target)
+    {
+        target.ThemeName = source.ThemeName;
+        target.IsDarkMode = source.IsDarkMode;
+        target.UseSystemTheme = source.UseSystemTheme;
+        target.PrimaryColor = source.PrimaryColor;
+        target.SecondaryColor = source.SecondaryColor;
+        target.AccentColor = source.AccentColor;
+        target.BackgroundColor = source.BackgroundColor;
+        target.SurfaceColor = source.SurfaceColor;
+        target.TextColor = source.TextColor;
+        target.FontFamily = source.FontFamily;
+        target.FontSize = source.FontSize;
+        target.LineHeight = source.LineHeight;
+        target.SidebarPosition = source.SidebarPosition;
+        target.CollapsedSidebar = source.CollapsedSidebar;
+        target.CompactMode = source.CompactMode;
+        target.DensityLevel = source.DensityLevel;
+        target.BorderRadius = source.BorderRadius;
+        target.ShowAnimations = source.ShowAnimations;
+        target.HighContrast = source.HighContrast;
+        target.ReducedMotion = source.ReducedMotion;
+        target.CustomCss = source.CustomCss;
     }
 
     private string GenerateShareCode(Guid themeId)
