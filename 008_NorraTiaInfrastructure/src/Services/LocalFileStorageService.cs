@@ -272,12 +272,13 @@ public class LocalFileStorageService : IStorageService
             if (!Directory.Exists(_uploadsRoot))
                 return Task.FromResult(Enumerable.Empty<string>());
 
-            var allFiles = Directory.EnumerateFiles(_uploadsRoot, "*", SearchOption.AllDirectories);
+            var relativePaths = Directory.EnumerateFiles(_uploadsRoot, "*", SearchOption.AllDirectories)
+                .Select(f => Relativize(f).Replace(Path.DirectorySeparatorChar, '/'));
 
             if (prefix != null)
-                allFiles = allFiles.Where(f => Relativize(f).Replace(Path.DirectorySeparatorChar, '/').StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+                relativePaths = relativePaths.Where(p => p.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
 
-            return Task.FromResult(allFiles.Select(f => BuildPublicUrl(Relativize(f).Replace(Path.DirectorySeparatorChar, '/'))));
+            return Task.FromResult(relativePaths.Select(p => BuildPublicUrl(p)));
         }
         catch (Exception ex)
         {
