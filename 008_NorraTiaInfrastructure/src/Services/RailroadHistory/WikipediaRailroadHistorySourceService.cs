@@ -96,7 +96,7 @@ public class WikipediaRailroadHistorySourceService : IRailroadHistorySourceServi
                 return events;
 
             // Parse events from the page content
-            events = ParseRailroadEvents(pageContent, monthDay);
+            events = ParseRailroadEvents(pageContent, monthDay, pageTitle);
 
             _logger.LogInformation("Found {Count} railroad events for {MonthDay} from Wikipedia",
                 events.Count, monthDay);
@@ -282,7 +282,7 @@ public class WikipediaRailroadHistorySourceService : IRailroadHistorySourceServi
     /// Parse railroad-specific events from Wikipedia "On this day" content.
     /// STRICT FILTERING: Only returns events that clearly relate to the railroad industry.
     /// </summary>
-    private List<HistoricalEventImportItem> ParseRailroadEvents(string content, string monthDay)
+    private List<HistoricalEventImportItem> ParseRailroadEvents(string content, string monthDay, string pageTitle)
     {
         var events = new List<HistoricalEventImportItem>();
 
@@ -403,7 +403,7 @@ public class WikipediaRailroadHistorySourceService : IRailroadHistorySourceServi
                 RailroadName = railroadName,
                 Location = location,
                 Country = country,
-                SourceUrl = $"https://en.wikipedia.org/wiki/{MonthNames[int.Parse(monthDay.Split('-')[0]) - 1]}_{int.Parse(monthDay.Split('-')[1])}",
+                SourceUrl = $"https://en.wikipedia.org/wiki/{pageTitle}",
                 SourceAttribution = "Wikipedia",
                 Priority = CalculatePriority(description, eventType),
                 Keywords = string.Join(", ", ExtractKeywords(description)),
