@@ -36,6 +36,9 @@ public class SessionService : ISessionService
     private const string InvalidationReasonSessionLimitExceeded = "session_limit_exceeded";
     private const string InvalidationReasonUserLogout = "user_logout";
 
+    // Live sessions a user may hold in Redis; CreateSessionAsync and InvalidateOldestSessionAsync share it.
+    private const int MaxSessionsPerUser = 5;
+
     public SessionService(
         IDistributedCache cache,
         TenantDbContext dbContext,
@@ -79,7 +82,7 @@ public class SessionService : ISessionService
             // The count is read before this session joins the set, so a fifth existing entry
             // evicts one and the new session becomes the fifth. Stale IDs in the set are pruned
             // before the live count is checked again.
-            if (sessionCount >= 5)
+            if (sessionCount >= MaxSessionsPerUser)
             {
                 // This runs after the new session is already saved to SQL, so the oldest is chosen
                 // only from sessions cached in Redis, never from the new one.
@@ -364,7 +367,7 @@ public class SessionService : ISessionService
 
         // When fewer than five live IDs remain after pruning, nothing is invalidated; the new
         // session is still added.
-        if (oldestSession != null && sessionIds.Length - staleSessionIds.Count >= 5)
+        if (oldestSession != null && sessionIds.Length - staleSessionIds.Count >= MaxSessionsPerUser)
         {
             await InvalidateSessionInternalAsync(oldestSession.Id, InvalidationReasonSessionLimitExceeded);
             _logger.LogInformation("Invalidated oldest session {SessionId} for user {UserId}", oldestSession.Id, userId);
