@@ -786,15 +786,11 @@ public class MarketplaceService : IMarketplaceService
 
         // With no role given, both bought and sold transactions are returned. Only "buyer" or
         // "seller", in any case, narrows the results to one side.
-        if (string.IsNullOrWhiteSpace(role))
-        {
-            query = query.Where(t => t.BuyerId == organizationId || t.SellerId == organizationId);
-        }
-        else if (role.Equals("buyer", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(role, "buyer", StringComparison.OrdinalIgnoreCase))
         {
             query = query.Where(t => t.BuyerId == organizationId);
         }
-        else if (role.Equals("seller", StringComparison.OrdinalIgnoreCase))
+        else if (string.Equals(role, "seller", StringComparison.OrdinalIgnoreCase))
         {
             query = query.Where(t => t.SellerId == organizationId);
         }
