@@ -118,5 +118,5 @@ public partial class ClubService : IClubService
         return clubEvent;
     }
 
-    // CreatePostAsync: the one copy, with its quota and spam checks, is in ClubService.6.cs.
+    // CreatePostAsync: the one copy, with its quota and spam checks, is in ClubService.CreatePost.cs.
 }

@@ -155,7 +155,7 @@ public partial class ClubService : IClubService
     // POSTS / DISCUSSIONS
     // ────────────────────────────────────────────────────────────────────────
 
-    // CreatePostAsync: the one copy, with its quota and spam checks, is in ClubService.6.cs.
+    // CreatePostAsync: the one copy, with its quota and spam checks, is in ClubService.CreatePost.cs.
 
     public async Task<ClubPost> GetPostAsync(Guid postId)
     {
