@@ -1,223 +1,126 @@
+using NorraTia.Application.Services;
+using NorraTia.Domain.Services;
+using NorraTia.Domain.ValueObjects;
+
 namespace NorraTia.Application.Interfaces;
 
-// ============================================================================
-// Data Models
-// ============================================================================
-
 /// <summary>
-/// A calibration zone entry point (start positioner or ERR block).
+/// Per-layout dynamic calibration service. Implements
+/// <see cref="IBlockTransitionObserver"/> to track blocks on the speed/force
+/// comparison path and take controlled stops at their exits.
+///
+/// Plugs into the simulation loop's per-tick physics — the simulation
+/// invokes <c>OnTrainEnteredBlock</c>/<c>OnTrainExitedBlock</c> as trains
+/// move along routes, and the calibration service watches for blocks that
+/// need measurements.
 /// </summary>
-public class MeasurementZone
-{
-    /// <summary>Unique zone identifier — SHA256 hash of the entry/exit block IDs.</summary>
-    public string ZoneId { get; init; } = string.Empty;
-
-    /// <summary>Block ID of the start positioner or entry ERR block.</summary>
-    public string EntryBlockId { get; init; } = string.Empty;
-
-    /// <summary>Block ID of the end ERR block.</summary>
-    public string ExitBlockId { get; init; } = string.Empty;
-
-    /// <summary>Measured distance between entry and exit blocks in feet.</summary>
-    public decimal DistanceFeet { get; init; }
-
-    /// <summary>Average grade percentage across the zone. Null if grade data unavailable.</summary>
-    public float? GradePercent { get; init; }
-
-    /// <summary>Whether this zone is traversable in both directions.</summary>
-    public bool IsReversible { get; init; }
-
-    /// <summary>Quality score (0.0–1.0) based on block type reliability and measurement consistency.</summary>
-    public decimal QualityScore { get; init; }
-}
-
-/// <summary>
-/// A dynamic calibration profile for a locomotive/consist combination.
-/// </summary>
-public class DynamicCalibrationProfile
-{
-    /// <summary>Consist description, e.g. "2xMP15DC-GP60M".</summary>
-    public string ConsistDescription { get; init; }
-
-    /// <summary>SHA256 hash of the sorted locomotive IDs in the consist.</summary>
-    public string ConsistHash { get; init; } = string.Empty;
-
-    /// <summary>Total number of measurements used to build this profile.</summary>
-    public int TotalMeasurements { get; init; }
-
-    /// <summary>UTC timestamp of the most recent measurement.</summary>
-    public DateTime LastMeasurementUtc { get; init; }
-
-    /// <summary>Whether this profile is currently active.</summary>
-    public bool IsActive { get; init; } = true;
-
-    /// <summary>Confidence level (0.0–1.0) based on measurement count and consistency.</summary>
-    public decimal ConfidenceLevel { get; init; }
-
-    /// <summary>Calibration entries keyed by Speed Step and Direction.</summary>
-    public IReadOnlyList<DynamicProfileEntry> Entries { get; init; } = Array.Empty<DynamicProfileEntry>();
-}
-
-/// <summary>
-/// A single calibration entry for a specific Speed Step + Direction + Grade bucket.
-/// </summary>
-public class DynamicProfileEntry
+public interface IDynamicCalibrationService : IBlockTransitionObserver
 {
     /// <summary>
-    /// Together with IsForward and GradeBucket, this identifies one cell of the profile.
+    /// Compute the current set of measurement zones for a layout, walking the
+    /// block adjacency graph and identifying every base/helper divergence.
+    /// Called automatically on a debounce timer; can also be invoked
+    /// explicitly (e.g., from a debug endpoint).
     /// </summary>
-    public int SpeedStep { get; init; }
-    public bool IsForward { get; init; }
-
-    /// <summary>EWMA-calculated speed in feet per second.</summary>
-    public decimal EwmaSpeedFps { get; init; }
-
-    /// <summary>EWMA-calculated speed in MPH (derived).</summary>
-    public decimal EwmaSpeedMph { get; init; }
-
-    /// <summary>Number of measurements recorded for this cell.</summary>
-    public int MeasurementCount { get; init; }
+    IReadOnlyList<MeasurementZone> DiscoverMeasurementZones(Guid layoutId);
 
     /// <summary>
-    /// Safety floor: the longest transit time ever recorded for this cell.
+    /// Get the current effective measurement zones (after activation-window
+    /// filtering). Used by the UI renderer to show what stopping points are
+    /// in the next N hours.
     /// </summary>
-    public decimal SafetyFloorFps { get; init; }
+    IReadOnlyList<MeasurementZone> GetActiveMeasurementZones(Guid layoutId);
 
-    /// <summary>UTC timestamp of the last measurement in this cell.</summary>
-    public DateTime LastMeasurementUtc { get; init; }
+    /// <summary>
+    /// Notify the service that a consist has been composed (signal-gated
+    /// load completed) or changed. Triggers a profile cache switch and
+    /// cold-start default lookup.
+    /// </summary>
+    void NotifyConsistChanged(Guid layoutId, Guid trainId, ConsistFingerprint fingerprint);
 
-    /// <summary>Grade bucket classification: "Level", "Uphill", "Downhill".</summary>
-    public string GradeBucket { get; init; } = "Level";
-}
+    /// <summary>
+    /// Notify the service that a train has been removed. Profile cache
+    /// retained for warm-start if a similar consist returns.
+    /// </summary>
+    void NotifyConsistDissolved(Guid layoutId, Guid trainId);
 
-/// <summary>
-/// A raw calibration measurement recorded during zone transit.
-/// </summary>
-public class DynamicCalibrationMeasurement
-{
-    public Guid Id { get; init; }
-    public Guid TrainId { get; init; }
-    public Guid LeadLocomotiveId { get; init; }
     /// <summary>
-    /// Same hash form as DynamicCalibrationProfile.ConsistHash, so the two can be compared
-    /// directly.
+    /// Get the computed consist fingerprint for a train. Returns null if the
+    /// train hasn't been observed in this layout.
     /// </summary>
-    public string ConsistHash { get; init; } = string.Empty;
-    public string EntryBlockId { get; init; } = string.Empty;
-    public string ExitBlockId { get; init; } = string.Empty;
-    public decimal ZoneDistanceFeet { get; init; }
-    /// <summary>
-    /// SpeedStep, IsForward and GradeBucket together name the same cell as a DynamicProfileEntry.
-    /// </summary>
-    public int SpeedStep { get; init; }
-    public bool IsForward { get; init; }
-    public float? GradePercent { get; init; }
-    /// <summary>
-    /// Uses the same "Level", "Uphill" and "Downhill" strings as DynamicProfileEntry.GradeBucket,
-    /// so a different spelling would not match that entry's bucket.
-    /// </summary>
-    public string GradeBucket { get; init; } = "Level";
-    /// <summary>
-    /// Both timestamps are UTC. Exit must be later than entry for the transit time to be positive.
-    /// </summary>
-    public DateTime EntryTimestampUtc { get; init; }
-    public DateTime ExitTimestampUtc { get; init; }
-    /// <summary>
-    /// Transit time in milliseconds, spanning EntryTimestampUtc to ExitTimestampUtc. With
-    /// ZoneDistanceFeet it gives speed: 300 ft over 10,000 ms is 30 fps.
-    /// </summary>
-    public decimal TransitTimeMs { get; init; }
-    /// <summary>
-    /// Null when no speed is recorded for this transit. Feet per second times 3600/5280 gives MPH,
-    /// so 30 fps is about 20.45 MPH.
-    /// </summary>
-    public decimal? MeasuredSpeedFps { get; init; }
-    public decimal? MeasuredSpeedMph { get; init; }
+    ConsistFingerprint? GetConsistFingerprint(Guid layoutId, Guid trainId);
 
-    /// <summary>Whether this measurement was flagged as anomalous (slip event, sensor glitch).</summary>
-    public bool IsAnomaly { get; init; }
     /// <summary>
-    /// Only meaningful when IsAnomaly is true.
+    /// Get the active dynamic calibration profile for the given consist hash.
+    /// Returns null if no profile data has been accumulated yet (cold start
+    /// without warm-start archive).
     /// </summary>
-    public string? AnomalyReason { get; init; }
-    public DateTime CreatedAt { get; init; }
-}
+    DynamicCalibrationProfile? GetActiveProfile(Guid layoutId, string consistHash);
 
-/// <summary>
-/// Health trend data for a locomotive's calibration over time.
-/// </summary>
-public class LocomotiveHealthTrend
-{
-    public Guid LocomotiveId { get; init; }
-    public int TotalMeasurements { get; init; }
-    public int AnomalyCount { get; init; }
     /// <summary>
-    /// Read alongside AnomalyCount and TotalMeasurements. For example, 3 anomalies in 60
-    /// measurements is 0.05.
+    /// Get the dynamic effective speed for a train at the given speed step and
+    /// direction. Returns null if no profile data exists yet (caller falls back
+    /// to static <see cref="NorraTia.Domain.Entities.Motive.MotiveBrakingProfile.MaxStopSpeedFps"/>).
+    /// Dynamic effective is the speed whose braking profile would arrive at
+    /// standstill at the next safety-floor block.
     /// </summary>
-    public decimal AnomalyRate { get; init; }
-    public decimal AverageDeviationFromStatic { get; init; }
-    /// <summary>
-    /// Null when the locomotive has no measurements.
-    /// </summary>
-    public DateTime? LastMeasurementUtc { get; init; }
-    /// <summary>
-    /// A plain string, so readers must match these exact words. "Unknown" stays until a status is
-    /// assigned.
-    /// </summary>
-    public string HealthStatus { get; init; } = "Unknown"; // Good, Degrading, Critical
-    public IReadOnlyList<HealthTrendPoint> TrendPoints { get; init; } = Array.Empty<HealthTrendPoint>();
+    decimal? GetEffectiveSpeed(
+        Guid layoutId,
+        Guid trainId,
+        int speedStep,
+        bool isForward);
 
-    /// <summary>All distinct consist hashes this locomotive has been calibrated with.</summary>
-    public IReadOnlyList<string> ConsistHashes { get; init; } = Array.Empty<string>();
-}
+    /// <summary>
+    /// Resolve the stopping distance for a train from its current speed, correcting
+    /// the base braking profile estimate with clasp-brake observations accumulated
+    /// for this consist. This is the simulation body's sole authority for stopping
+    /// distance — the static base stays unchanged; the correction lives here.
+    ///
+    /// Returns null when no profile data exists yet — caller falls back to the
+    /// uncorrected static profile estimate.
+    /// </summary>
+    decimal? GetEffectiveStoppingDistance(
+        Guid layoutId,
+        Guid trainId,
+        int currentSpeedStep,
+        bool isForward);
 
-/// <summary>
-/// A single data point in the health trend timeline.
-/// </summary>
-public class HealthTrendPoint
-{
-    public DateTime TimestampUtc { get; init; }
     /// <summary>
-    /// A percentage relative to the static value, so 105 fps against 100 fps static is 5.
+    /// Correction factor at a given speed step and direction, bracketing missing
+    /// steps from populated neighbors. Returns 1.0 when no profile data exists
+    /// (static estimate, no correction).
     /// </summary>
-    public decimal DeviationFromStaticPercent { get; init; }
-    public int SpeedStep { get; init; }
-    public bool IsForward { get; init; }
-    public bool IsAnomaly { get; init; }
+    decimal GetCorrectionFactor(
+        Guid layoutId,
+        string consistHash,
+        int speedStep,
+        bool isForward,
+        string gradeBucket = "Level");
 
-    /// <summary>SHA256 hash of the consist at this measurement point.</summary>
-    public string ConsistHash { get; init; } = string.Empty;
-}
+    /// <summary>
+    /// Aggregated health/wear trend for a locomotive — used by the
+    /// LocomotiveMaintenanceTrendReader and by the UI "in the shop" badge.
+    /// </summary>
+    LocomotiveHealthTrend GetLocomotiveHealthTrend(Guid layoutId, Guid locomotiveId);
 
-/// <summary>
-/// A calibration alert (degradation, stale, new consist, etc.).
-/// </summary>
-public class CalibrationAlert
-{
-    public Guid Id { get; init; }
     /// <summary>
-    /// Both the locomotive and the consist are optional, so an alert may name either one, both, or
-    /// neither.
+    /// Get recent measurements for a specific locomotive (for the in-app
+    /// health/wear dashboard).
     /// </summary>
-    public Guid? LocomotiveId { get; init; }
-    public string? ConsistHash { get; init; }
+    IReadOnlyList<DynamicCalibrationMeasurement> GetLocomotiveMeasurements(
+        Guid layoutId,
+        Guid locomotiveId,
+        int maxCount = 50);
+
     /// <summary>
-    /// A free string rather than an enum. Any code that checks it must use these exact words.
+    /// Get one-time alerts (calibrated speed below safety floor) for display
+    /// to the user. Reading marks them AS read — they don't repeat.
     /// </summary>
-    public string AlertType { get; init; } = string.Empty; // Degradation, Stale, NewConsist, ComplianceFailure
+    IReadOnlyList<CalibrationAlert> GetActiveAlerts(Guid layoutId);
+
     /// <summary>
-    /// The default is "Info", so an alert created without a severity is the lowest level.
+    /// Invoke the periodic tick. Wired into the simulation body's existing
+    /// tick subscription; self-throttles to its own 5-min simulated cadence.
     /// </summary>
-    public string Severity { get; init; } = "Info";       // Info, Warning, Critical
-    public string Message { get; init; } = string.Empty;
-    /// <summary>
-    /// Null for alert types that carry no deviation, such as Stale.
-    /// </summary>
-    public decimal? DeviationPercent { get; init; }
-    public DateTime CreatedAtUtc { get; init; }
-    /// <summary>
-    /// An init-only property, so acknowledging an alert means creating a new instance.
-    /// </summary>
-    public bool IsAcknowledged { get; init; }
+    void ProcessTick(Guid layoutId, TimeSpan simulatedElapsed);
 }

@@ -1,111 +1,54 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Equipment reference result - unified data from any registry or source.
-/// This allows enrichment from Reporting Numbers, Modeling Companies, Suppliers, etc.
+/// Service for finding and enriching catalog items from reference data.
+///
+/// Matching priority:
+/// 1. UPC/Barcode exact match
+/// 2. Manufacturer + Catalog Number exact match
+/// 3. Manufacturer + Fuzzy Description match
 /// </summary>
-public record EquipmentReferenceResult
+public interface IEquipmentReferenceService
 {
-    /// <summary>Where this reference data came from</summary>
-    public required ReferenceSource Source { get; init; }
-    
-    /// <summary>ID in the source system</summary>
-    public required Guid SourceId { get; init; }
-    
-    /// <summary>Confidence score 0.0-1.0</summary>
-    public required decimal Confidence { get; init; }
+    /// <summary>
+    /// Find matching reference data for an item using available identifiers.
+    /// </summary>
+    Task<EquipmentReferenceResult> FindReferenceAsync(EquipmentReferenceLookup lookup, CancellationToken cancellationToken = default);
 
-    // Identification fields
-    public string? ReportingMark { get; init; }
     /// <summary>
-    /// Identification strings are stored exactly as supplied; this record does no trimming or case
-    /// normalization.
+    /// Search reference data using text query.
     /// </summary>
-    public string? RoadNumber { get; init; }
-    public string? RoadName { get; init; }
-    public string? Manufacturer { get; init; }
-    public string? CatalogNumber { get; init; }
-    public string? ProductName { get; init; }
-    public string? Sku { get; init; }
-    public string? UpcBarcode { get; init; }
+    Task<List<EquipmentReferenceMatch>> SearchReferencesAsync(EquipmentReferenceSearch search, int maxResults = 10, CancellationToken cancellationToken = default);
 
-    // Pricing & media
-    public decimal? Msrp { get; init; }
-    public string? ImageUrl { get; init; }
+    /// <summary>
+    /// Get enrichment data for a catalog item during creation.
+    /// Returns null if no match found.
+    /// </summary>
+    Task<EnrichmentResult?> EnrichFromReferenceAsync(NorraTia.Domain.Entities.RollingStock item, CancellationToken cancellationToken = default);
 
-    // Classification - CRITICAL for equipment catalog accuracy
-    public string? Scale { get; init; }
-    public string? Type { get; init; }           // engine, car, caboose, tools
-    public string? SubType { get; init; }        // electric, diesel, boxcar, etc.
-    public string? Model { get; init; }          // E-5, GP-7, 40' Box, etc.
-    
-    // Builder/Model Maker info
-    public string? Builder { get; init; }        // Atlas, Lionel, MTH
-    public int? YearBuilt { get; init; }
-    
-    // Era/Character
-    public string? Era { get; init; }            // PRR, PC, NYC
-    
-    // Museum provenance
-    public string? MuseumSource { get; init; }
-    public string? MuseumLocation { get; init; }
-    
-    // Status
-    public string? CurrentStatus { get; init; }  // operational, stored, scrapped
     /// <summary>
-    /// Null means no prototype is linked to this reference.
+    /// Contribute back a user-entered item to the reference database.
     /// </summary>
-    public Guid? PrototypeId { get; init; }
-    
-    // Valuation - live market pricing from results/ratings
-    public decimal? CurrentMarketValue { get; init; }
-    /// <summary>
-    /// Set independently of CurrentMarketValue; a value may arrive without a date, or a date
-    /// without a value.
-    /// </summary>
-    public DateTime? MarketValueAsOf { get; init; }
-    
-    /// <summary>
-    /// Not nullable, so an unset count reads as 0 and cannot be told apart from a reference nobody
-    /// has confirmed.
-    /// </summary>
-    public int ConfirmationCount { get; init; }
-    public bool IsVerified { get; init; }
-    public DateTime? LastUpdated { get; init; }
-}
+    Task<ContributionResult> ContributeToReferenceAsync(NorraTia.Domain.Entities.RollingStock item, ContributionLevel level, Guid contributorUserId, CancellationToken cancellationToken = default);
 
-/// <summary>
-/// Equipment match result - a reference result with match details.
-/// </summary>
-public record EquipmentReferenceMatch
-{
-    /// <summary>The matched reference result</summary>
-    public required EquipmentReferenceResult Reference { get; init; }
-    
-    /// <summary>Match score 0.0-1.0</summary>
-    public required decimal MatchScore { get; init; }
-    
-    /// <summary>Why this was matched</summary>
-    public required string MatchReason { get; init; }
-}
+    /// <summary>
+    /// Get reference data statistics.
+    /// </summary>
+    Task<ReferenceDataStats> GetStatsAsync(CancellationToken cancellationToken = default);
 
-/// <summary>
-/// Results from enrichment operations.
-/// </summary>
-public record EnrichmentResult
-{
-    public required bool Success { get; init; }
     /// <summary>
-    /// Nothing here ties this count to EnrichedFields.Count; whoever builds the result must keep
-    /// the two in step.
+    /// Validate and suggest corrections for a manufacturer name.
     /// </summary>
-    public required int FieldsEnriched { get; init; }
+    Task<ManufacturerReference?> ValidateManufacturerAsync(string? manufacturerName, CancellationToken cancellationToken = default);
+
     /// <summary>
-    /// Defaults to an empty list so callers can read it without a null check. Record equality
-    /// compares this list by reference, so two results naming the same fields are unequal unless
-    /// they share one list instance.
+    /// Validate and suggest corrections for a railroad name and reporting mark.
     /// </summary>
-    public List<string> EnrichedFields { get; init; } = [];
-    public EquipmentReferenceResult? SourceReference { get; init; }
-    public string? Message { get; init; }
+    Task<RailroadReference?> ValidateRailroadAsync(string? railroadName, string? reportingMark = null, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Gets market valuation data from the Greenberg DB for pricing comparison.
+    /// Used by EnhancedValuationService to compare calculated values with market data.
+    /// </summary>
+    Task<MarketValuationData?> GetMarketValuationAsync(string? upcBarcode, string? catalogNumber, string? manufacturer, CancellationToken cancellationToken = default);
 }

@@ -1,82 +1,44 @@
-using NorraTia.Domain.Entities;
 
 namespace NorraTia.Application.Interfaces;
 
-public record FormImageItem
+/// <summary>
+/// Service for processing completed inventory sheet images.
+/// Handles QR code detection, perspective correction, OCR extraction, and item matching.
+/// </summary>
+public interface IFormCaptureService
 {
     /// <summary>
-    /// A new Guid is generated per instance unless set; it is the key that links an image to its
-    /// entry in BatchFormCaptureResult.Results.
+    /// Processes a captured inventory sheet image and extracts updated item details.
+    /// Supports both freeform format (with QR code) and legacy Form 2119 format.
     /// </summary>
-    public Guid LocalId { get; init; } = Guid.NewGuid();
+    /// <param name="request">The captured image and metadata</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>Extracted data and matching results</returns>
+    Task<FormCaptureResult> ProcessFormImageAsync(
+        FormCaptureRequest request,
+        CancellationToken cancellationToken = default);
+
     /// <summary>
-    /// Defaults to an empty array rather than null, so callers always get a non-null buffer.
+    /// Processes multiple form images in batch.
+    /// Useful for bulk scanning operations.
     /// </summary>
-    public byte[] ImageData { get; init; } = [];
-    public string FileName { get; init; } = string.Empty;
+    /// <param name="request">Batch request with multiple images</param>
+    /// <param name="progress">Optional progress reporter</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>Results for all processed images</returns>
+    Task<BatchFormCaptureResult> ProcessFormBatchAsync(
+        BatchFormCaptureRequest request,
+        IProgress<BatchProgressUpdate>? progress = null,
+        CancellationToken cancellationToken = default);
+
     /// <summary>
-    /// Assumed to be JPEG when the caller supplies no type.
+    /// Detects and decodes QR code from an inventory sheet image.
+    /// Can be used for quick scan-to-rename operations without full processing.
     /// </summary>
-    public string ContentType { get; init; } = "image/jpeg";
-}
-
-public record FormCaptureResult
-{
-    public bool Success { get; init; }
-    public string? ErrorMessage { get; init; }
-    public string? QrSerial { get; init; }
-    public string? FormType { get; init; }
-    public string? FormTypeDisplayName { get; init; }
-    public FormExtractedData? ExtractedData { get; init; }
-    public double Confidence { get; init; }
-    public string? StoredImageUrl { get; init; }
-    public long ProcessingTimeMs { get; init; }
-}
-
-public record FormExtractedData
-{
-    public string? FormNumber { get; init; }
-    public string? TrainDesignation { get; init; }
-    public string? TimeIssued { get; init; }
-    public string? DispatcherName { get; init; }
-    public string? OperatorName { get; init; }
-    public string? BodyText { get; init; }
-    public List<string> Locations { get; init; } = [];
-    public List<int> CheckedItems { get; init; } = [];
-    /// <summary>
-    /// Defaults to empty collections, so a field the AI did not return reads as empty rather than
-    /// null.
-    /// </summary>
-    public Dictionary<string, List<string>> TrackAssignments { get; init; } = [];
-    public Dictionary<string, string> TimeSlotEvents { get; init; } = [];
-    public Dictionary<string, string> AdditionalFields { get; init; } = [];
-    public string? RawAiResponse { get; init; }
-}
-
-public record QrDecodeResult
-{
-    public bool Found { get; init; }
-    public string? Serial { get; init; }
-    public string? FormTypeCode { get; init; }
-    public string? SessionCode { get; init; }
-    public int? SequenceNumber { get; init; }
-}
-
-public record BatchFormCaptureResult
-{
-    public int TotalImages { get; init; }
-    public int SuccessCount { get; init; }
-    public int FailedCount { get; init; }
-    /// <summary>
-    /// Keyed by FormImageItem.LocalId, so two items sharing a LocalId cannot both keep a result.
-    /// </summary>
-    public Dictionary<Guid, FormCaptureResult> Results { get; init; } = [];
-    public long TotalProcessingTimeMs { get; init; }
-}
-
-public record BatchProgressUpdate
-{
-    public int ProcessedCount { get; init; }
-    public int TotalCount { get; init; }
-    public string? CurrentFileName { get; init; }
+    /// <param name="imageData">Image data containing the QR code</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>Decoded QR data or null if not found</returns>
+    Task<QrDecodeResult?> DecodeFormQrAsync(
+        byte[] imageData,
+        CancellationToken cancellationToken = default);
 }

@@ -1,32 +1,57 @@
-using NorraTia.Domain.Enums;
-
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Listing row for one indexed document; ChunkCount is how many chunks the document was split into.
+/// Service for searching and managing the knowledge base
 /// </summary>
-public class KnowledgeDocumentInfo
+public interface IKnowledgeBaseService
 {
-    public Guid Id { get; set; }
-    public string Title { get; set; } = string.Empty;
-    public string? Category { get; set; }
-    public string SourcePath { get; set; } = string.Empty;
-    public int ChunkCount { get; set; }
-    public bool IsActive { get; set; }
-    public DateTime LastIndexedAt { get; set; }
-    public DateTime CreatedAt { get; set; }
-}
+    /// <summary>
+    /// Search the knowledge base for relevant content
+    /// </summary>
+    Task<List<KnowledgeChunkResult>> SearchAsync(string query, int topK = 5, CancellationToken cancellationToken = default);
 
-/// <summary>
-/// One matching chunk with its source document's title and path, so a result can be cited without
-/// another lookup.
-/// </summary>
-public class KnowledgeChunkResult
-{
-    public Guid ChunkId { get; set; }
-    public string Content { get; set; } = string.Empty;
-    public string DocumentTitle { get; set; } = string.Empty;
-    public string SourcePath { get; set; } = string.Empty;
-    public string? Category { get; set; }
-    public double RelevanceScore { get; set; }
+    /// <summary>
+    /// Search knowledge base for specific category content
+    /// </summary>
+    Task<List<KnowledgeChunkResult>> SearchByCategoryAsync(string query, string category, int topK = 5, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Add or update a document in the knowledge base
+    /// </summary>
+    Task IndexDocumentAsync(string sourcePath, string content, string title, string? category = null, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Index all documents from a directory
+    /// </summary>
+    Task<int> IndexDirectoryAsync(string directoryPath, string? category = null, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Get count of indexed documents
+    /// </summary>
+    Task<int> GetIndexedDocumentCountAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Get list of all indexed documents
+    /// </summary>
+    Task<List<KnowledgeDocumentInfo>> GetIndexedDocumentsAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Remove a document from the index
+    /// </summary>
+    Task DeactivateDocumentAsync(Guid documentId, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Save a document to the local knowledge base folder and index it
+    /// </summary>
+    Task<string> SaveDocumentToDiskAsync(string fileName, string content, string? category = null, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Reindex all documents from disk (useful after adding files manually)
+    /// </summary>
+    Task<int> ReindexFromDiskAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Get the path to the knowledge base storage folder
+    /// </summary>
+    string GetStoragePath();
 }

@@ -1,47 +1,71 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Movement, time and streak fields are nullable because each board fills only the ones it ranks
-/// by.
+/// Service for managing leaderboards and rankings.
 /// </summary>
-public class LeaderboardEntryDto
+public interface ILeaderboardService
 {
-    public int Rank { get; set; }
-    public Guid UserId { get; set; }
-    public string DisplayName { get; set; } = string.Empty;
-    public string? AvatarUrl { get; set; }
-    public int Score { get; set; }
-    public int? MovesTaken { get; set; }
-    public decimal? CompletionTime { get; set; }
-    public int? CurrentStreak { get; set; }
-    public int? BestStreak { get; set; }
-    public int? PuzzlesCompleted { get; set; }
     /// <summary>
-    /// Lets the client highlight the requesting user's row.
+    /// Gets daily leaderboard for a specific puzzle.
     /// </summary>
-    public bool IsCurrentUser { get; set; }
-}
+    Task<List<LeaderboardEntryDto>> GetDailyLeaderboardAsync(
+        Guid puzzleId,
+        int limit = 100,
+        CancellationToken cancellationToken = default);
 
-/// <summary>
-/// Percentile is a decimal alongside Rank and TotalParticipants, so a client can show either form.
-/// </summary>
-public class UserRankResult
-{
-    public int Rank { get; set; }
-    public int TotalParticipants { get; set; }
-    public int Score { get; set; }
-    public decimal Percentile { get; set; }
-}
+    /// <summary>
+    /// Gets weekly leaderboard.
+    /// </summary>
+    Task<List<LeaderboardEntryDto>> GetWeeklyLeaderboardAsync(
+        DateTime? weekStart = null,
+        int limit = 100,
+        CancellationToken cancellationToken = default);
 
-/// <summary>
-/// Any rank is null for a board where the user has no entry.
-/// </summary>
-public class UserLeaderboardSummary
-{
-    public Guid UserId { get; set; }
-    public UserRankResult? DailyRank { get; set; }
-    public UserRankResult? WeeklyRank { get; set; }
-    public UserRankResult? MonthlyRank { get; set; }
-    public UserRankResult? AllTimeRank { get; set; }
-    public UserRankResult? StreakRank { get; set; }
+    /// <summary>
+    /// Gets monthly leaderboard.
+    /// </summary>
+    Task<List<LeaderboardEntryDto>> GetMonthlyLeaderboardAsync(
+        DateTime? monthStart = null,
+        int limit = 100,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Gets all-time leaderboard.
+    /// </summary>
+    Task<List<LeaderboardEntryDto>> GetAllTimeLeaderboardAsync(
+        int limit = 100,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Gets a user's rank in a leaderboard.
+    /// </summary>
+    Task<UserRankResult> GetUserRankAsync(
+        Guid userId,
+        string leaderboardType,
+        Guid? puzzleId = null,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Gets user's position across multiple leaderboards.
+    /// </summary>
+    Task<UserLeaderboardSummary> GetUserLeaderboardSummaryAsync(
+        Guid userId,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Refreshes leaderboard cache.
+    /// </summary>
+    Task RefreshLeaderboardCacheAsync(
+        string leaderboardType,
+        Guid? puzzleId = null,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Updates user rank after puzzle completion.
+    /// </summary>
+    Task UpdateUserRankAsync(
+        Guid puzzleId,
+        Guid userId,
+        int score,
+        CancellationToken cancellationToken = default);
 }

@@ -1,95 +1,37 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Result from a third-party product database lookup (UPCItemDB).
+/// Service for looking up product information from external catalogs
 /// </summary>
-public class ProductLookupResult
+public interface IProductLookupService
 {
-    public string? Upc { get; set; }
-    public string? Ean { get; set; }
-    public string? Gtin { get; set; }
-    public string? ManufacturerSku { get; set; }
-    public string? Asin { get; set; }
-    public string? Manufacturer { get; set; }
-    public string? Brand { get; set; }
-    public string? Description { get; set; }
-    public string? Category { get; set; }
     /// <summary>
-    /// Starts as an empty list so callers can add images without a null check.
+    /// Look up product by UPC/EAN barcode
     /// </summary>
-    public List<string> ImageUrls { get; set; } = new();
-    public string? Scale { get; set; }
-    public string? Type { get; set; }
-    public string? RoadName { get; set; }
-    public string? RoadNumber { get; set; }
-    public string? Era { get; set; }
-    public bool? HasDcc { get; set; }
-    public bool? HasSound { get; set; }
-    public int? MsrpCents { get; set; }
-    public string? MsrpCurrency { get; set; }
-    public int? StreetPriceCents { get; set; }
-    public DateTime? PriceAsOf { get; set; }
-    public string? ProductUrl { get; set; }
-    public decimal? LengthInches { get; set; }
-    public decimal? WeightOunces { get; set; }
-    public string? MinimumRadius { get; set; }
-    public string Source { get; set; } = string.Empty;
-    /// <summary>
-    /// Defaults to 1.0 when the source sets no confidence.
-    /// </summary>
-    public decimal Confidence { get; set; } = 1.0m;
-    public string? RawResponse { get; set; }
-    public string ProductName { get; set; } = string.Empty;
-    /// <summary>
-    /// Defaults to the UTC time the object is created, not the time of the remote response.
-    /// </summary>
-    public DateTime LookupAt { get; set; } = DateTime.UtcNow;
+    /// <param name="upc">UPC or EAN barcode</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>Product information if found, null otherwise</returns>
+    Task<ProductLookupResult?> LookupByUpcAsync(string upc, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Whole cents become dollars with exact decimal division, for example 12999 cents gives
-    /// 129.99; null stays null. The dollar figure is computed whatever MsrpCurrency holds.
+    /// Look up product by manufacturer SKU
     /// </summary>
-    public decimal? MsrpUsd => MsrpCents.HasValue ? MsrpCents.Value / 100m : null;
-    /// <summary>
-    /// Same conversion for the street price, for example 4550 cents gives 45.50.
-    /// </summary>
-    public decimal? StreetPriceUsd => StreetPriceCents.HasValue ? StreetPriceCents.Value / 100m : null;
-}
+    /// <param name="manufacturer">Manufacturer name (e.g., "Athearn")</param>
+    /// <param name="sku">Product SKU (e.g., "ATH12345")</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>Product information if found, null otherwise</returns>
+    Task<ProductLookupResult?> LookupBySkuAsync(string manufacturer, string sku, CancellationToken cancellationToken = default);
 
-/// <summary>
-/// Result from Firecrawl scraping a dealer/catalog URL.
-/// </summary>
-public class ScrapedProductInfo
-{
-    public string Name { get; set; } = string.Empty;
-    public string? Description { get; set; }
-    public string? Manufacturer { get; set; }
-    public string? ModelNumber { get; set; }
-    public string? Sku { get; set; }
-    public string? Scale { get; set; }
-    public string? RoadName { get; set; }
-    public decimal? Price { get; set; }
-    public string? ImageUrl { get; set; }
-    public string SourceUrl { get; set; } = string.Empty;
-    public string SourceSite { get; set; } = string.Empty;
     /// <summary>
-    /// Treated as in stock unless the scrape sets it to false.
+    /// Search for products by name or description
     /// </summary>
-    public bool InStock { get; set; } = true;
-    public string? Condition { get; set; }
-    /// <summary>
-    /// Defaults to the UTC time the object is created.
-    /// </summary>
-    public DateTime ScrapedAt { get; set; } = DateTime.UtcNow;
-}
+    /// <param name="query">Search query</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>List of matching products</returns>
+    Task<IEnumerable<ProductLookupResult>> SearchAsync(string query, CancellationToken cancellationToken = default);
 
-/// <summary>
-/// Metadata about a configured dealer/catalog scrape site.
-/// </summary>
-public class SupportedSiteInfo
-{
-    public string Name { get; set; } = string.Empty;
-    public string Domain { get; set; } = string.Empty;
-    public SiteCategory Category { get; set; }
-    public bool HasStructuredData { get; set; }
+    /// <summary>
+    /// Check if the product lookup service is available
+    /// </summary>
+    Task<bool> IsAvailableAsync(CancellationToken cancellationToken = default);
 }

@@ -1,100 +1,170 @@
+using NorraTia.Application.Messaging.Queries;
+using NorraTia.Domain.Entities.Dpp;
 using NorraTia.Domain.Enums;
 
 namespace NorraTia.Application.Interfaces.Dpp;
 
 /// <summary>
-/// Summary statistics for mentions over a time period.
+/// Social listening service for brand monitoring on YouTube, Google, and LinkedIn.
 /// </summary>
-public class ListeningSummary
+public interface IDppListeningService
 {
-    /// <summary>
-    /// Total number of mentions.
-    /// </summary>
-    public int TotalMentions { get; set; }
+    #region Query Management
 
     /// <summary>
-    /// Number of unread mentions.
+    /// Gets all listening queries for an organization.
     /// </summary>
-    public int UnreadMentions { get; set; }
+    /// <param name="organizationId">Organization ID</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>List of listening queries</returns>
+    Task<List<DppListeningQuery>> GetQueriesAsync(
+        Guid organizationId,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Count by platform.
+    /// Creates a new listening query for monitoring brand mentions.
     /// </summary>
-    public Dictionary<DppPlatform, int> ByPlatform { get; set; } = new();
+    /// <param name="organizationId">Organization ID</param>
+    /// <param name="name">Query name</param>
+    /// <param name="queryType">Type of query</param>
+    /// <param name="keywords">Keywords to monitor</param>
+    /// <param name="platforms">Flags of platforms to monitor</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>Created query</returns>
+    Task<DppListeningQuery> CreateQueryAsync(
+        Guid organizationId,
+        string name,
+        DppListeningQueryType queryType,
+        string keywords,
+        int platforms,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Positive sentiment count.
+    /// Updates a listening query.
     /// </summary>
-    public int PositiveMentions { get; set; }
+    /// <param name="queryId">Query ID</param>
+    /// <param name="name">Updated name</param>
+    /// <param name="keywords">Updated keywords</param>
+    /// <param name="excludeKeywords">Updated exclusion keywords</param>
+    /// <param name="platforms">Updated platforms (optional)</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>Updated query</returns>
+    Task<DppListeningQuery> UpdateQueryAsync(
+        Guid queryId,
+        string? name,
+        string? keywords,
+        string? excludeKeywords,
+        int? platforms,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Neutral sentiment count.
+    /// Deletes a listening query.
     /// </summary>
-    public int NeutralMentions { get; set; }
+    /// <param name="queryId">Query ID</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    Task DeleteQueryAsync(
+        Guid queryId,
+        CancellationToken cancellationToken = default);
+
+    #endregion
+
+    #region Monitoring and Mention Discovery
 
     /// <summary>
-    /// Negative sentiment count.
+    /// Gets a summary of all listening mentions for an organization across platforms.
     /// </summary>
-    public int NegativeMentions { get; set; }
+    /// <param name="organizationId">Organization ID</param>
+    /// <param name="since">Get mentions since this date (optional)</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>Summary of the organization's mentions</returns>
+    Task<ListeningSummary> GetSummaryAsync(
+        Guid organizationId,
+        DateTime? since = null,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Overall sentiment score (-1 to 1).
+    /// Gets mentions for a specific listening query with pagination.
     /// </summary>
-    public decimal OverallSentiment { get; set; }
+    /// <param name="queryId">Query ID</param>
+    /// <param name="filter">Filter parameters (optional)</param>
+    /// <param name="page">Page number</param>
+    /// <param name="pageSize">Items per page</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>Paginated mention results</returns>
+    Task<PagedResult<DppListeningMention>> GetMentionsAsync(
+        Guid queryId,
+        MentionFilter? filter = null,
+        int page = 1,
+        int pageSize = 20,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Total reach from mentions.
+    /// Adds a discovered mention.
     /// </summary>
-    public int TotalReach { get; set; }
+    /// <param name="queryId">Query ID that discovered this mention</param>
+    /// <param name="platform">Source platform</param>
+    /// <param name="externalId">External post/video ID</param>
+    /// <param name="content">Mention content</param>
+    /// <param name="mentionedAt">When the mention was created</param>
+    /// <param name="authorName">Author's display name (optional)</param>
+    /// <param name="authorHandle">Author's handle/username (optional)</param>
+    /// <param name="contentUrl">URL to the content (optional)</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    /// <returns>Created mention</returns>
+    Task<DppListeningMention> AddMentionAsync(
+        Guid queryId,
+        DppPlatform platform,
+        string externalId,
+        string content,
+        DateTime mentionedAt,
+        string? authorName = null,
+        string? authorHandle = null,
+        string? contentUrl = null,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Total engagement on mentions.
+    /// Marks a mention as read/viewed.
     /// </summary>
-    public int TotalEngagement { get; set; }
+    /// <param name="mentionId">Mention ID</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    Task MarkMentionAsReadAsync(
+        Guid mentionId,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Top keywords/phrases in mentions.
+    /// Marks a mention as actioned with additional details.
     /// </summary>
-    public List<string> TopKeyPhrases { get; set; } = new();
-}
+    /// <param name="mentionId">Mention ID</param>
+    /// <param name="actionedBy">User or staff who actioned the mention</param>
+    /// <param name="notes">Optional notes about the action taken</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    Task MarkMentionAsActionedAsync(
+        Guid mentionId,
+        string actionedBy,
+        string? notes = null,
+        CancellationToken cancellationToken = default);
 
-/// <summary>
-/// Filter options for mention queries.
-/// </summary>
-public class MentionFilter
-{
-    /// <summary>
-    /// Filter by platform.
-    /// </summary>
-    public DppPlatform? Platform { get; set; }
+    #endregion
 
-    /// <summary>
-    /// Filter by sentiment.
-    /// </summary>
-    public DppSentiment? Sentiment { get; set; }
+    #region Analysis and Processing
 
     /// <summary>
-    /// Filter by read status.
+    /// Analyzes sentiment for a mention.
     /// </summary>
-    public bool? IsRead { get; set; }
+    /// <param name="mentionId">Mention ID</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    Task AnalyzeSentimentAsync(
+        Guid mentionId,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Filter by actioned status.
+    /// Runs a listening query.
     /// </summary>
-    public bool? IsActioned { get; set; }
+    /// <param name="queryId">Query ID to run</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    Task RunQueryAsync(
+        Guid queryId,
+        CancellationToken cancellationToken = default);
 
-    /// <summary>
-    /// Filter by mentions after this date.
-    /// </summary>
-    public DateTime? Since { get; set; }
-
-    /// <summary>
-    /// Filter by mentions before this date.
-    /// </summary>
-    public DateTime? Until { get; set; }
-
-    /// <summary>
-    /// Search term to filter content.
-    /// </summary>
-    public string? SearchQuery { get; set; }
+    #endregion
 }

@@ -1,267 +1,78 @@
-using NorraTia.Application.DTOs.Dpp;
+using NorraTia.Domain.Entities.Dpp;
 using NorraTia.Domain.Enums;
 
 namespace NorraTia.Application.Interfaces.Dpp;
 
-#region Request/Response Models
-
 /// <summary>
-/// Request to validate a webhook subscription (challenge/verification).
+/// Service for handling webhook subscriptions and incoming webhook events from social media platforms.
 /// </summary>
-public class WebhookValidationRequest
+public interface IDppWebhookService
 {
     /// <summary>
-    /// Challenge string for platform subscription verification.
+    /// Validates a webhook request from a platform.
     /// </summary>
-    public string? Challenge { get; set; }
-
+    /// <param name="platform">Platform sending the webhook</param>
+    /// <param name="request">Webhook validation request</param>
+    /// <param name="ct">Cancellation token</param>
+    /// <returns>Validation result</returns>
+    Task<WebhookValidationResult> ValidateWebhookAsync(DppPlatform platform, WebhookValidationRequest request, CancellationToken ct = default);
+    
     /// <summary>
-    /// Verify token to confirm webhook registration.
+    /// Processes an incoming webhook payload from a social media platform.
     /// </summary>
-    public string? VerifyToken { get; set; }
-
+    /// <param name="platform">Platform that sent the webhook</param>
+    /// <param name="payload">Raw webhook payload</param>
+    /// <param name="headers">HTTP headers from the webhook request</param>
+    /// <param name="ct">Cancellation token</param>
+    /// <returns>Processing result</returns>
+    Task<WebhookProcessResult> ProcessWebhookAsync(DppPlatform platform, string payload, Dictionary<string, string> headers, CancellationToken ct = default);
+    
     /// <summary>
-    /// Mode parameter (e.g., "subscribe" for Facebook).
+    /// Creates a new webhook subscription for an organization.
     /// </summary>
-    public string? Mode { get; set; }
-
+    /// <param name="organizationId">Organization to create subscription for</param>
+    /// <param name="platform">Platform to subscribe to</param>
+    /// <param name="request">Subscription configuration details</param>
+    /// <param name="ct">Cancellation token</param>
+    /// <returns>Created webhook subscription entity</returns>
+    Task<WebhookSubscription> SubscribeAsync(Guid organizationId, DppPlatform platform, WebhookSubscriptionRequest request, CancellationToken ct = default);
+    
     /// <summary>
-    /// Hub challenge (for Facebook Messenger).
+    /// Gets all webhook subscriptions for an organization.
     /// </summary>
-    public string? HubChallenge { get; set; }
-
+    /// <param name="organizationId">Organization to get subscriptions for</param>
+    /// <param name="ct">Cancellation token</param>
+    /// <returns>List of webhook subscriptions</returns>
+    Task<List<WebhookSubscription>> GetSubscriptionsAsync(Guid organizationId, CancellationToken ct = default);
+    
     /// <summary>
-    /// Additional query parameters.
+    /// Removes a webhook subscription.
     /// </summary>
-    public Dictionary<string, string> QueryParameters { get; set; } = new();
+    /// <param name="subscriptionId">ID of subscription to remove</param>
+    /// <param name="ct">Cancellation token</param>
+    Task UnsubscribeAsync(Guid subscriptionId, CancellationToken ct = default);
+    
+    /// <summary>
+    /// Gets recent webhook events for an organization.
+    /// </summary>
+    /// <param name="organizationId">Organization to get events for</param>
+    /// <param name="count">Maximum number of events to return (default 50)</param>
+    /// <param name="ct">Cancellation token</param>
+    /// <returns>List of recent webhook events</returns>
+    Task<List<WebhookEvent>> GetRecentEventsAsync(Guid organizationId, int count = 50, CancellationToken ct = default);
+    
+    /// <summary>
+    /// Gets details of a specific webhook event by ID.
+    /// </summary>
+    /// <param name="eventId">ID of the webhook event to retrieve</param>
+    /// <param name="ct">Cancellation token</param>
+    /// <returns>Webhook event entity or null if not found</returns>
+    Task<WebhookEvent?> GetEventAsync(Guid eventId, CancellationToken ct = default);
+    
+    /// <summary>
+    /// Manually retries processing a webhook event.
+    /// </summary>
+    /// <param name="eventId">ID of the webhook event to retry</param>
+    /// <param name="ct">Cancellation token</param>
+    Task RetryEventAsync(Guid eventId, CancellationToken ct = default);
 }
-
-/// <summary>
-/// Result of webhook subscription validation.
-/// </summary>
-public class WebhookValidationResult
-{
-    /// <summary>
-    /// Whether validation succeeded.
-    /// </summary>
-    public bool IsValid { get; set; }
-
-    /// <summary>
-    /// Challenge response to return (echo back for some platforms).
-    /// </summary>
-    public string? ChallengeResponse { get; set; }
-
-    /// <summary>
-    /// Error message if validation failed.
-    /// </summary>
-    public string? ErrorMessage { get; set; }
-
-    /// <summary>
-    /// Challenge defaults to null for platforms that only need a yes or no; when present it is
-    /// echoed back as ChallengeResponse so the handshake can return it unchanged.
-    /// </summary>
-    public static WebhookValidationResult Success(string? challenge = null) =>
-        new() { IsValid = true, ChallengeResponse = challenge };
-
-    /// <summary>
-    /// Leaves ChallengeResponse null, so a failed handshake never echoes a challenge back to the
-    /// platform.
-    /// </summary>
-    public static WebhookValidationResult Failed(string error) =>
-        new() { IsValid = false, ErrorMessage = error };
-}
-
-/// <summary>
-/// Result of processing a webhook event.
-/// </summary>
-public class WebhookProcessResult
-{
-    /// <summary>
-    /// Whether processing succeeded.
-    /// </summary>
-    public bool Success { get; set; }
-
-    /// <summary>
-    /// ID of the created event record.
-    /// </summary>
-    public Guid? EventId { get; set; }
-
-    /// <summary>
-    /// Event type that was processed.
-    /// </summary>
-    public string? EventType { get; set; }
-
-    /// <summary>
-    /// Number of items processed (for batch events).
-    /// </summary>
-    public int ProcessedCount { get; set; }
-
-    /// <summary>
-    /// Error message if processing failed.
-    /// </summary>
-    public string? ErrorMessage { get; set; }
-
-    /// <summary>
-    /// Any additional processing details.
-    /// </summary>
-    public List<WebhookProcessedItem> ProcessedItems { get; set; } = new();
-
-    /// <summary>
-    /// Count defaults to 1 for single-item events; batch events pass the number of items handled,
-    /// which fills ProcessedCount. ProcessedItems stays empty unless the caller fills it.
-    /// </summary>
-    public static WebhookProcessResult Succeeded(Guid eventId, string eventType, int count = 1) =>
-        new() { Success = true, EventId = eventId, EventType = eventType, ProcessedCount = count };
-
-    /// <summary>
-    /// EventId and EventType stay null on failure, so callers must check Success before relying on
-    /// them, and ProcessedCount is zero.
-    /// </summary>
-    public static WebhookProcessResult Failed(string error) =>
-        new() { Success = false, ErrorMessage = error };
-}
-
-/// <summary>
-/// Request to create a webhook subscription.
-/// </summary>
-public class WebhookSubscriptionRequest
-{
-    /// <summary>
-    /// Callback URL for webhook delivery.
-    /// </summary>
-    public string? CallbackUrl { get; set; }
-
-    /// <summary>
-    /// Event types to subscribe to.
-    /// </summary>
-    public List<WebhookEventType> EventTypes { get; set; } = new();
-
-    /// <summary>
-    /// Verify token for webhook validation.
-    /// </summary>
-    public string? VerifyToken { get; set; }
-}
-
-/// <summary>
-/// Webhook subscription record.
-/// </summary>
-public class WebhookSubscription
-{
-    /// <summary>
-    /// Subscription ID.
-    /// </summary>
-    public Guid Id { get; set; }
-
-    /// <summary>
-    /// Organization ID.
-    /// </summary>
-    public Guid OrganizationId { get; set; }
-
-    /// <summary>
-    /// Platform this subscription is for.
-    /// </summary>
-    public DppPlatform Platform { get; set; }
-
-    /// <summary>
-    /// Callback URL.
-    /// </summary>
-    public string CallbackUrl { get; set; } = string.Empty;
-
-    /// <summary>
-    /// Subscribed event types.
-    /// </summary>
-    public List<WebhookEventType> EventTypes { get; set; } = new();
-
-    /// <summary>
-    /// Current status.
-    /// </summary>
-    public WebhookSubscriptionStatus Status { get; set; }
-
-    /// <summary>
-    /// When subscription was created.
-    /// </summary>
-    public DateTime CreatedAt { get; set; }
-
-    /// <summary>
-    /// Last event received.
-    /// </summary>
-    public DateTime? LastEventAt { get; set; }
-
-    /// <summary>
-    /// Total events received.
-    /// </summary>
-    public int EventCount { get; set; }
-}
-
-/// <summary>
-/// Webhook event record.
-/// </summary>
-public class WebhookEvent
-{
-    /// <summary>
-    /// Event ID.
-    /// </summary>
-    public Guid Id { get; set; }
-
-    /// <summary>
-    /// Organization this event belongs to.
-    /// </summary>
-    public Guid OrganizationId { get; set; }
-
-    /// <summary>
-    /// Platform source.
-    /// </summary>
-    public DppPlatform Platform { get; set; }
-
-    /// <summary>
-    /// Type of event.
-    /// </summary>
-    public WebhookEventType EventType { get; set; }
-
-    /// <summary>
-    /// Raw payload received.
-    /// </summary>
-    public string RawPayload { get; set; } = string.Empty;
-
-    /// <summary>
-    /// Processing status.
-    /// </summary>
-    public WebhookEventStatus Status { get; set; }
-
-    /// <summary>
-    /// When the event was received.
-    /// </summary>
-    public DateTime ReceivedAt { get; set; }
-
-    /// <summary>
-    /// When processing completed.
-    /// </summary>
-    public DateTime? ProcessedAt { get; set; }
-
-    /// <summary>
-    /// Error message if processing failed.
-    /// </summary>
-    public string? ErrorMessage { get; set; }
-
-    /// <summary>
-    /// Number of times processing was attempted.
-    /// </summary>
-    public int RetryCount { get; set; }
-
-    /// <summary>
-    /// External event ID from the platform.
-    /// </summary>
-    public string? ExternalId { get; set; }
-
-    /// <summary>
-    /// Resource type from the event (e.g., "post", "message", "ticket").
-    /// </summary>
-    public string? ResourceType { get; set; }
-
-    /// <summary>
-    /// Resource ID from the event.
-    /// </summary>
-    public string? ResourceId { get; set; }
-}
-
-#endregion

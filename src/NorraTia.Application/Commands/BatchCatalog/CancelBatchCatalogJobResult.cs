@@ -3,7 +3,7 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.BatchCatalog;
 
-// CancelBatchCatalogJobCommand stands in CancelBatchCatalogJobCommand.2.cs (with its handler).
+// CancelBatchCatalogJobCommand stands in CancelBatchCatalogJobCommandHandler.cs (with its handler).
 
 /// <summary>
 /// Result of cancelling a batch catalog job.

@@ -4,7 +4,7 @@ using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Integrations;
 
-// ExportJmriRosterFileCommand stands in ExportJmriRosterFileCommand.2.cs (with its handler); its
+// ExportJmriRosterFileCommand stands in ExportJmriRosterFileCommandHandler.cs (with its handler); its
 // DecoderConfigurationIds and RollingStockIds lists default to empty rather than null.
 
 public class ExportJmriRosterFileResult
