@@ -34,7 +34,7 @@ internal sealed class RemoteOpsSessionCatalog : IOpsSessionCatalog
             // gives an empty list.
             return result is { Success: true }
                 ? OpsSessionSummaryMapper.ToSummaries(result.Sessions)
-                : (IReadOnlyList<OpsSessionSummary>)Array.Empty<OpsSessionSummary>();
+                : Array.Empty<OpsSessionSummary>();
         }
         catch
         {
@@ -57,7 +57,7 @@ internal sealed class RemoteOpsSessionCatalog : IOpsSessionCatalog
                 BackendClient.JsonOptions, cancellationToken);
             return result is { Success: true }
                 ? OpsSessionSummaryMapper.ToParticipants(result.Participants)
-                : (IReadOnlyList<OpsParticipant>)Array.Empty<OpsParticipant>();
+                : Array.Empty<OpsParticipant>();
         }
         catch
         {

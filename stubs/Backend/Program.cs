@@ -569,7 +569,7 @@ internal sealed class OperationsHub(BackendStore store) : Hub
                 TrainId = trainId, Name = prior?.Name ?? "Train " + trainId.ToString("N")[..6], Speed = speed, Direction = direction, BlockId = prior?.BlockId,
             };
         }
-        return Clients.Group(session.Id.ToString()).SendAsync("TrainPositionUpdated", train.TrainId, train.BlockId, train.Speed, train.Direction, (decimal?)null);
+        return Clients.Group(session.Id.ToString()).SendAsync("TrainPositionUpdated", train.TrainId, train.BlockId, train.Speed, train.Direction, null);
     }
 
     /// <summary>Accepted; no event the desktop listens for carries function state.</summary>
@@ -590,7 +590,7 @@ internal sealed class OperationsHub(BackendStore store) : Hub
             foreach (var t in stopped) session.Trains[t.TrainId] = t;
         }
         foreach (var t in stopped)
-            await Clients.Group(session.Id.ToString()).SendAsync("TrainPositionUpdated", t.TrainId, t.BlockId, 0, t.Direction, (decimal?)null);
+            await Clients.Group(session.Id.ToString()).SendAsync("TrainPositionUpdated", t.TrainId, t.BlockId, 0, t.Direction, null);
     }
 
     public Task RequestStateSnapshot() => Clients.Caller.SendAsync("LayoutStateSnapshot", Snapshot(Session));

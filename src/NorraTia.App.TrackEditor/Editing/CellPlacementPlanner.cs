@@ -135,8 +135,7 @@ public sealed partial class CellPlacementPlanner
         }
         else if (firstExisting.Code == "straight")
         {
-            int angleDiff = OrientationAngleDiff(firstExisting.Orientation, DirectionToOrientation(drawDirection));
-            switch (angleDiff)
+            switch (OrientationAngleDiff(firstExisting.Orientation, DirectionToOrientation(drawDirection)))
             {
                 case 0:
                 case 4:

@@ -64,6 +64,6 @@ public sealed class SceneDrawTool
         EditorCell? editorCell = scene.CellAt(row, col);
         // Every placement gets a fresh cell id; the id of the overwritten cell is kept only when
         // replaces is true and a cell exists there, otherwise it is null.
-        placements.Add(new EditorPlacement(col, row, code, band, orientation, Guid.NewGuid(), replaces ? (editorCell.HasValue ? new Guid?(editorCell.GetValueOrDefault().CellId) : null) : ((Guid?)null)));
+        placements.Add(new EditorPlacement(col, row, code, band, orientation, Guid.NewGuid(), replaces ? (editorCell.HasValue ? new Guid?(editorCell.GetValueOrDefault().CellId) : null) : null));
     }
 }

@@ -155,8 +155,7 @@ public sealed partial class ConductorViewModel : ViewModelBase
         CarDrawerOpen = true;
         CarDetailLoading = true;
         CarDetail = null;
-        var detail = await _catalog.GetCarDetailAsync(card.CardId).ConfigureAwait(true);
-        CarDetail = detail;
+        CarDetail = await _catalog.GetCarDetailAsync(card.CardId).ConfigureAwait(true);
         CarDetailLoading = false;
     }
 

@@ -190,15 +190,13 @@ public class CircuitService : ICircuitService
             // Tags are lowercased before grouping, so "#Rail #rail #ops" counts "#rail" twice and
             // "#ops" once. Ties keep the order in which tags were first seen: messages newest
             // first, then wires.
-            var hashtags = allContent
+            return allContent
                 .SelectMany(content => hashtagRegex.Matches(content).Select(m => m.Value.ToLower()))
                 .GroupBy(h => h)
                 .OrderByDescending(g => g.Count())
                 .Take(take)
                 .Select(g => g.Key)
                 .ToList();
-
-            return hashtags;
         }
         catch (Exception ex)
         {

@@ -67,7 +67,7 @@ public class ErrorTrackingService : IErrorTrackingService
         if (persistedErrors.Any())
         {
             // Return aggregated error summaries from the database
-            var errorGroups = persistedErrors
+            return persistedErrors
                 .GroupBy(el => new { Type = GetErrorLogType(el), Source = el.Source })
                 .Select(g => new ErrorSummary
                 {
@@ -80,12 +80,10 @@ public class ErrorTrackingService : IErrorTrackingService
                 })
                 .OrderByDescending(s => s.Count)
                 .ToList();
-            
-            return errorGroups;
         }
         
         // Fallback to in-memory cache if no persisted errors
-        var recentErrors = _errorCache.Values
+        return _errorCache.Values
             .Where(e => e.Timestamp >= cutoff)
             .GroupBy(e => new { e.ExceptionType, e.Source })
             .Select(g => new ErrorSummary
@@ -99,8 +97,6 @@ public class ErrorTrackingService : IErrorTrackingService
             })
             .OrderByDescending(s => s.Count)
             .ToList();
-        
-        return recentErrors;
     }
 
     private static readonly string[] DashboardErrorLevels = ["Critical", "Error", "Warning"];
@@ -375,14 +371,12 @@ public class ErrorTrackingService : IErrorTrackingService
             .ToListAsync();
 
         // Combine all log sources, order by timestamp, and apply final limit
-        var allLogs = logEntries
+        return logEntries
             .Concat(securityEvents)
             .Concat(loginAudits)
             .OrderByDescending(l => l.Timestamp)
             .Take(filter.Limit)
             .ToList();
-
-        return allLogs;
     }
     
     public async Task<IEnumerable<LogEntry>> GetRecentLogsAsync(int limit = 100)

@@ -164,8 +164,7 @@ public class MessagingService : IMessagingService
 
     private string GenerateDefaultGroupAvatar(string title)
     {
-        var avatarUrl = "/api/avatar/group/" + Uri.EscapeDataString(title);
-        return avatarUrl;
+        return "/api/avatar/group/" + Uri.EscapeDataString(title);
     }
 
     public async Task<MessageConversation> GetConversationAsync(Guid conversationId)

@@ -125,8 +125,7 @@ public class PublicPageService : IPublicPageService
         }
 
         // Create privacy settings
-        var privacySettings = PublicPagePrivacySettings.CreateDefault(page.Id);
-        page.PrivacySettings = privacySettings;
+        page.PrivacySettings = PublicPagePrivacySettings.CreateDefault(page.Id);
 
         // The page, its six sections and its privacy settings are written in one SaveChangesAsync.
         // Either all of them are stored or none are.

@@ -48,7 +48,7 @@ public sealed class SwitchboardSpatialGraphAdapter
                 Kind = SpatialCoordinateSpaceKind.CellGrid,
                 PanelId = panel.Id,
                 LayoutId = panel.LayoutId,
-                CellSize = (int)panel.CellSize,
+                CellSize = panel.CellSize,
                 Width = panel.GridWidth,
                 Height = panel.GridHeight,
                 OriginX = panel.MinCol,

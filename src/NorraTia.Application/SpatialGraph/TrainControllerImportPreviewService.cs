@@ -287,7 +287,7 @@ public sealed class TrainControllerImportPreviewService : ITrainControllerImport
                 var duplicatePosition = await _context.SwitchboardCells.AnyAsync(cell =>
                     cell.PanelId == request.TargetPanelId
                     && cell.OrganizationId == tenantId
-                    && cell.Band == (SwitchboardBand)command.Band
+                    && cell.Band == command.Band
                     && cell.Col == command.Col
                     && cell.Row == command.Row
                     && !replacementIds.Contains(cell.Id)
@@ -356,7 +356,7 @@ public sealed class TrainControllerImportPreviewService : ITrainControllerImport
                         tenantId,
                         resolvedConnectionId,
                         hardwareBinding.ProtocolAddress,
-                        (HardwareBindingTarget)hardwareBinding.TargetType,
+                        hardwareBinding.TargetType,
                         targetId);
                     binding.SetDescription(hardwareBinding.Description);
 

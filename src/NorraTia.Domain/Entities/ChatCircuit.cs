@@ -50,7 +50,7 @@ namespace NorraTia.Domain.Entities
         {
             // The Id is assigned here rather than left to the store, so it is known before saving.
             // Name and Type are not validated; Type is free text defaulting to "Public".
-            var circuit = new ChatCircuit
+            return new ChatCircuit
             {
                 Id = Guid.NewGuid(),
                 OrganizationId = organizationId,
@@ -60,7 +60,6 @@ namespace NorraTia.Domain.Entities
                 CreatedAt = DateTime.UtcNow,
                 UpdatedAt = DateTime.UtcNow
             };
-            return circuit;
         }
 
         /// <summary>

@@ -86,7 +86,7 @@ namespace NorraTia.Domain.Entities
 
             // CircuitId is optional, so a message can exist outside any channel; neither it nor
             // ReplyToMessageId is checked against existing records.
-            var chatMessage = new ChatMessage
+            return new ChatMessage
             {
                 Id = Guid.NewGuid(),
                 OrganizationId = organizationId,
@@ -98,8 +98,6 @@ namespace NorraTia.Domain.Entities
                 CreatedAt = DateTime.UtcNow,
                 UpdatedAt = DateTime.UtcNow
             };
-
-            return chatMessage;
         }
 
         /// <summary>

@@ -54,7 +54,7 @@ public class DailyPuzzleAttempt : BaseEntity
     {
         // Every new attempt starts marked as best; the caller must clear the flag on older
         // attempts via SetBestAttempt.
-        var attempt = new DailyPuzzleAttempt
+        return new DailyPuzzleAttempt
         {
             UserId = userId,
             PuzzleId = puzzleId,
@@ -63,8 +63,6 @@ public class DailyPuzzleAttempt : BaseEntity
             IsBestAttempt = true,
             CreatedAt = DateTime.UtcNow
         };
-
-        return attempt;
     }
 
     /// <summary>

@@ -38,8 +38,8 @@ public class EmailCampaignVariant : BaseEntity
     {
         // Null rather than 0 when nothing is delivered, so "no data yet" differs from a real 0%;
         // 30 opens of 120 delivered gives 25.
-        OpenRate = TotalDelivered > 0 ? (decimal)TotalOpened / TotalDelivered * 100 : (decimal?)null;
-        ClickRate = TotalDelivered > 0 ? (decimal)TotalClicked / TotalDelivered * 100 : (decimal?)null;
+        OpenRate = TotalDelivered > 0 ? (decimal)TotalOpened / TotalDelivered * 100 : null;
+        ClickRate = TotalDelivered > 0 ? (decimal)TotalClicked / TotalDelivered * 100 : null;
     }
 
     public static EmailCampaignVariant Create(Guid campaignId, char variantLetter, string subject, string htmlBody, bool isControl = false)

@@ -138,7 +138,7 @@ public class GeneratedDocument : BaseEntity, ITenantEntity
         // 30 days, a document created at 2:00 on day 1 expires at 2:00 on day 31; null means no
         // expiry.
         var now = DateTime.UtcNow;
-        var doc = new GeneratedDocument
+        return new GeneratedDocument
         {
             OrganizationId = organizationId,
             GeneratedByUserId = userId,
@@ -154,8 +154,6 @@ public class GeneratedDocument : BaseEntity, ITenantEntity
             CreatedAt = now,
             UpdatedAt = now
         };
-
-        return doc;
     }
 
     /// <summary>

@@ -575,7 +575,7 @@ namespace NorraTia.Domain.Entities
         {
             // No creation event is raised here, unlike Create and CreateHomeOrganization. Museums
             // default to public view.
-            var organization = new Organization
+            return new Organization
             {
                 Name = name,
                 Slug = GenerateSlug(name),
@@ -590,8 +590,6 @@ namespace NorraTia.Domain.Entities
                 AllowPublicView = true,
                 CreatedAt = DateTime.UtcNow
             };
-            
-            return organization;
         }
         
         private static string GenerateSlug(string name)

@@ -164,7 +164,7 @@ public class OwnershipHistory : BaseEntity, ITenantEntity
         
         // The tenant is always the new owner, so after the transfer this record shows up under the
         // receiving organization and not the seller.
-        var ownershipHistory = new OwnershipHistory
+        return new OwnershipHistory
         {
             RollingStockId = rollingStockId,
             OrganizationId = newOrganizationId, // Tenant ID is the new owner
@@ -185,8 +185,6 @@ public class OwnershipHistory : BaseEntity, ITenantEntity
             // Note: PreviousOwnerName and NewOwnerName should be set by application layer
             // after querying the organizations, or they can be left null for privacy
         };
-
-        return ownershipHistory;
     }
 
     /// <summary>
@@ -214,7 +212,7 @@ public class OwnershipHistory : BaseEntity, ITenantEntity
         if (initiatedByUserId == Guid.Empty)
             throw new ArgumentException("Initiating user ID cannot be empty", nameof(initiatedByUserId));
 
-        var ownershipHistory = new OwnershipHistory
+        return new OwnershipHistory
         {
             RollingStockId = rollingStockId,
             OrganizationId = organizationId,
@@ -233,8 +231,6 @@ public class OwnershipHistory : BaseEntity, ITenantEntity
             IsVerified = true, // Acquisitions are typically already verified by platform usage
             CreatedAt = DateTime.UtcNow
         };
-
-        return ownershipHistory;
     }
 
     // ============================================

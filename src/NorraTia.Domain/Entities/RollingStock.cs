@@ -1278,7 +1278,7 @@ namespace NorraTia.Domain.Entities
             InsideWidthFt = insideWidthFt;
             InsideHeightFt = insideHeightFt;
             VolumeCubicFeet = volumeCubicFeet;
-            VolumeCubicMeters = volumeCubicMeters is null ? null : (decimal)volumeCubicMeters.Value;
+            VolumeCubicMeters = volumeCubicMeters is null ? null : volumeCubicMeters.Value;
             UpdatedAt = DateTime.UtcNow;
         }
 

@@ -160,7 +160,7 @@ public class ShipmentLedger : BaseEntity
 
         // OriginatedAt and CreatedAt read the clock separately, so they can differ by a few ticks
         // when originatedAt is omitted.
-        var sl = new ShipmentLedger
+        return new ShipmentLedger
         {
             OriginatedAt = at,
             OriginShipperId = originShipperId,
@@ -178,7 +178,6 @@ public class ShipmentLedger : BaseEntity
             CreatedAt = DateTime.UtcNow,
             CreatedBy = createdBy,
         };
-        return sl;
     }
 
     /// <summary>Mark the shipment as in transit. From Originated / InCustody / Detained.</summary>

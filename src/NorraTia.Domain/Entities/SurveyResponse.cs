@@ -95,15 +95,13 @@ namespace NorraTia.Domain.Entities
         private void SetScore(int score)
         {
             // NPS: 0-10, CSAT: 1-5, CES: 1-7
-            var validRange = SurveyType.ToLower() switch
+            Score = SurveyType.ToLower() switch
             {
                 "nps" => Math.Clamp(score, 0, 10),
                 "csat" => Math.Clamp(score, 1, 5),
                 "ces" => Math.Clamp(score, 1, 7),
                 _ => score
             };
-            
-            Score = validRange;
         }
         
         /// <summary>

@@ -100,7 +100,7 @@ public class TelegraphOperatorProgress : BaseEntity
     {
         // NextRankAt of 10 matches the Trainee branch of UpdateRank. PublicId is the first 8 hex
         // characters of a new GUID, which makes it short but not guaranteed unique.
-        var progress = new TelegraphOperatorProgress
+        return new TelegraphOperatorProgress
         {
             Id = Guid.NewGuid(),
             UserId = userId,
@@ -117,8 +117,6 @@ public class TelegraphOperatorProgress : BaseEntity
             PublicId = Guid.NewGuid().ToString("N")[..8],
             CreatedAt = DateTime.UtcNow
         };
-        
-        return progress;
     }
     
     /// <summary>

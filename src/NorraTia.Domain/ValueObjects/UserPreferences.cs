@@ -165,7 +165,7 @@ namespace NorraTia.Domain.ValueObjects
         {
             // Null string properties would be stored as null values, which FromDictionary treats
             // as missing and replaces with defaults.
-            var dict = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 ["General.DefaultScale"] = DefaultScale,
                 ["General.PreferredCurrency"] = PreferredCurrency,
@@ -217,8 +217,6 @@ namespace NorraTia.Domain.ValueObjects
                 ["Advanced.EnableBetaFeatures"] = EnableBetaFeatures.ToString(),
                 ["Advanced.DeveloperMode"] = DeveloperMode.ToString()
             };
-
-            return dict;
         }
 
         // ========================================

@@ -263,9 +263,7 @@ public class JobSchedulerService(
 
         // Create a scope for resolving jobs
         using var scope = serviceProvider.CreateScope();
-        var jobs = scope.ServiceProvider.GetServices<IScheduledJob>();
-
-        foreach (var job in jobs)
+        foreach (var job in scope.ServiceProvider.GetServices<IScheduledJob>())
         {
             var definition = JobDefinition.FromJob(job);
             // If two jobs report the same JobName, the later one silently replaces the earlier one

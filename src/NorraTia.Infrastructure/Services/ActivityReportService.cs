@@ -52,7 +52,7 @@ public class ActivityReportService : IActivityReportService
         // The sections run one after another on a single context, so their queries are never in
         // flight at the same time. The feed is limited to 20 items and the user and item lists to
         // 5 each.
-        var report = new ActivityReportDto
+        return new ActivityReportDto
         {
             Summary = await GetActivitySummaryAsync(organizationId, days, cancellationToken),
             ActivityByType = await GetActivityBreakdownAsync(organizationId, days, cancellationToken),
@@ -61,8 +61,6 @@ public class ActivityReportService : IActivityReportService
             PopularItems = await GetPopularItemsAsync(organizationId, days, 5, cancellationToken),
             Heatmap = await GetActivityHeatmapAsync(organizationId, days, cancellationToken)
         };
-
-        return report;
     }
 
     public async Task<ActivitySummaryDto> GetActivitySummaryAsync(
@@ -602,7 +600,7 @@ public class ActivityReportService : IActivityReportService
 
             // Scoring is done in memory over every item that is not deleted. Items with no
             // interactions can still fill the list when fewer than `take` items have any.
-            var popularItems = itemStats
+            return itemStats
                 .Select(r => new
                 {
                     r.Id,
@@ -626,8 +624,6 @@ public class ActivityReportService : IActivityReportService
                     ThumbnailUrl = item.ThumbnailUrl
                 })
                 .ToList();
-
-            return popularItems;
         }
         catch (Exception ex)
         {
@@ -660,10 +656,9 @@ public class ActivityReportService : IActivityReportService
                 .ToListAsync(cancellationToken);
 
             // Combine all timestamps
-            var allTimestamps = itemTimestamps.Concat(photoTimestamps).ToList();
 
             // Populate heatmap data
-            foreach (var timestamp in allTimestamps)
+            foreach (var timestamp in itemTimestamps.Concat(photoTimestamps).ToList())
             {
                 // DayOfWeek has Sunday as 0; adding 6 and taking mod 7 moves Monday to 0 and
                 // Sunday to 6. For example, Sunday gives (0 + 6) % 7 = 6 and Monday gives (1 + 6)

@@ -312,12 +312,10 @@ public class AdminDashboardService : IAdminDashboardService
             activities.AddRange(recentOrgs);
 
             // Sort by timestamp and take requested limit
-            var sortedActivities = activities
+            return activities
                 .OrderByDescending(a => a.Timestamp)
                 .Take(limit)
                 .ToList();
-
-            return sortedActivities;
         }
         catch (Exception ex)
         {

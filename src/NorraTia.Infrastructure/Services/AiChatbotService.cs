@@ -230,8 +230,7 @@ public class AiChatbotService : IAiChatbotService
 
             // Build chat options with tools
             var chatOptions = AzureOpenAIHelper.CreateChatOptions(deploymentName, 0.7f, 1500);
-            var tools = BuildChatTools();
-            foreach (var tool in tools)
+            foreach (var tool in BuildChatTools())
                 chatOptions.Tools.Add(tool);
 
             // Tool calling loop: keep calling until the model gives a text response

@@ -419,8 +419,7 @@ public sealed class AirGappedFormPdfService : IAirGappedFormPdfService
         // The five bands share the height left below the header rows, minus a 20 pt strip for the
         // serial.
         var noteHeight = (ph - y - 20) / noteRows;
-        var noteLabels = new[] { "EVENTS / NOTES", "TRAIN MOVEMENTS", "ORDERS ISSUED", "DELAYS / PROBLEMS", "NOTES" };
-        foreach (var label in noteLabels)
+        foreach (var label in new[] { "EVENTS / NOTES", "TRAIN MOVEMENTS", "ORDERS ISSUED", "DELAYS / PROBLEMS", "NOTES" })
         {
             g.DrawString(label, smallFont, PdfBrushes.Black, new Syncfusion.Drawing.PointF(4, y + 4));
             for (int i = 0; i < columnCount; i++)

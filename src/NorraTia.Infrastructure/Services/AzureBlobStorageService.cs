@@ -108,7 +108,7 @@ public class AzureBlobStorageService : IStorageService
     public async Task<string> UploadFileAsync(byte[] fileData, string fileName, string contentType, CancellationToken cancellationToken = default)
     {
         using var stream = new MemoryStream(fileData);
-        return await UploadFileAsync((Stream)stream, fileName, contentType, cancellationToken);
+        return await UploadFileAsync(stream, fileName, contentType, cancellationToken);
     }
 
     /// <summary>

@@ -92,7 +92,7 @@ namespace NorraTia.Infrastructure.Services
                         if (category.Severity.HasValue)
                         {
                             // Normalize severity (0-6) to 0.0-1.0 scale
-                            decimal normalizedScore = (decimal)category.Severity.Value / 6.0m;
+                            decimal normalizedScore = category.Severity.Value / 6.0m;
                             // The overall score is the worst single category, not a sum, so one
                             // high category is enough to give a high score even when the others
                             // are 0.
@@ -157,7 +157,7 @@ namespace NorraTia.Infrastructure.Services
                         if (category.Severity.HasValue)
                         {
                             // Normalize severity (0-6) to 0.0-1.0 scale
-                            decimal normalizedScore = (decimal)category.Severity.Value / 6.0m;
+                            decimal normalizedScore = category.Severity.Value / 6.0m;
                             maxToxicityScore = Math.Max(maxToxicityScore, normalizedScore);
                         }
                     }

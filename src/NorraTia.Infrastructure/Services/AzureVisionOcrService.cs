@@ -426,8 +426,7 @@ public class AzureVisionOcrService
         }
 
         // Check for scale indicators
-        var scales = new[] { "HO", "N", "O", "S", "Z", "G", "1:87", "1:160" };
-        foreach (var scale in scales)
+        foreach (var scale in new[] { "HO", "N", "O", "S", "Z", "G", "1:87", "1:160" })
         {
             if (Regex.IsMatch(upperText, $@"(?<![A-Z0-9]){Regex.Escape(scale)}(?![A-Z0-9])"))
             {

@@ -288,7 +288,7 @@ public class CarCardInventoryService : ICarCardInventoryService
             }
         }
 
-        var items = await query
+        return await query
             .OrderBy(r => r.ReportingMark)
             .Select(r => new RollingStockSummary
             {
@@ -301,8 +301,6 @@ public class CarCardInventoryService : ICarCardInventoryService
                 ThumbnailUrl = null,
             })
             .ToListAsync(cancellationToken);
-
-        return items;
     }
 
     /// <summary>
@@ -314,7 +312,7 @@ public class CarCardInventoryService : ICarCardInventoryService
     {
         var organizationId = _currentUserService.OrganizationId;
 
-        var links = await _context.CarCards
+        return await _context.CarCards
             .Where(c => c.LayoutId == layoutId && c.OrganizationId == organizationId)
             .Where(c => c.RollingStockId.HasValue)
             .Include(c => c.RollingStock)
@@ -328,8 +326,6 @@ public class CarCardInventoryService : ICarCardInventoryService
                 LastSyncedAt = c.UpdatedAt,
             })
             .ToListAsync(cancellationToken);
-
-        return links;
     }
 
     /// <summary>

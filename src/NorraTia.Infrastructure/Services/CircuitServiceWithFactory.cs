@@ -210,15 +210,13 @@ public class CircuitServiceWithFactory : ICircuitService
             
             // Tags with equal counts have no defined order between them, so which ones make the
             // cut at `take` can vary from call to call.
-            var trends = allContent
+            return allContent
                 .SelectMany(content => hashtagRegex.Matches(content).Select(m => m.Value.ToLower())) // Case insensitive normalization
                 .GroupBy(h => h)
                 .OrderByDescending(g => g.Count())
                 .Take(take)
                 .Select(g => g.Key)
                 .ToList();
-
-            return trends;
         }
         catch (Exception ex)
         {

@@ -128,7 +128,7 @@ public partial class ClubService : IClubService
         existing.EndDateTime = clubEvent.EndDateTime;
         existing.LocationName = clubEvent.LocationName;
         existing.Address = clubEvent.Address;
-        ((BaseEntity)existing).UpdatedAt = DateTime.UtcNow;
+        existing.UpdatedAt = DateTime.UtcNow;
 
         await context.SaveChangesAsync();
         return existing;
@@ -241,7 +241,7 @@ public partial class ClubService : IClubService
         if (club == null)
             return new Dictionary<string, object>();
 
-        var stats = new Dictionary<string, object>
+        return new Dictionary<string, object>
         {
             ["memberCount"] = club.ClubMemberCount ?? 0,
             ["postCount"] = club.PostCount,
@@ -254,8 +254,6 @@ public partial class ClubService : IClubService
                 m.OrganizationId == organizationId && 
                 m.Status == MemberStatus.Pending)
         };
-
-        return stats;
     }
 
     public async Task UpdateClubCountsAsync(Guid organizationId)

@@ -31,14 +31,12 @@ public sealed class CodeGenerationService : ICodeGenerationService
 
         if (request.ReturnSvg)
         {
-            var svg = GenerateSvg(normalized, request.BarcodeType, request);
-            result.SvgContent = svg;
+            result.SvgContent = GenerateSvg(normalized, request.BarcodeType, request);
         }
 
         if (request.ReturnPng)
         {
-            var png = GeneratePng(normalized, request.BarcodeType, request);
-            result.PngBytes = png;
+            result.PngBytes = GeneratePng(normalized, request.BarcodeType, request);
         }
 
         // All work above is synchronous. The result is wrapped so it fits the async interface.

@@ -149,7 +149,7 @@ public class CsvExportService : ICsvExportService
                     CaptureDate = x.photo.Metadata != null ? x.photo.Metadata.DateTaken : null,
                     Width = x.photo.Metadata != null ? x.photo.Metadata.Width : null,
                     Height = x.photo.Metadata != null ? x.photo.Metadata.Height : null,
-                    FileSizeBytes = (long?)x.photo.FileSize,
+                    FileSizeBytes = x.photo.FileSize,
                     CameraModel = x.photo.Metadata != null ? x.photo.Metadata.CameraModel : null,
                     Position = x.photo.Position.ToString(),
                     Caption = x.photo.Caption,

@@ -168,7 +168,7 @@ public class DesktopServiceAuthService : IDesktopServiceAuthService
         var userCode = GenerateUserCode();
         
         // Store the request
-        var request = new DeviceCodeRequest
+        PendingDeviceCodes[deviceCode] = new DeviceCodeRequest
         {
             DeviceCode = deviceCode,
             UserCode = userCode,
@@ -178,8 +178,6 @@ public class DesktopServiceAuthService : IDesktopServiceAuthService
             ExpiresAt = DateTime.UtcNow.AddMinutes(DeviceCodeExpirationMinutes),
             Status = DeviceCodeStatus.Pending
         };
-        
-        PendingDeviceCodes[deviceCode] = request;
         
         _logger.LogInformation(
             "Started device code flow for {ServiceName} on {MachineName}. User code: {UserCode}",

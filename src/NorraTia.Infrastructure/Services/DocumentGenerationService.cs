@@ -241,7 +241,7 @@ public partial class DocumentGenerationService : IDocumentGenerationService
         int count = 20,
         CancellationToken cancellationToken = default)
     {
-        var documents = await _context.GeneratedDocuments
+        return await _context.GeneratedDocuments
             .Where(d => d.OrganizationId == organizationId && d.DeletedAt == null)
             .OrderByDescending(d => d.CreatedAt)
             .Take(count)
@@ -256,8 +256,6 @@ public partial class DocumentGenerationService : IDocumentGenerationService
                 DownloadUrl = d.BlobUrl
             })
             .ToListAsync(cancellationToken);
-
-        return documents;
     }
 
     public Task<ExportResult> GetDocumentByIdAsync(

@@ -435,7 +435,6 @@ public class DocumentService : IDocumentService
     {
         // Throws UriFormatException if blobUri is not an absolute URI.
         var uri = new Uri(blobUri);
-        var path = uri.AbsolutePath.TrimStart('/');
-        return path;
+        return uri.AbsolutePath.TrimStart('/');
     }
 }

@@ -31,7 +31,6 @@ public sealed class DomainEventDispatcher : IDomainEventDispatcher
         // The scope lets scoped handlers resolve here and is disposed after all handlers finish.
         using var scope = _serviceProvider.CreateScope();
         var handlers = (scope.ServiceProvider.GetServices(handlerType) ?? Array.Empty<object>())
-            .Cast<object?>()
             .Where(h => h is not null)
             .Select(h => h!)
             .ToList();

@@ -30,8 +30,7 @@ public class DomainEventService : IDomainEventService
     {
         ArgumentNullException.ThrowIfNull(domainEvents);
         // Copied to a list so the source is enumerated only once.
-        var events = domainEvents.ToList();
-        foreach (var domainEvent in events)
+        foreach (var domainEvent in domainEvents.ToList())
         {
             await PublishAsync(domainEvent, cancellationToken);
         }

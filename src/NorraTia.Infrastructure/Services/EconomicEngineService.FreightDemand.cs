@@ -92,7 +92,7 @@ namespace NorraTia.Infrastructure.Services
             // Each materialized shipment counts as 5 cars, and each car as 90718/1000 tonnage
             // units, so 2 shipments give 10 cars and 907.18.
             return new FreightMaterializationResult(layoutId, materialized, ticketsRequested,
-                (decimal)ticketsRequested * 90718m / 1000m,
+                ticketsRequested * 90718m / 1000m,
                 capped, capped
                     ? $"Translated demand exceeded the ~{ceiling.MonthlyCeilingCars} cars/month ceiling; capped. Add spots, operate more sessions, or trim match shares."
                     : null);

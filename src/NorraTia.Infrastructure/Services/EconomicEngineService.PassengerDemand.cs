@@ -30,7 +30,7 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
         // The ceiling is monthly cars; dividing by 30 gives a per-day figure and times 50 treats
         // each car as 50 riders, e.g. 600 cars/month becomes 1,000 riders/day.
         var ceiling = await ComputeLayoutMonthlyThroughputAsync(layoutId, ct);
-        var dailyCeilingCars = (decimal)ceiling.MonthlyCeilingCars / 30m * 50m;
+        var dailyCeilingCars = ceiling.MonthlyCeilingCars / 30m * 50m;
 
         // Only anchors on connections this layout actually owns are this layout's demand.
         var anchoredRows = await _context.Set<LayoutStationAnchor>()
@@ -65,7 +65,7 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
                 ? PassengerServiceType.Commuter
                 : PassengerServiceType.Intercity;
             // RidershipShare is a pool fraction, so distribution falls out naturally.
-            var riders = (decimal)pop * 0.0005m * row.Anchor.RidershipShare;
+            var riders = pop * 0.0005m * row.Anchor.RidershipShare;
             if (riders <= 0m) continue;
 
             drafts.Add(new PassengerDraft(center.Id, destination.Id, riders, service));

@@ -25,7 +25,7 @@ public partial class EconomicEngineService
         // The JSON Contains test is only a coarse substring prefilter on pending ledgers (status
         // 0); LedgerInvolvesLayout below makes the exact membership check.
         var ledgers = await _context.Set<ShipmentLedger>()
-            .Where(s => (int)s.Status == 0
+            .Where(s => s.Status == 0
                       && s.ParticipatingLayoutsJson.Contains(layoutId.ToString()))
             .ToListAsync(ct);
 

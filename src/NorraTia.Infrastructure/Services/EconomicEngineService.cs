@@ -138,7 +138,7 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
         // With no volume data the base is zero, so the commodity rolls to zero demand instead of
         // throwing. Example: 36,500 carloads a year gives 100 a day.
         var baseDailyCarloads = interpolatedVolume.HasValue
-            ? (decimal)interpolatedVolume.Value.volumeMmbtu / 365m
+            ? interpolatedVolume.Value.volumeMmbtu / 365m
             : 0m;
 
         var seasonalMultiplier = await GetSeasonalMultiplierFromSeedDataAsync(
@@ -262,7 +262,7 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
         if (volume is null)
             return 0m;
 
-        var nationalDailyTons = (decimal)volume.Value.TonsOriginated / 365m;
+        var nationalDailyTons = volume.Value.TonsOriginated / 365m;
 
         var seasonalMultiplier = await GetSeasonalMultiplierFromSeedDataAsync(commodity, eraCode, simDate.Month, ct);
 
@@ -379,7 +379,7 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
         // Example: a monthly ceiling of 600 cars gives 600 / 30 = 20 cars a day, and 20 / 5 = 4
         // shipments. Small ceilings can round to zero, and Math.Round on decimal uses banker's
         // rounding, so 2.5 becomes 2.
-        return (int)Math.Round((decimal)monthlyCars / 30m / CarsPerShipment);
+        return (int)Math.Round(monthlyCars / 30m / CarsPerShipment);
     }
 
     /// <summary>

@@ -100,9 +100,7 @@ public class EmailCampaignService : IEmailCampaignService
 
         for (var i = 0; i < recipients.Count; i += batchSize)
         {
-            var batch = recipients.Skip(i).Take(batchSize).ToList();
-
-            foreach (var recipient in batch)
+            foreach (var recipient in recipients.Skip(i).Take(batchSize).ToList())
             {
                 try
                 {
@@ -126,16 +124,14 @@ public class EmailCampaignService : IEmailCampaignService
                     // Send via SendGrid
                     if (_sendGridClient != null)
                     {
-                        var sendGridMessageId = await SendEmailViaSendGridAsync(
+                        // A non-success status from SendGrid throws, so the record stays Pending
+                        // and is not counted.
+                        emailRecipient.SendGridMessageId = await SendEmailViaSendGridAsync(
                             recipient.Email,
                             personalizedSubject,
                             personalizedHtml,
                             campaign.PlainTextBody != null ? PersonalizeContent(campaign.PlainTextBody, recipient) : null,
                             cancellationToken);
-
-                        // A non-success status from SendGrid throws, so the record stays Pending
-                        // and is not counted.
-                        emailRecipient.SendGridMessageId = sendGridMessageId;
                         emailRecipient.SentAt = DateTime.UtcNow;
                         emailRecipient.Status = EmailRecipientStatus.Sent;
                     }
@@ -222,14 +218,12 @@ public class EmailCampaignService : IEmailCampaignService
                     // Send via SendGrid
                     if (_sendGridClient != null)
                     {
-                        var sendGridMessageId = await SendEmailViaSendGridAsync(
+                        emailRecipient.SendGridMessageId = await SendEmailViaSendGridAsync(
                             recipient.Email,
                             personalizedSubject,
                             personalizedHtml,
                             variant.PlainTextBody != null ? PersonalizeContent(variant.PlainTextBody, recipient) : null,
                             cancellationToken);
-
-                        emailRecipient.SendGridMessageId = sendGridMessageId;
                         emailRecipient.SentAt = DateTime.UtcNow;
                         emailRecipient.Status = EmailRecipientStatus.Sent;
                     }

@@ -158,8 +158,7 @@ public class EmailService : IEmailService
                 // Convert the model to a dictionary for the template service
                 // Convert property names to snake_case to match template placeholders
                 var data = new Dictionary<string, object>();
-                var properties = model.GetType().GetProperties();
-                foreach (var prop in properties)
+                foreach (var prop in model.GetType().GetProperties())
                 {
                     var value = prop.GetValue(model);
                     if (value != null)

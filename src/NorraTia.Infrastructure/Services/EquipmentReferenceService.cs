@@ -334,7 +334,7 @@ public class EquipmentReferenceService : IEquipmentReferenceService
         // null on an empty set instead of throwing.
         var lastScraped = await _context.Set<PrototypeEquipment>()
             .Where(p => p.DeletedAt == null && p.ScrapedAt != null)
-            .MaxAsync(p => (DateTime?)p.ScrapedAt, cancellationToken);
+            .MaxAsync(p => p.ScrapedAt, cancellationToken);
 
         var lastContributed = await _context.CommunityProductCatalog
             .Where(c => c.DeletedAt == null)

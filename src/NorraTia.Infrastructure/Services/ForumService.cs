@@ -234,8 +234,7 @@ public class ForumService : IForumService
                 if (string.IsNullOrWhiteSpace(tagsString))
                     continue;
 
-                var tags = tagsString.Split(',', StringSplitOptions.RemoveEmptyEntries);
-                foreach (var tag in tags)
+                foreach (var tag in tagsString.Split(',', StringSplitOptions.RemoveEmptyEntries))
                 {
                     // Tags are trimmed and lower-cased, so "Bridge", " bridge" and "BRIDGE" all
                     // count as one tag, "bridge"; the case-insensitive dictionary is then a second

@@ -725,8 +725,7 @@ Provide your consolidated analysis in the exact JSON schema format.";
                 // A new HttpClient is created for each download and disposed afterwards.
                 // Connections are not reused between images.
                 using var httpClient = new HttpClient();
-                var response = await httpClient.GetByteArrayAsync(imageUrl, cancellationToken);
-                return response;
+                return await httpClient.GetByteArrayAsync(imageUrl, cancellationToken);
             }
 
             // Handle local file paths
@@ -1224,15 +1223,13 @@ Provide your consolidated analysis in the exact JSON schema format.";
     {
         // The failure result is recognisable by Confidence 0 and its single defect entry. Token
         // and cost fields keep their defaults.
-        var result = new VisionAnalysisDto
+        return new VisionAnalysisDto
         {
             Confidence = 0,
             IsModelTrain = false,
             ProcessingTimeMs = (int)elapsedMs,
             IdentifiedDefects = new List<string> { "Vision AI analysis failed" }
         };
-
-        return result;
     }
 
     /// <summary>
@@ -1342,10 +1339,9 @@ Provide your consolidated analysis in the exact JSON schema format.";
 
         foreach (var (imageData, fileName) in images)
         {
-            var result = await AnalyzeImageAsync(imageData, fileName, cancellationToken);
             // Results are keyed by file name, so duplicate names overwrite earlier results. Images
             // are analysed one at a time, in input order.
-            results[fileName] = result;
+            results[fileName] = await AnalyzeImageAsync(imageData, fileName, cancellationToken);
         }
 
         return results;
@@ -1528,7 +1524,7 @@ Provide your consolidated analysis in the exact JSON schema format.";
         if (!string.IsNullOrWhiteSpace(dto.AlternateIdentifiers))
             extractedData["alternateIdentifiers"] = dto.AlternateIdentifiers;
 
-        var result = new VisionAnalysisResult
+        return new VisionAnalysisResult
         {
             // Store confidence and extracted fields in ExtractedData dictionary
             ExtractedText = new List<string>(),
@@ -1552,8 +1548,6 @@ Provide your consolidated analysis in the exact JSON schema format.";
                 EstimatedCostUsd = dto.EstimatedCostUsd
             }
         };
-
-        return result;
     }
 
     /// <summary>

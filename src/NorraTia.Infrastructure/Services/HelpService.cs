@@ -58,13 +58,11 @@ public class HelpService : IHelpService
             .ToListAsync(ct);
 
         // Filter in memory - ContextPattern supports '*' wildcard
-        var matchingArticles = articlesWithContext
+        return articlesWithContext
             .Where(a => MatchesContextPattern(currentPath, a.ContextPattern!))
             .OrderBy(a => a.DisplayOrder)
             .Select(a => MapToDto(a))
             .ToList();
-
-        return matchingArticles;
     }
 
     public async Task<HelpArticleDto?> GetArticleBySlugAsync(string slug, CancellationToken ct = default)

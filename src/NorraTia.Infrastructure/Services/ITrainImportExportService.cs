@@ -222,9 +222,7 @@ namespace NorraTia.Infrastructure.Services
 
         private Task ImportTrains(XDocument doc, Guid organizationId, ImportResult result)
         {
-            var trains = doc.Descendants("train");
-
-            foreach (var train in trains)
+            foreach (var train in doc.Descendants("train"))
             {
                 try
                 {
@@ -246,9 +244,7 @@ namespace NorraTia.Infrastructure.Services
 
         private Task ImportBlocks(XDocument doc, Guid organizationId, ImportResult result)
         {
-            var blocks = doc.Descendants("block");
-
-            foreach (var block in blocks)
+            foreach (var block in doc.Descendants("block"))
             {
                 try
                 {
@@ -268,9 +264,7 @@ namespace NorraTia.Infrastructure.Services
 
         private Task ImportStations(XDocument doc, Guid organizationId, ImportResult result)
         {
-            var stations = doc.Descendants("station");
-
-            foreach (var station in stations)
+            foreach (var station in doc.Descendants("station"))
             {
                 try
                 {
@@ -424,8 +418,7 @@ namespace NorraTia.Infrastructure.Services
                 // A missing step or kmh is treated as 0. If a step repeats, the last value wins.
                 // Non-numeric text throws a FormatException.
                 var step = int.Parse(speed.Attribute("step")?.Value ?? "0");
-                var kmh = decimal.Parse(speed.Attribute("kmh")?.Value ?? "0");
-                speeds[step] = kmh;
+                speeds[step] = decimal.Parse(speed.Attribute("kmh")?.Value ?? "0");
             }
 
             // The measurements are stored as a step-to-km/h map. An empty "speeds" element still

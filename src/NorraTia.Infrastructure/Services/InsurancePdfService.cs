@@ -835,9 +835,9 @@ public class InsurancePdfService : IInsurancePdfService
         // when nothing usable is selected.
         var requestedColumns = includedColumns is { Count: > 0 }
             ? includedColumns.Where(c => InventoryColumnDefinitions.ContainsKey(c)).ToList()
-            : (IReadOnlyList<string>)DefaultInventoryColumnCodes;
+            : DefaultInventoryColumnCodes;
         var columns = requestedColumns.Count == 0
-            ? (IReadOnlyList<string>)DefaultInventoryColumnCodes
+            ? DefaultInventoryColumnCodes
             : requestedColumns;
 
         var grid = new PdfGrid();

@@ -45,7 +45,7 @@ public class IntegrationValidationService : IIntegrationValidationService
             var accountService = new AccountService(client);
 
             // Try to retrieve account info
-            var account = await accountService.GetAsync((string?)null, cancellationToken: cancellationToken);
+            var account = await accountService.GetAsync(null, cancellationToken: cancellationToken);
 
             if (account == null)
             {

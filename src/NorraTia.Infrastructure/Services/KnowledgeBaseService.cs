@@ -196,7 +196,7 @@ public class KnowledgeBaseService : IKnowledgeBaseService
         // Scoring runs in memory over every active chunk loaded above, so cost grows with the
         // whole index rather than topK; zero-score chunks are dropped before ordering, so fewer
         // than topK results can come back.
-        var results = candidates
+        return candidates
             .Select(chunk =>
             {
                 // Keywords are stored as one comma-joined string per chunk, already lower-cased
@@ -268,8 +268,6 @@ public class KnowledgeBaseService : IKnowledgeBaseService
             .OrderByDescending(r => r.RelevanceScore)
             .Take(topK)
             .ToList();
-
-        return results;
     }
 
     /// <summary>Index a new document into the knowledge base.</summary>

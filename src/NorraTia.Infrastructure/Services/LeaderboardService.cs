@@ -192,7 +192,7 @@ public class LeaderboardService : ILeaderboardService
 
         // Each rank is its own query and they run one after another, so each sees the data as it
         // was at its own moment.
-        var summary = new UserLeaderboardSummary
+        return new UserLeaderboardSummary
         {
             UserId = userId,
             DailyRank = todayPuzzle is not null ? await GetUserDailyRankAsync(userId, todayPuzzle.Id, cancellationToken) : null,
@@ -201,8 +201,6 @@ public class LeaderboardService : ILeaderboardService
             AllTimeRank = await GetUserAllTimeRankAsync(userId, cancellationToken),
             StreakRank = await GetUserStreakRankAsync(userId, cancellationToken)
         };
-
-        return summary;
     }
 
     public async Task RefreshLeaderboardCacheAsync(

@@ -220,8 +220,7 @@ public class LocalFileStorageService : IStorageService
             var fullPath = Path.Combine(_uploadsRoot, folderPrefix.Replace('/', Path.DirectorySeparatorChar));
             if (Directory.Exists(fullPath))
             {
-                var files = Directory.GetFiles(fullPath, "*", SearchOption.AllDirectories);
-                foreach (var file in files)
+                foreach (var file in Directory.GetFiles(fullPath, "*", SearchOption.AllDirectories))
                 {
                     try
                     {
@@ -673,8 +672,7 @@ public class LocalFileStorageService : IStorageService
 
     private string Relativize(string fullPath)
     {
-        var rel = Path.GetRelativePath(_uploadsRoot, fullPath);
-        return rel;
+        return Path.GetRelativePath(_uploadsRoot, fullPath);
     }
 
     private string MapToPhysical(string fileUrl)
@@ -693,8 +691,7 @@ public class LocalFileStorageService : IStorageService
         foreach (var c in Path.GetInvalidFileNameChars())
             name = name.Replace(c, '_');
         // Also sanitize additional dangerous characters
-        var dangerousChars = new[] { '<', '>', '?', '*', '|', '"', ':', ';', '&', '$', '`', '\'' };
-        foreach (var c in dangerousChars)
+        foreach (var c in new[] { '<', '>', '?', '*', '|', '"', ':', ';', '&', '$', '`', '\'' })
             name = name.Replace(c, '_');
         return name;
     }

@@ -201,12 +201,10 @@ namespace NorraTia.Infrastructure.Services
             
             // The slug is lowered before matching, so "Rail-Museum" finds the museum stored as
             // "rail-museum"; a null slug throws instead of returning null.
-            var org = await context.Organizations
+            return await context.Organizations
                 .Include(o => o.Members)
                 .Where(o => o.Type == OrganizationType.Museum && o.DeletedAt == null)
                 .FirstOrDefaultAsync(o => o.Slug == slug.ToLowerInvariant());
-            
-            return org;
         }
 
         private static bool IsValidSlug(string slug)

@@ -82,10 +82,9 @@ public class OpenAIVisionService : IVisionAnalysisService
 
         foreach (var (imageData, fileName) in images)
         {
-            var result = await AnalyzeImageDataAsync(imageData, fileName, cancellationToken);
             // Results are keyed by file name, so a later image with the same name overwrites the
             // earlier result.
-            results[fileName] = result;
+            results[fileName] = await AnalyzeImageDataAsync(imageData, fileName, cancellationToken);
         }
 
         return results;
@@ -294,8 +293,8 @@ public class OpenAIVisionService : IVisionAnalysisService
             {
                 // Rates are per 1000 tokens. For example, 1000 prompt tokens and 500 completion
                 // tokens give 0.01 + 0.015 = 0.025 USD.
-                var inputCost = (decimal)visionResponse.Usage.PromptTokens * 0.01m / 1000;
-                var outputCost = (decimal)visionResponse.Usage.CompletionTokens * 0.03m / 1000;
+                var inputCost = visionResponse.Usage.PromptTokens * 0.01m / 1000;
+                var outputCost = visionResponse.Usage.CompletionTokens * 0.03m / 1000;
                 estimatedCost = inputCost + outputCost;
             }
 

@@ -396,7 +396,7 @@ public class PageAnalyticsService : CircuitHandler, IPageAnalyticsService
             })
             .ToListAsync();
 
-        var performance = new CampaignPerformance
+        return new CampaignPerformance
         {
             CampaignName = campaign,
             TotalViews = sources.Sum(s => s.Views),
@@ -413,8 +413,6 @@ public class PageAnalyticsService : CircuitHandler, IPageAnalyticsService
                 .MinAsync(p => (DateTime?)p.CreatedAt) ?? DateTime.UtcNow,
             ConversionRate = await CalculateConversionRate(campaign)
         };
-
-        return performance;
     }
 
     // Circuit handlers (for Blazor Server SignalR circuits)

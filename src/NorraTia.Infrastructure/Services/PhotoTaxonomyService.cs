@@ -60,7 +60,7 @@ public class PhotoTaxonomyService : IPhotoTaxonomyService
         // Subtypes are matched by text search on Metadata, so the JSON must be exactly
         // {"parentCategory":"X"} with no spaces, as SeedSubtypeAsync and AddLookupAsync write it.
         // Null Metadata is compared as an empty string and never matches.
-        var rows = await _db.LookupValues.AsNoTracking()
+        return await _db.LookupValues.AsNoTracking()
             .Join(_db.LookupTypes.AsNoTracking(),
                   lv => lv.LookupTypeId, lt => lt.Id,
                   (lv, lt) => new { lv, lt })
@@ -74,7 +74,6 @@ public class PhotoTaxonomyService : IPhotoTaxonomyService
                 IsActive = x.lv.IsActive, ParentCategoryCode = categoryCode, DisplayOrder = x.lv.DisplayOrder
             })
             .ToListAsync(ct);
-        return rows;
     }
     public async Task<bool> EnsureSeedAsync(CancellationToken ct = default)
     {

@@ -191,7 +191,7 @@ public class PlatformStatsService
         // number reads as no growth. Example: 15 today against 10 before gives (15 - 10) * 100 /
         // 10 = 50, shown as 50.0 after rounding.
         decimal growthPercentage = itemsPrevious24Hours > 0
-            ? (decimal)(itemsToday - itemsPrevious24Hours) * 100.0m / itemsPrevious24Hours
+            ? (itemsToday - itemsPrevious24Hours) * 100.0m / itemsPrevious24Hours
             : 0;
 
         // Total Wishlist Items (Global count)

@@ -166,8 +166,7 @@ public class PromptAnalysisService : IPromptAnalysisService
         }
 
         // Check for invalid variable names (must start with letter or underscore)
-        var invalidVarMatches = Regex.Matches(singleBraceTemplate, @"\{([^a-zA-Z_][^}]*)\}");
-        foreach (Match match in invalidVarMatches)
+        foreach (Match match in Regex.Matches(singleBraceTemplate, @"\{([^a-zA-Z_][^}]*)\}"))
         {
             var varName = match.Groups[1].Value;
             // Whitespace-only contents are skipped here because the empty-reference check below

@@ -203,7 +203,7 @@ public class PromptExperimentService : IPromptExperimentService
             var totalSamples = variantMetrics.Count;
             var successCount = variantMetrics.Count(m => m.IsSuccess);
 
-            var perf = new VariantPerformance
+            performance[group.Key] = new VariantPerformance
             {
                 VariantId = group.Key,
                 TotalSamples = totalSamples,
@@ -215,8 +215,6 @@ public class PromptExperimentService : IPromptExperimentService
                     ? variantMetrics.Where(m => m.SuccessScore.HasValue).Average(m => m.SuccessScore!.Value)
                     : null,
             };
-
-            performance[group.Key] = perf;
         }
 
         return performance;

@@ -386,12 +386,11 @@ public sealed class RoadNameReportingMarkCache : IRoadNameReportingMarkCache
         // Only one suffix is stripped per lookup, tried in this order. "Union Pacific Railroad
         // Company" loses " Company" to give "Union Pacific Railroad", which is a key and resolves
         // to "UP"; had it not been, no second suffix would be removed and the lookup would fail.
-        var suffixes = new[] { " Railroad", " Railway", " Company", " Corp", " Corporation", " Inc" };
         
         // " Corp" is tested before " Corporation", but the two never both match, because a name
         // ending in "Corporation" ends in "ation", not " Corp". Order matters only when a stripped
         // name is itself a key.
-        foreach (var suffix in suffixes)
+        foreach (var suffix in new[] { " Railroad", " Railway", " Company", " Corp", " Corporation", " Inc" })
         {
             // The leading space keeps a suffix from matching inside a word: "Southern Railway"
             // strips to "Southern" ("SN"), but a name merely ending in "railway" with no space is

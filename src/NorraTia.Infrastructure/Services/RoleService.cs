@@ -223,8 +223,7 @@ public class RoleService : IRoleService
 
         // Example: applicability "1980, 1990,,2000" yields the tokens 1980, 1990 and 2000; a
         // request for "1990" matches, and "199" does not.
-        var tokens = applicability.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        foreach (var t in tokens)
+        foreach (var t in applicability.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             // "All" also counts when it appears as one entry of a list, not only when it is the
             // whole value.

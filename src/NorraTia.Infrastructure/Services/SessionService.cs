@@ -297,9 +297,7 @@ public class SessionService : ISessionService
         var server = _redis.GetServer(_redis.GetEndPoints().First());
 
         var cleanedCount = 0;
-        var keys = server.Keys(pattern: "session:*");
-
-        foreach (var key in keys)
+        foreach (var key in server.Keys(pattern: "session:*"))
         {
             var sessionData = await db.StringGetAsync(key);
             if (sessionData.HasValue)

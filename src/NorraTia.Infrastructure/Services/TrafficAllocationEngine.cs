@@ -120,7 +120,7 @@ public class TrafficAllocationEngine : ITrafficAllocationEngine
                 var allocated = Math.Min(rawAllocation, Math.Max(0, remainingCapacity));
 
                 // Also cap at this commodity's demand not yet given to earlier layouts
-                var remainingDemand = (int)demand.FinalDailyCarloads
+                var remainingDemand = demand.FinalDailyCarloads
                     - commodityUserTotals.GetValueOrDefault(demand.CommodityCode, 0);
                 allocated = Math.Min(allocated, Math.Max(0, remainingDemand));
 

@@ -582,7 +582,7 @@ public class ValuationService : IValuationService
                     {
                         Source = "NorraTia Marketplace (Sold)",
                         Title = match.Title,
-                        Price = (decimal)match.SalePriceCents!.Value / 100m,
+                        Price = match.SalePriceCents!.Value / 100m,
                         Date = match.SoldAt ?? DateTime.UtcNow,
                         Condition = match.Condition.ToString(),
                         Url = null,
@@ -625,7 +625,7 @@ public class ValuationService : IValuationService
                     {
                         Source = "NorraTia Marketplace (Active Listing)",
                         Title = match.Title,
-                        Price = (decimal)match.AskingPriceCents / 100m,
+                        Price = match.AskingPriceCents / 100m,
                         Date = match.CreatedAt,
                         Condition = match.Condition.ToString(),
                         Url = null,

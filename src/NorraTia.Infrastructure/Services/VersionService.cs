@@ -187,17 +187,16 @@ public class VersionService : IVersionService
             }
 
             // Query the current schema version
-            var version = await dbContext.Database
+
+            // When no row is active, FirstOrDefaultAsync returns 0 for int, the same value as the
+            // missing-table case.
+            return await dbContext.Database
                 .SqlQuery<int>($@"
                     SELECT TOP 1 Version AS Value
                     FROM SchemaVersion
                     WHERE IsActive = 1
                     ORDER BY Version DESC")
                 .FirstOrDefaultAsync(cancellationToken);
-
-            // When no row is active, FirstOrDefaultAsync returns 0 for int, the same value as the
-            // missing-table case.
-            return version;
         }
         catch (Exception ex)
         {
@@ -262,7 +261,7 @@ public class VersionService : IVersionService
             
             // Selects the same row as GetSchemaVersionAsync, the highest active version, but in a
             // separate context, so the two reads can see different states.
-            var result = await dbContext.Database
+            return await dbContext.Database
                 .SqlQuery<SchemaVersionInfo>($@"
                     SELECT TOP 1
                         Version,
@@ -274,8 +273,6 @@ public class VersionService : IVersionService
                     WHERE IsActive = 1
                     ORDER BY Version DESC")
                 .FirstOrDefaultAsync(cancellationToken);
-
-            return result;
         }
         catch
         {

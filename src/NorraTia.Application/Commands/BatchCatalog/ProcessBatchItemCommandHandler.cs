@@ -812,8 +812,7 @@ public class ProcessBatchItemCommandHandler : ICommandHandler<ProcessBatchItemCo
             extractedData["customIdentifier"] = dto.CustomIdentifier;
 
         // Confidence - normalize to 0-1 range (AI may return 0-100)
-        var normalizedConfidence = dto.Confidence > 1m ? dto.Confidence / 100m : dto.Confidence;
-        extractedData["confidence"] = normalizedConfidence;
+        extractedData["confidence"] = dto.Confidence > 1m ? dto.Confidence / 100m : dto.Confidence;
 
         // The model version and image count are fixed values here, not read from the DTO.
         return new VisionAnalysisResult

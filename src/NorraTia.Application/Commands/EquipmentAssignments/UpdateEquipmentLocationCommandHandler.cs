@@ -51,8 +51,7 @@ public class UpdateEquipmentLocationCommandHandler : ICommandHandler<UpdateEquip
             }
 
             // The log below records the caller's original casing, not this lowered value.
-            var locationType = command.LocationType.ToLowerInvariant();
-            switch (locationType)
+            switch (command.LocationType.ToLowerInvariant())
             {
                 case "industry":
                     // Each case checks only the fields it needs. Extra fields sent for other

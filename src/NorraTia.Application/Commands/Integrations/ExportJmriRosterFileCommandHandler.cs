@@ -180,8 +180,7 @@ public class ExportJmriRosterFileCommandHandler
             try
             {
                 var locoElement = CreateLocomotiveElement(config, command);
-                var rosterId = locoElement.Attribute("id")?.Value ?? config.JmriRosterId ?? GenerateRosterId(config);
-                entry.RosterId = rosterId;
+                entry.RosterId = locoElement.Attribute("id")?.Value ?? config.JmriRosterId ?? GenerateRosterId(config);
                 entry.Exported = true;
                 roster.Add(locoElement);
             }
@@ -282,8 +281,7 @@ public class ExportJmriRosterFileCommandHandler
             {
                 var configElement = new XElement("locomotive-config");
                 var locoElement = CreateLocomotiveElement(config, command);
-                var rosterId = locoElement.Attribute("id")?.Value ?? config.JmriRosterId ?? GenerateRosterId(config);
-                entry.RosterId = rosterId;
+                entry.RosterId = locoElement.Attribute("id")?.Value ?? config.JmriRosterId ?? GenerateRosterId(config);
                 entry.Exported = true;
 
                 configElement.Add(locoElement);

@@ -104,7 +104,7 @@ public class AcceptOfferCommandHandler : ICommandHandler<AcceptOfferCommand, Acc
         var purchase = Domain.Entities.MarketplacePurchase.Create(
             offer.Listing,
             offer.OfferorId,
-            (long)offer.OfferAmountCents,
+            offer.OfferAmountCents,
             (long)(offer.OfferAmountCents * 0.05m), // 5% platform fee
             false); // Not direct purchase
 

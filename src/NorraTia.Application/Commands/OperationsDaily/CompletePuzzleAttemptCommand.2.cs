@@ -354,7 +354,7 @@ public class CompletePuzzleAttemptCommandHandler : ICommandHandler<CompletePuzzl
 
             #region Build Result
 
-            var result = new CompletePuzzleAttemptResult
+            return new CompletePuzzleAttemptResult
             {
                 Success = true,
                 PointsEarned = attempt.PointsEarned,
@@ -369,8 +369,6 @@ public class CompletePuzzleAttemptCommandHandler : ICommandHandler<CompletePuzzl
                 UnlockedAchievements = unlockedAchievementCodes,
                 AchievementPointsEarned = achievementPoints
             };
-
-            return result;
 
             #endregion
         }

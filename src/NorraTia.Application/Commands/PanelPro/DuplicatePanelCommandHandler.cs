@@ -91,11 +91,10 @@ public class DuplicatePanelCommandHandler : ICommandHandler<DuplicatePanelComman
             var layerIdMapping = new Dictionary<Guid, Guid>();
 
             // Duplicate layers in order
-            var orderedLayers = sourcePanel.Layers.OrderBy(l => l.SortOrder).ToList();
             // Each layer keeps its source SortOrder, so gaps or duplicates in the source order are
             // copied as they are. The copy's ID is known before saving because layers created here
             // reference newPanel.Id.
-            foreach (var sourceLayer in orderedLayers)
+            foreach (var sourceLayer in sourcePanel.Layers.OrderBy(l => l.SortOrder).ToList())
             {
                 var newLayer = PanelLayer.Create(
                     newPanel.Id,

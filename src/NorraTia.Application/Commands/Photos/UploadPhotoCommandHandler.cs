@@ -281,7 +281,7 @@ namespace NorraTia.Application.Commands.Photos
                     manufacturerOriginal: command.ManufacturerOriginal,
                     manufacturerCanonical: command.ManufacturerCanonical,
                     conditionGrade: command.ConditionGrade,
-                    classificationVersion: (command.SubjectCategory != null || command.Purpose != null) ? 1 : (int?)null,
+                    classificationVersion: (command.SubjectCategory != null || command.Purpose != null) ? 1 : null,
                     identificationSystemHint: identificationMetadataJson,
                     uploadSource: command.UploadSource);
 

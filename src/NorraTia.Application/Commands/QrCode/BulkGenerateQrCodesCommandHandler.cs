@@ -101,8 +101,7 @@ public class BulkGenerateQrCodesCommandHandler : ICommandHandler<BulkGenerateQrC
             }
 
             // Handle items that weren't found
-            var notFoundIds = command.RollingStockIds.Where(id => !foundIds.Contains(id));
-            foreach (var notFoundId in notFoundIds)
+            foreach (var notFoundId in command.RollingStockIds.Where(id => !foundIds.Contains(id)))
             {
                 result.FailedGenerations++;
                 qrCodeResults.Add(new QrCodeBulkResult

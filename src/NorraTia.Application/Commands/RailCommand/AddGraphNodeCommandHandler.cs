@@ -47,7 +47,7 @@ public class AddGraphNodeCommandHandler : ICommandHandler<AddGraphNodeCommand, G
         if (command.TrackClass is not null)
             node.SetTrackClass(command.TrackClass);
         if (command.FrogNumber.HasValue)
-            node.SetFrogNumber((decimal)command.FrogNumber.Value);
+            node.SetFrogNumber(command.FrogNumber.Value);
         if (command.ConfigJson is not null)
             node.SetConfig(command.ConfigJson);
 

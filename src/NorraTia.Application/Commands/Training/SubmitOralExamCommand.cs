@@ -232,7 +232,7 @@ public class SubmitOralExamCommandHandler : ICommandHandler<SubmitOralExamComman
             var oralExam = CertificationExam.StartOralExam(
                 certificate.Id,
                 userId,
-                passingScore: (decimal)definition.PassingScoreWritten, // Use written passing score as baseline
+                passingScore: definition.PassingScoreWritten, // Use written passing score as baseline
                 attemptNumber: attemptNumber);
 
             oralExam.RecordOralResult(

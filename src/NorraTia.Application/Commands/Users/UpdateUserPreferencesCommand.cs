@@ -54,10 +54,9 @@ public class UpdateUserPreferencesCommandHandler : ICommandHandler<UpdateUserPre
             }
 
             // Convert typed preferences to dictionary for storage
-            var preferencesDict = command.Preferences.ToDictionary();
 
             // Update user preferences
-            user.Preferences = preferencesDict;
+            user.Preferences = command.Preferences.ToDictionary();
             user.UpdatedAt = DateTime.UtcNow;
 
             var result = await _userManager.UpdateAsync(user);

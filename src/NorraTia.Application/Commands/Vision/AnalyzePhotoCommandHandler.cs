@@ -451,7 +451,7 @@ public class AnalyzePhotoCommandHandler : ICommandHandler<AnalyzePhotoCommand, A
         var earliestTime = currentPhoto.CreatedAt.AddMinutes(-5);
         var latestTime = currentPhoto.CreatedAt.AddMinutes(5);
 
-        var relatedPhotos = await _context.Photos
+        return await _context.Photos
             .Where(p =>
                 p.OrganizationId == currentPhoto.OrganizationId &&
                 p.CreatedAt >= earliestTime &&
@@ -461,8 +461,6 @@ public class AnalyzePhotoCommandHandler : ICommandHandler<AnalyzePhotoCommand, A
                 (p.VisionStatus == VisionProcessingStatus.NotAnalyzed || p.VisionStatus == VisionProcessingStatus.Processing))
             .OrderBy(p => p.CreatedAt)
             .ToListAsync(cancellationToken);
-
-        return relatedPhotos;
     }
 
     /// <summary>

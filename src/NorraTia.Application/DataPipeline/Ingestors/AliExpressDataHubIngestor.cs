@@ -181,7 +181,7 @@ public class AliExpressDataHubIngestor : IProductDataIngestor
             if (item.TryGetProperty("evaluateScore", out var ratingEl) && decimal.TryParse(ratingEl.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var r))
                 rating = r;
 
-            var record = new ProductDataRecord
+            return new ProductDataRecord
             {
                 ExternalId = productId,
                 SourceSystem = SourceName,
@@ -203,8 +203,6 @@ public class AliExpressDataHubIngestor : IProductDataIngestor
                 // Deduplication fingerprint
                 Fingerprint = GenerateFingerprint(productTitle, sellerName, productId),
             };
-
-            return record;
         }
         catch (Exception ex)
         {

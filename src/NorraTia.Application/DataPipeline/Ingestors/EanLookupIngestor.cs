@@ -264,7 +264,7 @@ public class EanLookupIngestor : IProductDataIngestor
                 ? countryElement.GetString()
                 : null;
 
-            var record = new ProductDataRecord
+            return new ProductDataRecord
             {
                 ExternalId = ean ?? Guid.NewGuid().ToString(),
                 SourceSystem = SourceName,
@@ -281,8 +281,6 @@ public class EanLookupIngestor : IProductDataIngestor
                 CompletenessScore = (int)CalculateCompleteness(!string.IsNullOrEmpty(ean), !string.IsNullOrEmpty(category), !string.IsNullOrEmpty(issuingCountry)),
                 Fingerprint = GenerateFingerprint(name, ean)
             };
-
-            return record;
         }
         catch (Exception ex)
         {

@@ -449,6 +449,6 @@ public class EbayBrowseIngestor : IProductDataIngestor
     {
         var filledFields = new[] { hasSeller, hasImage, hasPrice, hasCondition }.Count(f => f);
         // Each of the four fields counts as 25. For example, three fields present gives 75.
-        return (decimal)filledFields / 4.0m * 100;
+        return filledFields / 4.0m * 100;
     }
 }

@@ -103,9 +103,7 @@ public class EbayFindingIngestor : IProductDataIngestor
             XNamespace ns = doc.Root?.GetDefaultNamespace() ?? XNamespace.None;
 
             // Find all item elements
-            var items = doc.Descendants(ns + "item");
-
-            foreach (var item in items)
+            foreach (var item in doc.Descendants(ns + "item"))
             {
                 // Cancellation stops the loop quietly and returns the records parsed so far
                 // instead of throwing.

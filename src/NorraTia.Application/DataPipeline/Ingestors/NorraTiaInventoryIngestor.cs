@@ -225,7 +225,7 @@ public class NorraTiaInventoryIngestor : IProductDataIngestor
         // Left null and passed on as ImageUrl, so internal records never carry an image.
         string? imageUrl = null;
         
-        var productData = new ProductDataRecord
+        return new ProductDataRecord
         {
             // Identifiers
             ExternalId = item.Id.ToString(),
@@ -279,8 +279,6 @@ public class NorraTiaInventoryIngestor : IProductDataIngestor
                 { "prototypeMatchConfidence", item.PrototypeMatchConfidence?.ToString() ?? "" }
             }
         };
-
-        return productData;
     }
 
     /// <summary>

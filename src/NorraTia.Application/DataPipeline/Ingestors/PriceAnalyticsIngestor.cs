@@ -309,7 +309,7 @@ public class PriceAnalyticsIngestor : IProductDataIngestor
             var imageUrl = offer.TryGetProperty("image_url", out var img) ? img.GetString() : null;
             var shippingCost = offer.TryGetProperty("shipping", out var shipping) ? shipping.GetDecimal() : 0;
 
-            var record = new ProductDataRecord
+            return new ProductDataRecord
             {
                 ExternalId = itemUrl ?? Guid.NewGuid().ToString(),
                 SourceSystem = SourceName,
@@ -339,8 +339,6 @@ public class PriceAnalyticsIngestor : IProductDataIngestor
                 CompletenessScore = CalculateCompleteness(offer),
                 FetchedAt = DateTime.UtcNow
             };
-
-            return record;
         }
         catch (Exception ex)
         {

@@ -135,9 +135,7 @@ public class AthearnScraper : IManufacturerScraper
             _logger.LogInformation("Starting Athearn product catalog scrape...");
 
             // Athearn search pages list the products in pages of 100
-            var categoryUrls = GetSearchUrls(productLine, scale);
-
-            foreach (var categoryUrl in categoryUrls)
+            foreach (var categoryUrl in GetSearchUrls(productLine, scale))
             {
                 _logger.LogInformation("Scraping category: {Url}", categoryUrl);
 
@@ -492,8 +490,7 @@ public class AthearnScraper : IManufacturerScraper
             productType = "PassengerCar";
 
         // Try to extract road name (common patterns)
-        var roadNames = new[] { "UP", "BNSF", "CSX", "NS", "CN", "CP", "ATSF", "SP", "BN", "Amtrak", "Union Pacific", "Norfolk Southern" };
-        foreach (var road in roadNames)
+        foreach (var road in new[] { "UP", "BNSF", "CSX", "NS", "CN", "CP", "ATSF", "SP", "BN", "Amtrak", "Union Pacific", "Norfolk Southern" })
         {
             if (Regex.IsMatch(title, $@"\b{Regex.Escape(road)}\b", RegexOptions.IgnoreCase))
             {

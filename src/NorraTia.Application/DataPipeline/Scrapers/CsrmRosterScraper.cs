@@ -229,11 +229,10 @@ public class CsrmRosterScraper : IMuseumScraper
         var entries = new List<RosterEntry>();
         
         // Split text into lines
-        var lines = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         
         // CSRM roster appears to be in table format with columns
         // Look for patterns like: "Railroad | Number | Type | Builder | Name | Year"
-        foreach (var line in lines)
+        foreach (var line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             if (string.IsNullOrWhiteSpace(line))
                 continue;

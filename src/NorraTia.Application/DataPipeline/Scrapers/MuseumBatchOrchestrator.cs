@@ -85,9 +85,7 @@ public class MuseumBatchScraper
         using var reader = new StreamReader(csvPath);
         using var csv = new CsvReader(reader, config);
 
-        var records = csv.GetRecords<MuseumCsvRecord>();
-
-        foreach (var record in records)
+        foreach (var record in csv.GetRecords<MuseumCsvRecord>())
         {
             try
             {

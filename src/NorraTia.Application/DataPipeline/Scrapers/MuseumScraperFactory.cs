@@ -88,14 +88,12 @@ public class MuseumScraperFactory
 
         // Unknown maps to null, so a museum with neither a reachable roster URL nor a reachable
         // website gets no scraper.
-        IMuseumScraper? scraper = rosterFormat switch
+        return rosterFormat switch
         {
             RosterFormat.PDF => CreatePdfScraper(museum),
             RosterFormat.HTML => CreateHtmlScraper(museum),
             _ => null
         };
-
-        return scraper;
     }
 
     /// <summary>

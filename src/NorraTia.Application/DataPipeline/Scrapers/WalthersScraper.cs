@@ -97,9 +97,7 @@ public class WalthersScraper : IManufacturerScraper
             _logger.LogInformation("Starting Walthers product catalog scrape via WalthersScraperService...");
 
             // Build catalog queries based on requested product line and scale
-            var queries = BuildCatalogQueries(productLine, scale);
-
-            foreach (var query in queries)
+            foreach (var query in BuildCatalogQueries(productLine, scale))
             {
                 _logger.LogInformation("Searching Walthers catalog: {Query}", query);
 
@@ -236,7 +234,7 @@ public class WalthersScraper : IManufacturerScraper
         var productLine = requestedProductLine ?? DetermineProductLine(result.ProductName, result.ManufacturerSku);
 
         // Build the ManufacturerProduct
-        var product = new ManufacturerProduct
+        return new ManufacturerProduct
         {
             Sku = result.ManufacturerSku ?? GenerateSkuFromName(result.ProductName),
             Name = result.ProductName,
@@ -255,8 +253,6 @@ public class WalthersScraper : IManufacturerScraper
             DccEquipped = result.HasDcc,
             SoundEquipped = result.HasSound
         };
-
-        return product;
     }
 
     /// <summary>

@@ -55,7 +55,7 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
         }
 
         // Minimum confidence threshold
-        if ((decimal)data.ConfidenceScore < 0.3m || (decimal)data.CompletenessScore < 30)
+        if (data.ConfidenceScore < 0.3m || (decimal)data.CompletenessScore < 30)
         {
             _logger.LogDebug("Product rejected: Low quality (Confidence: {Confidence}, Completeness: {Completeness})",
                 data.ConfidenceScore, data.CompletenessScore);
@@ -227,8 +227,8 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
             ImageUrl = product.ImageUrl,
             SourceUrl = product.SourceUrl,
             SourceSystem = product.SourceSystem,
-            ConfidenceScore = (decimal)product.ConfidenceScore,
-            CompletenessScore = (decimal)product.CompletenessScore,
+            ConfidenceScore = product.ConfidenceScore,
+            CompletenessScore = product.CompletenessScore,
             Fingerprint = product.Fingerprint,
             FirstSeenAt = DateTime.UtcNow,
             LastSeenAt = DateTime.UtcNow,
@@ -256,8 +256,8 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
         CancellationToken cancellationToken)
     {
         // Update if new data is higher confidence
-        if ((decimal)newData.ConfidenceScore > existing.ConfidenceScore || 
-            (decimal)newData.CompletenessScore > existing.CompletenessScore)
+        if (newData.ConfidenceScore > existing.ConfidenceScore ||
+            newData.CompletenessScore > existing.CompletenessScore)
         {
             // Update fields if we have better data
             if (!string.IsNullOrWhiteSpace(newData.ManufacturerName))
@@ -284,8 +284,8 @@ public class ProductCatalogSink : IDataSink<ProductDataRecord>
             if (!string.IsNullOrWhiteSpace(newData.SourceUrl))
                 existing.SourceUrl = newData.SourceUrl;
 
-            existing.ConfidenceScore = (decimal)newData.ConfidenceScore;
-            existing.CompletenessScore = (decimal)newData.CompletenessScore;
+            existing.ConfidenceScore = newData.ConfidenceScore;
+            existing.CompletenessScore = newData.CompletenessScore;
         }
 
         // Always update price if provided

@@ -38,7 +38,7 @@ public static class CrewMappings
     public static CrewAssignmentDto ToDto(CrewAssignment assignment, CrewMember? crew = null)
     {
         // DurationMinutes is read from the entity as it stands and is not worked out here.
-        var dto = new CrewAssignmentDto
+        return new CrewAssignmentDto
         {
             Id = assignment.Id,
             PublicId = assignment.PublicId,
@@ -58,7 +58,6 @@ public static class CrewMappings
             CrewMemberCallsign = crew?.Callsign ?? assignment.CrewMember?.Callsign,
             DurationMinutes = assignment.DurationMinutes,
         };
-        return dto;
     }
 
     /// <summary>

@@ -46,7 +46,7 @@ public class GetUnacknowledgedAchievementsQueryHandler : IQueryHandler<GetUnackn
             return new List<UnacknowledgedAchievementDto>();
 
         // Get completed but unacknowledged achievements
-        var unacknowledgedAchievements = await _context.UserAchievements
+        return await _context.UserAchievements
             .Include(ua => ua.Achievement)
             .Where(ua =>
                 ua.UserId == userId &&
@@ -68,7 +68,5 @@ public class GetUnacknowledgedAchievementsQueryHandler : IQueryHandler<GetUnackn
                 BadgeIcon = ua.Achievement.BadgeIcon
             })
             .ToListAsync(cancellationToken);
-
-        return unacknowledgedAchievements;
     }
 }

@@ -29,7 +29,11 @@ public class GetBadOrderSummariesQueryHandler : IQueryHandler<GetBadOrderSummari
 
         // Load all active bad orders for the requested assets in a single query, keyed by
         // RollingStockId.
-        var summaries = await _context.BadOrders
+
+        // Each returned summary has HasActiveBadOrder set to true, because only cars with open bad
+        // orders form groups. DaysOut counts whole days; for example, 2.9 days outstanding becomes
+        // 2.
+        return await _context.BadOrders
             .Where(b => b.OrganizationId == query.OrganizationId
                      && query.RollingStockIds.Contains(b.RollingStockId))
             .Where(b => b.Status == BadOrderStatus.Active || b.Status == BadOrderStatus.InRepair)
@@ -51,10 +55,5 @@ public class GetBadOrderSummariesQueryHandler : IQueryHandler<GetBadOrderSummari
                            .FirstOrDefault()
             })
             .ToListAsync(cancellationToken);
-
-        // Each returned summary has HasActiveBadOrder set to true, because only cars with open bad
-        // orders form groups. DaysOut counts whole days; for example, 2.9 days outstanding becomes
-        // 2.
-        return summaries;
     }
 }

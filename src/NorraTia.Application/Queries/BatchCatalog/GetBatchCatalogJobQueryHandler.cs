@@ -66,12 +66,11 @@ public class GetBatchCatalogJobQueryHandler : IQueryHandler<GetBatchCatalogJobQu
         {
             // Ordering by SequenceNumber before Skip and Take keeps pages stable; without an order
             // the database may return rows in any order between calls.
-            var itemsQuery = _context.BatchCatalogItems
-                .Where(i => i.BatchCatalogJobId == job.Id && i.DeletedAt == null)
-                .OrderBy(i => i.SequenceNumber);
 
             // Apply pagination
-            IQueryable<BatchCatalogItem> paginatedQuery = itemsQuery;
+            IQueryable<BatchCatalogItem> paginatedQuery = _context.BatchCatalogItems
+                .Where(i => i.BatchCatalogJobId == job.Id && i.DeletedAt == null)
+                .OrderBy(i => i.SequenceNumber);
             // Skip of zero or less is left out, so a negative value acts like zero instead of
             // reaching the provider.
             if (query.Skip > 0)
@@ -123,9 +122,8 @@ public class GetBatchCatalogJobQueryHandler : IQueryHandler<GetBatchCatalogJobQu
         }
 
         // Count draft assets
-        var draftCount = await _context.BatchCatalogItems
+        dto.DraftAssetsCreated = await _context.BatchCatalogItems
             .CountAsync(i => i.BatchCatalogJobId == job.Id && i.DraftAssetId != null && i.DeletedAt == null, cancellationToken);
-        dto.DraftAssetsCreated = draftCount;
 
         return Result<BatchCatalogJobDto>.Success(dto);
     }

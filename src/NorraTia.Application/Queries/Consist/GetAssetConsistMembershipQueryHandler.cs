@@ -67,7 +67,7 @@ public sealed class GetAssetConsistMembershipQueryHandler
             .Select(g => new
             {
                 g.Name,
-                LeaderAssetId = g.LeadLocomotiveId == query.AssetId ? (Guid?)null : g.LeadLocomotiveId
+                LeaderAssetId = g.LeadLocomotiveId == query.AssetId ? null : g.LeadLocomotiveId
             })
             .FirstOrDefaultAsync(cancellationToken);
 

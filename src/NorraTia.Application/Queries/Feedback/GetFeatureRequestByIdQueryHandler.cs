@@ -118,7 +118,7 @@ public class GetFeatureRequestByIdQueryHandler : IQueryHandler<GetFeatureRequest
                     // costs N extra round trips. Only one level of replies is loaded; replies to
                     // replies are not fetched here. Replies read oldest first, while top-level
                     // comments read newest first.
-                    var replies = await _context.FeatureComments
+                    comment.Replies = await _context.FeatureComments
                         .AsNoTracking()
                         .Where(c => c.ParentCommentId == comment.Id && c.DeletedAt == null)
                         .OrderBy(c => c.CreatedAt)
@@ -134,8 +134,6 @@ public class GetFeatureRequestByIdQueryHandler : IQueryHandler<GetFeatureRequest
                             UpdatedAt = c.UpdatedAt
                         })
                         .ToListAsync(cancellationToken);
-
-                    comment.Replies = replies;
                 }
 
                 // Comments is set only when requested; otherwise it keeps whatever default the DTO
@@ -149,7 +147,7 @@ public class GetFeatureRequestByIdQueryHandler : IQueryHandler<GetFeatureRequest
                 // Only the importance and vote time are projected, so no voter identity is
                 // returned. At most ten votes come back, ranked by weighted value rather than by
                 // importance or recency; ties keep whatever order the database yields.
-                var topVoters = await _context.FeatureVotes
+                featureRequest.TopVoters = await _context.FeatureVotes
                     .AsNoTracking()
                     .Where(v => v.FeatureRequestId == query.FeatureRequestId && v.DeletedAt == null)
                     .OrderByDescending(v => v.WeightedValue)
@@ -160,8 +158,6 @@ public class GetFeatureRequestByIdQueryHandler : IQueryHandler<GetFeatureRequest
                         VotedAt = v.CreatedAt
                     })
                     .ToListAsync(cancellationToken);
-
-                featureRequest.TopVoters = topVoters;
             }
 
             return new GetFeatureRequestByIdResult

@@ -47,7 +47,7 @@ public class GetReimportCandidatesQueryHandler : IQueryHandler<GetReimportCandid
         if (string.IsNullOrWhiteSpace(baseName))
             return new List<ReimportCandidateDto>();
 
-        var candidates = await _context.Layouts
+        return await _context.Layouts
             .Where(l => l.OrganizationId == tenantId.Value
                      && l.DeletedAt == null
                      && l.Name == baseName)
@@ -60,7 +60,5 @@ public class GetReimportCandidatesQueryHandler : IQueryHandler<GetReimportCandid
                 UpdatedAt = l.UpdatedAt
             })
             .ToListAsync(cancellationToken);
-
-        return candidates;
     }
 }

@@ -54,7 +54,7 @@ public sealed class GetLayoutAssignmentsForAssetQueryHandler
             // Only the assignments of this organization that are not soft-deleted are listed,
             // ordered by layout name; LayoutName and DccAddress are read through navigations
             // inside the projection, so no Include is needed.
-            var assignments = await _context.LayoutEquipmentAssignments
+            return await _context.LayoutEquipmentAssignments
                 .Where(a =>
                     a.RollingStockId == query.AssetId &&
                     a.OrganizationId == currentTenantId.Value &&
@@ -74,8 +74,6 @@ public sealed class GetLayoutAssignmentsForAssetQueryHandler
                     DccAddress = a.RollingStock.DccAddress
                 })
                 .ToListAsync(cancellationToken);
-
-            return assignments;
         }
         catch (Exception ex)
         {

@@ -252,7 +252,7 @@ public class GetLayoutWithElementsQueryHandler : IQueryHandler<GetLayoutWithElem
                 BlockId = t.BlockId,
                 IsMainline = t.IsMainline,
                 Color = t.Color,
-                StrokeWidth = (decimal)(t.TrackWidth ?? 4),
+                StrokeWidth = t.TrackWidth ?? 4,
                 Hidden = t.IsHidden,
                 CreatedAt = t.CreatedAt,
                 UpdatedAt = t.UpdatedAt

@@ -75,7 +75,7 @@ public class GetLineByIdQueryHandler : IQueryHandler<GetLineByIdQuery, LineDetai
                 var moderatorIds = line.GetModeratorIds();
                 if (moderatorIds.Any())
                 {
-                    var moderators = await _context.Users
+                    dto.Moderators = await _context.Users
                         .Where(u => moderatorIds.Contains(u.Id))
                         .Select(u => new LineModeratorDto
                         {
@@ -85,8 +85,6 @@ public class GetLineByIdQueryHandler : IQueryHandler<GetLineByIdQuery, LineDetai
                             Role = "Moderator"
                         })
                         .ToListAsync(cancellationToken);
-
-                    dto.Moderators = moderators;
                 }
 
                 // Add owner as moderator

@@ -88,7 +88,7 @@ public class GetLineBySlugQueryHandler : IQueryHandler<GetLineBySlugQuery, LineD
                 {
                     // Every moderator gets the fixed role "Moderator" here, whatever the
                     // membership row says; ids with no matching user are dropped silently.
-                    var moderators = await _context.Users
+                    dto.Moderators = await _context.Users
                         .Where(u => moderatorIds.Contains(u.Id))
                         .Select(u => new LineModeratorDto
                         {
@@ -98,7 +98,6 @@ public class GetLineBySlugQueryHandler : IQueryHandler<GetLineBySlugQuery, LineD
                             Role = "Moderator"
                         })
                         .ToListAsync(cancellationToken);
-                    dto.Moderators = moderators;
                 }
 
                 // Add owner to moderators list with special role

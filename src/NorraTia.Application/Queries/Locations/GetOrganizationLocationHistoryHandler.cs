@@ -36,7 +36,7 @@ public class GetOrganizationLocationHistoryHandler : IQueryHandler<GetOrganizati
         _unitOfWork.SetTenantId(orgId);
 
         // Fetch location history entries, newest moves first
-        var histories = await _unitOfWork.LocationHistories.QueryNoTracking()
+        return await _unitOfWork.LocationHistories.QueryNoTracking()
             .OrderByDescending(h => h.MovedAt)
             .Select(h => new LocationHistoryDto
             {
@@ -58,7 +58,5 @@ public class GetOrganizationLocationHistoryHandler : IQueryHandler<GetOrganizati
                 Reason = h.Reason
             })
             .ToListAsync(cancellationToken);
-
-        return histories;
     }
 }

@@ -46,7 +46,7 @@ public class GetOverdueMaintenanceQueryHandler : IQueryHandler<GetOverdueMainten
         // The projection runs in the database, so every expression inside Select must be
         // translatable by the provider; the Status filter drops Completed and Skipped records
         // however late their NextDueDate.
-        var records = await _context.MaintenanceRecords
+        return await _context.MaintenanceRecords
             .AsNoTracking()
             .Include(m => m.InventoryItem)
             .Where(m => m.OrganizationId == organizationId &&
@@ -81,7 +81,5 @@ public class GetOverdueMaintenanceQueryHandler : IQueryHandler<GetOverdueMainten
                 UpdatedAt = m.UpdatedAt
             })
             .ToListAsync(cancellationToken);
-
-        return records;
     }
 }

@@ -52,7 +52,7 @@ public class GetScheduledMaintenanceQueryHandler : IQueryHandler<GetScheduledMai
 
         // Only Scheduled records with a ScheduledDate in the window are returned, so past-due
         // Scheduled items fall to the overdue query instead. The projection runs in the database.
-        var records = await _context.MaintenanceRecords
+        return await _context.MaintenanceRecords
             .AsNoTracking()
             .Include(m => m.InventoryItem)
             .Where(m => m.OrganizationId == organizationId &&
@@ -87,7 +87,5 @@ public class GetScheduledMaintenanceQueryHandler : IQueryHandler<GetScheduledMai
                 UpdatedAt = m.UpdatedAt
             })
             .ToListAsync(cancellationToken);
-
-        return records;
     }
 }

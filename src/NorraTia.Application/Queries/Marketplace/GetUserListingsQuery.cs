@@ -33,7 +33,7 @@ public class GetUserListingsQueryHandler : IQueryHandler<GetUserListingsQuery, L
         // Because of the Select projection, the Includes are ignored and the offer counts are
         // translated into SQL subqueries. The "!" only silences the compiler; inside the
         // projection, null handling follows the database.
-        var listings = await _context.MarketplaceListings
+        return await _context.MarketplaceListings
             .Include(l => l.RollingStock)
             .Include(l => l.Offers)
             .Where(l => l.SellerId == userId)
@@ -59,8 +59,6 @@ public class GetUserListingsQueryHandler : IQueryHandler<GetUserListingsQuery, L
                 PendingOfferCount = l.Offers.Count(o => o.Status == OfferStatus.Pending)
             })
             .ToListAsync(cancellationToken);
-
-        return listings;
     }
 }
 

@@ -97,7 +97,7 @@ public class GetAvailableCarsQueryHandler : IQueryHandler<GetAvailableCarsQuery,
                 .Where(i => destinationIds.Contains(i.Id) && i.DeletedAt == null)
                 .ToDictionaryAsync(i => i.Id, i => i, cancellationToken);
 
-            var dtos = new GetAvailableCarsResult
+            return new GetAvailableCarsResult
             {
                 Success = true,
                 TotalCount = cars.Count,
@@ -132,8 +132,6 @@ public class GetAvailableCarsQueryHandler : IQueryHandler<GetAvailableCarsQuery,
                     };
                 }).ToList()
             };
-
-            return dtos;
         }
         catch (Exception ex)
         {

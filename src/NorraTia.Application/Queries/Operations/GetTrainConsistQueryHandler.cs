@@ -114,7 +114,7 @@ public class GetTrainConsistQueryHandler : IQueryHandler<GetTrainConsistQuery, G
 
                 // Cards without a light weight count as 60000 lbs, so totals are estimates when
                 // data is missing.
-                var weight = (int)(car.LightWeightLbs ?? DefaultCarWeightLbs);
+                var weight = car.LightWeightLbs ?? DefaultCarWeightLbs;
                 // Lading weight counts only when the waybill's current step is loaded; tons
                 // convert at 2000 lbs, e.g. 50 tons on a 60000 lb car gives 160000 lbs.
                 if (isLoaded && waybill != null && waybill.WeightTons.HasValue)
@@ -160,7 +160,7 @@ public class GetTrainConsistQueryHandler : IQueryHandler<GetTrainConsistQuery, G
                 if (waybill != null && industries.TryGetValue(waybill.DestinationIndustryId, out var ind))
                     destDescription = ind.Name;
 
-                var weight = (int)(car.LightWeightLbs ?? DefaultCarWeightLbs);
+                var weight = car.LightWeightLbs ?? DefaultCarWeightLbs;
                 if (isLoaded && waybill != null && waybill.WeightTons.HasValue)
                     weight += (int)(waybill.WeightTons.Value * 2000);
 

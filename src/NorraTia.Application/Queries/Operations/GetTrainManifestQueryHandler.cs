@@ -153,9 +153,8 @@ public class GetTrainManifestQueryHandler : IQueryHandler<GetTrainManifestQuery,
             result.BlockOrder = blockOrder.ToList();
 
             // Calculate locomotive power
-            var powerResult = await _trainBuildingService.CalculatePowerAsync(query.TrainId, cancellationToken);
             // Power is computed from the train id alone, separately from the car list built above.
-            result.PowerRequirement = powerResult;
+            result.PowerRequirement = await _trainBuildingService.CalculatePowerAsync(query.TrainId, cancellationToken);
 
             return result;
         }

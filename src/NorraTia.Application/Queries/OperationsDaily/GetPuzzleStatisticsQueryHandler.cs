@@ -397,7 +397,7 @@ public class GetPuzzleStatisticsQueryHandler : IQueryHandler<GetPuzzleStatistics
         stats.TotalAchievementPoints = achievements.Sum(ua => ua.PointsEarned);
 
         // Get statistics by puzzle type
-        var byType = playerAttempts
+        stats.PuzzleTypeBreakdown = playerAttempts
             .Where(a => a.Puzzle != null)
             .GroupBy(a => a.Puzzle.PuzzleType)
             .Select(g => new PlayerPuzzleTypeStatDto
@@ -413,8 +413,6 @@ public class GetPuzzleStatisticsQueryHandler : IQueryHandler<GetPuzzleStatistics
                 PointsEarned = g.Sum(a => a.PointsEarned)
             })
             .ToList();
-
-        stats.PuzzleTypeBreakdown = byType;
 
         // Get statistics by difficulty
         var byDifficulty = playerAttempts

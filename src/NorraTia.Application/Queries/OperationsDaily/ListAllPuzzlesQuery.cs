@@ -101,7 +101,7 @@ public class ListAllPuzzlesQueryHandler : IQueryHandler<ListAllPuzzlesQuery, Lis
 
         // Paging and projection run in the database; only the requested page of DTOs is
         // materialised.
-        var result = await puzzles
+        return await puzzles
             .Select(p => new PuzzleAdminDto
             {
                 Id = p.Id,
@@ -127,7 +127,5 @@ public class ListAllPuzzlesQueryHandler : IQueryHandler<ListAllPuzzlesQuery, Lis
                 UpdatedAt = p.UpdatedAt ?? p.CreatedAt
             })
             .ToListAsync(cancellationToken);
-
-        return result;
     }
 }

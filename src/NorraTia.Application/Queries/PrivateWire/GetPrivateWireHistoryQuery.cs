@@ -79,7 +79,7 @@ public class GetPrivateWireHistoryQueryHandler : IQueryHandler<GetPrivateWireHis
         }
 
         // Project to DTOs
-        var wires = await wiresQuery
+        return await wiresQuery
             .Take(query.PageSize)
             .Select(m => new PrivateWireDto
             {
@@ -95,7 +95,5 @@ public class GetPrivateWireHistoryQueryHandler : IQueryHandler<GetPrivateWireHis
                 IsOwnWire = m.FromUserId == query.UserId
             })
             .ToListAsync(cancellationToken);
-
-        return wires;
     }
 }

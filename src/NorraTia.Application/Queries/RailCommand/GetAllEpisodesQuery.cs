@@ -33,7 +33,7 @@ public class GetAllEpisodesQueryHandler : IQueryHandler<GetAllEpisodesQuery, Lis
     {
         // Ordering uses the era's SortOrder rather than its name, so eras appear in their
         // configured sequence and episodes are ordered by number within each era.
-        var episodes = await _context.SimEpisodes
+        return await _context.SimEpisodes
             .Include(e => e.Era)
             .OrderBy(e => e.Era.SortOrder)
             .ThenBy(e => e.EpisodeNumber)
@@ -49,7 +49,5 @@ public class GetAllEpisodesQueryHandler : IQueryHandler<GetAllEpisodesQuery, Lis
                 HistoricalBriefing = e.HistoricalBriefing
             })
             .ToListAsync(cancellationToken);
-
-        return episodes;
     }
 }

@@ -95,7 +95,7 @@ public class GetRcRollingStockQueryHandler : IQueryHandler<GetRcRollingStockQuer
                 OdometerMiles = rs.OdometerMiles ?? 0,
                 HasSpeedProfile = speedProfileLookup.Contains(rs.Id),
                 HasPhoto = hasPhotoSet.Contains(rs.Id),
-                ActiveConsistId = consistLookup.TryGetValue(rs.Id, out var consistId) ? consistId : (Guid?)null,
+                ActiveConsistId = consistLookup.TryGetValue(rs.Id, out var consistId) ? consistId : null,
             };
         }).ToList();
     }

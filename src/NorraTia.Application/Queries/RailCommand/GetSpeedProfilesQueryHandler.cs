@@ -62,7 +62,7 @@ public class GetSpeedProfilesQueryHandler : IQueryHandler<GetSpeedProfilesQuery,
 
         // Output follows the order the database returned the verified ids, not the order the
         // caller asked for.
-        var profiles = rollingStockIdSet.Select(id =>
+        return rollingStockIdSet.Select(id =>
         {
             // A locomotive with no configuration leaves speedProfileJson null and gets an
             // uncalibrated profile.
@@ -71,8 +71,6 @@ public class GetSpeedProfilesQueryHandler : IQueryHandler<GetSpeedProfilesQuery,
                 ? ParseSpeedProfile(id, speedProfileJson) 
                 : CreateUncalibratedProfile(id);
         }).ToList();
-
-        return profiles;
     }
 
     /// <summary>

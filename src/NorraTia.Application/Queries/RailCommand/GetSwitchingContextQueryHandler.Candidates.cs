@@ -16,8 +16,8 @@ public sealed partial class GetSwitchingContextQueryHandler
     {
         var groups = await _db.Set<Group>()
             .Where(g => g.OrganizationId == organizationId
-                     && ((BaseEntity)g).DeletedAt == null
-                     && (((BaseEntity)g).Id == trainGroupId
+                     && g.DeletedAt == null
+                     && (g.Id == trainGroupId
                          || (g.HeadBlockId == headBlockId
                              && (g.Type == GroupType.Actual || g.Type == GroupType.ActualWaybill))))
             .Select(g => new { g.Id, g.Name })

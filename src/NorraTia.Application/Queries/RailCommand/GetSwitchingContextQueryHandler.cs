@@ -46,7 +46,7 @@ public sealed partial class GetSwitchingContextQueryHandler
         // which one wins is not ordered here.
         var locoGroupId = await _db.Set<GroupMember>()
             .Where(m => m.AssetId == query.LocomotiveId
-                     && ((BaseEntity)m).DeletedAt == null)
+                     && m.DeletedAt == null)
             .Select(m => (Guid?)m.GroupId)
             .FirstOrDefaultAsync(cancellationToken);
 
@@ -60,9 +60,9 @@ public sealed partial class GetSwitchingContextQueryHandler
         // The organization filter is applied on the group, not the membership, so a train in
         // another tenant yields the same blank context as no train.
         var train = await _db.Set<Group>()
-            .Where(g => ((BaseEntity)g).Id == locoGroupId.Value
+            .Where(g => g.Id == locoGroupId.Value
                      && g.OrganizationId == query.OrganizationId
-                     && ((BaseEntity)g).DeletedAt == null)
+                     && g.DeletedAt == null)
             .FirstOrDefaultAsync(cancellationToken);
 
         if (train is null)
@@ -81,7 +81,7 @@ public sealed partial class GetSwitchingContextQueryHandler
         if (head.HasValue)
         {
             blockName = await _db.Set<LayoutGraphNode>()
-                .Where(n => ((BaseEntity)n).Id == head.Value
+                .Where(n => n.Id == head.Value
                          && n.OrganizationId == query.OrganizationId)
                 .Select(n => n.Name)
                 .FirstOrDefaultAsync(cancellationToken);
@@ -92,7 +92,7 @@ public sealed partial class GetSwitchingContextQueryHandler
             isSpur = await _db.Set<Group>()
                 .Where(g => g.OrganizationId == query.OrganizationId
                          && g.HeadBlockId == head.Value
-                         && ((BaseEntity)g).DeletedAt == null
+                         && g.DeletedAt == null
                          && (g.Type == GroupType.Actual
                              || g.Type == GroupType.ActualWaybill))
                 .AnyAsync(cancellationToken);

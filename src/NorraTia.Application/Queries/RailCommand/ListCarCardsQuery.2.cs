@@ -141,7 +141,7 @@ public class ListCarCardsQueryHandler : IQueryHandler<ListCarCardsQuery, ListCar
                     TotalCycles = c.TotalCycles,
                     LastMovedAt = c.LastMovedAt,
                     CurrentWaybillId = c.CurrentWaybill != null
-                        ? (Guid?)c.CurrentWaybill.Id : null,
+                        ? c.CurrentWaybill.Id : null,
                     CurrentWaybillNumber = c.CurrentWaybill != null
                         ? c.CurrentWaybill.WaybillNumber : null,
                     // Cargo name shows on the train card — loaded cars show their

@@ -94,9 +94,7 @@ public class ListStagingYardsQueryHandler : IQueryHandler<ListStagingYardsQuery,
             var yards = new List<StagingYardDto>();
 
             // Process layout graph nodes (Yard/Staging tracks)
-            var grouped = yardNodes.GroupBy(n => n.TrackClass ?? "Yard");
-
-            foreach (var group in grouped)
+            foreach (var group in yardNodes.GroupBy(n => n.TrackClass ?? "Yard"))
             {
                 // Any key other than "Staging" becomes a classification yard, including "Yard" and
                 // the fallback for a null class.

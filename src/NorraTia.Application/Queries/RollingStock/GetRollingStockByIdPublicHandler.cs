@@ -82,7 +82,7 @@ public class GetRollingStockByIdPublicHandler : IQueryHandler<GetRollingStockByI
                 "Public QR scan for rolling stock {Id}, IsPublicQr={IsPublic}",
                 query.Id, rollingStock.IsPublicQr);
 
-            var dto = new RollingStockPublicDto
+            return new RollingStockPublicDto
             {
                 Id = rollingStock.Id,
                 Name = rollingStock.Name,
@@ -97,8 +97,6 @@ public class GetRollingStockByIdPublicHandler : IQueryHandler<GetRollingStockByI
                 PrimaryPhotoUrl = rollingStock.IsPublicQr ? primaryPhotoUrl : null,
                 OrganizationName = organizationName
             };
-
-            return dto;
         }
         catch (Exception ex)
         {

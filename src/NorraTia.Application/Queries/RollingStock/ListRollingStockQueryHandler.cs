@@ -154,7 +154,7 @@ public class ListRollingStockQueryHandler : IQueryHandler<ListRollingStockQuery,
 
         return items.Select(r =>
         {
-            var dto = new RollingStockDto
+            return new RollingStockDto
             {
                 Id = r.Id,
                 OrganizationId = r.OrganizationId,
@@ -203,7 +203,6 @@ public class ListRollingStockQueryHandler : IQueryHandler<ListRollingStockQuery,
                 UrvisIdentifier = r.UrvisIdentifier,
                 CustomIdentifier = r.CustomIdentifier
             };
-            return dto;
         }).ToList();
     }
 }

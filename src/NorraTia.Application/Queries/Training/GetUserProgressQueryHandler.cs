@@ -95,7 +95,7 @@ public class GetUserProgressQueryHandler
                 var totalModules = moduleCountsByDef.GetValueOrDefault(cert.CertificationDefinitionId, 0);
                 var moduleProgress = progressByCert.GetValueOrDefault(cert.Id, []);
                 var completed = moduleProgress.Count(p => p.Status == ModuleProgressStatus.Completed);
-                var lastAccessed = moduleProgress.Max(p => (DateTime?)p.LastAccessedAt);
+                var lastAccessed = moduleProgress.Max(p => p.LastAccessedAt);
                 var timeSpentMinutes = moduleProgress.Sum(p => p.TimeSpentSeconds) / 60;
                 var estimatedTotalMinutes = (int)(def.EstimatedHours * 60);
                 var remainingMinutes = Math.Max(0, estimatedTotalMinutes - timeSpentMinutes);

@@ -48,7 +48,7 @@ public class GetTrendingValuationsQueryHandler
             .ToListAsync(cancellationToken);
 
         // Calculate change percent and sort
-        var trending = items
+        return items
             .Select(i => new
             {
                 i.Name,
@@ -67,8 +67,6 @@ public class GetTrendingValuationsQueryHandler
                 Direction = i.ChangePercent >= 0 ? "up" : "down"
             })
             .ToList();
-
-        return trending;
     }
 }
 

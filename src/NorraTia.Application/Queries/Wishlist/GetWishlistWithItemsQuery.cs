@@ -70,7 +70,11 @@ public class GetWishlistWithItemsQueryHandler : IQueryHandler<GetWishlistWithIte
             return null;
 
         // Get items separately to avoid complex nested query issues
-        var items = await _context.WishlistItems
+
+        // Highest Priority values come first here, the reverse of the shared-items ordering.
+        // Priority and Status are cast to int, and IsClaimed reveals only whether someone has
+        // claimed the item, not who.
+        wishlist.Items = await _context.WishlistItems
             .Where(i => i.WishlistId == query.WishlistId && i.DeletedAt == null)
             .OrderByDescending(i => i.Priority)
             .ThenBy(i => i.Name)
@@ -87,11 +91,6 @@ public class GetWishlistWithItemsQueryHandler : IQueryHandler<GetWishlistWithIte
                 IsClaimed = i.ClaimedBy != null
             })
             .ToListAsync(cancellationToken);
-
-        // Highest Priority values come first here, the reverse of the shared-items ordering.
-        // Priority and Status are cast to int, and IsClaimed reveals only whether someone has
-        // claimed the item, not who.
-        wishlist.Items = items;
 
         return wishlist;
     }

@@ -76,10 +76,9 @@ public static partial class CellArtifact
         var discRadius = s * 0.38f;
         // Normal and Unknown set the colour in both modes. Any other state is green in operate
         // mode and grey in edit mode.
-        var leadColor = ctx.TurnoutState == TurnoutPosition.Normal ? "#44cc44" :
+        var discColor = ctx.TurnoutState == TurnoutPosition.Normal ? "#44cc44" :
                         ctx.TurnoutState == TurnoutPosition.Unknown ? "#cccc44" :
                         ctx.IsOperateMode ? "#44cc44" : "#c0c0c0";
-        var discColor = leadColor;
 
         // Disc circle
         sb.Append($"<circle cx=\"{F(mid)}\" cy=\"{F(mid)}\" r=\"{F(discRadius)}\" fill=\"none\" stroke=\"#666\" stroke-width=\"2\" stroke-dasharray=\"4,3\"/>");

@@ -73,9 +73,7 @@ public sealed class RuleEngine : IDisposable
                     // A fresh context per change means one change's bindings never leak into the
                     // next.
                     var context = LayoutStateContextFactory.CreateContext(_layoutState, change, _trackGraph);
-                    var fired = _router.Evaluate(change, context);
-                    
-                    foreach (var pending in fired)
+                    foreach (var pending in _router.Evaluate(change, context))
                     {
                         _logger.LogDebug("Rule '{RuleName}' triggered by {ElementType}.{Property} change on {ElementId}",
                             pending.Rule.Name, change.ElementType, change.PropertyName, change.ElementId);

@@ -22,8 +22,7 @@ public sealed class ExpressionEvaluator
     public EvaluationTrace EvaluateWithTrace(ExpressionNode node, RuleEvaluationContext context)
     {
         var trace = new EvaluationTrace();
-        var result = EvalNodeTraced(node, context, trace);
-        trace.FinalResult = result;
+        trace.FinalResult = EvalNodeTraced(node, context, trace);
         return trace;
     }
     
@@ -172,7 +171,7 @@ public sealed class ExpressionEvaluator
         var source = ResolveCollectionSource(node.Source, context);
         // A missing collection reads as empty: count gives 0 and the boolean tests give false.
         if (source is null)
-            return node.Operator == CollectionOperator.Count ? 0 : (object)false;
+            return node.Operator == CollectionOperator.Count ? 0 : false;
         
         // Count returns the full size and ignores the iteration cap.
         if (node.Operator == CollectionOperator.Count)

@@ -41,8 +41,7 @@ public sealed class StateChangeDetector
         // compare the new state with itself and emit nothing.
         var before = DetectChanges(state, evt);
         state.Apply(evt);
-        var after = DetectChangesAfter(state, evt, before);
-        foreach (var change in after)
+        foreach (var change in DetectChangesAfter(state, evt, before))
             _channel.Writer.TryWrite(change);
     }
 

@@ -242,7 +242,7 @@ public sealed class AssetTransferExecutor : IAssetTransferExecutor
         // returned.
         var layoutId = await _db.Set<Group>()
             .Where(g => (g.Id == fromGroupId || g.Id == toGroupId) && g.LayoutId != null)
-            .Select(g => (Guid?)g.LayoutId)
+            .Select(g => g.LayoutId)
             .FirstOrDefaultAsync(ct);
 
         return layoutId ?? Guid.Empty;

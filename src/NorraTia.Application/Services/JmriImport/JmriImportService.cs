@@ -126,7 +126,7 @@ public sealed class JmriImportService : IJmriImportService
                 new XElement("systemName", n.Item1), n.Item2 is null ? null : new XElement("userName", n.Item2)))));
         }
 
-        await Export(options.ExportTurnouts, "turnouts", "turnout", _context.LayoutTurnouts, e => (e.Name, (string?)null));
+        await Export(options.ExportTurnouts, "turnouts", "turnout", _context.LayoutTurnouts, e => (e.Name, null));
         await Export(options.ExportSensors, "sensors", "sensor", _context.LayoutSensors, e => (e.SystemName, e.UserName));
         await Export(options.ExportSignalHeads, "signalheads", "signalhead", _context.LayoutSignalHeads, e => (e.SystemName, e.UserName));
         await Export(options.ExportSignalMasts, "signalmasts", "signalmast", _context.LayoutSignalMasts, e => (e.SystemName, e.UserName));

@@ -284,7 +284,8 @@ public sealed class PhysicsPrecomputeService : IPhysicsPrecomputeService
         var hasDetailedSpecs = (asset.CylinderBoreInches is not null) && (asset.DriverDiameterInches is not null);
         var source = hasDetailedSpecs ? PhysicsProfileSource.DerivedFromDetailedData : PhysicsProfileSource.ClassDefault;
 
-        var profile = PhysicsProfile.CreateSteamLocoProfile(
+        // Unlike the diesel builder, no tractive-effort curve is baked here.
+        return PhysicsProfile.CreateSteamLocoProfile(
             organizationId: asset.OrganizationId,
             rollingStockId: asset.Id,
             startingTeLbf: startingTe,
@@ -295,9 +296,6 @@ public sealed class PhysicsPrecomputeService : IPhysicsPrecomputeService
             factorOfAdhesion: adhesion,
             weightOnDriversLbs: weightOnDrivers,
             source: source);
-
-        // Unlike the diesel builder, no tractive-effort curve is baked here.
-        return profile;
     }
 
     private DavisCoefficientCalculator.DavisResult ResolveCarDavis(NorraTia.Domain.Entities.RollingStock asset, (PhysicsClassDefault? loaded, PhysicsClassDefault? empty) defaults)

@@ -230,8 +230,7 @@ public class RosterImportService
         // Handle comma-separated like "2000, 2432"
         if (input.Contains(','))
         {
-            var parts = input.Split(',', StringSplitOptions.RemoveEmptyEntries);
-            foreach (var part in parts)
+            foreach (var part in input.Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
                 var numMatch = System.Text.RegularExpressions.Regex.Match(part.Trim(), @"\d+");
                 if (numMatch.Success)

@@ -101,8 +101,7 @@ public sealed class CtcPanelGenerator
             // The index is clamped to the last primary index. Any secondary nodes beyond the
             // primary's length all land on the last primary column, and later cells there can
             // overlap.
-            var mirrorCol = Math.Min(i, mainlinePath.Count - 1) * ControlPointSpacing;
-            secondaryColMap[secondaryPath[i]] = mirrorCol;
+            secondaryColMap[secondaryPath[i]] = Math.Min(i, mainlinePath.Count - 1) * ControlPointSpacing;
             // Secondary nodes count as mainline for branch detection.
             pathSet.Add(secondaryPath[i]);
         }

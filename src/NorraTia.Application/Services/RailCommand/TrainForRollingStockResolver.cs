@@ -30,7 +30,7 @@ public sealed class TrainForRollingStockResolver : ITrainForRollingStockResolver
         // Train row is the authoritative source. Join so a stale pointer
         // to a soft-deleted/tombstoned train returns null instead of
         // resolving to a dangling id.
-        var resolvedTrainId = await _context.RollingStocks
+        return await _context.RollingStocks
             .IgnoreQueryFilters()
             .Join(
                 _context.Trains.IgnoreQueryFilters(),
@@ -46,7 +46,5 @@ public sealed class TrainForRollingStockResolver : ITrainForRollingStockResolver
             .Select(x => (Guid?)x.t.Id)
             .FirstOrDefaultAsync(cancellationToken)
             .ConfigureAwait(false);
-
-        return resolvedTrainId;
     }
 }

@@ -64,7 +64,7 @@ public sealed class TrainViewAssembler : ITrainViewAssembler
     }
 
     private static int? ToKg(decimal? value)
-        => value >= 0 ? (int)Math.Round(value.Value, MidpointRounding.AwayFromZero) : (int?)null;
+        => value >= 0 ? (int)Math.Round(value.Value, MidpointRounding.AwayFromZero) : null;
 
     private static int? NonNeg(int? value) => value >= 0 ? value : null;
 }

@@ -29,10 +29,9 @@ public sealed class InMemoryRuleDefinitionProvider : IRuleDefinitionProvider
             var key = (set.Domain.Trim(), set.TenantId);
             // Higher priority first and Id as tie-breaker, so evaluation order stays stable when
             // priorities match.
-            var rules = set.Rules.Where(r => r is not null).OrderByDescending(r => r.Priority).ThenBy(r => r.Id).ToList();
             // A later set with the same domain (ignoring case) and tenant replaces an earlier one
             // rather than merging.
-            materialized[key] = rules;
+            materialized[key] = set.Rules.Where(r => r is not null).OrderByDescending(r => r.Priority).ThenBy(r => r.Id).ToList();
         }
 
         _rules = materialized;

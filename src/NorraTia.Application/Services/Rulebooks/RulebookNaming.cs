@@ -14,8 +14,7 @@ public static class RulebookNaming
 
         var sb = new StringBuilder(citation.Length);
         var lastWasDash = false;
-        var lower = citation.ToLowerInvariant();
-        foreach (var ch in lower)
+        foreach (var ch in citation.ToLowerInvariant())
         {
             if (char.IsLetterOrDigit(ch))
             {

@@ -99,7 +99,9 @@ public class SignalingSessionService : ISignalingSessionService
 
             // Every mast starts at stop, "R". The initial recalculation therefore reports, and
             // records, exactly those signals whose calculated aspect is not "R".
-            var liveState = new LiveSignalState
+            // A mast id listed twice would overwrite the earlier entry, leaving one live state per
+            // signal id.
+            sessionCtx.Signals[signal.Id] = new LiveSignalState
             {
                 SignalId = signal.Id,
                 NumberOfHeads = ParseHeadCount(signal),
@@ -108,9 +110,6 @@ public class SignalingSessionService : ISignalingSessionService
                 CurrentAspectName = "Stop",
                 EffectiveSystemCode = mastSystemCode,
             };
-            // A mast id listed twice would overwrite the earlier entry, leaving one live state per
-            // signal id.
-            sessionCtx.Signals[signal.Id] = liveState;
         }
 
         // Store context for real-time updates
@@ -181,10 +180,9 @@ public class SignalingSessionService : ISignalingSessionService
         }
 
         // Update turnout position; a thrown turnout counts as a diverging route.
-        bool isDiverging = position.Equals("Thrown", StringComparison.OrdinalIgnoreCase);
         // Only "Thrown", matched case-insensitively, counts as diverging. Any other position
         // string, including unknown ones, marks the turnout as straight.
-        sessionCtx.TurnoutDiverging[turnoutId] = isDiverging;
+        sessionCtx.TurnoutDiverging[turnoutId] = position.Equals("Thrown", StringComparison.OrdinalIgnoreCase);
 
         // Recalculate all signals (turnout position affects routing)
         var changedSignals = RecalculateAllSignals(sessionCtx);

@@ -298,7 +298,7 @@ public sealed class WebbAuthoringService : IWebbAuthoringService
             var allowed = await _usageGuard.CanProceedAsync(
                 request.OrganizationId, PreFlightCostEstimateUsd, ct).ConfigureAwait(false);
             return allowed
-                ? ((WebbErrorEvent?)null, true)
+                ? (null, true)
                 : (new WebbErrorEvent("Monthly Webb usage cap reached for this tenant."), false);
         }
         catch (OperationCanceledException) { throw; }

@@ -349,12 +349,9 @@ public sealed class LayoutState
 
         try
         {
-            NorraTia.Domain.RailCommand.Movement.MovementAuthority applied =
-                NorraTia.Domain.RailCommand.Movement.MovementAuthority.Apply(existing, fact);
-
             // The dictionary is only written when Apply succeeds. A rejected transition leaves the
             // previous authority, or no entry at all, in place.
-            _movementAuthorities[data.AuthorityId] = applied;
+            _movementAuthorities[data.AuthorityId] = NorraTia.Domain.RailCommand.Movement.MovementAuthority.Apply(existing, fact);
         }
         catch (InvalidOperationException)
         {

@@ -33,9 +33,7 @@ public sealed class TrainHandoffEngine : ITrainHandoffEngine
         // reachable along both the forward and lingering-reverse direction; the opposite-
         // direction neighbor case is the same ambiguity at a distance, carrying the speed-
         // ranking tiebreak discussed in the design doc's §Resolved design decisions.
-        var predecessors = FindDirectionConsistentSourceBlocks(graph, newlyOccupiedBlockId);
-
-        foreach (var sourceBlockId in predecessors)
+        foreach (var sourceBlockId in FindDirectionConsistentSourceBlocks(graph, newlyOccupiedBlockId))
         {
             // A block can reach itself through a bidirectional edge or a cycle, so it is skipped
             // as its own source. Unknown, null, free, or train-less blocks contribute nothing.

@@ -110,8 +110,7 @@ public sealed class GraphPuzzleSolver
 		}
 
 		// Type 2: Couple any car at this node that isn't already coupled
-		var carsHere = state.GetCarsOnNode(locoNode);
-		foreach (var carId in carsHere) {
+		foreach (var carId in state.GetCarsOnNode(locoNode)) {
 			if (!state.CoupledCars.Contains(carId)) {
 				yield return GraphPuzzleMove.CreateCouple(locoNode, new List<string> { carId });
 			}

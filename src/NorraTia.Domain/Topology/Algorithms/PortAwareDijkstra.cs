@@ -166,8 +166,7 @@ public sealed class PortAwareDijkstra
         else
         {
             // Arriving at a specific port: check which routes are reachable from it.
-            var outgoingRoutes = node.GetRoutesFrom(arrivalPort);
-            foreach (var route in outgoingRoutes)
+            foreach (var route in node.GetRoutesFrom(arrivalPort))
             {
                 if (IsRouteAllowed(node.Id, route.RouteName, activeRoutes))
                 {

@@ -41,10 +41,8 @@ public sealed class PlayerDeviceAuthService : IPlayerDeviceAuthService
         // 32 random bytes become 43 URL-safe characters. Only the screen receives this code.
         var deviceCode = Base64Url(RandomNumberGenerator.GetBytes(32));
         var userCode = NewUserCode();
-        var entry = new Entry(deviceCode, userCode, deviceName ?? string.Empty,
+        _byDeviceCode[deviceCode] = new Entry(deviceCode, userCode, deviceName ?? string.Empty,
             _clock().Add(_lifetime));
-
-        _byDeviceCode[deviceCode] = entry;
         // Keyed by the normalized form, so "abcd-efgh" and "ABCDEFGH" find the same entry.
         _userCodeToDeviceCode[Normalize(userCode)] = deviceCode;
 

@@ -132,9 +132,7 @@ public class DppBestTimeService : IDppBestTimeService
 
         // Only these five platforms are reported. Any other DppPlatform value needs to be added
         // here as well.
-        var platforms = new[] { DppPlatform.Instagram, DppPlatform.Facebook, DppPlatform.LinkedIn, DppPlatform.TikTok, DppPlatform.YouTube };
-
-        foreach (var platform in platforms)
+        foreach (var platform in new[] { DppPlatform.Instagram, DppPlatform.Facebook, DppPlatform.LinkedIn, DppPlatform.TikTok, DppPlatform.YouTube })
         {
             // Each platform runs its own query, one after another, because a single context can't
             // run queries in parallel.

@@ -193,7 +193,7 @@ public class SettlementClearingService : ISettlementClearingService
             {
                 // A batch with no live line items is still hashed and signed, using an empty line
                 // list.
-                var lines2 = linesByBatch.TryGetValue(batch.Id, out var ll) ? ll : (List<IssSettlementLineItem>)[];
+                var lines2 = linesByBatch.TryGetValue(batch.Id, out var ll) ? ll : [];
                 // Each entry's hash becomes the previous hash of the next batch in this loop.
                 // Reordering or skipping this call changes every later hash in the run.
                 previousHash = await AppendLedgerEntryAsync(batch, lines2, previousHash, ct);

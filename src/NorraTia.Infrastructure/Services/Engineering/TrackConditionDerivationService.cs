@@ -101,12 +101,12 @@ public class TrackConditionDerivationService : ITrackConditionDerivationService
       // Computed and stored, but not part of the score; 3 defects over 2,640 ft (0.5 mi) gives
       // 6.0000.
       decimal defectRatePerMile = segmentMiles > 0
-          ? Math.Round((decimal)segment.DefectCount / segmentMiles, 4)
+          ? Math.Round(segment.DefectCount / segmentMiles, 4)
           : 0m;
 
       // Without a segment length the raw geometry exception count is used.
       decimal geomExcPerMile = segmentMiles > 0
-          ? (decimal)segment.GeometryExceptionCount / segmentMiles
+          ? segment.GeometryExceptionCount / segmentMiles
           : segment.GeometryExceptionCount;
 
       // Clamp to [0.0, 100.0] before rounding to 2 dp. The class penalty is a

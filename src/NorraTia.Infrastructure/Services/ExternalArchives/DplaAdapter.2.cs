@@ -259,8 +259,7 @@ public class DplaAdapter : IArchiveDataSource
         var sourceResource = doc.SourceResource;
         // Only the first rights statement is used; any further statements on the record are
         // ignored for rights, usage and licence.
-        var rightsStatement = sourceResource?.Rights?.FirstOrDefault();
-        var rightsUri = rightsStatement; // In DPLA, rights are typically already URIs
+        var rightsUri = sourceResource?.Rights?.FirstOrDefault(); // In DPLA, rights are typically already URIs
         var rights = ArchiveRightsHelper.ParseRightsUri(rightsUri);
         var usage = ArchiveRightsHelper.DetermineUsage(rights);
 

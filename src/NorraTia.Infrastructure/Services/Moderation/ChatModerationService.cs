@@ -61,8 +61,7 @@ public class ChatModerationService : IChatModerationService
         var violations = new List<string>();
         
         // Check for profanity
-        var words = messageContent.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        foreach (var word in words)
+        foreach (var word in messageContent.Split(' ', StringSplitOptions.RemoveEmptyEntries))
         {
             // Only trailing and leading '!', '.', ',' and '?' are stripped before lookup, and the
             // list ignores case. The word is added as written, punctuation included.

@@ -207,10 +207,8 @@ public class TowerOperatorNpcService : ITowerOperatorNpcService
             npcPersonaId: towerOperator.Id,
             gameTime: plant.GameTime);
 
-        var result = await _agentService.SendMessageAsync(
+        return await _agentService.SendMessageAsync(
             towerOperator, conversation, message, npcContext, cancellationToken);
-
-        return result;
     }
 
     public IReadOnlyList<TowerTool> GetAvailableTools(RailroadEra era)

@@ -206,7 +206,7 @@ public class TrainBuilderAlgorithm : ITrainBuilderAlgorithm
             result.TotalLengthFeet = totalLength;
             result.TotalWeightLbs = totalWeight;
             // Tonnage uses 2000 lbs per ton. For example, 240,000 lbs gives 120 tons.
-            result.TotalTonnage = (decimal)totalWeight / 2000m;
+            result.TotalTonnage = totalWeight / 2000m;
             result.BlockOrder = blockOrder;
             result.Warnings.AddRange(constraintWarnings);
             result.Warnings.AddRange(hazmatWarnings);
@@ -332,7 +332,7 @@ public class TrainBuilderAlgorithm : ITrainBuilderAlgorithm
 
             result.TotalLengthFeet = totalLength;
             result.TotalWeightLbs = totalWeight;
-            result.TotalTonnage = (decimal)totalWeight / 2000m;
+            result.TotalTonnage = totalWeight / 2000m;
             result.BlockOrder = blockOrder;
             // Persist new TrainConsist entries
             await PersistConsistAsync(train.Id, result.Cars, ct);
@@ -381,7 +381,7 @@ public class TrainBuilderAlgorithm : ITrainBuilderAlgorithm
                 totalWeightLbs += CalculateCarWeight(car, car.CurrentWaybill);
             }
 
-            decimal tonnage = (decimal)totalWeightLbs / 2000m;
+            decimal tonnage = totalWeightLbs / 2000m;
             // A flat grade factor is used here because no request value is available.
             const decimal gradeFactor = 1.0m;
             
@@ -470,7 +470,7 @@ public class TrainBuilderAlgorithm : ITrainBuilderAlgorithm
                 }
             }
 
-            decimal tonnage = (decimal)totalWeight / 2000m;
+            decimal tonnage = totalWeight / 2000m;
             var requirements = CalculateLocomotiveRequirementsFromTonnage(tonnage, 1.0m);
             
             if (validation.LocomotiveCount < requirements.MinimumUnits)

@@ -115,9 +115,7 @@ public class SignalSystemImportService : ISignalSystemImportService
                     ?? appearanceRoot.Attribute("signaltype")?.Value 
                     ?? "Unknown";
 
-                List<XElement> appearances = appearanceRoot.Elements("appearance").ToList();
-
-                foreach (XElement appearance in appearances)
+                foreach (XElement appearance in appearanceRoot.Elements("appearance").ToList())
                 {
                     string? aspectName = appearance.Element("aspectname")?.Value;
                     if (string.IsNullOrWhiteSpace(aspectName)) continue;

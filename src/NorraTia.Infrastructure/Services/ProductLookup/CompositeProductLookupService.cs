@@ -293,7 +293,7 @@ public class CompositeProductLookupService : IProductLookupService
                 // Update existing with fresh data
                 if (result.StreetPriceCents.HasValue)
                 {
-                    existing.UpdateMarketValue((decimal)result.StreetPriceCents.Value / 100m, DateTime.UtcNow);
+                    existing.UpdateMarketValue(result.StreetPriceCents.Value / 100m, DateTime.UtcNow);
                 }
                 existing.IncrementContributionCount();
 

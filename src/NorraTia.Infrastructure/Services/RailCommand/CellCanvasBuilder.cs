@@ -298,7 +298,7 @@ public sealed class CellCanvasBuilder : ICellCanvasBuilder
                 // The replaced cell may sit on another band, so its own occupied key must be
                 // removed. Otherwise a stale entry would keep pointing at an index that now holds
                 // the accessory cell.
-                occupied.Remove((panel.Id, col, row, geometry.Band, (short)0));
+                occupied.Remove((panel.Id, col, row, geometry.Band, 0));
                 cells[index] = cell;
                 // The stored element type is only a placeholder, and priority 0 means no later
                 // connector can outrank it. Only the cell index matters to later lookups.

@@ -23,10 +23,9 @@ public class HardwareEnforcementService : IHardwareEnforcementService
         if (!profile.SupportsRealtimeConfig)
             return new DeviceConfigResult(false, true, profile.ManualInstructions ?? "Manual configuration required.");
 
-        var steps = profile.GetConfigurationSteps();
         // Steps are sent one at a time in the order the profile returns them, each awaited before
         // the next; an exception stops the remaining steps.
-        foreach (var s in steps)
+        foreach (var s in profile.GetConfigurationSteps())
             await _hardwareAdapter.SendCommandAsync(new RawHardwareCommand(s.Protocol, s.Command), ct);
 
         return new DeviceConfigResult(true, false, null);
@@ -39,8 +38,7 @@ public class HardwareEnforcementService : IHardwareEnforcementService
 
         // Reset mirrors ConfigureDeviceAsync: same realtime check, same sequential sending, but
         // using the profile's reset steps.
-        var steps = profile.GetResetSteps();
-        foreach (var s in steps)
+        foreach (var s in profile.GetResetSteps())
             await _hardwareAdapter.SendCommandAsync(new RawHardwareCommand(s.Protocol, s.Command), ct);
 
         return new DeviceConfigResult(true, false, null);

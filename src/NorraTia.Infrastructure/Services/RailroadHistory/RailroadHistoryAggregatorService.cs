@@ -42,7 +42,7 @@ public class RailroadHistoryAggregatorService : IRailroadHistoryAggregatorServic
             try
             {
                 var events = await source.FetchEventsForDateAsync(monthDay, cancellationToken);
-                return (source.SourceId, Events: events, Error: (string?)null);
+                return (source.SourceId, Events: events, Error: null);
             }
             catch (Exception ex)
             {

@@ -358,9 +358,7 @@ public class WikipediaRailroadHistorySourceService : IRailroadHistorySourceServi
 
         // Any four-digit number followed by a separator starts a match, even in the middle of a
         // line.
-        var matches = eventPattern.Matches(eventsSection);
-
-        foreach (Match match in matches)
+        foreach (Match match in eventPattern.Matches(eventsSection))
         {
             var yearStr = match.Groups[1].Value;
             var description = match.Groups[2].Value.Trim();
@@ -436,10 +434,9 @@ public class WikipediaRailroadHistorySourceService : IRailroadHistorySourceServi
         var eventsStart = -1;
         var eventsEnd = content.Length;
 
-        var eventsPatterns = new[] { "== Events ==", "Events\n", "\nEvents\n" };
         // The first pattern that is found wins, in list order. "Events\n" can also match the word
         // at the end of any earlier line.
-        foreach (var pattern in eventsPatterns)
+        foreach (var pattern in new[] { "== Events ==", "Events\n", "\nEvents\n" })
         {
             var idx = content.IndexOf(pattern, StringComparison.OrdinalIgnoreCase);
             if (idx >= 0)
@@ -454,8 +451,7 @@ public class WikipediaRailroadHistorySourceService : IRailroadHistorySourceServi
 
         foreach (var marker in eventsMarkers.Where(m => m != "Events"))
         {
-            var markerPatterns = new[] { $"== {marker} ==", $"\n{marker}\n" };
-            foreach (var pattern in markerPatterns)
+            foreach (var pattern in new[] { $"== {marker} ==", $"\n{marker}\n" })
             {
                 // The search starts after the Events heading, and the earliest following marker
                 // sets the end. Missing markers leave the section running to the end of the page.
@@ -684,18 +680,16 @@ public class WikipediaRailroadHistorySourceService : IRailroadHistorySourceServi
     private (string? location, string? country) ExtractLocation(string description)
     {
         // US States
-        var usStates = new[] { "Alabama", "Alaska", "Arizona", "Wisconsin", "Wyoming" };
         // Lists are checked US first, then UK, then Canada, and the first hit wins. A description
         // naming places in two countries gets the earlier list's country.
-        foreach (var state in usStates)
+        foreach (var state in new[] { "Alabama", "Alaska", "Arizona", "Wisconsin", "Wyoming" })
         {
             if (description.Contains(state, StringComparison.OrdinalIgnoreCase))
                 return (state, "US");
         }
 
         // UK locations
-        var ukLocations = new[] { "England", "Scotland", "Wales", "London" };
-        foreach (var location in ukLocations)
+        foreach (var location in new[] { "England", "Scotland", "Wales", "London" })
         {
             // The match is a substring test, so "New England" returns England with country "GB".
             if (description.Contains(location, StringComparison.OrdinalIgnoreCase))
@@ -703,8 +697,7 @@ public class WikipediaRailroadHistorySourceService : IRailroadHistorySourceServi
         }
 
         // Canada
-        var canadaLocations = new[] { "Ontario", "Quebec", "British Columbia", "Alberta" };
-        foreach (var location in canadaLocations)
+        foreach (var location in new[] { "Ontario", "Quebec", "British Columbia", "Alberta" })
         {
             if (description.Contains(location, StringComparison.OrdinalIgnoreCase))
                 return (location, "CA");

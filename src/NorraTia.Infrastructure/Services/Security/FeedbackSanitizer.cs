@@ -83,9 +83,7 @@ public sealed class FeedbackSanitizer : IFeedbackSanitizer
         var rest = fragmentAt >= 0 ? url[..fragmentAt] : url;
         var queryAt = rest.IndexOf('?');
         var query = queryAt >= 0 ? rest[(queryAt + 1)..] : null;
-        var path = queryAt >= 0 ? rest[..queryAt] : rest;
-
-        var result = path;
+        var result = queryAt >= 0 ? rest[..queryAt] : rest;
         if (!string.IsNullOrEmpty(query = KeepSafeParameters(query)))
             result += "?" + query;
         if (!string.IsNullOrEmpty(fragment = KeepSafeParameters(fragment)))

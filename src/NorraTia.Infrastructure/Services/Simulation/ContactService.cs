@@ -365,8 +365,7 @@ public class ContactService : IContactService
         }
 
         // Process contacts on this block
-        var contacts = GetContactsForBlock(layoutId, blockId);
-        foreach (var contact in contacts)
+        foreach (var contact in GetContactsForBlock(layoutId, blockId))
         {
             // For block-entry contacts, always trigger regardless of position.
             // For positional contacts, only trigger if train has reached that position.
@@ -385,9 +384,7 @@ public class ContactService : IContactService
         float previousPosition, float currentPosition)
     {
         var results = new List<ContactTriggerResult>();
-        var contacts = GetContactsForBlock(layoutId, blockId);
-
-        foreach (var contact in contacts)
+        foreach (var contact in GetContactsForBlock(layoutId, blockId))
         {
             // If the train crossed this contact's position during this movement
             if (contact.Position > previousPosition && contact.Position <= currentPosition)

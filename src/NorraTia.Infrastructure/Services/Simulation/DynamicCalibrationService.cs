@@ -368,8 +368,7 @@ public class DynamicCalibrationService : IDynamicCalibrationService, IBlockTrans
             // a stop or dissolve event cannot be timed across an arbitrary gap. The cutoff uses
             // wall-clock UtcNow, not simulatedElapsed.
             var cutoff = DateTime.UtcNow.AddSeconds(-30);
-            var staleIds = pending.Where(kvp => kvp.Value.EntryTimestamp < cutoff).Select(kvp => kvp.Key).ToList();
-            foreach (var staleId in staleIds)
+            foreach (var staleId in pending.Where(kvp => kvp.Value.EntryTimestamp < cutoff).Select(kvp => kvp.Key).ToList())
             {
                 pending.TryRemove(staleId, out _);
             }

@@ -115,9 +115,8 @@ public class EconomicEngine : IEconomicEngine
     public async Task<DailyDemandResult> GenerateDailyDemandAsync(
         int eraId, CancellationToken cancellationToken = default)
     {
-        var foundEra = await _context.SimEras
+        var era = await _context.SimEras
             .FirstOrDefaultAsync(e => e.Id == eraId, cancellationToken);
-        var era = foundEra;
 
         // An unknown era is reported as one error, and nothing is saved.
         if (era is null)
@@ -259,14 +258,14 @@ public class EconomicEngine : IEconomicEngine
         var trafficMultiplier = GetTrafficMultiplier(episode);
 
         // Apply seasonal and economic adjustments
-        var annualCarloads = (decimal)baseVolume * seasonalFactor * trafficMultiplier;
+        var annualCarloads = baseVolume * seasonalFactor * trafficMultiplier;
 
         // Convert annual volume to daily production rate
         var dailyCarloads = Math.Max(0, (int)Math.Round(annualCarloads / 365m));
 
         // Calculate tonnage from carloads and weight per car
         var weightPerCar = commodity.WeightPerCarTons > 0 ? commodity.WeightPerCarTons : 50m;
-        var dailyTonnage = (decimal)dailyCarloads * weightPerCar;
+        var dailyTonnage = dailyCarloads * weightPerCar;
 
         return new CommodityDemand
         {
@@ -400,7 +399,7 @@ public class EconomicEngine : IEconomicEngine
 
             // How many loads this producer contributes
             var producerLoads = Math.Max(1, (int)Math.Round(
-                (decimal)demand.DailyCarloads * producer.ProductionPct / 100m));
+                demand.DailyCarloads * producer.ProductionPct / 100m));
 
             // Clamp to remaining
             producerLoads = Math.Min(producerLoads, remainingDaily);
@@ -417,7 +416,7 @@ public class EconomicEngine : IEconomicEngine
 
                 // How many loads go to this consumer
                 var consumerLoads = Math.Max(1, (int)Math.Round(
-                    (decimal)producerLoads * consumer.ConsumptionPct / 100m));
+                    producerLoads * consumer.ConsumptionPct / 100m));
 
                 // This is capped by the day's remaining total, not by producerLoads. Because of
                 // that, producerLoads can drop below zero after the subtraction, which ends this
@@ -442,14 +441,14 @@ public class EconomicEngine : IEconomicEngine
                     : Math.Min(consumerLoads, 5);   // Individual cars
 
                 var numLoadsToCreate = (int)Math.Ceiling(
-                    (decimal)consumerLoads / (decimal)carliesPerLoad);
+                    consumerLoads / (decimal)carliesPerLoad);
 
                 for (var i = 0; i < numLoadsToCreate && remainingDaily > 0; i++)
                 {
                     // The last batch takes whatever is left. It is also bounded by remainingDaily,
                     // so the day's total is never exceeded.
                     var carlesThisLoad = Math.Min(carliesPerLoad, remainingDaily);
-                    var tonnageThisLoad = (decimal)carlesThisLoad * demand.WeightPerCarTons;
+                    var tonnageThisLoad = carlesThisLoad * demand.WeightPerCarTons;
 
                     // The suffix is random, and no uniqueness check is made here.
                     var waybillNumber = GenerateWaybillNumber(episode.HistoricalDate, era.Code);
@@ -536,14 +535,14 @@ public class EconomicEngine : IEconomicEngine
         // DailyCarloads is positive here, so at least one load is always planned. The ceiling
         // means the loop below uses up the remaining cars exactly.
         var numLoads = Math.Max(1, (int)Math.Ceiling(
-            (decimal)demand.DailyCarloads / (decimal)carlesPerLoad));
+            demand.DailyCarloads / (decimal)carlesPerLoad));
 
         var remaining = demand.DailyCarloads;
 
         for (var i = 0; i < numLoads && remaining > 0; i++)
         {
             var carles = Math.Min(carlesPerLoad, remaining);
-            var tonnage = (decimal)carles * demand.WeightPerCarTons;
+            var tonnage = carles * demand.WeightPerCarTons;
             var waybillNumber = GenerateWaybillNumber(episode.HistoricalDate, era.Code);
 
             var routeInfo = RegionDistances["DEFAULT"];

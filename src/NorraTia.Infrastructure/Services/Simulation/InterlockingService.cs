@@ -107,7 +107,7 @@ namespace NorraTia.Infrastructure.Services.Simulation;
                 TrainId = request.TrainId,
                 TimeReleaseRemaining = request.TimeReleaseDurationSeconds.HasValue
                     ? TimeSpan.FromSeconds(request.TimeReleaseDurationSeconds.Value)
-                    : (TimeSpan?)null
+                    : null
             };
 
             // The notification is sent after the list lock is released, so subscriber callbacks

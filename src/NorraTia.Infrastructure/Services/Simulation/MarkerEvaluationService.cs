@@ -292,18 +292,17 @@ public class MarkerEvaluationService : IMarkerEvaluationService
         }
 
         // Convert mph to scale feet per second
-        var speedInScaleFeetPerSecond = (decimal)currentSpeedMph * 1.467m;
+        var speedInScaleFeetPerSecond = currentSpeedMph * 1.467m;
 
         // Calculate time to stop: t = v / a
         var timeToStop = speedInScaleFeetPerSecond / decelerationRate;
 
         // Calculate distance: d = v * t / 2 (area of triangle in v-t graph)
         // d = s * (v/a) / 2 where s is speed in scale feet per second
-        var distance = speedInScaleFeetPerSecond * timeToStop / 2m;
 
         // Example: at 30 mph with a rate of 2, the speed is 44.01, the time is 44.01 / 2 = 22.005,
         // and the distance is 44.01 × 22.005 / 2 = 484.220025.
-        return distance;
+        return speedInScaleFeetPerSecond * timeToStop / 2m;
     }
 
     /// <summary>

@@ -335,9 +335,7 @@ public class ObjectInspectorService : IObjectInspectorService
     {
         // Enumerating the ConcurrentDictionary values is a moment-in-time-tolerant walk. Watches
         // added or removed during processing may or may not be visited.
-        var watches = _watches.Values.Where(w => w.LayoutId == layoutId);
-
-        foreach (var watch in watches)
+        foreach (var watch in _watches.Values.Where(w => w.LayoutId == layoutId))
         {
             try
             {

@@ -210,7 +210,7 @@ public class OperationsReportService : IOperationsReportService
         }
 
         // Group by car type
-        var movesByCarType = moves
+        report.MovementsByCarType = moves
             .GroupBy(m => m.CarType ?? "Unknown")
             .Select(g => new CarTypeMovement
             {
@@ -221,7 +221,6 @@ public class OperationsReportService : IOperationsReportService
             })
             .OrderByDescending(c => c.Count)
             .ToList();
-        report.MovementsByCarType = movesByCarType;
 
         // Group by commodity
         var carCardIds = moves.Where(m => m.CarCardId.HasValue).Select(m => m.CarCardId!.Value).Distinct().ToList();
@@ -240,7 +239,7 @@ public class OperationsReportService : IOperationsReportService
                 // tons. For example, two such cars give 200,000 / 2000 = 100 tons.
                 var totalTons = g.Sum(m =>
                     m.CarCardId.HasValue && carCardCapacities.TryGetValue(m.CarCardId.Value, out var cap)
-                        ? (decimal)(cap ?? 100000)
+                        ? cap ?? 100000
                         : 100000m) / 2000m;
 
                 return new CommodityMovement
@@ -332,7 +331,7 @@ public class OperationsReportService : IOperationsReportService
             });
         }
 
-        var report = new IndustryServiceReport
+        return new IndustryServiceReport
         {
             Title = "Industry Service Report",
             GeneratedAtUtc = DateTime.UtcNow,
@@ -347,8 +346,6 @@ public class OperationsReportService : IOperationsReportService
             AverageSpotTimeHours = details.Count > 0 ? details.Average(d => d.AverageSpotTimeHours) : 0m,
             IndustryDetails = details.OrderByDescending(d => d.CarsSpotted + d.CarsPulled).ToList(),
         };
-
-        return report;
     }
 
     public async Task<LocomotiveUtilizationReport> GenerateLocomotiveUtilizationReportAsync(
@@ -416,7 +413,7 @@ public class OperationsReportService : IOperationsReportService
             }
         }
 
-        var report = new LocomotiveUtilizationReport
+        return new LocomotiveUtilizationReport
         {
             Title = "Locomotive Utilization Report",
             GeneratedAtUtc = DateTime.UtcNow,
@@ -432,8 +429,6 @@ public class OperationsReportService : IOperationsReportService
             TotalMileage = locomotiveEntries.Sum(l => l.MilesRun),
             LocomotiveDetails = locomotiveEntries.OrderByDescending(l => l.UtilizationPercent).ToList(),
         };
-
-        return report;
     }
 
     public async Task<RevenueTonMilesReport> GenerateRevenueTonMilesReportAsync(
@@ -506,7 +501,7 @@ public class OperationsReportService : IOperationsReportService
 
         var totalTonMiles = commodityRevenue.Sum(c => c.TonMiles);
 
-        var report = new RevenueTonMilesReport
+        return new RevenueTonMilesReport
         {
             Title = "Revenue Ton-Miles Report",
             GeneratedAtUtc = DateTime.UtcNow,
@@ -522,8 +517,6 @@ public class OperationsReportService : IOperationsReportService
             ByCommodity = commodityRevenue,
             RouteProfitability = routeProfit,
         };
-
-        return report;
     }
 
     public Task<byte[]> ExportReportToPdfAsync<T>(T report, CancellationToken ct = default) where T : BaseOperationsReport

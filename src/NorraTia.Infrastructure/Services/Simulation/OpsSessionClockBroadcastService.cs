@@ -103,7 +103,7 @@ public class OpsSessionClockBroadcastService : BackgroundService
                 // A failure for one session is logged and skipped, so the other sessions still get
                 // this tick.
                 await broadcastService.BroadcastOpsClockTickAsync(kvp.Key, opsClockTime,
-                    (double)_opsClockService.ClockRatio, ct);
+                    _opsClockService.ClockRatio, ct);
             }
             catch (Exception ex)
             {

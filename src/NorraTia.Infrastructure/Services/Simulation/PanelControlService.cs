@@ -558,8 +558,7 @@ public class PanelControlService : IPanelControlService
         // Remove all controls on this page
         if (_controls.TryGetValue(layoutId, out var controls))
         {
-            var toRemove = controls.Values.Where(c => c.PageId == pageId).Select(c => c.Id).ToList();
-            foreach (var id in toRemove)
+            foreach (var id in controls.Values.Where(c => c.PageId == pageId).Select(c => c.Id).ToList())
             {
                 controls.TryRemove(id, out _);
                 if (_states.TryGetValue(layoutId, out var states))

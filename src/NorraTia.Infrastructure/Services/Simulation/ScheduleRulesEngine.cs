@@ -157,7 +157,9 @@ public class ScheduleRulesEngine : IScheduleRulesEngine
             return;
 
         // Recreate the rule with the updated flag
-        var updated = new ScheduleRule
+
+        // The indexer overwrites the stored entry under the same id.
+        layoutRules[ruleId] = new ScheduleRule
         {
             Id = rule.Id,
             Name = rule.Name,
@@ -170,9 +172,6 @@ public class ScheduleRulesEngine : IScheduleRulesEngine
             RuleType = rule.RuleType,
             IsBuiltIn = rule.IsBuiltIn
         };
-
-        // The indexer overwrites the stored entry under the same id.
-        layoutRules[ruleId] = updated;
     }
 
     // ========================================================================
@@ -261,9 +260,7 @@ public class ScheduleRulesEngine : IScheduleRulesEngine
         int dwellSeconds = context.BaseDwellTimeSeconds;
 
         // Evaluate dwell-time rules (Timing category)
-        var timingRules = GetRules(layoutId, ScheduleRuleCategory.Timing);
-
-        foreach (var rule in timingRules)
+        foreach (var rule in GetRules(layoutId, ScheduleRuleCategory.Timing))
         {
             if (!rule.IsEnabled) continue;
 
@@ -381,11 +378,10 @@ public class ScheduleRulesEngine : IScheduleRulesEngine
     public AdmissionDecision CheckAdmission(Guid layoutId, AdmissionRequest request)
     {
         // Get safety rules
-        var safetyRules = GetRules(layoutId, ScheduleRuleCategory.Safety);
 
         // Safety rules run in ascending Priority order. The first rule that denies or redirects
         // ends the check, so rules after it are not consulted.
-        foreach (var rule in safetyRules)
+        foreach (var rule in GetRules(layoutId, ScheduleRuleCategory.Safety))
         {
             if (!rule.IsEnabled) continue;
 

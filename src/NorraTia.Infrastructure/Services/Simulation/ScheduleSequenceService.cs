@@ -93,8 +93,7 @@ public class ScheduleSequenceService: IScheduleSequenceService
     {
         var triggeredSchedules = new List<Guid>();
         // Check successors for this completed schedule
-        var successors = GetSuccessors(layoutId,completedScheduleId);
-        foreach(var successor in successors)
+        foreach(var successor in GetSuccessors(layoutId,completedScheduleId))
         {
             // Skip one-shot successors that already fired
             if(successor.OneShot && successor.HasTriggered)
@@ -145,7 +144,9 @@ public class ScheduleSequenceService: IScheduleSequenceService
         // An empty sequence can't start, so AdvanceSequence never indexes into an empty step list.
         if(sequence.Steps.Count == 0)
             return null;
-        var state = new SequenceState
+        // Starting again replaces any existing state for this sequence, resetting step index and
+        // loop count.
+        _sequenceStates[(layoutId,sequenceId)] = new SequenceState
         {
             SequenceId = sequenceId,
             CurrentStepIndex = 0,
@@ -154,9 +155,6 @@ public class ScheduleSequenceService: IScheduleSequenceService
             StartedAt = DateTime.UtcNow,
             LastAdvancedAt = DateTime.UtcNow
         };
-        // Starting again replaces any existing state for this sequence, resetting step index and
-        // loop count.
-        _sequenceStates[(layoutId,sequenceId)] = state;
         _logger.LogInformation("Started sequence '{Name}' at step 0 (schedule {ScheduleId})",
             sequence.Name,sequence.Steps[0]);
         return sequence.Steps[0];

@@ -126,15 +126,14 @@ public class SimulationTickOrchestrator : ISimulationTickOrchestrator
         // The total includes the time spent logging any service errors, so it can exceed the sum
         // of the per-service durations.
         totalSw.Stop();
-        var diagnostics = new TickDiagnostics
+        // Overwrites the previous result for this layout, so only the most recent tick is kept;
+        // nothing is ever removed, so the dictionary holds one entry per layout ever ticked.
+        _lastDiagnostics[layoutId] = new TickDiagnostics
         {
             LayoutId = layoutId,
             TotalDuration = totalSw.Elapsed,
             SubsystemTimings = timings
         };
-        // Overwrites the previous result for this layout, so only the most recent tick is kept;
-        // nothing is ever removed, so the dictionary holds one entry per layout ever ticked.
-        _lastDiagnostics[layoutId] = diagnostics;
 
         // Threshold-based warning for any tick exceeding 50ms — operational signal.
         if (totalSw.ElapsedMilliseconds > 50)

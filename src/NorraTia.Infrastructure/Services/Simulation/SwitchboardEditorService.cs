@@ -163,8 +163,7 @@ public class SwitchboardEditorService : ISwitchboardEditorService
         {
             // A bag cannot remove a given item, so unhiding builds a new bag without the id and
             // swaps it in. Every copy of the id is dropped, even if it was added more than once.
-            var newBag = new ConcurrentBag<string>(bag.Where(b => b != blockId));
-            _hiddenBlocks[layoutId] = newBag;
+            _hiddenBlocks[layoutId] = new ConcurrentBag<string>(bag.Where(b => b != blockId));
         }
     }
     

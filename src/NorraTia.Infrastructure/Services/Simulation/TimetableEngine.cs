@@ -376,8 +376,7 @@ public class TimetableEngine : ITimetableEngine
         if (!_connections.TryGetValue(layoutId, out var connections)) return false;
 
         // Find connections where this entry is the connecting train
-        var incomingConnections = connections.Where(c => c.ConnectingEntryId == entryId && c.HoldForConnection).ToList();
-        foreach (var conn in incomingConnections)
+        foreach (var conn in connections.Where(c => c.ConnectingEntryId == entryId && c.HoldForConnection).ToList())
         {
             // A feeder with no state does not cause a hold.
             if (_entryStates.TryGetValue((layoutId, conn.FeederEntryId), out var feederState))

@@ -53,7 +53,7 @@ public class TrainControlService : ITrainControlService
 
         var state = GetOrCreateState(layoutId, trainId);
         // Convert MPH to feet per second: mph * 5280 feet-per-mile / 3600 seconds-per-hour
-        decimal feetPerSecond = (decimal)currentSpeedMph * 5280m / 3600m;
+        decimal feetPerSecond = currentSpeedMph * 5280m / 3600m;
         state.OdometerFeet += feetPerSecond * (decimal)elapsed.TotalSeconds;
     }
 

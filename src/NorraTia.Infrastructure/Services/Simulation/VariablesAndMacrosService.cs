@@ -312,8 +312,7 @@ public partial class VariablesAndMacrosService : IVariablesAndMacrosService
         int actionsExecuted = 0;
         try
         {
-            var count = await ExecuteActionsAsync(layoutId, macro.Actions, scopeId);
-            actionsExecuted = count;
+            actionsExecuted = await ExecuteActionsAsync(layoutId, macro.Actions, scopeId);
 
             // The timestamp and counter are updated only on success and without locking, so
             // concurrent runs of one macro can miss a count.

@@ -117,7 +117,7 @@ public class WaybillRoutingEngine : IWaybillRoutingEngine
         // Random.Next has an exclusive upper bound, so the multiplier runs from 0.90 to 1.10
         // inclusive. A 1200 mi cross-country mean becomes 1080 to 1320 mi, and the result is never
         // under 50.
-        var distanceMultiplier = 1.0m + (decimal)_rng.Next(-10, 11) / 100m;
+        var distanceMultiplier = 1.0m + _rng.Next(-10, 11) / 100m;
         var totalDistance = Math.Max(50, meanDistance * distanceMultiplier);
 
         var hops = GenerateHops(originRegion, destinationRegion, classification, avgHops, totalDistance, corridorSpeed);
@@ -212,7 +212,7 @@ public class WaybillRoutingEngine : IWaybillRoutingEngine
                 // Each intermediate segment varies by 0.85 to 1.15 independently, so the
                 // cumulative distance of the last intermediate hop can differ from its share of
                 // the total.
-                var variance = 1.0m + (decimal)_rng.Next(-15, 16) / 100m;
+                var variance = 1.0m + _rng.Next(-15, 16) / 100m;
                 var segDist = avgSegment * variance;
                 cumulative += segDist;
 

@@ -321,7 +321,7 @@ public class StruggleDetectionService : IStruggleDetectionService
         Guid? certificationDefinitionId,
         CancellationToken cancellationToken)
     {
-        var weakConcepts = await _context.KnowledgeStrengths
+        return await _context.KnowledgeStrengths
             .Where(ks => ks.UserId == userId
                 && (certificationDefinitionId == null || ks.CertificationDefinitionId == certificationDefinitionId)
                 && ks.DeletedAt == null
@@ -330,8 +330,6 @@ public class StruggleDetectionService : IStruggleDetectionService
             .Take(5)
             .Select(ks => ks.ConceptName)
             .ToListAsync(cancellationToken);
-
-        return weakConcepts;
     }
 
     private static bool IsOnCooldown(Guid userId, StruggleInterventionType interventionType)

@@ -248,9 +248,7 @@ Begin the script now:";
         // Blank lines are dropped here, so the full script loses paragraph gaps and a header
         // directly after text still closes that scene. A "\r\n" response leaves a trailing '\r'
         // that the Trim below removes.
-        var lines = response.Split('\n', StringSplitOptions.RemoveEmptyEntries);
-
-        foreach (var line in lines)
+        foreach (var line in response.Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
             var trimmed = line.Trim();
 

@@ -117,7 +117,7 @@ public LayoutTrack? GetTrackById(string id)
 return Turnouts.FirstOrDefault(t => t.Id == id) as LayoutTrack
 ?? Points.FirstOrDefault(p => p.Id == id) as LayoutTrack
 ?? LevelCrossings.FirstOrDefault(x => x.Id == id) as LayoutTrack
-?? Turntables.FirstOrDefault(t => t.Id == id) as LayoutTrack;
+?? Turntables.FirstOrDefault(t => t.Id == id);
 }
 /// <summary>
 /// Add a turnout to the layout.

@@ -66,8 +66,7 @@ public sealed class ProbabilisticNode : CompositeNode
     {
         // Reusing the earlier pick keeps a Running child in charge instead of redrawing on every
         // tick.
-        var idx = _chosen ?? PickChild();
-        _chosen = idx;
+        _chosen = _chosen ?? PickChild();
 
         var r = await Children[_chosen.Value].TickAsync(ctx, ct);
         ctx.RecordTick(Kind, r, $"chose={_chosen.Value} weight={_weights[_chosen.Value]}");

@@ -89,7 +89,7 @@ public class GetCrewShortageDetailQueryHandler
             .AsNoTracking()
             .Where(a => a.OrganizationId == organizationId
                 && a.DeletedAt == null
-                && (int)a.Status == (int)CrewAssignmentStatus.Active)
+                && a.Status == (int)CrewAssignmentStatus.Active)
             .Select(a => new { a.Id, a.CrewMemberId, a.TrainId, a.AssignedAtUtc })
             .ToListAsync(cancellationToken);
 

@@ -173,14 +173,13 @@ public sealed class ContentBundleParser : IContentBundleParser
 
     private static JsonSerializerOptions BuildOptions()
     {
-        var options = new JsonSerializerOptions(JsonSerializerDefaults.Web)
+        return new JsonSerializerOptions(JsonSerializerDefaults.Web)
         {
             PropertyNameCaseInsensitive = true,
             ReadCommentHandling = JsonCommentHandling.Skip,
             AllowTrailingCommas = true,
             Converters = { new ContentEnvelopeConverter() },
         };
-        return options;
     }
 
     private static JsonSchema LoadEmbeddedSchema()

@@ -174,14 +174,12 @@ public class DppTextToSpeechService : IDppTextToSpeechService
         CancellationToken ct = default)
     {
         // An unknown provider returns an empty list rather than throwing.
-        var voices = provider switch
+        return provider switch
         {
             DppGenerationProvider.GoogleCloud => await GetGoogleVoicesAsync(languageCode, ct),
             DppGenerationProvider.AzureSpeech => await GetAzureVoicesAsync(languageCode, ct),
             _ => new List<TtsVoice>()
         };
-
-        return voices;
     }
 
     public async Task<DppGenerationJob?> GetJobAsync(Guid jobId, CancellationToken ct = default)

@@ -457,9 +457,8 @@ public class DppSocialService : IDppSocialService
         {
             var firstAsset = post.Assets.First();
             var stream = await _assetStorage.DownloadAsync(firstAsset.AssetId, ct);
-            var mediaSourceId = await _pinterestConnector.UploadMediaAsync(
+            request.MediaSourceId = await _pinterestConnector.UploadMediaAsync(
                 connectionId, stream, $"asset_{firstAsset.AssetId}", "image/jpeg", ct);
-            request.MediaSourceId = mediaSourceId;
         }
 
         return await _pinterestConnector.CreatePinAsync(connectionId, request, ct);
@@ -729,8 +728,7 @@ public class DppSocialService : IDppSocialService
                 // Platforms are separated by pipes. Names are matched to the enum without regard
                 // to case, and an unknown name is only a warning; the row fails only if no known
                 // name remains.
-                var platformStrings = values[platformsIndex].Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-                foreach (var platformStr in platformStrings)
+                foreach (var platformStr in values[platformsIndex].Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 {
                     if (Enum.TryParse<DppPlatform>(platformStr, true, out var platform))
                     {

@@ -528,7 +528,7 @@ public class GoogleConnector : IGoogleConnector
                 Title = snippet.GetProperty("title").GetString()!,
                 Description = snippet.TryGetProperty("description", out var desc) ? desc.GetString()! : string.Empty,
                 PrivacyStatus = status.GetProperty("privacyStatus").GetString()!,
-                PublishedAt = snippet.TryGetProperty("publishedAt", out var pubAt) ? DateTime.Parse(pubAt.GetString()!) : (DateTime?)null,
+                PublishedAt = snippet.TryGetProperty("publishedAt", out var pubAt) ? DateTime.Parse(pubAt.GetString()!) : null,
                 ThumbnailUrl = snippet.TryGetProperty("thumbnails", out var thumbs) && thumbs.TryGetProperty("default", out var def) 
                     ? def.GetProperty("url").GetString() : null,
                 ViewCount = statistics.TryGetProperty("viewCount", out var views) ? long.Parse(views.GetString()!) : 0,
@@ -596,7 +596,7 @@ public class GoogleConnector : IGoogleConnector
                 Title = snippet.GetProperty("title").GetString()!,
                 Description = snippet.TryGetProperty("description", out var desc) ? desc.GetString()! : string.Empty,
                 CustomUrl = snippet.TryGetProperty("customUrl", out var customUrlElement) ? customUrlElement.GetString()! : string.Empty,
-                PublishedAt = snippet.TryGetProperty("publishedAt", out var pubAt) ? DateTime.Parse(pubAt.GetString()!) : (DateTime?)null,
+                PublishedAt = snippet.TryGetProperty("publishedAt", out var pubAt) ? DateTime.Parse(pubAt.GetString()!) : null,
                 Country = snippet.TryGetProperty("country", out var country) ? country.GetString()! : string.Empty,
                 SubscriberCount = statistics.TryGetProperty("subscriberCount", out var subs) ? long.Parse(subs.GetString()!) : 0,
                 VideoCount = statistics.TryGetProperty("videoCount", out var videos) ? long.Parse(videos.GetString()!) : 0,
@@ -694,7 +694,7 @@ public class GoogleConnector : IGoogleConnector
                         Title = snippet.GetProperty("title").GetString()!,
                         Description = snippet.TryGetProperty("description", out var desc) ? desc.GetString()! : string.Empty,
                         PrivacyStatus = status.GetProperty("privacyStatus").GetString()!,
-                        PublishedAt = snippet.TryGetProperty("publishedAt", out var pubAt) ? DateTime.Parse(pubAt.GetString()!) : (DateTime?)null,
+                        PublishedAt = snippet.TryGetProperty("publishedAt", out var pubAt) ? DateTime.Parse(pubAt.GetString()!) : null,
                         ThumbnailUrl = snippet.TryGetProperty("thumbnails", out var thumbs) && thumbs.TryGetProperty("medium", out var med) 
                             ? med.GetProperty("url").GetString() : null,
                         ViewCount = statistics.TryGetProperty("viewCount", out var views) ? long.Parse(views.GetString()!) : 0,

@@ -385,7 +385,7 @@ public class NorraTiaConnector : INorraTiaConnector
         DateTime endDate,
         CancellationToken ct = default)
     {
-        var metricsHistory = await _dbContext.Database
+        return await _dbContext.Database
             .SqlQueryRaw<InternalMetricsSnapshot>(@"
             WITH DateSeries AS (
                 SELECT CAST({1} AS DATE) as Date
@@ -417,8 +417,6 @@ public class NorraTiaConnector : INorraTiaConnector
             ORDER BY ds.Date
             OPTION (MAXRECURSION 366)", organizationId, startDate, endDate)
             .ToListAsync(ct);
-
-        return metricsHistory;
     }
 
     // Helper methods

@@ -364,10 +364,9 @@ public class XConnector : IXConnector
             foreach (var user in users.EnumerateArray())
             {
                 var id = user.GetProperty("id").GetString()!;
-                var username = user.GetProperty("username").GetString()!;
                 // Assigning through the indexer instead of calling Add means a user listed twice
                 // does not throw.
-                usernameMap[id] = username;
+                usernameMap[id] = user.GetProperty("username").GetString()!;
             }
         }
 

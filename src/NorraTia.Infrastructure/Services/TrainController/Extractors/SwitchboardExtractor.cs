@@ -53,13 +53,12 @@ namespace NorraTia.Infrastructure.Services.TrainController.Extractors
                 .ToList();
 
             // The type list is distinct and sorted by ordinal name, so it is stable across runs.
-            var elementTypes = primaryClasses
+            summary.ElementTypes = primaryClasses
                 .Where(c => c.ClassName.StartsWith(SwitchboardPrefix, StringComparison.Ordinal))
                 .Select(c => c.ClassName)
                 .Distinct(StringComparer.Ordinal)
                 .OrderBy(n => n, StringComparer.Ordinal)
                 .ToList();
-            summary.ElementTypes = elementTypes;
 
             // Binary-first extraction: find all element records by scanning
             // for the header pattern [0xE7][0x15][0x00] followed by four

@@ -64,7 +64,7 @@ public static class RleDecompressor
 
             // A run is clipped at outputLength; e.g. 5 bytes left and a run of 20 writes 5 and
             // stops, ignoring the rest.
-            int fillLen = Math.Min((int)runCount, outputLength - outPos);
+            int fillLen = Math.Min(runCount, outputLength - outPos);
 
             for (int i = 0; i < fillLen; i++)
                 output[outPos++] = runValue;

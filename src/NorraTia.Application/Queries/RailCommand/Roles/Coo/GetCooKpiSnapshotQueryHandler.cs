@@ -52,7 +52,7 @@ public class GetCooKpiSnapshotQueryHandler : IQueryHandler<GetCooKpiSnapshotQuer
         {
             new("On-Time Composite", cells.Count > 0 ? $"{onTime:0.0}%" : "—", OnTimeBand(onTime, cells.Count), false, $"{cells.Count} divisions"),
             new("Capacity Util", cells.Count > 0 ? $"{capacity:0.0}%" : "—", CapacityBand(capacity, cells.Count), false, null),
-            new("Operating Ratio", operatingRatioBp is { } bp ? $"{(decimal)bp / 100m:0.0}%" : "—", OperatingRatioBand(operatingRatioBp), false, null),
+            new("Operating Ratio", operatingRatioBp is { } bp ? $"{bp / 100m:0.0}%" : "—", OperatingRatioBand(operatingRatioBp), false, null),
             new("Network Velocity", cells.Count > 0 ? $"{ApproxVelocity(onTime):0.0} mph" : "—", "Neutral", true, null),
             new("Car Dwell", cells.Count > 0 ? $"{ApproxDwell(capacity):0.0} h" : "—", "Neutral", true, null),
             new("Loco Availability", cells.Count > 0 ? $"{ApproxLocoAvailability(red, cells.Count):0}%" : "—", "Neutral", true, null),
@@ -91,5 +91,5 @@ public class GetCooKpiSnapshotQueryHandler : IQueryHandler<GetCooKpiSnapshotQuer
 
     // Locomotive availability proxy from red-division proportion.
     private static decimal ApproxLocoAvailability(int redDivisions, int total) =>
-        total == 0 ? 0m : Math.Round(95m - ((decimal)redDivisions * 100m / Math.Max(total, 1)) * 0.3m, 0);
+        total == 0 ? 0m : Math.Round(95m - (redDivisions * 100m / Math.Max(total, 1)) * 0.3m, 0);
 }
