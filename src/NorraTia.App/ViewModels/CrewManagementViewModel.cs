@@ -196,7 +196,7 @@ public sealed partial class CrewManagementViewModel : ViewModelBase
         // Blank, malformed and all-zero ids are all rejected here. Trim lets a pasted id with
         // surrounding spaces still parse, and the null check guards a binding that pushed null
         // into the text.
-        if (!Guid.TryParse(AssignTrainId?.Trim(), out var m_trainId) || m_trainId == Guid.Empty)
+        if (!Guid.TryParse(AssignTrainId?.Trim(), out var trainId) || trainId == Guid.Empty)
         {
             Status = "Enter a valid train id to assign.";
             return;
@@ -214,7 +214,7 @@ public sealed partial class CrewManagementViewModel : ViewModelBase
         try
         {
             var result = await _catalog.AssignAsync(new CrewAssignRequest(
-                SelectedMember.Id, m_trainId, AssignDccAddress, AssignRole));
+                SelectedMember.Id, trainId, AssignDccAddress, AssignRole));
             // On a rejected assign the panel stays open with its inputs kept, so the user can
             // correct them and try again.
             if (!result.Success)
