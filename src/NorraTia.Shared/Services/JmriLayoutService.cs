@@ -563,18 +563,18 @@ public class JmriLayoutService
             // The counter makes the TO ids unique even when icons share a turnout name. The
             // turnout name is kept separately in the second field.
             turnoutCounter++;
-            string id = GetAttribute(icon, "turnout") ?? $"TO{turnoutCounter}";
+            string turnoutName = GetAttribute(icon, "turnout") ?? $"TO{turnoutCounter}";
             float x = GetFloatAttribute(icon, "x", 0);
             float y = GetFloatAttribute(icon, "y", 0);
             var type = InferTurnoutTypeFromIcon(icon);
             bool facesWest = InferTurnoutFacesWest(icon);
-            string center_id = $"TO{turnoutCounter}";
+            string turnoutId = $"TO{turnoutCounter}";
             
             // The +20 on x and y approximates the icon centre from its top-left corner. The same
             // offset is written back into the matching definition.
-            geometryData.Add((center_id, id, x + 20, y + 20, type, facesWest, icon));
+            geometryData.Add((turnoutId, turnoutName, x + 20, y + 20, type, facesWest, icon));
             
-            if (turnoutDefLookup.TryGetValue(id, out var tdef))
+            if (turnoutDefLookup.TryGetValue(turnoutName, out var tdef))
             {
                 tdef.X = x + 20;
                 tdef.Y = y + 20;
