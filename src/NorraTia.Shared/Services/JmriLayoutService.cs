@@ -141,7 +141,7 @@ public class JmriLayoutService
         ImportSystemData(doc, layout);
 
         var layoutEditors = doc.Descendants("LayoutEditor").ToList();
-        var paneditors = doc.Descendants("paneleditor").ToList();
+        var panelEditors = doc.Descendants("paneleditor").ToList();
         var controlEditors = doc.Descendants("ControlPanelEditor").ToList();
         var switchboardEditors = doc.Descendants("switchboardeditor").ToList();
 
@@ -156,7 +156,7 @@ public class JmriLayoutService
                 layout.SourceFormat = JmriPanelFormat.LayoutEditor;
                 ImportLayoutEditorVisuals(match, layout);
             }
-            else if (paneditors.FirstOrDefault(pe => string.Equals(GetAttribute(pe, "name"), panelName, StringComparison.OrdinalIgnoreCase)) is { } peMatch)
+            else if (panelEditors.FirstOrDefault(pe => string.Equals(GetAttribute(pe, "name"), panelName, StringComparison.OrdinalIgnoreCase)) is { } peMatch)
             {
                 layout.SourceFormat = JmriPanelFormat.PanelEditor;
                 ImportPanelEditorVisuals([peMatch], layout, panelName);
@@ -177,10 +177,10 @@ public class JmriLayoutService
             layout.SourceFormat = JmriPanelFormat.LayoutEditor;
             ImportLayoutEditorVisuals(layoutEditors[0], layout);
         }
-        else if (paneditors.Count > 0)
+        else if (panelEditors.Count > 0)
         {
             layout.SourceFormat = JmriPanelFormat.PanelEditor;
-            ImportPanelEditorVisuals(paneditors, layout);
+            ImportPanelEditorVisuals(panelEditors, layout);
         }
         else if (controlEditors.Count > 0)
         {
@@ -203,7 +203,7 @@ public class JmriLayoutService
 
         // All paneleditor and ControlPanelEditor panels are listed whatever was imported above.
         // Only paneleditor entries carry an x and y position.
-        foreach (var pe in paneditors)
+        foreach (var pe in panelEditors)
         {
             layout.Panels.Add(new JmriPanel
             {
