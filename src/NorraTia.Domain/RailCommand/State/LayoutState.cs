@@ -83,11 +83,11 @@ public sealed class LayoutState
         {
             // The train is built first, then its graph position, next signal and facing are set,
             // so those fields survive the round trip through TakeSnapshot.
-            var state_Train = TrainState.FromSnapshot(train.TrainId, train.Name, train.Speed, train.Direction, train.BlockId);
-            state_Train.SetGraphPosition(train.CurrentEdgeId, train.CurrentNodeId, train.GraphDirection);
-            state_Train.SetNextSignal(train.NextSignalId, train.NextSignalAspect);
-            state_Train.SetFacing(train.Facing);
-            state._trains[trainId] = state_Train;
+            var trainState = TrainState.FromSnapshot(train.TrainId, train.Name, train.Speed, train.Direction, train.BlockId);
+            trainState.SetGraphPosition(train.CurrentEdgeId, train.CurrentNodeId, train.GraphDirection);
+            trainState.SetNextSignal(train.NextSignalId, train.NextSignalAspect);
+            trainState.SetFacing(train.Facing);
+            state._trains[trainId] = trainState;
         }
 
         foreach (var (routeId, route) in snapshot.Routes)
