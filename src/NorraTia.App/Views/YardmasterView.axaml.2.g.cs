@@ -15,13 +15,13 @@ namespace NorraTia.App.Views {
     /// </summary>
     public partial class YardmasterView : UserControl {
         private partial class XamlClosure_27 {
-            public static object Build_1(IServiceProvider param) {
+            public static object KpiItemsPanel(IServiceProvider param) {
                 var panel = new UniformGrid();
                 panel.SetValue(UniformGrid.ColumnsProperty, 6, BindingPriority.Template);
                 return panel;
             }
 
-            public static object Build_2(IServiceProvider param) {
+            public static object KpiCard(IServiceProvider param) {
                 var panel = new StackPanel();
                 panel.Margin = new Thickness(8d, 6d, 8d, 6d);
 
@@ -41,7 +41,7 @@ namespace NorraTia.App.Views {
                 return panel;
             }
 
-            public static object Build_3(IServiceProvider param) {
+            public static object TrackOccupancyRow(IServiceProvider param) {
                 var button = new Button();
                 button.Classes.Add("track");
                 button.Bind(Button.CommandProperty, new Binding("DataContext.OpenTrackCommand") {
