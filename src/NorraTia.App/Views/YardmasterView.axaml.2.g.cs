@@ -14,7 +14,7 @@ namespace NorraTia.App.Views {
     /// YardmasterView
     /// </summary>
     public partial class YardmasterView : UserControl {
-        private partial class XamlClosure_27 {
+        private partial class ItemTemplates {
             public static object KpiItemsPanel(IServiceProvider param) {
                 var panel = new UniformGrid();
                 panel.SetValue(UniformGrid.ColumnsProperty, 6, BindingPriority.Template);

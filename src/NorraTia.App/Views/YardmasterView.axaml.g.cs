@@ -596,11 +596,11 @@ namespace NorraTia.App.Views
             return detail;
         }
 
-        private static Panel BuildKpiItemsPanel() => (Panel)XamlClosure_27.KpiItemsPanel(null!);
+        private static Panel BuildKpiItemsPanel() => (Panel)ItemTemplates.KpiItemsPanel(null!);
 
-        private static Control BuildKpiCard() => (Control)XamlClosure_27.KpiCard(null!);
+        private static Control BuildKpiCard() => (Control)ItemTemplates.KpiCard(null!);
 
-        private static Control BuildTrackOccupancyRow() => (Control)XamlClosure_27.TrackOccupancyRow(null!);
+        private static Control BuildTrackOccupancyRow() => (Control)ItemTemplates.TrackOccupancyRow(null!);
 
         private static Control BuildClassificationCutRow()
         {
