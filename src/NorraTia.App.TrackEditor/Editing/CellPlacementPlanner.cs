@@ -178,12 +178,12 @@ public sealed partial class CellPlacementPlanner
             // Reducing modulo 4 drops which way the bumper faces and keeps only its axis, so the
             // angle comparison below treats both facings the same.
             byte stubOrientation = (byte)(firstExisting.Orientation % 4);
-            byte drawOrientation2 = DirectionToOrientation(drawDirection);
-            int angleDiff = OrientationAngleDiff(stubOrientation, drawOrientation2);
+            byte drawOrientation = DirectionToOrientation(drawDirection);
+            int angleDiff = OrientationAngleDiff(stubOrientation, drawOrientation);
             if (angleDiff is 0 or 4)
             {
                 results.Add((startCol, startRow,
-                    new PlacementResult("straight", SwitchboardBand.Track, drawOrientation2, true)));
+                    new PlacementResult("straight", SwitchboardBand.Track, drawOrientation, true)));
             }
             else if (angleDiff is 1 or 3)
             {
@@ -195,13 +195,13 @@ public sealed partial class CellPlacementPlanner
                 else
                 {
                     results.Add((startCol, startRow,
-                        new PlacementResult("straight", SwitchboardBand.Track, drawOrientation2, true)));
+                        new PlacementResult("straight", SwitchboardBand.Track, drawOrientation, true)));
                 }
             }
             else
             {
                 results.Add((startCol, startRow,
-                    new PlacementResult("straight", SwitchboardBand.Track, drawOrientation2, true)));
+                    new PlacementResult("straight", SwitchboardBand.Track, drawOrientation, true)));
             }
         }
 
