@@ -91,9 +91,9 @@ public sealed class TrackEditorScene
             },
             undo: () =>
             {
-                foreach (var (r, pc, pcel) in prior)
+                foreach (var (r, pc, priorCell) in prior)
                 {
-                    if (pcel is { } c)
+                    if (priorCell is { } c)
                         SetCell(in c);
                     else
                     {
