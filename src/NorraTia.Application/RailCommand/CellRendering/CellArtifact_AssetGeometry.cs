@@ -264,16 +264,16 @@ public static partial class CellArtifact
         string strokeColor  = ctx.IsOperateMode ? color : designColor;
 
         // Thin rectangular highlight
-        float rHeigth = s * 0.06f;
+        float rHeight = s * 0.06f;
         float barX;
         float barY;
         if (isVertical)
         {
             float bx = mid;             // The block is positioned vertically in the svg, with the center (mid) of the cell column     
             float bX = bx - rWidth / 2f; 
-            // The rectangle is inset by rHeigth at both ends. This leaves room for the end caps
+            // The rectangle is inset by rHeight at both ends. This leaves room for the end caps
             // drawn below, which sit on the rectangle's short edges.
-            sb.Append($"<rect x=\"{F(bX)}\" y=\"{F(rHeigth)}\" width=\"{F(rWidth)}\" height=\"{F(h - rHeigth * 2f)}\" ");
+            sb.Append($"<rect x=\"{F(bX)}\" y=\"{F(rHeight)}\" width=\"{F(rWidth)}\" height=\"{F(h - rHeight * 2f)}\" ");
             sb.Append($"fill=\"{strokeColor}\" fill-opacity=\"0.25\" stroke=\"{strokeColor}\" stroke-width=\"2\" rx=\"3\" vector-effect=\"non-scaling-stroke\"/>");
             // The track line runs the full span without the inset, so it joins the neighbouring
             // cells.
@@ -285,19 +285,19 @@ public static partial class CellArtifact
             sb.Append($"<line x1=\"{F(bx - dashThick)}\" y1=\"0\" x2=\"{F(bx - dashThick)}\" y2=\"{F(h)}\" stroke=\"{strokeColor}\" stroke-width=\"1\" opacity=\"0.6\"/>");
             sb.Append($"<line x1=\"{F(bx + dashThick)}\" y1=\"0\" x2=\"{F(bx + dashThick)}\" y2=\"{F(h)}\" stroke=\"{strokeColor}\" stroke-width=\"1\" opacity=\"0.6\"/>");
         
-            sb.Append($"<line x1=\"{F(bX)}\" y1=\"{F(rHeigth)}\" x2=\"{F(bX + rWidth)}\" y2=\"{F(rHeigth)}\" stroke=\"{strokeColor}\" stroke-width=\"2.5\" vector-effect=\"non-scaling-stroke\"/>");
-            sb.Append($"<line x1=\"{F(bX)}\" y1=\"{F(h - rHeigth)}\" x2=\"{F(bX + rWidth)}\" y2=\"{F(h - rHeigth)}\" stroke=\"{strokeColor}\" stroke-width=\"2.5\" vector-effect=\"non-scaling-stroke\"/>");
+            sb.Append($"<line x1=\"{F(bX)}\" y1=\"{F(rHeight)}\" x2=\"{F(bX + rWidth)}\" y2=\"{F(rHeight)}\" stroke=\"{strokeColor}\" stroke-width=\"2.5\" vector-effect=\"non-scaling-stroke\"/>");
+            sb.Append($"<line x1=\"{F(bX)}\" y1=\"{F(h - rHeight)}\" x2=\"{F(bX + rWidth)}\" y2=\"{F(h - rHeight)}\" stroke=\"{strokeColor}\" stroke-width=\"2.5\" vector-effect=\"non-scaling-stroke\"/>");
             // The marker reference point starts just right of the rectangle. The vertical branch
             // still places markers on the column centre, using only barY.
             barX = bX + rWidth + s * 0.04f;
-            barY = rHeigth;
+            barY = rHeight;
         }
         else
         {
             float by = mid;          // The rectangle is placed horizontally in the svg, with the center (mid) of the cell row            
             float bY = by - rWidth / 2f; 
             // rectangle
-            sb.Append($"<rect x=\"{F(rHeigth)}\" y=\"{F(bY)}\" width=\"{F(w - rHeigth * 2f)}\" height=\"{F(rWidth)}\" ");
+            sb.Append($"<rect x=\"{F(rHeight)}\" y=\"{F(bY)}\" width=\"{F(w - rHeight * 2f)}\" height=\"{F(rWidth)}\" ");
             sb.Append($"fill=\"{strokeColor}\" fill-opacity=\"0.25\" stroke=\"{strokeColor}\" stroke-width=\"2\" rx=\"3\" vector-effect=\"non-scaling-stroke\"/>");
             sb.Append($"<line x1=\"0\" y1=\"{F(by)}\" x2=\"{F(w)}\" y2=\"{F(by)}\" stroke=\"{strokeColor}\" stroke-width=\"3\"/>");
         
@@ -305,9 +305,9 @@ public static partial class CellArtifact
             sb.Append($"<line x1=\"0\" y1=\"{F(by - dashThick)}\" x2=\"{F(w)}\" y2=\"{F(by - dashThick)}\" stroke=\"{strokeColor}\" stroke-width=\"1\" opacity=\"0.6\"/>");
             sb.Append($"<line x1=\"0\" y1=\"{F(by + dashThick)}\" x2=\"{F(w)}\" y2=\"{F(by + dashThick)}\" stroke=\"{strokeColor}\" stroke-width=\"1\" opacity=\"0.6\"/>");
         
-            sb.Append($"<line x1=\"{F(rHeigth)}\" y1=\"{F(bY)}\" x2=\"{F(rHeigth)}\" y2=\"{F(bY + rWidth)}\" stroke=\"{strokeColor}\" stroke-width=\"2.5\" vector-effect=\"non-scaling-stroke\"/>");
-            sb.Append($"<line x1=\"{F(w - rHeigth)}\" y1=\"{F(bY)}\" x2=\"{F(w - rHeigth)}\" y2=\"{F(bY + rWidth)}\" stroke=\"{strokeColor}\" stroke-width=\"2.5\" vector-effect=\"non-scaling-stroke\"/>");
-            barX = rHeigth;
+            sb.Append($"<line x1=\"{F(rHeight)}\" y1=\"{F(bY)}\" x2=\"{F(rHeight)}\" y2=\"{F(bY + rWidth)}\" stroke=\"{strokeColor}\" stroke-width=\"2.5\" vector-effect=\"non-scaling-stroke\"/>");
+            sb.Append($"<line x1=\"{F(w - rHeight)}\" y1=\"{F(bY)}\" x2=\"{F(w - rHeight)}\" y2=\"{F(bY + rWidth)}\" stroke=\"{strokeColor}\" stroke-width=\"2.5\" vector-effect=\"non-scaling-stroke\"/>");
+            barX = rHeight;
             // The marker row sits 0.04s below the rectangle's lower edge. Markers therefore never
             // overlap the filled bar.
             barY = bY + rWidth + s * 0.04f;
@@ -322,10 +322,10 @@ public static partial class CellArtifact
                 // each end. For example, with s=40 and a horizontal span of 3: w=120, inset 2.4,
                 // inner length 115.2, so Position 0.5 gives mx = 2.4 + 57.6 = 60. In a vertical
                 // block, x stays on the column centre.
-                float mx = isVertical ? mid : barX + m.Position * (blockDim - rHeigth * 2f);
+                float mx = isVertical ? mid : barX + m.Position * (blockDim - rHeight * 2f);
                 // tickLen is added because SVG text y is the baseline. Without it, the glyph would
                 // sit above the point it marks.
-                float my = isVertical ? barY + m.Position * (blockDim - rHeigth * 2f) + tickLen : barY + tickLen;
+                float my = isVertical ? barY + m.Position * (blockDim - rHeight * 2f) + tickLen : barY + tickLen;
                 (string symbol, string mColor) = m.MarkerType switch
                 {
                     "Stop"   => ("■", "#ef4444"),
