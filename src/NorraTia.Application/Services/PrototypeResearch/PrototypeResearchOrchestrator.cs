@@ -1137,24 +1137,24 @@ public class PrototypeResearchOrchestrator : IPrototypeResearchService
             }
             else
             {
-                var newEguipment = PrototypeEquipment.Create(IdentificationSystem.Aar, result.EquipmentType);
+                var newEquipment = PrototypeEquipment.Create(IdentificationSystem.Aar, result.EquipmentType);
                 // The third argument is true when the mark ends in "X", the same rule
                 // DetermineEquipmentType uses for private-owner cars.
-                newEguipment.SetAarIdentification(result.ReportingMark, result.RoadNumber, result.ReportingMark?.EndsWith("X") ?? false);
-                newEguipment.SetEquipmentDetails(
+                newEquipment.SetAarIdentification(result.ReportingMark, result.RoadNumber, result.ReportingMark?.EndsWith("X") ?? false);
+                newEquipment.SetEquipmentDetails(
                     result.Builder,
                     result.Model,
                     result.YearBuilt,
                     null,
                     specificationsJson: null);
-                newEguipment.SetMuseumInformation(
+                newEquipment.SetMuseumInformation(
                     museumSource: resolvedMuseumSource,
                     museumLocation: result.CurrentLocation,
                     currentStatus: result.CurrentStatus,
                     history: result.HistoricalNotes,
                     museumOrganizationId: museumOrgId);
 
-                await _repository.AddAsync(newEguipment, cancellationToken);
+                await _repository.AddAsync(newEquipment, cancellationToken);
                 _logger.LogInformation("💾 Cached new entry for {Mark} {Number}", result.ReportingMark, result.RoadNumber);
             }
 
