@@ -733,10 +733,10 @@ public sealed class CtcPanelGenerator
         const int trackWidth = ControlPointSpacing;             // 3 cells per track
         const int converginGap = 2;                             // turnout cols = leadCol and leadCol+1, track cols start at leadCol+3
 
-        var diverganDirection = placeAbove ? -1 : 1;
+        var divergenceDirection = placeAbove ? -1 : 1;
         // Tracks start two rows away from the lead row, leaving the first row for the turnout at
         // leadCol.
-        var baseDivergenceRow = leadRow + diverganDirection * 2;
+        var baseDivergenceRow = leadRow + divergenceDirection * 2;
         var trackStartCol = leadCol + 1 + converginGap;
 
         int minRow = Math.Min(leadRow, baseDivergenceRow), maxRow = Math.Max(leadRow, baseDivergenceRow), maxCol = leadCol;
@@ -745,7 +745,7 @@ public sealed class CtcPanelGenerator
         for (int i = 0; i < converginGap; i++)
         {
             var tc = leadCol + i;
-            var tr = leadRow + diverganDirection * (i + 1);
+            var tr = leadRow + divergenceDirection * (i + 1);
 
             // Turnouts and track cells skip occupied slots instead of moving, so a grid
             // overlapping earlier cells is drawn with gaps. The row extent is still counted.
@@ -764,7 +764,7 @@ public sealed class CtcPanelGenerator
 
         for (var r = 0; r < maxRows && trackIndex < trackCount; r++)
         {
-            var effectiveRow = baseDivergenceRow + (diverganDirection * r);
+            var effectiveRow = baseDivergenceRow + (divergenceDirection * r);
 
             for (var c = 0; c < trackRows && trackIndex < trackCount; c++, trackIndex++)
             {
