@@ -731,18 +731,18 @@ public sealed class CtcPanelGenerator
         var trackRows = (int)Math.Ceiling(trackCount / (double)maxRows);
 
         const int trackWidth = ControlPointSpacing;             // 3 cells per track
-        const int converginGap = 2;                             // turnout cols = leadCol and leadCol+1, track cols start at leadCol+3
+        const int convergenceGap = 2;                             // turnout cols = leadCol and leadCol+1, track cols start at leadCol+3
 
         var divergenceDirection = placeAbove ? -1 : 1;
         // Tracks start two rows away from the lead row, leaving the first row for the turnout at
         // leadCol.
         var baseDivergenceRow = leadRow + divergenceDirection * 2;
-        var trackStartCol = leadCol + 1 + converginGap;
+        var trackStartCol = leadCol + 1 + convergenceGap;
 
         int minRow = Math.Min(leadRow, baseDivergenceRow), maxRow = Math.Max(leadRow, baseDivergenceRow), maxCol = leadCol;
 
         // Draw convergence turnouts
-        for (int i = 0; i < converginGap; i++)
+        for (int i = 0; i < convergenceGap; i++)
         {
             var tc = leadCol + i;
             var tr = leadRow + divergenceDirection * (i + 1);
