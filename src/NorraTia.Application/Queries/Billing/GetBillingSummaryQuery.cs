@@ -43,7 +43,7 @@ public class GetBillingSummaryQueryHandler : IQueryHandler<GetBillingSummaryQuer
         var storageBytes = await _context.Photos
             .Where(p => p.DeletedAt == null)
             .SumAsync(p => (long?)p.FileSize ?? 0, cancellationToken);
-        var membermerCount = await _context.OrganizationMemberships.CountAsync(m => m.OrganizationId == organizationId && m.Status == Domain.Enums.MemberStatus.Active, cancellationToken);
+        var memberCount = await _context.OrganizationMemberships.CountAsync(m => m.OrganizationId == organizationId && m.Status == Domain.Enums.MemberStatus.Active, cancellationToken);
         // Only successful vision analyses are counted, and every logged success is counted, not
         // only those in the current month.
         var aiAnalysisCount = await _context.VisionAnalysisLogs.Where(v => v.Success == true).CountAsync(cancellationToken);
@@ -78,7 +78,7 @@ public class GetBillingSummaryQueryHandler : IQueryHandler<GetBillingSummaryQuer
             {
                 ItemCount = itemCount,
                 StorageBytes = storageBytes,
-                TeamMembers = membermerCount,
+                TeamMembers = memberCount,
                 AiAnalyses = aiAnalysisCount
             },
             Limits = subscription != null
