@@ -117,11 +117,11 @@ public class GetTransferRequestsQueryHandler : IQueryHandler<GetTransferRequests
 
         foreach (var item in transfers)
         {
-            var uuser = transferUsers.FirstOrDefault(t => t.Id == item.Id);
-            if (uuser != null)
+            var transferUser = transferUsers.FirstOrDefault(t => t.Id == item.Id);
+            if (transferUser != null)
             {
-                item.SenderUserName = usersDict.GetValueOrDefault(uuser.SenderUserId, "Unknown");
-                item.RecipientUserName = usersDict.GetValueOrDefault(uuser.RecipientUserId, "Unknown");
+                item.SenderUserName = usersDict.GetValueOrDefault(transferUser.SenderUserId, "Unknown");
+                item.RecipientUserName = usersDict.GetValueOrDefault(transferUser.RecipientUserId, "Unknown");
             }
         }
 
