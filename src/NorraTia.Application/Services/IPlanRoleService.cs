@@ -18,7 +18,7 @@ public interface IPlanRoleService
     /// The Map methods convert in both directions. They must agree if a role is to survive a round
     /// trip.
     /// </summary>
-    string MapToplanRole(string organizationType, OrganizationRole genericRole);
+    string MapToPlanRole(string organizationType, OrganizationRole genericRole);
 
     OrganizationRole MapToGenericRole(string organizationType, string planRole);
 

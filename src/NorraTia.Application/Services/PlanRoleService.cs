@@ -109,7 +109,7 @@ public class PlanRoleService : IPlanRoleService
     /// <param name="organizationType">The organization type name.</param>
     /// <param name="genericRole">The generic role to map.</param>
     /// <returns>The mapped role value for this organization type.</returns>
-    public string MapToplanRole(string organizationType, NorraTia.Domain.Enums.OrganizationRole genericRole)
+    public string MapToPlanRole(string organizationType, NorraTia.Domain.Enums.OrganizationRole genericRole)
     {
         // Map generic roles to organization-type-specific roles
         return organizationType?.ToLowerInvariant() switch
@@ -343,7 +343,7 @@ public class PlanRoleService : IPlanRoleService
     }
 
     /// <summary>
-    /// Here Adult maps to the generic Admin and Child to Viewer. MapToplanRole sends both Admin and
+    /// Here Adult maps to the generic Admin and Child to Viewer. MapToPlanRole sends both Admin and
     /// Editor to "Adult", so a family Editor that is mapped out and back returns as Admin.
     /// </summary>
     private static IEnumerable<PlanRoleInfo> GetFamilyRoles()

@@ -170,7 +170,7 @@ public class InviteMemberCommandHandler : ICommandHandler<InviteMemberCommand, I
             var planRole = command.PlanRole;
             if (string.IsNullOrEmpty(planRole))
             {
-                planRole = _planRoleService.MapToplanRole(organizationType, command.Role);
+                planRole = _planRoleService.MapToPlanRole(organizationType, command.Role);
             }
             else
             {
