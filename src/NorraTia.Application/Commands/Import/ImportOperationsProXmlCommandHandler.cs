@@ -915,13 +915,13 @@ public class ImportOperationsProXmlCommandHandler
     {
         // Only the first track in location and track order that references the schedule decides
         // the mode. Later tracks with a different ScheduleMode are ignored.
-        var owningProportionedTrack = data.Locations
+        var owningTrack = data.Locations
             .SelectMany(l => l.Tracks)
             .FirstOrDefault(t => string.Equals(t.ScheduleId, scheduleId, StringComparison.OrdinalIgnoreCase));
 
         // A null scheduleId matches a track whose ScheduleId is also null, because string.Equals
         // treats two nulls as equal.
-        return owningProportionedTrack?.ScheduleMode == 2
+        return owningTrack?.ScheduleMode == 2
             ? SpurScheduleSelectionMode.RandomOne
             : SpurScheduleSelectionMode.FirstMatch;
     }
