@@ -48,7 +48,7 @@ public class GetDashboardSummaryQueryHandler : IQueryHandler<GetDashboardSummary
             .Where(r => r.OrganizationId == tenantId && r.DeletedAt == null)
             .CountAsync(cancellationToken);
 
-        var asciiAdded7d = await _context.RollingStocks
+        var added7d = await _context.RollingStocks
             .Where(r => r.OrganizationId == tenantId && r.DeletedAt == null && r.CreatedAt >= since7d)
             .CountAsync(cancellationToken);
 
@@ -177,9 +177,9 @@ public class GetDashboardSummaryQueryHandler : IQueryHandler<GetDashboardSummary
         }
 
         // === Computed ratios ===
-        var sevenDayGrowth = (totalAssets - asciiAdded7d) > 0
-            ? (double)asciiAdded7d / (totalAssets - asciiAdded7d) * 100
-            : (asciiAdded7d > 0 ? 100 : 0);
+        var sevenDayGrowth = (totalAssets - added7d) > 0
+            ? (double)added7d / (totalAssets - added7d) * 100
+            : (added7d > 0 ? 100 : 0);
 
         // Share of live assets placed in at least one kit; e.g. 25 distinct assets out of 200 give
         // 12.5%. Zero assets yield 0 instead of dividing by zero.
@@ -190,7 +190,7 @@ public class GetDashboardSummaryQueryHandler : IQueryHandler<GetDashboardSummary
         return new DashboardSummaryDto
         {
             TotalAssets = totalAssets,
-            AddedLast7Days = asciiAdded7d,
+            AddedLast7Days = added7d,
             AddedLast24Hours = asciiAdded24h,
             ActiveListings = activeListings,
             InactiveListings = inactiveListings,
