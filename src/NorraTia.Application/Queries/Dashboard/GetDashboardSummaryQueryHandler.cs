@@ -52,7 +52,7 @@ public class GetDashboardSummaryQueryHandler : IQueryHandler<GetDashboardSummary
             .Where(r => r.OrganizationId == tenantId && r.DeletedAt == null && r.CreatedAt >= since7d)
             .CountAsync(cancellationToken);
 
-        var asciiAdded24h = await _context.RollingStocks
+        var added24h = await _context.RollingStocks
             .Where(r => r.OrganizationId == tenantId && r.DeletedAt == null && r.CreatedAt >= since24h)
             .CountAsync(cancellationToken);
 
@@ -191,7 +191,7 @@ public class GetDashboardSummaryQueryHandler : IQueryHandler<GetDashboardSummary
         {
             TotalAssets = totalAssets,
             AddedLast7Days = added7d,
-            AddedLast24Hours = asciiAdded24h,
+            AddedLast24Hours = added24h,
             ActiveListings = activeListings,
             InactiveListings = inactiveListings,
             SoftDeletedAssets = softDeletedAssets,
