@@ -436,19 +436,19 @@ public class EconomicEngine : IEconomicEngine
                 var priority = DeterminePriority(commodity);
 
                 // For bulk commodities, create fewer, larger loads (unit train style)
-                var carliesPerLoad = commodity.IsBulk
+                var carsPerLoad = commodity.IsBulk
                     ? Math.Min(consumerLoads, 100)  // Up to 100 per unit train
                     : Math.Min(consumerLoads, 5);   // Individual cars
 
                 var numLoadsToCreate = (int)Math.Ceiling(
-                    consumerLoads / (decimal)carliesPerLoad);
+                    consumerLoads / (decimal)carsPerLoad);
 
                 for (var i = 0; i < numLoadsToCreate && remainingDaily > 0; i++)
                 {
                     // The last batch takes whatever is left. It is also bounded by remainingDaily,
                     // so the day's total is never exceeded.
-                    var carlesThisLoad = Math.Min(carliesPerLoad, remainingDaily);
-                    var tonnageThisLoad = carlesThisLoad * demand.WeightPerCarTons;
+                    var carsThisLoad = Math.Min(carsPerLoad, remainingDaily);
+                    var tonnageThisLoad = carsThisLoad * demand.WeightPerCarTons;
 
                     // The suffix is random, and no uniqueness check is made here.
                     var waybillNumber = GenerateWaybillNumber(episode.HistoricalDate, era.Code);
@@ -459,7 +459,7 @@ public class EconomicEngine : IEconomicEngine
                         waybillNumber: waybillNumber,
                         commodity: commodity.Name,
                         weightTons: tonnageThisLoad,
-                        carCount: carlesThisLoad,
+                        carCount: carsThisLoad,
                         originName: $"{commodity.Name} Producer, {originRegion}",
                         originRegion: originRegion,
                         destinationName: $"{commodity.Name} Consumer, {destRegion}",
@@ -489,7 +489,7 @@ public class EconomicEngine : IEconomicEngine
                         eventType: SimLoadEventType.Created,
                         locationName: load.OriginName,
                         positionMiles: 0,
-                        description: $"Economic engine generated {carlesThisLoad} cars of {commodity.Name} " +
+                        description: $"Economic engine generated {carsThisLoad} cars of {commodity.Name} " +
                                      $"({tonnageThisLoad:F0}T) from {originRegion} to {destRegion}. " +
                                      $"Traffic index: {episode.TrafficVolumeIndex:F0}.",
                         performedBy: "EconomicEngine",
@@ -501,7 +501,7 @@ public class EconomicEngine : IEconomicEngine
 
                     loadsCreated++;
                     // Cars are deducted per load so that the outer loops see the true remainder.
-                    remainingDaily -= carlesThisLoad;
+                    remainingDaily -= carsThisLoad;
                 }
 
                 // Deduct the consumer's full share from the producer's allotment before moving to
@@ -528,21 +528,21 @@ public class EconomicEngine : IEconomicEngine
             return 0;
 
         // Create loads — up to 5 cars per load for individual, up to 100 for bulk
-        var carlesPerLoad = commodity.IsBulk
+        var carsPerLoad = commodity.IsBulk
             ? Math.Min(demand.DailyCarloads, 100)
             : Math.Min(demand.DailyCarloads, 5);
 
         // DailyCarloads is positive here, so at least one load is always planned. The ceiling
         // means the loop below uses up the remaining cars exactly.
         var numLoads = Math.Max(1, (int)Math.Ceiling(
-            demand.DailyCarloads / (decimal)carlesPerLoad));
+            demand.DailyCarloads / (decimal)carsPerLoad));
 
         var remaining = demand.DailyCarloads;
 
         for (var i = 0; i < numLoads && remaining > 0; i++)
         {
-            var carles = Math.Min(carlesPerLoad, remaining);
-            var tonnage = carles * demand.WeightPerCarTons;
+            var cars = Math.Min(carsPerLoad, remaining);
+            var tonnage = cars * demand.WeightPerCarTons;
             var waybillNumber = GenerateWaybillNumber(episode.HistoricalDate, era.Code);
 
             var routeInfo = RegionDistances["DEFAULT"];
@@ -552,7 +552,7 @@ public class EconomicEngine : IEconomicEngine
                 waybillNumber: waybillNumber,
                 commodity: commodity.Name,
                 weightTons: tonnage,
-                carCount: carles,
+                carCount: cars,
                 originName: $"{commodity.Name} Origin",
                 originRegion: "General",
                 destinationName: $"{commodity.Name} Destination",
@@ -571,7 +571,7 @@ public class EconomicEngine : IEconomicEngine
 
             _context.SimLoads.Add(load);
 
-            remaining -= carles;
+            remaining -= cars;
         }
 
         // This equals the number of loads added, because the ceiling split leaves nothing
