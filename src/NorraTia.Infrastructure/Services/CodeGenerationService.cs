@@ -48,12 +48,12 @@ public sealed class CodeGenerationService : ICodeGenerationService
         using var document = new PdfDocument();
         var page = document.Pages.Add();
         var g = page.Graphics;
-        var marginTop = pau(request.Template.MarginTopMm);
-        var marginLeft = pau(request.Template.MarginLeftMm);
-        var labelW = pau(request.Template.LabelWidthMm);
-        var labelH = pau(request.Template.LabelHeightMm);
-        var pitchX = pau(request.Template.HorizontalPitchMm);
-        var pitchY = pau(request.Template.VerticalPitchMm);
+        var marginTop = MmToPoints(request.Template.MarginTopMm);
+        var marginLeft = MmToPoints(request.Template.MarginLeftMm);
+        var labelW = MmToPoints(request.Template.LabelWidthMm);
+        var labelH = MmToPoints(request.Template.LabelHeightMm);
+        var pitchX = MmToPoints(request.Template.HorizontalPitchMm);
+        var pitchY = MmToPoints(request.Template.VerticalPitchMm);
 
         // Offsets from the request
         float startX = marginLeft + (float)(float)request.OffsetXmm / 25.4f * 72f;
@@ -254,5 +254,5 @@ public sealed class CodeGenerationService : ICodeGenerationService
     /// Converts millimetres to PDF points at 72 per inch. For example, 25.4 mm gives 72 pt and 10
     /// mm gives about 28.35 pt.
     /// </summary>
-    internal static float pau(decimal mm) => (float)((double)mm / 25.4 * 72.0);
+    internal static float MmToPoints(decimal mm) => (float)((double)mm / 25.4 * 72.0);
 }
