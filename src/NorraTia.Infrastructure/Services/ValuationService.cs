@@ -481,16 +481,15 @@ public class ValuationService : IValuationService
         var qualityMultiplier = 1.0m;
         if (!string.IsNullOrWhiteSpace(item.Manufacturer))
         {
-            // Despite the variable name, the text is upper-cased, which matches the upper-case
-            // keywords below.
-            var manuLower = item.Manufacturer.ToUpperInvariant();
+            // The text is upper-cased, which matches the upper-case keywords below.
+            var manufacturerUpper = item.Manufacturer.ToUpperInvariant();
             // The first matching tier wins, so a name containing both "BRASS" and "LIMITED" gets
             // 1.25. Plain substring matching means any name containing "KEY" also qualifies.
-            if (manuLower.Contains("BRASS") || manuLower.Contains("OVERLAND") || manuLower.Contains("KEY"))
+            if (manufacturerUpper.Contains("BRASS") || manufacturerUpper.Contains("OVERLAND") || manufacturerUpper.Contains("KEY"))
                 qualityMultiplier = 1.25m; // Brass/high-end
-            else if (manuLower.Contains("LIMITED") || manuLower.Contains("CUSTOM") || manuLower.Contains("PROTO"))
+            else if (manufacturerUpper.Contains("LIMITED") || manufacturerUpper.Contains("CUSTOM") || manufacturerUpper.Contains("PROTO"))
                 qualityMultiplier = 1.15m; // Limited edition
-            else if (manuLower.Contains("ATHEARN") || manuLower.Contains("BACHMANN") || manuLower.Contains("WALTHERS"))
+            else if (manufacturerUpper.Contains("ATHEARN") || manufacturerUpper.Contains("BACHMANN") || manufacturerUpper.Contains("WALTHERS"))
                 qualityMultiplier = 1.0m; // Standard quality
         }
 
