@@ -88,8 +88,8 @@ public class TrackConditionDerivationService : ITrackConditionDerivationService
     {
       ct.ThrowIfCancellationRequested();
 
-      // Despite the name, this is the defective-tie percentage, e.g. 12 of 400 ties gives 3.00.
-      decimal tieSpacingPct = segment.TotalTieCount > 0
+      // The defective-tie percentage, e.g. 12 of 400 ties gives 3.00.
+      decimal defectiveTiePct = segment.TotalTieCount > 0
           ? Math.Round((decimal)segment.DefectiveTieCount / segment.TotalTieCount * 100m, 2)
           : 0m;
 
@@ -118,7 +118,7 @@ public class TrackConditionDerivationService : ITrackConditionDerivationService
           Math.Clamp(
               100m
               - (geometryWeight * geomExcPerMile)
-              - (tieDefectWeight * tieSpacingPct)
+              - (tieDefectWeight * defectiveTiePct)
               - fraClassRebasedPenalty,
               0m,
               100m),
@@ -130,7 +130,7 @@ public class TrackConditionDerivationService : ITrackConditionDerivationService
           && segment.TqiScore is not null
           && _resolver.ClassifyBand(tqiBand, segment.TqiScore.Value) == RedBand;
 
-      segment.ApplyDerivedMetrics(score, tieSpacingPct, defectRatePerMile, derivedAt);
+      segment.ApplyDerivedMetrics(score, defectiveTiePct, defectRatePerMile, derivedAt);
       updated++;
 
       if (tqiBand is not null
