@@ -135,12 +135,12 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
                         bool emitted = false;
                         foreach ((EconomyMode mode, EconomyMode toMode, decimal cap, int elast) route in spec)
                         {
-                            (decimal from, decimal to) = (portNode.Latitude, portNode.Longitude);
-                            (decimal flat, decimal flon) = (facility.Latitude, facility.Longitude);
+                            (decimal portLat, decimal portLon) = (portNode.Latitude, portNode.Longitude);
+                            (decimal facilityLat, decimal facilityLon) = (facility.Latitude, facility.Longitude);
                             // The distance check is repeated for every route, but its result
                             // depends only on the two nodes, so either all routes of a pair pass
                             // or none do.
-                            double dkm = (double)HaversineKm((double)from, (double)to, (double)flat, (double)flon);
+                            double dkm = (double)HaversineKm((double)portLat, (double)portLon, (double)facilityLat, (double)facilityLon);
                             // Pairs that match by code are still dropped when they are more than
                             // 15 km apart. A facility can match by code yet still be too far away.
                             if (dkm > proximityKm)
