@@ -71,7 +71,7 @@ public sealed partial class TransferArcDerivationEconomyDataLoader(IApplicationD
         // Both node lists are filtered the same way: inside the domestic bounding box, not
         // deleted, and by node type. They are then materialised before matching, so the nested
         // loops below run in memory apart from the per-node lookups.
-        IReadOnlyList<(Guid PortId, string PlaceId)> ports = (await db.EconomyNodes
+        IReadOnlyList<(Guid PortId, string Code)> ports = (await db.EconomyNodes
             .Where(n => n.Latitude >= minLat && n.Latitude <= maxLat && n.Longitude >= minLon && n.Longitude <= maxLon)
             .Where(n => n.NodeType == nameof(EconomyNodeType.Seaport) || n.NodeType == nameof(EconomyNodeType.Airport))
             .Where(n => n.DeletedAt == null)
