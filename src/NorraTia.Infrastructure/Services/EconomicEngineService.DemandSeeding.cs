@@ -35,8 +35,8 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
         }
 
         var countriesWantingCustomerGoods = await GetConsumingCountriesAsync(eraCode, commodity, ct);
-        var destsRow = await GetConsumingIndustriesAsync(countriesWantingCustomerGoods, commodity, ct);
-        if (destsRow.Count == 0)
+        var destinations = await GetConsumingIndustriesAsync(countriesWantingCustomerGoods, commodity, ct);
+        if (destinations.Count == 0)
         {
             return (0, 0, 0);
         }
@@ -48,7 +48,7 @@ public partial class EconomicEngineService : IEconomicEngineService, IDemandTran
         for (var k = 0; k < n; k++)
         {
             var oId = NorraTia.Application.Services.Economy.DemandSampling.WeightedPick(origins, rng);
-            var dId = NorraTia.Application.Services.Economy.DemandSampling.WeightedPick(destsRow, rng);
+            var dId = NorraTia.Application.Services.Economy.DemandSampling.WeightedPick(destinations, rng);
             // A draw is skipped when either pick is empty or when the origin and destination are
             // the same, so fewer than n pairs can come out of this loop.
             if (oId == Guid.Empty || dId == Guid.Empty || oId == dId)
