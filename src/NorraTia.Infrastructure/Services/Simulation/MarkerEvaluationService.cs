@@ -292,7 +292,7 @@ public class MarkerEvaluationService : IMarkerEvaluationService
         }
 
         // Convert mph to scale feet per second
-        var speedInScaleFeetPerSecond = currentSpeedMph * 1.467m;
+        var speedInScaleFeetPerSecond = currentSpeedMph * (decimal)ScaleFeetPerSecondPerMph;
 
         // Calculate time to stop: t = v / a
         var timeToStop = speedInScaleFeetPerSecond / decelerationRate;
