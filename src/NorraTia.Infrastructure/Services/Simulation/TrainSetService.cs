@@ -304,14 +304,14 @@ public class TrainSetService : ITrainSetService
         // Deceleration in ft/s² is 64.4 × brake force × 0.3 / weight. For example, brake force 100
         // and 200 tons give 64.4 × 100 × 0.3 / 200 = 9.66. At 30 mph (44.01 ft/s) that is 44.01² /
         // (2 × 9.66) ≈ 100 ft.
-        var decelFy = 64.4m * properties.TotalBrakeForce * 0.3m / properties.TotalWeightTons;
+        var deceleration = 64.4m * properties.TotalBrakeForce * 0.3m / properties.TotalWeightTons;
 
-        if (decelFy <= 0)
+        if (deceleration <= 0)
         {
             return currentSpeedMph * 10;
         }
 
-        return (speedFps * speedFps) / (2 * decelFy);
+        return (speedFps * speedFps) / (2 * deceleration);
     }
 
     public void DeleteTrainSet(Guid layoutId, Guid trainSetId)
