@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Request to render a batch of barcodes/QR codes into a print-ready PDF layout (Wave 5).
+/// Request to render a batch of barcodes/QR codes into a print-ready PDF layout.
 /// </summary>
 public sealed class BatchPdfRequest
 {
@@ -39,7 +39,7 @@ public sealed class BatchPdfRequest
     public string? BarcodeType { get; set; }
 
     /// <summary>
-    /// Additional millimeters to nudge every label's X-position (Wave 5). Helps users
+    /// Additional millimeters to nudge every label's X-position. Helps users
     /// calibrate non-standard stickers (e.g., a one-off label feed where the printer's
     /// sensor offset differs from Avery-style defaults). Always-on, applies uniformly
     /// to every cell in the rendered page.

@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Phase 37: Brake test types per FRA 49 CFR 232 and AAR rules.
+/// Brake test types per FRA 49 CFR 232 and AAR rules.
 /// </summary>
 public enum BrakeTestType
 {

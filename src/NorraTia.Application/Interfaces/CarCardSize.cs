@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Phase 23: Car card size for print layout.
+/// Car card size for print layout.
 /// Different sizes accommodate different physical card dimensions.
 /// </summary>
 public enum CarCardSize

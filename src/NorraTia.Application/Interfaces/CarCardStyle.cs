@@ -1,6 +1,6 @@
 namespace NorraTia.Application.Interfaces;
 
-/// <summary>Phase 23: Car card visual style.</summary>
+/// <summary>Car card visual style.</summary>
 public enum CarCardStyle
 {
     /// <summary>Traditional car cards with monochrome header + paid column.</summary>

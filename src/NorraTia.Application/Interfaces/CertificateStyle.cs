@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Phase 2 (November 2026): Certificate visual styles
+/// Certificate visual styles
 /// </summary>
 public enum CertificateStyle
 {

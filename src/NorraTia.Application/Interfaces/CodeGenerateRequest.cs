@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Request to render a barcode or 2D matrix (Wave 5).
+/// Request to render a barcode or 2D matrix.
 /// </summary>
 public sealed class CodeGenerateRequest
 {

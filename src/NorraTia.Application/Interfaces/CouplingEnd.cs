@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Sprint 2 Revision: Determines which coupler pair was used.
+/// Determines which coupler pair was used.
 /// Inferred from DirectionRelation post-coupling, not stored at BuildAndProcess time.
 ///
 /// Coupling logic: Coupler on the side facing the train head activates.

@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Phase 35: Delay causes per FRA reporting codes.
+/// Delay causes per FRA reporting codes.
 /// </summary>
 public enum DelayCause
 {

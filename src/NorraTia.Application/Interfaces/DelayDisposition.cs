@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Phase 35: Delay dispositions.
+/// Delay dispositions.
 /// </summary>
 public enum DelayDisposition
 {

@@ -2,7 +2,7 @@ namespace NorraTia.Application.Interfaces;
 
 /// <summary>
 /// Types of operations facilities in a model railroad (15 types).
-/// Extended in M43 Phase A from the original 8 (yard, interchange, staging, spur, hidden, siding, runaround, gradient).
+/// Extended from the original 8 (yard, interchange, staging, spur, hidden, siding, runaround, gradient).
 /// </summary>
 public enum FacilityType
 { 

@@ -4,7 +4,7 @@ using NorraTia.Domain.Entities.PanelPro.Automation;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Phase 6b-F — executes an automation action (SetVariable / NetRequest /
+/// Executes an automation action (SetVariable / NetRequest /
 /// HttpRequest / ExpressionAction). Each implementation owns one action type
 /// and is dispatched to by the engine via ActionNodeType discriminator.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Phase 6b-F — top-level facade for the automation runtime. Starts/stops
+/// Top-level facade for the automation runtime. Starts/stops
 /// per-layout evaluation monitors and exposes force-evaluate on demand for
 /// testing/admin use.
 /// </summary>

@@ -4,7 +4,7 @@ using NorraTia.Domain.Entities.PanelPro.Automation;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Phase 6b-F — evaluates an <see cref="ExpressionNode"/> tree against the
+/// Evaluates an <see cref="ExpressionNode"/> tree against the
 /// current runtime context.
 /// </summary>
 public interface IAutomationExpressionEvaluator

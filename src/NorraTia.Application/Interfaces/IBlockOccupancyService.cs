@@ -1,11 +1,11 @@
 namespace NorraTia.Application.Interfaces
 {
     /// <summary>
-    /// Phase 6a-A — thin alias interface so consumers can request occupancy state
+    /// Thin alias interface so consumers can request occupancy state
     /// without taking a dependency on the full <see cref="IBlockPhysicsService"/>
     /// surface. Shares its implementation (single source of truth).
     ///
-    /// Use this interface in new Phase 6a-A+ code (SignalService, TrackCircuitService,
+    /// Use this interface in new code (SignalService, TrackCircuitService,
     /// InterlockingLogicSolver, PowerService). Existing Layout/Fleet code continues
     /// to inject <see cref="IBlockPhysicsService"/> — no breaking change required.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces
 {
     /// <summary>
-    /// Phase 6a-A — observer for block-ledger transitions produced by
+    /// Observer for block-ledger transitions produced by
     /// <see cref="IBlockPhysicsService.UpdateTrainPositions"/>. Implementations react to
     /// physics-driven block changes (e.g. firing a block-contact callback to all GPI
     /// controllers so their filter models advance synchronously).

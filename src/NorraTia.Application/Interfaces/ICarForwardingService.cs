@@ -93,8 +93,8 @@ public interface ICarForwardingService
     /// after every consist edit in the Train Controller.
     /// </summary>
     /// <remarks>
-    /// Anchored to the controller FR-12 port (idempotency, empty-consist guard) but deliberately
-    /// lifted free of Ops-Studio types, as CONSIST-PERSIST-1 requires:
+    /// Anchored to the controller port (idempotency, empty-consist guard) but deliberately
+    /// lifted free of Ops-Studio types:
     ///   - input is a neutral <c>Dictionary&lt;string, string&gt;</c> consist (AAR-code → car count),
     ///     NOT Ops Studio's engine-tree <c>IOpsTrainCarSource</c>;
     ///   - scheduling status is read from the persisted <see cref="Domain.Entities.TrainConsist"/> row,

@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// #124 crew callout + lineup workflow.
+/// Crew callout + lineup workflow.
 ///
 /// <para>
 /// Two methods, one class of behaviors. <see cref="CallCrewAsync"/> per-train triggers

@@ -3,7 +3,7 @@ using NorraTia.Application.Services;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// #126 delay-management for parked trains. When a crew runs out of Hours of Service
+/// Delay management for parked trains. When a crew runs out of Hours of Service
 /// remaining, the train is parked under one of three dispositions per 49 CFR
 /// §228.403 / AAR Circular F.5:
 /// <list type="bullet">
@@ -12,7 +12,7 @@ namespace NorraTia.Application.Interfaces;
 ///   <item>Set cars out at a track within the home yard (deadhead the train)</item>
 /// </list>
 /// The dispatcher end also has access to LLM-driven interpretation of FRA equipment
-/// inspection data via the #127 consume-fra-equipment ETL — the agent uses that as
+/// inspection data via the consume-fra-equipment ETL — the agent uses that as
 /// compliance evidence when recommending a disposition.
 /// </summary>
 public interface IDelayManagementService

@@ -3,10 +3,10 @@ using NorraTia.Application.Services;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Persistence for Phase 7 dynamic braking calibration.
+/// Persistence for dynamic braking calibration.
 ///
 /// The service keeps an in-memory profile cache for hot-path speed lookups
-/// (per Phase 7 design decision: live measurements require rapid lookup),
+/// (design decision: live measurements require rapid lookup),
 /// but every measurement, attribution, profile entry, and prediction record
 /// flows through durable storage so cold-start seeds and the historical
 /// record persist across process restarts.

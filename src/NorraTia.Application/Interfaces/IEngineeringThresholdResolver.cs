@@ -4,12 +4,12 @@ using NorraTia.Domain.Enums.RailCommand;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// T117 / US6. Resolves era-specific operating thresholds from the
+/// Resolves era-specific operating thresholds from the
 /// <c>EngineeringThresholdByEra</c> table.
 ///
 /// A Grade Indicator, a Gauging constraint, an interchange clearance or a
 /// curve-speed limit is never a global number; it depends on which era the
-/// route is currently running under (FR-038b). The resolver is the single
+/// route is currently running under. The resolver is the single
 /// entry point every engineering surface must use so the band -> colour
 /// mapping stays uniform across the product.
 ///

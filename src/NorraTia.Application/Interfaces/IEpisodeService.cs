@@ -3,7 +3,7 @@ using NorraTia.Application.DTOs.Simulation;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// T029 / US1. Resolves the current episode for an Era's daily reconstruction.
+/// Resolves the current episode for an Era's daily reconstruction.
 /// The episode is deterministic — for a given UTC calendar date the same
 /// snapshot pair is served to every player. The 30-row Montana feed and all
 /// 25 parameterised Eras therefore share one contract and one code path.
@@ -24,7 +24,7 @@ public interface IEpisodeService
 
     /// <summary>
     /// Returns every active Era. Used by the Grand Central Station hub
-    /// (T159 / US15) and the Choose Your Edition selector (T030).
+    /// and the Choose Your Edition selector.
     /// </summary>
     Task<IReadOnlyList<EraSummary>> GetActiveErasAsync(CancellationToken cancellationToken = default);
 
@@ -37,8 +37,8 @@ public interface IEpisodeService
 
     /// <summary>
     /// Returns the current fiction-day shift number (1, 2, or 3; 0 if no
-    /// shift is active). Drives the workspace ActiveShiftIndicator (FR-009a)
-    /// and the OperationsClock per-board display (T020 / US1).
+    /// shift is active). Drives the workspace ActiveShiftIndicator
+    /// and the OperationsClock per-board display.
     /// </summary>
     int GetCurrentShiftNumber();
 

@@ -5,7 +5,7 @@ namespace NorraTia.Application.Interfaces;
 /// caching the image. This service owns image I/O; a <c>Photo</c> row only
 /// references a cut file, so no binary ever crosses the database boundary.
 ///
-/// Every request is gated (FR-065 / FR-053). APPROVED bytes - a prototype or
+/// Every request is gated. APPROVED bytes - a prototype or
 /// set-direct asset - are cut and returned. UNAPPROVED or licence-unverified
 /// source is never cut, never cached and never returned; the visual degrades to
 /// the <see cref="EquipmentSideImage.IsHeraldicPlaceholder"/> heraldic placeholder.
@@ -29,7 +29,7 @@ public interface IEquipmentImageResolver
     /// <summary>
     /// Drops a vehicle's cached cuts so the next resolve re-evaluates approval.
     /// Called whenever an asset's <c>IsApproved</c> status changes - withdrawing
-    /// approval must take effect immediately, not at cache expiry (FR-067).
+    /// approval must take effect immediately, not at cache expiry.
     /// </summary>
     void InvalidateCache(Guid rollingStockId);
 

@@ -4,24 +4,24 @@ namespace NorraTia.Application.Interfaces;
 
 /// <summary>
 /// Append-only ledger of committed simulation facts. The only channel through
-/// which simulation state is written (Constitution Principle IV, FR-028, FR-073,
-/// FR-074). There is deliberately no Update, Delete, DeleteAll, TruncateBefore,
+/// which simulation state is written (Constitution Principle IV).
+/// There is deliberately no Update, Delete, DeleteAll, TruncateBefore,
 /// Prune or Compact member on this interface - omission is what the no-bypass
-/// control keys on (T028, T521). Reversal is achieved by appending one
+/// control keys on. Reversal is achieved by appending one
 /// <c>CorrectionEvent</c> per committed fact, never by rewriting history.
 ///
 /// Invariants enforced by the implementation rather than by callers:
-///   - Batches are atomic (FR-073). Either every supplied event is durably
-///     persisted in sequence order, or none is (T201).
+///   - Batches are atomic. Either every supplied event is durably
+///     persisted in sequence order, or none is.
 ///   - Appends are background-only. Implementations must never perform I/O on
-///     a caller's rendering dispatcher (FR-020, T207).
+///     a caller's rendering dispatcher.
 /// </summary>
 public interface IEventStore
 {
     /// <summary>
-    /// Append a batch of events atomically (FR-073 requires all-or-nothing).
+    /// Append a batch of events atomically (all-or-nothing).
     /// A failed batch must leave the store bitwise-unchanged and must raise
-    /// <c>SaveFailureEvent</c> for observability (T204).
+    /// <c>SaveFailureEvent</c> for observability.
     /// </summary>
     Task AppendAsync(IReadOnlyList<OperationsEvent> events, CancellationToken cancellationToken = default);
 
@@ -29,7 +29,7 @@ public interface IEventStore
     /// Every event for a session with <c>SimulationSequenceNumber</c> strictly
     /// greater than <paramref name="afterSequenceNumber"/>, in ascending order.
     /// The caller's in-memory replay cursor supplies the last sequence it
-    /// replayed (T118).
+    /// replayed.
     /// </summary>
     Task<IReadOnlyList<OperationsEvent>> GetEventsAfterAsync(
         Guid sessionId,
@@ -38,7 +38,7 @@ public interface IEventStore
 
     /// <summary>
     /// Every event for a session, ascending by sequence. Used by deterministic
-    /// replay (FR-074 / US3, T132) - the same ledger must reproduce the same
+    /// replay - the same ledger must reproduce the same
     /// state on every machine.
     /// </summary>
     Task<IReadOnlyList<OperationsEvent>> GetEventsForSessionAsync(

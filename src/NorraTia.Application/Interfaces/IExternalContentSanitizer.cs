@@ -8,7 +8,7 @@ namespace NorraTia.Application.Interfaces;
 ///   2. OperationsLog and Blazor markup rendering.
 ///   3. LLM enrichment prompts (prompt injection defense).
 ///
-/// All FR-005d and FR-070b external bulk ingest paths must call this.
+/// All external bulk ingest paths must call this.
 /// </summary>
 public interface IExternalContentSanitizer
 {
@@ -29,7 +29,7 @@ public interface IExternalContentSanitizer
 
     /// <summary>
     /// Wraps text in untrusted markers BEFORE LLM enrichment so the model
-    /// can distinguish data from instruction (FR-071 prompt-injection defense).
+    /// can distinguish data from instruction (prompt-injection defense).
     /// </summary>
     string WrapForAiContext(string untrustedContent, string sourceDescription);
 

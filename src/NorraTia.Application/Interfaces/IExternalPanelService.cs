@@ -1,8 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// T250 / US10a. The bidirectional hardware integration pivot (FR-091, FR-092,
-/// FR-093, FR-094).
+/// The bidirectional hardware integration pivot.
 ///
 /// Two traffic styles flow through one service:
 ///

@@ -91,7 +91,7 @@ public interface IFeatureService
 
     /// <summary>
     /// Get the subscription info for a specific user.
-    /// Used for subscription lapse date lookups (FR-045).
+    /// Used for subscription lapse date lookups.
     /// </summary>
     Task<SubscriptionInfo?> GetSubscriptionAsync(Guid userId);
 }

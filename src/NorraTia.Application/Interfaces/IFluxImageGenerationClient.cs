@@ -10,7 +10,7 @@ namespace NorraTia.Application.Interfaces;
 /// latency is ever felt by a player - the Ollama orchestrator generates
 /// synchronously, but Flux generation is dispatched from the HTTP handler on a
 /// background task inside GenerateEraAssetsCommand (crosscut OfflineAIAgent.md
-/// crosscut-1, FR-062, SC-010).
+/// crosscut-1).
 /// </summary>
 public interface IFluxImageGenerationClient
 {

@@ -3,7 +3,7 @@ using NorraTia.Application.DTOs.Simulation;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// T026d / US1. Reports the running Era's game-time, which station flips are
+/// Reports the running Era's game-time, which station flips are
 /// available, and the day's traffic summary. Used by the workspace ticker
 /// strip and the OperationsClock.
 /// </summary>

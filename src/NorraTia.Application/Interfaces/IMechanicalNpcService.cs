@@ -11,7 +11,7 @@ namespace NorraTia.Application.Interfaces;
 public interface IMechanicalNpcService
 {
     // ══════════════════════════════════════════════════════════
-    // ORDER-016: Mechanical Officer core methods
+    // Mechanical Officer core methods
     // ══════════════════════════════════════════════════════════
 
     /// <summary>Evaluate overall mechanical desk state and issue situational commands</summary>

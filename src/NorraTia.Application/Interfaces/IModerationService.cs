@@ -10,7 +10,7 @@ namespace NorraTia.Application.Interfaces;
 /// </summary>
 public interface IModerationService
 {
-    // ORDER-067: Content Reporting
+    // Content Reporting
     /// <summary>
     /// Reports content for moderation review
     /// Why: Users need ability to flag inappropriate content for moderator attention
@@ -43,7 +43,7 @@ public interface IModerationService
         int pageSize = 20,
         CancellationToken cancellationToken = default);
 
-    // ORDER-068: User Bans and Mutes
+    // User Bans and Mutes
     /// <summary>
     /// Bans or mutes a user from timeline interactions
     /// Why: Repeat offenders need to be restricted from platform features
@@ -81,7 +81,7 @@ public interface IModerationService
         Guid userId,
         CancellationToken cancellationToken = default);
 
-    // ORDER-069: Content Visibility and Filtering
+    // Content Visibility and Filtering
     /// <summary>
     /// Checks if a user is banned
     /// Why: Need quick check before allowing access

@@ -1,6 +1,6 @@
 namespace NorraTia.Application.Interfaces;
 
-// ORDER-1 / ORDER-13: resolves the user's relationship to a museum and the
+// Resolves the user's relationship to a museum and the
 // resulting permission flags. userId is nullable to support anonymous /
 // public reads.
 public interface IMuseumAccessGuard

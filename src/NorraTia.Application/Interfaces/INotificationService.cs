@@ -10,7 +10,7 @@ namespace NorraTia.Application.Interfaces;
 /// </summary>
 public interface INotificationService
 {
-    // ORDER-064: Send Notifications
+    // Send Notifications
     /// <summary>
     /// Sends system notification to user
     /// Why: System needs to communicate important events to users
@@ -46,7 +46,7 @@ public interface INotificationService
         NotificationType type,
         CancellationToken cancellationToken = default);
 
-    // ORDER-064: Get Notifications
+    // Get Notifications
     /// <summary>
     /// Gets notifications for a user with filtering
     /// Why: Users need to see their notifications organized by read/unread status
@@ -75,7 +75,7 @@ public interface INotificationService
         int count = 5,
         CancellationToken cancellationToken = default);
 
-    // ORDER-065: Notification Actions
+    // Notification Actions
     /// <summary>
     /// Marks notification as read
     /// Why: Users need to clear notification badge and mark as seen
@@ -141,7 +141,7 @@ public interface INotificationService
         Guid notificationId,
         CancellationToken cancellationToken = default);
 
-    // ORDER-066: Notification Preferences
+    // Notification Preferences
     /// <summary>
     /// Gets user's notification preferences
     /// Why: Users control which notifications they receive and how
@@ -178,7 +178,7 @@ public interface INotificationService
         string deviceToken,
         CancellationToken cancellationToken = default);
 
-    // ORDER-072: Push Notifications
+    // Push Notifications
     /// <summary>
     /// Broadcasts notification to user
     /// </summary>

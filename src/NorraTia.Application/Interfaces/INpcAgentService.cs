@@ -4,7 +4,7 @@ using NorraTia.Domain.Enums;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// NPC agent service interface for P2-NPC-AGENTS
+/// NPC agent service interface
 /// Handles NPC conversation generation, decision-making, and handoff briefings using LLM and memory
 /// </summary>
 public interface INpcAgentService

@@ -4,7 +4,7 @@ using NorraTia.Domain.Enums;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// NPC memory service interface for P2-NPC-AGENTS
+/// NPC memory service interface
 /// Handles memory storage, retrieval, and context management for NPC agents
 /// </summary>
 public interface INpcMemoryService

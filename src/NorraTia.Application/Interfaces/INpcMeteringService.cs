@@ -4,7 +4,7 @@ using NorraTia.Domain.Enums;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// NPC metering service interface for P3-NPC-METERING
+/// NPC metering service interface
 /// Handles subscription tier enforcement, usage limits, and credit billing for NPC interactions
 /// </summary>
 public interface INpcMeteringService

@@ -3,7 +3,7 @@ using NorraTia.Domain.Enums;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// NPC model router interface for P1-NPC-FOUND
+/// NPC model router interface
 /// Handles model tier selection, fallback logic, and credit calculation for NPC interactions
 /// </summary>
 public interface INpcModelRouter

@@ -1,12 +1,12 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Issue #71 Move 3 foundation. Read-only observation methods on
-/// top of the TRIP receipt feed. This is Track 1 of Move 3 (the
+/// Read-only observation methods on
+/// top of the TRIP receipt feed (the read side of the
 /// Operations Center) — see RAILCOMMAND_BLUEPRINT.md sections 5-6
 /// for the full feature spec.
 ///
-/// Track 2 (writes) lands separately and adds:
+/// The write side lands separately and adds:
 ///   AssignCrewAsync, AssignPowerAsync, ResolveConflictAsync
 /// Pattern is the same as TripService: queue an action via the
 /// existing TRIP endpoints, stream status, return the receipt.
@@ -19,7 +19,7 @@ namespace NorraTia.Application.Interfaces;
 public interface IOperationsCenterService
 {
     /// <summary>
-    /// #71 Move 3 Update 2. Per-account roster carrying every
+    /// Per-account roster carrying every
     /// crew, every power, every yard. Shape:
     /// {
     ///   accountId, generatedAt,
@@ -41,7 +41,7 @@ public interface IOperationsCenterService
     /// Crew rows include 10 new fields (per-crew readiness state,
     /// fatigue clock, score, refusal reason, last-home record) so
     /// the Crew Board can render the full constraint picture from
-    /// one fetch. Power rows still rely on the #70 lifecycle replay
+    /// one fetch. Power rows still rely on the lifecycle replay
     /// since the constraint state for power is dispatch/service-only
     /// (no roster-availability gate); Operations Center replays the
     /// receipt feed to resolve current status.
@@ -49,16 +49,16 @@ public interface IOperationsCenterService
     Task<string> GetOperationsCenterRosterAsync(Guid accountId);
 
     /// <summary>
-    /// Operations Center (Move 3 Track 1). Cross-scope visibility
+    /// Operations Center. Cross-scope visibility
     /// for in-flight trains — RailCommand's own dispatches AND
-    /// shipper "Submit" uploads — replayed through the #70 lifecycle
+    /// shipper "Submit" uploads — replayed through the lifecycle
     /// state machine. Shape:
     /// { trains: [{trainSymbol, accountId, accountName, phase,
     ///            eventCount, firstEventAt, lastEventAt,
     ///            aggregateStatus, assignedOperatorUserId,
     ///            outcome, outcomeAt, holdReason}] }
     ///
-    /// Each train's phase comes from ComputePhase() — the #70
+    /// Each train's phase comes from ComputePhase() — the
     /// lifecycle is the source of truth; the Operations Center
     /// surface is just a cross-scope view onto the same data.
     /// scheduled_for is honored: trains scheduled in the future
@@ -68,7 +68,7 @@ public interface IOperationsCenterService
     Task<string> GetOperationsCenterTrainsAsync(Guid accountId);
 
     /// <summary>
-    /// Phase 3 of #108 — Audit Log home. Email-and-DocuSign grade read-side
+    /// Audit Log home. Email-and-DocuSign grade read-side
     /// audit trail for the tenant. Reads every receipt carrying
     /// <c>event=AuditEvent</c> subjecting this tenant, optionally filtered by
     /// actor and event-type prefix, sorted most-recent-first.

@@ -83,7 +83,7 @@ public interface IPublicPageService
     Task<IEnumerable<PublicRailroadPage>> GetPagesByScaleAsync(string scale);
     Task<IEnumerable<PublicRailroadPage>> GetPagesByEraAsync(string era);
 
-    // === Phase 17: Media & Engagement ===
+    // === Media & Engagement ===
 
     // Blog
     Task<IEnumerable<PublicPageBlogPost>> GetBlogPostsAsync(Guid pageId, bool publishedOnly = true);

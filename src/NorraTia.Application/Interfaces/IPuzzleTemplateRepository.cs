@@ -5,8 +5,6 @@ namespace NorraTia.Application.Interfaces;
 
 /// <summary>
 /// Repository for puzzle template CRUD and targeted queries.
-///
-/// Wave 34, Phase P1.
 /// </summary>
 public interface IPuzzleTemplateRepository : IRepository<PuzzleTemplate>
 {

@@ -63,7 +63,7 @@ public interface IQrCodeService
     /// <returns>Rolling stock ID if found, null otherwise</returns>
     Guid? ExtractRollingStockIdFromUrl(string qrCodeUrl);
 
-    // ==================== CLEAN DTO-BASED METHODS (Wave 32) ====================
+    // ==================== CLEAN DTO-BASED METHODS ====================
 
     /// <summary>
     /// Generate QR code for a rolling stock item via the QrCode domain entity.

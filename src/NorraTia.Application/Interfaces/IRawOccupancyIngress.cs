@@ -2,7 +2,7 @@ namespace NorraTia.Application.Interfaces;
 
 /// <summary>
 /// Allows TCP ingress hosts to asynchronously dispatch decoded occupancy events
-/// over an in-memory channel to consumer background workers. Wave 41.
+/// over an in-memory channel to consumer background workers.
 /// </summary>
 public interface IRawOccupancyIngress
 {

@@ -5,7 +5,6 @@ namespace NorraTia.Application.Interfaces;
 
 /// <summary>
 /// Service for registering and managing named routes per layout.
-/// Wave 34, Phase R1.
 ///
 /// Each layout has its own set of routes.  A route has a unique ID, start/end
 /// elements, an ordered list of track elements (which may include turnout

@@ -2,7 +2,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Wave 35 Phase P7: Serializes and encrypts RSCAL package data into binary format.
+/// Serializes and encrypts RSCAL package data into binary format.
 /// </summary>
 public interface IRscalBinaryWriter
 {

@@ -3,7 +3,7 @@ using System;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Wave 35 Phase P7: Serializes RSPKG package data into the binary format.
+/// Serializes RSPKG package data into the binary format.
 /// Header contains: package magic, version, orgId, checksum, and offset/size table.
 /// </summary>
 public interface IRspkgBinaryWriter

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Wave 35 Phase P7: Contract for a package content section provider.
+/// Contract for a package content section provider.
 /// Contributors are resolved by DI and executed in <see cref="Order"/> during bundle assembly.
 /// </summary>
 public interface IRspkgContentContributor

@@ -3,7 +3,7 @@ using NorraTia.Domain.Entities;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Wave 35 Phase P7: RSPKG encryption and license signing service.
+/// RSPKG encryption and license signing service.
 /// Uses AES-256-GCM for payload encryption and ECDSA P-256 for license signing.
 /// </summary>
 public interface IRspkgCryptoService

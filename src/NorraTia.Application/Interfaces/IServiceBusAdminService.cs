@@ -6,7 +6,7 @@ namespace NorraTia.Application.Interfaces;
 
 /// <summary>
 /// Service for Azure Service Bus queue administration and monitoring.
-/// Task #384 - Queue administration dashboard.
+/// Queue administration dashboard.
 /// </summary>
 public interface IServiceBusAdminService
 {

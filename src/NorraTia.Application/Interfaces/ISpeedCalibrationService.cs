@@ -7,7 +7,7 @@ namespace NorraTia.Application.Interfaces;
 /// Implements JMRI's block-transit-timing speed calibration workflow: record transit
 /// times at several DCC speed steps, derive each block's speed factor, and apply it
 /// to the train's SimulationExecution. See project_jmri_speed_calibration.md and
-/// RAILCOMMAND_STREAMING_ENGINE_ROADMAP.md Phase 4.
+/// RAILCOMMAND_STREAMING_ENGINE_ROADMAP.md.
 /// </summary>
 public interface ISpeedCalibrationService
 {

@@ -6,7 +6,7 @@ namespace NorraTia.Application.Interfaces;
 /// <summary>
 /// JMRI's "Spontaneous Run" simulator (simulator.SpontaneousRun) — automatically
 /// generates train runs between random block pairs across a layout. See
-/// project_jmri_spontaneous_run_port.md and RAILCOMMAND_STREAMING_ENGINE_ROADMAP.md Phase 6.
+/// project_jmri_spontaneous_run_port.md and RAILCOMMAND_STREAMING_ENGINE_ROADMAP.md.
 /// </summary>
 public interface ISpontaneousRunService
 {

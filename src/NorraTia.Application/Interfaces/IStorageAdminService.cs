@@ -6,7 +6,7 @@ namespace NorraTia.Application.Interfaces;
 
 /// <summary>
 /// Service for Azure Blob Storage administration and monitoring.
-/// Task #385 - Storage monitoring dashboard.
+/// Storage monitoring dashboard.
 /// </summary>
 public interface IStorageAdminService
 {

@@ -92,7 +92,7 @@ namespace NorraTia.Application.Interfaces
         /// <returns>Number of files deleted</returns>
         Task<int> DeleteFolderAsync(string folderPrefix, CancellationToken cancellationToken = default);
 
-        // New methods (Task #371 - Photo uploads and file storage)
+        // New methods (Photo uploads and file storage)
 
         /// <summary>
         /// Upload a photo with organization context and automatic path generation.
@@ -160,7 +160,7 @@ namespace NorraTia.Application.Interfaces
         /// <returns>Signed URL with SAS token</returns>
         string GetSignedUrl(string fileUrl, int expirationHours = 1);
 
-        // --- Task #381: Receipt & Attachment Storage ---
+        // --- Receipt & Attachment Storage ---
 
         /// <summary>
         /// Download a file together with its content type.
@@ -187,7 +187,7 @@ namespace NorraTia.Application.Interfaces
         /// </summary>
         Task<StorageStatistics> GetStorageStatisticsAsync(Guid organizationId);
 
-        // --- Task #368: Automatic Thumbnail Generation ---
+        // --- Automatic Thumbnail Generation ---
 
         /// <summary>
         /// Generate and upload an optimized thumbnail for an image.

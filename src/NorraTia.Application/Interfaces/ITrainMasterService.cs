@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// #125 train-master agent. Runs continuously inside RailCommand and continuously asks
+/// Train-master agent. Runs continuously inside RailCommand and continuously asks
 /// "does this train need a decision right now?" — idle crews with booked dispatches,
 /// idle powers with nothing scheduled, weather-impacted yards, crew-call expirations.
 /// Decisions surface as natural-language narratives the dispatcher can read, accept,
@@ -49,7 +49,7 @@ public interface ITrainMasterService
     /// enrollment-active AND has paying users OR sandbox credits remain).
     ///
     /// <para>
-    /// Issue #108 Activation B (May 28, 2026). When <paramref name="accountIdFilter"/>
+    /// When <paramref name="accountIdFilter"/>
     /// is supplied, the scan iterates only over that list — bypassing whatever
     /// the predicate would have included. Lets the host control per-account
     /// stand-down at scale. Optional; null keeps the existing &quot;every

@@ -3,7 +3,7 @@ using NorraTia.Application.Common.Behaviors;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Phase 29 (ADR-0167 S3): UE5 command router.
+/// ADR-0167 S3: UE5 command router.
 ///
 /// The typed router is the single chokepoint between NorraTia and UE5.
 /// Every physical-world command flows through IUe5CommandWriter.

@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// Phase 24 Stage 2a: TrainMaster action model.
+/// TrainMaster action model.
 /// </summary>
 public record TrainMasterAction
 {
@@ -22,7 +22,7 @@ public record TrainMasterAction
 }
 
 /// <summary>
-/// Phase 24 Stage 2a: TrainMaster tool metadata.
+/// TrainMaster tool metadata.
 /// </summary>
 public record TrainMasterTool
 {

@@ -15,7 +15,7 @@ public class TrainSetRequest
 // ─── Train Set Domain Model ──────────────────────────────────────────────────
 
 /// <summary>
-/// Phase 24 Stage 2g: Train Set / Consist definition.
+/// Train Set / Consist definition.
 /// A train set is an ordered arrangement of vehicles (locomotives + cars)
 /// that functions as a single operating unit.
 /// </summary>

@@ -5,7 +5,7 @@ namespace NorraTia.Application.Interfaces;
 // ─── Turntable Domain ─────────────────────────────────────────────────────────
 
 /// <summary>
-/// Phase 24 Stage 2g: Turntable (circular transfer table) definition.
+/// Turntable (circular transfer table) definition.
 /// A turntable consists of a central pivot, a bridge that spans it,
 /// and multiple radial track positions around its perimeter.
 /// The bridge rotates to align different tracks with approach tracks.
