@@ -11,7 +11,7 @@ using NorraTia.Domain.Enums.RailCommand;
 /// <summary>
 /// <b>B2 — Incident cascade dispatcher.</b> A matched rule opens an incident
 /// chain (a fresh root <see cref="OperationsEvent"/> + <see cref="IncidentChain"/>)
-/// and appends its first step, writing the FR-22 <see cref="OperationsEvent"/> rows +
+/// and appends its first step, writing the <see cref="OperationsEvent"/> rows +
 /// the chain/event rows the chain viewer + outcomes bridge read (ADR-0175 §7.3).
 /// </summary>
 public sealed class B2IncidentCascadeDispatcher : BridgeDispatcherBase

@@ -12,7 +12,7 @@ using NorraTia.Domain.Entities.RailCommand.Engineering;
 
 /// <summary>
 /// Out-of-tick direct event emission for the two engineering events that are
-/// produced outside the per-edge evaluation loop. Each method writes the FR-22
+/// produced outside the per-edge evaluation loop. Each method writes the
 /// append-only OperationsEvent audit row, then hands the signal to the
 /// orchestrator which dispatches any matching causal rule.
 ///

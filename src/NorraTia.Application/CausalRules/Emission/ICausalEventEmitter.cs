@@ -5,7 +5,7 @@ namespace NorraTia.Application.CausalRules.Emission;
 
 /// <summary>
 /// Canonical event-type constants the engineering slices emit (ADR-0189 §2).
-/// One place to keep the AT-026 A.9 <c>TrackEdge → SlowOrderIssued (200 ms)</c>
+/// One place to keep the <c>TrackEdge → SlowOrderIssued (200 ms)</c>
 /// and <c>TrackEdge → TrackConditionRed (100 ms)</c> chains aligned with the
 /// producer side.
 /// </summary>

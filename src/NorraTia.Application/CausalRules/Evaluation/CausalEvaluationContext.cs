@@ -10,7 +10,7 @@ using NorraTia.Domain.Enums.RailCommand;
 /// Per-evaluation context threaded into every BT node. Carries the
 /// simulation's deterministic <see cref="Random"/> (ADR-0192; never
 /// <c>Random.Shared</c>), the current bounded-context reads, and the
-/// ADR-0175 M4 Wave 2 bridge read callbacks.
+/// ADR-0175 bridge read callbacks.
 ///
 /// <para><b>Why a record-shaped type vs. a mutable POCO.</b> Behavior
 /// trees are commonly authored with mutable state (Unity/UE4 patterns);
@@ -21,14 +21,14 @@ using NorraTia.Domain.Enums.RailCommand;
 ///
 /// <para><b>Why callbacks vs. direct DbContext access.</b> Behavior
 /// trees are reusable across the simulator's per-edge evaluation loop
-/// (ADR-0144 §5 + ADR-0175 M4 Wave 2); each Condition would otherwise
+/// (ADR-0144 §5 + ADR-0175); each Condition would otherwise
 /// open its own DB round trip on every edge per tick. The callback
 /// shape lets the host surface a fast in-memory cached snapshot at
 /// tick-time and (optionally) fall through to SQL on cache miss. When a
 /// callback is not supplied, a zero-returning default is used.</para>
 ///
-/// <para>The ADR-0175 Wave 2 delegate family stays scoped to the seven
-/// <c>CausalMetrics</c> wire names; the M4 Wave 2 <see cref="AccumulatorReader"/> path is
+/// <para>The ADR-0175 delegate family stays scoped to the seven
+/// <c>CausalMetrics</c> wire names; the <see cref="AccumulatorReader"/> path is
 /// independent + opaque (caller-supplied metric names).</para>
 /// </summary>
 public sealed class CausalEvaluationContext
@@ -42,28 +42,28 @@ public sealed class CausalEvaluationContext
     /// </summary>
     public Random Rng { get; }
 
-    /// <summary>Simulation-clock instant in UTC (NOT wall-clock — ADR-0175 M4 Wave 2 G3 reconciliation).</summary>
+    /// <summary>Simulation-clock instant in UTC (NOT wall-clock — ADR-0175 G3 reconciliation).</summary>
     public DateTime SimTimeUtc { get; }
 
     /// <summary>Active RailroadEra (ADR-0182). Behavior trees that need era-gating MUST consult this, not a numeric era id.</summary>
     public RailroadEra Era { get; }
 
-    /// <summary>ADR-0175 M4 Wave 2: reads the named cumulative accumulator (e.g. <c>"accumulators:revenue-to-date"</c>).</summary>
+    /// <summary>ADR-0175: reads the named cumulative accumulator (e.g. <c>"accumulators:revenue-to-date"</c>).</summary>
     public Func<string, decimal> AccumulatorReader { get; }
 
-    /// <summary>ADR-0175 M4 Wave 2: reads the accumulator's delta since the supplied prior sim-tick anchor.</summary>
+    /// <summary>ADR-0175: reads the accumulator's delta since the supplied prior sim-tick anchor.</summary>
     public Func<string, DateTime, decimal> AccumulatorDeltaReader { get; }
 
-    /// <summary>ADR-0175 M4 Wave 2: reads the rolling-window sample (trailing N ticks).</summary>
+    /// <summary>ADR-0175: reads the rolling-window sample (trailing N ticks).</summary>
     public Func<string, int, decimal> RollingWindowReader { get; }
 
-    /// <summary>ADR-0175 M4 Wave 2: reads a percentile of the accumulator's recent population.</summary>
+    /// <summary>ADR-0175: reads a percentile of the accumulator's recent population.</summary>
     public Func<string, decimal, decimal> AccumulatorPercentileReader { get; }
 
-    /// <summary>ADR-0175 M4 Wave 2: reads the bridge's current aggregate state value.</summary>
+    /// <summary>ADR-0175: reads the bridge's current aggregate state value.</summary>
     public Func<BridgeKind, decimal> BridgeStateReader { get; }
 
-    /// <summary>ADR-0175 M4 Wave 2: reads the bridge's designated rollup metric over the supplied trailing window.</summary>
+    /// <summary>ADR-0175: reads the bridge's designated rollup metric over the supplied trailing window.</summary>
     public Func<BridgeKind, int, decimal> BridgeRollupReader { get; }
 
     /// <summary>
