@@ -127,7 +127,7 @@ public class ProcessBatchItemCommandHandler : ICommandHandler<ProcessBatchItemCo
             await _context.SaveChangesAsync(cancellationToken);
 
             // Analyze the image with the Vision AI service
-            // Uses a linked timeout (REQ-VIS-NF-006): the shorter of 2 minutes or caller cancellation
+            // Uses a linked timeout: the shorter of 2 minutes or caller cancellation
             VisionAnalysisDto analysisDto;
             try
             {

@@ -13,7 +13,7 @@ namespace NorraTia.Application.Commands.Crew;
 /// <summary>
 /// Assigns a crew member to drive a specific train's locomotive.
 ///
-/// Safety checks (per roadmap Phase 2 + RT-005 acceptance):
+/// Safety checks:
 ///   - Crew status must be Available
 ///   - Crew must be qualified for the requested role (HOS-02)
 ///   - Crew must not already have an Active assignment (one engineer per locomotive)

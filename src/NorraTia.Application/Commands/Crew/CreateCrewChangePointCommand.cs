@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging;
 namespace NorraTia.Application.Commands.Crew;
 
 /// <summary>
-/// Creates a new crew-change point for a layout (RT-015).
+/// Creates a new crew-change point for a layout.
 /// </summary>
 public class CreateCrewChangePointCommand : ICommand<Result<CrewChangePointDto>>
 {

@@ -28,7 +28,7 @@ public class CompleteDashboardTourResult
 
 /// <summary>
 /// Handler for CompleteDashboardTourCommand.
-/// Records the timestamp on UserPreference.DashboardTourCompletedAt (UD-069).
+/// Records the timestamp on UserPreference.DashboardTourCompletedAt.
 /// </summary>
 public class CompleteDashboardTourCommandHandler : ICommandHandler<CompleteDashboardTourCommand, CompleteDashboardTourResult>
 {

@@ -3,7 +3,7 @@ using FluentValidation;
 namespace NorraTia.Application.Commands.Decoders
 {
     /// <summary>
-    /// Shared FluentValidation rules for decoder configuration CV inputs (FR-004, FR-008, FR-011).
+    /// Shared FluentValidation rules for decoder configuration CV inputs.
     /// Used by both create and update commands to keep validation consistent across
     /// the BEMF quick start, full CV form, and company change flows.
     /// </summary>

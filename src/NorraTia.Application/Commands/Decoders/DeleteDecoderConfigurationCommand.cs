@@ -26,7 +26,7 @@ namespace NorraTia.Application.Commands.Decoders
     }
 
     /// <summary>
-    /// Handler that soft-deletes a decoder configuration (FR-009b).
+    /// Handler that soft-deletes a decoder configuration.
     /// </summary>
     public class DeleteDecoderConfigurationCommandHandler : ICommandHandler<DeleteDecoderConfigurationCommand, DeleteDecoderConfigurationResult>
     {

@@ -22,7 +22,7 @@ namespace NorraTia.Application.Commands.Decoders
         
         /// <summary>
         /// True when the identity fields (family/model/comment/manufacturer/version)
-        /// should be persisted from this command. False (FR-004b) leaves the stored
+        /// should be persisted from this command. False leaves the stored
         /// identity untouched while still allowing CV / function updates to save.
         /// </summary>
         public bool UpdateIdentity { get; set; }
@@ -100,7 +100,7 @@ namespace NorraTia.Application.Commands.Decoders
                 };
             }
 
-            // Persist identity only when the caller explicitly opted in (FR-004b).
+            // Persist identity only when the caller explicitly opted in.
             if (command.UpdateIdentity)
             {
                 config.SetDecoderIdentity(
@@ -137,7 +137,7 @@ namespace NorraTia.Application.Commands.Decoders
             }
 
             // CV value and function label JSON blobs are orthogonal to identity and
-            // DCC address, so update them independently of FR-004b gating.
+            // DCC address, so update them independently of the UpdateIdentity gating.
             if (command.CvValuesJson != null)
             {
                 config.SetCvValues(command.CvValuesJson);
@@ -206,7 +206,7 @@ namespace NorraTia.Application.Commands.Decoders
                 .InclusiveBetween(0, 255).WithMessage("Decoder version (CV7) must be between 0 and 255")
                 .When(x => x.DecoderVersion.HasValue);
 
-            // FR-011: Validate BEMF/speed control bytes in the 0-255 range.
+            // Validate BEMF/speed control bytes in the 0-255 range.
             DecoderConfigurationValidationRules.ApplyVoltageAndRateRules(
                 this,
                 c => c.StartVoltage,

@@ -95,7 +95,7 @@ public class SubmitCarrierInterchangeRequestCommandHandler
                 "Carrier is not published; it cannot be requested for interchange.");
         }
 
-        // OwnerResolution: prefer Carrier.OrganizationId (canonical post Phase 5b).
+        // OwnerResolution: prefer Carrier.OrganizationId (canonical).
         // Curated global / system-shared carriers (OrganizationId == null) require
         // a real owner before a connection can anchor against them; refuse here.
         if (carrier.OrganizationId is not { } ownerOrg)

@@ -11,7 +11,7 @@ using NorraTia.SharedKernel;
 
 /// <summary>
 /// UPSERT of a row in
-/// <c>econ.dp_data_source_registrations</c> (Phase 1.3.a.2 item 7c).
+/// <c>econ.dp_data_source_registrations</c>.
 ///
 /// Idempotent: re-running updates the existing row matched by
 /// <see cref="SourceKey"/> and <see cref="OrganizationId"/>

@@ -87,7 +87,7 @@ public class CreateOrganizationCommandHandler : ICommandHandler<CreateOrganizati
             await _unitOfWork.CommitAsync(cancellationToken);
 
             // Provision OrgSystem default RuleSession so System.* / Tenant.Id roles
-            // resolve on the next request. 005F FR-4.
+            // resolve on the next request.
             try
             {
                 // Runs only after the commit, so the organization id exists when the session is

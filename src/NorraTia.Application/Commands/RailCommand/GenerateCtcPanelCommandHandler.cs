@@ -11,7 +11,7 @@ namespace NorraTia.Application.Commands.RailCommand;
 
 /// <summary>
 /// Command handler that auto-generates a CTC panel from a graph&apos;s node/edge
-/// structure (Phase 9e) — sits alongside <see cref="ImportJmriToGraphCommandHandler"/>
+/// structure — sits alongside <see cref="ImportJmriToGraphCommandHandler"/>
 /// as a second entry point for CTC panel creation.
 /// </summary>
 public class GenerateCtcPanelCommandHandler : ICommandHandler<GenerateCtcPanelCommand, GenerateCtcPanelResult>
@@ -67,7 +67,7 @@ public class GenerateCtcPanelCommandHandler : ICommandHandler<GenerateCtcPanelCo
             .ToListAsync(cancellationToken);
 
         // Project entities into the plain DTOs the pure-function generator works on
-        // (Phase 9d's JmriToGraphConverter pattern) so the Application project doesn't
+        // (the JmriToGraphConverter pattern) so the Application project doesn't
         // depend on any Blazor/framework type.
         var nodeDtos = nodes.Select(n => new GraphNodeDto
         {

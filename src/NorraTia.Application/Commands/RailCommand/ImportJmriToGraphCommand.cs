@@ -3,7 +3,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Commands.RailCommand;
 
 /// <summary>
-/// Re-imports a layout's JMRI panel XML (Phase 9d): re-converts it into a fresh node/edge
+/// Re-imports a layout's JMRI panel XML: re-converts it into a fresh node/edge
 /// graph, replacing whatever the layout currently has. The XML comes from the
 /// caller — the wizard's same-session just-imported XML or the user's just-selected new
 /// file — never from a server-side file path, so this handler needs no jmri_config.

@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 namespace NorraTia.Application.Commands.RailCommand;
 
 /// <summary>
-/// Re-import (Phase 9d): replaces the layout's current node/edge graph with a fresh import
+/// Re-import: replaces the layout's current node/edge graph with a fresh import
 /// of its stored JMRI panel XML (e.g. after a JMRI change), converting first as a validation
 /// step so a failed conversion leaves the existing graph untouched.
 /// </summary>

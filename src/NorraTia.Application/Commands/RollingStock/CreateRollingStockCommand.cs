@@ -72,7 +72,7 @@ public class CreateRollingStockCommand : ICommand<CreateRollingStockResult>
     public string? CustomIdentifierType { get; set; }
     public Guid? PrototypeId { get; set; }
 
-    // Stage 17: Vision Analysis Audit Persistence
+    // Vision Analysis Audit Persistence
     public VisionAnalysisDto? VisionAnalysis { get; set; }
     /// <summary>
     /// Nullable decimal; it stays null when no prototype match was scored.

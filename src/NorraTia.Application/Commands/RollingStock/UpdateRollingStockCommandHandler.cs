@@ -186,7 +186,7 @@ public class UpdateRollingStockCommandHandler : ICommandHandler<UpdateRollingSto
             }
 
             // Update classification — leave untouched when the caller omits it, otherwise a
-            // second mobile submit (no category) would NULL a user-chosen category (DR-23).
+            // second mobile submit (no category) would NULL a user-chosen category.
             if (command.CategoryId.HasValue || command.SubTypeId.HasValue)
             {
                 // SubTypeId is passed as supplied, not merged, so sending only CategoryId hands a

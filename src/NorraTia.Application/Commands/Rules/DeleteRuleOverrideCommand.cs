@@ -6,7 +6,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Commands.Rules;
 
 /// <summary>
-/// Soft-deletes a tenant rule override. PUBLIC-RULEBOOK-ENGINE Phase B: Override management UI.
+/// Soft-deletes a tenant rule override (override management UI).
 /// </summary>
 public sealed record DeleteRuleOverrideCommand : ICommand<Result<bool>>
 {

@@ -6,7 +6,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Commands.Rules;
 
 /// <summary>
-/// Toggles the Disabled flag on a tenant rule override. PUBLIC-RULEBOOK-ENGINE Phase B.
+/// Toggles the Disabled flag on a tenant rule override.
 /// </summary>
 public sealed record ToggleRuleOverrideDisabledCommand : ICommand<Result<bool>>
 {

@@ -221,7 +221,7 @@ public class AnalyzePhotoCommandHandler : ICommandHandler<AnalyzePhotoCommand, A
                     var serializedResults = JsonSerializer.Serialize(analysisResult);
                     photo.UpdateAnalysisResults(serializedResults, VisionProcessingStatus.Completed, null, null, null);
 
-                    // TRACK REAL COST (Phase 3.3 - vision-platform rollup)
+                    // TRACK REAL COST (vision-platform rollup)
                     var analysisLog = VisionAnalysisLog.Create(
                         photo.OrganizationId,
                         "auto-batch",
@@ -552,7 +552,7 @@ public class AnalyzePhotoCommandHandler : ICommandHandler<AnalyzePhotoCommand, A
     {
         try
         {
-            // Get IPrototypeMatchingService from service provider (Phase 7.8)
+            // Get IPrototypeMatchingService from service provider
             var prototypeService = _serviceProvider.GetService<IPrototypeMatchingService>();
             if (prototypeService == null || string.IsNullOrWhiteSpace(analysisResult.ReportingMark))
             {

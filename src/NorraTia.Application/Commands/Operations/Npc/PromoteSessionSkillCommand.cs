@@ -11,7 +11,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Commands.Operations.Npc;
 
 /// <summary>
-/// ADR-0180 Phase 2 — owner-gated promotion of a demo session skill to the organization's
+/// ADR-0180 — owner-gated promotion of a demo session skill to the organization's
 /// venue playbook (the role/era baseline, ADR-0176 D3/D4): load the candidate, create the
 /// baseline, and mark the source skill Promoted in one SaveChangesAsync. Only an
 /// organization Owner (OrganizationRole.Owner) may call this handler — the caller supplies
