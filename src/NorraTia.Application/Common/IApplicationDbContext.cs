@@ -558,7 +558,7 @@ public interface IApplicationDbContext
     DbSet<Domain.Entities.Dpp.DppSyncLog> DppSyncLogs { get; }
     DbSet<Domain.Entities.Dpp.DppWebhookEvent> DppWebhookEvents { get; }
     DbSet<Domain.Entities.Dpp.DppBackgroundJob> DppBackgroundJobs { get; }
-    // DPP Content Generation Engine (Phase 1 foundation)
+    // DPP Content Generation Engine
     DbSet<Domain.Entities.Dpp.DppGenerationJob> DppGenerationJobs { get; }
     DbSet<Domain.Entities.Dpp.DppGenerationResult> DppGenerationResults { get; }
     DbSet<Domain.Entities.Dpp.DppConfiguration> DppConfigurations { get; }

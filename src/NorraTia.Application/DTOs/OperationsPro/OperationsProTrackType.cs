@@ -2,7 +2,6 @@ namespace NorraTia.Application.DTOs.OperationsPro;
 
 /// <summary>
 /// Type of switching track at a facility.
-/// Added in Phase 2.3.
 /// </summary>
 public enum OperationsProTrackType
 {

@@ -3,7 +3,7 @@ using NorraTia.Domain.Enums;
 namespace NorraTia.Application.DTOs.Rules;
 
 /// <summary>
-/// Slice 3f — display projection of a single
+/// Display projection of a single
 /// <see cref="NorraTia.Domain.Entities.Reference.SystemRulebookDiffEntry"/>
 /// row. Surfaced through the bundle-admin Diff view so Super Admins can
 /// audit AI-proposed revision changes before approving / rejecting.
@@ -60,7 +60,7 @@ public sealed record RuleDiffEntryDto(
     DateOnly? SupersedesEffectiveToHint,
 
     /// <summary>
-    /// Slice 3f vocabulary checks. Empty when the rule passes. Same
+    /// Vocabulary checks. Empty when the rule passes. Same
     /// shape as <see cref="NorraTia.Domain.Entities.Reference.SystemRulebookDiffEntry.ValidationIssuesJson"/>.
     /// </summary>
     IReadOnlyList<RuleValidationIssueDto> ValidationIssues);

@@ -1,7 +1,7 @@
 namespace NorraTia.Application.DTOs.Rules;
 
 /// <summary>
-/// Phase 11.6 — bundle-admin browser listing entry. One row per
+/// Bundle-admin browser listing entry. One row per
 /// blob in the Regulations container, paired with the bundle's
 /// most recent canonical (<see cref="UploadedAtUtc"/>) and an
 /// optional reference to the job that's currently parsing

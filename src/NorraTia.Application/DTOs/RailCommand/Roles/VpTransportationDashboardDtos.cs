@@ -25,7 +25,7 @@ public sealed record MaintenanceHistoryRowDto
 
 /// <summary>
 /// Strip of KPI tiles above the heat map: at-a-glance readouts for crew, power, and HOS state.
-/// Phase 5 §1.4.3.1 / §1.9.4.
+/// §1.4.3.1 / §1.9.4.
 /// </summary>
 public sealed record VpTransportationKpisDto(
     int ActiveRoutesCount,
