@@ -6,7 +6,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Queries.Economy;
 
 /// <summary>
-/// CRIT<A> #7 — answers the question "which carriers should I interchange with?"<A> Lists
+/// Answers the question "which carriers should I interchange with?"<A> Lists
 /// published, non-deleted carriers ordered by name, optionally narrowed to a single
 /// <see cref="InterchangeAccessPolicy"/>.
 /// <para>

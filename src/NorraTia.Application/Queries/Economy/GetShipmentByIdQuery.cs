@@ -6,7 +6,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Queries.Economy;
 
 /// <summary>
-/// CRIT<A> #4 (Slice 4a) — a shipment's through-route and which seats participated in it.
+/// A shipment's through-route and which seats participated in it.
 /// Caller-scoped: a tenant that did not participate gets "not found".
 /// </summary>
 public record GetShipmentByIdQuery : IQuery<Result<ShipmentLedgerDto>>

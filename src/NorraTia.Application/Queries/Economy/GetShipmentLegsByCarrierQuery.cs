@@ -7,7 +7,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Queries.Economy;
 
 /// <summary>
-/// CRIT<A> #4 (Slice 4a) — a carrier's ShipmentLeg work queue, ordered by scheduled start
+/// A carrier's ShipmentLeg work queue, ordered by scheduled start
 /// and optionally filtered by status. Tenant-scoped via the VisibleToTenant extension.
 /// </summary>
 public record GetShipmentLegsByCarrierQuery : IQuery<Result<IReadOnlyList<ShipmentLegDto>>>

@@ -96,7 +96,7 @@ public class GalleryLayoutDto
     public DateTime SharedAt { get; set; }
     public string AuthorOrganizationName { get; set; } = string.Empty;
 
-    // Phase 4: Multi-Railroad Support - Era & Prototype
+    // Multi-Railroad Support - Era & Prototype
     /// <summary>
     /// Primary railroad era for this layout.
     /// </summary>
@@ -107,7 +107,7 @@ public class GalleryLayoutDto
     /// </summary>
     public string? PrototypeRailroad { get; set; }
 
-    // Phase 8: Operations Support
+    // Operations Support
     /// <summary>
     /// Whether this layout supports operations sessions.
     /// </summary>
@@ -214,10 +214,10 @@ public class GetGalleryLayoutsQueryHandler : IQueryHandler<GetGalleryLayoutsQuer
                 ShareTags = l.ShareTags,
                 SharedAt = l.SharedAt!.Value,
                 AuthorOrganizationName = l.Organization != null ? l.Organization.Name : "Unknown",
-                // Phase 4: Era & Prototype
+                // Era & Prototype
                 PrimaryEra = l.PrimaryEra,
                 PrototypeRailroad = l.PrototypeRailroad,
-                // Phase 8: Operations
+                // Operations
                 SupportsOperations = l.SupportsOperations
             })
             .ToListAsync(cancellationToken);

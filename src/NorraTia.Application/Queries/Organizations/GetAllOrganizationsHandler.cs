@@ -10,7 +10,6 @@ namespace NorraTia.Application.Queries.Organizations;
 
 /// <summary>
 /// Handler for getting all organizations with filtering, search, and pagination.
-/// Phase 5 - Week 11 - Multi-Tenancy Foundation (RAIL-AUTH-WEEK11-003)
 ///
 /// Sys Admin endpoint that does NOT filter by organization_id.
 /// Returns OrganizationAdminDto instead of OrganizationDto for admin-specific fields.

@@ -133,7 +133,7 @@ public class GetTerritoryManagerQueryHandler : IQueryHandler<GetTerritoryManager
             .ToList();
 
         // Layout "type" is derived from what the validated graph contains — the layout
-        // entity itself stores no semantic type (TRD002 Phase 2 note).
+        // entity itself stores no semantic type.
         var countsQuery = _context.LayoutGraphNodes.Where(n => n.LayoutId == query.LayoutId && n.DeletedAt == null);
         if (tenantId.HasValue)
             countsQuery = countsQuery.Where(n => n.OrganizationId == tenantId.Value);

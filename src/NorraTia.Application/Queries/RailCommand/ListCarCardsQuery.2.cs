@@ -10,7 +10,7 @@ namespace NorraTia.Application.Queries.RailCommand;
 
 /// <summary>
 /// Lists car cards for a layout with filters, search, and sorting.
-/// RC.UI.CarCardList ? S1-04.
+/// RC.UI.CarCardList.
 /// DB-CHK: OrganizationId filter required ?
 /// </summary>
 public class ListCarCardsQuery : IQuery<ListCarCardsResult>

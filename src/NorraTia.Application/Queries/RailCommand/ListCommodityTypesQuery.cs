@@ -8,7 +8,7 @@ namespace NorraTia.Application.Queries.RailCommand;
 
 /// <summary>
 /// Lists commodity types for waybill creation ? catalog feeds the add-waybill autocomplete.
-/// RC.Feature.Waybills BR 4.3.6 ? S1-06.
+/// RC.Feature.Waybills BR 4.3.6.
 /// </summary>
 public class ListCommodityTypesQuery : IQuery<ListCommodityTypesResult>
 {

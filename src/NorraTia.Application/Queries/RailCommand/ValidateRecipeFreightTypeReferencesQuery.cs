@@ -15,7 +15,7 @@ public class ValidateRecipeFreightTypeReferencesQuery : IQuery<IReadOnlyList<Rec
     public Guid LayoutId { get; set; }
 }
 
-// Iteration 24 (spec pass-12 §18.7) — cross-entity referential integrity:
+// Spec pass-12 §18.7 — cross-entity referential integrity:
 // flags recipes whose Inputs/Outputs reference a FreightType Id that no longer
 // exists (the recipe was authored against a catalog item that was later
 // deleted). Org-scoped on the recipe (tenant data) + tenant-or-global freight

@@ -7,7 +7,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Queries.Telemetry;
 
 /// <summary>
-/// STU-044: Transparency disclosure — lists every driver that has received data in Telemetry, per month,
+/// Transparency disclosure — lists every driver that has received data in Telemetry, per month,
 /// with configured and used flags.
 /// </summary>
 public sealed class GetMyDriverUsageDisclosureQuery : IQuery<MyDriverUsageDisclosureResult>
@@ -86,9 +86,9 @@ public sealed class GetMyDriverUsageDisclosureQueryHandler : IQueryHandler<GetMy
 }
 
 /// <summary>
-/// STU-044 T3: disclosure rendered from the aggregated counters only — 'DriverUsageMonthly' is keyed by TenantId, so RLS
+/// Disclosure rendered from the aggregated counters only — 'DriverUsageMonthly' is keyed by TenantId, so RLS
 /// and an explicit ApplicationDbContext tenant filter cannot show one member another organisation's stamped DriverId.
-/// Kept pure so the shaping stays testable without a database [PERVASIVE-TESTING-001].
+/// Kept pure so the shaping stays testable without a database.
 /// </summary>
 public static class DriverUsageDisclosureProjection
 {

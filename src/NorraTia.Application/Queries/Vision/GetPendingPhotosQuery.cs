@@ -23,7 +23,7 @@ public class GetPendingPhotosQuery : IQuery<GetPendingPhotosResult>
     public int Limit { get; set; } = 10;
 
     /// <summary>
-    /// Phase 3: Whether to include temp inventory photos (Layup/Storage) in the results.
+    /// Whether to include temp inventory photos (Layup/Storage) in the results.
     /// Temp inventory photos are hidden by default to avoid polluting operational analysis.
     /// </summary>
     public bool IncludeTempInventory { get; set; } = false;
