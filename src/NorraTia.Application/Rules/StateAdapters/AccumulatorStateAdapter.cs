@@ -5,7 +5,7 @@ using NorraTia.Domain.RailCommand.Rules;
 namespace NorraTia.Application.Rules.StateAdapters;
 
 /// <summary>
-/// Wraps an AccumulatorState metric (Phase 9) for per-element Rule Design rules.
+/// Wraps an AccumulatorState metric for per-element Rule Design rules.
 /// </summary>
 public sealed class AccumulatorStateAdapter : IStatefulElement
 {

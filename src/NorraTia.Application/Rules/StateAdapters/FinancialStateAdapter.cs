@@ -5,7 +5,7 @@ using NorraTia.Domain.RailCommand.Rules;
 namespace NorraTia.Application.Rules.StateAdapters;
 
 /// <summary>
-/// Wraps a RailroadFinancialState snapshot (Phase 9.6) for per-element Rule Design rules.
+/// Wraps a RailroadFinancialState snapshot for per-element Rule Design rules.
 /// </summary>
 public sealed class FinancialStateAdapter : IStatefulElement
 {

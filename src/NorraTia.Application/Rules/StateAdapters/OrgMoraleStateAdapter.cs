@@ -5,7 +5,7 @@ using NorraTia.Domain.RailCommand.Rules;
 namespace NorraTia.Application.Rules.StateAdapters;
 
 /// <summary>
-/// Wraps a RailroadOrganizationalState snapshot (Phase 9.7) for per-element Rule Design rules.
+/// Wraps a RailroadOrganizationalState snapshot for per-element Rule Design rules.
 /// </summary>
 public sealed class OrgMoraleStateAdapter : IStatefulElement
 {

@@ -6,7 +6,7 @@ using NorraTia.Domain.RailCommand.Rules;
 namespace NorraTia.Application.Rules.StateAdapters;
 
 /// <summary>
-/// Wraps the latest ConditionAssessment for a rolling stock unit (Phase 9.8) for per-element
+/// Wraps the latest ConditionAssessment for a rolling stock unit for per-element
 /// Rule Design rules. When no assessment exists, returns null for DOD property access.
 /// </summary>
 public sealed class RollingStockConditionAdapter : IStatefulElement

@@ -3,7 +3,7 @@ using NorraTia.RailCommand.Contracts;
 namespace NorraTia.Application.RailCommand.AutoTrain.Planning;
 
 /// <summary>
-/// RuleFlow-RYH AC-14: Beratungsschicht über dem unveränderten Spine (ADR-03).
+/// RuleFlow-RYH: Beratungsschicht über dem unveränderten Spine (ADR-03).
 /// Der <see cref="NoRuleConsultingLayer"/> liefert den standardmäßig aktiven
 /// Identitätspfad; wirksame Hausregeln überschreiben sie belegkonform.
 /// </summary>

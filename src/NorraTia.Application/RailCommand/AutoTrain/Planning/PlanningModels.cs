@@ -2,15 +2,15 @@ using NorraTia.RailCommand.Contracts;
 
 namespace NorraTia.Application.RailCommand.AutoTrain.Planning;
 
-/// <summary>RuleFlow-RYH AC-14 / AC-20: Rules-Weight-Profil + Reservation-Policy.</summary>
+/// <summary>RuleFlow-RYH: Rules-Weight-Profil + Reservation-Policy.</summary>
 /// <param name="ReservationPolicy">Normalisiert (auto / front_to_back / reverse_to_back).</param>
-/// <param name="ReservationPolicyName">AC-20: benannter Resolver-Slot (z. B.
+/// <param name="ReservationPolicyName">Benannter Resolver-Slot (z. B.
 /// "prioritize_standing_cars"); leer = alter Verhalten (unverändert).</param>
-/// <param name="ClassPriority">AC-20: geordnete Vorziehgruppen (Parameter-Map
+/// <param name="ClassPriority">Geordnete Vorziehgruppen (Parameter-Map
 /// "class_priority", CSV); leer = alte Ziel-Ordnung.</param>
-/// <param name="NonDefaultResolvedValues">AC-21/AC-30 — wins-bislang (P41-P57) ohne
+/// <param name="NonDefaultResolvedValues">Wins-bislang (P41-P57) ohne
 /// feuernde Regel; forensisch für die resolved_values-/Drop-Detection-Sammlung.</param>
-/// <param name="ReservationPolicySource">AC-30 — "artifact" (kontrollierte
+/// <param name="ReservationPolicySource">"artifact" (kontrollierte
 /// Konfigurationsoberfläche) | "code" (RVI-30-Fallback) | "" (Defaults);
 /// forensisch (PlanningResult.ResolverParameterMap policy_source).</param>
 public sealed record ResolvedPlannerWeights
@@ -46,11 +46,11 @@ public sealed record ResolvedPlannerWeights
     public static ResolvedPlannerWeights Defaults { get; } = new();
 }
 
-// AC-30 — einzelner Wert, der den Resolver mappbar verstellt hat
+// Einzelner Wert, der den Resolver mappbar verstellt hat
 // (action_type=SetResolverWeight|SetReservationPolicy); ValueToken = Mapping-Token.
 public sealed record ResolvedRuleValue(string ActionType, string ValueToken);
 
-/// <summary>Ein bewerteter Zielkorridor im Kandidatenvektor (FR-2).</summary>
+/// <summary>Ein bewerteter Zielkorridor im Kandidatenvektor.</summary>
 public sealed record RankedCandidate
 {
     public required PlanningRoute Route { get; init; }
