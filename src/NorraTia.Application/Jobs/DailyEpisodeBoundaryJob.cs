@@ -144,7 +144,7 @@ public class DailyEpisodeBoundaryJob : IScheduledJob
                 demandResult.TrafficMultiplier,
                 demandResult.Errors);
 
-            // ── Global Demand Engine Phase (#313) ───────────────────
+            // ── Global Demand Engine Phase ─────────────────────────
             // Gated by feature flag. When enabled, the Demand Engine
             // advances one day for each new episode.
             if (await _featureFlags.IsEnabledAsync("DemandEngine", cancellationToken))

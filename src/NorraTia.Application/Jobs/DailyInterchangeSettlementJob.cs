@@ -7,7 +7,7 @@ using NorraTia.Domain.Entities;
 namespace NorraTia.Application.Jobs;
 
 /// <summary>
-/// REQ-RC-OE-013 P4c — daily interchange settlement over the prior UTC ops-day.
+/// Daily interchange settlement over the prior UTC ops-day.
 /// (1) accrual-close every non-deleted layout for that ops-day, keyed by its primary era;
 /// (2) clearing pass over the same period.
 /// Feature-flag OFF = safe no-op. Errors are re-thrown so the job records the failure.

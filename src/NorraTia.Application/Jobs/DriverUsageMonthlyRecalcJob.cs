@@ -9,7 +9,7 @@ using System.Globalization;
 namespace NorraTia.Application.Jobs;
 
 /// <summary>
-/// Daily scheduled job that recomputes the <see cref="DriverUsageMonthly"/> rollups (REQ-PL-0023
+/// Daily scheduled job that recomputes the <see cref="DriverUsageMonthly"/> rollups (the
 /// royalty basis). JobName <c>driver-usage-monthly-recalc</c> runs daily at 01:00 UTC.
 ///
 /// 1. Feature-flag gate: no-ops when <c>DriverUsageTelemetry</c> is off.
