@@ -11,7 +11,7 @@ using System.Text.Json;
 namespace NorraTia.Application.Services.Npc;
 
 /// <summary>
-/// Phase D.9f — employee-handoff side-effect default implementation.
+/// Employee-handoff side-effect default implementation.
 ///
 /// Implements the two handoff directions:
 ///   - NpcToPlayer: build train_state snapshot + LLM briefing. The persona is
@@ -128,7 +128,7 @@ public class TrafficHandoffService : ITrafficHandoffService
             }
         }
 
-        // Auto-complete the handoff (single-step wire-through for Phase D.9f).
+        // Auto-complete the handoff (single-step wire-through).
         assignment.CompletePlayerHandoff();
 
         // One SaveChangesAsync persists both ClaimByPlayer and CompletePlayerHandoff together; if

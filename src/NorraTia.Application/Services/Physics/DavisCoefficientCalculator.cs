@@ -4,7 +4,7 @@ using NorraTia.Domain.Entities;
 namespace NorraTia.Application.Services.Physics;
 
 /// <summary>
-/// Davis coefficient resolver for physics precompute (RAIL-PHYSICS-104, issue #375).
+/// Davis coefficient resolver for physics precompute.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -6,7 +6,7 @@ namespace NorraTia.Application.Services.RailCommand;
 
 /// <summary>
 /// The physical panel's IOperationsStateProvider — SINGLETON in-memory cache of the UE5
-/// digital twin's panel state per layout (REQUIREMENTS.md NFR-043 / FR-021's render path). It
+/// digital twin's panel state per layout (the render path). It
 /// holds the EXACT same <see cref="CtcPanelStateResult"/> the simulator-path
 /// GetCtcPanelStateHandler produces (shared PURE/static CtcPanelStateProjector.Project of
 /// engine.CurrentState — Blocks + Trains + occupancy, the same authored fields — only the
@@ -27,7 +27,7 @@ public sealed class LiveOperationsStateCache : ILiveOperationsStateCache
     /// <summary>
     /// Fired after <see cref="Publish"/> REPLACES a projection — the physical panel's
     /// SignalR wake-up. Carries (layoutId, organizationId), the cache's trusted tenant key
-    /// (FR-031 defense in depth — a mismatched layoutId can't borrow another org's live
+    /// (defense in depth — a mismatched layoutId can't borrow another org's live
     /// state). NOTE: invoked synchronously on the publishing (poller) thread; the
     /// poller MUST Publish from a thread that can safely await a SignalR call + a
     /// CtcPanelStateResult fetch — never a RailCommand API request thread.

@@ -6,7 +6,7 @@ using NorraTia.Domain.RailCommand.State;
 namespace NorraTia.Application.Services.RailCommand;
 
 /// <summary>
-/// REQUIREMENTS.md NFR-043 / FR-021: the physical panel reads its panel state through this
+/// The physical panel reads its panel state through this
 /// port, so a future persisted comply-mode state layers in behind this seam without touching
 /// the panel. The runtime authority decides the source: local simulation, the UE5 live
 /// cache, or physical-mode unavailable (never a local-sim fallback for physical layouts).

@@ -56,7 +56,7 @@ public sealed class TrainHandoffService : ITrainHandoffService
         }
         finally
         {
-            // Live surface (NFR-RC-001 / issue #499): publish the
+            // Live surface: publish the
             // post-application snapshot — the single write point for
             // traffic-driven state, every branch (walk/occupy/ack-only) and
             // every exit (including mid-way throws). A broken publish is
@@ -124,7 +124,7 @@ public sealed class TrainHandoffService : ITrainHandoffService
             return TrainHandoffOutcome.NoInference;
         }
 
-        // Independent-source cross-check input (SYS-035 ¶3 / issue #512):
+        // Independent-source cross-check input (SYS-035 ¶3):
         // resolve the device reading through the trust chain. Nil when no
         // addressable device / resolver declined / resolution failed.
         var resolved = await ResolveCrossCheckAsync(signal, cancellationToken);
@@ -185,7 +185,7 @@ public sealed class TrainHandoffService : ITrainHandoffService
     }
 
     /// <summary>
-    /// The bounded cross-check resolve (SYS-035 ¶3 / issue #512): resolve the
+    /// The bounded cross-check resolve (SYS-035 ¶3): resolve the
     /// signal's device address through <see cref="ITrainIdentityResolver"/>.
     /// Returns nil — never throws — when the signal has no addressable device,
     /// the resolver declines, or resolution errors; a nil cross-check simply

@@ -6,7 +6,7 @@ using NorraTia.Application.Interfaces;
 namespace NorraTia.Application.Services.RailCommand;
 
 /// <summary>
-/// R33 P2 (REAL-3) — <b>real</b> UE5-physical <see cref="IUe5CommandWriter{TCommand,TResult}"/> for
+/// The <b>real</b> UE5-physical <see cref="IUe5CommandWriter{TCommand,TResult}"/> for
 /// <see cref="SetThrottleCommand"/>. Resolves the target's UE5 virtual address from the shipped
 /// S2-A <b>assignment board</b> ONLY (<see cref="IVirtualAddressCache"/>: rollingStockId →
 /// trainId → §3.2 ECoS <c>s</c> id; <c>UnboundBy=="unassigned"</c> = cold = unresolvable)
@@ -85,7 +85,7 @@ public sealed class Ue5ThrottleWriter : IUe5CommandWriter<SetThrottleCommand, Se
     private SetThrottleResult Block(string reason)
     {
         _logger.LogWarning("[Ue5ThrottleWriter] BLOCK: {Reason}", reason);
-        // Failure-backdrop seam shared with SetThrottleHandler (R33 P3): success=false + Timestamp + Reason.
+        // Failure-backdrop seam shared with SetThrottleHandler: success=false + Timestamp + Reason.
         return RuntimeAuthorityResultFactory.TryCreateBlockedResult<SetThrottleResult>(reason)
             ?? new SetThrottleResult { Success = false, ErrorMessage = reason, Timestamp = DateTime.UtcNow };
     }

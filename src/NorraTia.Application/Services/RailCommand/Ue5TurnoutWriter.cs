@@ -6,7 +6,7 @@ using NorraTia.Application.Interfaces;
 namespace NorraTia.Application.Services.RailCommand;
 
 /// <summary>
-/// R33 P2 (REAL-3) — <b>real</b> UE5-physical <see cref="IUe5CommandWriter{TCommand,TResult}"/> for
+/// The <b>real</b> UE5-physical <see cref="IUe5CommandWriter{TCommand,TResult}"/> for
 /// <see cref="SetTurnoutPositionCommand"/>. Keyed by the command's NodeGuid (= the live
 /// <c>rrce_node_id</c> ↔ <c>TurnoutIndex</c> — NO greenfield; the receipt is the shipped S2-B
 /// <c>turnout_changed</c> event via the S2 read seam). No virtual-address resolution is needed for a
@@ -70,7 +70,7 @@ public sealed class Ue5TurnoutWriter : IUe5CommandWriter<SetTurnoutPositionComma
     private SetTurnoutPositionResult Block(SetTurnoutPositionCommand command, string reason)
     {
         _logger.LogWarning("[Ue5TurnoutWriter] BLOCK: {Reason}", reason);
-        // Failure-backdrop seam shared with SetTurnoutPositionHandler (R33 P3): success=false + Reason.
+        // Failure-backdrop seam shared with SetTurnoutPositionHandler: success=false + Reason.
         var result = RuntimeAuthorityResultFactory.TryCreateBlockedResult<SetTurnoutPositionResult>(reason);
         if (result is not null) result.NodeGuid = command.NodeGuid;
         return result ?? new SetTurnoutPositionResult { Success = false, ErrorMessage = reason, NodeGuid = command.NodeGuid };

@@ -3,7 +3,7 @@ using NorraTia.Application.Interfaces;
 namespace NorraTia.Application.Services.RailCommand;
 
 /// <summary>
-/// R33 P0 (A.3) — shared virtual-address resolution seam for the gateway-backed UE5 writers.
+/// Shared virtual-address resolution seam for the gateway-backed UE5 writers.
 /// Both <see cref="Ue5ThrottleWriter"/> and <see cref="Ue5FunctionWriter"/> bind a rolling stock's controlled
 /// train (the §3.2 ECoS <c>s</c> address workspace — the ECoS facade never sees internal
 /// <c>RollingStockId</c>, deliberately) then resolve the UE5 virtual address. The AUTHORITATIVE source is

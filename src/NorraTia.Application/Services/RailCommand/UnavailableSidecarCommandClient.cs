@@ -3,9 +3,9 @@ using NorraTia.Application.Interfaces;
 namespace NorraTia.Application.Services.RailCommand;
 
 /// <summary>
-/// The fail-closed command seam (seeded by R8, now carrying <see cref="ISidecarCommandClient"/>): every
+/// The fail-closed command seam (now carrying <see cref="ISidecarCommandClient"/>): every
 /// command <b>blocks</b> with the reason
-/// <c>ue5_sidecar_unavailable</c> until a real <c>Ue5SidecarCommandClient</c> (R32 NIT-CQ-1.2
+/// <c>ue5_sidecar_unavailable</c> until a real <c>Ue5SidecarCommandClient</c> (NIT-CQ-1.2
 /// stepping authority, rev4) is DI-swapped in. Writer <see cref="IUe5CommandWriter{TCommand,TResult}"/>
 /// semantics are deliberately the same shape as <see cref="Sidecar.UnavailableUe5CommandLayer"/>.
 /// </summary>

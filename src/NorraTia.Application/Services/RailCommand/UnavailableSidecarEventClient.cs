@@ -3,7 +3,7 @@ using NorraTia.Application.Interfaces;
 namespace NorraTia.Application.Services.RailCommand;
 
 /// <summary>
-/// The fail-closed event seam (seeded by R8): yields no events until the R32 NIT-CQ-1.2
+/// The fail-closed event seam: yields no events until the NIT-CQ-1.2
 /// track/event stepping authority (rev4) lands. Reads do not affect operational truth, so the
 /// fail-closed disposition here is simply "no bounded events available".
 /// </summary>

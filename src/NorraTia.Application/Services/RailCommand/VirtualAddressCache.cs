@@ -4,7 +4,7 @@ using NorraTia.Application.Interfaces;
 namespace NorraTia.Application.Services.RailCommand;
 
 /// <summary>
-/// R33 P2 — the Law 17 bounded-staleness virtual-address cache (NIT-CQ-1.2 §3.3). Mirrors
+/// The Law 17 bounded-staleness virtual-address cache (NIT-CQ-1.2 §3.3). Mirrors
 /// <c>SidecarStationIdCache</c> (§3.4):
 /// <list type="bullet">
 ///   <item><description>The board is re-polled via <see cref="RefreshAsync"/> on a cache miss OR when the

@@ -2,7 +2,7 @@ namespace NorraTia.Application.Services.Webb;
 
 /// <summary>
 /// Schema entry for a single parameter exposed by a skill prompt template.
-/// Front-end renders these as form inputs (PLAN-14 §4 admin UI).
+/// Front-end renders these as form inputs (admin UI).
 /// </summary>
 public sealed record PromptParameter(
     string Name,

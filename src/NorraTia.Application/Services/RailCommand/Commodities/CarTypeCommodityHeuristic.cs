@@ -18,7 +18,7 @@ namespace NorraTia.Application.Services.RailCommand.Commodities;
 /// <see cref="CarTypeCommodityMapper"/>). Heuristic results are flagged
 /// <see cref="CarTypeMappingSource.Heuristic"/> so seed/curation tooling can
 /// surface them for verification; entries the heuristic cannot resolve come back
-/// null (Unmapped) per the #631 ask, never as a guessed commodity.
+/// null (Unmapped), never as a guessed commodity.
 /// </remarks>
 public static class CarTypeCommodityHeuristic
 {

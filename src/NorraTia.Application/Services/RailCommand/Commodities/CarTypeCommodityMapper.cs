@@ -8,7 +8,7 @@ namespace NorraTia.Application.Services.RailCommand.Commodities;
 /// <see cref="ICarTypeCommodityMapper"/>: an explicit
 /// <see cref="NorraTia.Domain.Entities.RailCommand.CommodityCrosswalk"/>
 /// hit wins, else the <see cref="CarTypeCommodityHeuristic"/> fallback; entries
-/// neither tier resolves come back Unmapped (#631 — never a guessed commodity).
+/// neither tier resolves come back Unmapped (never a guessed commodity).
 /// </summary>
 public sealed class CarTypeCommodityMapper : ICarTypeCommodityMapper
 {

@@ -9,9 +9,9 @@ using NorraTia.Domain.Enums.RailCommand;
 namespace NorraTia.Application.Services.RailCommand.Manufacturing;
 
 /// <summary>
-/// <see cref="IManufacturingExecutionService"/> (RAIL-297a half). Ports the V1
+/// <see cref="IManufacturingExecutionService"/>. Ports the V1
 /// recipe-chain algorithm onto the V2 ledger; resolves node→industry via the
-/// <see cref="IIndustryNodeResolver"/> seam (#718).
+/// <see cref="IIndustryNodeResolver"/> seam.
 /// </summary>
 public sealed class ManufacturingExecutionService : IManufacturingExecutionService
 {

@@ -51,7 +51,7 @@ public sealed class CausalRulesContentContributor : IRspkgContentContributor
     /// <summary>Exports THE organization's non-deleted, active rules + overrides + live accumulators.</summary>
     public async Task<CausalRuleBundle> BuildBundleAsync(Guid organizationId, CancellationToken ct)
     {
-        // NORRATIA_2026 Spine 09 Law 8 PAIR (carry-forward SATISFIED, AUDIT 09 ITEM-2): the org =
+        // NORRATIA_2026 Spine 09 Law 8 PAIR: the org =
         // GLOBAL (NULL OrganizationId) seed rules its tenants consume FLOW into the .rspkg via this
         // OrOmitted read-filter bypass (the tenant filter on the config side alone would EXCLUDE the
         // globals) — the filter is NOT the isolation boundary (this explicit scopes are: non-NULL =
