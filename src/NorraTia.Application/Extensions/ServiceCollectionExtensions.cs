@@ -99,26 +99,26 @@ public static class ServiceCollectionExtensions
         services.AddScoped(typeof(Common.Behaviors.IPipelineBehavior<,>), typeof(CachingBehavior<,>));
         services.AddScoped(typeof(Common.Behaviors.IPipelineBehavior<,>), typeof(UsageTrackingBehavior<,>));
 
-        // RailCommand.DECOMPOSE.phase-1: Runtime-authority stack. See
+        // Runtime-authority stack. See
         // docs/decompositions/RAILCOMMAND.decompose.md §6.5 and
         // docs/designs/runtime-authority.md §7.
         services.AddScoped<IRuntimeAuthorityResolver, RuntimeAuthorityResolver>();
 
-        // RailCommand.DECOMPOSE Phase 4: Fast-path layout binding verification.
+        // Fast-path layout binding verification.
         // Now delegates to the Layout2D 12-step verification chain (7.3.5b).
         services.AddScoped<ILayoutBindingVerifier, LayoutBindingVerifier>();
 
-        // RailCommand.COMMODITIES.1: resolve a car's RSP commodity.
+        // Resolve a car's RSP commodity.
         services.AddScoped<IRspCommodityResolver, RspCommodityResolver>();
         // The commodity resolver and the car-type mapper are both scoped, so either may depend on
         // the other or on other scoped services.
         services.AddScoped<ICarTypeCommodityMapper, CarTypeCommodityMapper>();
 
-        // RailCommand.DECOMPOSE Phase 2: Industry Node Resolution + Manufacturing.
+        // Industry Node Resolution + Manufacturing.
         services.AddScoped<IIndustryNodeResolver, IndustryNodeResolver>();
         services.AddScoped<IManufacturingExecutionService, ManufacturingExecutionService>();
 
-        // RailCommand.DECOMPOSE.phase-2: UE5 command writers. The command
+        // UE5 command writers. The command
         // handlers log via these write-boundary interfaces; with no UE5
         // sidecar wired (no SignalR hub implementation in this codebase) the
         // NotWired* fallbacks record a deterministic truthful failure per
@@ -130,7 +130,7 @@ public static class ServiceCollectionExtensions
         // container prefers a closed registration over an open generic one.
         services.TryAddScoped(typeof(IUe5CommandWriter<,>), typeof(NotWiredUe5CommandWriter<,>));
 
-        // RailCommand.COMMANDS phase 1: throttle + function write boundaries.
+        // Throttle + function write boundaries.
         // Same fallback policy as the turnout writer — no SignalR hub is wired
         // in this repo, so each records a deterministic truthful failure until
         // the real RailCommandHub implementation ships.
@@ -141,7 +141,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IUe5CommandWriter<Application.Commands.Throttle.SetFunctionCommand,
             Application.Commands.Throttle.SetFunctionResult>, Ue5FunctionWriter>();
 
-        // RailCommand.DECOMPOSE Phase 3: Turnout set + grade-crossing toggle
+        // Turnout set + grade-crossing toggle
         // write boundaries. Same fallback policy as throttle/function: the
         // resolver fills in the grade-crossing mapping; the UE5 mirror is the
         // production target (see plan §7.4).
@@ -149,44 +149,44 @@ public static class ServiceCollectionExtensions
             Application.Commands.RailCommand.Turnouts.SetTurnoutPositionResult>,
             Ue5TurnoutWriter>();
 
-        // RailCommand.LAYOUT.2 — virtual address resolution cache.
+        // Virtual address resolution cache.
         // Singleton (cross-session). Exact-hit by stable segment key; never a
-        // production ownership source (RAILCOMMAND.5). Registered shared
+        // production ownership source. Registered shared
         // between API Program.cs and DispatchingUe5CommandWriter so both
         // UE5 dispatch paths benefit from the cache.
         services.AddSingleton<IVirtualAddressCache, VirtualAddressCache>();
 
-        // CONDUCTOR D-1 — TrainId → RollingStock resolver, injected into the
+        // TrainId → RollingStock resolver, injected into the
         // on-duty crew's NPC endpoints. NullObject in Application (train-based
-        // data is D-1 scope; per-car is D-3). The real resolver → D-3 (scene)
-        // or Phase E (hub). TryAdd → env-agnostic.
+        // data only; not per-car). The real resolver → the scene
+        // or the hub. TryAdd → env-agnostic.
         services.TryAddScoped<ITrainForRollingStockResolver, UnresolvableTrainForRollingStockResolver>();
 
-        // OPERATIONS-COMBINED.COLLAPSE-301 §5 — socket-indirected sidecar client.
-        // Launch 1 ships the NotImplemented default; the concrete
-        // CollapseMicroservicesSidecarClient replaces it in B4 (consumer LAN
-        // invite) and Phase 30.13 (role-aware control plane).
+        // Socket-indirected sidecar client.
+        // The NotImplemented default ships here; the concrete
+        // CollapseMicroservicesSidecarClient replaces it for the consumer LAN
+        // invite and the role-aware control plane.
         services.TryAddSingleton<ISidecarCommandClient, UnavailableSidecarCommandClient>();
 
-        // RailCommand.SIDECAR-FALLBACK-REMOVAL.3 Part C — virtual-train
+        // Virtual-train
         // assignment board source. Default empty board; the scene
         // (SceneEmbeddedSidecarServer) or the direct sidecar HTTP client
         // (hosted RailCommand.Server) replaces it when one is wired, and
         // RealSidecarDispatcher throws truthfully while unwired.
         services.TryAddSingleton<ISidecarAssignmentBoardSource, EmptyAssignmentBoardSource>();
 
-        // RailCommand.LAYOUT-LIVE-3 §1 — Layout2D live-state cache for
+        // Layout2D live-state cache for
         // fast-path verification + throttle/function dispatch. Singleton
         // because the cache is pure memory + serves many concurrent
         // engineers. Populated by the scene's gRPC stream subscriber
         // (deployment-tier wiring; not in Application/).
         services.AddSingleton<ILiveOperationsStateCache, LiveOperationsStateCache>();
 
-        // RailCommand.DECOMPOSE Phase 6: Local Operations State Provider.
+        // Local Operations State Provider.
         // Scoped path still used by non-session flows (SignalAspectPipeline,
         // ThrottleInteraction, FunctionInteraction). The session-bound
         // scene-state path lives in
-        // LayoutRail.Implementation.SceneStateProvider (3-F.D.11) and
+        // LayoutRail.Implementation.SceneStateProvider and
         // registers a switching dispatcher at the deployment root
         // (api Program.cs / desktop) that picks per-call by isFullVertical.
         services.AddScoped<IOperationsStateProvider, LocalOperationsStateProvider>();
@@ -203,16 +203,16 @@ public static class ServiceCollectionExtensions
         // Register Public Page Service
         services.AddScoped<IPublicPageService, PublicPageService>();
 
-        // Register Prototype Research Service (RailVision.1.c GpuPromoter orchestration)
+        // Register Prototype Research Service (GpuPromoter orchestration)
         services.AddScoped<IPrototypeResearchService, PrototypeResearchOrchestrator>();
 
-        // Register RailVision.6 Prototype Merge Service
+        // Register Prototype Merge Service
         services.AddScoped<IPrototypeMergeService, PrototypeMergeService>();
         // The identity resolver is scoped like the merge service, so the merge service can take it
         // as a dependency.
         services.AddScoped<IPrototypeIdentityResolver, PrototypeIdentityResolver>();
 
-        // Register RailVision.7.6.4 Rule Source Adapters
+        // Register Rule Source Adapters
         services.AddScoped<IEcfrPartParser, EcfrPartParser>();
         // AddHttpClient registers the typed client as transient, with its HttpClient coming from
         // the shared factory. Do not also register IEcfrRuleSourceClient with AddScoped, or the
@@ -234,13 +234,13 @@ public static class ServiceCollectionExtensions
         // Register Messaging Service for email/SMS
         services.AddScoped<IMessagingService, MessagingService>();
 
-        // Register Cell Placement Service (Phase 2.1 - Pre-placement validation)
+        // Register Cell Placement Service (Pre-placement validation)
         services.AddScoped<CellPlacementService>();
 
-        // RailCommand.UNIFY.1.2 — Physics value precompute (design §6.1)
+        // Physics value precompute (design §6.1)
         services.AddScoped<IPhysicsPrecomputeService, PhysicsPrecomputeService>();
 
-        // RailCommand.UNIFY.2 — Movement-intent resolution chain (design §6.2).
+        // Movement-intent resolution chain (design §6.2).
         // Schedule first, then Waybill, then OperatorDeclared fallback. Each
         // resolver returns null when its source doesn't apply, letting the next
         // level fire, so the composite always emits an intent in priority order.
@@ -257,7 +257,7 @@ public static class ServiceCollectionExtensions
             sp.GetRequiredService<WaybillIntentResolver>(),
             sp.GetRequiredService<OperatorDeclaredIntentResolver>()));
 
-        // RailCommand.POST-E2E-7.1 §7.5.4 — uniform car-move execution spine.
+        // Uniform car-move execution spine.
         services.AddScoped<IAssetTransferExecutor, AssetTransferExecutor>();
 
         // Procedure stack factory (instant procedures). Stateless.
@@ -266,34 +266,33 @@ public static class ServiceCollectionExtensions
         // Train-controller import preview over the spatial graph.
         services.AddScoped<ITrainControllerImportPreviewService, TrainControllerImportPreviewService>();
 
-        // THRONGLETS-MATERIALIZE-V.1 — resolve an Economy RouteCalculator for a
+        // Resolve an Economy RouteCalculator for a
         // bundle, by parsing its road→edge map and delegating to JMRI's
         // unchanged Dijkstra (no second pathfinder). Composition-time: no scene/
         // Unreal dependency.
         services.AddScoped<IEconomyRouteCalculator, EconomyRouteCalculator>();
-        // ARCHITECTURE-COLLAPSE-001.1.3 — anti-gaming authorization for the
+        // Anti-gaming authorization for the
         // Economy→JMRI interchange (player spend / theft / burden).
         services.AddScoped<IInterchangeAuthorizationService, InterchangeAuthorizationService>();
-        // THRONGLETS-DEPARTURE-3.2 — crew-arrival AUTHORITY on the already-loaded
+        // Crew-arrival AUTHORITY on the already-loaded
         // bundle (resolves the denominator the spine leaves caller-supplied).
         services.AddScoped<IInterchangeMaterializer, InterchangeMaterializer>();
 
-        // THRONGLETS-DEPARTURE-2 — Immersive POV (person) NPC tool filter. Stateless.
+        // Immersive POV (person) NPC tool filter. Stateless.
         services.AddSingleton<INpcToolFilter, NpcToolFilter>();
 
-        // THRONGLETS-DEPARTURE-3.4 — crew DRAW. Pure HOS evaluator (FRA Part 228).
+        // Crew DRAW. Pure HOS evaluator (FRA Part 228).
         services.AddSingleton<IHosRuleEvaluator, HosRuleEvaluator>();
 
-        // RailCommand D8 — Public marketing page SEO metadata service. Read-only,
+        // Public marketing page SEO metadata service. Read-only,
         // stateless; cheap to construct per request. See SeoService.cs header
-        // for the wire-up-after-the-fact rationale (Phase MP-A1 fixup).
+        // for the wire-up-after-the-fact rationale.
         services.AddScoped<ISeoService, SeoService>();
 
-        // RailCommand.SIGNALING.1 — DECOMPOSE.phase-A1.
         // Catalog: 10 nation-set seeds + 9 calculators in DI. The data-driven
         // resolver ships unkeyed (default) plus keyed-by-systemId singletons so
         // SignalAspectPipeline + SignalingSessionService can inject by id.
-        // SIGNALING.1.3-4: NORAC + CROR + BR + KS + HP/Vr.
+        // NORAC + CROR + BR + KS + HP/Vr.
         // KS-2 IR 408 retired — its container/generic computed aspects are
         // absorbed at the engine seam via RS-4 shared primitives (per the
         // authoritative plan §3 outcome (a), design Option A), so the KS
@@ -312,7 +311,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ISignalAspectCalculator, BritishSignalAspectCalculator>();
         services.AddSingleton<ISignalAspectCalculator, GermanKsSignalAspectCalculator>();
         services.AddSingleton<ISignalAspectCalculator, GermanHpVrSignalAspectCalculator>();
-        // SIGNALING.1.5: French + Japanese + Swiss + Italian + Dutch.
+        // French + Japanese + Swiss + Italian + Dutch.
         // IT BACC-607 retired at a2b1223 (size-blind GENERIC_GENERIC_0000[...]
         // stub projecting onto the BACC_1 IS — the documented production-gap
         // shape per P3I-SIZE-1 handoff §7 "DEFER-UNTIL-DATA · LIGHT"). GA-2
@@ -328,37 +327,37 @@ public static class ServiceCollectionExtensions
         // class.
         services.AddSingleton<LogicGroupEvaluator>();
 
-        // SIGNALING.2 — scene-graph context builder. Singleton: holds an ARGB
+        // Scene-graph context builder. Singleton: holds an ARGB
         // color→token map only; per-frame work builds a fresh context.
         services.AddSingleton<ISignalCalculationContextBuilder, SignalCalculationContextBuilder>();
 
-        // SIGNALING.3 — shared signal-aspect pipeline (owns the system-agnostic
+        // Shared signal-aspect pipeline (owns the system-agnostic
         // context-build → calculate → color-class seam both transports consume).
-        // SIG-2b: singleton. SIG-2's property-bag context is immutable per frame
+        // Singleton. The property-bag context is immutable per frame
         // and the pipeline carries no per-frame mutable state, so even concurrent
         // useDataDriven callers are safe; this also makes the pipeline injectable
-        // into the SIG-3 modality emitters the same way.
+        // into the modality emitters the same way.
         services.AddSingleton<ISignalAspectPipeline, SignalAspectPipeline>();
 
-        // SIGNALING.1.2 — runtime SA-29/30/35/35A submission tracking.
+        // Runtime SA-29/30/35/35A submission tracking.
         services.AddScoped<ISignalingSessionService, SignalingSessionService>();
 
-        // SIGNALING.6 R11 — signal→switch prove-step interlocking.
+        // Signal→switch prove-step interlocking.
         services.AddScoped<IInterlockingController, InterlockingController>();
 
-        // RailCommand.Final.3 — Scoreboard scoring service (design §3.3).
+        // Scoreboard scoring service (design §3.3).
         // Replaces demo-grade CreateDemoLeaderboardEntries randomness with
         // deterministic derivations over persisted LockedScoreboard rows.
         services.AddScoped<IScoringService, ScoringService>();
 
-        // Ticket 2H — Ops-Readiness gate: the distilled StartOps store.
+        // Ops-Readiness gate: the distilled StartOps store.
         services.AddScoped<IOpsReadinessEvaluator, OpsReadinessEvaluator>();
 
-        // AutomationGraph.3.3 — Schematic-authoring sub-agent tool service
+        // Schematic-authoring sub-agent tool service
         // (design §4.3).
         services.AddSingleton<IEngineerToolService, EngineerToolService>();
 
-        // RailCommand.RULEBOOK.1 — Custom Rulebook Engine.
+        // Custom Rulebook Engine.
         // Rule definitions are compiled-in (InMemoryRuleDefinitionProvider).
         services.AddOptions<RuleEngineOptions>();
         // Singletons must not depend on scoped services. The definition provider is a singleton,
@@ -367,7 +366,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IRuleDefinitionProvider, InMemoryRuleDefinitionProvider>();
         services.AddScoped<Interfaces.IRuleEngine, Services.RuleEngine.RuleEngine>();
 
-        // RailCommand.RULEBOOK.2 — Rule expression parser + validator +
+        // Rule expression parser + validator +
         // evaluator. Stateless; singleton lifetime.
         services.AddSingleton<ExpressionParser>();
         // The parser, validator and evaluator are singletons. Any dependency they take must also
@@ -376,12 +375,12 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ExpressionEvaluator>();
         services.AddScoped<IRuleOverrideResolver, RuleOverrideResolver>();
 
-        // RailCommand.RULEBOOK.9 — Per-scope rule/signal/DA session seeding. Scoped
+        // Per-scope rule/signal/DA session seeding. Scoped
         // (uses the scoped RuleEngineDbContext). Called by the gameplay-functions
         // lifecycle (SessionController) after a session commits.
         services.AddScoped<IOrgSystemRuleSessionProvisioner, OrgSystemRuleSessionProvisioner>();
 
-        // RailCommand.V2R10.R0.2 — EffectiveRuleset application seam. The cache
+        // EffectiveRuleset application seam. The cache
         // is app-lifetime (singleton); the resolver is scoped (it reads the
         // scoped override store and the per-request ContextResolver). Mirrors
         // the IRuleOverrideResolver → IRuleEngine chain above.
@@ -390,23 +389,23 @@ public static class ServiceCollectionExtensions
         // but the cache must never capture the resolver.
         services.AddScoped<IEffectiveRulesetResolver, EffectiveRulesetResolver>();
 
-        // RailCommand.V2R10.R2 — LayoutRuleset → EffectiveRuleset checkout/apply
+        // LayoutRuleset → EffectiveRuleset checkout/apply
         // migration. Scoped: it composes the transient fork service + the typed
         // diff viewer with the amended resolver.
         services.AddScoped<ILayoutRulesetMigrationService, LayoutRulesetMigrationService>();
 
-        // RailCommand.V2R10.R4 — EffectiveRuleset export/import. Both Scoped: they
-        // compose the R2 fork service plus the engine resolver/orchestrator. Export
-        // sanitizes BaseRuleId refs to size-limited plain copies (D3R10-2) and gates
-        // to Internal/Official (D3R10-3); import forks immutable and advisory-diffs
-        // via the R2 viewer (D3R10-4 / D3R10-6), never mutating the source.
+        // EffectiveRuleset export/import. Both Scoped: they
+        // compose the fork service plus the engine resolver/orchestrator. Export
+        // sanitizes BaseRuleId refs to size-limited plain copies and gates
+        // to Internal/Official; import forks immutable and advisory-diffs
+        // via the diff viewer, never mutating the source.
         services.AddScoped<Services.RulebookEngine.Sharing.IRulebookExporter, Services.RulebookEngine.Sharing.RulebookExporter>();
         // Two unrelated IRulebookExporter interfaces exist, one in the sharing namespace and one
         // in Interfaces. Each is fully qualified in its registration so neither replaces the
         // other.
         services.AddScoped<IRulebookImporter, RulebookImporter>();
 
-        // RailCommand.V2R10.R3 — authoring-side RuleImportValidator (wires the
+        // Authoring-side RuleImportValidator (wires the
         // previously UNREGISTERED RuleImportValidator + adds the IP/Internal checks).
         // Scoped: it reads the scoped engine definitions + the app-lifetime ruleset cache.
         services.AddScoped<ISystemRuleSeeder, SystemRuleSeeder>();
@@ -418,29 +417,29 @@ public static class ServiceCollectionExtensions
         // registered above.
         services.AddScoped<Interfaces.IRulebookExporter, Services.Rules.RulebookExporter>();
 
-        // RailCommand.RULEBOOK.X1 — Content Import contract. Stateless
-        // pure-parser; draft persistence lands at X2.1.1 with the
+        // Content Import contract. Stateless
+        // pure-parser; draft persistence lands later with the
         // RuleDraft* schema.
         services.AddScoped<Interfaces.Content.IContentBundleParser, Services.Content.Parsing.ContentBundleParser>();
 
-        // RailCommand.GROUP-DISSOLUTION.1 (collapse phase 0) — the DOCTRINE — GROUP —
+        // The DOCTRINE — GROUP —
         // DOCTRINE notion: baseline/local additive intake over the same runtime
         // header/participant/run tables as RULESET-DISSOLUTION. Quietly hosted;
         // "GroupDefinition" user nomenclature is reserved for DOCTRINE — TERMS — *.
         services.AddScoped<Application.RailCommand.Groups.IGroupRegistry, Application.RailCommand.Groups.GroupRegistry>();
 
-        // RailCommand.KEEP.11 — The movement-event write seam: one atomic transaction
+        // The movement-event write seam: one atomic transaction
         // persists the immutable SnapshotRun + its SnapshotRunParticipant members.
         services.AddScoped<Application.RailCommand.Groups.IMovementEventWriter, Application.RailCommand.Groups.MovementEventWriter>();
 
-        // RailCommand.KEEP.3.1 — RspRc → OR migration converter (design §4.6 / plan §4.8).
+        // RspRc → OR migration converter (design §4.6 / plan §4.8).
         services.AddScoped<Application.Commands.Migration.RspRcOrManifestReader>();
         // The migration reader, assembler and discoverer are registered as concrete classes only.
         // Consumers must inject the classes themselves.
         services.AddScoped<Application.Commands.Migration.RspRcOrBundleAssembler>();
         services.AddScoped<Application.Commands.Migration.RspRcOrVariantDiscoverer>();
 
-        // RailCommand.WEBB.DECOMPOSE.webb-2 — Webb prompts loaded from disk.
+        // Webb prompts loaded from disk.
         // Path resolution: walks up from BaseDirectory towards the repo root
         // (anchored on `.git/`), joining the in-repo prompt folder at each level.
         // Throws DirectoryNotFoundException when the folder cannot be resolved.
@@ -455,7 +454,7 @@ public static class ServiceCollectionExtensions
             return new WebbPromptLoader(logger, repoPromptDir);
         });
 
-        // RailCommand.WEBB.DECOMPOSE.webb-2 — grounding sources for /api/webb/respond.
+        // Grounding sources for /api/webb/respond.
         // Composed by TransientTownAuthoringService; each provider owns one
         // slice of authoritative context.
         services.AddScoped<IGroundingSourceProvider, RulebookStateProvider>();
@@ -476,7 +475,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IWebbCostCalculator, WebbCostCalculator>();
         services.AddScoped<ITenantWebbUsageGuard, TenantWebbUsageGuard>();
 
-        // RailCommand.WEBB.DECOMPOSE.webb-2 — Web Bot backend orchestrator.
+        // Web Bot backend orchestrator.
         services.AddScoped<IWebbAuthoringService, WebbAuthoringService>();
 
         // Returned so calls can be chained on the same collection.
@@ -484,7 +483,7 @@ public static class ServiceCollectionExtensions
     }
 
     /// <summary>
-    /// Slim registration set for Azure Functions worker hosts (PA-1).
+    /// Slim registration set for Azure Functions worker hosts.
     /// Registers only the Application services the 8 ported func handlers
     /// actually consume: <see cref="IFeatureService"/>, the CQRS dispatcher
     /// (so existing handlers don't need source edits), AutoMapper (the
@@ -592,7 +591,7 @@ public static class ServiceCollectionExtensions
     /// </summary>
     private static void RegisterHandlersForFunctions(this IServiceCollection services, Type handlerInterface, Assembly assembly)
     {
-        // PA-1: functions whose handler names clash with RailCommand-only handlers
+        // Functions whose handler names clash with RailCommand-only handlers
         // (e.g. UpdateUserPreferencesCommandHandler) are excluded by the function-host topology.
         var excludedHandlers = new HashSet<string>
         {
