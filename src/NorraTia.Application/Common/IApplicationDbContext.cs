@@ -682,7 +682,7 @@ public interface IApplicationDbContext
     DbSet<NorraTia.Domain.Entities.RailCommand.OpsSessionParticipant> OpsSessionParticipants { get; }
     DbSet<NorraTia.Domain.Entities.RailCommand.OpsJobAssignment> OpsJobAssignments { get; }
 
-    // ===== RCS.Rules Round 11 — Ruleset binding + Role catalog =====
+    // ===== RCS.Rules — Ruleset binding + Role catalog =====
     DbSet<NorraTia.Domain.Entities.RailCommand.RoleDefinition> RoleDefinitions { get; }
     /// <summary>
     /// OpsCarCard is a RailCommand type and a different entity from the CarCard set under Waybill

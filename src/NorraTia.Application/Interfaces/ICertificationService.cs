@@ -51,17 +51,17 @@ public interface ICertificationService
     /// </summary>
     Task<ModuleProgress?> GetOrCreateModuleProgressAsync(Guid moduleId, CancellationToken cancellationToken = default);
 
-    // Stub-resolution overload (PERSONNEL-CC23-01d D6): the
+    // Stub-resolution overload: the
     // definition's modules, ordered. Sibling of GetModulesAsync that
     // takes the definition GUID directly, used by the
     // CertificationSeedingService stub-resolution pass to walk a
     // definition's modules in canonical order.
     Task<List<CertificationModule>> GetModulesForDefinitionAsync(Guid certificationDefinitionId, CancellationToken cancellationToken = default);
 
-    // PERSONNEL-CC23-01g Sub-part 3 (D1 bundle): per-certificate module
+    // Per-certificate module
     // progress aggregate. PersonnelManagementService.UpdateCertificateAsync
     // calls this when a definition change could leave the cert stranded
-    // without module progress rows (D7).
+    // without module progress rows.
     Task<List<ModuleProgress>> GetModuleProgressAsync(Guid certificateId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Takes both the certificate and the module, so progress is tracked per enrollment rather than
