@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// B4 (RC-1.0 GATE) — Boundary value returned by
+/// B4 — Boundary value returned by
 /// <see cref="IAccumulatorResetBoundaryProvider.DetectBoundary"/>.
 /// </summary>
 /// <remarks>

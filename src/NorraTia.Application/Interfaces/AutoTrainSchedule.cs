@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// M20e — Recurrence cadence for auto-train schedules.
+/// Recurrence cadence for auto-train schedules.
 /// </summary>
 public enum AutoTrainScheduleRecurrence
 {
@@ -19,7 +19,7 @@ public enum AutoTrainScheduleRecurrence
 }
 
 /// <summary>
-/// M20e — Lifecycle state of a scheduled fire.
+/// Lifecycle state of a scheduled fire.
 /// </summary>
 public enum AutoTrainScheduleStatus
 {

@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// B5 (RC-1.0 GATE) — Train-level disposition the runner applies after
+/// B5 — Train-level disposition the runner applies after
 /// receiving a <see cref="BadOrderEscalated"/> event for one of the train's
 /// coupled cars.
 /// </summary>

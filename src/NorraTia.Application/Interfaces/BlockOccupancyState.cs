@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// B6 sub-spec (RC-1.0 GATE, third sub-spec) — Per-block lifecycle state
+/// B6 sub-spec (third sub-spec) — Per-block lifecycle state
 /// tracked by <see cref="ISensorEventRingBuffer"/>.
 /// </summary>
 /// <remarks>

@@ -1,7 +1,7 @@
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// B13 (RC-1.0 GATE) — Disposition values for a ticket escalated via
+/// B13 — Disposition values for a ticket escalated via
 /// <see cref="IAdmirLoop.EscalateToChainAsync"/>.
 /// </summary>
 /// <remarks>

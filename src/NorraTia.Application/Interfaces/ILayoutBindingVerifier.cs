@@ -3,7 +3,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Interfaces;
 
 /// <summary>
-/// AC-5 inbound seam. Every body-side-affecting command (any
+/// Inbound seam. Every body-side-affecting command (any
 /// <see cref="IPhysicalAffectingCommand"/>) must prove its claimed
 /// <c>LayoutId</c> actually matches the physical state observed in
 /// the engine's live hardware bridge. A cross-layout bleed, a stale

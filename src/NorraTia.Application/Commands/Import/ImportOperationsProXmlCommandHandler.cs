@@ -76,7 +76,7 @@ public class ImportOperationsProXmlCommandHandler
                 return result;
             }
 
-            // --- Routes / Trains / Schedules (WO4c) ---------------------------
+            // --- Routes / Trains / Schedules ----------------------------------
             // The parsed counts are surfaced so a preview shows what the dataset
             // declares and the persisted counts can be cross-checked against it.
             result.RoutesParsedNotPersisted = data.Routes.Count;
@@ -256,7 +256,7 @@ public class ImportOperationsProXmlCommandHandler
                 // placed at this point.
                 AddUnplacedLocationWarnings(data, result);
 
-                // Rolling stock + engines (WO2). Cars/engines carry per-row
+                // Rolling stock + engines. Cars/engines carry per-row
                 // LocationId/TrackId; that placement is kept in the notes but is
                 // not applied to a layout track here.
                 var importedCarsByType = new Dictionary<string, List<ImportedCar>>(StringComparer.OrdinalIgnoreCase);
@@ -283,7 +283,7 @@ public class ImportOperationsProXmlCommandHandler
                     await ImportEngineAsync(engine, command.OrganizationId, layout.Scale, result, ct);
                 }
 
-                // --- Commodity bridge + load mapping (WO4b) -------------------
+                // --- Commodity bridge + load mapping --------------------------
                 // Map each distinct source car Type to an RSP commodity via the car-type
                 // mapper, resolve the RSP code against the FreightType catalog, and
                 // author one CarLoadDefinition per distinct Type bound to that
@@ -293,7 +293,7 @@ public class ImportOperationsProXmlCommandHandler
                 var carLoadDefsByType = await ClassifyCarCommoditiesAsync(
                     data, importedCarsByType, layout.Id, command.OrganizationId, result, ct);
 
-                // --- Operations objects: routes, trains, schedules (WO4c) -----
+                // --- Operations objects: routes, trains, schedules ------------
                 // Route LOCATION references resolve BY the source Id against the
                 // locations just persisted above, never by name.
                 await ImportOperationsObjectsAsync(
@@ -455,7 +455,7 @@ public class ImportOperationsProXmlCommandHandler
     }
 
     /// <summary>
-    /// WO4b commodity bridge: classify each distinct source car Type via the
+    /// Commodity bridge: classify each distinct source car Type via the
     /// mapper, resolve its RSP code to a <see cref="FreightType"/>,
     /// author one <see cref="CarLoadDefinition"/> per distinct Type, and bind
     /// loaded cars' <c>CurrentLoadId</c> — unbound for empty cars. Returns the
@@ -628,7 +628,7 @@ public class ImportOperationsProXmlCommandHandler
     }
 
     /// <summary>
-    /// Imports OperationsPro routes, trains and schedules into the WO4c
+    /// Imports OperationsPro routes, trains and schedules into the
     /// operations records. Must run only after <paramref name="locationByOpsId"/>
     /// is populated with the freshly-imported locations — route stops resolve
     /// their location BY the source id against that map, never by name.
@@ -642,7 +642,7 @@ public class ImportOperationsProXmlCommandHandler
         ImportOperationsProXmlResult result,
         CancellationToken ct)
     {
-        // Idempotency: clear prior WO4c records for this layout before re-authoring.
+        // Idempotency: clear prior operations records for this layout before re-authoring.
         await SoftDeletePriorOperationsObjectsAsync(layoutId, organizationId, ct);
 
         // --- Routes + their ordered WorkConfigs ----------------------------
@@ -983,7 +983,7 @@ public class ImportOperationsProXmlCommandHandler
     }
 
     /// <summary>
-    /// Soft-deletes the WO4c operations records — routes (with their ordered
+    /// Soft-deletes the operations records — routes (with their ordered
     /// location stops), spur schedules (with their demand items), and trains
     /// (with their consists) — for a layout, so a re-import is idempotent and
     /// doesn't double the authored records.
