@@ -12,8 +12,8 @@ namespace NorraTia.App.Services;
 /// service-registration change.
 /// </summary>
 /// <remarks>
-/// The picker's filter accepts any extension. RSP-271 switched briefcase
-/// extensions from ".rsp" to ".rspkg"; while users may still have old ".rsp"
+/// The picker's filter accepts any extension. Briefcase extensions switched
+/// from ".rsp" to ".rspkg"; while users may still have old ".rsp"
 /// files on disk, the broader filter keeps the picker convenient. The downstream
 /// <c>BriefcaseImporter</c> dispatcher decides what's actually openable.
 /// </remarks>

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace NorraTia.App.Services;
 
 /// <summary>
-/// Provenance of the <see cref="CtcLiveState"/> the Layout View is rendering
-/// (RS-5.4.7). Constructed explicitly so an unknown-state badge is always a
+/// Provenance of the <see cref="CtcLiveState"/> the Layout View is rendering.
+/// Constructed explicitly so an unknown-state badge is always a
 /// CHOICE (<see cref="PhysicalUnavailable"/>), never the side effect of an
 /// "empty snapshot".
 /// </summary>

@@ -1,18 +1,18 @@
 namespace NorraTia.App.Services;
 
 /// <summary>A selected slave layout — the single seam every CTC/authoring flow
-/// resolves its target layout through (RS-5.5.1). See <see cref="ICurrentLayoutContext"/>.</summary>
+/// resolves its target layout through. See <see cref="ICurrentLayoutContext"/>.</summary>
 public sealed record LayoutSelection(Guid LayoutId, string LayoutName);
 
 /// <summary>The single seam every CTC/authoring flow resolves its target layout
-/// through (RS-5.5.1).
+/// through.
 ///
 /// <para>This exists because the station editor and future CTC/layout flows
 /// previously hardcoded a reference layout name; that string is a
 /// deterministic reference-layout seed Id, not a legal product premise (target
 /// LIVE state has ZERO named layouts). Every multi-layout call site resolves the
 /// target HERE instead of re-spelling a layout name — the topology's
-/// active-layout precedent. Later CTC work (N-C.5) extends this seam with
+/// active-layout precedent. Later CTC work extends this seam with
 /// per-window CTC-mode state rather than growing a second layout picker.</para>
 ///
 /// <para><b>Selection is UI-ONLY state</b>: a current-selection under a user
@@ -39,9 +39,9 @@ public interface ICurrentLayoutContext
     /// <see cref="Current"/> so every open window stays in step.</summary>
     event EventHandler Changed;
 
-    /// <summary>Select a layout by id + real name and notify listeners. (RS-5.5.1)</summary>
+    /// <summary>Select a layout by id + real name and notify listeners.</summary>
     void Select(Guid layoutId, string layoutName);
 
-    /// <summary>Clear the selection back to the no-layout/default state. (RS-5.5.1)</summary>
+    /// <summary>Clear the selection back to the no-layout/default state.</summary>
     void Clear();
 }

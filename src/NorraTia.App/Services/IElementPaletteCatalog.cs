@@ -10,8 +10,7 @@ namespace NorraTia.App.Services;
 /// library (standard + customer types from <c>element_types</c>) merged with the
 /// content-generated schematic element library. Replaces the two view-local
 /// palettes that carried hardcoded 9/14-row copies of the old seed list.
-/// Cloud online, embedded catalog offline (OFFLINE_SYNC_MASTER_PLAN "Read:
-/// Embedded catalog"); no local writes.
+/// Cloud online, embedded catalog offline; no local writes.
 /// </summary>
 public interface IElementPaletteCatalog
 {

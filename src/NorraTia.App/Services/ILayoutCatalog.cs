@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace NorraTia.App.Services;
 
 /// <summary>
-/// Read-only layout catalog (SESSION_MANAGEMENT_MASTER_PLAN §2.1, §4.3). Cloud
+/// Read-only layout catalog. Cloud
 /// implementations hit the REST endpoint; offline implementations query the
 /// local briefcase store. View-models consume only this surface.
 /// </summary>

@@ -1,6 +1,6 @@
 namespace NorraTia.App.Services;
 
-/// <summary>Per-role offline authority (OFFLINE_SYNC_MASTER_PLAN §Role Offline Scope).</summary>
+/// <summary>Per-role offline authority.</summary>
 public interface IOfflineScopePolicy
 {
     /// <summary>

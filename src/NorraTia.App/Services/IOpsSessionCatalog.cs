@@ -8,7 +8,7 @@ using NorraTia.Domain.Enums.RailCommand;
 namespace NorraTia.App.Services;
 
 /// <summary>
-/// Operations Session REST surface (create / list / join) — MULTIUSER_MASTER_PLAN §8.1.
+/// Operations Session REST surface (create / list / join).
 /// </summary>
 public interface IOpsSessionCatalog
 {

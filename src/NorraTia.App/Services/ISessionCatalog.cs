@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace NorraTia.App.Services;
 
 /// <summary>
-/// Session catalog for Start/Resume menus (SESSION_MANAGEMENT_MASTER_PLAN §2.1, §4.4).
+/// Session catalog for Start/Resume menus.
 /// "Active" in the workstation Start menu means any lifecycle state except
 /// <c>closed</c>, so the menu renders a closed session visibly
 /// disabled instead of filtering it out.
@@ -19,7 +19,7 @@ public interface ISessionCatalog
     /// <summary>
     /// Idempotent resume-or-create for a layout (duplicate-open guard). Offline
     /// (embedded fallback) sessions are workstation-LOCAL — never a network
-    /// call — marked one-per-era (MASTER_PLAN_V2 2.2), and carry
+    /// call — marked one-per-era, and carry
     /// <see cref="SessionStartOptions.Era"/> / <see cref="SessionStartOptions.SessionName"/>
     /// as the offline create contract: Era is required for a new set, blank
     /// SessionName generates the v2 draw-pile name.

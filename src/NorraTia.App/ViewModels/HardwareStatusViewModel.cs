@@ -5,7 +5,7 @@ using System.Collections.ObjectModel;
 
 namespace NorraTia.App.ViewModels;
 
-/// <summary>Backs Hardware Status (W-AP-4): sidecar health + engaged wireless throttles, refreshed on
+/// <summary>Backs Hardware Status: sidecar health + engaged wireless throttles, refreshed on
 /// entry. Every section degrades under a dead link — the desktop observes the engine's truth; nothing
 /// here is hardware actuation (the sidecar owns the bus, §6.2/§12.3).</summary>
 public sealed partial class HardwareStatusViewModel : PollingViewModelBase

@@ -5,7 +5,7 @@ using System.Collections.ObjectModel;
 
 namespace NorraTia.App.ViewModels;
 
-/// <summary>Backs the Inventory Management page (W-AP-11) — dashboard counts plus grouped rolling-stock
+/// <summary>Backs the Inventory Management page — dashboard counts plus grouped rolling-stock
 /// lists by type / scale / road name / decoder. The page asks the catalog for the roster and
 /// arranges it locally — no per-group requests.</summary>
 public sealed partial class InventoryViewModel : ViewModelBase

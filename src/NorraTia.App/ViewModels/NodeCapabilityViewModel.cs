@@ -4,7 +4,7 @@ using NorraTia.App.Services;
 namespace NorraTia.App.ViewModels;
 
 /// <summary>
-/// Phase 6.12 — Beta/headless node-tier capability panel. Shows the local
+/// Beta/headless node-tier capability panel. Shows the local
 /// node&apos;s mesh calibration vs its binding (hard-stop assigned-vs-capable).
 /// </summary>
 public sealed partial class NodeCapabilityViewModel : PollingViewModelBase

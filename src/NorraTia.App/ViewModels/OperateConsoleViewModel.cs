@@ -8,11 +8,10 @@ namespace NorraTia.App.ViewModels;
 public sealed record OperateTab(string Label, ViewModelBase Content);
 
 /// <summary>
-/// 6.8-A — the Operate hub. A header + exactly one active role surface (Throttle / Engineer
+/// The Operate hub. A header + exactly one active role surface (Throttle / Engineer
 /// Cab / Conductor / Node). Every role opens from the same place; role tabs change permissions
-/// and defaults, never where the user does their work. Node hosts the 6.12 capability panel
-/// (Beta wizard is Phase 7).
-/// 7.5.10 — hosts live-fleet tabs (Conductor + Trainmaster) with layout context (Phase 7.5.9).
+/// and defaults, never where the user does their work. Node hosts the capability panel.
+/// Hosts live-fleet tabs (Conductor + Trainmaster) with layout context.
 /// </summary>
 public sealed partial class OperateConsoleViewModel : ViewModelBase, IDisposable
 {

@@ -8,7 +8,7 @@ namespace NorraTia.App.ViewModels;
 
 /// <summary>
 /// One function button on an Ops row. Toggleable only — momentary vs. latching behavior
-/// and user labels arrive with the Phase 8 inspector.
+/// and user labels arrive with the inspector.
 /// </summary>
 public sealed partial class OpsFunctionButton : ObservableObject
 {

@@ -6,7 +6,7 @@ using NorraTia.Domain.Enums;
 namespace NorraTia.App.ViewModels;
 
 /// <summary>
-/// T11.H — Settings. The Display tab (phosphor colour → retro mode, uppercase, CRT busy cue) is
+/// Settings. The Display tab (phosphor colour → retro mode, uppercase, CRT busy cue) is
 /// wired to <see cref="IUserPreferencesCatalog"/> with EFFECTIVE-on-change live preview (the theme
 /// provider applies each property change to the running app). The other tabs are presentational and
 /// mirror V2 Phosphor. Corridor: RUST-BACKED.<br/>
@@ -16,7 +16,7 @@ namespace NorraTia.App.ViewModels;
 ///   Corridor: RUST-BACKED (rust_command_spine `preferences`).<br/>
 /// ERRORS: load failure keeps the current theme; save failure leaves the edit pending + visible.<br/>
 /// EMPTY: n/a (always shows the catalogue). FREE TIER: free.<br/>
-/// DEPENDENCY: PIN-7 (terminal mode). SKETCH: V2 §670–709.
+/// DEPENDENCY: terminal mode. SKETCH: V2 §670–709.
 /// </summary>
 public sealed partial class SettingsViewModel : ViewModelBase
 {
@@ -58,7 +58,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         // theme before the load has run.
         _selectedStyle = InterfaceStyle.Modern;
         _selectedPhosphor = TerminalPhosphorColor.Green;
-        _uppercaseMode = true; // T11.I — uppercase-first until proven otherwise
+        _uppercaseMode = true; // uppercase-first until proven otherwise
         Ready = LoadAsync();
     }
 

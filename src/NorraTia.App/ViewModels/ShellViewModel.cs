@@ -27,7 +27,7 @@ public sealed partial class ShellViewModel : ViewModelBase
     {
     }
 
-    /// <param name="hardware">Companion-link source for the chrome indicator (T11.C A-1);
+    /// <param name="hardware">Companion-link source for the chrome indicator;
     /// null when running without an engine link (transport not wired) — indicator stays "—".</param>
     public ShellViewModel(INavigationService nav, MainViewModel home,
                           IHardwareTelemetryService? hardware = null,
@@ -61,7 +61,7 @@ public sealed partial class ShellViewModel : ViewModelBase
             new NavDestination("Engineer Cab", new EngineerCabViewModel(hardware), new(Key.D3, mod), IsPrimary: true),
             new NavDestination("Throttles",  new ThrottleAssignmentViewModel(throttle), new(Key.D4, mod), IsPrimary: true),
             new NavDestination("Node",       new NodeCapabilityViewModel(node), new(Key.D5, mod), IsPrimary: true),
-            // 7–10 = NOT YET BUILT (V2 §930; D-7): honest placeholders — no dead nav targets.
+            // 7–10 = NOT YET BUILT (V2 §930): honest placeholders — no dead nav targets.
             new NavDestination("Dispatcher", new PlaceholderViewModel("Dispatcher"), new(Key.D6, mod), IsPrimary: false),
             new NavDestination("Roster",     new PlaceholderViewModel("Roster"),     new(Key.D7, mod), IsPrimary: false),
             new NavDestination("Inventory",  new PlaceholderViewModel("Inventory"),  new(Key.D8, mod), IsPrimary: false),
