@@ -53,7 +53,7 @@ internal sealed class SidecarHardwareTelemetryService(HttpClient http) : IHardwa
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
-            // 接続不能 != エラー — sidecar not up yet / aborted request (see KI-06)
+            // 接続不能 != エラー — sidecar not up yet / aborted request
             return null;
         }
     }
