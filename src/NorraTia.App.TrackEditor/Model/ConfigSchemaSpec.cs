@@ -3,7 +3,7 @@ namespace NorraTia.App.TrackEditor.Model;
 /// <summary>
 /// Field layout of a schema-driven per-type config editor (T02 §3.19). The config inspector
 /// consumes ONLY this shape — never the <c>CellConfig</c> sealed hierarchy — so the concrete
-/// Domain config types can be added in T03 with zero change to the shell (agent-layout.md).
+/// Domain config types can be added with zero change to the shell (agent-layout.md).
 /// </summary>
 public sealed record ConfigSchemaSpec(IReadOnlyList<ConfigFieldSpec> Fields);
 

@@ -4,10 +4,10 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Domain.Entities;
 
 /// <summary>
-/// Tier-0 anchor entity for the unified supply-chain data fabric (phase-68 plan §6.2).
+/// Tier-0 anchor entity for the unified supply-chain data fabric.
 /// A container is the ONLY multi-mode (rail + vessel + truck) unit in the cargo
 /// hierarchy: one ISO 6346-identified boxcar rides rail, and later a vessel and a
-/// truck chassis — the same phase-68 <c>ContainerLocation</c> row unifies all three,
+/// truck chassis — the same <c>ContainerLocation</c> row unifies all three,
 /// which is the whole point of d-68-49.
 ///
 /// Anchor, not a thing the fabric is built around — the freight-operation hierarchy

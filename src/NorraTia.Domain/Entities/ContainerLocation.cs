@@ -3,8 +3,8 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Domain.Entities;
 
 /// <summary>
-/// The phase-68 capstone entity — the single highest-leverage table in the entire
-/// v9.0+ roadmap (phase-68 plan §6.5, d-68-49). One point in a container's
+/// The capstone entity — the single highest-leverage table in the entire
+/// v9.0+ roadmap. One point in a container's
 /// lifetime: <c>OccurredAt</c>, a <c>Mode</c> (rail/vessel/truck/port), the
 /// <c>Node</c> it refers to — exactly ONE node field per row, per mode, NEVER a
 /// blended/averaged coordinate — the vessel or chassis carrying it, and a

@@ -5,7 +5,7 @@ using NorraTia.Domain.Identity;
 namespace NorraTia.Domain.Entities;
 
 /// <summary>
-/// Creator Account with Platform Links - Phase 17A
+/// Creator Account with Platform Links
 /// Represents an influencer who can refer users and earn commission
 /// </summary>
 public class CreatorAccount : BaseEntity, ITenantEntity

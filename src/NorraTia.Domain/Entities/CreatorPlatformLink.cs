@@ -4,7 +4,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Domain.Entities;
 
 /// <summary>
-/// Creator Platform Link - Phase 17A
+/// Creator Platform Link
 /// Represents a social media platform profile linked to a creator account
 /// </summary>
 public class CreatorPlatformLink : BaseEntity

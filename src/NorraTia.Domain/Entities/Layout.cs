@@ -206,7 +206,7 @@ public class Layout : BaseEntity, ITenantEntity
     {
         // Every Layout is owned by an Organization — a Guid.Empty organization_id would match the
         // zero-value OrganizationId that a missing/invalid tenant context resolves to, defeating
-        // tenant ownership predicates in every entry point (#643 defense-in-depth).
+        // tenant ownership predicates in every entry point (defense-in-depth).
         if (organizationId == Guid.Empty)
             throw new ArgumentException("OrganizationId is required — a zero-org layout row would satisfy Guid.Empty-tenant ownership predicates (#643 defense-in-depth).", nameof(organizationId));
         if (string.IsNullOrWhiteSpace(name))

@@ -25,7 +25,7 @@ namespace NorraTia.Domain.Entities;
 ///   ApplySpendDelta(bucket, delta)         → curator-side spend signal;
 ///                                            future ProofOfWork will
 ///                                            route through this once
-///                                            Track C4.A's attribution
+///                                            an attribution
 ///                                            dimension exists.
 ///   SetConfig(json)                        → per-state knobs (alert
 ///                                            threshold, burst days,
@@ -36,11 +36,11 @@ namespace NorraTia.Domain.Entities;
 ///                                            for fiscal-quarter close.
 ///
 /// Important: this entity INTENTIONALLY does NOT subscribe to
-/// ProofOfWorkCreatedEvent / ProofOfWorkUpdatedEvent. Until Track C4.A
-/// adds a budget-attribution dimension to ProofOfWork (Q8-1 deferred),
+/// ProofOfWorkCreatedEvent / ProofOfWorkUpdatedEvent. Until a
+/// budget-attribution dimension is added to ProofOfWork,
 /// any "spend signal" is a blunt aggregate that would misrepresent
 /// what each bucket actually paid for. The minimal manual curation in
-/// ApplySpendDelta is the Phase-1 path.
+/// ApplySpendDelta is the current path.
 /// </summary>
 public class RailroadBudgets : BaseEntity, ITenantEntity
 {
@@ -65,7 +65,7 @@ public class RailroadBudgets : BaseEntity, ITenantEntity
     /// DateOnly pair so customers running a 4-4-5 retail quarter or
     /// internal NYSE-style quarter can override the boundaries
     /// without schema change (boundaries set via the Configuration
-    /// API once Track C4.B's UI lands; calendar entries derive from
+    /// API once its UI lands; calendar entries derive from
     /// the quarter string when no override is set).
     /// </summary>
     public string FiscalQuarter { get; private set; } = string.Empty;
@@ -98,7 +98,7 @@ public class RailroadBudgets : BaseEntity, ITenantEntity
     /// (<c>BudgetAlertThresholdFraction</c>,
     /// <c>BudgetBurstWindowDays</c>,
     /// <c>ProofOfWorkRecencyWindowDays</c>). Stored as a string because
-    /// Phase-1 has no enumerated set of supported keys and a typed
+    /// there is no enumerated set of supported keys and a typed
     /// table-per-knob schema would blow up the surface for what
     /// will be a small handful of values.
     /// </summary>
@@ -182,12 +182,12 @@ public class RailroadBudgets : BaseEntity, ITenantEntity
     /// pushing negative spend through here.
     ///
     /// NOTE: callers responsible for double-checking that the spend
-    /// matches an actual invoice (or other approved source). The C4.A
+    /// matches an actual invoice (or other approved source). A
     /// native-tool throttle once proposed wiring LLM-call invocations
-    /// directly into LlmSpentMicroCents but Q-open + B3.3's
+    /// directly into LlmSpentMicroCents but the
     /// `_logOnly` shadow-only pilot flagged the coupling: shadow-mode
     /// classifier invocations should not consume real spend headroom.
-    /// Ratified by Q8-1: route LLM spend through invoice reconciliation
+    /// Decision: route LLM spend through invoice reconciliation
     /// only.
     /// </summary>
     public void ApplySpendDelta(BudgetBucket bucket, long deltaMicroCents)
@@ -250,7 +250,7 @@ public class RailroadBudgets : BaseEntity, ITenantEntity
             using var doc = JsonDocument.Parse(trimmed);
             // Per-state config is a free-form JSON bag — not prescribing
             // typed properties yet because the supported-key set is
-            // still in flux as Track C4.B's UI lands. We just require
+            // still in flux as the configuration UI lands. We just require
             // valid JSON (caught by the JsonException below).
             if (doc.RootElement.ValueKind != JsonValueKind.Object)
                 throw new ArgumentException(

@@ -914,8 +914,8 @@ namespace NorraTia.Domain.Entities
 
         /// <summary>
         /// QCN-1 § Disposition — real-property core axis (physically owned / shared asset / leased in / virtual), orthogonal to managed
-        /// actions such as Loan and Rent (operator gate Q3.5.5). Default PhysicallyOwned is corpus-truthful: every pre-existing row is
-        /// literally owned property, so no backfill is needed — the contract wave only adds the default.
+        /// actions such as Loan and Rent. Default PhysicallyOwned is corpus-truthful: every pre-existing row is
+        /// literally owned property, so no backfill is needed — only the default is added.
         /// </summary>
 
         public EquipmentDisposition Disposition { get; private set; } = EquipmentDisposition.PhysicallyOwned;
@@ -1252,7 +1252,7 @@ namespace NorraTia.Domain.Entities
         }
 
         /// <summary>
-        /// WG-M13 — external exterior dimensions for AAR/Prorail/Rail Europe vehicles (Wave B5).
+        /// External exterior dimensions for AAR/Prorail/Rail Europe vehicles.
         /// </summary>
         public void UpdateExternalDimensions(decimal? eavesWidthFt = null, decimal? eavesHeightFt = null,
             decimal? extremeWidthFt = null, decimal? extremeHeightFt = null,
@@ -1269,7 +1269,7 @@ namespace NorraTia.Domain.Entities
         }
 
         /// <summary>
-        /// WG-M13 — internal cargo dimensions for AAR/Prorail/Rail Europe vehicles (Wave B5).
+        /// Internal cargo dimensions for AAR/Prorail/Rail Europe vehicles.
         /// </summary>
         public void UpdateInternalDimensions(decimal? insideLengthFt = null, decimal? insideWidthFt = null,
             decimal? insideHeightFt = null, int? volumeCubicFeet = null, int? volumeCubicMeters = null)
@@ -1283,7 +1283,7 @@ namespace NorraTia.Domain.Entities
         }
 
         /// <summary>
-        /// WG-M13 — loading gauge clearance and gauge physical specifications (Wave B5).
+        /// Loading gauge clearance and gauge physical specifications.
         /// </summary>
         public void UpdateLoadingGaugeAndClearance(string? clearancePlate = null, bool? exceedsClearance = null,
             string? gaugeType = null, int? gaugeWidthMm = null, decimal? maxAxleLoadTonnes = null,

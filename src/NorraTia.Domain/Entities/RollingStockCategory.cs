@@ -2,7 +2,7 @@ namespace NorraTia.Domain.Entities;
 
 /// <summary>
 /// Represents a primary category of rolling stock (e.g. Coal Hopper, Gondola)
-/// Part of the curated taxonomy for Phase 3 AI Manifest Logic
+/// Part of the curated taxonomy for AI Manifest Logic
 /// </summary>
 public class RollingStockCategory
 {

@@ -2,7 +2,7 @@ namespace NorraTia.Domain.Entities;
 
 /// <summary>
 /// Represents a specific subtype within a rolling stock category
-/// Part of the curated taxonomy for Phase 3 AI Manifest Logic
+/// Part of the curated taxonomy for AI Manifest Logic
 /// </summary>
 public class RollingStockSubType
 {

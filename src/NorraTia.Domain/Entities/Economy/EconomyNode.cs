@@ -33,7 +33,7 @@ public class EconomyNode : BaseEntity, IModelerOverrideEntity
     public string? ExternalSourceId { get; private set; }
     public bool IsSynthesized { get; private set; }
 
-    // Provenance (E-P7): how trustworthy this node is + where it came from.
+    // Provenance: how trustworthy this node is + where it came from.
     public string? ProvenanceSource { get; private set; }
     public string? ProvenanceConfidence { get; private set; }   // ProvenanceConfidence name
     public Guid? SourceCitationId { get; private set; }
@@ -91,7 +91,7 @@ public class EconomyNode : BaseEntity, IModelerOverrideEntity
     }
 
     /// <summary>
-    /// Stamp this node's provenance (E-P7). An explicit Synthesized confidence
+    /// Stamp this node's provenance. An explicit Synthesized confidence
     /// mirrors onto the legacy <see cref="IsSynthesized"/> flag — the flag is
     /// sticky (never cleared) so existing synthesized nodes keep it.
     /// </summary>

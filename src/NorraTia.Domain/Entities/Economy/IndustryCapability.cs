@@ -5,7 +5,7 @@ using NorraTia.SharedKernel;
 
 /// <summary>
 /// A commodity an industry produces/consumes, with optional seasonality
-/// (REFACTORING_SPEC §6.6 / E-P6b). VolumeUnit is a free string (Tons /
+/// (REFACTORING_SPEC §6.6). VolumeUnit is a free string (Tons /
 /// Carloads / Bushels …) — a deliberate parallel to the rolling-stock
 /// catalog's independent load vocabularies (§6.13 rule 3); a shared unit list
 /// is spec-flagged as not existing, so nothing is invented here.

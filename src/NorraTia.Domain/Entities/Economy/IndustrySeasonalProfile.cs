@@ -4,7 +4,7 @@ using NorraTia.SharedKernel;
 
 /// <summary>
 /// A named 12-value seasonal multiplier curve shared by industry capabilities
-/// (REFACTORING_SPEC §6.6 / E-P6b) — e.g. "GrainHarvest". Curves live in
+/// (REFACTORING_SPEC §6.6) — e.g. "GrainHarvest". Curves live in
 /// reference data as JSON, not enum-backed.
 /// </summary>
 public class IndustrySeasonalProfile : BaseEntity, IModelerOverrideEntity

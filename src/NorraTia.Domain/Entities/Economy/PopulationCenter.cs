@@ -20,7 +20,7 @@ public class PopulationCenter : BaseEntity, IModelerOverrideEntity
     public Guid? OrganizationId { get; private set; }
     public bool IsSynthesized { get; private set; }
 
-    // Provenance (E-P7): how trustworthy this center is + where it came from.
+    // Provenance: how trustworthy this center is + where it came from.
     public string? ProvenanceSource { get; private set; }
     public string? ProvenanceConfidence { get; private set; }   // ProvenanceConfidence name
     public Guid? SourceCitationId { get; private set; }
@@ -28,7 +28,7 @@ public class PopulationCenter : BaseEntity, IModelerOverrideEntity
     private PopulationCenter() { } // EF Core
 
     /// <summary>
-    /// Stamp this center's provenance (E-P7). An explicit Synthesized confidence
+    /// Stamp this center's provenance. An explicit Synthesized confidence
     /// mirrors onto the legacy <see cref="IsSynthesized"/> flag — the flag is
     /// sticky (never cleared) so existing synthesized rows keep it.
     /// </summary>

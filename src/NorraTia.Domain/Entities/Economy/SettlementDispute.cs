@@ -3,9 +3,9 @@ namespace NorraTia.Domain.Entities.Economy;
 using NorraTia.SharedKernel;
 
 /// <summary>
-/// A SECOND org's formal objection to a specific settlement line (spec §8.3, E-P9). One open
-/// dispute per line; resolution is a batch-owner decision. E-P9a captures disputes + resolves
-/// them; E-P9b wires the owner-side challenge/resolve/"revised, please re-review" UX.
+/// A SECOND org's formal objection to a specific settlement line (spec §8.3). One open
+/// dispute per line; resolution is a batch-owner decision. Disputes are captured + resolved here;
+/// the owner-side challenge/resolve/"revised, please re-review" UX builds on them.
 /// </summary>
 public class SettlementDispute : BaseEntity
 {

@@ -4,7 +4,7 @@ using NorraTia.SharedKernel;
 using NorraTia.Domain.Enums.RailCommand;
 
 /// <summary>
-/// Phase 18 — Universal accumulator entity. Holds a running value (counter, gauge,
+/// Universal accumulator entity. Holds a running value (counter, gauge,
 /// timer, or feedback signal) that yard logic, event triggers, and reports can read.
 /// 
 /// Four scopes: EntityScoped (per track/switch/train), LayoutScoped (per layout),

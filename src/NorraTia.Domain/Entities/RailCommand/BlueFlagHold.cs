@@ -4,7 +4,7 @@ using System;
 using NorraTia.SharedKernel;
 
 /// <summary>
-/// Phase 30: BlueFlagHold entity — a "don't touch this train; the crew on it is working."
+/// BlueFlagHold entity — a "don't touch this train; the crew on it is working."
 /// One hold per train at a time. The OWNER crew (the one that applied it) is the only one
 /// that may reassign / re-link the held train. Other crews GET REJECTED.
 /// Lifecycle: Apply() → Release(). Status is derived from ReleasedAt.

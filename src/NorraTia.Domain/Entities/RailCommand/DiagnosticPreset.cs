@@ -3,7 +3,7 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Domain.Entities.RailCommand;
 
 /// <summary>
-/// Roadmap Tier 3 item #9 / backlog issue #68 — operator-selectable bench-
+/// Operator-selectable bench-
 /// override presets (maxSpeedStep, maxSpeedPercent, clamp profile). The
 /// seven named presets from the original schema (Lab/Ops, Analog, HS-1
 /// Standard, HS-1 Conservative, HS-13 Digital, DCC-H/DCCOps, NCE Advanced)

@@ -4,7 +4,7 @@ namespace NorraTia.Domain.Entities.RailCommand;
 
 /// <summary>
 /// A named off-map connector (south/north transfer node, yard connector) bound to a
-/// handoff-relay graph node. Feature 24 Phase 2.
+/// handoff-relay graph node.
 /// </summary>
 public class TransferPoint : BaseEntity, ITenantEntity
 {

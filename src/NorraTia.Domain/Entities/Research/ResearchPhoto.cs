@@ -37,7 +37,7 @@ public class ResearchPhoto : BaseEntity
     public Guid? ResearchSourceId { get; private set; }
     public virtual ResearchSource? ResearchSource { get; private set; }
 
-    // NorraTia Contribution Columns (Phase 2)
+    // NorraTia Contribution Columns
     public string? ContributorDisplayName { get; private set; }
     public Guid? ContributorUserId { get; private set; }
     public NorraTia.Domain.Enums.ContributionAttribution AttributionPreference { get; private set; } = NorraTia.Domain.Enums.ContributionAttribution.Anonymous;

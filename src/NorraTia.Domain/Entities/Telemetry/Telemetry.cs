@@ -52,7 +52,7 @@ public sealed class Install
 }
 
 /// <summary>
-/// TELEMETRY-1 DN-1 — audit record of every outbound vendor file. Holds the
+/// Audit record of every outbound vendor file. Holds the
 /// file's metadata, hash, signature and blob path.
 /// </summary>
 public sealed class VendorArtifact

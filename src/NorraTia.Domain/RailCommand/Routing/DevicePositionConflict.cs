@@ -1,4 +1,4 @@
 namespace NorraTia.Domain.RailCommand.Routing;
 
-/// <summary>RA-147: Widerspruechliche Soll-Zustaende eines Geraets fuer eine Fahrstrasse.</summary>
+/// <summary>Widerspruechliche Soll-Zustaende eines Geraets fuer eine Fahrstrasse.</summary>
 public sealed record DevicePositionConflict(Guid CellId, IReadOnlyList<string> RequiredStates, string Reason);

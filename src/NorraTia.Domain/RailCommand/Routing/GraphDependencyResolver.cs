@@ -3,7 +3,7 @@ using NorraTia.Domain.Topology;
 namespace NorraTia.Domain.RailCommand.Routing;
 
 /// <summary>
-/// RA-142: Minimaler Rerouting-Scope. Die abhaengige Menge ist nicht global, sondern der Teil des
+/// Minimaler Rerouting-Scope. Die abhaengige Menge ist nicht global, sondern der Teil des
 /// Graphen, der vorwaerts oder rueckwaerts mit dem invalidierten Startpunkt zusammenhaengt.
 /// </summary>
 public static class GraphDependencyResolver

@@ -1,6 +1,6 @@
 namespace NorraTia.Domain.RailCommand.Routing;
 
-/// <summary>RA-138: Ein einzelner Validierungsbefund - Hinweis in welchem Schritt/Element der Fehler liegt.</summary>
+/// <summary>Ein einzelner Validierungsbefund - Hinweis in welchem Schritt/Element der Fehler liegt.</summary>
 public sealed record GraphValidationFinding(
     GraphValidationCategory Category,
     GraphValidationSeverity Severity,

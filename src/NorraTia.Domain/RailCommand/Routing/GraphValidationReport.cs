@@ -1,7 +1,7 @@
 namespace NorraTia.Domain.RailCommand.Routing;
 
 /// <summary>
-/// RA-138: Vollstaendiger Validierungsbericht mit allen Befunden.
+/// Vollstaendiger Validierungsbericht mit allen Befunden.
 /// </summary>
 public sealed record GraphValidationReport(IReadOnlyList<GraphValidationFinding> Findings)
 {

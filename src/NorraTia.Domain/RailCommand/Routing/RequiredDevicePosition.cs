@@ -1,6 +1,6 @@
 namespace NorraTia.Domain.RailCommand.Routing;
 
-/// <summary>RA-147: Erforderlicher Zustand einer Weiche/Kreuzung fuer eine Fahrstrasse.</summary>
+/// <summary>Erforderlicher Zustand einer Weiche/Kreuzung fuer eine Fahrstrasse.</summary>
 public sealed record RequiredDevicePosition(
     Guid CellId,
     RequiredDeviceKind Kind,

@@ -1,7 +1,7 @@
 namespace NorraTia.Domain.RailCommand.Routing;
 
 /// <summary>
-/// RA-147: Erforderliche Geraetezustaende einer Freigabe samt widerspruechlicher Soll-Zustaende.
+/// Erforderliche Geraetezustaende einer Freigabe samt widerspruechlicher Soll-Zustaende.
 /// </summary>
 public sealed record RequiredDevicePositions(
     IReadOnlyList<RequiredDevicePosition> Devices,

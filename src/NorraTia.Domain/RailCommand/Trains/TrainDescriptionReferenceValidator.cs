@@ -4,7 +4,7 @@ using NorraTia.Domain.Enums.RailCommand;
 namespace NorraTia.Domain.RailCommand.Trains;
 
 /// <summary>
-/// Design §11 #152: the train-description cross-reference sweep.
+/// Design §11: the train-description cross-reference sweep.
 ///
 /// Both DELETE paths are non-cascading — removing a rolling-stock unit or a
 /// <see cref="Group"/> leaves any <see cref="TrainDescriptionEntry"/> pointing
@@ -12,13 +12,13 @@ namespace NorraTia.Domain.RailCommand.Trains;
 /// entry silently stops applying).
 ///
 /// The OWNING layout's review is covered by the <c>VersioningService</c> review
-/// gate (#150) — validation after a delete, condition-tagged on the built
+/// gate — validation after a delete, condition-tagged on the built
 /// snapshot. This validator covers the <b>other</b> layouts: a
 /// <see cref="TrainDescriptionKind.Pattern"/> description in layout B that
 /// references a train defined in layout A is invisible to A's review. A whole-
 /// training-layout sweep on the import path (where every ref is re-validated
 /// anyway,) rather than on each delete, because the Pattern→Train reference
-/// share (#160) made "who references this description" a graph walk.
+/// share made "who references this description" a graph walk.
 ///
 /// Pure: the caller supplies the collections, so unit tests need no database.
 /// </summary>

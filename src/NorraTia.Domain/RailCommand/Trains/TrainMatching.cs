@@ -5,7 +5,7 @@ namespace NorraTia.Domain.RailCommand.Trains;
 
 /// <summary>
 /// The concrete train a block's rolling stock actually forms. Each unit's
-/// length/weight shows in the block's containment readout (#155) and can be
+/// length/weight shows in the block's containment readout and can be
 /// grouped into a <see cref="TrainDescription"/>.
 /// </summary>
 public sealed record TrainView
@@ -19,7 +19,7 @@ public sealed record TrainView
 
     /// <summary>
     /// The speed the occupying train is currently running, when known — not yet
-    /// plumbed from projection (#155).
+    /// plumbed from projection.
     /// </summary>
     public int? CurrentSpeedMph { get; init; }
 
