@@ -5,8 +5,8 @@ using NorraTia.Application.Interfaces;
 namespace NorraTia.Infrastructure.Data;
 
 /// <summary>
-/// Ef repository for dynamic calibration persistence (ACO-1).
-/// Uses batch INSERT (Pitfall #18).
+/// Ef repository for dynamic calibration persistence.
+/// Uses batch INSERT.
 /// </summary>
 public class DynamicCalibrationRepository : IDynamicCalibrationRepository
 {
@@ -51,7 +51,7 @@ public class DynamicCalibrationRepository : IDynamicCalibrationRepository
 
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
 
-        // Batch INSERT measurements (Pitfall #18).
+        // Batch INSERT measurements.
         await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
         // Every measurement batch and every attribution batch shares one transaction. A failure in
         // any batch rolls back all of them, so no partial set is left behind.
@@ -293,7 +293,7 @@ public class DynamicCalibrationRepository : IDynamicCalibrationRepository
         // old one.
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
 
-        // MERGE for idempotent upsert (Pitfall #16 — partial use in profiles).
+        // MERGE for idempotent upsert (partial use in profiles).
         await context.Database.ExecuteSqlRawAsync(
             @"MERGE dbo.DynamicCalibrationProfiles AS target
               USING (SELECT @p0 AS ConsistHash, @p1 AS LayoutId, @p2 AS SpeedStep,
@@ -389,7 +389,7 @@ public class DynamicCalibrationRepository : IDynamicCalibrationRepository
             consistHash, layoutId);
     }
 
-    // ── Health trend (BEST-04) ────────────────────────────────────────────
+    // ── Health trend ────────────────────────────────────────────
 
     public async Task<LocomotiveHealthTrend> GetLocomotiveHealthTrendAsync(
         Guid layoutId,

@@ -57,7 +57,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<DppApprovalRequest> DppApprovalRequests { get; set; }
     public DbSet<DppApprovalAction> DppApprovalActions { get; set; }
 
-    // Research and Intelligence Bundle Polish (Board P10)
+    // Research and Intelligence Bundle Polish
     public DbSet<NorraTia.Domain.Entities.Research.ResearchSource> ResearchSources { get; set; }
     public DbSet<NorraTia.Domain.Entities.Research.ResearchFact> ResearchFacts { get; set; }
     public DbSet<NorraTia.Domain.Entities.Research.ResearchPhoto> ResearchPhotos { get; set; }
@@ -71,7 +71,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<RuleSourceCitation> RuleSourceCitations { get; set; }
     public DbSet<RuleSourceRetrieval> RuleSourceRetrievals { get; set; }
 
-    // Phase A: The System of Rules
+    // The System of Rules
     public DbSet<SystemRulebook> SystemRulebooks { get; set; }
     public DbSet<SystemRule> SystemRules { get; set; }
     public DbSet<LayoutRulesetBinding> LayoutRulesetBindings { get; set; }
@@ -80,7 +80,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<NorraTia.Domain.Entities.RailCommand.RuleOverrideSession> RuleOverrideSessions { get; set; }
     public DbSet<NorraTia.Domain.Entities.RailCommand.RuleOverride> RuleOverrides { get; set; }
 
-    // Phase B: On-Chain Structured Rules
+    // On-Chain Structured Rules
     public DbSet<LayoutRule> LayoutRules { get; set; }
     public DbSet<RuleChangeEvent> RuleChangeEvents { get; set; }
     public DbSet<RuleImportPreview> RuleImportPreviews { get; set; }
@@ -111,7 +111,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<NorraTia.Domain.Entities.RailCommand.CausalRuleFiring> CausalRuleFiringLog { get; set; }
     public DbSet<NpcRoleBehaviorCatalog> NpcRoleBehaviorCatalogs { get; set; }
 
-    // Phase B: Maintenance & Parts Reality Tables
+    // Maintenance & Parts Reality Tables
     public DbSet<MaintenancePartsCatalogEntry> MaintenancePartsCatalog { get; set; }
     public DbSet<ConditionAssessment> ConditionAssessments { get; set; }
     public DbSet<EdiTradingPartner> EdiTradingPartners { get; set; }
@@ -242,7 +242,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<NorraTia.Domain.Entities.RailCommand.OpsCarCard> OpsCarCards { get; set; }
     public DbSet<NorraTia.Domain.Entities.RailCommand.SessionScore> SessionScores { get; set; }
 
-    // Phase 5: Layout Safety + Hardware Capability
+    // Layout Safety + Hardware Capability
     public DbSet<NorraTia.Domain.Entities.RailCommand.LayoutSafetyConfig> LayoutSafetyConfigs { get; set; }
     public DbSet<NorraTia.Domain.Entities.RailCommand.LayoutHardwareConnection> LayoutHardwareConnections { get; set; }
     public DbSet<NorraTia.Domain.Entities.RailCommand.LayoutInstanceRegistration> LayoutInstanceRegistrations { get; set; }
@@ -258,7 +258,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<NorraTia.Domain.Entities.RailCommand.DiagnosticPreset> DiagnosticPresets { get; set; }
     public DbSet<NorraTia.Domain.Entities.RailCommand.BlueFlagHold> BlueFlagHolds { get; set; }
 
-    // MilestoneTrack: Design library + Custom Switchboards + Decoder Framework
+    // Design library + Custom Switchboards + Decoder Framework
     public DbSet<NorraTia.Domain.Entities.RailCommand.TrackLibraryPiece> TrackLibraryPieces { get; set; }
     public DbSet<NorraTia.Domain.Entities.RailCommand.SwitchboardPanel> SwitchboardPanels { get; set; }
     public DbSet<NorraTia.Domain.Entities.RailCommand.SwitchboardCell> SwitchboardCells { get; set; }

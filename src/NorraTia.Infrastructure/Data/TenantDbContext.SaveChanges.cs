@@ -454,68 +454,68 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     /// <summary>Per-node mode acceptance — matrix SSoT control plane (migration 20260424020000).</summary>
     public DbSet<NodeCapability> NodeCapabilities { get; set; } = null!;
 
-    /// <summary>M2 Slice 2: Corporations (fictional shippers) (migration 20260427000004).</summary>
+    /// <summary>Corporations (fictional shippers) (migration 20260427000004).</summary>
     public DbSet<Corporation> Corporations { get; set; } = null!;
 
-    /// <summary>M2 Slice 2: Economy-scoped Industries (TS2-owned, engine reads/writes) (migration 20260427000005).</summary>
+    /// <summary>Economy-scoped Industries (TS2-owned, engine reads/writes) (migration 20260427000005).</summary>
     public DbSet<EconomyIndustry> EconomyIndustries { get; set; } = null!;
 
-    /// <summary>M2 Slice 2: Industry commodity selection per matrix mode (migration 20260427000006).</summary>
+    /// <summary>Industry commodity selection per matrix mode (migration 20260427000006).</summary>
     public DbSet<IndustryCapability> IndustryCapabilities { get; set; } = null!;
 
-    /// <summary>M2 Slice 2: Industry seasonality monthly weights (migration 20260427000007).</summary>
+    /// <summary>Industry seasonality monthly weights (migration 20260427000007).</summary>
     public DbSet<IndustrySeasonalProfile> IndustrySeasonalProfiles { get; set; } = null!;
 
-    /// <summary>Phase A re-scope of E0-4 Population Centers (migration 20260427001202).</summary>
+    /// <summary>Re-scoped Population Centers (migration 20260427001202).</summary>
     public DbSet<PopulationCenter> PopulationCenters { get; set; } = null!;
 
-    /// <summary>Phase A re-scope of E0-5 ShipmentLeg (migration 20260427001202).</summary>
+    /// <summary>Re-scoped ShipmentLeg (migration 20260427001202).</summary>
     public DbSet<ShipmentLeg> ShipmentLegs { get; set; } = null!;
 
-    /// <summary>Phase A re-scope of E0-6 PassengerTrip (migration 20260427001202).</summary>
+    /// <summary>Re-scoped PassengerTrip (migration 20260427001202).</summary>
     public DbSet<PassengerTrip> PassengerTrips { get; set; } = null!;
 
-    /// <summary>Phase A re-scope of E0-7 PassengerLeg (migration 20260427001202).</summary>
+    /// <summary>Re-scoped PassengerLeg (migration 20260427001202).</summary>
     public DbSet<PassengerLeg> PassengerLegs { get; set; } = null!;
 
-    /// <summary>Phase A re-scope of E0-9 AggregateFlow (migration 20260427001202).</summary>
+    /// <summary>Re-scoped AggregateFlow (migration 20260427001202).</summary>
     public DbSet<AggregateFlow> AggregateFlows { get; set; } = null!;
 
-    /// <summary>Carrier Economy E0-15N substrate — migration 20260427002000.</summary>
+    /// <summary>Carrier Economy substrate — migration 20260427002000.</summary>
     public DbSet<Carrier> Carriers { get; set; } = null!;
     public DbSet<CarrierCorridor> CarrierCorridors { get; set; } = null!;
     public DbSet<CarrierRateCard> CarrierRateCards { get; set; } = null!;
     public DbSet<CarrierServiceQuality> CarrierServiceQualities { get; set; } = null!;
     public DbSet<CarrierAssetPool> CarrierAssetPools { get; set; } = null!;
 
-    /// <summary>F-01 polymorphic identity row — every Carrier / Player / Railroad gets one. Migration 20260428100000.</summary>
+    /// <summary>Polymorphic identity row — every Carrier / Player / Railroad gets one. Migration 20260428100000.</summary>
     public DbSet<CarrierIdentity> CarrierIdentities { get; set; } = null!;
 
-    /// <summary>F-02 settlement-tariff cache row — surcharge owed to the corridor's settlement provider per shipment leg. Migration 20260428110000.</summary>
+    /// <summary>Settlement-tariff cache row — surcharge owed to the corridor's settlement provider per shipment leg. Migration 20260428110000.</summary>
     public DbSet<SettlementTariff> SettlementTariffs { get; set; } = null!;
 
-    /// <summary>E0-18 — per-panel retention + prune-pass tracking. (Migration 20260427003000.)</summary>
+    /// <summary>Per-panel retention + prune-pass tracking. (Migration 20260427003000.)</summary>
     public DbSet<SystemRetentionPolicy> SystemRetentionPolicies { get; set; } = null!;
 
-    /// <summary>E0-17 N&lt;-&gt;TS2 handshake — per-panel readiness state. (Migration 20260427005200.)</summary>
+    /// <summary>N&lt;-&gt;TS2 handshake — per-panel readiness state. (Migration 20260427005200.)</summary>
     public DbSet<DataSourceRegistration> DataSourceRegistrations { get; set; } = null!;
 
-    /// <summary>TS2 Phase A-M1-D0 — engineering anchor on a diagram segment.</summary>
+    /// <summary>TS2 engineering anchor on a diagram segment.</summary>
     public DbSet<LayoutIndustryAnchor> LayoutIndustryAnchors { get; set; } = null!;
 
-    /// <summary>TS2 Phase A-M1-D0 — station deep-page panel set.</summary>
+    /// <summary>TS2 station deep-page panel set.</summary>
     public DbSet<LayoutStationAnchor> LayoutStationAnchors { get; set; } = null!;
 
-    /// <summary>Interchange M2 — cross-carrier freight-handoff record.</summary>
+    /// <summary>Interchange — cross-carrier freight-handoff record.</summary>
     public DbSet<CarrierInterchange> CarrierInterchanges { get; set; } = null!;
 
-    /// <summary>Interchange M3 — buyer-initiated handoff request (Open decision 6).</summary>
+    /// <summary>Interchange — buyer-initiated handoff request.</summary>
     public DbSet<CarrierInterchangeRequest> CarrierInterchangeRequests { get; set; } = null!;
 
-    /// <summary>Interchange M3 — Open decision 5 dispute lifecycle.</summary>
+    /// <summary>Interchange — dispute lifecycle.</summary>
     public DbSet<SettlementDispute> SettlementDisputes { get; set; } = null!;
 
-    // ── Engineering M1 Gate 5 ───────────────────────────────
+    // ── Engineering ───────────────────────────────
     public DbSet<SlowOrderLog> SlowOrderLogs { get; set; } = null!;
     public DbSet<WorkWindow> WorkWindows { get; set; } = null!;
     public DbSet<CapitalProgram> CapitalPrograms { get; set; } = null!;

@@ -80,7 +80,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<Organization> Organizations { get; set; }
     public DbSet<OrganizationMembership> OrganizationMemberships { get; set; }
 
-    // Identity Audit - Phase 3M
+    // Identity Audit
     public DbSet<UserSession> UserSessions { get; set; }
     public DbSet<RollingStock> RollingStocks { get; set; }
     public DbSet<ThrottleSession> ThrottleSessions { get; set; }
@@ -99,26 +99,26 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<MaintenancePart> MaintenanceParts { get; set; }
     public DbSet<MaintenanceDocument> MaintenanceDocuments { get; set; }
 
-    // Bad Order Tracking - Phase 6F
+    // Bad Order Tracking
     public DbSet<BadOrder> BadOrders { get; set; }
 
-    // Restoration System - Phase 8
+    // Restoration System
     public DbSet<NorraTia.Domain.Entities.Maintenance.RestorationProject> RestorationProjects { get; set; }
     public DbSet<NorraTia.Domain.Entities.Maintenance.RestorationPhoto> RestorationPhotos { get; set; }
     public DbSet<NorraTia.Domain.Entities.Maintenance.InspectionSchedule> InspectionSchedules { get; set; }
     public DbSet<NorraTia.Domain.Entities.Maintenance.VolunteerMaintenanceAssignment> VolunteerMaintenanceAssignments { get; set; }
 
-    // Document Tracking - Phase 6F
+    // Document Tracking
     public DbSet<Document> Documents { get; set; }
 
-    // History Tracking - Phase 3C
+    // History Tracking
     public DbSet<LocationHistory> LocationHistories { get; set; }
     public DbSet<ValuationHistory> ValuationHistories { get; set; }
     public DbSet<Valuation> Valuations { get; set; }
     public DbSet<AssetTemplate> AssetTemplates { get; set; }
     public DbSet<UserDashboardLayout> UserDashboardLayouts { get; set; }
 
-    // Commercial SaaS Foundation - Phase 3O
+    // Commercial SaaS Foundation
     public DbSet<SubscriptionPlan> SubscriptionPlans { get; set; }
     public DbSet<OrganizationSubscription> OrganizationSubscriptions { get; set; }
     public DbSet<SubscriptionChangeHistory> SubscriptionChangeHistories { get; set; }
@@ -137,12 +137,12 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<PromotionalCode> PromotionalCodes { get; set; }
     public DbSet<PromotionalCodeUsage> PromotionalCodeUsages { get; set; }
 
-    // Subscription & Usage Tracking & Reliability Telemetry - Phase 3P
+    // Subscription & Usage Tracking & Reliability Telemetry
     public DbSet<TrackedOperation> TrackedOperations { get; set; }
     public DbSet<UsageEvent> UsageEvents { get; set; }
     public DbSet<DailyUsageSnapshot> DailyUsageSnapshots { get; set; }
 
-    // Creator Attribution & Affiliate Onboarding - Phase 3Q
+    // Creator Attribution & Affiliate Onboarding
     public DbSet<CreatorAccount> CreatorAccounts { get; set; }
     public DbSet<CreatorPlatformLink> CreatorPlatformLinks { get; set; }
     /// <summary>
@@ -154,12 +154,12 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<SystemSetting> SystemSettings { get; set; }
     public DbSet<StripeKeyRotationAudit> StripeKeyRotationAudits { get; set; }
 
-    // Reference & Lookups - Phase 3D
+    // Reference & Lookups
     public DbSet<RailroadHistoricalEvent> RailroadHistoricalEvents { get; set; }
     public DbSet<JobExecutionLog> JobExecutionLogs { get; set; }
     public DbSet<SystemMessage> SystemMessages { get; set; }
 
-    // Marketplace Platform - Phase 3E
+    // Marketplace Platform
     public DbSet<MarketplaceListing> MarketplaceListings { get; set; }
     public DbSet<MarketplaceOffer> MarketplaceOffers { get; set; }
     public DbSet<MarketplacePurchase> MarketplacePurchases { get; set; }
@@ -189,17 +189,17 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<DCCDecoder> DCCDecoders => Set<DCCDecoder>();
     public DbSet<DecoderConfiguration> DecoderConfigurations => Set<DecoderConfiguration>();
 
-    // Analytics & Performance Monitoring - Phase 8A
+    // Analytics & Performance Monitoring
     public DbSet<PageAnalytics> PageAnalytics { get; set; }
     public DbSet<RequestMetrics> RequestMetrics { get; set; }
     public DbSet<QrScan> QrScans { get; set; }
 
-    // Azure AI Vision & OCR - Phase 3N
+    // Azure AI Vision & OCR
     public DbSet<VisionPrompt> VisionPrompts { get; set; }
     public DbSet<VisionAnalysisLog> VisionAnalysisLogs { get; set; }
     public DbSet<VisionBatch> VisionBatches { get; set; }
 
-    // Email Marketing Campaigns - Phase 1 Foundation
+    // Email Marketing Campaigns
     public DbSet<EmailCampaign> EmailCampaigns { get; set; }
     public DbSet<EmailCampaignVariant> EmailCampaignVariants { get; set; }
     public DbSet<EmailRecipient> EmailRecipients { get; set; }
@@ -207,7 +207,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<EmailSuppression> EmailSuppressions { get; set; }
     public DbSet<EmailAuditLog> EmailAuditLogs { get; set; }
 
-    // Batch Catalog Processing & Telegram Operator Notifications - Phase 3U
+    // Batch Catalog Processing & Telegram Operator Notifications
     public DbSet<BatchCatalogJob> BatchCatalogJobs { get; set; }
     public DbSet<BatchCatalogItem> BatchCatalogItems { get; set; }
     public DbSet<TelegramAccountLink> TelegramAccountLinks { get; set; }
@@ -215,7 +215,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<ChatPlatformLink> ChatPlatformLinks { get; set; }
     public DbSet<ChatPlatformLinkCode> ChatPlatformLinkCodes { get; set; }
 
-    // Digital Museum Exhibits & Historical Archives - Phase 3V
+    // Digital Museum Exhibits & Historical Archives
     public DbSet<Exhibit> Exhibits { get; set; }
     public DbSet<Archive> Archives { get; set; }
     /// <summary>
@@ -226,14 +226,14 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<MuseumEvent> MuseumEvents { get; set; }
     public DbSet<MuseumScrapingAudit> MuseumScrapingAudits { get; set; }
 
-    // Dynamic Prompt Management & A/B Testing - Phase 3W
+    // Dynamic Prompt Management & A/B Testing
     public DbSet<PromptTemplate> PromptTemplates { get; set; }
     public DbSet<PromptVersion> PromptVersions { get; set; }
     public DbSet<PromptExperiment> PromptExperiments { get; set; }
     public DbSet<ExperimentMetric> ExperimentMetrics { get; set; }
     public DbSet<PromptTest> PromptTests { get; set; }
 
-    // Acquire & Lending Platform - Phase 1
+    // Acquire & Lending Platform
     public DbSet<EquipmentLoan> EquipmentLoans { get; set; }
     public DbSet<LoanPolicy> LoanPolicies { get; set; }
     public DbSet<Loan> Loans { get; set; }
@@ -334,7 +334,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     // Login Audit - Track every login attempt (success/fail)
     public DbSet<LoginAudit> LoginAudits { get; set; }
 
-    // Security Dashboard & Audit Trail - Phase 1
+    // Security Dashboard & Audit Trail
     public DbSet<UserActivityLog> UserActivityLogs { get; set; }
     public DbSet<SecurityEvent> SecurityEvents { get; set; }
     /// <summary>
@@ -347,13 +347,13 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<ErrorLog> ErrorLogs { get; set; }
     public DbSet<NotFoundEvent> NotFoundEvents { get; set; }
 
-    // Version Control & Backup System - Phase 3O
+    // Version Control & Backup System
     public DbSet<FeatureFlag> FeatureFlags { get; set; }
 
-    // Enterprise Integrations - Phase 3R2
+    // Enterprise Integrations
     public DbSet<OrganizationIntegration> OrganizationIntegrations { get; set; }
 
-    // Product Data Enrichment Platform - Phase 1
+    // Product Data Enrichment Platform
     public DbSet<MasterProductCatalog> MasterProductCatalog { get; set; }
     /// <summary>
     /// Same naming rule as MasterProductCatalog: the property name is the default table name.
@@ -370,7 +370,7 @@ public partial class TenantDbContext : IdentityDbContext<ApplicationUser, Identi
     public DbSet<Collection> Collections { get; set; }
     public DbSet<CollectionItem> CollectionItems { get; set; }
 
-    // Private Messaging - Phase 3O
+    // Private Messaging
     public DbSet<MessageConversation> MessageConversations { get; set; }
     public DbSet<ConversationParticipant> ConversationParticipants { get; set; }
     public DbSet<PrivateMessage> PrivateMessages { get; set; }

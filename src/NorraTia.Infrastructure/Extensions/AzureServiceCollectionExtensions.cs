@@ -230,7 +230,7 @@ public static class AzureServiceCollectionExtensions
         // class stays registered above so it can also be injected directly.
         services.AddScoped<IAzureSpeechClient>(sp => sp.GetRequiredService<NorraTia.Infrastructure.Services.AzureAi.AzureSpeechClient>());
 
-        // --- FLUX.2 Pro Image Generation for Casey Avatar (M-179-12, ADR-0182) ---
+        // --- FLUX.2 Pro Image Generation for Casey Avatar (ADR-0182) ---
         // Uses the same Azure AIServices key as the clients above.
         services.AddOptions<NorraTia.Infrastructure.Services.AzureAi.FluxImageGenerationOptions>()
             .Bind(configuration.GetSection("FluxImageGeneration"));

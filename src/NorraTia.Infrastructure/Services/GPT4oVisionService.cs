@@ -336,7 +336,7 @@ public class GPT4oVisionService : IVisionService, IVisionAnalysisService
     }
 
     /// <summary>
-    /// Analyze multiple images WITH POSITION CONTEXT (Phase 1 Enhancement)
+    /// Analyze multiple images WITH POSITION CONTEXT
     /// This overload sends position-labeled images to GPT-4o, enabling view-aware analysis
     /// </summary>
     public async Task<VisionAnalysisDto?> AnalyzeMultipleImagesAsync(
@@ -377,7 +377,7 @@ public class GPT4oVisionService : IVisionService, IVisionAnalysisService
             {
                 byte[]? imageData;
 
-                // Phase 4: PERFORMANCE OPTIMIZATION - Use local byte[] data instead of downloading
+                // PERFORMANCE OPTIMIZATION - Use local byte[] data instead of downloading
                 if (image.Data != null && image.Data.Length > 0)
                 {
                     imageData = image.Data;
@@ -396,7 +396,7 @@ public class GPT4oVisionService : IVisionService, IVisionAnalysisService
 
                 if (imageData != null)
                 {
-                    // Phase 2: Use original filename for better context preservation
+                    // Use original filename for better context preservation
                     var fileName = image.FileName ?? Path.GetFileName(image.Url);
                     imageDataList.Add((imageData, fileName, image.Position));
                 }
@@ -792,9 +792,9 @@ Provide your consolidated analysis in the exact JSON schema format.";
     }
 
     /// <summary>
-    /// Enhanced chat message builder with position context (Phase 1 improvement)
+    /// Enhanced chat message builder with position context
     /// Sends a position label and guidance text along with each image
-    /// Phase 3: Includes OCR hints to guide enhanced vision analysis
+    /// Includes OCR hints to guide enhanced vision analysis
     /// </summary>
     private List<ChatMessage> BuildChatMessages(
         string systemPrompt,
@@ -809,7 +809,7 @@ Provide your consolidated analysis in the exact JSON schema format.";
 
         var userContent = new List<ChatMessageContentPart>();
 
-        // Phase 3: Add OCR hints if available
+        // Add OCR hints if available
         var enhancedPrompt = userPrompt;
         // Hints are appended to the user prompt, not sent as a separate message, so they sit
         // before every image.
@@ -1177,7 +1177,7 @@ Provide your consolidated analysis in the exact JSON schema format.";
             // days.
             result.ProcessingTimeMs = (int)elapsedMs;
 
-            // Phase 1 Improvement: Auto-normalize verbose field values to match enum formats
+            // Auto-normalize verbose field values to match enum formats
             VisionAnalysisNormalizer.Normalize(result);
 
             // Apply validation and conflict detection

@@ -6,7 +6,7 @@ using NorraTia.Domain.Entities.Economy;
 namespace NorraTia.Infrastructure.Data.Configurations;
 
 /// <summary>
-/// EF Core configuration for AggregateFlow entity (Issue #1736).
+/// EF Core configuration for AggregateFlow entity.
 /// Monthly aggregate rail freight flows between regions by commodity/mode.
 /// </summary>
 public class AggregateFlowConfiguration : BaseEntityConfiguration<AggregateFlow>

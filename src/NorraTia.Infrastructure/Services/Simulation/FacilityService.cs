@@ -6,7 +6,7 @@ using NorraTia.Domain.ValueObjects;
 namespace NorraTia.Infrastructure.Services.Simulation;
 
 /// <summary>
-/// M-5A: Manages active facilities per layout session.
+/// Manages active facilities per layout session.
 /// Facilities are spatial overlays bound to blocks — yard tracks, stations,
 /// single-track territories, speed zones, grade sections, signal authority.
 ///

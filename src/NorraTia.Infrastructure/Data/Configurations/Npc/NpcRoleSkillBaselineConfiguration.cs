@@ -5,7 +5,7 @@ using NorraTia.Domain.Entities.Operations.Npc;
 namespace NorraTia.Infrastructure.Data.Configurations.Npc;
 
 /// <summary>
-/// L-W19b-SUB: EF config for the permanent skill baseline. One row per
+/// EF config for the permanent skill baseline. One row per
 /// (Role, Era, Path) — the "promotion store" a skill graduates into once
 /// it's proven, carrying an organization-scoped audit of who promoted it.
 ///

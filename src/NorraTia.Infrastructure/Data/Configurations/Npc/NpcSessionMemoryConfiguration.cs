@@ -5,7 +5,7 @@ using NorraTia.Domain.Entities.Operations.Npc;
 namespace NorraTia.Infrastructure.Data.Configurations.Npc;
 
 /// <summary>
-/// L-W19a-ALN: EF config for <see cref="NpcSessionMemory"/>. The free-form
+/// EF config for <see cref="NpcSessionMemory"/>. The free-form
 /// Content/TagsJson columns are deliberately unbounded (no HasMaxLength).
 /// </summary>
 public class NpcSessionMemoryConfiguration : BaseEntityConfiguration<NpcSessionMemory>

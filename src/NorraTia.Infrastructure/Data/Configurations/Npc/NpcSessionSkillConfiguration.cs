@@ -5,7 +5,7 @@ using NorraTia.Domain.Entities.Operations.Npc;
 namespace NorraTia.Infrastructure.Data.Configurations.Npc;
 
 /// <summary>
-/// L-W19b-SUB: EF config for <c>NpcSessionSkill</c> — the session-scoped
+/// EF config for <c>NpcSessionSkill</c> — the session-scoped
 /// table for discovered skills, promoted to <c>NpcRoleSkillBaseline</c> only
 /// once proven. Mirrors <see cref="NpcSessionMemoryConfiguration"/>'s posture:
 /// open-ended content columns left unbounded (no HasMaxLength).

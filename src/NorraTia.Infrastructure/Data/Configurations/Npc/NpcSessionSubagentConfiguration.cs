@@ -5,7 +5,7 @@ using NorraTia.Domain.Entities.Operations.Npc;
 namespace NorraTia.Infrastructure.Data.Configurations.Npc;
 
 /// <summary>
-/// L-W19b-SUB: EF config for <c>NpcSessionSubagent</c> — session-local only,
+/// EF config for <c>NpcSessionSubagent</c> — session-local only,
 /// no promotion step exists for subagents. Mirrors
 /// <see cref="NpcSessionSkillConfiguration"/>'s posture minus the baseline
 /// timestamp: open-ended content columns left unbounded.

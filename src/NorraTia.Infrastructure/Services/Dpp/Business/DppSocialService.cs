@@ -12,7 +12,7 @@ namespace NorraTia.Infrastructure.Services.Dpp.Business;
 
 /// <summary>
 /// Core social media business logic service.
-/// BD-006: Social Media Publishing and Scheduling
+/// Social Media Publishing and Scheduling
 /// </summary>
 public class DppSocialService : IDppSocialService
 {
