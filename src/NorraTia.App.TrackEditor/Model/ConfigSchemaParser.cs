@@ -4,7 +4,7 @@ namespace NorraTia.App.TrackEditor.Model;
 
 /// <summary>
 /// Parses a per-element config JSON Schema into a <see cref="ConfigSchemaSpec"/> for the
-/// properties editor (N4.3). Deliberately tolerant: an invalid / unrecognised schema returns null
+/// properties editor. Deliberately tolerant: an invalid / unrecognised schema returns null
 /// (caller falls back to raw JSON), and a schema with no usable properties also returns null.
 /// </summary>
 public static class ConfigSchemaParser

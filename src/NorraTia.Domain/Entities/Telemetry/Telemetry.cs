@@ -5,7 +5,7 @@ using System.Linq;
 namespace NorraTia.Domain.Entities.Telemetry;
 
 /// <summary>
-/// TELEMETRY-1 — first-class record for a registered installation. Holds only
+/// First-class record for a registered installation. Holds only
 /// the install's public key + pairing method.
 /// </summary>
 public sealed class Install
@@ -134,7 +134,7 @@ public sealed class VendorArtifact
 }
 
 /// <summary>
-/// TELEMETRY-1 — per-vendor report shaping.
+/// Per-vendor report shaping.
 /// </summary>
 public sealed class VendorReportProfile
 {
