@@ -430,7 +430,7 @@ public class GPT4oVisionService : IVisionService, IVisionAnalysisService
                 string.Join(", ", imageDataList.Select(i => i.position?.ToString() ?? "None")));
 
             // Execute GPT-4o request with JSON schema validation for strict JSON output
-            // Phase 2 Enhancement: Temperature 0.4 encourages GPT-4o to populate all applicable fields
+            // Temperature 0.4 encourages GPT-4o to populate all applicable fields
             var chatClient = _client.GetChatClient(_deploymentName);
             // Same request options as the URL overload, so both paths return the same schema
             // shape.
