@@ -1,15 +1,14 @@
 namespace NorraTia.Application.Commands.ChatPlatform;
 
 /// <summary>
-/// PlatformMismatch separates this from the Telegram-only link error list.
+/// Callers may branch on these values, so reordering or inserting entries changes the stored
+/// numbers.
 /// </summary>
 public enum UseChatLinkCodeError
 {
-    InvalidCode,
-    ExpiredCode,
-    AlreadyUsed,
+    NotFound,
+    AlreadyConsumed,
+    Expired,
     PlatformMismatch,
-    EmailNotVerified,
-    PlatformAlreadyLinked,
-    UserAlreadyLinked
+    Internal
 }

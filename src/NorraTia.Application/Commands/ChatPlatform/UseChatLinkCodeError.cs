@@ -1,14 +1,15 @@
 namespace NorraTia.Application.Commands.ChatPlatform;
 
 /// <summary>
-/// Callers may branch on these values, so reordering or inserting entries changes the stored
-/// numbers.
+/// PlatformMismatch separates this from the Telegram-only link error list.
 /// </summary>
 public enum UseChatLinkCodeError
 {
-    NotFound,
-    AlreadyConsumed,
-    Expired,
+    InvalidCode,
+    ExpiredCode,
+    AlreadyUsed,
     PlatformMismatch,
-    Internal
+    EmailNotVerified,
+    PlatformAlreadyLinked,
+    UserAlreadyLinked
 }

@@ -1,56 +1,100 @@
+using NorraTia.SharedKernel;
+using NorraTia.Application.Common;
+using NorraTia.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using NorraTia.Application.Common;
-using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.FinOps;
 
-/// <summary>
-/// Command to update an existing coupon.
-/// </summary>
-public class UpdateCouponCommand : ICommand<UpdateCouponResult>
+public record UpdateCouponCommand : ICommand<UpdateCouponResult>
 {
-    /// <summary>
-    /// ID of the coupon to update.
-    /// </summary>
-    public Guid CouponId { get; set; }
-
-    /// <summary>
-    /// Updated display name.
-    /// </summary>
-    public string Name { get; set; } = string.Empty;
-
-    /// <summary>
-    /// Updated description.
-    /// </summary>
-    public string? Description { get; set; }
-
-    /// <summary>
-    /// Updated JSON array of eligible plan IDs.
-    /// </summary>
-    public string? EligiblePlans { get; set; }
-
-    /// <summary>
-    /// Whether this coupon is limited to new customers only.
-    /// </summary>
-    public bool NewCustomersOnly { get; set; }
-
-    /// <summary>
-    /// Updated campaign tracking code.
-    /// </summary>
-    public string? CampaignSource { get; set; }
-
-    /// <summary>
-    /// Updated geographic restriction (state code or "ALL").
-    /// </summary>
-    public string? GeographicRestriction { get; set; }
+    public Guid CouponId { get; init; }
+    public string Name { get; init; } = string.Empty;
+    public string? Description { get; init; }
+    public string? EligiblePlans { get; init; }
+    public bool NewCustomersOnly { get; init; } = false;
+    public string? CampaignSource { get; init; }
+    public string? GeographicRestriction { get; init; }
 }
 
-/// <summary>
-/// Result of updating a coupon.
-/// </summary>
-public class UpdateCouponResult
+public record UpdateCouponResult
 {
-    public bool Success { get; set; }
-    public string? ErrorMessage { get; set; }
+    public bool Success { get; init; }
+    public string? ErrorMessage { get; init; }
+}
+
+public class UpdateCouponCommandHandler : ICommandHandler<UpdateCouponCommand, UpdateCouponResult>
+{
+    private readonly IApplicationDbContext _context;
+    private readonly ITenantService _tenantService;
+    private readonly ILogger<UpdateCouponCommandHandler> _logger;
+
+    public UpdateCouponCommandHandler(
+        IApplicationDbContext context,
+        ITenantService tenantService,
+        ILogger<UpdateCouponCommandHandler> logger)
+    {
+        _context = context;
+        _tenantService = tenantService;
+        _logger = logger;
+    }
+
+    public async Task<UpdateCouponResult> HandleAsync(
+        UpdateCouponCommand command,
+        CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            var tenantId = _tenantService.CurrentTenantId;
+            if (!tenantId.HasValue)
+            {
+                return new UpdateCouponResult
+                {
+                    Success = false,
+                    ErrorMessage = "Organization context not found"
+                };
+            }
+
+            var coupon = await _context.Coupons
+                .FirstOrDefaultAsync(c => c.Id == command.CouponId &&
+                                         c.OrganizationId == tenantId.Value &&
+                                         c.DeletedAt == null,
+                                         cancellationToken);
+
+            if (coupon == null)
+            {
+                return new UpdateCouponResult
+                {
+                    Success = false,
+                    ErrorMessage = "Coupon not found"
+                };
+            }
+
+            coupon.Update(
+                command.Name,
+                command.Description,
+                command.EligiblePlans,
+                command.NewCustomersOnly,
+                command.CampaignSource,
+                command.GeographicRestriction);
+
+            await _context.SaveChangesAsync(cancellationToken);
+
+            _logger.LogInformation(
+                "Updated coupon {CouponId} '{Code}' for organization {OrganizationId}",
+                coupon.Id, coupon.Code, tenantId.Value);
+
+            return new UpdateCouponResult { Success = true };
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error updating coupon {CouponId}", command.CouponId);
+
+            return new UpdateCouponResult
+            {
+                Success = false,
+                ErrorMessage = "An error occurred while updating the coupon"
+            };
+        }
+    }
 }

@@ -1,198 +1,185 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
-using NorraTia.Domain.Entities;
-using CQRSHandler = NorraTia.SharedKernel.ICommandHandler<NorraTia.Application.Commands.Layouts.UpdateLayoutCommand, NorraTia.Application.Commands.Layouts.UpdateLayoutResult>;
+using NorraTia.SharedKernel;
 
 namespace NorraTia.Application.Commands.Layouts;
 
 /// <summary>
-/// Handler for updating layouts
+/// Handler for updating an existing model railroad layout.
+/// Uses Domain methods for status-specific updates and partial-update semantics for the rest.
 /// </summary>
-public class UpdateLayoutCommandHandler : CQRSHandler
+public class UpdateLayoutCommandHandler : ICommandHandler<UpdateLayoutCommand, UpdateLayoutResult>
 {
     private readonly IApplicationDbContext _context;
     private readonly ITenantService _tenantService;
-    private readonly ILogger<UpdateLayoutCommandHandler> _logger;
 
     public UpdateLayoutCommandHandler(
         IApplicationDbContext context,
-        ITenantService tenantService,
-        ILogger<UpdateLayoutCommandHandler> logger)
+        ITenantService tenantService)
     {
         _context = context;
         _tenantService = tenantService;
-        _logger = logger;
     }
 
     /// <summary>
-    /// Applies only the groups of fields the command carries; a null field keeps the stored value.
-    /// Any exception is caught and reported as a generic failure, so callers never see the
-    /// exception itself.
+    /// Unlike create and delete, there is no try/catch here, so exceptions from the query or the
+    /// save propagate.
     /// </summary>
-    public async Task<UpdateLayoutResult> HandleAsync(
-        UpdateLayoutCommand command, 
-        CancellationToken cancellationToken = default)
+    public async Task<UpdateLayoutResult> HandleAsync(UpdateLayoutCommand command, CancellationToken cancellationToken = default)
     {
-        try
+        var tenantId = _tenantService.CurrentTenantId;
+        if (!tenantId.HasValue)
         {
-            var tenantId = _tenantService.CurrentTenantId;
-            if (!tenantId.HasValue)
+            return new UpdateLayoutResult
             {
-                return new UpdateLayoutResult 
-                { 
-                    Success = false, 
-                    ErrorMessage = "Organization context not found" 
-                };
-            }
-
-            // Find existing layout
-            var layout = await _context.Layouts
-                .FirstOrDefaultAsync(l => l.Id == command.Id && l.OrganizationId == tenantId.Value, cancellationToken);
-
-            // Null covers both a missing id and a layout owned by another organization, so the
-            // caller cannot tell whether the id exists elsewhere.
-            if (layout == null)
-            {
-                return new UpdateLayoutResult 
-                { 
-                    Success = false, 
-                    ErrorMessage = "Layout not found or access denied" 
-                };
-            }
-
-            _logger.LogInformation("Updating layout {LayoutId} for organization {OrganizationId}", 
-                command.Id, tenantId.Value);
-
-            // Update basic information
-            if (!string.IsNullOrWhiteSpace(command.Name) || !string.IsNullOrWhiteSpace(command.Scale))
-            {
-                // Runs only when Name or Scale is non-blank, so a request that changes only
-                // Description, Theme or Location leaves all of them unchanged. A null field
-                // keeps the stored value.
-                layout.UpdateDetails(
-                    name: command.Name ?? layout.Name,
-                    description: command.Description ?? layout.Description,
-                    scale: command.Scale ?? layout.Scale,
-                    theme: command.Theme ?? layout.Theme,
-                    location: command.Location ?? layout.Location);
-            }
-
-            // Update dimensions if provided
-            if (command.LengthFeet.HasValue || command.WidthFeet.HasValue || 
-                command.HeightFeet.HasValue || !string.IsNullOrWhiteSpace(command.Shape) || 
-                command.Levels.HasValue)
-            {
-                // Each dimension falls back to the stored value, and Levels falls back to 1 when
-                // neither the command nor the layout has one. Example: a layout with no dimensions
-                // and a command with only LengthFeet 12 becomes length 12, other sizes null, 1
-                // level.
-                var dimensions = LayoutDimensions.Create(
-                    command.LengthFeet ?? layout.Dimensions?.LengthFeet,
-                    command.WidthFeet ?? layout.Dimensions?.WidthFeet,
-                    command.HeightFeet ?? layout.Dimensions?.HeightFeet,
-                    command.Shape ?? layout.Dimensions?.Shape,
-                    command.Levels ?? layout.Dimensions?.Levels ?? 1);
-                layout.UpdateDimensions(dimensions);
-            }
-
-            // Update status if provided
-            if (command.Status.HasValue)
-            {
-                layout.UpdateStatus(command.Status.Value);
-            }
-
-            // Update operations configuration if any operations data is provided
-            if (command.SupportsOperations.HasValue || command.MaxTrains.HasValue || 
-                command.MaxOperators.HasValue || command.SessionDuration.HasValue || 
-                command.ComplexityLevel.HasValue)
-            {
-                // Any one operations field causes all five to be sent, with the omitted ones taken
-                // from the layout, so a partial update never resets the others.
-                layout.ConfigureForOperations(
-                    command.SupportsOperations ?? layout.SupportsOperations,
-                    command.MaxTrains ?? layout.MaxTrains,
-                    command.MaxOperators ?? layout.MaxOperators,
-                    command.SessionDuration ?? layout.SessionDuration,
-                    command.ComplexityLevel ?? layout.ComplexityLevel);
-            }
-
-            // Update operations technology if provided
-            if (command.HasDCC.HasValue || command.HasJMRI.HasValue || 
-                command.HasRFIDReaders.HasValue || command.HasCameras.HasValue || 
-                command.HasSignalSystem.HasValue)
-            {
-                layout.UpdateOperationsTechnology(
-                    command.HasDCC ?? layout.HasDCC,
-                    command.HasJMRI ?? layout.HasJMRI,
-                    command.HasRFIDReaders ?? layout.HasRFIDReaders,
-                    command.HasCameras ?? layout.HasCameras,
-                    command.HasSignalSystem ?? layout.HasSignalSystem);
-            }
-
-            // Update virtual operations if requested
-            if (command.AllowVirtualOperations.HasValue && command.AllowVirtualOperations.Value)
-            {
-                // Only a true value calls EnableVirtualOperations; false or null leaves virtual
-                // operations as they are, so this command cannot turn them off.
-                layout.EnableVirtualOperations(command.AllowRemoteControl ?? layout.AllowRemoteControl);
-            }
-
-            // Update visibility
-            if (command.IsPublic.HasValue)
-            {
-                if (command.IsPublic.Value)
-                {
-                    layout.MakePublic();
-                }
-                else
-                {
-                    layout.MakePrivate();
-                }
-            }
-
-            // Update track plan if provided
-            if (command.TrackPlan != null)
-            {
-                layout.UpdateTrackPlan(command.TrackPlan);
-            }
-
-            // Update dispatcher layout if provided
-            if (command.DispatcherLayout != null)
-            {
-                layout.UpdateDispatcherLayout(command.DispatcherLayout);
-            }
-
-            // Update canvas settings if any canvas parameters are provided
-            if (command.CanvasWidth.HasValue || command.CanvasHeight.HasValue || 
-                command.GridSize.HasValue || command.SnapToGrid.HasValue)
-            {
-                layout.UpdateCanvasSettings(
-                    command.CanvasWidth ?? layout.CanvasWidth,
-                    command.CanvasHeight ?? layout.CanvasHeight,
-                    command.GridSize ?? layout.GridSize,
-                    command.SnapToGrid ?? layout.SnapToGrid);
-            }
-
-            // Nothing is written until this single save, so a failure in any update call above
-            // leaves the database untouched.
-            await _context.SaveChangesAsync(cancellationToken);
-
-            _logger.LogInformation("Successfully updated layout {LayoutId} for organization {OrganizationId}", 
-                command.Id, tenantId.Value);
-
-            return new UpdateLayoutResult { Success = true, Id = layout.Id };
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error updating layout {LayoutId}", command.Id);
-            // The exception text is logged but not returned, unlike the signal head handlers,
-            // which return ex.Message.
-            return new UpdateLayoutResult 
-            { 
-                Success = false, 
-                ErrorMessage = "An error occurred while updating the layout" 
+                Success = false,
+                ErrorMessage = "Organization context not found"
             };
         }
+
+        var layout = await _context.Layouts
+            .FirstOrDefaultAsync(l => l.Id == command.Id && l.OrganizationId == tenantId.Value, cancellationToken);
+
+        if (layout == null)
+        {
+            return new UpdateLayoutResult
+            {
+                Success = false,
+                ErrorMessage = "Layout not found or access denied"
+            };
+        }
+
+        // Apply status via domain method so timestamps and validation flags are set correctly
+        if (command.Status.HasValue)
+        {
+            // Each status is routed to its domain method. Statuses without a dedicated method fall
+            // through to UpdateStatus.
+            switch (command.Status.Value)
+            {
+                case Domain.Entities.LayoutStatus.InProgress:
+                    layout.StartConstruction();
+                    break;
+                case Domain.Entities.LayoutStatus.Operational:
+                    layout.MarkOperational();
+                    break;
+                case Domain.Entities.LayoutStatus.Completed:
+                default:
+                    layout.UpdateStatus(command.Status.Value);
+                    break;
+            }
+        }
+
+        // Dimensions (partial: only update when explicitly provided)
+        if (command.LengthFeet.HasValue || command.WidthFeet.HasValue || command.HeightFeet.HasValue ||
+            !string.IsNullOrWhiteSpace(command.Shape) || command.Levels.HasValue)
+        {
+            // Unspecified parts are merged from the current dimensions. For example, sending only
+            // WidthFeet = 6 keeps the stored length, height, shape and levels.
+            var existing = layout.Dimensions;
+            var dimensions = Domain.Entities.LayoutDimensions.Create(
+                command.LengthFeet ?? existing?.LengthFeet,
+                command.WidthFeet ?? existing?.WidthFeet,
+                command.HeightFeet ?? existing?.HeightFeet,
+                command.Shape ?? existing?.Shape,
+                command.Levels ?? existing?.Levels);
+            layout.UpdateDimensions(dimensions);
+        }
+
+        // Details
+        if (!string.IsNullOrWhiteSpace(command.Name) || command.Description != null ||
+            !string.IsNullOrWhiteSpace(command.Scale) || command.Theme != null || command.Location != null)
+        {
+            // A null field keeps the stored value, so a field cannot be cleared to null through
+            // this command. An empty Description or Theme string is still applied.
+            layout.UpdateDetails(
+                command.Name ?? layout.Name,
+                command.Description ?? layout.Description,
+                command.Scale ?? layout.Scale,
+                command.Theme ?? layout.Theme,
+                command.Location ?? layout.Location);
+        }
+
+        // Track plan
+        if (command.TrackPlan != null)
+        {
+            layout.UpdateTrackPlan(command.TrackPlan);
+        }
+
+        // Operations
+        if (command.SupportsOperations.HasValue)
+        {
+            layout.ConfigureForOperations(
+                command.SupportsOperations.Value,
+                command.MaxTrains ?? layout.MaxTrains,
+                command.MaxOperators ?? layout.MaxOperators,
+                command.SessionDuration ?? layout.SessionDuration,
+                command.ComplexityLevel ?? layout.ComplexityLevel);
+
+            // Technology settings and virtual operations are applied only when operations are
+            // turned on in this request.
+            if (command.SupportsOperations.Value)
+            {
+                layout.UpdateOperationsTechnology(
+                    command.HasDCC,
+                    command.HasJMRI,
+                    command.HasRFIDReaders,
+                    command.HasCameras,
+                    command.HasSignalSystem);
+
+                // AllowRemoteControl is treated as false when it is null.
+                if (command.AllowVirtualOperations == true)
+                {
+                    layout.EnableVirtualOperations(command.AllowRemoteControl == true);
+                }
+            }
+        }
+
+        // Visibility
+        if (command.IsPublic.HasValue)
+        {
+            // Both directions go through domain methods, so any side effects of changing
+            // visibility are applied.
+            if (command.IsPublic.Value)
+                layout.MakePublic();
+            else
+                layout.MakePrivate();
+        }
+
+        // Streaming
+        if (command.StreamingEnabled.HasValue || command.StreamUrl != null)
+        {
+            // Either field alone triggers the update. The missing one falls back to the stored
+            // value.
+            layout.UpdateStreaming(
+                command.StreamingEnabled ?? layout.StreamingEnabled,
+                command.StreamUrl ?? layout.StreamUrl);
+        }
+
+        // Dispatcher layout
+        if (command.DispatcherLayout != null)
+        {
+            layout.UpdateDispatcherLayout(command.DispatcherLayout);
+        }
+
+        // Canvas settings
+        if (command.CanvasWidth.HasValue || command.CanvasHeight.HasValue ||
+            command.GridSize.HasValue || command.SnapToGrid.HasValue)
+        {
+            // Each null setting keeps its stored value. For example, sending only GridSize = 20
+            // leaves the canvas width, height and snap setting untouched.
+            layout.UpdateCanvasSettings(
+                command.CanvasWidth ?? layout.CanvasWidth,
+                command.CanvasHeight ?? layout.CanvasHeight,
+                command.GridSize ?? layout.GridSize,
+                command.SnapToGrid ?? layout.SnapToGrid);
+        }
+
+        await _context.SaveChangesAsync(cancellationToken);
+
+        return new UpdateLayoutResult
+        {
+            Success = true,
+            Id = layout.Id
+        };
     }
 }

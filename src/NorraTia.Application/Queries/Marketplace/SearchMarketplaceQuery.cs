@@ -3,24 +3,72 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Queries.Marketplace;
 
 /// <summary>
-/// Search marketplace listings with filters and pagination
+/// Query to search marketplace listings with filters and pagination
 /// </summary>
 public class SearchMarketplaceQuery : IQuery<MarketplaceSearchResult>
 {
-    public string? SearchText { get; set; }
-    public string? Category { get; set; }
-    public string? Scale { get; set; }
-    public string? Condition { get; set; }
-    public int? MinPriceCents { get; set; }
-    public int? MaxPriceCents { get; set; }
-    public bool FreeShippingOnly { get; set; }
-    public bool LocalPickupOnly { get; set; }
-    public bool NegotiableOnly { get; set; }
     /// <summary>
-    /// Unlike GetMarketplaceItemsQuery, prices here are in cents and paging uses Page, defaulting
-    /// to 20 per page.
+    /// Search term (searches title, description, manufacturer, road name, model number)
     /// </summary>
-    public string SortBy { get; set; } = "newest"; // newest, price_low, price_high, ending_soon
-    public int Page { get; set; } = 1;
-    public int PageSize { get; set; } = 20;
+    public string? SearchText { get; init; }
+
+    /// <summary>
+    /// Scale filter (HO, N, O, G, Z, S, Gauge1)
+    /// </summary>
+    public string? Scale { get; init; }
+
+    /// <summary>
+    /// Condition filter
+    /// </summary>
+    public string? Condition { get; init; }
+
+    /// <summary>
+    /// Minimum price in cents
+    /// </summary>
+    public int? MinPriceCents { get; init; }
+
+    /// <summary>
+    /// Maximum price in cents
+    /// </summary>
+    public int? MaxPriceCents { get; init; }
+
+    /// <summary>
+    /// Location/region filter
+    /// </summary>
+    public string? Location { get; init; }
+
+    /// <summary>
+    /// Category filter (locomotives, freight, passenger, etc.)
+    /// </summary>
+    public string? Category { get; init; }
+
+    /// <summary>
+    /// Filter for free shipping only
+    /// </summary>
+    public bool FreeShippingOnly { get; init; }
+
+    /// <summary>
+    /// Filter for local pickup available
+    /// </summary>
+    public bool LocalPickupOnly { get; init; }
+
+    /// <summary>
+    /// Filter for negotiable pricing only
+    /// </summary>
+    public bool NegotiableOnly { get; init; }
+
+    /// <summary>
+    /// Sort order ("price_low", "price_high", "newest", "popular")
+    /// </summary>
+    public string? SortBy { get; init; }
+
+    /// <summary>
+    /// Page number (1-based)
+    /// </summary>
+    public int Page { get; init; } = 1;
+
+    /// <summary>
+    /// Number of items per page
+    /// </summary>
+    public int PageSize { get; init; } = 24;
 }

@@ -1,19 +1,25 @@
-using Microsoft.Extensions.Configuration;
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using NorraTia.Application.Services.ExternalArchives;
 using NorraTia.Domain.Enums;
-using System.Net.Http.Json;
-using System.Text.Json.Serialization;
 
 namespace NorraTia.Infrastructure.Services.ExternalArchives;
 
 /// <summary>
-/// Adapter for the DPLA items API. Every call needs an API key, and when the source is disabled or
-/// the key is missing it returns empty results instead of throwing.
+/// Adapter for Digital Public Library of America (DPLA).
+/// Aggregates metadata from 40+ million items from US libraries, archives, and museums.
+/// API Documentation: https://pro.dp.la/developers/api-codex
 /// </summary>
 public class DplaAdapter : IArchiveDataSource
 {
+    /// <summary>
+    /// Holds the archive options section once at construction; later changes to the configured
+    /// values are not picked up by this instance.
+    /// </summary>
     private readonly HttpClient _httpClient;
     private readonly DplaOptions _options;
     private readonly ILogger<DplaAdapter> _logger;
@@ -21,7 +27,7 @@ public class DplaAdapter : IArchiveDataSource
     public string SourceName => "Digital Public Library of America";
     public string SourceUrl => "https://dp.la";
     public ExternalArchiveSource Source => ExternalArchiveSource.DPLA;
-    public ArchiveRegion Region => ArchiveRegion.US;
+    public ArchiveRegion Region => ArchiveRegion.NorthAmerica;
     public bool RequiresApiKey => true;
 
     public DplaAdapter(
@@ -50,30 +56,51 @@ public class DplaAdapter : IArchiveDataSource
 
         try
         {
-            // One-row probe; any non-success status or exception counts as unavailable.
-            var testUrl = $"{_options.ApiBaseUrl}/items?q=test&page_size=1&api_key={_options.ApiKey}";
+            // DPLA v2 API has stricter rate limits, so use a minimal test request
+            var testUrl = $"{_options.ApiBaseUrl}/items?q=train&api_key={_options.ApiKey}";
+            // Any non-success status, thrown HTTP error or other exception makes the source count
+            // as unavailable, so this check never throws to the caller.
             var response = await _httpClient.GetAsync(testUrl, cancellationToken);
+            
+            // A 404 is logged separately because it points at a wrong base URL or path rather than
+            // a temporary outage; the result is false either way.
+            if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+            {
+                _logger.LogWarning("DPLA API endpoint returned 404. Check API configuration.");
+                return false;
+            }
+            
             return response.IsSuccessStatusCode;
+        }
+        catch (HttpRequestException httpEx)
+        {
+            _logger.LogWarning(httpEx, "HTTP error verifying DPLA availability");
+            return false;
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "Failed to verify DPLA availability");
+            _logger.LogWarning(ex, "Unexpected error verifying DPLA availability");
             return false;
         }
     }
 
-    public async Task<ArchiveSearchResult> SearchAsync(ArchiveSearchRequest request, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Never throws for a failed search: a disabled source, a null body or any exception comes back
+    /// as a result with Notes set and whatever Items were collected before the failure.
+    /// </summary>
+    public async Task<ArchiveSearchResult> SearchAsync(
+        ArchiveSearchRequest request,
+        CancellationToken cancellationToken = default)
     {
-        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-
+        var stopwatch = Stopwatch.StartNew();
+        // CurrentPage echoes the request even when nothing is fetched, so callers can page
+        // consistently across sources.
         var result = new ArchiveSearchResult
         {
             Source = Source,
             CurrentPage = request.Page
         };
 
-        // Returns an empty result with a note instead of throwing, so callers can treat every
-        // source the same way.
         if (!_options.Enabled || string.IsNullOrWhiteSpace(_options.ApiKey))
         {
             result.Notes = "DPLA is not configured";
@@ -82,12 +109,12 @@ public class DplaAdapter : IArchiveDataSource
 
         try
         {
-            var queryParams = BuildSearchUrl(request);
-            // The URL carries the API key in its query string, so the key is masked before
-            // logging.
-            _logger.LogDebug("Searching DPLA: {Url}", queryParams.Replace(_options.ApiKey, "***"));
+            var url = BuildSearchUrl(request);
+            // The key is masked in the log; it is only masked while the key is non-empty, which
+            // the check above guarantees.
+            _logger.LogDebug("Searching DPLA: {Url}", url.Replace(_options.ApiKey, "***"));
 
-            var response = await _httpClient.GetFromJsonAsync<DplaSearchResponse>(queryParams, cancellationToken);
+            var response = await _httpClient.GetFromJsonAsync<DplaSearchResponse>(url, cancellationToken);
 
             if (response == null)
             {
@@ -95,36 +122,43 @@ public class DplaAdapter : IArchiveDataSource
                 return result;
             }
 
-            // The total is DPLA's count before license filtering, so it can be larger than the
-            // number of items kept.
+            // TotalResults is the count DPLA reports before the rights filter below, so it can
+            // exceed the number of items returned.
             result.TotalResults = response.Count;
 
-            foreach (var doc in response.Docs ?? Enumerable.Empty<DplaDoc>())
+            if (response.Docs != null)
             {
-                var item = MapToArchiveItem(doc);
-
-                // Filtering happens after paging, so a page can hold fewer than Limit items, or
-                // none.
-                if (request.OnlyPermissiveLicenses &&
-                    item.Usage is ArchiveContentUsage.NonCommercial or ArchiveContentUsage.ReferenceOnly)
+                foreach (var doc in response.Docs)
                 {
-                    continue;
-                }
+                    var item = MapToArchiveItem(doc);
+                    
+                    // Filter by rights if requested
+                    if (request.OnlyPermissiveLicenses &&
+                        (item.Usage == ArchiveContentUsage.RestrictedUse ||
+                        item.Usage == ArchiveContentUsage.RestrictedByCountry))
+                    {
+                        continue;
+                    }
 
-                result.Items.Add(item);
+                    result.Items.Add(item);
+                }
             }
 
             stopwatch.Stop();
             result.ExecutionTimeMs = stopwatch.ElapsedMilliseconds;
 
-            _logger.LogInformation("DPLA search for '{Query}' returned {Count} items ({Total} total) in {Ms}ms",
-                request.Query, result.Items.Count, result.TotalResults, result.ExecutionTimeMs);
+            _logger.LogInformation(
+                "DPLA search for '{Query}' returned {Count} items ({Total} total) in {Ms}ms",
+                request.Query,
+                result.Items.Count,
+                result.TotalResults,
+                result.ExecutionTimeMs);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error searching DPLA for '{Query}'", request.Query);
-            // Errors become a note on an empty result; with no items, the caching decorator will
-            // not store it.
+            // The exception message is copied into Notes and becomes visible to callers of the
+            // result.
             result.Notes = $"Error: {ex.Message}";
         }
 
@@ -138,64 +172,83 @@ public class DplaAdapter : IArchiveDataSource
 
         try
         {
+            // externalId is placed into the path without escaping, so it must already be a valid
+            // path segment.
             var url = $"{_options.ApiBaseUrl}/items/{externalId}?api_key={_options.ApiKey}";
             var response = await _httpClient.GetFromJsonAsync<DplaItemResponse>(url, cancellationToken);
 
-            if (response?.Docs == null || response.Docs.Count == 0)
+            if (response?.Doc == null)
                 return null;
 
-            return MapToArchiveItem(response.Docs[0]);
+            return MapToArchiveItem(response.Doc);
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "Error getting DPLA item {Id}", externalId);
+            _logger.LogError(ex, "Error fetching DPLA item '{Id}'", externalId);
             return null;
         }
     }
 
-    public async Task<List<ArchiveImageReference>> GetImagesAsync(string query, int limit = 10, bool onlyPermissive = true, CancellationToken cancellationToken = default)
+    public async Task<List<ArchiveImageReference>> GetImagesAsync(
+        string query,
+        int limit = 10,
+        bool onlyPermissive = true,
+        CancellationToken cancellationToken = default)
     {
+        // Returns at most limit images, fewer if the search fails or finds too few.
         var images = new List<ArchiveImageReference>();
-
-        // The query is narrowed to rail terms before searching. The limit counts images, but it
-        // also sets the page size of the search.
         var request = new ArchiveSearchRequest
         {
-            Query = query + " (railway OR railroad OR train)",
-            Limit = limit,
-            OnlyPermissiveLicenses = onlyPermissive,
-            RequireImages = true
+            Query = query,
+            Limit = limit * 2,
+            RequireImages = true,
+            OnlyPermissiveLicenses = onlyPermissive
         };
 
         var result = await SearchAsync(request, cancellationToken);
 
         foreach (var item in result.Items)
         {
-            foreach (var img in item.Images)
-            {
-                images.Add(img);
-                if (images.Count >= limit)
-                    break;
-            }
+            // Items kept by SearchAsync can still carry images that are neither free nor free with
+            // attribution, so images are filtered again by their own usage.
+            images.AddRange(item.Images.Where(img => 
+                !onlyPermissive || img.Usage == ArchiveContentUsage.FreeUse ||
+                img.Usage == ArchiveContentUsage.FreeUseWithAttribution));
+
             if (images.Count >= limit)
                 break;
         }
 
-        return images;
+        // The last item can push the count past limit, so the list is trimmed; with limit 10 and 9
+        // images collected, one item adding 3 yields 12, trimmed to 10.
+        return images.Take(limit).ToList();
     }
 
     private string BuildSearchUrl(ArchiveSearchRequest request)
     {
-        var encodedQuery = Uri.EscapeDataString(request.Query);
-        var page = request.Page;
+        var query = Uri.EscapeDataString(request.Query);
+        
+        // Build URL with API v2 pagination parameters
+        var url = $"{_options.ApiBaseUrl}/items?q={query}";
+        // Page is passed through unchanged as page_start, unlike the Europeana adapter, which
+        // turns the page into a 1-based record offset.
+        url += $"&page_start={request.Page}&page_size={request.Limit}";
+        url += $"&api_key={_options.ApiKey}";
 
-        var url = $"{_options.ApiBaseUrl}/items?q={encodedQuery}&page_size={request.Limit}&page={page}&api_key={_options.ApiKey}";
-
-        // RequireImages only narrows the search to image-type records; items without an object URL
-        // still arrive with no images.
-        if (request.RequireImages || request.ContentType == ArchiveType.Image)
+        // Add image filter (use type field instead of hasMedia)
+        if (request.RequireImages)
         {
-            url += "&sourceResource.type=image";
+            url += "&type=image";
+        }
+
+        // Add year filter if provided - use dateAfter/dateBefore params in v2
+        if (request.YearFrom.HasValue || request.YearTo.HasValue)
+        {
+            // An open-ended range is closed with 1800 at the low end and the current UTC year at
+            // the high end, so setting only YearTo = 1900 sends dateAfter=1800&dateBefore=1900.
+            var from = request.YearFrom ?? 1800;
+            var to = request.YearTo ?? DateTime.UtcNow.Year;
+            url += $"&dateAfter={from}&dateBefore={to}";
         }
 
         return url;
@@ -203,97 +256,119 @@ public class DplaAdapter : IArchiveDataSource
 
     private ArchiveItem MapToArchiveItem(DplaDoc doc)
     {
-        var rights = DetermineRights(doc);
+        var sourceResource = doc.SourceResource;
+        // Only the first rights statement is used; any further statements on the record are
+        // ignored for rights, usage and licence.
+        var rightsUri = sourceResource?.Rights?.FirstOrDefault(); // In DPLA, rights are typically already URIs
+        var rights = ArchiveRightsHelper.ParseRightsUri(rightsUri);
         var usage = ArchiveRightsHelper.DetermineUsage(rights);
 
+        // Title falls back to "Untitled" here, but the attribution below is built from the raw
+        // title and so may receive null.
         var item = new ArchiveItem
         {
             ExternalId = doc.Id ?? string.Empty,
             Source = Source,
-            Title = doc.SourceResource?.Title?.FirstOrDefault() ?? "Untitled",
-            Description = doc.SourceResource?.Description?.FirstOrDefault() ?? string.Empty,
-            Creator = doc.SourceResource?.Creator?.FirstOrDefault() ?? string.Empty,
-            DateCreated = doc.SourceResource?.Date?.DisplayDate ?? string.Empty,
+            Title = sourceResource?.Title?.FirstOrDefault() ?? "Untitled",
+            Description = sourceResource?.Description?.FirstOrDefault(),
+            Creator = sourceResource?.Creator?.FirstOrDefault(),
+            DateCreated = sourceResource?.Date?.DisplayDate,
+            Year = ParseYear(sourceResource?.Date?.Begin),
+            ContentType = MapContentType(sourceResource?.Type),
             SourceUrl = doc.IsShownAt ?? $"https://dp.la/item/{doc.Id}",
             Rights = rights,
-            RightsUri = doc.SourceResource?.Rights?.FirstOrDefault() ?? string.Empty,
+            RightsUri = rightsUri,
             Usage = usage,
-            ImportedAt = DateTimeOffset.UtcNow
+            DataProvider = doc.DataProvider ?? doc.Provider?.Name,
+            Institution = doc.Provider?.Name,
+            Collection = sourceResource?.Collection?.Title,
+            AttributionText = ArchiveRightsHelper.GenerateAttribution(new ArchiveItem
+            {
+                Title = sourceResource?.Title?.FirstOrDefault(),
+                Creator = sourceResource?.Creator?.FirstOrDefault(),
+                Source = Source,
+                DataProvider = doc.DataProvider
+            }),
+            License = ArchiveRightsHelper.GenerateLicenseDescription(rights)
         };
 
-        // DPLA gives a single object URL, so it is used for both the full image and the thumbnail.
+        // Add image references
         if (!string.IsNullOrEmpty(doc.Object))
         {
             item.Images.Add(new ArchiveImageReference
             {
-                FullUrl = doc.Object,
+                Source = Source,
                 ThumbnailUrl = doc.Object,
+                FullUrl = doc.Object,
                 Caption = item.Title,
                 Rights = rights,
+                RightsUri = rightsUri,
+                Usage = usage,
                 SourceUrl = item.SourceUrl,
-                Source = Source
+                AttributionText = item.AttributionText
             });
         }
 
-        // Built after Title, Rights and SourceUrl are set, because the attribution is formed from
-        // the finished item.
-        item.AttributionText = ArchiveRightsHelper.GenerateAttribution(item);
-
-        item.Metadata["dataProvider"] = doc.DataProvider ?? string.Empty;
-        item.Metadata["provider"] = doc.Provider?.Name ?? string.Empty;
-        item.Metadata["collection"] = doc.SourceResource?.Collection?.Title ?? string.Empty;
+        // Add subject keywords
+        if (sourceResource?.Description != null)
+        {
+            // Stored under "description" and joins up to the first three description entries with
+            // spaces, whereas Description above keeps only the first.
+            item.Metadata["description"] = string.Join(" ", sourceResource.Description.Take(3));
+        }
 
         return item;
     }
 
     /// <summary>
-    /// Check order matters: "cc by-nc-sa" contains "cc by-nc", and both contain "cc by", so the
-    /// more specific forms must be tested first. "cc by-sa" is safe to test early because it is not
-    /// part of the non-commercial strings. Any text containing "zero" maps to CC0.
+    /// Only the first type entry is checked, by substring and in the order listed, so a type
+    /// matching several rules takes the first match; null or empty gives Other.
     /// </summary>
-    private ArchiveContentRights DetermineRights(DplaDoc doc)
+    private static ArchiveType MapContentType(List<string>? types)
     {
-        var rights = doc.SourceResource?.Rights?.FirstOrDefault()?.ToLowerInvariant() ?? string.Empty;
+        if (types == null || types.Count == 0)
+            return ArchiveType.Other;
 
-        if (rights.Contains("public domain") || rights.Contains("no known copyright"))
-            return ArchiveContentRights.PublicDomain;
+        var primaryType = types[0].ToLowerInvariant();
+        return primaryType switch
+        {
+            var t when t.Contains("image") || t.Contains("photograph") || t.Contains("picture") => ArchiveType.Image,
+            var t when t.Contains("text") || t.Contains("document") || t.Contains("manuscript") => ArchiveType.Text,
+            var t when t.Contains("video") || t.Contains("moving") => ArchiveType.Video,
+            var t when t.Contains("sound") || t.Contains("audio") => ArchiveType.Audio,
+            var t when t.Contains("physical") || t.Contains("object") || t.Contains("3d") => ArchiveType.Physical,
+            var t when t.Contains("newspaper") || t.Contains("periodical") => ArchiveType.Newspaper,
+            var t when t.Contains("book") || t.Contains("volume") => ArchiveType.Book,
+            _ => ArchiveType.Other
+        };
+    }
 
-        if (rights.Contains("cc0") || rights.Contains("zero"))
-            return ArchiveContentRights.CreativeCommonsZero;
+    /// <summary>
+    /// Takes the first four digits anywhere in the string, so "c. 1885-1890" gives 1885 and "May 3,
+    /// 1902" gives 3190, which is over the current year and becomes null.
+    /// </summary>
+    private static int? ParseYear(string? yearString)
+    {
+        if (string.IsNullOrWhiteSpace(yearString))
+            return null;
 
-        if (rights.Contains("cc by-sa"))
-            return ArchiveContentRights.CreativeCommonsBySa;
+        if (int.TryParse(new string(yearString.Where(char.IsDigit).Take(4).ToArray()), out var year))
+        {
+            // Years before 1700 or after the current UTC year are treated as unparsable and become
+            // null.
+            return year >= 1700 && year <= DateTime.UtcNow.Year ? year : null;
+        }
 
-        if (rights.Contains("cc by-nc-sa"))
-            return ArchiveContentRights.CreativeCommonsByNcSa;
-
-        if (rights.Contains("cc by-nc"))
-            return ArchiveContentRights.CreativeCommonsByNc;
-
-        if (rights.Contains("cc by"))
-            return ArchiveContentRights.CreativeCommonsBy;
-
-        var dateStr = doc.SourceResource?.Date?.DisplayDate ?? string.Empty;
-        // This fallback applies only when the rights text matched none of the above. The year is
-        // the text before the first '-', so "1923-05-01" gives 1923 and is treated as public
-        // domain, while "ca. 1920" fails to parse and becomes Custom.
-        if (int.TryParse(dateStr.Split('-')[0].Trim(), out var year) && year < 1929)
-            return ArchiveContentRights.PublicDomain;
-
-        return ArchiveContentRights.Custom;
+        return null;
     }
 }
+
+#region DPLA API DTOs
 
 internal class DplaSearchResponse
 {
     [JsonPropertyName("count")]
     public int Count { get; set; }
-
-    [JsonPropertyName("start")]
-    public int Start { get; set; }
-
-    [JsonPropertyName("limit")]
-    public int Limit { get; set; }
 
     [JsonPropertyName("docs")]
     public List<DplaDoc>? Docs { get; set; }
@@ -301,6 +376,83 @@ internal class DplaSearchResponse
 
 internal class DplaItemResponse
 {
-    [JsonPropertyName("docs")]
-    public List<DplaDoc>? Docs { get; set; }
+    [JsonPropertyName("doc")]
+    public DplaDoc? Doc { get; set; }
 }
+
+internal class DplaDoc
+{
+    [JsonPropertyName("id")]
+    public string? Id { get; set; }
+
+    [JsonPropertyName("sourceResource")]
+    public DplaSourceResource? SourceResource { get; set; }
+
+    [JsonPropertyName("dataProvider")]
+    public string? DataProvider { get; set; }
+
+    [JsonPropertyName("provider")]
+    public DplaProvider? Provider { get; set; }
+
+    [JsonPropertyName("isShownAt")]
+    public string? IsShownAt { get; set; }
+
+    [JsonPropertyName("object")]
+    public string? Object { get; set; }
+}
+
+internal class DplaSourceResource
+{
+    [JsonPropertyName("title")]
+    public List<string>? Title { get; set; }
+
+    [JsonPropertyName("description")]
+    public List<string>? Description { get; set; }
+
+    [JsonPropertyName("creator")]
+    public List<string>? Creator { get; set; }
+
+    [JsonPropertyName("date")]
+    public DplaDate? Date { get; set; }
+
+    [JsonPropertyName("rights")]
+    public List<string>? Rights { get; set; }
+
+    [JsonPropertyName("type")]
+    public List<string>? Type { get; set; }
+
+    [JsonPropertyName("collection")]
+    public DplaCollection? Collection { get; set; }
+}
+
+internal class DplaDate
+{
+    [JsonPropertyName("displayDate")]
+    public string? DisplayDate { get; set; }
+
+    [JsonPropertyName("begin")]
+    public string? Begin { get; set; }
+
+    [JsonPropertyName("end")]
+    public string? End { get; set; }
+}
+
+internal class DplaProvider
+{
+    [JsonPropertyName("name")]
+    public string? Name { get; set; }
+
+    [JsonPropertyName("@id")]
+    public string? Id { get; set; }
+}
+
+internal class DplaCollection
+{
+    [JsonPropertyName("title")]
+    public string? Title { get; set; }
+
+    [JsonPropertyName("id")]
+    public string? Id { get; set; }
+}
+
+#endregion
