@@ -41,9 +41,8 @@ public class GetVolunteerMaintenanceSummaryQueryHandler : IQueryHandler<GetVolun
         var completedAssignments = allAssignments.Where(a => a.Status == VolunteerAssignmentStatus.Completed).ToList();
         var activeAssignments = allAssignments.Where(a => a.Status == VolunteerAssignmentStatus.Assigned || a.Status == VolunteerAssignmentStatus.InProgress).ToList();
 
-        // The variable is named in minutes but holds the summed HoursWorked values, which go out
-        // as TotalHoursWorked; assignments with no hours recorded add nothing.
-        var totalMinutes = completedAssignments.Where(a => a.HoursWorked.HasValue).Sum(a => a.HoursWorked!.Value);
+        // Assignments with no hours recorded add nothing.
+        var totalHours = completedAssignments.Where(a => a.HoursWorked.HasValue).Sum(a => a.HoursWorked!.Value);
         // Counts every volunteer with any non-deleted assignment, whatever its status, so it can
         // exceed the number of volunteers in the top list.
         var uniqueVolunteers = allAssignments.Select(a => a.MembershipId).Distinct().Count();
@@ -66,7 +65,7 @@ public class GetVolunteerMaintenanceSummaryQueryHandler : IQueryHandler<GetVolun
 
         return new VolunteerMaintenanceSummaryDto
         {
-            TotalHoursWorked = totalMinutes,
+            TotalHoursWorked = totalHours,
             TotalActiveAssignments = activeAssignments.Count,
             TotalCompletedAssignments = completedAssignments.Count,
             TotalVolunteers = uniqueVolunteers,
