@@ -96,7 +96,7 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
             .ToListAsync(cancellationToken);
 
         // ── Step 2a: Match Open/InTransit waybills assigned to current-group cars ──
-        var sideWaybillMatches = trainCarIds.Count == 0
+        var trainWaybillMatches = trainCarIds.Count == 0
             ? []
             : await this._db.Set<Waybill>()
                 .Where(w =>
@@ -128,14 +128,12 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
                 .Select(w => new WaybillMatch(w.Id, w.AssignedRollingStockId!.Value))
                 .ToListAsync(cancellationToken);
 
-        // Despite its name, this flag covers waybills for cars in the scanned group (Step 2a), not
-        // the side groups.
-        var hasSideWaybills = sideWaybillMatches.Count > 0;
+        var hasTrainWaybills = trainWaybillMatches.Count > 0;
         var hasSideCars = sideMatches.Count > 0;
 
         // Both lists are empty whenever their key list was empty, because those queries are
         // skipped rather than run with an empty filter.
-        if (!hasSideWaybills && !hasSideCars)
+        if (!hasTrainWaybills && !hasSideCars)
         {
             return null;
         }
@@ -155,11 +153,11 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
         }
 
         // Branch: Waybill promise AND car in a different group → mixed mount and group change.
-        if (hasSideWaybills && hasSideCars && side2Id.HasValue)
+        if (hasTrainWaybills && hasSideCars && side2Id.HasValue)
         {
             // A car found both in the context group and in a side group appears once; 3 context
             // cars plus 2 side cars sharing one ID gives 4 participants.
-            var allCars = sideWaybillMatches
+            var allCars = trainWaybillMatches
                 .Select(c => c.AssetId)
                 .Concat(sideMatches.Select(c => c.AssetId))
                 .Distinct()
@@ -176,11 +174,11 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
         }
 
         // Branch: Waybill promise only → wireless arrival at the scanner's group.
-        if (hasSideWaybills && side2Id.HasValue)
+        if (hasTrainWaybills && side2Id.HasValue)
         {
             // A car can carry several open or in-transit waybills, so car IDs are made distinct;
             // with two waybills on one car the count is 2 but only one participant remains.
-            var allCarIds = sideWaybillMatches.Select(c => c.AssetId).Distinct().ToList();
+            var allCarIds = trainWaybillMatches.Select(c => c.AssetId).Distinct().ToList();
             // The target waybill is set only when exactly one waybill matched. With two or more,
             // even on the same car, it stays null.
             return new ResolvedMovementIntent(
@@ -188,8 +186,8 @@ public sealed class WaybillIntentResolver : IMovementIntentResolver
                 AssetIds: allCarIds,
                 FromGroupId: context.GroupId,
                 ToGroupId: side2Id.Value,
-                WaybillId: sideWaybillMatches.Count == 1
-                    ? sideWaybillMatches[0].WaybillId
+                WaybillId: trainWaybillMatches.Count == 1
+                    ? trainWaybillMatches[0].WaybillId
                     : null,
                 Source: IntentResolutionSource.Waybill);
         }
