@@ -13,9 +13,9 @@ public class RollingStockRepository : BaseRepository<RollingStock>, IRollingStoc
     }
 
     /// <summary>
-    /// Despite the name, only Location is included here and no photos are loaded.
+    /// Loads the car with its Location.
     /// </summary>
-    public async Task<RollingStock?> GetWithPhotosAsync(Guid id, CancellationToken cancellationToken = default)
+    public async Task<RollingStock?> GetWithLocationAsync(Guid id, CancellationToken cancellationToken = default)
     {
         return await _dbSet
             .Include(rs => rs.Location)
