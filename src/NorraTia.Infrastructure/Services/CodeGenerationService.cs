@@ -56,8 +56,8 @@ public sealed class CodeGenerationService : ICodeGenerationService
         var pitchY = MmToPoints(request.Template.VerticalPitchMm);
 
         // Offsets from the request
-        float startX = marginLeft + (float)(float)request.OffsetXmm / 25.4f * 72f;
-        float startY = marginTop + (float)(float)request.OffsetYmm / 25.4f * 72f;
+        float startX = marginLeft + (float)request.OffsetXmm / 25.4f * 72f;
+        float startY = marginTop + (float)request.OffsetYmm / 25.4f * 72f;
 
         // Generate images (PNG) for each id and decode them
         var bitmaps = new List<SKBitmap>(request.RollingStockIds.Count);
