@@ -19,7 +19,7 @@ using UglyToad.PdfPig;
 namespace NorraTia.Tests.Application;
 
 /// <summary>
-/// Slips of #27, each through its handler or service on the device-side TenantDbContext (EF InMemory,
+/// Slips, each through its handler or service on the device-side TenantDbContext (EF InMemory,
 /// operator tenant); handlers the desktop composes run through its dispatcher.
 /// </summary>
 public class SlipsFirstBatchTests

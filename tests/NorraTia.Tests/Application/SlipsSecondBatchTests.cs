@@ -39,7 +39,7 @@ using SixLabors.ImageSharp.PixelFormats;
 namespace NorraTia.Tests.Application;
 
 /// <summary>
-/// Slips of issue 31, each through the dispatcher of the desktop composition on the device-side
+/// Slips, each through the dispatcher of the desktop composition on the device-side
 /// TenantDbContext (EF InMemory, operator tenant), with the 008 services a handler needs registered
 /// as a host registers them.
 /// </summary>

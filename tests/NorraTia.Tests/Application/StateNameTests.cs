@@ -24,7 +24,7 @@ using NorraTia.Infrastructure.Services.TrainController;
 namespace NorraTia.Tests.Application;
 
 /// <summary>
-/// Issue 26: states and fields written here under other names than the first commit's code reads
+/// States and fields written here under other names than the first commit's code reads
 /// (incident in response, TrainController turnouts, generated CTC cells, fast clock, throttle).
 /// </summary>
 public class StateNameTests

@@ -22,7 +22,7 @@ using NorraTia.Infrastructure.Handlers;
 namespace NorraTia.Tests.Application;
 
 /// <summary>
-/// Issue 32: enums written here that split a state, lack a name, or order values against the
+/// Enums written here that split a state, lack a name, or order values against the
 /// comparisons the first commit's handlers make (loans, blog digest, 3D gate, bad orders, compass).
 /// </summary>
 public class StateOrderTests
