@@ -320,11 +320,11 @@ public class FeatureFlagService : IFeatureFlagService
             (Key: "MaintenanceMode", Name: "Maintenance Mode", Description: "When enabled, shows maintenance page to all users", IsEnabled: false, Category: "System"),
             // REQ-CREDIT-0001: Credit metering feature flag
             (Key: "CreditMeteringEnabled", Name: "Credit Metering Enabled", Description: "When enabled, billable commands check and deduct credits. Disable to allow operations without credit enforcement.", IsEnabled: false, Category: "System"),
-            // REQ-RC-OE-013 P4c: settlement accrual is dark-shipped (inert default).
+            // Settlement accrual is dark-shipped (inert default).
             (Key: "SettlementAccrual", Name: "Settlement Accrual", Description: "REQ-RC-OE-013 P4c: when enabled, the OE settlement engine accrues per-diem/mileage pressure on routed legs into Drafted ISS batches. Off = inert.", IsEnabled: false, Category: "System"),
             (Key: "SettlementLedger", Name: "Settlement Ledger", Description: "REQ-RC-OE-013 P4d: when enabled, the clearing flow writes hash-chained, dual-signed verifiable-ledger entries at Clear() (sp_getapplock-serialized, atomic with status + netting). Off = inert. Independent of, and checked in addition to, SettlementAccrual.", IsEnabled: false, Category: "System"),
-            // REQ-RC-OP-0005 (#313): the global demand engine (AdvanceDay) is
-            // wired into the daily job behind this flag (off by default).
+            // The global demand engine (AdvanceDay) is wired into the daily job behind this flag
+            // (off by default).
             (Key: "DemandEngine", Name: "Demand Engine", Description: "REQ-RC-OP-0005 (#313): when enabled, the daily job runs the global demand engine (AdvanceDay) per sim-day. Off = inert.", IsEnabled: false, Category: "System")
         };
 
