@@ -656,7 +656,6 @@ public class ActivityReportService : IActivityReportService
                 .ToListAsync(cancellationToken);
 
             // Combine all timestamps
-
             // Populate heatmap data
             foreach (var timestamp in itemTimestamps.Concat(photoTimestamps).ToList())
             {

@@ -386,7 +386,6 @@ public sealed class RoadNameReportingMarkCache : IRoadNameReportingMarkCache
         // Only one suffix is stripped per lookup, tried in this order. "Union Pacific Railroad
         // Company" loses " Company" to give "Union Pacific Railroad", which is a key and resolves
         // to "UP"; had it not been, no second suffix would be removed and the lookup would fail.
-        
         // " Corp" is tested before " Corporation", but the two never both match, because a name
         // ending in "Corporation" ends in "ation", not " Corp". Order matters only when a stripped
         // name is itself a key.

@@ -187,7 +187,6 @@ public class VersionService : IVersionService
             }
 
             // Query the current schema version
-
             // When no row is active, FirstOrDefaultAsync returns 0 for int, the same value as the
             // missing-table case.
             return await dbContext.Database

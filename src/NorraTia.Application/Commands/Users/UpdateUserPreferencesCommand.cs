@@ -54,7 +54,6 @@ public class UpdateUserPreferencesCommandHandler : ICommandHandler<UpdateUserPre
             }
 
             // Convert typed preferences to dictionary for storage
-
             // Update user preferences
             user.Preferences = command.Preferences.ToDictionary();
             user.UpdatedAt = DateTime.UtcNow;

@@ -229,7 +229,6 @@ public class CsrmRosterScraper : IMuseumScraper
         var entries = new List<RosterEntry>();
         
         // Split text into lines
-        
         // CSRM roster appears to be in table format with columns
         // Look for patterns like: "Railroad | Number | Type | Builder | Name | Year"
         foreach (var line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))

@@ -29,7 +29,6 @@ public class GetBadOrderSummariesQueryHandler : IQueryHandler<GetBadOrderSummari
 
         // Load all active bad orders for the requested assets in a single query, keyed by
         // RollingStockId.
-
         // Each returned summary has HasActiveBadOrder set to true, because only cars with open bad
         // orders form groups. DaysOut counts whole days; for example, 2.9 days outstanding becomes
         // 2.

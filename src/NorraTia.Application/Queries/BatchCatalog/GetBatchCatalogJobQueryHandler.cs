@@ -66,7 +66,6 @@ public class GetBatchCatalogJobQueryHandler : IQueryHandler<GetBatchCatalogJobQu
         {
             // Ordering by SequenceNumber before Skip and Take keeps pages stable; without an order
             // the database may return rows in any order between calls.
-
             // Apply pagination
             IQueryable<BatchCatalogItem> paginatedQuery = _context.BatchCatalogItems
                 .Where(i => i.BatchCatalogJobId == job.Id && i.DeletedAt == null)

@@ -70,7 +70,6 @@ public class GetWishlistWithItemsQueryHandler : IQueryHandler<GetWishlistWithIte
             return null;
 
         // Get items separately to avoid complex nested query issues
-
         // Highest Priority values come first here, the reverse of the shared-items ordering.
         // Priority and Status are cast to int, and IsClaimed reveals only whether someone has
         // claimed the item, not who.

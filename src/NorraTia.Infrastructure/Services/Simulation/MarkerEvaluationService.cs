@@ -299,7 +299,6 @@ public class MarkerEvaluationService : IMarkerEvaluationService
 
         // Calculate distance: d = v * t / 2 (area of triangle in v-t graph)
         // d = s * (v/a) / 2 where s is speed in scale feet per second
-
         // Example: at 30 mph with a rate of 2, the speed is 44.01, the time is 44.01 / 2 = 22.005,
         // and the distance is 44.01 × 22.005 / 2 = 484.220025.
         return speedInScaleFeetPerSecond * timeToStop / 2m;

@@ -157,7 +157,6 @@ public class ScheduleRulesEngine : IScheduleRulesEngine
             return;
 
         // Recreate the rule with the updated flag
-
         // The indexer overwrites the stored entry under the same id.
         layoutRules[ruleId] = new ScheduleRule
         {
@@ -378,7 +377,6 @@ public class ScheduleRulesEngine : IScheduleRulesEngine
     public AdmissionDecision CheckAdmission(Guid layoutId, AdmissionRequest request)
     {
         // Get safety rules
-
         // Safety rules run in ascending Priority order. The first rule that denies or redirects
         // ends the check, so rules after it are not consulted.
         foreach (var rule in GetRules(layoutId, ScheduleRuleCategory.Safety))
