@@ -330,8 +330,8 @@ public class EquipmentReferenceService : IEquipmentReferenceService
             .Where(c => c.DeletedAt == null)
             .SumAsync(c => c.ContributionCount, cancellationToken);
 
-        // Rows with no scrape time are filtered out, and the cast to nullable makes Max return
-        // null on an empty set instead of throwing.
+        // Rows with no scrape time are filtered out; ScrapedAt is nullable, so Max returns null on
+        // an empty set instead of throwing.
         var lastScraped = await _context.Set<PrototypeEquipment>()
             .Where(p => p.DeletedAt == null && p.ScrapedAt != null)
             .MaxAsync(p => p.ScrapedAt, cancellationToken);

@@ -66,7 +66,7 @@ public sealed class ProbabilisticNode : CompositeNode
     {
         // Reusing the earlier pick keeps a Running child in charge instead of redrawing on every
         // tick.
-        _chosen = _chosen ?? PickChild();
+        _chosen ??= PickChild();
 
         var r = await Children[_chosen.Value].TickAsync(ctx, ct);
         ctx.RecordTick(Kind, r, $"chose={_chosen.Value} weight={_weights[_chosen.Value]}");
