@@ -7,7 +7,7 @@ namespace NorraTia.Domain.Entities;
 
 /// <summary>
 /// API key entity that stores only a SHA-256 hash of the generated secret plus its first eight
-/// characters; the plain key exists only inside Create and is never kept on the entity.
+/// characters; the plain key is handed back once by Create and is never kept on the entity.
 /// </summary>
 public class ApiKey : BaseEntity
 {
@@ -40,9 +40,10 @@ public class ApiKey : BaseEntity
 
     /// <summary>
     /// Rejects a blank name, empty user or organization IDs and an expiry that is not strictly
-    /// after the current UTC time; the rate limit is clamped rather than rejected.
+    /// after the current UTC time; the rate limit is clamped rather than rejected. Returns the new
+    /// key together with its plain value, which the caller must hand to the client.
     /// </summary>
-    public static ApiKey Create(
+    public static (ApiKey ApiKey, string PlainKey) Create(
         string name,
         Guid userId,
         Guid organizationId,
@@ -84,7 +85,7 @@ public class ApiKey : BaseEntity
         // once the padding is removed.
         var keyPrefix = apiKey[..8]; // First 8 chars for identification
 
-        return new ApiKey
+        return (new ApiKey
         {
             Name = name.Trim(),
             KeyHash = keyHash,
@@ -101,7 +102,7 @@ public class ApiKey : BaseEntity
             UsageCount = 0,
             CreatedAt = DateTime.UtcNow,
             UpdatedAt = DateTime.UtcNow
-        };
+        }, apiKey);
     }
 
     /// <summary>

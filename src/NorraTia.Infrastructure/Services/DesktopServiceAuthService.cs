@@ -43,25 +43,8 @@ public class DesktopServiceAuthService : IDesktopServiceAuthService
         int expiresInDays = 365,
         CancellationToken cancellationToken = default)
     {
-        // Generate a cryptographically secure API key
-        var keyBytes = new byte[32];
-        using var rng = RandomNumberGenerator.Create();
-        rng.GetBytes(keyBytes);
-        
-        // Create the actual key with prefix
-        var rawApiKey = $"rsp_ds_{Convert.ToBase64String(keyBytes).Replace("+", "-").Replace("/", "_").Replace("=", "")}";
-        // The prefix is the first 16 characters: the 7-character "rsp_ds_" plus 9 random ones. 32
-        // bytes encode to 44 Base64 characters, one of them '=' padding, so the full key is 7 + 43
-        // = 50 characters and the slice never runs short.
-        var keyPrefix = rawApiKey[..16];
-        
-        // Hash the key for storage
-        var keyHash = Convert.ToBase64String(
-            System.Security.Cryptography.SHA256.HashData(
-                System.Text.Encoding.UTF8.GetBytes(rawApiKey)));
-
-        // Create the API key entity
-        var apiKey = ApiKey.Create(
+        // Create the API key entity; Create draws the raw key and keeps only its hash and prefix
+        var (apiKey, rawApiKey) = ApiKey.Create(
             name: $"Desktop Service: {serviceName}",
             userId: userId,
             organizationId: organizationId,
@@ -102,7 +85,7 @@ public class DesktopServiceAuthService : IDesktopServiceAuthService
             registration.Id,
             apiKey.Id,
             rawApiKey,
-            keyPrefix,
+            apiKey.KeyPrefix,
             apiKey.ExpiresAt
         );
     }
@@ -114,10 +97,10 @@ public class DesktopServiceAuthService : IDesktopServiceAuthService
         if (string.IsNullOrEmpty(apiKey))
             return null;
             
-        // Compute SHA256 hash of the API key for lookup
+        // Compute the same salted SHA256 hash ApiKey.Create stores, for lookup
         var keyHash = Convert.ToBase64String(
             System.Security.Cryptography.SHA256.HashData(
-                System.Text.Encoding.UTF8.GetBytes(apiKey)));
+                System.Text.Encoding.UTF8.GetBytes(apiKey + "salt")));
 
         // Find the registration with matching API key hash
         var registration = await _dbContext.DesktopServiceRegistrations

@@ -323,7 +323,7 @@ public class UpdateIntegrationCommandHandler : ICommandHandler<UpdateIntegration
         var expiresAt = DateTime.UtcNow.AddDays(expiresInDays);
 
         // Create API key
-        var apiKey = ApiKey.Create(
+        var (apiKey, plainKey) = ApiKey.Create(
             name: name,
             userId: userId,
             organizationId: organizationId,
@@ -345,6 +345,7 @@ public class UpdateIntegrationCommandHandler : ICommandHandler<UpdateIntegration
             ValidationMetadata = new Dictionary<string, object>
             {
                 ["ApiKeyId"] = apiKey.Id,
+                ["ApiKey"] = plainKey,
                 ["ApiKeyPrefix"] = apiKey.KeyPrefix,
                 ["ExpiresAt"] = apiKey.ExpiresAt,
                 ["Scope"] = scope.ToString()
