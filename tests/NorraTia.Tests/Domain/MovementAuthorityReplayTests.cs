@@ -41,4 +41,22 @@ public class MovementAuthorityReplayTests
         Assert.Equal(AuthorityOrchestrationActionKind.AllocateNext, decision.Kind);
         Assert.Equal(b3, decision.BlockId);
     }
+
+    [Fact]
+    public void Authorities_survive_a_snapshot_round_trip_and_later_events_still_apply()
+    {
+        Guid id = Guid.NewGuid(), train = Guid.NewGuid(), b1 = Guid.NewGuid(), b2 = Guid.NewGuid();
+        Guid[] order = [b1, b2];
+        var state = LayoutState.Empty(Layout, Guid.NewGuid());
+        state.Apply(Fact(OperationsEventType.MovementAuthorityRequested, id, train, order));
+        state.Apply(Fact(OperationsEventType.MovementAuthorityGranted, id, train, order, b1));
+
+        var snapshot = JsonSerializer.Deserialize<LayoutStateSnapshot>(JsonSerializer.Serialize(state.TakeSnapshot()))!;
+        var restored = LayoutState.FromSnapshot(snapshot);
+        restored.Apply(Fact(OperationsEventType.MovementAuthorityBlockAllocated, id, train, order, b2));
+
+        MovementAuthority authority = restored.MovementAuthorities[id];
+        Assert.Equal(MovementAuthorityStatus.Active, authority.Status);
+        Assert.Equal([b1, b2], authority.AllocatedBlocks);
+    }
 }

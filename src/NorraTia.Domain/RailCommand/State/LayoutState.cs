@@ -99,6 +99,12 @@ public sealed class LayoutState
                 route.LockedBlockIds);
         }
 
+        // Authorities are immutable records, so the snapshot's instances are kept as they are.
+        foreach (var (authorityId, authority) in snapshot.MovementAuthorities)
+        {
+            state._movementAuthorities[authorityId] = authority;
+        }
+
         return state;
     }
 
@@ -173,7 +179,8 @@ public sealed class LayoutState
                     IsActive = kvp.Value.IsActive,
                     LockedTurnoutIds = kvp.Value.LockedTurnoutIds.ToList(),
                     LockedBlockIds = kvp.Value.LockedBlockIds.ToList()
-                })
+                }),
+            MovementAuthorities = new(_movementAuthorities)
         };
     }
 

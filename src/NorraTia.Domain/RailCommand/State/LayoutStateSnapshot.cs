@@ -19,6 +19,7 @@ public sealed class LayoutStateSnapshot
     public Dictionary<Guid, SignalSnapshot> Signals { get; init; } = new();
     public Dictionary<Guid, TrainSnapshot> Trains { get; init; } = new();
     public Dictionary<Guid, RouteSnapshot> Routes { get; init; } = new();
+    public Dictionary<Guid, NorraTia.Domain.RailCommand.Movement.MovementAuthority> MovementAuthorities { get; init; } = new();
 
     public sealed class TurnoutSnapshot
     {
