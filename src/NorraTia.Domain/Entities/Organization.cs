@@ -249,19 +249,19 @@ namespace NorraTia.Domain.Entities
         /// </summary>
         public void UpdateSetting(string key, object value)
         {
-            // Create a new settings object
-            var currentSettings = new OrganizationSettings();
+            // Start from the current settings, so only the named key changes
+            var currentSettings = Settings;
 
-            // Neither known key assigns anything, and Settings is replaced by a new default
-            // OrganizationSettings in every case. Any earlier settings are discarded whatever key
-            // and value are passed.
+            // A null value or an unknown key leaves the settings as they are.
             if (value != null)
             {
                 switch (key.ToLowerInvariant())
                 {
                     case "timezone":
+                        currentSettings = currentSettings with { TimeZone = value.ToString()! };
                         break;
                     case "currency":
+                        currentSettings = currentSettings with { Currency = value.ToString()! };
                         break;
                 }
             }
