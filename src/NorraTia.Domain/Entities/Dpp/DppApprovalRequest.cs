@@ -119,12 +119,14 @@ public class DppApprovalRequest : BaseEntity
     }
 
     /// <summary>
-    /// Counters reset so approvals from the earlier round do not count. ApprovedAt and the action
-    /// history are kept.
+    /// Counters reset and SubmittedAt moves to now, so approvals and rejections from the earlier
+    /// round neither count nor mark their users as having acted. ApprovedAt and the action history
+    /// are kept.
     /// </summary>
     public void Resubmit(string? notes = null)
     {
         Status = DppApprovalStatus.Pending;
+        SubmittedAt = DateTime.UtcNow;
         CurrentApprovals = 0;
         CurrentRejections = 0;
         Notes = notes;
@@ -185,7 +187,8 @@ public class DppApprovalRequest : BaseEntity
     public bool NeedsChanges => Status == DppApprovalStatus.ChangesRequested;
 
     /// <summary>
-    /// Only Approve and Reject count; RequestChanges and Cancel do not mark a user as having acted.
+    /// Only Approve and Reject in the current round (since SubmittedAt) count; RequestChanges and
+    /// Cancel do not mark a user as having acted.
     /// </summary>
-    public bool HasUserActioned(Guid userId) => Actions.Any(a => a.UserId == userId && (a.ActionType == DppApprovalActionType.Approve || a.ActionType == DppApprovalActionType.Reject));
+    public bool HasUserActioned(Guid userId) => Actions.Any(a => a.UserId == userId && a.ActionedAt >= SubmittedAt && (a.ActionType == DppApprovalActionType.Approve || a.ActionType == DppApprovalActionType.Reject));
 }
