@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Application.DTOs.Marketplace;
 using NorraTia.Domain.Entities;
@@ -44,7 +45,16 @@ public class CreateListingCommandHandler : ICommandHandler<CreateListingCommand,
     {
         var dto = command.Dto;
 
-        // A missing ItemId is passed as Guid.Empty instead of being rejected here.
+        // As in the auction handler, the item must be in the seller's organization and collection;
+        // a missing ItemId matches no item and is refused here too.
+        var ownsItem = await _context.RollingStocks.AnyAsync(
+            rs => rs.Id == dto.ItemId && rs.OrganizationId == command.OrganizationId && rs.CreatedBy == command.SellerId.ToString(),
+            cancellationToken);
+        if (!ownsItem)
+        {
+            throw new UnauthorizedAccessException("Item not found or does not belong to your collection");
+        }
+
         var listing = MarketplaceListing.Create(
             organizationId: command.OrganizationId,
             sellerId: command.SellerId,
@@ -56,7 +66,7 @@ public class CreateListingCommandHandler : ICommandHandler<CreateListingCommand,
             priceNegotiable: dto.IsNegotiable
         );
 
-        // No ownership or duplicate-listing checks run on this path, unlike the auction handler.
+        // No duplicate-listing check runs on this path, unlike the auction handler.
         _context.MarketplaceListings.Add(listing);
         await _context.SaveChangesAsync(cancellationToken);
 
