@@ -93,13 +93,28 @@ public class SlipsFirstBatchTests
     public async Task A_ruleset_is_created_with_the_id_its_rules_are_saved_under()
     {
         using var provider = Desktop();
+        var layout = await SeedAsync(provider, c => c.Layouts.Add(Layout.Create(Org, "Cascade Sub", "HO", LayoutStatus.Planning)).Entity);
         using var scope = provider.CreateScope();
         var dispatcher = scope.ServiceProvider.GetRequiredService<IDispatcher>();
 
-        var created = await dispatcher.SendAsync(new CreateRulesetCommand { LayoutId = Guid.NewGuid(), Name = "Yard limits" });
+        var created = await dispatcher.SendAsync(new CreateRulesetCommand { LayoutId = layout.Id, Name = "Yard limits" });
         var saved = await dispatcher.SendAsync(new SaveRuleCommand { RulesetId = created.RulesetId, Rule = new RuleDefinition { Name = "Restricted speed" } });
 
         Assert.True(saved.Success, saved.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task A_ruleset_is_not_created_on_another_organizations_layout()
+    {
+        using var provider = Desktop();
+        var layout = await SeedAsync(provider, c => c.Layouts.Add(Layout.Create(Guid.NewGuid(), "Other club's layout", "HO", LayoutStatus.Planning)).Entity);
+        using var scope = provider.CreateScope();
+
+        var created = await scope.ServiceProvider.GetRequiredService<IDispatcher>()
+            .SendAsync(new CreateRulesetCommand { LayoutId = layout.Id, Name = "Yard limits" });
+
+        Assert.Equal((false, "Layout not found or access denied"), (created.Success, created.ErrorMessage));
+        Assert.Empty(await scope.ServiceProvider.GetRequiredService<TenantDbContext>().LayoutRulesets.IgnoreQueryFilters().ToListAsync());
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using NorraTia.Application.Common;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
@@ -40,6 +41,20 @@ public class CreateRulesetCommandHandler : ICommandHandler<CreateRulesetCommand,
 
     public async Task<CreateRulesetResult> HandleAsync(CreateRulesetCommand command, CancellationToken ct = default)
     {
+        // Verify the layout belongs to the current org
+        var tenantId = _tenantService.GetCurrentTenantId();
+        var layoutExists = await _db.Layouts
+            .AnyAsync(l => l.Id == command.LayoutId && l.OrganizationId == tenantId && l.DeletedAt == null, ct);
+
+        if (!layoutExists)
+        {
+            return new CreateRulesetResult
+            {
+                Success = false,
+                ErrorMessage = "Layout not found or access denied"
+            };
+        }
+
         var rulesetId = Guid.NewGuid();
 
         // Define an empty default ruleset structure
