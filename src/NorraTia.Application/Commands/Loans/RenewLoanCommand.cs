@@ -54,7 +54,10 @@ public class RenewLoanCommandHandler : ICommandHandler<RenewLoanCommand, Result<
 
             var currentUserId = _context.CurrentUserId;
             var org = loan.BorrowerId;
-            if (org != currentUserId && !await _context.Organizations.AnyAsync(o => o.Id == loan.OrganizationId, cancellationToken))
+            if (org != currentUserId && !await _context.OrganizationMemberships.AnyAsync(
+                    m => m.OrganizationId == loan.OrganizationId && m.UserId == currentUserId
+                        && (m.Role == OrganizationRole.Owner || m.Role == OrganizationRole.Admin),
+                    cancellationToken))
             {
                 return Result<Guid>.Failure("You don't have permission to renew this loan");
             }
