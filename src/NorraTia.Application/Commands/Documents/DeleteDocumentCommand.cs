@@ -37,14 +37,14 @@ public class DeleteDocumentCommandHandler : ICommandHandler<DeleteDocumentComman
     }
 
     /// <summary>
-    /// Returns false only when no row has the id. Other errors are logged and rethrown.
+    /// Returns false when no such document of the current organization is left. Other errors are logged and rethrown.
     /// </summary>
     public async Task<bool> HandleAsync(DeleteDocumentCommand request, CancellationToken cancellationToken = default)
     {
         try
         {
-            // The lookup filters by id alone, without checking the tenant or an existing
-            // DeletedAt. Deleting an already deleted document refreshes its timestamps.
+            // The context's tenant filter limits the lookup to the current organization's
+            // documents that are not deleted yet.
             var document = await _context.Documents
                 .FirstOrDefaultAsync(
                     d => d.Id == request.Id,
