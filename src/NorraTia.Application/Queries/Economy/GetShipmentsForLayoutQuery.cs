@@ -8,16 +8,16 @@ using NorraTia.SharedKernel;
 namespace NorraTia.Application.Queries.Economy;
 
 // Every shipment ledger participating in one layout. Ledgers on both sides
-// (shipper + consignee) share the same layout id here. The caller decides
-// which organization's rows to request via TenantId.
+// (shipper + consignee) share the same layout id here. An explicit TenantId
+// wins, falling back to the current tenant.
 public record GetShipmentsForLayoutQuery : IQuery<Result<IReadOnlyList<ShipmentLedgerDto>>>
 {
     public Guid LayoutId { get; init; }
     // false hides terminal statuses; true includes them.
     public bool IncludeTerminal { get; init; }
     public ShipmentStatus? StatusFilter { get; init; }
-    // When set, restrict to ledgers whose ParticipatingOrganizationsJson
-    // contains this org; null means "every ledger matching this layout".
+    // Restricts to ledgers whose ParticipatingOrganizationsJson contains
+    // this org; null falls back to the current tenant.
     public Guid? TenantId { get; init; }
 }
 
@@ -67,7 +67,7 @@ public class GetShipmentsForLayoutQueryHandler
 
         var matching = ledgers
             .Where(s => ParticipatesInLayout(s.ParticipatingLayoutsJson, query.LayoutId)
-                        && TenantParticipates(s.ParticipatingOrganizationsJson, query.TenantId))
+                        && TenantParticipates(s.ParticipatingOrganizationsJson, query.TenantId ?? _tenantService.CurrentTenantId))
             .ToList();
 
         if (matching.Count == 0)
