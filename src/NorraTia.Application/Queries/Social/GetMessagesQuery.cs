@@ -30,6 +30,15 @@ public class GetMessagesQueryHandler : IQueryHandler<GetMessagesQuery, List<Mess
         GetMessagesQuery query,
         CancellationToken cancellationToken = default)
     {
+        // Only a participant who has not left may read the conversation's messages.
+        var isParticipant = await _context.ConversationParticipants
+            .AnyAsync(p => p.ConversationId == query.ConversationId && p.UserId == query.UserId && !p.HasLeft, cancellationToken);
+
+        if (!isParticipant)
+        {
+            throw new UnauthorizedAccessException("You are not a participant in this conversation");
+        }
+
         return await _context.PrivateMessages
             .Where(m => m.ConversationId == query.ConversationId)
             .OrderBy(m => m.SentAt)
