@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorraTia.Application.Common;
 using NorraTia.Domain.Entities;
@@ -73,13 +74,26 @@ public class CreateLayoutTrackSegmentCommandHandler : ICommandHandler<CreateLayo
         {
             var tenantId = _tenantService.CurrentTenantId;
             // The tenant ID, not command.OrganizationId, becomes the segment's organization.
-            // LayoutId is not checked here against that tenant.
             if (tenantId == null)
             {
                 return new CreateLayoutTrackSegmentResult
                 {
                     Success = false,
                     ErrorMessage = "Organization context not found"
+                };
+            }
+
+            // The layout must belong to that tenant; a missing layout and another organization's
+            // layout give the same message.
+            var layoutExists = await _context.Layouts
+                .AnyAsync(l => l.Id == command.LayoutId && l.OrganizationId == tenantId.Value, cancellationToken);
+
+            if (!layoutExists)
+            {
+                return new CreateLayoutTrackSegmentResult
+                {
+                    Success = false,
+                    ErrorMessage = "Layout not found or access denied"
                 };
             }
 
