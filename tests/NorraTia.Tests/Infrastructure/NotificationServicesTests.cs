@@ -85,11 +85,12 @@ public class NotificationServicesTests
         var context = scope.ServiceProvider.GetRequiredService<TenantDbContext>();
         var user = Guid.NewGuid();
         var crew = CrewMember.Create(Org, "Dale Ortiz", "DO", [CrewRole.Engineer], userId: user);
-        context.CrewMembers.Add(crew);
+        var train = Train.Create(Guid.NewGuid(), Org, "Way Freight");
+        context.AddRange(crew, train);
         await context.SaveChangesAsync();
 
         var result = await scope.ServiceProvider.GetRequiredService<IDispatcher>()
-            .SendAsync(new AssignCrewCommand { CrewMemberId = crew.Id, TrainId = Guid.NewGuid(), DccAddress = 4412, Role = CrewRole.Engineer });
+            .SendAsync(new AssignCrewCommand { CrewMemberId = crew.Id, TrainId = train.Id, DccAddress = 4412, Role = CrewRole.Engineer });
 
         Assert.True(result.IsSuccess, result.Error);
         var notification = await context.Notifications.SingleAsync();

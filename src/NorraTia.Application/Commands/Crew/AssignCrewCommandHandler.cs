@@ -17,7 +17,7 @@ namespace NorraTia.Application.Commands.Crew;
 ///   - Crew status must be Available
 ///   - Crew must be qualified for the requested role (HOS-02)
 ///   - Crew must not already have an Active assignment (one engineer per locomotive)
-///   - Train must not already have an Active crew assignment
+///   - Train must exist in this org and not already have an Active crew assignment
 ///
 /// On success: marks crew as Assigned; records HOS start time via CrewAssignment.Create().
 /// </summary>
@@ -99,7 +99,18 @@ public class AssignCrewCommandHandler : ICommandHandler<AssignCrewCommand, Resul
                     "Crew member already has an active assignment");
             }
 
-            // 5. Validate train doesn't already have an Active crew assignment
+            // 5. Validate train exists in this org and doesn't already have an Active crew assignment
+            var trainExists = await _context.Trains.AnyAsync(
+                t => t.Id == command.TrainId
+                  && t.OrganizationId == organizationId
+                  && t.DeletedAt == null,
+                cancellationToken);
+
+            if (!trainExists)
+            {
+                return Result<CrewAssignmentDto>.Failure("Train not found");
+            }
+
             var trainHasActiveAssignment = await _context.CrewAssignments.AnyAsync(
                 a => a.TrainId == command.TrainId
                   && a.Status == CrewAssignmentStatus.Active
