@@ -12,7 +12,7 @@ namespace NorraTia.Tests.Application;
 public class GetMessagesQueryHandlerTests
 {
     [Fact]
-    public async Task A_participant_reads_the_conversation_and_a_non_participant_is_refused()
+    public async Task A_participant_reads_the_messages_not_deleted_by_their_sender_and_a_non_participant_is_refused()
     {
         var organization = Guid.NewGuid();
         using var context = new TenantDbContext(InMemoryTenantContexts.NewDatabase());
@@ -21,7 +21,9 @@ public class GetMessagesQueryHandlerTests
         context.Users.AddRange(new ApplicationUser { Id = ann, UserName = "ann@example.org" }, new ApplicationUser { Id = bob, UserName = "bob@example.org" });
         var conversation = MessageConversation.CreateDirect(ann, bob, organization);
         context.MessageConversations.Add(conversation);
-        context.PrivateMessages.Add(PrivateMessage.Create(conversation.Id, ann, "Ballast train waits at Alder", organization));
+        var withdrawn = PrivateMessage.Create(conversation.Id, bob, "Wrong siding, ignore", organization);
+        withdrawn.DeleteBySender();
+        context.PrivateMessages.AddRange(PrivateMessage.Create(conversation.Id, ann, "Ballast train waits at Alder", organization), withdrawn);
         await context.SaveChangesAsync();
         var handler = new GetMessagesQueryHandler(context);
 

@@ -40,7 +40,7 @@ public class GetMessagesQueryHandler : IQueryHandler<GetMessagesQuery, List<Mess
         }
 
         return await _context.PrivateMessages
-            .Where(m => m.ConversationId == query.ConversationId)
+            .Where(m => m.ConversationId == query.ConversationId && !m.IsDeletedBySender)
             .OrderBy(m => m.SentAt)
             .Select(m => new MessageDto
             {
