@@ -75,31 +75,37 @@ public sealed class PortAwareYenKSP
             {
                 var spurNodeId = previousPath.NodeIds[spurIdx];
                 var rootNodeIds = previousPath.NodeIds.Take(spurIdx + 1).ToList();
+                var rootEdgeIds = previousPath.EdgeIds.Take(spurIdx).ToList();
 
                 // Forbidden edges: edges from the spur node in already-found paths that share this root
-                var forbiddenEdgePairs = new HashSet<(Guid from, Guid to)>();
+                var forbiddenEdgeIds = new HashSet<Guid>();
                 foreach (var p in result)
                 {
-                    // Any found path with the same root prefix has its next edge blocked, so the
-                    // spur search cannot reproduce a path already returned.
-                    if (p.NodeIds.Count > spurIdx + 1 &&
-                        p.NodeIds.Take(spurIdx + 1).SequenceEqual(rootNodeIds))
+                    // Any found path with the same root prefix (the same edges, hence the same
+                    // nodes) has its next edge blocked, so the spur search cannot reproduce a path
+                    // already returned.
+                    if (p.EdgeIds.Count > spurIdx &&
+                        p.EdgeIds.Take(spurIdx).SequenceEqual(rootEdgeIds))
                     {
-                        // Blocking is by node pair, so every edge between the same two nodes is
-                        // excluded, not only the one that path used.
-                        forbiddenEdgePairs.Add((p.NodeIds[spurIdx], p.NodeIds[spurIdx + 1]));
+                        // Blocking is by edge, so a parallel edge between the same two nodes stays
+                        // open to the spur search.
+                        forbiddenEdgeIds.Add(p.EdgeIds[spurIdx]);
                     }
                 }
 
                 // Forbidden nodes: nodes on the root path (except spur node) must not be revisited
                 var forbiddenNodes = new HashSet<Guid>(rootNodeIds.Where(n => n != spurNodeId));
 
+                // The spur search runs on the graph without the forbidden edges.
+                var spurGraph = new TrackGraph(graph.LayoutId);
+                foreach (var node in graph.Nodes) spurGraph.AddNode(node);
+                foreach (var edge in graph.Edges.Where(e => !forbiddenEdgeIds.Contains(e.Id))) spurGraph.AddEdge(edge);
+
                 // Find the shortest path from spur node to destination
                 var spurPath = _dijkstra.FindPath(
-                    graph, spurNodeId, destinationNodeId,
+                    spurGraph, spurNodeId, destinationNodeId,
                     activeRoutes, modeFilter,
-                    forbiddenNodes,
-                    forbiddenEdgePairs);
+                    forbiddenNodes);
 
                 if (spurPath is { IsFound: true, })
                 {
@@ -107,12 +113,11 @@ public sealed class PortAwareYenKSP
                     var stitchedPath = StitchPaths(
                         graph, previousPath, spurPath, spurIdx);
 
-                    // A stitched path is compared by node sequence only, so two routes over the
-                    // same nodes through different ports count as duplicates and only the first is
-                    // kept.
+                    // A stitched path is compared by edge sequence, so two routes over the same
+                    // nodes by different edges (and so different ports) are both kept.
                     if (stitchedPath != null &&
-                        !result.Any(p => p.NodeIds.SequenceEqual(stitchedPath.NodeIds)) &&
-                        !candidates.Any(c => c.path.NodeIds.SequenceEqual(stitchedPath.NodeIds)))
+                        !result.Any(p => p.EdgeIds.SequenceEqual(stitchedPath.EdgeIds)) &&
+                        !candidates.Any(c => c.path.EdgeIds.SequenceEqual(stitchedPath.EdgeIds)))
                     {
                         // The sequence counter makes each tuple unique in the set even when costs
                         // tie.
@@ -235,18 +240,18 @@ public sealed class PortAwareYenKSP
             {
                 var fromNode = rootPath.NodeIds[i];
                 var toNode = rootPath.NodeIds[i + 1];
-                var edgesBetween = graph.GetEdgesBetween(fromNode, toNode);
+                // Only the edge the path actually took counts, even when several edges join the
+                // same pair.
+                var edgesBetween = graph.GetEdgesBetween(fromNode, toNode).Where(e => e.Id == rootPath.EdgeIds[i]).ToList();
                 if (edgesBetween.Count > 0)
                 {
-                    // When several edges join the same pair, the first one's length is used, which
-                    // need not be the edge the path actually took.
                     cost += edgesBetween[0].LengthMm ?? 1.0;
                 }
                 else
                 {
                     // A root edge stored in the opposite direction is counted only if it is
                     // bidirectional; otherwise, like a missing length, it costs a fallback of 1.0.
-                    var reverseEdges = graph.GetEdgesBetween(toNode, fromNode);
+                    var reverseEdges = graph.GetEdgesBetween(toNode, fromNode).Where(e => e.Id == rootPath.EdgeIds[i]).ToList();
                     if (reverseEdges.Count > 0 && reverseEdges[0].IsBidirectional)
                     {
                         cost += reverseEdges[0].LengthMm ?? 1.0;
