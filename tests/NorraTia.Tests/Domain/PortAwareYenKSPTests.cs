@@ -51,4 +51,28 @@ public class PortAwareYenKSPTests
 
         Assert.Equal([[near.Id, onward.Id], [far.Id, onward.Id]], paths.Select(p => p.EdgeIds.ToArray()).ToArray());
     }
+
+    [Fact]
+    public void A_turnout_route_cost_before_the_spur_node_counts_in_the_alternative_route()
+    {
+        // A -> T (turnout, its through route costs 50) -> B, then two tracks from B to C.
+        var t = Guid.NewGuid();
+        GraphEdge at = Edge(A, t, 100), tb = Edge(t, B, 100), bc100 = Edge(B, C, 100), bc200 = Edge(B, C, 200);
+        at.TargetPortName = "1";
+        tb.SourcePortName = "2";
+        var graph = Graph(at, tb, bc100, bc200);
+        graph.AddNode(new GraphNode(t, "T", GraphNodeType.SwitchLeft)
+        {
+            Ports =
+            [
+                new RSPPort { Name = "1", Direction = CellDirection.West },
+                new RSPPort { Name = "2", Direction = CellDirection.East }
+            ],
+            InternalRoutes = [new RSPInternalRoute { FromPort = "1", ToPort = "2", RouteName = "Thru", CostMs = 50 }]
+        });
+
+        var paths = new PortAwareYenKSP().FindKShortestPaths(graph, A, C, 2);
+
+        Assert.Equal([350d, 450d], paths.Select(p => p.TotalCost));
+    }
 }

@@ -261,6 +261,9 @@ public sealed class PortAwareYenKSP
                         cost += 1.0;
                     }
                 }
+
+                // The internal route taken at the node adds its cost, as it does in the search.
+                cost += graph.GetNode(fromNode)?.InternalRoutes.FirstOrDefault(r => r.RouteName == rootPath.Steps[i].RouteName)?.CostMs ?? 0;
             }
         }
 
