@@ -148,8 +148,17 @@ public class SubmitOralExamCommandHandler : ICommandHandler<SubmitOralExamComman
                 };
             }
 
-            // Security check: user must own the certificate
-            if (certificate.UserId != userId)
+            // Security check: the result is recorded by an examiner, never by the certificate's own student
+            if (certificate.UserId == userId)
+            {
+                return new SubmitOralExamResult
+                {
+                    Success = false,
+                    ErrorMessage = "You cannot grade your own oral exam"
+                };
+            }
+
+            if (!_currentUserService.IsInRole("Admin") && !_currentUserService.IsInRole("SuperAdmin"))
             {
                 return new SubmitOralExamResult
                 {
@@ -231,7 +240,7 @@ public class SubmitOralExamCommandHandler : ICommandHandler<SubmitOralExamComman
 
             var oralExam = CertificationExam.StartOralExam(
                 certificate.Id,
-                userId,
+                certificate.UserId,
                 passingScore: definition.PassingScoreWritten, // Use written passing score as baseline
                 attemptNumber: attemptNumber);
 
@@ -266,7 +275,7 @@ public class SubmitOralExamCommandHandler : ICommandHandler<SubmitOralExamComman
             if (command.Passed)
             {
                 xpResult = await _gamificationService.AwardOralExamXpAsync(
-                    userId,
+                    certificate.UserId,
                     oralExam.Id,
                     command.Score,
                     passed: true,
@@ -275,7 +284,7 @@ public class SubmitOralExamCommandHandler : ICommandHandler<SubmitOralExamComman
             }
 
             // Check for achievements
-            var achievements = await _gamificationService.CheckTrainingAchievementsAsync(userId, cancellationToken);
+            var achievements = await _gamificationService.CheckTrainingAchievementsAsync(certificate.UserId, cancellationToken);
 
             _logger.LogInformation(
                 "Oral exam submitted for certificate {CertificateId}. Passed: {Passed}, Score: {Score}%, Attempt: {Attempt}",
