@@ -6,11 +6,20 @@ using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
 using NorraTia.Infrastructure.Data;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace NorraTia.Infrastructure.Services;
 
 public class ThemeService : IThemeService
 {
+    // A theme may come from another user's shared theme, so its values reach the style sheet only
+    // in their own form (a hex or named colour, plain font names), and its custom CSS only when it
+    // can neither leave the style sheet nor load anything (no markup, escapes, url(), image(),
+    // image-set(), src(), @import or expression()).
+    private static readonly Regex CssColor = new(@"^#?[0-9A-Za-z]+$");
+    private static readonly Regex CssFontFamily = new(@"^[\w\s,'""-]+$");
+    private static readonly Regex UnsafeCustomCss = new(@"[<>\\]|url\s*\(|image(-set)?\s*\(|src\s*\(|@import|expression\s*\(", RegexOptions.IgnoreCase);
+
     private readonly TenantDbContext _context;
     private readonly IMemoryCache _cache;
     private readonly ILogger<ThemeService> _logger;
@@ -274,15 +283,15 @@ public class ThemeService : IThemeService
         var css = new System.Text.StringBuilder();
         
         css.AppendLine(":root {");
-        css.AppendLine($"  --primary-color: {theme.PrimaryColor ?? "#0ea5e9"};");
-        css.AppendLine($"  --secondary-color: {theme.SecondaryColor ?? "#64748b"};");
-        css.AppendLine($"  --accent-color: {theme.AccentColor ?? "#0284c7"};");
-        css.AppendLine($"  --background-color: {theme.BackgroundColor ?? (theme.IsDarkMode ? "#020617" : "#ffffff")};");
-        css.AppendLine($"  --surface-color: {theme.SurfaceColor ?? (theme.IsDarkMode ? "#0f172a" : "#f8fafc")};");
-        css.AppendLine($"  --text-color: {theme.TextColor ?? (theme.IsDarkMode ? "#f8fafc" : "#1e293b")};");
+        css.AppendLine($"  --primary-color: {CssValue(theme.PrimaryColor, CssColor) ?? "#0ea5e9"};");
+        css.AppendLine($"  --secondary-color: {CssValue(theme.SecondaryColor, CssColor) ?? "#64748b"};");
+        css.AppendLine($"  --accent-color: {CssValue(theme.AccentColor, CssColor) ?? "#0284c7"};");
+        css.AppendLine($"  --background-color: {CssValue(theme.BackgroundColor, CssColor) ?? (theme.IsDarkMode ? "#020617" : "#ffffff")};");
+        css.AppendLine($"  --surface-color: {CssValue(theme.SurfaceColor, CssColor) ?? (theme.IsDarkMode ? "#0f172a" : "#f8fafc")};");
+        css.AppendLine($"  --text-color: {CssValue(theme.TextColor, CssColor) ?? (theme.IsDarkMode ? "#f8fafc" : "#1e293b")};");
         css.AppendLine($"  --border-radius: {theme.BorderRadius ?? 8}px;");
         
-        if (!string.IsNullOrEmpty(theme.FontFamily))
+        if (!string.IsNullOrEmpty(CssValue(theme.FontFamily, CssFontFamily)))
         {
             css.AppendLine($"  --font-family: {theme.FontFamily};");
         }
@@ -299,7 +308,7 @@ public class ThemeService : IThemeService
         
         css.AppendLine("}");
         
-        if (!string.IsNullOrEmpty(theme.CustomCss))
+        if (!string.IsNullOrEmpty(theme.CustomCss) && !UnsafeCustomCss.IsMatch(theme.CustomCss))
         {
             css.AppendLine();
             css.AppendLine(theme.CustomCss);
@@ -324,6 +333,8 @@ public class ThemeService : IThemeService
 
         return await Task.FromResult(Result<string>.Success(JsonSerializer.Serialize(variables)));
     }
+
+    private static string? CssValue(string? value, Regex form) => value != null && form.IsMatch(value) ? value : null;
 
     // The user's theme is their oldest live one, so every method reads and writes the same row.
     private Task<UserTheme?> FindUserThemeAsync(Guid userId, CancellationToken cancellationToken)
