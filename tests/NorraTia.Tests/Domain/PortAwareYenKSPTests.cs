@@ -75,4 +75,36 @@ public class PortAwareYenKSPTests
 
         Assert.Equal([350d, 450d], paths.Select(p => p.TotalCost));
     }
+
+    [Fact]
+    public void An_alternative_route_leaves_a_turnout_only_by_a_leg_its_arrival_leg_connects_to()
+    {
+        // A reaches turnout T on its straight leg "s", which leads on only to the points "p" (to B,
+        // then C); the diverging leg "d" (to Z, then C) cannot be reached from "s".
+        Guid t = Guid.NewGuid(), z = Guid.NewGuid();
+        GraphEdge at = Edge(A, t, 100), tb = Edge(t, B, 100), bc = Edge(B, C, 100), tz = Edge(t, z, 100), zc = Edge(z, C, 100);
+        at.TargetPortName = "s";
+        tb.SourcePortName = "p";
+        tz.SourcePortName = "d";
+        var graph = Graph(at, tb, bc, tz, zc);
+        graph.AddNode(new GraphNode(z, "Z", GraphNodeType.Unknown));
+        graph.AddNode(new GraphNode(t, "T", GraphNodeType.SwitchLeft)
+        {
+            Ports =
+            [
+                new RSPPort { Name = "p", Direction = CellDirection.West },
+                new RSPPort { Name = "s", Direction = CellDirection.East },
+                new RSPPort { Name = "d", Direction = CellDirection.SouthEast }
+            ],
+            InternalRoutes =
+            [
+                new RSPInternalRoute { FromPort = "p", ToPort = "s", RouteName = "Normal" },
+                new RSPInternalRoute { FromPort = "p", ToPort = "d", RouteName = "Reverse" }
+            ]
+        });
+
+        var paths = new PortAwareYenKSP().FindKShortestPaths(graph, A, C, 3);
+
+        Assert.Equal([[at.Id, tb.Id, bc.Id]], paths.Select(p => p.EdgeIds.ToArray()).ToArray());
+    }
 }

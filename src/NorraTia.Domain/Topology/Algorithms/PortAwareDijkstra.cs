@@ -16,7 +16,8 @@ public sealed class PortAwareDijkstra
         IReadOnlyDictionary<Guid, string>? activeRoutes = null,
         TransportMode? modeFilter = null,
         HashSet<Guid>? excludedNodes = null,
-        HashSet<(Guid From, Guid To)>? excludedEdges = null)
+        HashSet<(Guid From, Guid To)>? excludedEdges = null,
+        string? sourceArrivalPort = null)
     {
         var source = graph.GetNode(sourceNodeId);
         var target = graph.GetNode(destinationNodeId);
@@ -44,9 +45,9 @@ public sealed class PortAwareDijkstra
         var visited = new HashSet<DijkstraState>();
         var queue = new PriorityQueue<DijkstraState, double>();
 
-        // The start state has no port, which lets GetExitPorts offer every exit of the source
-        // node.
-        var startState = new DijkstraState(sourceNodeId, null);
+        // Without an arrival port the start state has no port, which lets GetExitPorts offer every
+        // exit of the source node; with one, only the exits reachable from that port.
+        var startState = new DijkstraState(sourceNodeId, sourceArrivalPort);
         distances[startState] = 0;
         queue.Enqueue(startState, 0);
 

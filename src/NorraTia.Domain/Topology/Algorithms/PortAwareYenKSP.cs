@@ -101,11 +101,13 @@ public sealed class PortAwareYenKSP
                 foreach (var node in graph.Nodes) spurGraph.AddNode(node);
                 foreach (var edge in graph.Edges.Where(e => !forbiddenEdgeIds.Contains(e.Id))) spurGraph.AddEdge(edge);
 
-                // Find the shortest path from spur node to destination
+                // Find the shortest path from spur node to destination, leaving the spur node only
+                // by the exits reachable from the port the root arrived on
                 var spurPath = _dijkstra.FindPath(
                     spurGraph, spurNodeId, destinationNodeId,
                     activeRoutes, modeFilter,
-                    forbiddenNodes);
+                    forbiddenNodes,
+                    sourceArrivalPort: previousPath.Steps[spurIdx].ArrivalPort);
 
                 if (spurPath is { IsFound: true, })
                 {
