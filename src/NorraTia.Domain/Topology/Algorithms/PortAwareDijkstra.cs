@@ -16,7 +16,7 @@ public sealed class PortAwareDijkstra
         IReadOnlyDictionary<Guid, string>? activeRoutes = null,
         TransportMode? modeFilter = null,
         HashSet<Guid>? excludedNodes = null,
-        HashSet<(Guid From, Guid To)>? excludedEdges = null,
+        HashSet<Guid>? excludedEdges = null,
         string? sourceArrivalPort = null)
     {
         var source = graph.GetNode(sourceNodeId);
@@ -82,11 +82,9 @@ public sealed class PortAwareDijkstra
                     // Skip excluded nodes and edges (used by k-shortest path)
                     if (excludedNodes is not null && excludedNodes.Contains(pe.NeighborId))
                         continue;
-                    // Excluded links are checked in both directions, so excluding a pair also
-                    // blocks it when travelled the other way.
-                    if (excludedEdges is not null &&
-                        (excludedEdges.Contains((current.NodeId, pe.NeighborId)) ||
-                         excludedEdges.Contains((pe.NeighborId, current.NodeId))))
+                    // Edges are excluded by id, in both directions, so a parallel edge between the
+                    // same two nodes stays open.
+                    if (excludedEdges is not null && excludedEdges.Contains(pe.Edge.Id))
                         continue;
 
                     // Edges with no length cost 1, so unmeasured track still counts towards the

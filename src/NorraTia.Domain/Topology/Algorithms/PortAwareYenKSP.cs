@@ -96,17 +96,13 @@ public sealed class PortAwareYenKSP
                 // Forbidden nodes: nodes on the root path (except spur node) must not be revisited
                 var forbiddenNodes = new HashSet<Guid>(rootNodeIds.Where(n => n != spurNodeId));
 
-                // The spur search runs on the graph without the forbidden edges.
-                var spurGraph = new TrackGraph(graph.LayoutId);
-                foreach (var node in graph.Nodes) spurGraph.AddNode(node);
-                foreach (var edge in graph.Edges.Where(e => !forbiddenEdgeIds.Contains(e.Id))) spurGraph.AddEdge(edge);
-
                 // Find the shortest path from spur node to destination, leaving the spur node only
                 // by the exits reachable from the port the root arrived on
                 var spurPath = _dijkstra.FindPath(
-                    spurGraph, spurNodeId, destinationNodeId,
+                    graph, spurNodeId, destinationNodeId,
                     activeRoutes, modeFilter,
                     forbiddenNodes,
+                    forbiddenEdgeIds,
                     sourceArrivalPort: previousPath.Steps[spurIdx].ArrivalPort);
 
                 if (spurPath is { IsFound: true, })
