@@ -16,7 +16,7 @@ public class CreateListingCommandTests
     public async Task A_seller_lists_an_item_of_their_own_collection_but_not_another_members_item()
     {
         var (organization, seller, other) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
-        using var context = new TenantDbContext(new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options);
+        using var context = new TenantDbContext(InMemoryTenantContexts.NewDatabase());
         context.SetTenantId(organization);
         context.SetUserId(seller);
         var boxcar = RollingStock.Create(organization, "GN", "Great Northern", RollingStockType.FreightCar, "HO");

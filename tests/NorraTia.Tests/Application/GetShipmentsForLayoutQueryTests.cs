@@ -16,7 +16,7 @@ public class GetShipmentsForLayoutQueryTests
     public async Task Without_a_TenantId_only_the_current_tenants_shipments_of_the_layout_come_back()
     {
         var (own, other, layout) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
-        var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
+        var options = InMemoryTenantContexts.NewDatabase();
         using var context = new TenantDbContext(options);
         var tenant = new TenantService(context);
         tenant.SetCurrentTenant(own);

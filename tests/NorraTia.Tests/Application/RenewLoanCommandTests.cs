@@ -18,7 +18,7 @@ public class RenewLoanCommandTests
     {
         var (borrower, admin, member) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
         var club = Organization.Create("Cedar Valley", OrganizationType.Club, "club@example.test");
-        using var context = new TenantDbContext(new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options);
+        using var context = new TenantDbContext(InMemoryTenantContexts.NewDatabase());
         context.SetTenantId(club.Id);
         var boxcar = RollingStock.Create(club.Id, "GN", "Great Northern", RollingStockType.FreightCar, "HO");
         var loan = new EquipmentLoan

@@ -20,7 +20,7 @@ public class SubmitOralExamCommandTests
     {
         Guid student = Guid.NewGuid(), examiner = Guid.NewGuid();
         using var context = new TenantDbContext(
-            new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options);
+            InMemoryTenantContexts.NewDatabase());
         var diploma = CertificationDefinition.CreateUniversityDiploma(
             "DIP-1", "Dispatching Diploma", "Dispatching", "University", 40m, null, 0, 0m, 1m, 1m, 1m);
         var certificate = Certificate.Enroll(student, diploma.Id);

@@ -10,7 +10,7 @@ public class DesktopServiceAuthServiceTests
     [Fact]
     public async Task The_key_generated_for_a_desktop_service_validates_to_its_registration()
     {
-        var options = new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options;
+        var options = InMemoryTenantContexts.NewDatabase();
         using var context = new TenantDbContext(options);
         var service = new DesktopServiceAuthService(context, NullLogger<DesktopServiceAuthService>.Instance);
 

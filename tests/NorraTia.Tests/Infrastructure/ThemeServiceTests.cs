@@ -14,7 +14,7 @@ public class ThemeServiceTests
     {
         Guid owner = Guid.NewGuid(), importer = Guid.NewGuid();
         using var context = new TenantDbContext(
-            new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options);
+            InMemoryTenantContexts.NewDatabase());
         var service = new ThemeService(context, new MemoryCache(new MemoryCacheOptions()), NullLogger<ThemeService>.Instance);
 
         async Task<string> ImportedCss(UserTheme shared)
