@@ -87,6 +87,12 @@ public class GetModerationQueueQueryHandler : IQueryHandler<GetModerationQueueQu
                 r.Status == PlayerReportStatus.UnderReview);
         }
 
+        // Apply priority filter
+        if (!string.IsNullOrEmpty(query.PriorityFilter))
+        {
+            reportsQuery = reportsQuery.Where(r => r.Priority == query.PriorityFilter);
+        }
+
         // Sort by severity (descending) then by submitted date (oldest first)
         var items = await reportsQuery
             .OrderByDescending(r => r.Severity)
