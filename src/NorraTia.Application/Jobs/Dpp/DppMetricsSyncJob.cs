@@ -69,6 +69,7 @@ public class DppMetricsSyncJob : IScheduledJob
         {
             // Get all active campaigns
             var activeCampaigns = await _dbContext.DppCampaigns
+                .Include(c => c.Platforms)
                 .Where(c => c.Status == DppCampaignStatus.Active)
                 .ToListAsync(cancellationToken);
 
@@ -88,11 +89,11 @@ public class DppMetricsSyncJob : IScheduledJob
                 // SaveChangesAsync is never reached.
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // Connections are matched to a campaign only by organization, so every connected
-                // platform in the organization is fetched again for each active campaign in it;
-                // the response is not filtered by campaign.
+                // Only connections the campaign runs on with an external campaign id are fetched,
+                // and each fetch asks for that campaign's own figures, not the account's.
                 var campaignConnections = activeConnections
-                    .Where(pc => pc.OrganizationId == campaign.OrganizationId);
+                    .Where(pc => pc.OrganizationId == campaign.OrganizationId &&
+                                 campaign.Platforms.Any(p => p.ConnectionId == pc.Id && p.ExternalCampaignId != null));
 
                 foreach (var connection in campaignConnections)
                 {
@@ -100,7 +101,9 @@ public class DppMetricsSyncJob : IScheduledJob
                     {
                         // A null result means the platform has no case in the switch; it is
                         // skipped and neither counted as synced nor as an error.
-                        var metrics = await FetchPlatformMetricsAsync(connection, cancellationToken);
+                        var metrics = await FetchPlatformMetricsAsync(connection,
+                            campaign.Platforms.First(p => p.ConnectionId == connection.Id && p.ExternalCampaignId != null).ExternalCampaignId!,
+                            cancellationToken);
                         if (metrics != null)
                         {
                             // Check if metrics already exist for today
@@ -187,21 +190,23 @@ public class DppMetricsSyncJob : IScheduledJob
 
     private async Task<PlatformMetrics?> FetchPlatformMetricsAsync(
         DppPlatformConnection connection,
+        string externalCampaignId,
         CancellationToken ct)
     {
         // Platforms without a case return null so that adding an enum value does not break the
         // job.
         return connection.Platform switch
         {
-            DppPlatform.Meta => await FetchMetaMetricsAsync(connection, ct),
-            DppPlatform.Google => await FetchGoogleMetricsAsync(connection, ct),
-            DppPlatform.Reddit => await FetchRedditMetricsAsync(connection, ct),
+            DppPlatform.Meta => await FetchMetaMetricsAsync(connection, externalCampaignId, ct),
+            DppPlatform.Google => await FetchGoogleMetricsAsync(connection, externalCampaignId, ct),
+            DppPlatform.Reddit => await FetchRedditMetricsAsync(connection, externalCampaignId, ct),
             _ => null
         };
     }
 
     private async Task<PlatformMetrics?> FetchMetaMetricsAsync(
         DppPlatformConnection connection,
+        string externalCampaignId,
         CancellationToken ct)
     {
         var request = new MetaInsightsRequest
@@ -212,7 +217,7 @@ public class DppMetricsSyncJob : IScheduledJob
 
         var response = await _metaConnector.GetInsightsAsync(
             connection.Id,
-            connection.ExternalAccountId ?? string.Empty,
+            externalCampaignId,
             request,
             ct);
 
@@ -228,6 +233,7 @@ public class DppMetricsSyncJob : IScheduledJob
 
     private async Task<PlatformMetrics?> FetchGoogleMetricsAsync(
         DppPlatformConnection connection,
+        string externalCampaignId,
         CancellationToken ct)
     {
         // Uses its own UtcNow, so a run that crosses midnight may fetch a different day than the
@@ -241,7 +247,7 @@ public class DppMetricsSyncJob : IScheduledJob
 
         var response = await _googleConnector.GetMetricsAsync(
             connection.Id,
-            connection.ExternalAccountId ?? string.Empty,
+            externalCampaignId,
             request,
             ct);
 
@@ -257,6 +263,7 @@ public class DppMetricsSyncJob : IScheduledJob
 
     private async Task<PlatformMetrics?> FetchRedditMetricsAsync(
         DppPlatformConnection connection,
+        string externalCampaignId,
         CancellationToken ct)
     {
         var today = DateTime.UtcNow.Date;
@@ -269,7 +276,7 @@ public class DppMetricsSyncJob : IScheduledJob
 
         var response = await _redditConnector.GetMetricsAsync(
             connection.Id,
-            connection.ExternalAccountId ?? string.Empty,
+            externalCampaignId,
             request,
             ct);
 
