@@ -51,6 +51,11 @@ public class GetDppCampaignQueryHandler : IQueryHandler<GetDppCampaignQuery, Get
             campaignQuery = campaignQuery.Include(c => c.Metrics);
         }
 
+        if (query.IncludePlatforms)
+        {
+            campaignQuery = campaignQuery.Include(c => c.Platforms);
+        }
+
         var campaign = await campaignQuery.FirstOrDefaultAsync(cancellationToken);
         if (campaign == null)
             return null;
@@ -104,7 +109,8 @@ public class GetDppCampaignQueryHandler : IQueryHandler<GetDppCampaignQuery, Get
         if (query.IncludePlatforms)
         {
             // Connections are filtered by organization only, not by campaign, so every active
-            // connection of the tenant is listed against this campaign.
+            // connection of the tenant is listed against this campaign; the external id is this
+            // campaign's id on that connection, null where it has none.
             var connections = await _context.DppPlatformConnections
                 .Where(c => c.OrganizationId == tenantId.Value && c.DeletedAt == null)
                 .ToListAsync(cancellationToken);
@@ -112,7 +118,7 @@ public class GetDppCampaignQueryHandler : IQueryHandler<GetDppCampaignQuery, Get
             result.Platforms = connections.Select(c => new CampaignPlatformInfo
             {
                 Platform = new DppPlatformDto { Name = c.Platform.ToString(), Value = c.Platform.ToString() },
-                ExternalCampaignId = c.ExternalAccountId,
+                ExternalCampaignId = campaign.Platforms.FirstOrDefault(p => p.ConnectionId == c.Id)?.ExternalCampaignId,
                 Status = c.Status == Domain.Enums.ConnectionStatus.Connected ? "Connected" : "Disconnected",
             }).ToList();
         }
