@@ -114,8 +114,8 @@ public class LookupProductByBarcodeQueryHandler : IQueryHandler<LookupProductByB
     }
 
     /// <summary>
-    /// Lookup order: manufacturer prefix, then existing rolling stock, then any three-letter
-    /// prefix. The first hit wins, so a prefix match hides an inventory record for the same code.
+    /// Lookup order: existing rolling stock, then manufacturer prefix, then any three-letter
+    /// prefix. The first hit wins, so an inventory record for the code comes before a prefix guess.
     /// </summary>
     public async Task<Result<ProductLookupResult>> HandleAsync(
         LookupProductByBarcodeQuery query,
@@ -132,14 +132,7 @@ public class LookupProductByBarcodeQueryHandler : IQueryHandler<LookupProductByB
                 barcode,
                 query.BarcodeFormat);
 
-            // First, try to find in manufacturer catalogs
-            var catalogMatch = await LookupByCatalogNumberAsync(barcode, cancellationToken);
-            if (catalogMatch != null)
-            {
-                return Result<ProductLookupResult>.Success(catalogMatch);
-            }
-
-            // Second, try to find in existing inventory (rolling stock)
+            // First, try to find in existing inventory (rolling stock)
             var inventoryMatch = await _context.RollingStocks
                 .Where(r => r.DeletedAt == null)
                 .Where(r => r.UpcBarcode == barcode || r.CatalogNumber == barcode)
@@ -163,6 +156,13 @@ public class LookupProductByBarcodeQueryHandler : IQueryHandler<LookupProductByB
             {
                 _logger.LogInformation("Found existing inventory item for barcode {Barcode}", barcode);
                 return Result<ProductLookupResult>.Success(inventoryMatch);
+            }
+
+            // Second, try to find in manufacturer catalogs
+            var catalogMatch = await LookupByCatalogNumberAsync(barcode, cancellationToken);
+            if (catalogMatch != null)
+            {
+                return Result<ProductLookupResult>.Success(catalogMatch);
             }
 
             // Third, parse barcode to extract manufacturer and catalog number
