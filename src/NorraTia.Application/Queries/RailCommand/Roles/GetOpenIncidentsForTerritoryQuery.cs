@@ -103,6 +103,7 @@ public class GetOpenIncidentsForTerritoryQueryHandler
             .AsNoTracking()
             .Where(i =>
                 i.OrganizationId == organizationId
+                && i.LayoutId == query.LayoutId
                 && i.OpenedAt >= cutoffUtc
                 && OpenStatuses.Contains(i.Status))
             .ToListAsync(cancellationToken);
@@ -130,12 +131,15 @@ public class GetOpenIncidentsForTerritoryQueryHandler
 
         var results = new List<OpenIncidentDto>();
 
-        // Keep every lifecycle row open to the operator.
+        // Keep every lifecycle row of the territory open to the operator.
         foreach (var incident in incidents)
         {
-            // Lifecycle rows are filtered by organization, cutoff and status only, not by layout,
-            // era or territory, so every open or escalated row for the tenant is returned with its
-            // own Territory.
+            // Lifecycle rows carry no era, so they are filtered by layout (above) and territory;
+            // all of them still index the source rows below. An empty territory, like the ops-event
+            // match, keeps every row of the layout.
+            if (territoryFilter.Length > 0 && incident.Territory?.ToUpper() != territoryFilter.ToUpper())
+                continue;
+
             results.Add(incident.ToOpenIncidentDto(incident.Territory));
         }
 
