@@ -90,6 +90,11 @@ public class CreateLayoutTurnoutCommandHandler : ICommandHandler<CreateLayoutTur
                 turnout.ConfigureDcc(command.DccAddress.Value, command.DccSystem);
             }
 
+            if (command.BlockId.HasValue)
+            {
+                turnout.Update(command.Name, command.TurnoutType, command.BlockId);
+            }
+
             await _context.LayoutTurnouts.AddAsync(turnout, cancellationToken);
             await _context.SaveChangesAsync(cancellationToken);
 
