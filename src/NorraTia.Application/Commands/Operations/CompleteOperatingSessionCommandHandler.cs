@@ -135,14 +135,17 @@ public class CompleteOperatingSessionCommandHandler : ICommandHandler<CompleteOp
                 }
             }
 
+            session.Complete();
+
             if (session.StartedAtUtc.HasValue)
             {
                 // Whole minutes, truncated: a session started 90 seconds ago reports 1.
                 result.SessionDurationMinutes = (int)(DateTime.UtcNow - session.StartedAtUtc.Value).TotalMinutes;
             }
 
-            // Nothing is persisted until this single save, so every car move, waybill advance and
-            // switchlist change above is written together or, on failure, not at all.
+            // Nothing is persisted until this single save, so every car move, waybill advance,
+            // switchlist change and the session's completion above is written together or, on
+            // failure, not at all.
             await _context.SaveChangesAsync(cancellationToken);
 
             _logger.LogInformation(
