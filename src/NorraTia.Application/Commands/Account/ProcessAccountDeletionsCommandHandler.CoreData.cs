@@ -84,9 +84,8 @@ public partial class ProcessAccountDeletionsCommandHandler : ICommandHandler<Pro
             .Select(p => p.Id)
             .ToListAsync(cancellationToken);
 
-        // This whole block runs only when the org owns at least one layout. With no layouts, none
-        // of the tables inside it are touched.
-        if (layoutIds.Count > 0)
+        // This block runs for every org, with or without layouts: its tables are org-scoped, and
+        // the filters on layout ids simply match nothing when the org owns no layout.
         {
             // ExecuteDeleteAsync runs at once against the database and bypasses the change tracker
             // and SaveChangesAsync. It therefore takes effect before any pending RemoveRange
@@ -509,7 +508,7 @@ public partial class ProcessAccountDeletionsCommandHandler : ICommandHandler<Pro
             .ToListAsync(cancellationToken);
         _context.LocomotivePhysicsProfiles.RemoveRange(physicsProfiles);
         // The facility reference on these profiles was already cleared by raw SQL inside the
-        // layout block. When that block did not run, nothing cleared it here.
+        // block above.
         var resourceProfiles = await _context.LocomotiveResourceProfiles.IgnoreQueryFilters()
             .Where(rp => rp.OrganizationId == orgId)
             .ToListAsync(cancellationToken);
