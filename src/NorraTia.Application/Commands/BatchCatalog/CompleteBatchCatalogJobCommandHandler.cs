@@ -99,10 +99,10 @@ public class CompleteBatchCatalogJobCommandHandler : ICommandHandler<CompleteBat
                 warnings.Add($"{skippedCount} items were skipped (still pending when job was completed)");
             }
 
-            // Get successfully created draft assets
+            // Get successfully created draft assets; an excluded id may name the item or its draft
             var createdItems = job.Items
                 .Where(i => i.Status == BatchCatalogItemStatus.Completed && i.DraftAssetId.HasValue)
-                .Where(i => !command.ExcludedItemIds.Contains(i.Id))
+                .Where(i => !command.ExcludedItemIds.Contains(i.Id) && !command.ExcludedItemIds.Contains(i.DraftAssetId!.Value))
                 .ToList();
 
             var promotedCount = 0;
@@ -138,13 +138,33 @@ public class CompleteBatchCatalogJobCommandHandler : ICommandHandler<CompleteBat
                     promotedCount, command.JobId);
             }
 
+            // Excluded drafts of this job are force-deleted (soft delete) instead of promoted.
+            if (command.PromoteDraftsToActive && command.ExcludedItemIds.Any())
+            {
+                var excludedDraftIds = job.Items
+                    .Where(i => i.DraftAssetId.HasValue &&
+                               (command.ExcludedItemIds.Contains(i.Id) || command.ExcludedItemIds.Contains(i.DraftAssetId.Value)))
+                    .Select(i => i.DraftAssetId!.Value)
+                    .ToList();
+
+                var excludedDrafts = await _context.RollingStocks
+                    .Where(r => excludedDraftIds.Contains(r.Id) && r.DeletedAt == null && r.IsDraft)
+                    .ToListAsync(cancellationToken);
+
+                foreach (var asset in excludedDrafts)
+                {
+                    asset.Delete();
+                }
+            }
+
             // Report any excluded items
             if (command.ExcludedItemIds.Any())
             {
-                // This counts every excluded id that matches a loaded item, whatever its status,
-                // so an excluded failed item still adds to this warning. Ids that match no item
-                // are ignored.
-                var excludedCount = job.Items.Count(i => command.ExcludedItemIds.Contains(i.Id));
+                // This counts every loaded item excluded by its own id or its draft's id, whatever
+                // its status, so an excluded failed item still adds to this warning. Ids that match
+                // no item are ignored.
+                var excludedCount = job.Items.Count(i => command.ExcludedItemIds.Contains(i.Id) ||
+                    (i.DraftAssetId.HasValue && command.ExcludedItemIds.Contains(i.DraftAssetId.Value)));
                 if (excludedCount > 0)
                 {
                     warnings.Add($"{excludedCount} items were excluded from promotion");
@@ -162,8 +182,8 @@ public class CompleteBatchCatalogJobCommandHandler : ICommandHandler<CompleteBat
                 job.SetErrorMessage($"Completion notes: {command.CompletionNotes}");
             }
 
-            // Skips, promotions, completion and notes are all written in this one save, so a
-            // failure here leaves none of them stored.
+            // Skips, promotions, deletions, completion and notes are all written in this one save,
+            // so a failure here leaves none of them stored.
             await _context.SaveChangesAsync(cancellationToken);
 
             _logger.LogInformation(
