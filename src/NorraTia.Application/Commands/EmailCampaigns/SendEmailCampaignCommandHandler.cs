@@ -52,6 +52,15 @@ public class SendEmailCampaignCommandHandler : ICommandHandler<SendEmailCampaign
                     $"Campaign cannot be sent in {campaign.Status} status");
             }
 
+            // Without SendImmediately the campaign is only marked scheduled for later processing.
+            if (!request.SendImmediately)
+            {
+                campaign.ScheduledSendAt ??= DateTime.UtcNow;
+                campaign.Status = EmailCampaignStatus.Scheduled;
+                await _dbContext.SaveChangesAsync(cancellationToken);
+                return new SendEmailCampaignResult(true);
+            }
+
             campaign.StartSending("System");
             var startLog = EmailAuditLog.Create(campaign.Id, "SendStarted", "System", "Campaign send initiated");
             _dbContext.EmailAuditLogs.Add(startLog);
