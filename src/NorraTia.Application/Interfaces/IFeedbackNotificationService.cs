@@ -123,4 +123,13 @@ public interface IFeedbackNotificationService
         string? fixedInVersion,
         string? releaseNotesUrl,
         CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Notify the given followers that a comment was added to a bug report.
+    /// </summary>
+    Task NotifyFollowersAboutCommentAsync(
+        IReadOnlyList<Guid> followerUserIds,
+        string bugTitle,
+        string publicId,
+        CancellationToken cancellationToken = default);
 }

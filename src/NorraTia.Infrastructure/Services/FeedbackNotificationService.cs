@@ -556,6 +556,46 @@ public class FeedbackNotificationService : IFeedbackNotificationService
     }
 
     /// <summary>
+    /// Notifies the given followers of a bug report that a comment was added.
+    /// </summary>
+    public async Task NotifyFollowersAboutCommentAsync(
+        IReadOnlyList<Guid> followerUserIds,
+        string bugTitle,
+        string publicId,
+        CancellationToken cancellationToken = default)
+    {
+        // Each follower gets its own try, so one bad address never stops the others.
+        foreach (var userId in followerUserIds)
+        {
+            try
+            {
+                var user = await GetUserInfoAsync(userId, cancellationToken);
+                if (user == null)
+                {
+                    _logger.LogWarning("Cannot send bug comment notification - user {UserId} not found", userId);
+                    continue;
+                }
+
+                var subject = $"New comment on a bug report you follow - {publicId}";
+                var body = $@"
+<h2>Hi {WebUtility.HtmlEncode(user.DisplayName)},</h2>
+<p>A new comment was added to a bug report you follow.</p>
+<table style='margin: 20px 0;'>
+<tr><td><strong>Bug:</strong></td><td>{WebUtility.HtmlEncode(bugTitle)}</td></tr>
+<tr><td><strong>Reference:</strong></td><td>{WebUtility.HtmlEncode(publicId)}</td></tr>
+</table>
+<p>The NorraTia Team</p>";
+
+                await _emailService.SendEmailAsync(user.Email, subject, body, true, cancellationToken);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to send bug comment notification for {PublicId}", publicId);
+            }
+        }
+    }
+
+    /// <summary>
     /// Gets user info for email notifications.
     /// </summary>
     private async Task<UserInfo?> GetUserInfoAsync(Guid userId, CancellationToken cancellationToken)

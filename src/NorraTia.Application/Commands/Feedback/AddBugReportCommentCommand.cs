@@ -159,6 +159,12 @@ public class AddBugReportCommentCommandHandler : ICommandHandler<AddBugReportCom
                 .Select(f => f.UserId)
                 .ToListAsync(cancellationToken);
 
+            if (followerIds.Count > 0)
+            {
+                await _notificationService.NotifyFollowersAboutCommentAsync(
+                    followerIds, bugReport.Title, bugReport.PublicId, cancellationToken);
+            }
+
             return new AddBugReportCommentResult
             {
                 IsSuccess = true,
