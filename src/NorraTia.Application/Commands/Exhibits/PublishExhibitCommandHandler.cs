@@ -60,7 +60,8 @@ public class PublishExhibitCommandHandler : ICommandHandler<PublishExhibitComman
                 throw new InvalidOperationException("No organization context available");
             }
 
-            // Unlike the other handlers, this lookup does not exclude soft-deleted exhibits.
+            // As in the other handlers, soft-deleted exhibits are left out by the context's query
+            // filter (DeletedAt == null), so a deleted exhibit is not found.
             var exhibit = await _context.Exhibits
                 .FirstOrDefaultAsync(e => e.Id == command.Id && e.OrganizationId == orgId, cancellationToken);
 
