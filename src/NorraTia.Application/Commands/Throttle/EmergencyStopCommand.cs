@@ -162,9 +162,9 @@ public class EmergencyStopCommandHandler : ICommandHandler<EmergencyStopCommand,
         // Send throttle command to UE5 via SignalR — UE5 executes JMRI E-Stop
         try
         {
-            // The hub is sent 0 rather than this locomotive's address, and any exception is
-            // swallowed so the database update still runs.
-            await _hubClient.EmergencyStopCommandSent(0);
+            // The hub is sent this locomotive's address, and any exception is swallowed so the
+            // database update still runs.
+            await _hubClient.EmergencyStopCommandSent(int.Parse(address));
         }
         catch { /* UE5 broadcast is fire-and-forget; DB state is still updated below */ }
 
@@ -287,10 +287,10 @@ public class EmergencyStopCommandHandler : ICommandHandler<EmergencyStopCommand,
             // Send throttle command to UE5 via SignalR — UE5 executes JMRI E-Stop
             try
             {
-                // The call is repeated once per locomotive with the same argument 0, and failures
+                // The call is repeated once per locomotive with its own address, and failures
                 // are swallowed, so LocomotivesAffected counts attempts rather than confirmed
                 // stops.
-                await _hubClient.EmergencyStopCommandSent(0);
+                await _hubClient.EmergencyStopCommandSent(int.Parse(address));
             }
             catch { }
 
