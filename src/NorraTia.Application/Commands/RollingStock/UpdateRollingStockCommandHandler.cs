@@ -311,12 +311,10 @@ public class UpdateRollingStockCommandHandler : ICommandHandler<UpdateRollingSto
             if (command.IsKitBashed.HasValue)
                 rollingStock.SetKitbashed(command.IsKitBashed.Value);
 
-            // Apply the default post-sale action when supplied; clear it when neither it nor
-            // custom fields are supplied. QR visibility only changes when provided.
+            // Apply the default post-sale action when supplied; an omitted one keeps the stored
+            // value. QR visibility only changes when provided.
             if (command.DefaultPostSaleAction.HasValue)
                 rollingStock.SetDefaultPostSaleAction(command.DefaultPostSaleAction);
-            else if (command.DefaultPostSaleAction == null && command.CustomFields == null)
-                rollingStock.SetDefaultPostSaleAction(null);
             if (command.IsPublicQr.HasValue)
                 rollingStock.SetQrCodePublicVisibility(command.IsPublicQr.Value);
 

@@ -1,0 +1,62 @@
+using System.Reflection;
+using AutoMapper;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using NorraTia.Application.Commands.RollingStock;
+using NorraTia.Application.DTOs.RollingStock;
+using NorraTia.Application.Interfaces;
+using NorraTia.Domain.Entities;
+using NorraTia.Domain.Enums;
+using NorraTia.Infrastructure.Data;
+using NorraTia.Infrastructure.Services;
+
+namespace NorraTia.Tests.Application;
+
+/// <summary>
+/// Partial updates of a rolling stock item through UpdateRollingStockCommandHandler on the device-side
+/// TenantDbContext (EF InMemory).
+/// </summary>
+public class UpdateRollingStockCommandTests
+{
+    [Fact]
+    public async Task An_update_that_changes_only_condition_and_notes_keeps_the_stored_default_post_sale_action()
+    {
+        var database = InMemoryTenantContexts.NewDatabase();
+        var org = Guid.NewGuid();
+        var boxcar = RollingStock.Create(org, "GN", "Great Northern", RollingStockType.FreightCar, "HO");
+        boxcar.SetDefaultPostSaleAction(PostSaleAction.TransferToBuyer);
+        using (var seed = new TenantDbContext(database))
+        {
+            seed.SetTenantId(org);
+            seed.RollingStocks.Add(boxcar);
+            await seed.SaveChangesAsync();
+        }
+        using var context = new TenantDbContext(database);
+        var tenant = new TenantService(context);
+        tenant.SetCurrentTenant(org);
+        // The program's profiles hold no rolling stock map, so the test gives the handler one.
+        var mapper = new ServiceCollection().AddLogging().AddAutoMapper(cfg => cfg.CreateMap<RollingStock, RollingStockDto>())
+            .BuildServiceProvider().GetRequiredService<IMapper>();
+        var handler = new UpdateRollingStockCommandHandler(new UnitOfWork(context), mapper, new UpdateRollingStockValidator(), tenant,
+            DispatchProxy.Create<ICurrentUserService, Quiet>(), DispatchProxy.Create<IActivityLogService, Quiet>(),
+            NullLogger<UpdateRollingStockCommandHandler>.Instance, DispatchProxy.Create<IPhysicsPrecomputeService, Quiet>());
+
+        var result = await handler.HandleAsync(new UpdateRollingStockCommand { Id = boxcar.Id, Condition = ItemCondition.Excellent, Notes = "Weathered roof" });
+
+        Assert.True(result.IsSuccess, result.Error);
+        using var check = new TenantDbContext(database);
+        check.SetTenantId(org);
+        var stored = await check.RollingStocks.SingleAsync();
+        Assert.Equal(("Weathered roof", PostSaleAction.TransferToBuyer), (stored.Notes, stored.DefaultPostSaleAction));
+    }
+
+    public class Quiet : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.ReturnType == typeof(Task) ? Task.CompletedTask
+            : method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>)
+                ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GenericTypeArguments[0]).Invoke(null, [null])
+                : method.ReturnType.IsValueType ? Activator.CreateInstance(method.ReturnType) : null;
+    }
+}
