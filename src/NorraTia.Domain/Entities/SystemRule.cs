@@ -150,6 +150,23 @@ public class SystemRule : BaseEntity, ITenantEntity
         UpdatedAt = DateTime.UtcNow;
     }
 
+    /// <summary>
+    /// Sets the trigger, action and end date that UpdateContent leaves alone, with the same checks as
+    /// Create; a null effectiveTo leaves the rule open-ended. RuleNumber and EffectiveFrom stay.
+    /// </summary>
+    public void UpdateTriggerActionAndEnd(string triggerType, string actionType, DateOnly? effectiveTo)
+    {
+        if (string.IsNullOrWhiteSpace(triggerType)) throw new ArgumentException("TriggerType is required", nameof(triggerType));
+        if (string.IsNullOrWhiteSpace(actionType)) throw new ArgumentException("ActionType is required", nameof(actionType));
+        if (EffectiveFrom.HasValue && effectiveTo.HasValue && effectiveTo.Value < EffectiveFrom.Value)
+            throw new ArgumentException("EffectiveTo must be on or after EffectiveFrom", nameof(effectiveTo));
+
+        TriggerType = triggerType.Trim();
+        ActionType = actionType.Trim();
+        EffectiveTo = effectiveTo;
+        UpdatedAt = DateTime.UtcNow;
+    }
+
     public void UpdatePriority(int priority)
     {
         if (priority < 0) throw new ArgumentException("Priority must be non-negative", nameof(priority));

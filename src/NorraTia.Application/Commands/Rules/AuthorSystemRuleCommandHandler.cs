@@ -211,6 +211,15 @@ public sealed class AuthorSystemRuleCommandHandler
             if (!string.Equals(existing.ActionParamsJson, newActionParams, StringComparison.Ordinal))
                 diff["actionParamsJson"] = new { Old = existing.ActionParamsJson, New = newActionParams };
 
+            if (!string.Equals(existing.TriggerType, command.TriggerType.Trim(), StringComparison.Ordinal))
+                diff["triggerType"] = new { Old = existing.TriggerType, New = command.TriggerType.Trim() };
+            if (!string.Equals(existing.ActionType, command.ActionType.Trim(), StringComparison.Ordinal))
+                diff["actionType"] = new { Old = existing.ActionType, New = command.ActionType.Trim() };
+            if (existing.EffectiveTo != command.EffectiveTo)
+                diff["effectiveTo"] = new { Old = existing.EffectiveTo, New = command.EffectiveTo };
+            if (existing.Priority != command.Priority)
+                diff["priority"] = new { Old = existing.Priority, New = command.Priority };
+
             // A change is recorded only when a section was resolved. An omitted or unresolved
             // section never clears an existing link, so it never shows in the diff either.
             if (existing.PrimarySourceSectionId != primarySourceSectionId
@@ -224,6 +233,8 @@ public sealed class AuthorSystemRuleCommandHandler
                 command.Description,
                 command.ConditionExpressionText,
                 command.ActionParamsJson);
+            existing.UpdateTriggerActionAndEnd(command.TriggerType, command.ActionType, command.EffectiveTo);
+            existing.UpdatePriority(command.Priority);
 
             // Linking happens only when a section resolved and differs from the current one, so an
             // existing link survives updates that do not cite a section.
