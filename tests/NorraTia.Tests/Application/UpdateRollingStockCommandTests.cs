@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorraTia.Application.Commands.RollingStock;
-using NorraTia.Application.DTOs.RollingStock;
 using NorraTia.Application.Interfaces;
 using NorraTia.Domain.Entities;
 using NorraTia.Domain.Enums;
@@ -35,8 +34,7 @@ public class UpdateRollingStockCommandTests
         using var context = new TenantDbContext(database);
         var tenant = new TenantService(context);
         tenant.SetCurrentTenant(org);
-        // The program's profiles hold no rolling stock map, so the test gives the handler one.
-        var mapper = new ServiceCollection().AddLogging().AddAutoMapper(cfg => cfg.CreateMap<RollingStock, RollingStockDto>())
+        var mapper = new ServiceCollection().AddLogging().AddAutoMapper(cfg => cfg.AddMaps(typeof(UpdateRollingStockCommandHandler).Assembly))
             .BuildServiceProvider().GetRequiredService<IMapper>();
         var handler = new UpdateRollingStockCommandHandler(new UnitOfWork(context), mapper, new UpdateRollingStockValidator(), tenant,
             DispatchProxy.Create<ICurrentUserService, Quiet>(), DispatchProxy.Create<IActivityLogService, Quiet>(),
