@@ -119,6 +119,13 @@ namespace NorraTia.Domain.Entities
             UpdatedAt = DateTime.UtcNow;
         }
 
+        public void UpdateControl(string? dccSystem, string? operationMode)
+        {
+            DccSystem = dccSystem;
+            OperationMode = operationMode;
+            UpdatedAt = DateTime.UtcNow;
+        }
+
         /// <summary>
         /// Null clears the home location.
         /// </summary>

@@ -65,6 +65,19 @@ public class UpdateTrainCommandHandler : ICommandHandler<UpdateTrainCommand, Upd
                 "Updating train {TrainId} for organization {OrganizationId}",
                 command.Id, tenantId.Value);
 
+            // Update details if provided; a detail left null keeps its stored value
+            if (command.Name != null || command.Description != null || command.TrainType != null || command.DccAddress.HasValue)
+            {
+                train.UpdateDetails(command.Name ?? train.Name, train.Symbol, command.DccAddress ?? train.DccAddress,
+                    command.Description ?? train.Description, command.TrainType ?? train.TrainType, train.Era, train.Notes);
+            }
+
+            // Update DCC system and operation mode if provided
+            if (command.DccSystem.HasValue || command.OperationMode.HasValue)
+            {
+                train.UpdateControl(command.DccSystem?.ToString() ?? train.DccSystem, command.OperationMode?.ToString() ?? train.OperationMode);
+            }
+
             // Update location if provided
             if (command.CurrentBlockId.HasValue)
             {
