@@ -67,8 +67,7 @@ public class UpdateVisionAnalysisHandler : ICommandHandler<UpdateVisionAnalysisC
         // Basic corrections
         if (!string.IsNullOrEmpty(command.ReportingMark) || !string.IsNullOrEmpty(command.RoadNumber))
         {
-             // Scale is passed back as its string form; the command's Scale and Era values are not
-             // applied anywhere in this handler.
+             // Scale is passed back as its string form; a corrected Scale or Era is applied below.
              item.UpdateBasicInfo(
                 command.ReportingMark ?? item.ReportingMark,
                 item.RoadName,
@@ -90,6 +89,16 @@ public class UpdateVisionAnalysisHandler : ICommandHandler<UpdateVisionAnalysisC
             );
         }
         
+        if (!string.IsNullOrWhiteSpace(command.Scale?.Name))
+        {
+            item.UpdateScale(command.Scale.Name);
+        }
+
+        if (command.Era.HasValue)
+        {
+            item.SetEra(command.Era.Value.ToString());
+        }
+
         if (command.Condition.HasValue)
         {
             // The second argument is passed as null on every manual condition correction.
