@@ -115,6 +115,13 @@ public class Waybill : BaseEntity, ITenantEntity
         UpdatedAt = DateTime.UtcNow;
     }
 
+    public void SetCommodity(string commodity, WaybillPriority priority)
+    {
+        Commodity = commodity;
+        Priority = priority;
+        UpdatedAt = DateTime.UtcNow;
+    }
+
     public void SetHazmatInfo(bool isHazmat, string? hazmatClass)
     {
         IsHazmat = isHazmat;

@@ -79,6 +79,7 @@ namespace NorraTia.Application.Commands.Waybills
                 }
 
                 // Update editable fields
+                waybill.SetCommodity(command.Commodity, command.Priority);
                 waybill.SetCommodityDetails(command.CommodityCode, command.WeightTons, command.CarRequirements);
                 waybill.SetHazmatInfo(command.IsHazmat, command.HazmatClass);
                 waybill.SetRoutingInstructions(command.RoutingInstructions, command.SpecialHandling);
