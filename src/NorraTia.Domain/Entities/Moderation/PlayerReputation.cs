@@ -72,6 +72,16 @@ public class PlayerReputation : BaseEntity, ITenantEntity
     }
 
     /// <summary>
+    /// Adds the points to the score (negative points lower it) and recalculates the tier.
+    /// </summary>
+    public void ApplyPoints(decimal points)
+    {
+        AdjustScore(points);
+        RecalculateTier();
+        UpdatedAt = DateTime.UtcNow;
+    }
+
+    /// <summary>
     /// Keeps the score within 0 to 100; for example 3 minus 5 gives 0, not -2.
     /// </summary>
     private void AdjustScore(decimal adjustment)

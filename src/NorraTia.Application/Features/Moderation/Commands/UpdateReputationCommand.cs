@@ -72,7 +72,8 @@ public class UpdateReputationCommandHandler : ICommandHandler<UpdateReputationCo
             _context.PlayerReputations.Add(reputation);
         }
 
-        // Points is only logged; none of the branches below apply it to the reputation record.
+        // A received action changes the score by its own fixed amount; every other change type
+        // applies Points.
         var pointChange = command.Points;
 
         switch (command.ChangeType)
@@ -85,17 +86,15 @@ public class UpdateReputationCommandHandler : ICommandHandler<UpdateReputationCo
 
             case UpdateReputationCommand.ReputationChangeType.PositiveContribution:
                 reputation.IncrementDaysSinceViolation();
+                reputation.ApplyPoints(pointChange);
                 break;
 
             case UpdateReputationCommand.ReputationChangeType.ReportVerified:
             case UpdateReputationCommand.ReputationChangeType.ReportFalse:
             case UpdateReputationCommand.ReputationChangeType.AppealGranted:
             case UpdateReputationCommand.ReputationChangeType.NegativeContribution:
-            // These change types only touch the timestamp, so the record is saved without any
-            // score change.
             case UpdateReputationCommand.ReputationChangeType.ManualAdjustment:
-                // Just update the timestamp for manual adjustments
-                reputation.UpdatedAt = DateTime.UtcNow;
+                reputation.ApplyPoints(pointChange);
                 break;
 
             default:
