@@ -79,8 +79,8 @@ public class ApiKey : BaseEntity
             .Replace("/", "_")
             .Replace("=", "");
 
-        // Hash the key for storage (using .NET 10 static method)
-        var keyHash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(apiKey + "salt")));
+        // Hash the key for storage
+        var keyHash = HashKey(apiKey);
         // Taking 8 characters is always in range, since 32 random bytes encode to 43 characters
         // once the padding is removed.
         var keyPrefix = apiKey[..8]; // First 8 chars for identification
@@ -104,6 +104,12 @@ public class ApiKey : BaseEntity
             UpdatedAt = DateTime.UtcNow
         }, apiKey);
     }
+
+    /// <summary>
+    /// The salted SHA256 hash (Base64) that Create stores as KeyHash; a presented key is looked up by it.
+    /// </summary>
+    public static string HashKey(string plainKey) =>
+        Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(plainKey + "salt")));
 
     /// <summary>
     /// Increments without a bound check, so a key used past int.MaxValue times would overflow.

@@ -97,10 +97,8 @@ public class DesktopServiceAuthService : IDesktopServiceAuthService
         if (string.IsNullOrEmpty(apiKey))
             return null;
             
-        // Compute the same salted SHA256 hash ApiKey.Create stores, for lookup
-        var keyHash = Convert.ToBase64String(
-            System.Security.Cryptography.SHA256.HashData(
-                System.Text.Encoding.UTF8.GetBytes(apiKey + "salt")));
+        // The same hash ApiKey.Create stores, for lookup
+        var keyHash = ApiKey.HashKey(apiKey);
 
         // Find the registration with matching API key hash
         var registration = await _dbContext.DesktopServiceRegistrations
