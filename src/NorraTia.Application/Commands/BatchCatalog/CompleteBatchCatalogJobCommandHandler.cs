@@ -99,10 +99,14 @@ public class CompleteBatchCatalogJobCommandHandler : ICommandHandler<CompleteBat
                 warnings.Add($"{skippedCount} items were skipped (still pending when job was completed)");
             }
 
-            // Get successfully created draft assets; an excluded id may name the item or its draft
+            // An excluded id may name the item or its draft asset
+            bool IsExcluded(BatchCatalogItem i) => command.ExcludedItemIds.Contains(i.Id) ||
+                (i.DraftAssetId.HasValue && command.ExcludedItemIds.Contains(i.DraftAssetId.Value));
+
+            // Get successfully created draft assets
             var createdItems = job.Items
                 .Where(i => i.Status == BatchCatalogItemStatus.Completed && i.DraftAssetId.HasValue)
-                .Where(i => !command.ExcludedItemIds.Contains(i.Id) && !command.ExcludedItemIds.Contains(i.DraftAssetId!.Value))
+                .Where(i => !IsExcluded(i))
                 .ToList();
 
             var promotedCount = 0;
@@ -142,8 +146,7 @@ public class CompleteBatchCatalogJobCommandHandler : ICommandHandler<CompleteBat
             if (command.PromoteDraftsToActive && command.ExcludedItemIds.Any())
             {
                 var excludedDraftIds = job.Items
-                    .Where(i => i.DraftAssetId.HasValue &&
-                               (command.ExcludedItemIds.Contains(i.Id) || command.ExcludedItemIds.Contains(i.DraftAssetId.Value)))
+                    .Where(i => i.DraftAssetId.HasValue && IsExcluded(i))
                     .Select(i => i.DraftAssetId!.Value)
                     .ToList();
 
@@ -163,8 +166,7 @@ public class CompleteBatchCatalogJobCommandHandler : ICommandHandler<CompleteBat
                 // This counts every loaded item excluded by its own id or its draft's id, whatever
                 // its status, so an excluded failed item still adds to this warning. Ids that match
                 // no item are ignored.
-                var excludedCount = job.Items.Count(i => command.ExcludedItemIds.Contains(i.Id) ||
-                    (i.DraftAssetId.HasValue && command.ExcludedItemIds.Contains(i.DraftAssetId.Value)));
+                var excludedCount = job.Items.Count(IsExcluded);
                 if (excludedCount > 0)
                 {
                     warnings.Add($"{excludedCount} items were excluded from promotion");
