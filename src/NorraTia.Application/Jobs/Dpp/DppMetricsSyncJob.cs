@@ -92,18 +92,18 @@ public class DppMetricsSyncJob : IScheduledJob
                 // Only connections the campaign runs on with an external campaign id are fetched,
                 // and each fetch asks for that campaign's own figures, not the account's.
                 var campaignConnections = activeConnections
-                    .Where(pc => pc.OrganizationId == campaign.OrganizationId &&
-                                 campaign.Platforms.Any(p => p.ConnectionId == pc.Id && p.ExternalCampaignId != null));
+                    .Where(pc => pc.OrganizationId == campaign.OrganizationId)
+                    .Select(pc => (Connection: pc, ExternalCampaignId: campaign.Platforms
+                        .FirstOrDefault(p => p.ConnectionId == pc.Id && p.ExternalCampaignId != null)?.ExternalCampaignId))
+                    .Where(c => c.ExternalCampaignId != null);
 
-                foreach (var connection in campaignConnections)
+                foreach (var (connection, externalCampaignId) in campaignConnections)
                 {
                     try
                     {
                         // A null result means the platform has no case in the switch; it is
                         // skipped and neither counted as synced nor as an error.
-                        var metrics = await FetchPlatformMetricsAsync(connection,
-                            campaign.Platforms.First(p => p.ConnectionId == connection.Id && p.ExternalCampaignId != null).ExternalCampaignId!,
-                            cancellationToken);
+                        var metrics = await FetchPlatformMetricsAsync(connection, externalCampaignId!, cancellationToken);
                         if (metrics != null)
                         {
                             // Check if metrics already exist for today
