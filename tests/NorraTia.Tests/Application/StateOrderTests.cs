@@ -36,7 +36,7 @@ public class StateOrderTests
             method!.ReturnType == typeof(Task) ? Task.CompletedTask
             : method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>)
                 ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GenericTypeArguments[0]).Invoke(null, [null])
-                : null;
+                : method.ReturnType.IsValueType ? Activator.CreateInstance(method.ReturnType) : null;
     }
 
     private static ServiceProvider Desktop(DbContextOptions<TenantDbContext> options, Guid? tenant = null)

@@ -37,8 +37,8 @@ public class UpdateRollingStockCommandTests
         var mapper = new ServiceCollection().AddLogging().AddAutoMapper(cfg => cfg.AddMaps(typeof(UpdateRollingStockCommandHandler).Assembly))
             .BuildServiceProvider().GetRequiredService<IMapper>();
         var handler = new UpdateRollingStockCommandHandler(new UnitOfWork(context), mapper, new UpdateRollingStockValidator(), tenant,
-            DispatchProxy.Create<ICurrentUserService, Quiet>(), DispatchProxy.Create<IActivityLogService, Quiet>(),
-            NullLogger<UpdateRollingStockCommandHandler>.Instance, DispatchProxy.Create<IPhysicsPrecomputeService, Quiet>());
+            DispatchProxy.Create<ICurrentUserService, StateOrderTests.Quiet>(), DispatchProxy.Create<IActivityLogService, StateOrderTests.Quiet>(),
+            NullLogger<UpdateRollingStockCommandHandler>.Instance, DispatchProxy.Create<IPhysicsPrecomputeService, StateOrderTests.Quiet>());
 
         var result = await handler.HandleAsync(new UpdateRollingStockCommand { Id = boxcar.Id, Condition = ItemCondition.Excellent, Notes = "Weathered roof" });
 
@@ -47,14 +47,5 @@ public class UpdateRollingStockCommandTests
         check.SetTenantId(org);
         var stored = await check.RollingStocks.SingleAsync();
         Assert.Equal(("Weathered roof", PostSaleAction.TransferToBuyer), (stored.Notes, stored.DefaultPostSaleAction));
-    }
-
-    public class Quiet : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            method!.ReturnType == typeof(Task) ? Task.CompletedTask
-            : method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>)
-                ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GenericTypeArguments[0]).Invoke(null, [null])
-                : method.ReturnType.IsValueType ? Activator.CreateInstance(method.ReturnType) : null;
     }
 }
