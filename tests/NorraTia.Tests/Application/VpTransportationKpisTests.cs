@@ -21,7 +21,7 @@ public class VpTransportationKpisTests
     private static readonly Guid Org = LocalOperatorCurrentUserService.DevOrganizationId;
     private static readonly Guid Layout = Guid.NewGuid();
 
-    private static async Task<VpTransportationKpisDto> RunAsync(Action<TenantDbContext> seed, string eraCode = "")
+    private static async Task<VpTransportationKpisDto> RunAsync(Action<TenantDbContext> seed, string eraCode = "", Guid? tenant = null)
     {
         var services = InMemoryTenantContexts.Desktop();
         using var provider = services.BuildServiceProvider();
@@ -32,6 +32,7 @@ public class VpTransportationKpisTests
             await context.SaveChangesAsync();
         }
         using var run = provider.CreateScope();
+        if (tenant is { } selected) run.ServiceProvider.GetRequiredService<ITenantService>().SetCurrentTenant(selected);
         var result = await run.ServiceProvider.GetRequiredService<IDispatcher>()
             .QueryAsync(new GetVpTransportationDashboardKpisQuery { LayoutId = Layout, EraCode = eraCode });
         Assert.True(result.IsSuccess);
@@ -140,6 +141,20 @@ public class VpTransportationKpisTests
 
         Assert.Equal((1, 1), (modern.ApproachingPairsCount, modern.CrewsOverLimitCount));
         Assert.Equal((0, 2), (unknownEra.ApproachingPairsCount, unknownEra.CrewsOverLimitCount));
+    }
+
+    [Fact]
+    public async Task Crews_over_limit_count_only_the_selected_organizations_open_assignments()
+    {
+        // The device's contexts stay on the operator organization when another tenant is selected.
+        var kpis = await RunAsync(context =>
+        {
+            var crew = CrewMember.Create(Org, "Ada", "A1");
+            context.CrewMembers.Add(crew);
+            OpenAssignment(context, crew, 700);
+        }, tenant: Guid.NewGuid());
+
+        Assert.Equal(0, kpis.CrewsOverLimitCount);
     }
 
     [Fact]

@@ -82,7 +82,7 @@ public class GetVpTransportationDashboardKpisQueryHandler
         // — different providers (Postgres, SQLite test fixture) emit different
         // date-math SQL and TotalMinutes ends up null on one of them.
         var assignmentRows = await _context.CrewAssignments.AsNoTracking()
-            .Where(a => a.ReleasedAtUtc == null)
+            .Where(a => a.OrganizationId == organizationId && a.ReleasedAtUtc == null)
             .Select(a => new { a.CrewMemberId, a.AssignedAtUtc })
             .ToListAsync(cancellationToken);
 
