@@ -61,6 +61,12 @@ public class GetTeamMembersQueryHandler : IQueryHandler<GetTeamMembersQuery, Get
                 membersQuery = membersQuery.Where(m => m.PlanRole == query.PlanRole);
             }
 
+            if (!string.IsNullOrEmpty(query.Status))
+            {
+                // Same Active/Inactive reading as the Status shown on each row below.
+                membersQuery = membersQuery.Where(m => (m.EndedAt.HasValue ? "Inactive" : "Active") == query.Status);
+            }
+
             if (!string.IsNullOrEmpty(query.SearchTerm))
             {
                 // Both sides are lowercased so the match ignores case regardless of the database
