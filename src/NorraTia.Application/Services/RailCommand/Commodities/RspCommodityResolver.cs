@@ -29,8 +29,8 @@ public sealed class RspCommodityResolver : IRspCommodityResolver
     public async Task<RspCommodityResolution?> ResolveAsync(
         string code, CancellationToken cancellationToken = default)
     {
-        // An unparseable code yields null instead of throwing; a parsed code still returns a
-        // resolution even when no category or leaf row exists.
+        // An unparseable code yields null instead of throwing, and so does a parsed code without
+        // both a category row and a leaf row.
         if (!RspCommodityCode.TryParse(code, out var parsed)) return null;
 
         var categoryCode = parsed.CategoryCode;
@@ -51,7 +51,7 @@ public sealed class RspCommodityResolver : IRspCommodityResolver
                 .FirstOrDefaultAsync(cancellationToken);
         }
 
-        return new RspCommodityResolution(parsed, category, leaf);
+        return category is null || leaf is null ? null : new RspCommodityResolution(parsed, category, leaf);
     }
 
     /// <inheritdoc />
