@@ -99,10 +99,10 @@ public sealed class EffectiveRulesetResolver : IEffectiveRulesetResolver
             .ToArray();
 
         // Maps each rulebook to its position when bindings are sorted by Ordinal, not to the raw
-        // Ordinal value. For example, ordinals 5 and 9 become ranks 0 and 1.
-        var rulebookOrder = bindings
-            .OrderBy(b => b.Order)
-            .Select((b, i) => new { b.SystemRulebookId, Index = i })
+        // Ordinal value. For example, ordinals 5 and 9 become ranks 0 and 1. A rulebook bound twice
+        // keeps the position of its first binding.
+        var rulebookOrder = rulebookIds
+            .Select((id, i) => new { SystemRulebookId = id, Index = i })
             .ToDictionary(x => x.SystemRulebookId, x => x.Index);
 
         // Read 1: system rules for the active rulebooks. Filtered to
