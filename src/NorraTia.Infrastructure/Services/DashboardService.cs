@@ -84,7 +84,7 @@ public class DashboardService : IDashboardService
                 
             var photosAnalyzed = await context.Photos
                 .IgnoreQueryFilters()
-                .Where(p => p.OrganizationId == organizationId && p.DeletedAt == null)
+                .Where(p => p.OrganizationId == organizationId && p.DeletedAt == null && p.AnalysisCompletedAt != null)
                 .CountAsync(cancellationToken);
                 
             var totalMaintenance = await context.MaintenanceRecords
