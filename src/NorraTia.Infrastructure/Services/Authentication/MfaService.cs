@@ -116,13 +116,13 @@ public class MfaService : IMfaService
         }
     }
 
-    public async Task<bool> EnableMfaAsync(ApplicationUser user, string code)
+    public async Task<List<string>?> EnableMfaAsync(ApplicationUser user, string code)
     {
         // Requiring a working code first proves the user's app holds the stored secret before
         // sign-in starts demanding it.
         if (!await ValidateMfaCodeAsync(user, code))
         {
-            return false;
+            return null;
         }
 
         user.IsMfaEnabled = true;
@@ -132,14 +132,14 @@ public class MfaService : IMfaService
         if (result.Succeeded)
         {
             // Generate recovery codes
-            await GenerateRecoveryCodesAsync(user);
+            var recoveryCodes = await GenerateRecoveryCodesAsync(user);
             _logger.LogInformation("MFA enabled for user {UserId}", user.Id);
-            return true;
+            return recoveryCodes;
         }
 
         _logger.LogError("Failed to enable MFA for user {UserId}: {Errors}", 
             user.Id, string.Join(", ", result.Errors.Select(e => e.Description)));
-        return false;
+        return null;
     }
 
     public async Task<bool> DisableMfaAsync(ApplicationUser user, string code)
