@@ -26,6 +26,8 @@ public partial class ClubService : IClubService
         
         if (member != null)
         {
+            member.Activate();
+
             // Update club member count
             var club = await context.Organizations
                 .FirstOrDefaultAsync(c => c.Id == organizationId && c.Type == OrganizationType.Club && c.DeletedAt == null);

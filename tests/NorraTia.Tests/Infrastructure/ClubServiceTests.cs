@@ -49,4 +49,38 @@ public class ClubServiceTests
             return await read.Organizations.SingleAsync(o => o.Id == club.Id);
         }
     }
+
+    [Fact]
+    public async Task An_approved_member_becomes_active_and_is_counted()
+    {
+        var (factory, club, service) = await NewClub();
+        var pending = OrganizationMembership.Create(Guid.NewGuid(), club.Id, OrganizationRole.Member);
+        using (var seed = factory.CreateDbContext())
+        {
+            seed.OrganizationMemberships.Add(pending);
+            seed.Entry(pending).Property(m => m.Status).CurrentValue = MemberStatus.Pending;
+            await seed.SaveChangesAsync();
+        }
+
+        await service.ApproveMemberAsync(club.Id, pending.Id, Guid.NewGuid());
+
+        using var read = factory.CreateDbContext();
+        Assert.Equal(MemberStatus.Active, (await read.OrganizationMemberships.SingleAsync(m => m.Id == pending.Id)).Status);
+        Assert.Equal(2, (await read.Organizations.SingleAsync(o => o.Id == club.Id)).ClubMemberCount);
+    }
+
+    private static async Task<(InMemoryTenantContexts Factory, Organization Club, ClubService Service)> NewClub()
+    {
+        var founder = Guid.NewGuid();
+        var club = Organization.Create("Cascade Model Railroad Club", OrganizationType.Club, "club@example.org");
+        club.SetClubDetails(ClubCategory.ModelRailroadClub, ClubPrivacy.Public, "cascade-mrc", founder);
+        var factory = new InMemoryTenantContexts(InMemoryTenantContexts.NewDatabase(), club.Id);
+        using (var seed = factory.CreateDbContext())
+        {
+            seed.Organizations.Add(club);
+            seed.OrganizationMemberships.Add(OrganizationMembership.Create(founder, club.Id, OrganizationRole.Owner));
+            await seed.SaveChangesAsync();
+        }
+        return (factory, club, new ClubService(factory, NullLogger<ClubService>.Instance, null!, null!));
+    }
 }
