@@ -85,9 +85,11 @@ public partial class ClubService : IClubService
                 .FirstOrDefaultAsync(c => c.Id == organizationId && c.Type == OrganizationType.Club && c.DeletedAt == null);
             if (club != null)
             {
+                // The count reads the stored rows, where the reactivated member is not yet Active, so
+                // that row is left out and counted here.
                 var activeCount = await context.OrganizationMemberships
-                    .CountAsync(m => m.OrganizationId == organizationId && m.Status == MemberStatus.Active);
-                club.UpdateClubMemberCount(activeCount);
+                    .CountAsync(m => m.OrganizationId == organizationId && m.Id != member.Id && m.Status == MemberStatus.Active);
+                club.UpdateClubMemberCount(activeCount + 1);
             }
 
             await context.SaveChangesAsync();
@@ -116,8 +118,10 @@ public partial class ClubService : IClubService
                 .FirstOrDefaultAsync(c => c.Id == organizationId && c.Type == OrganizationType.Club && c.DeletedAt == null);
             if (club != null)
             {
+                // The count reads the stored rows, where the removed member is still Active, so that
+                // row is left out.
                 var remainingCount = await context.OrganizationMemberships
-                    .CountAsync(m => m.OrganizationId == organizationId && m.Status == MemberStatus.Active);
+                    .CountAsync(m => m.OrganizationId == organizationId && m.Id != member.Id && m.Status == MemberStatus.Active);
                 club.UpdateClubMemberCount(remainingCount);
             }
 

@@ -69,6 +69,26 @@ public class ClubServiceTests
         Assert.Equal(2, (await read.Organizations.SingleAsync(o => o.Id == club.Id)).ClubMemberCount);
     }
 
+    [Fact]
+    public async Task Reactivating_and_removing_a_member_keep_the_club_count()
+    {
+        var (factory, club, service) = await NewClub();
+        var joined = await service.JoinAsync(club.Id, Guid.NewGuid());
+        await service.SuspendMemberAsync(club.Id, joined.Value!.Id, Guid.NewGuid());
+
+        await service.ReactivateMemberAsync(club.Id, joined.Value.Id, Guid.NewGuid());
+        Assert.Equal(2, await Count());
+
+        await service.RemoveMemberAsync(club.Id, joined.Value.Id, Guid.NewGuid());
+        Assert.Equal(1, await Count());
+
+        async Task<int?> Count()
+        {
+            using var read = factory.CreateDbContext();
+            return (await read.Organizations.SingleAsync(o => o.Id == club.Id)).ClubMemberCount;
+        }
+    }
+
     private static async Task<(InMemoryTenantContexts Factory, Organization Club, ClubService Service)> NewClub()
     {
         var founder = Guid.NewGuid();
