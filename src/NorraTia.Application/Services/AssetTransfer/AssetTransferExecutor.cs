@@ -280,13 +280,13 @@ public sealed class AssetTransferExecutor : IAssetTransferExecutor
         // most recent one — older waybills for the same asset are stale.
         var assetIds = moves.Select(m => m.SourceMember.AssetId).ToList();
 
-        // Only Approved and InTransit waybills count, and they must belong to the same
+        // Only Assigned and InTransit waybills count, and they must belong to the same
         // organization and have assigned rolling stock.
         var candidates = await _db.Set<Waybill>()
             .Where(w => w.OrganizationId == organizationId
                      && w.AssignedRollingStockId.HasValue
                      && assetIds.Contains(w.AssignedRollingStockId.Value)
-                     && (w.Status == WaybillStatus.Approved || w.Status == WaybillStatus.InTransit))
+                     && (w.Status == WaybillStatus.Assigned || w.Status == WaybillStatus.InTransit))
             .OrderByDescending(w => w.CreatedAt)
             .Select(w => new { w.Id, AssetId = w.AssignedRollingStockId!.Value })
             .ToListAsync(ct);
@@ -302,8 +302,8 @@ public sealed class AssetTransferExecutor : IAssetTransferExecutor
 
     /// <summary>
     /// Transitions any progressed waybills linked to this transfer batch.
-    /// An Approved waybill is marked InTransit, and a waybill that is InTransit
-    /// is then marked Delivered.
+    /// An Assigned waybill is marked InTransit, and a waybill that was already
+    /// InTransit is marked Delivered.
     /// </summary>
     private async Task CloseWaybillsAsync(IReadOnlyList<Guid> waybillIds, CancellationToken ct)
     {
@@ -318,18 +318,16 @@ public sealed class AssetTransferExecutor : IAssetTransferExecutor
 
         var hasAnyTransition = false;
 
-        // A waybill found Approved is first marked InTransit, and the second check then sees that
-        // status in the same pass, so one transfer carries it to Delivered.
+        // A waybill found Assigned is marked InTransit by this transfer and Delivered by a later
+        // one, so each transfer moves it one step.
         foreach (var waybill in waybills)
         {
-            if (waybill.Status == WaybillStatus.Approved)
+            if (waybill.Status == WaybillStatus.Assigned)
             {
                 waybill.MarkInTransit();
+                hasAnyTransition = true;
             }
-
-            // Only this branch sets the flag, so a save happens only when at least one waybill
-            // reaches MarkDelivered.
-            if (waybill.Status == WaybillStatus.InTransit)
+            else if (waybill.Status == WaybillStatus.InTransit)
             {
                 waybill.MarkDelivered();
                 hasAnyTransition = true;
