@@ -18,7 +18,7 @@ public sealed class SignalCalculationService : ISignalCalculationService
         var results = new List<SignalCalculationResult>();
         var blockNodeIds = new HashSet<Guid>(blocks.Select(b => b.NodeId));
 
-        // Build graph connectivity (undirected, node => neighbors)
+        // Build graph connectivity (directed, node => nodes ahead of it)
         var adjacency = BuildAdjacency(edges);
 
         foreach (var signal in signals)
@@ -41,7 +41,6 @@ public sealed class SignalCalculationService : ISignalCalculationService
             if (!adj.ContainsKey(e.TargetNodeId))
                 adj[e.TargetNodeId] = [];
             adj[e.SourceNodeId].Add(e.TargetNodeId);
-            adj[e.TargetNodeId].Add(e.SourceNodeId);
         }
         return adj;
     }
