@@ -446,10 +446,10 @@ namespace NorraTia.Application.Services.PrototypeResearch
                 winner.SetMuseumInformation(
                     string.IsNullOrWhiteSpace(winner.MuseumSource) ? loser.MuseumSource : winner.MuseumSource,
                     string.IsNullOrWhiteSpace(winner.MuseumLocation) ? loser.MuseumLocation : winner.MuseumLocation,
-                    null,
+                    string.IsNullOrWhiteSpace(winner.MuseumCountry) ? loser.MuseumCountry : winner.MuseumCountry,
                     string.IsNullOrWhiteSpace(winner.CurrentStatus) ? loser.CurrentStatus : winner.CurrentStatus,
-                    null,
-                    null,
+                    string.IsNullOrWhiteSpace(winner.RosterUrl) ? loser.RosterUrl : winner.RosterUrl,
+                    string.IsNullOrWhiteSpace(winner.PhotoAlbumUrl) ? loser.PhotoAlbumUrl : winner.PhotoAlbumUrl,
                     string.IsNullOrWhiteSpace(winner.History) ? loser.History : winner.History,
                     winner.MuseumOrganizationId ?? loser.MuseumOrganizationId,
                     string.IsNullOrWhiteSpace(winner.MuseumAccessionNumber) ? loser.MuseumAccessionNumber : winner.MuseumAccessionNumber);
