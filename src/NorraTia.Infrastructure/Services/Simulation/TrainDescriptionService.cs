@@ -59,6 +59,12 @@ public class TrainDescriptionService : ITrainDescriptionService
                 string.Equals(tt, train.TrainType, StringComparison.OrdinalIgnoreCase)));
         }
 
+        // Car count criteria, inclusive like the address bounds below
+        if (description.MinCarCount.HasValue)
+            criteria.Add(train.ConsistCarIds.Count >= description.MinCarCount.Value);
+        if (description.MaxCarCount.HasValue)
+            criteria.Add(train.ConsistCarIds.Count <= description.MaxCarCount.Value);
+
         // Speed criteria
         if (description.MinMaxSpeed.HasValue)
             criteria.Add(train.MaxSpeedMph >= description.MinMaxSpeed.Value);
