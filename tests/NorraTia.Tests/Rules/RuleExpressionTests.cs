@@ -48,6 +48,17 @@ public class RuleExpressionTests
         Assert.Equal(true, evaluator.Evaluate(parser.Parse("NOT NONE(b IN blocks : b.occupied OR -1 > 0)"), context));
     }
 
+    [Fact]
+    public void A_nested_collection_test_sees_the_collections_and_the_outer_iterator()
+    {
+        var held = BlockState.CreateEmpty();
+        held.Occupy(Guid.NewGuid());
+        var context = ContextWith(new BlockStateAdapter(Guid.NewGuid(), BlockState.CreateEmpty()), new BlockStateAdapter(Guid.NewGuid(), held));
+        var node = new ExpressionParser().Parse("ANY(a IN blocks : ANY(b IN blocks : a.occupied AND b.occupied))");
+
+        Assert.Equal(true, new ExpressionEvaluator().Evaluate(node, context));
+    }
+
     [Theory]
     [InlineData("block.occupied AND")]
     [InlineData("(1 + 2")]

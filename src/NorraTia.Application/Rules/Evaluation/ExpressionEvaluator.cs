@@ -184,16 +184,10 @@ public sealed class ExpressionEvaluator
             // if the remaining elements were never there.
             if (++iterations > MaxCollectionIterations) break;
             
-            // Create child context with iterator binding
-            var childContext = new RuleEvaluationContext();
-            // Copy the parent's well-known element bindings
-            foreach (var name in new[] { "train", "block", "signal", "turnout", "session", "route" })
-            {
-                var parent = context.ResolveElement(name);
-                if (parent is not null)
-                    childContext.RegisterElement(name, parent);
-            }
-            // Registered after the well-known names, so an iterator named like one of them shadows
+            // Create child context with iterator binding; it sees every element, collection and
+            // outer iterator of the parent.
+            var childContext = context.CreateChild();
+            // Registered after the parent's elements, so an iterator named like one of them shadows
             // the parent element.
             childContext.RegisterElement(node.IteratorName, element);
             

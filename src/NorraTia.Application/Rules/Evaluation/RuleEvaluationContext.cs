@@ -48,6 +48,18 @@ public sealed class RuleEvaluationContext
         return null;
     }
     
+    /// <summary>
+    /// A new context holding this one's elements, collections and trigger; what is registered on it
+    /// stays out of this one.
+    /// </summary>
+    public RuleEvaluationContext CreateChild()
+    {
+        var child = new RuleEvaluationContext { TriggerElement = TriggerElement };
+        foreach (var (name, element) in _namedElements) child._namedElements[name] = element;
+        foreach (var (name, elements) in _collections) child._collections[name] = elements;
+        return child;
+    }
+    
     public IStatefulElement? ResolveElement(string name)
         => _namedElements.TryGetValue(name, out var e) ? e : null;
     
