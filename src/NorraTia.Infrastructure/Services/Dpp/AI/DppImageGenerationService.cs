@@ -131,7 +131,7 @@ public class DppImageGenerationService : IDppImageGenerationService
                 Height = 1024,
                 Provider = DppGenerationProvider.Imagen,
                 OrganizationId = request.OrganizationId
-            }, ct);
+            }, ct, await _assetStorage.DownloadBytesAsync(sourceAssetId, ct));
 
             using var uploadStream = new MemoryStream(imageBytes);
             var asset = await _assetStorage.UploadAsync(
@@ -181,7 +181,9 @@ public class DppImageGenerationService : IDppImageGenerationService
             job.Start();
 
             // When count is 0, no image is generated and the job still completes with no results.
-            // Each iteration runs one provider call and one upload, one after another.
+            // Each iteration runs one provider call with the source image and one upload, one
+            // after another.
+            var sourceBytes = await _assetStorage.DownloadBytesAsync(sourceAssetId, ct);
             for (int i = 0; i < count; i++)
             {
                 var imageBytes = await GenerateWithImagen(new ImageGenerationRequest
@@ -191,7 +193,7 @@ public class DppImageGenerationService : IDppImageGenerationService
                     Height = 1024,
                     Provider = DppGenerationProvider.Imagen,
                     OrganizationId = sourceAsset.OrganizationId
-                }, ct);
+                }, ct, sourceBytes);
 
                 using var uploadStream = new MemoryStream(imageBytes);
                 var asset = await _assetStorage.UploadAsync(
@@ -339,9 +341,10 @@ public class DppImageGenerationService : IDppImageGenerationService
 
     /// <summary>
     /// Configuration is read on every call. A missing key throws here, and the job-based callers
-    /// catch it and mark the job failed.
+    /// catch it and mark the job failed. A given source image is sent with the prompt as the image
+    /// to edit.
     /// </summary>
-    private async Task<byte[]> GenerateWithImagen(ImageGenerationRequest request, CancellationToken ct)
+    private async Task<byte[]> GenerateWithImagen(ImageGenerationRequest request, CancellationToken ct, byte[]? sourceImage = null)
     {
         var apiKey = _configuration["Gemini:ApiKey"];
         // When no model is configured, this default model name is used.
@@ -356,9 +359,11 @@ public class DppImageGenerationService : IDppImageGenerationService
 
         var imagenRequest = new
         {
-            instances = new[]
+            instances = new object[]
             {
-                new { prompt = request.Prompt }
+                sourceImage == null
+                    ? new { prompt = request.Prompt }
+                    : new { prompt = request.Prompt, image = new { bytesBase64Encoded = Convert.ToBase64String(sourceImage) } }
             },
             parameters = new
             {
