@@ -473,14 +473,15 @@ public class SendGridConnector : ISendGridConnector
 
     /// <summary>
     /// Create an authenticated HTTP client with SendGrid API key.
-    /// Uses organization-specific key if organizationId is provided, otherwise falls back to system key.
+    /// Uses the organization-specific key of organizationId, or of the context's tenant when none is
+    /// given, otherwise falls back to system key.
     /// </summary>
     private HttpClient CreateClient(Guid? organizationId = null)
     {
-        // Every public operation calls this without an organization id. That means they all
-        // authenticate with the "SendGrid:ApiKey" configuration value, or throw
-        // InvalidOperationException when it is missing or empty.
-        var apiKey = GetApiKey(organizationId);
+        // Every public operation calls this without an organization id, so they all authenticate
+        // as the context's tenant: with its stored key, else the "SendGrid:ApiKey" configuration
+        // value, or throw InvalidOperationException when both are missing or empty.
+        var apiKey = GetApiKey(organizationId ?? _dbContext.CurrentTenantId);
         var client = _httpClientFactory.CreateClient("SendGrid");
         // The header is set on the factory-created client before each call. A change to the key
         // between calls therefore takes effect on the next request.
