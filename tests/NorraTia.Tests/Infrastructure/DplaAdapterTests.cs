@@ -60,4 +60,18 @@ public class DplaAdapterTests
         Assert.Equal("Railroad Depots", item.Collection);
         Assert.Equal("https://example.org/thumb/abc123.jpg", Assert.Single(item.Images).FullUrl);
     }
+
+    [Fact]
+    public async Task SearchAsync_maps_a_moving_image_record_as_video()
+    {
+        var handler = new Handler("""
+            {"count": 1, "docs": [{"id": "film1", "sourceResource": {"title": ["Empire Builder departs"], "type": ["moving image"]}}]}
+            """);
+        var options = Options.Create(new ExternalArchiveOptions { DPLA = { ApiKey = "k123", ApiBaseUrl = "https://api.dp.la/v2" } });
+        var adapter = new DplaAdapter(new HttpClient(handler), options, NullLogger<DplaAdapter>.Instance);
+
+        var result = await adapter.SearchAsync(new ArchiveSearchRequest { Query = "empire builder" });
+
+        Assert.Equal(ArchiveType.Video, Assert.Single(result.Items).ContentType);
+    }
 }

@@ -332,9 +332,9 @@ public class DplaAdapter : IArchiveDataSource
         var primaryType = types[0].ToLowerInvariant();
         return primaryType switch
         {
+            var t when t.Contains("video") || t.Contains("moving") => ArchiveType.Video,
             var t when t.Contains("image") || t.Contains("photograph") || t.Contains("picture") => ArchiveType.Image,
             var t when t.Contains("text") || t.Contains("document") || t.Contains("manuscript") => ArchiveType.Text,
-            var t when t.Contains("video") || t.Contains("moving") => ArchiveType.Video,
             var t when t.Contains("sound") || t.Contains("audio") => ArchiveType.Audio,
             var t when t.Contains("physical") || t.Contains("object") || t.Contains("3d") => ArchiveType.Physical,
             var t when t.Contains("newspaper") || t.Contains("periodical") => ArchiveType.Newspaper,
