@@ -76,16 +76,16 @@ public class LibraryOfCongressAdapter : IArchiveDataSource
             // Search different collections based on content type
             if (request.ContentType == null || request.ContentType == ArchiveType.HistoricalPhoto)
             {
-                // Each collection is asked for request.Limit items and request.Page is never
-                // passed on, so every page returns the same first results from the service.
+                // The service takes no page, so each collection is asked for every item up to the
+                // end of request.Page, and its items on the earlier pages are skipped.
                 var photoResults = await _locService.SearchPhotosAsync(
                     request.Query,
-                    request.Limit, // Note: LOC uses limit not checking page
+                    request.Page * request.Limit,
                     cancellationToken);
 
                 if (photoResults.Success)
                 {
-                    allItems.AddRange(MapLOCItems(photoResults.Items, ArchiveType.HistoricalPhoto));
+                    allItems.AddRange(MapLOCItems(photoResults.Items, ArchiveType.HistoricalPhoto).Skip((request.Page - 1) * request.Limit));
                     // TotalResults sums the totals of every collection that succeeded. With photos
                     // at 120 and maps at 30 it reports 150, even though at most Limit items are
                     // returned.
@@ -97,12 +97,12 @@ public class LibraryOfCongressAdapter : IArchiveDataSource
             {
                 var mapResults = await _locService.SearchRailroadMapsAsync(
                     request.Query,
-                    request.Limit,
+                    request.Page * request.Limit,
                     cancellationToken);
 
                 if (mapResults.Success)
                 {
-                    allItems.AddRange(MapLOCItems(mapResults.Items, ArchiveType.Map));
+                    allItems.AddRange(MapLOCItems(mapResults.Items, ArchiveType.Map).Skip((request.Page - 1) * request.Limit));
                     result.TotalResults += mapResults.TotalResults;
                 }
             }
@@ -114,12 +114,12 @@ public class LibraryOfCongressAdapter : IArchiveDataSource
                     request.Query,
                     request.YearFrom,
                     request.YearTo,
-                    request.Limit,
+                    request.Page * request.Limit,
                     cancellationToken);
 
                 if (newsResults.Success)
                 {
-                    allItems.AddRange(MapLOCItems(newsResults.Items, ArchiveType.Newspaper));
+                    allItems.AddRange(MapLOCItems(newsResults.Items, ArchiveType.Newspaper).Skip((request.Page - 1) * request.Limit));
                     result.TotalResults += newsResults.TotalResults;
                 }
             }
