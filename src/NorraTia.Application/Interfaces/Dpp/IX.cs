@@ -44,6 +44,11 @@ public class XPostRequest
 public class XPromotedAdRequest
 {
     /// <summary>
+    /// ID of the ads account that owns the line item.
+    /// </summary>
+    public string AccountId { get; set; } = string.Empty;
+
+    /// <summary>
     /// ID of the ad campaign.
     /// </summary>
     public string CampaignId { get; set; } = string.Empty;

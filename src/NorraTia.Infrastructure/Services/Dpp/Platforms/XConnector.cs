@@ -400,11 +400,11 @@ public class XConnector : IXConnector
             ["tweet_ids"] = new[] { request.TweetId }
         };
 
-        // The promoted tweet is created under the account path built from CampaignId. The created
+        // The promoted tweet is created under the account path built from AccountId. The created
         // id is read from the first element of the data array, and First throws if that array is
         // empty.
         var response = await client.PostAsJsonAsync(
-            $"{AdsBaseUrl}/accounts/{request.CampaignId}/promoted_tweets",
+            $"{AdsBaseUrl}/accounts/{request.AccountId}/promoted_tweets",
             body,
             ct);
 
