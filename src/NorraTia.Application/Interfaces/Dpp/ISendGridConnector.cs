@@ -3,7 +3,8 @@ using NorraTia.Application.DTOs.Dpp;
 namespace NorraTia.Application.Interfaces.Dpp;
 
 /// <summary>
-/// Email connector; no connection id, so all calls run under one configured sender account.
+/// Email connector; no connection id, so all calls run under the context's tenant: its stored
+/// SendGrid key, else the configured system key.
 /// </summary>
 public interface ISendGridConnector
 {
