@@ -1,3 +1,5 @@
+using System.Data.Common;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -427,9 +429,9 @@ public partial class ProcessAccountDeletionsCommandHandler : ICommandHandler<Pro
         var totalDeleted = 0;
         var totalNullified = 0;
 
-        // Each statement runs on its own and commits on its own, so one failure is logged at Debug
-        // level and the loop moves on. An error caused by something other than a missing table is
-        // swallowed the same way, and the user delete that follows will then fail.
+        // Each statement runs on its own and commits on its own, so a table or column this
+        // deployment lacks is logged at Debug level and the loop moves on. Any other error, and
+        // cancellation, ends the deletion of this organization.
         foreach (var sql in deleteStatements)
         {
             try
@@ -437,9 +439,9 @@ public partial class ProcessAccountDeletionsCommandHandler : ICommandHandler<Pro
                 var rows = await dbContext.Database.ExecuteSqlRawAsync(sql, new object[] { userId }, cancellationToken);
                 totalDeleted += rows;
             }
-            catch (Exception ex)
+            catch (DbException ex) when (Regex.IsMatch(ex.Message, "Invalid (object|column) name|no such (table|column)"))
             {
-                // Table might not exist in all deployments — log and continue
+                // Table or column might not exist in all deployments — log and continue
                 _logger.LogDebug(ex, "Skipping delete statement (table may not exist): {Sql}", sql);
             }
         }
@@ -455,7 +457,7 @@ public partial class ProcessAccountDeletionsCommandHandler : ICommandHandler<Pro
                 var rows = await dbContext.Database.ExecuteSqlRawAsync(sql, new object[] { userId }, cancellationToken);
                 totalNullified += rows;
             }
-            catch (Exception ex)
+            catch (DbException ex) when (Regex.IsMatch(ex.Message, "Invalid (object|column) name|no such (table|column)"))
             {
                 _logger.LogDebug(ex, "Skipping nullify statement (table may not exist): {Sql}", sql);
             }
