@@ -157,7 +157,7 @@ public class MarketDataIngestionJob : IScheduledJob
                         // Small delay to respect eBay rate limits
                         await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                     {
                         totalErrors++;
                         _logger.LogWarning(ex, "Error ingesting data for '{SearchTerm}'", searchTerm);
