@@ -1355,8 +1355,8 @@ Provide your consolidated analysis in the exact JSON schema format.";
         RollingStockType? itemType = null,
         CancellationToken cancellationToken = default)
     {
-        // The photos' position data is not used here. They are uploaded and analysed through the
-        // URL overload, which adds no position labels.
+        // The photos are uploaded, then analysed from their own bytes through the position
+        // overload, which labels each image with its position.
         var photoList = photos.ToList();
         if (!photoList.Any())
         {
@@ -1366,7 +1366,7 @@ Provide your consolidated analysis in the exact JSON schema format.";
 
         // PRODUCTION: Upload photos to Azure first
         var organizationId = _tenantService.GetCurrentTenantId();
-        var imageUrls = new List<string>();
+        var images = new List<ImageWithMetadata>();
 
         foreach (var photo in photoList)
         {
@@ -1374,11 +1374,11 @@ Provide your consolidated analysis in the exact JSON schema format.";
             // Each photo is uploaded in turn before analysis. An upload exception is not caught
             // here and ends the whole call.
             var url = await _storageService.UploadPhotoAsync(stream, photo.FileName, "image/jpeg", organizationId, "vision-analysis");
-            imageUrls.Add(url);
+            images.Add(new ImageWithMetadata(url, photo.Position, photo.FileName, photo.ImageData));
         }
 
         // Call GPT-4o with the uploaded images
-        var result = await AnalyzeMultipleImagesAsync(imageUrls, cancellationToken);
+        var result = await AnalyzeMultipleImagesAsync(images, cancellationToken);
         return ConvertDtoToResult(result, photoList.Count);
     }
 
