@@ -121,6 +121,10 @@ public class NpcAgentService : INpcAgentService
                 new { role = "system", content = contextPrompt }
             };
 
+            // Earlier turns of this conversation, oldest first, so the NPC remembers them
+            foreach (var turn in conversation.Messages.OrderBy(m => m.CreatedAt))
+                messages.Add(new { role = turn.IsPlayerMessage ? "user" : "assistant", content = turn.Content });
+
             messages.Add(new { role = "user", content = playerMessage });
 
             // Call the appropriate LLM
