@@ -96,6 +96,8 @@ public class DynamicProfileEntry
 public class DynamicCalibrationMeasurement
 {
     public Guid Id { get; init; }
+    /// <summary>The layout the measurement was taken on.</summary>
+    public Guid LayoutId { get; init; }
     public Guid TrainId { get; init; }
     public Guid LeadLocomotiveId { get; init; }
     /// <summary>

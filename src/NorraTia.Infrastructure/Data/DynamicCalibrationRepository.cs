@@ -120,7 +120,7 @@ public class DynamicCalibrationRepository : IDynamicCalibrationRepository
                 // MeasurementColumnsPerRow together.
                 p.Add(m.Id);
                 p.Add(organizationId);
-                p.Add(Guid.Empty);
+                p.Add(m.LayoutId);
                 p.Add(m.TrainId);
                 p.Add(m.ConsistHash);
                 p.Add(m.LeadLocomotiveId);
@@ -129,17 +129,17 @@ public class DynamicCalibrationRepository : IDynamicCalibrationRepository
                 p.Add(m.ZoneDistanceFeet);
                 p.Add(m.SpeedStep);
                 p.Add(m.IsForward);
-                // Nullable fields are boxed to DBNull, because a plain null parameter value cannot
-                // be bound.
-                p.Add(m.GradePercent ?? (object)DBNull.Value);
+                // Nullable fields are added as plain null, which binds as NULL. EF Core has no type
+                // mapping for a DBNull value and throws on it.
+                p.Add(m.GradePercent);
                 p.Add(m.GradeBucket);
                 p.Add(m.EntryTimestampUtc);
                 p.Add(m.ExitTimestampUtc);
                 p.Add(m.TransitTimeMs);
-                p.Add(m.MeasuredSpeedFps ?? (object)DBNull.Value);
-                p.Add(m.MeasuredSpeedMph ?? (object)DBNull.Value);
+                p.Add(m.MeasuredSpeedFps);
+                p.Add(m.MeasuredSpeedMph);
                 p.Add(m.IsAnomaly);
-                p.Add(m.AnomalyReason ?? (object)DBNull.Value);
+                p.Add(m.AnomalyReason);
                 p.Add(m.CreatedAt);
             }
             batches.Add(($"INSERT INTO dbo.DynamicCalibrationMeasurements\r\n" +
@@ -243,6 +243,7 @@ public class DynamicCalibrationRepository : IDynamicCalibrationRepository
             results.Add(new DynamicCalibrationMeasurement
             {
                 Id = reader.GetGuid(0),
+                LayoutId = layoutId,
                 TrainId = reader.GetGuid(1),
                 ConsistHash = reader.GetString(2),
                 LeadLocomotiveId = reader.GetGuid(3),
@@ -324,9 +325,8 @@ public class DynamicCalibrationRepository : IDynamicCalibrationRepository
                    @p13, 1);",
             consistHash, layoutId, speedStep, isForward, gradeBucket,
             ewmaSpeedFps, ewmaSpeedMph, measurementCount, lastMeasurementUtc,
-            worstCase1 ?? (object)DBNull.Value, worstCase2 ?? (object)DBNull.Value,
-            worstCase3 ?? (object)DBNull.Value, safetyFloorFps ?? (object)DBNull.Value,
-            confidenceLevel, consistDescription ?? (object)DBNull.Value, organizationId);
+            worstCase1, worstCase2, worstCase3, safetyFloorFps,
+            confidenceLevel, consistDescription, organizationId);
     }
 
     /// <summary>

@@ -464,6 +464,7 @@ public class DynamicCalibrationService : IDynamicCalibrationService, IBlockTrans
         var measurement = new DynamicCalibrationMeasurement
         {
             Id = Guid.NewGuid(),
+            LayoutId = layoutId,
             TrainId = trainId,
             ConsistHash = consist.Hash,
             LeadLocomotiveId = consist.LeadLocomotiveId,
