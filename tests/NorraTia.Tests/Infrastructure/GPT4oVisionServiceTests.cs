@@ -11,8 +11,6 @@ using NorraTia.Application.Services;
 using NorraTia.Domain.Enums;
 using NorraTia.Infrastructure.Services;
 using NorraTia.Tests.Application;
-using OpenAI;
-using OpenAI.Chat;
 
 namespace NorraTia.Tests.Infrastructure;
 
@@ -36,18 +34,12 @@ public class GPT4oVisionServiceTests
         }
     }
 
-    /// <summary>The service's Azure client, handing out a chat client that talks to the recording handler.</summary>
-    private sealed class Deployment(AzureOpenAi azure) : AzureOpenAIClient
-    {
-        public override ChatClient GetChatClient(string deploymentName) => new(deploymentName, new ApiKeyCredential("key"),
-            new OpenAIClientOptions { Endpoint = new Uri("https://vision.example.test/v1"), Transport = new HttpClientPipelineTransport(new HttpClient(azure)) });
-    }
-
     [Fact]
     public async Task Photos_are_sent_from_their_own_bytes_with_their_position_labels()
     {
         var azure = new AzureOpenAi();
-        var service = new GPT4oVisionService(new Deployment(azure), DispatchProxy.Create<IVisionPromptService, StateOrderTests.Quiet>(),
+        var service = new GPT4oVisionService(new AzureOpenAIClient(new Uri("https://vision.example.test"), new ApiKeyCredential("key"),
+                new AzureOpenAIClientOptions { Transport = new HttpClientPipelineTransport(new HttpClient(azure)) }), DispatchProxy.Create<IVisionPromptService, StateOrderTests.Quiet>(),
             DispatchProxy.Create<IStorageService, StateOrderTests.Quiet>(), DispatchProxy.Create<ITenantService, StateOrderTests.Quiet>(),
             DispatchProxy.Create<IRoadNameReportingMarkCache, StateOrderTests.Quiet>(), NullLogger<GPT4oVisionService>.Instance);
 
