@@ -428,6 +428,8 @@ public partial class ProcessAccountDeletionsCommandHandler : ICommandHandler<Pro
         // cover only 77.
         var totalDeleted = 0;
         var totalNullified = 0;
+        // The messages SQL Server and SQLite give for a table or column that does not exist.
+        const string MissingTableOrColumn = "Invalid (object|column) name|no such (table|column)";
 
         // Each statement runs on its own and commits on its own, so a table or column this
         // deployment lacks is logged at Debug level and the loop moves on. Any other error, and
@@ -439,7 +441,7 @@ public partial class ProcessAccountDeletionsCommandHandler : ICommandHandler<Pro
                 var rows = await dbContext.Database.ExecuteSqlRawAsync(sql, new object[] { userId }, cancellationToken);
                 totalDeleted += rows;
             }
-            catch (DbException ex) when (Regex.IsMatch(ex.Message, "Invalid (object|column) name|no such (table|column)"))
+            catch (DbException ex) when (Regex.IsMatch(ex.Message, MissingTableOrColumn))
             {
                 // Table or column might not exist in all deployments — log and continue
                 _logger.LogDebug(ex, "Skipping delete statement (table may not exist): {Sql}", sql);
@@ -457,7 +459,7 @@ public partial class ProcessAccountDeletionsCommandHandler : ICommandHandler<Pro
                 var rows = await dbContext.Database.ExecuteSqlRawAsync(sql, new object[] { userId }, cancellationToken);
                 totalNullified += rows;
             }
-            catch (DbException ex) when (Regex.IsMatch(ex.Message, "Invalid (object|column) name|no such (table|column)"))
+            catch (DbException ex) when (Regex.IsMatch(ex.Message, MissingTableOrColumn))
             {
                 _logger.LogDebug(ex, "Skipping nullify statement (table may not exist): {Sql}", sql);
             }
