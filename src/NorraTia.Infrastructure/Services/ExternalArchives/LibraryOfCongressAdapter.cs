@@ -73,19 +73,22 @@ public class LibraryOfCongressAdapter : IArchiveDataSource
             // still count.
             var allItems = new List<ArchiveItem>();
 
+            // The service takes no page, so each collection is asked for every item up to the end of
+            // request.Page, and its items on the earlier pages are skipped.
+            var throughPage = request.Page * request.Limit;
+            var earlierPages = (request.Page - 1) * request.Limit;
+
             // Search different collections based on content type
             if (request.ContentType == null || request.ContentType == ArchiveType.HistoricalPhoto)
             {
-                // The service takes no page, so each collection is asked for every item up to the
-                // end of request.Page, and its items on the earlier pages are skipped.
                 var photoResults = await _locService.SearchPhotosAsync(
                     request.Query,
-                    request.Page * request.Limit,
+                    throughPage,
                     cancellationToken);
 
                 if (photoResults.Success)
                 {
-                    allItems.AddRange(MapLOCItems(photoResults.Items, ArchiveType.HistoricalPhoto).Skip((request.Page - 1) * request.Limit));
+                    allItems.AddRange(MapLOCItems(photoResults.Items, ArchiveType.HistoricalPhoto).Skip(earlierPages));
                     // TotalResults sums the totals of every collection that succeeded. With photos
                     // at 120 and maps at 30 it reports 150, even though at most Limit items are
                     // returned.
@@ -97,12 +100,12 @@ public class LibraryOfCongressAdapter : IArchiveDataSource
             {
                 var mapResults = await _locService.SearchRailroadMapsAsync(
                     request.Query,
-                    request.Page * request.Limit,
+                    throughPage,
                     cancellationToken);
 
                 if (mapResults.Success)
                 {
-                    allItems.AddRange(MapLOCItems(mapResults.Items, ArchiveType.Map).Skip((request.Page - 1) * request.Limit));
+                    allItems.AddRange(MapLOCItems(mapResults.Items, ArchiveType.Map).Skip(earlierPages));
                     result.TotalResults += mapResults.TotalResults;
                 }
             }
@@ -114,12 +117,12 @@ public class LibraryOfCongressAdapter : IArchiveDataSource
                     request.Query,
                     request.YearFrom,
                     request.YearTo,
-                    request.Page * request.Limit,
+                    throughPage,
                     cancellationToken);
 
                 if (newsResults.Success)
                 {
-                    allItems.AddRange(MapLOCItems(newsResults.Items, ArchiveType.Newspaper).Skip((request.Page - 1) * request.Limit));
+                    allItems.AddRange(MapLOCItems(newsResults.Items, ArchiveType.Newspaper).Skip(earlierPages));
                     result.TotalResults += newsResults.TotalResults;
                 }
             }
