@@ -218,10 +218,11 @@ public class RequestAccountDeletionCommandHandler : ICommandHandler<RequestAccou
             // Request deletion on the organization entity
             org.RequestDeletion();
 
-            // End other active (non-home) memberships
+            // End other active (non-home) memberships. The home membership is left out by id too,
+            // as a repaired home flag above is not yet stored.
             var otherMemberships = await _context.OrganizationMemberships
                 .IgnoreQueryFilters()
-                .Where(om => om.UserId == userId && !om.IsHomeOrganization && om.DeletedAt == null
+                .Where(om => om.UserId == userId && !om.IsHomeOrganization && om.Id != membership.Id && om.DeletedAt == null
                     && (int)om.Status == 1)
                 .ToListAsync(cancellationToken);
 
