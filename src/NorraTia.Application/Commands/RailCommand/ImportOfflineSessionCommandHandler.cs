@@ -318,12 +318,20 @@ public class ImportOfflineSessionCommandHandler : ICommandHandler<ImportOfflineS
         using var reader = await cmd.ExecuteReaderAsync(ct);
         while (await reader.ReadAsync(ct))
         {
+            var runIdStr = reader.GetString(0);
             var locoIdStr = reader.GetString(1);
             // Method may be null; it is passed through to CalibrationRun.Create unchanged.
             var method = reader.IsDBNull(2) ? null : reader.GetString(2);
             var runAtStr = reader.IsDBNull(3) ? null : reader.GetString(3);
 
+            if (!Guid.TryParse(runIdStr, out var runId)) continue;
             if (!Guid.TryParse(locoIdStr, out var locoId)) continue;
+
+            // Idempotency by Id: a run already imported from an earlier upload of this package
+            // is skipped.
+            var existing = await _context.CalibrationRuns
+                .AnyAsync(c => c.Id == runId, ct);
+            if (existing) continue;
 
             // Verify the loco belongs to this org before importing the calibration run
             var locoOwned = await _context.RollingStocks
@@ -344,11 +352,14 @@ public class ImportOfflineSessionCommandHandler : ICommandHandler<ImportOfflineS
                 ? parsed
                 : DateTime.UtcNow;
 
-            _context.CalibrationRuns.Add(CalibrationRun.Create(
+            var run = CalibrationRun.Create(
                 organizationId: tenantId,
                 rollingStockId: locoId,
                 method: method,
-                runAt: runAt));
+                runAt: runAt);
+            // The workstation's id becomes the run's Id, which the idempotency check above relies on.
+            run.OverrideId(runId);
+            _context.CalibrationRuns.Add(run);
             imported++;
         }
 
