@@ -104,10 +104,20 @@ public class CreateTrainCommandHandler : ICommandHandler<CreateTrainCommand, Cre
                 command.Name,
                 command.DccAddress);
 
-            // Physical details are applied only when Length or MaxSpeed is given;
-            // BrakeCompensation supplied on its own is ignored. Description, TrainType and
-            // DccSystem are not passed to the train here.
-            if (command.Length.HasValue || command.MaxSpeed.HasValue)
+            // Details, DCC system and physical details are applied only when one of their values
+            // is given.
+            if (command.Description != null || command.TrainType != null)
+            {
+                train.UpdateDetails(train.Name, train.Symbol, train.DccAddress,
+                    command.Description, command.TrainType, train.Era, train.Notes);
+            }
+
+            if (command.DccSystem.HasValue)
+            {
+                train.UpdateControl(command.DccSystem.Value.ToString(), train.OperationMode);
+            }
+
+            if (command.Length.HasValue || command.MaxSpeed.HasValue || command.BrakeCompensation.HasValue)
             {
                 train.UpdatePhysicalCharacteristics(
                     command.Length,
