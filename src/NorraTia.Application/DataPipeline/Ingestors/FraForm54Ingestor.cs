@@ -322,16 +322,16 @@ public class FraForm54Ingestor
         var normalized = type.ToLowerInvariant();
 
         // Order matters because matching is by substring: "car" also matches words like "passenger
-        // car", so any text containing "car" is classed as Freight Car before the passenger check
-        // is reached, and "engine" wins over everything else.
+        // car", so the freight check comes after the passenger and caboose checks, and "engine"
+        // wins over everything else.
         if (normalized.Contains("locomotive") || normalized.Contains("engine"))
             return "Locomotive";
-        if (normalized.Contains("freight") || normalized.Contains("car"))
-            return "Freight Car";
         if (normalized.Contains("passenger") || normalized.Contains("coach"))
             return "Passenger Car";
         if (normalized.Contains("caboose"))
             return "Caboose";
+        if (normalized.Contains("freight") || normalized.Contains("car"))
+            return "Freight Car";
 
         // Unmatched text is returned unchanged, so categories outside the four names can appear.
         return type; // Return original if no match
