@@ -37,7 +37,7 @@ public class GetEconomyIndustriesByRegionQueryHandler : IQueryHandler<GetEconomy
             return Result<IReadOnlyList<EconomyIndustryDto>>.Failure("CountryCode is required");
         }
 
-        var tenantId = _tenantService.CurrentTenantId;
+        var tenantId = query.TenantId ?? _tenantService.CurrentTenantId;
 
         // Tenant visibility is applied before any other filter. A null CountryCode, RegionCode or
         // IndustryType in the query leaves that filter out.
