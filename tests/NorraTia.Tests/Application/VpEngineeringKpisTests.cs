@@ -23,7 +23,7 @@ public class VpEngineeringKpisTests
         public void ClearCurrentTenant() { }
     }
 
-    private static async Task<VpEngineeringKpisDto> RunAsync(Guid organization, Action<TenantDbContext> seed)
+    private static async Task<VpEngineeringKpisDto> RunAsync(Guid organization, Action<TenantDbContext> seed, Guid layout = default)
     {
         var factory = new InMemoryTenantContexts(new DbContextOptionsBuilder<TenantDbContext>().UseInMemoryDatabase(Guid.NewGuid().ToString()).Options, organization);
         using (var context = factory.CreateDbContext())
@@ -33,7 +33,7 @@ public class VpEngineeringKpisTests
         }
         using var read = factory.CreateDbContext();
         var result = await new GetVpEngineeringDashboardKpisQueryHandler(read, new FixedTenant(organization), new EngineeringThresholdResolver(read))
-            .HandleAsync(new GetVpEngineeringDashboardKpisQuery());
+            .HandleAsync(new GetVpEngineeringDashboardKpisQuery { LayoutId = layout });
         Assert.True(result.IsSuccess);
         return result.Value!;
     }
@@ -126,5 +126,30 @@ public class VpEngineeringKpisTests
         Assert.Null(kpis.NetworkTqiEwma);
         Assert.Equal(0, kpis.StateCount);
         Assert.Null(kpis.CapitalProgramBurnRate);
+    }
+
+    [Fact]
+    public async Task A_request_for_one_layout_counts_only_that_layouts_programs_and_work_windows()
+    {
+        var organization = Guid.NewGuid();
+        Guid layout = Guid.NewGuid(), otherLayout = Guid.NewGuid();
+        var start = new DateTime(2026, 6, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        var kpis = await RunAsync(organization, context =>
+        {
+            var ours = CapitalProgram.Create(organization, layout, "Relay main", default, start, start.AddMonths(6), 1000m);
+            ours.Approve();
+            ours.UpdateProgress(10);
+            var theirs = CapitalProgram.Create(organization, otherLayout, "New yard", default, start, start.AddMonths(6), 5000m);
+            theirs.Approve();
+            theirs.UpdateProgress(10);
+            context.CapitalPrograms.AddRange(ours, theirs);
+            context.WorkWindows.AddRange(
+                WorkWindow.Create(organization, layout, default, start, start.AddHours(2)),
+                WorkWindow.Create(organization, otherLayout, default, start, start.AddHours(2)));
+        }, layout);
+
+        Assert.Equal(1000m, kpis.CapitalProgramBudgetTotal);
+        Assert.Equal(1, kpis.RequestedMaintenanceWindows);
     }
 }
