@@ -6,7 +6,7 @@ namespace NorraTia.Application.Queries.RailCommand.Roles.Coo;
 
 /// <summary>
 /// Builds the operations chief's alert list for the current tenant: one critical alert per division
-/// in Alert state, plus one warning when the worst operating ratio is at least 80%.
+/// in Alert state, plus one warning when the latest closed operating ratio is at least 80%.
 /// </summary>
 public class GetCooActiveAlertsQueryHandler(
     IApplicationDbContext context, ITenantService tenantService)
@@ -35,14 +35,14 @@ public class GetCooActiveAlertsQueryHandler(
                 DTOs.RailCommand.Roles.CooAlertSeverity.Critical,
                 now.AddHours(2)));
         }
-        // Financial pressure from the highest operating ratio.
+        // Financial pressure from the latest operating ratio.
         if (orgId.HasValue)
         {
-            // Descending order with the first row taken gives the highest ratio, since only one
-            // financial alert is ever raised.
+            // The most recently closed rollup that has a ratio, the same row the KPI tile shows,
+            // so an old period's ratio does not raise an alert after a healthier one.
             var opRatio = await _context.RailroadFinancialState.AsNoTracking()
                 .Where(f => f.OrganizationId == orgId && f.DeletedAt == null && f.OperatingRatioBasisPoints != null)
-                .OrderByDescending(f => f.OperatingRatioBasisPoints)
+                .OrderByDescending(f => f.ClosedAt)
                 .Select(f => f.OperatingRatioBasisPoints)
                 .FirstOrDefaultAsync(cancellationToken);
             // Basis points: 8000 is 80.00%, so 8250 shows as "82.5%". A null result means no row
