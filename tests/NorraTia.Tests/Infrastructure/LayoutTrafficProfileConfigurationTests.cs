@@ -49,4 +49,25 @@ public class LayoutTrafficProfileConfigurationTests
         var saved = await read.LayoutTrafficProfiles.IgnoreQueryFilters().AsNoTracking().SingleAsync(p => p.LayoutId == layoutId);
         Assert.Equal((false, true, false, false, 0), (saved.HandlesIntermodal, saved.HandlesManifest, saved.HandlesAutorack, saved.HandlesLocal, saved.YardCapacityCars));
     }
+
+    [Fact]
+    public async Task A_new_profile_keeps_a_zero_on_time_performance_and_customer_satisfaction()
+    {
+        using var connection = new SqliteConnection("DataSource=:memory:;Foreign Keys=False");
+        connection.Open();
+        var options = new DbContextOptionsBuilder<TenantDbContext>().UseSqlite(connection).Options;
+        var organization = Guid.NewGuid();
+        var profile = LayoutTrafficProfile.Create(Guid.NewGuid(), organization);
+        profile.UpdatePerformance(0m, 0m);
+        using (var context = new TenantDbContext(options))
+        {
+            InMemoryTenantContexts.CreateTables(context, "LayoutTrafficProfiles");
+            context.LayoutTrafficProfiles.Add(profile);
+            await context.SaveChangesAsync();
+        }
+
+        using var read = new TenantDbContext(options);
+        var saved = await read.LayoutTrafficProfiles.IgnoreQueryFilters().AsNoTracking().SingleAsync(p => p.Id == profile.Id);
+        Assert.Equal((0m, 0m), (saved.OnTimePerformance, saved.CustomerSatisfaction));
+    }
 }

@@ -156,13 +156,15 @@ public class LayoutTrafficProfileConfiguration : BaseEntityConfiguration<LayoutT
         builder.Property(p => p.OnTimePerformance)
             .IsRequired()
             .HasDefaultValue(1.0m)
-            .HasPrecision(5, 4);
+            .HasPrecision(5, 4)
+            .ValueGeneratedNever();
 
         // Same 5,4 precision and default 1.0 as on-time performance.
         builder.Property(p => p.CustomerSatisfaction)
             .IsRequired()
             .HasDefaultValue(1.0m)
-            .HasPrecision(5, 4);
+            .HasPrecision(5, 4)
+            .ValueGeneratedNever();
 
         // Defaults only apply when the insert leaves the column unset; zero here starts both
         // counters empty.
