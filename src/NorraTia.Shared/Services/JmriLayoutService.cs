@@ -434,8 +434,10 @@ public class JmriLayoutService
         layout.Width = GetFloatAttribute(layoutEditor, "windowwidth", 1200);
         layout.Height = GetFloatAttribute(layoutEditor, "windowheight", 800);
         layout.GridSize = GetFloatAttribute(layoutEditor, "gridSize", 10f);
-        // The default track colour is stored into BackgroundColor.
-        layout.BackgroundColor = GetAttribute(layoutEditor, "defaulttrackcolor") ?? "#000000";
+        // The background comes from its three colour channels, as on the other panel editors; a
+        // panel without them keeps the model's default background.
+        if (GetAttribute(layoutEditor, "redBackground") is not null)
+            layout.BackgroundColor = $"#{GetIntAttribute(layoutEditor, "redBackground", 0):X2}{GetIntAttribute(layoutEditor, "greenBackground", 0):X2}{GetIntAttribute(layoutEditor, "blueBackground", 0):X2}";
 
         ImportTurnouts(layoutEditor, layout);
         ImportPositionablePoints(layoutEditor, layout);

@@ -50,6 +50,20 @@ public class JmriLayoutServiceTests
     }
 
     [Fact]
+    public void ImportFromXml_takes_a_layout_editor_background_from_its_background_colour_not_its_track_colour()
+    {
+        const string xml = """
+            <layout-config>
+              <LayoutEditor name="Main" defaulttrackcolor="black" redBackground="255" greenBackground="255" blueBackground="204" />
+            </layout-config>
+            """;
+
+        var layout = _service.ImportFromXml(xml);
+
+        Assert.Equal("#FFFFCC", layout.BackgroundColor);
+    }
+
+    [Fact]
     public void ImportFromXml_rejects_a_file_with_no_panel_and_no_definitions()
     {
         Assert.Throws<InvalidOperationException>(() => _service.ImportFromXml("<layout-config />"));
