@@ -286,6 +286,7 @@ namespace NorraTia.Application.Interfaces
         public decimal? MinWeightTons { get; init; }
         public decimal? MaxWeightTons { get; init; }
         public int? MinMaxSpeed { get; init; }
+        public int? MaxMaxSpeed { get; init; }
         public int? MinDccAddress { get; init; }
         public int? MaxDccAddress { get; init; }
         public List<string> RequiredTags { get; init; } = new();

@@ -22,4 +22,20 @@ public class TrainDescriptionServiceTests
 
         Assert.False(service.MatchesTrain(layout, train.Id, service.GetPredefinedTemplates().Single(t => t.Name == "Short Trains")));
     }
+
+    [Fact]
+    public void Only_a_train_limited_to_25_mph_or_less_is_a_slow_speed_train()
+    {
+        var layout = Guid.NewGuid();
+        var engine = new SimulationEngine(NullLogger<SimulationEngine>.Instance);
+        engine.RegisterLayout(layout);
+        var fast = VirtualTrainState.CreateVirtual("Valley Passenger", "B1");
+        var slow = VirtualTrainState.CreateVirtual("Way Freight", "B2");
+        slow.MaxSpeedMph = 25;
+        engine.GetState(layout)!.VirtualTrains.AddRange([fast, slow]);
+        var service = new TrainDescriptionService(NullLogger<TrainDescriptionService>.Instance, engine);
+
+        var slowSpeed = service.GetPredefinedTemplates().Single(t => t.Name == "Slow Speed");
+        Assert.Equal([slow.Id], service.FindMatchingTrains(layout, slowSpeed));
+    }
 }

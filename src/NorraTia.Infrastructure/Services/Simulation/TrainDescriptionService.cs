@@ -68,6 +68,8 @@ public class TrainDescriptionService : ITrainDescriptionService
         // Speed criteria
         if (description.MinMaxSpeed.HasValue)
             criteria.Add(train.MaxSpeedMph >= description.MinMaxSpeed.Value);
+        if (description.MaxMaxSpeed.HasValue)
+            criteria.Add(train.MaxSpeedMph <= description.MaxMaxSpeed.Value);
         // The address bounds are inclusive and independent; setting only one leaves the other side
         // open.
         if (description.MinDccAddress.HasValue)
@@ -345,7 +347,7 @@ public class TrainDescriptionService : ITrainDescriptionService
         new() { Name = "High Speed", Description = "Trains capable of 60+ MPH",
             IsPredefined = true, MinMaxSpeed = 60 },
         new() { Name = "Slow Speed", Description = "Trains limited to 25 MPH or less",
-            IsPredefined = true, MinMaxSpeed = 0 },
+            IsPredefined = true, MaxMaxSpeed = 25 },
         new() { Name = "Eastbound", Description = "Trains traveling eastbound",
             IsPredefined = true, RequiredDirection = "Forward" },
         new() { Name = "Westbound", Description = "Trains traveling westbound",
