@@ -55,12 +55,12 @@ public class PaymentService : IPaymentService
 
             // Get or create Stripe customer
             var subscription = await _context.OrganizationSubscriptions
-                .Where(s => s.OrganizationId == user.Id && s.StripeSubscriptionId != null)
+                .Where(s => _context.OrganizationMemberships.Any(m => m.UserId == user.Id && m.IsPrimary && m.OrganizationId == s.OrganizationId) && s.StripeSubscriptionId != null)
                 .FirstOrDefaultAsync(cancellationToken);
 
             // The customer comes from the Stripe subscription when one exists. Otherwise a new
-            // Stripe customer is created on every call, so repeated purchases by a user without a
-            // subscription each get a separate customer.
+            // Stripe customer is created on every call, so repeated purchases by a user whose
+            // primary organization has no subscription each get a separate customer.
             string customerId;
             if (subscription != null && !string.IsNullOrEmpty(subscription.StripeSubscriptionId))
             {
@@ -148,7 +148,7 @@ public class PaymentService : IPaymentService
 
             // Get or create Stripe customer
             var subscription = await _context.OrganizationSubscriptions
-                .Where(s => s.OrganizationId == user.Id && s.StripeSubscriptionId != null)
+                .Where(s => _context.OrganizationMemberships.Any(m => m.UserId == user.Id && m.IsPrimary && m.OrganizationId == s.OrganizationId) && s.StripeSubscriptionId != null)
                 .FirstOrDefaultAsync(cancellationToken);
 
             string customerId;
@@ -264,7 +264,7 @@ public class PaymentService : IPaymentService
 
             // Get or create Stripe customer
             var subscription = await _context.OrganizationSubscriptions
-                .Where(s => s.OrganizationId == user.Id && s.StripeSubscriptionId != null)
+                .Where(s => _context.OrganizationMemberships.Any(m => m.UserId == user.Id && m.IsPrimary && m.OrganizationId == s.OrganizationId) && s.StripeSubscriptionId != null)
                 .FirstOrDefaultAsync(cancellationToken);
 
             string customerId;
@@ -350,11 +350,11 @@ public class PaymentService : IPaymentService
 
             // Get organization subscription for Stripe customer ID
             var subscription = await _context.OrganizationSubscriptions
-                .Where(s => s.OrganizationId == user.Id && s.StripeSubscriptionId != null)
+                .Where(s => _context.OrganizationMemberships.Any(m => m.UserId == user.Id && m.IsPrimary && m.OrganizationId == s.OrganizationId) && s.StripeSubscriptionId != null)
                 .FirstOrDefaultAsync(cancellationToken);
 
-            // Open Stripe invoices are included only when the user has a subscription with a
-            // Stripe id. Otherwise only the local loan payments and marketplace purchases are
+            // Open Stripe invoices are included only when the user's primary organization has a
+            // subscription with a Stripe id. Otherwise only the local loan payments and marketplace purchases are
             // counted.
             if (subscription != null && !string.IsNullOrEmpty(subscription.StripeSubscriptionId))
             {
