@@ -418,7 +418,8 @@ public class WireService : IWireService
                 WireId = wireId,
                 UserId = userId,
                 OrganizationId = organizationId,
-                Content = content
+                Content = content,
+                PhotoIds = newPhotoIds
             };
 
             var result = await _updateWireHandler.HandleAsync(command, cancellationToken);

@@ -14,6 +14,7 @@ public class UpdateWireCommand
     public Guid OrganizationId { get; set; }
     public string Content { get; set; } = string.Empty;
     public string? Title { get; set; }
+    public List<Guid> PhotoIds { get; set; } = new();
 }
 
 /// <summary>
@@ -79,6 +80,15 @@ public class UpdateWireCommandHandler
 
             wire.Content = command.Content;
             wire.Title = command.Title;
+
+            // Link newly uploaded photos
+            var photos = await _context.Photos
+                .Where(p => command.PhotoIds.Contains(p.Id) && p.OrganizationId == command.OrganizationId)
+                .ToListAsync(cancellationToken);
+            foreach (var photo in photos)
+            {
+                wire.Photos.Add(photo);
+            }
 
             await _context.SaveChangesAsync(cancellationToken);
 
