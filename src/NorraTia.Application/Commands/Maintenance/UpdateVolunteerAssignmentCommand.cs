@@ -112,11 +112,7 @@ public class UpdateVolunteerAssignmentCommandHandler : ICommandHandler<UpdateVol
                 $"Volunteer assignment {command.AssignmentId} not found");
         }
 
-        // Role and Notes go through the entity; a given HoursWorked is stored as well, a null
-        // one keeps the stored hours.
-        assignment.UpdateDetails(command.Role, command.Notes);
-        if (command.HoursWorked.HasValue)
-            _context.Entry(assignment).Property(a => a.HoursWorked).CurrentValue = command.HoursWorked;
+        assignment.UpdateDetails(command.Role, command.Notes, command.HoursWorked);
 
         await _context.SaveChangesAsync(cancellationToken);
 

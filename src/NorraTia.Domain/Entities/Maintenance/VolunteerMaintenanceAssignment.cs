@@ -93,11 +93,14 @@ public class VolunteerMaintenanceAssignment : BaseEntity, ITenantEntity
         UpdatedAt = DateTime.UtcNow;
     }
 
-    public void UpdateDetails(string role, string? notes)
+    public void UpdateDetails(string role, string? notes, decimal? hoursWorked = null)
     {
         // Only null is rejected here, while Create also rejects empty or whitespace roles.
         Role = role ?? throw new ArgumentException("Role is required", nameof(role));
         Notes = notes;
+        // A null hoursWorked keeps the stored hours.
+        if (hoursWorked.HasValue)
+            HoursWorked = hoursWorked;
         UpdatedAt = DateTime.UtcNow;
     }
 }
