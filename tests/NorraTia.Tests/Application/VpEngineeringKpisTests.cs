@@ -95,7 +95,7 @@ public class VpEngineeringKpisTests
             context.WorkWindows.AddRange(authorized, working, done,
                 WorkWindow.Create(organization, layout, default, start, start.AddHours(2), gangId: gang1),
                 WorkWindow.Create(organization, layout, default, start, start.AddHours(2)));
-        });
+        }, layout);
 
         Assert.Equal(80m, kpis.NetworkAvgTqi);
         Assert.Equal(80m, kpis.NetworkTqiEwma);

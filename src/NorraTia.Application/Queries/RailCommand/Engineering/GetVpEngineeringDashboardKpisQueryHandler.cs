@@ -39,7 +39,7 @@ public class GetVpEngineeringDashboardKpisQueryHandler
     {
         // Every query below filters by this tenant id, so figures never mix organizations. TQI
         // scores and sites belong to a state, not a layout, so only programs and work windows are
-        // narrowed to the requested layout; an empty layout id counts the whole organization.
+        // narrowed to the requested layout.
         var organizationId = _tenantService.GetCurrentTenantId();
 
         // ----- TQI aggregate: latest-per-state, averaged org-wide -----
@@ -93,7 +93,7 @@ public class GetVpEngineeringDashboardKpisQueryHandler
 
         // ----- Capital program budget vs. spent (in-execution programs) -----
         var programs = await _context.CapitalPrograms
-            .Where(p => p.OrganizationId == organizationId && (query.LayoutId == Guid.Empty || p.LayoutId == query.LayoutId))
+            .Where(p => p.OrganizationId == organizationId && p.LayoutId == query.LayoutId)
             .Select(p => new { p.Status, p.BudgetAmount, p.SpentAmount })
             .ToListAsync(cancellationToken);
 
@@ -106,7 +106,7 @@ public class GetVpEngineeringDashboardKpisQueryHandler
 
         // ----- Open + in-progress work windows -----
         var openWindows = await _context.WorkWindows
-            .Where(w => w.OrganizationId == organizationId && (query.LayoutId == Guid.Empty || w.LayoutId == query.LayoutId)
+            .Where(w => w.OrganizationId == organizationId && w.LayoutId == query.LayoutId
                         && OpenStatuses.Contains(w.Status))
             .ToListAsync(cancellationToken);
 
