@@ -241,6 +241,11 @@ public class TikTokAdResponse
 public class TikTokAnalyticsRequest
 {
     /// <summary>
+    /// TikTok advertiser ID.
+    /// </summary>
+    public string AdvertiserId { get; set; } = string.Empty;
+
+    /// <summary>
     /// Start date for analytics period.
     /// </summary>
     public DateTime StartDate { get; set; }

@@ -406,7 +406,7 @@ public class TikTokConnector : ITikTokConnector
         // The report also returns ctr, cpc and cpm per row, but those are not read. Only the count
         // and spend metrics are summed, and the ratios are derived again below. Dates are plain
         // yyyy-MM-dd with no time or zone.
-        var url = $"{AdsBaseUrl}/report/integrated/get/?metrics=[\"impressions\",\"clicks\",\"spend\",\"ctr\",\"cpc\",\"cpm\",\"conversions\",\"video_views\",\"reach\"]&data_level=AUCTION_AD&start_date={startDate}&end_date={endDate}";
+        var url = $"{AdsBaseUrl}/report/integrated/get/?advertiser_id={request.AdvertiserId}&report_type=BASIC&dimensions=[\"ad_id\"]&metrics=[\"impressions\",\"clicks\",\"spend\",\"ctr\",\"cpc\",\"cpm\",\"conversions\",\"video_views\",\"reach\"]&data_level=AUCTION_AD&start_date={startDate}&end_date={endDate}";
 
         var response = await client.GetAsync(url, ct);
         await EnsureSuccessAsync(response, ct);
