@@ -54,9 +54,7 @@ public class PaymentService : IPaymentService
             }
 
             // Get or create Stripe customer
-            var subscription = await _context.OrganizationSubscriptions
-                .Where(s => _context.OrganizationMemberships.Any(m => m.UserId == user.Id && m.IsPrimary && m.OrganizationId == s.OrganizationId) && s.StripeSubscriptionId != null)
-                .FirstOrDefaultAsync(cancellationToken);
+            var subscription = await GetPrimaryOrganizationSubscriptionAsync(user.Id, cancellationToken);
 
             // The customer comes from the Stripe subscription when one exists. Otherwise a new
             // Stripe customer is created on every call, so repeated purchases by a user whose
@@ -147,9 +145,7 @@ public class PaymentService : IPaymentService
             }
 
             // Get or create Stripe customer
-            var subscription = await _context.OrganizationSubscriptions
-                .Where(s => _context.OrganizationMemberships.Any(m => m.UserId == user.Id && m.IsPrimary && m.OrganizationId == s.OrganizationId) && s.StripeSubscriptionId != null)
-                .FirstOrDefaultAsync(cancellationToken);
+            var subscription = await GetPrimaryOrganizationSubscriptionAsync(user.Id, cancellationToken);
 
             string customerId;
             if (subscription != null && !string.IsNullOrEmpty(subscription.StripeSubscriptionId))
@@ -263,9 +259,7 @@ public class PaymentService : IPaymentService
             }
 
             // Get or create Stripe customer
-            var subscription = await _context.OrganizationSubscriptions
-                .Where(s => _context.OrganizationMemberships.Any(m => m.UserId == user.Id && m.IsPrimary && m.OrganizationId == s.OrganizationId) && s.StripeSubscriptionId != null)
-                .FirstOrDefaultAsync(cancellationToken);
+            var subscription = await GetPrimaryOrganizationSubscriptionAsync(user.Id, cancellationToken);
 
             string customerId;
             if (subscription != null && !string.IsNullOrEmpty(subscription.StripeSubscriptionId))
@@ -349,13 +343,11 @@ public class PaymentService : IPaymentService
             decimal outstandingBalance = 0m;
 
             // Get organization subscription for Stripe customer ID
-            var subscription = await _context.OrganizationSubscriptions
-                .Where(s => _context.OrganizationMemberships.Any(m => m.UserId == user.Id && m.IsPrimary && m.OrganizationId == s.OrganizationId) && s.StripeSubscriptionId != null)
-                .FirstOrDefaultAsync(cancellationToken);
+            var subscription = await GetPrimaryOrganizationSubscriptionAsync(user.Id, cancellationToken);
 
             // Open Stripe invoices are included only when the user's primary organization has a
-            // subscription with a Stripe id. Otherwise only the local loan payments and marketplace purchases are
-            // counted.
+            // subscription with a Stripe id. Otherwise only the local loan payments and marketplace
+            // purchases are counted.
             if (subscription != null && !string.IsNullOrEmpty(subscription.StripeSubscriptionId))
             {
                 // Retrieve Stripe customer to get customer ID
@@ -427,4 +419,13 @@ public class PaymentService : IPaymentService
             return Result<decimal>.Failure("An error occurred retrieving your balance");
         }
     }
+
+    /// <summary>
+    /// The Stripe subscription of the user's primary organization, whose customer the user's
+    /// payments and balance go through.
+    /// </summary>
+    private Task<OrganizationSubscription?> GetPrimaryOrganizationSubscriptionAsync(Guid userId, CancellationToken cancellationToken) =>
+        _context.OrganizationSubscriptions
+            .Where(s => _context.OrganizationMemberships.Any(m => m.UserId == userId && m.IsPrimary && m.OrganizationId == s.OrganizationId) && s.StripeSubscriptionId != null)
+            .FirstOrDefaultAsync(cancellationToken);
 }
