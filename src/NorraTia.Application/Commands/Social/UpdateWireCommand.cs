@@ -82,12 +82,15 @@ public class UpdateWireCommandHandler
             wire.Title = command.Title;
 
             // Link newly uploaded photos
-            var photos = await _context.Photos
-                .Where(p => command.PhotoIds.Contains(p.Id) && p.OrganizationId == command.OrganizationId)
-                .ToListAsync(cancellationToken);
-            foreach (var photo in photos)
+            if (command.PhotoIds.Any())
             {
-                wire.Photos.Add(photo);
+                var photos = await _context.Photos
+                    .Where(p => command.PhotoIds.Contains(p.Id) && p.OrganizationId == command.OrganizationId)
+                    .ToListAsync(cancellationToken);
+                foreach (var photo in photos)
+                {
+                    wire.Photos.Add(photo);
+                }
             }
 
             await _context.SaveChangesAsync(cancellationToken);
