@@ -532,7 +532,7 @@ public class ImportOfflineSessionCommandHandler : ICommandHandler<ImportOfflineS
             // The workstation's original id becomes the event's Id, which is
             // what the idempotency check above relies on; it is also kept in
             // the DataJson payload for traceability.
-            typeof(OperationsEvent).GetProperty("Id")!.SetValue(ev, eventId);
+            ev.OverrideId(eventId);
             _context.OperationsEvents.Add(ev);
             appended++;
         }
